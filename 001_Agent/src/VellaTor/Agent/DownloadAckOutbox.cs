@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace VellaTor.Agent;
+
+internal sealed record DownloadAckOutboxRecord(string ItemId, int Version);
+
+/// <summary>
+/// Id is a string matching ItemId from the outbox record.
+/// </summary>
+internal sealed record DownloadAckBatchResult(string Id, string Status);
+
+internal sealed record DownloadAckBatchResponse(
+    List<DownloadAckBatchResult> Items);
+
+/// <summary>
+/// Refusal is nullable, so a missing reason carries no information beyond what Applied says.
+/// </summary>
+internal sealed record QueueQuarantineOutcome(
+    bool Applied, int Affected, long AffectedBytes, int ActualCount, string? Refusal);

@@ -1,0 +1,387 @@
+using System.Collections.Concurrent;
+using System.ComponentModel.DataAnnotations;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Mail;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.RateLimiting;
+using FastRsync.Core;
+using FastRsync.Delta;
+using FastRsync.Hash;
+using FastRsync.Signature;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.WebSockets;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging;
+using Npgsql;
+using Serilog;
+using VellaTor.Core.Accounts;
+using VellaTor.Core.Contact;
+using VellaTor.Core.Data;
+using VellaTor.Core.Protocol;
+using VellaTor.Core.Push;
+using VellaTor.Core.Storage;
+using VellaTor.Server;
+using VellaTor.Core.Diagnostics;
+
+internal partial class Program
+{
+    private sealed record ContactSubmission(
+        string Id,
+        string Name,
+        string Email,
+        string Subject,
+        string Message,
+        string Ip,
+        string ReceivedUtc);
+
+    private sealed record ClipboardEventView(
+        long Id,
+        string OriginPlatform,
+        string OriginDeviceId,
+        string ContentType,
+        string? Text,
+        int TextLength,
+        string Preview,
+        int PayloadLength,
+        string? PayloadBase64,
+        DateTimeOffset CreatedAtUtc,
+        bool Encrypted,
+        string? ClientEventId,
+        int KeyVersion,
+        IReadOnlyList<string> Recipients,
+        bool SaveToHistory);
+
+    private sealed partial class PackageRecordFilter
+    {
+        internal bool IsValidSlice(PackageSlice slice)
+        {
+            return !invalidPackageRecords.Contains(slice.RecordId);
+        }
+
+        internal bool IsInvalidRecord(FileRecord record)
+        {
+            return invalidPackageRecords.Contains(record.Id);
+        }
+    }
+
+    private sealed class FileRecordIdMatcher
+    {
+        public string id = null!;
+
+        internal bool MatchesId(FileRecord candidate)
+        {
+            return candidate.Id == id;
+        }
+    }
+
+    private sealed class FileRecordIdLookup
+    {
+        public string id = null!;
+
+        internal bool MatchesId(FileRecord x)
+        {
+            return x.Id == id;
+        }
+    }
+
+    private sealed class DownloadPageScope
+    {
+        public SiteCorePage localized = null!;
+        public RouteScope routes = null!;
+
+        internal IResult RenderDownloadPage(HttpRequest request, string downloadId)
+        {
+            // With no release manifest there is nothing to link to, so the page answers 503 with
+            // the catalog's error text rather than rendering without downloads.
+            if (!routes.releaseCatalog.TryGetLatest(out var manifest, out var error))
+            {
+                return Results.Problem(error, statusCode: 503);
+            }
+            // Only the validity check runs here and its result is discarded, so an unknown
+            // download id never blocks the page.
+            AcquisitionContext.IsValidDownloadId(downloadId);
+            var userAgent = request.Headers["User-Agent"].FirstOrDefault() ?? string.Empty;
+            // A set, non-blank VELLATOR_DOWNLOADS_DIR wins; a blank or whitespace value falls back
+            // to "downloads" under the storage root.
+            var downloadsDir = Environment.GetEnvironmentVariable("VELLATOR_DOWNLOADS_DIR")?.Trim();
+            if (string.IsNullOrWhiteSpace(downloadsDir))
+            {
+                downloadsDir = Path.Combine(routes.storageRoot, "downloads");
+            }
+            var html = ServerHtml.GetDownloadPage(request.HttpContext, userAgent, downloadsDir, manifest, localized, SiteLocales.Catalog, WindowsStoreChannel.FromEnvironment());
+            return Results.Content(html, "text/html; charset=utf-8");
+        }
+    }
+
+    private sealed class InviteConsumeScope
+    {
+        public string inviteId = null!;
+        public DateTimeOffset? heldConsumeClaim;
+        public string? heldConsumeClaimInviteId;
+        public AuthAccessValidation consumeBearerSession = null!;
+        public RouteScope routes = null!;
+
+        internal IResult ContactUnavailable()
+        {
+            Telemetry.AddBreadcrumb("/invites/consume refused a contact invite: a block exists between the two accounts.", "server-invite", Sentry.BreadcrumbLevel.Info);
+            return Results.Conflict(new { error = "contact_unavailable", code = "contact_unavailable", inviteId });
+        }
+
+        /// <summary>
+        /// Runs inside the insert transaction so the bearer session is re-checked against the same
+        /// snapshot the insert commits into; true means the insert must be rejected.
+        /// </summary>
+        internal async Task<bool> RejectsInsertAsync(System.Data.Common.DbConnection insertDb, System.Data.Common.DbTransaction insertTx)
+        {
+            var valid = await IsAccessStillValidAsync(insertDb, insertTx, consumeBearerSession);
+            return !valid;
+        }
+    }
+
+    private sealed class InviteClaimScope
+    {
+        public InviteResolution resolution = null!;
+        public InviteRecord consumed = null!;
+        public InviteConsumeScope consume = null!;
+
+        internal bool IsInviteCreator(ContactRecord c)
+        {
+            return string.Equals(c.ContactUserId, resolution.Invite.CreatedByUserId, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// Returns null when this request won the guarded claim and records the claimed timestamp
+        /// and invite id on the consume scope; any other result is a 409 to send back as is.
+        /// </summary>
+        internal async Task<IResult?> ClaimConsumeAsync()
+        {
+            // ConsumedAtUtc is dereferenced with !, so the consumed record must already carry a
+            // consume time when this is called.
+            var claimed = await TryClaimInviteConsumeAsync(consume.routes.metadataDbPath, consumed.Id, consumed.ConsumedAtUtc!.Value);
+            if (claimed)
+            {
+                consume.heldConsumeClaim = consumed.ConsumedAtUtc.Value;
+                consume.heldConsumeClaimInviteId = consumed.Id;
+                return null;
+            }
+            var current = await LoadInviteAsync(consume.routes.metadataDbPath, consumed.Id);
+            Telemetry.CaptureNotice("/invites/consume lost its guarded claim: the invite was revoked or consumed after validation.", "server-membership", new[] { "invite-consume-claim-lost" });
+            // A still-live invite that lost the claim was consumed by another request, giving
+            // already_used; a missing or revoked invite gives invite_revoked.
+            if (current is not null && !current.RevokedAtUtc.HasValue)
+            {
+                return Results.Conflict(new { error = InviteErrorMessage("already_used"), code = "already_used", inviteId = consume.inviteId });
+            }
+            return Results.Conflict(new { error = "invite_revoked", code = "invite_revoked", inviteId = consume.inviteId });
+        }
+    }
+
+    private sealed class ContactEmailScope
+    {
+        public ContactSubmission submission = null!;
+        public ContactNotificationDecision notification = null!;
+        public RouteScope routes = null!;
+
+        /// <summary>
+        /// Send failures are logged and reported, never thrown, so a mail outage does not fail the
+        /// contact submission.
+        /// </summary>
+        internal async Task SendContactEmailAsync()
+        {
+            try
+            {
+                var fromEmail = routes.options.ContactFromEmail;
+                if (fromEmail == null)
+                {
+                    fromEmail = "noreply@" + (routes.options.PublicUrl != null ? new Uri(routes.options.PublicUrl).Host : "vellator.example");
+                }
+                var message = new MailMessage
+                {
+                    From = new MailAddress(fromEmail, "VellaTor Contact Form"),
+                    Subject = string.IsNullOrWhiteSpace(submission.Subject)
+                        ? "[VellaTor] Contact form from " + (string.IsNullOrWhiteSpace(submission.Name) ? "anonymous" : submission.Name)
+                        : "[VellaTor] " + submission.Subject,
+                    IsBodyHtml = false,
+                    Body = $"Name: {submission.Name}\nEmail: {submission.Email}\nSubject: {submission.Subject}\nIP: {submission.Ip}\nTime: {submission.ReceivedUtc}\n\n---\n\n{submission.Message}",
+                };
+                message.To.Add(notification.ToAddress);
+                if (notification.ReplyToAddress != null)
+                {
+                    message.ReplyToList.Add(new MailAddress(notification.ReplyToAddress));
+                }
+                using var smtp = new SmtpClient(routes.options.SmtpHost, routes.options.SmtpPort);
+                if (!string.IsNullOrWhiteSpace(routes.options.SmtpUser))
+                {
+                    smtp.Credentials = new NetworkCredential(routes.options.SmtpUser, routes.options.SmtpPassword);
+                }
+                // Port 25 is sent in plain SMTP; every other port turns on SSL, so a relay on a
+                // non-25 plaintext port will fail the handshake.
+                smtp.EnableSsl = routes.options.SmtpPort != 25;
+                // 15000 ms is 15 seconds for the whole SMTP exchange.
+                smtp.Timeout = 15000;
+                await smtp.SendMailAsync(message);
+                // Only the first 8 characters of the submission id go to logs and telemetry;
+                // Substring throws if the id is shorter than 8.
+                routes.app.Logger.LogInformation("Contact email sent for submission {Id}", submission.Id.Substring(0, 8));
+            }
+            catch (Exception ex)
+            {
+                routes.app.Logger.LogWarning(ex, "Failed to send contact email for submission {Id}", submission.Id.Substring(0, 8));
+                Telemetry.CaptureError("contact-email send failed submissionId=" + submission.Id.Substring(0, 8), ex);
+            }
+        }
+    }
+
+    private sealed class FunnelScope
+    {
+        public HashSet<string> _funnelAllowed = null!;
+        public object _funnelGate = null!;
+        public FunnelAnalyticsForwarder funnelAnalytics = null!;
+        public RouteScope routes = null!;
+
+        /// <summary>
+        /// Always answers 202, whether or not the event is known or the write works, so callers get
+        /// no signal about dropped events.
+        /// </summary>
+        internal IResult RecordFunnelEvent(FunnelEventRequest body)
+        {
+            var eventName = (body.Event ?? string.Empty).Trim();
+            var os = (body.Os ?? string.Empty).Trim();
+            var src = (body.Src ?? string.Empty).Trim();
+            var state = (body.State ?? string.Empty).Trim();
+            var landingPath = NormalizeLandingPath(body.LandingPath);
+            var referrerClass = NormalizeReferrerClass(body.ReferrerClass);
+            var utmSource = NormalizeFunnelToken(body.UtmSource);
+            var utmMedium = NormalizeFunnelToken(body.UtmMedium);
+            var utmCampaign = NormalizeFunnelToken(body.UtmCampaign);
+            var utmContent = NormalizeFunnelToken(body.UtmContent);
+            var utmTerm = NormalizeFunnelToken(body.UtmTerm);
+            var locale = NormalizeFunnelLocale(body.Locale);
+            var pageKey = NormalizeFunnelToken(body.PageKey);
+            var contentCluster = NormalizeContentCluster(body.ContentCluster);
+            // A download id that fails validation is stored as null and logged as "-".
+            var downloadId = AcquisitionContext.IsValidDownloadId(body.DownloadId) ? body.DownloadId : null;
+            if (eventName.Length > 64)
+            {
+                eventName = eventName.Substring(0, 64);
+            }
+            if (os.Length > 64)
+            {
+                os = os.Substring(0, 64);
+            }
+            if (state.Length > 64)
+            {
+                state = state.Substring(0, 64);
+            }
+            // Truncating src is moot because anything other than exactly "app" becomes "web".
+            if (src.Length > 16)
+            {
+                src = src.Substring(0, 16);
+            }
+            if (src != "app")
+            {
+                src = "web";
+            }
+            var deviceId = (body.DeviceId ?? string.Empty).Trim();
+            if (deviceId.Length > 64)
+            {
+                deviceId = deviceId.Substring(0, 64);
+            }
+            // Only allow-listed event names reach the log and the analytics forwarder; others are
+            // dropped silently.
+            if (_funnelAllowed.Contains(eventName))
+            {
+                try
+                {
+                    var logPath = Path.Combine(routes.storageRoot, "funnel.log");
+                    var osLabel = string.IsNullOrWhiteSpace(os) ? "-" : os;
+                    var stateLabel = string.IsNullOrWhiteSpace(state) ? "-" : state;
+                    var line = JsonSerializer.Serialize(new
+                    {
+                        ts = DateTime.UtcNow.ToString("O"),
+                        src,
+                        ev = eventName,
+                        os = osLabel,
+                        state = stateLabel,
+                        landing = landingPath ?? "-",
+                        referrer = referrerClass,
+                        utm_source = utmSource ?? "-",
+                        utm_medium = utmMedium ?? "-",
+                        utm_campaign = utmCampaign ?? "-",
+                        utm_content = utmContent ?? "-",
+                        utm_term = utmTerm ?? "-",
+                        locale = locale ?? "-",
+                        page = pageKey ?? "-",
+                        cluster = contentCluster ?? "-",
+                        download_id = downloadId ?? "-",
+                    }) + Environment.NewLine;
+                    // The gate covers rotation and append together so no line is written into a
+                    // file that is being rotated by another request.
+                    lock (_funnelGate)
+                    {
+                        RotateFunnelLogIfNeeded(logPath);
+                        File.AppendAllText(logPath, line);
+                    }
+                    routes.app.Logger.LogInformation("[funnel] {Event} os={Os} state={State}", eventName, osLabel, stateLabel);
+                    // Forwarding is queued after the local write, so a file IO error also keeps
+                    // the event from the forwarder.
+                    funnelAnalytics.Queue(new FunnelAnalyticsEvent(eventName, src, osLabel, stateLabel, downloadId, deviceId, landingPath, referrerClass, locale, pageKey, contentCluster, utmSource, utmMedium, utmCampaign, utmContent, utmTerm));
+                }
+                catch (Exception ex)
+                {
+                    routes.app.Logger.LogWarning(ex, "[funnel] IO error writing funnel.log — event dropped");
+                    Telemetry.CaptureError("funnel.log IO error — event dropped", ex);
+                }
+            }
+            return Results.Accepted("/funnel", new { });
+        }
+    }
+
+    private sealed class ClipboardProjectionScope
+    {
+        public bool includeOpaquePayload;
+        public Dictionary<long, IReadOnlyList<string>> recipients = null!;
+
+        /// <summary>
+        /// Lengths are reported as 0 for encrypted records so their size is not revealed; content,
+        /// client event id and key version are sent only when includeOpaquePayload is set.
+        /// </summary>
+        internal ClipboardEventView ToView(ClipboardEventRecord x)
+        {
+            var textLength = x.Encrypted ? 0 : x.Text.Length;
+            var payloadLength = x.Encrypted ? 0 : x.PayloadBase64?.Length ?? 0;
+            return new ClipboardEventView(
+                x.Id,
+                x.OriginPlatform,
+                x.OriginDeviceId,
+                x.ContentType,
+                includeOpaquePayload ? x.Text : null,
+                textLength,
+                string.Empty,
+                payloadLength,
+                includeOpaquePayload ? x.PayloadBase64 : null,
+                x.CreatedAtUtc,
+                x.Encrypted,
+                includeOpaquePayload ? x.ClientEventId : null,
+                includeOpaquePayload ? x.KeyVersion : 0,
+                recipients.GetValueOrDefault(x.Id, Array.Empty<string>()),
+                x.SaveToHistory);
+        }
+    }
+
+    private sealed class AndroidStoreScope
+    {
+        public string localeCode = null!;
+        public RouteScope routes = null!;
+
+        internal IResult AndroidStorePage()
+        {
+            return routes.StorePage("android", localeCode);
+        }
+    }
+}

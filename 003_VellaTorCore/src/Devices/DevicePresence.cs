@@ -1,0 +1,11 @@
+namespace VellaTor.Core.Devices;
+
+/// <summary>
+/// Unknown is zero, so an unset or default value reads as Unknown.
+/// </summary>
+public enum DevicePresence
+{
+    Unknown = 0,
+    Offline = 1,
+    Online = 2,
+}

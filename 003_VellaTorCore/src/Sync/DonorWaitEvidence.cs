@@ -1,0 +1,18 @@
+namespace VellaTor.Core.Sync;
+
+/// <summary>
+/// What a subscribed richer device last proved while an initial sync peer is missing.
+/// Only <see cref="CheckedSourcesMissing"/> is native proof that the richer device checked
+/// its enum-backed local/trusted comparison source kinds and found no candidate. Older clients, backlog, tombstones,
+/// storage problems, and ordinary offline states remain <see cref="Unknown"/>.
+/// </summary>
+public enum DonorWaitEvidence
+{
+    /// <summary>
+    /// Unknown is 0, so an evidence field that was never set can never claim CheckedSourcesMissing.
+    /// </summary>
+    Unknown,
+    TemporaryUnavailable,
+    AccessRequired,
+    CheckedSourcesMissing,
+}

@@ -1,0 +1,43 @@
+using VellaTor.Core.Errors;
+
+namespace VellaTor.Core.Sync;
+
+/// <summary>
+/// Explicit user actions for an original whose quarantine transaction is terminal.
+/// KeepAndRepublish copies the exact preserved bytes into the current sync root, fsyncs
+/// them, and upserts before any relay operation (published-before-operation). AcceptDelete
+/// confirms deleting the current local original for the remote tombstone. AcknowledgeUnsharedRemoval
+/// removes only a no-longer-authoritative shared replica already parked in Trash and clears
+/// appliedPaths. ShareHeldChange stages and uploads the held-change version (never the LocalReplacement snapshot).
+/// RestoreSharedCopy is ProbablyFileMissing recovery: it copies only a Restore-eligible trash entry's
+/// contentBlobId under the original path and commits appliedPaths. Each action consumes at most one
+/// marker handle or one matching legacy transaction-file guard and writes a durable journal before
+/// cached snapshots, observers, or local reactions.
+/// </summary>
+public enum PreservedLocalAction
+{
+    /// <summary>
+    /// Values are implicit and RestoreSharedCopy is 4. Inserting a member before it renumbers it.
+    /// </summary>
+    KeepAndRepublish,
+    AcceptDelete,
+    AcknowledgeUnsharedRemoval,
+    ShareHeldChange,
+
+    /// <summary>
+    /// Restore an already-removed shared original from its Restore-eligible shared-folder trash entry.
+    /// </summary>
+    RestoreSharedCopy,
+}
+
+/// <summary>
+/// Resolved is 0, so an outcome that was never set reads as success. Always assign the outcome
+/// explicitly.
+/// </summary>
+public enum PreservedLocalOutcome
+{
+    Resolved,
+    AlreadyResolved,
+    StaleRecord,
+    Failed,
+}

@@ -1,0 +1,10 @@
+namespace VellaTor.Core.Sync;
+
+/// <summary>
+/// Accept is 0, so default(UploadConcurrencyOutcome) accepts the upload.
+/// </summary>
+public enum UploadConcurrencyOutcome
+{
+    Accept,
+    ConflictConcurrentEdit,
+}

@@ -1,0 +1,49 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Security;
+
+namespace VellaTor.Core.Transfers;
+
+public sealed class ManualTransferE2eHttpException : Exception
+{
+    public HttpStatusCode Status { get; }
+    public string Code { get; }
+    /// <summary>
+    /// Delegates to TransferRefusal.MiddlewareQuotaCode for the given status and body.
+    /// </summary>
+    public static string ReadRelayBackpressureCode(HttpStatusCode status, JsonElement body) =>
+        TransferRefusal.MiddlewareQuotaCode(status, body);
+    public bool RowScoped { get; }
+    /// <summary>
+    /// A null AccountScope counts as not account-scoped.
+    /// </summary>
+    public bool AccountScoped => AccountScope == true;
+    public bool? AccountScope { get; }
+}
+
+/// <summary>
+/// Length and Limit stay 0 when not supplied.
+/// </summary>
+public sealed class ManualTransferE2eFileTooLargeException(
+    long length = 0,
+    long limit = 0)
+    : IOException("The file is larger than the current transfer limit.")
+{
+    public long Length { get; } = length;
+    public long Limit { get; } = limit;
+}
+
+public sealed record ManualTransferPreparedPayload(
+    string WirePath,
+    ManualTransferKeyEnvelope Envelope,
+    ManualTransferEncryptedManifest Logical,
+    string BindingHash,
+    long PreparedAt);

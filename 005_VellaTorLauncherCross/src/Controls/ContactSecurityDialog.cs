@@ -1,0 +1,34 @@
+using System.Security.Cryptography;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.VisualTree;
+using VellaTor.Core.Security;
+using VellaTor.Core.Services;
+
+namespace VellaTor.Launcher.Cross.Controls;
+
+/// <summary>
+/// None is the default before the dialog closes with a choice.
+/// </summary>
+internal enum ContactSecurityDialogResult
+{
+    None,
+    Dismissed,
+    Verified,
+    ReplaceUnverified,
+    RepairLocal,
+    Mismatch
+}
+
+/// <summary>
+/// Tone selects how an account status is shown, from Neutral through Warning.
+/// </summary>
+public enum AccountStatusTone
+{
+    Neutral,
+    Ok,
+    Warning
+}

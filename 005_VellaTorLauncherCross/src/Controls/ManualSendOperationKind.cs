@@ -1,0 +1,12 @@
+namespace VellaTor.Launcher.Cross.Controls;
+
+/// <summary>
+/// None is the default (zero) value, so an uninitialised field reads as no manual send in progress.
+/// </summary>
+internal enum ManualSendOperationKind
+{
+    None,
+    File,
+    Clipboard,
+    Link,
+}

@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.ViewModels;
+
+namespace VellaTor.Launcher.Cross;
+
+/// <summary>
+/// Launcher state.
+/// </summary>
+public sealed record LauncherSettings(
+    string ServerUrl,
+    string Token,
+    int PollSeconds,
+    string ExcludePatterns,
+    bool EnableClipboardSync,
+    string DeviceId,
+    string UserId,
+    List<FolderEntry> Folders,
+    string? DeviceName = null,
+    string? FolderPath = null,
+    string? FolderId = null,
+    bool EmailSkipped = false,
+    string? BrowseRoots = null,
+    string? ReceivedFolder = null,
+    bool BackupNudgeDismissed = false,
+    string? AccountEmail = null,
+    bool RemoteAccessEnabled = false,
+    bool SignedOutDeliberately = false,
+    bool ErrorReportingEnabled = true,
+    List<ServerFolderBinding>? ServerBindings = null,
+    List<ClipboardDeviceCacheEntry>? ClipboardDevices = null,
+    string? ClipboardSelfDeviceId = null,
+    long ClipboardSelfServerStampMs = 0,
+    List<FolderRestingStateCacheEntry>? FolderRestingStates = null,
+    bool StartAtLoginEnabled = true,
+    List<AccountFolderBinding>? SignedOutFolderBindings = null,
+    List<RemoteDesktopPreferenceCacheEntry>? RemoteDesktopPreferences = null,
+    bool ClipboardSelfDisablePending = false,
+    ClipboardHistoryDeletePreference? ClipboardHistoryDeletePreference = null,
+    List<StoppedFolderBinding>? StoppedFolderBindings = null,
+    string? ClipboardPendingOffUserId = null,
+    long ClipboardPendingOffStampMs = 0);

@@ -1,0 +1,31 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// Ok is zero, so a default-initialised outcome reads as success; set it explicitly on every path.
+/// </summary>
+public enum AccountDeleteOutcome
+{
+    Ok,
+    InvalidCode,
+    CodeExpired,
+    TooManyAttempts,
+    OwnershipTransferRequired,
+    TimedOut,
+    BadRequest,
+    ServerUnreachable,
+    Error,
+}
+
+/// <summary>
+/// Ok is zero here too; set the outcome explicitly on failure paths.
+/// </summary>
+public enum AccountResetOutcome
+{
+    Ok,
+    Unauthorized,
+    DeviceRevoked,
+    OwnershipTransferRequired,
+    TimedOut,
+    ServerUnreachable,
+    Error,
+}

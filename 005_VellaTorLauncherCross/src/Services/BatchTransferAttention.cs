@@ -1,0 +1,18 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+internal enum BatchTransferAttentionStage
+{
+    IncomingSnapshot,
+    SavedLocally,
+    LocalCopyChanged,
+    V2Outcome,
+}
+
+/// <summary>
+/// Keyed by stableId, so repeated calls with the same id update one notification rather than adding
+/// another.
+/// </summary>
+internal interface IKeyedBatchNotificationSink
+{
+    Task ShowOrUpdateAsync(string stableId, BatchNotificationEntry entry, CancellationToken cancellationToken);
+}

@@ -1,0 +1,12 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// Only the two Allow members let the operation proceed; the Hold members keep it waiting.
+/// </summary>
+internal enum ClipboardAccountPrincipalDecision
+{
+    Allow,
+    AllowAndPersistOwner,
+    HoldUnresolved,
+    HoldMismatch,
+}

@@ -1,0 +1,10 @@
+namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
+
+internal enum ContactClipboardDeviceGrantStatus
+{
+    ApprovedByGrant,
+    NoGrantNeeded,
+    ConfirmationRequired,
+    Imported,
+    Failed,
+}

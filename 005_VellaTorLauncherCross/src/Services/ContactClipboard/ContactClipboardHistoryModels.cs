@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using VellaTor.Core.Crypto;
+
+namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
+
+internal sealed record ContactClipboardHistoryRecord(
+    string Relay,
+    string Account,
+    string Device,
+    Guid Participant,
+    Guid OfferId,
+    string Digest,
+    long Revision,
+    ulong CreatedAtUnixMs,
+    uint Format,
+    uint Size,
+    string SenderLabel,
+    string Status,
+    string TextKey,
+    bool ArchivedOnce,
+    long Generation)
+{
+    /// <summary>
+    /// Not serialized; set after loading.
+    /// </summary>
+    [JsonIgnore]
+    public bool HasLocalContent { get; init; }
+
+    /// <summary>
+    /// Matches only when the owner relay normalizes to a non-empty origin, the participant and
+    /// relay agree exactly (ordinal), and the context accepts this account, device and generation.
+    /// </summary>
+    public bool OwnedBy(TransferOperationContext context, Guid participant) =>
+        RelayForContext(context) is { Length: > 0 } relay &&
+        Participant == participant &&
+        string.Equals(Relay, relay, StringComparison.Ordinal) &&
+        context.Owns(Account, context.OwnerRelay, Device, Generation);
+
+    internal static string RelayForContext(TransferOperationContext context)
+    {
+        try
+        {
+            return ContactClipboardCanonical.NormalizeRelayOrigin(context.OwnerRelay);
+        }
+        catch (FormatException)
+        {
+            // An unparseable owner relay yields empty, so OwnedBy rejects every record instead of
+            // throwing.
+            return string.Empty;
+        }
+    }
+}
+
+internal sealed record ContactClipboardHistoryLoad(
+    bool Available,
+    IReadOnlyList<ContactClipboardHistoryRecord> Items);

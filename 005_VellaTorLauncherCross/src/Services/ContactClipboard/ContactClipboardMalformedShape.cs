@@ -1,0 +1,10 @@
+namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
+
+internal enum ContactClipboardMalformedShape
+{
+    NonObject,
+    DuplicateField,
+    InvalidFieldType,
+    InvalidMetadata,
+    DuplicateIdentity,
+}

@@ -1,0 +1,11 @@
+namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
+
+internal enum DeviceGrantWatchEnd
+{
+    Completed,
+    Unsupported,
+    Retired,
+    DeclinedCodeMismatch,
+    Closed,
+    TimedOut,
+}

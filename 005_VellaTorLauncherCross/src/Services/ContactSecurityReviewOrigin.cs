@@ -1,0 +1,3 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+internal enum ContactSecurityReviewOrigin { Clipboard, FileKeyChange, OfferKeyChange }

@@ -1,0 +1,46 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// Ok is the zero default; separates transient from lasting unreachability.
+/// </summary>
+public enum DeviceCatalogRefreshResult
+{
+    Ok,
+    NoServer,
+    NoToken,
+    AuthRejected,
+    Unreachable,
+    TransientUnreachable,
+    FolderAccessDenied,
+}
+
+/// <summary>
+/// NotRequired is the zero default.
+/// </summary>
+internal enum DeviceIdentityReadiness
+{
+    NotRequired,
+    Deferred,
+    Validate,
+}
+
+public enum DeviceLinkOutcome
+{
+    Ok,
+    EmailRequired,
+    Unauthorized,
+    ServerUnreachable,
+    ServerBusy,
+    NotSupported,
+    Error,
+}
+
+/// <summary>
+/// Devices is read-only to callers; only the catalog changes it.
+/// </summary>
+public interface IDeviceCatalog
+{
+    System.Collections.ObjectModel.ReadOnlyObservableCollection<DeviceViewModel> Devices { get; }
+    string LocalDeviceId { get; }
+    Task RefreshAsync();
+}

@@ -1,0 +1,3 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+public enum DeviceRehomeChoice { Cancel, Rehome }

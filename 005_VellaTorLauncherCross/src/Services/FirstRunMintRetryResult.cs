@@ -1,0 +1,8 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+internal enum FirstRunMintRetryResult
+{
+    Minted,
+    Refused,
+    Cancelled,
+}

@@ -1,0 +1,8 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+internal enum MaterializedFileVerification
+{
+    Match,
+    Mismatch,
+    Unavailable,
+}

@@ -1,0 +1,10 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+public enum RemoteBrowseListenerPhase
+{
+    Off,
+    WaitingForSession,
+    Starting,
+    Running,
+    Failed,
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Net.Sockets;
+using VellaTor.Core.Protocol;
+using VellaTor.Core.RemoteAccess;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// RootAccess, CheckedAt and FailureCode are optional and default to null when no check result is
+/// available.
+/// </summary>
+public sealed record RemoteBrowseListenerStatus(
+    RemoteBrowseListenerPhase Phase,
+    string ApprovedRoots,
+    BrowseRootAccess[]? RootAccess = null,
+    DateTimeOffset? CheckedAt = null,
+    string? FailureCode = null);

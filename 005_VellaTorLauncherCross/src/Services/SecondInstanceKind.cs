@@ -1,0 +1,12 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// Only SameOrNewerAlreadyRunning names the other instance as already running; the other two name a
+/// blocked build.
+/// </summary>
+public enum SecondInstanceKind
+{
+    SameOrNewerAlreadyRunning,
+    NewerBuildBlocked,
+    UnknownBuildBlocked,
+}

@@ -1,0 +1,8 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+internal enum StarterFolderPlacementFailureReason
+{
+    UnverifiedOwner,
+    NoDestination,
+    LinkedParent,
+}

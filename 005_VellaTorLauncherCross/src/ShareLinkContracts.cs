@@ -1,0 +1,55 @@
+using System.Text.Json.Serialization;
+
+namespace VellaTor.Launcher.Cross;
+
+// Begin response for a multipart upload. `ChunkSizeBytes` is the size the server wants
+// each uploaded chunk to have.
+internal sealed record ShareLinkUploadBeginResponse(
+    string UploadId,
+    long ChunkSizeBytes,
+    int TotalChunks);
+
+// One row of the per-link event log.
+internal sealed record ShareLinkEvent(
+    string Type,
+    string RecipientEmail,
+    string IpHash,
+    DateTimeOffset AtUtc);
+
+// Wire response for `GET /events`.
+internal sealed record ShareLinkEventsResponse(
+    string Id,
+    IReadOnlyList<ShareLinkEvent> Events);
+
+// Per-link view DTO. The [JsonIgnore] on OwnerCopy keeps the local copy out of any
+// serialized state, and ToString only prints the id.
+internal sealed record ShareLinkSummary(
+    string? Id,
+    string OriginalFileName,
+    long SizeBytes,
+    int? MaxDownloads,           // null = unlimited
+    int DownloadCount,
+    DateTimeOffset CreatedAtUtc,
+    DateTimeOffset ExpiresAtUtc,
+    DateTimeOffset? RevokedAtUtc,
+    string RecipientEmail,
+    int ViewedCount,
+    int DownloadedCount,
+    int UniqueViewers,
+    int UniqueDownloaders,
+    // The user-typed note set at creation.
+    string? NoteText = null)
+{
+    /// <summary>
+    /// The owner's copy is attached in memory only; without this attribute System.Text.Json would
+    /// serialize it, sending or storing the url and source path with the summary.
+    /// </summary>
+    [JsonIgnore]
+    public ShareLinkLocalContent? OwnerCopy { get; init; }
+
+    /// <summary>
+    /// The record's generated ToString would print every member, including NoteText and
+    /// RecipientEmail; this override limits output to the id, which may be null.
+    /// </summary>
+    public override string ToString() => "ShareLinkSummary (" + Id + ")";
+}

@@ -1,0 +1,20 @@
+namespace VellaTor.Launcher.Cross.State;
+
+/// <summary>
+/// The state of one source-authorization refresh initiated by the user through a transfer's
+/// reopen/retry or on-demand hydration action.
+/// </summary>
+public enum TransferSourceRefreshState
+
+{
+    /// <summary>
+    /// Succeeded is the default value, so an unset refresh reads as succeeded even though Loading
+    /// exists.
+    /// </summary>
+    Succeeded,
+    Unauthenticated,
+    Failed,
+    Superseded,
+    NotSupported,
+    Loading,
+}
