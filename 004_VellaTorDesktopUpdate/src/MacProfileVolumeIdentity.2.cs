@@ -8,11 +8,6 @@ using Microsoft.Win32.SafeHandles;
 
 namespace VellaTor.DesktopUpdate;
 
-public sealed record MacProfileVolumeMismatch(
-    MacProfileVolumeMismatchKind Kind,
-    string CurrentProfileRoot,
-    string BoundProfileRoot);
-
 /// <summary>
 /// Binds a macOS profile to its volume UUID and to the device and inode numbers of the profile
 /// root, its coordination directory and epoch.lock. Cached bindings are keyed by the normalized

@@ -1,0 +1,6 @@
+namespace VellaTor.DesktopUpdate;
+
+public sealed record MacProfileVolumeMismatch(
+    MacProfileVolumeMismatchKind Kind,
+    string CurrentProfileRoot,
+    string BoundProfileRoot);
