@@ -58,6 +58,15 @@ public sealed record RetryPolicy(
     double BackoffMultiplier = 2.0,
     double JitterFactor = 0.1)
 {
+    /// <summary>
+    /// The same policy under the argument names the transfer uploader passes
+    /// (BaseDelayMs, Multiplier, JitterFraction).
+    /// </summary>
+    public RetryPolicy(int MaxAttempts, long BaseDelayMs, long MaxDelayMs, double Multiplier, double JitterFraction)
+        : this(MaxAttempts, checked((int)BaseDelayMs), checked((int)MaxDelayMs), Multiplier, JitterFraction)
+    {
+    }
+
     /// <summary>Default policy: 5 attempts, 1s initial, 30s max, 2x backoff.</summary>
     public static readonly RetryPolicy Default = new();
 

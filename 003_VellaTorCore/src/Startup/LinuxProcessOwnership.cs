@@ -22,6 +22,22 @@ public static class LinuxProcessOwnership {
         }
     }
 
+    /// <summary>
+    /// Identity of a child process this process started, read in this process's own scope;
+    /// null when it cannot be observed (unsupported platform, exited, or another namespace).
+    /// </summary>
+    public static string? CaptureOwned(System.Diagnostics.Process child)
+    {
+        ArgumentNullException.ThrowIfNull(child);
+        if (!SupportedNativePlatform()) return null;
+        try {
+            using var probe = new NativeProbe(Environment.ProcessId);
+            return CaptureCurrent(probe, child.Id);
+        } catch (Exception ex) when (IsObservationFailure(ex) || ex is InvalidOperationException) {
+            return null;
+        }
+    }
+
     public static LinuxProcessOwnershipLiveness Observe(int pid, string identity)
     {
         if (!SupportedNativePlatform()) return LinuxProcessOwnershipLiveness.Unknown;
