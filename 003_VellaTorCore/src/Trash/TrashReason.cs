@@ -46,4 +46,13 @@ public enum TrashReason
     /// occupant is trashed (not destroyed) before the restored copy takes its place.
     /// </summary>
     RestoreReplacedExisting,
+
+    /// <summary>An explicit delete whose removal is retained for recovery until it commits.</summary>
+    ExplicitDelete,
+
+    /// <summary>A file retained while recovering an interrupted delete finalization.</summary>
+    FinalizationRecovery,
+
+    /// <summary>The agent's name for <see cref="RemoteDeleteLocalDivergence"/>.</summary>
+    RemoteDeleteWithLocalDivergence = RemoteDeleteLocalDivergence,
 }
