@@ -27,6 +27,27 @@ public sealed record RemoteDesktopSessionContext(
     string BackendProfileId)
 {
     /// <summary>
+    /// The same context under the camel-case argument names the offer validator passes.
+    /// </summary>
+    public RemoteDesktopSessionContext(
+        long protocolVersion,
+        string serviceScope,
+        string accountId,
+        string initiatorDeviceId,
+        string initiatorFingerprint,
+        string targetDeviceId,
+        string targetFingerprint,
+        string sessionId,
+        string nonceBase64,
+        DateTimeOffset issuedAtUtc,
+        DateTimeOffset expiresAtUtc,
+        string backendProfileId)
+        : this(checked((int)protocolVersion), serviceScope, accountId, initiatorDeviceId, initiatorFingerprint,
+            targetDeviceId, targetFingerprint, sessionId, nonceBase64, issuedAtUtc, expiresAtUtc, backendProfileId)
+    {
+    }
+
+    /// <summary>
     /// Counted in UTF-16 chars, not encoded bytes.
     /// </summary>
     private const int MaxTextLength = 256;

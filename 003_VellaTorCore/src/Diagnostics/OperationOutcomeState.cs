@@ -29,5 +29,28 @@ public enum OperationOutcomeState
     /// </summary>
     Failed = 8,
     Cancelled = 9,
-    Expired = 10
+    Expired = 10,
+    /// <summary>Terminal: the operation had nothing to do (for example already current).</summary>
+    Skipped = 11,
+    /// <summary>Terminal for this emission: the work was postponed to a later attempt.</summary>
+    Deferred = 12,
+    TimedOut = 13,
+    /// <summary>Terminal: a peer or the relay refused the operation.</summary>
+    Rejected = 14,
+    /// <summary>No outcome could be established; distinct from Unknown, which means none was reported.</summary>
+    Unresolved = 15,
+    /// <summary>
+    /// The relay's terminal block: ConfirmedComplete through CancelledAfterPublish stay one
+    /// contiguous range, which the outcome store reads as terminal.
+    /// </summary>
+    ConfirmedComplete = 16,
+    Aborted = 17,
+    CancelledBeforePublish = 18,
+    CancelledAfterPublish = 19,
+    /// <summary>A completion reported after an abort; the two reports contradict each other.</summary>
+    Conflict = 20,
+    /// <summary>The outcome emitter's name for <see cref="Succeeded"/>.</summary>
+    Verified = Succeeded,
+    /// <summary>The sync check's name for <see cref="Succeeded"/>.</summary>
+    Success = Succeeded
 }

@@ -27,5 +27,12 @@ public enum OperationStage
     ReceiptAccepted = 10,
     Failed = 11,
     Cancelled = 12,
-    Expired = 13
+    Expired = 13,
+    /// <summary>The operation finished; terminal.</summary>
+    Completed = 14,
+    TimedOut = 15,
+    /// <summary>The result is being checked before it is reported.</summary>
+    Verifying = 16,
+    /// <summary>The operation is being abandoned.</summary>
+    Aborting = 17
 }

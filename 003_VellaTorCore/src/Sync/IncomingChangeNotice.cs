@@ -10,4 +10,14 @@ public sealed record IncomingChangeNotice(
     string Kind,
     int Count,
     IReadOnlyList<string> Paths,
-    DateTimeOffset ObservedUtc);
+    DateTimeOffset ObservedUtc)
+{
+    /// <summary>The tracker's form, naming the already sanitized paths the notice reports.</summary>
+    public IncomingChangeNotice(string Id, string Kind, int Count, string[] AffectedPaths, DateTimeOffset ObservedUtc)
+        : this(Id, Kind, Count, (IReadOnlyList<string>)AffectedPaths, ObservedUtc)
+    {
+    }
+
+    /// <summary>The paths this notice reports (the same list as <see cref="Paths"/>).</summary>
+    public IReadOnlyList<string> AffectedPaths => Paths;
+}

@@ -15,4 +15,14 @@ public sealed record RenameResolutionSnapshotDecision(
 	bool IsResolution,
 	string DestinationRelativePath,
 	int Version
-);
+)
+{
+	/// <summary>
+	/// The resolution policy's form: whether the alternative (resolved) path replaces the source,
+	/// and that path, or null when it does not.
+	/// </summary>
+	public RenameResolutionSnapshotDecision(bool UseAlternative, string? AlternativeRelativePath, long Version)
+		: this(UseAlternative, AlternativeRelativePath ?? string.Empty, checked((int)Version))
+	{
+	}
+}
