@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 
 /// <summary>
 /// One pending browse request for a shared folder; NewName and ExpiresAtUtc are optional and

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
-using VellaTor.Core.Cloud;
 using VellaTor.Core.Invites;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Utilities;
 
 internal sealed record AgentCommandPendingResponse(List<AgentCommandPendingItem> Commands);
 /// <summary>

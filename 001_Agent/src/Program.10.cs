@@ -19,8 +19,6 @@ using VellaTor.Core.Auth;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Conflicts;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Protection;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Protocol.V1;
 using VellaTor.Core.Sync;
 

@@ -6,16 +6,13 @@ using Microsoft.Data.Sqlite;
 using VellaTor.Agent;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Download;
 using VellaTor.Core.Auth;
-using VellaTor.Core.Http;
 using VellaTor.Core.Conflicts;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Trash;
-using VellaTor.Core.Upload;
 
 internal partial class Program
 {

@@ -8,7 +8,6 @@ using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Sync;
 using VellaTor.Agent;
-using VellaTor.Agent.RemoteAccess;
 
 internal partial class Program
 {

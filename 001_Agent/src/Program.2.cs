@@ -3,7 +3,6 @@ using System.Text.Json;
 using VellaTor.Agent;
 using VellaTor.Core.Conflicts;
 using VellaTor.Core.Paths;
-using VellaTor.Core.Security;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Trash;
 

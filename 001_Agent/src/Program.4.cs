@@ -8,8 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using VellaTor.Agent;
-using VellaTor.Core.Agent;
-using VellaTor.Core.Api;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Sync;

@@ -15,11 +15,9 @@ using Microsoft.Extensions.Primitives;
 using VellaTor.Agent;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Trash;
 using VellaTor.Core.Transfers;
-using VellaTor.Core.Updates;
 using Microsoft.Data.Sqlite;
 
 internal partial class Program

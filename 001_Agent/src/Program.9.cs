@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using VellaTor.Agent;
 using VellaTor.Core.Conflicts;
-using VellaTor.Core.Merge;
 
 using VellaTor.Core.Sync;
 

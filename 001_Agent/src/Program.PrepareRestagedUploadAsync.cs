@@ -4,7 +4,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using VellaTor.Agent;
-using VellaTor.Agent.RemoteAccess;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Sync;
 

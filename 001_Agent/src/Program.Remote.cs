@@ -8,7 +8,6 @@ using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using VellaTor.Agent.RemoteAccess;
 using VellaTor.Core;
 
 internal partial class Program

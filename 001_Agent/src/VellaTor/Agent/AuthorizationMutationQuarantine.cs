@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using VellaTor.Core.Security;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Agent;

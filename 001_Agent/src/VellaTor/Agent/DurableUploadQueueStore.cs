@@ -32,15 +32,7 @@ using FastRsync.Hash;
 using FastRsync.Signature;
 using VellaTor.Agent;
 using VellaTor.Core;
-using VellaTor.Core.Contracts;
-using VellaTor.Core.Cloud;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Fingerprint;
-using VellaTor.Core.Ignore;
-using VellaTor.Core.Inventory;
-using VellaTor.Core.Protocol;
-using VellaTor.Core.Security;
-using VellaTor.Core.Nas;
 using VellaTor.Core.Sync;
 using Microsoft.AspNetCore.Http.Features;
 

@@ -2,7 +2,6 @@ namespace VellaTor.Agent;
 
 using System.Text.Json;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Sync.Protocol;
 using VellaTor.Core.Trash;
 
 internal static class RemoteDeleteCommitGuard

@@ -2,8 +2,6 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using FastRsync.Core;
 using FastRsync.Signature;
-using VellaTor.Core.Api;
-using VellaTor.Core.Models;
 
 namespace VellaTor.Agent;
 

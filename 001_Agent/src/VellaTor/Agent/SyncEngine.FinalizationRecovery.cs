@@ -2,9 +2,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using FastRsync.Core;
 using FastRsync.Signature;
-using VellaTor.Core.Api;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 
 namespace VellaTor.Agent;
 

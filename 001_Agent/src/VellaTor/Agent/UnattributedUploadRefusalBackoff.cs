@@ -1,6 +1,5 @@
 namespace VellaTor.Agent;
 
-using VellaTor.Core.Sync.Protocol;
 
 // Backs off re-attempting an upload of this agent's own file after the
 // server refused it as unattributed, instead of retrying the same

@@ -1,0 +1,13 @@
+global using VellaTor.Agent;
+global using VellaTor.Agent.Lan;
+global using VellaTor.Agent.Services;
+global using VellaTor.Core;
+global using VellaTor.Core.Auth;
+global using VellaTor.Core.Conflicts;
+global using VellaTor.Core.Crypto;
+global using VellaTor.Core.Diagnostics;
+global using VellaTor.Core.Paths;
+global using VellaTor.Core.Startup;
+global using VellaTor.Core.Sync;
+global using VellaTor.Core.Transfers;
+global using VellaTor.Core.Trash;
