@@ -69,7 +69,7 @@ internal sealed record InviteConsumeResponse(
     [property: JsonPropertyName("pollToken")]
     string PollToken,
     [property: JsonPropertyName("device")]
-    InviteConsumeDeviceResponse Device,
+    AgentDeviceRegistrationResponse Device,
     [property: JsonPropertyName("e2eFolderKeyCiphertext")]
     string? E2eFolderKeyCiphertext = null,
     [property: JsonPropertyName("e2eFolderKeyNonce")]

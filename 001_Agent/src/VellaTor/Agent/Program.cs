@@ -23,7 +23,6 @@ using VellaTor.Core.Conflicts;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Trash;
 
-namespace VellaTor.Agent;
 internal partial class Program
 {
     /// <summary>
