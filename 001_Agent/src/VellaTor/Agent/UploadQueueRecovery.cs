@@ -543,6 +543,9 @@ internal static class UploadQueueRecovery
 
         /// <summary>No relay manifest record exists for this path at all.</summary>
         ManifestAbsent,
+
+        /// <summary>The verify command's name for <see cref="ManifestConfirmed"/>.</summary>
+        Confirmed = ManifestConfirmed,
     }
 
     public sealed record UploadedQueueRow(string RelativePath, string ContentHash);
