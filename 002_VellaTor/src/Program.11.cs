@@ -13,20 +13,14 @@ using FastRsync.Signature;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
 using VellaTor.Core;
-using VellaTor.Core.Protocol;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Primitives;
 using Npgsql;
 using Serilog;
-using VellaTor.Core.Models;
-using VellaTor.Core.Security;
 using VellaTor.Core.Data;
 using VellaTor.Core.Storage;
-using VellaTor.Core.Versioning;
 using VellaTor.Server;
-using VellaTor.Server.Admin;
 using VellaTor.Server.Data;
-using VellaTor.Server.Subscriptions;
 
 internal partial class Program
 {

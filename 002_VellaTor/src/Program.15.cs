@@ -9,14 +9,8 @@ using System.Text.Json;
 using System.Threading.RateLimiting;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Data;
-using VellaTor.Core.Manifests;
 using VellaTor.Core.Storage;
-using VellaTor.Server.Admin;
-using VellaTor.Server.Api;
-using VellaTor.Server.Auth;
-using VellaTor.Server.Snapshots;
 using VellaTor.Server.Transfers;
-using VellaTor.Server.WebSync;
 using VellaTor.Server;
 
 Log.Logger = new LoggerConfiguration()

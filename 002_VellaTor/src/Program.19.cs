@@ -26,18 +26,15 @@ using Serilog;
 using Serilog.Events;
 using Serilog.Formatting.Json;
 using System.Runtime.ExceptionServices;
-using VellaTor.Core.App;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Data;
 using VellaTor.Core.Auth;
-using VellaTor.Core.Recovery;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
 
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Features;
 using VellaTor.Core.Auth;
-using VellaTor.Core.Sharing;
 using Serilog;
 using Serilog.Events;
 using Serilog.Sinks.Grafana.Loki;

@@ -31,7 +31,6 @@ using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using Microsoft.AspNetCore.Http.Features;
 using VellaTor.Core.Data;
-using VellaTor.Core.Messages;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
 using DataProtectionHelper = VellaTor.Core.Crypto.DataProtectionHelper;

@@ -21,16 +21,10 @@ using VellaTor.Core;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Email;
 using VellaTor.Core.Push;
-using VellaTor.Core.Sharing;
 using VellaTor.Core.Storage;
 using VellaTor.Server;
-using VellaTor.Server.Admin;
-using VellaTor.Server.CallLog;
 using VellaTor.Server.ContactClipboard;
 using VellaTor.Server.Diagnostics;
-using VellaTor.Server.Funnel;
-using VellaTor.Server.Integrations;
-using VellaTor.Server.TransferView;
 using static VellaTor.Server.ServerHelpers;
 
 var options = AppConfiguration.LoadServerOptions(args);

@@ -21,11 +21,8 @@ using PatchPackageWriter = global::FastRsync.Delta.DeltaBuilder;
 using SignatureFileReader = global::FastRsync.Signature.SignatureReader;
 using SignatureFileWriter = global::FastRsync.Signature.SignatureBuilder;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.FileTransfer;
 using ClipboardState = VellaTor.Core.ClipboardDomainState;
-using VellaTor.Core.Protocol.Models;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Workflows.Promotion;
 using VellaTor.Server;
 
 internal partial class Program

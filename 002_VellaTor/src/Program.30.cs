@@ -21,7 +21,6 @@ using Npgsql;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Http;
 using VellaTor.Core.Quota;
 using VellaTor.Core.Storage;
 using VellaTor.Server;

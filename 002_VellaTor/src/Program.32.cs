@@ -38,14 +38,8 @@ using VellaTor.Core.Email;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Push;
 using VellaTor.Core.Devices;
-using VellaTor.Core.Contacts;
-using VellaTor.Core.P2p;
 using P2pMailbox = VellaTor.Core.P2p.P2pMailbox;
-using VellaTor.Core.Sharing;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Http;
-using VellaTor.Core.Import;
-using VellaTor.Core.Join;
 
 var options = ServerOptions.Parse(args);
 PrepareSingleFileRuntime();

@@ -11,7 +11,6 @@ using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Quota;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Transfer;
 using VellaTor.Server;
 using VellaTor.Server.Contacts;
 using VellaTor.Server.Transfers;

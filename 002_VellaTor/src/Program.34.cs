@@ -1,9 +1,6 @@
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Hub;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Versioning;
-using VellaTor.Core.Wire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using Npgsql;

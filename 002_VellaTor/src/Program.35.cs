@@ -1,11 +1,8 @@
 using System.Diagnostics;
 using VellaTor.Core;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Identity;
 using VellaTor.Core.Storage;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Config;
 using VellaTor.Core.Data;
 using VellaTor.Server;
 using VellaTor.Server.Contacts;

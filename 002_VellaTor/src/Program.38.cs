@@ -12,10 +12,8 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebUtilities;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Email;
-using VellaTor.Core.Fault;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Invites;
-using VellaTor.Core.Models;
 using VellaTor.Core.Storage;
 using VellaTor.Server;
 

@@ -30,13 +30,8 @@ using FastRsync.Delta;
 using FastRsync.Signature;
 using VellaTor.Core;
 using VellaTor.Core.Auth;
-using VellaTor.Core.Contacts;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Permissions;
-using VellaTor.Core.Protocol;
-using VellaTor.Core.Protocol.Messages;
-using VellaTor.Core.Relay;
 using VellaTor.Core.Sync;
 using VellaTor.Server;
 

@@ -10,26 +10,13 @@ using Microsoft.Data.Sqlite;
 using Npgsql;
 using VellaTor.Core;
 using VellaTor.Core.Auth;
-using VellaTor.Core.Configuration;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Data;
-using VellaTor.Core.Data.Migrations;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Email;
-using VellaTor.Core.Http;
-using VellaTor.Core.Platform;
-using VellaTor.Core.Infrastructure.Search;
-using VellaTor.Core.Infrastructure.Thumbnails;
-using VellaTor.Core.Preview;
-using VellaTor.Core.Sharing;
-using VellaTor.Core.Sharing.Files;
 using Microsoft.Net.Http.Headers;
-using VellaTor.Core.Sync.Files;
 using VellaTor.Server;
-using VellaTor.Server.Auth;
-using VellaTor.Server.Community;
 using VellaTor.Server.ContactClipboard;
-using VellaTor.Server.LicenseServer;
 using static VellaTor.Core.Http.ApiContracts;
 
 internal partial class Program

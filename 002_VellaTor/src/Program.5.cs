@@ -30,7 +30,6 @@ using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.Options;
 using Serilog;
 using VellaTor.Core.Data;
-using VellaTor.Core.Protocol;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
 

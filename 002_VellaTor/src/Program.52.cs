@@ -13,8 +13,6 @@ using VellaTor.Core;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Http;
-using VellaTor.Core.Platform;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Storage;
 

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.RateLimiting;
-using FastRsync.Diff;
 using FastRsync.Signature;
 using Microsoft.Data.Sqlite;
 using Serilog;
@@ -15,7 +14,6 @@ using Serilog.Sinks.Grafana.Loki;
 using VellaTor.Core.Auth;
 using Npgsql;
 using VellaTor.Core.Data;
-using VellaTor.Core.Observability;
 
 internal partial class Program
 {

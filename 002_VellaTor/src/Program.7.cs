@@ -30,11 +30,8 @@ using Microsoft.Data.Sqlite;
 using Npgsql;
 using Serilog;
 using Serilog.Events;
-using VellaTor.Core.Compression;
-using VellaTor.Core.Cryptography;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Versions;
 
 internal partial class Program
 {

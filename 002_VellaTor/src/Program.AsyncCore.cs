@@ -23,7 +23,6 @@ using Serilog;
 using VellaTor.Core.Accounts;
 using VellaTor.Core.Contact;
 using VellaTor.Core.Data;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Push;
 using VellaTor.Core.Storage;
 using VellaTor.Server;

@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using VellaTor.Core.Contracts;
 using VellaTor.Core.Data;
 using VellaTor.Server;
 

@@ -3,10 +3,6 @@ using System.Net.Mail;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Npgsql;
-using RelayServer.Accounts;
-using RelayServer.Abuse;
-using RelayServer.Metrics;
-using RelayServer.Subscriptions;
 using VellaTor.Core;
 
 namespace RelayServer.Data;

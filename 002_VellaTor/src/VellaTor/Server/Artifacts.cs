@@ -1,4 +1,3 @@
-using VellaTor.Core.Dao;
 using VellaTor.Server.Services;
 
 namespace VellaTor.Server;

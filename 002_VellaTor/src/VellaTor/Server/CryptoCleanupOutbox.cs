@@ -40,7 +40,12 @@ namespace VellaTor.Server
         InProgress,
         CleanupPending,
         Released,
-        Missing
+        Missing,
+        AlreadyCleanupPending,
+        Unreferenced,
+        AlreadyCleaned,
+        AlreadyReleased,
+        CleanupStarted
     }
 
     public enum DurableUploadReservationDisposition

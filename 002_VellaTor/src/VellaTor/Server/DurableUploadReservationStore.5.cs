@@ -95,13 +95,3 @@ public sealed partial class DurableUploadReservationStore
         public string payloadBlobName;
     }
 }
-
-public enum DurableNamedPayloadBlobCleanupDisposition
-{
-    CleanupPending,
-    ActiveWriters,
-    InProgress,
-    AlreadyCleanupPending,
-    Released,
-    Unreferenced,
-}

@@ -4,50 +4,16 @@ using VellaTor.Core.Data;
 
 namespace VellaTor.Server;
 
-public enum DurableUploadReservationDisposition
-{
-    Granted,
-    Replay,
-    InProgress,
-    CleanupPending,
-    Released,
-    Conflict,
-    UserQuotaExceeded,
-    GlobalCapExceeded,
-}
-
 /// <summary>Request and retention identity for a credential-bound named reservation.</summary>
 public sealed record DurableUploadPayloadReservation(
     string PayloadBlobName,
     DateTimeOffset RetainedUntilUtc);
-
-public sealed record DurableUploadReservationRequest(
-    string Scope,
-    string OperationId,
-    string UserId,
-    string Fingerprint,
-    long UserBytes,
-    long GlobalBytes,
-    long UserLimitBytes,
-    long GlobalLimitBytes,
-    DateTimeOffset ExpiresAtUtc,
-    DurableUploadPayloadReservation? PayloadReservation = null)
-{
-    public string? PayloadBlobName => PayloadReservation?.PayloadBlobName;
-    public DateTimeOffset? PayloadRetainedUntilUtc => PayloadReservation?.RetainedUntilUtc;
-}
 
 public sealed record DurableUploadPayloadAttempt(
     string PayloadBlobName,
     string Scope,
     string OperationId,
     DateTimeOffset RetainedUntilUtc);
-
-public sealed record DurableUploadCommittedUsage(long UserBytes, long GlobalBytes);
-
-public sealed record DurableUploadReservationResult(
-    DurableUploadReservationDisposition Disposition,
-    DurableUploadHeldBytes? HeldBefore);
 
 /// <summary>
 /// Durable replacement for the relay's process-local upload hold ledger.

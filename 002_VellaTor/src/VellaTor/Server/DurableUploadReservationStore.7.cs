@@ -4,8 +4,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using NpgsqlTypes;
-using VellaTor.Core.Contracts;
-using VellaTor.Core.Configuration;
 using VellaTor.Core.Data;
 
 namespace VellaTor.Server;

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using VellaTor.Core;
-using VellaTor.Core.Billing;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
 using Npgsql;

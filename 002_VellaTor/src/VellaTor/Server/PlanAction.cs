@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using NpgsqlTypes;
-using VellaTor.Core.Contracts;
 using VellaTor.Core.Data;
 using System.Text.Json.Serialization;
 

@@ -13,7 +13,7 @@ using VellaTor.Core.Sync;
 using VellaTor.Core.Diagnostics;
 using Messages = VellaTor.Core.Protocol.Messages;
 
-namespace VellaTor.Server;
+using Core = VellaTor.Core;
 
 internal partial class Program
 {

@@ -6,7 +6,7 @@ using VellaTor.Core.Storage;
 using VellaTor.Server.ContactClipboard;
 using VellaTor.Server.Transfers;
 
-namespace VellaTor.Server;
+using Core = VellaTor.Core;
 
 internal partial class Program
 {

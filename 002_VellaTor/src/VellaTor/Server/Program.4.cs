@@ -11,10 +11,7 @@ using FastRsync.Signature;
 using Npgsql;
 using VellaTor.Core;
 using VellaTor.Core.Data;
-using VellaTor.Core.Models;
-using VellaTor.Core.Serialization;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Thumbnails;
 
 namespace VellaTor.Server;
 

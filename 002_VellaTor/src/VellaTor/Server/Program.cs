@@ -4,15 +4,7 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Data.Sqlite;
 using System.Data.Common;
 using System.Threading.RateLimiting;
-using VellaTor.Core.AdminApi;
-using VellaTor.Core.AdminApi.Models;
-using VellaTor.Core.Configuration;
-using VellaTor.Core.Contracts;
 using VellaTor.Core.Data;
-using VellaTor.Core.Services;
-using VellaTor.Core.Utils;
-using VellaTor.Server.Logging;
-using VellaTor.Server.Sync;
 using VellaTor;
 using VellaTor.Server;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Data.Sqlite;
 using Npgsql;
-using VellaTor.Core.Contracts;
 using VellaTor.Core.Data;
 
 namespace VellaTor.Server;

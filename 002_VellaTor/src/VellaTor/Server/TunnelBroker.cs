@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Security.Claims;
 using System.Text;
-using VellaTor.Server.Configuration;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.RemoteAccess;
 using VellaTor.Server.Data;

@@ -13,15 +13,3 @@ internal sealed record TeamWorkspaceSummary(
     int    Usage,
     int    Reserved,
     bool   CanManageBilling);
-
-/// <summary>
-/// ReservedAt and JoinedAt stay null until that step has happened.
-/// </summary>
-internal sealed record TeamWorkspaceMember(
-    string   UserId,
-    string   Email,
-    string?  DisplayName,
-    string   Role,
-    string   Status,
-    DateTimeOffset? ReservedAt,
-    DateTimeOffset? JoinedAt);

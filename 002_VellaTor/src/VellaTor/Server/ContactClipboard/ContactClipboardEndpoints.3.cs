@@ -18,7 +18,6 @@ using Microsoft.Extensions.Primitives;
 using Microsoft.Net.Http.Headers;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Core.Storage;
 
 namespace VellaTor.Server.ContactClipboard;

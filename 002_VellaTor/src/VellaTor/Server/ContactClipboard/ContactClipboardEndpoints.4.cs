@@ -11,7 +11,6 @@ using VellaTor.Core.Crypto;
 using VellaTor.Core.Data;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Server.Auth;
 
 namespace VellaTor.Server.ContactClipboard;
 

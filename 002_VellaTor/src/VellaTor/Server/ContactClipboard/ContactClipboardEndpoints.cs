@@ -3,8 +3,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Options;
-using VellaTor.Server.Auth;
-using VellaTor.Server.OpenPGP;
 
 namespace VellaTor.Server.ContactClipboard;
 

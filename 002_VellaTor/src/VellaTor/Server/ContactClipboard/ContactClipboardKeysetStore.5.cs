@@ -3,7 +3,6 @@ using System.Data.Common;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Server.Data;
 
 namespace VellaTor.Server.ContactClipboard;

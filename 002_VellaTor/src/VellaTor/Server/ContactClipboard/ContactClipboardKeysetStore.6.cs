@@ -8,7 +8,6 @@ using Microsoft.Data.Sqlite;
 using Npgsql;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Data;
-using VellaTor.Core.Models;
 using VellaTor.Server.Data;
 using VellaTor.Server.Transfers;
 

@@ -1,6 +1,4 @@
-using VellaTor.Core.Http;
 using VellaTor.Core.Push;
-using VellaTor.Server.Devices;
 
 namespace VellaTor.Server.ContactClipboard;
 

@@ -815,9 +815,6 @@ public enum ContactUpsertOutcome
     SkippedSelfContact
 }
 
-/// <summary>Result of undoing a user-initiated block.</summary>
-public sealed record ContactBlockUndoResult(ContactBlockUndoOutcome Outcome, string? StatusAfter);
-
 /// <summary>Why an undo did or did not release a block.</summary>
 public enum ContactBlockUndoOutcome
 {

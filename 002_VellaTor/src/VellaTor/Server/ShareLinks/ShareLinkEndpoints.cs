@@ -5,14 +5,12 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using VellaTor.Core.Analytics;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Storage;
 using VellaTor.Core.Transfers;
 using VellaTor.Core.Email;
-using VellaTor.Core.Protocol;
 using VellaTor.Server.Transfers;
 using VellaTor.Core.Quota;
 

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using VellaTor.Core.Data;
-using VellaTor.Server.Context;
 
 namespace VellaTor.Server.Transfers;
 

@@ -2,7 +2,6 @@ namespace VellaTor.Server.Transfers;
 
 using System.Data.Common;
 using System.Collections.Concurrent;
-using VellaTor.Core.Contracts;
 using VellaTor.Core.Data;
 using VellaTor.Core.Push;
 

@@ -1,0 +1,6 @@
+// Namespaces of this project whose types its files use without a using line of their own.
+global using VellaTor.Server;
+global using VellaTor.Server.Concurrency;
+global using VellaTor.Server.Features;
+global using VellaTor.Server.Storage;
+global using RelayServer.Data;
