@@ -651,6 +651,6 @@ WHERE paddle_adjustments.occurred_at <= excluded.occurred_at;
             transactionId: OptionalEntityId(data, "txn_"),
             subscriptionId: OptionalString(data, "subscription_id") ??
                 OptionalEntityId(data, "sub_"),
-            paddleStatus: OptionalString(data, "status"));
+            transactionStatus: OptionalString(data, "status"));
     }
 }

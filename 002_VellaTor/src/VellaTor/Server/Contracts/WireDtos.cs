@@ -49,10 +49,3 @@ internal sealed record ClipboardPublishRequest(
     string? Note = null,
     string? NoteText = null,
     string? Comment = null);
-
-internal sealed record ClipboardAppliedRequest(
-    long EventId,
-    string ReceiverPlatform,
-    string ReceiverDeviceId,
-    string ContentType,
-    string? AppliedFormat = null);
