@@ -11,7 +11,6 @@ using VellaTor.Core.Data;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
-using VellaTor.Launcher.Cross.Mvvm;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -13,7 +13,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Core.Platforms;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using VellaTor.Core.Diagnostics;

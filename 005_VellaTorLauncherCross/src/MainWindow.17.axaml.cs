@@ -25,18 +25,13 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using VellaTor.Core.Http;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Messages;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Transfers;
-using VellaTor.Core.Voices;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Windows;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Protocol;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;

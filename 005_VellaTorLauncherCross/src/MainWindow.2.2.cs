@@ -7,13 +7,10 @@ using Avalonia.Interactivity;
 using System.Collections.Concurrent;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Api;
-using VellaTor.Core.Realtime;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Storage;
 using VellaTor.Launcher.Cross.ViewModels;
 using Avalonia;
 using Avalonia.Media;
@@ -27,7 +24,6 @@ using System.Threading.Tasks;
 using QRCoder;
 using System.Buffers.Binary;
 using System.Text.RegularExpressions;
-using VellaTor.Core.WorkSpace;
 
 namespace VellaTor.Launcher.Cross;
 

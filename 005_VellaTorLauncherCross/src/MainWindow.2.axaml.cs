@@ -32,7 +32,6 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Views;
 
 namespace VellaTor.Launcher.Cross;
 

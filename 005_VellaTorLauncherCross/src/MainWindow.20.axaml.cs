@@ -9,7 +9,6 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Core.Localization;
-using VellaTor.Core.SyncCore;
 using VellaTor.Core.Clipboard;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.State;
@@ -22,7 +21,6 @@ using BootstrapMigrationStore = VellaTor.Launcher.Cross.Services.ContactClipboar
 using L = VellaTor.Core.Localization.Loc;
 using System;
 using System.Collections.Generic;
-using VellaTor.Launcher.Cross.Services.Audio;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;

@@ -14,7 +14,6 @@ using Avalonia.Threading;
 using SkiaSharp;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Desktop.Update;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;

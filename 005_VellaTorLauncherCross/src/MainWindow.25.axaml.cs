@@ -26,14 +26,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using VellaTor.Core.Errors;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Settings;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Dialogs;
-using VellaTor.Launcher.Cross.DragDrop;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Views;
-using VellaTor.Launcher.Cross.Onboarding;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -17,7 +17,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Fidelity;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;
 using System.Collections.Generic;

@@ -18,7 +18,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using QRCoder;
-using VellaTor.Core.Contacts;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
@@ -26,7 +25,6 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
-using VellaTor.Launcher.Cross.Services.PublicBrowserAccess;
 using VellaTor.Launcher.Cross.ViewModels;
 
 

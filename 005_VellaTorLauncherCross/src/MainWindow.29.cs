@@ -21,9 +21,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Linking;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Protocol;
 using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross;

@@ -18,13 +18,10 @@ using Sentry;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Native;
-using VellaTor.Core.Utilities;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
-using VellaTor.Launcher.Cross.Services.Http;
 
 namespace VellaTor.Launcher.Cross;
 

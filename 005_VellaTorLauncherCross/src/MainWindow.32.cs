@@ -12,7 +12,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.ComponentModel;
-using VellaTor.FilesEngine;
 using VellaTor.Core.Logging;
 using VellaTor.Core.Diagnostics;
 using Microsoft.Win32;
@@ -30,19 +29,12 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using VellaTor.Core.Devices;
-using VellaTor.Core.Filesync;
 using Ft = VellaTor.DesktopUpdate.TbReleaseFeeds;
-using VellaTor.Core.Identity;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Protocol;
 using System.Threading.Channels;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Transfer;
-using VellaTor.Core.Relay;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Shell;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Core.CoreIpc;
 namespace VellaTor.Launcher.Cross;
 public partial class MainWindow : Window
 {

@@ -33,12 +33,9 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using Sentry;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Localization.Generated;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Tray;
-using VellaTor.Launcher.Cross.Views;
 using LauncherSettings = VellaTor.Core.LauncherSettings;
 
 namespace VellaTor.Launcher.Cross;

@@ -30,8 +30,6 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using Sentry;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Net;
-using VellaTor.Core.Signals;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;

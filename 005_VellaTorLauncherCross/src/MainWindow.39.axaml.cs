@@ -3,16 +3,13 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using System.Diagnostics;
 using System.Net.Http.Json;
-using VellaTor.Core.Messaging;
 using System.Text.Json;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Windows;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Platform;
 using VellaTor.DesktopUpdate;
 namespace VellaTor.Launcher.Cross;
 

@@ -40,7 +40,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core;
-using VellaTor.Core.Agent;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Paths;
@@ -48,7 +47,6 @@ using VellaTor.Core.Transfers;
 using System.Text.Encodings.Web;
 using System.Text.Json.Serialization;
 using VellaTor.Core.Resilience;
-using VellaTor.Core.Updates;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Controls;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Transfers;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -39,7 +39,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Settings;
 
 namespace VellaTor.Launcher.Cross
 {

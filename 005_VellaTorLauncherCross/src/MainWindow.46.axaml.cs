@@ -24,7 +24,6 @@ using VellaTor.Core;
 using VellaTor.DesktopUpdate;
 using QRCoder;
 using VellaTor.Launcher.Cross.Localization;
-using VellaTor.Windows;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using Microsoft.Data.Sqlite;

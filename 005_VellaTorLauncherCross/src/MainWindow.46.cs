@@ -18,7 +18,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Observability;
 using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross;

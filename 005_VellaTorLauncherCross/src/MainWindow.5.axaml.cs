@@ -20,17 +20,11 @@ using Avalonia.Threading;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Paths;
-using VellaTor.Core.Settings;
 using VellaTor.Core.Sync;
-using VellaTor.Launcher.Cross.Contacts;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Sharing;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.ShareUpload;
-using VellaTor.Launcher.Cross.Sharing.Protocol;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Native;
 #nullable enable
 // The launcher's main window.
 namespace VellaTor.Launcher.Cross;

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using Avalonia.Controls;
-using VellaTor.Core.Services;
 using VellaTor.Core.Localization;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Platform;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 using Avalonia.Platform.Storage;

@@ -29,7 +29,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using VellaTor.Core;
-using VellaTor.Core.Account;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Sync;
 using VellaTor.DesktopUpdate;
@@ -38,7 +37,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Overlays;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 

@@ -27,7 +27,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Core.Agent;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Localization;
 

@@ -19,13 +19,9 @@ using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Invites;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Updates;
-using VellaTor.Launcher.Cross.Hotkeys;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Notifications;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Updates;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.DesktopUpdate;
 

@@ -13,7 +13,6 @@ using VellaTor.Core;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Core.RemoteAccess;
-using VellaTor.Core.Server;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.RemoteDesktop;

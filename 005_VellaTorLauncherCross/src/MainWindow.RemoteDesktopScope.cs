@@ -2,7 +2,6 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using System;
 using VellaTor.Core;
-using VellaTor.Core.History;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using VellaTor.Core.Client;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
@@ -14,7 +13,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.DesktopUpdate;
 using Avalonia.Platform.Storage;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Desktop.Controls;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;

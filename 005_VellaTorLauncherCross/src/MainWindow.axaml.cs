@@ -17,13 +17,11 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Collections;
 using VellaTor.Core.Auth;
-using VellaTor.Core.Config;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Updates;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;

@@ -19,7 +19,6 @@ using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 using System;
 
 namespace VellaTor.Launcher.Cross.Controls;

@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using VellaTor.DesktopUpdate;
-using VellaTor.Core.Runtime;
 using VellaTor.Launcher.Cross.Services;
 using Avalonia.Markup.Xaml;
 using ShellCatalog = VellaTor.Launcher.Cross.Services.ServerCatalogService.ServerCatalog;

@@ -14,7 +14,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
-using VellaTor.Core.Contacts;
 using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.ViewModels;
 

@@ -5,8 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using VellaTor.Core.Security;
-using VellaTor.Core.Services;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

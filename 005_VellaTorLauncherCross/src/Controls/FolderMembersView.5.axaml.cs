@@ -11,10 +11,8 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using VellaTor.Launcher.Cross.Controls.Settings;
 using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.ViewModels.Settings;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

@@ -8,12 +8,9 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Security;
 using VellaTor.Core.Transfers;
-using VellaTor.Core.Windows;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Theme;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls;

@@ -13,7 +13,6 @@ using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Presentation;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ShellActions;
 using VellaTor.Launcher.Cross.State;

@@ -19,7 +19,6 @@ using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
-using VellaTor.Core.ShareLinks;
 using VellaTor.Core.Transfers;
 using VellaTor.Core.Diagnostics;
 

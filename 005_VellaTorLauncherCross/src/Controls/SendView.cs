@@ -27,21 +27,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using QRCoder;
 using SkiaSharp;
 using VellaTor.Core;
-using VellaTor.Core.Api;
-using VellaTor.Core.Api.Definitions;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Logging;
-using VellaTor.Core.Network;
-using VellaTor.Core.Persistence;
 using VellaTor.Core.Transfers;
-using VellaTor.Launcher.Cross.Convertors;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 #nullable enable
 namespace VellaTor.Launcher.Cross.Controls
 {

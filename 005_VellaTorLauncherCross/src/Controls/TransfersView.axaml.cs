@@ -20,7 +20,6 @@ using Avalonia.Threading;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Themes;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

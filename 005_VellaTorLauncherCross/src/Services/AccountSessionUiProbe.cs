@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using VellaTor.Core.Security;
 
 namespace VellaTor.Launcher.Cross.Services;
 

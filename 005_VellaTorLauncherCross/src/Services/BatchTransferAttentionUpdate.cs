@@ -1,4 +1,3 @@
-using VellaTor.Core.Domain;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using VellaTor.Core.Clipboard;
-using VellaTor.Core.Security;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -18,7 +18,6 @@ using Avalonia.Platform.Storage;
 using AvaloniaThreading = Avalonia.Threading;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
-using VellaTor.Launcher.Cross.Auth;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.ViewModels;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Protocol;
 
 namespace VellaTor.Launcher.Cross.Services;
 

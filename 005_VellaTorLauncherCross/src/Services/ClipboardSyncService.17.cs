@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using VellaTor.Core.Clipboard;
-using VellaTor.Core.Viewer;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 
 namespace VellaTor.Launcher.Cross.Services;
 

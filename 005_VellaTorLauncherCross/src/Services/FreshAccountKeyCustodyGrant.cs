@@ -4,7 +4,6 @@ using System.Text.Json;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Network;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -4,7 +4,6 @@ using System.Net.Security;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using VellaTor.Core.Services;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -3,8 +3,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Sentry;
-using VellaTor.Core.Models;
-using VellaTor.Core.Security;
 
 namespace VellaTor.Launcher.Cross.Services;
 

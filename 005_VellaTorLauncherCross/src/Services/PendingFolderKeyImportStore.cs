@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using VellaTor.Core.Models;
 using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross.Services;

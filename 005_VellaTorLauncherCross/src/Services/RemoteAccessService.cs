@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.RemoteAccess;
 using VellaTor.DesktopUpdate;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.RemoteAccess;
 
 namespace VellaTor.Launcher.Cross.Services;

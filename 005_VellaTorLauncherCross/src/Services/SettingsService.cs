@@ -1,7 +1,6 @@
 using System.Text.Json;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Core;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using VellaTor.Core.Crypto;
 using VellaTor.Launcher.Cross;
-using VellaTor.Core.Peers;
 using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.Services;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Sync.Folders;
 
 namespace VellaTor.Launcher.Cross.State;
 

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VellaTor.Desktop.Sync;
-using VellaTor.Launcher.Cross.Experience;
-using VellaTor.Launcher.Cross.Planning;
 
 namespace VellaTor.Launcher.Cross.State;
 

@@ -1,4 +1,3 @@
-using VellaTor.Core.LocalData;
 using VellaTor.Launcher.Cross.Models;
 
 namespace VellaTor.Launcher.Cross.State;

@@ -1,4 +1,3 @@
-using VellaTor.Launcher.Cross.Services.FolderSync;
 
 namespace VellaTor.Launcher.Cross.State;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using VellaTor.Core.LocalData;
 using VellaTor.Launcher.Cross.Models;
 
 namespace VellaTor.Launcher.Cross.State;

@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.Collections;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Models;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.Api;
-using VellaTor.Launcher.Cross.Services.FolderSync;
 using VellaTor.Launcher.Cross.Services.ShellActions;
 using VellaTor.Launcher.Cross.State;
 

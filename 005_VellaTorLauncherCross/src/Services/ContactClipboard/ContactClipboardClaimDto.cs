@@ -1,6 +1,4 @@
 using System.Text.Json;
-using VellaTor.Core.MessagingModels;
-using VellaTor.Core.ServerApiModels;
 
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 

@@ -5,8 +5,6 @@ using System.Text.Json.Serialization.Metadata;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Core.RemoteAccess;
-using VellaTor.Launcher.Cross.Services.FolderSync;
-using VellaTor.Launcher.Cross.Services.Safety;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Services.RemoteDesktop;
