@@ -676,20 +676,4 @@ public partial class AppShell : UserControl
             target.SetValue(property, value);
         }
     }
-
-    /// <summary>
-    /// Any flavor other than Light switches to Light, so only Light goes to Dark. The theme is
-    /// applied first and then persisted, so a failure while saving comes after the switch is
-    /// already visible.
-    /// </summary>
-    private void ThemeToggleClicked(object? sender, RoutedEventArgs e)
-    {
-        AmethystTheme current = ThemeManager.Instance.CurrentFlavor;
-        AmethystTheme next = current == AmethystTheme.Light
-            ? AmethystTheme.Dark
-            : AmethystTheme.Light;
-        ThemeManager.Instance.Apply(next);
-        ThemeManager.Instance.Persist(next);
-    }
-
 }

@@ -200,7 +200,6 @@ public partial class SendView : UserControl
         => revision >= 0 && revision == _draftRevision && !_sendInFlight
             && _contentMode == SendContentMode.Clipboard;
 
-    private bool HasSelectedFiles => _composer.HasSelectedFiles;
 
     public SendView()
     {

@@ -1,12 +1,5 @@
 namespace VellaTor.Launcher.Cross.Models;
 
-public enum FolderScopeFilter
-{
-    Both,
-    Owned,
-    Shared
-}
-
 public static class FolderScopeFilterReducer
 {
     public static IReadOnlyList<FolderAccessItem> Apply(

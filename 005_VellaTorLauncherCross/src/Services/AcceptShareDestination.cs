@@ -10,21 +10,6 @@ namespace VellaTor.Launcher.Cross.Services;
 /// </summary>
 internal sealed record AcceptShareDestinationResolution(string Path, bool AllowExistingDirectory);
 
-internal enum AcceptShareDestinationCollisionChoice
-{
-    None,
-    UseExistingDirectory,
-    KeepBoth,
-    ChooseDifferentLocation,
-}
-
-internal enum AcceptShareDestinationCollisionKind
-{
-    None,
-    Directory,
-    File,
-}
-
 internal static class AcceptShareDestination
 {
     /// <summary>

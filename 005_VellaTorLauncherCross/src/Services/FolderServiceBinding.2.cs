@@ -1,13 +1,5 @@
 namespace VellaTor.Launcher.Cross.Services;
 
-internal enum FolderRebindCommitStatus
-{
-    Committed,
-    Failed,
-    Superseded,
-    Retained,
-}
-
 /// <summary>
 /// None is the zero default and means nothing was refused.
 /// </summary>

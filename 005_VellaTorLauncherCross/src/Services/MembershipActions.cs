@@ -1,7 +1,7 @@
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
-/// None is zero and means the picked file was accepted.
+/// Why the send flow refuses a chosen item.
 /// </summary>
 public enum PickedFileRejection
 {
@@ -10,9 +10,16 @@ public enum PickedFileRejection
     AppBundle,
     Folder,
     Missing,
+
+    /// <summary>
+    /// The item exists but does not open for reading, or its read probe failed or stalled within the probe
+    /// timeout.
+    /// </summary>
     Unreadable,
     TooLarge,
-    RelayLimitTooSmall,
+
+    /// <summary>The effective relay upload ceiling is not positive.</summary>
+    RelayLimitTooSmall
 }
 
 public enum MembershipMutationOutcome

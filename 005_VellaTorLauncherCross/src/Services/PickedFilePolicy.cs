@@ -4,28 +4,6 @@ using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.Services;
 
-/// <summary>
-/// Why the send flow refuses a chosen item.
-/// </summary>
-public enum PickedFileRejection
-{
-    None,
-    NoLocalPath,
-    AppBundle,
-    Folder,
-    Missing,
-
-    /// <summary>
-    /// The item exists but does not open for reading, or its read probe failed or stalled within the probe
-    /// timeout.
-    /// </summary>
-    Unreadable,
-    TooLarge,
-
-    /// <summary>The effective relay upload ceiling is not positive.</summary>
-    RelayLimitTooSmall
-}
-
 /// <param name="Detail">Only for <see cref="PickedFileRejection.Unreadable"/>: the probe's own words for
 /// the refusal, or <c>null</c> when there were none.</param>
 /// <param name="LimitBytes">Only for <see cref="PickedFileRejection.TooLarge"/> and accepted items: the

@@ -8,16 +8,6 @@ using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross.ViewModels;
 
-public enum ManualSendTargetKind
-{
-    /// <summary>
-    /// None is the default value, meaning no target has been chosen.
-    /// </summary>
-    None,
-    Device,
-    Contact,
-}
-
 public enum MembershipOperation
 {
     /// <summary>
