@@ -7,8 +7,6 @@ using Avalonia.Media;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Services;
 using Avalonia.Markup.Xaml;
-using ShellCatalog = VellaTor.Launcher.Cross.Services.ServerCatalogService.ServerCatalog;
-using ShellLobbyInfo = VellaTor.Launcher.Cross.Services.ServerCatalogService.LobbyInfo;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

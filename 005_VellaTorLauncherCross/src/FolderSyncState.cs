@@ -1,0 +1,46 @@
+namespace VellaTor.Launcher.Cross;
+
+/// <summary>
+/// What the launcher knows about one folder's sync; Idle is zero, so a new row starts at rest.
+/// </summary>
+public enum FolderSyncState
+{
+    Idle,
+    Connected,
+    Checking,
+    Pending,
+    Syncing,
+    InSync,
+    Error,
+    Offline,
+    NoDevices,
+    Paused,
+    AgentNotRunning,
+    NotSyncedHere,
+    NoLongerShared,
+    AccessLost,
+    AccessRemoved,
+    AccessRevoked,
+    BlockedOnFolderAccess,
+    BlockedOnNetwork,
+    Conflicts,
+    Dormant,
+    ExcludedFromSync,
+    InitialSyncStalled,
+    NotCurrentDevice,
+    NotSubscribed,
+    PartialOffline,
+    PathCollision,
+    PausedNoFolder,
+    Quota,
+    RecoveryCommitFailed,
+    RecoveryNeeded,
+    RemoveNeeded,
+    Resting,
+    SignedOut,
+    Synced,
+    Transferring,
+    Unassigned,
+    UpdatedFromPhone,
+    WaitingForPeer,
+}
