@@ -52,6 +52,8 @@ public enum SyncCause {
     E2ePlaintextRevisionRefused,
     E2eDeviceWithoutEncryption,
     EncryptedUploadWaitingForRelay,
+    /// The agent's own local state store could not be opened, so no sync worker runs.
+    LocalStorageUnavailable,
 }
 
 /// Closed matrix projection states.

@@ -10,4 +10,8 @@ public enum SyncPhase
     Pull,
     Push,
     Blocked,
+    /// <summary>Everything known locally and remotely agrees.</summary>
+    InSync,
+    /// <summary>The agent runs but cannot sync normally (for example its local store is unavailable).</summary>
+    Degraded,
 }

@@ -20,6 +20,21 @@ public enum SyncStatusIssueScope
 
     /// <summary>Sync service itself could not refresh or deliver work.</summary>
     Transport,
+
+    /// <summary>The account (quota, plan, subscription or sign-in) holds the work.</summary>
+    Account,
+
+    /// <summary>This device's agent or its local files hold the work.</summary>
+    Agent,
+
+    /// <summary>Work is blocked until the named condition is removed.</summary>
+    Blocked,
+
+    /// <summary>Conflicting versions wait for the user's review.</summary>
+    ConflictReview,
+
+    /// <summary>Local changes cannot be sent to the relay yet.</summary>
+    LocalSend,
 }
 
 /// <summary>Bounded explanation for why work could not continue.</summary>
@@ -48,4 +63,16 @@ public enum SyncStatusIssueReason
 
     /// <summary>Relay's global non-overridable capacity guardrail is the reason, not account quota alone.</summary>
     GlobalRelayCapacity,
+
+    /// <summary>The peer that holds the content refused this device access.</summary>
+    PeerDenied,
+
+    /// <summary>The peer that holds the content could not be reached.</summary>
+    Unreachable,
+
+    /// <summary>The relay's block storage could not be used.</summary>
+    BlockStorageUnavailable,
+
+    /// <summary>This device lacks the folder's encryption key.</summary>
+    FolderKeyUnavailable,
 }
