@@ -67,6 +67,15 @@ public sealed record RetryPolicy(
     {
     }
 
+    /// <summary>
+    /// The same policy under the lower-case argument names the transfer receiver passes
+    /// (initialDelayMs, multiplier, jitter).
+    /// </summary>
+    public RetryPolicy(long maxAttempts, long initialDelayMs, long maxDelayMs, double multiplier, double jitter)
+        : this(checked((int)maxAttempts), checked((int)initialDelayMs), checked((int)maxDelayMs), multiplier, jitter)
+    {
+    }
+
     /// <summary>Default policy: 5 attempts, 1s initial, 30s max, 2x backoff.</summary>
     public static readonly RetryPolicy Default = new();
 

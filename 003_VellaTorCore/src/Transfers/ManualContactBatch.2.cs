@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Serialization;
 
 namespace VellaTor.Core.Transfers;
 

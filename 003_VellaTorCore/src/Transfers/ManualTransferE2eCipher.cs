@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Security;
 
 namespace VellaTor.Core.Transfers;
 

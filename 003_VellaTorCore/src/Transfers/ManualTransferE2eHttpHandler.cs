@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using VellaTor.Core.Backups;
-using VellaTor.Core.Cache;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.NetworkFallback;
 

@@ -25,4 +25,15 @@ public readonly record struct ManualTransferBindingDiagnostic(
     bool? LegacyMatched = null,
     bool? DeviceEmpty = null,
     bool? DeviceMatched = null,
-    bool? EpochMatched = null);
+    bool? EpochMatched = null)
+{
+    /// <summary>
+    /// The device/epoch check's form: whether the binding names no device, and whether the
+    /// device and the epoch matched.
+    /// </summary>
+    public ManualTransferBindingDiagnostic(ManualTransferBindingStage Stage, bool DeviceExpected,
+        bool? DeviceMatches = null, bool? EpochMatches = null)
+        : this(Stage, DeviceEmpty: DeviceExpected, DeviceMatched: DeviceMatches, EpochMatched: EpochMatches)
+    {
+    }
+}

@@ -8,7 +8,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Security;
 
 namespace VellaTor.Core.Transfers;
 

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using VellaTor.Core.Diagnostics;
 
@@ -257,6 +258,14 @@ public sealed class TransferProgressDeadlineHandler : DelegatingHandler
         internal bool Started { get; private set; }
         internal bool Finished { get; private set; }
 
+        /// <summary>The wrapped body's length, when it knows it; otherwise the body is chunked.</summary>
+        protected override bool TryComputeLength(out long length)
+        {
+            var known = _inner.Headers.ContentLength;
+            length = known ?? 0;
+            return known.HasValue;
+        }
+
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
             => SerializeToStreamAsync(stream, context, CancellationToken.None);
 
@@ -441,6 +450,14 @@ public sealed class TransferProgressDeadlineHandler : DelegatingHandler
 
         protected override Task<Stream> CreateContentReadStreamAsync()
             => CreateContentReadStreamAsync(CancellationToken.None);
+
+        /// <summary>The wrapped body's length, when it knows it; otherwise the body is chunked.</summary>
+        protected override bool TryComputeLength(out long length)
+        {
+            var known = _inner.Headers.ContentLength;
+            length = known ?? 0;
+            return known.HasValue;
+        }
 
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
             => SerializeToStreamAsync(stream, context, CancellationToken.None);
