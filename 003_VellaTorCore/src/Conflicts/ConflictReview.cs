@@ -49,6 +49,6 @@ public static class ConflictReview
     }
 
     /// <summary>Whether <paramref name="fileName"/> has the shape of a conflict copy.</summary>
-    public static bool IsConflictCopy(string? fileName) =>
+    private static bool IsConflictCopy(string? fileName) =>
         !string.IsNullOrEmpty(fileName) && ConflictName.IsMatch(fileName);
 }
