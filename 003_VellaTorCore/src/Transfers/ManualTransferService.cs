@@ -13,6 +13,20 @@ namespace VellaTor.Core.Transfers;
 
 public sealed class ManualTransferE2eHttpException : Exception
 {
+    /// <summary>
+    /// A relay refusal. Without a code the status stands in ("http_409"). As with
+    /// <see cref="ManualTransferE2eException"/>, an explicit accountScope wins over accountScoped.
+    /// </summary>
+    public ManualTransferE2eHttpException(HttpStatusCode status, string? code = null, bool rowScoped = false,
+        bool accountScoped = false, Exception? inner = null, bool? accountScope = null)
+        : base(code ?? "http_" + ((int)status).ToString(System.Globalization.CultureInfo.InvariantCulture), inner)
+    {
+        Status = status;
+        Code = code ?? "http_" + ((int)status).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        RowScoped = rowScoped;
+        AccountScope = accountScope ?? (accountScoped ? true : null);
+    }
+
     public HttpStatusCode Status { get; }
     public string Code { get; }
     /// <summary>
