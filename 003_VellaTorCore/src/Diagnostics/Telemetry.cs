@@ -49,6 +49,7 @@ public static class Telemetry
     private static volatile bool _consent = true;
     private static long _configurationEpoch;
     private static volatile bool _blockNoticeCaptured;
+    private static ConsentAwareSentryTransport? _transport;
     private static IDisposable? _sdk;
     private static long _transferBytes;
     private static long _transferMilliseconds;
@@ -66,14 +67,23 @@ public static class Telemetry
     public static void Init(string role, bool enabled)
     {
         var dsn = Environment.GetEnvironmentVariable(DsnVariable);
+        bool agentHandoff;
         lock (Gate)
         {
             if (_initialized) return;
             _initialized = true;
             _role = string.IsNullOrWhiteSpace(role) ? "process" : role.Trim();
             _dsnConfigured = !string.IsNullOrWhiteSpace(dsn);
-            _consent = enabled;
+            var handoff = DiagnosticsConsentHandoff.ConfigureAgentFromEnvironment();
+            agentHandoff = handoff.Configured && !DiagnosticsConsentHandoff.LauncherContextInitialized;
+            _consent = enabled && (!agentHandoff || handoff.Enabled);
             _configurationEpoch++;
+        }
+
+        if (agentHandoff)
+        {
+            DiagnosticsConsentHandoff.AgentConsentChanged += snapshot => SetEnabled(snapshot.Enabled);
+            DiagnosticsConsentHandoff.StartAgentConsentMonitoring();
         }
 
         if (!_dsnConfigured)
@@ -99,6 +109,9 @@ public static class Telemetry
                 // Events produced while consent is off (for example by the SDK's own hooks) are
                 // dropped before they are queued.
                 options.SetBeforeSend(sentryEvent => _consent ? sentryEvent : null);
+                var transport = new ConsentAwareSentryTransport(options);
+                _transport = transport;
+                options.Transport = transport;
             });
             SentrySdk.ConfigureScope(scope =>
             {
@@ -124,6 +137,7 @@ public static class Telemetry
             _consent = enabled;
             if (changed) _configurationEpoch++;
         }
+        if (!enabled) _transport?.CancelInFlight();
         if (changed) WriteLocal("[telemetry] consent " + (enabled ? "on" : "off"));
     }
 
@@ -345,7 +359,7 @@ public static class Telemetry
     public static void IngestAgentLine(string line)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
-        var scrubbed = Bound(ScrubText(line));
+        var scrubbed = Bound(AgentLineAllowlist.Scrub(ScrubText(line)));
         var level = ClassifyLogLine(StripIncidentalValues(line)) switch
         {
             LogClass.FatalErrorLine => BreadcrumbLevel.Fatal,
@@ -405,7 +419,7 @@ public static class Telemetry
     public static void CaptureAgentExit(string role, int exitCode, string? outputTail)
     {
         var code = exitCode.ToString(CultureInfo.InvariantCulture);
-        var tail = outputTail is null ? null : Bound(ScrubText(outputTail));
+        var tail = outputTail is null ? null : Bound(AgentLineAllowlist.ScrubAll(ScrubText(outputTail)));
         WriteLocal($"[telemetry] agent ({role}) exited with code {code}");
         if (!IsEnabled) return;
         try
@@ -469,7 +483,11 @@ public static class Telemetry
     {
         ArgumentNullException.ThrowIfNull(envelope);
         ArgumentNullException.ThrowIfNull(send);
-        return _consent ? send() : Task.CompletedTask;
+        if (!_consent) return Task.CompletedTask;
+        using var permit = DiagnosticsConsentHandoff.TryAcquireAgentDispatch();
+        // Unconfigured processes (launcher, relay) answer allowed; their consent is _consent.
+        if (!permit.Allowed) return Task.CompletedTask;
+        return send();
     }
 
     private static bool CaptureNoticeCore(string message, string category, string[] fingerprint)
