@@ -24,11 +24,12 @@ public sealed class Loc
 
     private readonly object _gate = new();
     private readonly ResourceManager _resources = new(typeof(Loc));
-    private CultureInfo _culture = CultureInfo.GetCultureInfo(DefaultCode);
+    private CultureInfo _culture;
     private string? _settingsDirectory;
     private IReadOnlyList<LanguageInfo>? _languages;
 
-    private Loc() { }
+    /// <summary>One instance per process: <see cref="Instance"/>.</summary>
+    private Loc() => _culture = CultureInfo.GetCultureInfo(DefaultCode);
 
     public static Loc Instance { get; } = new();
 
@@ -211,8 +212,11 @@ public sealed class Loc
                 languages.Add(Describe(culture));
             }
         }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // An install folder that cannot be listed (fully) offers the languages found so far;
+            // English is always among them.
+        }
         return languages.OrderBy(l => l.Code == DefaultCode ? 0 : 1).ThenBy(l => l.Name, StringComparer.Ordinal).ToList();
     }
 
