@@ -16,4 +16,10 @@ internal sealed record DownloadAckBatchResponse(
 /// Refusal is nullable, so a missing reason carries no information beyond what Applied says.
 /// </summary>
 internal sealed record QueueQuarantineOutcome(
-    bool Applied, int Affected, long AffectedBytes, int ActualCount, string? Refusal);
+    bool Quarantined, int Count, long Bytes, int ActualCount, string? Refusal)
+{
+    // The queue store builds the outcome under the names above; the recovery CLI reads these.
+    public bool Applied => Quarantined;
+    public int Affected => Count;
+    public long AffectedBytes => Bytes;
+}
