@@ -16,7 +16,7 @@ internal sealed record DownloadAckBatchResponse(
 /// Refusal is nullable, so a missing reason carries no information beyond what Applied says.
 /// </summary>
 internal sealed record QueueQuarantineOutcome(
-    bool Quarantined, int Count, long Bytes, int ActualCount, string? Refusal)
+    bool Quarantined, int Count, long Bytes, int ActualCount, string? Refusal = null)
 {
     // The queue store builds the outcome under the names above; the recovery CLI reads these.
     public bool Applied => Quarantined;
