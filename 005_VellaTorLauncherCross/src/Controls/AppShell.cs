@@ -5,11 +5,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using VellaTor.DesktopUpdate;
-using VellaTor.Core.Runtime;
 using VellaTor.Launcher.Cross.Services;
 using Avalonia.Markup.Xaml;
-using ShellCatalog = VellaTor.Launcher.Cross.Services.ServerCatalogService.ServerCatalog;
-using ShellLobbyInfo = VellaTor.Launcher.Cross.Services.ServerCatalogService.LobbyInfo;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
