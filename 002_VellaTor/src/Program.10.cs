@@ -19,14 +19,6 @@ using VellaTor.Core.Storage;
 using VellaTor.Core.Sync;
 using VellaTor.Server;
 using VellaTor.Server.Transfers;
-using BlobStoragePressureException = VellaTor.Server.BlobStoragePressureException;
-using BugReportEmailTransportException = VellaTor.Server.BugReportEmailTransportException;
-using SyncPackageControlRequest = VellaTor.Server.SyncPackageControlRequest;
-using SyncPackageQuota = VellaTor.Server.SyncPackageQuota;
-using SyncPackageStorageUnavailableException = VellaTor.Server.SyncPackageStorageUnavailableException;
-using SyncPackageUploadRequest = VellaTor.Server.SyncPackageUploadRequest;
-using ShareLinkPurgeBackgroundService = VellaTor.Server.ShareLinkPurgeBackgroundService;
-using SymevoLegalStatement = global::VellaTor.Core.Legal.VellaTorLegalStatement;
 
 internal partial class Program
 {

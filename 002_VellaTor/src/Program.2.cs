@@ -12,7 +12,6 @@ using VellaTor.Core.Storage;
 using VellaTor.Server;
 using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
-using RedactedServerLog = VellaTor.Server.ServiceLogRedaction.Redacted;
 
 internal partial class Program
 {

@@ -33,8 +33,6 @@ using Microsoft.AspNetCore.Http.Features;
 using VellaTor.Core.Data;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
-using DataProtectionHelper = VellaTor.Core.Crypto.DataProtectionHelper;
-using CryptoHelper = VellaTor.Core.Crypto.CryptoHelper;
 
 internal partial class Program {
     static async ValueTask<DeviceRegistrationRecord> UpsertDeviceAsync(

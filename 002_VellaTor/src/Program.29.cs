@@ -21,7 +21,6 @@ using PatchPackageWriter = global::FastRsync.Delta.DeltaBuilder;
 using SignatureFileReader = global::FastRsync.Signature.SignatureReader;
 using SignatureFileWriter = global::FastRsync.Signature.SignatureBuilder;
 using VellaTor.Core.Diagnostics;
-using ClipboardState = VellaTor.Core.ClipboardDomainState;
 using VellaTor.Core.Sync;
 using VellaTor.Server;
 

@@ -1,3 +1,5 @@
+namespace VellaTor.Server;
+
 internal static class ServerHelpers
 {
     private const string ShortCodeAlphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";

@@ -11,7 +11,6 @@ using Serilog.Sinks.Grafana.Loki;
 using VellaTor.Core.Data;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Diagnostics;
-using Messages = VellaTor.Core.Protocol.Messages;
 
 using Core = VellaTor.Core;
 

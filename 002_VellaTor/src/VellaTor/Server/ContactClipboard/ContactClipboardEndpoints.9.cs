@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Data.Sqlite;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using DeviceKeyKind = global::VellaTor.Core.ContactClipboardDeviceKeyKind;
 
 namespace VellaTor.Server.ContactClipboard;
 

@@ -25,7 +25,7 @@ internal static class ContactsEndpoints
         Func<HttpRequest, Task<(AuthAccessValidation? Session, IResult? Error)>> requireBearerSession,
         bool contactsV1Enabled,
         Func<string, Task<bool>> monetizationEnabledForUser,
-        VellaTor.Server.WriteLockManager writeLock,
+        VellaTor.Server.Concurrency.WriteLockManager writeLock,
         Func<string, string, Task>? touchPresence = null)
     {
         app.MapGet("/me/contacts", async (HttpRequest request, CancellationToken cancellationToken) =>
