@@ -1,0 +1,37 @@
+using Microsoft.AspNetCore.Http;
+using VellaTor.Core.Auth;
+
+/// <summary>
+/// Request credential helpers every handler shares: the device bearer token and the operator's
+/// shared API token.
+/// </summary>
+internal partial class Program
+{
+    /// <summary>The name of the header that carries the operator's shared API token.</summary>
+    internal const string ApiTokenHeaderName = "X-Api-Token";
+
+    /// <summary>
+    /// The access token of an <c>Authorization: Bearer</c> header (scheme in any letter case),
+    /// trimmed; empty when there is none. The query string is never read, so tokens stay out of
+    /// access logs.
+    /// </summary>
+    internal static string ExtractBearerToken(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.FirstOrDefault();
+        return header?.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) == true
+            ? header[7..].Trim()
+            : string.Empty;
+    }
+
+    /// <summary>
+    /// True when the request carries the operator's shared token in <c>X-Api-Token</c>, compared
+    /// in constant time. A blank configured token authorizes nothing.
+    /// </summary>
+    internal static bool IsAuthorized(HttpRequest request, string? token)
+    {
+        if (string.IsNullOrWhiteSpace(token))
+            return false;
+        var presented = request.Headers[ApiTokenHeaderName].FirstOrDefault();
+        return presented is not null && new FixedTokenApiTokenValidator(token).IsValid(presented.Trim());
+    }
+}
