@@ -34,4 +34,18 @@ internal partial class Program
         var presented = request.Headers[ApiTokenHeaderName].FirstOrDefault();
         return presented is not null && new FixedTokenApiTokenValidator(token).IsValid(presented.Trim());
     }
+
+    /// <summary>
+    /// The answer for a credential whose device was revoked: 403 with the <c>device_revoked</c>
+    /// code that clients treat as a dead end for this device (sign in again, or stop syncing).
+    /// </summary>
+    internal static IResult BuildDeviceRevokedResult(string deviceId) => Results.Json(
+        new { error = "device_revoked", reasonCode = "device_revoked", deviceId },
+        statusCode: StatusCodes.Status403Forbidden);
+
+    /// <summary>The same answer as <see cref="BuildDeviceRevokedResult"/>, under the name older handlers use.</summary>
+    internal static IResult DeviceRevokedResult(string deviceId) => BuildDeviceRevokedResult(deviceId);
+
+    /// <summary>The same answer as <see cref="BuildDeviceRevokedResult"/>, under the name older handlers use.</summary>
+    internal static IResult RevokedDeviceResult(string deviceId) => BuildDeviceRevokedResult(deviceId);
 }
