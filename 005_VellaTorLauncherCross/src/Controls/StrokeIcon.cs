@@ -12,14 +12,23 @@ public class StrokeIcon : TemplatedControl
 {
     /// <summary>Side of the square grid the icon geometries are drawn on.</summary>
     private const double GridSize = 24;
-    private const double StrokeThickness = 1.75;
 
     public static readonly StyledProperty<Geometry?> DataProperty =
         AvaloniaProperty.Register<StrokeIcon, Geometry?>(nameof(Data));
 
+    /// <summary>Line width in grid units (the icon's 24x24 grid), scaled with the icon.</summary>
+    public static readonly StyledProperty<double> StrokeThicknessProperty =
+        AvaloniaProperty.Register<StrokeIcon, double>(nameof(StrokeThickness), 1.75);
+
     static StrokeIcon()
     {
-        AffectsRender<StrokeIcon>(DataProperty, ForegroundProperty);
+        AffectsRender<StrokeIcon>(DataProperty, ForegroundProperty, StrokeThicknessProperty);
+    }
+
+    public double StrokeThickness
+    {
+        get => GetValue(StrokeThicknessProperty);
+        set => SetValue(StrokeThicknessProperty, value);
     }
 
     public Geometry? Data

@@ -1,3 +1,5 @@
+using VellaTor.Core.Diagnostics;
+
 namespace VellaTor.Launcher.Cross.Diagnostics;
 
 /// <summary>
@@ -30,14 +32,14 @@ internal static class DiagLog
         Line(tag, "FAIL", detail);
     }
 
-    /// <summary>A condition worth grouping: the fingerprint parts name the episode, so repeated
-    /// notices of one cause can be found together in the log.</summary>
+    /// <summary>A condition worth grouping: written to the trace and sent as a telemetry notice (when
+    /// the user allows reporting) whose fingerprint parts name the episode, so repeated notices of one
+    /// cause group together.</summary>
     public static void Notice(string tag, string message, params string[] fingerprint)
     {
-        string parts = fingerprint is { Length: > 0 }
-            ? " [" + string.Join("/", fingerprint.Where(part => !string.IsNullOrEmpty(part))) + "]"
-            : string.Empty;
-        Line(tag, "NOTICE", message + parts);
+        var parts = (fingerprint ?? Array.Empty<string>()).Where(part => !string.IsNullOrEmpty(part)).ToArray();
+        Line(tag, "NOTICE", parts.Length > 0 ? message + " [" + string.Join("/", parts) + "]" : message);
+        Telemetry.CaptureNotice(message, "launcher-" + tag.ToLowerInvariant(), parts);
     }
 
     /// <summary>Writes a line as it is; <paramref name="error"/> marks it as an error line.</summary>

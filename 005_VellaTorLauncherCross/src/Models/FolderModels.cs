@@ -10,12 +10,12 @@ public enum FolderManagementAvailability { Checking, Owner, NonOwner, Unavailabl
 /// <summary>
 /// Unknown is zero, so a default-initialised membership is unresolved, never silently None.
 /// </summary>
-public enum MembershipState { Unknown, None, Pending, Active }
+public enum MembershipState { Unknown, None, Pending, Active, Accepted, AdminManagedMember, Committed, Member }
 
 /// <summary>
 /// Unknown comes first so that a default value is never mistaken for a real role such as Owner.
 /// </summary>
-public enum FolderRole { Unknown, Owner, Editor, Reader }
+public enum FolderRole { Unknown, Owner, Editor, Reader, Admin, Administrator, Contributor, Viewer, Writer }
 
 public enum FolderSyncDirection { Unknown, Incoming, Outgoing }
 

@@ -37,6 +37,9 @@ public enum EmailAuthOutcome
     EmailDeliveryFailed,
     ExistingDevice,
     Error,
+    CodeSent,
+    Success,
+    Verified,
 }
 
 /// <summary>
@@ -47,6 +50,8 @@ public enum PastedAuthInputKind
     AuthLink,
     Code,
     Unknown,
+    AccessCode,
+    AccessLink,
 }
 
 /// <summary>

@@ -10,6 +10,9 @@ internal enum ClipboardCopyVerificationResult
     WriteFailed,
     ReadbackMismatch,
     ReadbackUnavailable,
+    NoReadableValue,
+    TimedOut,
+    Verified,
 }
 
 internal enum ClipboardHintDelivery

@@ -25,4 +25,5 @@ internal enum FolderServiceBindingResult
     Ready,
     Reset,
     Refused,
+    ResetAdopted,
 }

@@ -15,4 +15,5 @@ internal enum InternetConnectivityStatus
     Reachable,
     Unavailable,
     Indeterminate,
+    Unreachable,
 }

@@ -11,4 +11,8 @@ internal enum ManualTransferDeliveryStatus
     Expired,
     Declined,
     Withdrawn,
+    Decrypted,
+    Received,
+    ReceivedByPreviousDevice,
+    Saved,
 }

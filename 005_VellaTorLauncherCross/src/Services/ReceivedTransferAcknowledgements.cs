@@ -7,4 +7,4 @@ internal enum ReceivedTransferAckAttempt
     Gone,
 }
 
-public enum ReceivedTransferAckState { Unknown, Pending, Confirmed, Unconfirmable }
+public enum ReceivedTransferAckState { Unknown, Pending, Confirmed, Unconfirmable, LocalCommitted, None, Unavailable, Unconfirmed }

@@ -134,6 +134,22 @@ internal static partial class ReceivedTransferMaterialization
         }
     }
 
+    /// <summary>
+    /// A legacy proof has no marker to check. Otherwise the marker must be a regular small file in the
+    /// folder holding exactly the expected contents; links or larger files never count.
+    /// </summary>
+    private static bool MarkerMatches(ReceivedBatchFolderProof proof)
+    {
+        if (proof.MarkerName is null && proof.MarkerContents is null)
+            return true;
+        if (string.IsNullOrEmpty(proof.MarkerName) || proof.MarkerContents is null
+            || proof.MarkerName != Path.GetFileName(proof.MarkerName))
+            return false;
+        var info = new FileInfo(Path.Combine(proof.FolderPath, proof.MarkerName));
+        return info.Exists && info.LinkTarget is null && info.Length <= 128
+            && File.ReadAllText(info.FullName) == proof.MarkerContents;
+    }
+
     internal static async Task<bool> MatchesPublishedBatchFolderAsync(
         ReceivedBatchFolderProof proof,
         CancellationToken cancellationToken)

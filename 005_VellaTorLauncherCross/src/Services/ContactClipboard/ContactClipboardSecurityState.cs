@@ -15,4 +15,7 @@ internal enum ContactClipboardSecurityState
     PeerNotProvisioned,
     TemporarilyUnavailable,
     TrustBindingRejected,
+    LocalAccepted,
+    Mutual,
+    Upgraded,
 }

@@ -20,4 +20,9 @@ internal enum ContactSecurityStoragePhase
     RecoveryRead,
     TrustRead,
     JournalRead,
+    Migration,
+    Mutation,
+    None,
+    Open,
+    Query,
 }
