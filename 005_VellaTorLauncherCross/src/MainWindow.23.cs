@@ -25,12 +25,6 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
-    private sealed record AccountParticipantBinding(
-        string Owner,
-        string Server,
-        Guid Participant,
-        string Credential);
-
     // Clears every clipboard offer/outbox projection once clipboard
     // availability has been proven unavailable.
     private void ClearContactClipboardProjectionIfUnsupported()
@@ -224,14 +218,16 @@ public partial class MainWindow : Window
         (await TryCreateContactClipboardCoordinatorAsync(
             cancellationToken, origin)).Coordinator;
 
-    private enum ContactClipboardCoordinatorMiss
+    internal enum ContactClipboardCoordinatorMiss
     {
         None,
         NotReady,
         Retired,
         SupervisorUnavailable,
         FailedReported,
-        Unavailable
+        Unavailable,
+        Unauthenticated,
+        FailedUnreported
     }
 
     // Precise miss reasons let a Contacts entry point distinguish correctable

@@ -48,8 +48,10 @@ public partial class MainWindow : Window
     private enum ContentKeyClear
     {
         Complete,
+        Cleared,
         Unverified,
         PartitionNotRetired,
+        DeferredLocked,
     }
 
     /// <summary>

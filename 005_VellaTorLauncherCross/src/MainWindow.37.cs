@@ -14,9 +14,6 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
-    // Usage counts for devices, active share links and active collaborators.
-    private sealed partial record MeQuotaUsageDto(int Devices, int ActiveShareLinks, int ActiveCollaborators);
-
     // Billing snapshot: the entitlement status drives the reactivation surface,
     // the lifecycle columns drive the cancel-at-period-end notice.
     private sealed record MeQuotaSubscriptionDto(string Status, string ScheduledAction, DateTimeOffset? PeriodEndsAt);

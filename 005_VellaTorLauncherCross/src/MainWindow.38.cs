@@ -397,6 +397,7 @@ public partial class MainWindow : Window
     private sealed class FolderIdMatch
     {
         public string folderId = null!;
+        public SubDeviceCoverage coverage = null!;
 
         public bool Matches(FolderEntry f)
         {

@@ -276,17 +276,6 @@ public partial class MainWindow
 		}
 	}
 
-	private sealed class FolderIdMatch
-	{
-		public string folderId;
-		public SubDeviceCoverage coverage;
-
-		internal bool Matches(FolderEntry folder)
-		{
-			return folder.FolderId == folderId;
-		}
-	}
-
 	private sealed class FolderTokenReader
 	{
 		public string folderPath;

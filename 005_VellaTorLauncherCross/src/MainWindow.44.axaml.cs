@@ -29,7 +29,7 @@ public partial class MainWindow
     /// also covers runs abandoned because the epoch, account or relay changed mid-flight, so None
     /// alone does not mean sync started.
     /// </summary>
-    public async Task<SyncStartRefusal> DiagnosticsStartSyncRefusalAsync(long requestEpoch, long requestAccount)
+    internal async Task<SyncStartRefusal> DiagnosticsStartSyncRefusalAsync(long requestEpoch, long requestAccount)
     {
         // Trailing slashes are trimmed so the relay compared on every auth recheck matches
         // regardless of how the user typed it.
@@ -177,17 +177,5 @@ public partial class MainWindow
         {
             return SyncStartRefusal.None;
         }
-    }
-
-    /// <summary>
-    /// Result of seeding and starting agents: whether the start was accepted, how many processes
-    /// started now, and how many folders await a lock probe.
-    /// </summary>
-    private struct AgentStartDispatchOutcome
-    {
-        public bool Accepted;
-        public int Started;
-
-        public int Deferred;
     }
 }

@@ -30,13 +30,6 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
-    private enum ContentKeyClear
-    {
-        Cleared,
-        Unverified,
-        PartitionNotRetired,
-    }
-
     private enum AccountLinkInviteFallbackResult
     {
         NotAvailable,
@@ -63,15 +56,6 @@ public partial class MainWindow : Window
         Roster
     }
 
-    internal enum ContactClipboardCoordinatorMiss
-    {
-        None,
-        Retired,
-        NotReady,
-        Unauthenticated,
-        FailedReported,
-        FailedUnreported
-    }
 
     internal enum DeviceSyncBannerReason
     {
@@ -115,12 +99,6 @@ public partial class MainWindow : Window
         Clipboard
     }
 
-    internal enum OnboardingFinishAction
-    {
-        None,
-        Close,
-        Release
-    }
 
     internal enum RelaySessionProbe
     {
@@ -130,18 +108,7 @@ public partial class MainWindow : Window
         RefreshedUnconfirmed
     }
 
-    internal enum RetiredFolderRebindAction
-    {
-        Rebind,
-        DropStaleRow
-    }
 
-    internal enum ServerCheckOutcome
-    {
-        Reachable,
-        Unreachable,
-        Unhealthy
-    }
 
     private enum StoppedFolderRepoint
     {

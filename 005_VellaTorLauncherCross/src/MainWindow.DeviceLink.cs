@@ -11,7 +11,7 @@ namespace VellaTor.Launcher.Cross;
 public partial class MainWindow
 {
     // ----- "Add device to VellaTor" modal -----
-    private async Task OpenAddDeviceOverlayAsync()
+    private async Task MintAndShowAddDeviceLinkAsync()
     {
         // Each open bumps the generation so an older, still-awaiting open cannot show the overlay
         // after a newer one; unchecked lets the counter wrap instead of throwing on overflow.
