@@ -39,6 +39,12 @@ public static class TspuTransportBudget
         new("VellaTor.Tspu.Piece.Acknowledged");
 
     public static readonly TimeSpan DefaultStreamIdleTimeout = TimeSpan.FromSeconds(12);
+
+    /// <summary>
+    /// Least wait before retrying a poll that failed on a forced fresh connection, so a
+    /// conditional recovery probe still in flight can finish before the next attempt.
+    /// </summary>
+    public static readonly TimeSpan ConditionalProbeAwareBackoff = TimeSpan.FromSeconds(2);
     public static readonly TimeSpan BulkStreamIdleTimeout = TimeSpan.FromSeconds(120);
     public static readonly TimeSpan DefaultChunkTimeout = TimeSpan.FromSeconds(15);
 
