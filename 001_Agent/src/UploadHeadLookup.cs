@@ -29,4 +29,4 @@ internal readonly record struct RelayHeadLookupResult(RelayHeadLookupState State
     public ServerFileRecord? HoldingHead => State == RelayHeadLookupState.Holds ? Head : null;
 }
 
-internal readonly record struct RelayHeadConfirmationResult(RelayHeadConfirmationState State, ServerFileRecord? Head);
+internal readonly record struct RelayHeadConfirmationResult(RelayHeadConfirmationState State, ServerFileRecord? Head = null);

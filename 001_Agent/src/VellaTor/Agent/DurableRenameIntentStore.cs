@@ -169,15 +169,15 @@ SELECT id FROM rename_intent_v1 WHERE scope=$scope AND dedup_key=$key;
         return reader.Read() ? ReadIntent(reader) : null;
     }
 
-    public IReadOnlyList<RenameIntent> Pending(bool directories, long nowTicks, int limit = 64)
+    public IReadOnlyList<RenameIntent> Pending(bool directoryOnly, long now, int limit = 64)
     {
         using var command = Command($"""
 SELECT {Columns} FROM rename_intent_v1
 WHERE scope=$scope AND outcome='pending' AND is_directory=$dir AND retry_at_ticks<=$now
 ORDER BY retry_at_ticks,id LIMIT $limit;
 """);
-        command.Parameters.Add("$dir", SqliteType.Integer).Value = directories ? 1 : 0;
-        command.Parameters.Add("$now", SqliteType.Integer).Value = nowTicks;
+        command.Parameters.Add("$dir", SqliteType.Integer).Value = directoryOnly ? 1 : 0;
+        command.Parameters.Add("$now", SqliteType.Integer).Value = now;
         // Page size is clamped to 1..128, so zero or negative limits still return one row.
         command.Parameters.Add("$limit", SqliteType.Integer).Value = Math.Clamp(limit, 1, 128);
         using var reader = command.ExecuteReader();
@@ -219,7 +219,7 @@ WHERE scope=$scope AND old_key IN (__KEYS__)
     AND outcome IN ('pending','accepted','expanded') AND hold_until_ticks>$now
 ORDER BY id DESC LIMIT 1;
 """, path);
-        command.Parameters.Add("$now", SqliteType.Integer).Value = nowTicks;
+        command.Parameters.Add("$now", SqliteType.Integer).Value = now;
         command.Parameters.Add("$spelling", SqliteType.Text).Value = path;
         using var reader = command.ExecuteReader();
         return reader.Read() ? ReadIntent(reader) : null;
@@ -444,7 +444,7 @@ DELETE FROM rename_intent_dependency_v1 WHERE intent_id IN (
     WHERE NOT EXISTS(SELECT 1 FROM rename_intent_v1 i WHERE i.id=d.intent_id) LIMIT 128);
 """);
         command.Parameters.Add("$before", SqliteType.Integer).Value = nowTicks - TerminalRetention.Ticks;
-        command.Parameters.Add("$now", SqliteType.Integer).Value = nowTicks;
+        command.Parameters.Add("$now", SqliteType.Integer).Value = now;
         command.ExecuteNonQuery();
     }
     internal static readonly TimeSpan SourceHoldWindow = TimeSpan.FromHours(24);
