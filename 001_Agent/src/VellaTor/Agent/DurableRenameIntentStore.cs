@@ -219,7 +219,7 @@ WHERE scope=$scope AND old_key IN (__KEYS__)
     AND outcome IN ('pending','accepted','expanded') AND hold_until_ticks>$now
 ORDER BY id DESC LIMIT 1;
 """, path);
-        command.Parameters.Add("$now", SqliteType.Integer).Value = now;
+        command.Parameters.Add("$now", SqliteType.Integer).Value = nowTicks;
         command.Parameters.Add("$spelling", SqliteType.Text).Value = path;
         using var reader = command.ExecuteReader();
         return reader.Read() ? ReadIntent(reader) : null;
@@ -444,7 +444,7 @@ DELETE FROM rename_intent_dependency_v1 WHERE intent_id IN (
     WHERE NOT EXISTS(SELECT 1 FROM rename_intent_v1 i WHERE i.id=d.intent_id) LIMIT 128);
 """);
         command.Parameters.Add("$before", SqliteType.Integer).Value = nowTicks - TerminalRetention.Ticks;
-        command.Parameters.Add("$now", SqliteType.Integer).Value = now;
+        command.Parameters.Add("$now", SqliteType.Integer).Value = nowTicks;
         command.ExecuteNonQuery();
     }
     internal static readonly TimeSpan SourceHoldWindow = TimeSpan.FromHours(24);

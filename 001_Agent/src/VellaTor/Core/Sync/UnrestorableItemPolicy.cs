@@ -61,8 +61,8 @@ internal static class UnrestorableItemPolicy
     /// <summary>
     /// True when a local copy, read and hashed just now, proves this device holds the marked
     /// content: the local row is at the marker's version, the size matches the marker's logical
-    /// size when that is known, and the hash equals the marker's hash. A
-    /// <see cref="UnrestorableReason.ClientHasNewerVersion" /> marker must also be terminal.
+    /// size when that is known, and the hash equals the marker's hash. (Callers consider a
+    /// client-has-newer-version marker only once it is terminal.)
     /// </summary>
     internal static bool CanRecoverFromVerifiedLocalCopy(
         UnrestorableMarker marker,
@@ -71,8 +71,6 @@ internal static class UnrestorableItemPolicy
         string? actualContentHash)
     {
         if (string.IsNullOrWhiteSpace(marker.ContentHash) || string.IsNullOrWhiteSpace(actualContentHash))
-            return false;
-        if (marker.Reason == UnrestorableReason.ClientHasNewerVersion && !marker.IsTerminal)
             return false;
         if (localVersion != marker.Version || localSizeBytes < 0)
             return false;

@@ -1,0 +1,63 @@
+namespace VellaTor.Agent;
+
+/// <summary>
+/// The process-wide view of whether this agent may publish local mutations, and the quarantine
+/// that holds what it observed while it may not. Local changes seen in an unauthorized window are
+/// recorded in the folder's <see cref="AuthorizationMutationQuarantineStore" /> instead of being
+/// uploaded; changes the agent applied on the relay's authority clear their own holds. Until a
+/// quarantine store is attached nothing is authorized (fail closed).
+/// </summary>
+internal static class AgentReaderMode
+{
+    private static AuthorizationMutationQuarantineStore? _quarantine;
+
+    /// <summary>Makes <paramref name="quarantine" /> the store every reader-mode check consults.</summary>
+    internal static void Attach(AuthorizationMutationQuarantineStore quarantine)
+    {
+        ArgumentNullException.ThrowIfNull(quarantine);
+        Volatile.Write(ref _quarantine, quarantine);
+    }
+
+    private static AuthorizationMutationQuarantineStore? Quarantine => Volatile.Read(ref _quarantine);
+
+    /// <summary>A cheap sample of the current authorization (no storage read); unknown reads as unauthorized.</summary>
+    internal static LocalMutationAuthorizationObservation PeekMutationAuthorization() =>
+        Quarantine?.PeekAuthorization() ?? new LocalMutationAuthorizationObservation(0, false);
+
+    /// <summary>The current authorization, read from the quarantine store.</summary>
+    internal static LocalMutationAuthorizationObservation ObserveMutationAuthorization() =>
+        Quarantine?.ObserveAuthorization() ?? new LocalMutationAuthorizationObservation(0, false);
+
+    /// <summary>The quarantine row held for <paramref name="relativePath" />, or null.</summary>
+    internal static AuthorizationQuarantineEntry? GetMutationQuarantine(string relativePath) =>
+        Quarantine?.Get(relativePath);
+
+    /// <summary>
+    /// Clears exactly the row the caller observed once the relay's content was applied over it; a
+    /// newer local edit (another revision) keeps its hold.
+    /// </summary>
+    internal static bool ClearMutationAfterAuthoritativeApply(AuthorizationQuarantineEntry? expected) =>
+        expected is not null && Quarantine?.ClearAfterAuthoritativeApply(expected) == true;
+
+    /// <summary>
+    /// Records a local mutation observed under <paramref name="observation" />. An authorized
+    /// observation needs no hold; an unauthorized one is true only once it is durably held.
+    /// </summary>
+    internal static bool QuarantineObservedMutation(
+        string relativePath,
+        string mutationKind,
+        LocalMutationAuthorizationObservation observation,
+        Func<string, bool>? hasSharedCopy = null)
+    {
+        if (observation.Authorized)
+            return true;
+        return Quarantine?.TryRecordObservedMutation(relativePath, mutationKind, observation, hasSharedCopy) == true;
+    }
+
+    /// <summary>
+    /// Holds the old name of a rename the relay applied, so the local copy under it is not deleted
+    /// or uploaded until the rename converges; false when the hold could not be stored.
+    /// </summary>
+    internal static bool QuarantineRemoteRenameSource(string source, string destination) =>
+        Quarantine?.RecordRemoteRenameSource(source, destination) == true;
+}
