@@ -8,7 +8,7 @@ internal enum UploadSessionState { Open, Completed, Aborted }
 
 internal enum UploadOperationState { Staged, Acked, Expired, Failed }
 
-internal enum ChangeOperationType { Upsert, Delete, Rename, Restore, DeletePrefix, RenameResolution }
+internal enum ChangeOperationType { Upsert, Delete, Rename, Restore, DeletePrefix, RenameResolution, RenameHint }
 
 namespace VellaTor.Server
 {
@@ -26,7 +26,15 @@ namespace VellaTor.Server
         InProgress,
         CleanupPending,
         Released,
-        Missing
+        Missing,
+        AlreadyClean,
+        AlreadyCompleted,
+        AlreadyInProgress,
+        CleanupFailed,
+        Deleted,
+        HoldBusy,
+        Started,
+        WriterBusy
     }
 
     /// <summary>
@@ -57,7 +65,10 @@ namespace VellaTor.Server
         Released,
         Conflict,
         UserQuotaExceeded,
-        GlobalCapExceeded
+        GlobalCapExceeded,
+        Existing,
+        Reserved,
+        Resumed
     }
 
     public enum DurableUploadFinalizationDisposition

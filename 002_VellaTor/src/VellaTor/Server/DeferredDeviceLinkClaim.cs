@@ -12,8 +12,8 @@ static class DeferredDeviceLinkClaim
 {
     internal static readonly TimeSpan SpentLinkDecisionGrace = TimeSpan.FromMinutes(15);
 
-    internal enum LinkHold { Free, Holder, ParkBeside, HeldByAnotherDevice, Full, Denied }
-    internal enum DecisionClaim { NotDeferred, Claimed, Used, Revoked, LeftToWaitingSibling, Expired }
+    internal enum LinkHold { Free, Holder, ParkBeside, HeldByAnotherDevice, Full, Denied, HeldByWaitingRequest, None }
+    internal enum DecisionClaim { NotDeferred, Claimed, Used, Revoked, LeftToWaitingSibling, Expired, AlreadyConsumed }
 
     internal const int MaxWaitingPerLink = 3;
 

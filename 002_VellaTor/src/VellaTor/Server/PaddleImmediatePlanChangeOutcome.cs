@@ -9,5 +9,8 @@ internal enum PaddleImmediatePlanChangeOutcome
     Recovered,
     PendingProviderConfirmation,
     ProviderOwnerMismatch,
-    Failed
+    Failed,
+    AlreadyApplied,
+    RequiresSubscriptionRefresh,
+    SubscriptionOwnerMismatch
 }

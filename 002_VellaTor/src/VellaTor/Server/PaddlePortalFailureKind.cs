@@ -9,5 +9,6 @@ internal enum PaddlePortalFailureKind
     Defect,
     Forbidden,
     Unavailable,
-    TimedOut
+    TimedOut,
+    Cancelled
 }

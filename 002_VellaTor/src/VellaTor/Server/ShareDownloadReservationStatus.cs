@@ -10,5 +10,6 @@ internal enum ShareDownloadReservationStatus
     Revoked,
     Expired,
     DownloadLimitReached,
-    Conflict
+    Conflict,
+    ReservationFailed
 }

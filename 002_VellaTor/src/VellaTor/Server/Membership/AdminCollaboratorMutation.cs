@@ -10,7 +10,8 @@ internal enum MembershipAcceptOutcome
     FolderUnavailable,
     MemberNotFound,
     MembershipRevoked,
-    InvitationExpired
+    InvitationExpired,
+    CollaboratorLimitReached
 }
 
 internal enum MembershipRoleChangeOutcome
@@ -19,7 +20,8 @@ internal enum MembershipRoleChangeOutcome
     MemberNotFound,
     OwnerRoleImmutable,
     MemberPending,
-    Forbidden
+    Forbidden,
+    Applied
 }
 
 internal enum MembershipRemoveOutcome
@@ -27,5 +29,7 @@ internal enum MembershipRemoveOutcome
     Removed,
     AlreadyRemoved,
     LastOwner,
-    Forbidden
+    Forbidden,
+    LastOwnerCannotBeRemoved,
+    OwnerRequired
 }
