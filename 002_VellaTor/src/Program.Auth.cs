@@ -48,4 +48,15 @@ internal partial class Program
 
     /// <summary>The same answer as <see cref="BuildDeviceRevokedResult"/>, under the name older handlers use.</summary>
     internal static IResult RevokedDeviceResult(string deviceId) => BuildDeviceRevokedResult(deviceId);
+
+    // Older handlers read the bearer token under these names.
+    internal static string ReadBearerToken(HttpRequest request) => ExtractBearerToken(request);
+
+    internal static string BearerTokenFromRequest(HttpRequest request) => ExtractBearerToken(request);
+
+    internal static string ExtractAccessToken(HttpRequest request) => ExtractBearerToken(request);
+
+    internal static string GetBearerToken(HttpRequest request) => ExtractBearerToken(request);
+
+    internal static string TryGetBearerToken(HttpRequest request) => ExtractBearerToken(request);
 }
