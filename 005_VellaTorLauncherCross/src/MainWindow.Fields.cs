@@ -11,7 +11,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
-using VellaTor.Agent;
 using VellaTor.Core;
 using VellaTor.Core.Accounts;
 using VellaTor.Core.Auth;

@@ -1,4 +1,3 @@
-using VellaTor.Agent;
 
 namespace VellaTor.Launcher.Cross.Services;
 

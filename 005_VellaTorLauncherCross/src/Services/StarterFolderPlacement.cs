@@ -2,7 +2,6 @@ using System.IO;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
-using VellaTor.Agent;
 using VellaTor.Launcher.Cross.Helpers;
 
 namespace VellaTor.Launcher.Cross.Services;
