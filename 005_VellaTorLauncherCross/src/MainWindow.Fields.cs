@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Threading;
@@ -57,16 +59,31 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
+    // Shell route keys (AppShell's navigation keys); SendRoute stands in MainWindow.26.axaml.cs.
+    private const string HomeRoute = "home";
+    private const string TransfersRoute = "transfers";
+    private const string ContactsRoute = "people";
+    private const string FoldersRoute = "folders";
+    private const string DevicesRoute = "devices";
+    private const string SettingsRoute = "settings";
+
+    // Cadence of the window's UI timers (the relay heartbeat uses RelayHealthHeartbeatInterval).
+    private static readonly TimeSpan LogFlushInterval = TimeSpan.FromMilliseconds(250);
+    private static readonly TimeSpan TransferUiInterval = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan DeviceRefreshInterval = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan PresenceClockInterval = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan AttentionViewInterval = TimeSpan.FromSeconds(1);
+
     // State the MainWindow pieces read and write: one line a field, typed from how the pieces use it.
     private readonly HashSet<string> _acceptMembershipInFlight = new(StringComparer.Ordinal);
     private int _accountDeviceCount;
     private readonly AccountDeviceNotificationTracker _accountDeviceNotifications = new();
-    private string _accountEmail;
+    private string? _accountEmail;
     private bool _accountKeyRecoveryInFlight;
     private AccountParticipantBinding? _accountParticipantBinding;
     private bool _accountRosterKnown;
     private IReadOnlyList<AccountDeviceInfo> _accountRosterSnapshot = Array.Empty<AccountDeviceInfo>();
-    private DateTimeOffset _accountRosterSnapshotAtUtc;
+    private DateTimeOffset? _accountRosterSnapshotAtUtc;
     private long _accountRosterSnapshotGeneration;
     private bool _accountSessionExpiredForUi;
     private bool _accountStoreSwitchHold;
@@ -82,7 +99,7 @@ public partial class MainWindow : Window
     private bool _addFolderInProgress;
     private readonly HashSet<string> _agentRearmLoops = new(StringComparer.Ordinal);
     private int _agentStartRequestEpoch;
-    private AgentSupervisorPolicy _agentSupervisor;
+    private readonly AgentSupervisorPolicy _agentSupervisor = new();
     private (TransferOperationContext Context, Task Completion)? _allTransferSourcesRefresh;
     private readonly object _allTransferSourcesRefreshGate = new();
     private string? _approveJoinStatusRendered;
@@ -96,13 +113,13 @@ public partial class MainWindow : Window
     private BackupNudgeProbeRequest? _backupNudgeCachedRequest;
     private BackupNudgeProbeResult _backupNudgeCachedResult;
     private BackupNudgeDataProbeCoordinator _backupNudgeDataProbe;
-    private PendingIncomingTransferSource _batchIncomingAttention;
+    private readonly PendingIncomingTransferSource _batchIncomingAttention = new();
     private readonly Dictionary<string, (DateTimeOffset FirstSeen, int Count)> _batchRecoveryFailures = new(StringComparer.Ordinal);
     private string? _batchRecoveryRoot;
     private string? _batchSendCustodyRoot;
     private bool _batchSendCustodyUnavailable;
     private long _batchSendOwnerGeneration;
-    private CoalescingPassGate _batchSendRecovery;
+    private readonly CoalescingPassGate _batchSendRecovery = new();
     private DispatcherTimer? _batchSendRecoveryTimer;
     private string? _billingCheckoutIdempotencyKey;
     private string? _billingCheckoutIntent;
@@ -110,7 +127,7 @@ public partial class MainWindow : Window
     private string? _clientBlockDownloadUrl;
     private bool _clientBlockSubscribed;
     private bool _clipboardBaselineForgotten;
-    private ClipboardClosePersistence _clipboardClosePersistence;
+    private readonly ClipboardClosePersistence _clipboardClosePersistence = new();
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _clipboardFlagWriteGates = new(StringComparer.Ordinal);
     private readonly ClipboardFlagWriteCoordinator _clipboardFlagWrites = new();
     private string? _clipboardForgottenUserId;
@@ -118,7 +135,7 @@ public partial class MainWindow : Window
     private bool _clipboardOffForNextAccountNotice;
     private string? _clipboardOffNoticeLeavingUserId;
     private long _clipboardPendingOffStampMs;
-    private string _clipboardPendingOffUserId;
+    private string? _clipboardPendingOffUserId;
     private bool _clipboardReconciling;
     private bool _clipboardResetNoticed;
     private string _clipboardSelfDeviceId;
@@ -176,8 +193,8 @@ public partial class MainWindow : Window
     private Dictionary<string, string> _contactDisplayNames = new(StringComparer.Ordinal);
     private IReadOnlyDictionary<string, string> _contactEmails = new Dictionary<string, string>(StringComparer.Ordinal);
     private string? _contactHistoryCursor;
-    private ContactKeyConfirmationLedger _contactKeyConfirmations;
-    private PerTransferActionGate _contactOfferActionGate;
+    private readonly ContactKeyConfirmationLedger _contactKeyConfirmations = new();
+    private readonly PerTransferActionGate _contactOfferActionGate = new();
     private long _contactSecurityRefreshLatest;
     private long _contactSecurityRefreshSequence;
     private bool? _contactSendCapability;
@@ -191,7 +208,7 @@ public partial class MainWindow : Window
     private readonly OccupancyNoticeThrottle _contactsStatusLog = new();
     private bool _continueWithoutEmailInFlight;
     private bool _continueWithoutEmailRefusedByFolders;
-    private CopyLabelGate _copyCommandGate;
+    private readonly CopyLabelGate _copyCommandGate = new();
     private string _copyLogsFeedbackKey;
     private DispatcherTimer? _copyLogsFeedbackTimer;
     private readonly Dictionary<string, bool> _coverageWaitShownByFolder = new(StringComparer.Ordinal);
@@ -202,8 +219,8 @@ public partial class MainWindow : Window
     private Task? _custodyParkRetryTask;
     private int _deliveryReceiptFailureStreak;
     private bool _deliveryReceiptStallReported;
-    private CopyLabelGate _desktopCopyAddressGate;
-    private CopyLabelGate _desktopCopyCommandGate;
+    private readonly CopyLabelGate _desktopCopyAddressGate = new();
+    private readonly CopyLabelGate _desktopCopyCommandGate = new();
     private bool _deviceIdentityBlockTransient;
     private bool _deviceIdentityBlocked;
     private string? _deviceIdentityBlockedReason;
@@ -214,13 +231,13 @@ public partial class MainWindow : Window
     private CancellationTokenSource? _deviceRefreshCts;
     private DispatcherTimer _deviceRefreshTimer;
     private bool _deviceRosterSeeded;
-    private OccupancyNoticeThrottle _deviceStatusLog;
+    private readonly OccupancyNoticeThrottle _deviceStatusLog = new();
     private Task? _discoveredFolderStartTask;
     private bool _emailSkippedSessionDismissed;
     private string? _encryptionRecoveryCode;
     private TransferOperationContext? _encryptionRecoveryOwner;
     private readonly SemaphoreSlim _ensureDefaultFolderGate = new(1, 1);
-    private string _fileEventsFolderId;
+    private string? _fileEventsFolderId;
     private bool? _fileNotesCapability;
     private DateTimeOffset _fileNotesCapabilityNegativeUntil;
     private TimeSpan _firstRunMintDelay;
@@ -232,7 +249,7 @@ public partial class MainWindow : Window
     private bool _folderDeleteImpactLoading;
     private bool _folderDeleteSubmitting;
     private readonly HashSet<string> _folderDeletionReads = new(StringComparer.Ordinal);
-    private string _folderDetailOpenFolderId;
+    private string? _folderDetailOpenFolderId;
     private IInputElement? _folderDetailReturnFocus;
     private bool _folderDiscoveryInProgress;
     private string _folderDisplayName;
@@ -240,7 +257,7 @@ public partial class MainWindow : Window
     private CancellationTokenSource _folderE2eLifecycleCts = new();
     private readonly FolderGoneNoticeGate _folderGoneNoticeGate = new();
     private readonly Dictionary<string, DateTimeOffset> _folderGoneParkedUntilUtc = new(StringComparer.Ordinal);
-    private FolderKeyGrantBackoff _folderKeyGrantBackoff;
+    private readonly FolderKeyGrantBackoff _folderKeyGrantBackoff = new();
     private bool _folderKeyMaintInProgress;
     private readonly CancellationTokenSource _folderKeyMaintenanceCts = new();
     private readonly object _folderKeyMaintenanceGate = new();
@@ -253,7 +270,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _folderOperationRemoveIds = new(StringComparer.Ordinal);
     private readonly object _folderOperationRemoveLock = new();
     private bool _folderRemovalPersistenceWarningShown;
-    private FolderRenameOperationGate _folderRenameOperations;
+    private readonly FolderRenameOperationGate _folderRenameOperations = new();
     private readonly Dictionary<string, string> _folderRestingStates = new(StringComparer.Ordinal);
     private int _folderResyncGeneration;
     private bool _folderResyncInProgress;
@@ -269,12 +286,12 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _foldersAwaitingCurrentCatalog = new(StringComparer.Ordinal);
     private readonly HashSet<string> _foldersBeingAdded = new(StringComparer.Ordinal);
     private bool _forceNotSyncingBanner;
-    private string _foregroundBatchOperationId;
+    private string? _foregroundBatchOperationId;
     private int _heldCardSeq;
     private (EmailVerifyOutcome, bool)? _heldFirstRunMint;
     private readonly Dictionary<string, int> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
     private bool _holdClipboardNoticeForNewAccount;
-    private HttpClient _http;
+    private readonly HttpClient _http = new();
     private long _identityRetryLoopGeneration;
     private readonly object _identityRevalidationGate = new();
     private int _identityRevalidationGeneration;
@@ -337,7 +354,7 @@ public partial class MainWindow : Window
     private bool _linuxFileDropAccepts;
     private PixelPoint _linuxFileDropPoint;
     private bool _loadingSettings;
-    private LocalContactOfferRecalls _localContactOfferRecalls;
+    private readonly LocalContactOfferRecalls _localContactOfferRecalls = new();
     private LocalizedActionToast? _localizedActionToast;
     private bool _logAutoScrollInFlight;
     private bool _logBringIntoViewSuppressed;
@@ -362,7 +379,7 @@ public partial class MainWindow : Window
     private string? _managedRemoteDesktopTargetDisplayName;
     private readonly object _manualE2eGate = new();
     private string? _manualE2eScope;
-    private PendingIncomingTransferSource _manualIncomingAttention;
+    private readonly PendingIncomingTransferSource _manualIncomingAttention = new();
     private CancellationTokenSource? _manualTransferTransactionCancellation;
     private CancellationTokenSource _membershipAcceptCancellation = new();
     private AnonymousMintFlight? _mintAnonFlight;
@@ -387,8 +404,8 @@ public partial class MainWindow : Window
     private DateTimeOffset _ownDeviceKeyApprovalLastAutoAttempt;
     private CancellationTokenSource? _ownDeviceKeyApprovalPoll;
     private string? _ownDeviceKeyApprovalPolledId;
-    private OwnDeviceKeyApprovalGate _ownDeviceKeyGate;
-    private OwnDeviceKeySessionState _ownDeviceKeySession;
+    private readonly OwnDeviceKeyApprovalGate _ownDeviceKeyGate = new();
+    private readonly OwnDeviceKeySessionState _ownDeviceKeySession = new();
     private string? _ownHistoryCursor;
     private readonly HashSet<(long Generation, string FolderId)> _parkedSeedLogEpisodes = new();
     private Func<Task>? _pendingAfterSignIn;
@@ -405,16 +422,16 @@ public partial class MainWindow : Window
     private readonly ConcurrentDictionary<(TransferOperationContext Context, string BatchId), DateTimeOffset> _pendingHistoryRecalls = new();
     private bool _pendingInviteAutoSubmit;
     private string? _pendingInviteOwnerUserId;
-    private string _pendingInviteUrl;
+    private string? _pendingInviteUrl;
     private string? _pendingJoinAccessToken;
     private string? _pendingJoinApiServerUrl;
     private string? _pendingJoinApprovalFingerprint;
     private bool _pendingJoinApprovalIsKeyRequest;
     private readonly HashSet<string> _pendingJoinPollFailureReported = new(StringComparer.Ordinal);
-    private string _pendingNicknameContactUserId;
+    private string? _pendingNicknameContactUserId;
     private readonly HashSet<string> _pendingRefusalAnnouncements = new(StringComparer.Ordinal);
     private string? _pendingRemoveContactUserId;
-    private string _pendingRemoveFolderId;
+    private string? _pendingRemoveFolderId;
     private string? _pendingRenameDeviceId;
     private string? _pendingRenameDeviceName;
     private string? _pendingRenameFolderId;
@@ -454,7 +471,7 @@ public partial class MainWindow : Window
     private readonly DiagNoticeEpisode _relayProbeUnknownEpisode = new();
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
     private (string OperationId, int Line, string Key, long Revision)? _releasedKeyStoreBatch;
-    private string _remoteAccessCommandDeviceId;
+    private string? _remoteAccessCommandDeviceId;
     private string? _remoteAccessCommandDisplayName;
     private bool _remoteAccessEnabled;
     private readonly Dictionary<string, RemoteDesktopPreferenceCacheEntry> _remoteDesktopPreferences = new(StringComparer.OrdinalIgnoreCase);
@@ -478,7 +495,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, long> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _rootMissingSinceUtc = new(StringComparer.Ordinal);
     private readonly HashSet<string> _rootOverlapRearmFailedReported = new(StringComparer.Ordinal);
-    private string _scopeFolderId;
+    private string? _scopeFolderId;
     private bool _scopeRequiresSource;
     private bool _scopeScenarioGeneration;
     private bool _scopeSuppressEvents;
@@ -492,7 +509,7 @@ public partial class MainWindow : Window
     private string _settingsPath;
     private int _settingsSaveRevision;
     private readonly HashSet<string> _settledHeldFolderKeyAcks = new(StringComparer.Ordinal);
-    private string _shareLinkId;
+    private string? _shareLinkId;
     private readonly TransferSourceSnapshot<ShareLinkSummary> _shareLinkSource = new();
     private readonly SemaphoreSlim _shareLinksRefreshGate = new(1, 1);
     private int _shareRecoveryWarningAttempt;
@@ -526,7 +543,7 @@ public partial class MainWindow : Window
     private readonly int _storeSwitchMaxWaitTicks = 50;
     private bool _storeSwitchWaitTimedOut;
     private readonly HashSet<string> _structuredFolders = new(StringComparer.Ordinal);
-    private PendingIncomingTransferSource _stuckIncomingAttention;
+    private readonly PendingIncomingTransferSource _stuckIncomingAttention = new();
     private bool _suppressFolderSave;
     private int _syncAttentionFolderCount;
     private string _syncAttentionFolderId;
@@ -544,7 +561,7 @@ public partial class MainWindow : Window
     private DispatcherTimer _transferUiTimer;
     private DateTimeOffset? _transfersLoadingSinceUtc;
     private bool _transfersLoadingStallReported;
-    private TransferSourceLoadingWatch _transfersLoadingWatch;
+    private readonly TransferSourceLoadingWatch _transfersLoadingWatch = new();
     private readonly SemaphoreSlim _transfersRefreshGate = new(1, 1);
     private readonly TransferRefreshGenerationGate _transfersRefreshGeneration = new();
     private bool _typedReceivedFolderCheck;
@@ -562,7 +579,7 @@ public partial class MainWindow : Window
     private bool _uploadInProgress;
     private int _uploadLastPct;
     private bool _uploadPillAdvertisesLink;
-    private string _uploadPillLinkId;
+    private string? _uploadPillLinkId;
     private string? _uploadRecipientEmail;
     private string _uploadServerUrl;
     private PendingJoinRecord? _volatilePendingJoin;
