@@ -19,7 +19,6 @@ using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
-using VellaTor.Core.ShareLinks;
 using VellaTor.Core.Transfers;
 using VellaTor.Core.Diagnostics;
 
@@ -201,7 +200,6 @@ public partial class SendView : UserControl
         => revision >= 0 && revision == _draftRevision && !_sendInFlight
             && _contentMode == SendContentMode.Clipboard;
 
-    private bool HasSelectedFiles => _composer.HasSelectedFiles;
 
     public SendView()
     {

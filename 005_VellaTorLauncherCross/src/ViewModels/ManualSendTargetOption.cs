@@ -1,25 +1,12 @@
 using CommunityToolkit.Mvvm.Collections;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Models;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.Api;
-using VellaTor.Launcher.Cross.Services.FolderSync;
 using VellaTor.Launcher.Cross.Services.ShellActions;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross.ViewModels;
-
-public enum ManualSendTargetKind
-{
-    /// <summary>
-    /// None is the default value, meaning no target has been chosen.
-    /// </summary>
-    None,
-    Device,
-    Contact,
-}
 
 public enum MembershipOperation
 {
