@@ -7,5 +7,8 @@ public enum DbBackend
     /// Sqlite is 0, which is also default(DbBackend).
     /// </summary>
     Sqlite = 0,
-    Postgres = 1
+    Postgres = 1,
+
+    /// <summary>The server's name for <see cref="Postgres"/>.</summary>
+    PostgreSql = Postgres
 }

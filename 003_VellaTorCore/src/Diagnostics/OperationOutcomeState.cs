@@ -49,8 +49,8 @@ public enum OperationOutcomeState
     CancelledAfterPublish = 19,
     /// <summary>A completion reported after an abort; the two reports contradict each other.</summary>
     Conflict = 20,
-    /// <summary>The outcome emitter's name for <see cref="Succeeded"/>.</summary>
-    Verified = Succeeded,
-    /// <summary>The sync check's name for <see cref="Succeeded"/>.</summary>
-    Success = Succeeded
+    /// <summary>Terminal: the result was checked end to end (the outcome emitter's success).</summary>
+    Verified = 21,
+    /// <summary>Terminal: a cross-device sync check passed.</summary>
+    Success = 22
 }

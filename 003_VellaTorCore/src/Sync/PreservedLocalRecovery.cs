@@ -28,6 +28,15 @@ public enum PreservedLocalAction
     /// Restore an already-removed shared original from its Restore-eligible shared-folder trash entry.
     /// </summary>
     RestoreSharedCopy,
+
+    /// <summary>The agent's name for <see cref="AcceptDelete"/>.</summary>
+    AcceptRemoteDelete = AcceptDelete,
+
+    /// <summary>The agent's name for <see cref="AcknowledgeUnsharedRemoval"/>.</summary>
+    Acknowledge = AcknowledgeUnsharedRemoval,
+
+    /// <summary>The agent's name for <see cref="RestoreSharedCopy"/>.</summary>
+    RestoreOriginal = RestoreSharedCopy,
 }
 
 /// <summary>
@@ -40,4 +49,28 @@ public enum PreservedLocalOutcome
     AlreadyResolved,
     StaleRecord,
     Failed,
+
+    /// <summary>The request was taken and will be carried out.</summary>
+    Accepted,
+
+    /// <summary>The resolution was carried out on disk and in the store.</summary>
+    Applied,
+
+    /// <summary>The local copy could not be captured before resolving.</summary>
+    CaptureFailed,
+
+    /// <summary>The file changed since the entry was listed, so nothing was done.</summary>
+    Modified,
+
+    /// <summary>There was nothing to change.</summary>
+    NoChange,
+
+    /// <summary>The request is not allowed for this entry.</summary>
+    Refused,
+
+    /// <summary>The entry's resolution changed while the request waited.</summary>
+    ResolutionChanged,
+
+    /// <summary>The original was put back.</summary>
+    Restored,
 }

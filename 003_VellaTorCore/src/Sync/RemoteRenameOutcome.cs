@@ -24,4 +24,7 @@ public enum RemoteRenameOutcome
     /// paired announcement mandatory membership-affecting publish-before application succeeds.
     /// </summary>
     KeepBothAndNotify,
+
+    /// <summary>A later rename of the same path replaced this one before it was applied.</summary>
+    Superseded,
 }

@@ -25,6 +25,12 @@ public enum RenameAcknowledgementDisposition
     UploadFallback,
     /// <summary>Leave queued for bounded retry; surface a generic authority-coordinated retry issue.</summary>
     Failure,
+
+    /// <summary>The acknowledgement is held until the rename's upload settles.</summary>
+    Deferred,
+
+    /// <summary>The agent's name for <see cref="Commit"/>.</summary>
+    Committed = Commit,
 }
 
 /// <summary>

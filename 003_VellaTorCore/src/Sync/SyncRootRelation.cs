@@ -9,4 +9,19 @@ public enum SyncRootRelation
     Same,
     Ancestor,
     Descendant,
+
+    /// <summary>One root is inside the other, either way round.</summary>
+    Nested,
+
+    /// <summary>The agent's name for <see cref="Same"/>.</summary>
+    Duplicate = Same,
+
+    /// <summary>Another name for <see cref="Same"/>.</summary>
+    SameFolder = Same,
+
+    /// <summary>The agent's name for <see cref="Unrelated"/>.</summary>
+    Independent = Unrelated,
+
+    /// <summary>The candidate lies inside the other root (<see cref="Descendant"/>).</summary>
+    Inside = Descendant,
 }

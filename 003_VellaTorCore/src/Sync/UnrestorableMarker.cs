@@ -19,6 +19,21 @@ public enum UnrestorableReason
     /// members renumbers every later one.
     /// </summary>
     OnlineAlwaysExhausted,
+
+    /// <summary>The relay holds a newer version than this client can restore.</summary>
+    ClientHasNewerVersion,
+
+    /// <summary>The restored content failed its integrity check.</summary>
+    IntegrityFailure,
+
+    /// <summary>The content was encrypted under a key this device does not hold.</summary>
+    KeyMismatch,
+
+    /// <summary>The stored body could not be decoded.</summary>
+    UndecodableBody,
+
+    /// <summary>The agent's name for <see cref="DonorWait"/>.</summary>
+    Donor = DonorWait,
 }
 
 /// <summary>
