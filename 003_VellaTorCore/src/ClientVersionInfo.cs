@@ -21,6 +21,10 @@ public static class ClientVersionInfo
 
     private static readonly Lazy<(string Version, string GitSha)> Identity = new(ReadIdentity);
 
+    /// <summary>One connection pool, shared by every strict relay client, behind the version guard.</summary>
+    private static readonly Lazy<HttpMessageHandler> StrictPooledHandler = new(() =>
+        new ClientVersionGuardHandler(NewRelayHandler()));
+
     /// <summary>Three-part version of the entry assembly, for example "1.4.2".</summary>
     public static string Version => Identity.Value.Version;
 
@@ -56,6 +60,30 @@ public static class ClientVersionInfo
         headers.TryAddWithoutValidation(ProtocolHeader, Protocol.ToString(System.Globalization.CultureInfo.InvariantCulture));
         headers.TryAddWithoutValidation(PlatformHeader, Platform);
     }
+
+    /// <summary>
+    /// A client whose requests carry this build's identity and whose 426 answers latch
+    /// <see cref="ClientBlockState"/>. It sends through <paramref name="handler"/> when given
+    /// (owned and disposed with the client), otherwise through its own connection pool that does not
+    /// follow redirects.
+    /// </summary>
+    public static HttpClient CreateGuardedClient(HttpMessageHandler? handler = null) =>
+        new(new ClientVersionGuardHandler(handler ?? NewRelayHandler()), disposeHandler: true);
+
+    /// <summary>
+    /// A guarded client over one process-wide connection pool that never follows redirects, so a
+    /// relay answer cannot forward a bearer token to another host. Disposing the client leaves the
+    /// shared pool open.
+    /// </summary>
+    public static HttpClient CreateStrictPooledRelayClient() =>
+        new(StrictPooledHandler.Value, disposeHandler: false);
+
+    private static SocketsHttpHandler NewRelayHandler() => new()
+    {
+        AllowAutoRedirect = false,
+        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+        PooledConnectionIdleTimeout = TimeSpan.FromMinutes(2),
+    };
 
     /// <summary>
     /// Answers <c>--version</c> (or <c>-v</c>) as the only argument by printing
