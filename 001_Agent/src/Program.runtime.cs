@@ -27,15 +27,15 @@ internal partial class Program {
     {
         // All session reads and writes here run under the lock from aiq, so the compare-and-write
         // below cannot interleave with another writer.
-        using var _ = await aiq(cancellationToken, lockPathOverride);
+        using var _ = await AcquireAuthRefreshCommitLockAsync(cancellationToken, lockPathOverride);
         cancellationToken.ThrowIfCancellationRequested();
-        var current = ajd(authSessionPath);
+        var current = TryLoadAuthSession(authSessionPath);
         // With no expected source this is a first registration: an existing readable session is
         // returned only if ajc accepts it against the new session, otherwise the call refuses with
         // Conflict.
         if (expectedSource is null) {
             if (current is not null) {
-                if (ajc(current, session, session.ServerUrl ?? string.Empty))
+                if (DiskContainsAlreadyAdoptedSuccessor(current, session, session.ServerUrl ?? string.Empty))
                     return current;
                 throw new HttpRequestException("Saved device session changed during registration; refusing to overwrite it.", null, HttpStatusCode.Conflict);
             }
@@ -44,8 +44,8 @@ internal partial class Program {
                 // absent and mint from a placeholder session.
                 throw new HttpRequestException("Saved device session could not be validated after registration; refusing to overwrite it.", null, HttpStatusCode.Conflict);
             }
-        } else if (!ajb(current, expectedSource)) {
-            if (ajc(current, expectedSource, session.ServerUrl ?? string.Empty))
+        } else if (!SessionMatchesLoadedSource(current, expectedSource)) {
+            if (DiskContainsAlreadyAdoptedSuccessor(current, expectedSource, session.ServerUrl ?? string.Empty))
                 return current!;
             throw new HttpRequestException("Saved device session changed during registration; refusing to overwrite it.", null, HttpStatusCode.Conflict);
         }
@@ -72,13 +72,13 @@ internal partial class Program {
                 // The file just written is skipped by comparing full paths ordinally, so the same
                 // path reached through another root string is skipped as well.
                 if (string.Equals(Path.GetFullPath(otherPath), Path.GetFullPath(authSessionPath), StringComparison.Ordinal)) continue;
-                var other = ajd(otherPath);
+                var other = TryLoadAuthSession(otherPath);
                 // Another folder is overwritten only when it belongs to the same server, owner and
                 // device; an existing file that cannot be read is left alone.
                 if (other is not null && !ajl(other, session)) continue;
                 // When replacing a known source, a folder that holds neither that source nor the
                 // new session has moved on independently and is kept.
-                if (other is not null && expectedSource is not null && !ajb(other, expectedSource) && !ajb(other, session)) continue;
+                if (other is not null && expectedSource is not null && !SessionMatchesLoadedSource(other, expectedSource) && !SessionMatchesLoadedSource(other, session)) continue;
                 if (other is null && File.Exists(otherPath)) continue;
                 AgentSessionPersistence.Shared.Persist(otherPath, session, ajg);
             } catch (Exception ex) {
@@ -105,7 +105,7 @@ internal partial class Program {
         var explicitControlPath = ajj();
         // Managed fan-out runs only in managed mode, only when aiv accepts the replacement for its
         // server, and only when the replacement keeps the source's server, owner and device.
-        if (string.IsNullOrWhiteSpace(managedHome) || explicitControlPath is null || !aiv(replacement, replacement.ServerUrl ?? string.Empty) || !ajl(source, replacement)) return;
+        if (string.IsNullOrWhiteSpace(managedHome) || explicitControlPath is null || !SessionMatchesRelay(replacement, replacement.ServerUrl ?? string.Empty) || !ajl(source, replacement)) return;
         // The control session path is always a candidate, even when bindings.json is missing or
         // cannot be parsed.
         var seen = new HashSet<string>(StringComparer.Ordinal) { explicitControlPath };
@@ -114,7 +114,7 @@ internal partial class Program {
             // Only bindings for the same user and server with a fully qualified path are added;
             // the ordinal set removes duplicate paths.
             foreach (var binding in bindings)
-                if (binding.UserId == replacement.OwnerUserId && aiu(binding.ServerUrl, replacement.ServerUrl) && Path.IsPathFullyQualified(binding.ResolvedPath))
+                if (binding.UserId == replacement.OwnerUserId && ServerUrlMatches(binding.ServerUrl, replacement.ServerUrl) && Path.IsPathFullyQualified(binding.ResolvedPath))
                     seen.Add(Path.Combine(binding.ResolvedPath, ".vellator", "state", "auth-session.json"));
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException) {
             Console.WriteLine("[serve][AUTH] Managed session candidate list unavailable; type=" + ex.GetType().Name);
@@ -123,7 +123,7 @@ internal partial class Program {
             try {
                 // A target is replaced only while it still holds the source session, so a target
                 // that was rotated elsewhere is kept.
-                if (ajb(ajd(target), source)) AgentSessionPersistence.Shared.Persist(target, replacement, ajg);
+                if (SessionMatchesLoadedSource(TryLoadAuthSession(target), source)) AgentSessionPersistence.Shared.Persist(target, replacement, ajg);
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) {
                 Console.WriteLine("[serve][AUTH] Managed session target unavailable; type=" + ex.GetType().Name);
             }
@@ -134,20 +134,20 @@ internal partial class Program {
     /// Both server URLs must be present. Owner and device ids are compared ordinally, so a
     /// difference in case counts as a different session.
     /// </summary>
-    internal static bool ajl(AgentAuthSession left, AgentAuthSession right) => !string.IsNullOrWhiteSpace(left.ServerUrl) && !string.IsNullOrWhiteSpace(right.ServerUrl) && aiu(left.ServerUrl, right.ServerUrl) && string.Equals(left.OwnerUserId, right.OwnerUserId, StringComparison.Ordinal) && string.Equals(left.DeviceId, right.DeviceId, StringComparison.Ordinal);
+    internal static bool ajl(AgentAuthSession left, AgentAuthSession right) => !string.IsNullOrWhiteSpace(left.ServerUrl) && !string.IsNullOrWhiteSpace(right.ServerUrl) && ServerUrlMatches(left.ServerUrl, right.ServerUrl) && string.Equals(left.OwnerUserId, right.OwnerUserId, StringComparison.Ordinal) && string.Equals(left.DeviceId, right.DeviceId, StringComparison.Ordinal);
 
     internal static async Task ajm(string authSessionPath, AgentAuthSession current, CancellationToken cancellationToken) {
-        using var _ = await aiq(cancellationToken);
+        using var _ = await AcquireAuthRefreshCommitLockAsync(cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
-        var currentFile = ajd(authSessionPath);
+        var currentFile = TryLoadAuthSession(authSessionPath);
         // When the file already holds a different session, a newer write has replaced it and
         // nothing is retried.
-        if (currentFile is not null && !ajb(currentFile, current)) return;
+        if (currentFile is not null && !SessionMatchesLoadedSource(currentFile, current)) return;
         AgentSessionPersistence.Shared.RetryCurrent(current, ajg, pending => {
-            var pendingSession = ajd(pending);
+            var pendingSession = TryLoadAuthSession(pending);
             // A pending path is retried when its file is absent or still holds this session; an
             // unreadable existing file blocks the retry.
-            return pendingSession is null ? !File.Exists(pending) : ajb(pendingSession, current);
+            return pendingSession is null ? !File.Exists(pending) : SessionMatchesLoadedSource(pendingSession, current);
         });
     }
 
@@ -302,7 +302,7 @@ internal partial class Program {
                 );
             }
 
-            using var response = await apr(
+            using var response = await SendWithRetryAsync(
                 sendRangeAsync,
                 retryCount,
                 retryBaseDelay,
@@ -398,7 +398,7 @@ internal partial class Program {
             items = acks.Select(ack => new { id = ack.ItemId, version = ack.Version }).ToArray()
         });
         using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-        using var response = await apr(
+        using var response = await SendWithRetryAsync(
             ct => httpClient.PostAsync(serverUrl + "/ack-batch", content, ct),
             retryCount, retryBaseDelay, cancellationToken);
         // A false return tells the caller that the batch endpoint is unavailable; every other
@@ -439,7 +439,7 @@ internal partial class Program {
         int retryCount,
         TimeSpan retryBaseDelay,
         CancellationToken cancellationToken) {
-        using var response = await apr(
+        using var response = await SendWithRetryAsync(
             ct => httpClient.PostAsync(serverUrl + "/ack/" + id, null, ct),
             retryCount,
             retryBaseDelay,
@@ -467,7 +467,7 @@ internal partial class Program {
         TimeSpan retryBaseDelay,
         CancellationToken cancellationToken) {
         return await VellaTor.Agent.ChangeCursorAcknowledger.TryAcknowledgeAsync(ct =>
-            apr(
+            SendWithRetryAsync(
                 attemptToken => VellaTor.Agent.ChangeCursorAcknowledger.SendAsync(httpClient, serverUrl, deviceId, cursor, attemptToken),
                 retryCount, retryBaseDelay, ct),
             Console.WriteLine,
