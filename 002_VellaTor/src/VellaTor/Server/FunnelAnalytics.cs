@@ -77,4 +77,7 @@ internal sealed record FunnelAnalyticsEvent(
     string? UtmMedium = null,
     string? UtmCampaign = null,
     string? UtmContent = null,
-    string? UtmTerm = null);
+    string? UtmTerm = null,
+    string? Surface = null,
+    string? SiteHost = null,
+    string? TrafficType = null);

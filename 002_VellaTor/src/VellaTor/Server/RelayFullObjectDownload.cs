@@ -131,6 +131,6 @@ internal static class RelayFullObjectDownload
         }
         return new RelayBlobFileResult(
             body, plan.TotalLength, plan.Range, fileName, lastModified,
-            supportsByteRanges: true, entityTag: plan.EntityTag, onShortBody);
+            rangeCapable: true, entityTag: plan.EntityTag, onShortBody);
     }
 }

@@ -20,7 +20,11 @@ internal enum ContactClipboardOfferMutation
     KeyInvalid,
     LimitReached,
     RateLimited,
-    Unavailable
+    Unavailable,
+    AlreadyPresent,
+    Inserted,
+    PeerNeedsUpdate,
+    SharedDeliveryOnly
 }
 
 internal enum ContactClipboardDirectoryMutation
@@ -30,7 +34,9 @@ internal enum ContactClipboardDirectoryMutation
     Unchanged,
     Conflict,
     Unauthorized,
-    Unavailable
+    Unavailable,
+    NotFound,
+    Refused
 }
 
 internal enum ContactClipboardCallerCustody
