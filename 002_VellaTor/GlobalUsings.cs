@@ -9,3 +9,4 @@ global using VellaTor.Server.Models;
 global using VellaTor.Server.Services;
 global using VellaTor.Server.Storage;
 global using RelayServer.Data;
+global using VellaTor.Core.Contact;
