@@ -94,7 +94,12 @@ internal static class PayloadAdmissionCoordinator
     /// <summary>Starts a fresh marker for this flow that inherits what the caller already holds.</summary>
     private static HeldGates BeginFlow()
     {
-        var held = new HeldGates(Current.Value);
+        // Markers of scopes that have ended hold nothing; they are skipped so a long-running flow
+        // that enters again and again does not build an ever longer chain.
+        var parent = Current.Value;
+        while (parent is not null && parent.IsEmpty)
+            parent = parent.Parent;
+        var held = new HeldGates(parent);
         Current.Value = held;
         return held;
     }
@@ -136,6 +141,18 @@ internal static class PayloadAdmissionCoordinator
         private bool _global;
 
         public HeldGates(HeldGates? parent) => _parent = parent;
+
+        public HeldGates? Parent => _parent;
+
+        /// <summary>True when this marker holds no gate itself (its ancestors may).</summary>
+        public bool IsEmpty
+        {
+            get
+            {
+                lock (_users)
+                    return !_global && _users.Count == 0;
+            }
+        }
 
         private bool HoldsGlobal()
         {
