@@ -6,7 +6,8 @@ namespace VellaTor.Server;
 /// so two uploads cannot both pass against the same stale total. Gates are always taken user
 /// first, then global. A flow that already holds a gate (for example a durable admission that
 /// releases a staged-cap reservation inside its transaction) passes through it again without
-/// waiting on itself.
+/// waiting on itself. The holder is tracked per async flow, so work the holder starts inside its
+/// scope (a Task.Run) counts as inside the scope too.
 /// </summary>
 internal static class PayloadAdmissionCoordinator
 {
