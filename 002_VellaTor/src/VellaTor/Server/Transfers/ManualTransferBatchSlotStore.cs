@@ -11,8 +11,9 @@ using VellaTor.Core.Storage;
 // Durable batch slots (migration 93): one row per manifest index, so a batch always names every
 // item it was created with, whatever happened to the item since. A slot starts "reserved", turns
 // "available" once its payload is uploaded and bound, and ends "delivered", "withdrawn",
-// "expired", "storage_lost" or "legacy_unavailable". Every slot change bumps the slot's
-// state_revision and the batch's manifest_revision, which is what a receiver acknowledgement
+// "expired", "storage_lost" or "legacy_unavailable". A slot's state_revision is the manifest
+// revision at which its state last changed: a change stamps the slot with the batch's next
+// revision and then moves manifest_revision up to it, which is what a receiver acknowledgement
 // names.
 
 internal static partial class ManualTransferBatchSlotStore
@@ -131,7 +132,7 @@ internal static partial class ManualTransferBatchSlotStore
                 size_bytes = COALESCE(size_bytes, (SELECT t.size_bytes FROM manual_transfers t WHERE t.id = @transfer)),
                 content_hash = COALESCE(content_hash, (SELECT t.content_hash FROM manual_transfers t WHERE t.id = @transfer)),
                 state = 'available',
-                state_revision = state_revision + 1,
+                state_revision = (SELECT b.manifest_revision + 1 FROM manual_transfer_batches b WHERE b.id = @batch),
                 updated_at_utc = @now
             WHERE batch_id = @batch AND batch_index = @index AND state = 'reserved';
             """,
@@ -207,7 +208,7 @@ internal static partial class ManualTransferBatchSlotStore
             await using var mark = Command(db, tx,
                 """
                 UPDATE manual_transfer_batch_slots
-                SET state = 'storage_lost', state_revision = state_revision + 1, updated_at_utc = @now
+                SET state = 'storage_lost', state_revision = (SELECT b.manifest_revision + 1 FROM manual_transfer_batches b WHERE b.id = @batch), updated_at_utc = @now
                 WHERE batch_id = @batch AND batch_index = @index AND transfer_id = @transfer
                   AND state = 'available';
                 """,
@@ -267,7 +268,7 @@ internal static partial class ManualTransferBatchSlotStore
                             WHEN 'expired' THEN 'expired'
                             WHEN 'cancelled' THEN 'withdrawn'
                             ELSE 'delivered' END,
-                    state_revision = state_revision + 1,
+                    state_revision = (SELECT b.manifest_revision + 1 FROM manual_transfer_batches b WHERE b.id = @batch),
                     updated_at_utc = @now
                 WHERE batch_id = @batch AND state = 'reserved'
                   AND EXISTS (SELECT 1 FROM manual_transfers t
@@ -276,7 +277,7 @@ internal static partial class ManualTransferBatchSlotStore
                 UPDATE manual_transfer_batch_slots
                 SET state = CASE (SELECT b.status FROM manual_transfer_batches b WHERE b.id = @batch)
                             WHEN 'cancelled' THEN 'withdrawn' ELSE 'expired' END,
-                    state_revision = state_revision + 1,
+                    state_revision = (SELECT b.manifest_revision + 1 FROM manual_transfer_batches b WHERE b.id = @batch),
                     updated_at_utc = @now
                 WHERE batch_id = @batch
                   AND state IN ('reserved', 'available')
@@ -289,6 +290,10 @@ internal static partial class ManualTransferBatchSlotStore
                 JOIN manual_transfers t ON t.id = s.transfer_id
                 WHERE s.batch_id = @batch AND s.state IN ('withdrawn', 'expired')
                 ON CONFLICT(transfer_id) DO NOTHING;
+                UPDATE manual_transfer_batches
+                SET manifest_revision = (SELECT MAX(s.state_revision) FROM manual_transfer_batch_slots s WHERE s.batch_id = @batch)
+                WHERE id = @batch
+                  AND (SELECT MAX(s.state_revision) FROM manual_transfer_batch_slots s WHERE s.batch_id = @batch) > manifest_revision;
                 """,
                 Text("@now", Stamp(now)),
                 Text("@batch", batchId));
@@ -355,7 +360,8 @@ internal static partial class ManualTransferBatchSlotStore
                 """
                 INSERT INTO manual_transfer_batch_slots
                     (batch_id, batch_index, file_name, size_bytes, content_hash, state, state_revision, updated_at_utc)
-                VALUES (@batch, @index, @name, @size, @hash, @state, 1, @now)
+                VALUES (@batch, @index, @name, @size, @hash, @state,
+                        (SELECT b.manifest_revision FROM manual_transfer_batches b WHERE b.id = @batch), @now)
                 ON CONFLICT(batch_id, batch_index) DO NOTHING;
                 """,
                 Text("@batch", batchId),
