@@ -60,7 +60,7 @@ internal interface ISecureTokenStore
     /// Creates a secret if absent and reports the identity scope observed around the creation,
     /// or "unresolved" when the scope changed meanwhile.
     /// </summary>
-    (SecureStoreRead<string> Icon, string Observed) CreateScopedSecret(string name, Func<string> createValue)
+    (SecureStoreRead<string> Read, string? Scope) CreateScopedSecret(string name, Func<string> createValue)
     {
         // The scope is sampled before and after the creation, so a change of account during the
         // write reports "unresolved" instead of either scope.

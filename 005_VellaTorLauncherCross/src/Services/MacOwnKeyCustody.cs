@@ -103,7 +103,7 @@ internal static class MacOwnKeyCustody
         public SecureStoreRead<IReadOnlyList<string>> EnumerateSecretNames() => Access(g => g.EnumerateSecretNames(), SecureStoreRead<IReadOnlyList<string>>.Unavailable());
         public SecureStoreRead<string> CreateToken(Func<string?> createValue) => Access(g => g.CreateToken(createValue), SecureStoreRead<string>.Unavailable());
         public SecureStoreRead<string> CreateSecret(string name, Func<string?> createValue) => Access(g => g.CreateSecret(name, createValue), SecureStoreRead<string>.Unavailable());
-        public (SecureStoreRead<string> Read, string ReadBackDigest) CreateScopedSecret(string name, Func<string?> createValue) => Access(g => g.CreateScopedSecret(name, createValue), (SecureStoreRead<string>.Unavailable(), "unavailable"));
+        public (SecureStoreRead<string> Read, string? Scope) CreateScopedSecret(string name, Func<string?> createValue) => Access(g => g.CreateScopedSecret(name, createValue), (SecureStoreRead<string>.Unavailable(), "unavailable"));
         public string? ReadToken() => ReadTokenState().Value;
         public string? ReadSecret(string name) => ReadSecretState(name).Value;
         public bool WriteToken(string token) => Access(g => g.WriteToken(token), false);
