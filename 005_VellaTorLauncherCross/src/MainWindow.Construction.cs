@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Accounts;
@@ -491,6 +492,126 @@ public partial class MainWindow : Window
             Shell.NavigateTo(routes[index]);
     }
 
+    // ----- Join flow (continued) -----
+
+    /// <summary>The invite whose preview card is showing; a Join click while it shows confirms it.</summary>
+    private string? _joinPreviewInviteId;
+
+    /// <summary>Join button: a click while an invite's preview shows confirms that invite, then
+    /// the join flow runs (again) from the pasted link.</summary>
+    private Task RunJoinConfirmAsync(object? sender, RoutedEventArgs e)
+    {
+        if (JoinPreviewCard.IsVisible && _joinPreviewInviteId is { } shown)
+            _joinPreviewConfirmedInviteId = shown;
+        return JoinFromLinkAsync();
+    }
+
+    /// <summary>Shows what joining the invite gives (folder, sender, role) and waits for the
+    /// user's confirming Join click.</summary>
+    private void ShowJoinPreview(string inviteId, InvitePreviewResponse preview, ResolveInviteResponse resolved)
+    {
+        var view = JoinPreviewPresentation.For(preview, resolved);
+        _joinPreviewInviteId = inviteId;
+        JoinPreviewFolderText.Text = view.Folder;
+        JoinPreviewFromText.Text = view.From;
+        JoinPreviewRoleText.Text = view.Role;
+        JoinPreviewCard.IsVisible = true;
+        ApplyJoinStatusTone(isError: false);
+        JoinConfirmButton.IsEnabled = true;
+    }
+
+    /// <summary>The folder name the join status names: the preview's display name, else the
+    /// localized default folder name (the rule JoinPreviewPresentation.For uses).</summary>
+    private static string JoinPreviewFolderLabel(InvitePreviewResponse? preview)
+        => string.IsNullOrWhiteSpace(preview?.FolderDisplayName)
+            ? Loc.T("Main_SharedFolderDefault")
+            : preview!.FolderDisplayName.Trim();
+
+    private void ResetJoinPreview()
+    {
+        _joinPreviewInviteId = null;
+        _joinPreviewConfirmedInviteId = null;
+        JoinPreviewCard.IsVisible = false;
+        JoinPreviewFolderText.Text = string.Empty;
+        JoinPreviewFromText.Text = string.Empty;
+        JoinPreviewRoleText.Text = string.Empty;
+    }
+
+    /// <summary>Shows a join failure; a retryable one leaves Join enabled for another try.</summary>
+    private void SetJoinStatusError(string message, bool retryable)
+    {
+        JoinStatusTextBlock.Text = message;
+        JoinStatusBorder.IsVisible = true;
+        ApplyJoinStatusTone(isError: true);
+        JoinConfirmButton.IsEnabled = retryable;
+    }
+
+    // ----- Own account key recovery status -----
+
+    // The send-status revision the current recovery run last wrote (or saw), per run.
+    private long _ownKeyRecoveryRevision;
+    private (long Generation, long StatusRevision) _ownKeyRecoveryRun;
+
+    private void SyncOwnKeyRecoveryRun(long generation, long statusRevision)
+    {
+        if (_ownKeyRecoveryRun == (generation, statusRevision)) return;
+        _ownKeyRecoveryRun = (generation, statusRevision);
+        _ownKeyRecoveryRevision = statusRevision;
+    }
+
+    /// <summary>Writes a recovery status for the run that captured <paramref name="generation"/>
+    /// and <paramref name="statusRevision"/>; a ready status offers the send's retry. Returns true
+    /// when the send status was written.</summary>
+    private bool SetOwnKeyRecoveryStatus(string message, bool ready, long generation, long statusRevision, bool updateSendStatus)
+    {
+        SyncOwnKeyRecoveryRun(generation, statusRevision);
+        return ReportKeyRecoveryStatus(message, ready, generation, updateSendStatus, ref _ownKeyRecoveryRevision);
+    }
+
+    private bool OwnKeyRecoveryStillCurrent(long generation, long statusRevision, bool updateSendStatus)
+        => IsKeyRecoveryAttemptCurrent(generation);
+
+    private void FailOwnKeyRecovery(string? errorCode, long generation, long statusRevision, bool updateSendStatus)
+    {
+        SyncOwnKeyRecoveryRun(generation, statusRevision);
+        ReportKeyRecoveryFailure(generation, updateSendStatus, ref _ownKeyRecoveryRevision, errorCode);
+    }
+
+    // ----- Sign-in finish -----
+
+    /// <summary>The live account session while it is still the one the finish started with
+    /// (same owner and device) and the account generation has not moved; else null.</summary>
+    private AgentAuthSessionFile? SignInFinishSession(AgentAuthSessionFile session, long generation)
+    {
+        if (_isClosing || !_accountGeneration.IsCurrent(generation)) return null;
+        var current = _auth.ReadAccountSession();
+        return current is not null
+            && string.Equals(current.OwnerUserId, session.OwnerUserId, StringComparison.Ordinal)
+            && string.Equals(current.DeviceId, session.DeviceId, StringComparison.Ordinal)
+            ? current
+            : null;
+    }
+
+    private bool SignInFinishStillCurrent(AgentAuthSessionFile session, long generation)
+        => SignInFinishSession(session, generation) is not null;
+
+    private static void TraceSettleStep(string step)
+        => DiagLog.Step("AUTH", "sign-in settle: " + step);
+
+    // ----- UI thread and overlays -----
+
+    private static void RunOnUiThread(Action action)
+    {
+        if (Dispatcher.UIThread.CheckAccess()) action();
+        else Dispatcher.UIThread.Post(action);
+    }
+
+    private static void UiInvoke(Action action) => RunOnUiThread(action);
+
+    /// <summary>The overlays' backdrop click and Escape dismissal (see AttachOverlayBackdropDismissal).</summary>
+    private void WireOverlayBackdropDismiss(Control overlay, Func<bool>? canDismiss, TextBox? draft)
+        => AttachOverlayBackdropDismissal(overlay, canDismiss, draft);
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
@@ -514,7 +635,6 @@ public partial class MainWindow : Window
     private AgentUiAdmission? _agentUiAdmission;
     private readonly AgentUiBoundaryProbe _agentUiBoundaryProbe = new();
     private readonly AgentUiRunLedger _agentUiRuns = new();
-    private readonly Dictionary<string, SyncStatusReport> _agentUiStatusOrderingBeforeGap = new(StringComparer.Ordinal);
     private AppSettings? _appSettings;
     private readonly AttentionTracker _attention = new();
     private BannerSlotController _bannerSlot;
@@ -553,7 +673,7 @@ public partial class MainWindow : Window
     private AccountSecuritySnapshot _contactSecurity;
     private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
-    private DeviceCatalog _deviceCatalog;
+    private IDeviceCatalog _deviceCatalog;
     private readonly DeviceE2ePublication _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
     private readonly DeviceReachabilityEvidence _deviceReachability = new();
@@ -567,7 +687,7 @@ public partial class MainWindow : Window
     private readonly FolderE2eClient _folderE2eClient = new();
     private readonly FolderKeyOfferWatch _folderKeyOfferWatch = new();
     private FolderKeyStore? _folderKeyStore;
-    private FolderOperationJournal _folderOperations;
+    private FolderOperationCoordinator _folderOperations;
     private readonly FolderRemovalPersistenceCoordinator _folderRemovalPersistence = new();
     private FolderRunnerService _folderRunner;
     private readonly FolderScanLatch _folderScans = new();
@@ -582,10 +702,9 @@ public partial class MainWindow : Window
     private InviteService _inviteService;
     private DeviceLinkMintResult? _lastDeviceLinkMint;
     private readonly Dictionary<string, FolderStatusDiagnosisSnapshot> _lastDiagnosisSnapshotByFolder = new(StringComparer.Ordinal);
-    private readonly TransferRowCache _lastKnownRows = new();
+    private readonly LastKnownRowCache _lastKnownRows = new();
     private ManualSendRequest? _lastManualSendRequest;
     private RelayQuotaResponse? _lastRelayQuota;
-    private readonly Dictionary<string, SyncStatusReport> _lastStatusByFolder = new(StringComparer.Ordinal);
     private SyncAttentionTarget? _lastSyncAttentionTarget;
     private UploadsHeldBannerKind _lastUploadsHeldBannerKind;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Accounts;
@@ -105,6 +106,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _agentRearmLoops = new(StringComparer.Ordinal);
     private int _agentStartRequestEpoch;
     private readonly AgentSupervisorPolicy _agentSupervisor = new();
+    private readonly Dictionary<string, SyncStatusReport> _agentUiStatusOrderingBeforeGap = new(StringComparer.Ordinal);
     private (TransferOperationContext Context, Task Completion)? _allTransferSourcesRefresh;
     private readonly object _allTransferSourcesRefreshGate = new();
     private string? _approveJoinStatusRendered;
@@ -359,6 +361,7 @@ public partial class MainWindow : Window
     private NetworkPathStatus _lastRelayPathStatus = NetworkPathStatus.Unknown;
     private DateTimeOffset _lastRelayProbeCompletedUtc;
     private string? _lastShareLinkListCounts;
+    private readonly Dictionary<string, SyncStatusReport> _lastStatusByFolder = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _lastStatusReceivedUtcByFolder = new(StringComparer.Ordinal);
     private string _lastSyncDetails = string.Empty;
     private string _lastSyncState = string.Empty;
