@@ -42,6 +42,7 @@ public partial class MainWindow : Window
         // paint over a newer surface.
         var accountGeneration = _accountGeneration.Capture();
         var connectGeneration = _remoteAccess.CaptureConnectGeneration();
+        bool IsCurrentRemoteConnectSurface() => new RemoteAccessConnectScope { owner = this, accountGeneration = accountGeneration, connectGeneration = connectGeneration, deviceId = deviceId }.IsCurrent();
 
         // Resolve a friendly name for the row before kicking off any IO, so
         // status lines like "Connecting to Alice's MacBook…" work from the

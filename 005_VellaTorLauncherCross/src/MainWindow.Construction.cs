@@ -612,6 +612,78 @@ public partial class MainWindow : Window
     private void WireOverlayBackdropDismiss(Control overlay, Func<bool>? canDismiss, TextBox? draft)
         => AttachOverlayBackdropDismissal(overlay, canDismiss, draft);
 
+    // ----- Names the pieces call for methods that stand in the pieces under another name -----
+
+    private Task CopyLogsCoreAsync() => CopyLogsButton_Click(CopyLogsButton, new RoutedEventArgs());
+
+    private Task CopyAddDeviceLinkAsync() => CopyAddDeviceInviteAsync();
+
+    private Task PollForJoinApprovalAsync(
+        InviteService service,
+        string joinRequestId,
+        string pollToken,
+        string folderId,
+        string joinFolderInput,
+        string wrapSecret,
+        PendingJoinPollingOwner.Lease pollingLease)
+        => PollJoinApprovalAsync(service, joinRequestId, pollToken, folderId, joinFolderInput, wrapSecret, pollingLease);
+
+    /// <summary>The joining-code comparison inside the waiting-for-approval overlay.</summary>
+    private Task<bool> ConfirmJoiningCodeInlineAsync(string securityCode, CancellationToken cancellationToken)
+        => ConfirmJoiningCodeAsync(securityCode, cancellationToken);
+
+    private Task<bool> ShowContactDeviceGrantCodeAsync(
+        string securityCode,
+        bool requireConfirmation,
+        bool approvedExistingDevice = false,
+        Guid? closeWhenJoinerCompletes = null,
+        string? grantServerUrl = null)
+        => ContactEnrollment_ConfirmDeviceKeyGrantAsync(
+            securityCode, requireConfirmation, closeWhenJoinerCompletes, grantServerUrl,
+            approvedExistingDevice: approvedExistingDevice);
+
+    private Task OpenScopeOverlayAsync(string folderId, bool addMode = false)
+        => OpenFolderScopeAsync(folderId, addMode);
+
+    private Task RetryJoinGrantStorageAsync() => ApproveJoinRetryStorageAsync();
+
+    private void UpdateRemoveFolderOwnershipControls(string folderId)
+        => _ = RefreshRemoveFolderOwnershipAsync(folderId);
+
+    private Task PerformSignOutAsync() => SignOutDeviceAsync();
+
+    /// <summary>Re-reads the plan from the relay (Settings' "Refresh my plan").</summary>
+    private Task RefreshMyPlanAsync() => UpgradeSelfServePlanGateAsync();
+
+    // ----- Sync start -----
+
+    /// <summary>The Start click runs the same start sequence the diagnostics request runs.</summary>
+    private Task<SyncStartRefusal> TryStartSyncAsync(long clickEpoch, long clickAccount)
+        => DiagnosticsStartSyncRefusalAsync(clickEpoch, clickAccount);
+
+    /// <summary>A start request stays valid while no newer start was requested, the account
+    /// generation is the one captured, and the relay box still names the relay it started for
+    /// (trailing slashes ignored).</summary>
+    private bool IsDiagnosticStartAuthValid(long requestEpoch, long requestAccount, string requestedRelay)
+        => !_isClosing
+            && Volatile.Read(ref _agentStartRequestEpoch) == requestEpoch
+            && _accountGeneration.IsCurrent(requestAccount)
+            && string.Equals(NormalizeServerAddress(ServerUrlTextBox.Text), requestedRelay, StringComparison.OrdinalIgnoreCase);
+
+    // ----- Device name -----
+
+    /// <summary>This device's name; a device that has none yet takes the machine name, cut to
+    /// <see cref="MaxNameLength"/>.</summary>
+    private string EnsureLocalDeviceName()
+    {
+        if (string.IsNullOrWhiteSpace(_deviceName))
+        {
+            var machine = Environment.MachineName.Trim();
+            _deviceName = machine.Length > MaxNameLength ? machine[..MaxNameLength] : machine;
+        }
+        return _deviceName;
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.

@@ -79,6 +79,9 @@ public partial class MainWindow : Window
     private static readonly TimeSpan PresenceClockInterval = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan AttentionViewInterval = TimeSpan.FromSeconds(1);
 
+    // Longest device or folder name the rename boxes accept (the relay's name limit).
+    private const int MaxNameLength = 50;
+
     // State the MainWindow pieces read and write: one line a field, typed from how the pieces use it.
     private readonly HashSet<string> _acceptMembershipInFlight = new(StringComparer.Ordinal);
     private int _accountDeviceCount;
