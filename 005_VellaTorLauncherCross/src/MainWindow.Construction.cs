@@ -716,7 +716,6 @@ public partial class MainWindow : Window
     private Func<string, string, IReadOnlyList<MacOwnKeySlot>, (MacOwnKeyEnrollment? Enrollment, MacOwnKeyBinding? Binding)> _classifyOwedMacPartition;
     private readonly ClipboardCopyService _clipboardCopyService = new();
     private readonly ObservableCollection<ClipboardDeviceViewModel> _clipboardDevices = new();
-    private readonly ClipboardHistoryDeletion _clipboardHistoryDeletion = new();
     private readonly ClipboardHistoryObservation _clipboardHistoryObservation = new();
     private ClipboardSyncService _clipboardSync;
     private readonly TransferSourceSnapshot<TransferViewModel> _clipboardTransferSource = new();
@@ -749,7 +748,6 @@ public partial class MainWindow : Window
     private readonly DeviceE2ePublication _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
     private readonly DeviceReachabilityEvidence _deviceReachability = new();
-    private readonly ObservableCollection<DeviceViewModel> _devices = new();
     private DiscoveredStartRequest? _discoveredFolderStartPending;
     private DisplayNameChangeNotice? _displayNameChangeNotice;
     private EscapeLayer[]? _escapeLayers;
@@ -785,18 +783,15 @@ public partial class MainWindow : Window
     private RemoteDesktopSessionService? _managedRemoteDesktopSession;
     private RemoteDesktopBackendConfigurationService? _managedRemoteDesktopSetup;
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
-    private ManualTransferE2eClient? _manualE2e;
     private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
     private readonly ManualTransferE2eClientCache _manualTransferE2eClientCache = new();
     private readonly ManualTransferQuarantine _manualTransferQuarantine = new();
     private readonly TransferSourceSnapshot<TransferViewModel> _manualTransferSource = new();
-    private readonly ObservableCollection<DeviceViewModel> _manualTransferTargets = new();
     private readonly ManualUploadReadout _manualUploads = new();
     private MembershipMutationClient? _membershipMutations;
     private readonly TransferSourceSnapshot<TransferViewModel> _ownBatchHistorySource = new();
     private readonly PendingLogBuffer _pendingDiagnosticLogEntries = new();
     private readonly PendingJoinPollingOwner _pendingJoinPollingOwner = new();
-    private IReadOnlyList<PendingJoinRequest> _pendingJoinRequests = Array.Empty<PendingJoinRequest>();
     private readonly PendingLogBuffer _pendingLogEntries = new();
     private MembershipChangeRequest? _pendingMembershipChange;
     private ContactCardViewModel? _pendingRemoveContactCard;

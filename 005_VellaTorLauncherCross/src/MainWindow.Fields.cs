@@ -141,6 +141,7 @@ public partial class MainWindow : Window
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _clipboardFlagWriteGates = new(StringComparer.Ordinal);
     private readonly ClipboardFlagWriteCoordinator _clipboardFlagWrites = new();
     private string? _clipboardForgottenUserId;
+    private readonly ClipboardHistoryDeletion _clipboardHistoryDeletion = new();
     private int _clipboardHistoryNoDateReported;
     private bool _clipboardOffForNextAccountNotice;
     private string? _clipboardOffNoticeLeavingUserId;
@@ -246,6 +247,7 @@ public partial class MainWindow : Window
     private DispatcherTimer _deviceRefreshTimer;
     private bool _deviceRosterSeeded;
     private readonly OccupancyNoticeThrottle _deviceStatusLog = new();
+    private readonly ObservableCollection<DeviceViewModel> _devices = new();
     private readonly ObservableCollection<LogEntryViewModel> _diagnosticLogEntries = new();
     private Task? _discoveredFolderStartTask;
     private bool _emailSkippedSessionDismissed;
@@ -401,9 +403,11 @@ public partial class MainWindow : Window
     private RemoteDesktopCapability? _managedRemoteDesktopTargetCapability;
     private string? _managedRemoteDesktopTargetDeviceId;
     private string? _managedRemoteDesktopTargetDisplayName;
+    private ManualTransferE2eClient? _manualE2e;
     private readonly object _manualE2eGate = new();
     private string? _manualE2eScope;
     private readonly PendingIncomingTransferSource _manualIncomingAttention = new();
+    private readonly ObservableCollection<DeviceViewModel> _manualTransferTargets = new();
     private CancellationTokenSource? _manualTransferTransactionCancellation;
     private readonly ObservableCollection<MemberViewModel> _memberViewModels = new();
     private CancellationTokenSource _membershipAcceptCancellation = new();
@@ -458,6 +462,7 @@ public partial class MainWindow : Window
     private string? _pendingJoinApprovalFingerprint;
     private bool _pendingJoinApprovalIsKeyRequest;
     private readonly HashSet<string> _pendingJoinPollFailureReported = new(StringComparer.Ordinal);
+    private IReadOnlyList<PendingJoinRequest> _pendingJoinRequests = Array.Empty<PendingJoinRequest>();
     private readonly ObservableCollection<MemberViewModel> _pendingMemberViewModels = new();
     private string? _pendingNicknameContactUserId;
     private readonly HashSet<string> _pendingRefusalAnnouncements = new(StringComparer.Ordinal);
