@@ -25,11 +25,6 @@ internal sealed record RemoteDesktopSessionStatus(
     public bool IsTerminal => State is RemoteDesktopSessionState.Idle or RemoteDesktopSessionState.Failed;
 }
 
-internal sealed record RemoteDesktopTargetInfo(
-    RemoteDesktopCapability Capability,
-    string TargetPublicKeyBase64,
-    string InitiatorPublicKeyBase64);
-
 internal sealed class RemoteDesktopSessionService : IDisposable
 {
     private readonly IRemoteDesktopRelayClient _relay;
