@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Accounts;
@@ -491,6 +492,198 @@ public partial class MainWindow : Window
             Shell.NavigateTo(routes[index]);
     }
 
+    // ----- Join flow (continued) -----
+
+    /// <summary>The invite whose preview card is showing; a Join click while it shows confirms it.</summary>
+    private string? _joinPreviewInviteId;
+
+    /// <summary>Join button: a click while an invite's preview shows confirms that invite, then
+    /// the join flow runs (again) from the pasted link.</summary>
+    private Task RunJoinConfirmAsync(object? sender, RoutedEventArgs e)
+    {
+        if (JoinPreviewCard.IsVisible && _joinPreviewInviteId is { } shown)
+            _joinPreviewConfirmedInviteId = shown;
+        return JoinFromLinkAsync();
+    }
+
+    /// <summary>Shows what joining the invite gives (folder, sender, role) and waits for the
+    /// user's confirming Join click.</summary>
+    private void ShowJoinPreview(string inviteId, InvitePreviewResponse preview, ResolveInviteResponse resolved)
+    {
+        var view = JoinPreviewPresentation.For(preview, resolved);
+        _joinPreviewInviteId = inviteId;
+        JoinPreviewFolderText.Text = view.Folder;
+        JoinPreviewFromText.Text = view.From;
+        JoinPreviewRoleText.Text = view.Role;
+        JoinPreviewCard.IsVisible = true;
+        ApplyJoinStatusTone(isError: false);
+        JoinConfirmButton.IsEnabled = true;
+    }
+
+    /// <summary>The folder name the join status names: the preview's display name, else the
+    /// localized default folder name (the rule JoinPreviewPresentation.For uses).</summary>
+    private static string JoinPreviewFolderLabel(InvitePreviewResponse? preview)
+        => string.IsNullOrWhiteSpace(preview?.FolderDisplayName)
+            ? Loc.T("Main_SharedFolderDefault")
+            : preview!.FolderDisplayName.Trim();
+
+    private void ResetJoinPreview()
+    {
+        _joinPreviewInviteId = null;
+        _joinPreviewConfirmedInviteId = null;
+        JoinPreviewCard.IsVisible = false;
+        JoinPreviewFolderText.Text = string.Empty;
+        JoinPreviewFromText.Text = string.Empty;
+        JoinPreviewRoleText.Text = string.Empty;
+    }
+
+    /// <summary>Shows a join failure; a retryable one leaves Join enabled for another try.</summary>
+    private void SetJoinStatusError(string message, bool retryable)
+    {
+        JoinStatusTextBlock.Text = message;
+        JoinStatusBorder.IsVisible = true;
+        ApplyJoinStatusTone(isError: true);
+        JoinConfirmButton.IsEnabled = retryable;
+    }
+
+    // ----- Own account key recovery status -----
+
+    // The send-status revision the current recovery run last wrote (or saw), per run.
+    private long _ownKeyRecoveryRevision;
+    private (long Generation, long StatusRevision) _ownKeyRecoveryRun;
+
+    private void SyncOwnKeyRecoveryRun(long generation, long statusRevision)
+    {
+        if (_ownKeyRecoveryRun == (generation, statusRevision)) return;
+        _ownKeyRecoveryRun = (generation, statusRevision);
+        _ownKeyRecoveryRevision = statusRevision;
+    }
+
+    /// <summary>Writes a recovery status for the run that captured <paramref name="generation"/>
+    /// and <paramref name="statusRevision"/>; a ready status offers the send's retry. Returns true
+    /// when the send status was written.</summary>
+    private bool SetOwnKeyRecoveryStatus(string message, bool ready, long generation, long statusRevision, bool updateSendStatus)
+    {
+        SyncOwnKeyRecoveryRun(generation, statusRevision);
+        return ReportKeyRecoveryStatus(message, ready, generation, updateSendStatus, ref _ownKeyRecoveryRevision);
+    }
+
+    private bool OwnKeyRecoveryStillCurrent(long generation, long statusRevision, bool updateSendStatus)
+        => IsKeyRecoveryAttemptCurrent(generation);
+
+    private void FailOwnKeyRecovery(string? errorCode, long generation, long statusRevision, bool updateSendStatus)
+    {
+        SyncOwnKeyRecoveryRun(generation, statusRevision);
+        ReportKeyRecoveryFailure(generation, updateSendStatus, ref _ownKeyRecoveryRevision, errorCode);
+    }
+
+    // ----- Sign-in finish -----
+
+    /// <summary>The live account session while it is still the one the finish started with
+    /// (same owner and device) and the account generation has not moved; else null.</summary>
+    private AgentAuthSessionFile? SignInFinishSession(AgentAuthSessionFile session, long generation)
+    {
+        if (_isClosing || !_accountGeneration.IsCurrent(generation)) return null;
+        var current = _auth.ReadAccountSession();
+        return current is not null
+            && string.Equals(current.OwnerUserId, session.OwnerUserId, StringComparison.Ordinal)
+            && string.Equals(current.DeviceId, session.DeviceId, StringComparison.Ordinal)
+            ? current
+            : null;
+    }
+
+    private bool SignInFinishStillCurrent(AgentAuthSessionFile session, long generation)
+        => SignInFinishSession(session, generation) is not null;
+
+    private static void TraceSettleStep(string step)
+        => DiagLog.Step("AUTH", "sign-in settle: " + step);
+
+    // ----- UI thread and overlays -----
+
+    private static void RunOnUiThread(Action action)
+    {
+        if (Dispatcher.UIThread.CheckAccess()) action();
+        else Dispatcher.UIThread.Post(action);
+    }
+
+    private static void UiInvoke(Action action) => RunOnUiThread(action);
+
+    /// <summary>The overlays' backdrop click and Escape dismissal (see AttachOverlayBackdropDismissal).</summary>
+    private void WireOverlayBackdropDismiss(Control overlay, Func<bool>? canDismiss, TextBox? draft)
+        => AttachOverlayBackdropDismissal(overlay, canDismiss, draft);
+
+    // ----- Names the pieces call for methods that stand in the pieces under another name -----
+
+    private Task CopyLogsCoreAsync() => CopyLogsButton_Click(CopyLogsButton, new RoutedEventArgs());
+
+    private Task CopyAddDeviceLinkAsync() => CopyAddDeviceInviteAsync();
+
+    private Task PollForJoinApprovalAsync(
+        InviteService service,
+        string joinRequestId,
+        string pollToken,
+        string folderId,
+        string joinFolderInput,
+        string wrapSecret,
+        PendingJoinPollingOwner.Lease pollingLease)
+        => PollJoinApprovalAsync(service, joinRequestId, pollToken, folderId, joinFolderInput, wrapSecret, pollingLease);
+
+    /// <summary>The joining-code comparison inside the waiting-for-approval overlay.</summary>
+    private Task<bool> ConfirmJoiningCodeInlineAsync(string securityCode, CancellationToken cancellationToken)
+        => ConfirmJoiningCodeAsync(securityCode, cancellationToken);
+
+    private Task<bool> ShowContactDeviceGrantCodeAsync(
+        string securityCode,
+        bool requireConfirmation,
+        bool approvedExistingDevice = false,
+        Guid? closeWhenJoinerCompletes = null,
+        string? grantServerUrl = null)
+        => ContactEnrollment_ConfirmDeviceKeyGrantAsync(
+            securityCode, requireConfirmation, closeWhenJoinerCompletes, grantServerUrl,
+            approvedExistingDevice: approvedExistingDevice);
+
+    private Task OpenScopeOverlayAsync(string folderId, bool addMode = false)
+        => OpenFolderScopeAsync(folderId, addMode);
+
+    private Task RetryJoinGrantStorageAsync() => ApproveJoinRetryStorageAsync();
+
+    private void UpdateRemoveFolderOwnershipControls(string folderId)
+        => _ = RefreshRemoveFolderOwnershipAsync(folderId);
+
+    private Task PerformSignOutAsync() => SignOutDeviceAsync();
+
+    /// <summary>Re-reads the plan from the relay (Settings' "Refresh my plan").</summary>
+    private Task RefreshMyPlanAsync() => UpgradeSelfServePlanGateAsync();
+
+    // ----- Sync start -----
+
+    /// <summary>The Start click runs the same start sequence the diagnostics request runs.</summary>
+    private Task<SyncStartRefusal> TryStartSyncAsync(long clickEpoch, long clickAccount)
+        => DiagnosticsStartSyncRefusalAsync(clickEpoch, clickAccount);
+
+    /// <summary>A start request stays valid while no newer start was requested, the account
+    /// generation is the one captured, and the relay box still names the relay it started for
+    /// (trailing slashes ignored).</summary>
+    private bool IsDiagnosticStartAuthValid(long requestEpoch, long requestAccount, string requestedRelay)
+        => !_isClosing
+            && Volatile.Read(ref _agentStartRequestEpoch) == requestEpoch
+            && _accountGeneration.IsCurrent(requestAccount)
+            && string.Equals(NormalizeServerAddress(ServerUrlTextBox.Text), requestedRelay, StringComparison.OrdinalIgnoreCase);
+
+    // ----- Device name -----
+
+    /// <summary>This device's name; a device that has none yet takes the machine name, cut to
+    /// <see cref="MaxNameLength"/>.</summary>
+    private string EnsureLocalDeviceName()
+    {
+        if (string.IsNullOrWhiteSpace(_deviceName))
+        {
+            var machine = Environment.MachineName.Trim();
+            _deviceName = machine.Length > MaxNameLength ? machine[..MaxNameLength] : machine;
+        }
+        return _deviceName;
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
@@ -514,7 +707,6 @@ public partial class MainWindow : Window
     private AgentUiAdmission? _agentUiAdmission;
     private readonly AgentUiBoundaryProbe _agentUiBoundaryProbe = new();
     private readonly AgentUiRunLedger _agentUiRuns = new();
-    private readonly Dictionary<string, SyncStatusReport> _agentUiStatusOrderingBeforeGap = new(StringComparer.Ordinal);
     private AppSettings? _appSettings;
     private readonly AttentionTracker _attention = new();
     private BannerSlotController _bannerSlot;
@@ -524,7 +716,6 @@ public partial class MainWindow : Window
     private Func<string, string, IReadOnlyList<MacOwnKeySlot>, (MacOwnKeyEnrollment? Enrollment, MacOwnKeyBinding? Binding)> _classifyOwedMacPartition;
     private readonly ClipboardCopyService _clipboardCopyService = new();
     private readonly ObservableCollection<ClipboardDeviceViewModel> _clipboardDevices = new();
-    private readonly ClipboardHistoryDeletion _clipboardHistoryDeletion = new();
     private readonly ClipboardHistoryObservation _clipboardHistoryObservation = new();
     private ClipboardSyncService _clipboardSync;
     private readonly TransferSourceSnapshot<TransferViewModel> _clipboardTransferSource = new();
@@ -553,11 +744,10 @@ public partial class MainWindow : Window
     private AccountSecuritySnapshot _contactSecurity;
     private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
-    private DeviceCatalog _deviceCatalog;
+    private IDeviceCatalog _deviceCatalog;
     private readonly DeviceE2ePublication _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
     private readonly DeviceReachabilityEvidence _deviceReachability = new();
-    private readonly ObservableCollection<DeviceViewModel> _devices = new();
     private DiscoveredStartRequest? _discoveredFolderStartPending;
     private DisplayNameChangeNotice? _displayNameChangeNotice;
     private EscapeLayer[]? _escapeLayers;
@@ -567,7 +757,7 @@ public partial class MainWindow : Window
     private readonly FolderE2eClient _folderE2eClient = new();
     private readonly FolderKeyOfferWatch _folderKeyOfferWatch = new();
     private FolderKeyStore? _folderKeyStore;
-    private FolderOperationJournal _folderOperations;
+    private FolderOperationCoordinator _folderOperations;
     private readonly FolderRemovalPersistenceCoordinator _folderRemovalPersistence = new();
     private FolderRunnerService _folderRunner;
     private readonly FolderScanLatch _folderScans = new();
@@ -582,10 +772,9 @@ public partial class MainWindow : Window
     private InviteService _inviteService;
     private DeviceLinkMintResult? _lastDeviceLinkMint;
     private readonly Dictionary<string, FolderStatusDiagnosisSnapshot> _lastDiagnosisSnapshotByFolder = new(StringComparer.Ordinal);
-    private readonly TransferRowCache _lastKnownRows = new();
+    private readonly LastKnownRowCache _lastKnownRows = new();
     private ManualSendRequest? _lastManualSendRequest;
     private RelayQuotaResponse? _lastRelayQuota;
-    private readonly Dictionary<string, SyncStatusReport> _lastStatusByFolder = new(StringComparer.Ordinal);
     private SyncAttentionTarget? _lastSyncAttentionTarget;
     private UploadsHeldBannerKind _lastUploadsHeldBannerKind;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
@@ -594,18 +783,15 @@ public partial class MainWindow : Window
     private RemoteDesktopSessionService? _managedRemoteDesktopSession;
     private RemoteDesktopBackendConfigurationService? _managedRemoteDesktopSetup;
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
-    private ManualTransferE2eClient? _manualE2e;
     private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
     private readonly ManualTransferE2eClientCache _manualTransferE2eClientCache = new();
     private readonly ManualTransferQuarantine _manualTransferQuarantine = new();
     private readonly TransferSourceSnapshot<TransferViewModel> _manualTransferSource = new();
-    private readonly ObservableCollection<DeviceViewModel> _manualTransferTargets = new();
     private readonly ManualUploadReadout _manualUploads = new();
     private MembershipMutationClient? _membershipMutations;
     private readonly TransferSourceSnapshot<TransferViewModel> _ownBatchHistorySource = new();
     private readonly PendingLogBuffer _pendingDiagnosticLogEntries = new();
     private readonly PendingJoinPollingOwner _pendingJoinPollingOwner = new();
-    private IReadOnlyList<PendingJoinRequest> _pendingJoinRequests = Array.Empty<PendingJoinRequest>();
     private readonly PendingLogBuffer _pendingLogEntries = new();
     private MembershipChangeRequest? _pendingMembershipChange;
     private ContactCardViewModel? _pendingRemoveContactCard;
