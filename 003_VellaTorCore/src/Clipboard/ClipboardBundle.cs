@@ -21,6 +21,7 @@ public sealed class ClipboardBundle : IDisposable
         _imagePng = imagePng;
         _canonical = canonical;
         CanonicalSizeBytes = canonical.LongLength;
+        Version = canonical.Length > 4 ? canonical[4] : (byte)0;
         BundleSha256 = Convert.ToHexString(SHA256.HashData(canonical)).ToLowerInvariant();
     }
 
@@ -47,6 +48,9 @@ public sealed class ClipboardBundle : IDisposable
     public string BundleSha256 { get; }
 
     public long CanonicalSizeBytes { get; }
+
+    /// <summary>The canonical format version: 1 for text, 2 for an image bundle.</summary>
+    public byte Version { get; }
 
     public static ClipboardBundle Create(string plainText, string? html = null) =>
         ClipboardBundleCodec.Create(plainText, html);
