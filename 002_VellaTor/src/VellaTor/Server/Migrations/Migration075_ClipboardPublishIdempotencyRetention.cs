@@ -18,7 +18,7 @@ public sealed class Migration075_ClipboardPublishIdempotencyRetention : IMigrati
     {
         // PostgreSQL can replace a foreign key in place, so it drops and re-adds the constraint by
         // its default name and skips the SQLite table rebuild.
-        if (ServerDb.Backend == DbBackend.PostgreSql)
+        if (ServerDb.Backend == DbBackend.Postgres)
         {
             await using var postgres = db.CreateCommand();
             postgres.CommandText = """
