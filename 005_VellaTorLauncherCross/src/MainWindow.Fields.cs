@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Accounts;
@@ -78,6 +79,9 @@ public partial class MainWindow : Window
     private static readonly TimeSpan PresenceClockInterval = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan AttentionViewInterval = TimeSpan.FromSeconds(1);
 
+    // Longest device or folder name the rename boxes accept (the relay's name limit).
+    private const int MaxNameLength = 50;
+
     // State the MainWindow pieces read and write: one line a field, typed from how the pieces use it.
     private readonly HashSet<string> _acceptMembershipInFlight = new(StringComparer.Ordinal);
     private int _accountDeviceCount;
@@ -105,6 +109,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _agentRearmLoops = new(StringComparer.Ordinal);
     private int _agentStartRequestEpoch;
     private readonly AgentSupervisorPolicy _agentSupervisor = new();
+    private readonly Dictionary<string, SyncStatusReport> _agentUiStatusOrderingBeforeGap = new(StringComparer.Ordinal);
     private (TransferOperationContext Context, Task Completion)? _allTransferSourcesRefresh;
     private readonly object _allTransferSourcesRefreshGate = new();
     private string? _approveJoinStatusRendered;
@@ -136,6 +141,7 @@ public partial class MainWindow : Window
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _clipboardFlagWriteGates = new(StringComparer.Ordinal);
     private readonly ClipboardFlagWriteCoordinator _clipboardFlagWrites = new();
     private string? _clipboardForgottenUserId;
+    private readonly ClipboardHistoryDeletion _clipboardHistoryDeletion = new();
     private int _clipboardHistoryNoDateReported;
     private bool _clipboardOffForNextAccountNotice;
     private string? _clipboardOffNoticeLeavingUserId;
@@ -241,6 +247,7 @@ public partial class MainWindow : Window
     private DispatcherTimer _deviceRefreshTimer;
     private bool _deviceRosterSeeded;
     private readonly OccupancyNoticeThrottle _deviceStatusLog = new();
+    private readonly ObservableCollection<DeviceViewModel> _devices = new();
     private readonly ObservableCollection<LogEntryViewModel> _diagnosticLogEntries = new();
     private Task? _discoveredFolderStartTask;
     private bool _emailSkippedSessionDismissed;
@@ -359,6 +366,7 @@ public partial class MainWindow : Window
     private NetworkPathStatus _lastRelayPathStatus = NetworkPathStatus.Unknown;
     private DateTimeOffset _lastRelayProbeCompletedUtc;
     private string? _lastShareLinkListCounts;
+    private readonly Dictionary<string, SyncStatusReport> _lastStatusByFolder = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _lastStatusReceivedUtcByFolder = new(StringComparer.Ordinal);
     private string _lastSyncDetails = string.Empty;
     private string _lastSyncState = string.Empty;
@@ -395,9 +403,11 @@ public partial class MainWindow : Window
     private RemoteDesktopCapability? _managedRemoteDesktopTargetCapability;
     private string? _managedRemoteDesktopTargetDeviceId;
     private string? _managedRemoteDesktopTargetDisplayName;
+    private ManualTransferE2eClient? _manualE2e;
     private readonly object _manualE2eGate = new();
     private string? _manualE2eScope;
     private readonly PendingIncomingTransferSource _manualIncomingAttention = new();
+    private readonly ObservableCollection<DeviceViewModel> _manualTransferTargets = new();
     private CancellationTokenSource? _manualTransferTransactionCancellation;
     private readonly ObservableCollection<MemberViewModel> _memberViewModels = new();
     private CancellationTokenSource _membershipAcceptCancellation = new();
@@ -452,6 +462,7 @@ public partial class MainWindow : Window
     private string? _pendingJoinApprovalFingerprint;
     private bool _pendingJoinApprovalIsKeyRequest;
     private readonly HashSet<string> _pendingJoinPollFailureReported = new(StringComparer.Ordinal);
+    private IReadOnlyList<PendingJoinRequest> _pendingJoinRequests = Array.Empty<PendingJoinRequest>();
     private readonly ObservableCollection<MemberViewModel> _pendingMemberViewModels = new();
     private string? _pendingNicknameContactUserId;
     private readonly HashSet<string> _pendingRefusalAnnouncements = new(StringComparer.Ordinal);
