@@ -60,4 +60,49 @@ internal static class AgentReaderMode
     /// </summary>
     internal static bool QuarantineRemoteRenameSource(string source, string destination) =>
         Quarantine?.RecordRemoteRenameSource(source, destination) == true;
+
+    /// <summary>
+    /// True while <paramref name="original" /> still describes the current mode: same epoch and
+    /// the same authorized state. A change mid-operation means bytes read under the old mode must
+    /// not be shared.
+    /// </summary>
+    internal static bool StillCurrent(LocalMutationAuthorizationObservation original)
+    {
+        var current = ObserveMutationAuthorization();
+        return current.Authorized == original.Authorized && current.Epoch == original.Epoch;
+    }
+
+    /// <summary>True when a local mutation of <paramref name="relativePath" /> is held in quarantine.</summary>
+    internal static bool IsMutationQuarantined(string relativePath) =>
+        Quarantine?.IsQuarantined(relativePath) == true;
+
+    /// <summary>Holds the removal of <paramref name="relativePath" />; <paramref name="pathWasSynced" /> notes whether this device had synced content there.</summary>
+    internal static void QuarantineDeleteMutation(string relativePath, bool pathWasSynced = false) =>
+        Quarantine?.RecordDelete(relativePath, pathWasSynced);
+
+    /// <summary>Holds a content write of <paramref name="relativePath" /> with the bytes' hash, size and time.</summary>
+    internal static void QuarantineFileMutation(
+        string relativePath,
+        string contentHash,
+        long sizeBytes,
+        long? lastWriteTicks,
+        string mutationKind = "content") =>
+        Quarantine?.RecordFile(relativePath, contentHash, sizeBytes, lastWriteTicks, mutationKind);
+
+    /// <summary>Holds a local rename (the old name as a held removal, the new name with its content).</summary>
+    internal static void QuarantineRenameMutation(
+        string oldRelativePath,
+        string newRelativePath,
+        string contentHash,
+        long sizeBytes,
+        long? lastWriteTicks,
+        bool oldPathWasSynced = false) =>
+        Quarantine?.RecordRename(oldRelativePath, newRelativePath, contentHash, sizeBytes, lastWriteTicks, oldPathWasSynced);
+
+    /// <summary>
+    /// Once a local rename of a file was announced to the relay, turns its held old-name delete into
+    /// an acknowledged rename source; true when a hold was converted.
+    /// </summary>
+    internal static bool MarkLocalRenameAnnounced(string oldRelativePath, string newRelativePath) =>
+        Quarantine?.MarkLocalRenameAnnounced(oldRelativePath, newRelativePath, directory: false) > 0;
 }
