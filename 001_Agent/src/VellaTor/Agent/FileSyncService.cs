@@ -74,6 +74,14 @@ internal sealed class DeltaBaseUnavailableException : Exception
 
 internal sealed class UploadSessionUnusableException : Exception
 {
+    public UploadSessionUnusableException(string relativePath, string sessionId, string state)
+        : base($"Upload session {sessionId} for {relativePath} is {state} and cannot be reused.")
+    {
+        RelativePath = relativePath;
+        SessionId = sessionId;
+        State = state;
+    }
+
     public string RelativePath { get; }
     public string SessionId { get; }
     public string State { get; }
