@@ -18,7 +18,7 @@ internal partial class Program
 
 internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, HttpClient httpClient, DurableUploadQueueStore uploadQueue, LocalStateStore stateStore, DurableUploadQueueEntry entry, string sourcePath, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken, bool forceFullUpload, bool sessionRecoveryAttempted, string? rootFolder, LocalMutationAuthorizationObservation expectedAuthorization, UploadConflictRecoveryScope sessionScope)
 {
-    ThrowIfUploadAuthorizationChanged(expectedAuthorization, sessionScope, cancellationToken);
+    EnsureDispatchAuthorityCurrent(expectedAuthorization, sessionScope, cancellationToken);
     // Skip the work entirely when a newer version of this file has already replaced this entry in
     // the queue. This check runs before any snapshot is opened or any delta is generated.
     if (IsUploadSuperseded(uploadQueue, entry, sourcePath, BuildUploadIdempotencyPath(serverUrl, uploadQueue, entry, sourcePath, rootFolder)))
@@ -130,7 +130,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
             return null;
         }
 
-        ThrowIfUploadAuthorizationChanged(expectedAuthorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(expectedAuthorization, sessionScope, cancellationToken);
 
         // The session id is persisted so that a restart resumes this same session instead of
         // creating a new one.
@@ -326,7 +326,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
     }
     catch (DeltaBaseUnavailableException ex) when (!forceFullUpload)
     {
-        ThrowIfUploadAuthorizationChanged(expectedAuthorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(expectedAuthorization, sessionScope, cancellationToken);
         // The server no longer holds the basis the delta was generated against:
         // drop the stale session and re-upload the full file under a fresh
         // operation id.
@@ -353,7 +353,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         // The server holds the session in an unusable state. Drop the stale
         // session and retry once under a fresh operation id, then defer to the
         // next cycle rather than loop.
-        ThrowIfUploadAuthorizationChanged(expectedAuthorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(expectedAuthorization, sessionScope, cancellationToken);
         uploadQueue.ClearUploadSession(entry.RelativePath, entry.ContentHash);
         // The stale session id is cleared before either branch runs. That way the next cycle never
         // tries to resume the session that just failed.
@@ -407,7 +407,7 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
 {
     var authorization = expectedAuthorization
         ?? AgentReaderMode.ObserveMutationAuthorization();
-    ThrowIfUploadAuthorizationChanged(authorization, sessionScope, cancellationToken);
+    EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
 
     UploadSessionDto? existingSession = null;
     if (!string.IsNullOrWhiteSpace(entry.UploadSessionId))
@@ -425,7 +425,7 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
         }
     }
 
-    ThrowIfUploadAuthorizationChanged(authorization, sessionScope, cancellationToken);
+    EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
 
     // A stored session is reused only when path, content hash (compared case-insensitively) and
     // size all match. Any mismatch creates a new session instead.
@@ -468,7 +468,7 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
                 {
                     // Authorization is checked again just before every send, since retries and
                     // backoff may leave time for it to change.
-                    ThrowIfUploadAuthorizationChanged(authorization, sessionScope, ct);
+                    EnsureDispatchAuthorityCurrent(authorization, sessionScope, ct);
                     return httpClient.SendAsync(request, ct);
                 },
                 ct);
@@ -479,7 +479,7 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
         }
     }, retryCount, retryBaseDelay, cancellationToken);
 
-    ThrowIfUploadAuthorizationChanged(authorization, sessionScope, cancellationToken);
+    EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
 
     if (!createResponse.IsSuccessStatusCode)
     {

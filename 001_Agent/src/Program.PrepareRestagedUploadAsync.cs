@@ -15,7 +15,7 @@ internal partial class Program
         // snapshot. Revocation during the request therefore aborts before any queue or state
         // change.
         var authorization = expectedAuthorization ?? AgentReaderMode.ObserveMutationAuthorization();
-        ThrowIfMutationAuthorizationInvalidated(authorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
         // The base version is resolved before the request, so the same value is sent both
         // positionally and as DeclaredBaseVersion.
         var declaredBaseVersion = UploadOperationConflictRecovery.ResolveRestageBaseVersion(httpClient, serverUrl, uploadQueue, entry, ResolveKnownFileVersion(stateStore, entry.RelativePath));
@@ -48,11 +48,11 @@ internal partial class Program
 
         // This is checked again after the network round trip, because authorization may have
         // changed while the request was in flight.
-        ThrowIfMutationAuthorizationInvalidated(authorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             string responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
-            ThrowIfMutationAuthorizationInvalidated(authorization, sessionScope, cancellationToken);
+            EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
             // The order matters here. A committed completion must remove the queued entry before
             // any conflict or rejection handling could keep it or retry it.
             if (IsUploadCompletionCommitted(response.StatusCode, responseBody))
@@ -134,7 +134,7 @@ internal partial class Program
 
         await using Stream responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
         ServerFileRecord? committedRecord = await JsonSerializer.DeserializeAsync<ServerFileRecord>(responseStream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, cancellationToken);
-        ThrowIfMutationAuthorizationInvalidated(authorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
         if (committedRecord is not null)
         {
             UploadProgressReporter.Forget(UploadProgressReporter.KeyFor(entry.RelativePath, entry.ContentHash));

@@ -376,7 +376,7 @@ internal partial class Program
         // The authorization is checked before the payload is built, again right before each send
         // inside the retry loop, and once more after the response arrives. A change at any of
         // these points aborts the session instead of acting on a stale authorization.
-        ThrowIfMutationAuthorizationDiverged(authorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
         var payload = new CreateUploadSessionRequest(
             entry.OperationId,
             entry.RelativePath,
@@ -387,7 +387,7 @@ internal partial class Program
             "delta",
             baseBlobHash,
             entry.SizeBytes);
-        using var response = await PostCreateUploadSessionWithRetryAsync(
+        using var response = await SendWithRetryAsync(
             async ct =>
             {
                 var json = JsonSerializer.Serialize(payload);
@@ -401,7 +401,7 @@ internal partial class Program
                     {
                         // Checked inside the send delegate so that every retry attempt sees the
                         // current authorization, not only the first one.
-                        ThrowIfMutationAuthorizationDiverged(authorization, sessionScope, ct);
+                        EnsureDispatchAuthorityCurrent(authorization, sessionScope, ct);
                         return httpClient.SendAsync(request, ct);
                     },
                     ct,
@@ -410,7 +410,7 @@ internal partial class Program
             retryCount,
             retryBaseDelay,
             cancellationToken);
-        ThrowIfMutationAuthorizationDiverged(authorization, sessionScope, cancellationToken);
+        EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             var sessionErrorContent = await response.Content.ReadAsStringAsync(cancellationToken);
