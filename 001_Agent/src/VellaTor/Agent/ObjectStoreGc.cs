@@ -333,7 +333,7 @@ internal static class ObjectStoreGc
     /// Uses 1024-based units with up to two decimals; for example 1536 bytes prints as "1.5 KB" and
     /// 1023 as "1023 B".
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         const long Kilobyte = 1024;
         const long Megabyte = Kilobyte * 1024;
