@@ -5,6 +5,7 @@ public enum LoginItemAction
     Ensure,
     Remove,
     Skip,
+    NoOp = Skip,
 }
 
 public enum LoginItemState
@@ -13,6 +14,8 @@ public enum LoginItemState
     NotInstalled,
     Installed,
     Stale,
+    Absent = NotInstalled,
+    Present = Installed,
 }
 
 /// <summary>
@@ -24,4 +27,5 @@ public enum LoginItemPlatform
     Linux,
     Windows,
     Unknown,
+    MacLaunchAgent = MacOs,
 }
