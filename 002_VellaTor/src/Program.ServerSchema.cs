@@ -19,4 +19,15 @@ internal partial class Program
         var probe = command.ExecuteScalar() as List<object?>;
         return (ServerDb.GetNullableIntValue(probe?.ElementAtOrDefault(2)) ?? 0) > 0;
     }
+
+    /// <summary>
+    /// True when the metadata database is there to read: always on PostgreSQL (the server owns no
+    /// file there), on SQLite when the file exists. Read paths check this before opening, so a
+    /// probe never creates an empty database file.
+    /// </summary>
+    internal static bool MetadataDbExists(string dbPath) =>
+        ServerDb.Backend == DbBackend.Postgres || (!string.IsNullOrWhiteSpace(dbPath) && File.Exists(dbPath));
+
+    /// <summary>The same check as <see cref="MetadataDbExists"/>, under the name other readers use.</summary>
+    internal static bool DatabaseFileExists(string dbPath) => MetadataDbExists(dbPath);
 }
