@@ -183,6 +183,172 @@ internal static class ContactClipboardKeysetStore
         }
     }
 
+    private static async Task<ContactClipboardDirectoryResult> PublishCoreAsync(
+        string dbPath,
+        ContactClipboardPublishCommand command,
+        DateTimeOffset nowUtc,
+        CancellationToken cancellationToken)
+    {
+
+        // Expected revision 0 is accepted only so a first publish can be expressed. The grant
+        // epoch must be at least 1, because a newly inserted set starts at epoch 1.
+        if (!command.ExplicitOwnerIntent || !ValidId(command.OwnerUserId) ||
+            !ValidId(command.CallerDeviceId) || command.ExpectedDirectoryRevision < 0 ||
+            command.ExpectedGrantEpoch <= 0)
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Unauthorized, null);
+        }
+        try
+        {
+            // Validation runs before any database work, so a malformed or non-canonical candidate
+            // is answered as Unavailable without opening a connection.
+            command.Candidate.Validate();
+            ContactClipboardCanonical.RequireCanonicalRelayOrigin(command.Candidate.RelayDomain);
+        }
+        catch (Exception ex) when (ex is CryptographicException or FormatException)
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Unavailable, null);
+        }
+
+        await using var db = ServerDb.Create(dbPath);
+        await db.OpenAsync(cancellationToken);
+        // This stage runs before the transaction starts, so tests can hold one publisher here
+        // while another takes the account lock.
+        await ObserveMutationAsync("publish_before_account_lock", cancellationToken);
+        await using var tx = await db.BeginTransactionAsync(
+            IsolationLevel.Serializable, cancellationToken);
+        // The account lock comes first so that authorizing the device, reading the directory and
+        // writing to it all happen after any concurrent revoke, reset or merge on the same account
+        // has committed or rolled back.
+        if (!await LockAccountAuthoritiesAsync(
+                db, tx, [command.OwnerUserId], cancellationToken))
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Unauthorized, null);
+        }
+        await ObserveMutationAsync("publish_after_account_lock", cancellationToken);
+        var authorizedDevice = await LoadAuthorizedOwnerDeviceAsync(
+            db, tx, command.OwnerUserId, command.CallerDeviceId, cancellationToken);
+        // The caller's device must be live and its account's participant id must be the one the
+        // candidate key set claims. A device of one account cannot publish a set for another
+        // participant.
+        if (authorizedDevice == null ||
+            authorizedDevice.ParticipantId != command.Candidate.ParticipantId)
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Unauthorized, null);
+        }
+
+        var current = await ReadOwnerAsync(
+            db, tx, command.Candidate.RelayDomain, command.OwnerUserId, cancellationToken);
+        // A stored set whose participant differs from the caller's account participant throws
+        // InvalidDataException here. This is not caught in this method and reaches the caller.
+        RequireOwnerBinding(current, authorizedDevice.ParticipantId);
+        // Retired previous-epoch grants count as custody only in the rekey-required state. A reset
+        // or revocation retires every live grant while moving to the next epoch, so without this
+        // no grantee could publish the replacement set.
+        if (current is not null &&
+            !await HasCustodyOrOrphanedSetAuthorityAsync(
+                 db,
+                 tx,
+                 current,
+                 command.CallerDeviceId,
+                 authorizedDevice.PublicSpki,
+                 allowRetiredPreviousEpoch: string.Equals(
+                    current.State, RekeyRequiredState, StringComparison.Ordinal),
+                 "publish",
+                 nowUtc,
+                 cancellationToken))
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Unauthorized, current);
+        }
+
+        // Idempotent same-key publishes converge after a lost commit acknowledgement: nothing is
+        // written and the stored record is returned unchanged.
+        if (current != null && string.Equals(current.State, CurrentState, StringComparison.Ordinal) &&
+            SameKeySet(current.PublicKeySet, command.Candidate))
+        {
+            // Committing an unchanged transaction only releases the account lock. Nothing was
+            // written.
+            await tx.CommitAsync(cancellationToken);
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Unchanged, current);
+        }
+
+        if (current is null)
+        {
+            // A first publish must expect exactly revision 0 and epoch 1, matching the literals
+            // InsertInitialAsync writes. Any other expectation means the client believed a set
+            // already existed.
+            if (command.ExpectedDirectoryRevision != 0 || command.ExpectedGrantEpoch != 1)
+                return new ContactClipboardDirectoryResult(
+                    ContactClipboardDirectoryMutation.Conflict, null);
+
+            int inserted;
+            try
+            {
+                // ON CONFLICT DO NOTHING reports zero rows when a concurrent publisher inserted
+                // first. Depending on the database and isolation, the same race can instead
+                // surface as a constraint error at insert or at commit. All three paths end in
+                // Conflict.
+                inserted = await InsertInitialAsync(
+                    db, tx, command, authorizedDevice.PublicSpki, nowUtc, cancellationToken);
+            }
+            catch (DbException ex) when (IsUniqueConstraintConflict(ex))
+            {
+                return new ContactClipboardDirectoryResult(
+                    ContactClipboardDirectoryMutation.Conflict, null);
+            }
+            if (inserted != 1)
+                return new ContactClipboardDirectoryResult(
+                    ContactClipboardDirectoryMutation.Conflict, null);
+            try
+            {
+                await tx.CommitAsync(cancellationToken);
+            }
+            catch (DbException ex) when (IsUniqueConstraintConflict(ex))
+            {
+                return new ContactClipboardDirectoryResult(
+                    ContactClipboardDirectoryMutation.Conflict, null);
+            }
+            // The result is re-read on a new connection after commit, so it can already reflect a
+            // later writer. With no row it returns null even though Created is reported.
+            var created = await LoadOwnerAsync(
+                dbPath, command.Candidate.RelayDomain, command.OwnerUserId, cancellationToken);
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Created, created);
+        }
+
+        // Replacing an existing key set is only possible after a rekey, at the expected revision and
+        // epoch, and never back to a retired key set.
+        var rekeyCurrent = string.Equals(current.State, RekeyRequiredState, StringComparison.Ordinal) &&
+            current.DirectoryRevision == command.ExpectedDirectoryRevision &&
+            current.GrantEpoch == command.ExpectedGrantEpoch;
+        // A key set that has ever been tombstoned for this relay and participant can never be
+        // published again, even at the right revision and epoch.
+        if (!rekeyCurrent || await IsRetiredAsync(
+                db, tx, current, command.Candidate.Hash(), cancellationToken))
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Conflict, current);
+        }
+        // The update repeats state, revision and epoch in its WHERE clause as a compare-and-set.
+        // Zero rows means the directory moved after it was read.
+        if (await ReplaceAfterRekeyAsync(
+            db, tx, command, authorizedDevice.PublicSpki, nowUtc, cancellationToken) != 1)
+        {
+            return new ContactClipboardDirectoryResult(
+                ContactClipboardDirectoryMutation.Conflict, current);
+        }
+        await tx.CommitAsync(cancellationToken);
+        var updated = await LoadOwnerAsync(
+            dbPath, command.Candidate.RelayDomain, command.OwnerUserId, cancellationToken);
+        return new ContactClipboardDirectoryResult(
+            ContactClipboardDirectoryMutation.Updated, updated);
+    }
 
     /// <summary>
     /// Busy-database failures become Conflict with a best-effort fresh read. Other exceptions
@@ -348,8 +514,8 @@ internal static class ContactClipboardKeysetStore
         // reset leaves them intact.
         await Transfers.ManualContactBatchLifecycle.InvalidateOwnerAsync(
             db, tx, command.OwnerUserId, nowUtc,
-            commitDataLiveTransactions: false,
-            cancellationToken: cancellationToken);
+            false,
+            cancellationToken);
         await ContactClipboardOfferStore.InvalidateForOwnerAsync(
             db, tx, command.OwnerUserId, nowUtc, cancellationToken);
         // All writes of the reset commit together. A failure before this point rolls back the
@@ -359,6 +525,25 @@ internal static class ContactClipboardKeysetStore
             dbPath, relay, command.OwnerUserId, cancellationToken);
         return new ContactClipboardDirectoryResult(
             ContactClipboardDirectoryMutation.Updated, refreshed);
+    }
+
+    /// <summary>How a device signing itself out stands with the contact key it held.</summary>
+    public enum SelfSignOutProof
+    {
+        Proven,
+        NotYetReverified,
+        KeyChanged,
+    }
+
+    /// <summary>
+    /// Result of a requester's decline. AlreadyDeclined lets a repeated decline from the same
+    /// requester be answered idempotently.
+    /// </summary>
+    internal enum RequesterMismatchDecline
+    {
+        Declined,
+        AlreadyDeclined,
+        NotDeclinable,
     }
 
     /// <summary>
@@ -1208,8 +1393,8 @@ internal static class ContactClipboardKeysetStore
             tx,
             ownerUserId,
             nowUtc,
-            commitDataLiveTransactions: false,
-            cancellationToken: cancellationToken);
+            false,
+            cancellationToken);
     }
 
     /// <summary>
@@ -2235,8 +2420,8 @@ internal static class ContactClipboardKeysetStore
         await ObserveMutationAsync("merge_authorities_locked", cancellationToken);
         await Transfers.ManualContactBatchLifecycle.InvalidateOwnerAsync(
             db, tx, ghostUserId, nowUtc,
-            commitDataLiveTransactions: false,
-            cancellationToken: cancellationToken);
+            false,
+            cancellationToken);
         await ContactClipboardOfferStore.InvalidateForOwnerAsync(
             db, tx, ghostUserId, nowUtc, cancellationToken);
 
@@ -2267,8 +2452,8 @@ internal static class ContactClipboardKeysetStore
         {
             await Transfers.ManualContactBatchLifecycle.InvalidateOwnerAsync(
                 db, tx, targetUserId, nowUtc,
-                commitDataLiveTransactions: false,
-                cancellationToken: cancellationToken);
+                false,
+                cancellationToken);
             await ContactClipboardOfferStore.InvalidateForOwnerAsync(
                 db, tx, targetUserId, nowUtc, cancellationToken);
         }

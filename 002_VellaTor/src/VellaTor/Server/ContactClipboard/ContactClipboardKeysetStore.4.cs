@@ -491,14 +491,6 @@ WHERE g.relay_domain=@relay AND g.owner_user_id=@owner AND g.participant_id=@par
         => await ClassifySelfSignOutAsync(db, tx, ownerUserId, deviceId, cancellationToken)
             is SelfSignOutProof.Proven;
 
-    /// <summary>How a device signing itself out stands with the contact key it held.</summary>
-    public enum SelfSignOutProof
-    {
-        Proven,
-        NotYetReverified,
-        KeyChanged,
-    }
-
     public static async Task<SelfSignOutProof> ClassifySelfSignOutAsync(
         DbConnection db, DbTransaction tx, string ownerUserId, string deviceId,
         CancellationToken cancellationToken = default)

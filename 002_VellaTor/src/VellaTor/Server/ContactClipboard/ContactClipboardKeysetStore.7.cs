@@ -126,4 +126,26 @@ internal static partial class ContactClipboardKeysetStore
             return (participantId, reader.GetString(1), reader.GetString(2));
         return null;
     }
+
+    /// <summary>
+    /// Returns null for a missing, revoked or keyless device and for a key that fails validation.
+    /// The participant id is the key's fingerprint.
+    /// </summary>
+    private static async Task<ContactClipboardAuthorizedDevice?> LoadAuthorizedOwnerDeviceAsync(
+        System.Data.Common.DbConnection db,
+        System.Data.Common.DbTransaction? tx,
+        string ownerUserId,
+        string deviceId,
+        CancellationToken cancellationToken)
+    {
+        var cmd = db.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = "SELECT e2e_public_key FROM devices WHERE id=@id AND user_id=@u AND revoked_at_utc IS NULL LIMIT 1;";
+        cmd.AddParam("@id", deviceId);
+        cmd.AddParam("@u", ownerUserId);
+        await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
+        if (!await reader.ReadAsync(cancellationToken) || reader.IsDBNull(0)) return null;
+        var spki = reader.GetString(0);
+        return EtmE2eConfig.IsValidDevicePublicKey(spki) ? new(SpkiFingerprint(spki), spki) : null;
+    }
 }
