@@ -617,7 +617,7 @@ WHERE user_id = @user_id AND revoked_at_utc IS NULL AND id != @except;
         // A device already enrolled under this user passes without a count, so re-authenticating
         // an existing device can never trip the limit. Only a new device is checked against the
         // plan.
-        var isKnown = await DeviceIsUserDeviceAsync(connection, null, deviceId, userId);
+        var isKnown = await IsDeviceBoundToUserAsync(connection, null, deviceId, userId);
         if (!isKnown)
         {
             // The new device's own id is excluded from the count, and the caller's additional
@@ -625,7 +625,7 @@ WHERE user_id = @user_id AND revoked_at_utc IS NULL AND id != @except;
             // which is what the limit check sees.
             var count = await GetActiveDeviceCountAsync(dbPath, userId, deviceId);
             var deviceCount = count + additionalActiveDeviceCount;
-            ThrowIfActiveDeviceLimitWouldBeReached(
+            EnsureDeviceLimit(
                 monetizationEnabledForAccount,
                 plan,
                 deviceCount);

@@ -306,7 +306,7 @@ internal partial class Program
         var command = connection.CreateCommand();
         // The row-id column name comes from EmailOtpRowIdColumn() and is joined into the SQL text;
         // only the id value is passed as a parameter.
-        command.CommandText = "UPDATE email_otps SET attempts = attempts + 1 WHERE " + EmailOtpRowIdColumn() + " = @rowid;";
+        command.CommandText = "UPDATE email_otps SET attempts = attempts + 1 WHERE " + OtpRowIdColumn() + " = @rowid;";
         DbExtensions.AddParam(command, "@rowid", rowId);
         await command.ExecuteNonQueryAsync();
     }
@@ -388,7 +388,7 @@ internal partial class Program
     /// </summary>
     internal static async Task<bool> AllFolderDevicesSupportE2eAsync(string dbPath, string folderId)
     {
-        var devices = await ListFolderDevicesAsync(dbPath, folderId);
+        var devices = await GetFolderDevicesAsync(dbPath, folderId);
         var active = devices.Where(d => !d.IsRevoked).ToList();
         // A folder with no active devices returns false, because All() alone would be true for an
         // empty set.

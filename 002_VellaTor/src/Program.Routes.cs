@@ -360,7 +360,7 @@ internal partial class Program
                 VellaTor.Core.Diagnostics.Telemetry.CaptureError("folder-devices presence touch failed for device " + session.DeviceId, ex);
             }
 
-            var devices = await ListFolderDevicesAsync(metadataDbPath, normalizedFolderId);
+            var devices = await GetFolderDevicesAsync(metadataDbPath, normalizedFolderId);
             // E2E confirmation only counts non-revoked devices.
             var live = devices.Where(d => !d.IsRevoked).ToList();
             // With no live devices this is false, not vacuously true. A folder whose devices are

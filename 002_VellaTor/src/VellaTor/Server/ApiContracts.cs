@@ -60,7 +60,7 @@ internal sealed record TargetedClipboardDeliveryStatus(
 /// outcomes and an optional rejection reason.
 /// </summary>
 internal sealed record ClipboardEventSaveResult(
-    ClipboardEventRecord Event,
-    bool Replayed,
-    bool Conflict,
+    ClipboardEventRecord? Event,
+    bool Replayed = false,
+    bool IdempotencyConflict = false,
     string? RejectionReason = null);

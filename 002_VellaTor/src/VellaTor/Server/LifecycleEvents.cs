@@ -107,7 +107,7 @@ internal sealed record LifecycleEventInput(
     string Platform,
     string ClientVersion,
     string TrafficType,
-    string Outcome,
+    string? Outcome = null,
     string? Cause = null,
     long? DurationMs = null,
     string? IdempotencyKey = null);
