@@ -60,7 +60,7 @@ internal partial class Program {
     /// given, into the managed binding targets.
     /// </summary>
     internal static void aji(string authSessionPath, AgentAuthSession session, AgentAuthSession? expectedSource) {
-        AgentSessionPersistence.Shared.Persist(authSessionPath, session, ajg);
+        AgentSessionPersistence.Shared.Persist(authSessionPath, session, TryWriteCleanupSafeAuthSession);
         if (expectedSource is not null) ajk(session, expectedSource);
         var activeRoots = Environment.GetEnvironmentVariable("VELLATOR_ACTIVE_SYNC_ROOTS");
         if (string.IsNullOrWhiteSpace(activeRoots)) return;
@@ -80,7 +80,7 @@ internal partial class Program {
                 // new session has moved on independently and is kept.
                 if (other is not null && expectedSource is not null && !SessionMatchesLoadedSource(other, expectedSource) && !SessionMatchesLoadedSource(other, session)) continue;
                 if (other is null && File.Exists(otherPath)) continue;
-                AgentSessionPersistence.Shared.Persist(otherPath, session, ajg);
+                AgentSessionPersistence.Shared.Persist(otherPath, session, TryWriteCleanupSafeAuthSession);
             } catch (Exception ex) {
                 Console.WriteLine("[sync][AUTH] Session fan-out skipped for another folder; type=" + ex.GetType().Name);
             }
@@ -123,7 +123,7 @@ internal partial class Program {
             try {
                 // A target is replaced only while it still holds the source session, so a target
                 // that was rotated elsewhere is kept.
-                if (SessionMatchesLoadedSource(TryLoadAuthSession(target), source)) AgentSessionPersistence.Shared.Persist(target, replacement, ajg);
+                if (SessionMatchesLoadedSource(TryLoadAuthSession(target), source)) AgentSessionPersistence.Shared.Persist(target, replacement, TryWriteCleanupSafeAuthSession);
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) {
                 Console.WriteLine("[serve][AUTH] Managed session target unavailable; type=" + ex.GetType().Name);
             }
@@ -143,7 +143,7 @@ internal partial class Program {
         // When the file already holds a different session, a newer write has replaced it and
         // nothing is retried.
         if (currentFile is not null && !SessionMatchesLoadedSource(currentFile, current)) return;
-        AgentSessionPersistence.Shared.RetryCurrent(current, ajg, pending => {
+        AgentSessionPersistence.Shared.RetryCurrent(current, TryWriteCleanupSafeAuthSession, pending => {
             var pendingSession = TryLoadAuthSession(pending);
             // A pending path is retried when its file is absent or still holds this session; an
             // unreadable existing file blocks the retry.
