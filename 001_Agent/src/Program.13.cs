@@ -24,7 +24,7 @@ internal partial class Program
                 // Checked before the self-write marker: a create the agent produced while applying
                 // an inbound move is dropped and its authorization hold cleared, not released, so
                 // it is never uploaded back as a local change.
-                if (await dvq.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(e.FullPath, dvq.dqk.cts.Token))
+                if (await dvq.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(e.FullPath, dvq.shutdown.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(ownHold);
                     return;
@@ -32,7 +32,7 @@ internal partial class Program
 
                 // A create the agent caused by writing a marker file is consumed here, once per
                 // event, so the watcher does not treat the agent's own write as a user edit.
-                if (await dvq.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Created, e.FullPath, dvq.dqk.cts.Token))
+                if (await dvq.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Created, e.FullPath, dvq.shutdown.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(ownHold);
                     return;
@@ -71,7 +71,7 @@ internal partial class Program
                         dvq.retryBaseDelay,
                         dvq.markerSelfWriteSuppression,
                         authorizationObservation,
-                        dvq.dqk.cts.Token);
+                        dvq.shutdown.cts.Token);
 
                     // The full path is passed as the starting point for the adoption plan despite
                     // the variable name. Candidates are filtered through IsPathInFolder, so
@@ -106,7 +106,7 @@ internal partial class Program
                             dvq.retryBaseDelay,
                             dvq.markerSelfWriteSuppression,
                             authorizationObservation,
-                            dvq.dqk.cts.Token);
+                            dvq.shutdown.cts.Token);
                     }
                     foreach (var path in adoption.Files)
                     {
@@ -127,7 +127,7 @@ internal partial class Program
                             dvq.retryCount,
                             dvq.retryBaseDelay,
                             authorizationObservation,
-                            dvq.dqk.cts.Token);
+                            dvq.shutdown.cts.Token);
                     }
 
                     // When truncated, a manual full scan is requested so the remaining entries
@@ -170,7 +170,7 @@ internal partial class Program
                     dvq.retryCount,
                     dvq.retryBaseDelay,
                     authorizationObservation,
-                    dvq.dqk.cts.Token);
+                    dvq.shutdown.cts.Token);
             }
             finally
             {
@@ -341,7 +341,7 @@ internal partial class Program
         public LocalMutationAuthorizationObservation authorizationObservation;
         public AuthorizationQuarantineEntry ownHold;
         public MutationAuthorizationLease authorizationLease;
-        public ez watcherScope;
+        public SyncSession watcherScope;
 
         internal bool IsSuppressedPath()
         {
@@ -367,13 +367,13 @@ internal partial class Program
             {
                 // The order matches the create handler: inbound-move suppression first, then
                 // consumption of the marker self-write, and only then release of the hold.
-                if (await watcherScope.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(e.FullPath, watcherScope.dqk.cts.Token))
+                if (await watcherScope.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(e.FullPath, watcherScope.shutdown.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(ownHold);
                     return;
                 }
 
-                if (await watcherScope.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Changed, e.FullPath, watcherScope.dqk.cts.Token))
+                if (await watcherScope.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Changed, e.FullPath, watcherScope.shutdown.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(ownHold);
                     return;
@@ -403,7 +403,7 @@ internal partial class Program
                     watcherScope.retryCount,
                     watcherScope.retryBaseDelay,
                     authorizationObservation,
-                    watcherScope.dqk.cts.Token);
+                    watcherScope.shutdown.cts.Token);
             }
             finally
             {
@@ -596,7 +596,7 @@ internal partial class Program
         public MutationAuthorizationLease authorizationLease;
         public LocalMutationAuthorizationObservation authorizationObservation;
         public bool renameJournaled;
-        public ez watcherScope;
+        public SyncSession watcherScope;
 
         internal async Task HandleRenamedAsync()
         {
@@ -622,7 +622,7 @@ internal partial class Program
                     watcherScope.pendingLocalRenameEchoes,
                     authorizationObservation,
                     renameJournaled,
-                    watcherScope.dqk.cts.Token);
+                    watcherScope.shutdown.cts.Token);
             }
             finally
             {
@@ -635,13 +635,13 @@ internal partial class Program
     private sealed class ga
     {
         public long? launcherStartTicks;
-        public ez runScope;
+        public SyncSession runScope;
 
         internal Task WatchLauncherAsync()
         {
             // Throws when launcherPid has no value, so this is only valid when a launcher process
             // is known.
-            return WatchLauncherOwnershipAsync(runScope.launcherPid.Value, runScope.dqk.cts, runScope.dqk.cts.Token, launcherStartTicks);
+            return WatchLauncherOwnershipAsync(runScope.launcherPid.Value, runScope.shutdown.cts, runScope.shutdown.cts.Token, launcherStartTicks);
         }
     }
 
@@ -652,7 +652,7 @@ internal partial class Program
         public bool quotaBlockedPendingUploads;
         public bool changeWaitAuthRefreshRequested;
         public bool cycleStalled;
-        public ez runScope;
+        public SyncSession runScope;
 
         internal Task DrainPendingUploadsAsync()
         {
@@ -660,12 +660,12 @@ internal partial class Program
                 () => RunPendingUploadDrainCycleAsync(
                     runScope.uploadQueue, runScope.serverUrl, runScope.httpClient, runScope.apiToken, runScope.stateStore, runScope.folderPath,
                     runScope.retryCount, runScope.retryBaseDelay, runScope.batchEnabled, runScope.uploadBatchMaxFiles,
-                    runScope.uploadBatchTargetBytes, runScope.batchFileSizeThreshold, runScope.configuredFolderId, runScope.dqk.cts.Token,
+                    runScope.uploadBatchTargetBytes, runScope.batchFileSizeThreshold, runScope.configuredFolderId, runScope.shutdown.cts.Token,
                     scanDrainTelemetry.RecordSuccessfulUpload,
                     scanDrainOwnership,
                     0,
                     null),
-                runScope.dqk.cts.Token);
+                runScope.shutdown.cts.Token);
         }
     }
 
@@ -688,7 +688,7 @@ internal partial class Program
             return manifestReconcileCycle.FetchAsync(() => FetchChangesAsync(
                 drainScope.runScope.serverUrl, drainScope.runScope.httpClient, drainScope.runScope.changeCursor,
                 drainScope.runScope.deviceId, drainScope.runScope.retryCount, drainScope.runScope.retryBaseDelay,
-                drainScope.runScope.dqk.cts.Token,
+                drainScope.runScope.shutdown.cts.Token,
                 repullThisCycle || normalizationOnlyReplay || drainScope.runScope.startupPrimingPending ||
                     drainScope.runScope.blockedDownloadsAwaitingManifest.Count > 0,
                 drainScope.runScope.changeFeedPageLimit, drainScope.runScope.changeFeedReadTimeout));
@@ -795,7 +795,7 @@ internal partial class Program
                     // The target state is captured before download so the commit can later detect
                     // local edits. Only captured entries are returned for download.
                     batchTargetSnapshots[entry.Candidate.RelativePath] = await DownloadTargetCommitGuard.CaptureAsync(
-                        drainScope.runScope.folderPath, entry.Candidate.RelativePath, drainScope.runScope.dqk.cts.Token);
+                        drainScope.runScope.folderPath, entry.Candidate.RelativePath, drainScope.runScope.shutdown.cts.Token);
                     capturable.Add(entry);
                 }
                 catch (Exception ex) when (IsTransientReadOnlyTargetFailure(ex))
@@ -845,7 +845,7 @@ internal partial class Program
                             drainScope.runScope.folderPath, TimeSpan.FromSeconds(5), ct),
                     ct => drainScope.runScope.renameObservationPump.DrainAsync(ct),
                     TimeSpan.FromSeconds(5),
-                    drainScope.runScope.dqk.cts.Token);
+                    drainScope.runScope.shutdown.cts.Token);
             }
 
             return retirementGeneration;
