@@ -35,7 +35,7 @@ internal partial class Program
                 return result;
             }
             await DeferredDeviceLinkClaim.SupersedeAsync(conn, lockTransaction, r.InviteId, r.JoiningDeviceId, r.JoiningE2ePublicKey, r.Id, true, r.CreatedAtUtc, CancellationToken.None);
-            await InsertRequestReturningIdAsync(conn, lockTransaction, r);
+            await WriteJoinRequestAsync(conn, lockTransaction, r);
             await lockTransaction.CommitAsync();
             return null;
         }
@@ -91,7 +91,7 @@ internal partial class Program
             cancelSupersededAuthorized.AddParam("@id", r.Id);
             await cancelSupersededAuthorized.ExecuteNonQueryAsync();
         }
-        await InsertRequestReturningIdAsync(conn, ownSessionTransaction, r);
+        await WriteJoinRequestAsync(conn, ownSessionTransaction, r);
         if (ownSessionTransaction != null) await ownSessionTransaction.CommitAsync();
         return null;
     }

@@ -148,7 +148,7 @@ internal partial class Program
         // ids are given, the mappings are an empty array.
         IReadOnlyList<VellaTor.Core.Auth.RetiredFolderMapping> retiredFolderMappings =
             rebindableFolderIds is not null && rebindableFolderIds.Count > 0
-                ? await RetiredFolderMappingsAsync(
+                ? await RetireGhostFoldersAsync(
                     connection, transaction, ghostUserId, targetUserId,
                     bindingProof.DeviceId, rebindableFolderIds)
                 : Array.Empty<VellaTor.Core.Auth.RetiredFolderMapping>();

@@ -203,8 +203,8 @@ partial class Program
             UserId: userId,
             DisplayName: displayName,
             CreatedAtUtc: nowUtc,
-            AccessPolicy: "all_devices",
-            Revoked: false,
+            DefaultScope: "all_devices",
+            E2eEnabled: false,
             SourceDeviceId: normalizedSourceDeviceId,
             SourceDeviceRecorded: normalizedSourceDeviceId is not null);
     }

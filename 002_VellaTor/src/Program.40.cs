@@ -243,7 +243,7 @@ internal partial class Program
         var responseNowUtc = DateTimeOffset.UtcNow;
         var responseInvite = await GetInviteAsync(metadataDbPath, joinRequest.InviteId);
 
-        var reader = await GetUserByIdAsync(metadataDbPath, joinRequest.AccountUserId);
+        var reader = await GetUserAsync(metadataDbPath, joinRequest.AccountUserId);
         var email = string.IsNullOrWhiteSpace(reader?.Email) ? null : reader.Email;
 
         return Results.Ok(new

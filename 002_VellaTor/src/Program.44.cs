@@ -23,7 +23,7 @@ internal partial class Program
             var (session, authError) = await AuthenticateBearerAsync(request, metadataDbPath);
             if (authError is not null) return authError;
 
-            var user = await LoadUserAsync(metadataDbPath, session.UserId);
+            var user = await GetUserAsync(metadataDbPath, session.UserId);
             if (user is null) return Results.NotFound(new { error = "user_not_found" });
 
             // The plan is checked only when enforcement applies to this user. Unenforced users may
