@@ -34,7 +34,11 @@ namespace VellaTor.Server
         Deleted,
         HoldBusy,
         Started,
-        WriterBusy
+        WriterBusy,
+        Acquired,
+        AlreadyCleaned,
+        NotCleanable,
+        VanishedOrReleased
     }
 
     /// <summary>

@@ -10,5 +10,6 @@ internal enum ShareLinkFinalizationDisposition
     Conflict,
     InProgress,
     CleanupPending,
-    AccountUnavailable
+    AccountUnavailable,
+    Created
 }

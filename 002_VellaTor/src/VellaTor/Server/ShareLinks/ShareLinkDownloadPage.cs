@@ -140,7 +140,7 @@ internal static class ShareLinkDownloadPage
 
             // Any status other than Ready returns here. Nothing is recorded, the download count
             // and size metrics stay unchanged, and the quota slot is not used.
-            if (prepareResult.Status != PreparationStatus.Ready)
+            if (prepareResult.Status != ShareDownloadPreparationStatus.Ready)
             {
                 return ShareDownloadPreparationResponses.CreateFailure(linkId, storedName, prepareResult);
             }
