@@ -38,7 +38,7 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
@@ -87,7 +87,7 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
@@ -470,7 +470,7 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");

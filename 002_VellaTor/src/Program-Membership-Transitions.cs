@@ -317,7 +317,7 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 // The folder's existence is checked before access, so a caller without access can
@@ -397,7 +397,7 @@ internal partial class Program
 
             // Accessible, not necessarily owned: every member curates its own
             // devices, and the column is per-device rather than one shared set.
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
@@ -515,7 +515,7 @@ internal partial class Program
 
             // Input validation runs before the folder lookup and the owner check, so a malformed
             // patch gets a 400 even from a non-owner.
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");

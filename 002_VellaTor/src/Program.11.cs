@@ -677,7 +677,7 @@ internal partial class Program
             {
                 try
                 {
-                    var session = await GetUploadSessionByIdAsync(
+                    var session = await GetUploadSessionAsync(
                         dbPath,
                         sessionId);
                     if (session is null)

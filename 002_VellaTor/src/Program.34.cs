@@ -265,7 +265,7 @@ internal partial class Program
 
             // The folder id is trimmed again here because in the control-token path the trimmed
             // fid above is out of scope.
-            var members = await ListFolderMembers(metadataDbPath, (folderId ?? string.Empty).Trim(), callerUserId);
+            var members = await ListFolderMembersAsync(metadataDbPath, (folderId ?? string.Empty).Trim(), callerUserId);
             if (!callerCanSeeFullRoster && callerUserId is not null)
             {
                 // A pending invitee sees only their own entry, and ownerUserId is forced to null
@@ -336,7 +336,7 @@ internal partial class Program
             var addMemberLease = await locker.WaitAsync(fid).ConfigureAwait(false);
             try
             {
-                if (!await FolderExists(metadataDbPath, fid))
+                if (!await FolderExistsAsync(metadataDbPath, fid))
                     return Microsoft.AspNetCore.Http.Results.NotFound(new { error = "folder_not_found", folderId = fid });
 
                 string? addingUserId = null;
@@ -347,7 +347,7 @@ internal partial class Program
                         return Microsoft.AspNetCore.Http.Results.Unauthorized();
                     if (session.DeviceRevoked)
                         return RevokedDeviceResult(session.DeviceId);
-                    var members = await ListFolderMembers(metadataDbPath, fid);
+                    var members = await ListFolderMembersAsync(metadataDbPath, fid);
                     var callerMember = members.FirstOrDefault(m => m.UserId == session.UserId);
                     if (callerMember is null || !string.Equals(callerMember.Role, "owner", StringComparison.Ordinal))
                         return Microsoft.AspNetCore.Http.Results.Problem(
@@ -414,7 +414,7 @@ internal partial class Program
 
                 // The added row is read back after the write. If no matching row is found, the
                 // body is null with 200.
-                var refreshed = await ListFolderMembers(metadataDbPath, fid);
+                var refreshed = await ListFolderMembersAsync(metadataDbPath, fid);
                 var added = refreshed.FirstOrDefault(m => m.UserId == userId);
                 return Microsoft.AspNetCore.Http.Results.Ok(added);
             }
@@ -450,7 +450,7 @@ internal partial class Program
                     statusCode: StatusCodes.Status403Forbidden,
                     title: "Self role changes are not allowed");
             // Only a folder owner may change roles.
-            var members = await ListFolderMembers(metadataDbPath, fid);
+            var members = await ListFolderMembersAsync(metadataDbPath, fid);
             var callerMember = members.FirstOrDefault(m => m.UserId == session!.UserId);
             if (callerMember is null || !string.Equals(callerMember.Role, "owner", StringComparison.Ordinal))
                 return Microsoft.AspNetCore.Http.Results.Problem(
@@ -527,7 +527,7 @@ internal partial class Program
                 }
                 // If the member has disappeared by the time of the read-back, the response is 404
                 // even though the change itself succeeded.
-                var refreshed = await ListFolderMembers(metadataDbPath, fid);
+                var refreshed = await ListFolderMembersAsync(metadataDbPath, fid);
                 var member = refreshed.FirstOrDefault(m => m.UserId == uid);
                 return member is null
                     ? Microsoft.AspNetCore.Http.Results.NotFound(new { error = "member_not_found", folderId = fid, userId = uid })
@@ -548,7 +548,7 @@ internal partial class Program
             var (session, authResult) = await RequireOwnerSession(request, metadataDbPath);
             if (authResult is not null) return authResult!;
             var fid = (folderId ?? string.Empty).Trim();
-            var members = await ListFolderMembers(metadataDbPath, fid);
+            var members = await ListFolderMembersAsync(metadataDbPath, fid);
             if (!members.Any(m => m.UserId == session!.UserId && string.Equals(m.Role, "owner", StringComparison.Ordinal)))
                 return Microsoft.AspNetCore.Http.Results.Problem("Only a folder owner can list pending invites.",
                     statusCode: StatusCodes.Status403Forbidden, title: "Owner access required");

@@ -587,7 +587,7 @@ partial class Program
                 // The count is taken inside the write lock so concurrent creates can't all pass
                 // one stale count. createdByUserId is non-null here because contact scope without
                 // a session has already returned 403.
-                var activeContactInvites = await CountActiveContactInvitesByUserAsync(
+                var activeContactInvites = await CountActiveUserContactInvitesAsync(
                     metadataDbPath,
                     createdByUserId!,
                     DateTimeOffset.UtcNow);

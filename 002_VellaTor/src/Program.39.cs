@@ -43,7 +43,7 @@ partial class Program
                 return HttpResults.BadRequest("ciphertext and nonce are required");
             }
 
-            var invite = await GetInviteById(metadataDbPath, id);
+            var invite = await GetInviteAsync(metadataDbPath, id);
             if (invite is null)
             {
                 return HttpResults.NotFound(new { error = "invite_not_found" });
@@ -57,7 +57,7 @@ partial class Program
                 // Re-read under the lease. The first read only supplied the folder id for the
                 // lock, and the invite may have been revoked, consumed or deleted while the lease
                 // was awaited.
-                invite = await GetInviteById(metadataDbPath, id);
+                invite = await GetInviteAsync(metadataDbPath, id);
                 if (invite is null)
                 {
                     return HttpResults.NotFound(new { error = "invite_not_found" });
@@ -113,7 +113,7 @@ partial class Program
                     E2eFolderKeyNonce = nonce
                 };
 
-                await UpsertInvite(metadataDbPath, updated);
+                await UpsertInviteAsync(metadataDbPath, updated);
                 Log.Information("Lifecycle: {Event} {InviteId} {Status} folderId={FolderId}", "invite_envelope_set", id, "ok", invite.FolderId);
                 return HttpResults.Ok(new { status = "ok", inviteId = id });
             }
@@ -131,7 +131,7 @@ partial class Program
                 return HttpResults.BadRequest("inviteId and inviteSecret are required");
             }
 
-            var invite = await GetInviteById(metadataDbPath, inviteId);
+            var invite = await GetInviteAsync(metadataDbPath, inviteId);
             var resolution = ResolveInvite(invite, inviteSecret, DateTimeOffset.UtcNow);
 
             // An invite whose folder has no active owner is reported as not found.
@@ -140,7 +140,7 @@ partial class Program
                 && resolution.Invite is not null
                 && string.IsNullOrWhiteSpace(resolution.Invite.AccountUserId)
                 && !string.Equals(resolution.Invite.Scope, "contact", StringComparison.OrdinalIgnoreCase)
-                && !await FolderHasOwnerAsync(metadataDbPath, resolution.Invite.FolderId))
+                && !await FolderHasActiveOwnerAsync(metadataDbPath, resolution.Invite.FolderId))
             {
                 Telemetry.CaptureNotice(
                     "/invites/resolve hid an invite because its folder has no active owner row (deleted or ownerless).",
@@ -205,7 +205,7 @@ partial class Program
                 return failure;
             }
 
-            var requests = await ListPendingDeviceJoinRequestsAsync(metadataDbPath, session!.UserId);
+            var requests = await ListPendingDeviceJoinRequests(metadataDbPath, session!.UserId);
             return HttpResults.Json(new
             {
                 joinRequests = requests.Select(r => new
@@ -291,7 +291,7 @@ partial class Program
                     });
                 }
                 if (joinRequest.Status == "cancelled"
-                    && (await GetInviteById(metadataDbPath, joinRequest.InviteId))?.RevokedAtUtc is not null)
+                    && (await GetInviteAsync(metadataDbPath, joinRequest.InviteId))?.RevokedAtUtc is not null)
                 {
                     return HttpResults.Conflict(new
                     {
@@ -329,7 +329,7 @@ partial class Program
 
             // A pending request for a device id now held by another account
             // must not mint a membership for this account.
-            var deviceOwnerAccountId = await GetDeviceAccountIdAsync(metadataDbPath, joinRequest.JoiningDeviceId);
+            var deviceOwnerAccountId = await GetDeviceOwnerAccountIdAsync(metadataDbPath, joinRequest.JoiningDeviceId);
             if (deviceOwnerAccountId is not null
                 && !string.Equals(deviceOwnerAccountId, joinRequest.AccountUserId, StringComparison.Ordinal))
             {

@@ -65,7 +65,7 @@ internal partial class Program
         // The record is read first only to find its account, whose authority rows are then locked
         // inside this transaction before cancelling. A missing record or a failed lock both answer
         // not-found.
-        var preCancelRecord = await GetDeviceJoinRequestAsync(connection, transaction, reqId);
+        var preCancelRecord = await GetJoinRequestAsync(connection, transaction, reqId);
         if (preCancelRecord is null || !await VellaTor.Server.ContactClipboard.ContactClipboardKeysetStore.LockAccountAuthoritiesAsync(
             connection, transaction, new[] { preCancelRecord.AccountUserId }, request.HttpContext.RequestAborted))
         {
@@ -90,7 +90,7 @@ internal partial class Program
             // On a conflict the status is re-read within the same transaction so the reply shows
             // the decision that blocked the cancel. The transaction is never committed on any
             // early return, so disposing it rolls it back.
-            var existing = await GetDeviceJoinRequestAsync(connection, transaction, reqId);
+            var existing = await GetJoinRequestAsync(connection, transaction, reqId);
             return Results.Conflict(new { error = "already_decided", status = existing?.Status, id = reqId });
         }
 
@@ -116,7 +116,7 @@ internal partial class Program
             return Results.BadRequest("id and pollToken are required");
         }
 
-        var joinRequest = await GetDeviceJoinRequestAsync(metadataDbPath, reqId);
+        var joinRequest = await GetJoinRequestAsync(metadataDbPath, reqId);
         // The stored hash and the hash of the presented token are compared in fixed time. A wrong
         // token returns the same not-found answer as an unknown id, so a caller cannot tell the
         // two apart.
@@ -176,7 +176,7 @@ internal partial class Program
         try
         {
             // Re-read under the lock so a racing cancel or expiry mints nothing.
-            var liveRequest = await GetDeviceJoinRequestAsync(metadataDbPath, reqId);
+            var liveRequest = await GetJoinRequestAsync(metadataDbPath, reqId);
             // The poll token is compared again because the re-read record replaces the earlier
             // one, and a request that stopped being approved between the first read and the lock
             // gets the same not-found answer as an unknown id.

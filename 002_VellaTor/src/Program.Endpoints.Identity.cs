@@ -16,7 +16,7 @@ internal partial class Program
             }
 
             var nowUtc = DateTimeOffset.UtcNow;
-            var user = await GetUserByEmail(metadataDbPath, email);
+            var user = await GetUserByEmailAsync(metadataDbPath, email);
 
             if (user is null)
             {

@@ -77,7 +77,7 @@ internal partial class Program
         // The derived record reuses the source's stored file name and size. The caller's device
         // id, when given, takes the place of the source's origin device, while the user id always
         // comes from the source row.
-        await UpsertStagedBlobAsync(
+        await InsertStagedBlobAsync(
             connection,
             transaction,
             derivedRecord.Id,
@@ -164,7 +164,7 @@ internal partial class Program
 
         foreach (BatchCommitItem item in items)
         {
-            await UpsertStagedBlobAsync(
+            await InsertStagedBlobAsync(
                 connection,
                 transaction,
                 item.Record.Id,

@@ -71,7 +71,7 @@ internal partial class Program
                 }
                 else
                 {
-                    var invite = await GetInviteByCodeHashAsync(metadataDbPath, ServerHelpers.HashInviteSecret(shortCode));
+                    var invite = await GetInviteByShortCodeHashAsync(metadataDbPath, ServerHelpers.HashInviteSecret(shortCode));
                     resolution = ResolveInviteByCode(invite, DateTimeOffset.UtcNow);
                     // After a code lookup, inviteId is taken from the stored invite so responses
                     // and logs name the real invite. If nothing matched, it stays empty.
