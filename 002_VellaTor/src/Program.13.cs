@@ -246,7 +246,7 @@ internal partial class Program
                 if (session.State == UploadSessionState.Completed)
                 {
                     var sessionPrefix = ".upload-sessions/" + session.SessionId + "/";
-                    var persistedChunkBlobs = (await ReadUploadChunksAsync(dbPath, session.SessionId))
+                    var persistedChunkBlobs = (await ListUploadSessionChunksAsync(dbPath, session.SessionId))
                         .Select(chunk => chunk.BlobName);
                     var listed = await blobStorage.ListAsync(sessionPrefix);
                     var candidateBlobNames = persistedChunkBlobs

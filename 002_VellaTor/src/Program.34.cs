@@ -552,7 +552,7 @@ internal partial class Program
             if (!members.Any(m => m.UserId == session!.UserId && string.Equals(m.Role, "owner", StringComparison.Ordinal)))
                 return Microsoft.AspNetCore.Http.Results.Problem("Only a folder owner can list pending invites.",
                     statusCode: StatusCodes.Status403Forbidden, title: "Owner access required");
-            var pending = await ListPendingInvitesForFolder(metadataDbPath, fid, DateTimeOffset.UtcNow);
+            var pending = await ListPendingInvitesAsync(metadataDbPath, fid, DateTimeOffset.UtcNow);
             return Microsoft.AspNetCore.Http.Results.Ok(new { invites = pending });
         }
     }

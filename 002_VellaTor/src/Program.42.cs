@@ -50,7 +50,7 @@ internal partial class Program
 
             if 
             (
-                !await GetDeviceClipboardSyncEnabledAsync
+                !await GetClipboardEnabledAsync
                  (
                      metadataDbPath,
                      recentSession.DeviceId
@@ -160,7 +160,7 @@ internal partial class Program
             // Applies and recipients are looked up only for the events that survived filtering, so
             // the response never mentions a hidden event.
             List<ClipboardAppliedRecord>
-                applies = await GetClipboardAppliesAsync
+                applies = await ListClipboardAppliesAsync
                                                     (
                                                         metadataDbPath,
                                                         recentSession.UserId,
@@ -258,7 +258,7 @@ internal partial class Program
 
             if 
             (
-                !await GetDeviceClipboardSyncEnabledAsync
+                !await GetClipboardEnabledAsync
                  (
                      metadataDbPath,
                      session.DeviceId

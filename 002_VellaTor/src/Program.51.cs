@@ -168,7 +168,7 @@ internal partial class Program
                 consume.heldConsumeClaimInviteId = consumed.Id;
                 return null;
             }
-            var current = await LoadInviteAsync(consume.routes.metadataDbPath, consumed.Id);
+            var current = await GetInviteAsync(consume.routes.metadataDbPath, consumed.Id);
             Telemetry.CaptureNotice("/invites/consume lost its guarded claim: the invite was revoked or consumed after validation.", "server-membership", new[] { "invite-consume-claim-lost" });
             // A still-live invite that lost the claim was consumed by another request, giving
             // already_used; a missing or revoked invite gives invite_revoked.

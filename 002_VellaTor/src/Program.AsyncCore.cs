@@ -268,7 +268,7 @@ internal partial class Program
 
         internal async Task<bool> IsMonetizationEnabledAsync(string ownerUserId)
         {
-            var user = await LoadUserAsync(metadataDbPath, ownerUserId);
+            var user = await GetUserAsync(metadataDbPath, ownerUserId);
             // A missing user counts as not enabled.
             return user is not null && isMonetizationEnabledForAccount(user.MonetizationEligible);
         }

@@ -438,7 +438,7 @@ internal partial class Program
                 return Results.NotFound(new { error = "folder_not_found", folderId = normalizedId });
             }
 
-            var allSupport = await GetAllDevicesSupportE2eAsync(metadataDbPath, normalizedId);
+            var allSupport = await AllFolderDevicesSupportE2eAsync(metadataDbPath, normalizedId);
             var machinesReadyForOffLanTransport = await GetMachinesReadyForOffLanTransportAsync(metadataDbPath, normalizedId);
 
             return Results.Ok(new
@@ -553,7 +553,7 @@ internal partial class Program
 
             // A missing payload or a missing Enabled field turns E2E on.
             var enable = payload?.Enabled ?? true;
-            var allSupport = await GetAllDevicesSupportE2eAsync(metadataDbPath, normalizedId);
+            var allSupport = await AllFolderDevicesSupportE2eAsync(metadataDbPath, normalizedId);
             // Enabling needs every live device to support E2E. Disabling is always allowed, so a
             // folder can be turned back to plain mode even while some devices lag.
             if (enable && !allSupport)

@@ -41,4 +41,19 @@ internal partial class Program
         string fileRecordId,
         UploadOperationState state) =>
         RecordUploadOperationStateAsync(connection, transaction, fileRecordId, state, null);
+
+    /// <summary>
+    /// The state of an <c>upload_operations</c> row: stored as the lower-case member name
+    /// ("staged", "acked", "expired", "failed"), read back in any letter case. Any other text is a
+    /// corrupt row and throws rather than guessing a state.
+    /// </summary>
+    internal static UploadOperationState ParseUploadState(string value) =>
+        value?.Trim().ToLowerInvariant() switch
+        {
+            "staged" => UploadOperationState.Staged,
+            "acked" => UploadOperationState.Acked,
+            "expired" => UploadOperationState.Expired,
+            "failed" => UploadOperationState.Failed,
+            _ => throw new InvalidDataException($"Unknown upload operation state '{value}'.")
+        };
 }
