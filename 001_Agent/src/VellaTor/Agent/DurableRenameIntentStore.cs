@@ -169,15 +169,15 @@ SELECT id FROM rename_intent_v1 WHERE scope=$scope AND dedup_key=$key;
         return reader.Read() ? ReadIntent(reader) : null;
     }
 
-    public IReadOnlyList<RenameIntent> Pending(bool directories, long nowTicks, int limit = 64)
+    public IReadOnlyList<RenameIntent> Pending(bool directoryOnly, long now, int limit = 64)
     {
         using var command = Command($"""
 SELECT {Columns} FROM rename_intent_v1
 WHERE scope=$scope AND outcome='pending' AND is_directory=$dir AND retry_at_ticks<=$now
 ORDER BY retry_at_ticks,id LIMIT $limit;
 """);
-        command.Parameters.Add("$dir", SqliteType.Integer).Value = directories ? 1 : 0;
-        command.Parameters.Add("$now", SqliteType.Integer).Value = nowTicks;
+        command.Parameters.Add("$dir", SqliteType.Integer).Value = directoryOnly ? 1 : 0;
+        command.Parameters.Add("$now", SqliteType.Integer).Value = now;
         // Page size is clamped to 1..128, so zero or negative limits still return one row.
         command.Parameters.Add("$limit", SqliteType.Integer).Value = Math.Clamp(limit, 1, 128);
         using var reader = command.ExecuteReader();
