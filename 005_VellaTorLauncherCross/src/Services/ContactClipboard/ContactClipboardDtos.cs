@@ -8,7 +8,21 @@ internal sealed record ContactClipboardWireError(
     string Code,
     bool Retryable,
     int? RetryAfterSeconds,
-    string? Reason = null);
+    string? Reason = null)
+{
+    /// <summary>
+    /// An error that carries no retry-after hint; <paramref name="ReasonCode"/> fills
+    /// <see cref="Reason"/>.
+    /// </summary>
+    public ContactClipboardWireError(
+        System.Net.HttpStatusCode Status,
+        string Code,
+        bool Retryable,
+        string? ReasonCode = null)
+        : this(Status, Code, Retryable, null, ReasonCode)
+    {
+    }
+}
 
 internal sealed record ContactClipboardWireResult<T>(
     T? Value,
