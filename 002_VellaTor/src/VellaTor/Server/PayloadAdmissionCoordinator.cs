@@ -6,7 +6,8 @@ namespace VellaTor.Server;
 /// so two uploads cannot both pass against the same stale total. Gates are always taken user
 /// first, then global. A flow that already holds a gate (for example a durable admission that
 /// releases a staged-cap reservation inside its transaction) passes through it again without
-/// waiting on itself.
+/// waiting on itself. The holder is tracked per async flow, so work the holder starts inside its
+/// scope (a Task.Run) counts as inside the scope too.
 /// </summary>
 internal static class PayloadAdmissionCoordinator
 {
@@ -94,7 +95,12 @@ internal static class PayloadAdmissionCoordinator
     /// <summary>Starts a fresh marker for this flow that inherits what the caller already holds.</summary>
     private static HeldGates BeginFlow()
     {
-        var held = new HeldGates(Current.Value);
+        // Markers of scopes that have ended hold nothing; they are skipped so a long-running flow
+        // that enters again and again does not build an ever longer chain.
+        var parent = Current.Value;
+        while (parent is not null && parent.IsEmpty)
+            parent = parent.Parent;
+        var held = new HeldGates(parent);
         Current.Value = held;
         return held;
     }
@@ -136,6 +142,18 @@ internal static class PayloadAdmissionCoordinator
         private bool _global;
 
         public HeldGates(HeldGates? parent) => _parent = parent;
+
+        public HeldGates? Parent => _parent;
+
+        /// <summary>True when this marker holds no gate itself (its ancestors may).</summary>
+        public bool IsEmpty
+        {
+            get
+            {
+                lock (_users)
+                    return !_global && _users.Count == 0;
+            }
+        }
 
         private bool HoldsGlobal()
         {
