@@ -310,7 +310,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 CreateClipboardHttpClient();
     }
 
-    private void CancelLongPollWake(bool disposing = false)
+    private void CancelLongPollWake(bool disposeCancellation = false)
     {
         lock (_longPollGate)
         {
@@ -319,7 +319,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             _longPollStop.Cancel();
             _longPollStop.Dispose();
             _longPollStop = new CancellationTokenSource();
-            if (disposing)
+            if (disposeCancellation)
             {
                 _longPollHttpClient?.Dispose();
                 _longPollHttpClient = null;
