@@ -28,5 +28,9 @@ public enum TransferActivityStatus
     Locked,
     PartiallyReceived,
     NotDelivered,
-    ConfirmationPending
+    ConfirmationPending,
+    Cancelled,
+    Completed,
+    NeedsAttention,
+    RecipientScanTamperingDetected,
 }

@@ -9,6 +9,8 @@ internal enum SecureStoreState
     Found,
     NotFound,
     Corrupt,
+    Empty,
+    Missing,
 }
 
 internal enum SecureTokenStoreKind
@@ -25,4 +27,7 @@ internal enum SecureTokenBackendState
     Available,
     TemporarilyUnavailable,
     RecoveryBackend,
+    Primary,
+    RecoveryNamespace,
+    Unavailable,
 }

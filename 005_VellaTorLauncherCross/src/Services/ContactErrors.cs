@@ -12,6 +12,7 @@ public enum ContactErrorDisposition
     ShowPending,
     RefreshSnapshot,
     ClientAffordanceBug,
+    DropUnknown,
 }
 
 public enum ContactSnapshotHealth

@@ -12,6 +12,7 @@ public enum DeviceCatalogRefreshResult
     Unreachable,
     TransientUnreachable,
     FolderAccessDenied,
+    OfflineTransient,
 }
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Diagnostics; using VellaTor.Core.Security; using VellaTor.Core.Transfers;
+using VellaTor.Core.Diagnostics; using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.State;
 

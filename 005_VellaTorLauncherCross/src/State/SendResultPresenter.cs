@@ -24,6 +24,13 @@ public enum SendResultStatus
     FailedRetryable,
     FailedTerminal,
     OutcomeUnknown,
+    AuthenticationRequired,
+    Cancelled,
+    Completed,
+    ConflictPending,
+    Failed,
+    PairingRequired,
+    TransferHistoryAccepted,
 }
 
 public enum SendObservationKind

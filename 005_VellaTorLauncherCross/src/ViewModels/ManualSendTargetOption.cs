@@ -17,4 +17,10 @@ public enum MembershipOperation
     Grant = 1,
     RevokeInvitation = 2,
     RevokeAccess = 3,
+    Disable,
+    Enable,
+    RemoveEffective,
+    RemoveMember,
+    Revoke,
+    UninviteMember,
 }
