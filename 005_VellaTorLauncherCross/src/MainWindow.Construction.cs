@@ -647,9 +647,6 @@ public partial class MainWindow : Window
 
     private Task RetryJoinGrantStorageAsync() => ApproveJoinRetryStorageAsync();
 
-    private void UpdateRemoveFolderOwnershipControls(string folderId)
-        => _ = RefreshRemoveFolderOwnershipAsync(folderId);
-
     private Task PerformSignOutAsync() => SignOutDeviceAsync();
 
     /// <summary>Re-reads the plan from the relay (Settings' "Refresh my plan").</summary>
@@ -682,6 +679,76 @@ public partial class MainWindow : Window
             _deviceName = machine.Length > MaxNameLength ? machine[..MaxNameLength] : machine;
         }
         return _deviceName;
+    }
+
+    // ----- Folder actions -----
+
+    /// <summary>What the user may do with <paramref name="folderId"/> now, from the contact
+    /// snapshot and this device's mapping; <paramref name="judgeSession"/> also weighs the
+    /// account session (actions do, the access drawer's read-only view does not).</summary>
+    private FolderActionPolicyResult ResolveCurrentFolderActionPolicy(string folderId, bool judgeSession = true)
+    {
+        var folder = _folders.FirstOrDefault(f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
+        var session = judgeSession
+            ? ResolveFolderActionSessionState(
+                deviceRevoked: false,
+                identityBlocked: IsDeviceIdentityBlocked,
+                sessionExpired: _accountSessionExpiredForUi,
+                signedOut: !IsSignedIn)
+            : FolderSessionState.Valid;
+        return LauncherHelpers.ResolveFolderActionPolicy(
+            _contactStore.Health,
+            _contactStore.Current.Folders,
+            folderId,
+            folder is not null && !string.IsNullOrWhiteSpace(folder.LocalPath),
+            FolderSyncDirection.Unknown,
+            session);
+    }
+
+    /// <summary>Opens the remove-folder sheet for <paramref name="folderId"/> with the choices
+    /// its policy allows, then re-reads ownership in the background.</summary>
+    private void OpenRemoveFolderOverlay(string? folderId)
+    {
+        if (_isClosing || string.IsNullOrWhiteSpace(folderId)) return;
+        _pendingRemoveFolderId = folderId;
+        _removeFolderReturnFocus = FocusManager?.GetFocusedElement() as Control;
+        RemoveFolderTitleText.Text = Loc.TF("Main_RemoveFolderTitle", ResolveFolderDisplayLabel(folderId));
+        UpdateRemoveFolderOwnershipControls(folderId);
+        RemoveFolderOverlay.IsVisible = true;
+        RemoveFolderCancelButton.Focus();
+        _ = RefreshRemoveFolderOwnershipAsync(folderId);
+    }
+
+    /// <summary>Shows the remove choices the current policy allows and, for a folder someone
+    /// else owns, who owns it.</summary>
+    private void UpdateRemoveFolderOwnershipControls(string folderId)
+    {
+        var policy = ResolveCurrentFolderActionPolicy(folderId, true);
+        RemoveFolderStopHereButton.IsEnabled = policy.CanStopHere || policy.CanCleanUpLocally;
+        RemoveFolderResetEveryoneButton.IsVisible = policy.CanResetEveryone;
+        RemoveFolderDeleteEveryoneButton.IsVisible = policy.CanDeleteEveryone;
+        var access = _contactStore.Current.Folders.FirstOrDefault(
+            f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
+        var ownedByOther = access is { IsOwner: false } && !string.IsNullOrWhiteSpace(access.OwnerDisplayName);
+        RemoveFolderOwnerText.IsVisible = ownedByOther;
+        RemoveFolderOwnerText.Text = ownedByOther ? Loc.TF("Main_RemoveFolderOwnedBy", access!.OwnerDisplayName) : string.Empty;
+    }
+
+    /// <summary>Pauses or resumes one folder: the saved entry, the runner and its agent.</summary>
+    private void SetFolderPaused(string? folderId, bool paused)
+    {
+        if (_isClosing || string.IsNullOrWhiteSpace(folderId)) return;
+        var index = _folders.FindIndex(f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
+        if (index < 0 || _folders[index].Paused == paused) return;
+        var entry = _folders[index] with { Paused = paused };
+        _folders[index] = entry;
+        _folderRunner.SetPaused(folderId, paused);
+        if (paused)
+            _folderRunner.StopProcessForFolder(folderId);
+        else
+            StartExactFolderAgentIfSelected(folderId, entry.LocalPath, _accountGeneration.Capture());
+        SaveSettings();
+        RefreshFolderViewModels();
     }
 
 
