@@ -84,8 +84,10 @@ internal static class ThunarMenuWriter
         string? before = null;
         if (info.Exists)
         {
-            before = File.ReadAllText(path);
-            if (!TryParse(before, out document!)) return false;
+            if (!TryParse(File.ReadAllText(path), out document!)) return false;
+            // Compared in the writer's own layout, so a file that only differs in white space is
+            // not rewritten.
+            before = Serialize(document);
         }
         else
         {
@@ -157,9 +159,9 @@ internal static class ThunarMenuWriter
         document = null;
         try
         {
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, IgnoreWhitespace = true };
             using var reader = XmlReader.Create(new StringReader(text), settings);
-            var parsed = XDocument.Load(reader, LoadOptions.PreserveWhitespace);
+            var parsed = XDocument.Load(reader);
             if (parsed.Root?.Name.LocalName != "actions") return false;
             document = parsed;
             return true;
@@ -181,7 +183,7 @@ internal static class ThunarMenuWriter
         var builder = new StringBuilder();
         using (var writer = XmlWriter.Create(new Utf8StringWriter(builder), settings))
             document.Save(writer);
-        return builder.ToString() + "\n";
+        return builder.ToString() + Environment.NewLine;
     }
 
     private static string Quote(string value) => "'" + value.Replace("'", "'\\''", StringComparison.Ordinal) + "'";
