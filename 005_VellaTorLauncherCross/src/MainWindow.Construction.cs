@@ -386,10 +386,10 @@ public partial class MainWindow : Window
     // ----- Text helpers -----
 
     /// <summary>Localized text for <paramref name="key"/>.</summary>
-    private static string T(string key) => Loc.T(key);
+    private static string T(string key) => VellaTor.Core.Localization.Loc.T(key);
 
     /// <summary>Localized text for <paramref name="key"/> with its format arguments.</summary>
-    private static string TF(string key, params object[] args) => Loc.TF(key, args);
+    private static string TF(string key, params object[] args) => VellaTor.Core.Localization.Loc.TF(key, args);
 
     /// <summary>The server box text as the relay address the requests use: trimmed, with no
     /// trailing slash.</summary>
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
     /// localized default folder name (the rule JoinPreviewPresentation.For uses).</summary>
     private static string JoinPreviewFolderLabel(InvitePreviewResponse? preview)
         => string.IsNullOrWhiteSpace(preview?.FolderDisplayName)
-            ? Loc.T("Main_SharedFolderDefault")
+            ? VellaTor.Core.Localization.Loc.T("Main_SharedFolderDefault")
             : preview!.FolderDisplayName.Trim();
 
     private void ResetJoinPreview()
@@ -712,7 +712,7 @@ public partial class MainWindow : Window
         if (_isClosing || string.IsNullOrWhiteSpace(folderId)) return;
         _pendingRemoveFolderId = folderId;
         _removeFolderReturnFocus = FocusManager?.GetFocusedElement() as Control;
-        RemoveFolderTitleText.Text = Loc.TF("Main_RemoveFolderTitle", ResolveFolderDisplayLabel(folderId));
+        RemoveFolderTitleText.Text = VellaTor.Core.Localization.Loc.TF("Main_RemoveFolderTitle", ResolveFolderDisplayLabel(folderId));
         UpdateRemoveFolderOwnershipControls(folderId);
         RemoveFolderOverlay.IsVisible = true;
         RemoveFolderCancelButton.Focus();
@@ -731,7 +731,7 @@ public partial class MainWindow : Window
             f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
         var ownedByOther = access is { IsOwner: false } && !string.IsNullOrWhiteSpace(access.OwnerDisplayName);
         RemoveFolderOwnerText.IsVisible = ownedByOther;
-        RemoveFolderOwnerText.Text = ownedByOther ? Loc.TF("Main_RemoveFolderOwnedBy", access!.OwnerDisplayName) : string.Empty;
+        RemoveFolderOwnerText.Text = ownedByOther ? VellaTor.Core.Localization.Loc.TF("Main_RemoveFolderOwnedBy", access!.OwnerDisplayName) : string.Empty;
     }
 
     /// <summary>Pauses or resumes one folder: the saved entry, the runner and its agent.</summary>
@@ -829,7 +829,6 @@ public partial class MainWindow : Window
     private FolderRunnerService _folderRunner;
     private readonly FolderScanLatch _folderScans = new();
     private UiRefreshBatch? _folderStateRefresh;
-    private readonly Dictionary<string, FolderSubscriptionSnapshot> _folderSubscriptionSnapshots = new(StringComparer.Ordinal);
     private readonly ObservableCollection<FolderViewModel> _folderViewModels = new();
     private List<FolderEntry> _folders = new();
     private GuiExecutor _guiExecutor;

@@ -301,6 +301,7 @@ public partial class MainWindow : Window
     private string? _folderSetMutationNotice;
     private readonly HashSet<string> _folderStatusLatchCleared = new(StringComparer.Ordinal);
     private readonly Dictionary<string, FolderStuckEscalation> _folderStuck = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, FolderSubscriptions> _folderSubscriptionSnapshots = new(StringComparer.Ordinal);
     private TransferSnapshot _folderTransferReadout;
     private readonly Dictionary<string, DateTimeOffset> _folderUnprovenSince = new(StringComparer.Ordinal);
     private readonly HashSet<string> _foldersAwaitingCurrentCatalog = new(StringComparer.Ordinal);
