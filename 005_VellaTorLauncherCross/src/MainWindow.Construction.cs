@@ -806,13 +806,13 @@ public partial class MainWindow : Window
     private ContactSecurityStoreCache _contactClipboardSecurityStore;
     private readonly Dictionary<string, TransferViewModel> _contactClipboardSentRows = new(StringComparer.Ordinal);
     private readonly TransferSourceSnapshot<TransferViewModel> _contactOfferSource = new();
-    private readonly List<TransferViewModel> _contactOffers = new();
+    private readonly List<ViewModels.ContactOfferViewModel> _contactOffers = new();
     private ContactFolderProjectionClient? _contactProjection;
     private AccountSecuritySnapshot _contactSecurity;
     private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
     private IDeviceCatalog _deviceCatalog;
-    private readonly DeviceE2ePublication _deviceE2ePublication = new();
+    private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
     private readonly DeviceReachabilityEvidence _deviceReachability = new();
     private DiscoveredStartRequest? _discoveredFolderStartPending;
@@ -839,6 +839,7 @@ public partial class MainWindow : Window
     private DeviceLinkMintResult? _lastDeviceLinkMint;
     private readonly Dictionary<string, FolderStatusDiagnosisSnapshot> _lastDiagnosisSnapshotByFolder = new(StringComparer.Ordinal);
     private readonly LastKnownRowCache _lastKnownRows = new();
+    private readonly Dictionary<string, (FolderStatusSignal Signal, DateTimeOffset ObservedUtc)> _lastLegacyStatusByFolder = new(StringComparer.Ordinal);
     private ManualSendRequest? _lastManualSendRequest;
     private RelayQuotaResponse? _lastRelayQuota;
     private SyncAttentionTarget? _lastSyncAttentionTarget;
@@ -876,7 +877,6 @@ public partial class MainWindow : Window
     private IRemoteDesktopViewerLauncher _remoteDesktopViewers;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
-    private readonly ObservableCollection<FolderScopeDeviceViewModel> _scopeDevices = new();
     private Func<MacOwnKeyBinding, string, IReadOnlyList<string>, bool> _scrubReturningMacPartition;
     private List<ServerFolderBinding> _serverBindings = new();
     private AccountSessionStore _sessionStore;
