@@ -751,6 +751,9 @@ public partial class MainWindow : Window
         RefreshFolderViewModels();
     }
 
+    /// <summary>The name this device shows for itself (its own name, else the machine name).</summary>
+    private string DisplayDeviceName => EnsureLocalDeviceName();
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.

@@ -82,6 +82,31 @@ public partial class MainWindow : Window
     // Longest device or folder name the rename boxes accept (the relay's name limit).
     private const int MaxNameLength = 50;
 
+    // Log panel: lines kept per collection, lines the filtered list shows, entries one flush takes.
+    private const int MaxLogLines = 2000;
+    private const int MaxRenderedLogLines = 300;
+    private const int LogFlushSlice = 200;
+
+    // Share links and outgoing files.
+    private const int ShareLinkDefaultExpiryHours = 24;
+    private const int OutgoingRetentionMinutes = 60;
+    private const int MaxVisibleManageRelayLinks = 20;
+
+    // Consecutive failed delivery-receipt polls after which the notice is filed (once a streak).
+    private const int ProactiveRefreshLeadMinutes = 5;
+
+    // Clipboard overlay preview: characters of text, and of an image's description.
+    private const int ClipboardPreviewTextChars = 200;
+    private const int ClipboardPreviewImageChars = 80;
+
+    // No user exclude patterns by default; the agent's own ignore rules always apply.
+    private const string DefaultExcludePatterns = "";
+
+    private const string ContactsLoadFailedTelemetryMessage = "Contacts could not be loaded.";
+
+    // Key-store availability source the incoming-transfer poll reports under ("presence" is the other).
+    private const string IncomingPollKeyStoreSource = "incoming-poll";
+
     // State the MainWindow pieces read and write: one line a field, typed from how the pieces use it.
     private readonly HashSet<string> _acceptMembershipInFlight = new(StringComparer.Ordinal);
     private int _accountDeviceCount;
