@@ -754,6 +754,30 @@ public partial class MainWindow : Window
     /// <summary>The name this device shows for itself (its own name, else the machine name).</summary>
     private string DisplayDeviceName => EnsureLocalDeviceName();
 
+    // ----- Share-link rows -----
+
+    private static string FormatTimeAgo(DateTimeOffset createdAtUtc) => LauncherHelpers.FormatTimeAgo(createdAtUtc);
+
+    /// <summary>Time left before expiry in words ("2 days"); an expired span reads as none left.</summary>
+    private static string FormatTimeRemaining(TimeSpan remaining)
+        => LauncherHelpers.FormatDurationWords(remaining < TimeSpan.Zero ? TimeSpan.Zero : remaining);
+
+    /// <summary>Downloads so far, against the cap when the link has one ("3 / 5"), else the count.</summary>
+    private static string FormatDownloadsUsed(ShareLinkSummary link)
+        => link.MaxDownloads is int max
+            ? VellaTor.Core.Localization.Loc.TF("Main_ShareLinkDownloadsOfMax", link.DownloadCount, max)
+            : VellaTor.Core.Localization.Loc.TF("Main_ShareLinkDownloads", link.DownloadCount);
+
+    /// <summary>Revoked, expired, used up (cap reached) or active, judged at <paramref name="now"/>.</summary>
+    private static string FormatShareLinkStatus(ShareLinkSummary link, DateTimeOffset now)
+    {
+        if (link.RevokedAtUtc.HasValue) return VellaTor.Core.Localization.Loc.T("Main_ShareLinkRevoked");
+        if (link.ExpiresAtUtc <= now) return VellaTor.Core.Localization.Loc.T("Main_ShareLinkExpired");
+        if (link.MaxDownloads is int max && link.DownloadCount >= max)
+            return VellaTor.Core.Localization.Loc.T("Main_ShareLinkUsedUp");
+        return VellaTor.Core.Localization.Loc.T("Main_ShareLinkActive");
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
