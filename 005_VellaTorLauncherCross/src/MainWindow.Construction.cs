@@ -794,7 +794,6 @@ public partial class MainWindow : Window
     internal global::VellaTor.Launcher.Cross.Controls.MembershipPickerView MembershipPickerHost = null!;
 
     private ContactSecurityDialog? _accountKeyRecoveryDialog;
-    private ISettingsService _accountSettingsService;
     private LogFilter _activeLogFilter = LogFilter.All;
     private readonly Dictionary<string, TransferViewModel> _activeTransfers = new(StringComparer.Ordinal);
     private CoalescedStartupDispatch<AgentStartRequest, AgentStartDispatchOutcome>? _agentStartDispatch;
@@ -838,10 +837,8 @@ public partial class MainWindow : Window
     private AccountSecuritySnapshot _contactSecurity;
     private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
-    private IDeviceCatalog _deviceCatalog;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
-    private readonly DeviceReachabilityEvidence _deviceReachability = new();
     private DiscoveredStartRequest? _discoveredFolderStartPending;
     private DisplayNameChangeNotice? _displayNameChangeNotice;
     private EscapeLayer[]? _escapeLayers;
@@ -849,7 +846,6 @@ public partial class MainWindow : Window
     private FileTabController _fileTabController;
     private readonly FolderAddAuthority _folderAddAuthority = new();
     private readonly FolderE2eClient _folderE2eClient = new();
-    private readonly FolderKeyOfferWatch _folderKeyOfferWatch = new();
     private FolderKeyStore? _folderKeyStore;
     private FolderOperationCoordinator _folderOperations;
     private readonly FolderRemovalPersistenceCoordinator _folderRemovalPersistence = new();
@@ -857,7 +853,6 @@ public partial class MainWindow : Window
     private readonly FolderScanLatch _folderScans = new();
     private UiRefreshBatch? _folderStateRefresh;
     private readonly ObservableCollection<FolderViewModel> _folderViewModels = new();
-    private List<FolderEntry> _folders = new();
     private GuiExecutor _guiExecutor;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
@@ -898,33 +893,25 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<TransferViewModel> _receivedTransfers = new();
     private readonly RelayHealthPolicy _relayHealthPolicy = new();
     private readonly RelayUsageRefreshGenerationGate _relayUsageRefreshGeneration = new();
-    private RemoteDesktopBridgeSession? _remoteAccessCommandBridgeSession;
     private RemoteAccessInvalidation? _remoteAccessShownInvalidation;
-    private RemoteDesktopBridgeSession? _remoteDesktopBridgeSession;
-    private IRemoteDesktopViewerLauncher _remoteDesktopViewers;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
-    private Func<MacOwnKeyBinding, string, IReadOnlyList<string>, bool> _scrubReturningMacPartition;
-    private List<ServerFolderBinding> _serverBindings = new();
     private AccountSessionStore _sessionStore;
     private SettingsStore _settingsStore;
     private ShareLinkCoordinator _shareLinkCoordinator;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private ShareUploadRequest? _shareUploadRequest;
     private Services.ShellActions.ShellRecents? _shellRecents;
-    private IReadOnlyList<AccountFolderBinding> _signedOutFolderBindings = Array.Empty<AccountFolderBinding>();
     private SingleCollectionController _singleCollectionController;
     private SingleCollectionReceipt? _singleCollectionReceipt;
     private Task<StartupFolderSessionPreparation.Result>? _startupFolderPreparation;
     private readonly Dictionary<string, RetiredStatusEnvelopeState> _statusEnvelopeStateByFolder = new(StringComparer.Ordinal);
-    private List<StoppedFolderBinding> _stoppedFolderBindings = new();
     private SyncCheckService? _syncCheck;
     private readonly Dictionary<string, SyncCheckResultProof> _syncCheckProofByFolder = new(StringComparer.Ordinal);
     private DataRootService _tbDataRootService;
     private readonly SyncTelemetryTracker _telemetry = new();
     private ThemeService _themeService;
     private TransferQueue? _transferQueue;
-    private readonly TransferSourceSettledMemory _transferSourceSettled = new();
     private readonly ObservableCollection<TransferViewModel> _transferViewModels = new();
     private UpdateChecker? _updateChecker;
     private UploadPillState? _uploadPillState;

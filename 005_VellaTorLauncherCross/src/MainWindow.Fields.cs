@@ -120,6 +120,7 @@ public partial class MainWindow : Window
     private long _accountRosterSnapshotGeneration;
     private bool _accountSessionExpiredForUi;
     private AccountSessionUiProbe? _accountSessionUiProbe;
+    private ISettingsService _accountSettingsService;
     private bool _accountStoreSwitchHold;
     private bool _accountStoreSwitchInFlight;
     private bool _accountTeardownInProgress;
@@ -261,6 +262,7 @@ public partial class MainWindow : Window
     private bool _deliveryReceiptStallReported;
     private readonly CopyLabelGate _desktopCopyAddressGate = new();
     private readonly CopyLabelGate _desktopCopyCommandGate = new();
+    private IDeviceCatalog _deviceCatalog;
     private bool _deviceIdentityBlockTransient;
     private bool _deviceIdentityBlocked;
     private string? _deviceIdentityBlockedReason;
@@ -268,6 +270,7 @@ public partial class MainWindow : Window
     private Task<bool>? _deviceIdentityReadyTask;
     private string _deviceLinkUrl;
     private string _deviceName;
+    private readonly DeviceReachabilityEvidence _deviceReachability = new();
     private CancellationTokenSource? _deviceRefreshCts;
     private DispatcherTimer _deviceRefreshTimer;
     private bool _deviceRosterSeeded;
@@ -307,6 +310,7 @@ public partial class MainWindow : Window
     private readonly object _folderKeyMaintenanceGate = new();
     private long _folderKeyMaintenanceOwner;
     private long _folderKeyMaintenanceOwnerSequence;
+    private readonly FolderKeyOfferWatch _folderKeyOfferWatch = new();
     private readonly FolderKeyRecoveryTracker _folderKeyRecovery = new();
     private long _folderListSequence;
     private readonly CoalescingAsyncRefreshGate _folderMembersRefreshGate = new();
@@ -329,6 +333,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, FolderSubscriptions> _folderSubscriptionSnapshots = new(StringComparer.Ordinal);
     private TransferSnapshot _folderTransferReadout;
     private readonly Dictionary<string, DateTimeOffset> _folderUnprovenSince = new(StringComparer.Ordinal);
+    private List<FolderEntry> _folders = new();
     private readonly HashSet<string> _foldersAwaitingCurrentCatalog = new(StringComparer.Ordinal);
     private readonly HashSet<string> _foldersBeingAdded = new(StringComparer.Ordinal);
     private bool _forceNotSyncingBanner;
@@ -534,10 +539,13 @@ public partial class MainWindow : Window
     private readonly DiagNoticeEpisode _relayProbeUnknownEpisode = new();
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
     private (string OperationId, int Line, string Key, long Revision)? _releasedKeyStoreBatch;
+    private RemoteDesktopBridgeSession? _remoteAccessCommandBridgeSession;
     private string? _remoteAccessCommandDeviceId;
     private string? _remoteAccessCommandDisplayName;
     private bool _remoteAccessEnabled;
+    private RemoteDesktopBridgeSession? _remoteDesktopBridgeSession;
     private readonly Dictionary<string, RemoteDesktopPreferenceCacheEntry> _remoteDesktopPreferences = new(StringComparer.OrdinalIgnoreCase);
+    private IRemoteDesktopViewerLauncher _remoteDesktopViewers;
     private int _remoteTunnelRefreshActive;
     private int _removeFolderFocusGeneration;
     private Control? _removeFolderReturnFocus;
@@ -564,9 +572,11 @@ public partial class MainWindow : Window
     private bool _scopeRequiresSource;
     private int _scopeScenarioGeneration;
     private bool _scopeSuppressEvents;
+    private Func<MacOwnKeyBinding, string, IReadOnlyList<string>, bool> _scrubReturningMacPartition;
     private string _selectedTeamPlan = "team_10";
     private long _sendPanelRevision;
     private bool _sendRecipientRefreshBusy;
+    private List<ServerFolderBinding> _serverBindings = new();
     private TaskCompletionSource? _serverCheckCancel;
     private long _serverCheckStartedAtMs;
     private int _sessionAutoShownMoments;
@@ -593,6 +603,7 @@ public partial class MainWindow : Window
     private Control? _signInDialogReturnFocus;
     private bool _signOutInProgress;
     private bool _signedOutDeliberately;
+    private IReadOnlyList<AccountFolderBinding> _signedOutFolderBindings = Array.Empty<AccountFolderBinding>();
     private CancellationTokenSource? _singleCollectionCancellation;
     private int _singleCollectionReceiptPolling;
     private long _singleCollectionStatusRevision;
@@ -605,6 +616,7 @@ public partial class MainWindow : Window
     private List<StartFreshFolder>? _startFreshFolders;
     private (EmailVerifyOutcome? Minted, bool NewIdentity, string Relay)? _startFreshPendingMint;
     private TextBlock _status;
+    private List<StoppedFolderBinding> _stoppedFolderBindings = new();
     private readonly int _storeSwitchMaxWaitTicks = 50;
     private bool _storeSwitchWaitTimedOut;
     private readonly HashSet<string> _structuredFolders = new(StringComparer.Ordinal);
@@ -623,6 +635,7 @@ public partial class MainWindow : Window
     private bool _transferFetchPassBegun;
     private TransferOperationContext? _transferProjectionOwner;
     private TransferOperationContext? _transferSourceOwner;
+    private readonly TransferSourceSettledMemory _transferSourceSettled = new();
     private DispatcherTimer _transferUiTimer;
     private DateTimeOffset? _transfersLoadingSinceUtc;
     private bool _transfersLoadingStallReported;
