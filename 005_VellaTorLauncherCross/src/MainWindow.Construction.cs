@@ -386,10 +386,10 @@ public partial class MainWindow : Window
     // ----- Text helpers -----
 
     /// <summary>Localized text for <paramref name="key"/>.</summary>
-    private static string T(string key) => Loc.T(key);
+    private static string T(string key) => VellaTor.Core.Localization.Loc.T(key);
 
     /// <summary>Localized text for <paramref name="key"/> with its format arguments.</summary>
-    private static string TF(string key, params object[] args) => Loc.TF(key, args);
+    private static string TF(string key, params object[] args) => VellaTor.Core.Localization.Loc.TF(key, args);
 
     /// <summary>The server box text as the relay address the requests use: trimmed, with no
     /// trailing slash.</summary>
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
     /// localized default folder name (the rule JoinPreviewPresentation.For uses).</summary>
     private static string JoinPreviewFolderLabel(InvitePreviewResponse? preview)
         => string.IsNullOrWhiteSpace(preview?.FolderDisplayName)
-            ? Loc.T("Main_SharedFolderDefault")
+            ? VellaTor.Core.Localization.Loc.T("Main_SharedFolderDefault")
             : preview!.FolderDisplayName.Trim();
 
     private void ResetJoinPreview()
@@ -712,7 +712,7 @@ public partial class MainWindow : Window
         if (_isClosing || string.IsNullOrWhiteSpace(folderId)) return;
         _pendingRemoveFolderId = folderId;
         _removeFolderReturnFocus = FocusManager?.GetFocusedElement() as Control;
-        RemoveFolderTitleText.Text = Loc.TF("Main_RemoveFolderTitle", ResolveFolderDisplayLabel(folderId));
+        RemoveFolderTitleText.Text = VellaTor.Core.Localization.Loc.TF("Main_RemoveFolderTitle", ResolveFolderDisplayLabel(folderId));
         UpdateRemoveFolderOwnershipControls(folderId);
         RemoveFolderOverlay.IsVisible = true;
         RemoveFolderCancelButton.Focus();
@@ -731,7 +731,7 @@ public partial class MainWindow : Window
             f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
         var ownedByOther = access is { IsOwner: false } && !string.IsNullOrWhiteSpace(access.OwnerDisplayName);
         RemoveFolderOwnerText.IsVisible = ownedByOther;
-        RemoveFolderOwnerText.Text = ownedByOther ? Loc.TF("Main_RemoveFolderOwnedBy", access!.OwnerDisplayName) : string.Empty;
+        RemoveFolderOwnerText.Text = ownedByOther ? VellaTor.Core.Localization.Loc.TF("Main_RemoveFolderOwnedBy", access!.OwnerDisplayName) : string.Empty;
     }
 
     /// <summary>Pauses or resumes one folder: the saved entry, the runner and its agent.</summary>
@@ -751,6 +751,33 @@ public partial class MainWindow : Window
         RefreshFolderViewModels();
     }
 
+    /// <summary>The name this device shows for itself (its own name, else the machine name).</summary>
+    private string DisplayDeviceName => EnsureLocalDeviceName();
+
+    // ----- Share-link rows -----
+
+    private static string FormatTimeAgo(DateTimeOffset createdAtUtc) => LauncherHelpers.FormatTimeAgo(createdAtUtc);
+
+    /// <summary>Time left before expiry in words ("2 days"); an expired span reads as none left.</summary>
+    private static string FormatTimeRemaining(TimeSpan remaining)
+        => LauncherHelpers.FormatDurationWords(remaining < TimeSpan.Zero ? TimeSpan.Zero : remaining);
+
+    /// <summary>Downloads so far, against the cap when the link has one ("3 / 5"), else the count.</summary>
+    private static string FormatDownloadsUsed(ShareLinkSummary link)
+        => link.MaxDownloads is int max
+            ? VellaTor.Core.Localization.Loc.TF("Main_ShareLinkDownloadsOfMax", link.DownloadCount, max)
+            : VellaTor.Core.Localization.Loc.TF("Main_ShareLinkDownloads", link.DownloadCount);
+
+    /// <summary>Revoked, expired, used up (cap reached) or active, judged at <paramref name="now"/>.</summary>
+    private static string FormatShareLinkStatus(ShareLinkSummary link, DateTimeOffset now)
+    {
+        if (link.RevokedAtUtc.HasValue) return VellaTor.Core.Localization.Loc.T("Main_ShareLinkRevoked");
+        if (link.ExpiresAtUtc <= now) return VellaTor.Core.Localization.Loc.T("Main_ShareLinkExpired");
+        if (link.MaxDownloads is int max && link.DownloadCount >= max)
+            return VellaTor.Core.Localization.Loc.T("Main_ShareLinkUsedUp");
+        return VellaTor.Core.Localization.Loc.T("Main_ShareLinkActive");
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
@@ -767,7 +794,6 @@ public partial class MainWindow : Window
     internal global::VellaTor.Launcher.Cross.Controls.MembershipPickerView MembershipPickerHost = null!;
 
     private ContactSecurityDialog? _accountKeyRecoveryDialog;
-    private ISettingsService _accountSettingsService;
     private LogFilter _activeLogFilter = LogFilter.All;
     private readonly Dictionary<string, TransferViewModel> _activeTransfers = new(StringComparer.Ordinal);
     private CoalescedStartupDispatch<AgentStartRequest, AgentStartDispatchOutcome>? _agentStartDispatch;
@@ -806,15 +832,13 @@ public partial class MainWindow : Window
     private ContactSecurityStoreCache _contactClipboardSecurityStore;
     private readonly Dictionary<string, TransferViewModel> _contactClipboardSentRows = new(StringComparer.Ordinal);
     private readonly TransferSourceSnapshot<TransferViewModel> _contactOfferSource = new();
-    private readonly List<TransferViewModel> _contactOffers = new();
+    private readonly List<ViewModels.ContactOfferViewModel> _contactOffers = new();
     private ContactFolderProjectionClient? _contactProjection;
     private AccountSecuritySnapshot _contactSecurity;
     private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
-    private IDeviceCatalog _deviceCatalog;
-    private readonly DeviceE2ePublication _deviceE2ePublication = new();
+    private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
-    private readonly DeviceReachabilityEvidence _deviceReachability = new();
     private DiscoveredStartRequest? _discoveredFolderStartPending;
     private DisplayNameChangeNotice? _displayNameChangeNotice;
     private EscapeLayer[]? _escapeLayers;
@@ -822,16 +846,13 @@ public partial class MainWindow : Window
     private FileTabController _fileTabController;
     private readonly FolderAddAuthority _folderAddAuthority = new();
     private readonly FolderE2eClient _folderE2eClient = new();
-    private readonly FolderKeyOfferWatch _folderKeyOfferWatch = new();
     private FolderKeyStore? _folderKeyStore;
     private FolderOperationCoordinator _folderOperations;
     private readonly FolderRemovalPersistenceCoordinator _folderRemovalPersistence = new();
     private FolderRunnerService _folderRunner;
     private readonly FolderScanLatch _folderScans = new();
     private UiRefreshBatch? _folderStateRefresh;
-    private readonly Dictionary<string, FolderSubscriptionSnapshot> _folderSubscriptionSnapshots = new(StringComparer.Ordinal);
     private readonly ObservableCollection<FolderViewModel> _folderViewModels = new();
-    private List<FolderEntry> _folders = new();
     private GuiExecutor _guiExecutor;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
@@ -840,6 +861,7 @@ public partial class MainWindow : Window
     private DeviceLinkMintResult? _lastDeviceLinkMint;
     private readonly Dictionary<string, FolderStatusDiagnosisSnapshot> _lastDiagnosisSnapshotByFolder = new(StringComparer.Ordinal);
     private readonly LastKnownRowCache _lastKnownRows = new();
+    private readonly Dictionary<string, (FolderStatusSignal Signal, DateTimeOffset ObservedUtc)> _lastLegacyStatusByFolder = new(StringComparer.Ordinal);
     private ManualSendRequest? _lastManualSendRequest;
     private RelayQuotaResponse? _lastRelayQuota;
     private SyncAttentionTarget? _lastSyncAttentionTarget;
@@ -871,34 +893,25 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<TransferViewModel> _receivedTransfers = new();
     private readonly RelayHealthPolicy _relayHealthPolicy = new();
     private readonly RelayUsageRefreshGenerationGate _relayUsageRefreshGeneration = new();
-    private RemoteDesktopBridgeSession? _remoteAccessCommandBridgeSession;
     private RemoteAccessInvalidation? _remoteAccessShownInvalidation;
-    private RemoteDesktopBridgeSession? _remoteDesktopBridgeSession;
-    private IRemoteDesktopViewerLauncher _remoteDesktopViewers;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
-    private readonly ObservableCollection<FolderScopeDeviceViewModel> _scopeDevices = new();
-    private Func<MacOwnKeyBinding, string, IReadOnlyList<string>, bool> _scrubReturningMacPartition;
-    private List<ServerFolderBinding> _serverBindings = new();
     private AccountSessionStore _sessionStore;
     private SettingsStore _settingsStore;
     private ShareLinkCoordinator _shareLinkCoordinator;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private ShareUploadRequest? _shareUploadRequest;
     private Services.ShellActions.ShellRecents? _shellRecents;
-    private IReadOnlyList<AccountFolderBinding> _signedOutFolderBindings = Array.Empty<AccountFolderBinding>();
     private SingleCollectionController _singleCollectionController;
     private SingleCollectionReceipt? _singleCollectionReceipt;
     private Task<StartupFolderSessionPreparation.Result>? _startupFolderPreparation;
     private readonly Dictionary<string, RetiredStatusEnvelopeState> _statusEnvelopeStateByFolder = new(StringComparer.Ordinal);
-    private List<StoppedFolderBinding> _stoppedFolderBindings = new();
     private SyncCheckService? _syncCheck;
     private readonly Dictionary<string, SyncCheckResultProof> _syncCheckProofByFolder = new(StringComparer.Ordinal);
     private DataRootService _tbDataRootService;
     private readonly SyncTelemetryTracker _telemetry = new();
     private ThemeService _themeService;
     private TransferQueue? _transferQueue;
-    private readonly TransferSourceSettledMemory _transferSourceSettled = new();
     private readonly ObservableCollection<TransferViewModel> _transferViewModels = new();
     private UpdateChecker? _updateChecker;
     private UploadPillState? _uploadPillState;

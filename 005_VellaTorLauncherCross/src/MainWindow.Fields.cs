@@ -82,6 +82,31 @@ public partial class MainWindow : Window
     // Longest device or folder name the rename boxes accept (the relay's name limit).
     private const int MaxNameLength = 50;
 
+    // Log panel: lines kept per collection, lines the filtered list shows, entries one flush takes.
+    private const int MaxLogLines = 2000;
+    private const int MaxRenderedLogLines = 300;
+    private const int LogFlushSlice = 200;
+
+    // Share links and outgoing files.
+    private const int ShareLinkDefaultExpiryHours = 24;
+    private const int OutgoingRetentionMinutes = 60;
+    private const int MaxVisibleManageRelayLinks = 20;
+
+    // Consecutive failed delivery-receipt polls after which the notice is filed (once a streak).
+    private const int ProactiveRefreshLeadMinutes = 5;
+
+    // Clipboard overlay preview: characters of text, and of an image's description.
+    private const int ClipboardPreviewTextChars = 200;
+    private const int ClipboardPreviewImageChars = 80;
+
+    // No user exclude patterns by default; the agent's own ignore rules always apply.
+    private const string DefaultExcludePatterns = "";
+
+    private const string ContactsLoadFailedTelemetryMessage = "Contacts could not be loaded.";
+
+    // Key-store availability source the incoming-transfer poll reports under ("presence" is the other).
+    private const string IncomingPollKeyStoreSource = "incoming-poll";
+
     // State the MainWindow pieces read and write: one line a field, typed from how the pieces use it.
     private readonly HashSet<string> _acceptMembershipInFlight = new(StringComparer.Ordinal);
     private int _accountDeviceCount;
@@ -95,6 +120,7 @@ public partial class MainWindow : Window
     private long _accountRosterSnapshotGeneration;
     private bool _accountSessionExpiredForUi;
     private AccountSessionUiProbe? _accountSessionUiProbe;
+    private ISettingsService _accountSettingsService;
     private bool _accountStoreSwitchHold;
     private bool _accountStoreSwitchInFlight;
     private bool _accountTeardownInProgress;
@@ -124,7 +150,7 @@ public partial class MainWindow : Window
     private BackupNudgeProbeResult _backupNudgeCachedResult;
     private BackupNudgeDataProbeCoordinator _backupNudgeDataProbe;
     private readonly PendingIncomingTransferSource _batchIncomingAttention = new();
-    private readonly Dictionary<string, (DateTimeOffset FirstSeen, int Count)> _batchRecoveryFailures = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (DateTimeOffset FirstSeen, long Count)> _batchRecoveryFailures = new(StringComparer.Ordinal);
     private string? _batchRecoveryRoot;
     private string? _batchSendCustodyRoot;
     private bool _batchSendCustodyUnavailable;
@@ -236,6 +262,7 @@ public partial class MainWindow : Window
     private bool _deliveryReceiptStallReported;
     private readonly CopyLabelGate _desktopCopyAddressGate = new();
     private readonly CopyLabelGate _desktopCopyCommandGate = new();
+    private IDeviceCatalog _deviceCatalog;
     private bool _deviceIdentityBlockTransient;
     private bool _deviceIdentityBlocked;
     private string? _deviceIdentityBlockedReason;
@@ -243,6 +270,7 @@ public partial class MainWindow : Window
     private Task<bool>? _deviceIdentityReadyTask;
     private string _deviceLinkUrl;
     private string _deviceName;
+    private readonly DeviceReachabilityEvidence _deviceReachability = new();
     private CancellationTokenSource? _deviceRefreshCts;
     private DispatcherTimer _deviceRefreshTimer;
     private bool _deviceRosterSeeded;
@@ -262,7 +290,7 @@ public partial class MainWindow : Window
     private readonly FirstRunMintRetry _firstRunMintRetry = new();
     private bool _firstRunSetupActive;
     private IInputElement? _folderAccessFocusRestoreTarget;
-    private bool _folderAccessOpenGeneration;
+    private int _folderAccessOpenGeneration;
     private string? _folderAccessOpeningFolderId;
     private readonly Dictionary<string, DateTimeOffset> _folderCheckingSinceUtc = new(StringComparer.Ordinal);
     private bool _folderDeleteImpactLoading;
@@ -275,13 +303,14 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _folderE2eKnownEnabled = new(StringComparer.Ordinal);
     private CancellationTokenSource _folderE2eLifecycleCts = new();
     private readonly FolderGoneNoticeGate _folderGoneNoticeGate = new();
-    private readonly Dictionary<string, DateTimeOffset> _folderGoneParkedUntilUtc = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, DateTimeOffset> _folderGoneParkedUntilUtc = new(StringComparer.Ordinal);
     private readonly FolderKeyGrantBackoff _folderKeyGrantBackoff = new();
     private bool _folderKeyMaintInProgress;
     private readonly CancellationTokenSource _folderKeyMaintenanceCts = new();
     private readonly object _folderKeyMaintenanceGate = new();
     private long _folderKeyMaintenanceOwner;
     private long _folderKeyMaintenanceOwnerSequence;
+    private readonly FolderKeyOfferWatch _folderKeyOfferWatch = new();
     private readonly FolderKeyRecoveryTracker _folderKeyRecovery = new();
     private long _folderListSequence;
     private readonly CoalescingAsyncRefreshGate _folderMembersRefreshGate = new();
@@ -301,21 +330,23 @@ public partial class MainWindow : Window
     private string? _folderSetMutationNotice;
     private readonly HashSet<string> _folderStatusLatchCleared = new(StringComparer.Ordinal);
     private readonly Dictionary<string, FolderStuckEscalation> _folderStuck = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, FolderSubscriptions> _folderSubscriptionSnapshots = new(StringComparer.Ordinal);
     private TransferSnapshot _folderTransferReadout;
     private readonly Dictionary<string, DateTimeOffset> _folderUnprovenSince = new(StringComparer.Ordinal);
+    private List<FolderEntry> _folders = new();
     private readonly HashSet<string> _foldersAwaitingCurrentCatalog = new(StringComparer.Ordinal);
     private readonly HashSet<string> _foldersBeingAdded = new(StringComparer.Ordinal);
     private bool _forceNotSyncingBanner;
     private string? _foregroundBatchOperationId;
-    private int _heldCardSeq;
-    private readonly Dictionary<NotificationCategory, int> _heldCardTokens = new();
+    private long _heldCardSeq;
+    private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
     private (EmailVerifyOutcome, bool)? _heldFirstRunMint;
     private readonly Dictionary<string, int> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
     private bool _holdClipboardNoticeForNewAccount;
     private readonly HttpClient _http = new();
     private long _identityRetryLoopGeneration;
     private readonly object _identityRevalidationGate = new();
-    private int _identityRevalidationGeneration;
+    private long _identityRevalidationGeneration;
     private object? _identityRevalidationOwner;
     private NotificationCategory _inAppCardCategory;
     private bool _inAppCardIsUserAction;
@@ -356,13 +387,12 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, FolderRowKind> _lastFolderRowKindByFolder = new(StringComparer.Ordinal);
     private int _lastKnownDeviceCount = -1;
     private DateTimeOffset _lastLedgerLostAutoRecheckUtc;
-    private readonly Dictionary<string, string> _lastLegacyStatusByFolder = new(StringComparer.Ordinal);
     private readonly Dictionary<string, FolderTransferProgress> _lastPaintedTransferByFolder = new(StringComparer.Ordinal);
     private string? _lastParticipantGrantSignature;
     private DateTimeOffset _lastPresenceReadUtc;
     private string? _lastPublicIp;
     private string? _lastPublicIpCountry;
-    private long? _lastRelayLatencyMs;
+    private int? _lastRelayLatencyMs;
     private NetworkPathStatus _lastRelayPathStatus = NetworkPathStatus.Unknown;
     private DateTimeOffset _lastRelayProbeCompletedUtc;
     private string? _lastShareLinkListCounts;
@@ -415,7 +445,7 @@ public partial class MainWindow : Window
     private readonly object _mintAnonGate = new();
     private NetworkAddressChangedEventHandler? _networkAddressChangedHandler;
     private DateTimeOffset _nextAccountBatchHistoryAt;
-    private bool _nextPresencePollUtc;
+    private DateTimeOffset _nextPresencePollUtc;
     private DateTimeOffset _nextRelayHealthProbeUtc;
     private readonly DeferredNoticeQueue _noticeDeferredPastModals = new();
     private readonly Dictionary<NotificationCategory, NotificationBurst> _notificationBursts = new();
@@ -475,7 +505,7 @@ public partial class MainWindow : Window
     private string? _pendingRevokeDeviceName;
     private string? _pendingSelfRename;
     private Panel _peopleRouteHost;
-    private Func<MainWindow, Task> _persistClipboardForClose;
+    private Func<MainWindow, ClipboardPersistenceResult> _persistClipboardForClose;
     private string _plansBillingPeriod;
     private string? _plansEntryPoint;
     private Func<string?>? _plansReason;
@@ -509,10 +539,13 @@ public partial class MainWindow : Window
     private readonly DiagNoticeEpisode _relayProbeUnknownEpisode = new();
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
     private (string OperationId, int Line, string Key, long Revision)? _releasedKeyStoreBatch;
+    private RemoteDesktopBridgeSession? _remoteAccessCommandBridgeSession;
     private string? _remoteAccessCommandDeviceId;
     private string? _remoteAccessCommandDisplayName;
     private bool _remoteAccessEnabled;
+    private RemoteDesktopBridgeSession? _remoteDesktopBridgeSession;
     private readonly Dictionary<string, RemoteDesktopPreferenceCacheEntry> _remoteDesktopPreferences = new(StringComparer.OrdinalIgnoreCase);
+    private IRemoteDesktopViewerLauncher _remoteDesktopViewers;
     private int _remoteTunnelRefreshActive;
     private int _removeFolderFocusGeneration;
     private Control? _removeFolderReturnFocus;
@@ -533,14 +566,17 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, long> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _rootMissingSinceUtc = new(StringComparer.Ordinal);
     private readonly HashSet<string> _rootOverlapRearmFailedReported = new(StringComparer.Ordinal);
+    private readonly ObservableCollection<FolderDeviceSubViewModel> _scopeDevices = new();
     private readonly FolderScopeDraft _scopeDraft = new();
     private string? _scopeFolderId;
     private bool _scopeRequiresSource;
-    private bool _scopeScenarioGeneration;
+    private int _scopeScenarioGeneration;
     private bool _scopeSuppressEvents;
+    private Func<MacOwnKeyBinding, string, IReadOnlyList<string>, bool> _scrubReturningMacPartition;
     private string _selectedTeamPlan = "team_10";
     private long _sendPanelRevision;
     private bool _sendRecipientRefreshBusy;
+    private List<ServerFolderBinding> _serverBindings = new();
     private TaskCompletionSource? _serverCheckCancel;
     private long _serverCheckStartedAtMs;
     private int _sessionAutoShownMoments;
@@ -551,10 +587,10 @@ public partial class MainWindow : Window
     private string? _shareLinkId;
     private readonly TransferSourceSnapshot<ShareLinkSummary> _shareLinkSource = new();
     private readonly SemaphoreSlim _shareLinksRefreshGate = new(1, 1);
-    private int _shareRecoveryWarningAttempt;
+    private long _shareRecoveryWarningAttempt;
     private string? _shareRecoveryWarningText;
     private long _shareUploadAccountGeneration;
-    private int _shareUploadGeneration;
+    private long _shareUploadGeneration;
     private bool _shareUploadOwnsComposer;
     private readonly Stopwatch _shellActionsSince = Stopwatch.StartNew();
     private bool _shellMenuRefreshQueued;
@@ -563,10 +599,11 @@ public partial class MainWindow : Window
     private bool _shellSendRunning;
     private bool _showingRecoveredContactDeviceGrantCode;
     private string? _signInCommittedUserId;
-    private bool _signInDialogFocusGeneration;
+    private int _signInDialogFocusGeneration;
     private Control? _signInDialogReturnFocus;
     private bool _signOutInProgress;
     private bool _signedOutDeliberately;
+    private IReadOnlyList<AccountFolderBinding> _signedOutFolderBindings = Array.Empty<AccountFolderBinding>();
     private CancellationTokenSource? _singleCollectionCancellation;
     private int _singleCollectionReceiptPolling;
     private long _singleCollectionStatusRevision;
@@ -579,6 +616,7 @@ public partial class MainWindow : Window
     private List<StartFreshFolder>? _startFreshFolders;
     private (EmailVerifyOutcome? Minted, bool NewIdentity, string Relay)? _startFreshPendingMint;
     private TextBlock _status;
+    private List<StoppedFolderBinding> _stoppedFolderBindings = new();
     private readonly int _storeSwitchMaxWaitTicks = 50;
     private bool _storeSwitchWaitTimedOut;
     private readonly HashSet<string> _structuredFolders = new(StringComparer.Ordinal);
@@ -597,13 +635,14 @@ public partial class MainWindow : Window
     private bool _transferFetchPassBegun;
     private TransferOperationContext? _transferProjectionOwner;
     private TransferOperationContext? _transferSourceOwner;
+    private readonly TransferSourceSettledMemory _transferSourceSettled = new();
     private DispatcherTimer _transferUiTimer;
     private DateTimeOffset? _transfersLoadingSinceUtc;
     private bool _transfersLoadingStallReported;
     private readonly TransferSourceLoadingWatch _transfersLoadingWatch = new();
     private readonly SemaphoreSlim _transfersRefreshGate = new(1, 1);
     private readonly TransferRefreshGenerationGate _transfersRefreshGeneration = new();
-    private bool _typedReceivedFolderCheck;
+    private int _typedReceivedFolderCheck;
     private IUiStateService? _uiState;
     private Task? _unansweredAddFolderPicker;
     private bool _unansweredAddFolderPickerWarned;
