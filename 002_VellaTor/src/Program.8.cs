@@ -74,7 +74,7 @@ internal partial class Program
         // Keys ignore case to match the NOCASE grouping in the query below, so lookups by snapshot
         // path succeed whatever the casing.
         var result = new Dictionary<string, ActiveRenameResolution>(StringComparer.OrdinalIgnoreCase);
-        if (!FileExists(dbPath))
+        if (!DatabaseFileExists(dbPath))
         {
             return result;
         }
@@ -285,7 +285,7 @@ internal partial class Program
         CancellationToken cancellationToken = default,
         IReadOnlyCollection<string>? recordIds = null)
     {
-        if (!FileExists(dbPath))
+        if (!DatabaseFileExists(dbPath))
         {
             return new TerminalBlobCleanupResult(0, 0, 0, 0);
         }
@@ -408,7 +408,7 @@ internal partial class Program
     internal static async Task<HashSet<string>> LoadProtectedStoredBlobNamesAsync(string dbPath, bool includeStagedBlanket = true, DateTimeOffset? supersededGraceCutoffUtc = null)
     {
         var protectedBlobNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (!FileExists(dbPath))
+        if (!DatabaseFileExists(dbPath))
         {
             return protectedBlobNames;
         }

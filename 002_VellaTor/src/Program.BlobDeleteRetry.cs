@@ -1,0 +1,55 @@
+using Serilog;
+using VellaTor.Core.Storage;
+
+internal partial class Program
+{
+    /// <summary>
+    /// Deletes <paramref name="blobName"/> (absent counts as deleted), trying up to
+    /// <paramref name="maxAttempts"/> times with a short growing pause between failures. A delete
+    /// that still fails is logged, not thrown: callers re-check existence afterwards and keep the
+    /// blob counted (and its row or hold alive) for a later sweep.
+    /// </summary>
+    internal static async Task DeleteBlobWithRetriesAsync(IBlobStorage blobStorage, string blobName, int maxAttempts = 3)
+    {
+        var attempts = Math.Max(1, maxAttempts);
+        for (var attempt = 1; attempt <= attempts; attempt++)
+        {
+            try
+            {
+                await blobStorage.DeleteIfExistsAsync(blobName, CancellationToken.None);
+                return;
+            }
+            catch (Exception ex) when (attempt < attempts)
+            {
+                Log.Debug(ex, "Blob delete attempt {Attempt}/{Attempts} failed blob={BlobName}", attempt, attempts, blobName);
+                await Task.Delay(TimeSpan.FromMilliseconds(200 * attempt));
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "Blob delete failed after {Attempts} attempts blob={BlobName}", attempts, blobName);
+            }
+        }
+    }
+
+    /// <inheritdoc cref="DeleteBlobWithRetriesAsync"/>
+    internal static Task DeleteWithRetryAsync(IBlobStorage blobStorage, string blobName, int maxAttempts) =>
+        DeleteBlobWithRetriesAsync(blobStorage, blobName, maxAttempts);
+
+    /// <inheritdoc cref="DeleteBlobWithRetriesAsync"/>
+    internal static Task DeleteBlobWithRetryAsync(IBlobStorage blobStorage, string blobName) =>
+        DeleteBlobWithRetriesAsync(blobStorage, blobName);
+
+    /// <summary>Deletes a local temporary file; a file that is gone or cannot be deleted is logged and left.</summary>
+    internal static void TryDeleteFile(string path)
+    {
+        try
+        {
+            if (File.Exists(path))
+                File.Delete(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Log.Warning(ex, "Could not delete temporary file {Path}", path);
+        }
+    }
+}
