@@ -52,4 +52,25 @@ internal partial class Program
             Log.Warning(ex, "Could not delete temporary file {Path}", path);
         }
     }
+
+    /// <summary>
+    /// Deletes a stored payload blob. A failed delete is logged rather than thrown, so callers
+    /// confirm with an existence check before dropping the metadata that references it.
+    /// </summary>
+    internal static Task DeleteStoredFileAsync(IBlobStorage blobStorage, string blobName) =>
+        DeleteBlobWithRetriesAsync(blobStorage, blobName);
+
+    /// <summary>
+    /// Whether a remote blob storage error is a short outage worth leaving for the next sweep: no
+    /// HTTP answer at all (connection failure), a timeout (408), throttling (429) or a server
+    /// error (5xx). Other answers (403, 404, ...) are not transient.
+    /// </summary>
+    internal static bool IsTransientRemoteBlobException(HttpRequestException exception) =>
+        exception.StatusCode is null
+        || exception.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.TooManyRequests
+        || (int)exception.StatusCode.Value >= 500;
+
+    /// <summary>Whether the file record belongs to the folder (folder ids compare exactly).</summary>
+    internal static bool IsRecordInFolder(FileRecord record, string folderId) =>
+        string.Equals(record.FolderId, folderId, StringComparison.Ordinal);
 }
