@@ -44,7 +44,7 @@ internal partial class Program
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can inspect deletion impact.");
@@ -93,7 +93,7 @@ internal partial class Program
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can delete it for everyone.");
@@ -476,7 +476,7 @@ internal partial class Program
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can reset it for everyone.");

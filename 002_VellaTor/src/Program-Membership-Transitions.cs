@@ -335,7 +335,7 @@ internal partial class Program
 
             var devices = await GetAccountDevicesAsync(metadataDbPath, session.UserId);
             var subscriptions = await GetFolderDeviceSubscriptionsAsync(metadataDbPath, fid);
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             // isSubscribed is false for any device without full-folder sync, whatever its stored
             // flag says. Otherwise FolderScope decides it from the folder's default scope and the
             // per-device flag, and that flag is passed as null when the device has no row.
@@ -521,7 +521,7 @@ internal partial class Program
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can change it.");

@@ -500,7 +500,7 @@ partial class Program
                 // The role is only looked up when the folder is active for this user. An inactive
                 // membership yields null and is denied the same way as a non-owner.
                 var inviteActorRole = await FolderIsActiveForUserAsync(metadataDbPath, session.UserId, folderId, false)
-                    ? await GetFolderRoleForUserAsync(metadataDbPath, session.UserId, folderId)
+                    ? await GetFolderRoleAsync(metadataDbPath, session.UserId, folderId)
                     : null;
                 if (!string.Equals(inviteActorRole, "owner", StringComparison.OrdinalIgnoreCase))
                 {
@@ -559,7 +559,7 @@ partial class Program
             if (ownerRecheckUserId is not null
                 && (!await FolderIsActiveForUserAsync(metadataDbPath, ownerRecheckUserId, folderId, false)
                     || !string.Equals(
-                        await GetFolderRoleForUserAsync(metadataDbPath, ownerRecheckUserId, folderId),
+                        await GetFolderRoleAsync(metadataDbPath, ownerRecheckUserId, folderId),
                         "owner",
                         StringComparison.OrdinalIgnoreCase)))
             {

@@ -526,7 +526,7 @@ internal partial class Program
                 }
                 // Only the exact role string "owner" may switch E2E mode. Any other role, or a
                 // caller with no membership row, gets 403.
-                var role = await GetFolderMemberRoleAsync(metadataDbPath, sess.UserId, normalizedId);
+                var role = await GetFolderRoleAsync(metadataDbPath, sess.UserId, normalizedId);
                 if (!string.Equals(role, "owner", StringComparison.Ordinal))
                 {
                     return Results.Problem(
