@@ -219,7 +219,7 @@ ON CONFLICT(event_id) DO NOTHING;";
         string eventType,
         DateTimeOffset occurredAtUtc,
         string clientVersion,
-        string outcome,
+        string? outcome = null,
         string? cause = null,
         long? durationMs = null,
         string? idempotencyKey = null)
