@@ -120,7 +120,7 @@ internal partial class Program
                 // The role comes from a fresh read of the member list after the transition, not
                 // from the accept outcome. If that row or its role is missing, the request fails
                 // with a 500 even though the membership is already active.
-                var members = await GetFolderMembersAsync(metadataDbPath, fid);
+                var members = await ListFolderMembersAsync(metadataDbPath, fid);
                 var device = members.FirstOrDefault(member => string.Equals(
                     member.UserId,
                     uid,
@@ -198,7 +198,7 @@ internal partial class Program
                 }
 
                 actorUserId = session.UserId;
-                var members = await GetFolderMembersAsync(metadataDbPath, fid);
+                var members = await ListFolderMembersAsync(metadataDbPath, fid);
                 // The role check here is a pre-check outside the lease. RemoveAsync receives
                 // actorUserId and can still return Forbidden if ownership changes before the lease
                 // is taken.

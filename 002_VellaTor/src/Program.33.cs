@@ -346,7 +346,7 @@ ORDER BY created_at_utc DESC;
         return Results.BadRequest("relayQuotaBytes must not be negative (0 = use the plan's entitlement)");
     }
 
-    var existingOwner = await GetUserByIdAsync(metadataDbPath, userId);
+    var existingOwner = await GetUserAsync(metadataDbPath, userId);
     var planChanged = existingOwner is not null && !string.Equals(
         NormalizePlan(existingOwner.Plan),
         plan,
@@ -443,7 +443,7 @@ private static async Task<IResult> GetUserQuota(
             }
         }
 
-        var user = await GetUserByIdAsync(metadataDbPath, userId.Trim());
+        var user = await GetUserAsync(metadataDbPath, userId.Trim());
         if (user is null)
         {
             return Results.NotFound(new { error = "user_not_found", userId = userId.Trim() });
@@ -506,7 +506,7 @@ private static async Task<IResult> GetUserQuota(
             return RevokedDeviceResult(session.DeviceId);
         }
 
-        var user = await GetUserByIdAsync(metadataDbPath, session.UserId);
+        var user = await GetUserAsync(metadataDbPath, session.UserId);
         if (user is null)
         {
             return Results.NotFound(new { error = "user_not_found", userId = session.UserId });

@@ -197,7 +197,7 @@ internal partial class Program
             IReadOnlyDictionary<string, DeviceSyncProgress> progressByDevice = folderSyncProgress.TryGetValue(fid, out var byDevice)
                 ? byDevice
                 : new Dictionary<string, DeviceSyncProgress>(StringComparer.Ordinal);
-            var folderUser = await GetFolderWithUserById(metadataDbPath, fid);
+            var folderUser = await GetFolderAsync(metadataDbPath, fid);
             // The projector receives the same 10,000,000 limit used when storing, and the owner's
             // user id so that owner-specific fields can be derived. A missing folder passes a null
             // owner.
@@ -357,19 +357,19 @@ internal partial class Program
                     addingUserId = session.UserId;
                 }
 
-                var addedUser = await GetUserByUserIdOnly(metadataDbPath, userId);
+                var addedUser = await GetUserAsync(metadataDbPath, userId);
                 if (addedUser is null)
                     return Microsoft.AspNetCore.Http.Results.NotFound(new { error = "user_not_found", userId });
 
                 var nowUtc = DateTimeOffset.UtcNow;
-                var ownerFolder = await GetFolderWithUserById(metadataDbPath, fid);
+                var ownerFolder = await GetFolderAsync(metadataDbPath, fid);
                 // Adding the folder owner's own account is a same-account add and becomes active
                 // at once. Any other user becomes a pending invite until they accept.
                 var addedSource = ownerFolder is not null && string.Equals(userId, ownerFolder.UserId, StringComparison.Ordinal)
                     ? "same_account"
                     : "other_account";
                 var addedStatus = string.Equals(addedSource, "other_account", StringComparison.Ordinal) ? "pending" : "active";
-                var ownerUserForCapacity = ownerFolder is null ? null : await GetUserByUserIdOnly(metadataDbPath, ownerFolder.UserId);
+                var ownerUserForCapacity = ownerFolder is null ? null : await GetUserAsync(metadataDbPath, ownerFolder.UserId);
                 // Capacity is checked only when the owner's account requires paid collaborator
                 // capacity. A null folder or null owner skips the check.
                 if (ownerFolder is not null && RequiresPaidCollaboratorOwner(ownerUserForCapacity))
@@ -457,8 +457,8 @@ internal partial class Program
                     "Only a folder owner can change member roles.",
                     statusCode: StatusCodes.Status403Forbidden,
                     title: "Owner access required");
-            var roleFolder = await GetFolderWithUserById(metadataDbPath, fid);
-            var roleOwner = roleFolder is null ? null : await GetUserByUserIdOnly(metadataDbPath, roleFolder.UserId);
+            var roleFolder = await GetFolderAsync(metadataDbPath, fid);
+            var roleOwner = roleFolder is null ? null : await GetUserAsync(metadataDbPath, roleFolder.UserId);
             // A role change can turn a viewer into an editing collaborator, so it goes through the
             // same paid-capacity check as adding a member.
             if (roleFolder is not null && RequiresPaidCollaboratorOwner(roleOwner))

@@ -259,7 +259,7 @@ partial class Program
             }
 
             var reqId = (id ?? string.Empty).Trim();
-            var joinRequest = await GetDeviceJoinRequestByIdAsync(connection, transaction, reqId);
+            var joinRequest = await GetJoinRequestAsync(connection, transaction, reqId);
             if (joinRequest is null)
             {
                 return HttpResults.NotFound(new { error = "join_request_not_found" });
@@ -542,7 +542,7 @@ partial class Program
             }
 
             var reqId = (id ?? string.Empty).Trim();
-            var joinRequest = await GetDeviceJoinRequestByIdAsync(connection, transaction, reqId);
+            var joinRequest = await GetJoinRequestAsync(connection, transaction, reqId);
             if (joinRequest is null)
             {
                 return HttpResults.NotFound(new { error = "join_request_not_found" });

@@ -243,7 +243,7 @@ internal partial class Program
         var responseNowUtc = DateTimeOffset.UtcNow;
         var responseInvite = await GetInviteAsync(metadataDbPath, joinRequest.InviteId);
 
-        var reader = await GetUserByIdAsync(metadataDbPath, joinRequest.AccountUserId);
+        var reader = await GetUserAsync(metadataDbPath, joinRequest.AccountUserId);
         var email = string.IsNullOrWhiteSpace(reader?.Email) ? null : reader.Email;
 
         return Results.Ok(new
@@ -439,7 +439,7 @@ internal partial class Program
                     // account may revoke it.
                     var creatorAccountUserId = invite.AccountUserId;
                     var canRevokeInvite = string.IsNullOrWhiteSpace(creatorAccountUserId)
-                        ? (await GetFolderMembersAsync(metadataDbPath, invite.FolderId, null))
+                        ? (await ListFolderMembersAsync(metadataDbPath, invite.FolderId, null))
                             .Any(m => m.UserId == session.UserId && string.Equals(m.Role, "owner", StringComparison.Ordinal))
                         : string.Equals(creatorAccountUserId, session.UserId, StringComparison.Ordinal);
 

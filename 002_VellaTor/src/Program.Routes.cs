@@ -432,7 +432,7 @@ internal partial class Program
                 return Results.Unauthorized();
             }
 
-            var folder = await GetFolderRecordByIdAsync(metadataDbPath, normalizedId);
+            var folder = await GetFolderAsync(metadataDbPath, normalizedId);
             if (folder is null)
             {
                 return Results.NotFound(new { error = "folder_not_found", folderId = normalizedId });
@@ -545,7 +545,7 @@ internal partial class Program
                 return Results.Unauthorized();
             }
 
-            var folder = await GetFolderRecordByIdAsync(metadataDbPath, normalizedId);
+            var folder = await GetFolderAsync(metadataDbPath, normalizedId);
             if (folder is null)
             {
                 return Results.NotFound(new { error = "folder_not_found", folderId = normalizedId });
