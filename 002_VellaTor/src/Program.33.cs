@@ -334,7 +334,7 @@ ORDER BY created_at_utc DESC;
     var userId = (payload.UserId ?? string.Empty).Trim();
     var email = (payload.Email ?? string.Empty).Trim();
     var displayName = (payload.DisplayName ?? string.Empty).Trim();
-    var plan = NormalizePlan(payload.Plan);
+    var plan = PlanEntitlements.Normalize(payload.Plan);
 
     if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(displayName))
     {
@@ -348,7 +348,7 @@ ORDER BY created_at_utc DESC;
 
     var existingOwner = await GetUserAsync(metadataDbPath, userId);
     var planChanged = existingOwner is not null && !string.Equals(
-        NormalizePlan(existingOwner.Plan),
+        PlanEntitlements.Normalize(existingOwner.Plan),
         plan,
         StringComparison.Ordinal);
     // An explicit quota in the payload always wins, and 0 means "use the plan's entitlement". When
@@ -361,7 +361,7 @@ ORDER BY created_at_utc DESC;
     {
         // The discard of the override is reported so the caller can reassert the grant.
         Telemetry.CaptureNotice(
-            $"Plan change {NormalizePlan(existingOwner.Plan)} -> {plan} cleared a relay quota override of " +
+            $"Plan change {PlanEntitlements.Normalize(existingOwner.Plan)} -> {plan} cleared a relay quota override of " +
             $"{existingOwner.RelayQuotaBytes} bytes; the plan's own quota now applies. " +
             "Re-issue the grant explicitly if it was meant to survive.",
             category: "billing",
@@ -518,7 +518,7 @@ private static async Task<IResult> GetUserQuota(
             options.FounderLifetimeCap,
             null);
         var entitlement = await billingStore.ResolveEntitlementAsync(user.UserId, DateTimeOffset.UtcNow);
-        var effectivePlan = NormalizePlan(entitlement.EffectivePlan);
+        var effectivePlan = PlanEntitlements.Normalize(entitlement.EffectivePlan);
         var personalPlan = ResolveEffectivePlan(user, entitlement);
         var personalQuotaBytes = PlanEntitlements.EffectiveQuotaBytes(user.RelayQuotaBytes, personalPlan);
         var personalRetentionHours = ResolveRetentionHours(personalPlan, options.RelayBlobTtlHours);
