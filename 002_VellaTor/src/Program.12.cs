@@ -723,7 +723,7 @@ WHERE state = 'open'
         {
             // On any failure, cancellation included, the partial temp file is removed before the
             // exception goes on.
-            TryDeleteFile(tempPath);
+            TryDelete(tempPath);
             throw;
         }
     }
@@ -780,7 +780,7 @@ WHERE state = 'open'
         }
         catch
         {
-            TryDeleteFile(tempPath);
+            TryDelete(tempPath);
             throw;
         }
     }

@@ -205,7 +205,7 @@ internal partial class Program
                 // Consent needs both the scope column to equal outcome-diagnostics-v1 and the
                 // stored capability list to pass Program.exd for that same name; a device with the
                 // scope but an empty or mismatched list is refused with 403.
-                var enabled = found && !reader.IsDBNull(0) && string.Equals(reader.GetString(0), "outcome-diagnostics-v1", System.StringComparison.Ordinal) && !reader.IsDBNull(1) && Program.exd(reader.GetString(1), "outcome-diagnostics-v1");
+                var enabled = found && !reader.IsDBNull(0) && string.Equals(reader.GetString(0), "outcome-diagnostics-v1", System.StringComparison.Ordinal) && !reader.IsDBNull(1) && Program.CapabilitiesInclude(reader.GetString(1), "outcome-diagnostics-v1");
                 if (!enabled)
                 {
                     return Microsoft.AspNetCore.Http.Results.Problem("Outcome diagnostics require per-device outcome-diagnostics-v1 consent.", default, new System.Nullable<int>(403), "Diagnostic consent required", default, (System.Collections.Generic.IDictionary<string, object>)new System.Collections.Generic.Dictionary<string, object>{["reasonCode"] = "diagnostic_consent_required"});
@@ -265,7 +265,7 @@ internal partial class Program
                 // Unlike outcome reporting, automatic rounds check the capability list for
                 // auto-sync-check-v1 while still requiring the outcome-diagnostics-v1 scope, so a
                 // device can consent to outcome reports without allowing automatic rounds.
-                var consentEnabled = consentFound && !consentReader.IsDBNull(0) && string.Equals(consentReader.GetString(0), "outcome-diagnostics-v1", System.StringComparison.Ordinal) && !consentReader.IsDBNull(1) && Program.exd(consentReader.GetString(1), "auto-sync-check-v1");
+                var consentEnabled = consentFound && !consentReader.IsDBNull(0) && string.Equals(consentReader.GetString(0), "outcome-diagnostics-v1", System.StringComparison.Ordinal) && !consentReader.IsDBNull(1) && Program.CapabilitiesInclude(consentReader.GetString(1), "auto-sync-check-v1");
                 if (!consentEnabled)
                 {
                     return Microsoft.AspNetCore.Http.Results.Problem("Automatic sync-check rounds require per-device outcome-diagnostics-v1 consent.", default, new System.Nullable<int>(403), "Diagnostic consent required", default, (System.Collections.Generic.IDictionary<string, object>)new System.Collections.Generic.Dictionary<string, object>{["reasonCode"] = "diagnostic_consent_required"});

@@ -265,7 +265,7 @@ internal partial class Program
         {
             await CleanupAuthoritativeBlobsAsync(dbPath, blobStorage, recordId, cancellationToken, recordIds);
         }
-        catch (HttpRequestException ex) when (IsTransientRemoteBlobException(ex))
+        catch (HttpRequestException ex) when (IsTransientObjectStoreFailure(ex))
         {
             // A committed acknowledgement must not be rolled back or turned into a 500 because
             // read-only cleanup crosses a short remote outage. Terminal rows remain committed and

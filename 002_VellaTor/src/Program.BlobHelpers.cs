@@ -39,36 +39,12 @@ internal partial class Program
     internal static Task DeleteBlobWithRetryAsync(IBlobStorage blobStorage, string blobName) =>
         DeleteBlobWithRetriesAsync(blobStorage, blobName);
 
-    /// <summary>Deletes a local temporary file; a file that is gone or cannot be deleted is logged and left.</summary>
-    internal static void TryDeleteFile(string path)
-    {
-        try
-        {
-            if (File.Exists(path))
-                File.Delete(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Log.Warning(ex, "Could not delete temporary file {Path}", path);
-        }
-    }
-
     /// <summary>
     /// Deletes a stored payload blob. A failed delete is logged rather than thrown, so callers
     /// confirm with an existence check before dropping the metadata that references it.
     /// </summary>
     internal static Task DeleteStoredFileAsync(IBlobStorage blobStorage, string blobName) =>
         DeleteBlobWithRetriesAsync(blobStorage, blobName);
-
-    /// <summary>
-    /// Whether a remote blob storage error is a short outage worth leaving for the next sweep: no
-    /// HTTP answer at all (connection failure), a timeout (408), throttling (429) or a server
-    /// error (5xx). Other answers (403, 404, ...) are not transient.
-    /// </summary>
-    internal static bool IsTransientRemoteBlobException(HttpRequestException exception) =>
-        exception.StatusCode is null
-        || exception.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.TooManyRequests
-        || (int)exception.StatusCode.Value >= 500;
 
     /// <summary>Whether the file record belongs to the folder (folder ids compare exactly).</summary>
     internal static bool IsRecordInFolder(FileRecord record, string folderId) =>
