@@ -778,6 +778,14 @@ public partial class MainWindow : Window
         return VellaTor.Core.Localization.Loc.T("Main_ShareLinkActive");
     }
 
+    /// <summary>True while no sign-out, account teardown or account-store switch is under way,
+    /// so an action's results still belong to the account that started it.</summary>
+    private bool CheckAccountTransition()
+        => !_isClosing
+            && !_signOutInProgress
+            && !Volatile.Read(ref _accountTeardownInProgress)
+            && !_accountStoreSwitchHold;
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.

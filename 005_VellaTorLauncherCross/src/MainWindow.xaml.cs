@@ -769,6 +769,7 @@ public partial class MainWindow : Window
         // in.
         var saveRevision = ++_settingsSaveRevision;
         var saveAccount = _accountGeneration.Capture();
+        bool StillCurrentSettingsSave() => CanAcceptPersistedUiSave(saveRevision, saveAccount);
         // A typed folder change now pauses and saves a recoverable transition before
         // its destructive open-and-verify begins. A later ordinary Save must therefore
         // supersede the older typed check, or its failure would revert this save.
