@@ -786,6 +786,9 @@ public partial class MainWindow : Window
             && !Volatile.Read(ref _accountTeardownInProgress)
             && !_accountStoreSwitchHold;
 
+    /// <summary>Home's "Save" on an incoming file: the transfer save flow (button Tag = transfer id).</summary>
+    private void SaveIncomingFileClicked(object? sender, RoutedEventArgs e) => OnSaveTransferClick(sender, e);
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
