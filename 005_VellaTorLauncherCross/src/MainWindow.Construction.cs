@@ -789,6 +789,14 @@ public partial class MainWindow : Window
     /// <summary>Home's "Save" on an incoming file: the transfer save flow (button Tag = transfer id).</summary>
     private void SaveIncomingFileClicked(object? sender, RoutedEventArgs e) => OnSaveTransferClick(sender, e);
 
+    // The backing fields of AddFolderPick's LocalPath and Name (MainWindow.29.axaml.cs declares the
+    // properties over them, MainWindow.37.cs the positional constructor that fills them).
+    internal sealed partial record AddFolderPick
+    {
+        private string fnr = LocalPath;
+        private string fns = Name;
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
