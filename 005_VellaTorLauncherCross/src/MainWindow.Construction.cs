@@ -797,6 +797,26 @@ public partial class MainWindow : Window
         private string fns = Name;
     }
 
+    /// <summary>A pending join's follow-up work still applies: the window is open, its metadata
+    /// wait was not cancelled, and (when it polls) its lease still owns the pending-join poll.</summary>
+    private bool IsPendingJoinStillCurrent(PendingJoinPollingOwner.Lease? pollingLease, CancellationToken cancellation)
+        => !_isClosing
+            && !cancellation.IsCancellationRequested
+            && (pollingLease is null || _pendingJoinPollingOwner.IsCurrent(pollingLease));
+
+    /// <summary>The single-collection send is still the pending one and its transfer context is live.</summary>
+    private bool IsCurrentCollectionContext(PendingSingleCollection pending)
+        => !_isClosing
+            && ReferenceEquals(_pendingSingleCollection, pending)
+            && IsCurrentTransferContext(pending.Context);
+
+    /// <summary>The device-key publication binding still matches this process's key custody,
+    /// account generation, principal and device (the rule the publication closure applies).</summary>
+    private bool IsPublicationBindingCurrent(DeviceE2ePublicationBinding publicationBinding)
+        => MacOwnKeyCustody.IsCurrentProcessCustody()
+            && !_isClosing
+            && publicationBinding.Matches(_accountGeneration.Capture(), ResolveDeviceE2ePublicationPrincipal(), _deviceId);
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
