@@ -817,6 +817,15 @@ public partial class MainWindow : Window
             && !_isClosing
             && publicationBinding.Matches(_accountGeneration.Capture(), ResolveDeviceE2ePublicationPrincipal(), _deviceId);
 
+    /// <summary>The contact-clipboard lifecycle and account generation an approval started under
+    /// are still live and the window still points at the relay it used.</summary>
+    private bool IsCurrentContactClipboardScope(CancellationTokenSource lifecycle, string serverUrl, long generation)
+        => IsCurrentContactClipboardLifecycle(lifecycle, generation)
+            && string.Equals(
+                RelayEndpointResolver.ResolveApiBaseUrl(NormalizeServerAddress(ServerUrlTextBox.Text)).TrimEnd('/'),
+                (serverUrl ?? string.Empty).TrimEnd('/'),
+                StringComparison.OrdinalIgnoreCase);
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
