@@ -826,6 +826,14 @@ public partial class MainWindow : Window
                 (serverUrl ?? string.Empty).TrimEnd('/'),
                 StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>Switches the window to a new device id in memory; the saved settings keep their
+    /// routing id until the new session is bound (the caller saves them).</summary>
+    private void SetDeviceId(string deviceId)
+    {
+        _deviceId = deviceId ?? string.Empty;
+        RefreshDevicesView();
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
