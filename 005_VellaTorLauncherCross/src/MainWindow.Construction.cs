@@ -891,7 +891,6 @@ public partial class MainWindow : Window
     private readonly List<ViewModels.ContactOfferViewModel> _contactOffers = new();
     private ContactFolderProjectionClient? _contactProjection;
     private AccountSecuritySnapshot _contactSecurity;
-    private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
@@ -936,7 +935,6 @@ public partial class MainWindow : Window
     private MembershipMutationClient? _membershipMutations;
     private readonly TransferSourceSnapshot<TransferViewModel> _ownBatchHistorySource = new();
     private readonly PendingLogBuffer _pendingDiagnosticLogEntries = new();
-    private readonly PendingJoinPollingOwner _pendingJoinPollingOwner = new();
     private readonly PendingLogBuffer _pendingLogEntries = new();
     private MembershipChangeRequest? _pendingMembershipChange;
     private ContactCardViewModel? _pendingRemoveContactCard;
@@ -957,7 +955,6 @@ public partial class MainWindow : Window
     private ShareLinkCoordinator _shareLinkCoordinator;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private ShareUploadRequest? _shareUploadRequest;
-    private Services.ShellActions.ShellRecents? _shellRecents;
     private SingleCollectionController _singleCollectionController;
     private SingleCollectionReceipt? _singleCollectionReceipt;
     private Task<StartupFolderSessionPreparation.Result>? _startupFolderPreparation;

@@ -233,6 +233,7 @@ public partial class MainWindow : Window
     private string? _contactHistoryCursor;
     private readonly ContactKeyConfirmationLedger _contactKeyConfirmations = new();
     private readonly PerTransferActionGate _contactOfferActionGate = new();
+    private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private long _contactSecurityRefreshLatest;
     private long _contactSecurityRefreshSequence;
     private bool? _contactSendCapability;
@@ -492,6 +493,7 @@ public partial class MainWindow : Window
     private string? _pendingJoinApprovalFingerprint;
     private bool _pendingJoinApprovalIsKeyRequest;
     private readonly HashSet<string> _pendingJoinPollFailureReported = new(StringComparer.Ordinal);
+    private readonly PendingJoinPollingOwner _pendingJoinPollingOwner = new();
     private IReadOnlyList<PendingJoinRequest> _pendingJoinRequests = Array.Empty<PendingJoinRequest>();
     private readonly ObservableCollection<MemberViewModel> _pendingMemberViewModels = new();
     private string? _pendingNicknameContactUserId;
@@ -595,6 +597,7 @@ public partial class MainWindow : Window
     private readonly Stopwatch _shellActionsSince = Stopwatch.StartNew();
     private bool _shellMenuRefreshQueued;
     private Task _shellMenuWrite = Task.CompletedTask;
+    private Services.ShellActions.ShellRecents? _shellRecents;
     private readonly CoalescingAsyncRefreshGate _shellSendGate = new();
     private bool _shellSendRunning;
     private bool _showingRecoveredContactDeviceGrantCode;
