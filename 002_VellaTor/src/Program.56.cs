@@ -316,7 +316,7 @@ LIMIT 1;
 		await VellaTor.Server.Migrations.MigrationRunner.RunWithCatalogAsync(connection, paddleCatalog, null);
 		if (isSqlite)
 		{
-			await eli(connection);
+			await MigrateSchemaAsync(connection);
 		}
 	}
 	internal static bool DatabaseExists(string dbPath)

@@ -199,14 +199,14 @@ internal partial class Program
                     if (deniedForDevice)
                         return Results.Conflict(new
                         {
-                            status = InviteFailureStatus(resolution.Status),
+                            status = MapInviteStatusToError(resolution.Status),
                             reason = resolution.Status,
                             code = "request_denied",
                             inviteId
                         });
                     return Results.Conflict(new
                     {
-                        status = InviteFailureStatus(resolution.Status),
+                        status = MapInviteStatusToError(resolution.Status),
                         reason = resolution.Status,
                         inviteId
                     });
@@ -484,14 +484,14 @@ internal partial class Program
                             if (linkHold == DeferredDeviceLinkClaim.LinkHold.Denied)
                                 return Results.Conflict(new
                                 {
-                                    status = InviteFailureStatus("already_used"),
+                                    status = MapInviteStatusToError("already_used"),
                                     reason = "already_used",
                                     code = "request_denied",
                                     inviteId
                                 });
                             return Results.Conflict(new
                             {
-                                status = InviteFailureStatus("already_used"),
+                                status = MapInviteStatusToError("already_used"),
                                 reason = "already_used",
                                 inviteId
                             });
@@ -561,7 +561,7 @@ internal partial class Program
                                 new[] { "invites-consume-deferred-link-gone-before-insert" });
                             return Results.Conflict(new
                             {
-                                status = InviteFailureStatus(insertFailure),
+                                status = MapInviteStatusToError(insertFailure),
                                 reason = insertFailure,
                                 inviteId
                             });
