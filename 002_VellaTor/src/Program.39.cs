@@ -164,7 +164,7 @@ partial class Program
                 && optionallyAccountScopedInvite.CreatedByUserId is { Length: > 0 } createdByUserId
                 && !string.Equals(optionallyAccountScopedInvite.Scope, "contact", StringComparison.OrdinalIgnoreCase))
             {
-                var creator = await GetUserById(metadataDbPath, createdByUserId);
+                var creator = await GetUserAsync(metadataDbPath, createdByUserId);
                 var storedName = creator?.DisplayName?.Trim();
                 createdByDisplayName = string.IsNullOrWhiteSpace(storedName) || ServerHelpers.IsPlaceholderDisplayName(storedName)
                     ? null

@@ -177,7 +177,7 @@ internal partial class Program
                     }
                 }
 
-                var user = await TryGetUserRecordAsync(metadataDbPath, userId);
+                var user = await GetUserAsync(metadataDbPath, userId);
                 if (user is null)
                 {
                     return Results.NotFound(new
