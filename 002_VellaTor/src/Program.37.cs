@@ -532,7 +532,7 @@ partial class Program
             }
 
             Interlocked.Increment(ref stagedRepairRequestsCounter);
-            StagedRepairResult repaired = await euj(metadataDbPath, stagedBlobStorage);
+            StagedRepairResult repaired = await RepairMissingStagedBlobsAsync(metadataDbPath, stagedBlobStorage);
             // The same repaired count is added to three counters, so each repaired blob also
             // counts as one expired staged blob and one manual eviction.
             Interlocked.Add(ref stagedRepairItemsCounter, repaired.Repaired);
