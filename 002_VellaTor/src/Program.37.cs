@@ -154,7 +154,7 @@ partial class Program
                     return Results.Conflict(new fw<string, string>("source_restage_required", relativePath));
                 }
 
-                await epw(metadataDbPath, restored, ChangeOperationType.Restore, null, true);
+                await AppendChangeEventAsync(metadataDbPath, restored, ChangeOperationType.Restore, null, true);
                 // The trash entry is linked to the restored record only after the commit and the
                 // change-feed entry have succeeded.
                 await eqe(metadataDbPath, trashItem.Id, restored.Id, DateTimeOffset.UtcNow);
@@ -237,7 +237,7 @@ partial class Program
                     return Results.Conflict(new gh<string, string>("source_restage_required", oldPath));
                 }
 
-                await epw(metadataDbPath, renamedRecord, ChangeOperationType.Upsert, null, true);
+                await AppendChangeEventAsync(metadataDbPath, renamedRecord, ChangeOperationType.Upsert, null, true);
                 // The resolution entry reuses the source's content but points at the new path with
                 // the same version as the renamed record. The source row is kept rather than
                 // deleted, so the rename stays additive.
@@ -249,7 +249,7 @@ partial class Program
                     IsDeleted = false,
                     RenamedToRelativePath = newPath
                 };
-                await epw(metadataDbPath, resolution, ChangeOperationType.RenameResolution, null, true);
+                await AppendChangeEventAsync(metadataDbPath, resolution, ChangeOperationType.RenameResolution, null, true);
                 Interlocked.Increment(ref renamesCounter);
                 long writes = Interlocked.Increment(ref writesCounter);
                 // The sweep runs only when this exact write count is a multiple of
@@ -333,7 +333,7 @@ partial class Program
                 ChangeOperationType operation = announcementDisposition == RenameAnnouncementDisposition.Announce
                     ? ChangeOperationType.RenameHint
                     : ChangeOperationType.Upsert;
-                await epw(metadataDbPath, SyncSnapshotProjector.AnnounceRenameSource(source, oldPath, newPath), operation, null, true);
+                await AppendChangeEventAsync(metadataDbPath, SyncSnapshotProjector.AnnounceRenameSource(source, oldPath, newPath), operation, null, true);
                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "announced", "source_preserved", actor, null, null, null));
                 app.Logger.LogInformation("Announced rename hint oldPath={OldPath} newPath={NewPath} version={Version}", oldPath, newPath, source.Version);
                 return Results.Ok(new gg<string, string, string, string, int, string>("rename_hint_announced", "source_preserved", oldPath, newPath, source.Version, auditId));
@@ -457,7 +457,7 @@ partial class Program
                                     // The last argument is false here, unlike the single rename
                                     // handler; the folder feed is pulsed once after the loop
                                     // instead of per op.
-                                    await epw(metadataDbPath, renamedRecord, ChangeOperationType.Upsert, null, false);
+                                    await AppendChangeEventAsync(metadataDbPath, renamedRecord, ChangeOperationType.Upsert, null, false);
                                     FileRecord resolution = source with
                                     {
                                         Id = Guid.NewGuid().ToString("N"),
@@ -466,7 +466,7 @@ partial class Program
                                         IsDeleted = false,
                                         RenamedToRelativePath = newPath
                                     };
-                                    await epw(metadataDbPath, resolution, ChangeOperationType.RenameResolution, null, false);
+                                    await AppendChangeEventAsync(metadataDbPath, resolution, ChangeOperationType.RenameResolution, null, false);
                                     Interlocked.Increment(ref renamesCounter);
                                     Interlocked.Increment(ref writesCounter);
                                     results.Add(new ChangesBatchOpResult("rename", true, "source_preserved", null, oldPath, newPath, renamedVersion));
