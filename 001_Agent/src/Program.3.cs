@@ -214,24 +214,6 @@ partial class Program
         }
     }
 
-    internal static bool UploadQueueEntryHasLocalSource(DurableUploadQueueEntry entry, string? rootFolder)
-    {
-        var localPath = UploadQueueEntryLocalPath(entry, rootFolder);
-        // The resolved full path must stay under the root (or equal it); a relative path that
-        // escapes via ".." returns false even if the file exists.
-        if (!localPath.StartsWith(
-                rootFolder + Path.DirectorySeparatorChar,
-                StringComparison.Ordinal)
-            && !string.Equals(localPath, rootFolder, StringComparison.Ordinal))
-        {
-            return false;
-        }
-        return File.Exists(localPath);
-    }
-
-    internal static string UploadQueueEntryLocalPath(DurableUploadQueueEntry entry, string rootFolder)
-        => Path.GetFullPath(Path.Combine(rootFolder, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar)));
-
     internal static bool ValidateUploadAuthority(
         string serverUrl,
         DurableUploadQueueStore uploadQueue,

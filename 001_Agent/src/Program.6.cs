@@ -842,7 +842,7 @@ internal partial class Program
         {
             var age = now - entry.UpdatedAtUtc;
             var objectExists = File.Exists(entry.ObjectPath);
-            var localExists = LocalSourceExists(entry, rootFolder);
+            var localExists = UploadQueueEntryHasLocalSource(entry, rootFolder);
             var hasSession = entry.UploadSessionId is not null;
 
             // A missing local source wins over every other state, so the record is dropped even if
