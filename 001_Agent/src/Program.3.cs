@@ -132,7 +132,7 @@ partial class Program
         bool currentAuthorizationAllowed = false)
     {
         // Window size comes from the environment, defaulting to 1000 and bounded to 100..5000.
-        var windowFiles = GetPositiveIntFromEnv("VELLATOR_UPLOAD_QUEUE_WINDOW_FILES", 1000, 100, 5000);
+        var windowFiles = ReadEnvInt("VELLATOR_UPLOAD_QUEUE_WINDOW_FILES", 1000, 100, 5000);
         return RenameUploadAdmission.ReadWindow(
             uploadQueue,
             windowFiles,
@@ -230,7 +230,7 @@ partial class Program
         }
 
         // Without VELLATOR_FOLDER_ID the scope key is "default-folder".
-        var scopeKey = GetEnvironment("VELLATOR_FOLDER_ID") ?? "default-folder";
+        var scopeKey = ReadEnvString("VELLATOR_FOLDER_ID") ?? "default-folder";
         var scope = UploadOperationConflictRecovery.CaptureScope(serverUrl, scopeKey);
         var authorization = AgentReaderMode.PeekMutationAuthorization();
         // An incomplete scope denies authority before the restage cache is consulted.

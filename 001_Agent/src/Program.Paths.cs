@@ -95,4 +95,12 @@ internal partial class Program
 
     internal static string UploadQueueEntryLocalPath(DurableUploadQueueEntry entry, string rootFolder)
         => Path.GetFullPath(Path.Combine(rootFolder, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar)));
+
+    /// <summary>
+    ///   Path of the stored delta signature for a folder-relative path: the relative path under the signatures root with a ".sig" suffix.
+    /// </summary>
+    internal static string SignaturePathFor(string signaturesRoot, string relativePath)
+    {
+        return Path.Combine(signaturesRoot, relativePath.Replace('/', Path.DirectorySeparatorChar) + ".sig");
+    }
 }

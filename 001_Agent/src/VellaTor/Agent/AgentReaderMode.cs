@@ -105,4 +105,13 @@ internal static class AgentReaderMode
     /// </summary>
     internal static bool MarkLocalRenameAnnounced(string oldRelativePath, string newRelativePath) =>
         Quarantine?.MarkLocalRenameAnnounced(oldRelativePath, newRelativePath, directory: false) > 0;
+
+    /// <summary>
+    /// Reads the authorization from the quarantine store (refreshing the watcher's cached sample)
+    /// and tells whether outbound mutations must be held: true unless this agent is authorized now.
+    /// </summary>
+    internal static bool RefreshAndIsOutboundSuppressed() => !ObserveMutationAuthorization().Authorized;
+
+    /// <summary>The cheap form of <see cref="RefreshAndIsOutboundSuppressed" />: the last known sample, no storage read.</summary>
+    internal static bool IsOutboundSuppressed => !PeekMutationAuthorization().Authorized;
 }

@@ -133,14 +133,6 @@ internal partial class Program
         FileContentHasher.ComputeAsync(path, CancellationToken.None, true);
 
     /// <summary>
-    ///   Path of the stored delta signature for a folder-relative path: the relative path under the signatures root with a ".sig" suffix.
-    /// </summary>
-    internal static string SignaturePathFor(string signaturesRoot, string relativePath)
-    {
-        return Path.Combine(signaturesRoot, relativePath.Replace('/', Path.DirectorySeparatorChar) + ".sig");
-    }
-
-    /// <summary>
     ///   Record in the quarantine store that a held restore was applied, noting whether the path is present on disk.
     /// </summary>
     internal static void NoteHeldRestoreApplied(AuthorizationMutationQuarantineStore quarantine, string folderPath, string relativePath)

@@ -12,7 +12,8 @@ internal static class RenameUploadAdmission
     /// <summary>
     /// Read one bounded pending window and keep only its publishable entries.
     /// Rejected entries are reported through <paramref name="stale"/> and
-    /// removed from the queue in one batch per page.
+    /// removed from the queue in one batch per page. Entries of <paramref name="wakeTargets"/>
+    /// (paths a drain was woken for) are read first, then the window fills as usual.
     /// </summary>
     internal static List<DurableUploadQueueEntry> ReadWindow(
         DurableUploadQueueStore queue,
@@ -20,7 +21,8 @@ internal static class RenameUploadAdmission
         Func<DurableUploadQueueEntry, bool> sourcePresent,
         Action<DurableUploadQueueEntry> stale,
         bool advanceWindow = false,
-        IReadOnlyCollection<string>? targetPaths = null)
+        IReadOnlyCollection<string>? targetPaths = null,
+        IReadOnlyCollection<string>? wakeTargets = null)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(limit, 1);
         if (targetPaths != null)
@@ -36,6 +38,15 @@ internal static class RenameUploadAdmission
         // the loop ends.
         var high = queue.GetPendingHighWatermark();
         var result = new List<DurableUploadQueueEntry>(limit);
+        var woken = new HashSet<long>();
+        if (wakeTargets is { Count: > 0 })
+        {
+            foreach (var entry in KeepPublishable(queue, queue.ListPendingForPaths(wakeTargets, limit), sourcePresent, stale))
+            {
+                result.Add(entry);
+                woken.Add(entry.Sequence);
+            }
+        }
         long after = 0;
         while (after < high && result.Count < limit)
         {
@@ -44,7 +55,8 @@ internal static class RenameUploadAdmission
             var page = queue.ListPendingWindow(after, high, limit - result.Count);
             if (page.Count == 0)
                 break;
-            result.AddRange(KeepPublishable(queue, page, sourcePresent, stale));
+            result.AddRange(KeepPublishable(
+                queue, woken.Count == 0 ? page : page.Where(entry => !woken.Contains(entry.Sequence)).ToList(), sourcePresent, stale));
             // The cursor moves past the raw page, rejected and held entries included, so none is
             // read twice in this call.
             after = page[^1].Sequence;
