@@ -39,8 +39,8 @@ internal partial class Program
         if (folderRoot is null)
             return (Cryptography.EncryptionPolicy.UploadDecision.PassThrough, null);
         var key = Cryptography.FolderKeyHandoff.TryReadConfigured(folderRoot);
-        var assumePolicy = EnvBool("VELLATOR_E2E_ASSUME_POLICY", false);
-        var keyRequired = EnvBool("VELLATOR_E2E_ENABLED", false);
+        var assumePolicy = ReadEnvBool("VELLATOR_E2E_ASSUME_POLICY", false);
+        var keyRequired = ReadEnvBool("VELLATOR_E2E_ENABLED", false);
         // Only the presence of the key is passed to the policy. The key itself is handed back just
         // for an Encrypt decision, so callers cannot encrypt on a Hold or PassThrough result.
         var decision = E2ePolicyState.DecideUpload(assumePolicy, keyRequired, key is not null);
@@ -304,7 +304,7 @@ internal partial class Program
             var deltaSize = identity.Length;
 
             // Bail out on huge deltas: past the threshold a full upload is used instead.
-            var deltaThresholdPercent = EnvInt("VELLATOR_DELTA_THRESHOLD_PERCENT", 50, 1, 100);
+            var deltaThresholdPercent = ReadEnvInt("VELLATOR_DELTA_THRESHOLD_PERCENT", 50, 1, 100);
             // Integer percentage of the file size, floored, so a delta at or above the threshold
             // is dropped. Example: a 400-byte delta of a 1000-byte file gives 40, under the
             // default 50, so it is kept; 500 bytes gives 50 and falls back to full upload.
