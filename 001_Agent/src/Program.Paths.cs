@@ -103,4 +103,8 @@ internal partial class Program
     {
         return Path.Combine(signaturesRoot, relativePath.Replace('/', Path.DirectorySeparatorChar) + ".sig");
     }
+
+    /// <summary>A record's path in the form manifests compare it: forward slashes, no leading "./" or "/", NFC.</summary>
+    internal static string NormalizedItemPath(ServerFileRecord item)
+        => VellaTor.Core.Sync.ManifestShortfall.NormalizePathKey(item.RelativePath ?? string.Empty);
 }

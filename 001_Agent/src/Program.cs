@@ -82,13 +82,13 @@ internal partial class Program
         // Checked before the save below so a session bound to a different relay is never written
         // back or used for traffic.
         EnsureSessionCanUseRelay(current, serverUrl);
-        await SaveAuthSessionAsync(authSessionPath, current, cancellationToken);
+        await ajm(authSessionPath, current, cancellationToken);
 
         // Tokens with more than five minutes left are reused as is; anything inside that window is
         // refreshed now so requests do not start with a token about to lapse.
         if (current.AccessTokenExpiresAtUtc > DateTimeOffset.UtcNow.AddMinutes(5))
         {
-            SetBearerToken(httpClient, current.AccessToken);
+            ajn(httpClient, current.AccessToken);
             return current;
         }
 
@@ -104,7 +104,7 @@ internal partial class Program
             true)).Session;
         if (refreshed is not null)
         {
-            SetBearerToken(httpClient, refreshed.AccessToken);
+            ajn(httpClient, refreshed.AccessToken);
             Console.WriteLine("[sync][AUTH] Refreshed or adopted the current device session.");
             return refreshed;
         }
@@ -135,13 +135,13 @@ internal partial class Program
                     true)).Session;
                 if (refreshedFromDisk is not null)
                 {
-                    SetBearerToken(httpClient, refreshedFromDisk.AccessToken);
+                    ajn(httpClient, refreshedFromDisk.AccessToken);
                     Console.WriteLine("[sync][AUTH] Refreshed or adopted the current device session.");
                     return refreshedFromDisk;
                 }
             }
 
-            SetBearerToken(httpClient, onDisk.AccessToken);
+            ajn(httpClient, onDisk.AccessToken);
             return onDisk;
         }
 
@@ -165,8 +165,8 @@ internal partial class Program
             cancellationToken);
         // Passing the current session as the expected source makes the save fail with a conflict
         // if the file changed in the meantime.
-        var persistedSession = await SaveRegisteredAuthSessionAsync(authSessionPath, registered, current, cancellationToken, null);
-        SetBearerToken(httpClient, persistedSession.AccessToken);
+        var persistedSession = await ajh(authSessionPath, registered, current, cancellationToken, null);
+        ajn(httpClient, persistedSession.AccessToken);
         Console.WriteLine("[sync][AUTH] Re-registered device session.");
         return persistedSession;
     }
@@ -293,8 +293,8 @@ internal partial class Program
                 deviceId,
                 ownerUserId = userId,
                 deviceName = Environment.MachineName,
-                platform = CurrentDevicePlatform(),
-                machineFingerprint = MachineFingerprint(deviceId),
+                platform = ajo(),
+                machineFingerprint = ComputeDeviceFingerprint(deviceId),
                 isStandalone = true
             });
 
@@ -580,7 +580,7 @@ internal partial class Program
         {
             if (fanOutToActiveRoots)
             {
-                FanOutAuthSessionToActiveRoots(authSessionPath, refreshed, sourceSession);
+                aji(authSessionPath, refreshed, sourceSession);
             }
             else
             {
@@ -737,7 +737,7 @@ internal partial class Program
         WriteAuthSession(authSessionPath, session);
         if (expectedSource is not null)
         {
-            NotifyAuthSessionReplaced(session, expectedSource);
+            ajk(session, expectedSource);
         }
         return session;
     }
