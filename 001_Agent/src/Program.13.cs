@@ -794,7 +794,7 @@ internal partial class Program
                 {
                     // The target state is captured before download so the commit can later detect
                     // local edits. Only captured entries are returned for download.
-                    batchTargetSnapshots[entry.Candidate.RelativePath] = await DownloadTargetCommitGuard.CaptureAsync(
+                    batchTargetSnapshots[entry.Candidate.RelativePath] = await RootedInboundMutation.CaptureAsync(
                         drainScope.runScope.folderPath, entry.Candidate.RelativePath, drainScope.runScope.shutdown.cts.Token);
                     capturable.Add(entry);
                 }

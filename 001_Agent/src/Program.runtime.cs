@@ -26,7 +26,7 @@ internal partial class Program {
         if (string.IsNullOrWhiteSpace(root)) throw new UnsafeInboundMutationPathException(targetPath);
         // The relative path always uses forward slashes, whatever the platform's separator.
         var relative = Path.GetRelativePath(root, Path.GetFullPath(targetPath)).Replace('\\', '/');
-        return DownloadTargetCommitGuard.CaptureAsync(root, relative, cancellationToken);
+        return RootedInboundMutation.CaptureAsync(root, relative, cancellationToken);
     }
 
     internal static void ajq(string? progressRelativePath, string? expectedContentHash) {
