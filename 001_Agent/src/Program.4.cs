@@ -39,8 +39,8 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
 
     ValidatedUploadSnapshot? deltaSnapshot = null;
     // Chunk size defaults to 4 MiB and is clamped to between 64 KiB and 128 MiB.
-    var uploadChunkSizeBytes = GetEnvironmentLong("VELLATOR_UPLOAD_CHUNK_SIZE_BYTES", 4L * 1024 * 1024, 65536L, 128L * 1024 * 1024);
-    var deltaEnabled = !forceFullUpload && GetEnvironmentLong("VELLATOR_DELTA_ENABLED", 1L, 0L, 1L) == 1L;
+    var uploadChunkSizeBytes = ReadEnvLong("VELLATOR_UPLOAD_CHUNK_SIZE_BYTES", 4L * 1024 * 1024, 65536L, 128L * 1024 * 1024);
+    var deltaEnabled = !forceFullUpload && ReadEnvLong("VELLATOR_DELTA_ENABLED", 1L, 0L, 1L) == 1L;
     string? temporaryDeltaSignaturePath = null;
     var deltaSize = 0L;
     string? expectedDeltaHash = null;
@@ -70,7 +70,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
                 // Mint a sealed snapshot for the signature before the session
                 // creation request begins.
                 deltaSnapshot = wireSnapshots.TryCreate(
-                    ResolveUploadRootFolder(entry.ObjectPath),
+                    RootFolderForObjectPath(entry.ObjectPath),
                     temporaryDeltaSignaturePath,
                     deltaResult.Value.signatureHash,
                     deltaSize,
@@ -159,10 +159,10 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         var uploadedChunks = new HashSet<int>(session.UploadedChunkIndexes ?? Array.Empty<int>());
 
         // Parallel chunk upload setup.
-        var parallelismCount = (int)GetEnvironmentLong("VELLATOR_PARALLEL_UPLOAD_STREAMS", 4L, 1L, 8L);
+        var parallelismCount = (int)ReadEnvLong("VELLATOR_PARALLEL_UPLOAD_STREAMS", 4L, 1L, 8L);
         // The setting is in MB and is converted to bytes here. For example, the default of 4
         // becomes 4,194,304 bytes.
-        var parallelThreshold = GetEnvironmentLong("VELLATOR_PARALLEL_UPLOAD_MIN_SIZE_MB", 4L, 0L, 4096L) * 1024L * 1024;
+        var parallelThreshold = ReadEnvLong("VELLATOR_PARALLEL_UPLOAD_MIN_SIZE_MB", 4L, 0L, 4096L) * 1024L * 1024;
 
         // Parallel upload needs more than one stream, more than one chunk, and a payload at or
         // above the threshold. A threshold of 0 allows parallel upload at any size.
@@ -459,7 +459,7 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
         };
         try
         {
-            return await SendWithOutboxFullTriage(
+            return await SendCreateUploadSessionWithAttribution(
                 uploadQueue,
                 new UploadOperationAttempt<DurableUploadQueueEntry>(entry),
                 sessionScope,
@@ -643,7 +643,7 @@ internal static bool HandleUploadLimitRefusal(
 internal static long GetAgentMaxUploadBytes()
 {
     // The default is 1 GiB and the minimum is 1 byte.
-    return GetEnvironmentLong("VELLATOR_MAX_UPLOAD_BYTES", 1024L * 1024 * 1024, 1L, long.MaxValue);
+    return ReadEnvLong("VELLATOR_MAX_UPLOAD_BYTES", 1024L * 1024 * 1024, 1L, long.MaxValue);
 }
 
 /// <summary>
@@ -663,9 +663,9 @@ internal static bool IsRefusedAtStaging(string filePath, string? rootFolder, lon
     }
 
     var scaledRoot = IsE2eScaledRoot(rootFolder);
-    var largeFileChunkThreshold = GetEnvironmentLong("VELLATOR_CHUNK_UPLOAD_THRESHOLD_BYTES", 8L * 1024 * 1024, 1L, long.MaxValue);
+    var largeFileChunkThreshold = ReadEnvLong("VELLATOR_CHUNK_UPLOAD_THRESHOLD_BYTES", 8L * 1024 * 1024, 1L, long.MaxValue);
 
-    var relativePath = TryResolveRelativePath(rootFolder, filePath, out var resolvedRelativePath)
+    var relativePath = TryGetRelativePath(rootFolder, filePath, out var resolvedRelativePath)
         ? resolvedRelativePath
         : Path.GetFileName(filePath);
 
@@ -694,7 +694,7 @@ internal static bool IsRefusedAtStaging(string filePath, string? rootFolder, lon
 
 internal static bool IsE2eScaledRoot(string? rootFolder)
 {
-    var folderId = GetEnvironmentValue("VELLATOR_FOLDER_ID");
+    var folderId = ReadEnvString("VELLATOR_FOLDER_ID");
     // When the folder id is unset or is the default folder, the root is never treated as
     // end-to-end scaled.
     if (string.IsNullOrWhiteSpace(folderId) || string.Equals(folderId, "default-folder", StringComparison.Ordinal))
@@ -704,8 +704,8 @@ internal static bool IsE2eScaledRoot(string? rootFolder)
 
     var folderKey = FolderKeyHandoff.TryReadConfigured(rootFolder);
     return E2ePolicyState.DecideUpload(
-        GetEnvironmentBool("VELLATOR_E2E_ASSUME_POLICY", false),
-        GetEnvironmentBool("VELLATOR_E2E_ENABLED", false),
+        ReadEnvBool("VELLATOR_E2E_ASSUME_POLICY", false),
+        ReadEnvBool("VELLATOR_E2E_ENABLED", false),
         folderKey is not null) == EncryptionPolicy.UploadDecision.Encrypt;
 }
 
@@ -716,8 +716,8 @@ internal static void RejectAbsoluteUploadForRelayLimit(
     // a local path can be resolved for it.
     uploadQueue.RemovePending(entry.RelativePath, entry.ContentHash);
     DeadLetterUploadEntry(entry, true);
-    var root = rootFolder ?? ResolveUploadRootFolder(entry.ObjectPath);
-    var localPath = root is null ? null : ResolveEntrySourcePath(entry, root);
+    var root = rootFolder ?? RootFolderForObjectPath(entry.ObjectPath);
+    var localPath = root is null ? null : UploadQueueEntryLocalPath(entry, root);
     if (localPath is not null)
     {
         RecordRelayLimitRefusal(localPath, entry.RelativePath, entry.SizeBytes, wireBytes, ceiling);
@@ -727,8 +727,8 @@ internal static void RejectAbsoluteUploadForRelayLimit(
 internal static void RecordOverRelayLimitCandidate(
     DurableUploadQueueEntry entry, string? rootFolder, long requestBytes, string route)
 {
-    var root = rootFolder ?? ResolveUploadRootFolder(entry.ObjectPath);
-    var localPath = root is null ? null : ResolveEntrySourcePath(entry, root);
+    var root = rootFolder ?? RootFolderForObjectPath(entry.ObjectPath);
+    var localPath = root is null ? null : UploadQueueEntryLocalPath(entry, root);
     if (localPath is null)
     {
         return;

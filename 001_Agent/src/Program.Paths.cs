@@ -107,4 +107,25 @@ internal partial class Program
     /// <summary>A record's path in the form manifests compare it: forward slashes, no leading "./" or "/", NFC.</summary>
     internal static string NormalizedItemPath(ServerFileRecord item)
         => VellaTor.Core.Sync.ManifestShortfall.NormalizePathKey(item.RelativePath ?? string.Empty);
+
+    /// <summary>
+    /// Best-effort delete of an agent-owned temporary file (a delta signature, a staging leftover);
+    /// a file already gone, locked or not permitted is left and reported false.
+    /// </summary>
+    internal static bool TryDeleteLocalFile(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return false;
+        try
+        {
+            if (!File.Exists(path))
+                return false;
+            File.Delete(path);
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
 }
