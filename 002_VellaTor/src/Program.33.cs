@@ -334,7 +334,7 @@ ORDER BY created_at_utc DESC;
     var userId = (payload.UserId ?? string.Empty).Trim();
     var email = (payload.Email ?? string.Empty).Trim();
     var displayName = (payload.DisplayName ?? string.Empty).Trim();
-    var plan = NormalizePlan(payload.Plan);
+    var plan = PlanEntitlements.Normalize(payload.Plan);
 
     if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(displayName))
     {
@@ -346,9 +346,9 @@ ORDER BY created_at_utc DESC;
         return Results.BadRequest("relayQuotaBytes must not be negative (0 = use the plan's entitlement)");
     }
 
-    var existingOwner = await GetUserByIdAsync(metadataDbPath, userId);
+    var existingOwner = await GetUserAsync(metadataDbPath, userId);
     var planChanged = existingOwner is not null && !string.Equals(
-        NormalizePlan(existingOwner.Plan),
+        PlanEntitlements.Normalize(existingOwner.Plan),
         plan,
         StringComparison.Ordinal);
     // An explicit quota in the payload always wins, and 0 means "use the plan's entitlement". When
@@ -361,7 +361,7 @@ ORDER BY created_at_utc DESC;
     {
         // The discard of the override is reported so the caller can reassert the grant.
         Telemetry.CaptureNotice(
-            $"Plan change {NormalizePlan(existingOwner.Plan)} -> {plan} cleared a relay quota override of " +
+            $"Plan change {PlanEntitlements.Normalize(existingOwner.Plan)} -> {plan} cleared a relay quota override of " +
             $"{existingOwner.RelayQuotaBytes} bytes; the plan's own quota now applies. " +
             "Re-issue the grant explicitly if it was meant to survive.",
             category: "billing",
@@ -443,7 +443,7 @@ private static async Task<IResult> GetUserQuota(
             }
         }
 
-        var user = await GetUserByIdAsync(metadataDbPath, userId.Trim());
+        var user = await GetUserAsync(metadataDbPath, userId.Trim());
         if (user is null)
         {
             return Results.NotFound(new { error = "user_not_found", userId = userId.Trim() });
@@ -506,7 +506,7 @@ private static async Task<IResult> GetUserQuota(
             return RevokedDeviceResult(session.DeviceId);
         }
 
-        var user = await GetUserByIdAsync(metadataDbPath, session.UserId);
+        var user = await GetUserAsync(metadataDbPath, session.UserId);
         if (user is null)
         {
             return Results.NotFound(new { error = "user_not_found", userId = session.UserId });
@@ -518,7 +518,7 @@ private static async Task<IResult> GetUserQuota(
             options.FounderLifetimeCap,
             null);
         var entitlement = await billingStore.ResolveEntitlementAsync(user.UserId, DateTimeOffset.UtcNow);
-        var effectivePlan = NormalizePlan(entitlement.EffectivePlan);
+        var effectivePlan = PlanEntitlements.Normalize(entitlement.EffectivePlan);
         var personalPlan = ResolveEffectivePlan(user, entitlement);
         var personalQuotaBytes = PlanEntitlements.EffectiveQuotaBytes(user.RelayQuotaBytes, personalPlan);
         var personalRetentionHours = ResolveRetentionHours(personalPlan, options.RelayBlobTtlHours);
