@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using VellaTor.Core.Auth;
+using VellaTor.Core.Paths;
+using VellaTor.Launcher.Cross;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// Holds the launcher's account session (the relay bearer and its refresh token) in the profile's
+/// account-session.json, and the device-id rules every sign-in path shares.
+/// </summary>
+public sealed partial class AuthTokenService
+{
+    internal const string AccountSessionFileName = "account-session.json";
+
+    /// <summary>Why an account session was not written.</summary>
+    public enum AccountSessionPersistRefusal
+    {
+        None,
+        Superseded,
+        LockUnavailable,
+        LockFault,
+        InvalidSession,
+    }
+
+    private static readonly JsonSerializerOptions SessionJson = new() { WriteIndented = true };
+    private static readonly object SessionFileLock = new();
+
+    private readonly ISettingsService _settings;
+
+    public AuthTokenService(ISettingsService settings)
+    {
+        _settings = settings ?? throw new ArgumentNullException(nameof(settings));
+    }
+
+    /// <summary>The relay the launcher is configured for, without a trailing slash.</summary>
+    public string ServerUrl => (_settings.Current.ServerUrl ?? string.Empty).Trim().TrimEnd('/');
+
+    /// <summary>The profile file that holds the account session.</summary>
+    public string AccountSessionPath => LauncherRuntimeOptions.GetVellaTorPath(AccountSessionFileName);
+
+    /// <summary>The stored account session, or null when none is stored or the file is unreadable.</summary>
+    public AgentAuthSessionFile? ReadAccountSession()
+    {
+        try
+        {
+            lock (SessionFileLock)
+            {
+                var path = AccountSessionPath;
+                if (!File.Exists(path))
+                    return null;
+                var session = JsonSerializer.Deserialize<AgentAuthSessionFile>(File.ReadAllText(path), SessionJson);
+                return session is null || string.IsNullOrWhiteSpace(session.AccessToken) ? null : session;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Deletes the stored account session. Returns false when the file could not be removed.</summary>
+    public bool ClearAccountSession()
+    {
+        try
+        {
+            lock (SessionFileLock)
+            {
+                var path = AccountSessionPath;
+                if (File.Exists(path))
+                    File.Delete(path);
+                return true;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>True for an empty id or the reserved demo id, which no relay accepts as a device.</summary>
+    public static bool IsPlaceholderDeviceId(string? deviceId)
+        => DeviceAuthContracts.IsPlaceholderDeviceId(deviceId);
+
+    /// <summary>A token trimmed of whitespace and of a leading "Bearer " scheme; empty when absent.</summary>
+    public static string NormalizeApiToken(string? token)
+    {
+        var normalized = (token ?? string.Empty).Trim();
+        if (normalized.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+            normalized = normalized["Bearer ".Length..].Trim();
+        return normalized;
+    }
+
+    /// <summary>True when a folder path may hold an auth session (no symlink or reparse point on its way).</summary>
+    public static bool IsSafeFolderSessionPath(string? folderPath)
+        => !string.IsNullOrWhiteSpace(folderPath) && FolderSessionPathSafety.IsSafeFolderSessionPath(folderPath);
+
+    /// <summary>The device id the agent stored for a folder (.vellator/state/device-id), or null.</summary>
+    public static string? TryReadAgentDeviceId(string? folderPath)
+    {
+        if (!IsSafeFolderSessionPath(folderPath))
+            return null;
+        if (!FolderSessionPathSafety.TryReadTextFile(
+                Path.Combine(folderPath!, ".vellator", "state", "device-id"), out var content))
+            return null;
+        var id = content.Trim();
+        return IsPlaceholderDeviceId(id) || !DeviceAuthContracts.IsValidDeviceId(id) ? null : id;
+    }
+
+    /// <summary>
+    /// The device id a sign-in uses: the active folder's agent id, then the default folder's, then the
+    /// one held in memory. Null when all are placeholders.
+    /// </summary>
+    public static string? ResolveSignInDeviceId(string? activeFolderDeviceId, string? defaultFolderDeviceId, string? currentDeviceId)
+    {
+        foreach (var candidate in new[] { activeFolderDeviceId, defaultFolderDeviceId, currentDeviceId })
+        {
+            if (!IsPlaceholderDeviceId(candidate))
+                return candidate!.Trim();
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// True when a stored session belongs to this relay and device (and, when given, this owner), so its
+    /// bearer may be offered as a prior-owner proof.
+    /// </summary>
+    public static bool PriorOwnerSessionMatches(AgentAuthSessionFile? session, string? relay, string? deviceId, string? expectedOwnerUserId)
+    {
+        if (session is null || string.IsNullOrWhiteSpace(session.AccessToken) || string.IsNullOrWhiteSpace(relay))
+            return false;
+        if (string.IsNullOrWhiteSpace(session.ServerUrl)
+            || !string.Equals(session.ServerUrl.Trim().TrimEnd('/'), relay.Trim().TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            return false;
+        if (IsPlaceholderDeviceId(session.DeviceId) || IsPlaceholderDeviceId(deviceId)
+            || !string.Equals(session.DeviceId!.Trim(), deviceId!.Trim(), StringComparison.Ordinal))
+            return false;
+        if (string.IsNullOrWhiteSpace(session.OwnerUserId))
+            return false;
+        return expectedOwnerUserId is null
+            || string.Equals(session.OwnerUserId, expectedOwnerUserId, StringComparison.Ordinal);
+    }
+}
