@@ -80,6 +80,55 @@ public sealed partial class AuthTokenService
         }
     }
 
+    /// <summary>The configured relay's API base URL.</summary>
+    public string ApiBase => RelayEndpointResolver.ResolveApiBaseUrl(ServerUrl);
+
+    /// <summary>The stored account session's access token while it is unexpired; empty otherwise.</summary>
+    public string ApiToken
+    {
+        get
+        {
+            var session = ReadAccountSession();
+            return session is not null && session.AccessTokenExpiresAtUtc > DateTimeOffset.UtcNow
+                ? NormalizeApiToken(session.AccessToken)
+                : string.Empty;
+        }
+    }
+
+    /// <summary>True when a stored account session holds an access token that has not expired.</summary>
+    public bool HasLiveAccountSession() => ApiToken.Length > 0;
+
+    /// <summary>
+    /// True when a session was issued by the given relay. Server and API URLs are compared by their API
+    /// base, so either form of the same relay matches.
+    /// </summary>
+    public bool SessionAllowsRelay(AgentAuthSessionFile? session, string? relay)
+    {
+        if (session is null || string.IsNullOrWhiteSpace(relay))
+            return false;
+        var issuedBy = string.IsNullOrWhiteSpace(session.ServerUrl) ? ServerUrl : session.ServerUrl;
+        return !string.IsNullOrWhiteSpace(issuedBy)
+            && string.Equals(
+                RelayEndpointResolver.ResolveApiBaseUrl(issuedBy.Trim()).TrimEnd('/'),
+                RelayEndpointResolver.ResolveApiBaseUrl(relay.Trim()).TrimEnd('/'),
+                StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>True when the stored account session was issued by the given relay.</summary>
+    public bool StoredSessionAllowsRelay(string? relay) => SessionAllowsRelay(ReadAccountSession(), relay);
+
+    /// <summary>The live account access token for a relay; empty when none is stored for it or it expired.</summary>
+    public string GetAccountAccessTokenForRelay(string? relay)
+    {
+        var session = ReadAccountSession();
+        if (session is null || session.AccessTokenExpiresAtUtc <= DateTimeOffset.UtcNow || !SessionAllowsRelay(session, relay))
+            return string.Empty;
+        return NormalizeApiToken(session.AccessToken);
+    }
+
+    /// <summary>The bearer the launcher sends to a relay's API: the live account token issued by that relay.</summary>
+    public string GetApiTokenForRelay(string? relay) => GetAccountAccessTokenForRelay(relay);
+
     /// <summary>True for an empty id or the reserved demo id, which no relay accepts as a device.</summary>
     public static bool IsPlaceholderDeviceId(string? deviceId)
         => DeviceAuthContracts.IsPlaceholderDeviceId(deviceId);
