@@ -38,7 +38,7 @@ public static class SyncCausePriority
     }
 
     /// <summary>
-    /// Only the listed waits are non-blocking. Unknown, LocalChangesNotShared and any new member
+    /// Only the listed waits and healthy states are non-blocking. Unknown, LocalChangesNotShared and any new member
     /// count as blocking.
     /// </summary>
     public static bool IsBlocking(SyncCause cause) => cause is
@@ -50,7 +50,9 @@ public static class SyncCausePriority
         not SyncCause.FileInUse and
         not SyncCause.PeerStatusUnknown and
         not SyncCause.UploadsHeld and
-        not SyncCause.EncryptedUploadWaitingForRelay;
+        not SyncCause.EncryptedUploadWaitingForRelay and
+        not SyncCause.UpToDate and
+        not SyncCause.Syncing;
 
     /// <summary>
     /// Only None reaches the 0 default. A new member left out here would rank below PeerSyncing.

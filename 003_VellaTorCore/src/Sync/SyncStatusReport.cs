@@ -43,6 +43,9 @@ public sealed record SyncStatusReport
     public bool IssuesComplete { get; init; }
 
     public bool Verified { get; init; }
+
+    /// <summary>The folder's content digest the agent reported with a current phase; null when none was sent.</summary>
+    public string? Digest { get; init; }
     public DateTimeOffset? LastVerifiedUtc { get; init; }
 
     public int FilesDone { get; init; }
@@ -166,6 +169,13 @@ public sealed record SyncStatusReport
         }
         return result;
     }
+
+    /// <summary>
+    /// The same sanitizing for callers that name the flag <paramref name="caseInsensitiveOnly"/>;
+    /// it is set off Windows, where a backslash is a file-name character.
+    /// </summary>
+    public static IReadOnlyList<string> SanitizeAffectedPaths(IReadOnlyCollection<string?>? paths, bool caseInsensitiveOnly)
+        => SanitizeAffectedPaths((IEnumerable<string?>?)paths, allowAmbiguousRelativePaths: caseInsensitiveOnly);
 
     private static bool HasNegativeCount(SyncStatusReport r) =>
         r.FilesDone < 0 || r.FilesTotal < 0 || r.BytesDone < 0 || r.BytesTotal < 0 || r.QueuedUploads < 0 ||
