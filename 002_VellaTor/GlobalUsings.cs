@@ -10,3 +10,5 @@ global using VellaTor.Server.Services;
 global using VellaTor.Server.Storage;
 global using RelayServer.Data;
 global using VellaTor.Core.Contact;
+// The relay reads the client traffic marker under this name.
+global using AppTrafficMarker = VellaTor.Core.TrafficMarker;

@@ -261,11 +261,11 @@ internal partial class Program
                 joinRequest.JoiningPlatform,
                 responseNowUtc.UtcDateTime.ToString("O"),
                 responseNowUtc.UtcDateTime.ToString("O"),
-                repeatedHandshake: false,
-                accessToken: pollTokens.AccessToken,
-                accessTokenExpiresAtUtc: pollTokens.AccessTokenExpiresAtUtc.UtcDateTime.ToString("O"),
-                refreshToken: pollTokens.RefreshToken,
-                refreshTokenExpiresAtUtc: pollTokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O"))
+                Revoked: false,
+                AccessToken: pollTokens.AccessToken,
+                AccessTokenExpiresAtUtc: pollTokens.AccessTokenExpiresAtUtc.UtcDateTime.ToString("O"),
+                RefreshToken: pollTokens.RefreshToken,
+                RefreshTokenExpiresAtUtc: pollTokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O"))
         });
     }
 

@@ -19,6 +19,12 @@ public static class TrafficMarker
     public const string Qa = "qa";
     public const string Internal = "internal";
 
+    // The relay's names: the session traffic types a marked request is held to (internal, qa),
+    // and the resolved marker value that selects qa.
+    public const string Traffic112 = Internal;
+    public const string Traffic113 = Qa;
+    public const string Traffic113Value = Qa;
+
     /// <summary>
     /// This is resolved once per process, so environment or file changes after first use are not
     /// seen.

@@ -310,7 +310,15 @@ public enum ContactClipboardApplyState
     Ready = 2,
     WriteStarted = 3,
     Applied = 4,
-    Acked = 5
+    Acked = 5,
+    // Names the launcher uses for the same states: a claim in hand, an unfinished write, an
+    // applied entry awaiting its acknowledgement, and an acknowledged (receipted) entry.
+    Claiming = Claimed,
+    Applying = WriteStarted,
+    AckPending = Applied,
+    Acknowledged = Acked,
+    Receipted = Acked,
+    Confirmed = Acked
 }
 
 public enum ContactClipboardRecoveryAction

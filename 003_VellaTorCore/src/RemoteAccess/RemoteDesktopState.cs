@@ -12,4 +12,9 @@ public enum RemoteDesktopState
     BackendUnreachable,
     AuthFailed,
     UnsupportedAuth,
+    /// <summary>The backend answers but is not fit to serve a session.</summary>
+    Unhealthy,
+    // Names the launcher uses for the backend's credential and auth-method refusals.
+    BackendRejectedCredential = AuthFailed,
+    BackendUnsupportedAuth = UnsupportedAuth,
 }

@@ -19,6 +19,7 @@ public static class RemoteDesktopStateExtensions
         RemoteDesktopState.BackendUnreachable => "backend_unreachable",
         RemoteDesktopState.AuthFailed => "auth_failed",
         RemoteDesktopState.UnsupportedAuth => "unsupported_auth",
+        RemoteDesktopState.Unhealthy => "unhealthy",
         _ => "disabled",
     };
 
@@ -33,6 +34,7 @@ public static class RemoteDesktopStateExtensions
         "backend_unreachable" => RemoteDesktopState.BackendUnreachable,
         "auth_failed" => RemoteDesktopState.AuthFailed,
         "unsupported_auth" => RemoteDesktopState.UnsupportedAuth,
+        "unhealthy" => RemoteDesktopState.Unhealthy,
         _ => RemoteDesktopState.Disabled,
     };
 }

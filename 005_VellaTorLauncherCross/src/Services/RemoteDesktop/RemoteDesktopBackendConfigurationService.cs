@@ -239,14 +239,14 @@ internal sealed class RemoteDesktopBackendConfigurationService {
         int activeSessionCount)
     {
         return new RemoteDesktopCapability(
-            Version: 2,
+            ProtocolVersion: 2,
             State: state.ToWire(),
-            TransportKind: state == RemoteDesktopState.Disabled ? null : "standard_vnc",
-            MaxSessions: 1,
-            Available: true,
+            BackendKind: state == RemoteDesktopState.Disabled ? null : "standard_vnc",
+            ViewerGatewayVersion: 1,
+            ManagedAuthorization: true,
             ActiveSessionCount: activeSessionCount,
             ReasonCode: reasonCode,
-            BackendId: state == RemoteDesktopState.Disabled ? null : configuration.BackendId);
+            BackendProfileId: state == RemoteDesktopState.Disabled ? null : configuration.BackendId);
     }
 
     /// <summary>
