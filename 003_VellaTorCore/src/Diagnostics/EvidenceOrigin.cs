@@ -15,5 +15,11 @@ public enum EvidenceOrigin
     /// <summary>Created by daemon recovery logic (for example a new attempt for an old failed operation). It never invents peer success.</summary>
     Reconciler = 2,
     /// <summary>Historical or partner-supplied data without a local authenticated record body.</summary>
-    SummaryOnly = 3
+    SummaryOnly = 3,
+
+    // Other names the parts use: a device's own report (launcher and relay intake) is Client; a
+    // health summary is SummaryOnly. Aliases keep the serialized names above unchanged.
+    DevicePush = Client,
+    System0 = Client,
+    Health = SummaryOnly
 }

@@ -14,5 +14,8 @@ public enum EmailDispatchOutcome
     /// <summary>A failure which completed without proving provider acceptance.</summary>
     Failed = 1,
 
-    StillSending = 2
+    StillSending = 2,
+
+    /// <summary>The server's name for <see cref="Sent"/>: the provider accepted the message.</summary>
+    Delivered = Sent
 }

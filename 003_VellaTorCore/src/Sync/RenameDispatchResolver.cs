@@ -46,4 +46,12 @@ public enum RenameAnnouncementDisposition
     Reject,
     CompatibleMoveHint,
     IncompatibleSourceResolution,
+
+    // The relay's names: an unusable pair (Invalid, and Noop where nothing moves) is Reject, an
+    // announced move is CompatibleMoveHint, and a pair that needs the resolved path is
+    // IncompatibleSourceResolution.
+    Invalid = Reject,
+    Noop = Reject,
+    Announce = CompatibleMoveHint,
+    CaseOnly = IncompatibleSourceResolution,
 }
