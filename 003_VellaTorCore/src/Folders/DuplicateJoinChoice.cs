@@ -12,4 +12,11 @@ public enum DuplicateJoinChoice
     ChooseDifferentLocation,
     /// <summary>Abort the join without changing anything.</summary>
     CancelJoin,
+
+    // The launcher's names for the same choices (its Keep both button joins at the suggested
+    // sibling location).
+    KeepBothAtSuggestedSibling = UseSuggestedLocation,
+    OverwriteThisSession = UseSuggestedLocation,
+    ChoseDifferentLocation = ChooseDifferentLocation,
+    Cancel = CancelJoin,
 }

@@ -15,4 +15,7 @@ public enum DonorWaitEvidence
     TemporaryUnavailable,
     AccessRequired,
     CheckedSourcesMissing,
+
+    /// <summary>The launcher's name: the wait ran out with every source checked and none found.</summary>
+    Expired = CheckedSourcesMissing,
 }

@@ -54,6 +54,30 @@ public enum SyncCause {
     EncryptedUploadWaitingForRelay,
     /// The agent's own local state store could not be opened, so no sync worker runs.
     LocalStorageUnavailable,
+    /// A sibling that held the folder left it, so it no longer serves these files.
+    PeerWithdrawn,
+    /// Offline sync for this account waits on a subscription.
+    OfflineSubscriptionRequired,
+    /// Offline sync for this account waits on an entitlement the account lacks.
+    OfflineEntitlementRequired,
+    /// The folder key was replaced and this device does not hold the new one yet.
+    FolderKeyChanged,
+    /// The agent could not compute this folder's progress.
+    ProgressUnavailable,
+
+    // The launcher's names for causes above.
+    Auth = AuthExpired,
+    SignedOut = AuthExpired,
+    KeyupNoSpace = DiskFull,
+    Quota = QuotaExceeded,
+    PartialReplacement = LocalDivergence,
+    CaseCollision = PathCollision,
+    TcpBackoff = FileInUse,
+    UploadQueued = UploadsHeld,
+    BackpressureHeld = UploadsHeld,
+    DownloadIntegrity = DownloadIntegrityFailure,
+    WaitingForDonorFiles = DonorWait,
+    PeerConnectionLost = PeerStatusUnknown,
 }
 
 /// Closed matrix projection states.

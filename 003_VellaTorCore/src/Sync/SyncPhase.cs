@@ -14,4 +14,13 @@ public enum SyncPhase
     InSync,
     /// <summary>The agent runs but cannot sync normally (for example its local store is unavailable).</summary>
     Degraded,
+
+    // The launcher's names for the phases above.
+    Scanning = Scan,
+    Classifying = Scan,
+    Downloading = Pull,
+    Receiving = Pull,
+    Uploading = Push,
+    Sending = Push,
+    Current = InSync,
 }

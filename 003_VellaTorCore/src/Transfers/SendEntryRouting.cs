@@ -24,6 +24,10 @@ public enum SendOperationRoute
     ClipboardToContact,
     FilesToOwnDevice,
     FilesToContact,
+
+    // A single file whose payload was prepared before routing follows the same contract.
+    FileToOwnDeviceAfterPrepare = FileToOwnDevice,
+    FileToContactAfterPrepare = FileToContact,
 }
 
 /// <summary>
