@@ -2,7 +2,16 @@ namespace VellaTor.Core.Auth;
 
 public sealed record DeviceClipboardRequest(bool Enabled);
 
-public sealed record PushTokenRequest(string Platform, string Token, string? Environment = null);
+public sealed record PushTokenRequest(string Platform, string Token, string? Environment = null)
+{
+    /// <summary>The token as the relay stores it: opaque (sealed by the client), or null when absent.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? CiphertextToken => string.IsNullOrWhiteSpace(Token) ? null : Token;
+
+    /// <summary>Size in UTF-8 bytes of <see cref="CiphertextToken"/>, 0 when absent.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int CiphertextLength => CiphertextToken is null ? 0 : System.Text.Encoding.UTF8.GetByteCount(CiphertextToken);
+}
 
 public static class DeviceAuthContracts
 {

@@ -311,7 +311,7 @@ internal static class ClipboardTableText
     }
 }
 
-public sealed record LocalClipboardCaptureResult(ClipboardBundle Bundle, bool RichWasDiscarded, string? DiscardReason = null) : IDisposable
+public sealed record LocalClipboardCaptureResult(ClipboardBundle Bundle, bool RichWasDiscarded = false, string? DiscardReason = null) : IDisposable
 {
     public void Dispose() => Bundle.Dispose();
 }

@@ -10,6 +10,9 @@ public sealed record ContactNotificationDecision(
     public static ContactNotificationDecision Send(string toAddress, string? replyToAddress) =>
         new(true, toAddress, replyToAddress, null);
 
+    /// <summary>The server's name for <see cref="ToAddress"/>.</summary>
+    public string? To => ToAddress;
+
     public static ContactNotificationDecision Skip(string reason) =>
         new(false, null, null, reason);
 }

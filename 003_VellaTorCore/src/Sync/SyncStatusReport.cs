@@ -63,6 +63,15 @@ public sealed record SyncStatusReport
     public bool KnownDonorNeedsAccess { get; init; }
 
     public int ConflictDecisionsRequired { get; init; }
+
+    /// <summary>The launcher's name for <see cref="ConflictDecisionsRequired"/>; not written to the line.</summary>
+    [JsonIgnore]
+    public int Conflicts { get => ConflictDecisionsRequired; init => ConflictDecisionsRequired = value; }
+
+    /// <summary>Digest of the folder's current content, with the file and byte counts it covers; null when not computed.</summary>
+    public string? Digest { get; init; }
+    public int DigestFiles { get; init; }
+    public long DigestBytes { get; init; }
     public int OwnerPendingDecisions { get; init; }
     public int TwoSidedEditConflicts { get; init; }
     public IReadOnlyList<string>? TwoSidedEditPaths { get; init; }

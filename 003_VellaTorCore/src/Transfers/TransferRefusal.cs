@@ -17,6 +17,15 @@ public sealed record TransferRefusal(TransferRefusalKind Kind, string Code)
     /// <summary>The localized status line for this refusal.</summary>
     public string StatusText() => Loc.T("TransferRefusal_" + Kind);
 
+    /// <summary>The launcher's name for <see cref="StatusText"/>: the line that states the cause.</summary>
+    public string CauseText() => StatusText();
+
+    /// <summary>
+    /// A refusal of a known kind is a plan, capacity or policy state the user can meet in normal
+    /// use, not an incidental failure.
+    /// </summary>
+    public bool IsExpectedUserState => Enum.IsDefined(Kind);
+
     /// <summary>The refusal a relay error code names, or null for any other code.</summary>
     public static TransferRefusal? FromCode(string? code) => code switch
     {
