@@ -778,6 +778,62 @@ public partial class MainWindow : Window
         return VellaTor.Core.Localization.Loc.T("Main_ShareLinkActive");
     }
 
+    /// <summary>True while no sign-out, account teardown or account-store switch is under way,
+    /// so an action's results still belong to the account that started it.</summary>
+    private bool CheckAccountTransition()
+        => !_isClosing
+            && !_signOutInProgress
+            && !Volatile.Read(ref _accountTeardownInProgress)
+            && !_accountStoreSwitchHold;
+
+    /// <summary>Home's "Save" on an incoming file: the transfer save flow (button Tag = transfer id).</summary>
+    private void SaveIncomingFileClicked(object? sender, RoutedEventArgs e) => OnSaveTransferClick(sender, e);
+
+    // The backing fields of AddFolderPick's LocalPath and Name (MainWindow.29.axaml.cs declares the
+    // properties over them, MainWindow.37.cs the positional constructor that fills them).
+    internal sealed partial record AddFolderPick
+    {
+        private string fnr = LocalPath;
+        private string fns = Name;
+    }
+
+    /// <summary>A pending join's follow-up work still applies: the window is open, its metadata
+    /// wait was not cancelled, and (when it polls) its lease still owns the pending-join poll.</summary>
+    private bool IsPendingJoinStillCurrent(PendingJoinPollingOwner.Lease? pollingLease, CancellationToken cancellation)
+        => !_isClosing
+            && !cancellation.IsCancellationRequested
+            && (pollingLease is null || _pendingJoinPollingOwner.IsCurrent(pollingLease));
+
+    /// <summary>The single-collection send is still the pending one and its transfer context is live.</summary>
+    private bool IsCurrentCollectionContext(PendingSingleCollection pending)
+        => !_isClosing
+            && ReferenceEquals(_pendingSingleCollection, pending)
+            && IsCurrentTransferContext(pending.Context);
+
+    /// <summary>The device-key publication binding still matches this process's key custody,
+    /// account generation, principal and device (the rule the publication closure applies).</summary>
+    private bool IsPublicationBindingCurrent(DeviceE2ePublicationBinding publicationBinding)
+        => MacOwnKeyCustody.IsCurrentProcessCustody()
+            && !_isClosing
+            && publicationBinding.Matches(_accountGeneration.Capture(), ResolveDeviceE2ePublicationPrincipal(), _deviceId);
+
+    /// <summary>The contact-clipboard lifecycle and account generation an approval started under
+    /// are still live and the window still points at the relay it used.</summary>
+    private bool IsCurrentContactClipboardScope(CancellationTokenSource lifecycle, string serverUrl, long generation)
+        => IsCurrentContactClipboardLifecycle(lifecycle, generation)
+            && string.Equals(
+                RelayEndpointResolver.ResolveApiBaseUrl(NormalizeServerAddress(ServerUrlTextBox.Text)).TrimEnd('/'),
+                (serverUrl ?? string.Empty).TrimEnd('/'),
+                StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Switches the window to a new device id in memory; the saved settings keep their
+    /// routing id until the new session is bound (the caller saves them).</summary>
+    private void SetDeviceId(string deviceId)
+    {
+        _deviceId = deviceId ?? string.Empty;
+        RefreshDevicesView();
+    }
+
 
     // Fields whose types do not compile yet (they stand in files still held out of the build).
     // Once a type compiles, move its field line into MainWindow.Fields.cs.
@@ -835,7 +891,6 @@ public partial class MainWindow : Window
     private readonly List<ViewModels.ContactOfferViewModel> _contactOffers = new();
     private ContactFolderProjectionClient? _contactProjection;
     private AccountSecuritySnapshot _contactSecurity;
-    private readonly ConcurrentDictionary<string, ContactSecurityRefreshProgress> _contactSecurityProgress = new(StringComparer.Ordinal);
     private DesktopBatchSendCoordinator? _desktopBatchSend;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
@@ -880,7 +935,6 @@ public partial class MainWindow : Window
     private MembershipMutationClient? _membershipMutations;
     private readonly TransferSourceSnapshot<TransferViewModel> _ownBatchHistorySource = new();
     private readonly PendingLogBuffer _pendingDiagnosticLogEntries = new();
-    private readonly PendingJoinPollingOwner _pendingJoinPollingOwner = new();
     private readonly PendingLogBuffer _pendingLogEntries = new();
     private MembershipChangeRequest? _pendingMembershipChange;
     private ContactCardViewModel? _pendingRemoveContactCard;
@@ -901,7 +955,6 @@ public partial class MainWindow : Window
     private ShareLinkCoordinator _shareLinkCoordinator;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private ShareUploadRequest? _shareUploadRequest;
-    private Services.ShellActions.ShellRecents? _shellRecents;
     private SingleCollectionController _singleCollectionController;
     private SingleCollectionReceipt? _singleCollectionReceipt;
     private Task<StartupFolderSessionPreparation.Result>? _startupFolderPreparation;
