@@ -93,6 +93,12 @@ public enum SyncCheckCellState {
     Offline,
     MissingFolder,
     Blocked,
+
+    // The launcher's names: a cell whose digest matches, one still sending, one whose folder is
+    // not available on that device.
+    SentMatches = Match,
+    Sending = Busy,
+    Unavailable = MissingFolder,
 }
 
 /// <summary>
@@ -106,4 +112,10 @@ public enum SyncCheckStatus {
     Divergence,
     PassOffline,
     Blocked,
+
+    // The launcher's names for the statuses above.
+    Checking = Busy,
+    Waiting = WaitingForDonor,
+    LocalUnindexed = Divergence,
+    Unavailable = Blocked,
 }
