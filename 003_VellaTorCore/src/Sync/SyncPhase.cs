@@ -23,4 +23,8 @@ public enum SyncPhase
     Uploading = Push,
     Sending = Push,
     Current = InSync,
+    Paused = Blocked,
+    ActionNeeded = Blocked,
+    Error = Degraded,
+    Unavailable = Degraded,
 }
