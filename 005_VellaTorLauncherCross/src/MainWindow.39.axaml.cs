@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             // One pair per maintenance session: generating a key per cycle would churn
             // the published key, and a cycle racing the login publish could store a
             // random key that never matches what the server holds.
-            var pair = RunOwnKeyOperation("device-e2e-keypair", DeviceKeyPair.LoadOrCreate);
+            var pair = RunOwnKeyOperation("device-e2e-keypair", () => _folderKeyStore.GetOrCreateDeviceKeyPair());
             try {
             if (!IsMaintenanceCurrent())
             {
