@@ -132,7 +132,7 @@ partial class Program
         bool currentAuthorizationAllowed = false)
     {
         // Window size comes from the environment, defaulting to 1000 and bounded to 100..5000.
-        var windowFiles = GetPositiveIntFromEnv("VELLATOR_UPLOAD_QUEUE_WINDOW_FILES", 1000, 100, 5000);
+        var windowFiles = ReadEnvInt("VELLATOR_UPLOAD_QUEUE_WINDOW_FILES", 1000, 100, 5000);
         return RenameUploadAdmission.ReadWindow(
             uploadQueue,
             windowFiles,
@@ -214,24 +214,6 @@ partial class Program
         }
     }
 
-    internal static bool UploadQueueEntryHasLocalSource(DurableUploadQueueEntry entry, string? rootFolder)
-    {
-        var localPath = UploadQueueEntryLocalPath(entry, rootFolder);
-        // The resolved full path must stay under the root (or equal it); a relative path that
-        // escapes via ".." returns false even if the file exists.
-        if (!localPath.StartsWith(
-                rootFolder + Path.DirectorySeparatorChar,
-                StringComparison.Ordinal)
-            && !string.Equals(localPath, rootFolder, StringComparison.Ordinal))
-        {
-            return false;
-        }
-        return File.Exists(localPath);
-    }
-
-    internal static string UploadQueueEntryLocalPath(DurableUploadQueueEntry entry, string rootFolder)
-        => Path.GetFullPath(Path.Combine(rootFolder, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar)));
-
     internal static bool ValidateUploadAuthority(
         string serverUrl,
         DurableUploadQueueStore uploadQueue,
@@ -248,7 +230,7 @@ partial class Program
         }
 
         // Without VELLATOR_FOLDER_ID the scope key is "default-folder".
-        var scopeKey = GetEnvironment("VELLATOR_FOLDER_ID") ?? "default-folder";
+        var scopeKey = ReadEnvString("VELLATOR_FOLDER_ID") ?? "default-folder";
         var scope = UploadOperationConflictRecovery.CaptureScope(serverUrl, scopeKey);
         var authorization = AgentReaderMode.PeekMutationAuthorization();
         // An incomplete scope denies authority before the restage cache is consulted.

@@ -120,7 +120,7 @@ internal partial class Program
                 // The role comes from a fresh read of the member list after the transition, not
                 // from the accept outcome. If that row or its role is missing, the request fails
                 // with a 500 even though the membership is already active.
-                var members = await GetFolderMembersAsync(metadataDbPath, fid);
+                var members = await ListFolderMembersAsync(metadataDbPath, fid);
                 var device = members.FirstOrDefault(member => string.Equals(
                     member.UserId,
                     uid,
@@ -198,7 +198,7 @@ internal partial class Program
                 }
 
                 actorUserId = session.UserId;
-                var members = await GetFolderMembersAsync(metadataDbPath, fid);
+                var members = await ListFolderMembersAsync(metadataDbPath, fid);
                 // The role check here is a pre-check outside the lease. RemoveAsync receives
                 // actorUserId and can still return Forbidden if ownership changes before the lease
                 // is taken.
@@ -317,7 +317,7 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 // The folder's existence is checked before access, so a caller without access can
@@ -335,7 +335,7 @@ internal partial class Program
 
             var devices = await GetAccountDevicesAsync(metadataDbPath, session.UserId);
             var subscriptions = await GetFolderDeviceSubscriptionsAsync(metadataDbPath, fid);
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             // isSubscribed is false for any device without full-folder sync, whatever its stored
             // flag says. Otherwise FolderScope decides it from the folder's default scope and the
             // per-device flag, and that flag is passed as null when the device has no row.
@@ -397,7 +397,7 @@ internal partial class Program
 
             // Accessible, not necessarily owned: every member curates its own
             // devices, and the column is per-device rather than one shared set.
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
@@ -515,13 +515,13 @@ internal partial class Program
 
             // Input validation runs before the folder lookup and the owner check, so a malformed
             // patch gets a 400 even from a non-owner.
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can change it.");

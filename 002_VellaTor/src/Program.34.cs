@@ -197,7 +197,7 @@ internal partial class Program
             IReadOnlyDictionary<string, DeviceSyncProgress> progressByDevice = folderSyncProgress.TryGetValue(fid, out var byDevice)
                 ? byDevice
                 : new Dictionary<string, DeviceSyncProgress>(StringComparer.Ordinal);
-            var folderUser = await GetFolderWithUserById(metadataDbPath, fid);
+            var folderUser = await GetFolderAsync(metadataDbPath, fid);
             // The projector receives the same 10,000,000 limit used when storing, and the owner's
             // user id so that owner-specific fields can be derived. A missing folder passes a null
             // owner.
@@ -265,7 +265,7 @@ internal partial class Program
 
             // The folder id is trimmed again here because in the control-token path the trimmed
             // fid above is out of scope.
-            var members = await ListFolderMembers(metadataDbPath, (folderId ?? string.Empty).Trim(), callerUserId);
+            var members = await ListFolderMembersAsync(metadataDbPath, (folderId ?? string.Empty).Trim(), callerUserId);
             if (!callerCanSeeFullRoster && callerUserId is not null)
             {
                 // A pending invitee sees only their own entry, and ownerUserId is forced to null
@@ -336,7 +336,7 @@ internal partial class Program
             var addMemberLease = await locker.WaitAsync(fid).ConfigureAwait(false);
             try
             {
-                if (!await FolderExists(metadataDbPath, fid))
+                if (!await FolderExistsAsync(metadataDbPath, fid))
                     return Microsoft.AspNetCore.Http.Results.NotFound(new { error = "folder_not_found", folderId = fid });
 
                 string? addingUserId = null;
@@ -347,7 +347,7 @@ internal partial class Program
                         return Microsoft.AspNetCore.Http.Results.Unauthorized();
                     if (session.DeviceRevoked)
                         return RevokedDeviceResult(session.DeviceId);
-                    var members = await ListFolderMembers(metadataDbPath, fid);
+                    var members = await ListFolderMembersAsync(metadataDbPath, fid);
                     var callerMember = members.FirstOrDefault(m => m.UserId == session.UserId);
                     if (callerMember is null || !string.Equals(callerMember.Role, "owner", StringComparison.Ordinal))
                         return Microsoft.AspNetCore.Http.Results.Problem(
@@ -357,19 +357,19 @@ internal partial class Program
                     addingUserId = session.UserId;
                 }
 
-                var addedUser = await GetUserByUserIdOnly(metadataDbPath, userId);
+                var addedUser = await GetUserAsync(metadataDbPath, userId);
                 if (addedUser is null)
                     return Microsoft.AspNetCore.Http.Results.NotFound(new { error = "user_not_found", userId });
 
                 var nowUtc = DateTimeOffset.UtcNow;
-                var ownerFolder = await GetFolderWithUserById(metadataDbPath, fid);
+                var ownerFolder = await GetFolderAsync(metadataDbPath, fid);
                 // Adding the folder owner's own account is a same-account add and becomes active
                 // at once. Any other user becomes a pending invite until they accept.
                 var addedSource = ownerFolder is not null && string.Equals(userId, ownerFolder.UserId, StringComparison.Ordinal)
                     ? "same_account"
                     : "other_account";
                 var addedStatus = string.Equals(addedSource, "other_account", StringComparison.Ordinal) ? "pending" : "active";
-                var ownerUserForCapacity = ownerFolder is null ? null : await GetUserByUserIdOnly(metadataDbPath, ownerFolder.UserId);
+                var ownerUserForCapacity = ownerFolder is null ? null : await GetUserAsync(metadataDbPath, ownerFolder.UserId);
                 // Capacity is checked only when the owner's account requires paid collaborator
                 // capacity. A null folder or null owner skips the check.
                 if (ownerFolder is not null && RequiresPaidCollaboratorOwner(ownerUserForCapacity))
@@ -414,7 +414,7 @@ internal partial class Program
 
                 // The added row is read back after the write. If no matching row is found, the
                 // body is null with 200.
-                var refreshed = await ListFolderMembers(metadataDbPath, fid);
+                var refreshed = await ListFolderMembersAsync(metadataDbPath, fid);
                 var added = refreshed.FirstOrDefault(m => m.UserId == userId);
                 return Microsoft.AspNetCore.Http.Results.Ok(added);
             }
@@ -450,15 +450,15 @@ internal partial class Program
                     statusCode: StatusCodes.Status403Forbidden,
                     title: "Self role changes are not allowed");
             // Only a folder owner may change roles.
-            var members = await ListFolderMembers(metadataDbPath, fid);
+            var members = await ListFolderMembersAsync(metadataDbPath, fid);
             var callerMember = members.FirstOrDefault(m => m.UserId == session!.UserId);
             if (callerMember is null || !string.Equals(callerMember.Role, "owner", StringComparison.Ordinal))
                 return Microsoft.AspNetCore.Http.Results.Problem(
                     "Only a folder owner can change member roles.",
                     statusCode: StatusCodes.Status403Forbidden,
                     title: "Owner access required");
-            var roleFolder = await GetFolderWithUserById(metadataDbPath, fid);
-            var roleOwner = roleFolder is null ? null : await GetUserByUserIdOnly(metadataDbPath, roleFolder.UserId);
+            var roleFolder = await GetFolderAsync(metadataDbPath, fid);
+            var roleOwner = roleFolder is null ? null : await GetUserAsync(metadataDbPath, roleFolder.UserId);
             // A role change can turn a viewer into an editing collaborator, so it goes through the
             // same paid-capacity check as adding a member.
             if (roleFolder is not null && RequiresPaidCollaboratorOwner(roleOwner))
@@ -527,7 +527,7 @@ internal partial class Program
                 }
                 // If the member has disappeared by the time of the read-back, the response is 404
                 // even though the change itself succeeded.
-                var refreshed = await ListFolderMembers(metadataDbPath, fid);
+                var refreshed = await ListFolderMembersAsync(metadataDbPath, fid);
                 var member = refreshed.FirstOrDefault(m => m.UserId == uid);
                 return member is null
                     ? Microsoft.AspNetCore.Http.Results.NotFound(new { error = "member_not_found", folderId = fid, userId = uid })
@@ -548,11 +548,11 @@ internal partial class Program
             var (session, authResult) = await RequireOwnerSession(request, metadataDbPath);
             if (authResult is not null) return authResult!;
             var fid = (folderId ?? string.Empty).Trim();
-            var members = await ListFolderMembers(metadataDbPath, fid);
+            var members = await ListFolderMembersAsync(metadataDbPath, fid);
             if (!members.Any(m => m.UserId == session!.UserId && string.Equals(m.Role, "owner", StringComparison.Ordinal)))
                 return Microsoft.AspNetCore.Http.Results.Problem("Only a folder owner can list pending invites.",
                     statusCode: StatusCodes.Status403Forbidden, title: "Owner access required");
-            var pending = await ListPendingInvitesForFolder(metadataDbPath, fid, DateTimeOffset.UtcNow);
+            var pending = await ListPendingInvitesAsync(metadataDbPath, fid, DateTimeOffset.UtcNow);
             return Microsoft.AspNetCore.Http.Results.Ok(new { invites = pending });
         }
     }

@@ -177,7 +177,7 @@ internal partial class Program
                     }
                 }
 
-                var user = await TryGetUserRecordAsync(metadataDbPath, userId);
+                var user = await GetUserAsync(metadataDbPath, userId);
                 if (user is null)
                 {
                     return Results.NotFound(new
@@ -360,7 +360,7 @@ internal partial class Program
                 VellaTor.Core.Diagnostics.Telemetry.CaptureError("folder-devices presence touch failed for device " + session.DeviceId, ex);
             }
 
-            var devices = await ListFolderDevicesAsync(metadataDbPath, normalizedFolderId);
+            var devices = await GetFolderDevicesAsync(metadataDbPath, normalizedFolderId);
             // E2E confirmation only counts non-revoked devices.
             var live = devices.Where(d => !d.IsRevoked).ToList();
             // With no live devices this is false, not vacuously true. A folder whose devices are
@@ -432,13 +432,13 @@ internal partial class Program
                 return Results.Unauthorized();
             }
 
-            var folder = await GetFolderRecordByIdAsync(metadataDbPath, normalizedId);
+            var folder = await GetFolderAsync(metadataDbPath, normalizedId);
             if (folder is null)
             {
                 return Results.NotFound(new { error = "folder_not_found", folderId = normalizedId });
             }
 
-            var allSupport = await GetAllDevicesSupportE2eAsync(metadataDbPath, normalizedId);
+            var allSupport = await AllFolderDevicesSupportE2eAsync(metadataDbPath, normalizedId);
             var machinesReadyForOffLanTransport = await GetMachinesReadyForOffLanTransportAsync(metadataDbPath, normalizedId);
 
             return Results.Ok(new
@@ -526,7 +526,7 @@ internal partial class Program
                 }
                 // Only the exact role string "owner" may switch E2E mode. Any other role, or a
                 // caller with no membership row, gets 403.
-                var role = await GetFolderMemberRoleAsync(metadataDbPath, sess.UserId, normalizedId);
+                var role = await GetFolderRoleAsync(metadataDbPath, sess.UserId, normalizedId);
                 if (!string.Equals(role, "owner", StringComparison.Ordinal))
                 {
                     return Results.Problem(
@@ -545,7 +545,7 @@ internal partial class Program
                 return Results.Unauthorized();
             }
 
-            var folder = await GetFolderRecordByIdAsync(metadataDbPath, normalizedId);
+            var folder = await GetFolderAsync(metadataDbPath, normalizedId);
             if (folder is null)
             {
                 return Results.NotFound(new { error = "folder_not_found", folderId = normalizedId });
@@ -553,7 +553,7 @@ internal partial class Program
 
             // A missing payload or a missing Enabled field turns E2E on.
             var enable = payload?.Enabled ?? true;
-            var allSupport = await GetAllDevicesSupportE2eAsync(metadataDbPath, normalizedId);
+            var allSupport = await AllFolderDevicesSupportE2eAsync(metadataDbPath, normalizedId);
             // Enabling needs every live device to support E2E. Disabling is always allowed, so a
             // folder can be turned back to plain mode even while some devices lag.
             if (enable && !allSupport)
