@@ -77,4 +77,55 @@ internal partial class Program
         var options = RegexOptions.CultureInvariant | (OperatingSystem.IsLinux() ? RegexOptions.None : RegexOptions.IgnoreCase);
         return new Regex("^" + body + "$", options);
     }
+
+    internal static bool UploadQueueEntryHasLocalSource(DurableUploadQueueEntry entry, string? rootFolder)
+    {
+        var localPath = UploadQueueEntryLocalPath(entry, rootFolder);
+        // The resolved full path must stay under the root (or equal it); a relative path that
+        // escapes via ".." returns false even if the file exists.
+        if (!localPath.StartsWith(
+                rootFolder + Path.DirectorySeparatorChar,
+                StringComparison.Ordinal)
+            && !string.Equals(localPath, rootFolder, StringComparison.Ordinal))
+        {
+            return false;
+        }
+        return File.Exists(localPath);
+    }
+
+    internal static string UploadQueueEntryLocalPath(DurableUploadQueueEntry entry, string rootFolder)
+        => Path.GetFullPath(Path.Combine(rootFolder, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar)));
+
+    /// <summary>
+    ///   Path of the stored delta signature for a folder-relative path: the relative path under the signatures root with a ".sig" suffix.
+    /// </summary>
+    internal static string SignaturePathFor(string signaturesRoot, string relativePath)
+    {
+        return Path.Combine(signaturesRoot, relativePath.Replace('/', Path.DirectorySeparatorChar) + ".sig");
+    }
+
+    /// <summary>A record's path in the form manifests compare it: forward slashes, no leading "./" or "/", NFC.</summary>
+    internal static string NormalizedItemPath(ServerFileRecord item)
+        => VellaTor.Core.Sync.ManifestShortfall.NormalizePathKey(item.RelativePath ?? string.Empty);
+
+    /// <summary>
+    /// Best-effort delete of an agent-owned temporary file (a delta signature, a staging leftover);
+    /// a file already gone, locked or not permitted is left and reported false.
+    /// </summary>
+    internal static bool TryDeleteLocalFile(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return false;
+        try
+        {
+            if (!File.Exists(path))
+                return false;
+            File.Delete(path);
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
 }

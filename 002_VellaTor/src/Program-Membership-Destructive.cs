@@ -38,13 +38,13 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can inspect deletion impact.");
@@ -87,13 +87,13 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can delete it for everyone.");
@@ -470,13 +470,13 @@ internal partial class Program
                 return Results.BadRequest("folderId is required");
             }
 
-            var folder = await GetFolderRecordAsync(metadataDbPath, fid);
+            var folder = await GetFolderAsync(metadataDbPath, fid);
             if (folder is null)
             {
                 return BuildFolderDeleteRejection(404, "not_found", "Folder not found.");
             }
 
-            var role = await GetMemberRoleAsync(metadataDbPath, session.UserId, fid);
+            var role = await GetFolderRoleAsync(metadataDbPath, session.UserId, fid);
             if (!string.Equals(role, "owner", StringComparison.Ordinal))
             {
                 return BuildFolderDeleteRejection(403, "not_owner", "Only the folder owner can reset it for everyone.");

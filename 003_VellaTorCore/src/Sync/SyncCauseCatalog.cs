@@ -54,50 +54,56 @@ public enum SyncCause {
     EncryptedUploadWaitingForRelay,
     /// The agent's own local state store could not be opened, so no sync worker runs.
     LocalStorageUnavailable,
-    /// <summary>Causes the launcher reads, appended after LocalStorageUnavailable.</summary>
+    /// A sibling that held the folder left it, so it no longer serves these files.
+    PeerWithdrawn,
+    /// Offline sync for this account waits on a subscription.
+    OfflineSubscriptionRequired,
+    /// Offline sync for this account waits on an entitlement the account lacks.
+    OfflineEntitlementRequired,
+    /// The folder key was replaced and this device does not hold the new one yet.
+    FolderKeyChanged,
+    /// The agent could not compute this folder's progress.
+    ProgressUnavailable,
+    /// <summary>Further causes the launcher reads, appended before the aliases below.</summary>
     AgentBlocked,
     AgentOffline,
     AllPeersOffline,
     AndroidKeepMyPhoneUnsupported,
     ApplyResource,
-    BackpressureHeld,
     ConflictDecisionRequired,
     Conflicts,
     DiskAdmission,
-    FolderKeyChanged,
     FolderScopeBlocked,
     MixedOutcome,
     NoOwnerPresent,
     NoSharedDevices,
-    OfflineEntitlementRequired,
-    OfflineSubscriptionRequired,
-    PartialReplacement,
-    PeerConnectionLost,
     PeerPresentUnusable,
-    PeerWithdrawn,
     PermanentlyFailed,
-    ProgressUnavailable,
     Rebalancing,
     RootBinding,
-    SignedOut,
     Syncing,
     UpToDate,
     VerifyDeferredToLargerPeer,
     WaitingForAcceptance,
     WaitingForColdStartPeers,
     WaitingForDevices,
-    WaitingForDonorFiles,
     WaitingForSubscriptionsRefresh,
     WaitingPeer,
     WaitingServer,
-    /// <summary>Other names the launcher uses for the causes above.</summary>
+
+    // The launcher's names for causes above.
     Auth = AuthExpired,
+    SignedOut = AuthExpired,
     KeyupNoSpace = DiskFull,
     Quota = QuotaExceeded,
+    PartialReplacement = LocalDivergence,
     CaseCollision = PathCollision,
-    DownloadIntegrity = DownloadIntegrityFailure,
     TcpBackoff = FileInUse,
     UploadQueued = UploadsHeld,
+    BackpressureHeld = UploadsHeld,
+    DownloadIntegrity = DownloadIntegrityFailure,
+    WaitingForDonorFiles = DonorWait,
+    PeerConnectionLost = PeerStatusUnknown,
 }
 
 /// Closed matrix projection states.
@@ -113,6 +119,12 @@ public enum SyncCheckCellState {
     Offline,
     MissingFolder,
     Blocked,
+
+    // The launcher's names: a cell whose digest matches, one still sending, one whose folder is
+    // not available on that device.
+    SentMatches = Match,
+    Sending = Busy,
+    Unavailable = MissingFolder,
 }
 
 /// <summary>
@@ -126,4 +138,10 @@ public enum SyncCheckStatus {
     Divergence,
     PassOffline,
     Blocked,
+
+    // The launcher's names for the statuses above.
+    Checking = Busy,
+    Waiting = WaitingForDonor,
+    LocalUnindexed = Divergence,
+    Unavailable = Blocked,
 }

@@ -14,29 +14,30 @@ public enum SyncPhase
     InSync,
     /// <summary>The agent runs but cannot sync normally (for example its local store is unavailable).</summary>
     Degraded,
-    /// <summary>Phases the launcher reads, appended after Degraded.</summary>
-    ActionNeeded,
-    Classifying,
+    /// <summary>Phases the launcher reads, appended before the aliases below.</summary>
     Complete,
     Conflicted,
     Connecting,
-    Current,
-    Error,
     Failed,
     ObservingDevices,
-    Paused,
-    Receiving,
     RetryingTransfer,
-    Sending,
     SnapshotInbound,
     Staging,
     Syncing,
     Transferring,
-    Unavailable,
     Unknown,
     UploadingChanges,
-    /// <summary>Other names the launcher uses for the phases above.</summary>
+
+    // The launcher's names for the phases above.
     Scanning = Scan,
+    Classifying = Scan,
     Downloading = Pull,
+    Receiving = Pull,
     Uploading = Push,
+    Sending = Push,
+    Current = InSync,
+    Paused = Blocked,
+    ActionNeeded = Blocked,
+    Error = Degraded,
+    Unavailable = Degraded,
 }

@@ -44,8 +44,6 @@ public sealed record SyncStatusReport
 
     public bool Verified { get; init; }
 
-    /// <summary>The folder's content digest the agent reported with a current phase; null when none was sent.</summary>
-    public string? Digest { get; init; }
     public DateTimeOffset? LastVerifiedUtc { get; init; }
 
     public int FilesDone { get; init; }
@@ -66,6 +64,15 @@ public sealed record SyncStatusReport
     public bool KnownDonorNeedsAccess { get; init; }
 
     public int ConflictDecisionsRequired { get; init; }
+
+    /// <summary>The launcher's name for <see cref="ConflictDecisionsRequired"/>; not written to the line.</summary>
+    [JsonIgnore]
+    public int Conflicts { get => ConflictDecisionsRequired; init => ConflictDecisionsRequired = value; }
+
+    /// <summary>Digest of the folder's current content, with the file and byte counts it covers; null when not computed.</summary>
+    public string? Digest { get; init; }
+    public int DigestFiles { get; init; }
+    public long DigestBytes { get; init; }
     public int OwnerPendingDecisions { get; init; }
     public int TwoSidedEditConflicts { get; init; }
     public IReadOnlyList<string>? TwoSidedEditPaths { get; init; }
@@ -98,6 +105,8 @@ public sealed record SyncStatusReport
     public IReadOnlyList<string>? CaseVariantHeldPaths { get; init; }
     public int CaseVariantHoldCount { get; init; }
 
+    /// <summary>Paths of the local edits counted by <see cref="LocalChangesNotSharedCount"/>.</summary>
+    public IReadOnlyList<string>? LocalChangesNotShared { get; init; }
     public int LocalChangesNotSharedCount { get; init; }
 
     public IReadOnlyList<PeerProgressGap>? PeerProgressGaps { get; init; }

@@ -8,6 +8,6 @@ public readonly record struct UploadByteProgress(long BytesSent, long TotalBytes
         ? 100
         : Math.Clamp(BytesSent * 100.0 / TotalBytes, 0, 100);
 
-    /// <summary>Bytes sent so far, kept within 0 and the total (0 while no total is known).</summary>
+    /// <summary>Bytes of this upload already sent, never below 0 nor above its total.</summary>
     public long InFlightBytes => Math.Clamp(BytesSent, 0, Math.Max(0, TotalBytes));
 }
