@@ -23,6 +23,7 @@ public enum SyncPhase
     Uploading = Push,
     Sending = Push,
     Current = InSync,
+    Complete = InSync,
     Paused = Blocked,
     ActionNeeded = Blocked,
     Error = Degraded,
