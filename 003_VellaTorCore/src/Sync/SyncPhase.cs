@@ -15,7 +15,6 @@ public enum SyncPhase
     /// <summary>The agent runs but cannot sync normally (for example its local store is unavailable).</summary>
     Degraded,
     /// <summary>Phases the launcher reads, appended before the aliases below.</summary>
-    Complete,
     Conflicted,
     Connecting,
     Failed,

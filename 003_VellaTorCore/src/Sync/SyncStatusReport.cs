@@ -108,8 +108,6 @@ public sealed record SyncStatusReport
     /// <summary>Paths of the local edits counted by <see cref="LocalChangesNotSharedCount"/>.</summary>
     public IReadOnlyList<string>? LocalChangesNotShared { get; init; }
     public int LocalChangesNotSharedCount { get; init; }
-    /// <summary>Paths of the local changes not shared yet, when the agent lists them.</summary>
-    public IReadOnlyList<string>? LocalChangesNotShared { get; init; }
 
     public IReadOnlyList<PeerProgressGap>? PeerProgressGaps { get; init; }
     public IReadOnlyList<string>? MissingPeerDeviceIds { get; init; }
