@@ -43,6 +43,7 @@ public sealed record SyncStatusReport
     public bool IssuesComplete { get; init; }
 
     public bool Verified { get; init; }
+
     public DateTimeOffset? LastVerifiedUtc { get; init; }
 
     public int FilesDone { get; init; }
@@ -63,6 +64,15 @@ public sealed record SyncStatusReport
     public bool KnownDonorNeedsAccess { get; init; }
 
     public int ConflictDecisionsRequired { get; init; }
+
+    /// <summary>The launcher's name for <see cref="ConflictDecisionsRequired"/>; not written to the line.</summary>
+    [JsonIgnore]
+    public int Conflicts { get => ConflictDecisionsRequired; init => ConflictDecisionsRequired = value; }
+
+    /// <summary>Digest of the folder's current content, with the file and byte counts it covers; null when not computed.</summary>
+    public string? Digest { get; init; }
+    public int DigestFiles { get; init; }
+    public long DigestBytes { get; init; }
     public int OwnerPendingDecisions { get; init; }
     public int TwoSidedEditConflicts { get; init; }
     public IReadOnlyList<string>? TwoSidedEditPaths { get; init; }
@@ -95,6 +105,8 @@ public sealed record SyncStatusReport
     public IReadOnlyList<string>? CaseVariantHeldPaths { get; init; }
     public int CaseVariantHoldCount { get; init; }
 
+    /// <summary>Paths of the local edits counted by <see cref="LocalChangesNotSharedCount"/>.</summary>
+    public IReadOnlyList<string>? LocalChangesNotShared { get; init; }
     public int LocalChangesNotSharedCount { get; init; }
 
     public IReadOnlyList<PeerProgressGap>? PeerProgressGaps { get; init; }
@@ -166,6 +178,13 @@ public sealed record SyncStatusReport
         }
         return result;
     }
+
+    /// <summary>
+    /// The same sanitizing for callers that name the flag <paramref name="caseInsensitiveOnly"/>;
+    /// it is set off Windows, where a backslash is a file-name character.
+    /// </summary>
+    public static IReadOnlyList<string> SanitizeAffectedPaths(IReadOnlyCollection<string?>? paths, bool caseInsensitiveOnly)
+        => SanitizeAffectedPaths((IEnumerable<string?>?)paths, allowAmbiguousRelativePaths: caseInsensitiveOnly);
 
     private static bool HasNegativeCount(SyncStatusReport r) =>
         r.FilesDone < 0 || r.FilesTotal < 0 || r.BytesDone < 0 || r.BytesTotal < 0 || r.QueuedUploads < 0 ||
