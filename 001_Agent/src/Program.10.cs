@@ -19,7 +19,6 @@ using VellaTor.Core.Auth;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Conflicts;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Protocol.V1;
 using VellaTor.Core.Sync;
 
 internal partial class Program
