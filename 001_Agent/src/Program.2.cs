@@ -51,7 +51,7 @@ internal partial class Program
             {
                 return;
             }
-            if (!TryGetFolderRelative(rootFolder, filePath, out var relativePath))
+            if (!TryGetRelativePath(rootFolder, filePath, out var relativePath))
             {
                 Console.WriteLine($"[sync] Skipped delete outside sync namespace: '{LogValue.Escape(relativePath)}'");
                 return;
@@ -143,7 +143,7 @@ internal partial class Program
                     // A removed synced file whose name differs from an existing file only by
                     // letter case may be a rename that changed only the case, not a removal.
                     var caseSibling = ConflictCopyGuard.FindCaseOnlySibling(filePath, Directory.EnumerateFiles);
-                    if (caseSibling is not null && TryGetFolderRelative(rootFolder, caseSibling, out var caseSiblingRelative))
+                    if (caseSibling is not null && TryGetRelativePath(rootFolder, caseSibling, out var caseSiblingRelative))
                     {
                         string? siblingLocalHash = null;
                         try
@@ -427,7 +427,7 @@ internal partial class Program
             return;
         }
 
-        if (!TryGetFolderRelative(rootFolder, filePath, out var relativePath))
+        if (!TryGetRelativePath(rootFolder, filePath, out var relativePath))
         {
             return;
         }
