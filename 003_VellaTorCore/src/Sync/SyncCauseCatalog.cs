@@ -54,6 +54,56 @@ public enum SyncCause {
     EncryptedUploadWaitingForRelay,
     /// The agent's own local state store could not be opened, so no sync worker runs.
     LocalStorageUnavailable,
+    /// A sibling that held the folder left it, so it no longer serves these files.
+    PeerWithdrawn,
+    /// Offline sync for this account waits on a subscription.
+    OfflineSubscriptionRequired,
+    /// Offline sync for this account waits on an entitlement the account lacks.
+    OfflineEntitlementRequired,
+    /// The folder key was replaced and this device does not hold the new one yet.
+    FolderKeyChanged,
+    /// The agent could not compute this folder's progress.
+    ProgressUnavailable,
+    /// <summary>Further causes the launcher reads, appended before the aliases below.</summary>
+    AgentBlocked,
+    AgentOffline,
+    AllPeersOffline,
+    AndroidKeepMyPhoneUnsupported,
+    ApplyResource,
+    ConflictDecisionRequired,
+    Conflicts,
+    DiskAdmission,
+    FolderScopeBlocked,
+    MixedOutcome,
+    NoOwnerPresent,
+    NoSharedDevices,
+    PeerPresentUnusable,
+    PermanentlyFailed,
+    Rebalancing,
+    RootBinding,
+    Syncing,
+    UpToDate,
+    VerifyDeferredToLargerPeer,
+    WaitingForAcceptance,
+    WaitingForColdStartPeers,
+    WaitingForDevices,
+    WaitingForSubscriptionsRefresh,
+    WaitingPeer,
+    WaitingServer,
+
+    // The launcher's names for causes above.
+    Auth = AuthExpired,
+    SignedOut = AuthExpired,
+    KeyupNoSpace = DiskFull,
+    Quota = QuotaExceeded,
+    PartialReplacement = LocalDivergence,
+    CaseCollision = PathCollision,
+    TcpBackoff = FileInUse,
+    UploadQueued = UploadsHeld,
+    BackpressureHeld = UploadsHeld,
+    DownloadIntegrity = DownloadIntegrityFailure,
+    WaitingForDonorFiles = DonorWait,
+    PeerConnectionLost = PeerStatusUnknown,
 }
 
 /// Closed matrix projection states.
@@ -69,6 +119,12 @@ public enum SyncCheckCellState {
     Offline,
     MissingFolder,
     Blocked,
+
+    // The launcher's names: a cell whose digest matches, one still sending, one whose folder is
+    // not available on that device.
+    SentMatches = Match,
+    Sending = Busy,
+    Unavailable = MissingFolder,
 }
 
 /// <summary>
@@ -82,4 +138,10 @@ public enum SyncCheckStatus {
     Divergence,
     PassOffline,
     Blocked,
+
+    // The launcher's names for the statuses above.
+    Checking = Busy,
+    Waiting = WaitingForDonor,
+    LocalUnindexed = Divergence,
+    Unavailable = Blocked,
 }

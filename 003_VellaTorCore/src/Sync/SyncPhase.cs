@@ -14,4 +14,30 @@ public enum SyncPhase
     InSync,
     /// <summary>The agent runs but cannot sync normally (for example its local store is unavailable).</summary>
     Degraded,
+    /// <summary>Phases the launcher reads, appended before the aliases below.</summary>
+    Complete,
+    Conflicted,
+    Connecting,
+    Failed,
+    ObservingDevices,
+    RetryingTransfer,
+    SnapshotInbound,
+    Staging,
+    Syncing,
+    Transferring,
+    Unknown,
+    UploadingChanges,
+
+    // The launcher's names for the phases above.
+    Scanning = Scan,
+    Classifying = Scan,
+    Downloading = Pull,
+    Receiving = Pull,
+    Uploading = Push,
+    Sending = Push,
+    Current = InSync,
+    Paused = Blocked,
+    ActionNeeded = Blocked,
+    Error = Degraded,
+    Unavailable = Degraded,
 }
