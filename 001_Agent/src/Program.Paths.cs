@@ -128,4 +128,32 @@ internal partial class Program
             return false;
         }
     }
+
+    /// <summary>
+    /// True for the agent's own state area inside the sync root: ".vellator" itself and anything
+    /// under it (objects, signatures, state). Such paths are never trashed, deleted on the relay or
+    /// reported as user files.
+    /// </summary>
+    internal static bool IsReservedStatePath(string relativePath)
+    {
+        if (string.IsNullOrWhiteSpace(relativePath))
+            return false;
+        var normalized = relativePath.Replace('\\', '/').TrimStart('/');
+        var firstSlash = normalized.IndexOf('/');
+        var first = firstSlash < 0 ? normalized : normalized[..firstSlash];
+        return string.Equals(first, ".vellator", PathComparison);
+    }
+
+    /// <summary>
+    /// Records that the agent itself just changed <paramref name="fullPath" /> (deleted or
+    /// rewrote it): the cached content hash for that path no longer describes the disk, so it is
+    /// dropped under <paramref name="gate" /> and the next look at the path hashes it afresh.
+    /// </summary>
+    internal static void NoteOwnMutation(string fullPath, Dictionary<string, string> knownHashes, object gate)
+    {
+        lock (gate)
+        {
+            knownHashes.Remove(fullPath);
+        }
+    }
 }
