@@ -107,6 +107,40 @@ internal static class AgentReaderMode
         Quarantine?.MarkLocalRenameAnnounced(oldRelativePath, newRelativePath, directory: false) > 0;
 
     /// <summary>
+    /// An explicit local mutation of <paramref name="relativePath" /> made under an authorized
+    /// <paramref name="observation" /> of the current epoch releases that path's holds; true when it
+    /// may be published. Without a quarantine store nothing is allowed.
+    /// </summary>
+    internal static bool AllowExplicitMutation(
+        string relativePath,
+        LocalMutationAuthorizationObservation observation) =>
+        Quarantine?.ReleaseForExplicitAuthorizedMutation(relativePath, observation) == true;
+
+    /// <summary>The form of <see cref="AllowExplicitMutation" /> for a folder and everything under it.</summary>
+    internal static bool AllowExplicitSubtreeMutation(
+        string relativePath,
+        LocalMutationAuthorizationObservation observation) =>
+        Quarantine?.ReleaseSubtreeForExplicitAuthorizedMutation(relativePath, observation) == true;
+
+    /// <summary>
+    /// An explicit rename of a file made under an authorized <paramref name="observation" />
+    /// releases both names; false when it is not authorized now or something is held only at the
+    /// new name.
+    /// </summary>
+    internal static bool AllowExplicitRename(
+        string oldRelativePath,
+        string newRelativePath,
+        LocalMutationAuthorizationObservation observation) =>
+        Quarantine?.ReleaseRenameForExplicitAuthorizedMutation(oldRelativePath, newRelativePath, observation) == true;
+
+    /// <summary>The form of <see cref="AllowExplicitRename" /> for a folder rename with its whole subtree.</summary>
+    internal static bool AllowExplicitSubtreeRename(
+        string oldRelativePath,
+        string newRelativePath,
+        LocalMutationAuthorizationObservation observation) =>
+        Quarantine?.ReleaseSubtreeRenameForExplicitAuthorizedMutation(oldRelativePath, newRelativePath, observation) == true;
+
+    /// <summary>
     /// Reads the authorization from the quarantine store (refreshing the watcher's cached sample)
     /// and tells whether outbound mutations must be held: true unless this agent is authorized now.
     /// </summary>
