@@ -2786,7 +2786,7 @@ SELECT relative_path, resolution FROM resolved_authorization_mutation LIMIT 0;
     internal static string StorageFailureDiagnostic(
         StorageFailureStage stage,
         Exception exception,
-        bool lastKnownState)
+        bool lastKnownState = false)
     {
         var category = exception switch
         {

@@ -42,6 +42,8 @@ internal static class LateRenameAgentWiring
         OwnMove,
         Unreconciled,
         Proceed,
+        /// <summary>The name the watcher handlers use for <see cref="OwnMove" />: the delete is consumed.</summary>
+        Suppressed = OwnMove,
     }
 
     /// <summary>A watcher delete is ok to act on only once its authorization is reconciled.

@@ -69,9 +69,9 @@ internal sealed class UploadFileStabilityTracker
             return _observations.Keys.Any(path => path.StartsWith(prefix, StringComparison.Ordinal));
         }
     }
-    internal bool ScheduleIntegrityHealIfPending(string root, object scope, int authorizationEpoch, FullScanScheduler scheduler, DateTimeOffset now)
+    internal bool ScheduleIntegrityHealIfPending(string root, object complete, int authorizationEpoch, FullScanScheduler scheduler, DateTimeOffset now)
     {
-        if (!HasPending(root, scope, authorizationEpoch)) return false;
+        if (!HasPending(root, complete, authorizationEpoch)) return false;
         scheduler.ScheduleIntegrityHeal(now + TimeSpan.FromSeconds(2));
         return true;
     }
