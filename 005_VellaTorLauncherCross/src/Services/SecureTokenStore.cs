@@ -273,7 +273,7 @@ namespace VellaTor.Launcher.Cross.Services
         /// folded to '_' — so a decoy file in the store directory can add
         /// noise but is never treated as an authenticated link.
         /// </summary>
-        private static string? LogicalSecretNameFromFile(string fileName, string extension)
+        internal static string? LogicalSecretNameFromFile(string fileName, string extension)
         {
             if (!fileName.StartsWith("secret-", StringComparison.Ordinal) ||
                 !fileName.EndsWith(extension, StringComparison.Ordinal))
