@@ -12,4 +12,4 @@ internal sealed record ScheduledPaddlePlanChange(
     string TargetPriceId,
     DateTimeOffset EffectiveAt,
     int AttemptCount,
-    string? LeaseToken);
+    string? LeaseToken = null);
