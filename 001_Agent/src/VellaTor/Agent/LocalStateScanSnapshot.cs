@@ -29,4 +29,15 @@ internal sealed class LocalStateScanSnapshot
         entry = value;
         return found;
     }
+
+    /// <summary>
+    /// The row for <paramref name="relativePath" />: from the snapshot while no file_state write
+    /// happened since it was read, otherwise read afresh from <paramref name="stateStore" />.
+    /// </summary>
+    public LocalStateEntry? Get(string relativePath, LocalStateStore stateStore)
+    {
+        if (!stateStore.IsFileStateRevisionCurrent(Revision))
+            return stateStore.Get(relativePath);
+        return TryGet(relativePath, out var entry) ? entry : null;
+    }
 }
