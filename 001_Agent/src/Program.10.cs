@@ -110,7 +110,7 @@ internal partial class Program
             string hash;
             try
             {
-                hash = await ComputeSha256HexAsync(filePath);
+                hash = await ComputeFileHash(filePath);
             }
             catch { continue; }
             if (!MaintenanceReconcileGate.RenameCandidateStillCurrent(rootFolder, currentFilesystemGeneration))
@@ -207,7 +207,7 @@ internal partial class Program
                         continue;
                     }
 
-                    if (disposition == RenameAcknowledgementDisposition.Committed)
+                    if (disposition == RenameAcknowledgementDisposition.Commit)
                     {
                         // The write time is best-effort. If the new file cannot be read, null is
                         // recorded and the bookkeeping still runs.
