@@ -82,7 +82,7 @@ public sealed partial class DurableUploadReservationStore
         string operationId,
         string writerId,
         CancellationToken ct,
-        bool required)
+        bool reaping = false)
     {
         await using DbCommand delete = connection.CreateCommand();
         delete.Transaction = transaction;
@@ -93,9 +93,9 @@ public sealed partial class DurableUploadReservationStore
         AddKey(delete, scope, operationId);
         delete.AddParam("@writer_id", writerId);
         int deleted = await delete.ExecuteNonQueryAsync(ct);
-        // When required, anything other than exactly one deleted row fails, so a lease removed
+        // When reaping, anything other than exactly one deleted row fails, so a lease removed
         // elsewhere is not silently ignored.
-        if (required && deleted != 1)
+        if (reaping && deleted != 1)
             throw new InvalidOperationException("The durable upload writer lease is missing.");
     }
 

@@ -53,7 +53,7 @@ public sealed partial class DurableUploadReservationStore
             reopenedRequest.OperationId,
             reopenedRequest.UserId,
             reopenedRequest.Fingerprint,
-            reopenedRequest.UserQuotaBytes,
+            reopenedRequest.UserBytes,
             reopenedRequest.GlobalBytes,
             reopenedRequest.UserLimitBytes,
             reopenedRequest.GlobalLimitBytes,

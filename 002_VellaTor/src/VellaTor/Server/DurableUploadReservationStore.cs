@@ -199,7 +199,7 @@ public sealed partial class DurableUploadReservationStore
                 scope,
                 operationId,
                 payloadBlobName,
-                Writer: null);
+                WriterLease: null);
         }
         // The user transfer begins before the global one. The pending flags record which of the
         // two the outer finally must cancel with committed: false on any early return or
@@ -211,7 +211,7 @@ public sealed partial class DurableUploadReservationStore
                 scope,
                 operationId,
                 payloadBlobName,
-                Writer: null);
+                WriterLease: null);
         }
         bool userTransferPending = true;
         bool globalTransferPending = false;
@@ -225,7 +225,7 @@ public sealed partial class DurableUploadReservationStore
                     scope,
                     operationId,
                     payloadBlobName,
-                    Writer: null);
+                    WriterLease: null);
             }
             globalTransferPending = true;
             // && binds tighter than ||. The user hold must match exactly, while a global hold of
@@ -239,7 +239,7 @@ public sealed partial class DurableUploadReservationStore
                     scope,
                     operationId,
                     payloadBlobName,
-                    Writer: null);
+                    WriterLease: null);
             }
 
             await using var payloadAdmission =
@@ -307,7 +307,7 @@ public sealed partial class DurableUploadReservationStore
                         scope,
                         operationId,
                         payloadBlobName,
-                        Writer: null,
+                        WriterLease: null,
                         reservation.HeldAtAdmission);
                 }
                 // Both in-memory holds are completed only after ExecuteAdmissionAsync has
@@ -737,7 +737,7 @@ public sealed partial class DurableUploadReservationStore
                     request.Scope,
                     request.OperationId,
                     request.PayloadBlobName,
-                    Writer: null,
+                    WriterLease: null,
                     reservation.HeldAtAdmission);
             }
 

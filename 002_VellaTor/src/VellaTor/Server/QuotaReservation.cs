@@ -126,7 +126,7 @@ public sealed class QuotaReservation : IDisposable
         }
     }
 
-    internal void CompleteDurableTransfer(bool transferred)
+    internal void CompleteDurableTransfer(bool committed)
     {
         lock (_sync)
         {
@@ -136,7 +136,7 @@ public sealed class QuotaReservation : IDisposable
             {
                 // On a failed transfer the reservation stays attached, and a normal Dispose still
                 // releases it.
-                if (transferred)
+                if (committed)
                 {
                     var committedLedger = _ledger ?? throw new ObjectDisposedException(nameof(QuotaReservation));
                     committedLedger.DetachForDurableTransfer(_userId, _bytes);

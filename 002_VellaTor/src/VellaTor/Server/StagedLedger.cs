@@ -375,7 +375,7 @@ public sealed class StagedCapReservation : IDisposable
         }
     }
 
-    internal void CompleteDurableTransfer(bool transferred)
+    internal void CompleteDurableTransfer(bool committed)
     {
         lock (_sync)
         {
@@ -387,7 +387,7 @@ public sealed class StagedCapReservation : IDisposable
             {
                 // When transferred is false the bytes stay with this reservation, and a later
                 // Dispose releases them.
-                if (transferred)
+                if (committed)
                 {
                     StagedCapReservationLedger ledger =
                         _ledger ?? throw new ObjectDisposedException(
