@@ -385,7 +385,7 @@ public sealed class StagedCapReservation : IDisposable
 
             try
             {
-                // When transferred is false the bytes stay with this reservation, and a later
+                // When committed is false the bytes stay with this reservation, and a later
                 // Dispose releases them.
                 if (committed)
                 {
