@@ -375,7 +375,7 @@ public sealed class StagedCapReservation : IDisposable
         }
     }
 
-    internal void CompleteDurableTransfer(bool transferred)
+    internal void CompleteDurableTransfer(bool committed)
     {
         lock (_sync)
         {
@@ -385,9 +385,9 @@ public sealed class StagedCapReservation : IDisposable
 
             try
             {
-                // When transferred is false the bytes stay with this reservation, and a later
+                // When committed is false the bytes stay with this reservation, and a later
                 // Dispose releases them.
-                if (transferred)
+                if (committed)
                 {
                     StagedCapReservationLedger ledger =
                         _ledger ?? throw new ObjectDisposedException(
