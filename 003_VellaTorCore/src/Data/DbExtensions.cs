@@ -23,6 +23,19 @@ public static class DbExtensions
         return parameter;
     }
 
+    /// <summary>A command on <paramref name="connection"/> inside <paramref name="transaction"/> (none when
+    /// null), with each value added through <see cref="AddParam(DbCommand, string, object?)"/>.</summary>
+    public static DbCommand Command(this DbConnection connection, DbTransaction? transaction, string sql,
+        params (string Name, object? Value)[] parameters)
+    {
+        var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        foreach (var (name, value) in parameters)
+            command.AddParam(name, value);
+        return command;
+    }
+
     /// <summary>Adds a parameter; null becomes SQL NULL and a boolean becomes 1 or 0.</summary>
     public static DbParameter AddParam(this DbCommand command, string name, object? value)
     {

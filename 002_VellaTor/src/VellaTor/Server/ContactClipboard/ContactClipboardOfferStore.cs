@@ -77,7 +77,7 @@ internal static partial class ContactClipboardOfferStore
         await db.OpenAsync(cancellationToken);
         await using var tx = await db.BeginTransactionAsync(cancellationToken);
         var due = new List<ContactClipboardDeletionObligation>();
-        await using (var select = Command(db, tx,
+        await using (var select = db.Command(tx,
             """
             SELECT relay_domain, offer_id, blob_name, ciphertext_length, attempt_count, storage_session_id
             FROM contact_clipboard_offer_deletions
@@ -106,7 +106,7 @@ internal static partial class ContactClipboardOfferStore
         var claimed = new List<ContactClipboardDeletionObligation>(due.Count);
         foreach (var obligation in due)
         {
-            await using var claim = Command(db, tx,
+            await using var claim = db.Command(tx,
                 """
                 UPDATE contact_clipboard_offer_deletions
                 SET attempt_count = attempt_count + 1, next_attempt_at_utc = @lease, updated_at_utc = @now
@@ -137,7 +137,7 @@ internal static partial class ContactClipboardOfferStore
         await using var db = ServerDb.Create(dbPath);
         await db.OpenAsync(cancellationToken);
         await using var tx = await db.BeginTransactionAsync(cancellationToken);
-        await using (var done = Command(db, tx,
+        await using (var done = db.Command(tx,
             """
             UPDATE contact_clipboard_offer_deletions
             SET completed_at_utc = @now, writer_token = NULL, writer_lease_until_utc = NULL,
@@ -172,7 +172,7 @@ internal static partial class ContactClipboardOfferStore
             backoff = MaxDeletionBackoff;
         await using var db = ServerDb.Create(dbPath);
         await db.OpenAsync(cancellationToken);
-        await using var failed = Command(db, null,
+        await using var failed = db.Command(null,
             """
             UPDATE contact_clipboard_offer_deletions
             SET next_attempt_at_utc = @next, last_error_code = 'delete_failed', updated_at_utc = @now
@@ -198,7 +198,7 @@ internal static partial class ContactClipboardOfferStore
         await db.OpenAsync(cancellationToken);
         await using var tx = await db.BeginTransactionAsync(cancellationToken);
         int purged;
-        await using (var offers = Command(db, tx,
+        await using (var offers = db.Command(tx,
             """
             DELETE FROM contact_clipboard_offers
             WHERE terminal_at_utc IS NOT NULL AND terminal_at_utc <= @cutoff
@@ -213,7 +213,7 @@ internal static partial class ContactClipboardOfferStore
             purged = await offers.ExecuteNonQueryAsync(cancellationToken);
         }
 
-        await using (var obligations = Command(db, tx,
+        await using (var obligations = db.Command(tx,
             "DELETE FROM contact_clipboard_offer_deletions WHERE completed_at_utc IS NOT NULL AND completed_at_utc <= @cutoff;",
             ("@cutoff", cutoff)))
         {
@@ -232,7 +232,7 @@ internal static partial class ContactClipboardOfferStore
     {
         using var db = ServerDb.Create(dbPath);
         db.Open();
-        using var command = Command(db, null,
+        using var command = db.Command(null,
             """
             SELECT COALESCE(SUM(ciphertext_length), 0)
             FROM contact_clipboard_offers
@@ -251,7 +251,7 @@ internal static partial class ContactClipboardOfferStore
         HashSet<string> names,
         CancellationToken cancellationToken = default)
     {
-        await using var query = Command(db, null,
+        await using var query = db.Command(null,
             """
             SELECT blob_name FROM contact_clipboard_offers
             WHERE blob_name IS NOT NULL AND payload_deleted_at_utc IS NULL
@@ -279,7 +279,7 @@ internal static partial class ContactClipboardOfferStore
         params (string Name, object? Value)[] filterParameters)
     {
         var ending = new List<(string Relay, string OfferId, string? Blob, string Sender, string Recipient, long Length)>();
-        await using (var select = Command(db, tx,
+        await using (var select = db.Command(tx,
             "SELECT relay_domain, offer_id, blob_name, sender_user_id, recipient_user_id, ciphertext_length\n" +
             "FROM contact_clipboard_offers WHERE " + openOfferFilter + ";",
             filterParameters))
@@ -301,7 +301,7 @@ internal static partial class ContactClipboardOfferStore
         var changed = 0;
         foreach (var offer in ending)
         {
-            await using (var end = Command(db, tx,
+            await using (var end = db.Command(tx,
                 """
                 UPDATE contact_clipboard_offers
                 SET state = @state, revision = revision + 1, terminal_at_utc = @now, updated_at_utc = @now
@@ -323,7 +323,7 @@ internal static partial class ContactClipboardOfferStore
 
             // An obligation that already exists (a staging write's) is made due now, keeping its
             // writer so an unfinished upload session is still aborted before the delete.
-            await using var queue = Command(db, tx,
+            await using var queue = db.Command(tx,
                 """
                 INSERT INTO contact_clipboard_offer_deletions
                     (relay_domain, offer_id, blob_name, sender_user_id, recipient_user_id, ciphertext_length,
@@ -344,21 +344,6 @@ internal static partial class ContactClipboardOfferStore
         return changed;
     }
 
-    private static DbCommand Command(
-        DbConnection db,
-        DbTransaction? tx,
-        string sql,
-        params (string Name, object? Value)[] parameters)
-    {
-        var command = db.CreateCommand();
-        command.Transaction = tx;
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters)
-        {
-            command.AddParam(name, value ?? DBNull.Value);
-        }
-        return command;
-    }
 
     private static string Stamp(DateTimeOffset value) => value.UtcDateTime.ToString("O", CultureInfo.InvariantCulture);
 

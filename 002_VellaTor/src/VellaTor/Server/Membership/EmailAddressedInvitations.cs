@@ -72,7 +72,7 @@ internal static class EmailAddressedInvitations
         await using var tx = await db.BeginTransactionAsync(cancellationToken);
 
         var invites = new List<(string Id, string FolderId, string Role, string? IssuerUserId, string ExpiresAt)>();
-        await using (var query = Command(db, tx,
+        await using (var query = db.Command(tx,
             """
             SELECT i.id, i.folder_id, COALESCE(i.role, 'member'), i.created_by_user_id, i.expires_at_utc
             FROM invites i
@@ -112,7 +112,7 @@ internal static class EmailAddressedInvitations
                 continue;
             }
 
-            await using var insert = Command(db, tx,
+            await using var insert = db.Command(tx,
                 """
                 INSERT INTO folder_members (
                     id, folder_id, user_id, role, invited_by_user_id, joined_at_utc, status, source,
@@ -152,7 +152,7 @@ internal static class EmailAddressedInvitations
             return OriginatingInviteState.NotLinked;
 
         string? consumedAt, revokedAt, expiresAt;
-        await using (var read = Command(connection, tx,
+        await using (var read = connection.Command(tx,
             "SELECT consumed_at_utc, revoked_at_utc, expires_at_utc FROM invites WHERE id = @id AND folder_id = @folder LIMIT 1;",
             ("@id", inviteId), ("@folder", folderId)))
         await using (var reader = await read.ExecuteReaderAsync(cancellationToken))
@@ -172,7 +172,7 @@ internal static class EmailAddressedInvitations
             || expires <= nowUtc)
             return OriginatingInviteState.Expired;
 
-        await using var consume = Command(connection, tx,
+        await using var consume = connection.Command(tx,
             """
             UPDATE invites SET consumed_at_utc = @now
             WHERE id = @id AND folder_id = @folder AND consumed_at_utc IS NULL AND revoked_at_utc IS NULL;
@@ -197,7 +197,7 @@ internal static class EmailAddressedInvitations
     {
         if (!TryGetOriginatingInviteId(invitationKey, out var inviteId))
             return;
-        await using var revoke = Command(connection, tx,
+        await using var revoke = connection.Command(tx,
             """
             UPDATE invites SET revoked_at_utc = @now
             WHERE id = @id AND folder_id = @folder AND consumed_at_utc IS NULL AND revoked_at_utc IS NULL;
@@ -221,7 +221,7 @@ internal static class EmailAddressedInvitations
         await db.OpenAsync(cancellationToken);
         await using var tx = await db.BeginTransactionAsync(cancellationToken);
         string? consumedAt;
-        await using (var read = Command(db, tx,
+        await using (var read = db.Command(tx,
             "SELECT consumed_at_utc FROM invites WHERE id = @id LIMIT 1;",
             ("@id", inviteId)))
         await using (var reader = await read.ExecuteReaderAsync(cancellationToken))
@@ -234,7 +234,7 @@ internal static class EmailAddressedInvitations
         if (!string.IsNullOrWhiteSpace(consumedAt))
             return new EmailInviteRevokeResult(EmailInviteRevokeOutcome.AlreadyConsumed, 0);
 
-        await using (var revoke = Command(db, tx,
+        await using (var revoke = db.Command(tx,
             "UPDATE invites SET revoked_at_utc = COALESCE(revoked_at_utc, @now) WHERE id = @id AND consumed_at_utc IS NULL;",
             ("@now", now), ("@id", inviteId)))
         {
@@ -242,7 +242,7 @@ internal static class EmailAddressedInvitations
         }
 
         int withdrawn;
-        await using (var withdraw = Command(db, tx,
+        await using (var withdraw = db.Command(tx,
             """
             UPDATE folder_members SET removed_at_utc = @now
             WHERE invitation_idempotency_key = @key AND status = 'pending' AND removed_at_utc IS NULL;
@@ -263,24 +263,11 @@ internal static class EmailAddressedInvitations
         string ownerUserId,
         CancellationToken cancellationToken)
     {
-        await using var plan = Command(db, tx, "SELECT plan FROM users WHERE id = @owner LIMIT 1;", ("@owner", ownerUserId));
+        await using var plan = db.Command(tx, "SELECT plan FROM users WHERE id = @owner LIMIT 1;", ("@owner", ownerUserId));
         var value = await plan.ExecuteScalarAsync(cancellationToken) as string;
         return PlanEntitlements.Limits(value).ActiveCollaborators == 0;
     }
 
-    private static DbCommand Command(
-        DbConnection db,
-        DbTransaction? tx,
-        string sql,
-        params (string Name, object? Value)[] parameters)
-    {
-        var command = db.CreateCommand();
-        command.Transaction = tx;
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters)
-            command.AddParam(name, value ?? DBNull.Value);
-        return command;
-    }
 
     private static string Stamp(DateTimeOffset value) => value.UtcDateTime.ToString("O", CultureInfo.InvariantCulture);
 }
