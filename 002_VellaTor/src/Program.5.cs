@@ -490,14 +490,14 @@ internal partial class Program
         while (await reader.ReadAsync())
         {
             devices.Add(new FolderDeviceRecord(
-                Id: reader.GetString(0),
-                Name: reader.GetString(1),
+                DeviceId: reader.GetString(0),
+                DeviceName: reader.GetString(1),
                 Platform: reader.GetString(2),
-                LastSeenUtc: DateTimeOffset.Parse(reader.GetString(3)),
-                Revoked: !reader.IsDBNull(4) && !string.IsNullOrWhiteSpace(reader.GetString(4)),
+                LastSeenAtUtc: DateTimeOffset.Parse(reader.GetString(3)),
+                IsRevoked: !reader.IsDBNull(4) && !string.IsNullOrWhiteSpace(reader.GetString(4)),
                 E2eSupported: !reader.IsDBNull(5) && reader.GetI64(5) != 0,
                 IsServerAgent: !reader.IsDBNull(6) && reader.GetI64(6) != 0,
-                LastBrowseSeenUtc: reader.IsDBNull(7)
+                LastBrowseSeenAtUtc: reader.IsDBNull(7)
                     ? null
                     : DateTimeOffset.Parse(reader.GetString(7))));
         }
@@ -544,11 +544,6 @@ internal partial class Program
             string dbPath,
             string userId)
     {
-        await using var connection = ServerDb.Create(dbPath);
-        await connection.OpenAsync();
-        return ClipboardE2ePolicyOperations.Evaluate(
-            connection,
-            userId,
-            CancellationToken.None);
+        return await LoadClipboardE2ePolicyAsync(dbPath, userId);
     }
 }
