@@ -1,0 +1,234 @@
+using System.Data.Common;
+using VellaTor.Core.Data;
+using VellaTor.Server;
+
+/// <summary>
+/// Folder, device and subscription helpers the membership and folder handlers call.
+/// </summary>
+internal partial class Program
+{
+    /// <summary>
+    /// Whether the user holds a live membership of the folder (see <see cref="HasAccessRole"/>):
+    /// an active one, or with <paramref name="requirePending"/> an invitation still pending.
+    /// </summary>
+    internal static Task<bool> UserHasFolderAccessAsync(string dbPath, string userId, string folderId, bool requirePending = false) =>
+        HasAccessRole(dbPath, userId, folderId, requirePending);
+
+    /// <summary>The account's live (non-revoked) devices, oldest first.</summary>
+    internal static async Task<IReadOnlyList<AccountDeviceRecord>> GetAccountDevicesAsync(string dbPath, string userId)
+    {
+        var devices = new List<AccountDeviceRecord>();
+        if (string.IsNullOrWhiteSpace(userId) || !MetadataDbExists(dbPath))
+            return devices;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT id, name, platform, full_folder_sync_supported
+            FROM devices
+            WHERE user_id = @user_id AND revoked_at_utc IS NULL
+            ORDER BY created_at_utc, id;
+            """;
+        command.AddParam("@user_id", userId);
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            devices.Add(new AccountDeviceRecord(
+                reader.GetString(0),
+                reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
+                reader.IsDBNull(2) ? string.Empty : reader.GetString(2),
+                // A NULL flag reads as supported, the column's default.
+                reader.IsDBNull(3) || reader.GetI64(3) != 0));
+        }
+        return devices;
+    }
+
+    /// <summary>The owning account of a live device; null for an unknown or revoked device.</summary>
+    internal static async Task<string?> GetAccountDeviceUserIdAsync(string dbPath, string deviceId)
+    {
+        if (string.IsNullOrWhiteSpace(deviceId) || !MetadataDbExists(dbPath))
+            return null;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = "SELECT user_id FROM devices WHERE id = @id AND revoked_at_utc IS NULL LIMIT 1;";
+        command.AddParam("@id", deviceId.Trim());
+        return await command.ExecuteScalarAsync() is string userId ? userId : null;
+    }
+
+    /// <summary>
+    /// Whether a live device can keep a full copy of a folder (devices.full_folder_sync_supported);
+    /// false for an unknown or revoked device.
+    /// </summary>
+    internal static async Task<bool> DeviceSupportsFolderSubscriptionAsync(string dbPath, string deviceId)
+    {
+        if (string.IsNullOrWhiteSpace(deviceId) || !MetadataDbExists(dbPath))
+            return false;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT full_folder_sync_supported
+            FROM devices
+            WHERE id = @id AND revoked_at_utc IS NULL
+            LIMIT 1;
+            """;
+        command.AddParam("@id", deviceId.Trim());
+        var value = await command.ExecuteScalarAsync();
+        return value is not null && value is not DBNull && Convert.ToInt64(value) != 0;
+    }
+
+    /// <summary>Each device's own subscription choice for the folder (folder_device_subs), by device id.</summary>
+    internal static async Task<IReadOnlyDictionary<string, bool>> GetFolderDeviceSubscriptionsAsync(string dbPath, string folderId)
+    {
+        var subscriptions = new Dictionary<string, bool>(StringComparer.Ordinal);
+        if (string.IsNullOrWhiteSpace(folderId) || !MetadataDbExists(dbPath))
+            return subscriptions;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = "SELECT device_id, enabled FROM folder_device_subs WHERE folder_id = @folder_id;";
+        command.AddParam("@folder_id", folderId);
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+            subscriptions[reader.GetString(0)] = !reader.IsDBNull(1) && reader.GetI64(1) != 0;
+        return subscriptions;
+    }
+
+    /// <summary>Records a device's subscription choice for a folder, replacing any earlier one.</summary>
+    internal static async Task SetFolderSubscriptionAsync(
+        string dbPath,
+        string folderId,
+        string deviceId,
+        bool enabled,
+        DateTimeOffset nowUtc)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO folder_device_subs (folder_id, device_id, enabled, updated_at_utc)
+            VALUES (@folder_id, @device_id, @enabled, @updated_at_utc)
+            ON CONFLICT (folder_id, device_id) DO UPDATE
+            SET enabled = excluded.enabled, updated_at_utc = excluded.updated_at_utc;
+            """;
+        command.AddParam("@folder_id", folderId);
+        command.AddParam("@device_id", deviceId);
+        command.AddParam("@enabled", enabled ? 1 : 0);
+        command.AddParam("@updated_at_utc", nowUtc.UtcDateTime.ToString("O"));
+        await command.ExecuteNonQueryAsync();
+    }
+
+    /// <summary>
+    /// Sets the folder's default device scope (stored normalized). Devices that already made their
+    /// own choice keep it; the others follow the new scope.
+    /// </summary>
+    internal static async Task SetFolderDefaultScopeAsync(string dbPath, string folderId, string scope, DateTimeOffset nowUtc)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = "UPDATE folders SET default_scope = @scope WHERE id = @id;";
+        command.AddParam("@scope", VellaTor.Core.Folders.FolderScope.Normalize(scope));
+        command.AddParam("@id", folderId);
+        if (await command.ExecuteNonQueryAsync() == 0)
+            throw new InvalidOperationException($"Folder {folderId} disappeared before its scope could be set (at {nowUtc:O}).");
+    }
+
+    /// <summary>Renames the folder.</summary>
+    internal static async Task SetFolderDisplayNameAsync(string dbPath, string folderId, string displayName)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = "UPDATE folders SET display_name = @display_name WHERE id = @id;";
+        command.AddParam("@display_name", displayName);
+        command.AddParam("@id", folderId);
+        await command.ExecuteNonQueryAsync();
+    }
+
+    /// <summary>
+    /// One file_records row, read from the columns in the order the record store selects them:
+    /// id, relative_path, original_file_name, stored_file_name, size, content_hash, version,
+    /// uploaded_at_utc, is_deleted, renamed_to_relative_path, folder_id, transfer_type,
+    /// base_blob_hash, delta_stored_file_name, logical_size_bytes, logical_content_hash,
+    /// wire_size_bytes, wire_content_hash.
+    /// </summary>
+    internal static FileRecord ReadFileRecord(DbDataReader reader) => new(
+        reader.GetString(0),
+        reader.GetString(1),
+        reader.IsDBNull(2) ? string.Empty : reader.GetString(2),
+        reader.IsDBNull(3) ? string.Empty : reader.GetString(3),
+        reader.GetI64(4),
+        reader.IsDBNull(5) ? string.Empty : reader.GetString(5),
+        reader.GetI32(6),
+        DateTimeOffset.Parse(reader.GetString(7)),
+        !reader.IsDBNull(8) && reader.GetI64(8) != 0,
+        reader.IsDBNull(9) ? null! : reader.GetString(9),
+        reader.GetString(10),
+        reader.IsDBNull(11) ? "full" : reader.GetString(11),
+        reader.IsDBNull(12) ? null : reader.GetString(12),
+        reader.IsDBNull(13) ? null : reader.GetString(13),
+        reader.IsDBNull(14) ? null : reader.GetI64(14),
+        reader.IsDBNull(15) ? null : reader.GetString(15),
+        reader.IsDBNull(16) ? null : reader.GetI64(16),
+        reader.IsDBNull(17) ? null : reader.GetString(17));
+
+    private const string FileRecordColumns =
+        "id, relative_path, original_file_name, stored_file_name, size, content_hash, version, uploaded_at_utc, is_deleted, renamed_to_relative_path, folder_id, transfer_type, base_blob_hash, delta_stored_file_name, logical_size_bytes, logical_content_hash, wire_size_bytes, wire_content_hash";
+
+    /// <summary>The file record with this id; null when there is none or no database yet.</summary>
+    internal static async Task<FileRecord?> LoadFileRecordByIdAsync(string dbPath, string recordId)
+    {
+        if (string.IsNullOrWhiteSpace(recordId) || !MetadataDbExists(dbPath))
+            return null;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var select = connection.CreateCommand();
+        select.CommandText = "SELECT " + FileRecordColumns + " FROM file_records WHERE id = @id LIMIT 1;";
+        select.AddParam("@id", recordId);
+        await using var reader = await select.ExecuteReaderAsync();
+        return await reader.ReadAsync() ? ReadFileRecord(reader) : null;
+    }
+
+    /// <summary>
+    /// Every file record of every folder, grouped by folder, then by path (case-insensitive), versions
+    /// ascending; empty when there is no database yet.
+    /// </summary>
+    internal static async Task<List<FileRecord>> LoadAllFileRecordsAsync(string dbPath)
+    {
+        var records = new List<FileRecord>();
+        if (!MetadataDbExists(dbPath))
+            return records;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var select = connection.CreateCommand();
+        select.CommandText = "SELECT " + FileRecordColumns + " FROM file_records ORDER BY folder_id, relative_path COLLATE NOCASE, version;";
+        await using var reader = await select.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+            records.Add(ReadFileRecord(reader));
+        return records;
+    }
+
+    /// <summary>
+    /// True when the staged blob store no longer holds <paramref name="storedFileName"/> (a blank
+    /// name counts as missing). Counted in the missing-staged-blob metric.
+    /// </summary>
+    internal static bool IsStagedBlobMissing(string storedFileName)
+    {
+        var missing = string.IsNullOrWhiteSpace(storedFileName)
+            || !stagedBlobStorage.ExistsAsync(storedFileName).GetAwaiter().GetResult();
+        if (missing)
+            Interlocked.Increment(ref stagedBlobMissingDownloadsCounter);
+        return missing;
+    }
+
+    /// <summary>Appends a change event inside the caller's transaction (see <see cref="InsertChangeEventAsync"/>).</summary>
+    internal static Task AppendChangeAsync(
+        DbConnection connection,
+        DbTransaction transaction,
+        FileRecord record,
+        ChangeOperationType operation,
+        string? uploadOperationId) =>
+        InsertChangeEventAsync(connection, transaction, record, operation, uploadOperationId);
+}
