@@ -1,5 +1,7 @@
 using System.Data.Common;
+using Serilog;
 using VellaTor.Core.Data;
+using VellaTor.Core.Storage;
 using VellaTor.Server;
 
 /// <summary>
@@ -231,4 +233,86 @@ internal partial class Program
         ChangeOperationType operation,
         string? uploadOperationId) =>
         InsertChangeEventAsync(connection, transaction, record, operation, uploadOperationId);
+
+    /// <summary>
+    /// Stored blob names that durable retention keeps (names ignore case): the blobs of the file
+    /// records retention protects (see <see cref="DurableRetention.AddProtectedFileRecordBlobsAsync"/>),
+    /// and with <paramref name="includeTombstones"/> also the blobs of deleted records still
+    /// restorable from the trash.
+    /// </summary>
+    internal static async Task<HashSet<string>> ListProtectedDurableBlobNamesAsync(
+        string dbPath,
+        bool includeTombstones,
+        DateTimeOffset? supersededGraceCutoffUtc)
+    {
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (!MetadataDbExists(dbPath))
+            return names;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await DurableRetention.AddProtectedFileRecordBlobsAsync(connection, supersededGraceCutoffUtc, names);
+        if (!includeTombstones)
+            return names;
+
+        var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT fr.stored_file_name, fr.delta_stored_file_name
+            FROM trash_items ti
+            INNER JOIN file_records fr ON fr.id = ti.deleted_record_id
+            WHERE ti.restored_at_utc IS NULL
+              AND ti.expires_at_utc > @now_utc;
+            """;
+        command.AddParam("@now_utc", DateTimeOffset.UtcNow.UtcDateTime.ToString("O"));
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            for (var ordinal = 0; ordinal < 2; ordinal++)
+            {
+                if (!reader.IsDBNull(ordinal) && !string.IsNullOrWhiteSpace(reader.GetString(ordinal)))
+                    names.Add(reader.GetString(ordinal));
+            }
+        }
+        return names;
+    }
+
+    /// <summary>
+    /// Physically deletes blobs whose rows were just expired, skipping any name still in use: a
+    /// staged blob row not yet expired, or a blob durable retention (trash included) still keeps.
+    /// Failures are logged and counted, never thrown, since callers run this in the background.
+    /// </summary>
+    internal static async Task CleanupOrphansAsync(string dbPath, IBlobStorage blobStorage, IReadOnlyCollection<string> blobNames)
+    {
+        if (blobNames.Count == 0)
+            return;
+        try
+        {
+            var protectedNames = await ListProtectedDurableBlobNamesAsync(
+                dbPath,
+                includeTombstones: true,
+                DurableRetention.SupersedeGraceCutoffUtc(DateTimeOffset.UtcNow));
+            await using var connection = ServerDb.Create(dbPath);
+            await connection.OpenAsync();
+            var stillStaged = connection.CreateCommand();
+            stillStaged.CommandText = """
+                SELECT 1 FROM staged_blobs
+                WHERE stored_file_name = @stored_file_name AND status <> 'expired'
+                LIMIT 1;
+                """;
+            var nameParameter = stillStaged.AddParam("@stored_file_name");
+            foreach (var blobName in blobNames.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                if (protectedNames.Contains(blobName))
+                    continue;
+                nameParameter.Value = blobName;
+                if (await stillStaged.ExecuteScalarAsync() is not null)
+                    continue;
+                await DeleteBlobWithRetriesAsync(blobStorage, blobName);
+            }
+        }
+        catch (Exception ex)
+        {
+            Interlocked.Increment(ref cleanupFailuresTotalCounter);
+            Log.Warning(ex, "Orphan blob cleanup failed for {Count} blob(s)", blobNames.Count);
+        }
+    }
 }
