@@ -16,6 +16,9 @@ internal static partial class ManualTransferEndpoints
     /// <summary>Reads the manual transfer row under the reader's current position.</summary>
     internal delegate ManualTransferRow ReadManualTransferRowHandler(DbDataReader reader);
 
+    /// <summary>The retryable refusal sent when the relay-wide staged-bytes cap is full.</summary>
+    internal delegate IResult GlobalStagedCapBackpressureHandler(long requestedBytes);
+
     /// <summary>
     /// The outcome of <see cref="RequireBearerSessionAsyncHandler"/>. Deconstructs as
     /// <c>var (session, failure) = ...</c>.
