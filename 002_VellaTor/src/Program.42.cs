@@ -17,7 +17,6 @@ using VellaTor.Core.Email;
 using Microsoft.Net.Http.Headers;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
-using static VellaTor.Core.Http.ApiContracts;
 
 internal partial class Program
 {
