@@ -38,7 +38,6 @@ using VellaTor.Core.Email;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Push;
 using VellaTor.Core.Devices;
-using P2pMailbox = VellaTor.Core.P2p.P2pMailbox;
 using VellaTor.Core.Diagnostics;
 
 var options = ServerOptions.Parse(args);
