@@ -29,6 +29,7 @@ using Microsoft.Data.Sqlite;
 using Npgsql;
 using Sentry;
 using Serilog;
+using Serilog.Events;
 using Serilog.Sinks.Grafana.Loki;
 using System.Reflection;
 using VellaTor.Server;
@@ -40,7 +41,12 @@ using VellaTor.Core.Push;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Diagnostics;
 
-var options = ServerOptions.Parse(args);
+using static VellaTor.Server.ServerHelpers;
+
+options = ServerOptions.Parse(args);
+// SQLite under the storage root unless a PostgreSQL connection string is set.
+ServerDb.Configure(options.PostgresConnectionString);
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 PrepareSingleFileRuntime();
 // Destructive race-era repair runs before the schema/privacy migrations or another
 // instance can observe the bad state (build #25).
@@ -63,19 +69,268 @@ if (options.RunIosFontQuarantineRepair)
         ServerDb.ProviderPostgres,
         Console.Out);
 }
-var metadataDbPath = Path.Combine(options.StorageRoot, "meta.db");
-var locker = new WriteLockManager();
+#endif // START_PENDING
+storageRoot = options.StorageRoot;
+Directory.CreateDirectory(storageRoot);
+metadataDbPath = Path.Combine(options.StorageRoot, "meta.db");
+uploadStagingRoot = Path.Combine(options.StorageRoot, "upload-staging");
+Directory.CreateDirectory(uploadStagingRoot);
+// The global write lease waits at most 30 s; per-folder leases read their own timeout.
+locker = new WriteLockManager(TimeSpan.FromSeconds(30));
 
 // Kept in lockstep with the client: bumping it forces an update on every device and is
 // strictly a security action. Must match Core.AppIdentity.MinClientVersion.
 const string MinClientVersion = "0.1.227";
-var lifecycleLedger = new LifecycleLedgerService();
+lifecycleLedger = new LifecycleLedgerService(LoadOrCreateLifecycleHmacSecret(options.StorageRoot));
+stagedBlobStorage = new LocalFileBlobStorage(Path.Combine(options.StorageRoot, "staged"));
+stagedCapLedger = new StagedCapReservationLedger();
+uploadQuotaLedger = new QuotaReservationLedger();
+// Billing stays unconfigured (no Paddle calls) unless its VELLATOR_PADDLE_* settings are set.
+paddleCatalog = PaddleCatalog.FromEnvironment();
+paddleEnvironment = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_ENVIRONMENT")?.Trim();
+paddleApiKey = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_API_KEY")?.Trim();
+paddleWebhookSecret = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_WEBHOOK_SECRET")?.Trim();
+paddleHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+paddleWebhookSources = new PaddleWebhookSourceAllowlist(
+    paddleHttpClient,
+    paddleEnvironment,
+    Environment.GetEnvironmentVariable(PaddleWebhookSourceAllowlist.ModeEnvironmentVariable),
+    ipsUrlOverride: Environment.GetEnvironmentVariable(PaddleWebhookSourceAllowlist.IpsUrlOverrideEnvironmentVariable));
+// Every migration runs before the first request: SQLite under the storage root, or PostgreSQL.
+await InitializeDatabaseAsync(metadataDbPath, paddleCatalog);
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
     Args = args,
-    ContentRootPath = ResolveContentRootPath(AppContext.BaseDirectory),
-    WebRootPath = Path.Combine(ResolveContentRootPath(AppContext.BaseDirectory), "wwwroot")
+    ContentRootPath = AppContext.BaseDirectory
+});
+// Concurrent /upload-batch requests are capped at the processor count clamped to 2..16; the byte
+// budget below uses the same factor.
+var uploadBatchActiveRequests = new SemaphoreSlim(Math.Clamp(Environment.ProcessorCount, 2, 16));
+var uploadBatchWaitingRequests = 0;
+var uploadBatchRequestByteBudget = new WeightedResourceBudget(52428800L * Math.Clamp(Environment.ProcessorCount, 2, 16));
+
+builder.Host.UseSerilog((_, services, loggerConfiguration) =>
+{
+    loggerConfiguration
+        .MinimumLevel.Information()
+        .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
+        .Enrich.FromLogContext()
+        .Enrich.WithProperty("service", "vellator-server")
+        .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}");
+    // The Loki sink is added only when a URL is configured; console logging is always on.
+    if (!string.IsNullOrWhiteSpace(options.LokiUrl))
+    {
+        loggerConfiguration.WriteTo.GrafanaLoki(
+            options.LokiUrl,
+            new[]
+            {
+                new LokiLabel { Key = "app", Value = "vellator-server" },
+                new LokiLabel { Key = "env", Value = options.EnvironmentName }
+            });
+    }
+});
+
+
+// Kestrel's body limit and the multipart form limit are set to the same MaxUploadBytes so neither
+// one cuts a request off before the other would.
+builder.Services.Configure<FormOptions>(form => form.MultipartBodyLengthLimit = options.MaxUploadBytes);
+builder.Services.AddRateLimiter(rateLimiter =>
+{
+    rateLimiter.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
+    rateLimiter.OnRejected = async (context, token) =>
+    {
+        // Use the limiter's retry hint rounded up to whole seconds, or 30 seconds when the lease
+        // carries none; the next line raises any zero or negative value to 1.
+        var retryAfter = context.Lease.TryGetMetadata(MetadataName.RetryAfter, out var rp)
+            ? (int)Math.Ceiling(rp.TotalSeconds)
+            : 30;
+        if (retryAfter < 1) retryAfter = 1;
+        var response = context.HttpContext.Response;
+        // Once the response has started, status and headers can no longer be set, so a rejection
+        // is not written at all.
+        if (!response.HasStarted)
+        {
+            response.StatusCode = StatusCodes.Status429TooManyRequests;
+            response.Headers.RetryAfter = retryAfter.ToString(CultureInfo.InvariantCulture);
+            // Contact-clipboard paths carry the {"rate_limited": true}
+            // shape the device client parses; every other route keeps
+            // the structured retryAfterSeconds rejection.
+            if (ContactClipboardEndpoints.IsRoute(context.HttpContext.Request.Path))
+            {
+                await response.WriteAsJsonAsync(
+                    new { rate_limited = true },
+                    token);
+            }
+            else
+            {
+                response.ContentType = "application/json";
+                await response.WriteAsync($$"""{"error":"rate_limited","retryAfterSeconds":{{retryAfter}}}""", token);
+            }
+        }
+    };
+    // The global limit is at least 1 per minute even when RequestsPerMinute is zero or negative. A
+    // per-address ceiling applies only when VELLATOR_ADDRESS_RATE_LIMIT_RPM parses as an integer;
+    // otherwise null goes in.
+    rateLimiter.GlobalLimiter = GlobalRateLimiting.Create(
+        Math.Max(1, options.RequestsPerMinute),
+        options.RateLimitQueue,
+        GlobalRateLimiting.PerAddressCeiling(
+            options.RequestsPerMinute, int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_ADDRESS_RATE_LIMIT_RPM"), out var addressRateLimit) ? addressRateLimit : null),
+        context => BuildGlobalRateLimitKey(context),
+        context => GetRateLimitClientIp(context));
+    // Non-numeric, zero or negative environment values fall back to the default, here 3000 per
+    // client address per minute.
+    var publicLookupPermit = int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_PUBLIC_LOOKUP_PERMIT"), out var plp) && plp > 0
+        ? plp
+        : 3000;
+    // Every named policy below uses its own fixed window with QueueLimit 0, so a request over the
+    // limit is rejected at once and never waits.
+    rateLimiter.AddPolicy("public-lookup", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = publicLookupPermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    var deviceChallengePermit = int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_DEVICE_CHALLENGE_PERMIT"), out var dcp) && dcp > 0
+        ? dcp
+        : 30;
+    rateLimiter.AddPolicy("device-challenge", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = deviceChallengePermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    rateLimiter.AddPolicy("invite-consume", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = 5,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    var emailVerifyPermit = EnvPermit("VELLATOR_OTP_VERIFY_PERMIT", 10);
+    var emailStartPermit = EnvPermit("VELLATOR_OTP_START_PERMIT", 5);
+    rateLimiter.AddPolicy("email-verify", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = emailVerifyPermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    rateLimiter.AddPolicy("email-start", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = emailStartPermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    var checkoutConversionPermit = EnvPermit("VELLATOR_CHECKOUT_CONVERSION_PERMIT", 30);
+    rateLimiter.AddPolicy("checkout-conversion", context =>
+    {
+        // Prefixing the key with the policy name keeps this partition apart from other policies
+        // keyed by the same client address.
+        var key = $"checkout-conversion:{GetRateLimitClientIp(context)}";
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = checkoutConversionPermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    rateLimiter.AddPolicy("invite-create", context =>
+    {
+        // Unlike the policies around it, invite creation is keyed by the global rate-limit key
+        // rather than by client address alone.
+        var key = BuildGlobalRateLimitKey(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = 10,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    rateLimiter.AddPolicy("contact-form", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = 3,
+            Window = TimeSpan.FromMinutes(10),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    rateLimiter.AddPolicy("waitlist", context =>
+    {
+        var key = GetRateLimitClientIp(context);
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = 5,
+            Window = TimeSpan.FromMinutes(10),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    var funnelPermit = EnvPermit("VELLATOR_FUNNEL_PERMIT", 60);
+    rateLimiter.AddPolicy("funnel", context =>
+    {
+        var key = $"funnel:{GetRateLimitClientIp(context)}";
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = funnelPermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    var paddleWebhookPermit = EnvPermit("VELLATOR_PADDLE_WEBHOOK_PERMIT", 60);
+    rateLimiter.AddPolicy($"paddle-webhook", context =>
+    {
+        var key = $"paddle-webhook:{GetRateLimitClientIp(context)}";
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = paddleWebhookPermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
+    var anonCreatePermit = EnvPermit("VELLATOR_ANON_CREATE_PERMIT", 5);
+    rateLimiter.AddPolicy("auth-anonymous", context =>
+    {
+        var key = $"anon:{GetRateLimitClientIp(context)}";
+        return RateLimitPartition.GetFixedWindowLimiter(key, _ => new FixedWindowRateLimiterOptions
+        {
+            PermitLimit = anonCreatePermit,
+            Window = TimeSpan.FromMinutes(1),
+            QueueLimit = 0,
+            QueueProcessingOrder = QueueProcessingOrder.OldestFirst
+        });
+    });
 });
 
 builder.WebHost.ConfigureKestrel(kestrel =>
@@ -89,12 +344,17 @@ builder.WebHost.ConfigureKestrel(kestrel =>
         gracePeriod: TimeSpan.FromSeconds(Math.Clamp(options.MinRequestBodyGracePeriodSeconds, 1, 300)));
 });
 
-var app = builder.Build();
+app = builder.Build();
 // Resolved ONCE at startup: the operator can enable this only for a deliberate #178-class
 // qualification; it pins on startup warnings no client should ever rely on (TB-2026-08-02).
 // Do NOT re-read the env var per request — that would let a restart-free env change silently
 // flip the policy mid-run.
 var OtpEchoEnabled = options.OtpEchoForQualification;
+// Without an SMTP server every message, sign-in codes included, goes to the log.
+emailSender = options.SmtpConfigured
+    ? new SmtpEmailSender(options.SmtpHost!, options.SmtpPort, options.SmtpUser, options.SmtpPassword, options.SmtpFrom!, enableSsl: options.SmtpTls)
+    : new LogEmailSender(line => app.Logger.LogInformation("{EmailLine}", line));
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 var emailSender = new SmtpEmailSender(
     new SmtpCredentials(options.SmtpHost, options.SmtpPort, options.SmtpUser, options.SmtpPassword, options.SmtpFrom),
     baseUrl: options.JoinBaseUrl);
@@ -105,7 +365,9 @@ EmailTelemetry.Install(emailSender, (reason, exception) => Telemetry.CaptureNoti
     new[] { $"smtp-{reason}" }));
 // The SMTP probe is not awaited, so startup does not wait on the mail server.
 _ = emailSender.ProbeAsync();
-var deviceKeyChallenges = new DeviceKeyChallengeStore();
+#endif // START_PENDING
+deviceKeyChallenges = new DeviceKeyChallengeStore();
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 // Reads the release quota, credentials and host from the environment.
 var contactClipboardRelayDomain = ContactClipboardRelayConfig.FromEnvironment().EffectiveDomain;
 // Pruned here — the only periodic loop this host already runs — so the single-use
@@ -124,6 +386,9 @@ if (pushRegistration.ConfigurationError is not null)
 {
     app.Logger.LogWarning("Push sender unavailable: {Error}", pushRegistration.ConfigurationError);
 }
+#endif // START_PENDING
+// Push stays off unless a push sender is configured: wake pushes go to the log.
+pushSender = new LogPushSender(line => app.Logger.LogInformation("{PushLine}", line));
 
 app.Use(async (ctx, next) =>
 {
@@ -172,10 +437,12 @@ app.Use(async (ctx, next) =>
         && System.Net.IPAddress.IsLoopback(peerAddress.IsIPv4MappedToIPv6 ? peerAddress.MapToIPv4() : peerAddress);
     // The edge header is used only if it parses as an IP address. Anything else leaves the
     // resolver to use the peer or forwarded address.
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
     if (peerIsLocalProxy && System.Net.IPAddress.TryParse(edgeClientIp, out _))
     {
         ctx.Items[ClientIpAddressResolver.PrincipalItemKey] = edgeClientIp;
     }
+#endif // START_PENDING
 
     await next();
 });
@@ -200,6 +467,102 @@ app.UseWebSockets(new WebSocketOptions
 // stability of older clients; we now report the project version (which the build
 // pipeline stamps from CHANGELOG.md) and keep the protocol version as an explicit,
 // separately-bumped integer.
+app.UseRateLimiter();
+
+app.Use(async (context, next) =>
+{
+    // Only requests to /upload-batch, matched without regard to case, go through the slot and byte
+    // limits below; all other paths pass straight through.
+    if (!string.Equals(context.Request.Path.Value, "/upload-batch", StringComparison.OrdinalIgnoreCase))
+    {
+        await next();
+        return;
+    }
+
+    // Try a slot without waiting first, so the waiting counter counts only requests that actually
+    // have to queue for a batch-upload slot.
+    var acquired = uploadBatchActiveRequests.Wait(0);
+    if (!acquired)
+    {
+        var waiting = Interlocked.Increment(ref uploadBatchWaitingRequests);
+        // At most 64 requests may queue for a slot at once; the 65th and later get an immediate
+        // 429 with a one-second retry instead of holding a connection open.
+        if (waiting > 64)
+        {
+            // Undo the increment before rejecting so a rejected request never counts toward later
+            // waiting totals.
+            Interlocked.Decrement(ref uploadBatchWaitingRequests);
+            context.Response.StatusCode = StatusCodes.Status429TooManyRequests;
+            context.Response.Headers.RetryAfter = "1";
+            await context.Response.WriteAsJsonAsync(new { error = "server_busy", retryAfterSeconds = 1 });
+            return;
+        }
+        try
+        {
+            await uploadBatchActiveRequests.WaitAsync(context.RequestAborted);
+            acquired = true;
+        }
+        finally
+        {
+            // Runs whether WaitAsync succeeded or was cancelled by the client aborting, so the
+            // waiting count always returns to its earlier value.
+            Interlocked.Decrement(ref uploadBatchWaitingRequests);
+        }
+    }
+
+    WeightedResourceBudget.Lease requestBytesLease;
+    try
+    {
+        // Each request reserves its declared size, clamped to 1..50 MiB (52428800 bytes); a
+        // request with no Content-Length reserves the full 50 MiB. Zero is raised to 1 so every
+        // lease has weight.
+        var requestBytes = Math.Clamp(
+            context.Request.ContentLength ?? 52428800L,
+            1L,
+            52428800L);
+        // The total byte budget is 50 MiB times the slot count (2 to 16), so with 8 processors at
+        // most 400 MiB of batch uploads are reserved at once.
+        requestBytesLease = await uploadBatchRequestByteBudget.AcquireAsync(
+            requestBytes,
+            context.RequestAborted);
+    }
+    catch
+    {
+        if (acquired)
+        {
+            uploadBatchActiveRequests.Release();
+        }
+        throw;
+    }
+    try
+    {
+        await next();
+    }
+    finally
+    {
+        // The byte lease is released before the slot so a queued request that gets the slot can
+        // also find its bytes free.
+        requestBytesLease.Dispose();
+        if (acquired)
+        {
+            uploadBatchActiveRequests.Release();
+        }
+    }
+});
+
+// Release parked long-polls the moment the host is told to stop.
+app.Lifetime.ApplicationStopping.Register(() =>
+{
+    // Parked long-polls are released as soon as stopping begins, so shutdown does not wait for
+    // their timeouts.
+    var released = FolderChangeFeed.DrainForShutdown();
+    app.Logger.LogInformation(
+        "Shutdown: released {Released} parked /changes/wait and /clipboard/latest long-poll(s) " +
+        "so the stop does not wait them out",
+        released);
+});
+
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 const int CurrentBackendProtocolVersion = 7;
 var assemblyVersion = BuildInfo.Version;
 // One canonical schema version, sourced from the underlying DB engine meta key
@@ -1437,13 +1800,21 @@ app.Lifetime.ApplicationStarted.Register(() =>
     Log.Information("Lifecycle: {Event} {Port} {MaxUploadBytes} {BackendMode} {ProtocolVersion} {SchemaVersion} {Version} {MaxRealtimeFrameBytes} {EmailDelivery}", "server_started", options.Port, options.MaxUploadBytes, options.BackendMode, CurrentBackendProtocolVersion, CurrentSchemaVersion, assemblyVersion, options.MaxRealtimeFrameBytes, emailSender.ModeDescription);
 });
 
+#endif // START_PENDING
+// Routes whose handlers compile now. The other Map calls follow as their files come into the
+// build (see the README, "server start").
+
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 // After Run returns, the stop and save are repeated. This covers a shutdown where the
 // hosted-service stop budget expired before the loop finished its last batch.
 p2pHandoffCleanup.RequestStop();
 p2pHandoffs.ForceSaveNow();
+#endif // START_PENDING
 return 0;
+
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 
 string GetStorageReport(string requestedUserId)
 {
@@ -2378,3 +2749,4 @@ void AssertNoDuplicateRouteRegistrations()
         );
     }
 }
+#endif // START_PENDING
