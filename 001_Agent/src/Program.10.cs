@@ -144,7 +144,7 @@ internal partial class Program
                     () => MaintenanceReconcileGate.RenameCandidateStillCurrent(rootFolder, currentFilesystemGeneration),
                     async () => await TryFetchChangesBatchAsync(
                         serverUrl, httpClient,
-                        matches.Select(m => m.OldRelativePath),
+                        matches.Select(m => (m.OldRelativePath, m.NewRelativePath)),
                         retryCount, retryBaseDelay, cancellationToken));
             }
             catch (LocalScanSnapshotStaleException)

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using System.Text.Json;
 
@@ -153,5 +154,54 @@ internal partial class Program
             second.Dispose();
             first.Dispose();
         }
+    }
+    /// <summary>
+    /// Confirms scan-correlated renames with the relay in one changes batch: one "rename" op a
+    /// match (the relay's batch route needs both paths), posted beside the single rename route.
+    /// Results are keyed by old relative path. A relay that does not serve the batch (404/405)
+    /// switches <see cref="ChangesBatchCapability" /> off for this process; it and a rejected
+    /// batch (400/413, nothing applied) answer "not attempted" so the caller renames path by path.
+    /// Any other failure counts as attempted with no results, so nothing is consumed this pass.
+    /// </summary>
+    internal static async Task<(bool BatchAttempted, Dictionary<string, ChangesBatchResult>? Results)> TryFetchChangesBatchAsync(
+        string serverUrl,
+        HttpClient httpClient,
+        IEnumerable<(string OldRelativePath, string NewRelativePath)> renames,
+        int retryCount,
+        TimeSpan retryBaseDelay,
+        CancellationToken cancellationToken)
+    {
+        var ops = renames
+            .Select(r => new { op = "rename", oldRelativePath = r.OldRelativePath, newRelativePath = r.NewRelativePath })
+            .ToList();
+        using var response = await SendWithRetryAsync(
+            ct => httpClient.PostAsync(
+                serverUrl + "/changes/batch",
+                new StringContent(JsonSerializer.Serialize(new { ops }), Encoding.UTF8, "application/json"),
+                ct),
+            retryCount,
+            retryBaseDelay,
+            cancellationToken);
+        if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed)
+        {
+            ChangesBatchCapability.Supported = false;
+            return (false, null);
+        }
+
+        if (response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.RequestEntityTooLarge)
+            return (false, null);
+
+        var results = new Dictionary<string, ChangesBatchResult>(StringComparer.Ordinal);
+        if (!response.IsSuccessStatusCode)
+            return (true, results);
+
+        var payload = await ParseJsonPayloadAsync<ChangesBatchResponse>(response.Content, "changes batch", cancellationToken);
+        foreach (var result in payload?.Results ?? [])
+        {
+            if (result.OldRelativePath is { Length: > 0 } oldPath)
+                results[oldPath] = result;
+        }
+
+        return (true, results);
     }
 }
