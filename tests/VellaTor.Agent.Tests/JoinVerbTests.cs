@@ -1,0 +1,81 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+
+namespace VellaTor.Agent.Tests;
+
+public class JoinVerbTests
+{
+    /// <summary>Answers POST /invites/consume the way the server's consume route does for a folder
+    /// invite with device fields (the server itself has no start yet).</summary>
+    private static async Task<(WebApplication App, string Url, List<JsonElement> Requests)> StartConsumeEndpointAsync()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var app = builder.Build();
+        var requests = new List<JsonElement>();
+        app.MapPost("/invites/consume", async (HttpRequest request) =>
+        {
+            var body = await JsonSerializer.DeserializeAsync<JsonElement>(request.Body);
+            lock (requests) requests.Add(body);
+            if (body.GetProperty("inviteSecret").GetString() != "secret-1")
+                return Results.Conflict(new { status = "invalid_secret" });
+            var deviceId = body.GetProperty("joiningDeviceId").GetString();
+            return Results.Ok(new
+            {
+                status = "consumed",
+                folderId = "folder-1",
+                membershipStatus = "active",
+                role = "editor",
+                device = new
+                {
+                    deviceId, userId = "user-1", deviceName = "d", platform = "linux",
+                    registeredAtUtc = "2026-01-01T00:00:00.0000000Z", lastSeenAtUtc = "2026-01-01T00:00:00.0000000Z",
+                    revoked = false, accessToken = "access-1", accessTokenExpiresAtUtc = "2030-01-01T00:00:00.0000000Z",
+                    refreshToken = "refresh-1", refreshTokenExpiresAtUtc = "2030-02-01T00:00:00.0000000Z",
+                },
+            });
+        });
+        await app.StartAsync();
+        return (app, app.Urls.First(), requests);
+    }
+
+    [Fact]
+    public async Task Join_consumes_the_invite_and_keeps_the_device_session_in_the_folder()
+    {
+        var (app, url, requests) = await StartConsumeEndpointAsync();
+        await using var _ = app;
+        var folder = Path.Combine(AgentProcess.TempDir(), "joined");
+        var env = new Dictionary<string, string> { ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir() };
+
+        var result = await Task.Run(() => AgentProcess.Run(["join", "invite-1", "secret-1", url, folder], env));
+
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains(result.StdoutLines, line => line.StartsWith("[join] Successfully joined folder folder-1", StringComparison.Ordinal));
+        var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, ".vellator", "state", "auth-session.json"))).RootElement;
+        var deviceId = File.ReadAllText(Path.Combine(folder, ".vellator", "state", "device-id")).Trim();
+        Assert.Equal("access-1", session.GetProperty("AccessToken").GetString());
+        Assert.Equal("user-1", session.GetProperty("OwnerUserId").GetString());
+        Assert.Equal(deviceId, session.GetProperty("DeviceId").GetString());
+        var sent = Assert.Single(requests);
+        Assert.Equal("invite-1", sent.GetProperty("inviteId").GetString());
+        Assert.Equal(deviceId, sent.GetProperty("joiningDeviceId").GetString());
+        Assert.DoesNotContain("secret-1", result.Stdout);
+    }
+
+    [Fact]
+    public async Task Join_with_a_refused_invite_fails_and_stores_no_session()
+    {
+        var (app, url, _) = await StartConsumeEndpointAsync();
+        await using var _app = app;
+        var folder = Path.Combine(AgentProcess.TempDir(), "joined");
+
+        var result = await Task.Run(() => AgentProcess.Run(["join", "invite-1", "wrong", url, folder],
+            new Dictionary<string, string> { ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir() }));
+
+        Assert.Equal(1, result.ExitCode);
+        Assert.Contains("HTTP 409", result.Stdout);
+        Assert.False(File.Exists(Path.Combine(folder, ".vellator", "state", "auth-session.json")));
+    }
+}
