@@ -137,4 +137,18 @@ public class AgentVerbTests
         Assert.Contains("ledger/ledger.id", inventory.Stdout);
         Assert.Equal(64, relative.ExitCode);
     }
+
+    [Fact]
+    public void Sync_refuses_a_folder_reached_through_a_link_before_touching_it()
+    {
+        var target = AgentProcess.TempDir();
+        var link = Path.Combine(AgentProcess.TempDir(), "link");
+        Directory.CreateSymbolicLink(link, target);
+
+        var result = AgentProcess.Run(["sync", Path.Combine(link, "folder"), "http://127.0.0.1:9", "5", ""]);
+
+        Assert.Equal(1, result.ExitCode);
+        Assert.Contains("[sync][ROOT-BINDING] result=refused", result.StdoutLines);
+        Assert.False(Directory.Exists(Path.Combine(target, "folder")));
+    }
 }
