@@ -10,5 +10,6 @@ global using VellaTor.Server.Services;
 global using VellaTor.Server.Storage;
 global using RelayServer.Data;
 global using VellaTor.Core.Contact;
+global using VellaTor.Core.Quota;
 // The relay reads the client traffic marker under this name.
 global using AppTrafficMarker = VellaTor.Core.TrafficMarker;

@@ -7,7 +7,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
-using AppLogLevel = VellaTor.Core.Diagnostics.LogLevel;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -1,4 +1,3 @@
-using AppLogLevel = VellaTor.Core.Diagnostics.LogLevel;
 
 namespace VellaTor.Launcher.Cross;
 

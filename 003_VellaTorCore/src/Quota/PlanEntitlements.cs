@@ -1,18 +1,18 @@
-namespace VellaTor.Server;
+namespace VellaTor.Core.Quota;
 
 /// <summary>
 /// The plan ladder (free, pro, founder_lifetime, team_10, team_20, team_30) and what each plan
 /// allows. Every plan text from the database, Paddle or a client goes through
 /// <see cref="Normalize"/> first, so unknown or empty plans get the free plan's limits.
 /// </summary>
-internal static class PlanEntitlements
+public static class PlanEntitlements
 {
-    internal const string Free = "free";
-    internal const string Pro = "pro";
-    internal const string FounderLifetime = "founder_lifetime";
-    internal const string Team10 = "team_10";
-    internal const string Team20 = "team_20";
-    internal const string Team30 = "team_30";
+    public const string Free = "free";
+    public const string Pro = "pro";
+    public const string FounderLifetime = "founder_lifetime";
+    public const string Team10 = "team_10";
+    public const string Team20 = "team_20";
+    public const string Team30 = "team_30";
 
     private const long GiB = 1024L * 1024 * 1024;
 
@@ -55,7 +55,7 @@ internal static class PlanEntitlements
     /// Lower-case, trimmed plan id. The legacy "team" plan is team_10 (migration 56); anything
     /// unknown, null or blank is "free".
     /// </summary>
-    internal static string Normalize(string? plan)
+    public static string Normalize(string? plan)
     {
         var normalized = plan?.Trim().ToLowerInvariant();
         return normalized switch
@@ -66,7 +66,7 @@ internal static class PlanEntitlements
         };
     }
 
-    internal static PlanLimits Limits(string? plan) => Normalize(plan) switch
+    public static PlanLimits Limits(string? plan = null) => Normalize(plan) switch
     {
         Pro or FounderLifetime => ProLimits,
         Team10 => Team10Limits,
@@ -79,14 +79,14 @@ internal static class PlanEntitlements
     /// The user's relay quota: the plan's allowance, or the quota stored on the user row when an
     /// operator granted more than the plan gives.
     /// </summary>
-    internal static long EffectiveQuotaBytes(long userRelayQuotaBytes, string? plan) =>
+    public static long EffectiveQuotaBytes(long userRelayQuotaBytes, string? plan) =>
         Math.Max(Math.Max(0, userRelayQuotaBytes), Limits(plan).RelayBytes);
 
     /// <summary>
     /// How long the plan's staged payloads are kept, never past the relay-wide TTL when one is
     /// configured (a non-positive relay TTL leaves the plan's retention as it is).
     /// </summary>
-    internal static int EffectiveRetentionHours(string? plan, int globalTtlHours)
+    public static int EffectiveRetentionHours(string? plan, int globalTtlHours)
     {
         var planHours = Limits(plan).RetentionHours;
         return globalTtlHours > 0 ? Math.Max(1, Math.Min(planHours, globalTtlHours)) : planHours;
