@@ -315,4 +315,85 @@ internal partial class Program
             Log.Warning(ex, "Orphan blob cleanup failed for {Count} blob(s)", blobNames.Count);
         }
     }
+
+    /// <summary>Staged blobs every required device has acknowledged since start (see <see cref="RecordCompletedStagedBlob"/>).</summary>
+    internal static long stagedBlobsCompletedCounter;
+    /// <summary>Sum, in milliseconds, of the time those blobs took from staging to the last acknowledgement.</summary>
+    internal static long stagedBlobDeliveryMillisTotal;
+
+    /// <summary>
+    /// Counts a staged blob that just became fully acknowledged, and its delivery time from
+    /// <paramref name="stagedAtRaw"/> (round-trip text; an unreadable or missing time adds no latency).
+    /// </summary>
+    internal static void RecordCompletedStagedBlob(string? stagedAtRaw, DateTimeOffset acknowledgedAtUtc)
+    {
+        Interlocked.Increment(ref stagedBlobsCompletedCounter);
+        if (stagedAtRaw is not null
+            && DateTimeOffset.TryParse(stagedAtRaw, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal, out var stagedAtUtc)
+            && acknowledgedAtUtc >= stagedAtUtc)
+        {
+            Interlocked.Add(ref stagedBlobDeliveryMillisTotal, (long)(acknowledgedAtUtc - stagedAtUtc).TotalMilliseconds);
+        }
+    }
+
+    /// <summary>
+    /// True when no device that must receive the record is still missing its acknowledgement: every
+    /// live, full-folder-sync device (other than the origin) of an active member, subscribed under
+    /// the folder's default scope, has a staged_blob_acks row. A record with no folder, or whose
+    /// folder is gone, needs no further acknowledgement. <paramref name="folderScopeCache"/> (folder
+    /// id to default scope, null for a missing folder) spares a batch repeated scope lookups.
+    /// </summary>
+    internal static async Task<bool> IsAckedByAllRequiredDevicesAsync(
+        DbConnection connection,
+        DbTransaction transaction,
+        string recordId,
+        string? originDeviceId,
+        Dictionary<string, string?>? folderScopeCache = null)
+    {
+        var folderCommand = connection.CreateCommand();
+        folderCommand.Transaction = transaction;
+        folderCommand.CommandText = "SELECT folder_id FROM file_records WHERE id = @id LIMIT 1;";
+        folderCommand.AddParam("@id", recordId);
+        if (await folderCommand.ExecuteScalarAsync() is not string folderId || string.IsNullOrWhiteSpace(folderId))
+            return true;
+
+        if (folderScopeCache is null || !folderScopeCache.TryGetValue(folderId, out var scope))
+        {
+            var scopeCommand = connection.CreateCommand();
+            scopeCommand.Transaction = transaction;
+            scopeCommand.CommandText = "SELECT COALESCE(default_scope, 'all_devices') FROM folders WHERE id = @id LIMIT 1;";
+            scopeCommand.AddParam("@id", folderId);
+            scope = await scopeCommand.ExecuteScalarAsync() as string;
+            if (folderScopeCache is not null)
+                folderScopeCache[folderId] = scope;
+        }
+        if (scope is null)
+            return true;
+
+        var pendingCommand = connection.CreateCommand();
+        pendingCommand.Transaction = transaction;
+        pendingCommand.CommandText = """
+            SELECT 1
+            FROM devices d
+            WHERE d.revoked_at_utc IS NULL
+              AND d.full_folder_sync_supported = 1
+              AND d.id <> @origin_device_id
+              AND EXISTS (
+                  SELECT 1
+                  FROM folder_members fm
+                  LEFT JOIN folder_device_subs s ON s.folder_id = fm.folder_id AND s.device_id = d.id
+                  WHERE fm.folder_id = @folder_id AND fm.user_id = d.user_id
+                    AND fm.status = 'active' AND fm.removed_at_utc IS NULL
+                    AND (CASE WHEN @scope = 'selected'
+                              THEN COALESCE(s.enabled, 0) ELSE COALESCE(s.enabled, 1) END) = 1)
+              AND NOT EXISTS (SELECT 1 FROM staged_blob_acks a WHERE a.record_id = @record_id AND a.device_id = d.id)
+            LIMIT 1;
+            """;
+        pendingCommand.AddParam("@origin_device_id", originDeviceId ?? string.Empty);
+        pendingCommand.AddParam("@folder_id", folderId);
+        pendingCommand.AddParam("@scope", VellaTor.Core.Folders.FolderScope.Normalize(scope));
+        pendingCommand.AddParam("@record_id", recordId);
+        return await pendingCommand.ExecuteScalarAsync() is null;
+    }
 }
