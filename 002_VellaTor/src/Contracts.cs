@@ -40,7 +40,9 @@ internal sealed record ManualTransferBatchCreateRequest(
     string ClientBatchId,
     string ReceiverDeviceId,
     int ItemCount,
-    IReadOnlyList<ManualTransferBatchManifestItem> Items);
+    IReadOnlyList<ManualTransferBatchManifestItem> Items,
+    string? SenderDeviceId = null,
+    string? IdempotencyKey = null);
 
 internal sealed record ManualTransferBatchManifestItem(
     int Index,

@@ -28,7 +28,8 @@ internal sealed record InviteRecord(
 	string ShortCodeHash = "",
 	string Role = "member",
 	string? CreatedByUserId = null,
-	string Scope = "folder");
+	string Scope = "folder",
+	bool ServerAgentEnroll = false);
 
 /// <summary>
 /// Invite is nullable, so a status can be reported without any invite record.

@@ -16,7 +16,14 @@ internal sealed record ManualTransferBatchRecord(
     string Status,
     string CreatedAtUtc,
     string CommittedAtUtc,
-    string ExpiresAtUtc);
+    string ExpiresAtUtc,
+    [property: JsonIgnore] string? ManifestJson = null,
+    [property: JsonIgnore] string? ItemsHash = null)
+{
+    /// <summary>The batch id under the name the create route reads.</summary>
+    [JsonIgnore]
+    public string BatchId => Id;
+}
 
 /// <summary>
 /// ContentHash defaults to null, so an empty JSON object is a valid request body.

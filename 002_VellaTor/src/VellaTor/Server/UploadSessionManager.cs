@@ -18,4 +18,11 @@ internal sealed record UploadSessionChunkRecord(
     string BlobName,
     long SizeBytes,
     string ContentHash,
-    DateTimeOffset UploadedAtUtc);
+    DateTimeOffset UploadedAtUtc)
+{
+    /// <summary>The accepted size, under the name the integrity check reads.</summary>
+    public long Size => SizeBytes;
+
+    /// <summary>The accepted SHA-256 (hex), under the name the integrity check reads.</summary>
+    public string Sha256 => ContentHash;
+}

@@ -291,9 +291,9 @@ internal static class ManualTransferBatchEndpoints
             // The insert runs in a transaction so a unique violation from a concurrent twin rolls
             // back. The endpoint filter then turns that into a retryable 409.
             await using var transaction = await connection.BeginTransactionAsync(request.HttpContext.RequestAborted);
-            var record = new ManualTransferBatchRecord(Guid.NewGuid().ToString("n"), senderDeviceId,
-                receiver.Id, clientBatchId, manifest.Count, manifestJson, itemsHash,
-                null, now.UtcDateTime.ToString("O"));
+            var record = new ManualTransferBatchRecord(Id: Guid.NewGuid().ToString("n"), SenderDeviceId: senderDeviceId,
+                ReceiverDeviceId: receiver.Id, ClientBatchId: clientBatchId, ItemCount: manifest.Count, ManifestJson: manifestJson, ItemsHash: itemsHash,
+                CommittedAtUtc: null!, CreatedAtUtc: now.UtcDateTime.ToString("O"), Status: "preparing", ExpiresAtUtc: now.Add(PreparingBatchLifetime).UtcDateTime.ToString("O"));
             await using var insert = connection.CreateCommand();
             insert.Transaction = transaction;
             insert.CommandText = """
@@ -435,7 +435,8 @@ internal static class ManualTransferBatchEndpoints
     internal static ManualTransferBatchRecord Read(DbDataReader reader) => new(
         reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3),
         reader.GetI32(4), reader.GetString(5), reader.GetString(6),
-        reader.IsDBNull(7) ? null : reader.GetString(7), reader.GetString(8));
+        reader.IsDBNull(7) ? null : reader.GetString(7), reader.GetString(8),
+        reader.FieldCount > 10 ? reader.GetString(9) : null, reader.FieldCount > 10 && !reader.IsDBNull(10) ? reader.GetString(10) : null);
 
     /// <summary>
     /// The rejected device id is echoed back so the client can see which id mismatched its session.

@@ -332,7 +332,7 @@ WHERE id = @id AND status = 'preparing';
                                 ["title"] = "Files were sent to you",
                                 ["body"] = $"{committed.ItemCount} files",
                             },
-                            SilentWakeup: true),
+                            ContentAvailable: true),
                         CancellationToken.None);
                 }
                 catch (Exception exception)

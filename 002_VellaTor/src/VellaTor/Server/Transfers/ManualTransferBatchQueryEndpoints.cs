@@ -10,6 +10,19 @@ namespace VellaTor.Server.Transfers;
 /// </summary>
 internal static class ManualTransferBatchQueryEndpoints
 {
+    /// <summary>
+    /// One sender's batch by its client batch id, in the column order
+    /// <see cref="ManualTransferBatchEndpoints.Read"/> expects, followed by the stored manifest and
+    /// items hash that a replayed create is compared with.
+    /// </summary>
+    internal const string BatchByClientSql = """
+        SELECT id, client_batch_id, sender_device_id, receiver_device_id, item_count,
+               status, created_at_utc, committed_at_utc, expires_at_utc, manifest_json, items_hash
+        FROM manual_transfer_batches
+        WHERE sender_device_id = @sender_device_id AND client_batch_id = @client_batch_id
+        LIMIT 1;
+        """;
+
     internal static void Map(WebApplication app, ManualTransferEndpoints.Dependencies dependencies)
     {
         app.MapGet("/manual-transfer-batches/incoming", async (HttpRequest request) =>

@@ -244,7 +244,7 @@ internal static class ManualTransferStagedBodyEndpoints
                     ct);
                 if (stagedCap is null)
                 {
-                    return await d.GlobalStagedCapBackpressure(total);
+                    return d.GlobalStagedCapBackpressure(total);
                 }
 
                 QuotaReservation? quota = null;
