@@ -494,7 +494,7 @@ internal partial class Program
                     outcome = await VellaTor.Server.Membership.FolderMembershipTransitions.ChangeRoleAsync(
                         conn, fid, uid, role, roleFolder?.UserId, RequiresPaidCollaboratorOwner(roleOwner),
                         request.HttpContext.RequestAborted,
-                        expectedActorUserId: session.UserId);
+                        actorUserId: session.UserId);
                 }
                 // A successful outcome matches none of the cases and falls through to the
                 // read-back. Each refusal case logs a telemetry notice and maps to its own status:

@@ -12,13 +12,13 @@ internal partial class Program
     {
         internal async Task<IResult> PublishClipboardAsync(HttpRequest request, ClipboardPublishRequest payload)
         {
-            var (publishSession, authError) = await Program.eku(request, metadataDbPath);
+            var (publishSession, authError) = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (authError != null)
             {
                 return authError;
             }
 
-            await myf(publishSession.DeviceId, publishSession.UserId);
+            await TouchClipboardPresenceAsync(clipboardPresenceTouched, clipboardPresenceThrottle, metadataDbPath, publishSession.DeviceId, publishSession.UserId, app);
 
             var originPlatform = (payload.OriginPlatform ?? string.Empty).Trim();
             var originDeviceId = (payload.OriginDeviceId ?? string.Empty).Trim();
@@ -56,7 +56,7 @@ internal partial class Program
                 }
             }
 
-            var clipboardPolicy = await Program.epk(metadataDbPath, publishSession.UserId);
+            var clipboardPolicy = await GetClipboardE2ePolicyAsync(metadataDbPath, publishSession.UserId);
             // When the account requires end-to-end encryption, plaintext publishes are refused
             // with a 409 whose reasonCode clients can act on.
             if (clipboardPolicy.ClipboardE2eEnabled && !isEncrypted)
@@ -275,7 +275,7 @@ internal partial class Program
 
             // Recipient resolution gets both the encryption flag and whether the account enforces
             // it, so recipients that cannot decrypt can be rejected or filtered out.
-            var (recipientDeviceIds, recipientError) = await Program.epf(
+            var (recipientDeviceIds, recipientError) = await ResolveClipboardRecipientDeviceIdsAsync(
                 metadataDbPath,
                 publishUserId,
                 originDeviceId,
@@ -289,12 +289,12 @@ internal partial class Program
 
             // This is checked after validation, so malformed requests still get a 400 even when
             // clipboard is disabled for the sender.
-            if (!await Program.epi(metadataDbPath, publishSession.DeviceId))
+            if (!await GetClipboardEnabledAsync(metadataDbPath, publishSession.DeviceId))
             {
                 return Results.Conflict(new { status = "rejected", reason = "clipboard_disabled" });
             }
 
-            var saveResult = await Program.epl(
+            var saveResult = await SaveClipboardEventAsync(
                 metadataDbPath,
                 originPlatform,
                 originDeviceId,
@@ -321,7 +321,7 @@ internal partial class Program
 
             // A reused clientEventId with different content or recipients is reported as a
             // conflict. A matching reuse comes back as Replayed and returns the original event.
-            if (saveResult.Conflict || saveResult.Event is null)
+            if (saveResult.IdempotencyConflict || saveResult.Event is null)
             {
                 return Results.Problem(
                     "The client event id was already used for different clipboard content or recipients.",
@@ -344,7 +344,7 @@ internal partial class Program
             // saved. The failure is only recorded as a notice.
             try
             {
-                await Program.epn(metadataDbPath, publishUserId);
+                await CleanupClipboardHistoryAsync(metadataDbPath, publishUserId);
             }
             catch (Exception cleanupError)
             {
@@ -367,7 +367,7 @@ internal partial class Program
                 {
                     try
                     {
-                        var pushTargets = await Program.epg(
+                        var pushTargets = await GetClipboardNotificationTargetsAsync(
                             metadataDbPath,
                             clipUserId,
                             clipSenderDeviceId,
@@ -420,7 +420,7 @@ internal partial class Program
 
         internal async Task<IResult> GetLatestClipboardAsync(HttpRequest request, long? afterId, int? waitSeconds, CancellationToken requestAborted)
         {
-            var (latestSession, authError) = await Program.eku(request, metadataDbPath);
+            var (latestSession, authError) = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (authError != null)
             {
                 return authError;
@@ -432,7 +432,7 @@ internal partial class Program
                 return Results.Unauthorized();
             }
 
-            await myf(latestSession.DeviceId, latestSession.UserId);
+            await TouchClipboardPresenceAsync(clipboardPresenceTouched, clipboardPresenceThrottle, metadataDbPath, latestSession.DeviceId, latestSession.UserId, app);
 
             // The wait is clamped to 0 to 25 seconds. A value of 0 or a missing value means an
             // immediate single check with no long-poll.
@@ -453,15 +453,15 @@ internal partial class Program
                     ? FolderChangeFeed.Register(FolderChangeFeed.ClipboardUserKey(latestSession.UserId))
                     : null;
 
-                var latest = await Program.epi(metadataDbPath, latestSession.DeviceId)
-                    ? await Program.epo(metadataDbPath, afterId.GetValueOrDefault(), latestSession.UserId, latestSession.DeviceId)
+                var latest = await GetClipboardEnabledAsync(metadataDbPath, latestSession.DeviceId)
+                    ? await GetNextClipboardEventAsync(metadataDbPath, afterId.GetValueOrDefault(), latestSession.UserId, latestSession.DeviceId)
                     : null;
 
                 // Encrypted events are hidden from a device when the account enforces E2E and epj
                 // returns false for this device. The caller then keeps waiting or gets 204.
                 if (latest is { Encrypted: true }
-                    && (await Program.epk(metadataDbPath, latestSession.UserId)).ClipboardE2eEnabled
-                    && !await Program.epj(metadataDbPath, latestSession.DeviceId))
+                    && (await GetClipboardE2ePolicyAsync(metadataDbPath, latestSession.UserId)).ClipboardE2eEnabled
+                    && !await GetDeviceClipboardE2eCapabilityAsync(metadataDbPath, latestSession.DeviceId))
                 {
                     latest = null;
                 }
@@ -523,7 +523,7 @@ internal partial class Program
 
         internal async Task<IResult> MarkClipboardAppliedAsync(HttpRequest request, ClipboardAppliedRequest payload)
         {
-            var (appliedSession, authError) = await Program.eku(request, metadataDbPath);
+            var (appliedSession, authError) = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (authError != null)
             {
                 return authError;
@@ -531,12 +531,12 @@ internal partial class Program
 
             // Disabled devices get a 409 before any body validation, which is the reverse of the
             // order used in publish.
-            if (!await Program.epi(metadataDbPath, appliedSession.DeviceId))
+            if (!await GetClipboardEnabledAsync(metadataDbPath, appliedSession.DeviceId))
             {
                 return Results.Conflict(new { status = "clipboard_disabled" });
             }
 
-            await myf(appliedSession.DeviceId, appliedSession.UserId);
+            await TouchClipboardPresenceAsync(clipboardPresenceTouched, clipboardPresenceThrottle, metadataDbPath, appliedSession.DeviceId, appliedSession.UserId, app);
 
             var receiverPlatform = (payload.ReceiverPlatform ?? string.Empty).Trim();
             var receiverDeviceId = (payload.ReceiverDeviceId ?? string.Empty).Trim();
@@ -567,7 +567,7 @@ internal partial class Program
                 return EndpointSecurityResponses.DeviceSessionMismatch(receiverDeviceId);
             }
 
-            var applied = await Program.epp(
+            var applied = await Program.MarkClipboardAppliedAsync(
                 metadataDbPath,
                 appliedSession.UserId,
                 payload.EventId,
@@ -594,18 +594,18 @@ internal partial class Program
 
         internal async Task<IResult> MarkClipboardSkippedAsync(HttpRequest request, ClipboardSkippedRequest payload)
         {
-            var (skippedSession, authError) = await Program.eku(request, metadataDbPath);
+            var (skippedSession, authError) = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (authError != null)
             {
                 return authError;
             }
 
-            if (!await Program.epi(metadataDbPath, skippedSession.DeviceId))
+            if (!await GetClipboardEnabledAsync(metadataDbPath, skippedSession.DeviceId))
             {
                 return Results.Conflict(new { status = "clipboard_disabled" });
             }
 
-            await myf(skippedSession.DeviceId, skippedSession.UserId);
+            await TouchClipboardPresenceAsync(clipboardPresenceTouched, clipboardPresenceThrottle, metadataDbPath, skippedSession.DeviceId, skippedSession.UserId, app);
 
             var receiverPlatform = (payload.ReceiverPlatform ?? string.Empty).Trim();
             var receiverDeviceId = (payload.ReceiverDeviceId ?? string.Empty).Trim();
@@ -625,7 +625,7 @@ internal partial class Program
                 return EndpointSecurityResponses.DeviceSessionMismatch(receiverDeviceId);
             }
 
-            var skipped = await Program.epq(
+            var skipped = await Program.MarkClipboardSkippedAsync(
                 metadataDbPath,
                 skippedSession.UserId,
                 payload.EventId,
@@ -650,7 +650,7 @@ internal partial class Program
 
         internal async Task<IResult> GetCurrentClipboardAsync(HttpRequest request)
         {
-            var (session, authError) = await Program.eku(request, metadataDbPath);
+            var (session, authError) = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (authError != null)
             {
                 return authError;
@@ -662,14 +662,14 @@ internal partial class Program
             }
 
             // A device with clipboard disabled sees no current entry rather than an error.
-            if (!await Program.epi(metadataDbPath, session.DeviceId))
+            if (!await GetClipboardEnabledAsync(metadataDbPath, session.DeviceId))
             {
                 return Results.NoContent();
             }
 
             // Only the single newest event visible to this device is fetched. Unlike the
             // long-poll, the response includes saveToHistory.
-            var recentEvents = await Program.eps(metadataDbPath, 1, session.UserId, session.DeviceId, false, true, 0L);
+            var recentEvents = await ListClipboardEventsAsync(metadataDbPath, 1, session.UserId, session.DeviceId, false, true, 0L);
             var current = recentEvents.FirstOrDefault();
             if (current is null)
             {
@@ -679,8 +679,8 @@ internal partial class Program
             // The same E2E visibility rule as the long-poll applies here, and a hidden event gives
             // 204.
             if (current.Encrypted
-                && (await Program.epk(metadataDbPath, session.UserId)).ClipboardE2eEnabled
-                && !await Program.epj(metadataDbPath, session.DeviceId))
+                && (await GetClipboardE2ePolicyAsync(metadataDbPath, session.UserId)).ClipboardE2eEnabled
+                && !await GetDeviceClipboardE2eCapabilityAsync(metadataDbPath, session.DeviceId))
             {
                 return Results.NoContent();
             }

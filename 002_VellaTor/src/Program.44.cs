@@ -180,7 +180,8 @@ internal partial class Program
                 Path = browsePath,
                 NewName = kind == "rename" ? newName : null,
                 ExpiresAtUtc = now.Add(kind == "fetch" ? browseFetchRequestTtl : TimeSpan.FromSeconds(60)),
-                Kind = kind
+                Kind = kind,
+                Scope = (payload.Scope ?? string.Empty).Trim()
             };
             browseRequests[browseRequest.Id] = browseRequest;
 

@@ -34,7 +34,7 @@ internal partial class Program
     private sealed partial class ServerRuntime {
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> AckAgentCommandAsync(Microsoft.AspNetCore.Http.HttpRequest request, string commandId, AgentCommandAckRequest payload) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
@@ -81,14 +81,14 @@ internal partial class Program
         }
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetAgentCommandAsync(Microsoft.AspNetCore.Http.HttpRequest request, string commandId) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
             }
 
             AuthAccessValidation session = auth.Item1;
-            Program.eua(agentCommands);
+            PruneExpiredAgentCommands(agentCommands);
             if (!agentCommands.TryGetValue((commandId ?? string.Empty).Trim(), out AgentCommandRequest command))
             {
                 return Microsoft.AspNetCore.Http.Results.NotFound(new { error = "agent_command_not_found", commandId });
@@ -113,7 +113,7 @@ internal partial class Program
         }
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> SetDiagnosticConsentAsync(Microsoft.AspNetCore.Http.HttpRequest request, DiagnosticConsentRequest payload) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
@@ -178,7 +178,7 @@ internal partial class Program
         }
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> ReportOperationOutcomeAsync(Microsoft.AspNetCore.Http.HttpRequest request, VellaTor.Core.Diagnostics.OperationOutcome outcome) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
@@ -229,7 +229,7 @@ internal partial class Program
         }
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetOperationOutcomeAsync(Microsoft.AspNetCore.Http.HttpRequest request, string episodeId) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
@@ -242,7 +242,7 @@ internal partial class Program
         }
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> StartSyncCheckAsync(Microsoft.AspNetCore.Http.HttpRequest request, SyncCheckStartRequest payload) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
@@ -287,7 +287,7 @@ internal partial class Program
 
             // Expired rounds are cleared first so that they do not count toward the per-account
             // limit of eight open rounds.
-            Program.eub(syncCheckRounds);
+            PruneExpiredSyncCheckRounds(syncCheckRounds);
             int openRounds = syncCheckRounds.Values.Count((SyncCheckRound r) => {
                 return r.AccountId.Equals(session.UserId, System.StringComparison.Ordinal);
             });
@@ -329,7 +329,7 @@ internal partial class Program
         }
 
         internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> ListPendingSyncChecksAsync(Microsoft.AspNetCore.Http.HttpRequest request) {
-            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await Program.eku(request, metadataDbPath);
+            System.ValueTuple<AuthAccessValidation, Microsoft.AspNetCore.Http.IResult> auth = await ValidateDeviceAccessAsync(request, metadataDbPath);
             if (auth.Item2 != null)
             {
                 return auth.Item2;
@@ -344,10 +344,10 @@ internal partial class Program
             }
 
             syncCheckParticipation[session.DeviceId] = System.DateTimeOffset.UtcNow;
-            Program.eub(syncCheckRounds);
+            PruneExpiredSyncCheckRounds(syncCheckRounds);
             // diagnostic-auto rounds are shown only to devices that hold the auto-sync-check-v1
             // capability themselves, even if the requesting device had it.
-            bool autoSyncCheckEnabled = await Program.exe(metadataDbPath, session.UserId, session.DeviceId, "auto-sync-check-v1", request.HttpContext.RequestAborted);
+            bool autoSyncCheckEnabled = await HasDeviceDiagnosticConsentAsync(metadataDbPath, session.UserId, session.DeviceId, "auto-sync-check-v1", request.HttpContext.RequestAborted);
             System.Collections.Generic.List<object> pending = new System.Collections.Generic.List<object>();
             foreach (var value in syncCheckRounds.Values)
             {

@@ -209,7 +209,7 @@ internal partial class Program
                 var storedFileName = reader.GetString(1);
                 var relativePath = reader.IsDBNull(5) ? null : reader.GetString(5);
                 // Relief-path files are kept as candidates even when their blob is protected.
-                var isRelief = relativePath != null && IsRelayQuotaReliefPath(relativePath);
+                var isRelief = relativePath != null && IsInternalRelayToolRelativePath(relativePath);
                 if (!protectedBlobNames.Contains(storedFileName) || isRelief)
                 {
                     // staged_at_utc is stored as text and parsed here; an unparsable value throws
