@@ -7,10 +7,12 @@ using VellaTor.Server.Transfers;
 using VellaTor.Core.Quota;
 using VellaTor.Core.Diagnostics;
 
+internal partial class Program
+{
 // Runs one maintenance pass. Only the metadata-side steps run inside locker; blob deletes, drains
 // and reconciliation run after it is released. Any uncaught exception is recorded in the failure
 // counters and status fields, then rethrown, so callers still see it.
-async Task<MaintenanceSweepResult> RunMaintenanceSweepAsync(string trigger)
+static async Task<MaintenanceSweepResult> RunMaintenanceSweepAsync(string trigger)
 {
     try
     {
@@ -425,7 +427,7 @@ async Task<MaintenanceSweepResult> RunMaintenanceSweepAsync(string trigger)
 
 // Sheds system-generated blobs once the relay buffer crosses 80% of quota,
 // aiming back down to 65%.
-async Task RunProactiveRelayEvictionAsync()
+static async Task RunProactiveRelayEvictionAsync()
 {
     var stats = ReadStagedBlobStats(metadataDbPath);
     var health = RelayStorageHealthSnapshot.Create(options.RelayQuotaBytes, stats.StagedBytes, 0L);
@@ -479,7 +481,7 @@ async Task RunProactiveRelayEvictionAsync()
 }
 
 // Returns null to admit the upload. A cap of zero or less turns the check off.
-IResult? CheckGlobalStagedCap(long requestedBytes)
+static IResult? CheckGlobalStagedCap(long requestedBytes)
 {
     long capBytes = options.MaxTotalStagedBytes;
     if (capBytes <= 0)
@@ -500,7 +502,7 @@ IResult? CheckGlobalStagedCap(long requestedBytes)
 
 // Figures are re-read under the global admission scope so the reported staged and in-flight bytes
 // form one consistent snapshot. Callers get HTTP 429 with a retryable backpressure body.
-IResult RejectGlobalStagedCap(long requestedBytes)
+static IResult RejectGlobalStagedCap(long requestedBytes)
 {
     long capBytes = options.MaxTotalStagedBytes;
     using (PayloadAdmissionCoordinator.EnterGlobal())
@@ -527,7 +529,7 @@ IResult RejectGlobalStagedCap(long requestedBytes)
     }
 }
 
-async Task RunStartupStorageAuditAsync()
+static async Task RunStartupStorageAuditAsync()
 {
     try
     {
@@ -583,14 +585,14 @@ async Task RunStartupStorageAuditAsync()
     }
 }
 
-void StartStartupStorageAudit()
+static void StartStartupStorageAudit()
 {
     // Fire-and-forget. Exceptions are caught inside the audit itself, so the task is never
     // observed.
     _ = Task.Run(RunStartupStorageAuditAsync);
 }
 
-IResult GetServerVersion()
+static IResult GetServerVersion()
 {
     // Falls back to "unknown" when the assembly has no version.
     string? assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString();
@@ -607,13 +609,14 @@ IResult GetServerVersion()
     });
 }
 
-Task<(AuthAccessValidation, IResult)> ValidateRequestAccessAsync(HttpRequest request)
+static Task<(AuthAccessValidation, IResult)> ValidateRequestAccessAsync(HttpRequest request)
 {
     return ValidateAuthAccessAsync(request, metadataDbPath);
 }
 
-async Task<bool> IsUserAllowedAsync(string userId)
+static async Task<bool> IsUserAllowedAsync(string userId)
 {
     UserRecord user = await LoadUserAsync(metadataDbPath, userId);
     return IsUserAllowed(user);
+}
 }

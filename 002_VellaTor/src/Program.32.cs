@@ -35,6 +35,7 @@ using System.Reflection;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
 using VellaTor.Core.Data;
+using VellaTor.Core.Storage;
 using VellaTor.Core.Email;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Push;
@@ -1803,6 +1804,16 @@ app.Lifetime.ApplicationStarted.Register(() =>
 #endif // START_PENDING
 // Routes whose handlers compile now. The other Map calls follow as their files come into the
 // build (see the README, "server start").
+var manualTransferDependencies = new VellaTor.Server.Transfers.ManualTransferEndpoints.Dependencies(
+    options,
+    metadataDbPath,
+    stagedBlobStorage,
+    pushSender,
+    ServerCapabilities.IsTransfersToContactsEnabled(),
+    RequireBearerSessionAsync,
+    VellaTor.Server.Transfers.ManualTransferProjection.ReadRow);
+VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDependencies);
+VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
 
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");

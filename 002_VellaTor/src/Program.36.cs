@@ -25,6 +25,13 @@ using Serilog.Formatting.Display;
 using Serilog.Sinks.Grafana.Loki;
 using Microsoft.AspNetCore.Hosting.Server;
 
+internal partial class Program
+{
+/// <summary>
+/// Maps /changelog/ack, HEAD /blobs/{id} and the /upload-sessions routes (create, read, cancel).
+/// </summary>
+internal static void MapUploadSessionRoutes(WebApplication app)
+{
 app.MapPost("/changelog/ack", async (HttpRequest request, ChangeAckRequest payload) =>
 {
     var unauthorized = await RequireTokenAsync(request, options.Token, metadataDbPath);
@@ -663,3 +670,5 @@ app.MapDelete("/upload-sessions/{sessionId}", async (HttpRequest request, string
         lease.Release();
     }
 });
+}
+}

@@ -6,7 +6,9 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Server;
 using VellaTor.Server.Contacts;
 
-async Task<IResult> HandleChangePaddleSubscriptionAsync(
+internal partial class Program
+{
+static async Task<IResult> HandleChangePaddleSubscriptionAsync(
   HttpRequest request,
   PaddleSubscriptionChangeRequest payload,
   CancellationToken cancellationToken)
@@ -195,12 +197,12 @@ Func<PaddleSubscriptionSnapshot, bool> UnleasedLiveSubscriptionFilter(HashSet<st
   return subscription => subscription.Status != "canceled" && !leasedIds.Contains(subscription.Id);
 }
 
-Task<FileRecord> LoadFileRecordAsync(string folderId, string relativePath)
+static Task<FileRecord> LoadFileRecordAsync(string folderId, string relativePath)
 {
   return GetFileRecordAsync(metadataDbPath, folderId, relativePath);
 }
 
-Task<WriteLease> AcquireFolderWriteLeaseAsync(string folderId)
+static Task<WriteLease> AcquireFolderWriteLeaseAsync(string folderId)
 {
   return locker.WaitAsync(FolderLeaseScope(folderId));
 }
@@ -210,7 +212,7 @@ Func<IReadOnlySet<string>, int> ActiveFolderTransferCounter(string fid, DateTime
   return ownerDeviceIds => CountActiveFolderTransfers(fid, nowUtc, ownerDeviceIds);
 }
 
-async Task<(IResult? refusal, FolderDeletionImpact impact)> CheckFolderDeletionImpactAsync(
+static async Task<(IResult? refusal, FolderDeletionImpact impact)> CheckFolderDeletionImpactAsync(
   FolderRecord current,
   string fid,
   bool cancelTransfers,
@@ -272,4 +274,5 @@ async Task<(IResult? refusal, FolderDeletionImpact impact)> CheckFolderDeletionI
   }
 
   return (null, impact);
+}
 }

@@ -1,0 +1,104 @@
+using System.Net;
+using Microsoft.Data.Sqlite;
+using Npgsql;
+
+namespace VellaTor.Server.Tests;
+
+public sealed class ServerStartTests
+{
+    /// <summary>Every migration the runner registers (1 to 162 without the absent 117 and the held-out 154).</summary>
+    private const int RegisteredMigrations = 160;
+
+    [Fact]
+    public async Task Start_migrates_sqlite_under_the_storage_folder()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        var dbPath = Path.Combine(server.StorageRoot, "meta.db");
+        Assert.True(File.Exists(dbPath));
+        await using var connection = new SqliteConnection($"Data Source={dbPath};Pooling=False");
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*), MAX(version) FROM _schema_migrations;";
+        await using var reader = await command.ExecuteReaderAsync();
+        Assert.True(await reader.ReadAsync());
+        Assert.Equal(RegisteredMigrations, reader.GetInt32(0));
+        Assert.Equal(162, reader.GetInt32(1));
+    }
+
+    [Fact]
+    public async Task Manual_transfer_state_needs_a_bearer_session()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        using var anonymous = await server.Client.GetAsync("/manual-transfers/e2e/state");
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/manual-transfers/e2e/state");
+        request.Headers.Authorization = new("Bearer", "not-a-token-this-server-issued");
+        using var unknownToken = await server.Client.SendAsync(request);
+        Assert.Equal(HttpStatusCode.Unauthorized, unknownToken.StatusCode);
+    }
+
+    [Fact]
+    public async Task Key_store_status_refuses_an_unknown_bearer()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        using var request = new HttpRequestMessage(HttpMethod.Put, "/me/key-store-status")
+        {
+            Content = new StringContent("{\"blocked\":false}", System.Text.Encoding.UTF8, "application/json")
+        };
+        request.Headers.Authorization = new("Bearer", "unknown");
+        using var response = await server.Client.SendAsync(request);
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    /// <summary>
+    /// Runs only when VELLATOR_TEST_POSTGRES holds a connection string (.ci/run starts a local
+    /// PostgreSQL 15 and sets it); the server then migrates that database instead of SQLite.
+    /// </summary>
+    [Fact]
+    public async Task Start_migrates_postgresql_when_its_connection_string_is_set()
+    {
+        var connectionString = Environment.GetEnvironmentVariable("VELLATOR_TEST_POSTGRES");
+        if (string.IsNullOrWhiteSpace(connectionString))
+            return;
+
+        var database = "vellator_test_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var admin = new NpgsqlConnection(connectionString))
+        {
+            await admin.OpenAsync();
+            await using var create = admin.CreateCommand();
+            create.CommandText = $"CREATE DATABASE {database};";
+            await create.ExecuteNonQueryAsync();
+        }
+
+        var serverConnection = new NpgsqlConnectionStringBuilder(connectionString) { Database = database }.ConnectionString;
+        try
+        {
+            await using (var server = await RunningServer.StartAsync("--postgres", serverConnection))
+            {
+                Assert.False(File.Exists(Path.Combine(server.StorageRoot, "meta.db")));
+            }
+
+            await using var connection = new NpgsqlConnection(serverConnection);
+            await connection.OpenAsync();
+            await using var command = connection.CreateCommand();
+            command.CommandText = "SELECT COUNT(*), MAX(version) FROM _schema_migrations;";
+            await using var reader = await command.ExecuteReaderAsync();
+            Assert.True(await reader.ReadAsync());
+            Assert.Equal(RegisteredMigrations, Convert.ToInt32(reader.GetValue(0)));
+            Assert.Equal(162, Convert.ToInt32(reader.GetValue(1)));
+        }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var admin = new NpgsqlConnection(connectionString);
+            await admin.OpenAsync();
+            await using var drop = admin.CreateCommand();
+            drop.CommandText = $"DROP DATABASE IF EXISTS {database} WITH (FORCE);";
+            await drop.ExecuteNonQueryAsync();
+        }
+    }
+}
