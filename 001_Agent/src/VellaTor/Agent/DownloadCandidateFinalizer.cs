@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 
 namespace VellaTor.Agent;
@@ -19,5 +21,118 @@ internal static class DownloadCandidateFinalizer
             return;
         Console.WriteLine(message);
         Telemetry.CaptureNotice(message, "agent-download-poison", "agent-download-poison-" + reason);
+    }
+    /// <summary>
+    /// Checks the staged body (plaintext, the expected size, the expected hash) and installs it at
+    /// its target through the rooted commit, which refuses a target that changed since the
+    /// download's snapshot (<see cref="LocalFileChangedDuringDownloadException" />). The install is
+    /// registered with the inbound-move suppression so the watcher does not report it back as a
+    /// local change. Bytes that cannot become the object are poison: reported once and thrown as
+    /// <see cref="DownloadPoisonException" />. Every failure removes the staging files, so the next
+    /// cycle downloads afresh.
+    /// </summary>
+    internal static async Task FinalizeAsync(DownloadCandidate candidate, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var expectedHash = ExpectedPlaintextHash(candidate);
+            var (length, encrypted, actualHash) = await InspectAsync(candidate, cancellationToken);
+            if (encrypted)
+            {
+                // The tree holds the framing (PayloadCipher) but no folder payload decryptor.
+                throw new FolderKeyUnavailableForDownloadException(
+                    candidate.Id, "the body is an encrypted folder payload and this agent has no payload decryptor");
+            }
+
+            if (candidate.ExpectedLogicalSizeBytes is long expectedSize && expectedSize >= 0 && length != expectedSize)
+                throw Poison(candidate, "size-mismatch", $"expected={expectedSize} actual={length}");
+            if (!string.IsNullOrWhiteSpace(expectedHash)
+                && !string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
+                throw Poison(candidate, "hash-mismatch", $"expected={expectedHash} actual={actualHash}");
+
+            var registration = candidate.InboundMoveSuppression?.Register(
+                candidate.StagedPath, candidate.TargetPath, actualHash, candidate.Target.ContentHash);
+            try
+            {
+                await RootedInboundMutation.CommitFileAsync(
+                    candidate.StagedPath,
+                    candidate.Target,
+                    cancellationToken,
+                    actualHash,
+                    deleteStagedOnSuccess: true,
+                    nativeCandidateReady: path => registration?.SetNativeSource(path));
+                registration?.Complete();
+            }
+            catch
+            {
+                registration?.Cancel();
+                throw;
+            }
+        }
+        catch
+        {
+            DeleteStaging(candidate.DownloadsRoot, [candidate.StagedPath, .. candidate.CompanionStagedPaths]);
+            throw;
+        }
+
+        DeleteStaging(candidate.DownloadsRoot, candidate.CompanionStagedPaths);
+    }
+
+    /// <summary>
+    /// Removes the staged delta (<c>&lt;id&gt;.delta-dl</c>) and the body rebuilt from it
+    /// (<c>&lt;id&gt;.delta-reconstructed</c>); false when one of them is still there afterwards.
+    /// </summary>
+    internal static bool CleanupDeltaStagingArtifacts(string downloadsRoot, string id)
+    {
+        string[] paths =
+        [
+            Path.Combine(downloadsRoot, id + ".delta-dl"),
+            Path.Combine(downloadsRoot, id + ".delta-reconstructed"),
+        ];
+        DeleteStaging(downloadsRoot, paths);
+        return !paths.Any(File.Exists);
+    }
+
+    private static string? ExpectedPlaintextHash(DownloadCandidate candidate)
+    {
+        var expected = candidate.ExpectedPlaintextHash ?? candidate.ExpectedContentHash;
+        return string.IsNullOrWhiteSpace(expected) ? null : KeyedContentIdentity.FromRelay(expected);
+    }
+
+    private static async Task<(long Length, bool Encrypted, string Hash)> InspectAsync(
+        DownloadCandidate candidate,
+        CancellationToken cancellationToken)
+    {
+        await using var stream = RootedInboundMutation.OpenStagedFile(
+            candidate.DownloadsRoot, Path.GetRelativePath(candidate.DownloadsRoot, candidate.StagedPath));
+        var prefix = new byte[PayloadCipher.Magic.Length];
+        var read = await stream.ReadAtLeastAsync(prefix, prefix.Length, throwOnEndOfStream: false, cancellationToken);
+        var encrypted = candidate.Representation != DownloadPayloadRepresentation.Plaintext
+            && PayloadCipher.LooksEncrypted(prefix.AsSpan(0, read));
+        stream.Position = 0;
+        var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
+        return (stream.Length, encrypted, hash);
+    }
+
+    private static DownloadPoisonException Poison(DownloadCandidate candidate, string reason, string detail)
+    {
+        var message = $"[sync][DOWNLOAD][POISON] id={candidate.Id} reason={reason} {detail}";
+        CapturePoisonNoticeOnce(candidate.Id, reason, message);
+        return new DownloadPoisonException(reason, message);
+    }
+
+    private static void DeleteStaging(string downloadsRoot, IEnumerable<string> paths)
+    {
+        foreach (var path in paths)
+        {
+            try
+            {
+                if (File.Exists(path))
+                    RootedInboundMutation.DeleteStagedFile(downloadsRoot, Path.GetRelativePath(downloadsRoot, path));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
     }
 }
