@@ -141,6 +141,15 @@ internal static class AgentReaderMode
         Quarantine?.ReleaseSubtreeRenameForExplicitAuthorizedMutation(oldRelativePath, newRelativePath, observation) == true;
 
     /// <summary>
+    /// A held change of <paramref name="relativePath" /> that the user re-authored now that this
+    /// agent may publish (the content differs from the hold, or a synced folder lies under it) is
+    /// released for sharing; true when it was released under the current authorization.
+    /// </summary>
+    internal static bool ReleaseMutationIfReauthored(string relativePath, string currentContentHash, bool pathWasSyncedDirectory) =>
+        Quarantine?.ReleaseIfReauthoredWhileAuthorized(
+            relativePath, currentContentHash, ObserveMutationAuthorization(), pathWasSyncedDirectory) == true;
+
+    /// <summary>
     /// Reads the authorization from the quarantine store (refreshing the watcher's cached sample)
     /// and tells whether outbound mutations must be held: true unless this agent is authorized now.
     /// </summary>
