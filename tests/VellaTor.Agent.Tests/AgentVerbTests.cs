@@ -59,6 +59,20 @@ public class AgentVerbTests
     }
 
     [Fact]
+    public void InitUploadBudget_names_an_unwritable_ledger_for_the_launcher()
+    {
+        var blocker = Path.Combine(AgentProcess.TempDir(), "a-file");
+        File.WriteAllText(blocker, "not a folder");
+
+        var result = AgentProcess.Run(["init-upload-budget", "--launcher-startup"],
+            new Dictionary<string, string> { ["VELLATOR_UPLOAD_LEDGER_DIR"] = Path.Combine(blocker, "ledger") });
+
+        Assert.Equal(79, result.ExitCode);
+        Assert.StartsWith($"[UNWRITABLE] {Path.Combine(blocker, "ledger", "upload-ledger")}: ", result.Stderr);
+        Assert.DoesNotContain(BootstrapToken, result.Stdout);
+    }
+
+    [Fact]
     public void InitUploadBudget_refuses_an_unknown_switch()
     {
         var result = AgentProcess.Run(["init-upload-budget", "--force"]);
