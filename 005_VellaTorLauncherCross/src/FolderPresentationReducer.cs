@@ -141,6 +141,19 @@ internal static partial class FolderPresentationReducer
         || ActiveTransferReleasesOffline(current, report);
 
     /// <summary>
+    /// An idle, cause-free, verified report lifts Offline: the agent reached the server and
+    /// confirmed the folder since the latch was set.
+    /// </summary>
+    internal static bool VerifiedStatusReleasesOffline(
+        FolderSyncState current,
+        SyncStatusReport report) =>
+        current == FolderSyncState.Offline
+        && report.Cause == SyncCause.None
+        && report.Phase == SyncPhase.Idle
+        && report.Verified
+        && report.LastVerifiedUtc is not null;
+
+    /// <summary>
     /// Only a cause-free report in the Uploading or Downloading phase lifts Offline. PeerOffline or
     /// ServerUnreachable causes never do, even while bytes move.
     /// </summary>

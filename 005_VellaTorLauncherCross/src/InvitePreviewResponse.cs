@@ -13,5 +13,6 @@ public sealed record InvitePreviewResponse
     public string? FolderId { get; init; }
     public string? FolderDisplayName { get; init; }
     public string? CreatedByDeviceName { get; init; }
+    public string? Role { get; init; }
     public DateTimeOffset? ExpiresAtUtc { get; init; }
 }
