@@ -24,6 +24,7 @@ public partial class AppShell : UserControl
     private IUiStateService? _uiState;
     private bool _suppressUiStateSave;
     private readonly Dictionary<string, AttentionRow> _attentionRows;
+    private readonly Button[] _navButtons;
     // Nav badge counts keyed by route (e.g. "transfers").
     private readonly Dictionary<string, int> _attentionCounts = new(StringComparer.Ordinal);
 
@@ -251,7 +252,7 @@ public partial class AppShell : UserControl
     {
         // Looks the colour up for the current theme variant; a missing key or a value that is not
         // a Color falls back to gray.
-        return TryFindResource(key, ActualThemeVariant, out var res) && res is Color color ? color : Colors.Gray;
+        return this.TryFindResource(key, ActualThemeVariant, out var res) && res is Color color ? color : Colors.Gray;
     }
 
     public void InitializeFromUiState(IUiStateService uiState)
@@ -424,7 +425,7 @@ public partial class AppShell : UserControl
     {
         // Icons are looked up without a theme variant, so the same geometry is used in light and
         // dark themes.
-        return TryFindResource(key, null, out var res) && res is Geometry geo ? geo : null;
+        return this.TryFindResource(key, null, out var res) && res is Geometry geo ? geo : null;
     }
 
     private void PersistUiState()

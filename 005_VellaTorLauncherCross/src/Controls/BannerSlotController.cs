@@ -15,6 +15,7 @@ internal sealed partial class BannerSlotController
     private const double TrimTolerance = 0.5;
     private readonly global::Avalonia.Controls.Control _slot;
     private readonly global::Avalonia.Controls.Border _chrome;
+    private readonly global::Avalonia.Controls.Button _more;
     private readonly global::Avalonia.Controls.Control _pager;
     private readonly global::Avalonia.Controls.TextBlock _pagerText;
     private readonly IReadOnlyList<Entry> _entries;

@@ -230,7 +230,7 @@ public partial class DevicesView : UserControl
     }
 
     private IBrush? Brush(string key)
-        => TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush
+        => this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush
             ? brush : null;
 
     /// <summary>

@@ -5,4 +5,4 @@ namespace VellaTor.Launcher.Cross.Controls;
 /// member shifts every later one and changes any stored or compared integer.
 /// </summary>
 public enum StatusKind { Delivered, Waiting, Downloaded, Expired, Failed, Revoked, Online, Offline, Syncing, Paused, Sending, Idle }
-public enum Platform { Mac, Win, Ios, Android, Linux }
+public enum Platform { Mac, Win, Ios, Android, Linux, Windows = Win }
