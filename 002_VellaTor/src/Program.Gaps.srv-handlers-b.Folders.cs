@@ -4,13 +4,6 @@
 /// </summary>
 internal partial class Program
 {
-    /// <summary>
-    /// Whether the user holds an active membership of the folder (with
-    /// <paramref name="requirePending"/>, an invitation still pending their consent).
-    /// </summary>
-    internal static Task<bool> UserHasFolderAccessAsync(string dbPath, string userId, string folderId, bool requirePending = false) =>
-        HasAccessRole(dbPath, userId, folderId, requirePending);
-
     /// <summary>The same check as <see cref="UserHasFolderAccessAsync"/>, under the name older handlers use.</summary>
     internal static Task<bool> IsFolderAccessibleAsync(string dbPath, string userId, string folderId, bool requirePending = false) =>
         HasAccessRole(dbPath, userId, folderId, requirePending);
