@@ -106,7 +106,7 @@ internal partial class Program
                 var listed = await blobStorage.ListAsync(".health/deep/");
                 // Names are matched ignoring case, so a store that changes the case of names on
                 // listing still passes.
-                if (!listed.Any(descriptor => string.Equals(descriptor.Name, blobName, StringComparison.OrdinalIgnoreCase)))
+                if (!listed.Any(descriptor => string.Equals(descriptor.BlobName, blobName, StringComparison.OrdinalIgnoreCase)))
                 {
                     failureMessage = "Probe object was not returned by list operation.";
                     return await CleanupProbeAsync(false);

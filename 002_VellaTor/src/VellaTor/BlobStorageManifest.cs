@@ -31,6 +31,32 @@ internal sealed record BlobStorageDeepProbeResult(
         bool globalCapacityRejected = false,
         bool physicalCapacityRejected = false) =>
         new(false, objectName, bytes, elapsedMs, message, globalCapacityRejected, physicalCapacityRejected);
+
+    /// <summary>
+    /// Whether the probe object was confirmed gone after the probe; null when the probe stopped
+    /// before writing it.
+    /// </summary>
+    public bool? CleanupVerified { get; init; }
+
+    /// <summary>A passed probe whose own object cleanup was (or was not) verified.</summary>
+    public static BlobStorageDeepProbeResult Passed(string objectName, int bytes, long elapsedMs, bool cleanupVerified) =>
+        Success(objectName, bytes, elapsedMs) with { CleanupVerified = cleanupVerified };
+
+    /// <summary>
+    /// A failed probe, in the terms the newer probe reports: a full global staged cap
+    /// (<paramref name="insufficientDurableQuota"/>) or local disk that could not be reserved
+    /// (<paramref name="localDiskReservationFailed"/>), and whether its object cleanup was verified.
+    /// </summary>
+    public static BlobStorageDeepProbeResult Failed(
+        string objectName,
+        int bytes,
+        long elapsedMs,
+        string message,
+        bool insufficientDurableQuota,
+        bool localDiskReservationFailed,
+        bool? cleanupVerified = null) =>
+        Failed(objectName, bytes, elapsedMs, message, insufficientDurableQuota, localDiskReservationFailed)
+            with { CleanupVerified = cleanupVerified };
 }
 /// <summary>
 /// Repaired counts a subset of Inspected.
