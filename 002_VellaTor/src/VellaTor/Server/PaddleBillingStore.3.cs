@@ -268,7 +268,7 @@ WHERE customer_id = @customer_id AND subscription_id = @id;
         // repaired by any successful reconciliation.
         await ReconcileCustomerEntitlementAsync(
             connection, transaction, customerId, _catalog, processedAt,
-            complete: true);
+            reportUnlinkedCustomer: true);
         // This is the last cancellation point. Once commit starts, the result is reported as
         // installed.
         cancellationToken.ThrowIfCancellationRequested();
@@ -323,7 +323,7 @@ ON CONFLICT(event_id) DO NOTHING;
             await transaction.RollbackAsync();
             return new PaddleWebhookProcessResult(
                 eventId, eventType, Duplicate: true, PreviousPlan: null,
-                CurrentPlan: null, TransitionPropagationSeconds: null);
+                CurrentPlan: null, ActivationLatencySeconds: null);
         }
 
         // customer.* events carry the customer in data.id rather than data.customer_id.

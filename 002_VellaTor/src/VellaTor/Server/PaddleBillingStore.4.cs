@@ -15,7 +15,7 @@ internal sealed partial class PaddleBillingStore
         string? correlationId,
         string priceId, string customerId,
         DateTimeOffset occurredAt, DateTimeOffset processedAt,
-        string? transactionId, string? subscriptionId,
+        string? transactionId = null, string? subscriptionId = null,
         string? transactionStatus = null)
     {
         if (string.IsNullOrWhiteSpace(correlationId))

@@ -302,7 +302,8 @@ internal sealed partial class PaddleBillingStore
     /// than ASCII letters, digits, '-' or '_'. The fallback itself is returned without being
     /// checked.
     /// </summary>
-    private static string NormalizeAttribution(string? value, string fallback)
+    [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(fallback))]
+    private static string? NormalizeAttribution(string? value, string? fallback = null)
     {
         var normalized = string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
         return normalized is null || normalized.Length > 64

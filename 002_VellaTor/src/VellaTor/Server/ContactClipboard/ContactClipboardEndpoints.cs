@@ -12,7 +12,6 @@ internal static partial class ContactClipboardEndpoints
     internal const long MaxMetadataRequestBytes = 16 * 1024;
     internal const long MaxAutoGrantsRequestBytes = 64 * 1024;
     private const long OfferRequestEnvelopeHeadroomBytes = 65024;
-    internal const string Prefix = "/contact-clipboard/v1";
     internal const string ClaimTokenHeader = "X-Contact-Claim-Token";
     internal const string ApplyAttemptHeader = "X-Contact-Apply-Attempt-Id";
     internal const string ContactKeyNoticeKeyReplaced = "key-replaced";
@@ -90,13 +89,5 @@ internal static partial class ContactClipboardEndpoints
             return MaxMetadataRequestBytes;
         // Null means no per-path limit is chosen here.
         return null;
-    }
-
-    internal static bool IsRoute(PathString path)
-    {
-        var value = path.Value ?? string.Empty;
-        // Requiring "/" after the prefix keeps paths such as "/contact-clipboard/v10" out.
-        return value.Equals(Prefix, StringComparison.OrdinalIgnoreCase) ||
-               value.StartsWith(Prefix + "/", StringComparison.OrdinalIgnoreCase);
     }
 }
