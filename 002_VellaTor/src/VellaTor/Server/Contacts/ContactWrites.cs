@@ -494,7 +494,7 @@ internal static class ContactWrites
 
     /// <summary>
     /// Undoes a user-initiated block of a direct contact — but only within
-    /// <paramref name="window"/> (by default two minutes, see <see cref="DefaultBlockUndoWindow"/>).
+    /// <paramref name="undoWindow"/> (by default two minutes, see <see cref="DefaultBlockUndoWindow"/>).
     /// A block is a tool for releasing a wrong decision, and a decision nobody acted on within the
     /// window is a state, not a mistake.
     ///
@@ -511,12 +511,12 @@ internal static class ContactWrites
         string ownerUserId,
         string contactUserId,
         DateTimeOffset nowUtc,
-        TimeSpan? window = null,
+        TimeSpan? undoWindow = null,
         CancellationToken cancellationToken = default,
         string? expectedBlockedAt = null)
     {
         // A null window means the two-minute default.
-        TimeSpan expiry = window ?? DefaultBlockUndoWindow;
+        TimeSpan expiry = undoWindow ?? DefaultBlockUndoWindow;
 
         await using DbTransaction tx = await connection.BeginTransactionAsync(cancellationToken);
         await ManualContactBatchAuthority.LockPairAsync(connection, tx, ownerUserId, contactUserId, cancellationToken);
@@ -730,6 +730,33 @@ internal static class ContactWrites
         await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
         // Reading the first row is enough, so the remaining branches need not be consumed.
         return await reader.ReadAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Turns the account's reciprocal presence sharing on or off and advances its contacts
+    /// revision, so every device of the account refetches the snapshot. False when no such account.
+    /// </summary>
+    public static async Task<bool> SetPresenceVisibilityAsync(
+        DbConnection connection,
+        string userId,
+        bool sharePresence,
+        CancellationToken cancellationToken = default)
+    {
+        await using DbTransaction tx = await connection.BeginTransactionAsync(cancellationToken);
+        DbCommand command = connection.CreateCommand();
+        command.Transaction = tx;
+        command.CommandText = "UPDATE users SET share_presence = @share WHERE id = @user;";
+        command.AddParam("@share", sharePresence ? 1 : 0);
+        command.AddParam("@user", userId);
+        if (await command.ExecuteNonQueryAsync(cancellationToken) != 1)
+        {
+            await tx.RollbackAsync(cancellationToken);
+            return false;
+        }
+
+        await BumpRevisionAsync(connection, tx, userId, cancellationToken);
+        await tx.CommitAsync(cancellationToken);
+        return true;
     }
 
     public static async Task BumpRevisionAsync(
