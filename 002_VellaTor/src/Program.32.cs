@@ -1343,6 +1343,7 @@ app.MapPost("/devices/register", async Task<IResult> (HttpRequest request, Devic
         sessionTokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
+#endif // START_PENDING
 app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload) =>
 {
     var email = EmailAuthValidation.NormalizeEmail(payload?.Email);
@@ -1370,7 +1371,7 @@ app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload)
     await locker.WaitAsync();
     try
     {
-        var recentOtp = await LoadRecentEmailOtpAsync(metadataDbPath, email, "login");
+        var recentOtp = await GetLatestEmailOtpAsync(metadataDbPath, email, "login");
         // A repeat start within 30 seconds reuses the earlier authId and stores nothing new.
         // codeToSend stays null, so this request neither echoes a code nor sends another email.
         if (recentOtp is not null && nowUtc - recentOtp.CreatedAtUtc < TimeSpan.FromSeconds(30))
@@ -1382,7 +1383,7 @@ app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload)
             var authId = EmailOtp.GenerateAuthId();
             var linkSecret = EmailOtp.GenerateLinkSecret();
             var code = EmailOtp.DeriveCode(linkSecret);
-            await StoreEmailOtpAsync(
+            await StorePendingEmailOtpAsync(
                 metadataDbPath,
                 email,
                 EmailOtp.Hash(code),
@@ -1444,7 +1445,7 @@ app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload)
                 // The stored code is removed when delivery fails. Otherwise the client's retry
                 // would land inside the 30-second reuse window above and get an authId whose email
                 // never arrived.
-                await DeleteEmailOtpAsync(metadataDbPath, responseAuthId);
+                await ConsumeEmailOtpByAuthIdAsync(metadataDbPath, responseAuthId);
             }
             finally
             {
@@ -1484,6 +1485,7 @@ app.MapPost("/auth/device-challenge", IResult (DeviceKeyChallengeRequest payload
         challenge.ExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest payload) => VerifyEmailOtpAsync(
     request,
     payload,
