@@ -1,5 +1,7 @@
 using System.Data.Common;
+using Serilog;
 using VellaTor.Core.Data;
+using VellaTor.Core.Storage;
 using VellaTor.Server;
 
 /// <summary>
@@ -231,4 +233,167 @@ internal partial class Program
         ChangeOperationType operation,
         string? uploadOperationId) =>
         InsertChangeEventAsync(connection, transaction, record, operation, uploadOperationId);
+
+    /// <summary>
+    /// Stored blob names that durable retention keeps (names ignore case): the blobs of the file
+    /// records retention protects (see <see cref="DurableRetention.AddProtectedFileRecordBlobsAsync"/>),
+    /// and with <paramref name="includeTombstones"/> also the blobs of deleted records still
+    /// restorable from the trash.
+    /// </summary>
+    internal static async Task<HashSet<string>> ListProtectedDurableBlobNamesAsync(
+        string dbPath,
+        bool includeTombstones,
+        DateTimeOffset? supersededGraceCutoffUtc)
+    {
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (!MetadataDbExists(dbPath))
+            return names;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await DurableRetention.AddProtectedFileRecordBlobsAsync(connection, supersededGraceCutoffUtc, names);
+        if (!includeTombstones)
+            return names;
+
+        var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT fr.stored_file_name, fr.delta_stored_file_name
+            FROM trash_items ti
+            INNER JOIN file_records fr ON fr.id = ti.deleted_record_id
+            WHERE ti.restored_at_utc IS NULL
+              AND ti.expires_at_utc > @now_utc;
+            """;
+        command.AddParam("@now_utc", DateTimeOffset.UtcNow.UtcDateTime.ToString("O"));
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            for (var ordinal = 0; ordinal < 2; ordinal++)
+            {
+                if (!reader.IsDBNull(ordinal) && !string.IsNullOrWhiteSpace(reader.GetString(ordinal)))
+                    names.Add(reader.GetString(ordinal));
+            }
+        }
+        return names;
+    }
+
+    /// <summary>
+    /// Physically deletes blobs whose rows were just expired, skipping any name still in use: a
+    /// staged blob row not yet expired, or a blob durable retention (trash included) still keeps.
+    /// Failures are logged and counted, never thrown, since callers run this in the background.
+    /// </summary>
+    internal static async Task CleanupOrphansAsync(string dbPath, IBlobStorage blobStorage, IReadOnlyCollection<string> blobNames)
+    {
+        if (blobNames.Count == 0)
+            return;
+        try
+        {
+            var protectedNames = await ListProtectedDurableBlobNamesAsync(
+                dbPath,
+                includeTombstones: true,
+                DurableRetention.SupersedeGraceCutoffUtc(DateTimeOffset.UtcNow));
+            await using var connection = ServerDb.Create(dbPath);
+            await connection.OpenAsync();
+            var stillStaged = connection.CreateCommand();
+            stillStaged.CommandText = """
+                SELECT 1 FROM staged_blobs
+                WHERE stored_file_name = @stored_file_name AND status <> 'expired'
+                LIMIT 1;
+                """;
+            var nameParameter = stillStaged.AddParam("@stored_file_name");
+            foreach (var blobName in blobNames.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                if (protectedNames.Contains(blobName))
+                    continue;
+                nameParameter.Value = blobName;
+                if (await stillStaged.ExecuteScalarAsync() is not null)
+                    continue;
+                await DeleteBlobWithRetriesAsync(blobStorage, blobName);
+            }
+        }
+        catch (Exception ex)
+        {
+            Interlocked.Increment(ref cleanupFailuresTotalCounter);
+            Log.Warning(ex, "Orphan blob cleanup failed for {Count} blob(s)", blobNames.Count);
+        }
+    }
+
+    /// <summary>Staged blobs every required device has acknowledged since start (see <see cref="RecordCompletedStagedBlob"/>).</summary>
+    internal static long stagedBlobsCompletedCounter;
+    /// <summary>Sum, in milliseconds, of the time those blobs took from staging to the last acknowledgement.</summary>
+    internal static long stagedBlobDeliveryMillisTotal;
+
+    /// <summary>
+    /// Counts a staged blob that just became fully acknowledged, and its delivery time from
+    /// <paramref name="stagedAtRaw"/> (round-trip text; an unreadable or missing time adds no latency).
+    /// </summary>
+    internal static void RecordCompletedStagedBlob(string? stagedAtRaw, DateTimeOffset acknowledgedAtUtc)
+    {
+        Interlocked.Increment(ref stagedBlobsCompletedCounter);
+        if (stagedAtRaw is not null
+            && DateTimeOffset.TryParse(stagedAtRaw, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal, out var stagedAtUtc)
+            && acknowledgedAtUtc >= stagedAtUtc)
+        {
+            Interlocked.Add(ref stagedBlobDeliveryMillisTotal, (long)(acknowledgedAtUtc - stagedAtUtc).TotalMilliseconds);
+        }
+    }
+
+    /// <summary>
+    /// True when no device that must receive the record is still missing its acknowledgement: every
+    /// live, full-folder-sync device (other than the origin) of an active member, subscribed under
+    /// the folder's default scope, has a staged_blob_acks row. A record with no folder, or whose
+    /// folder is gone, needs no further acknowledgement. <paramref name="folderScopeCache"/> (folder
+    /// id to default scope, null for a missing folder) spares a batch repeated scope lookups.
+    /// </summary>
+    internal static async Task<bool> IsAckedByAllRequiredDevicesAsync(
+        DbConnection connection,
+        DbTransaction transaction,
+        string recordId,
+        string? originDeviceId,
+        Dictionary<string, string?>? folderScopeCache = null)
+    {
+        var folderCommand = connection.CreateCommand();
+        folderCommand.Transaction = transaction;
+        folderCommand.CommandText = "SELECT folder_id FROM file_records WHERE id = @id LIMIT 1;";
+        folderCommand.AddParam("@id", recordId);
+        if (await folderCommand.ExecuteScalarAsync() is not string folderId || string.IsNullOrWhiteSpace(folderId))
+            return true;
+
+        if (folderScopeCache is null || !folderScopeCache.TryGetValue(folderId, out var scope))
+        {
+            var scopeCommand = connection.CreateCommand();
+            scopeCommand.Transaction = transaction;
+            scopeCommand.CommandText = "SELECT COALESCE(default_scope, 'all_devices') FROM folders WHERE id = @id LIMIT 1;";
+            scopeCommand.AddParam("@id", folderId);
+            scope = await scopeCommand.ExecuteScalarAsync() as string;
+            if (folderScopeCache is not null)
+                folderScopeCache[folderId] = scope;
+        }
+        if (scope is null)
+            return true;
+
+        var pendingCommand = connection.CreateCommand();
+        pendingCommand.Transaction = transaction;
+        pendingCommand.CommandText = """
+            SELECT 1
+            FROM devices d
+            WHERE d.revoked_at_utc IS NULL
+              AND d.full_folder_sync_supported = 1
+              AND d.id <> @origin_device_id
+              AND EXISTS (
+                  SELECT 1
+                  FROM folder_members fm
+                  LEFT JOIN folder_device_subs s ON s.folder_id = fm.folder_id AND s.device_id = d.id
+                  WHERE fm.folder_id = @folder_id AND fm.user_id = d.user_id
+                    AND fm.status = 'active' AND fm.removed_at_utc IS NULL
+                    AND (CASE WHEN @scope = 'selected'
+                              THEN COALESCE(s.enabled, 0) ELSE COALESCE(s.enabled, 1) END) = 1)
+              AND NOT EXISTS (SELECT 1 FROM staged_blob_acks a WHERE a.record_id = @record_id AND a.device_id = d.id)
+            LIMIT 1;
+            """;
+        pendingCommand.AddParam("@origin_device_id", originDeviceId ?? string.Empty);
+        pendingCommand.AddParam("@folder_id", folderId);
+        pendingCommand.AddParam("@scope", VellaTor.Core.Folders.FolderScope.Normalize(scope));
+        pendingCommand.AddParam("@record_id", recordId);
+        return await pendingCommand.ExecuteScalarAsync() is null;
+    }
 }
