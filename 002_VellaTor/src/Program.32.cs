@@ -1806,6 +1806,12 @@ app.Lifetime.ApplicationStarted.Register(() =>
 #endif // START_PENDING
 // Routes whose handlers compile now. The other Map calls follow as their files come into the
 // build (see the README, "server start").
+// The manual transfer routes (E2E state and preflight, /me/key-store-status, and the batch routes of
+// ManualTransferBatchEndpoints.Map) wait for the quota and temp-file handlers their Dependencies
+// take: GetUserByIdAsync, GetEffectiveQuotaBytes, IsMonetizationEnabled, GetUserQuotaBytes,
+// GetGlobalCommittedPayloadBytes, GetRemainingStorageBytes, BuildRelayQuotaExceededResponse,
+// StreamUploadToTempFileAsync, OpenTempFileForReadAndDeleteOnClose, nothing declares them yet.
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 var manualTransferDependencies = new VellaTor.Server.Transfers.ManualTransferEndpoints.Dependencies(
     options,
     metadataDbPath,
@@ -1816,6 +1822,7 @@ var manualTransferDependencies = new VellaTor.Server.Transfers.ManualTransferEnd
     VellaTor.Server.Transfers.ManualTransferProjection.ReadRow);
 VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDependencies);
 VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
+#endif // START_PENDING
 
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");

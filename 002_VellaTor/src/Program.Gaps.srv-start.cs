@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using VellaTor.Server.Transfers;
 
 /// <summary>
 /// Helpers the start reads that nothing declared (branch srv-start).
@@ -36,16 +35,5 @@ internal partial class Program
         var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         File.WriteAllText(path, secret);
         return secret;
-    }
-
-    /// <summary>
-    /// The bearer session of a request for the manual transfer routes: the session when the
-    /// <c>Authorization: Bearer</c> token is current, else 401 (no or unknown token) or the
-    /// <c>device_revoked</c> answer (revoked device).
-    /// </summary>
-    internal static async Task<ManualTransferEndpoints.BearerSessionAccess> RequireBearerSessionAsync(HttpRequest request, string dbPath)
-    {
-        var (session, failure) = await AuthorizeBearerSessionAsync(request, dbPath);
-        return new ManualTransferEndpoints.BearerSessionAccess(session, failure);
     }
 }

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 
@@ -27,31 +29,28 @@ public sealed class ServerStartTests
     }
 
     [Fact]
-    public async Task Manual_transfer_state_needs_a_bearer_session()
+    public async Task Device_challenge_issues_a_server_key_challenge()
     {
         await using var server = await RunningServer.StartAsync();
 
-        using var anonymous = await server.Client.GetAsync("/manual-transfers/e2e/state");
-        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+        using var response = await server.Client.PostAsJsonAsync("/auth/device-challenge", new { device_id = "laptop-1" });
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, "/manual-transfers/e2e/state");
-        request.Headers.Authorization = new("Bearer", "not-a-token-this-server-issued");
-        using var unknownToken = await server.Client.SendAsync(request);
-        Assert.Equal(HttpStatusCode.Unauthorized, unknownToken.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Matches("^[0-9a-f]{32}$", body.RootElement.GetProperty("challengeId").GetString());
+        Assert.False(string.IsNullOrWhiteSpace(body.RootElement.GetProperty("serverPublicKey").GetString()));
+        Assert.True(DateTimeOffset.Parse(body.RootElement.GetProperty("expiresAtUtc").GetString()!) > DateTimeOffset.UtcNow);
     }
 
     [Fact]
-    public async Task Key_store_status_refuses_an_unknown_bearer()
+    public async Task Device_challenge_refuses_an_invalid_device_id()
     {
         await using var server = await RunningServer.StartAsync();
 
-        using var request = new HttpRequestMessage(HttpMethod.Put, "/me/key-store-status")
-        {
-            Content = new StringContent("{\"blocked\":false}", System.Text.Encoding.UTF8, "application/json")
-        };
-        request.Headers.Authorization = new("Bearer", "unknown");
-        using var response = await server.Client.SendAsync(request);
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        using var response = await server.Client.PostAsJsonAsync("/auth/device-challenge", new { device_id = "not valid!" });
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("invalid_device", await response.Content.ReadAsStringAsync());
     }
 
     /// <summary>
