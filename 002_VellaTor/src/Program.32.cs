@@ -1824,6 +1824,57 @@ VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDepe
 VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
 #endif // START_PENDING
 
+#if START_PENDING_HANDLERS // the Map calls and loops for handlers whose files are still held out; drop the #if as they build
+// Health and readiness (Program.29's EndpointHandlers, Program.30's probes); the launcher tries
+// /health/ready, /ready, /health/live and /health in that order.
+var endpointHandlers = new EndpointHandlers();
+app.MapGet("/health", endpointHandlers.GetReadyHealth);
+app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
+app.MapGet("/health/ready", Ready);
+app.MapGet("/ready", Ready);
+app.MapGet("/stats", Stats);
+app.MapGet("/version", GetServerVersion);
+// Folders (Program.Routes): the agent and the launcher call POST /folders/create and GET /folders.
+var routeHandlers = new RouteHandlers();
+app.MapPost("/folders/create", routeHandlers.HandleCreateFolder);
+app.MapGet("/folders", routeHandlers.HandleListFolders);
+app.MapGet("/folders/{folderId}/devices", routeHandlers.HandleGetFolderDevices);
+app.MapGet("/folders/{folderId}/e2e", routeHandlers.HandleGetFolderE2E);
+app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
+app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
+app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
+app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
+// /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
+MapUploadSessionRoutes(app);
+// Maintenance: the startup storage audit, then the periodic sweep (Program.28).
+StartStartupStorageAudit();
+if (options.MaintenanceSweepEnabled)
+{
+    _ = Task.Run(async () =>
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(Math.Max(1, options.MaintenanceSweepIntervalSeconds)));
+        try
+        {
+            while (await timer.WaitForNextTickAsync(app.Lifetime.ApplicationStopping).ConfigureAwait(false))
+            {
+                try
+                {
+                    await RunMaintenanceSweepAsync("timer");
+                }
+                catch (Exception exception)
+                {
+                    // RunMaintenanceSweepAsync has already counted and recorded the failure.
+                    app.Logger.LogError(exception, "Maintenance sweep failed");
+                }
+            }
+        }
+        catch (OperationCanceledException) when (app.Lifetime.ApplicationStopping.IsCancellationRequested)
+        {
+        }
+    });
+}
+#endif // START_PENDING_HANDLERS
+
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");
 #if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
