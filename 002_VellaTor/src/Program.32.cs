@@ -1825,6 +1825,14 @@ VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferD
 #endif // START_PENDING
 
 #if START_PENDING_HANDLERS // the Map calls and loops for handlers whose files are still held out; drop the #if as they build
+// Contact Clipboard binds its offers to this relay's public origin (empty while the feature is off).
+contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
+    options.PublicUrl ?? string.Empty,
+    options.ContactClipboardEnabled);
+// The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
+// /v1/tunnel/data/{tunnelId}.
+tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
+WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
 // Health and readiness (Program.29's EndpointHandlers, Program.30's probes); the launcher tries
 // /health/ready, /ready, /health/live and /health in that order.
 var endpointHandlers = new EndpointHandlers();
