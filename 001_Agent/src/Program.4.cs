@@ -28,7 +28,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
 
     // Sealed plaintext snapshot: delta generation and the chunk upload read
     // the same bytes.
-    using var plaintextSnapshot = OpenValidatedUploadSnapshot(uploadQueue, entry, rootFolder, cancellationToken);
+    using var plaintextSnapshot = ValidateUploadSource(uploadQueue, entry, rootFolder!, cancellationToken);
     if (plaintextSnapshot is null)
     {
         return null;
@@ -49,30 +49,30 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
     // Try to generate a delta from the server's previous shadow copy.
     if (deltaEnabled)
     {
-        var shadowPath = ResolveDeltaBasisShadowPath(entry.ObjectPath);
+        var shadowPath = FindSignaturesRoot(entry.ObjectPath);
         if (shadowPath is not null)
         {
             var shadowDir = Path.GetDirectoryName(shadowPath);
-            var deltaResult = GeneratePlaintextDelta(
+            var deltaResult = TryComputeDelta(
                 shadowPath,
                 entry.RelativePath,
                 entry.ObjectPath,
                 shadowDir,
                 entry.SizeBytes,
-                () => OpenUploadSnapshot(plaintextSnapshot),
+                () => OpenAuthorizedUploadSnapshot(plaintextSnapshot, entry, rootFolder),
                 cancellationToken);
 
             if (deltaResult is not null)
             {
-                temporaryDeltaSignaturePath = deltaResult.Value.signaturePath;
-                deltaSize = deltaResult.Value.deltaSize;
+                temporaryDeltaSignaturePath = deltaResult.Value.Path;
+                deltaSize = deltaResult.Value.Size;
 
                 // Mint a sealed snapshot for the signature before the session
                 // creation request begins.
                 deltaSnapshot = wireSnapshots.TryCreate(
                     RootFolderForObjectPath(entry.ObjectPath),
                     temporaryDeltaSignaturePath,
-                    deltaResult.Value.signatureHash,
+                    deltaResult.Value.ContentHash,
                     deltaSize,
                     isDelta: false,
                     cancellationToken);
@@ -80,11 +80,11 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
                 {
                     // If a sealed snapshot of the signature cannot be made, the upload is
                     // abandoned for this cycle rather than sending unsealed bytes.
-                    DiscardDeltaSignature(temporaryDeltaSignaturePath);
+                    TryDeleteDeltaArtifact(temporaryDeltaSignaturePath);
                     return null;
                 }
 
-                expectedDeltaHash = ReadDeltaManifest(shadowPath, entry.RelativePath);
+                expectedDeltaHash = ReadLastSyncedHash(shadowPath, entry.RelativePath);
                 if (expectedDeltaHash is null)
                 {
                     // Without the server's manifest hash the delta cannot be declared, so the
@@ -109,7 +109,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
 
         if (temporaryDeltaSignaturePath is not null && expectedDeltaHash is not null)
         {
-            session = await CreateUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, entry, uploadChunkSizeBytes, deltaSize, expectedDeltaHash, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization);
+            session = await CreateDeltaUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, entry, uploadChunkSizeBytes, deltaSize, expectedDeltaHash, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization);
             if (session is null)
             {
                 // Delta base missing or delta failed, clean up and fall back to full
@@ -557,7 +557,7 @@ internal static bool HandleUploadQuotaRefusal(
         if (UploadQuotaState.ShouldAnnounceRefusal(TimeSpan.FromMinutes(5)))
         {
             Console.WriteLine($"[sync][UPLOAD_LIMIT] cause={cause} File not uploaded: {refusalLine}. path={LogValue.Escape(relativePath)} fileSize={FormatBytes(fileSizeBytes)} buffer={FormatBytes(quotaFailure.RelayQuotaBytes)} used={FormatBytes(quotaFailure.StagedBytes)} available={FormatBytes(room)} missing={FormatBytes(quotaFailure.MissingBytes)}");
-            Console.WriteLine("[sync][ACTION][UPGRADE] Need more relay buffer for this file. Upgrade: " + BuildUploadQuotaUpgradeHint());
+            Console.WriteLine("[sync][ACTION][UPGRADE] Need more relay buffer for this file. Upgrade: " + GetUpgradeUrl());
             VellaTor.Core.Diagnostics.Telemetry.CaptureNotice(
                 cause == "file_too_big"
                     ? $"Upload refused: a file ({FormatBytes(fileSizeBytes)}) is larger than the space left in the account's relay allowance ({FormatBytes(room)} free of {FormatBytes(quotaFailure.RelayQuotaBytes)}). It stays queued until the allowance frees up or the account upgrades."
@@ -576,10 +576,10 @@ internal static bool HandleUploadQuotaRefusal(
     {
         if (UploadQuotaState.ShouldAnnounceRefusal(TimeSpan.FromMinutes(5)))
         {
-            var configuredLimit = TryParseServerSizeLimit(body);
+            var configuredLimit = ParseDeclaredRelayUploadLimit(body);
             var limit = configuredLimit.HasValue ? FormatBytes(configuredLimit.Value) : "server configured limit";
             Console.WriteLine($"[sync][UPLOAD_LIMIT] cause=file_too_big File not uploaded: it exceeds the server upload limit. path={LogValue.Escape(relativePath)} fileSize={FormatBytes(fileSizeBytes)} limit={limit}");
-            Console.WriteLine("[sync][ACTION][UPGRADE] Need a larger upload limit for this file. Upgrade: " + BuildUploadQuotaUpgradeHint());
+            Console.WriteLine("[sync][ACTION][UPGRADE] Need a larger upload limit for this file. Upgrade: " + GetUpgradeUrl());
         }
 
         return true;
@@ -688,7 +688,7 @@ internal static bool IsRefusedAtStaging(string filePath, string? rootFolder, lon
         return false;
     }
 
-    RecordRelayLimitRefusal(filePath, relativePath, plaintextBytes, plaintextWireBytes, requestCeiling);
+    HandleRelayUploadSizeOpen(filePath, relativePath, plaintextBytes, plaintextWireBytes, requestCeiling);
     return true;
 }
 
@@ -720,7 +720,7 @@ internal static void RejectAbsoluteUploadForRelayLimit(
     var localPath = root is null ? null : UploadQueueEntryLocalPath(entry, root);
     if (localPath is not null)
     {
-        RecordRelayLimitRefusal(localPath, entry.RelativePath, entry.SizeBytes, wireBytes, ceiling);
+        HandleRelayUploadSizeOpen(localPath, entry.RelativePath, entry.SizeBytes, wireBytes, ceiling);
     }
 }
 

@@ -67,6 +67,14 @@ internal sealed class UploadChunkAbortCycleSignal : Exception
 
 internal sealed class DeltaBaseUnavailableException : Exception
 {
+    public DeltaBaseUnavailableException(string relativePath, int statusCode, string? status)
+        : base($"Delta base unavailable on the relay for {relativePath}: HTTP {statusCode} {status}")
+    {
+        RelativePath = relativePath;
+        StatusCode = statusCode;
+        Status = status;
+    }
+
     public string RelativePath { get; }
     public int StatusCode { get; }
     public string? Status { get; }
