@@ -41,7 +41,7 @@ internal partial class Program
         // against this value, so a mode change mid-operation aborts the upload instead of sharing
         // bytes read under the old authorization.
         var originalReaderMode = AgentReaderMode.ObserveMutationAuthorization();
-        UploadOperationScopeSnapshot? stabilityScope = null;
+        UploadConflictRecoveryScope? stabilityScope = null;
         bool StillCurrent()
         {
             return AgentReaderMode.StillCurrent(originalReaderMode);
@@ -102,7 +102,7 @@ internal partial class Program
             // is being examined; the size check below must use the current spelling.
             filePath = LocalSavePathPolicy.ResolveTrackedCaseAlias(originalPath, rootFolder, stateStore);
         }
-        if (WarnAndDropOversizedUpload(filePath, rootFolder, preHashSnapshot.Length, maxUploadBytes, serverUrl))
+        if (IsRefusedAtStaging(filePath, rootFolder, preHashSnapshot.Length, maxUploadBytes, serverUrl))
         {
             UploadFileStabilityTracker.Current.Forget(filePath);
             return;
@@ -258,7 +258,7 @@ internal partial class Program
 
         // Checked again against the staged length because the file can grow between the first stat
         // and staging.
-        if (WarnAndDropOversizedUpload(
+        if (IsRefusedAtStaging(
             filePath, rootFolder, snapshot.Length, maxUploadBytes, serverUrl))
         {
             UploadFileStabilityTracker.Current.Forget(filePath);
@@ -379,7 +379,7 @@ internal partial class Program
         // infers a rename.
         string? renameSourceRelativePath = forceRestage
             ? null
-            : InferRenameSource(rootFolder, relativePath, fileHash, snapshot!.Length, stateStore);
+            : ResolveDeletedRelativePathByHash(rootFolder, relativePath, fileHash, snapshot!.Length, stateStore);
         if (AutomaticSharedRemovalPolicy.AllowsRename && !string.IsNullOrWhiteSpace(renameSourceRelativePath))
         {
             if (!StillCurrent())
@@ -388,7 +388,7 @@ internal partial class Program
             }
 
             var renameSourceEntry = stateStore.Get(renameSourceRelativePath);
-            var renameResponse = await RetryWithBackoffAsync(
+            var renameResponse = await SendWithRetryAsync(
                 ct => httpClient.PostAsync(
                     "/v1/rename",
                     JsonContent.Create(new
@@ -404,7 +404,7 @@ internal partial class Program
             {
                 if (renameResponse.IsSuccessStatusCode)
                 {
-                    var rename = await ReadJsonResponseAsync<RenameResponse>(
+                    var rename = await ParseJsonPayloadAsync<RenameResponse>(
                         renameResponse.Content,
                         "upload-path rename inference",
                         cancellationToken);
@@ -420,7 +420,7 @@ internal partial class Program
                             null,
                             null,
                             null,
-                            unrestorable: false,
+                            preservedLocal: false,
                             contentSample: null);
                         stateStore.Upsert(
                             relativePath,
@@ -428,7 +428,7 @@ internal partial class Program
                             fileHash,
                             snapshot.Length,
                             snapshot.LastWriteTimeUtc.Ticks,
-                            unrestorable: false,
+                            preservedLocal: false,
                             contentSample: updateFingerprintSample);
                         UploadFileStabilityTracker.Current.Forget(filePath);
                         Console.WriteLine($"[sync][IMPORTANT][RENAME] {LogValue.Escape(renameSourceRelativePath)} -> {LogValue.Escape(relativePath)}");
@@ -574,14 +574,14 @@ internal partial class Program
             if (wasUploaded)
             {
                 RememberUnchangedContent(filePath, fileHash, knownHashes, gate);
-                stateStore.Upsert(relativePath, serverRecord.Version, fileHash, snapshot.Length, snapshot.LastWriteTimeUtc.Ticks, unrestorable: false, contentSample: updateFingerprintSample);
+                stateStore.Upsert(relativePath, serverRecord.Version, fileHash, snapshot.Length, snapshot.LastWriteTimeUtc.Ticks, preservedLocal: false, contentSample: updateFingerprintSample);
                 uploadQueue.RenameIntents?.RememberCommittedUploadedFile(
                     relativePath,
                     serverRecord.Version,
                     fileHash,
                     cancellationToken);
                 var signatureRoot = Path.Combine(rootFolder, ".vellator", "signatures");
-                WarmUploadSignatureCache(filePath, signatureRoot, relativePath);
+                SaveSignatureBestEffort(filePath, signatureRoot, relativePath);
                 if (markedUploaded)
                 {
                     Console.WriteLine($"[sync][METRICS] done-add size={snapshot.Length} type=UPLOAD path={LogValue.Escape(relativePath)}");

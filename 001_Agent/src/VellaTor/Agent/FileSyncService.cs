@@ -34,8 +34,8 @@ internal sealed record DurableUploadQueueEntry(
     long SizeBytes,
     string ObjectPath,
     DateTimeOffset UpdatedAtUtc,
-    DateTimeOffset? UploadedAtUtc,
-    string? UploadSessionId,
+    DateTimeOffset? UploadedAtUtc = null,
+    string? UploadSessionId = null,
     long Sequence = 0);
 
 /// <summary>
