@@ -273,7 +273,7 @@ internal partial class Program
         if (!TryGetRelativePath(Path.GetFullPath(rootFolder), markerPath, out var markerRelativePath)) return;
         if (!DirectoryMarkerPolicy.ShouldPublish(markerExisted, stateStore.Get(markerRelativePath)?.LastSyncedHash)) return;
 
-        await UploadFileAsync(
+        await UploadLocalFileAsync(
             markerPath,
             rootFolder,
             serverUrl,
@@ -324,8 +324,8 @@ internal partial class Program
         var result = CommittedScanRenameBookkeeper.Apply(
             stateStore, oldSnapshotEntry, newRelativePath, committedVersion, contentHash,
             sizeBytes, lastWriteTicks, sourceNotFound);
-        if (result.OldPathUpdated) ClearEditHash(oldFullPath, knownHashes, gate);
-        if (result.NewPathUpdated) StoreEditHash(newFullPath, contentHash, knownHashes, gate);
+        if (result.OldPathUpdated) ForgetUnchangedContent(oldFullPath, knownHashes, gate);
+        if (result.NewPathUpdated) RememberUnchangedContent(newFullPath, contentHash, knownHashes, gate);
         return result;
     }
 
@@ -356,7 +356,7 @@ internal partial class Program
         // because its state is not yet confirmed.
         var result = CommittedScanRenameBookkeeper.ApplyUnconfirmed(
             stateStore, oldSnapshotEntry, newRelativePath);
-        if (result.OldPathUpdated) ClearEditHash(oldFullPath, knownHashes, gate);
+        if (result.OldPathUpdated) ForgetUnchangedContent(oldFullPath, knownHashes, gate);
         return result;
     }
 

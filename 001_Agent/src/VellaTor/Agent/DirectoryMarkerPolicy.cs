@@ -37,4 +37,17 @@ internal static class DirectoryMarkerPolicy
         var prefix = directory + "/";
         return plannedPaths.Any(path => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
     }
+    /// <summary>
+    /// Whether a scan may write a missing marker: not when the marker has a state row that was
+    /// never synced (<paramref name="markerRowUnsynced" />: the folder's marker was retired or is
+    /// still waiting for its own upload), so a scan does not bring a retired folder back.
+    /// </summary>
+    internal static bool ShouldCreateFromScan(bool markerRowUnsynced) => !markerRowUnsynced;
+
+    /// <summary>
+    /// Whether a marker must be uploaded: one just written (<paramref name="markerExisted" /> false)
+    /// always, an existing one until its state shows the synced marker content.
+    /// </summary>
+    internal static bool ShouldPublish(bool markerExisted, string? lastSyncedHash)
+        => !markerExisted || !string.Equals(lastSyncedHash, EmptyMarkerHash, StringComparison.OrdinalIgnoreCase);
 }
