@@ -55,7 +55,7 @@ internal partial class Program
         // updated and nothing is sent.
         if (!authorizationObservation.Authorized || AgentReaderMode.RefreshAndIsOutboundSuppressed())
         {
-            await SyncLocalRenameAsAdditiveSnapshotAsync(
+            await QuarantineLocalRenameAsync(
                 eventArgs.OldFullPath,
                 eventArgs.FullPath,
                 oldRelative,
@@ -164,7 +164,7 @@ internal partial class Program
                 return;
             }
 
-            await SyncLocalRenameAsAdditiveSnapshotAsync(
+            await QuarantineLocalRenameAsync(
                 eventArgs.OldFullPath,
                 eventArgs.FullPath,
                 oldRelative,
@@ -180,7 +180,7 @@ internal partial class Program
             authorizationObservation);
         if (!allowExplicitRename)
         {
-            await SyncLocalRenameAsAdditiveSnapshotAsync(
+            await QuarantineLocalRenameAsync(
                 eventArgs.OldFullPath,
                 eventArgs.FullPath,
                 oldRelative,
@@ -208,7 +208,7 @@ internal partial class Program
             // The pending echo is registered before the request so an echo of this rename arriving
             // from the relay while the call is in flight can be matched and ignored; every failure
             // path below removes it again.
-            response = await SendCompaniionRequestWithRetryAsync(
+            response = await SendWithRetryAsync(
                 token => httpClient.PostAsJsonAsync($"{serverUrl}/companion/rename", new CompanionRenameRequest
                 {
                     OldPath = oldRelative,
@@ -246,7 +246,7 @@ internal partial class Program
                     if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized
                         || response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                     {
-                        await SyncLocalRenameAsAdditiveSnapshotAsync(
+                        await QuarantineLocalRenameAsync(
                             eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore,
                             cancellationToken);
                     }
@@ -259,7 +259,7 @@ internal partial class Program
             }
             else
             {
-                var responseBody = await ReadJsonResponseWithDiagnosticsAsync<RenameResponse>(
+                var responseBody = await ReadRenameAcknowledgementAsync<RenameResponse>(
                     response.Content,
                     "watcher rename",
                     cancellationToken);

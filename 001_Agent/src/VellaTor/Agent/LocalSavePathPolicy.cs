@@ -25,6 +25,14 @@ internal static class LocalSavePathPolicy
         RegexOptions.CultureInvariant);
 
     /// <summary>
+    /// True for a rename that only moves a file into an untracked macOS save temporary (an editor
+    /// setting the original aside while it saves): the watcher ignores it, because the save's
+    /// rename back onto the real name carries the change.
+    /// </summary>
+    internal static bool IsNewMacSaveTemporaryRename(string oldFullPath, string newFullPath, string rootFolder, LocalStateStore stateStore)
+        => IsNewMacSaveTemporary(newFullPath, rootFolder, stateStore);
+
+    /// <summary>
     /// True for a macOS save temporary at <paramref name="fullPath"/> (its name, or a folder on its
     /// way) that has no synced state row: a tracked path keeps syncing whatever its name.
     /// </summary>

@@ -496,7 +496,7 @@ internal sealed class LocalStateStore : IDisposable, IPreservedLocalStateStore
     public void Upsert(
         string relativePath,
         int version,
-        string? lastSyncedHash,
+        string? lastSyncedHash = null,
         long? sizeBytes = null,
         long? lastWriteTicks = null,
         bool preservedLocal = false,
