@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using VellaTor.Core.Crypto;
 
 namespace VellaTor.Agent.Tests;
 
@@ -9,7 +10,8 @@ public class JoinVerbTests
 {
     /// <summary>Answers POST /invites/consume the way the server's consume route does for a folder
     /// invite with device fields (the server itself has no start yet).</summary>
-    private static async Task<(WebApplication App, string Url, List<JsonElement> Requests)> StartConsumeEndpointAsync()
+    private static async Task<(WebApplication App, string Url, List<JsonElement> Requests)> StartConsumeEndpointAsync(
+        InviteEnvelope.Sealed? folderKeyEnvelope = null)
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -28,6 +30,8 @@ public class JoinVerbTests
                 folderId = "folder-1",
                 membershipStatus = "active",
                 role = "editor",
+                e2eFolderKeyCiphertext = folderKeyEnvelope?.CiphertextBase64,
+                e2eFolderKeyNonce = folderKeyEnvelope?.NonceBase64,
                 device = new
                 {
                     deviceId, userId = "user-1", deviceName = "d", platform = "linux",
@@ -77,5 +81,25 @@ public class JoinVerbTests
         Assert.Equal(1, result.ExitCode);
         Assert.Contains("HTTP 409", result.Stdout);
         Assert.False(File.Exists(Path.Combine(folder, ".vellator", "state", "auth-session.json")));
+    }
+
+    [Fact]
+    public async Task Join_of_an_encrypted_folder_keeps_the_folder_key_opened_with_the_wrap_secret()
+    {
+        var key = FolderKey.Generate();
+        var (app, url, _) = await StartConsumeEndpointAsync(InviteEnvelope.Wrap(key, "wrap-secret", "folder-1"));
+        await using var _app = app;
+        var folder = Path.Combine(AgentProcess.TempDir(), "joined");
+
+        var result = await Task.Run(() => AgentProcess.Run(["join", "invite-1", "secret-1", url, folder],
+            new Dictionary<string, string>
+            {
+                ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir(),
+                ["VELLATOR_FOLDER_WRAP_SECRET"] = "wrap-secret",
+            }));
+
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("[join] Stored E2E folder key for folder folder-1.", result.StdoutLines);
+        Assert.Equal(key.ToBase64(), FolderKeyHandoff.TryRead(folder)?.ToBase64());
     }
 }
