@@ -52,6 +52,14 @@ public sealed class ClipboardDeviceViewModel : INotifyPropertyChanged
     public IBrush StatusColor { get => _statusColor; set => SetField(ref _statusColor, value); }
     public long LastSeenUtcMs { get => _lastSeenUtcMs; set => SetField(ref _lastSeenUtcMs, value); }
 
+    // The names the dashboard's clipboard row template binds to.
+    public string Key => DeviceId;
+    public string Title => DeviceName;
+    public string Value => StatusText;
+    public IBrush DotFill => StatusColor;
+    public string Badge => PlatformBadge;
+    public bool IsClipboardToLocal { get => IsOn; set => IsOn = value; }
+
     /// <summary>Takes a fresh roster row's values; the device id stays this row's.</summary>
     internal void UpdateFrom(ClipboardDeviceViewModel source)
     {
@@ -76,5 +84,20 @@ public sealed class ClipboardDeviceViewModel : INotifyPropertyChanged
         return true;
     }
 
-    private void OnPropertyChanged(string? name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    private void OnPropertyChanged(string? name)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        var alias = name switch
+        {
+            nameof(DeviceId) => nameof(Key),
+            nameof(DeviceName) => nameof(Title),
+            nameof(StatusText) => nameof(Value),
+            nameof(StatusColor) => nameof(DotFill),
+            nameof(PlatformBadge) => nameof(Badge),
+            nameof(IsOn) => nameof(IsClipboardToLocal),
+            _ => null,
+        };
+        if (alias is not null)
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(alias));
+    }
 }
