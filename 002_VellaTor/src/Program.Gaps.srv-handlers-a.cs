@@ -396,4 +396,18 @@ internal partial class Program
         pendingCommand.AddParam("@record_id", recordId);
         return await pendingCommand.ExecuteScalarAsync() is null;
     }
+
+    /// <summary>
+    /// Forgets a stored blob that was confirmed deleted: its acked and expired staged rows are marked
+    /// blob-deleted and its package metadata removed, in one transaction
+    /// (<see cref="PackageObjectStore.FinalizeDeletedStoredBlobAsync"/>).
+    /// </summary>
+    internal static async Task RemoveReferenceMetadataAsync(string dbPath, string storedFileName, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(storedFileName) || !MetadataDbExists(dbPath))
+            return;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync(cancellationToken);
+        await PackageObjectStore.FinalizeDeletedStoredBlobAsync(connection, storedFileName, DateTimeOffset.UtcNow);
+    }
 }
