@@ -490,7 +490,7 @@ WHERE session_id = @session_id
             disposition = await reservationStore.TryBeginAbandonedFinalizationCleanupAsync(
                 "sync-upload-session",
                 operationId,
-                releaseRequest: true);
+                finalizerLeaseProvenDead: true);
         }
         // An empty list means nothing to delete; it is not an error.
         if (disposition != DurableUploadCleanupDisposition.AlreadyClean &&
@@ -639,7 +639,7 @@ WHERE state = 'open'
                     await reservationStore.TryBeginAbandonedFinalizationCleanupAsync(
                         "sync-upload-session",
                         operationId,
-                        releaseRequest: true);
+                        finalizerLeaseProvenDead: true);
                 forcedAfterLeaseFence =
                     disposition == DurableUploadCleanupDisposition.AlreadyClean ||
                     disposition == DurableUploadCleanupDisposition.CleanupPending;
