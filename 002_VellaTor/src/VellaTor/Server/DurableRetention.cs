@@ -58,6 +58,12 @@ internal static class DurableRetention
         }
     }
 
+    /// <summary>
+    /// The retention clock's current time in the form stored timestamps take (round-trip UTC
+    /// text), so SQL can compare it with expiry columns as text.
+    /// </summary>
+    internal static string NowUtc() => DateTimeOffset.UtcNow.UtcDateTime.ToString("O");
+
     /// <summary>The optional grace cutoff per <see cref="GraceSecondsEnvVar"/>,
     /// or null when unset, empty, non-integer or negative.</summary>
     internal static DateTimeOffset? SupersedeGraceCutoffUtc(DateTimeOffset nowUtc)
