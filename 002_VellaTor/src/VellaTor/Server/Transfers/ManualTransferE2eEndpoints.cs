@@ -14,7 +14,7 @@ using VellaTor.Core.Data;
 
 namespace VellaTor.Server.Transfers;
 
-internal static class ManualTransferE2eEndpoints
+internal static partial class ManualTransferE2eEndpoints
 {
     private const string Prefix = "/manual-transfers/e2e";
     internal const int CapabilityMetadataMaxBytes = 16 * 1024;
