@@ -35,6 +35,7 @@ using System.Reflection;
 using VellaTor.Server;
 using VellaTor.Server.ContactClipboard;
 using VellaTor.Core.Data;
+using VellaTor.Core.Storage;
 using VellaTor.Core.Email;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Push;
@@ -1342,6 +1343,7 @@ app.MapPost("/devices/register", async Task<IResult> (HttpRequest request, Devic
         sessionTokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
+#endif // START_PENDING
 app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload) =>
 {
     var email = EmailAuthValidation.NormalizeEmail(payload?.Email);
@@ -1369,7 +1371,7 @@ app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload)
     await locker.WaitAsync();
     try
     {
-        var recentOtp = await LoadRecentEmailOtpAsync(metadataDbPath, email, "login");
+        var recentOtp = await GetLatestEmailOtpAsync(metadataDbPath, email, "login");
         // A repeat start within 30 seconds reuses the earlier authId and stores nothing new.
         // codeToSend stays null, so this request neither echoes a code nor sends another email.
         if (recentOtp is not null && nowUtc - recentOtp.CreatedAtUtc < TimeSpan.FromSeconds(30))
@@ -1381,7 +1383,7 @@ app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload)
             var authId = EmailOtp.GenerateAuthId();
             var linkSecret = EmailOtp.GenerateLinkSecret();
             var code = EmailOtp.DeriveCode(linkSecret);
-            await StoreEmailOtpAsync(
+            await StorePendingEmailOtpAsync(
                 metadataDbPath,
                 email,
                 EmailOtp.Hash(code),
@@ -1443,7 +1445,7 @@ app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload)
                 // The stored code is removed when delivery fails. Otherwise the client's retry
                 // would land inside the 30-second reuse window above and get an authId whose email
                 // never arrived.
-                await DeleteEmailOtpAsync(metadataDbPath, responseAuthId);
+                await ConsumeEmailOtpByAuthIdAsync(metadataDbPath, responseAuthId);
             }
             finally
             {
@@ -1483,6 +1485,7 @@ app.MapPost("/auth/device-challenge", IResult (DeviceKeyChallengeRequest payload
         challenge.ExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest payload) => VerifyEmailOtpAsync(
     request,
     payload,
@@ -1803,6 +1806,82 @@ app.Lifetime.ApplicationStarted.Register(() =>
 #endif // START_PENDING
 // Routes whose handlers compile now. The other Map calls follow as their files come into the
 // build (see the README, "server start").
+// The manual transfer routes (E2E state and preflight, /me/key-store-status, and the batch routes of
+// ManualTransferBatchEndpoints.Map) wait for the quota and temp-file handlers their Dependencies
+// take: GetUserByIdAsync, GetEffectiveQuotaBytes, IsMonetizationEnabled, GetUserQuotaBytes,
+// GetGlobalCommittedPayloadBytes, GetRemainingStorageBytes, BuildRelayQuotaExceededResponse,
+// StreamUploadToTempFileAsync, OpenTempFileForReadAndDeleteOnClose, nothing declares them yet.
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
+var manualTransferDependencies = new VellaTor.Server.Transfers.ManualTransferEndpoints.Dependencies(
+    options,
+    metadataDbPath,
+    stagedBlobStorage,
+    pushSender,
+    ServerCapabilities.IsTransfersToContactsEnabled(),
+    RequireBearerSessionAsync,
+    VellaTor.Server.Transfers.ManualTransferProjection.ReadRow);
+VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDependencies);
+VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
+#endif // START_PENDING
+
+#if START_PENDING_HANDLERS // the Map calls and loops for handlers whose files are still held out; drop the #if as they build
+// Contact Clipboard binds its offers to this relay's public origin (empty while the feature is off).
+contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
+    options.PublicUrl ?? string.Empty,
+    options.ContactClipboardEnabled);
+// The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
+// /v1/tunnel/data/{tunnelId}.
+tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
+WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
+// Health and readiness (Program.29's EndpointHandlers, Program.30's probes); the launcher tries
+// /health/ready, /ready, /health/live and /health in that order.
+var endpointHandlers = new EndpointHandlers();
+app.MapGet("/health", endpointHandlers.GetReadyHealth);
+app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
+app.MapGet("/health/ready", Ready);
+app.MapGet("/ready", Ready);
+app.MapGet("/stats", Stats);
+app.MapGet("/version", GetServerVersion);
+// Folders (Program.Routes): the agent and the launcher call POST /folders/create and GET /folders.
+var routeHandlers = new RouteHandlers();
+app.MapPost("/folders/create", routeHandlers.HandleCreateFolder);
+app.MapGet("/folders", routeHandlers.HandleListFolders);
+app.MapGet("/folders/{folderId}/devices", routeHandlers.HandleGetFolderDevices);
+app.MapGet("/folders/{folderId}/e2e", routeHandlers.HandleGetFolderE2E);
+app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
+app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
+app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
+app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
+// /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
+MapUploadSessionRoutes(app);
+// Maintenance: the startup storage audit, then the periodic sweep (Program.28).
+StartStartupStorageAudit();
+if (options.MaintenanceSweepEnabled)
+{
+    _ = Task.Run(async () =>
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(Math.Max(1, options.MaintenanceSweepIntervalSeconds)));
+        try
+        {
+            while (await timer.WaitForNextTickAsync(app.Lifetime.ApplicationStopping).ConfigureAwait(false))
+            {
+                try
+                {
+                    await RunMaintenanceSweepAsync("timer");
+                }
+                catch (Exception exception)
+                {
+                    // RunMaintenanceSweepAsync has already counted and recorded the failure.
+                    app.Logger.LogError(exception, "Maintenance sweep failed");
+                }
+            }
+        }
+        catch (OperationCanceledException) when (app.Lifetime.ApplicationStopping.IsCancellationRequested)
+        {
+        }
+    });
+}
+#endif // START_PENDING_HANDLERS
 
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");
