@@ -216,7 +216,7 @@ internal partial class Program {
         }
 
         // ── 3. Blob storage reachable (opens container on object store) ──────
-        var (blobReady, blobError) = await ProbeBlobStorageAsync(stagedBlobStorage);
+        var (blobReady, blobError) = await ValidateBlobStorageAccessAsync(stagedBlobStorage);
         if (!blobReady) {
             return Results.Problem(blobError, statusCode: 503, title: "Blob storage is unavailable",
                 extensions: new Dictionary<string, object?> { ["reasonCode"] = "blob_storage_unavailable" });

@@ -197,7 +197,7 @@ partial class Program
                 await packageDownloadCleanupTestBarrier.SignalAndWaitAsync(req.HttpContext.RequestAborted);
             }
 
-            ackResults = await TryAcknowledgeBatchAsync(
+            ackResults = await AcknowledgeManyAsync(
                 metadataDbPath,
                 records,
                 deviceId,
@@ -303,7 +303,7 @@ partial class Program
 
         var observedDeviceName = GetObservedDeviceName(req);
 
-        var result = await TryAcknowledgeAsync(
+        var result = await AcknowledgeAsync(
             metadataDbPath,
             id,
             deviceId,
@@ -610,7 +610,7 @@ partial class Program
                     return Results.NotFound(new { error = "folder_not_found", folderId });
                 }
 
-                var outstandingInvites = await CountActiveInvitesByFolderAsync(
+                var outstandingInvites = await CountActiveFolderInvitesAsync(
                     metadataDbPath,
                     folderId,
                     DateTimeOffset.UtcNow);

@@ -157,7 +157,11 @@ FROM file_records;
         return (reader.GetI64(0), reader.GetI64(1), reader.GetI64(2));
     }
 
-    /// <summary>Upload operations by state (staged, acked, expired, failed).</summary>
+    /// <summary>
+    /// Upload operations by state (staged, acked, expired, failed): the tallies of Program.10.cs's
+    /// LoadUploadOperationStats, which stays out of the build for now; once it builds this should
+    /// forward to it.
+    /// </summary>
     internal static UploadOperationStats GetUploadOperationStats(string dbPath)
     {
         if (!MetadataDbExists(dbPath))
@@ -184,7 +188,8 @@ FROM file_records;
 
     /// <summary>
     /// Upload sessions by state (open, completed, aborted) and the chunks they hold, with the
-    /// chunks' total bytes.
+    /// chunks' total bytes: the tallies of Program.10.cs's LoadUploadSessionStats (counted per
+    /// session here), which stays out of the build for now; once it builds this should forward to it.
     /// </summary>
     internal static UploadSessionStats GetUploadSessionStats(string dbPath)
     {
