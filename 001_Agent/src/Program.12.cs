@@ -234,7 +234,7 @@ internal partial class Program
                     path => Directory.CreateDirectory(path),
                     FolderSessionPathSafety.IsSafeFolderSessionPath,
                     PauseExternalSync,
-                    FolderSessionIdFor,
+                    LoadOrCreateDeviceId,
                     FolderSessionPathSafety.IsMaterializationPending,
                     path => !FolderSessionPathSafety.TryRequestMaterialization(path),
                     OperatingSystem.IsWindows()
