@@ -16,6 +16,12 @@ internal sealed class UploadLedgerAttempt
         Error = error ?? string.Empty;
     }
 
+    public UploadLedgerAttempt(bool ready, UploadLedgerFailureKind kind, string error, string? subject)
+        : this(ready, kind, error)
+    {
+        Subject = subject;
+    }
+
     /// <summary>A fresh ready attempt each time, since <see cref="Subject"/> can be set on it.</summary>
     public static UploadLedgerAttempt Success => new(true, UploadLedgerFailureKind.None, string.Empty);
 

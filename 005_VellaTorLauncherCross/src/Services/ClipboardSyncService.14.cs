@@ -31,7 +31,6 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         string Text,
         string Hash,
         bool IsRemoteOrigin);
-    internal sealed record ClipboardApplyProof(string ApplyClassSecret, string AckSecret, string DeviceId);
 
     private sealed record ClipboardAutomaticApplyOutcome(
         ClipboardApplyResult Result,

@@ -22,7 +22,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     /// await is followed by a generation check, because the service can be replaced while this
     /// method is suspended.
     /// </summary>
-    private async Task RunAutomaticTickAsync(LongPollReceived? received)
+    private async Task RunAutomaticTickAsync(ReceivedPoll? received)
     {
         // A retained poll may complete after this service has been replaced. Capture its
         // account generation before any observation, restore, user dialog, or state write.

@@ -14,6 +14,7 @@ using SkiaSharp;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
+using ClipboardOperationStamp = (bool historyOperation, long generation);
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -19,7 +19,7 @@ public sealed partial class ClipboardSyncService
     /// Sends one bundle to a single device on the account and returns only after that device
     /// reports it applied the content, or with a failure code and a retryable flag.
     /// </summary>
-    public async Task<TargetedClipboardPublishResult> PublishTargetedAsync(
+    internal async Task<TargetedClipboardPublishResult> PublishTargetedAsync(
         ClipboardBundle bundle,
         string targetDeviceId,
         string clientEventId,

@@ -15,6 +15,9 @@ internal enum UploadLedgerFailureKind
     AgentTooOld,
     OwnFolderAgents,
     LedgerUnwritable,
+    AgentPathDrift,
+    AgentPathDown,
+    CorruptInstall,
 }
 
 internal enum FolderAgentLockState

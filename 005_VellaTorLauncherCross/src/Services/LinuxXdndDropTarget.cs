@@ -330,6 +330,17 @@ internal sealed partial class LinuxXdndDropTarget : IDisposable
             InstallPrevious(XSetErrorHandlerRaw(_errorHandler));
         }
     }
+    // Xlib's default handler exits the process. Errors on this target's own display (a drag
+    // source window that vanished mid-drop) are swallowed; every other display keeps the handler
+    // that was installed before this one, or the default when there was none.
+    private static unsafe int ErrorHandler(nint display, XErrorEvent* error)
+    {
+        if (display == _ownDisplay) return 0;
+        var previous = _previousHandler;
+        return previous == nint.Zero
+            ? 0
+            : ((delegate* unmanaged<nint, XErrorEvent*, int>)previous)(display, error);
+    }
     private static void InstallPrevious(nint previous) => _previousHandler = previous;
 }
 

@@ -447,7 +447,8 @@ namespace VellaTor.Launcher.Cross.Services
         internal static SecureStoreRead<string> Read(
             string path,
             Func<byte[], byte[]>? unprotect = null,
-            bool trim = true)
+            bool trim = true,
+            bool requireCheckedParent = true)
         {
             byte[]? sealedBytes = null;
             byte[]? clearBytes = null;
@@ -479,12 +480,13 @@ namespace VellaTor.Launcher.Cross.Services
             catch (FileNotFoundException)
             {
                 // A missing file is NotFound only when MissingPath can prove the surrounding
-                // storage is present and plain.
-                return MissingPath(path);
+                // storage is present and plain; a caller that does not require a checked parent
+                // takes the absence as it is.
+                return requireCheckedParent ? MissingPath(path) : SecureStoreRead<string>.NotFound();
             }
             catch (DirectoryNotFoundException)
             {
-                return MissingPath(path);
+                return requireCheckedParent ? MissingPath(path) : SecureStoreRead<string>.NotFound();
             }
             catch (DecoderFallbackException)
             {
@@ -578,7 +580,8 @@ namespace VellaTor.Launcher.Cross.Services
             string value,
             Func<byte[], byte[]>? protect = null,
             Func<byte[], byte[]>? unprotect = null,
-            bool trim = true)
+            bool trim = true,
+            bool requireCheckedParent = true)
         {
             using var mutex = SecureStoreMutex.TryAcquire(Path.GetFullPath(path));
             if (mutex is null)
@@ -587,7 +590,7 @@ namespace VellaTor.Launcher.Cross.Services
             }
             // Reading first prevents overwriting a slot whose current contents could not be
             // proven.
-            var existing = Read(path, unprotect, trim);
+            var existing = Read(path, unprotect, trim, requireCheckedParent);
             if (existing.IsFailure)
             {
                 // A slot that cannot be read is never treated as absent
@@ -599,7 +602,7 @@ namespace VellaTor.Launcher.Cross.Services
             {
                 // Clear takes the same named mutex again; this works because a mutex is re-entrant
                 // for the thread that already owns it.
-                return Clear(path, unprotect, trim);
+                return Clear(path, unprotect, trim, requireCheckedParent);
             }
             // An absent slot is written create-only, so a file appearing between the read and the
             // move is never replaced.
@@ -607,7 +610,7 @@ namespace VellaTor.Launcher.Cross.Services
             {
                 return false;
             }
-            var read = Read(path, unprotect, trim);
+            var read = Read(path, unprotect, trim, requireCheckedParent);
             // Success requires reading back exactly the normalised value, e.g. " abc\n" with trim
             // stored and read back as "abc".
             return read.State == SecureStoreState.Found &&
@@ -617,14 +620,15 @@ namespace VellaTor.Launcher.Cross.Services
         internal static bool Clear(
             string path,
             Func<byte[], byte[]>? unprotect = null,
-            bool trim = true)
+            bool trim = true,
+            bool requireCheckedParent = true)
         {
             using var mutex = SecureStoreMutex.TryAcquire(Path.GetFullPath(path));
             if (mutex is null)
             {
                 return false;
             }
-            var existing = Read(path, unprotect, trim);
+            var existing = Read(path, unprotect, trim, requireCheckedParent);
             if (existing.IsFailure)
             {
                 return false; // a present credential we could not prove absent
@@ -637,7 +641,7 @@ namespace VellaTor.Launcher.Cross.Services
             {
                 File.Delete(path);
                 // Deletion counts only when a fresh read proves the slot is now absent.
-                return Read(path, unprotect, trim).State == SecureStoreState.NotFound;
+                return Read(path, unprotect, trim, requireCheckedParent).State == SecureStoreState.NotFound;
             }
             catch
             {

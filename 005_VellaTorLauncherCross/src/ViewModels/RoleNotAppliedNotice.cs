@@ -7,6 +7,8 @@ namespace VellaTor.Launcher.Cross.ViewModels;
 /// Checkpoint F, ADR-7: the role choice bypasses the Membership List, so the browser reports it as
 /// a value the shell turns into an inline notice on that person's row (ADR-16) — beside the
 /// folder's own role model line, where the owner reads it. Dismissible, non-modal, never a toast.
+/// TargetIsFolder tells which side the picker's rows stand for: folders of one contact (true) or
+/// contacts of one folder (false).
 /// </summary>
 public sealed record RoleNotAppliedNotice(
     string FolderId,
@@ -15,7 +17,8 @@ public sealed record RoleNotAppliedNotice(
     string FolderName,
     FolderRole CurrentRole,
     FolderRole ChosenRole,
-    bool CanOpenRoleEditor)
+    bool CanOpenRoleEditor = false,
+    bool TargetIsFolder = false)
 {
     /// <summary>Stable key of the row the notice belongs to.</summary>
     public string RowKey => FolderId + ":" + ContactUserId;
