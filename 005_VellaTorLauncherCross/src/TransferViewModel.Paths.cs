@@ -1,0 +1,13 @@
+namespace VellaTor.Launcher.Cross;
+
+public sealed partial class TransferViewModel
+{
+    /// <summary>The transfer's file on this device (empty when it has none).</summary>
+    public string FilePath => LocalPath ?? string.Empty;
+
+    /// <summary>The folder to open for the transfer: its batch folder, else the folder holding its file.</summary>
+    public string TransferDirectory
+        => !string.IsNullOrWhiteSpace(BatchFolderPath)
+            ? BatchFolderPath!
+            : string.IsNullOrWhiteSpace(LocalPath) ? string.Empty : Path.GetDirectoryName(LocalPath) ?? string.Empty;
+}
