@@ -49,12 +49,12 @@ internal partial class Program {
         bool? isServerAgent = null,
         string? clientVersion = null,
         bool allowUnrevoke = false,
-        ILifecycleEvents? lifecycleLedger = null,
+        LifecycleLedgerService? lifecycleLedger = null,
         bool? fullFolderSyncSupported = null,
         string? trafficType = null,
         EmailDeviceBindingProof? emailBindingProof = null,
         Func<bool, bool>? isMonetizationEnabledForAccount = null,
-        TrustedReplacementAuthorization? trustedReplacement = null,
+        ContactClipboardKeysetStore.TrustedDeviceKeyReplacement? trustedReplacement = null,
         CancellationToken cancellationToken = default)
     {
         var nowUtc = DateTimeOffset.UtcNow;
@@ -359,8 +359,8 @@ ON CONFLICT (device_id, user_id) DO UPDATE SET released_at_utc = NULL;";
         if (!deviceExisted && lifecycleLedger is not null)
         {
             await lifecycleLedger.AppendInTransactionAsync(connection, transaction, new LifecycleEventInput(
-                Kind: "device_added",
-                UserId: userId,
+                EventType: "device_added",
+                AccountId: userId,
                 DeviceId: deviceId,
                 OccurredAtUtc: nowUtc,
                 Source: "server",
@@ -390,7 +390,8 @@ ON CONFLICT (device_id, user_id) DO UPDATE SET released_at_utc = NULL;";
             resolvedName,
             platform,
             createdAt,
-            nowUtc)
+            nowUtc,
+            revivedFromRevoked || string.IsNullOrWhiteSpace(existingRevokedAtUtc) ? null : DateTimeOffset.Parse(existingRevokedAtUtc))
         {
             EmailBinding = emailBindingDecision,
             ExistedBeforeUpsert = deviceExisted,

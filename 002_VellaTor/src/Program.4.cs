@@ -46,7 +46,7 @@ internal partial class Program
         await connection.OpenAsync();
         // Claims whose link has gone are ended before listing, so requests they held do not show
         // as pending.
-        await DeferredDeviceLinkClaim.EndWhereLinkGoneAsync(connection, null, accountUserId, null, DateTimeOffset.UtcNow);
+        await DeferredDeviceLinkClaim.EndWhereLinkGoneAsync(connection, null!, accountUserId, null, DateTimeOffset.UtcNow, CancellationToken.None);
         var command = connection.CreateCommand();
         command.CommandText =
             $@"SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound FROM device_join_requests
@@ -333,7 +333,7 @@ LIMIT 1;";
 
         try
         {
-            var registration = await UpsertDeviceAsync(connection, transaction, deviceId, userId, deviceName, platform, publicKey, nowUtc, allowUnrevoke, e2eSupported, e2ePublicKey, clipboardE2eSupported, isServerAgent, fullFolderSyncSupported, trafficType, lifecycleLedger, clientVersion, emailBindingProof: emailBindingProof, isMonetizationEnabledForAccount: isMonetizationEnabledForAccount);
+            var registration = await UpsertDeviceAsync(connection, transaction, deviceId, userId, deviceName, platform, publicKey, e2eSupported, e2ePublicKey, clipboardE2eSupported, isServerAgent, clientVersion, allowUnrevoke, lifecycleLedger, fullFolderSyncSupported, trafficType, emailBindingProof: emailBindingProof, isMonetizationEnabledForAccount: isMonetizationEnabledForAccount);
             await transaction.CommitAsync();
             return registration;
         }

@@ -1,5 +1,6 @@
 using System.Data.Common;
 using Serilog;
+using VellaTor.Core.Auth;
 using VellaTor.Core.Data;
 using VellaTor.Core.Storage;
 using VellaTor.Server;
@@ -409,5 +410,90 @@ internal partial class Program
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync(cancellationToken);
         await PackageObjectStore.FinalizeDeletedStoredBlobAsync(connection, storedFileName, DateTimeOffset.UtcNow);
+    }
+
+    // Device registration (Program.25) asks for these under older names.
+
+    /// <summary>Whether the device was ever bound to the account (see <see cref="IsDeviceBoundToUserAsync"/>).</summary>
+    internal static Task<bool> IsDeviceKnownToAccountAsync(DbConnection connection, DbTransaction transaction, string deviceId, string userId) =>
+        IsDeviceBoundToUserAsync(connection, transaction, deviceId, userId);
+
+    /// <summary>Refuses a device past the plan's device limit (see <see cref="EnsureDeviceLimit"/>).</summary>
+    internal static void TrackDeviceRegistrationForPlan(bool monetizationEnabledForAccount, string? plan, int activeDeviceCount) =>
+        EnsureDeviceLimit(monetizationEnabledForAccount, plan ?? string.Empty, activeDeviceCount);
+
+    /// <summary>
+    /// When the device still holds a live session issued to another account (it has just moved to
+    /// <paramref name="userId"/>), takes that session over for the new owner: the device's access
+    /// tokens of other accounts and any further sessions of theirs are purged, and the adopted session
+    /// gets fresh tokens under the new owner, keeping its id. Null when there is no such session.
+    /// Runs in the caller's transaction, which already holds the device's ownership lock.
+    /// </summary>
+    internal static async Task<(AuthSessionTokens Tokens, int Purged)?> TryAdoptForeignAccountSessionAsync(
+        DbConnection connection,
+        DbTransaction transaction,
+        string deviceId,
+        string userId,
+        DateTimeOffset nowUtc,
+        TimeSpan accessTokenTtl,
+        TimeSpan refreshTokenTtl)
+    {
+        var find = connection.CreateCommand();
+        find.Transaction = transaction;
+        find.CommandText = """
+            SELECT session_id
+            FROM auth_sessions
+            WHERE device_id = @device_id AND user_id <> @user_id AND revoked_at_utc IS NULL
+            ORDER BY issued_at_utc DESC
+            LIMIT 1;
+            """;
+        find.AddParam("@device_id", deviceId);
+        find.AddParam("@user_id", userId);
+        if (await find.ExecuteScalarAsync() is not string sessionId)
+            return null;
+
+        var purge = connection.CreateCommand();
+        purge.Transaction = transaction;
+        purge.CommandText = """
+            DELETE FROM auth_access_tokens WHERE device_id = @device_id AND user_id <> @user_id;
+            DELETE FROM auth_sessions WHERE device_id = @device_id AND user_id <> @user_id AND session_id <> @session_id;
+            """;
+        purge.AddParam("@device_id", deviceId);
+        purge.AddParam("@user_id", userId);
+        purge.AddParam("@session_id", sessionId);
+        var purged = await purge.ExecuteNonQueryAsync();
+
+        var accessToken = ServerHelpers.GenerateSessionToken();
+        var refreshToken = ServerHelpers.GenerateSessionToken();
+        var accessExpiresAtUtc = nowUtc.Add(accessTokenTtl);
+        var refreshExpiresAtUtc = nowUtc.Add(refreshTokenTtl);
+        var adopt = connection.CreateCommand();
+        adopt.Transaction = transaction;
+        adopt.CommandText = """
+            UPDATE auth_sessions
+            SET user_id = @user_id,
+                issued_at_utc = @issued_at_utc,
+                access_token_hash = @access_token_hash,
+                access_expires_at_utc = @access_expires_at_utc,
+                refresh_token_hash = @refresh_token_hash,
+                refresh_expires_at_utc = @refresh_expires_at_utc,
+                prev_access_token_hash = NULL,
+                prev_refresh_token_hash = NULL,
+                rotated_at_utc = NULL
+            WHERE session_id = @session_id;
+            INSERT INTO auth_access_tokens(access_token_hash, session_id, device_id, user_id, expires_at_utc)
+            VALUES(@access_token_hash, @session_id, @device_id, @user_id, @access_expires_at_utc);
+            """;
+        adopt.AddParam("@user_id", userId);
+        adopt.AddParam("@device_id", deviceId);
+        adopt.AddParam("@session_id", sessionId);
+        adopt.AddParam("@issued_at_utc", nowUtc.UtcDateTime.ToString("O"));
+        adopt.AddParam("@access_token_hash", ServerHelpers.HashSessionToken(accessToken));
+        adopt.AddParam("@access_expires_at_utc", accessExpiresAtUtc.UtcDateTime.ToString("O"));
+        adopt.AddParam("@refresh_token_hash", ServerHelpers.HashSessionToken(refreshToken));
+        adopt.AddParam("@refresh_expires_at_utc", refreshExpiresAtUtc.UtcDateTime.ToString("O"));
+        await adopt.ExecuteNonQueryAsync();
+
+        return (new AuthSessionTokens(accessToken, accessExpiresAtUtc, refreshToken, refreshExpiresAtUtc), purged);
     }
 }
