@@ -239,12 +239,12 @@ partial class Program
 
         if (cleanupIds.Length > 0)
         {
-            await CleanupAcknowledgedObjectsAsync(
+            await CleanupAuthoritativeBlobsAsync(
                 metadataDbPath,
                 stagedBlobStorage,
                 app.Logger,
-                acknowledgedId: null,
-                acknowledgedIds: cleanupIds,
+                recordId: null,
+                recordIds: cleanupIds,
                 cancellationToken: req.HttpContext.RequestAborted);
         }
 
@@ -277,7 +277,7 @@ partial class Program
 
         // A missing record and a record from another origin both return 404, so a caller cannot
         // tell the two apart.
-        var rec = await TryGetByIdAsync(metadataDbPath, id);
+        var rec = await LoadFileRecordByIdAsync(metadataDbPath, id);
         if (rec is null)
         {
             return Results.NotFound();
@@ -329,12 +329,12 @@ partial class Program
                 StringComparison.Ordinal);
         if (canReleaseStagedPayload)
         {
-            await CleanupAcknowledgedObjectsAsync(
+            await CleanupAuthoritativeBlobsAsync(
                 metadataDbPath,
                 stagedBlobStorage,
                 app.Logger,
-                acknowledgedId: id,
-                acknowledgedIds: null,
+                recordId: id,
+                recordIds: null,
                 cancellationToken: req.HttpContext.RequestAborted);
         }
         var correlationId = req.HttpContext.Items["CorrelationId"]?.ToString() ?? "none";
@@ -421,7 +421,7 @@ partial class Program
         {
             // The session is validated against the current time. A token that has expired by now
             // returns 401 even though a Bearer header was present.
-            var session = await TryValidateBearerTokenAsync(metadataDbPath, token, DateTimeOffset.UtcNow);
+            var session = await ValidateAccessTokenAsync(metadataDbPath, token, DateTimeOffset.UtcNow);
             if (session is null)
             {
                 return Results.Unauthorized();
@@ -432,7 +432,7 @@ partial class Program
             // provisioned membership.
             if (session.DeviceRevoked)
             {
-                return DeviceRevoked(session.DeviceId);
+                return BuildDeviceRevokedResult(session.DeviceId);
             }
 
             // The device id in the body must match the session's device id exactly, using ordinal,
@@ -446,7 +446,7 @@ partial class Program
 
             // The name shown to other devices is resolved from the authenticated
             // session's device, not echoed from the request body.
-            var devices = await ListAccountDevicesAsync(metadataDbPath, session.UserId);
+            var devices = await GetAccountDevicesAsync(metadataDbPath, session.UserId);
             var session_device = devices.FirstOrDefault(device => device.DeviceId.Equals(session.DeviceId, StringComparison.Ordinal));
             if (session_device is null)
             {
@@ -627,7 +627,7 @@ partial class Program
             // For a folder invite, ownerUser is the folder's owner, not the caller. Under the
             // admin token it is the only identity available for the owner-email check and the
             // inviter name. It may be null, in which case the email comparison below is skipped.
-            ownerUser = await GetOwnerAsync(
+            ownerUser = await GetUserAsync(
                 metadataDbPath,
                 contactScope ? createdByUserId! : folderForInvite!.UserId);
             var normalizedOwnerEmail = EmailAuthValidation.NormalizeEmail(ownerUser?.Email);
@@ -681,7 +681,7 @@ partial class Program
                 inviteRole,
                 createdByUserId,
                 contactScope ? "contact" : "folder");
-            await CreateInviteAsync(metadataDbPath, invite);
+            await UpsertInviteAsync(metadataDbPath, invite);
         }
         finally
         {
@@ -750,12 +750,12 @@ partial class Program
                     "invite_email_send",
                     inviteId,
                     line),
-                logContext: "invite");
+                context: "invite");
             emailed = dispatchOutcome == EmailDispatchOutcome.Sent;
-            emailPending = dispatchOutcome == EmailDispatchOutcome.Pending;
+            emailPending = dispatchOutcome == EmailDispatchOutcome.StillSending;
             // Only a Rejected outcome is logged as an error. Both emailed and emailPending stay
             // false in that case.
-            if (dispatchOutcome == EmailDispatchOutcome.Rejected)
+            if (dispatchOutcome == EmailDispatchOutcome.Failed)
             {
                 app.Logger.LogError("Lifecycle: {Event} {InviteId} {Status}",
                     "invite_email_send",

@@ -712,7 +712,7 @@ internal partial class Program
                          ServerHelpers.IsClientBelowFloor(normalized, options.RecommendedClientVersion);
         // Blocked beats update_recommended. A soft update needs both an announceable release for
         // this platform and a client below the recommended floor.
-        var state = release.versionBlocked || release.protocolBlocked ? "blocked" : softUpdate ? "update_recommended" : "ok";
+        var state = release.ClientVersionBelowFloor || release.ClientProtocolBelowFloor ? "blocked" : softUpdate ? "update_recommended" : "ok";
 
         return Results.Ok(new
         {
