@@ -454,7 +454,7 @@ internal partial class Program
         internal Func<bool> MakeUploadEligible(string relative)
         {
             return HeldChangeShare.MakeUploadEligible(relative, stateStore, path =>
-                ForgetFileHash(Path.Combine(folderPath, path.Replace('/', Path.DirectorySeparatorChar)),
+                ForgetUnchangedContent(Path.Combine(folderPath, path.Replace('/', Path.DirectorySeparatorChar)),
                     knownHashes, inMemoryStateGate));
         }
 
@@ -481,7 +481,7 @@ internal partial class Program
 
         internal void ForgetHash(string path)
         {
-            ForgetFileHash(path, knownHashes, inMemoryStateGate);
+            ForgetUnchangedContent(path, knownHashes, inMemoryStateGate);
         }
 
         internal bool AcceptFullScanRequestAfterRestore()
@@ -524,7 +524,7 @@ internal partial class Program
 
         internal async Task<IReadOnlyDictionary<string, RelayPathState>> FetchRelayStatesAsync(CancellationToken ct)
         {
-            var serverFiles = await FetchServerFilesAsync(serverUrl, httpClient, retryCount, retryBaseDelay, ct);
+            var serverFiles = await GetRecentFiles(serverUrl, httpClient, retryCount, retryBaseDelay, ct);
             // Uses ordinal keys to match the server's case-sensitive paths. A duplicate path in
             // the listing keeps the last record seen.
             var states = new Dictionary<string, RelayPathState>(StringComparer.Ordinal);
@@ -641,7 +641,7 @@ internal partial class Program
         {
             // Throws when launcherPid has no value, so this is only valid when a launcher process
             // is known.
-            return WatchLauncherOwnershipAsync(runScope.launcherPid.Value, runScope.shutdown.cts, runScope.shutdown.cts.Token, launcherStartTicks);
+            return WatchLauncherAsync(runScope.launcherPid.Value, runScope.shutdown.cts, runScope.shutdown.cts.Token, launcherStartTicks);
         }
     }
 

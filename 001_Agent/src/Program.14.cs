@@ -56,7 +56,7 @@ internal partial class Program
             string a = RemoteAccessContext.SessionFileForRenewal(remoteServerUrl);
             // A missing renewal file, or one that does not load, falls back to the session the
             // listener started with.
-            return (a == null ? null : LoadAuthSession(a)) ?? listenNoSession;
+            return (a == null ? null : TryLoadAuthSession(a)) ?? listenNoSession;
         }
 
         internal void RefreshSessionInBackground()
@@ -113,7 +113,7 @@ internal partial class Program
             }
         }
 
-        internal bool IsAuthorizationCurrent() => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && IsMutationAuthorizationCurrent(currentMutationAuthorization, cancellationToken);
+        internal bool IsAuthorizationCurrent() => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && MutationAuthorizationIsCurrent(currentMutationAuthorization, cancellationToken);
         internal bool IsNotDeferred(DurableUploadQueueEntry entry) => !deferredRestageEntries.Contains(DeferredRestageKey(entry));
         internal bool IsNotBackedOff(DurableUploadQueueEntry entry) => !UnattributedUploadRefusalBackoff.IsDeferred(entry.RelativePath, entry.ContentHash, drainPassStartedUtc);
 
@@ -169,7 +169,7 @@ internal partial class Program
         /// </summary>
         internal bool IsSmallBatchCandidate(DurableUploadQueueEntry e) => e.SizeBytes < batchFileSizeThreshold && File.Exists(e.ObjectPath);
 
-        internal bool IsConflictRecoveryCurrent() => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && IsMutationAuthorizationCurrent(currentMutationAuthorization, System.Threading.CancellationToken.None) && UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope);
+        internal bool IsConflictRecoveryCurrent() => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && MutationAuthorizationIsCurrent(currentMutationAuthorization, System.Threading.CancellationToken.None) && UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope);
     }
     private sealed class BatchUploadClosure
     {
@@ -368,7 +368,7 @@ internal partial class Program
         public TimeSpan retryBaseDelay;
         public string rootFolder;
 
-        internal bool IsAuthorizationCurrent() => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && IsMutationAuthorizationCurrent(conflictRecoveryAuthorization, cancellationToken);
+        internal bool IsAuthorizationCurrent() => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && MutationAuthorizationIsCurrent(conflictRecoveryAuthorization, cancellationToken);
 
         internal string PublicationIdentity()
         {
@@ -417,7 +417,7 @@ internal partial class Program
         internal bool IsAuthorizationCurrent()
         {
             cancellationToken.ThrowIfCancellationRequested();
-            return UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && IsMutationAuthorizationCurrent(conflictRecoveryAuthorization, cancellationToken);
+            return UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) && MutationAuthorizationIsCurrent(conflictRecoveryAuthorization, cancellationToken);
         }
 
         internal Stream OpenPlaintext() => OpenSnapshotStream(plaintextSnapshot, entry, rootFolder);
@@ -532,7 +532,7 @@ internal partial class Program
             // The last chunk may be shorter than ChunkSizeBytes, so its length comes from
             // ChunkLength rather than the session's chunk size. For example, with a 10 MiB file, 4
             // MiB chunks and 3 chunks in all, chunk 2 is 2 MiB.
-            long expectedSize = ChunkLength(uploadFileSize, session.ChunkSizeBytes, send.chunkIndex, session.TotalChunks);
+            long expectedSize = GetChunkPayloadLength(uploadFileSize, session.ChunkSizeBytes, send.chunkIndex, session.TotalChunks);
             send.bytes = new byte[(int)expectedSize];
             // The offset is chunk index times chunk size, so chunk 2 with 4 MiB chunks starts at
             // byte 8388608. It uses the session's chunk size, not the possibly shorter expected
@@ -603,9 +603,9 @@ internal partial class Program
                     // A session the server no longer holds open is reported with its state from
                     // the body. When the body carries no "state" field, the state falls back to
                     // "not_open".
-                    if (UploadSessionGuard.IsSessionNotOpenRejection(response.StatusCode, ReadErrorCode(body)))
+                    if (UploadSessionGuard.IsSessionNotOpenRejection(response.StatusCode, ReadUploadErrorCode(body)))
                     {
-                        throw new UploadSessionUnusableException(sessionUpload.entry.RelativePath, session.SessionId, ReadJsonString(body, "state") ?? "not_open");
+                        throw new UploadSessionUnusableException(sessionUpload.entry.RelativePath, session.SessionId, ReadStringField(body, "state") ?? "not_open");
                     }
 
                     Console.WriteLine($"[sync] Chunk upload failed operation={sessionUpload.entry.OperationId} path={LogValue.Escape(sessionUpload.entry.RelativePath)} session={session.SessionId} chunk={send.chunkIndex} status={(int)response.StatusCode} body={body}");
