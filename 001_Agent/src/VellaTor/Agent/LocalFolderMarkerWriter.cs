@@ -61,11 +61,23 @@ internal static class LocalFolderMarkerWriter
             foreach (var child in children)
             {
                 if (string.Equals(Path.GetFileName(child), ".vellator", StringComparison.OrdinalIgnoreCase)
-                    || (File.GetAttributes(child) & FileAttributes.ReparsePoint) != 0)
+                    || IsLinkOrGone(child))
                     continue;
                 yield return child;
                 pending.Push(child);
             }
+        }
+    }
+
+    private static bool IsLinkOrGone(string directory)
+    {
+        try
+        {
+            return (File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return true;
         }
     }
 }
