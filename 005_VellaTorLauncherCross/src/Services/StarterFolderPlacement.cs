@@ -14,7 +14,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// </summary>
 internal static class StarterFolderPlacement
 {
-    private const string ServiceDirectoryName = ".vellator";
+    internal const string ServiceDirectoryName = ".vellator";
     private const string BindingFileName = "folder-id";
 
     /// <summary>
