@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Controls;
+using VellaTor.Core.Sync;
+
+namespace VellaTor.Launcher.Cross;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// The last agent status report of each folder this device syncs now: the evidence the
+    /// "not syncing" banner and the device header weigh for whether the relay is reachable.
+    /// </summary>
+    private IReadOnlyCollection<SyncStatusReport> CurrentReachabilityReports()
+        => _folders
+            .Select(folder => _lastStatusByFolder.GetValueOrDefault(folder.FolderId))
+            .Where(report => report is not null)
+            .Select(report => report!)
+            .ToList();
+
+    /// <summary>
+    /// Whether this device's relay is unreachable, by the same rule as the "not syncing" banner:
+    /// failure evidence (an unreachable account poll, an agent blocked) and no fresh sign of
+    /// reachability. While the sync UI is unavailable the account poll is not consulted.
+    /// </summary>
+    private bool CurrentDeviceServerUnreachable()
+        => IsDeviceServerUnreachable(
+            CurrentReachabilityReports(),
+            IsSyncUiUnavailable
+                ? null
+                : _deviceReachability.Read(CaptureDevicePresentationContext(), DateTimeOffset.UtcNow));
+}
