@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
+using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Launcher.Cross;
@@ -30,4 +31,23 @@ public partial class MainWindow : Window
             IsSyncUiUnavailable
                 ? null
                 : _deviceReachability.Read(CaptureDevicePresentationContext(), DateTimeOffset.UtcNow));
+
+    /// <summary>The agent's output line for a folder it refuses to bind (a link or unsafe root on its path).</summary>
+    private const string RootBindingRefusedLine = RootBindingLine.Refused;
+
+    /// <summary>Told to the user when signing out could not secure the outgoing legacy key owner.</summary>
+    private static string LegacyKeyOwnerUnsecuredText => Loc.T("Main_LegacyKeyOwnerUnsecured");
+
+    /// <summary>
+    /// Shows the relay health the sync channel's server echo reported on the shell's relay
+    /// indicator: healthy, unhealthy, or unknown (null), with the echo's detail when it gave one.
+    /// </summary>
+    private void RefreshRelayEchoStatus(bool? healthy, string? detail)
+    {
+        if (_isClosing)
+            return;
+        Shell.SetRelayHealthStatus(
+            healthy,
+            string.IsNullOrWhiteSpace(detail) ? null : () => detail);
+    }
 }
