@@ -71,8 +71,8 @@ internal partial class Program
             reservationStore,
             finalizationCoordinator,
             shareUploadPrefix,
-            ParseShareUploadId,
-            StripShareUploadPrefix,
+            ShareUploadDirectoryPrefix,
+            ShareUploadMetaBlob,
             ReadAllBytesAsync,
             (storage, blobName) => DeleteWithRetryAsync(storage, blobName, 3));
     }
