@@ -496,4 +496,125 @@ internal partial class Program
 
         return (new AuthSessionTokens(accessToken, accessExpiresAtUtc, refreshToken, refreshExpiresAtUtc), purged);
     }
+
+    /// <summary>
+    /// The relay payloads of a folder about to lose its rows, each as a retirement hold: the blob,
+    /// the account its bytes stay charged to until the blob is gone (its uploader, else the folder's
+    /// owner) and its size. Sizes come from <paramref name="preMeasured"/>, else from fresh stored
+    /// measurements, else are measured now (see
+    /// <see cref="FolderPayloadDeletionSizing.MeasureAndPersistForDeletionAsync"/>); measuring that
+    /// cannot finish within <paramref name="leasedBudget"/>, or needs a store that is not given,
+    /// throws <see cref="FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException"/>.
+    /// </summary>
+    internal static async Task<IReadOnlyList<(string Key, string EnqueueSource, long Budget)>> MeasureFolderPayloadHoldsAsync(
+        string dbPath,
+        IBlobStorage? blobStorage,
+        string folderId,
+        IReadOnlyDictionary<string, long>? preMeasured = null,
+        TimeSpan? leasedBudget = null)
+    {
+        List<string> blobNames;
+        string? folderOwner;
+        await using (var connection = ServerDb.Create(dbPath))
+        {
+            await connection.OpenAsync();
+            blobNames = await FolderPayloadDeletionSizing.ReadFolderPayloadBlobNamesAsync(connection, folderId, CancellationToken.None);
+            var ownerCommand = connection.CreateCommand();
+            ownerCommand.CommandText = "SELECT user_id FROM folders WHERE id = @id LIMIT 1;";
+            ownerCommand.AddParam("@id", folderId);
+            folderOwner = await ownerCommand.ExecuteScalarAsync() as string;
+        }
+        if (blobNames.Count == 0)
+            return [];
+
+        var sizes = new Dictionary<string, long>(StringComparer.Ordinal);
+        foreach (var name in blobNames)
+        {
+            if (preMeasured is not null && preMeasured.TryGetValue(name, out var size))
+                sizes[name] = Math.Max(0L, size);
+        }
+        var unmeasured = blobNames.Count(name => !sizes.ContainsKey(name));
+        if (unmeasured > 0)
+        {
+            if (blobStorage is null)
+                throw new FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException(unmeasured);
+            using var budget = leasedBudget is { } limit ? new CancellationTokenSource(limit) : new CancellationTokenSource();
+            using var probeSlots = new SemaphoreSlim(8);
+            try
+            {
+                var run = await FolderPayloadDeletionSizing.MeasureAndPersistForDeletionAsync(
+                    dbPath, blobStorage, folderId, probeSlots, 4, budget.Token);
+                foreach (var (name, size) in run.Sizes)
+                    sizes.TryAdd(name, size);
+            }
+            catch (OperationCanceledException) when (budget.IsCancellationRequested)
+            {
+                throw new FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException(unmeasured);
+            }
+        }
+
+        var holds = new List<(string Key, string EnqueueSource, long Budget)>(blobNames.Count);
+        await using (var connection = ServerDb.Create(dbPath))
+        {
+            await connection.OpenAsync();
+            var uploader = connection.CreateCommand();
+            uploader.CommandText = """
+                SELECT user_id FROM staged_blobs
+                WHERE stored_file_name = @stored_file_name AND user_id IS NOT NULL AND trim(user_id) <> ''
+                ORDER BY staged_at_utc
+                LIMIT 1;
+                """;
+            var nameParameter = uploader.AddParam("@stored_file_name");
+            foreach (var name in blobNames)
+            {
+                nameParameter.Value = name;
+                var owner = await uploader.ExecuteScalarAsync() as string ?? folderOwner;
+                // A payload nobody can be charged for needs no retirement hold.
+                if (string.IsNullOrWhiteSpace(owner))
+                    continue;
+                holds.Add((name, owner, sizes.TryGetValue(name, out var size) ? size : 0L));
+            }
+        }
+        return holds;
+    }
+
+    /// <summary>
+    /// The folder's relay payloads as (stored name, charged account, size) for a sync-state reset
+    /// (see <see cref="MeasureFolderPayloadHoldsAsync"/>), measured in the shared staged store. At
+    /// most <paramref name="leasedBudget"/> payloads may still need measuring; more throws
+    /// <see cref="FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException"/>.
+    /// </summary>
+    internal static async Task<IReadOnlyList<(string StoredFileName, string PayloadKey, long MeasuredSizeBytes)>> CollectFolderRelayPayloadsAsync(
+        string dbPath,
+        string blobStorage,
+        string folderId,
+        IReadOnlyDictionary<string, long>? preMeasured,
+        long? leasedBudget)
+    {
+        if (leasedBudget is { } allowed)
+        {
+            await using var connection = ServerDb.Create(dbPath);
+            await connection.OpenAsync();
+            var names = await FolderPayloadDeletionSizing.ReadFolderPayloadBlobNamesAsync(connection, folderId, CancellationToken.None);
+            var cutoff = (DateTimeOffset.UtcNow - FolderPayloadDeletionSizing.MeasurementTtl).UtcDateTime.ToString("O");
+            var stored = connection.CreateCommand();
+            stored.CommandText = "SELECT 1 FROM relay_blob_measured_sizes WHERE blob_name = @blob AND measured_at_utc >= @cutoff LIMIT 1;";
+            var blobParameter = stored.AddParam("@blob");
+            stored.AddParam("@cutoff", cutoff);
+            long unmeasured = 0;
+            foreach (var name in names)
+            {
+                if (preMeasured is not null && preMeasured.ContainsKey(name))
+                    continue;
+                blobParameter.Value = name;
+                if (await stored.ExecuteScalarAsync() is null)
+                    unmeasured++;
+            }
+            if (unmeasured > allowed)
+                throw new FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException(unmeasured);
+        }
+
+        var holds = await MeasureFolderPayloadHoldsAsync(dbPath, stagedBlobStorage, folderId, preMeasured);
+        return holds.Select(hold => (hold.Key, hold.EnqueueSource, hold.Budget)).ToList();
+    }
 }
