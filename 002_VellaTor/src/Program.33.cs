@@ -460,9 +460,9 @@ private static async Task<IResult> GetUserQuota(
         // EffectiveQuotaBytes.
         var personalPlan = ResolveEffectivePlan(user, entitlement);
         var personalQuotaBytes = PlanEntitlements.EffectiveQuotaBytes(user.RelayQuotaBytes, personalPlan);
-        var personalRetentionHours = ResolveRetentionHours(personalPlan, options.RelayBlobTtlHours);
-        var userStagedBytes = GetUserUsedBytes(metadataDbPath, user.UserId);
-        var userShareLinkBytes = GetShareLinkReservedBytes(metadataDbPath, user.UserId);
+        var personalRetentionHours = GetEffectiveUserTtlHours(personalPlan, options.RelayBlobTtlHours);
+        var userStagedBytes = GetUserStagedBytes(metadataDbPath, user.UserId);
+        var userShareLinkBytes = GetUserShareLinkBytes(metadataDbPath, user.UserId);
         // Used bytes count staged uploads plus bytes reserved by share links. Available is clamped
         // at 0, so an account over its quota reports 0 rather than a negative number. For example,
         // quota 10 with staged 7 and share 5 gives used 12 and available 0.
@@ -521,9 +521,9 @@ private static async Task<IResult> GetUserQuota(
         var effectivePlan = PlanEntitlements.Normalize(entitlement.EffectivePlan);
         var personalPlan = ResolveEffectivePlan(user, entitlement);
         var personalQuotaBytes = PlanEntitlements.EffectiveQuotaBytes(user.RelayQuotaBytes, personalPlan);
-        var personalRetentionHours = ResolveRetentionHours(personalPlan, options.RelayBlobTtlHours);
-        var userStagedBytes = GetUserUsedBytes(metadataDbPath, user.UserId);
-        var userShareLinkBytes = GetShareLinkReservedBytes(metadataDbPath, user.UserId);
+        var personalRetentionHours = GetEffectiveUserTtlHours(personalPlan, options.RelayBlobTtlHours);
+        var userStagedBytes = GetUserStagedBytes(metadataDbPath, user.UserId);
+        var userShareLinkBytes = GetUserShareLinkBytes(metadataDbPath, user.UserId);
         var userUsedBytes = userStagedBytes + userShareLinkBytes;
         var limits = PlanEntitlements.Limits(personalPlan);
         var deviceCount = await GetActiveDeviceCountAsync(metadataDbPath, user.UserId);
@@ -540,7 +540,7 @@ private static async Task<IResult> GetUserQuota(
             recordAvailabilityNotice: true);
         var teamWorkspaceUsedBytes = teamWorkspace is null
             ? 0
-            : await GetWorkspaceUsageAsync(metadataDbPath, teamWorkspace.WorkspaceId);
+            : await GetWorkspaceStagedBytesAsync(metadataDbPath, teamWorkspace.WorkspaceId);
         // Only an active or past-due-grace workspace grants team relay bytes and retention. In any
         // other status the team scope still lists the workspace, but with 0 bytes, 0 retention and
         // 0 availability.

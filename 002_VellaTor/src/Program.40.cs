@@ -196,7 +196,7 @@ internal partial class Program
                 !string.IsNullOrWhiteSpace(joinRequest.PollDeliveryNonce))
             {
                 // Already delivered under this token: recover the credentials from the stored delivery.
-                if (!TryRecoverGrantFromPoll(joinRequest, token, out var generatedTokens))
+                if (!TryOpenDeviceJoinPollDelivery(joinRequest, token, out var generatedTokens))
                 {
                     // 409 with code join_delivery_unavailable means a delivery exists but did not
                     // yield credentials for this token; nothing new is minted, and the client has
@@ -218,7 +218,7 @@ internal partial class Program
                 // Fresh tokens get a 60-minute access lifetime and a 30-day refresh lifetime,
                 // counted from the same issue instant.
                 var issuedAtUtc = DateTimeOffset.UtcNow;
-                pollTokens = await IssueSessionTokensAsync(
+                pollTokens = await CreateOrReplaceDeviceSessionAsync(
                     metadataDbPath,
                     joinRequest.JoiningDeviceId,
                     joinRequest.AccountUserId,
@@ -229,8 +229,8 @@ internal partial class Program
                 // The delivery is built from the poll token itself, so a later poll can only
                 // recover these credentials by presenting the same token. A repeat poll then
                 // returns the same tokens rather than minting a second set.
-                var poll = BuildDeviceJoinPollDelivery(joinRequest, token, pollTokens);
-                await PublishDeviceLinkBlobAsync(metadataDbPath, reqId, poll.Ciphertext, poll.Nonce);
+                var poll = CreateDeviceJoinPollDelivery(joinRequest, token, pollTokens);
+                await PersistDeviceJoinPollDelivery(metadataDbPath, reqId, poll.Ciphertext, poll.Nonce);
             }
         }
         finally
@@ -374,8 +374,8 @@ internal partial class Program
         WriteLockManager locker,
         string storageRoot)
     {
-        var bearerToken = ExtractBearerAccessToken(request);
-        var hasAdminToken = HasValidAppToken(request, options.Token);
+        var bearerToken = ExtractBearerToken(request);
+        var hasAdminToken = IsAuthorized(request, options.Token);
         if (string.IsNullOrWhiteSpace(bearerToken) && !hasAdminToken)
         {
             return Results.Unauthorized();
@@ -417,7 +417,7 @@ internal partial class Program
 
                 if (session.DeviceRevoked)
                 {
-                    return DeviceRevokedDenial(session.DeviceId);
+                    return BuildDeviceRevokedResult(session.DeviceId);
                 }
 
                 if (string.Equals(invite.Scope, "contact", StringComparison.OrdinalIgnoreCase))

@@ -397,7 +397,7 @@ internal partial class Program
                 {
                     try
                     {
-                        await mzg("background");
+                        await RunMaintenanceSweepAsync("background");
                     }
                     catch (System.OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                     {
@@ -409,7 +409,7 @@ internal partial class Program
 
                     try
                     {
-                        await mzh();
+                        await RunProactiveRelayEvictionAsync();
                     }
                     catch (System.OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                     {

@@ -328,7 +328,7 @@ internal partial class Program
     {
       // The current monetization rule is passed in as a delegate, so registration evaluates
       // eligibility at call time.
-      return UpsertDeviceRegistrationAsync(
+      return UpsertDeviceAsync(
         dbPath,
         deviceId,
         userId,

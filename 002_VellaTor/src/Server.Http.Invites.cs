@@ -756,10 +756,10 @@ internal partial class Program
                     // Signed-in joins get tokens bound to their device. Both kinds last 60 minutes
                     // for access and 30 days for refresh.
                     var tokens = binding.Outcome == InviteConsumeBinding.Outcome.BearerBound
-                        ? await IssueBoundDeviceSessionTokensAsync(
+                        ? await CreateOrReplaceDeviceSessionAsync(
                             metadataDbPath, device.DeviceId, device.UserId, now,
                             TimeSpan.FromMinutes(60), TimeSpan.FromDays(30), false)
-                        : await IssueSessionTokensAsync(
+                        : await CreateOrReplaceDeviceSessionAsync(
                             metadataDbPath, device.DeviceId, device.UserId, now,
                             TimeSpan.FromMinutes(60), TimeSpan.FromDays(30));
                     deviceResponse = new DeviceRegistrationResponse(
