@@ -1824,15 +1824,21 @@ VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDepe
 VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
 #endif // START_PENDING
 
-#if START_PENDING_HANDLERS // the Map calls and loops for handlers whose files are still held out; drop the #if as they build
+// The Map calls and loops below wait, block by block, for the held-out file each names; drop a
+// block's #if when its file builds.
+#if START_PENDING_HANDLERS // ContactClipboardEndpoints.ResolveRelayDomain (a ContactClipboard piece)
 // Contact Clipboard binds its offers to this relay's public origin (empty while the feature is off).
 contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
     options.PublicUrl ?? string.Empty,
     options.ContactClipboardEnabled);
+#endif // START_PENDING_HANDLERS
+#if START_PENDING_HANDLERS // Program.27
 // The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
 WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
+#endif // START_PENDING_HANDLERS
+#if START_PENDING_HANDLERS // Program.29, Program.30, Program.28
 // Health and readiness (Program.29's EndpointHandlers, Program.30's probes); the launcher tries
 // /health/ready, /ready, /health/live and /health in that order.
 var endpointHandlers = new EndpointHandlers();
@@ -1842,6 +1848,8 @@ app.MapGet("/health/ready", Ready);
 app.MapGet("/ready", Ready);
 app.MapGet("/stats", Stats);
 app.MapGet("/version", GetServerVersion);
+#endif // START_PENDING_HANDLERS
+#if START_PENDING_HANDLERS // Program.Routes
 // Folders (Program.Routes): the agent and the launcher call POST /folders/create and GET /folders.
 var routeHandlers = new RouteHandlers();
 app.MapPost("/folders/create", routeHandlers.HandleCreateFolder);
@@ -1852,8 +1860,12 @@ app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
 app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
 app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
 app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
+#endif // START_PENDING_HANDLERS
+#if START_PENDING_HANDLERS // Program.36
 // /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
 MapUploadSessionRoutes(app);
+#endif // START_PENDING_HANDLERS
+#if START_PENDING_HANDLERS // Program.28
 // Maintenance: the startup storage audit, then the periodic sweep (Program.28).
 StartStartupStorageAudit();
 if (options.MaintenanceSweepEnabled)
