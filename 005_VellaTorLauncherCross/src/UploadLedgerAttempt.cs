@@ -7,7 +7,7 @@ namespace VellaTor.Launcher.Cross;
 /// Subject names what the failure is about when the agent reported it, such as the first other
 /// process counted or the path that could not be written.
 /// </summary>
-internal sealed class UploadLedgerAttempt
+internal sealed record UploadLedgerAttempt
 {
     public UploadLedgerAttempt(bool ready, UploadLedgerFailureKind kind, string error)
     {
@@ -26,7 +26,7 @@ internal sealed class UploadLedgerAttempt
     public static UploadLedgerAttempt Success => new(true, UploadLedgerFailureKind.None, string.Empty);
 
     public bool Ready { get; }
-    public UploadLedgerFailureKind Kind { get; }
+    public UploadLedgerFailureKind Kind { get; init; }
     public string Error { get; }
     public string? Subject { get; set; }
 }

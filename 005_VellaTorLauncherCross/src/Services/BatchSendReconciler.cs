@@ -11,6 +11,13 @@ internal static partial class BatchSendReconciler
  /// Folds a relay recovery lookup into a pending batch send. Any scope or membership mismatch
  /// throws rather than partially updating the operation.
  /// </summary>
+ /// <summary>
+ /// The relay's admission expiry for the batch when it reports a readable one; otherwise the
+ /// expiry the operation already carries.
+ /// </summary>
+ private static DateTimeOffset? AdmissionExpiry(BatchSendOperationSnapshot operation,ManualBatchRecoveryLookup lookup)
+  =>lookup.ExpiresAtUtc is{} expires&&DateTimeOffset.TryParse(expires,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.RoundtripKind,out var expiresAt)?expiresAt:operation.AdmissionExpiresAtUtc;
+
  internal static BatchSendOperationSnapshot Apply(BatchSendOperationSnapshot operation,ManualBatchRecoveryLookup lookup)
  {
   if(lookup==null||lookup.Slots==null||lookup.Slots.Any(slot=>slot==null))throw new InvalidDataException("Invalid lookup membership.");
