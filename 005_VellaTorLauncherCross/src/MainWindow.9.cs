@@ -138,7 +138,7 @@ namespace VellaTor.Launcher.Cross
         ///   → user-entered textbox value            // explicit choice - never overridden
         ///   → canonical production API default      // shipped default
         /// </summary>
-        private static string UseDefaultServerUrl(string serverUrl)
+        private static string UseDefaultServerUrl(string? serverUrl = null)
         {
             // Isolated profiles let the environment variable and their own value stand. Other
             // profiles are passed through the relay resolver below.

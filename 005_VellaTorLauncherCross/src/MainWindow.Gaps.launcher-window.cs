@@ -32,6 +32,13 @@ public partial class MainWindow : Window
                 ? null
                 : _deviceReachability.Read(CaptureDevicePresentationContext(), DateTimeOffset.UtcNow));
 
+    /// <summary>
+    /// The relay a fresh install talks to when neither VELLATOR_SERVER_URL nor the settings name
+    /// one: the address this repository's server answers on by default (its ServerOptions: port
+    /// 5000 on this machine).
+    /// </summary>
+    private const string DefaultServerUrl = "http://localhost:5000";
+
     /// <summary>The agent's output line for a folder it refuses to bind (a link or unsafe root on its path).</summary>
     private const string RootBindingRefusedLine = RootBindingLine.Refused;
 
