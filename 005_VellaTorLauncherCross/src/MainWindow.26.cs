@@ -1,5 +1,6 @@
 using System.Text;
 using Avalonia.Controls;
+using VellaTor.Launcher.Cross.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using VellaTor.Launcher.Cross.Controls;
 using Avalonia.Threading;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;

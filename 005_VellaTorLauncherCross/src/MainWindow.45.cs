@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using VellaTor.Core.Localization;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -67,7 +68,7 @@ namespace VellaTor.Launcher.Cross
             var serverUrl = ResolveContactApiServerUrl();
             if (string.IsNullOrWhiteSpace(serverUrl) || !Uri.TryCreate(serverUrl, UriKind.Absolute, out _))
             {
-                ShowToast(Localization.Loc.T("Access_Toast_Title"), Localization.Loc.T("Main_ServerUrlInvalid"));
+                ShowToast(Loc.T("Access_Toast_Title"), Loc.T("Main_ServerUrlInvalid"));
                 return;
             }
 
@@ -102,8 +103,8 @@ namespace VellaTor.Launcher.Cross
                     {
                         if (_membershipMutations is null)
                         {
-                            ShowToast(Localization.Loc.T("Access_Toast_Title"),
-                                Localization.Loc.TF("Contacts_Book_RemoveContactRevokeFailedFmt", revokeOperations.Count));
+                            ShowToast(Loc.T("Access_Toast_Title"),
+                                Loc.TF("Contacts_Book_RemoveContactRevokeFailedFmt", revokeOperations.Count));
                             return;
                         }
                         // The revoke batch carries the contact store's snapshot revision, so the
@@ -122,8 +123,8 @@ namespace VellaTor.Launcher.Cross
                         }
                         if (revokeReport.WasRejectedAsConcurrent)
                         {
-                            ShowToast(Localization.Loc.T("Access_Toast_Title"),
-                                Localization.Loc.T("Access_Toast_Busy"));
+                            ShowToast(Loc.T("Access_Toast_Title"),
+                                Loc.T("Access_Toast_Busy"));
                             return;
                         }
                         var revokeResults = revokeReport.Results;
@@ -140,8 +141,8 @@ namespace VellaTor.Launcher.Cross
                         if (revokeFailed > 0)
                         {
                             var firstFailed = revokeResults.FirstOrDefault(r => !r.IsSatisfied);
-                            ShowToast(Localization.Loc.T("Access_Toast_Title"),
-                                Localization.Loc.TF("Contacts_Book_RemoveContactRevokeFailedFmt", revokeFailed));
+                            ShowToast(Loc.T("Access_Toast_Title"),
+                                Loc.TF("Contacts_Book_RemoveContactRevokeFailedFmt", revokeFailed));
                             // The log and telemetry use the first unsatisfied result's reason
                             // code, then its outcome, then "unknown". firstFailed can be null when
                             // results are simply missing.
@@ -185,24 +186,24 @@ namespace VellaTor.Launcher.Cross
                     // again. Any other HTTP failure shows its status code.
                     var failMessage = result.Outcome switch
                     {
-                        NameChangeOutcome.AccountSessionUnavailable => Localization.Loc.T("Contacts_Book_RemoveContactSignIn"),
-                        NameChangeOutcome.HttpFailure when result.StatusCode == 401 => Localization.Loc.T("Contacts_Book_RemoveContactSignIn"),
-                        NameChangeOutcome.HttpFailure => Localization.Loc.TF("Contacts_Book_RemoveContactFailed", result.StatusCode),
-                        NameChangeOutcome.InvalidServerUrl => Localization.Loc.T("Main_ServerUrlInvalid"),
-                        NameChangeOutcome.TargetMissing => Localization.Loc.T("Contacts_Book_RemoveContactInvalid"),
-                        _ => Localization.Loc.TF("Contacts_Book_RemoveContactFailed", result.FailureReason ?? result.Outcome.ToString()),
+                        NameChangeOutcome.AccountSessionUnavailable => Loc.T("Contacts_Book_RemoveContactSignIn"),
+                        NameChangeOutcome.HttpFailure when result.StatusCode == 401 => Loc.T("Contacts_Book_RemoveContactSignIn"),
+                        NameChangeOutcome.HttpFailure => Loc.TF("Contacts_Book_RemoveContactFailed", result.StatusCode),
+                        NameChangeOutcome.InvalidServerUrl => Loc.T("Main_ServerUrlInvalid"),
+                        NameChangeOutcome.TargetMissing => Loc.T("Contacts_Book_RemoveContactInvalid"),
+                        _ => Loc.TF("Contacts_Book_RemoveContactFailed", result.FailureReason ?? result.Outcome.ToString()),
                     };
-                    ShowToast(Localization.Loc.T("Access_Toast_Title"), failMessage);
+                    ShowToast(Loc.T("Access_Toast_Title"), failMessage);
                     return;
                 }
 
                 // The success toast reports the number of satisfied revokes when there were any;
                 // otherwise it is the plain contact-removed text.
                 ShowToast(
-                    Localization.Loc.T("Access_Toast_Title"),
+                    Loc.T("Access_Toast_Title"),
                     revokeOperationCount > 0
-                        ? Localization.Loc.TP("Contacts_Book_RemoveContactRevoked", revokeOperationCount)
-                        : Localization.Loc.T("Contacts_Book_ContactRemoved"));
+                        ? Loc.TP("Contacts_Book_RemoveContactRevoked", revokeOperationCount)
+                        : Loc.T("Contacts_Book_ContactRemoved"));
                 // The contact projection is refreshed before participant capacity, with a context
                 // check between them, the same order as the partial-revoke path above.
                 await RefreshContactProjectionAsync(force: true).ConfigureAwait(true);
@@ -218,7 +219,7 @@ namespace VellaTor.Launcher.Cross
                 DiagLog.Warn("CONTACTS", $"Contact removal interrupted ({ex.GetType().Name}).");
                 if (IsCurrentTransferContext(owner))
                 {
-                    ShowToast(Localization.Loc.T("Access_Toast_Title"), Localization.Loc.T("FolderOperation_Failed"));
+                    ShowToast(Loc.T("Access_Toast_Title"), Loc.T("FolderOperation_Failed"));
                 }
             }
             finally

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using Avalonia.Controls;
+using VellaTor.Core.Localization;
 using Avalonia.Layout;
 
 namespace VellaTor.Launcher.Cross

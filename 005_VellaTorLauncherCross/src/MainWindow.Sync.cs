@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using VellaTor.Launcher.Cross.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;

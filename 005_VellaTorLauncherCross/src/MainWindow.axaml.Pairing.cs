@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using VellaTor.Launcher.Cross.Controls;
 using Avalonia.Interactivity;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
