@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Clipboard;

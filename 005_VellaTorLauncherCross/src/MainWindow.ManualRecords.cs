@@ -2,6 +2,10 @@ using System.Net;
 using System.Text.Json;
 using Avalonia.Controls;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Queue;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Helpers;
 using Avalonia.Layout;
 
 namespace VellaTor.Launcher.Cross
