@@ -707,7 +707,7 @@ internal partial class Program
                             folderPath,
                             e.FullPath,
                             authorizationObservation,
-                            out _))
+                            out var _))
                         {
                             try
                             {

@@ -7,7 +7,7 @@ namespace VellaTor.Agent;
 /// uploaded; changes the agent applied on the relay's authority clear their own holds. Until a
 /// quarantine store is attached nothing is authorized (fail closed).
 /// </summary>
-internal static class AgentReaderMode
+internal static partial class AgentReaderMode
 {
     private static AuthorizationMutationQuarantineStore? _quarantine;
 

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace VellaTor.Agent;
 
-internal sealed class AuthorizationMutationQuarantineStore : IDisposable
+internal sealed partial class AuthorizationMutationQuarantineStore : IDisposable
 {
     private readonly string _dbPath;
     private readonly object _gate = new();
@@ -1753,7 +1753,7 @@ relative_path = $path COLLATE BINARY AND mutation_kind = 'delete'
         string newRelativePath,
         string observation,
         Func<bool> retireCheckpoint,
-        bool preserveDirectorySource = false)
+        bool directoryRoot = false)
     {
         var oldPath = Normalize(oldRelativePath);
         var newPath = Normalize(newRelativePath);
@@ -1776,7 +1776,7 @@ relative_path = $path COLLATE BINARY AND mutation_kind = 'delete'
             // change made before the checkpoint cannot be retired.
             command.CommandText = "SELECT 1 FROM unauthorized_local_mutation WHERE \n" + CaseRenameSourcePredicate;
             if (command.ExecuteScalar() == null || !retireCheckpoint()) return false;
-            if (preserveDirectorySource)
+            if (directoryRoot)
             {
                 command.Parameters.AddWithValue("$kind", "remote-rename-source");
                 command.Parameters.AddWithValue("$new", newPath);
@@ -1891,6 +1891,7 @@ WHERE acknowledged_at_utc IS NULL
     {
         lock (_gate)
         {
+        if (IsPinnedByWatcherEvent(expected.RelativePath)) return false;
         using var command = ReadyConnection.CreateCommand();
         command.CommandText = """
 DELETE FROM unauthorized_local_mutation

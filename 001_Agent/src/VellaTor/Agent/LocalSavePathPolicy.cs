@@ -14,7 +14,7 @@ namespace VellaTor.Agent;
 /// </list>
 /// All methods take full paths under <c>rootFolder</c>; paths outside it pass unchanged.
 /// </summary>
-internal static class LocalSavePathPolicy
+internal static partial class LocalSavePathPolicy
 {
     private static readonly Regex SafeSaveTemporaryName = new(
         @"\.sb-[0-9a-fA-F]{8}-[0-9A-Za-z]{6}$",

@@ -1088,7 +1088,7 @@ DELETE FROM file_state WHERE $hash IS NOT NULL AND relative_path = $path COLLATE
         string newPath,
         int sourceVersion,
         string sourceHash,
-        bool sourceDirectoryRoot = false)
+        bool allowEmptyDirectory = false)
     {
         if (string.Equals(oldPath, newPath, StringComparison.Ordinal) ||
             !string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
@@ -1100,7 +1100,7 @@ DELETE FROM file_state WHERE $hash IS NOT NULL AND relative_path = $path COLLATE
         {
             // A directory root has no file row. It counts as retired only when the announcement
             // carries no baseline and no local row exists.
-            if (sourceDirectoryRoot)
+            if (allowEmptyDirectory)
             {
                 // A folder root carries no file baseline: it counts as retired only when neither
                 // the announcement nor the local state names one.

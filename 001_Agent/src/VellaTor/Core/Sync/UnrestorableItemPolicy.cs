@@ -7,7 +7,7 @@ namespace VellaTor.Core.Sync;
 /// reason is stored, whether a marker still describes a given version of an item, and when a
 /// verified local copy may lift it. Only the agent uses these rules.
 /// </summary>
-internal static class UnrestorableItemPolicy
+internal static partial class UnrestorableItemPolicy
 {
     /// <summary>The stored token of a reason: its name in kebab case, e.g. "donor-wait".</summary>
     internal static string ToToken(UnrestorableReason reason)
