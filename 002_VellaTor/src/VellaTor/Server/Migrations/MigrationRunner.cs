@@ -183,6 +183,7 @@ public static class MigrationRunner
             new Migration160_BackfillFolderTbeLineageMarks(),
             new Migration161_ClearIosTbeLineageClaims(),
             new Migration162_FileRecordsWireHashIndex(),
+            new Migration163_ManualTransferBatchCreateColumns(),
         ];
     }
 

@@ -300,10 +300,10 @@ internal static class ManualTransferBatchEndpoints
                 INSERT INTO manual_transfer_batches(
                     id, sender_device_id, receiver_device_id, client_batch_id, item_count, manifest_json, items_hash,
                     idempotency_key, total_size_bytes, status, created_at_utc, updated_at_utc, sender_last_seen_utc,
-                    reserved_until_utc)
+                    reserved_until_utc, user_id, expires_at_utc)
                 VALUES (@id, @sender_device_id, @receiver_device_id, @client_batch_id, @item_count, @manifest_json, @items_hash,
                         @idempotency_key, @total_size, 'preparing', @now, @now, @now,
-                        @reserved_until);
+                        @reserved_until, @user_id, @reserved_until);
                 """;
             insert.AddParam("@id", record.BatchId);
             insert.AddParam("@sender_device_id", senderDeviceId);
@@ -314,6 +314,7 @@ internal static class ManualTransferBatchEndpoints
             insert.AddParam("@items_hash", itemsHash);
             insert.AddParam("@idempotency_key", idempotencyKey);
             insert.AddParam("@total_size", totalSize);
+            insert.AddParam("@user_id", session.UserId);
             insert.AddParam("@now", record.CreatedAtUtc);
             // Reservation example: created at 10:00 UTC, the preparing batch is reserved until
             // 10:00 UTC the next day.

@@ -97,12 +97,22 @@ internal static partial class ManualTransferE2eEndpoints
         // matter.
         app.Use(async (context, next) =>
         {
-            if (context.Request.Path.HasValue &&
-                context.Request.Path.Value!.StartsWith(Prefix, StringComparison.Ordinal))
+            var e2ePath = context.Request.Path.HasValue &&
+                context.Request.Path.Value!.StartsWith(Prefix, StringComparison.Ordinal);
+            // Own-account uploads and batch routes validate against the same relay and read the
+            // admission header's context before their body (Admitted).
+            if (e2ePath || context.Request.Path.StartsWithSegments("/manual-transfers", StringComparison.Ordinal)
+                || context.Request.Path.StartsWithSegments("/manual-transfer-batches", StringComparison.Ordinal))
             {
                 // Responses carry key material and signed capabilities, so they must never be
                 // cached.
-                context.Response.Headers.CacheControl = "no-store";
+                if (e2ePath) context.Response.Headers.CacheControl = "no-store";
+                // A header that does not decode leaves the item unset; Admitted then refuses.
+                if (context.Request.Headers[VellaTor.Core.Transfers.ManualTransferE2eProtocol.AdmissionHeader] is { Count: 1 } admissionHeader)
+                {
+                    try { context.Items[AdmissionItem] = VellaTor.Core.Transfers.ManualTransferE2eProtocol.FromHeader<VellaTor.Core.Transfers.ManualTransferAdmission>(admissionHeader[0]!); }
+                    catch (Exception malformed) when (IsInvalid(malformed) || malformed is VellaTor.Core.Transfers.ManualTransferE2eException) { }
+                }
                 // A PublicUrl that is missing or cannot be normalized disables the e2e endpoints
                 // rather than falling back to the request host.
                 if (relay is null) context.Items[RelayItem] = null;
