@@ -8,8 +8,8 @@ namespace VellaTor.Server.Tests;
 
 public sealed class ServerStartTests
 {
-    /// <summary>Every migration the runner registers (1 to 162 without the absent 117 and the held-out 154).</summary>
-    private const int RegisteredMigrations = 160;
+    /// <summary>Every migration the runner registers (1 to 163 without the absent 117 and the held-out 154).</summary>
+    private const int RegisteredMigrations = 161;
 
     [Fact]
     public async Task Start_migrates_sqlite_under_the_storage_folder()
@@ -25,7 +25,7 @@ public sealed class ServerStartTests
         await using var reader = await command.ExecuteReaderAsync();
         Assert.True(await reader.ReadAsync());
         Assert.Equal(RegisteredMigrations, reader.GetInt32(0));
-        Assert.Equal(162, reader.GetInt32(1));
+        Assert.Equal(163, reader.GetInt32(1));
     }
 
     [Fact]
@@ -88,7 +88,7 @@ public sealed class ServerStartTests
             await using var reader = await command.ExecuteReaderAsync();
             Assert.True(await reader.ReadAsync());
             Assert.Equal(RegisteredMigrations, Convert.ToInt32(reader.GetValue(0)));
-            Assert.Equal(162, Convert.ToInt32(reader.GetValue(1)));
+            Assert.Equal(163, Convert.ToInt32(reader.GetValue(1)));
         }
         finally
         {
