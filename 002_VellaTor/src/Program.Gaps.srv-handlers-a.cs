@@ -124,7 +124,8 @@ internal partial class Program
 
     /// <summary>
     /// Sets the folder's default device scope (stored normalized). Devices that already made their
-    /// own choice keep it; the others follow the new scope.
+    /// own choice keep it; the others follow the new scope. Folders keep no change time, so
+    /// <paramref name="nowUtc"/> is not stored.
     /// </summary>
     internal static async Task SetFolderDefaultScopeAsync(string dbPath, string folderId, string scope, DateTimeOffset nowUtc)
     {
@@ -134,8 +135,7 @@ internal partial class Program
         command.CommandText = "UPDATE folders SET default_scope = @scope WHERE id = @id;";
         command.AddParam("@scope", VellaTor.Core.Folders.FolderScope.Normalize(scope));
         command.AddParam("@id", folderId);
-        if (await command.ExecuteNonQueryAsync() == 0)
-            throw new InvalidOperationException($"Folder {folderId} disappeared before its scope could be set (at {nowUtc:O}).");
+        await command.ExecuteNonQueryAsync();
     }
 
     /// <summary>Renames the folder.</summary>
@@ -215,16 +215,11 @@ internal partial class Program
 
     /// <summary>
     /// True when the staged blob store no longer holds <paramref name="storedFileName"/> (a blank
-    /// name counts as missing). Counted in the missing-staged-blob metric.
+    /// name counts as missing).
     /// </summary>
-    internal static bool IsStagedBlobMissing(string storedFileName)
-    {
-        var missing = string.IsNullOrWhiteSpace(storedFileName)
-            || !stagedBlobStorage.ExistsAsync(storedFileName).GetAwaiter().GetResult();
-        if (missing)
-            Interlocked.Increment(ref stagedBlobMissingDownloadsCounter);
-        return missing;
-    }
+    internal static bool IsStagedBlobMissing(string storedFileName) =>
+        string.IsNullOrWhiteSpace(storedFileName)
+        || !stagedBlobStorage.ExistsAsync(storedFileName).GetAwaiter().GetResult();
 
     /// <summary>Appends a change event inside the caller's transaction (see <see cref="InsertChangeEventAsync"/>).</summary>
     internal static Task AppendChangeAsync(
@@ -424,9 +419,9 @@ internal partial class Program
 
     /// <summary>
     /// When the device still holds a live session issued to another account (it has just moved to
-    /// <paramref name="userId"/>), takes that session over for the new owner: the device's access
-    /// tokens of other accounts and any further sessions of theirs are purged, and the adopted session
-    /// gets fresh tokens under the new owner, keeping its id. Null when there is no such session.
+    /// <paramref name="userId"/>), takes that session over for the new owner: the device's other
+    /// sessions and all its access tokens are purged, and the adopted session gets fresh tokens under
+    /// the new owner, keeping its id. Null when there is no such session.
     /// Runs in the caller's transaction, which already holds the device's ownership lock.
     /// </summary>
     internal static async Task<(AuthSessionTokens Tokens, int Purged)?> TryAdoptForeignAccountSessionAsync(
@@ -454,12 +449,13 @@ internal partial class Program
 
         var purge = connection.CreateCommand();
         purge.Transaction = transaction;
+        // One session per device, as a fresh session would leave: every other session of the
+        // device goes, and so do all its access tokens (the adopted session gets a new one below).
         purge.CommandText = """
-            DELETE FROM auth_access_tokens WHERE device_id = @device_id AND user_id <> @user_id;
-            DELETE FROM auth_sessions WHERE device_id = @device_id AND user_id <> @user_id AND session_id <> @session_id;
+            DELETE FROM auth_access_tokens WHERE device_id = @device_id;
+            DELETE FROM auth_sessions WHERE device_id = @device_id AND session_id <> @session_id;
             """;
         purge.AddParam("@device_id", deviceId);
-        purge.AddParam("@user_id", userId);
         purge.AddParam("@session_id", sessionId);
         var purged = await purge.ExecuteNonQueryAsync();
 
