@@ -15,7 +15,7 @@ internal partial class Program
     {
         public string relativePath;
         public string renameSourceRelativePath;
-        public UploadEndpointClosure endpoint;
+        public fh endpoint;
 
         internal Task<HttpResponseMessage> SendRenameAsync(CancellationToken ct)
         {
@@ -311,7 +311,7 @@ internal partial class Program
         public List<DurableUploadQueueEntry> entries;
         public UploadConflictRecoveryScope batchScope;
 
-        internal Task<HttpResponseMessage> SendAsync(CancellationToken ct) => VellaTor.Agent.UploadAttemptTransport.SendBatchAsync(httpClient, serverUrl, manifest, payloadParts, ct, null, (request, start) => LeaseUploadAttemptAsync(uploadQueue, entries, batchScope, request, start, ct, null));
+        internal Task<HttpResponseMessage> SendAsync(CancellationToken ct) => VellaTor.Agent.UploadAttemptTransport.SendBatchAsync(httpClient, serverUrl, manifest, payloadParts, ct, null, (request, start) => SendWithIdentityDispatchHistoryAsync(uploadQueue, entries, batchScope, request, start, ct, null));
     }
     private sealed class PlaintextSnapshotClosure
     {
@@ -372,7 +372,7 @@ internal partial class Program
 
         internal string PublicationIdentity()
         {
-            (EncryptionPolicy.UploadDecision decision, FolderKey folderKey) = ResolveUploadEncryption(entry.ObjectPath, ReadEnvironment("VELLATOR_FOLDER_ID"), false);
+            (EncryptionPolicy.UploadDecision decision, FolderKey folderKey) = DecideE2eUpload(entry.ObjectPath, ReadEnvString("VELLATOR_FOLDER_ID"), false);
             // The key is represented only by its SHA-256 digest, so a key change alters the
             // identity without the key bytes appearing in the string. With no key the digest part
             // is empty.
@@ -456,7 +456,7 @@ internal partial class Program
             lease.ct = ct;
             // The object path is resolved again on every attempt, so retries notice a source that
             // disappeared between attempts.
-            if (IsUploadSourceMissing(uploadQueue, entry, sourcePath, ResolveUploadObjectPath(serverUrl, uploadQueue, entry, sourcePath, rootFolder)))
+            if (IsUploadSourceMissing(uploadQueue, entry, sourcePath, BuildUploadIdempotencyPath(serverUrl, uploadQueue, entry, sourcePath, rootFolder)))
             {
                 throw new UploadSourceMissingException(entry.RelativePath);
             }
@@ -491,7 +491,7 @@ internal partial class Program
         /// The scope and authorization are asserted just before the request starts inside the
         /// lease, not only when the lease is taken.
         /// </summary>
-        internal Task<HttpResponseMessage> LeaseAttemptAsync(HttpRequestMessage request, Func<Task<HttpResponseMessage>> start) => LeaseUploadAttemptAsync(upload.uploadQueue, [upload.entry], upload.conflictRecoveryScope, request, () => { AssertConflictRecoveryCurrent(upload.conflictRecoveryAuthorization, upload.conflictRecoveryScope, ct); return start(); }, ct, null);
+        internal Task<HttpResponseMessage> LeaseAttemptAsync(HttpRequestMessage request, Func<Task<HttpResponseMessage>> start) => SendWithIdentityDispatchHistoryAsync(upload.uploadQueue, [upload.entry], upload.conflictRecoveryScope, request, () => { EnsureDispatchAuthorityCurrent(upload.conflictRecoveryAuthorization, upload.conflictRecoveryScope, ct); return start(); }, ct, null);
     }
     private sealed class SessionUploadClosure
     {
@@ -524,7 +524,7 @@ internal partial class Program
             send.chunkIndex = chunkIndex;
             // The source is checked before any bytes are read, so a deleted or replaced file
             // aborts the cycle instead of uploading stale snapshot data.
-            if (IsUploadSourceMissing(sessionUpload.uploadQueue, sessionUpload.entry, sessionUpload.sourcePath, ResolveUploadObjectPath(sessionUpload.serverUrl, sessionUpload.uploadQueue, sessionUpload.entry, sessionUpload.sourcePath, sessionUpload.rootFolder)))
+            if (IsUploadSourceMissing(sessionUpload.uploadQueue, sessionUpload.entry, sessionUpload.sourcePath, BuildUploadIdempotencyPath(sessionUpload.serverUrl, sessionUpload.uploadQueue, sessionUpload.entry, sessionUpload.sourcePath, sessionUpload.rootFolder)))
             {
                 throw new UploadChunkAbortCycleSignal();
             }
@@ -584,7 +584,7 @@ internal partial class Program
                     // Repair holds and size-mismatch rejections abort the cycle before the
                     // rejection is reported or classified, so they never become retryable or
                     // session-unusable errors.
-                    if (HoldForRepairIfRejected(response.StatusCode, body, sessionUpload.uploadQueue, sessionUpload.entry, sessionUpload.rootFolder, sessionUpload.serverUrl, sessionUpload.entry.SizeBytes, "upload-session-chunk")
+                    if (HandleUploadLimitRefusal(response.StatusCode, body, sessionUpload.uploadQueue, sessionUpload.entry, sessionUpload.rootFolder, sessionUpload.serverUrl, sessionUpload.entry.SizeBytes, "upload-session-chunk")
                         || IsSizeMismatchRejection(response.StatusCode, body, sessionUpload.entry.RelativePath, sessionUpload.entry.SizeBytes))
                     {
                         throw new UploadChunkAbortCycleSignal();
