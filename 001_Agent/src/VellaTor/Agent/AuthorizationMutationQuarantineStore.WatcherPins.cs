@@ -5,9 +5,11 @@ internal sealed partial class AuthorizationMutationQuarantineStore
     private readonly Dictionary<string, int> _watcherEventPins = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Pins the quarantine row of the path a watcher event reconciles, so an authoritative apply
-    /// cannot clear it under the reconcile; <paramref name="pinned" /> is the row held when the pin
-    /// was taken (null when none). Paths outside <paramref name="rootFolder" /> pin nothing.
+    /// Pins the quarantine row of the path a watcher event reconciles, so the held-directory sweep
+    /// (<see cref="ClearReappearedDirectoryHolds" />) does not clear it under the reconcile;
+    /// <paramref name="pinned" /> is the row held when the pin was taken (null when none, or when
+    /// an unauthorized event belongs to another epoch than the row). Paths outside
+    /// <paramref name="rootFolder" /> pin nothing.
     /// </summary>
     internal IDisposable BeginObservedWatcherEventPinScope(
         string rootFolder,

@@ -1891,7 +1891,6 @@ WHERE acknowledged_at_utc IS NULL
     {
         lock (_gate)
         {
-        if (IsPinnedByWatcherEvent(expected.RelativePath)) return false;
         using var command = ReadyConnection.CreateCommand();
         command.CommandText = """
 DELETE FROM unauthorized_local_mutation
@@ -1955,7 +1954,7 @@ WHERE relative_path = $path
                     // Never erase a hold that anchors an unfinished durable restore.
                     if(durableRestores.Contains(entry.RelativePath))
                         _directoriesSeenPresent.Add(entry.RelativePath);
-                    else if(ClearAfterAuthoritativeApply(entry))
+                    else if(!IsPinnedByWatcherEvent(entry.RelativePath) && ClearAfterAuthoritativeApply(entry))
                         cleared++;
                 }
             }
