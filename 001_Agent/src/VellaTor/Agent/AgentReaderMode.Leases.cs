@@ -9,7 +9,6 @@ namespace VellaTor.Agent;
 internal static partial class AgentReaderMode
 {
     private static readonly object LeaseGate = new();
-    private static readonly Dictionary<int, int> OpenLeasesByEpoch = new();
     private static int? _unauthorizedReconciliationEpoch;
     private static readonly AsyncLocal<LocalMutationAuthorizationObservation?> CreateStabilityStamp = new();
 
@@ -20,25 +19,7 @@ internal static partial class AgentReaderMode
     internal static MutationAuthorizationLease BeginMutationAuthorization()
     {
         lock (LeaseGate)
-        {
-            var observation = PeekMutationAuthorization();
-            OpenLeasesByEpoch[observation.Epoch] = OpenLeasesByEpoch.GetValueOrDefault(observation.Epoch) + 1;
-            return new MutationAuthorizationLease(observation);
-        }
-    }
-
-    internal static void EndMutationAuthorization(MutationAuthorizationLease lease)
-    {
-        lock (LeaseGate)
-        {
-            var epoch = lease.Observation.Epoch;
-            if (!OpenLeasesByEpoch.TryGetValue(epoch, out var open))
-                return;
-            if (open <= 1)
-                OpenLeasesByEpoch.Remove(epoch);
-            else
-                OpenLeasesByEpoch[epoch] = open - 1;
-        }
+            return new MutationAuthorizationLease(PeekMutationAuthorization());
     }
 
     /// <summary>

@@ -63,6 +63,7 @@ internal sealed class MutationAuthorizationLease : IDisposable
         }
     }
 
+    /// <summary>Ends the event: content neither retained nor erased is dropped with the lease.</summary>
     public void Dispose()
     {
         lock (_gate)
@@ -70,7 +71,8 @@ internal sealed class MutationAuthorizationLease : IDisposable
             if (_disposed)
                 return;
             _disposed = true;
+            if (_content == ContentState.Pending)
+                _content = ContentState.Erased;
         }
-        AgentReaderMode.EndMutationAuthorization(this);
     }
 }
