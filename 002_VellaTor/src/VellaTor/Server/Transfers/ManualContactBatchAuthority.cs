@@ -172,8 +172,10 @@ internal static class ManualContactBatchAuthority
     internal static async Task<ManualContactBatchCapabilityRegistration> CapabilityAsync(
         DbConnection db, DbTransaction tx, string relay, string owner,
         ManualTransferRoot root, CancellationToken ct, string exactDevice = null,
-        bool requireFreshProof = false)
+        bool requireFreshProof = false, bool requireRegisteredSupportRequest = false)
     {
+        // A client that did not declare registered-support-v1 reads the proof as a fresh one.
+        requireFreshProof |= requireRegisteredSupportRequest;
         var candidates = new List<(string DeviceId, string Json)>();
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // Rows for revoked devices, other roots or epochs, or an outdated device key revision are

@@ -47,8 +47,8 @@ internal static class ManualContactBatchEndpoints
                 await next(context);
                 return;
             }
-            var (session, failure) = await AppEndpointHelpers
-                .RequireAuthorizationAsync(r, d.metadataDbPath, d.sessionHashPepper, d.noStoreHeaders);
+            context.Response.Headers.CacheControl = "no-store";
+            var (session, failure) = await d.RequireBearerSessionAsync(r, d.metadataDbPath);
             // An authorization failure is written directly and the endpoint never runs.
             if (failure is not null)
             {

@@ -98,7 +98,8 @@ internal static partial class ManualTransferEndpoints
         GlobalStagedCapBackpressureHandler GlobalStagedCapBackpressure,
         StreamUploadToTempFileAsyncHandler StreamUploadToTempFileAsync,
         OpenTempFileForReadAndDeleteOnCloseHandler OpenTempFileForReadAndDeleteOnClose,
-        DurableUploadReservationStore? durableUploadReservationStore = null)
+        DurableUploadReservationStore? durableUploadReservationStore = null,
+        LifecycleLedgerService? lifecycleLedger = null)
     {
         // The byte counters are read both inline and from the reservation ledgers' async
         // callbacks; the async forms run the same read off the request thread.
