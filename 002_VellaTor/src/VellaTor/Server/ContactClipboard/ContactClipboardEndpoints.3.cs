@@ -855,6 +855,4 @@ internal static partial class ContactClipboardEndpoints
             : DirectoryConfigurationUnavailable();
     }
 
-    private static IResult DirectoryConfigurationUnavailable()
-        => Error(503, "contact_directory_configuration_unavailable");
 }

@@ -817,4 +817,7 @@ LIMIT 1;";
     /// </summary>
     private static IResult Error(int statusCode, string code, bool retryable)
         => Results.Json(new { code, retryable }, statusCode: statusCode);
+
+    private static IResult DirectoryConfigurationUnavailable()
+        => Error(503, "contact_directory_configuration_unavailable", retryable: true);
 }
