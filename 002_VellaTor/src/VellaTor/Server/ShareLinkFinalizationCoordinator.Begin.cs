@@ -258,6 +258,29 @@ internal sealed partial class ShareLinkFinalizationCoordinator
             throw new InvalidOperationException("The share-link finalization attempt no longer owns its operation.");
     }
 
+    /// <summary>
+    /// At startup no direct (single-request) finalization can still be running, so a direct row
+    /// left prepared before <paramref name="cutoff"/> without its link belongs to a process that
+    /// stopped mid-way: it becomes a retryable failure, which releases the bytes it held and
+    /// leaves its unreferenced payload to the orphan sweep. Returns how many rows changed.
+    /// </summary>
+    internal async Task<int> ReconcileAbandonedDirectPreparationsAsync(
+        DateTimeOffset cutoff, CancellationToken cancellationToken)
+    {
+        await using var connection = ServerDb.Create(_databasePath);
+        await connection.OpenAsync(cancellationToken);
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            UPDATE share_link_finalizations
+            SET status = 'failed', last_error = 'finalization_abandoned'
+            WHERE route = 'direct' AND status = 'prepared'
+              AND (created_at_utc IS NULL OR created_at_utc < @cutoff)
+              AND NOT EXISTS (SELECT 1 FROM share_links s WHERE s.id = share_link_finalizations.link_id);
+            """;
+        command.AddParam("@cutoff", cutoff.UtcDateTime.ToString("O"));
+        return await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
     /// <summary>Records that the transaction holding <see cref="InsertLinkAsync"/> committed.</summary>
     internal static void MarkCommitted(ShareLinkFinalizationScope scope) => scope.Committed = true;
 

@@ -95,8 +95,10 @@ internal static partial class ShareLinkEndpoints
             && !string.Equals(declaredHash, contentHash, StringComparison.OrdinalIgnoreCase))
             return Results.BadRequest(new { error = "content_hash_mismatch" });
 
+        // Without a client operation id the row still gets a key of its own, so the prepared
+        // payload is counted and protected from the orphan sweep until it commits.
         var input = new ShareLinkFinalizationInput(
-            userId, "direct", string.IsNullOrWhiteSpace(operationId) ? null : operationId, deviceId,
+            userId, "direct", string.IsNullOrWhiteSpace(operationId) ? Guid.NewGuid().ToString("N") : operationId, deviceId,
             "encrypted-file", file.Length, contentHash, maxDownloads, recipientEmail, expiresInHours,
             EncryptionVersion: 1);
         return await FinalizeShareLinkAsync(app, dependencies, input, ShareFinalizationRoute.Direct,
