@@ -8,8 +8,14 @@ namespace VellaTor.Server.Tests;
 
 public sealed class ServerStartTests
 {
-    /// <summary>Every migration the runner registers (1 to 162 without the absent 117 and the held-out 154).</summary>
-    private const int RegisteredMigrations = 160;
+    /// <summary>The versions of every migration class the server builds; the start must apply each.</summary>
+    private static readonly int[] BuiltMigrationVersions = typeof(VellaTor.Server.Migrations.IMigration).Assembly
+        .GetTypes()
+        .Where(type => typeof(VellaTor.Server.Migrations.IMigration).IsAssignableFrom(type) && type is { IsInterface: false, IsAbstract: false })
+        .Select(type => ((VellaTor.Server.Migrations.IMigration)Activator.CreateInstance(type)!).Version)
+        .Distinct()
+        .OrderBy(version => version)
+        .ToArray();
 
     [Fact]
     public async Task Start_migrates_sqlite_under_the_storage_folder()
@@ -21,11 +27,8 @@ public sealed class ServerStartTests
         await using var connection = new SqliteConnection($"Data Source={dbPath};Pooling=False");
         await connection.OpenAsync();
         await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*), MAX(version) FROM _schema_migrations;";
-        await using var reader = await command.ExecuteReaderAsync();
-        Assert.True(await reader.ReadAsync());
-        Assert.Equal(RegisteredMigrations, reader.GetInt32(0));
-        Assert.Equal(162, reader.GetInt32(1));
+        command.CommandText = "SELECT version FROM _schema_migrations ORDER BY version;";
+        Assert.Equal(BuiltMigrationVersions, await ReadVersionsAsync(command));
     }
 
     [Fact]
@@ -84,11 +87,8 @@ public sealed class ServerStartTests
             await using var connection = new NpgsqlConnection(serverConnection);
             await connection.OpenAsync();
             await using var command = connection.CreateCommand();
-            command.CommandText = "SELECT COUNT(*), MAX(version) FROM _schema_migrations;";
-            await using var reader = await command.ExecuteReaderAsync();
-            Assert.True(await reader.ReadAsync());
-            Assert.Equal(RegisteredMigrations, Convert.ToInt32(reader.GetValue(0)));
-            Assert.Equal(162, Convert.ToInt32(reader.GetValue(1)));
+            command.CommandText = "SELECT version FROM _schema_migrations ORDER BY version;";
+            Assert.Equal(BuiltMigrationVersions, await ReadVersionsAsync(command));
         }
         finally
         {
@@ -99,5 +99,14 @@ public sealed class ServerStartTests
             drop.CommandText = $"DROP DATABASE IF EXISTS {database} WITH (FORCE);";
             await drop.ExecuteNonQueryAsync();
         }
+    }
+
+    private static async Task<int[]> ReadVersionsAsync(System.Data.Common.DbCommand command)
+    {
+        var versions = new List<int>();
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+            versions.Add(Convert.ToInt32(reader.GetValue(0)));
+        return versions.ToArray();
     }
 }
