@@ -13,6 +13,12 @@ internal partial class Program
     /// <summary>The durable upload reservation store over the metadata database; the start sets it.</summary>
     internal static DurableUploadReservationStore durableUploadReservationStore = null!;
 
+    /// <summary>The outcome-episode store over the metadata database; the start sets it.</summary>
+    internal static VellaTor.Server.Diagnostics.OperationOutcomeStore operationOutcomeStore = null!;
+
+    /// <summary>The monitor that records outcome reports and marks silent episodes; the start sets it.</summary>
+    internal static VellaTor.Server.Diagnostics.OperationOutcomeMonitor operationOutcomeMonitor = null!;
+
     /// <summary>
     /// The bytes the relay holds for delivery: staged payloads, deduplicated by stored object and
     /// with their live sidecars (see <see cref="GetStagedBlobStats"/>).
