@@ -135,7 +135,8 @@ internal partial class Program
                 metadataDbPath,
                 null,
                 reqId,
-                DateTimeOffset.UtcNow) > 0)
+                DateTimeOffset.UtcNow,
+                CancellationToken.None) > 0)
         {
             return Results.NotFound(new { error = "join_request_not_found" });
         }
