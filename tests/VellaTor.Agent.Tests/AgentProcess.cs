@@ -1,5 +1,9 @@
 using System.Diagnostics;
 
+// Each test starts agent processes; run them one at a time so the upload-ledger census of one
+// test does not count another test's agent as a running peer.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VellaTor.Agent.Tests;
 
 /// <summary>Starts the built agent (VellaTor.Agent.dll beside the tests) with one verb, as the launcher does.</summary>

@@ -15,7 +15,7 @@ public class AgentVerbTests
             ["VELLATOR_BOOTSTRAP_FIRST_SETUP"] = "1",
         };
         AgentProcess.Result result = null!;
-        for (var attempt = 0; attempt < 8; attempt++)
+        for (var attempt = 0; attempt < 15; attempt++)
         {
             result = AgentProcess.Run(["init-upload-budget", "--launcher-startup"], env);
             if (result.ExitCode != 76) break;
