@@ -9,4 +9,7 @@ public enum SecondInstanceKind
     SameOrNewerAlreadyRunning,
     NewerBuildBlocked,
     UnknownBuildBlocked,
+    /// <summary>The start path's name for SameOrNewerAlreadyRunning: this installation already
+    /// runs the profile, so the second start forwards to it.</summary>
+    SameInstallation = SameOrNewerAlreadyRunning,
 }
