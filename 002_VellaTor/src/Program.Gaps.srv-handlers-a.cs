@@ -124,7 +124,8 @@ internal partial class Program
 
     /// <summary>
     /// Sets the folder's default device scope (stored normalized). Devices that already made their
-    /// own choice keep it; the others follow the new scope.
+    /// own choice keep it; the others follow the new scope. Folders keep no change time, so
+    /// <paramref name="nowUtc"/> is not stored.
     /// </summary>
     internal static async Task SetFolderDefaultScopeAsync(string dbPath, string folderId, string scope, DateTimeOffset nowUtc)
     {
@@ -134,8 +135,7 @@ internal partial class Program
         command.CommandText = "UPDATE folders SET default_scope = @scope WHERE id = @id;";
         command.AddParam("@scope", VellaTor.Core.Folders.FolderScope.Normalize(scope));
         command.AddParam("@id", folderId);
-        if (await command.ExecuteNonQueryAsync() == 0)
-            throw new InvalidOperationException($"Folder {folderId} disappeared before its scope could be set (at {nowUtc:O}).");
+        await command.ExecuteNonQueryAsync();
     }
 
     /// <summary>Renames the folder.</summary>
@@ -215,16 +215,11 @@ internal partial class Program
 
     /// <summary>
     /// True when the staged blob store no longer holds <paramref name="storedFileName"/> (a blank
-    /// name counts as missing). Counted in the missing-staged-blob metric.
+    /// name counts as missing).
     /// </summary>
-    internal static bool IsStagedBlobMissing(string storedFileName)
-    {
-        var missing = string.IsNullOrWhiteSpace(storedFileName)
-            || !stagedBlobStorage.ExistsAsync(storedFileName).GetAwaiter().GetResult();
-        if (missing)
-            Interlocked.Increment(ref stagedBlobMissingDownloadsCounter);
-        return missing;
-    }
+    internal static bool IsStagedBlobMissing(string storedFileName) =>
+        string.IsNullOrWhiteSpace(storedFileName)
+        || !stagedBlobStorage.ExistsAsync(storedFileName).GetAwaiter().GetResult();
 
     /// <summary>Appends a change event inside the caller's transaction (see <see cref="InsertChangeEventAsync"/>).</summary>
     internal static Task AppendChangeAsync(
@@ -424,9 +419,9 @@ internal partial class Program
 
     /// <summary>
     /// When the device still holds a live session issued to another account (it has just moved to
-    /// <paramref name="userId"/>), takes that session over for the new owner: the device's access
-    /// tokens of other accounts and any further sessions of theirs are purged, and the adopted session
-    /// gets fresh tokens under the new owner, keeping its id. Null when there is no such session.
+    /// <paramref name="userId"/>), takes that session over for the new owner: the device's other
+    /// sessions and all its access tokens are purged, and the adopted session gets fresh tokens under
+    /// the new owner, keeping its id. Null when there is no such session.
     /// Runs in the caller's transaction, which already holds the device's ownership lock.
     /// </summary>
     internal static async Task<(AuthSessionTokens Tokens, int Purged)?> TryAdoptForeignAccountSessionAsync(
@@ -454,12 +449,13 @@ internal partial class Program
 
         var purge = connection.CreateCommand();
         purge.Transaction = transaction;
+        // One session per device, as a fresh session would leave: every other session of the
+        // device goes, and so do all its access tokens (the adopted session gets a new one below).
         purge.CommandText = """
-            DELETE FROM auth_access_tokens WHERE device_id = @device_id AND user_id <> @user_id;
-            DELETE FROM auth_sessions WHERE device_id = @device_id AND user_id <> @user_id AND session_id <> @session_id;
+            DELETE FROM auth_access_tokens WHERE device_id = @device_id;
+            DELETE FROM auth_sessions WHERE device_id = @device_id AND session_id <> @session_id;
             """;
         purge.AddParam("@device_id", deviceId);
-        purge.AddParam("@user_id", userId);
         purge.AddParam("@session_id", sessionId);
         var purged = await purge.ExecuteNonQueryAsync();
 
@@ -495,5 +491,126 @@ internal partial class Program
         await adopt.ExecuteNonQueryAsync();
 
         return (new AuthSessionTokens(accessToken, accessExpiresAtUtc, refreshToken, refreshExpiresAtUtc), purged);
+    }
+
+    /// <summary>
+    /// The relay payloads of a folder about to lose its rows, each as a retirement hold: the blob,
+    /// the account its bytes stay charged to until the blob is gone (its uploader, else the folder's
+    /// owner) and its size. Sizes come from <paramref name="preMeasured"/>, else from fresh stored
+    /// measurements, else are measured now (see
+    /// <see cref="FolderPayloadDeletionSizing.MeasureAndPersistForDeletionAsync"/>); measuring that
+    /// cannot finish within <paramref name="leasedBudget"/>, or needs a store that is not given,
+    /// throws <see cref="FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException"/>.
+    /// </summary>
+    internal static async Task<IReadOnlyList<(string Key, string EnqueueSource, long Budget)>> MeasureFolderPayloadHoldsAsync(
+        string dbPath,
+        IBlobStorage? blobStorage,
+        string folderId,
+        IReadOnlyDictionary<string, long>? preMeasured = null,
+        TimeSpan? leasedBudget = null)
+    {
+        List<string> blobNames;
+        string? folderOwner;
+        await using (var connection = ServerDb.Create(dbPath))
+        {
+            await connection.OpenAsync();
+            blobNames = await FolderPayloadDeletionSizing.ReadFolderPayloadBlobNamesAsync(connection, folderId, CancellationToken.None);
+            var ownerCommand = connection.CreateCommand();
+            ownerCommand.CommandText = "SELECT user_id FROM folders WHERE id = @id LIMIT 1;";
+            ownerCommand.AddParam("@id", folderId);
+            folderOwner = await ownerCommand.ExecuteScalarAsync() as string;
+        }
+        if (blobNames.Count == 0)
+            return [];
+
+        var sizes = new Dictionary<string, long>(StringComparer.Ordinal);
+        foreach (var name in blobNames)
+        {
+            if (preMeasured is not null && preMeasured.TryGetValue(name, out var size))
+                sizes[name] = Math.Max(0L, size);
+        }
+        var unmeasured = blobNames.Count(name => !sizes.ContainsKey(name));
+        if (unmeasured > 0)
+        {
+            if (blobStorage is null)
+                throw new FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException(unmeasured);
+            using var budget = leasedBudget is { } limit ? new CancellationTokenSource(limit) : new CancellationTokenSource();
+            using var probeSlots = new SemaphoreSlim(8);
+            try
+            {
+                var run = await FolderPayloadDeletionSizing.MeasureAndPersistForDeletionAsync(
+                    dbPath, blobStorage, folderId, probeSlots, 4, budget.Token);
+                foreach (var (name, size) in run.Sizes)
+                    sizes.TryAdd(name, size);
+            }
+            catch (OperationCanceledException) when (budget.IsCancellationRequested)
+            {
+                throw new FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException(unmeasured);
+            }
+        }
+
+        var holds = new List<(string Key, string EnqueueSource, long Budget)>(blobNames.Count);
+        await using (var connection = ServerDb.Create(dbPath))
+        {
+            await connection.OpenAsync();
+            var uploader = connection.CreateCommand();
+            uploader.CommandText = """
+                SELECT user_id FROM staged_blobs
+                WHERE stored_file_name = @stored_file_name AND user_id IS NOT NULL AND trim(user_id) <> ''
+                ORDER BY staged_at_utc
+                LIMIT 1;
+                """;
+            var nameParameter = uploader.AddParam("@stored_file_name");
+            foreach (var name in blobNames)
+            {
+                nameParameter.Value = name;
+                var owner = await uploader.ExecuteScalarAsync() as string ?? folderOwner;
+                // A payload nobody can be charged for needs no retirement hold.
+                if (string.IsNullOrWhiteSpace(owner))
+                    continue;
+                holds.Add((name, owner, sizes.TryGetValue(name, out var size) ? size : 0L));
+            }
+        }
+        return holds;
+    }
+
+    /// <summary>
+    /// The folder's relay payloads as (stored name, charged account, size) for a sync-state reset
+    /// (see <see cref="MeasureFolderPayloadHoldsAsync"/>), measured in the shared staged store. At
+    /// most <paramref name="leasedBudget"/> payloads may still need measuring; more throws
+    /// <see cref="FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException"/>.
+    /// </summary>
+    internal static async Task<IReadOnlyList<(string StoredFileName, string PayloadKey, long MeasuredSizeBytes)>> CollectFolderRelayPayloadsAsync(
+        string dbPath,
+        string blobStorage,
+        string folderId,
+        IReadOnlyDictionary<string, long>? preMeasured,
+        long? leasedBudget)
+    {
+        if (leasedBudget is { } allowed)
+        {
+            await using var connection = ServerDb.Create(dbPath);
+            await connection.OpenAsync();
+            var names = await FolderPayloadDeletionSizing.ReadFolderPayloadBlobNamesAsync(connection, folderId, CancellationToken.None);
+            var cutoff = (DateTimeOffset.UtcNow - FolderPayloadDeletionSizing.MeasurementTtl).UtcDateTime.ToString("O");
+            var stored = connection.CreateCommand();
+            stored.CommandText = "SELECT 1 FROM relay_blob_measured_sizes WHERE blob_name = @blob AND measured_at_utc >= @cutoff LIMIT 1;";
+            var blobParameter = stored.AddParam("@blob");
+            stored.AddParam("@cutoff", cutoff);
+            long unmeasured = 0;
+            foreach (var name in names)
+            {
+                if (preMeasured is not null && preMeasured.ContainsKey(name))
+                    continue;
+                blobParameter.Value = name;
+                if (await stored.ExecuteScalarAsync() is null)
+                    unmeasured++;
+            }
+            if (unmeasured > allowed)
+                throw new FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException(unmeasured);
+        }
+
+        var holds = await MeasureFolderPayloadHoldsAsync(dbPath, stagedBlobStorage, folderId, preMeasured);
+        return holds.Select(hold => (hold.Key, hold.EnqueueSource, hold.Budget)).ToList();
     }
 }
