@@ -1,0 +1,305 @@
+using System.Collections.Concurrent;
+using System.Net;
+using VellaTor.Agent;
+using VellaTor.Core.Sync;
+
+internal partial class Program
+{
+    /// <summary>
+    /// The folder's sync loop once the device session and upload queue are ready: the watcher marks
+    /// paths dirty and wakes the loop, the background change stream wakes it on relay changes, and
+    /// every <paramref name="pollSeconds" /> (or on a wake) one cycle runs: scan (renames first,
+    /// then local changes and deletes), fetch the change feed, download and apply, acknowledge,
+    /// drain the upload queue, and print the status line the launcher reads.
+    /// </summary>
+    private static async Task<int> RunSyncLoopAsync(
+        string folderPath,
+        string serverUrl,
+        int pollSeconds,
+        HashSet<string> excludePatterns,
+        string folderId,
+        string userId,
+        string deviceId,
+        string apiToken,
+        string authSessionPath,
+        AgentAuthSession authSession,
+        HttpClient httpClient,
+        DurableUploadQueueStore uploadQueue,
+        CancellationTokenSource cts)
+    {
+        var serviceRoot = Path.Combine(folderPath, ".vellator");
+        var objectsRoot = Path.Combine(serviceRoot, "objects");
+        var downloadsRoot = Path.Combine(serviceRoot, "downloads");
+        using var stateStore = new LocalStateStore(Path.Combine(serviceRoot, "state", "local-state.db"));
+        using var localTrash = new LocalTrashStore(Path.Combine(serviceRoot, "trash"));
+        var knownHashes = new Dictionary<string, string>(StringComparer.Ordinal);
+        var suppressUntilUtc = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
+        var gate = new object();
+        var pathLocks = new PathLockRegistry();
+        const int retryCount = 3;
+        var retryBaseDelay = TimeSpan.FromMilliseconds(500);
+        var ct = cts.Token;
+
+        ajn(httpClient, authSession.AccessToken);
+        UploadOperationConflictRecovery.BeginScope(serverUrl, folderId, authSession.OwnerUserId ?? userId, deviceId);
+
+        long filesystemGeneration = 0;
+        var dirty = new ConcurrentDictionary<string, byte>(StringComparer.Ordinal);
+        void MarkDirty(string fullPath)
+        {
+            if (!IsWatcherPathIncluded(fullPath, folderPath, excludePatterns)) return;
+            Interlocked.Increment(ref filesystemGeneration);
+            dirty[fullPath] = 0;
+            BackgroundChangeStreamWake.Signal();
+        }
+        using var watcher = new FileSystemWatcher(folderPath) { IncludeSubdirectories = true };
+        watcher.Created += (_, e) => MarkDirty(e.FullPath);
+        watcher.Changed += (_, e) => MarkDirty(e.FullPath);
+        watcher.Deleted += (_, e) => MarkDirty(e.FullPath);
+        watcher.Renamed += (_, e) => { MarkDirty(e.OldFullPath); MarkDirty(e.FullPath); };
+        watcher.EnableRaisingEvents = true;
+
+        using var browseCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var backgroundTasks = new List<Task>
+        {
+            StartBackgroundChangeStreamAsync(serverUrl, [], () => authSession, deviceId, new ManagedAuthState(),
+                message => Console.WriteLine("[sync][NOTICE] " + message), browseCts, () => { },
+                "Presence heartbeat stopped for this process; folder sync continues.", forceHeartbeat: true),
+            ObjectStoreGc.RunLoopAsync(objectsRoot, stateStore.EnumerateSyncedHashes, TimeSpan.FromMinutes(5),
+                TimeSpan.FromHours(ReadEnvInt("VELLATOR_OBJECT_GC_INTERVAL_HOURS", 6, 1, 168)),
+                TimeSpan.FromHours(ReadEnvInt("VELLATOR_OBJECT_GC_GRACE_HOURS", 24, 1, 720)), Console.WriteLine, ct),
+        };
+
+        var cursor = stateStore.GetSyncCursor();
+        var fullManifest = true;
+        long statusSequence = 1;
+        string? lastSignature = null;
+        Console.WriteLine($"[sync] Syncing {LogValue.Escape(folderPath)} with {serverUrl} every {pollSeconds}s.");
+        while (!ct.IsCancellationRequested)
+        {
+            var phase = SyncPhase.InSync;
+            var cause = SyncCause.None;
+            try
+            {
+                authSession = await RefreshIfNeededAsync(httpClient, serverUrl, apiToken, deviceId, userId, folderId,
+                    authSessionPath, authSession, allowReRegister: true, ct);
+                ajn(httpClient, authSession.AccessToken);
+                await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
+
+                // Scan: every included file whose size or time moved since its synced state, the
+                // watcher's dirty paths, and tracked files that vanished (renames claimed first).
+                var files = RenameCandidateTraversal.Files(folderPath, path => IsWatcherPathIncluded(path, folderPath, excludePatterns), ct).ToList();
+                var changed = new List<string>(dirty.Keys);
+                dirty.Clear();
+                foreach (var file in files)
+                {
+                    if (!TryGetRelativePath(folderPath, file, out var relative)) continue;
+                    var state = stateStore.Get(relative);
+                    var info = new FileInfo(file);
+                    if (state is null || string.IsNullOrEmpty(state.LastSyncedHash) || state.SizeBytes != info.Length
+                        || state.LastWriteTicks != info.LastWriteTimeUtc.Ticks)
+                        changed.Add(file);
+                }
+                var vanished = stateStore.ListAll()
+                    .Where(entry => !string.IsNullOrEmpty(entry.LastSyncedHash)
+                                    && !File.Exists(Path.Combine(folderPath, entry.RelativePath)))
+                    .ToList();
+                if (vanished.Count > 0)
+                {
+                    var stateSnapshot = stateStore.CreateScanSnapshot();
+                    var claimed = await ReconcileRenamedFilesFromScanAsync(
+                        new LocalFolderScanSnapshot(folderPath, files, stateSnapshot, Interlocked.Read(ref filesystemGeneration)),
+                        stateStore, folderPath, pathLocks, knownHashes, gate, () => Interlocked.Read(ref filesystemGeneration),
+                        serverUrl, httpClient, retryCount, retryBaseDelay, ct, vanished);
+                    changed.AddRange(vanished.Where(entry => !claimed.Contains(entry.RelativePath))
+                        .Select(entry => Path.Combine(folderPath, entry.RelativePath)));
+                }
+                if (changed.Count > 0)
+                {
+                    phase = SyncPhase.Push;
+                    await ReconcilePaths(changed.Distinct(StringComparer.Ordinal).ToList(), folderPath, serverUrl, httpClient,
+                        stateStore, localTrash, objectsRoot, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns,
+                        uploadQueue, GetAgentMaxUploadBytes(), retryCount, retryBaseDelay, ct);
+                }
+
+                // Fetch the relay's changes, page by page, and apply them.
+                while (true)
+                {
+                    var batch = await FetchChangesAsync(serverUrl, httpClient, cursor, deviceId, retryCount, retryBaseDelay,
+                        ct, fullManifest, 40, TimeSpan.FromSeconds(60));
+                    foreach (var record in batch.Files)
+                    {
+                        if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
+                                knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
+                            phase = SyncPhase.Pull;
+                    }
+                    fullManifest = false;
+                    var advanced = batch.NextCursor > cursor;
+                    if (advanced)
+                    {
+                        cursor = batch.NextCursor;
+                        stateStore.SetSyncCursor(cursor);
+                    }
+                    if (!batch.UsedCursorApi || !advanced || batch.Files.Count < 40) break;
+                }
+
+                // Acknowledge what landed (the batch route, else one by one), then the cursor.
+                var acks = stateStore.ListPendingDownloadAcks(100);
+                if (!await aka(httpClient, serverUrl, stateStore, acks, retryCount, retryBaseDelay, ct))
+                {
+                    foreach (var ack in acks)
+                        if (await akb(httpClient, serverUrl, ack.ItemId, retryCount, retryBaseDelay, ct))
+                            stateStore.MarkDownloadAckTerminal(ack.ItemId, ack.Version);
+                }
+                if (cursor > 0)
+                    await akc(serverUrl, httpClient, deviceId, cursor, retryCount, retryBaseDelay, ct);
+
+                await RunPendingUploadDrainCycleAsync(uploadQueue, serverUrl, httpClient, apiToken, stateStore, folderPath,
+                    retryCount, retryBaseDelay, false, 0, 0, 0, folderId, ct, null, null, 0, null);
+                if (uploadQueue.CountPending() > 0)
+                {
+                    phase = SyncPhase.Push;
+                    cause = SyncCause.LocalChangesNotShared;
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (HttpRequestException ex)
+            {
+                var authFailed = ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
+                phase = SyncPhase.Blocked;
+                cause = authFailed ? SyncCause.AuthExpired : SyncCause.ServerUnreachable;
+                Console.WriteLine(
+                    $"[sync][BLOCKED] reason={(authFailed ? "AUTH" : "SERVER_UNREACHABLE")} Sync cycle failed (HTTP {(int?)ex.StatusCode}): {LogValue.Escape(ex.Message)}");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
+                                           or System.Text.Json.JsonException or TaskCanceledException)
+            {
+                phase = SyncPhase.Degraded;
+                cause = SyncCause.Unknown;
+                Console.WriteLine($"[sync] Sync cycle failed; retrying next cycle: {ex.GetType().Name}: {LogValue.Escape(ex.Message)}");
+            }
+
+            var signature = $"{phase}/{cause}";
+            if (signature != lastSignature)
+            {
+                lastSignature = signature;
+                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending());
+            }
+            try
+            {
+                await BackgroundChangeStreamWake.WaitAsync(TimeSpan.FromSeconds(pollSeconds), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+
+        watcher.EnableRaisingEvents = false;
+        browseCts.Cancel();
+        await Task.WhenAll(backgroundTasks).ContinueWith(static _ => { });
+        Console.WriteLine("[sync] Stopped.");
+        return 0;
+    }
+
+    /// <summary>
+    /// Applies one relay record: a delete removes the local file when it still holds the synced
+    /// content; a newer version downloads (as a delta from the local base when there is one) unless
+    /// the local file changed since it last synced, which is left for the upload side to publish
+    /// as a conflict. The landed version is recorded and queued for acknowledgement. True when the
+    /// record changed the folder.
+    /// </summary>
+    private static async Task<bool> ApplyRemoteRecordAsync(
+        ServerFileRecord record,
+        string folderPath,
+        string serverUrl,
+        string downloadsRoot,
+        HttpClient httpClient,
+        LocalStateStore stateStore,
+        Dictionary<string, string> knownHashes,
+        Dictionary<string, DateTimeOffset> suppressUntilUtc,
+        object gate,
+        IReadOnlySet<string> excludePatterns,
+        int retryCount,
+        TimeSpan retryBaseDelay,
+        CancellationToken ct)
+    {
+        var relative = record.RelativePath;
+        var target = Path.Combine(folderPath, relative);
+        if (!FolderSessionPathSafety.IsSafeFolderSessionPath(target) || !IsWatcherPathIncluded(target, folderPath, excludePatterns))
+            return false;
+        var state = stateStore.Get(relative);
+        if (state is not null && state.Version >= record.Version)
+            return false;
+        var localHash = File.Exists(target) ? await ComputeFileHash(target) : null;
+        var locallyEdited = localHash is not null && !string.Equals(localHash, state?.LastSyncedHash, StringComparison.OrdinalIgnoreCase);
+        if (record.IsDeleted)
+        {
+            if (locallyEdited && state?.LastSyncedHash is { Length: > 0 })
+                return false;
+            if (localHash is not null)
+            {
+                LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
+                File.Delete(target);
+                Console.WriteLine($"[sync][IMPORTANT][DELETE] path={LogValue.Escape(relative)} v{record.Version}");
+            }
+            stateStore.Upsert(relative, record.Version, null);
+            stateStore.EnqueueDownloadAck(record.Id, record.Version);
+            return localHash is not null;
+        }
+
+        var remoteHash = GetFileRecordContentHash(record);
+        if (localHash is not null && !string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase)
+            && locallyEdited && state is not null)
+        {
+            Console.WriteLine($"[sync][CONFLICT] Local edit of {LogValue.Escape(relative)} kept; relay v{record.Version} is newer.");
+            return false;
+        }
+        var landed = false;
+        if (!string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
+            await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, remoteHash, record.Size, retryCount, retryBaseDelay, ct,
+                deltaBaseHash: localHash, localBasePath: localHash is null ? null : target, encFolderRoot: folderPath,
+                encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,
+                expectedWireSizeBytes: record.WireSizeBytes, expectedWireContentHash: record.WireContentHash,
+                progressRelativePath: relative);
+            Console.WriteLine($"[sync][IMPORTANT][DOWNLOAD] size={record.Size} path={LogValue.Escape(relative)} v{record.Version}");
+            landed = true;
+        }
+        var info = new FileInfo(target);
+        stateStore.Upsert(relative, record.Version, remoteHash, info.Length, info.LastWriteTimeUtc.Ticks);
+        lock (gate)
+            knownHashes[target] = remoteHash;
+        stateStore.EnqueueDownloadAck(record.Id, record.Version);
+        return landed;
+    }
+
+    /// <summary>The structured status line the launcher's SyncStatusReport reads, once per change.</summary>
+    private static void WriteLoopStatus(string folderId, string deviceId, SyncPhase phase, SyncCause cause, long sequence, int queuedUploads)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var report = new SyncStatusReport
+        {
+            FolderId = folderId,
+            Phase = phase,
+            Cause = cause,
+            ReportedAtUtc = now,
+            AgentInstanceId = $"{deviceId}:{Environment.ProcessId}",
+            ReportSequence = sequence,
+            QueuedUploads = queuedUploads,
+            Verified = phase == SyncPhase.InSync,
+        };
+        report = report with
+        {
+            Issues = SyncStatusIssueProjection.FromReport(report, report.AgentInstanceId, report.ReportSequence, report.AssignmentGeneration, now),
+            IssuesComplete = true,
+        };
+        Console.WriteLine(report.ToLogLine());
+        Console.Out.Flush();
+    }
+}
