@@ -36,6 +36,7 @@ internal partial class Program
         var suppressUntilUtc = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
         var gate = new object();
         var pathLocks = new PathLockRegistry();
+        var inboundMoves = new InboundMoveSuppressionRegistry(TimeSpan.FromMinutes(2), 4096);
         const int retryCount = 3;
         var retryBaseDelay = TimeSpan.FromMilliseconds(500);
         var ct = cts.Token;
@@ -72,6 +73,7 @@ internal partial class Program
 
         var cursor = stateStore.GetSyncCursor();
         var fullManifest = true;
+        var fullScan = true;
         long statusSequence = 1;
         string? lastSignature = null;
         Console.WriteLine($"[sync] Syncing {LogValue.Escape(folderPath)} with {serverUrl} every {pollSeconds}s.");
@@ -86,8 +88,9 @@ internal partial class Program
                 ajn(httpClient, authSession.AccessToken);
                 await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
 
-                // Scan: every included file whose size or time moved since its synced state, the
-                // watcher's dirty paths, and tracked files that vanished (renames claimed first).
+                // Scan: the watcher's dirty paths, every included file without synced state or whose
+                // size or time moved (all files on the first pass, the reconcile skips unchanged
+                // content), and tracked files that vanished (renames claimed first).
                 var files = RenameCandidateTraversal.Files(folderPath, path => IsWatcherPathIncluded(path, folderPath, excludePatterns), ct).ToList();
                 var changed = new List<string>(dirty.Keys);
                 dirty.Clear();
@@ -96,10 +99,12 @@ internal partial class Program
                     if (!TryGetRelativePath(folderPath, file, out var relative)) continue;
                     var state = stateStore.Get(relative);
                     var info = new FileInfo(file);
-                    if (state is null || string.IsNullOrEmpty(state.LastSyncedHash) || state.SizeBytes != info.Length
-                        || state.LastWriteTicks != info.LastWriteTimeUtc.Ticks)
+                    if (fullScan || state is null || string.IsNullOrEmpty(state.LastSyncedHash)
+                        || (state.SizeBytes is { } size && size != info.Length)
+                        || (state.LastWriteTicks is { } ticks && ticks != info.LastWriteTimeUtc.Ticks))
                         changed.Add(file);
                 }
+                fullScan = false;
                 var vanished = stateStore.ListAll()
                     .Where(entry => !string.IsNullOrEmpty(entry.LastSyncedHash)
                                     && !File.Exists(Path.Combine(folderPath, entry.RelativePath)))
@@ -130,7 +135,7 @@ internal partial class Program
                     foreach (var record in batch.Files)
                     {
                         if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
-                                knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
+                                localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
                             phase = SyncPhase.Pull;
                     }
                     fullManifest = false;
@@ -219,6 +224,8 @@ internal partial class Program
         string downloadsRoot,
         HttpClient httpClient,
         LocalStateStore stateStore,
+        LocalTrashStore localTrash,
+        InboundMoveSuppressionRegistry inboundMoves,
         Dictionary<string, string> knownHashes,
         Dictionary<string, DateTimeOffset> suppressUntilUtc,
         object gate,
@@ -242,6 +249,10 @@ internal partial class Program
                 return false;
             if (localHash is not null)
             {
+                // The trash copy must exist before the file goes.
+                if (await localTrash.CaptureFileAsync(target, relative, state?.Version ?? record.Version,
+                        TrashReason.RemoteDelete, "sync-remote-delete", ct) is null)
+                    return false;
                 LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
                 File.Delete(target);
                 Console.WriteLine($"[sync][IMPORTANT][DELETE] path={LogValue.Escape(relative)} v{record.Version}");
@@ -267,7 +278,7 @@ internal partial class Program
                 deltaBaseHash: localHash, localBasePath: localHash is null ? null : target, encFolderRoot: folderPath,
                 encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,
                 expectedWireSizeBytes: record.WireSizeBytes, expectedWireContentHash: record.WireContentHash,
-                progressRelativePath: relative);
+                inboundMoveSuppression: inboundMoves, progressRelativePath: relative);
             Console.WriteLine($"[sync][IMPORTANT][DOWNLOAD] size={record.Size} path={LogValue.Escape(relative)} v{record.Version}");
             landed = true;
         }
