@@ -50,62 +50,6 @@ internal partial class Program
         BlobStorageUnavailableProblem(request, detail);
 
     /// <summary>
-    /// Staged-blob bytes and counts by status. The same query as Program.9.cs's
-    /// GetStagedBlobStats, which stays out of the build for now; this copy goes when that file
-    /// builds.
-    /// </summary>
-    internal static StagedBlobStats GetStagedBlobStats(string dbPath)
-    {
-        if (!HasServerSchema(dbPath))
-            return new StagedBlobStats(0, 0, 0, 0);
-
-        using var connection = ServerDb.Create(dbPath);
-        connection.Open();
-        using var cmd = connection.CreateCommand();
-        // The byte total is deduplicated by stored file and includes live sidecars. The three
-        // status counts are over raw staged_blobs rows, so they are not deduplicated.
-        cmd.CommandText =
-            """
-            WITH physical_staged AS (
-                SELECT sb.stored_file_name,
-                       COALESCE(MAX(po.payload_size_bytes), MAX(sb.size_bytes)) AS physical_bytes
-                FROM staged_blobs sb
-                LEFT JOIN sync_package_objects po ON po.stored_file_name = sb.stored_file_name
-                WHERE sb.status = 'staged' OR
-                      (sb.status IN ('acked', 'expired') AND sb.blob_deleted_at_utc IS NULL)
-                GROUP BY sb.stored_file_name
-            )
-            SELECT
-                COALESCE((SELECT SUM(physical_bytes) FROM physical_staged), 0),
-                COALESCE(SUM(CASE WHEN status = 'staged' THEN 1 ELSE 0 END), 0),
-                COALESCE(SUM(CASE WHEN status = 'acked' THEN 1 ELSE 0 END), 0),
-                COALESCE(SUM(CASE WHEN status = 'expired' THEN 1 ELSE 0 END), 0),
-                COALESCE((
-                    SELECT SUM(size_bytes)
-                    FROM staged_blob_physical_sidecars
-                    WHERE deleted_at_utc IS NULL
-                      AND NOT EXISTS (
-                          SELECT 1 FROM relay_payload_deletion_receipts receipt
-                          WHERE receipt.stored_file_name=staged_blob_physical_sidecars.blob_name
-                            AND receipt.completed_at_utc IS NULL
-                      )
-                ), 0)
-            FROM staged_blobs
-            """;
-
-        using var reader = cmd.ExecuteReader();
-        if (!reader.Read())
-            return new StagedBlobStats(0, 0, 0, 0);
-
-        // Blob and sidecar bytes are joined with saturating addition.
-        return new StagedBlobStats(
-            AddSaturating(reader.GetI64(0), reader.GetI64(4)),
-            reader.GetI32(1),
-            reader.GetI32(2),
-            reader.GetI32(3));
-    }
-
-    /// <summary>
     /// The bytes the staged blobs waiting for delivery actually occupy in blob storage, read from
     /// each object's descriptor; an object that is gone counts nothing. Storage failures propagate
     /// so the caller can answer "storage unavailable" rather than report a wrong figure.
