@@ -101,75 +101,14 @@ FROM file_records;
         return (reader.GetI64(0), reader.GetI64(1), reader.GetI64(2));
     }
 
-    /// <summary>
-    /// Upload operations by state (staged, acked, expired, failed): the tallies of Program.10.cs's
-    /// LoadUploadOperationStats, which stays out of the build for now; once it builds this should
-    /// forward to it.
-    /// </summary>
-    internal static UploadOperationStats GetUploadOperationStats(string dbPath)
-    {
-        if (!MetadataDbExists(dbPath))
-            return new UploadOperationStats(0, 0, 0, 0);
-        using var connection = ServerDb.Create(dbPath);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT state, COUNT(*) FROM upload_operations GROUP BY state;";
-        int staged = 0, acked = 0, expired = 0, failed = 0;
-        using var reader = command.ExecuteReader();
-        while (reader.Read())
-        {
-            var count = reader.GetI32(1);
-            switch (reader.GetString(0).Trim().ToLowerInvariant())
-            {
-                case "staged": staged += count; break;
-                case "acked": acked += count; break;
-                case "expired": expired += count; break;
-                case "failed": failed += count; break;
-            }
-        }
-        return new UploadOperationStats(staged, acked, expired, failed);
-    }
+    /// <summary>Upload operations by state (staged, acked, expired, failed): <see cref="LoadUploadOperationStats"/>.</summary>
+    internal static UploadOperationStats GetUploadOperationStats(string dbPath) => LoadUploadOperationStats(dbPath);
 
     /// <summary>
-    /// Upload sessions by state (open, completed, aborted) and the chunks they hold, with the
-    /// chunks' total bytes: the tallies of Program.10.cs's LoadUploadSessionStats (counted per
-    /// session here), which stays out of the build for now; once it builds this should forward to it.
+    /// Upload sessions by state (open, completed, aborted) with their chunks and chunk bytes:
+    /// <see cref="LoadUploadSessionStats"/>.
     /// </summary>
-    internal static UploadSessionStats GetUploadSessionStats(string dbPath)
-    {
-        if (!MetadataDbExists(dbPath))
-            return new UploadSessionStats(0, 0, 0, 0, 0L);
-        using var connection = ServerDb.Create(dbPath);
-        connection.Open();
-        int open = 0, completed = 0, aborted = 0;
-        using (var command = connection.CreateCommand())
-        {
-            command.CommandText = "SELECT state, COUNT(*) FROM upload_sessions GROUP BY state;";
-            using var reader = command.ExecuteReader();
-            while (reader.Read())
-            {
-                var count = reader.GetI32(1);
-                switch (ParseUploadSessionState(reader.GetString(0)))
-                {
-                    case UploadSessionState.Open: open += count; break;
-                    case UploadSessionState.Completed: completed += count; break;
-                    case UploadSessionState.Aborted: aborted += count; break;
-                }
-            }
-        }
-
-        using var chunks = connection.CreateCommand();
-        chunks.CommandText = "SELECT COUNT(*), COALESCE(SUM(size_bytes), 0) FROM upload_session_chunks;";
-        using var chunkReader = chunks.ExecuteReader();
-        var chunkCount = 0;
-        var chunkBytes = 0L;
-        if (chunkReader.Read())
-        {
-            chunkCount = chunkReader.GetI32(0);
-            chunkBytes = chunkReader.GetI64(1);
-        }
-        return new UploadSessionStats(open, completed, aborted, chunkCount, chunkBytes);
-    }
+    internal static UploadSessionStats GetUploadSessionStats(string dbPath) => LoadUploadSessionStats(dbPath);
 
     /// <summary>The lifecycle ledger's aggregate snapshot as of now.</summary>
     internal static Task<LifecycleAggregateSnapshot> LoadLifecycleAggregateSnapshotAsync(string dbPath) =>
