@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using VellaTor.Agent;
+using VellaTor.Core.Accounts;
 using VellaTor.Core.Sync;
 
 internal partial class Program
@@ -28,6 +29,29 @@ internal partial class Program
         CancellationTokenSource cts)
     {
         var serviceRoot = Path.Combine(folderPath, ".vellator");
+        // Reader mode: nothing local is published until the quarantine store is attached and the
+        // folder role allows it (owner or editor; a launcher-started agent without its role stays
+        // unauthorized, a hand-started one without VELLATOR_FOLDER_ROLE runs as the folder's owner).
+        var quarantineFailed = false;
+        using var quarantine = AuthorizationMutationQuarantineStore.OpenForStartup(
+            Path.Combine(serviceRoot, "state", "authorization-quarantine.db"),
+            error =>
+            {
+                quarantineFailed = true;
+                new SyncSession { configuredFolderId = folderId, deviceId = deviceId }.ReportQuarantineStorageUnavailable(error);
+            });
+        if (quarantineFailed)
+            return 1;
+        AgentReaderMode.Attach(quarantine);
+        var roleText = ReadEnvString("VELLATOR_FOLDER_ROLE")
+                       ?? (ReadEnvString("VELLATOR_FOLDER_ROLE_PATH") is null ? nameof(FolderMemberRole.Owner) : null);
+        if (Enum.TryParse<FolderMemberRole>(roleText, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer)
+            quarantine.RestoreAuthorization();
+        else
+        {
+            quarantine.EnterUnauthorized();
+            Console.WriteLine($"[sync][READER] Folder role {roleText ?? "unknown"}: local changes are held, not uploaded.");
+        }
         var objectsRoot = Path.Combine(serviceRoot, "objects");
         var downloadsRoot = Path.Combine(serviceRoot, "downloads");
         using var stateStore = new LocalStateStore(Path.Combine(serviceRoot, "state", "local-state.db"));
@@ -81,6 +105,7 @@ internal partial class Program
         {
             var phase = SyncPhase.InSync;
             var cause = SyncCause.None;
+            string? blockedLine = null;
             try
             {
                 authSession = await RefreshIfNeededAsync(httpClient, serverUrl, apiToken, deviceId, userId, folderId,
@@ -176,8 +201,8 @@ internal partial class Program
                 var authFailed = ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
                 phase = SyncPhase.Blocked;
                 cause = authFailed ? SyncCause.AuthExpired : SyncCause.ServerUnreachable;
-                Console.WriteLine(
-                    $"[sync][BLOCKED] reason={(authFailed ? "AUTH" : "SERVER_UNREACHABLE")} Sync cycle failed (HTTP {(int?)ex.StatusCode}): {LogValue.Escape(ex.Message)}");
+                blockedLine =
+                    $"[sync][BLOCKED] reason={(authFailed ? "AUTH" : "SERVER_UNREACHABLE")} Sync cycle failed (HTTP {(int?)ex.StatusCode}): {LogValue.Escape(ex.Message)}";
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
                                            or System.Text.Json.JsonException or TaskCanceledException)
@@ -192,6 +217,8 @@ internal partial class Program
             {
                 lastSignature = signature;
                 WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending());
+                if (blockedLine is not null)
+                    Console.WriteLine(blockedLine);
             }
             try
             {
