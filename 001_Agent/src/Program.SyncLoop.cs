@@ -272,8 +272,12 @@ internal partial class Program
         var locallyEdited = localHash is not null && !string.Equals(localHash, state?.LastSyncedHash, StringComparison.OrdinalIgnoreCase);
         if (record.IsDeleted)
         {
-            if (locallyEdited && state?.LastSyncedHash is { Length: > 0 })
+            // A local file that never synced or changed since is not the relay's to delete.
+            if (locallyEdited)
+            {
+                Console.WriteLine($"[sync][CONFLICT] Local copy of {LogValue.Escape(relative)} kept; the relay deleted v{record.Version}.");
                 return false;
+            }
             if (localHash is not null)
             {
                 // The trash copy must exist before the file goes.
@@ -290,8 +294,7 @@ internal partial class Program
         }
 
         var remoteHash = GetFileRecordContentHash(record);
-        if (localHash is not null && !string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase)
-            && locallyEdited && state is not null)
+        if (locallyEdited && !string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
         {
             Console.WriteLine($"[sync][CONFLICT] Local edit of {LogValue.Escape(relative)} kept; relay v{record.Version} is newer.");
             return false;
