@@ -334,6 +334,7 @@ internal partial class Program
             ReportSequence = sequence,
             QueuedUploads = queuedUploads,
             Verified = phase == SyncPhase.InSync,
+            LastVerifiedUtc = phase == SyncPhase.InSync ? now : null,
         };
         report = report with
         {
