@@ -401,11 +401,11 @@ internal partial class Program
             string purpose = (payload.Purpose ?? "subscription").Trim().ToLowerInvariant();
             if (purpose != "subscription")
             {
-                return Program.BadCheckoutRequest(400, "purpose_specific_checkout_required", "Use the dedicated Gift or Team checkout flow.");
+                return Program.ProblemResult(400, "purpose_specific_checkout_required", "Use the dedicated Gift or Team checkout flow.");
             }
             if (plan.StartsWith("team_", StringComparison.Ordinal))
             {
-                return Program.BadCheckoutRequest(400, "purpose_specific_checkout_required", "Use the dedicated Gift or Team checkout flow.");
+                return Program.ProblemResult(400, "purpose_specific_checkout_required", "Use the dedicated Gift or Team checkout flow.");
             }
 
             // A null email, an invalid email, a blank code and a bad plan or period all produce
@@ -420,14 +420,14 @@ internal partial class Program
             bool e = d;
             if (e)
             {
-                return Program.BadCheckoutRequest(400, "invalid_checkout_request", "Email, code, and billing period are required.");
+                return Program.ProblemResult(400, "invalid_checkout_request", "Email, code, and billing period are required.");
             }
 
             // Sales are closed when the catalog is unconfigured or the payments mode forbids
             // external mutations. In that case the OTP is never checked.
             if (!paddleCatalog.IsConfigured || !VellaTor.Server.PaymentsModeConfiguration.AllowsExternalMutations(options.PaymentsMode))
             {
-                return Program.BadCheckoutRequest(503, "sales_not_live", "Checkout is not available yet.");
+                return Program.ProblemResult(503, "sales_not_live", "Checkout is not available yet.");
             }
 
             await locker!.WaitAsync();
@@ -435,10 +435,10 @@ internal partial class Program
             {
                 // The lock-out check runs before codes are compared, so a locked email gets a 429
                 // even if the code is correct.
-                bool h = await Program.IsEmailOtpLockedAsync(metadataDbPath, email, "login", DateTimeOffset.UtcNow);
+                bool h = await Program.IsEmailOtpLockedOutAsync(metadataDbPath, email, "login", DateTimeOffset.UtcNow);
                 if (h)
                 {
-                    return Program.BadCheckoutRequest(429, "invalid_code", "Too many wrong codes for this email. Wait a while, then try again.");
+                    return Program.ProblemResult(429, "invalid_code", "Too many wrong codes for this email. Wait a while, then try again.");
                 }
 
                 // Up to 10 of the newest unconsumed "login" codes are read, and a match against
@@ -446,7 +446,7 @@ internal partial class Program
                 IReadOnlyList<EmailOtpRow> l = await Program.GetMostRecentUnconsumedEmailOtpsAsync(metadataDbPath, email, "login", 10);
                 if (l.Count == 0)
                 {
-                    return Program.BadCheckoutRequest(400, "invalid_code", "The code is incorrect.");
+                    return Program.ProblemResult(400, "invalid_code", "The code is incorrect.");
                 }
 
                 List<EmailOtp.EmailOtpCandidate> m = [.. l.Select(row => new EmailOtp.EmailOtpCandidate(row.CodeHash, row.ExpiresAtUtc, row.Attempts, row.DevicesEnrolled))];
@@ -457,7 +457,7 @@ internal partial class Program
                     // means no row is charged at all.
                     if (verdict.ChargeAttemptIndex >= 0)
                     {
-                        await Program.IncrementEmailOtpAttemptAsync(metadataDbPath, l[verdict.ChargeAttemptIndex].RowId);
+                        await Program.IncrementEmailOtpAttemptsAsync(metadataDbPath, l[verdict.ChargeAttemptIndex].RowId);
                     }
 
                     // Locked maps to 429, Expired to 410, and every other failure to 400. The
@@ -467,10 +467,10 @@ internal partial class Program
                         : verdict.Result == EmailOtpVerifyResult.Expired
                             ? 410
                             : 400;
-                    return Program.BadCheckoutRequest(statusCode, "invalid_code", "The code is incorrect or expired.");
+                    return Program.ProblemResult(statusCode, "invalid_code", "The code is incorrect or expired.");
                 }
 
-                UserRecord? existingUser = await Program.FindUserByEmailAsync(metadataDbPath, email!);
+                UserRecord? existingUser = await Program.GetUserByEmailAsync(metadataDbPath, email!);
                 // An email with no account gets a fresh 32-character hex id. That id is used for
                 // the deletion check only if the user already exists, and for the insert below if
                 // not.
@@ -508,7 +508,7 @@ internal partial class Program
                 UserRecord? user = existingUser ?? await Program.GetUserAsync(metadataDbPath, userId);
                 if (!IsPremiumUser(user!))
                 {
-                    return Program.BadCheckoutRequest(503, "sales_not_live", "Checkout is not available yet.");
+                    return Program.ProblemResult(503, "sales_not_live", "Checkout is not available yet.");
                 }
 
                 VellaTor.Server.PaddleBillingStore billingStore = new VellaTor.Server.PaddleBillingStore(metadataDbPath, paddleCatalog, options.FounderLifetimeCap);

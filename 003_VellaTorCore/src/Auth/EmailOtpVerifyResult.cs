@@ -12,4 +12,8 @@ public enum EmailOtpVerifyResult
     TooManyAttempts = 3,
     DeviceLimit = 4,
     NotFound = 5,
+    /// <summary>Name the checkout verify uses for <see cref="Ok"/>.</summary>
+    Matched = Ok,
+    /// <summary>Name the checkout verify uses for <see cref="TooManyAttempts"/>.</summary>
+    Locked = TooManyAttempts,
 }
