@@ -270,7 +270,7 @@ internal partial class Program
     {
         var broker = new TunnelBroker(
             (token, nowUtc) => ValidateAccessTokenAsync(metadataDbPath, token, nowUtc),
-            deviceId => GetDeviceNameAsync(metadataDbPath, deviceId));
+            deviceId => GetDeviceOwnerAccountIdAsync(metadataDbPath, deviceId));
         broker.Log = line => app.Logger.LogInformation("Tunnel: {TunnelLog}", line);
         // Re-checks whether a live socket's binding is still current.
         broker.IsCurrentAsync = (identity, nowUtc, cancellationToken) =>

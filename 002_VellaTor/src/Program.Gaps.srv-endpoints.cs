@@ -292,4 +292,58 @@ LIMIT @limit;
             trustedReplacement: replaceExpectedClipboardHead ? trustedKeyReplacement : null,
             isMonetizationEnabledForAccount: monetizationEligible is null ? null : eligible => eligible && monetizationEligible.Value);
     }
+
+    /// <summary>
+    /// A device row as the remote desktop relay sees it: owner, revoked or not, and its published
+    /// E2E public key (empty when none). Null when the device does not exist.
+    /// </summary>
+    internal static async Task<RemoteDesktopDeviceRecord?> GetRemoteDesktopDeviceAsync(string dbPath, string deviceId)
+    {
+        if (string.IsNullOrWhiteSpace(deviceId))
+            return null;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        var command = connection.CreateCommand();
+        command.CommandText = "SELECT id, user_id, revoked_at_utc, e2e_public_key FROM devices WHERE id = @id LIMIT 1;";
+        command.AddParam("@id", deviceId);
+        await using var reader = await command.ExecuteReaderAsync();
+        if (!await reader.ReadAsync())
+            return null;
+        return new RemoteDesktopDeviceRecord(
+            reader.GetString(0),
+            reader.GetString(1),
+            !reader.IsDBNull(2),
+            reader.IsDBNull(3) ? string.Empty : reader.GetString(3));
+    }
+
+    /// <summary>
+    /// Requests that bring file payload bytes into relay storage: direct uploads, batch uploads
+    /// and upload-session writes. They wait for the payload-receipt admission to be reconciled.
+    /// </summary>
+    internal static bool IsPayloadReceiptRequest(HttpRequest request)
+    {
+        if (!HttpMethods.IsPost(request.Method) && !HttpMethods.IsPut(request.Method))
+            return false;
+        var path = request.Path.Value ?? string.Empty;
+        return string.Equals(path, "/upload", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(path, "/upload-batch", StringComparison.OrdinalIgnoreCase)
+            || path.StartsWith("/upload-sessions/", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Records one request's duration in the request-duration histogram that /metrics prints.</summary>
+    internal static void ObserveHttpRequestDuration(double seconds)
+    {
+        var index = TbMetrics.ReqDurBuckets.Length;
+        for (var i = 0; i < TbMetrics.ReqDurBuckets.Length; i++)
+        {
+            if (seconds <= TbMetrics.ReqDurBuckets[i])
+            {
+                index = i;
+                break;
+            }
+        }
+        Interlocked.Increment(ref TbMetrics.ReqDurBucketCounts[index]);
+        Interlocked.Add(ref TbMetrics.ReqDurSumMicros, (long)(seconds * 1_000_000));
+        Interlocked.Increment(ref TbMetrics.ReqDurCount);
+    }
 }

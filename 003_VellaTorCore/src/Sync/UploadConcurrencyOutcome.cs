@@ -7,4 +7,6 @@ public enum UploadConcurrencyOutcome
 {
     Accept,
     ConflictConcurrentEdit,
+    /// <summary>Name the upload handlers use for <see cref="ConflictConcurrentEdit"/>.</summary>
+    Conflict = ConflictConcurrentEdit,
 }

@@ -18,10 +18,10 @@ namespace VellaTor.Server;
 /// </summary>
 internal sealed class TunnelBroker
 {
-    private readonly TunnelBroker.ValidateSessionDelegate? _validateSession;
+    private TunnelBroker.ValidateSessionDelegate? _validateSession;
     private readonly TunnelBroker.ValidateTokenDelegate _validateToken;
     private readonly TunnelBroker.ResolveDeviceOwnerDelegate _resolveDeviceOwner;
-    private readonly Action<string> _log;
+    private Action<string> _log;
     private readonly TunnelLimits _limits;
     private readonly TunnelLeaseTiming _leaseTiming;
     /// <summary>
@@ -86,6 +86,12 @@ internal sealed class TunnelBroker
         _resolveDeviceOwner = resolveDeviceOwner;
         _log = log ?? (_ => { });
     }
+
+    /// <summary>Diagnostic log line sink; the start points it at the host logger.</summary>
+    internal Action<string> Log { get => _log; set => _log = value ?? (_ => { }); }
+
+    /// <summary>Re-checks a bound session identity at accept and during an accepted session (the start sets it).</summary>
+    internal TunnelBroker.ValidateSessionDelegate? IsCurrentAsync { get => _validateSession; set => _validateSession = value; }
 
     /// <summary>
     /// Whether a remote-access control channel for the device is currently connected.
