@@ -1838,15 +1838,16 @@ contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardE
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
 WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
 #endif // START_PENDING_HANDLERS
-#if START_PENDING_HANDLERS // Program.29, Program.30, Program.28
-// Health and readiness (Program.29's EndpointHandlers, Program.30's probes); the launcher tries
-// /health/ready, /ready, /health/live and /health in that order.
-var endpointHandlers = new EndpointHandlers();
-app.MapGet("/health", endpointHandlers.GetReadyHealth);
-app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
+// Readiness probes and counters (Program.30); the launcher tries /health/ready, /ready,
+// /health/live and /health in that order.
 app.MapGet("/health/ready", Ready);
 app.MapGet("/ready", Ready);
 app.MapGet("/stats", Stats);
+#if START_PENDING_HANDLERS // Program.29, Program.28
+// Health (Program.29's EndpointHandlers) and the version (Program.28).
+var endpointHandlers = new EndpointHandlers();
+app.MapGet("/health", endpointHandlers.GetReadyHealth);
+app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
 app.MapGet("/version", GetServerVersion);
 #endif // START_PENDING_HANDLERS
 #if START_PENDING_HANDLERS // Program.Routes

@@ -32,6 +32,29 @@ public sealed class ServerStartTests
     }
 
     [Fact]
+    public async Task Readiness_reports_ready_on_sqlite()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        using var response = await server.Client.GetAsync("/health/ready");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal("ready", body.RootElement.GetProperty("status").GetString());
+        Assert.Equal("sqlite", body.RootElement.GetProperty("backend").GetString());
+    }
+
+    [Fact]
+    public async Task Stats_need_the_operator_token()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        using var response = await server.Client.GetAsync("/stats");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Device_challenge_issues_a_server_key_challenge()
     {
         await using var server = await RunningServer.StartAsync();
@@ -82,6 +105,9 @@ public sealed class ServerStartTests
             await using (var server = await RunningServer.StartAsync("--postgres", serverConnection))
             {
                 Assert.False(File.Exists(Path.Combine(server.StorageRoot, "meta.db")));
+                using var ready = await server.Client.GetAsync("/health/ready");
+                Assert.Equal(HttpStatusCode.OK, ready.StatusCode);
+                Assert.Contains("\"backend\":\"postgres\"", await ready.Content.ReadAsStringAsync());
             }
 
             await using var connection = new NpgsqlConnection(serverConnection);
