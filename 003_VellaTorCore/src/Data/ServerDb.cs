@@ -23,8 +23,8 @@ public static class ServerDb
     public const string ProviderPostgres = "postgres";
 
     /// <summary>Highest migration of the relay (VellaTor.Server.Migrations); raise both together.</summary>
-    public const int CurrentSchemaVersion = 162;
-    public const string CurrentSchemaMigration = "Migration162_FileRecordsWireHashIndex";
+    public const int CurrentSchemaVersion = 163;
+    public const string CurrentSchemaMigration = "Migration163_ManualTransferBatchCreateColumns";
 
     public const string SchemaVersionKey = "schema_version";
     public const string SchemaMigrationKey = "schema_migration";
