@@ -14,7 +14,7 @@ namespace VellaTor.Server.ContactClipboard;
 /// What it <em>does</em> enforce is who is allowed to publish or approve: a caller's key is checked against
 /// the devices actually registered for that account, so no unrelated request can overwrite the directory.
 /// </summary>
-internal static class ContactClipboardKeysetStore
+internal static partial class ContactClipboardKeysetStore
 {
     internal const string CurrentState = "current";
     internal const string RekeyRequiredState = "rekey_required";
@@ -1035,7 +1035,7 @@ internal static class ContactClipboardKeysetStore
         string targetDeviceId,
         Guid joinRequestId,
         CancellationToken cancellationToken = default,
-        DateTimeOffset? consumedAtUtc = null)
+        DateTimeOffset? nowUtc = null)
     {
         // A non-canonical relay is normalized here, not refused as in the reset path.
         // NormalizeRelayOrigin throws FormatException on an unparseable one.
@@ -1082,7 +1082,7 @@ internal static class ContactClipboardKeysetStore
             + "SET consumed_at_utc=COALESCE(consumed_at_utc, @consumed)\n"
             + "WHERE relay_domain=@relay AND owner_user_id=@owner AND join_request_id=@request\n"
             + "  AND target_device_id=@device AND retired_at_utc IS NULL;";
-        consume.AddParam("@consumed", UtcText(consumedAtUtc ?? DateTimeOffset.UtcNow));
+        consume.AddParam("@consumed", UtcText(nowUtc ?? DateTimeOffset.UtcNow));
         consume.AddParam("@relay", relay);
         consume.AddParam("@owner", ownerUserId);
         consume.AddParam("@request", joinRequestId.ToString("N"));

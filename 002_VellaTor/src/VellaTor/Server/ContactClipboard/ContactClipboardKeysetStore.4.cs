@@ -303,8 +303,6 @@ LIMIT 1;
     // key. Clearing evaluates against the device's CURRENT holder status, not the
     // status before the rekey, so a formerly held; currently required, currently
     // excluded or currently asymmetric device keeps its cut and the marker stays.
-    internal static string OrphanRekeyMarker(string deviceId)
-        => OrphanRekeyMarkerPrefix + deviceId;
 
     // Preconditions of an orphan rekey, read through the same custody interfaces
     // the cuts are written through (the cut marker, DeviceCustodyProof for the
