@@ -294,7 +294,7 @@ internal static partial class ContactClipboardEndpoints {
         app.MapGet("/contact-clipboard/v1/me/device-grant", async (HttpRequest request, CancellationToken cancellationToken) =>
             await WithBoundDeviceAsync(request, dependencies, async session => {
                 try {
-                    var fetch = await ContactClipboardKeysetStore.LoadPendingAutoDeviceGrantAsync(
+                    var fetch = await ContactClipboardKeysetStore.TryAutoAcknowledgeFetchAsync(
                         dependencies.MetadataDbPath, dependencies.RelayDomain, session.UserId,
                         session.DeviceId, DateTimeOffset.UtcNow, cancellationToken);
                     // A Found status with a null Grant falls through to the 401, as do unknown

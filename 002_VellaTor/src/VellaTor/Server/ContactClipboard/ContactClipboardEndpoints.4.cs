@@ -38,7 +38,7 @@ internal static partial class ContactClipboardEndpoints
         ContactClipboardDirectoryResult result,
         long expectedRevision,
         long expectedEpoch,
-        ContactClipboardPublicKeySet? candidate)
+        ContactClipboardPublicKeySet? candidate = null)
         => result.Mutation switch
         {
             ContactClipboardDirectoryMutation.Created or
@@ -326,8 +326,13 @@ internal static partial class ContactClipboardEndpoints
         string relayDomain,
         AuthAccessValidation session,
         CancellationToken cancellationToken,
-        bool keyManagement = false)
+        bool keyManagement = false,
+        bool attemptFreshJoinActivation = false,
+        bool allowSelfDeviceRepair = true)
     {
+        // Key-set routes ask with attemptFreshJoinActivation; a caller that allows no self
+        // repair (offer create) never gets the key-proof codes.
+        keyManagement = (keyManagement || attemptFreshJoinActivation) && allowSelfDeviceRepair;
         try
         {
             // The proof codes apply only on key-management routes. OfferRefusalAsync calls this
@@ -429,8 +434,9 @@ internal static partial class ContactClipboardEndpoints
         AuthAccessValidation session,
         OfferDependencies dependencies,
         CancellationToken cancellationToken,
-        bool create = false)
-        => result.Mutation == ContactClipboardOfferMutation.Unauthorized
+        bool create = false,
+        bool allowApprovalRequired = true)
+        => result.Mutation == ContactClipboardOfferMutation.Unauthorized && allowApprovalRequired
             ? await UnauthorizedOrApprovalRequiredAsync(
                 dependencies.MetadataDbPath,
                 dependencies.RelayDomain,
@@ -442,8 +448,11 @@ internal static partial class ContactClipboardEndpoints
     /// On create, an invalid key means the request itself was bad, so it gets 400 and
     /// operation_conflict. On other routes it means the peer must rekey, so it gets rekey_required
     /// and state_conflict.
+    /// The mapping is synchronous and never classifies custody, so Unauthorized answers 401
+    /// whether or not the caller would allow an approval-required answer.
     /// </summary>
-    private static IResult OfferMutationError(ContactClipboardOfferResult result, bool create = false)
+    private static IResult OfferMutationError(
+        ContactClipboardOfferResult result, bool create = false, bool allowApprovalRequired = false)
         => result.Mutation switch
         {
             ContactClipboardOfferMutation.NotFound
@@ -815,8 +824,8 @@ LIMIT 1;";
     /// <summary>
     /// Every error body has the same shape: a code string plus whether the client may retry.
     /// </summary>
-    private static IResult Error(int statusCode, string code, bool retryable)
-        => Results.Json(new { code, retryable }, statusCode: statusCode);
+    private static IResult Error(int statusCode, string code, bool retryable = false, bool transient = false)
+        => Results.Json(new { code, retryable = retryable || transient }, statusCode: statusCode);
 
     private static IResult DirectoryConfigurationUnavailable()
         => Error(503, "contact_directory_configuration_unavailable", retryable: true);
