@@ -1895,6 +1895,8 @@ if (options.MaintenanceSweepEnabled)
 }
 #endif // START_PENDING_HANDLERS
 
+MapAgentRoutes(app);
+
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");
 #if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
