@@ -10,7 +10,7 @@ internal sealed record DownloadAckOutboxRecord(string ItemId, int Version);
 internal sealed record DownloadAckBatchResult(string Id, string Status);
 
 internal sealed record DownloadAckBatchResponse(
-    List<DownloadAckBatchResult> Items);
+    [property: System.Text.Json.Serialization.JsonPropertyName("results")] List<DownloadAckBatchResult> Items);
 
 /// <summary>
 /// Refusal is nullable, so a missing reason carries no information beyond what Applied says.
