@@ -60,6 +60,13 @@ internal partial class Program
             // every exit, including early returns.
             try
             {
+                // A block between the two accounts refuses a contact invite without spending it.
+                IResult BlockedContactInviteResult()
+                {
+                    Telemetry.AddBreadcrumb("/invites/consume refused a contact invite: a block exists between the two accounts.", "server-invite", BreadcrumbLevel.Info);
+                    return Results.Conflict(new { status = "contact_unavailable", reason = "contact_unavailable", code = "contact_unavailable", inviteId });
+                }
+
                 InviteResolution resolution;
                 // The id path checks the secret against the stored invite. The code path looks the
                 // invite up by the hash of the normalized code, so the raw code is never compared
@@ -170,6 +177,8 @@ internal partial class Program
                         // is already among this account's contacts, which shows the first consume
                         // actually went through.
                         var contacts = await ListContactsAsync(metadataDbPath, consumeBearerSession.UserId);
+                        var issuerUserId = resolution.Invite.CreatedByUserId;
+                        bool IsIssuerContact(ContactRecord c) => string.Equals(c.ContactUserId, issuerUserId, StringComparison.Ordinal);
                         if (contacts.Any(IsIssuerContact))
                         {
                             Telemetry.CaptureNotice(
@@ -305,6 +314,24 @@ internal partial class Program
                 // The claim time is fixed once here. Contact rows and the saved invite all use
                 // this same timestamp.
                 var consumed = resolution.Invite with { ConsumedAtUtc = DateTimeOffset.UtcNow };
+
+                // Takes the guarded claim: null when this request won it (the claim is then held
+                // until the save), otherwise the 409 to send back as is.
+                async Task<IResult?> ClaimInviteAsync()
+                {
+                    if (await TryConsumeInviteAsync(metadataDbPath, consumed.Id, consumed.ConsumedAtUtc!.Value))
+                    {
+                        heldConsumeClaim = consumed.ConsumedAtUtc.Value;
+                        heldConsumeClaimInviteId = consumed.Id;
+                        return null;
+                    }
+                    var current = await GetInviteAsync(metadataDbPath, consumed.Id);
+                    Telemetry.CaptureNotice("/invites/consume lost its guarded claim: the invite was revoked or consumed after validation.", "server-membership", new[] { "invite-consume-claim-lost" });
+                    // A still-live invite that lost the claim was consumed by another request.
+                    if (current is not null && !current.RevokedAtUtc.HasValue)
+                        return Results.Conflict(new { status = MapInviteStatusToError("already_used"), reason = "already_used", inviteId });
+                    return Results.Conflict(new { status = "invite_revoked", reason = "invite_revoked", inviteId });
+                }
 
                 // Contact invites never register a device or change membership. They only create
                 // the two-way contact pair.

@@ -23,7 +23,8 @@ internal static class InviteConsumeMembership
             return new Decision(
                 existingActiveRole,
                 RoleKept: !string.Equals(existingActiveRole, FolderMemberRole.Owner, StringComparison.Ordinal)
-                    && !string.Equals(existingActiveRole, linkRole, StringComparison.Ordinal));
+                    && !string.Equals(existingActiveRole, linkRole, StringComparison.Ordinal),
+                NeedsCapacityCheck: false);
         }
 
         return new Decision(linkRole, RoleKept: false);
@@ -56,5 +57,5 @@ internal static class InviteConsumeMembership
         return value as string;
     }
 
-    internal sealed record Decision(string Role, bool RoleKept);
+    internal sealed record Decision(string Role, bool RoleKept, bool NeedsCapacityCheck = true);
 }
