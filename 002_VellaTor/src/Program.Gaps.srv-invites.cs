@@ -83,32 +83,12 @@ internal partial class Program
             e2ePublicKey, clipboardE2eSupported, isServerAgent, fullFolderSyncSupported, trafficType, lifecycleLedger,
             clientVersion, emailBindingProof);
 
-    /// <summary>
-    /// The traffic type of a request: "real" unless the caller proves the traffic marker token in
-    /// X-VellaTor-Traffic-Token, in which case the marked type ("qa" or "internal") is taken.
-    /// </summary>
-    internal static string TrafficMarker(HttpRequest request, string? trafficMarkerToken)
-    {
-        if (string.IsNullOrEmpty(trafficMarkerToken))
-            return "real";
-        var presented = request.Headers["X-VellaTor-Traffic-Token"].FirstOrDefault();
-        if (presented is null
-            || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.UTF8.GetBytes(presented),
-                System.Text.Encoding.UTF8.GetBytes(trafficMarkerToken)))
-            return "real";
-        var marked = request.Headers["X-VellaTor-Traffic-Type"].FirstOrDefault()?.Trim().ToLowerInvariant();
-        return marked is "qa" or "internal" ? marked : "real";
-    }
+    /// <summary>The traffic type of a request, as <see cref="NormalizeTrafficMarkerAuthorization"/> decides it.</summary>
+    internal static string TrafficMarker(HttpRequest request, string? trafficMarkerToken) =>
+        NormalizeTrafficMarkerAuthorization(request, trafficMarkerToken);
 
-    /// <summary>The client version the request names in X-VellaTor-Client-Version: trimmed, at most 64 characters, "unknown" when absent.</summary>
-    internal static string RequestOrigin(HttpRequest request)
-    {
-        var value = request.Headers["X-VellaTor-Client-Version"].FirstOrDefault()?.Trim();
-        if (string.IsNullOrEmpty(value))
-            return "unknown";
-        return value.Length > 64 ? value[..64] : value;
-    }
+    /// <summary>The client version the request names, as <see cref="NormalizedLocalApiWriteCapability"/> reads it.</summary>
+    internal static string RequestOrigin(HttpRequest request) => NormalizedLocalApiWriteCapability(request);
 
     /// <summary>
     /// Stores a device-join request in one transaction. The invite is re-read inside it: a revoked
