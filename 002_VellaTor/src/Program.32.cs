@@ -1485,7 +1485,6 @@ app.MapPost("/auth/device-challenge", IResult (DeviceKeyChallengeRequest payload
         challenge.ExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
-#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest payload) => VerifyEmailOtpAsync(
     request,
     payload,
@@ -1501,6 +1500,7 @@ app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest paylo
     accountEligible => IsMonetizationEligible(accountEligible),
     folderId => OnFolderMembershipChanged(folderId)));
 
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/anonymous", async Task<IResult> (HttpRequest request, AnonymousAuthRequest payload) =>
 {
     if (payload?.Device is null)
