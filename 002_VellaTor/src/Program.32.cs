@@ -1721,6 +1721,7 @@ app.MapPost("/auth/link/info", async Task<IResult> (AuthResolveRequest payload) 
     return LinkExpiredResult();
 });
 
+#endif // START_PENDING
 app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
 {
     var bearerToken = ExtractBearerToken(request);
@@ -1793,6 +1794,7 @@ app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
         statusCode: StatusCodes.Status201Created);
 });
 
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 var mailbox = new P2pMailbox(options.StorageRoot);
 // The account for a one-time join check arrives — and can be retried — long after the
 // check itself; keep the exact decision so those retries are judged the same way.
@@ -1826,12 +1828,10 @@ VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferD
 
 // The Map calls and loops below wait, block by block, for the held-out file each names; drop a
 // block's #if when its file builds.
-#if START_PENDING_HANDLERS // ContactClipboardEndpoints.ResolveRelayDomain (a ContactClipboard piece)
 // Contact Clipboard binds its offers to this relay's public origin (empty while the feature is off).
 contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
     options.PublicUrl ?? string.Empty,
     options.ContactClipboardEnabled);
-#endif // START_PENDING_HANDLERS
 #if START_PENDING_HANDLERS // Program.27
 // The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.

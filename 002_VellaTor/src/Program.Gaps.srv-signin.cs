@@ -378,4 +378,21 @@ internal partial class Program
         var version = request.Headers["X-VellaTor-Client-Version"].ToString().Trim();
         return version.Length == 0 ? "unknown" : version;
     }
+    /// <summary>The account row by id, or null (see <see cref="GetUserAsync"/>).</summary>
+    internal static Task<UserRecord?> LoadUserAsync(string dbPath, string userId) => GetUserAsync(dbPath, userId);
+
+    /// <summary>Stores a sign-in code or device-link credential (see <see cref="StorePendingEmailOtpAsync"/>).</summary>
+    internal static Task StoreEmailOtpAsync(
+        string dbPath,
+        string email,
+        string codeHash,
+        DateTimeOffset expiresAtUtc,
+        DateTimeOffset nowUtc,
+        string purpose,
+        string? authId,
+        string? linkSecretHash) =>
+        StorePendingEmailOtpAsync(dbPath, email, codeHash, expiresAtUtc, nowUtc, purpose, authId, linkSecretHash);
+    /// <summary>A bearer access token's session at <paramref name="nowUtc"/> (see <see cref="ValidateAccessTokenAsync"/>).</summary>
+    internal static Task<AuthAccessValidation?> ValidateSessionAsync(string dbPath, string? accessToken, DateTimeOffset nowUtc) =>
+        ValidateAccessTokenAsync(dbPath, accessToken, nowUtc);
 }
