@@ -86,6 +86,11 @@ lifecycleLedger = new LifecycleLedgerService(LoadOrCreateLifecycleHmacSecret(opt
 stagedBlobStorage = new LocalFileBlobStorage(Path.Combine(options.StorageRoot, "staged"));
 stagedCapLedger = new StagedCapReservationLedger();
 uploadQuotaLedger = new QuotaReservationLedger();
+// Durable admission counts the in-memory holds of both ledgers too.
+durableUploadReservationStore = new DurableUploadReservationStore(
+    metadataDbPath, null, uploadQuotaLedger.ReservedBytes, () => stagedCapLedger.ReservedBytes);
+releaseCatalog = new ReleaseCatalog(options.StorageRoot);
+operationOutcomeStore = new VellaTor.Server.Diagnostics.OperationOutcomeStore(metadataDbPath);
 // Billing stays unconfigured (no Paddle calls) unless its VELLATOR_PADDLE_* settings are set.
 paddleCatalog = PaddleCatalog.FromEnvironment();
 paddleEnvironment = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_ENVIRONMENT")?.Trim();
@@ -346,6 +351,7 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 
 app = builder.Build();
+operationOutcomeMonitor = new VellaTor.Server.Diagnostics.OperationOutcomeMonitor(operationOutcomeStore, app.Logger);
 // Resolved ONCE at startup: the operator can enable this only for a deliberate #178-class
 // qualification; it pins on startup warnings no client should ever rely on (TB-2026-08-02).
 // Do NOT re-read the env var per request — that would let a restart-free env change silently
@@ -1843,11 +1849,11 @@ WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
 app.MapGet("/health/ready", Ready);
 app.MapGet("/ready", Ready);
 app.MapGet("/stats", Stats);
-#if START_PENDING_HANDLERS // Program.29, Program.28
 // Health (Program.29's EndpointHandlers) and the version (Program.28).
 var endpointHandlers = new EndpointHandlers();
 app.MapGet("/health", endpointHandlers.GetReadyHealth);
 app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
+#if START_PENDING_HANDLERS // Program.28
 app.MapGet("/version", GetServerVersion);
 #endif // START_PENDING_HANDLERS
 #if START_PENDING_HANDLERS // Program.Routes
