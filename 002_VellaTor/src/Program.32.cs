@@ -1491,6 +1491,8 @@ app.MapPost("/auth/device-challenge", IResult (DeviceKeyChallengeRequest payload
         challenge.ExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
+app.MapPost("/auth/refresh", (AuthRefreshTokenRequest payload) => RefreshAuthSessionAsync(payload, metadataDbPath));
+
 app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest payload) => VerifyEmailOtpAsync(
     request,
     payload,

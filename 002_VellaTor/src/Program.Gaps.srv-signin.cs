@@ -395,4 +395,29 @@ internal partial class Program
     /// <summary>A bearer access token's session at <paramref name="nowUtc"/> (see <see cref="ValidateAccessTokenAsync"/>).</summary>
     internal static Task<AuthAccessValidation?> ValidateSessionAsync(string dbPath, string? accessToken, DateTimeOffset nowUtc) =>
         ValidateAccessTokenAsync(dbPath, accessToken, nowUtc);
+    /// <summary>
+    /// POST /auth/refresh: rotates the device's session for a presented refresh token (see
+    /// <see cref="TryRotateDeviceRefreshTokenAsync"/>); 401 for an unknown, expired or revoked one.
+    /// </summary>
+    internal static async Task<IResult> RefreshAuthSessionAsync(AuthRefreshTokenRequest? payload, string dbPath)
+    {
+        var deviceId = payload?.DeviceId?.Trim();
+        var refreshToken = payload?.RefreshToken?.Trim();
+        if (string.IsNullOrWhiteSpace(deviceId) || string.IsNullOrWhiteSpace(refreshToken))
+        {
+            return Results.Unauthorized();
+        }
+
+        var tokens = await TryRotateDeviceRefreshTokenAsync(
+            dbPath, deviceId, refreshToken, DateTimeOffset.UtcNow, SignInAccessTokenTtl, SignInRefreshTokenTtl);
+        return tokens is null
+            ? Results.Unauthorized()
+            : Results.Ok(new
+            {
+                accessToken = tokens.AccessToken,
+                accessTokenExpiresAtUtc = tokens.AccessTokenExpiresAtUtc.UtcDateTime.ToString("O"),
+                refreshToken = tokens.RefreshToken,
+                refreshTokenExpiresAtUtc = tokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O"),
+            });
+    }
 }

@@ -41,6 +41,29 @@ public sealed class EmailVerifyTests
     }
 
     [Fact]
+    public async Task The_refresh_token_rotates_the_session_and_a_wrong_one_is_refused()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var code = await StartAndReadCodeAsync(server, "erin@example.com");
+        using var verify = await VerifyAsync(server, "erin@example.com", code, "desk-1");
+        using var body = JsonDocument.Parse(await verify.Content.ReadAsStringAsync());
+        var refreshToken = body.RootElement.GetProperty("refreshToken").GetString();
+
+        using var refreshed = await server.Client.PostAsJsonAsync("/auth/refresh", new { deviceId = "desk-1", refreshToken });
+        using var wrong = await server.Client.PostAsJsonAsync("/auth/refresh", new { deviceId = "desk-1", refreshToken = "not-a-token" });
+
+        Assert.Equal(HttpStatusCode.OK, refreshed.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        using var rotated = JsonDocument.Parse(await refreshed.Content.ReadAsStringAsync());
+        var accessToken = rotated.RootElement.GetProperty("accessToken").GetString();
+        Assert.NotEqual(body.RootElement.GetProperty("accessToken").GetString(), accessToken);
+        using var link = new HttpRequestMessage(HttpMethod.Post, "/auth/link");
+        link.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        using var linked = await server.Client.SendAsync(link);
+        Assert.Equal(HttpStatusCode.Created, linked.StatusCode);
+    }
+
+    [Fact]
     public async Task A_code_signs_in_once_and_a_wrong_code_is_refused()
     {
         await using var server = await RunningServer.StartAsync();
