@@ -11,4 +11,13 @@ public enum SenderTrust
 
     /// <summary>An unpinned key is accepted and pinned on this first use.</summary>
     FirstUsePin = 2,
+
+    /// <summary>A fresh contact batch admission: the chosen recipient's key is pinned on first use.</summary>
+    Eligible = FirstUsePin,
+
+    /// <summary>A resumed batch offer: an unpinned key may be reviewed, not pinned.</summary>
+    Offer = FirstUsePreview,
+
+    /// <summary>An admitted batch binding: only the key pinned at admission is accepted.</summary>
+    AdminAdmitted = PinnedOnly,
 }

@@ -73,7 +73,7 @@ public sealed class ReceivedTransferStore
         var current = AccountLocalStoreCustody.ResolveOwnerAlias(_aliases, context.AccountId);
         if (current == null) return context;
         // This mutates the caller's context object in place as well as returning it.
-        context.AccountId = current;
+        context = context with { AccountId = current };
         return context;
     }
 
