@@ -1,0 +1,303 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text.Json;
+using VellaTor.Core.Crypto;
+
+namespace VellaTor.Launcher.Cross.Services.ContactSecurity;
+
+/// <summary>
+/// This device's record of which contact key sets it trusts: per (relay, own participant, contact
+/// participant) scope the pinned key set, a changed key set waiting for review, the hashes of key sets
+/// that were replaced, and whether the pin is trust-on-first-use or verified by security code.
+/// Kept as <c>contact-trust-v2.json</c> under the contact-security root, owner-only; every read and
+/// mutation re-reads the file under one gate, and each write goes to a staging file moved over the
+/// target. A file that cannot be read or parsed makes every answer Unavailable and blocks writes, so
+/// it is never clobbered.
+/// </summary>
+internal sealed class ContactSecurityStore
+{
+    internal const string TrustFileName = "contact-trust-v2.json";
+
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+
+    private readonly string? _root;
+    private readonly object _gate = new();
+    private bool _invalidated;
+
+    /// <summary>A store rooted at <paramref name="root"/>; a null, blank or relative root keeps nothing.</summary>
+    public ContactSecurityStore(string? root)
+    {
+        _root = string.IsNullOrWhiteSpace(root) || !Path.IsPathFullyQualified(root) ? null : root;
+    }
+
+    /// <summary>The launcher profile's store (<c>VellaTor/contact-security-v2</c> under the app data folder).</summary>
+    public static ContactSecurityStore Create() => new(LauncherRuntimeOptions.TryGetContactSecurityRoot());
+
+    private string? TrustPath => _root is null ? null : Path.Combine(_root, TrustFileName);
+
+    public ContactTrustLoadResult LoadTrust(ContactTrustScope scope)
+    {
+        ArgumentNullException.ThrowIfNull(scope);
+        lock (_gate)
+        {
+            if (!TryRead(ContactSecurityStoragePhase.TrustRead, out var records))
+                return new ContactTrustLoadResult(ContactSecurityLoadStatus.Unavailable, null);
+            if (!records.TryGetValue(Key(scope), out var stored))
+                return new ContactTrustLoadResult(ContactSecurityLoadStatus.Missing, null);
+            var record = ToRecord(scope, stored);
+            return record is null
+                ? new ContactTrustLoadResult(ContactSecurityLoadStatus.Unavailable, null)
+                : new ContactTrustLoadResult(ContactSecurityLoadStatus.Ready, record);
+        }
+    }
+
+    /// <summary>
+    /// Pins <paramref name="candidate"/> for a contact seen for the first time. Only a missing record
+    /// at revision 0 is created; the same key already pinned is Unchanged; anything else is Stale.
+    /// </summary>
+    public ContactSecurityMutationResult PinFirstUse(ContactTrustScope scope,
+        ContactClipboardPublicKeySet candidate, long trustRevision) =>
+        Mutate(scope, candidate, current =>
+        {
+            if (current is null)
+            {
+                return trustRevision != 0
+                    ? (null, ContactSecurityMutationStatus.Stale)
+                    : (new ContactTrustRecord(scope, candidate, null, [], ContactTrustLevel.Tofu,
+                        ContactTrustStatus.Current, 1), ContactSecurityMutationStatus.Created);
+            }
+
+            return SameKey(current.CurrentKeySet, candidate) && current.Status == ContactTrustStatus.Current
+                ? (current, ContactSecurityMutationStatus.Unchanged)
+                : (current, ContactSecurityMutationStatus.Stale);
+        });
+
+    /// <summary>
+    /// Records the key set the relay serves now. The pinned key is Unchanged; a key that was retired
+    /// is refused (Blocked); any other key becomes the candidate and blocks use until reviewed.
+    /// </summary>
+    public ContactSecurityMutationResult ObserveKey(ContactTrustScope scope,
+        ContactClipboardPublicKeySet observed, long trustRevision) =>
+        Mutate(scope, observed, current =>
+        {
+            if (current is null || current.Revision != trustRevision)
+                return (current, ContactSecurityMutationStatus.Stale);
+            if (SameKey(current.CurrentKeySet, observed))
+                return (current, ContactSecurityMutationStatus.Unchanged);
+            var hash = observed.Hash();
+            if (current.RetiredKeySetHashes.Any(retired => CryptographicOperations.FixedTimeEquals(retired, hash)))
+                return (current, ContactSecurityMutationStatus.Blocked);
+            if (current.CandidateKeySet is { } candidate && SameKey(candidate, observed))
+                return (current, ContactSecurityMutationStatus.Unchanged);
+            return (current with
+            {
+                CandidateKeySet = observed,
+                Status = ContactTrustStatus.Changed,
+                Revision = current.Revision + 1,
+            }, ContactSecurityMutationStatus.Updated);
+        });
+
+    /// <summary>
+    /// Replaces the pinned key with the reviewed candidate. The user must have verified the new
+    /// security code or explicitly acknowledged the risk; the old key's hash is retired.
+    /// </summary>
+    public ContactSecurityMutationResult AcceptCandidate(ContactTrustScope scope,
+        ContactClipboardPublicKeySet candidate, long trustRevision, bool verified,
+        bool explicitRiskAcknowledgement) =>
+        Mutate(scope, candidate, current =>
+        {
+            if (current is null || current.Revision != trustRevision)
+                return (current, ContactSecurityMutationStatus.Stale);
+            if (current.Status != ContactTrustStatus.Changed || current.CandidateKeySet is null ||
+                !SameKey(current.CandidateKeySet, candidate) || !(verified || explicitRiskAcknowledgement))
+                return (current, ContactSecurityMutationStatus.Blocked);
+            var retired = current.RetiredKeySetHashes
+                .Where(hash => !CryptographicOperations.FixedTimeEquals(hash, current.CurrentHash))
+                .Append(current.CurrentHash)
+                .ToArray();
+            return (current with
+            {
+                CurrentKeySet = candidate,
+                CandidateKeySet = null,
+                RetiredKeySetHashes = retired,
+                Level = verified ? ContactTrustLevel.Verified : ContactTrustLevel.Tofu,
+                Status = ContactTrustStatus.Current,
+                Revision = current.Revision + 1,
+            }, ContactSecurityMutationStatus.Updated);
+        });
+
+    /// <summary>Marks the pinned key verified after the user compared the security code.</summary>
+    public ContactSecurityMutationResult VerifyCurrent(ContactTrustScope scope,
+        ContactClipboardPublicKeySet keySet, long trustRevision) =>
+        Mutate(scope, keySet, current =>
+        {
+            if (current is null || current.Revision != trustRevision)
+                return (current, ContactSecurityMutationStatus.Stale);
+            if (current.Status != ContactTrustStatus.Current || !SameKey(current.CurrentKeySet, keySet))
+                return (current, ContactSecurityMutationStatus.Blocked);
+            return current.Level == ContactTrustLevel.Verified
+                ? (current, ContactSecurityMutationStatus.Unchanged)
+                : (current with { Level = ContactTrustLevel.Verified, Revision = current.Revision + 1 },
+                    ContactSecurityMutationStatus.Updated);
+        });
+
+    /// <summary>
+    /// Account teardown: waits for any read or write in progress, then refuses every later one
+    /// (Unavailable), so nothing is written back while the key material is purged.
+    /// </summary>
+    public Task InvalidateForAccountTeardownAsync()
+    {
+        lock (_gate)
+        {
+            _invalidated = true;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private ContactSecurityMutationResult Mutate(ContactTrustScope scope, ContactClipboardPublicKeySet keySet,
+        Func<ContactTrustRecord?, (ContactTrustRecord? Next, ContactSecurityMutationStatus Status)> change)
+    {
+        ArgumentNullException.ThrowIfNull(scope);
+        ArgumentNullException.ThrowIfNull(keySet);
+        try
+        {
+            scope.Validate();
+            keySet.Validate();
+        }
+        catch (CryptographicException)
+        {
+            return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Blocked, 0);
+        }
+
+        // A key set for another relay or participant never enters this scope.
+        if (!string.Equals(keySet.RelayDomain, scope.RelayDomain, StringComparison.Ordinal) ||
+            keySet.ParticipantId != scope.RemoteParticipantId)
+            return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Blocked, 0);
+
+        lock (_gate)
+        {
+            if (!TryRead(ContactSecurityStoragePhase.Mutation, out var records))
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+            var key = Key(scope);
+            ContactTrustRecord? current = null;
+            if (records.TryGetValue(key, out var stored))
+            {
+                current = ToRecord(scope, stored);
+                if (current is null)
+                    return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+            }
+
+            var (next, status) = change(current);
+            if (status is not (ContactSecurityMutationStatus.Created or ContactSecurityMutationStatus.Updated) ||
+                next is null)
+                return new ContactSecurityMutationResult(status, current?.Revision ?? 0);
+
+            next.Validate();
+            records[key] = StoredTrust.From(next);
+            return TryWrite(records)
+                ? new ContactSecurityMutationResult(status, next.Revision)
+                : new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, current?.Revision ?? 0);
+        }
+    }
+
+    private bool TryRead(ContactSecurityStoragePhase phase, out Dictionary<string, StoredTrust> records)
+    {
+        records = new Dictionary<string, StoredTrust>(StringComparer.Ordinal);
+        if (_invalidated || TrustPath is not { } path) return false;
+        try
+        {
+            if (!File.Exists(path)) return true;
+            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
+                throw new ContactSecurityStorageUnavailableException("link");
+            var loaded = JsonSerializer.Deserialize<Dictionary<string, StoredTrust>>(File.ReadAllText(path), Json);
+            if (loaded is not null)
+                foreach (var (key, value) in loaded)
+                    records[key] = value;
+            return true;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+        {
+            ContactSecurityReadinessDiagnostics.ObserveStorageFailure(phase, error);
+            return false;
+        }
+    }
+
+    private bool TryWrite(Dictionary<string, StoredTrust> records)
+    {
+        if (_invalidated || _root is null || TrustPath is not { } path) return false;
+        if (!OwnerOnlyFileContactSecretStore.TryPrepareDirectory(_root)) return false;
+        var staged = path + ".tmp-" + Guid.NewGuid().ToString("N");
+        try
+        {
+            var options = new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                Share = FileShare.None,
+            };
+            if (!OperatingSystem.IsWindows())
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var stream = new FileStream(staged, options))
+            {
+                JsonSerializer.Serialize(stream, records, Json);
+                stream.Flush(flushToDisk: true);
+            }
+
+            File.Move(staged, path, overwrite: true);
+            return true;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            ContactSecurityReadinessDiagnostics.ObserveStorageFailure(ContactSecurityStoragePhase.Mutation, error);
+            try { File.Delete(staged); }
+            catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
+            return false;
+        }
+    }
+
+    private static string Key(ContactTrustScope scope) =>
+        scope.RelayDomain + "|" + scope.LocalParticipantId.ToString("D") + "|" + scope.RemoteParticipantId.ToString("D");
+
+    private static bool SameKey(ContactClipboardPublicKeySet a, ContactClipboardPublicKeySet b) =>
+        CryptographicOperations.FixedTimeEquals(a.Hash(), b.Hash());
+
+    /// <summary>A stored row that does not validate against its scope reads as null (Unavailable).</summary>
+    private static ContactTrustRecord? ToRecord(ContactTrustScope scope, StoredTrust stored)
+    {
+        if (stored.Current is null || stored.Retired is null) return null;
+        try
+        {
+            var record = new ContactTrustRecord(scope, stored.Current.ToKeySet(), stored.Candidate?.ToKeySet(),
+                stored.Retired.Select(Convert.FromBase64String).ToArray(), stored.Level, stored.Status,
+                stored.Revision);
+            record.Validate();
+            return record;
+        }
+        catch (Exception error) when (error is CryptographicException or FormatException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
+    private sealed record StoredKeySet(string RelayDomain, Guid ParticipantId, Guid KeySetId,
+        string ReceivePublicKey, string SigningPublicKey, string SelfSignature)
+    {
+        public static StoredKeySet From(ContactClipboardPublicKeySet keySet) => new(keySet.RelayDomain,
+            keySet.ParticipantId, keySet.KeySetId, Convert.ToBase64String(keySet.ReceivePublicKey),
+            Convert.ToBase64String(keySet.SigningPublicKey), Convert.ToBase64String(keySet.SelfSignature));
+
+        public ContactClipboardPublicKeySet ToKeySet() => new(RelayDomain, ParticipantId, KeySetId,
+            Convert.FromBase64String(ReceivePublicKey), Convert.FromBase64String(SigningPublicKey),
+            Convert.FromBase64String(SelfSignature));
+    }
+
+    private sealed record StoredTrust(StoredKeySet Current, StoredKeySet? Candidate, string[] Retired,
+        ContactTrustLevel Level, ContactTrustStatus Status, long Revision)
+    {
+        public static StoredTrust From(ContactTrustRecord record) => new(StoredKeySet.From(record.CurrentKeySet),
+            record.CandidateKeySet is null ? null : StoredKeySet.From(record.CandidateKeySet),
+            record.RetiredKeySetHashes.Select(Convert.ToBase64String).ToArray(), record.Level, record.Status,
+            record.Revision);
+    }
+}
