@@ -17,10 +17,12 @@ namespace VellaTor.Launcher.Cross.Services.ContactSecurity;
 internal sealed class ContactSecurityStore
 {
     internal const string TrustFileName = "contact-trust-v2.json";
+    internal const string KeySetFileName = "contact-keysets-v2.json";
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     private readonly string? _root;
+    private readonly IContactSecretStore _secrets;
     private readonly object _gate = new();
     private bool _invalidated;
 
@@ -28,12 +30,13 @@ internal sealed class ContactSecurityStore
     public ContactSecurityStore(string? root)
     {
         _root = string.IsNullOrWhiteSpace(root) || !Path.IsPathFullyQualified(root) ? null : root;
+        _secrets = _root is null
+            ? new UnavailableContactSecretStore()
+            : new OwnerOnlyFileContactSecretStore(Path.Combine(_root, "secrets"));
     }
 
     /// <summary>The launcher profile's store (<c>VellaTor/contact-security-v2</c> under the app data folder).</summary>
     public static ContactSecurityStore Create() => new(LauncherRuntimeOptions.TryGetContactSecurityRoot());
-
-    private string? TrustPath => _root is null ? null : Path.Combine(_root, TrustFileName);
 
     public ContactTrustLoadResult LoadTrust(ContactTrustScope scope)
     {
@@ -142,6 +145,130 @@ internal sealed class ContactSecurityStore
         });
 
     /// <summary>
+    /// Whether key material can be written now: the store was not torn down and its folder and the
+    /// owner-only secrets folder exist (or could be created) and are no links.
+    /// </summary>
+    public bool RetryProtectedWrites()
+    {
+        lock (_gate)
+        {
+            return !_invalidated && _root is not null &&
+                   OwnerOnlyFileContactSecretStore.TryPrepareDirectory(_root) &&
+                   OwnerOnlyFileContactSecretStore.TryPrepareDirectory(Path.Combine(_root, "secrets"));
+        }
+    }
+
+    /// <summary>
+    /// This account's own contact key set on <paramref name="relayDomain"/>: its public half from
+    /// the key-set file, its private scalars from the owner-only secret named after the key set id.
+    /// A row whose secret is missing or does not match reads as Unavailable. The caller disposes the
+    /// returned key set.
+    /// </summary>
+    public ContactKeySetLoadResult LoadKeySet(string relayDomain, Guid localParticipantId)
+    {
+        lock (_gate)
+        {
+            if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
+                !TryRead<StoredOwnKeySet>(KeySetFileName, ContactSecurityStoragePhase.KeySetRead, out var rows))
+                return new ContactKeySetLoadResult(ContactSecurityLoadStatus.Unavailable, null, 0);
+            if (!rows.TryGetValue(key, out var row))
+                return new ContactKeySetLoadResult(ContactSecurityLoadStatus.Missing, null, 0);
+            var keySet = ReadPrivate(row);
+            return keySet is null
+                ? new ContactKeySetLoadResult(ContactSecurityLoadStatus.Unavailable, null, row.Revision)
+                : new ContactKeySetLoadResult(ContactSecurityLoadStatus.Ready, keySet, row.Revision);
+        }
+    }
+
+    /// <summary>Creates this account's key set when it has none; an existing one is Unchanged.</summary>
+    public ContactSecurityMutationResult InitializeKeySet(string relayDomain, Guid localParticipantId) =>
+        WriteKeySet(relayDomain, localParticipantId, replace: false);
+
+    /// <summary>
+    /// The same creation, taken when the relay reported that the account has no key set yet (no
+    /// user step involved).
+    /// </summary>
+    public ContactSecurityMutationResult InitializeKeySetForAutomaticUse(string relayDomain, Guid localParticipantId) =>
+        WriteKeySet(relayDomain, localParticipantId, replace: false);
+
+    /// <summary>
+    /// Replaces this account's key set with a freshly generated one (recovery after the relay asked
+    /// for a rekey), so the old key is never published again. Missing rows are not created here.
+    /// </summary>
+    public ContactSecurityMutationResult RotateKeySetForRecovery(string relayDomain, Guid localParticipantId) =>
+        WriteKeySet(relayDomain, localParticipantId, replace: true);
+
+    private ContactSecurityMutationResult WriteKeySet(string relayDomain, Guid localParticipantId, bool replace)
+    {
+        lock (_gate)
+        {
+            if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
+                !TryRead<StoredOwnKeySet>(KeySetFileName, ContactSecurityStoragePhase.Mutation, out var rows))
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+            rows.TryGetValue(key, out var previous);
+            if ((previous is null) == replace)
+                return new ContactSecurityMutationResult(
+                    replace ? ContactSecurityMutationStatus.Blocked : ContactSecurityMutationStatus.Unchanged,
+                    previous?.Revision ?? 0);
+
+            using var generated = ContactClipboardKeySet.Generate(
+                ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain), localParticipantId);
+            var row = new StoredOwnKeySet(StoredKeySet.From(generated.ExportPublic()), (previous?.Revision ?? 0) + 1);
+            // The secret is written under the new key set's own name before the row names it, so a
+            // crash in between leaves the old pair intact.
+            if (!_secrets.Write(SecretName(generated.KeySetId),
+                    Convert.ToBase64String(generated.ExportReceivePrivateScalar()) + "." +
+                    Convert.ToBase64String(generated.ExportSigningPrivateScalar())))
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, previous?.Revision ?? 0);
+            rows[key] = row;
+            if (!TryWrite(KeySetFileName, rows))
+            {
+                _secrets.Clear(SecretName(generated.KeySetId));
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, previous?.Revision ?? 0);
+            }
+
+            if (previous is not null) _secrets.Clear(SecretName(previous.PublicKeySet.KeySetId));
+            return new ContactSecurityMutationResult(
+                replace ? ContactSecurityMutationStatus.Updated : ContactSecurityMutationStatus.Created, row.Revision);
+        }
+    }
+
+    private ContactClipboardKeySet? ReadPrivate(StoredOwnKeySet row)
+    {
+        if (row.PublicKeySet is null) return null;
+        var secret = _secrets.Read(SecretName(row.PublicKeySet.KeySetId));
+        if (secret.Status != ContactSecretReadStatus.Found || secret.Value!.Split('.') is not [var receive, var signing])
+            return null;
+        try
+        {
+            return ContactClipboardKeySet.ImportScalars(row.PublicKeySet.ToKeySet(),
+                Convert.FromBase64String(receive), Convert.FromBase64String(signing));
+        }
+        catch (Exception error) when (error is CryptographicException or FormatException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
+    private static bool TryKeySetKey(string relayDomain, Guid localParticipantId, out string key)
+    {
+        key = string.Empty;
+        if (localParticipantId == Guid.Empty || string.IsNullOrWhiteSpace(relayDomain)) return false;
+        try
+        {
+            key = ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain) + "|" + localParticipantId.ToString("D");
+            return true;
+        }
+        catch (Exception error) when (error is CryptographicException or ArgumentException or FormatException)
+        {
+            return false;
+        }
+    }
+
+    private static string SecretName(Guid keySetId) => "keyset-" + keySetId.ToString("N");
+
+
+    /// <summary>
     /// Account teardown: waits for any read or write in progress, then refuses every later one
     /// (Unavailable), so nothing is written back while the key material is purged.
     /// </summary>
@@ -201,16 +328,20 @@ internal sealed class ContactSecurityStore
         }
     }
 
-    private bool TryRead(ContactSecurityStoragePhase phase, out Dictionary<string, StoredTrust> records)
+    private bool TryRead(ContactSecurityStoragePhase phase, out Dictionary<string, StoredTrust> records) =>
+        TryRead(TrustFileName, phase, out records);
+
+    private bool TryRead<T>(string fileName, ContactSecurityStoragePhase phase, out Dictionary<string, T> records)
     {
-        records = new Dictionary<string, StoredTrust>(StringComparer.Ordinal);
-        if (_invalidated || TrustPath is not { } path) return false;
+        records = new Dictionary<string, T>(StringComparer.Ordinal);
+        if (_invalidated || _root is null) return false;
+        var path = Path.Combine(_root, fileName);
         try
         {
             if (!File.Exists(path)) return true;
             if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
                 throw new ContactSecurityStorageUnavailableException("link");
-            var loaded = JsonSerializer.Deserialize<Dictionary<string, StoredTrust>>(File.ReadAllText(path), Json);
+            var loaded = JsonSerializer.Deserialize<Dictionary<string, T>>(File.ReadAllText(path), Json);
             if (loaded is not null)
                 foreach (var (key, value) in loaded)
                     records[key] = value;
@@ -223,9 +354,12 @@ internal sealed class ContactSecurityStore
         }
     }
 
-    private bool TryWrite(Dictionary<string, StoredTrust> records)
+    private bool TryWrite(Dictionary<string, StoredTrust> records) => TryWrite(TrustFileName, records);
+
+    private bool TryWrite<T>(string fileName, Dictionary<string, T> records)
     {
-        if (_invalidated || _root is null || TrustPath is not { } path) return false;
+        if (_invalidated || _root is null) return false;
+        var path = Path.Combine(_root, fileName);
         if (!OwnerOnlyFileContactSecretStore.TryPrepareDirectory(_root)) return false;
         var staged = path + ".tmp-" + Guid.NewGuid().ToString("N");
         try
@@ -291,6 +425,8 @@ internal sealed class ContactSecurityStore
             Convert.FromBase64String(ReceivePublicKey), Convert.FromBase64String(SigningPublicKey),
             Convert.FromBase64String(SelfSignature));
     }
+
+    private sealed record StoredOwnKeySet(StoredKeySet PublicKeySet, long Revision);
 
     private sealed record StoredTrust(StoredKeySet Current, StoredKeySet? Candidate, string[] Retired,
         ContactTrustLevel Level, ContactTrustStatus Status, long Revision)
