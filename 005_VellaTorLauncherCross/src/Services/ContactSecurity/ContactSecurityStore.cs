@@ -18,6 +18,7 @@ internal sealed class ContactSecurityStore
 {
     internal const string TrustFileName = "contact-trust-v2.json";
     internal const string KeySetFileName = "contact-keysets-v2.json";
+    internal const string KeyRecoveryFileName = "contact-key-recovery-v2.json";
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
@@ -230,6 +231,75 @@ internal sealed class ContactSecurityStore
             if (previous is not null) _secrets.Clear(SecretName(previous.PublicKeySet.KeySetId));
             return new ContactSecurityMutationResult(
                 replace ? ContactSecurityMutationStatus.Updated : ContactSecurityMutationStatus.Created, row.Revision);
+        }
+    }
+
+    /// <summary>The key-recovery reset this account has started and not finished, if any.</summary>
+    public ContactKeyRecoveryLoadResult LoadKeyRecovery(string relayDomain, Guid localParticipantId)
+    {
+        lock (_gate)
+        {
+            if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
+                !TryRead<ContactKeyRecoveryRecord>(KeyRecoveryFileName, ContactSecurityStoragePhase.RecoveryRead, out var rows))
+                return new ContactKeyRecoveryLoadResult(ContactSecurityLoadStatus.Unavailable, null);
+            return rows.TryGetValue(key, out var record) && record is not null
+                ? new ContactKeyRecoveryLoadResult(ContactSecurityLoadStatus.Ready, record)
+                : new ContactKeyRecoveryLoadResult(ContactSecurityLoadStatus.Missing, null);
+        }
+    }
+
+    /// <summary>
+    /// Records a key-recovery reset before any of its steps runs, so an interrupted reset resumes
+    /// with the same reset id and expectations. The same record again is accepted; another reset
+    /// while one is pending is refused.
+    /// </summary>
+    public bool PrepareKeyRecovery(string relayDomain, Guid localParticipantId, ContactKeyRecoveryRecord record)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        if (record.ResetId == Guid.Empty || record.LocalKeySetId == Guid.Empty) return false;
+        return ChangeKeyRecovery(relayDomain, localParticipantId, (rows, key) =>
+        {
+            if (rows.TryGetValue(key, out var pending) && pending is not null)
+                return pending == record ? ContactSecurityMutationStatus.Unchanged : ContactSecurityMutationStatus.Blocked;
+            rows[key] = record;
+            return ContactSecurityMutationStatus.Created;
+        }) is ContactSecurityMutationStatus.Created or ContactSecurityMutationStatus.Unchanged;
+    }
+
+    /// <summary>Drops the pending reset; true also when none was pending.</summary>
+    public bool ClearKeyRecovery(string relayDomain, Guid localParticipantId) =>
+        ChangeKeyRecovery(relayDomain, localParticipantId, (rows, key) =>
+            rows.Remove(key) ? ContactSecurityMutationStatus.Updated : ContactSecurityMutationStatus.Unchanged)
+        is ContactSecurityMutationStatus.Updated or ContactSecurityMutationStatus.Unchanged;
+
+    /// <summary>Drops the pending reset only while it is still exactly <paramref name="record"/> (Stale otherwise).</summary>
+    public ContactSecurityMutationStatus ClearKeyRecoveryIfUnchanged(string relayDomain, Guid localParticipantId,
+        ContactKeyRecoveryRecord record)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        return ChangeKeyRecovery(relayDomain, localParticipantId, (rows, key) =>
+        {
+            if (!rows.TryGetValue(key, out var pending) || pending is null)
+                return ContactSecurityMutationStatus.Unchanged;
+            if (pending != record) return ContactSecurityMutationStatus.Stale;
+            rows.Remove(key);
+            return ContactSecurityMutationStatus.Updated;
+        });
+    }
+
+    private ContactSecurityMutationStatus ChangeKeyRecovery(string relayDomain, Guid localParticipantId,
+        Func<Dictionary<string, ContactKeyRecoveryRecord>, string, ContactSecurityMutationStatus> change)
+    {
+        lock (_gate)
+        {
+            if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
+                !TryRead<ContactKeyRecoveryRecord>(KeyRecoveryFileName, ContactSecurityStoragePhase.Mutation, out var rows))
+                return ContactSecurityMutationStatus.Unavailable;
+            var status = change(rows, key);
+            return status is ContactSecurityMutationStatus.Created or ContactSecurityMutationStatus.Updated &&
+                   !TryWrite(KeyRecoveryFileName, rows)
+                ? ContactSecurityMutationStatus.Unavailable
+                : status;
         }
     }
 
