@@ -22,7 +22,8 @@ internal sealed record ContactKeyRecoveryLoadResult(
 
 internal sealed record ContactDeviceGrantApprovalRecord(
     long ExpectedDirectoryRevision,
-    ContactClipboardDeviceGrantEnvelope Envelope);
+    ContactClipboardDeviceGrantEnvelope Envelope,
+    bool IsMembershipApproval = false);
 
 internal sealed record ContactDeviceGrantApprovalLoadResult(
     ContactSecurityLoadStatus Status,

@@ -19,6 +19,8 @@ internal sealed class ContactSecurityStore
     internal const string TrustFileName = "contact-trust-v2.json";
     internal const string KeySetFileName = "contact-keysets-v2.json";
     internal const string KeyRecoveryFileName = "contact-key-recovery-v2.json";
+    internal const string GrantApprovalFileName = "contact-device-grant-approvals-v2.json";
+    internal const string GrantImportFileName = "contact-device-grant-imports-v2.json";
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
@@ -237,15 +239,9 @@ internal sealed class ContactSecurityStore
     /// <summary>The key-recovery reset this account has started and not finished, if any.</summary>
     public ContactKeyRecoveryLoadResult LoadKeyRecovery(string relayDomain, Guid localParticipantId)
     {
-        lock (_gate)
-        {
-            if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
-                !TryRead<ContactKeyRecoveryRecord>(KeyRecoveryFileName, ContactSecurityStoragePhase.RecoveryRead, out var rows))
-                return new ContactKeyRecoveryLoadResult(ContactSecurityLoadStatus.Unavailable, null);
-            return rows.TryGetValue(key, out var record) && record is not null
-                ? new ContactKeyRecoveryLoadResult(ContactSecurityLoadStatus.Ready, record)
-                : new ContactKeyRecoveryLoadResult(ContactSecurityLoadStatus.Missing, null);
-        }
+        var (status, record) = LoadSlot<ContactKeyRecoveryRecord>(KeyRecoveryFileName, relayDomain, localParticipantId,
+            ContactSecurityStoragePhase.RecoveryRead);
+        return new ContactKeyRecoveryLoadResult(status, record);
     }
 
     /// <summary>
@@ -257,7 +253,7 @@ internal sealed class ContactSecurityStore
     {
         ArgumentNullException.ThrowIfNull(record);
         if (record.ResetId == Guid.Empty || record.LocalKeySetId == Guid.Empty) return false;
-        return ChangeKeyRecovery(relayDomain, localParticipantId, (rows, key) =>
+        return ChangeSlot<ContactKeyRecoveryRecord>(KeyRecoveryFileName, relayDomain, localParticipantId, (rows, key) =>
         {
             if (rows.TryGetValue(key, out var pending) && pending is not null)
                 return pending == record ? ContactSecurityMutationStatus.Unchanged : ContactSecurityMutationStatus.Blocked;
@@ -268,7 +264,7 @@ internal sealed class ContactSecurityStore
 
     /// <summary>Drops the pending reset; true also when none was pending.</summary>
     public bool ClearKeyRecovery(string relayDomain, Guid localParticipantId) =>
-        ChangeKeyRecovery(relayDomain, localParticipantId, (rows, key) =>
+        ChangeSlot<ContactKeyRecoveryRecord>(KeyRecoveryFileName, relayDomain, localParticipantId, (rows, key) =>
             rows.Remove(key) ? ContactSecurityMutationStatus.Updated : ContactSecurityMutationStatus.Unchanged)
         is ContactSecurityMutationStatus.Updated or ContactSecurityMutationStatus.Unchanged;
 
@@ -277,7 +273,7 @@ internal sealed class ContactSecurityStore
         ContactKeyRecoveryRecord record)
     {
         ArgumentNullException.ThrowIfNull(record);
-        return ChangeKeyRecovery(relayDomain, localParticipantId, (rows, key) =>
+        return ChangeSlot<ContactKeyRecoveryRecord>(KeyRecoveryFileName, relayDomain, localParticipantId, (rows, key) =>
         {
             if (!rows.TryGetValue(key, out var pending) || pending is null)
                 return ContactSecurityMutationStatus.Unchanged;
@@ -287,17 +283,124 @@ internal sealed class ContactSecurityStore
         });
     }
 
-    private ContactSecurityMutationStatus ChangeKeyRecovery(string relayDomain, Guid localParticipantId,
-        Func<Dictionary<string, ContactKeyRecoveryRecord>, string, ContactSecurityMutationStatus> change)
+    /// <summary>The device grant this device prepared for another device's join request, if any.</summary>
+    public ContactDeviceGrantApprovalLoadResult LoadDeviceGrantApproval(string relayDomain, Guid localParticipantId)
+    {
+        var (status, record) = LoadSlot<ContactDeviceGrantApprovalRecord>(GrantApprovalFileName, relayDomain,
+            localParticipantId, ContactSecurityStoragePhase.Other);
+        return new ContactDeviceGrantApprovalLoadResult(status, record);
+    }
+
+    /// <summary>
+    /// Keeps the sealed grant before it is sent: it is a one-time authority token that cannot be
+    /// rebuilt. Only one prepared grant exists per account; the same join request again is accepted,
+    /// another one while a grant is prepared is refused.
+    /// </summary>
+    public bool PrepareDeviceGrantApproval(string relayDomain, Guid localParticipantId,
+        ContactDeviceGrantApprovalRecord record)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        try { record.Envelope.ValidateShape(); }
+        catch (CryptographicException) { return false; }
+        return ChangeSlot<ContactDeviceGrantApprovalRecord>(GrantApprovalFileName, relayDomain, localParticipantId,
+            (rows, key) =>
+            {
+                if (rows.TryGetValue(key, out var prepared) && prepared is not null)
+                    return prepared.Envelope.Transcript.JoinRequestId == record.Envelope.Transcript.JoinRequestId
+                        ? ContactSecurityMutationStatus.Unchanged
+                        : ContactSecurityMutationStatus.Blocked;
+                rows[key] = record;
+                return ContactSecurityMutationStatus.Created;
+            }) is ContactSecurityMutationStatus.Created or ContactSecurityMutationStatus.Unchanged;
+    }
+
+    /// <summary>
+    /// Drops the prepared grant of <paramref name="joinRequestId"/>; true also when no grant of that
+    /// join request is prepared. A grant of another join request stays.
+    /// </summary>
+    public bool ClearDeviceGrantApproval(string relayDomain, Guid localParticipantId, Guid joinRequestId) =>
+        ChangeSlot<ContactDeviceGrantApprovalRecord>(GrantApprovalFileName, relayDomain, localParticipantId,
+            (rows, key) =>
+                rows.TryGetValue(key, out var prepared) && prepared is not null &&
+                prepared.Envelope.Transcript.JoinRequestId == joinRequestId && rows.Remove(key)
+                    ? ContactSecurityMutationStatus.Updated
+                    : ContactSecurityMutationStatus.Unchanged)
+        is ContactSecurityMutationStatus.Updated or ContactSecurityMutationStatus.Unchanged;
+
+    /// <summary>
+    /// On the joining device: keeps a verified grant for import, unconfirmed until its user compared
+    /// the security code. A grant of the same join request that is already confirmed stays as it is.
+    /// </summary>
+    public bool PrepareDeviceGrantImport(string relayDomain, Guid localParticipantId,
+        ContactClipboardDeviceGrantEnvelope envelope)
+    {
+        ArgumentNullException.ThrowIfNull(envelope);
+        try { envelope.ValidateShape(); }
+        catch (CryptographicException) { return false; }
+        return ChangeSlot<ContactDeviceGrantImportRecord>(GrantImportFileName, relayDomain, localParticipantId,
+            (rows, key) =>
+            {
+                if (rows.TryGetValue(key, out var pending) && pending is { Confirmed: true } &&
+                    pending.Envelope.Transcript.JoinRequestId == envelope.Transcript.JoinRequestId &&
+                    CryptographicOperations.FixedTimeEquals(pending.Envelope.Ciphertext, envelope.Ciphertext))
+                    return ContactSecurityMutationStatus.Unchanged;
+                rows[key] = new ContactDeviceGrantImportRecord(envelope, false);
+                return ContactSecurityMutationStatus.Updated;
+            }) is ContactSecurityMutationStatus.Updated or ContactSecurityMutationStatus.Unchanged;
+    }
+
+    /// <summary>
+    /// Confirms the pending grant of <paramref name="joinRequestId"/> only when
+    /// <paramref name="comparedSecurityCode"/> is exactly the code of its transcript.
+    /// </summary>
+    public bool ConfirmDeviceGrantImport(string relayDomain, Guid localParticipantId, Guid joinRequestId,
+        string comparedSecurityCode) =>
+        ChangeSlot<ContactDeviceGrantImportRecord>(GrantImportFileName, relayDomain, localParticipantId,
+            (rows, key) =>
+            {
+                if (!rows.TryGetValue(key, out var pending) || pending is null ||
+                    pending.Envelope.Transcript.JoinRequestId != joinRequestId)
+                    return ContactSecurityMutationStatus.Blocked;
+                if (pending.Confirmed) return ContactSecurityMutationStatus.Unchanged;
+                try
+                {
+                    ContactClipboardDeviceGrantAuthorization.ConfirmComparedCode(
+                        pending.Envelope.Transcript, pending.Envelope.GrantEpoch, comparedSecurityCode);
+                }
+                catch (Exception error) when (error is CryptographicException or ArgumentException)
+                {
+                    return ContactSecurityMutationStatus.Blocked;
+                }
+
+                rows[key] = pending with { Confirmed = true };
+                return ContactSecurityMutationStatus.Updated;
+            }) is ContactSecurityMutationStatus.Updated or ContactSecurityMutationStatus.Unchanged;
+
+    private (ContactSecurityLoadStatus Status, T? Record) LoadSlot<T>(string fileName, string relayDomain,
+        Guid localParticipantId, ContactSecurityStoragePhase phase) where T : class
     {
         lock (_gate)
         {
             if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
-                !TryRead<ContactKeyRecoveryRecord>(KeyRecoveryFileName, ContactSecurityStoragePhase.Mutation, out var rows))
+                !TryRead<T>(fileName, phase, out var rows))
+                return (ContactSecurityLoadStatus.Unavailable, null);
+            return rows.TryGetValue(key, out var record) && record is not null
+                ? (ContactSecurityLoadStatus.Ready, record)
+                : (ContactSecurityLoadStatus.Missing, null);
+        }
+    }
+
+    private ContactSecurityMutationStatus ChangeSlot<T>(string fileName, string relayDomain, Guid localParticipantId,
+        Func<Dictionary<string, T>, string, ContactSecurityMutationStatus> change)
+    {
+        lock (_gate)
+        {
+            if (!TryKeySetKey(relayDomain, localParticipantId, out var key) ||
+                !TryRead<T>(fileName, ContactSecurityStoragePhase.Mutation, out var rows))
                 return ContactSecurityMutationStatus.Unavailable;
             var status = change(rows, key);
             return status is ContactSecurityMutationStatus.Created or ContactSecurityMutationStatus.Updated &&
-                   !TryWrite(KeyRecoveryFileName, rows)
+                   !TryWrite(fileName, rows)
                 ? ContactSecurityMutationStatus.Unavailable
                 : status;
         }
