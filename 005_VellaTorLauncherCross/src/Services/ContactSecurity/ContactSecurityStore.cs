@@ -21,6 +21,7 @@ internal sealed class ContactSecurityStore
     internal const string KeyRecoveryFileName = "contact-key-recovery-v2.json";
     internal const string GrantApprovalFileName = "contact-device-grant-approvals-v2.json";
     internal const string GrantImportFileName = "contact-device-grant-imports-v2.json";
+    internal const string JournalFileName = "contact-clipboard-journal-v2.json";
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
@@ -375,6 +376,136 @@ internal sealed class ContactSecurityStore
                 rows[key] = pending with { Confirmed = true };
                 return ContactSecurityMutationStatus.Updated;
             }) is ContactSecurityMutationStatus.Updated or ContactSecurityMutationStatus.Unchanged;
+
+    /// <summary>The apply journal entry of one received clipboard offer (Missing when none was started).</summary>
+    public ContactJournalLoadResult LoadJournal(string relayDomain, Guid localParticipantId, Guid offerId)
+    {
+        lock (_gate)
+        {
+            if (!TryJournalKey(relayDomain, localParticipantId, offerId, out var key) ||
+                !TryRead<ContactClipboardApplyJournalEntry>(JournalFileName, ContactSecurityStoragePhase.JournalRead, out var rows))
+                return new ContactJournalLoadResult(ContactSecurityLoadStatus.Unavailable, null);
+            if (!rows.TryGetValue(key, out var entry) || entry is null)
+                return new ContactJournalLoadResult(ContactSecurityLoadStatus.Missing, null);
+            return ValidJournal(entry, relayDomain, localParticipantId, offerId)
+                ? new ContactJournalLoadResult(ContactSecurityLoadStatus.Ready, entry)
+                : new ContactJournalLoadResult(ContactSecurityLoadStatus.Unavailable, null);
+        }
+    }
+
+    /// <summary>
+    /// Compare-and-set of the entry's state on <paramref name="expectedRevision"/>: a transition the
+    /// journal does not allow is Blocked, a repeat of the current state Unchanged, another revision
+    /// Stale.
+    /// </summary>
+    public ContactSecurityMutationResult AdvanceJournal(string relayDomain, Guid localParticipantId, Guid offerId,
+        long expectedRevision, ContactClipboardApplyState next, long nowUnixMs, uint? appliedFormat = null) =>
+        ChangeJournal(relayDomain, localParticipantId, offerId, expectedRevision, current =>
+        {
+            try
+            {
+                var advanced = current.Advance(next, nowUnixMs, appliedFormat);
+                return ReferenceEquals(advanced, current)
+                    ? (current, ContactSecurityMutationStatus.Unchanged)
+                    : (advanced, ContactSecurityMutationStatus.Updated);
+            }
+            catch (Exception error) when (error is InvalidOperationException or CryptographicException or OverflowException)
+            {
+                return (current, ContactSecurityMutationStatus.Blocked);
+            }
+        });
+
+    /// <summary>
+    /// Records the one receipt signed for this apply attempt before it is delivered. The same receipt
+    /// again is Unchanged; a different receipt for an entry that already holds one is Blocked.
+    /// </summary>
+    public ContactSecurityMutationResult RecordJournalReceipt(ContactClipboardApplyJournalEntry journal,
+        byte[] signature, ulong receiptAppliedAtUnixMs, long nowUnixMs, byte[] recipientKeySetHash,
+        byte[] signerSigningPublicKey)
+    {
+        ArgumentNullException.ThrowIfNull(journal);
+        ArgumentNullException.ThrowIfNull(signature);
+        return ChangeJournal(journal.RelayDomain, journal.OwnerParticipantId, journal.OfferId, journal.Revision,
+            current =>
+            {
+                if (current.ApplyAttemptId != journal.ApplyAttemptId ||
+                    !CryptographicOperations.FixedTimeEquals(current.EnvelopeDigest, journal.EnvelopeDigest))
+                    return (current, ContactSecurityMutationStatus.Blocked);
+                if (current.ReceiptSignature is { } stored)
+                    return (current, CryptographicOperations.FixedTimeEquals(stored, signature) &&
+                                     current.ReceiptAppliedAtUnixMs == receiptAppliedAtUnixMs
+                        ? ContactSecurityMutationStatus.Unchanged
+                        : ContactSecurityMutationStatus.Blocked);
+                var receipted = current with
+                {
+                    ReceiptSignature = signature.ToArray(),
+                    ReceiptAppliedAtUnixMs = receiptAppliedAtUnixMs,
+                    ReceiptRecipientKeySetHash = recipientKeySetHash.ToArray(),
+                    ReceiptSignerSigningPublicKey = signerSigningPublicKey.ToArray(),
+                    Revision = checked(current.Revision + 1),
+                    UpdatedAtUnixMs = Math.Max(current.UpdatedAtUnixMs, nowUnixMs),
+                };
+                try
+                {
+                    receipted.Validate();
+                }
+                catch (CryptographicException)
+                {
+                    return (current, ContactSecurityMutationStatus.Blocked);
+                }
+
+                return (receipted, ContactSecurityMutationStatus.Updated);
+            });
+    }
+
+    private ContactSecurityMutationResult ChangeJournal(string relayDomain, Guid localParticipantId, Guid offerId,
+        long expectedRevision,
+        Func<ContactClipboardApplyJournalEntry, (ContactClipboardApplyJournalEntry Next, ContactSecurityMutationStatus Status)> change)
+    {
+        lock (_gate)
+        {
+            if (!TryJournalKey(relayDomain, localParticipantId, offerId, out var key) ||
+                !TryRead<ContactClipboardApplyJournalEntry>(JournalFileName, ContactSecurityStoragePhase.Mutation, out var rows))
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+            if (!rows.TryGetValue(key, out var current) || current is null)
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Stale, 0);
+            if (!ValidJournal(current, relayDomain, localParticipantId, offerId))
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+            if (current.Revision != expectedRevision)
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Stale, current.Revision);
+            var (next, status) = change(current);
+            if (status != ContactSecurityMutationStatus.Updated)
+                return new ContactSecurityMutationResult(status, current.Revision);
+            rows[key] = next;
+            return TryWrite(JournalFileName, rows)
+                ? new ContactSecurityMutationResult(status, next.Revision)
+                : new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, current.Revision);
+        }
+    }
+
+    private static bool ValidJournal(ContactClipboardApplyJournalEntry entry, string relayDomain,
+        Guid localParticipantId, Guid offerId)
+    {
+        if (entry.RelayDomain is null || entry.EnvelopeDigest is null) return false;
+        try
+        {
+            entry.Validate();
+            return entry.OwnerParticipantId == localParticipantId && entry.OfferId == offerId &&
+                   entry.RelayDomain == ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain);
+        }
+        catch (Exception error) when (error is CryptographicException or ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    private static bool TryJournalKey(string relayDomain, Guid localParticipantId, Guid offerId, out string key)
+    {
+        key = string.Empty;
+        if (offerId == Guid.Empty || !TryKeySetKey(relayDomain, localParticipantId, out var owner)) return false;
+        key = owner + "|" + offerId.ToString("D");
+        return true;
+    }
 
     private (ContactSecurityLoadStatus Status, T? Record) LoadSlot<T>(string fileName, string relayDomain,
         Guid localParticipantId, ContactSecurityStoragePhase phase) where T : class
