@@ -79,6 +79,20 @@ public sealed class EmailVerifyTests
         Assert.Equal(HttpStatusCode.BadRequest, reused.StatusCode);
     }
 
+    [Fact]
+    public async Task A_device_of_another_account_is_not_signed_in_without_its_owner_session()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var first = await StartAndReadCodeAsync(server, "frank@example.com");
+        using var owner = await VerifyAsync(server, "frank@example.com", first, "shared-1");
+        var second = await StartAndReadCodeAsync(server, "grace@example.com");
+
+        using var taken = await VerifyAsync(server, "grace@example.com", second, "shared-1");
+
+        Assert.Equal(HttpStatusCode.OK, owner.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, taken.StatusCode);
+    }
+
     private static Task<HttpResponseMessage> VerifyAsync(RunningServer server, string email, string code, string deviceId) =>
         server.Client.PostAsJsonAsync("/auth/email/verify", new
         {
