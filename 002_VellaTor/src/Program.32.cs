@@ -1858,7 +1858,6 @@ app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
 #if START_PENDING_HANDLERS // Program.28
 app.MapGet("/version", GetServerVersion);
 #endif // START_PENDING_HANDLERS
-#if START_PENDING_HANDLERS // Program.Routes
 // Folders (Program.Routes): the agent and the launcher call POST /folders/create and GET /folders.
 var routeHandlers = new RouteHandlers();
 app.MapPost("/folders/create", routeHandlers.HandleCreateFolder);
@@ -1869,7 +1868,6 @@ app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
 app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
 app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
 app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
-#endif // START_PENDING_HANDLERS
 #if START_PENDING_HANDLERS // Program.36
 // /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
 MapUploadSessionRoutes(app);
