@@ -1903,6 +1903,12 @@ if (options.MaintenanceSweepEnabled)
 #endif // START_PENDING_HANDLERS
 
 MapAgentRoutes(app);
+// Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
+// folder profiles (Program.33).
+RegisterInviteEndpoints(app);
+app.MapPost("/users/upsert", (HttpRequest request, UpsertUserRequest payload) => UpsertUser(request, payload, options, metadataDbPath, lifecycleLedger));
+app.MapGet("/me/device-folder-profiles", (HttpRequest request, CancellationToken cancellationToken) => ListDeviceFolderProfiles(request, metadataDbPath, cancellationToken));
+app.MapPost("/me/device-folder-profiles/apply", (HttpRequest request, DeviceFolderProfileApplyRequest payload, CancellationToken cancellationToken) => ApplyDeviceFolderProfile(request, payload, metadataDbPath, cancellationToken));
 
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");
