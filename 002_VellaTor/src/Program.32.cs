@@ -86,6 +86,11 @@ lifecycleLedger = new LifecycleLedgerService(LoadOrCreateLifecycleHmacSecret(opt
 stagedBlobStorage = new LocalFileBlobStorage(Path.Combine(options.StorageRoot, "staged"));
 stagedCapLedger = new StagedCapReservationLedger();
 uploadQuotaLedger = new QuotaReservationLedger();
+// Durable admission counts the in-memory holds of both ledgers too.
+durableUploadReservationStore = new DurableUploadReservationStore(
+    metadataDbPath, null, uploadQuotaLedger.ReservedBytes, () => stagedCapLedger.ReservedBytes);
+releaseCatalog = new ReleaseCatalog(options.StorageRoot);
+operationOutcomeStore = new VellaTor.Server.Diagnostics.OperationOutcomeStore(metadataDbPath);
 // Billing stays unconfigured (no Paddle calls) unless its VELLATOR_PADDLE_* settings are set.
 paddleCatalog = PaddleCatalog.FromEnvironment();
 paddleEnvironment = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_ENVIRONMENT")?.Trim();
@@ -346,6 +351,7 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 
 app = builder.Build();
+operationOutcomeMonitor = new VellaTor.Server.Diagnostics.OperationOutcomeMonitor(operationOutcomeStore, app.Logger);
 // Resolved ONCE at startup: the operator can enable this only for a deliberate #178-class
 // qualification; it pins on startup warnings no client should ever rely on (TB-2026-08-02).
 // Do NOT re-read the env var per request — that would let a restart-free env change silently
@@ -1485,7 +1491,8 @@ app.MapPost("/auth/device-challenge", IResult (DeviceKeyChallengeRequest payload
         challenge.ExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
-#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
+app.MapPost("/auth/refresh", (AuthRefreshTokenRequest payload) => RefreshAuthSessionAsync(payload, metadataDbPath));
+
 app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest payload) => VerifyEmailOtpAsync(
     request,
     payload,
@@ -1501,6 +1508,7 @@ app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest paylo
     accountEligible => IsMonetizationEligible(accountEligible),
     folderId => OnFolderMembershipChanged(folderId)));
 
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/anonymous", async Task<IResult> (HttpRequest request, AnonymousAuthRequest payload) =>
 {
     if (payload?.Device is null)
@@ -1721,6 +1729,7 @@ app.MapPost("/auth/link/info", async Task<IResult> (AuthResolveRequest payload) 
     return LinkExpiredResult();
 });
 
+#endif // START_PENDING
 app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
 {
     var bearerToken = ExtractBearerToken(request);
@@ -1793,6 +1802,7 @@ app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
         statusCode: StatusCodes.Status201Created);
 });
 
+#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 var mailbox = new P2pMailbox(options.StorageRoot);
 // The account for a one-time join check arrives — and can be retried — long after the
 // check itself; keep the exact decision so those retries are judged the same way.
@@ -1826,12 +1836,10 @@ VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferD
 
 // The Map calls and loops below wait, block by block, for the held-out file each names; drop a
 // block's #if when its file builds.
-#if START_PENDING_HANDLERS // ContactClipboardEndpoints.ResolveRelayDomain (a ContactClipboard piece)
 // Contact Clipboard binds its offers to this relay's public origin (empty while the feature is off).
 contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
     options.PublicUrl ?? string.Empty,
     options.ContactClipboardEnabled);
-#endif // START_PENDING_HANDLERS
 #if START_PENDING_HANDLERS // Program.27
 // The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
@@ -1843,14 +1851,13 @@ WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
 app.MapGet("/health/ready", Ready);
 app.MapGet("/ready", Ready);
 app.MapGet("/stats", Stats);
-#if START_PENDING_HANDLERS // Program.29, Program.28
 // Health (Program.29's EndpointHandlers) and the version (Program.28).
 var endpointHandlers = new EndpointHandlers();
 app.MapGet("/health", endpointHandlers.GetReadyHealth);
 app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
+#if START_PENDING_HANDLERS // Program.28
 app.MapGet("/version", GetServerVersion);
 #endif // START_PENDING_HANDLERS
-#if START_PENDING_HANDLERS // Program.Routes
 // Folders (Program.Routes): the agent and the launcher call POST /folders/create and GET /folders.
 var routeHandlers = new RouteHandlers();
 app.MapPost("/folders/create", routeHandlers.HandleCreateFolder);
@@ -1861,7 +1868,6 @@ app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
 app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
 app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
 app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
-#endif // START_PENDING_HANDLERS
 #if START_PENDING_HANDLERS // Program.36
 // /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
 MapUploadSessionRoutes(app);
@@ -1897,6 +1903,12 @@ if (options.MaintenanceSweepEnabled)
 #endif // START_PENDING_HANDLERS
 
 MapAgentRoutes(app);
+// Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
+// folder profiles (Program.33).
+RegisterInviteEndpoints(app);
+app.MapPost("/users/upsert", (HttpRequest request, UpsertUserRequest payload) => UpsertUser(request, payload, options, metadataDbPath, lifecycleLedger));
+app.MapGet("/me/device-folder-profiles", (HttpRequest request, CancellationToken cancellationToken) => ListDeviceFolderProfiles(request, metadataDbPath, cancellationToken));
+app.MapPost("/me/device-folder-profiles/apply", (HttpRequest request, DeviceFolderProfileApplyRequest payload, CancellationToken cancellationToken) => ApplyDeviceFolderProfile(request, payload, metadataDbPath, cancellationToken));
 
 // Kestrel listens on all interfaces over plain HTTP on the configured port.
 app.Run($"http://0.0.0.0:{options.Port}");
