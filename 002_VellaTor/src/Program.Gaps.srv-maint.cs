@@ -1,8 +1,11 @@
 using System.Data.Common;
+using System.Reflection;
 using VellaTor.Core.Data;
 using VellaTor.Core.Storage;
 using VellaTor.Server;
 using VellaTor.Server.Migrations;
+using VellaTor.Server.ShareLinks;
+using VellaTor.Server.Storage;
 
 // Members of the global Program that the start's maintenance (Program.27, Program.28, Program.45)
 // reads (branch srv-maint).
@@ -10,35 +13,6 @@ internal partial class Program
 {
     /// <summary>Live sidecar rows examined by one inventory batch.</summary>
     private const int PhysicalSidecarInventoryBatchSize = 200;
-
-    /// <summary>
-    /// Blobs younger than this are never treated as orphans: their metadata row may still be
-    /// on its way (a blob is written before the row that names it is committed).
-    /// </summary>
-    private static readonly TimeSpan OrphanBlobMinimumAge = TimeSpan.FromHours(1);
-
-    /// <summary>
-    /// Every (table, column) that names a blob in the staged blob store. A stored blob that none
-    /// of them names is an orphan.
-    /// </summary>
-    private static readonly (string Table, string Column)[] BlobReferenceColumns =
-    [
-        ("file_records", "stored_file_name"),
-        ("file_records", "delta_stored_file_name"),
-        ("staged_blobs", "stored_file_name"),
-        ("staged_blob_physical_sidecars", "blob_name"),
-        ("sync_package_objects", "stored_file_name"),
-        ("manual_transfers", "stored_file_name"),
-        ("manual_batch_blob_deletions", "stored_file_name"),
-        ("manual_contact_batch_slots", "blob_name"),
-        ("share_link_finalizations", "stored_file_name"),
-        ("relay_payload_deletion_receipts", "stored_file_name"),
-        ("contact_clipboard_offers", "blob_name"),
-        ("contact_clipboard_offer_deletions", "blob_name"),
-        ("upload_session_finalization_outputs", "final_blob_name"),
-        ("upload_session_finalization_outputs", "delta_blob_name"),
-        ("durable_upload_reservations", "payload_blob_name"),
-    ];
 
     /// <summary>
     /// One pass of the physical sidecar inventory: live sidecar rows whose staged record is gone,
@@ -119,49 +93,99 @@ internal partial class Program
         => SweepPhysicalSidecarInventoryBatchAsync(dbPath, blobStorage, reservationStore, sweepGate, cancellationToken);
 
     /// <summary>
-    /// Deletes stored blobs that no metadata row names and that are older than
-    /// <see cref="OrphanBlobMinimumAge"/>. Internal areas (names starting with '.', such as
-    /// ".upload-sessions/") belong to their own sweeps and are skipped. Returns how many were deleted.
+    /// Orphan blob deletion under the name the maintenance sweep and startup audit (Program.28)
+    /// use: stored blobs that nothing in the database protects (see <see cref="CleanupLooseBlobsAsync"/>).
     /// </summary>
-    static async Task<int> DeleteOrphanBlobFilesAsync(string dbPath, IBlobStorage blobStorage)
-    {
-        if (!HasServerSchema(dbPath))
-            return 0;
-
-        var referenced = new HashSet<string>(StringComparer.Ordinal);
-        await using (var db = ServerDb.Create(dbPath))
-        {
-            await db.OpenAsync();
-            foreach (var (table, column) in BlobReferenceColumns)
-            {
-                if (!await MigrationRunner.ColumnExistsAsync(db, table, column))
-                    continue;
-                await using var cmd = db.CreateCommand();
-                // Table and column come from the fixed list above, never from input.
-                cmd.CommandText = $"SELECT DISTINCT {column} FROM {table} WHERE {column} IS NOT NULL;";
-                await using var reader = await cmd.ExecuteReaderAsync();
-                while (await reader.ReadAsync())
-                    referenced.Add(reader.GetString(0));
-            }
-        }
-
-        var cutoff = DateTimeOffset.UtcNow - OrphanBlobMinimumAge;
-        int deleted = 0;
-        foreach (var blob in await blobStorage.ListAsync(null, CancellationToken.None))
-        {
-            string name = blob.BlobName;
-            if (name.StartsWith('.') || name.Contains("/.", StringComparison.Ordinal))
-                continue;
-            if (blob.LastModifiedUtc > cutoff || referenced.Contains(name))
-                continue;
-            await blobStorage.DeleteIfExistsAsync(name, CancellationToken.None);
-            deleted++;
-        }
-
-        return deleted;
-    }
+    static Task<int> DeleteOrphanBlobFilesAsync(string dbPath, IBlobStorage blobStorage)
+        => CleanupLooseBlobsAsync(dbPath, blobStorage);
 
     /// <summary>The orphan blob deletion under the name the tunnel broker start (Program.27) uses.</summary>
     static Task<int> SweepOrphanedBlobsAsync(string dbPath, IBlobStorage blobStorage)
-        => DeleteOrphanBlobFilesAsync(dbPath, blobStorage);
+        => CleanupLooseBlobsAsync(dbPath, blobStorage);
+
+    // Program.28's names for helpers that stand elsewhere under other names.
+    static StagedBlobStats ReadStagedBlobStats(string dbPath) => GetStagedBlobStats(dbPath);
+
+    /// <summary>Committed staged bytes (live staged rows and sidecars), as the global staged cap reads them.</summary>
+    static long ReadTotalStagedBytes(string dbPath) => GetStagedBlobStats(dbPath).StagedBytes;
+
+    static Task<TerminalBlobCleanupResult> CleanupTerminalBlobsAsync(
+        string dbPath,
+        IBlobStorage blobStorage,
+        string? recordId,
+        CancellationToken cancellationToken,
+        IReadOnlyCollection<string>? recordIds)
+        => CleanupAuthoritativeBlobsAsync(dbPath, blobStorage, recordId, cancellationToken, recordIds);
+
+    static Task<StagedRepairResult> RepairStagedLedgerAsync(string dbPath, IBlobStorage blobStorage)
+        => RepairMissingStagedBlobsAsync(dbPath, blobStorage);
+
+    static Task<int> DeleteStaleTempFilesAsync(string storageRoot, TimeSpan minimumAge)
+        => SweepAbandonedTempFilesAsync(storageRoot, minimumAge);
+
+    static Task<int> PruneClipboardEventsAsync(string dbPath, string? onlyUserId)
+        => CleanupClipboardHistoryAsync(dbPath, onlyUserId);
+
+    static Task<int> DeleteStaleShareUploadsAsync(
+        IBlobStorage blobStorage,
+        TimeSpan ttl,
+        DurableUploadReservationStore reservationStore,
+        ShareLinkFinalizationCoordinator finalizationCoordinator)
+        => SweepAbandonedShareUploadsAsync(blobStorage, ttl, reservationStore, finalizationCoordinator);
+
+    static Task ReleaseStaleUploadSessionAsync(
+        string dbPath,
+        IBlobStorage blobStorage,
+        string sessionId,
+        string operationId,
+        CancellationToken cancellationToken)
+        => ReleaseUploadSessionWithoutMetadataAsync(dbPath, blobStorage, sessionId, operationId, cancellationToken);
+
+    // State of the start's maintenance sweep (Program.28) and the tunnel broker start (Program.27).
+
+    /// <summary>One physical sidecar inventory pass at a time (maintenance sweep, startup audit, upload admission).</summary>
+    internal static readonly SemaphoreSlim physicalSidecarInventorySweepGate = new(1, 1);
+
+    /// <summary>When background sweeps last reconciled staged-blob acks; null before the first.</summary>
+    static DateTimeOffset? lastReconcileAtUtc;
+
+    /// <summary>Background sweeps reconcile staged-blob acks at most this often.</summary>
+    static readonly TimeSpan reconcileMinInterval = TimeSpan.FromMinutes(10);
+
+    /// <summary>When background sweeps last reconciled the staged ledger; null before the first.</summary>
+    static DateTimeOffset? lastLedgerReconcileAtUtc;
+
+    /// <summary>Background sweeps reconcile the staged ledger at most hourly (the reservation-leak check compares hourly snapshots).</summary>
+    static readonly TimeSpan ledgerReconcileMinInterval = TimeSpan.FromHours(1);
+
+    /// <summary>Staged-cap reserved and committed bytes seen by the previous ledger reconcile.</summary>
+    static long? lastHourlyStagedCapReservedBytes;
+    static long? lastHourlyStagedCommittedBytes;
+
+    static readonly StagedPlateauDetector stagedPlateauDetector = new();
+
+    static long stagedBlobsReconciledCounter;
+    static long stagedBlobRowsPrunedCounter;
+    static long stagedLedgerOrphansExpiredCounter;
+    static long stagedLedgerReconcileRepairedCounter;
+
+    // Capabilities that /version reports, from the same environment switches the endpoints read.
+    static readonly bool contactsV1Enabled = ServerCapabilities.IsContactsV1Enabled();
+    static readonly bool transfersToContactsEnabled = ServerCapabilities.IsTransfersToContactsEnabled();
+    static readonly bool contactClipboardEnabled = ServerCapabilities.IsContactClipboardEnabled();
+    static readonly bool manualTransferBatchV2Enabled = ServerCapabilities.IsManualTransferBatchV2Enabled();
+
+    /// <summary>
+    /// The build identifier /version reports: the assembly's informational version (which carries
+    /// the source revision after '+' when the build sets one), else null.
+    /// </summary>
+    static string? ResolveBuildIdentifier()
+    {
+        string? informational = Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        if (string.IsNullOrWhiteSpace(informational))
+            return null;
+        int plus = informational.IndexOf('+');
+        return plus >= 0 && plus < informational.Length - 1 ? informational[(plus + 1)..] : informational;
+    }
 }
