@@ -188,4 +188,29 @@ internal partial class Program
         int plus = informational.IndexOf('+');
         return plus >= 0 && plus < informational.Length - 1 ? informational[(plus + 1)..] : informational;
     }
+
+    /// <summary>One orphan-file sweep at a time (see <see cref="StartOrphanSweep"/>).</summary>
+    static readonly SemaphoreSlim orphanSweepGate = new(1, 1);
+
+    /// <summary>Background maintenance sweeps queue the orphan-file sweep instead of running it inline.</summary>
+    static void QueueBackgroundOrphanSweep()
+        => StartOrphanSweep(app, orphanSweepGate, metadataDbPath, stagedBlobStorage);
+
+    static ShareLinkFinalizationCoordinator? shareLinkFinalizationCoordinatorValue;
+
+    /// <summary>
+    /// The share-link finalization coordinator the start shares with ShareLinkEndpoints; made over
+    /// the metadata database on first use when the start has not set one.
+    /// </summary>
+    internal static ShareLinkFinalizationCoordinator shareLinkFinalizationCoordinator
+    {
+        get => shareLinkFinalizationCoordinatorValue ??= new ShareLinkFinalizationCoordinator(metadataDbPath);
+        set => shareLinkFinalizationCoordinatorValue = value;
+    }
+
+    /// <summary>The account row for a user id; null when no such account exists.</summary>
+    static Task<UserRecord?> LoadUserAsync(string dbPath, string userId) => GetUserAsync(dbPath, userId);
+
+    /// <summary>A user may use the server only while their account row exists.</summary>
+    static bool IsUserAllowed(UserRecord? user) => user is not null && !string.IsNullOrWhiteSpace(user.UserId);
 }
