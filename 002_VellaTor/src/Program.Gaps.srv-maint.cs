@@ -213,4 +213,54 @@ internal partial class Program
 
     /// <summary>A user may use the server only while their account row exists.</summary>
     static bool IsUserAllowed(UserRecord? user) => user is not null && !string.IsNullOrWhiteSpace(user.UserId);
+
+    /// <summary>Quota-pressure relief under the name the proactive relay eviction (Program.28) uses.</summary>
+    static Task<QuotaPressureReliefResult> RelieveQuotaPressureAsync(
+        string dbPath, IBlobStorage blobStorage, long bytesToFree, string? preferredUserId)
+        => WriterReliefQuotaAsync(dbPath, blobStorage, bytesToFree, preferredUserId);
+
+    /// <summary>
+    /// The devices that pin the most staged blobs: for every blob still 'staged', each active
+    /// device subscribed to the record's folder that has not acked it (the same rule as the
+    /// per-record transfer status), counted per device, most first, at most <paramref name="limit"/>.
+    /// </summary>
+    static async Task<IReadOnlyList<(string DeviceId, string? DeviceName, long PinnedBlobs)>> FindTopPinningDevicesAsync(
+        string dbPath, int limit)
+    {
+        var pinners = new List<(string DeviceId, string? DeviceName, long PinnedBlobs)>();
+        if (limit <= 0 || !HasServerSchema(dbPath))
+            return pinners;
+
+        await using var db = ServerDb.Create(dbPath);
+        await db.OpenAsync();
+        await using var cmd = db.CreateCommand();
+        cmd.CommandText = """
+            SELECT d.id, d.name, COUNT(*) AS pinned
+            FROM staged_blobs sb
+            JOIN file_records fr ON fr.id = sb.id
+            JOIN devices d ON d.revoked_at_utc IS NULL
+                          AND d.full_folder_sync_supported = 1
+                          AND d.id != COALESCE(sb.origin_device_id, '')
+            WHERE sb.status = 'staged'
+              AND EXISTS (
+                  SELECT 1
+                  FROM folder_members fm
+                  JOIN folders f ON f.id = fm.folder_id
+                  LEFT JOIN folder_device_subs s ON s.folder_id = f.id AND s.device_id = d.id
+                  WHERE fm.folder_id = fr.folder_id AND fm.user_id = d.user_id
+                    AND fm.status = 'active' AND fm.removed_at_utc IS NULL
+                    AND (CASE WHEN COALESCE(f.default_scope, 'all_devices') = 'selected'
+                              THEN COALESCE(s.enabled, 0) ELSE COALESCE(s.enabled, 1) END) = 1
+              )
+              AND NOT EXISTS (SELECT 1 FROM staged_blob_acks a WHERE a.record_id = sb.id AND a.device_id = d.id)
+            GROUP BY d.id, d.name
+            ORDER BY pinned DESC, d.id
+            LIMIT @limit;
+            """;
+        cmd.AddParam("@limit", limit);
+        await using var reader = await cmd.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+            pinners.Add((reader.GetString(0), reader.IsDBNull(1) ? null : reader.GetString(1), Convert.ToInt64(reader.GetValue(2))));
+        return pinners;
+    }
 }
