@@ -263,4 +263,87 @@ internal partial class Program
             pinners.Add((reader.GetString(0), reader.IsDBNull(1) ? null : reader.GetString(1), Convert.ToInt64(reader.GetValue(2))));
         return pinners;
     }
+
+    /// <summary>
+    /// Bytes the store actually holds for what the staged ledger charges: each distinct live
+    /// staged blob (staged, or acked/expired with the blob not yet deleted) and each live sidecar
+    /// not waiting on a deletion receipt, measured by its descriptor; absent blobs count 0.
+    /// </summary>
+    static async Task<long> MeasureStagedBlobBytesAsync(string dbPath, IBlobStorage blobStorage)
+    {
+        if (!HasServerSchema(dbPath))
+            return 0;
+
+        var blobNames = new HashSet<string>(StringComparer.Ordinal);
+        await using (var db = ServerDb.Create(dbPath))
+        {
+            await db.OpenAsync();
+            await using var cmd = db.CreateCommand();
+            cmd.CommandText = """
+                SELECT DISTINCT stored_file_name
+                FROM staged_blobs
+                WHERE status = 'staged'
+                   OR (status IN ('acked', 'expired') AND blob_deleted_at_utc IS NULL)
+                UNION
+                SELECT blob_name
+                FROM staged_blob_physical_sidecars
+                WHERE deleted_at_utc IS NULL
+                  AND NOT EXISTS (
+                      SELECT 1 FROM relay_payload_deletion_receipts receipt
+                      WHERE receipt.stored_file_name = staged_blob_physical_sidecars.blob_name
+                        AND receipt.completed_at_utc IS NULL);
+                """;
+            await using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+                blobNames.Add(reader.GetString(0));
+        }
+
+        long total = 0;
+        foreach (var blobName in blobNames)
+        {
+            var descriptor = await blobStorage.GetDescriptorAsync(blobName);
+            if (descriptor is not null && descriptor.LengthBytes > 0)
+                total = SaturatingAdd(total, descriptor.LengthBytes);
+        }
+
+        return total;
+    }
+
+    /// <summary>
+    /// Deletes staged-blob ledger rows (and their acks) that are finished: acked or expired, with
+    /// the blob already deleted more than <paramref name="relayBlobTtlHours"/> hours ago. Returns
+    /// how many staged rows were removed.
+    /// </summary>
+    static async Task<int> PruneStagedBlobRowsAsync(string dbPath, int relayBlobTtlHours)
+    {
+        if (!HasServerSchema(dbPath))
+            return 0;
+
+        var cutoff = DateTimeOffset.UtcNow.AddHours(-Math.Max(0, relayBlobTtlHours)).UtcDateTime.ToString("O");
+        await using var db = ServerDb.Create(dbPath);
+        await db.OpenAsync();
+        await using var tx = await db.BeginTransactionAsync();
+        const string finished =
+            "SELECT id FROM staged_blobs\n" +
+            "WHERE status IN ('acked', 'expired') AND blob_deleted_at_utc IS NOT NULL AND blob_deleted_at_utc < @cutoff";
+        await using (var acks = db.CreateCommand())
+        {
+            acks.Transaction = tx;
+            acks.CommandText = "DELETE FROM staged_blob_acks WHERE record_id IN (" + finished + ");";
+            acks.AddParam("@cutoff", cutoff);
+            await acks.ExecuteNonQueryAsync();
+        }
+
+        int pruned;
+        await using (var rows = db.CreateCommand())
+        {
+            rows.Transaction = tx;
+            rows.CommandText = "DELETE FROM staged_blobs WHERE id IN (" + finished + ");";
+            rows.AddParam("@cutoff", cutoff);
+            pruned = await rows.ExecuteNonQueryAsync();
+        }
+
+        await tx.CommitAsync();
+        return pruned;
+    }
 }
