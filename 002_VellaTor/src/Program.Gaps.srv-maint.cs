@@ -208,9 +208,6 @@ internal partial class Program
         set => shareLinkFinalizationCoordinatorValue = value;
     }
 
-    /// <summary>The account row for a user id; null when no such account exists.</summary>
-    static Task<UserRecord?> LoadUserAsync(string dbPath, string userId) => GetUserAsync(dbPath, userId);
-
     /// <summary>A user may use the server only while their account row exists.</summary>
     static bool IsUserAllowed(UserRecord? user) => user is not null && !string.IsNullOrWhiteSpace(user.UserId);
 
