@@ -343,4 +343,60 @@ internal partial class Program
         await tx.CommitAsync();
         return pruned;
     }
+
+    /// <summary>Expired resumable-upload reservations, under the maintenance sweep's name.</summary>
+    static Task<int> SweepExpiredUploadReservationsAsync(
+        DurableUploadReservationStore reservationStore, string dbPath, IBlobStorage blobStorage, TimeSpan sessionTtl)
+        => ReapExpiredUploadSessionReservationsAsync(reservationStore, dbPath, blobStorage, sessionTtl);
+
+    /// <summary>Expired named-payload holds (chunk attempts, direct and batch uploads, browse payloads, probes), under the maintenance sweep's name.</summary>
+    static Task<int> SweepOrphanedReservationChunksAsync(
+        DurableUploadReservationStore reservationStore,
+        string dbPath,
+        IBlobStorage blobStorage,
+        Microsoft.Extensions.Logging.ILogger logger,
+        System.Collections.Concurrent.ConcurrentDictionary<string, BrowseRelayRequest> browseRequests,
+        string[] scopes)
+        => ReapExpiredNamedPayloadHoldsAsync(reservationStore, dbPath, blobStorage, logger, browseRequests, scopes);
+
+    /// <summary>
+    /// Reconciles durable upload reservations with what still exists: live sync-upload-session
+    /// reservations whose session row is gone are cleaned up and released
+    /// (<see cref="ReconcileOrphanedUploadSessionsAsync"/>, at most 500 a pass), then expired
+    /// manual batch item holds are swept.
+    /// </summary>
+    static async Task ReconcileUploadReservationsAsync(
+        DurableUploadReservationStore reservationStore, string dbPath, IBlobStorage blobStorage)
+    {
+        if (!HasServerSchema(dbPath))
+            return;
+
+        var identities = new List<(string SessionId, string OperationId)>();
+        await using (var db = ServerDb.Create(dbPath))
+        {
+            await db.OpenAsync();
+            if (await MigrationRunner.ColumnExistsAsync(db, "upload_session_recovery_identities", "session_id"))
+            {
+                await using var cmd = db.CreateCommand();
+                cmd.CommandText = """
+                    SELECT i.session_id, i.operation_id
+                    FROM upload_session_recovery_identities i
+                    JOIN durable_upload_reservations r
+                      ON r.scope = i.reservation_scope AND r.operation_id = i.operation_id
+                    WHERE i.reservation_scope = @scope
+                      AND r.status IN ('active', 'finalizing', 'cleanup_pending')
+                    ORDER BY i.created_at_utc, i.operation_id
+                    LIMIT 500;
+                    """;
+                cmd.AddParam("@scope", "sync-upload-session");
+                await using var reader = await cmd.ExecuteReaderAsync();
+                while (await reader.ReadAsync())
+                    identities.Add((reader.GetString(0), reader.GetString(1)));
+            }
+        }
+
+        if (identities.Count > 0)
+            await ReconcileOrphanedUploadSessionsAsync(reservationStore, dbPath, blobStorage, identities);
+        await SweepExpiredManualBatchItemHoldsAsync(reservationStore, dbPath, blobStorage);
+    }
 }
