@@ -399,4 +399,91 @@ internal partial class Program
             await ReconcileOrphanedUploadSessionsAsync(reservationStore, dbPath, blobStorage, identities);
         await SweepExpiredManualBatchItemHoldsAsync(reservationStore, dbPath, blobStorage);
     }
+
+    /// <summary>
+    /// Expires staged blobs still undelivered after <paramref name="relayBlobTtlHours"/> hours
+    /// (status 'staged' to 'expired'; their blobs go with the terminal cleanup). Returns the number
+    /// expired and, of those, how many were the latest version of their path (content no device
+    /// had fetched yet). A TTL of 0 or less expires nothing.
+    /// </summary>
+    static async Task<(int, int)> ExpireStagedBlobsByTtlAsync(string dbPath, int relayBlobTtlHours)
+    {
+        if (relayBlobTtlHours <= 0 || !HasServerSchema(dbPath))
+            return (0, 0);
+
+        var cutoff = DateTimeOffset.UtcNow.AddHours(-relayBlobTtlHours).UtcDateTime.ToString("O");
+        await using var db = ServerDb.Create(dbPath);
+        await db.OpenAsync();
+        await using var tx = await db.BeginTransactionAsync();
+        int latestUndelivered;
+        await using (var latest = db.CreateCommand())
+        {
+            latest.Transaction = tx;
+            latest.CommandText = """
+                SELECT COUNT(*)
+                FROM staged_blobs sb
+                JOIN file_records fr ON fr.id = sb.id
+                WHERE sb.status = 'staged' AND sb.staged_at_utc < @cutoff
+                  AND NOT EXISTS (
+                      SELECT 1 FROM file_records newer
+                      WHERE newer.folder_id = fr.folder_id
+                        AND newer.relative_path = fr.relative_path
+                        AND newer.version > fr.version);
+                """;
+            latest.AddParam("@cutoff", cutoff);
+            latestUndelivered = Convert.ToInt32(await latest.ExecuteScalarAsync());
+        }
+
+        int expired;
+        await using (var expire = db.CreateCommand())
+        {
+            expire.Transaction = tx;
+            expire.CommandText = "UPDATE staged_blobs\nSET status = 'expired'\nWHERE status = 'staged' AND staged_at_utc < @cutoff;";
+            expire.AddParam("@cutoff", cutoff);
+            expired = await expire.ExecuteNonQueryAsync();
+        }
+
+        await tx.CommitAsync();
+        return (expired, Math.Min(latestUndelivered, expired));
+    }
+
+    /// <summary>
+    /// Marks staged blobs 'acked' once no device still owes an ack: every active device
+    /// subscribed to the record's folder (other than the origin) has acked it, by the same rule
+    /// as the per-record transfer status. Returns how many rows became acked.
+    /// </summary>
+    static async Task<int> ReconcileStagedBlobAcksAsync(string dbPath)
+    {
+        if (!HasServerSchema(dbPath))
+            return 0;
+
+        await using var db = ServerDb.Create(dbPath);
+        await db.OpenAsync();
+        await using var cmd = db.CreateCommand();
+        cmd.CommandText = """
+            UPDATE staged_blobs
+            SET status = 'acked', acked_at_utc = @now
+            WHERE status = 'staged'
+              AND EXISTS (SELECT 1 FROM file_records fr WHERE fr.id = staged_blobs.id)
+              AND NOT EXISTS (
+                  SELECT 1
+                  FROM file_records fr
+                  JOIN devices d ON d.revoked_at_utc IS NULL
+                                AND d.full_folder_sync_supported = 1
+                                AND d.id != COALESCE(staged_blobs.origin_device_id, '')
+                  WHERE fr.id = staged_blobs.id
+                    AND EXISTS (
+                        SELECT 1
+                        FROM folder_members fm
+                        JOIN folders f ON f.id = fm.folder_id
+                        LEFT JOIN folder_device_subs s ON s.folder_id = f.id AND s.device_id = d.id
+                        WHERE fm.folder_id = fr.folder_id AND fm.user_id = d.user_id
+                          AND fm.status = 'active' AND fm.removed_at_utc IS NULL
+                          AND (CASE WHEN COALESCE(f.default_scope, 'all_devices') = 'selected'
+                                    THEN COALESCE(s.enabled, 0) ELSE COALESCE(s.enabled, 1) END) = 1)
+                    AND NOT EXISTS (SELECT 1 FROM staged_blob_acks a WHERE a.record_id = staged_blobs.id AND a.device_id = d.id));
+            """;
+        cmd.AddParam("@now", DateTimeOffset.UtcNow.UtcDateTime.ToString("O"));
+        return await cmd.ExecuteNonQueryAsync();
+    }
 }
