@@ -1840,12 +1840,10 @@ VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferD
 contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
     options.PublicUrl ?? string.Empty,
     options.ContactClipboardEnabled);
-#if START_PENDING_HANDLERS // Program.27
 // The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
 WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
-#endif // START_PENDING_HANDLERS
 // Readiness probes and counters (Program.30); the launcher tries /health/ready, /ready,
 // /health/live and /health in that order.
 app.MapGet("/health/ready", Ready);
@@ -1855,9 +1853,7 @@ app.MapGet("/stats", Stats);
 var endpointHandlers = new EndpointHandlers();
 app.MapGet("/health", endpointHandlers.GetReadyHealth);
 app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
-#if START_PENDING_HANDLERS // Program.28
 app.MapGet("/version", GetServerVersion);
-#endif // START_PENDING_HANDLERS
 // Folders (Program.Routes): the agent and the launcher call POST /folders/create and GET /folders.
 var routeHandlers = new RouteHandlers();
 app.MapPost("/folders/create", routeHandlers.HandleCreateFolder);
@@ -1872,7 +1868,6 @@ app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents
 // /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
 MapUploadSessionRoutes(app);
 #endif // START_PENDING_HANDLERS
-#if START_PENDING_HANDLERS // Program.28
 // Maintenance: the startup storage audit, then the periodic sweep (Program.28).
 StartStartupStorageAudit();
 if (options.MaintenanceSweepEnabled)
@@ -1900,7 +1895,6 @@ if (options.MaintenanceSweepEnabled)
         }
     });
 }
-#endif // START_PENDING_HANDLERS
 
 MapAgentRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
