@@ -338,8 +338,8 @@ internal partial class Program
         userRequest.Headers.TryAddWithoutValidation("X-Api-Token", bootstrapToken);
         userRequest.Content = JsonContent.Create(new
         {
-            id = userId,
-            username = $"{userId}@local.vellator",
+            userId,
+            email = $"{userId}@local.vellator",
             displayName = userId,
             serviceTier = "starter"
         });
@@ -355,9 +355,9 @@ internal partial class Program
         folderRequest.Headers.TryAddWithoutValidation("X-Api-Token", bootstrapToken);
         folderRequest.Content = JsonContent.Create(new
         {
-            id = folderId,
-            ownerUserId = userId,
-            rootPathHint = folderId,
+            folderId,
+            userId,
+            displayName = folderId,
             sourceDeviceId
         });
 
