@@ -291,10 +291,10 @@ internal partial class Program
             new
             {
                 deviceId,
-                ownerUserId = userId,
+                userId,
                 deviceName = Environment.MachineName,
                 platform = ajo(),
-                machineFingerprint = ComputeDeviceFingerprint(deviceId),
+                publicKey = ComputeDeviceFingerprint(deviceId),
                 isStandalone = true
             });
 

@@ -1127,6 +1127,7 @@ app.MapGet("/files", async Task<IResult> (HttpRequest request) =>
     return Results.Ok(files.OrderBy(x => x.RelativePath, StringComparer.OrdinalIgnoreCase));
 });
 
+#endif // START_PENDING
 app.MapPost("/devices/register", async Task<IResult> (HttpRequest request, DeviceRegistrationRequest payload) =>
 {
     AuthAccessValidation? bearerSession = null;
@@ -1349,7 +1350,6 @@ app.MapPost("/devices/register", async Task<IResult> (HttpRequest request, Devic
         sessionTokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O")));
 });
 
-#endif // START_PENDING
 app.MapPost("/auth/email/start", async Task<IResult> (EmailStartRequest payload) =>
 {
     var email = EmailAuthValidation.NormalizeEmail(payload?.Email);

@@ -6,4 +6,6 @@ public sealed record DeviceRegistrationRequest(
     string UserId,
     string DeviceName,
     string Platform,
-    string PublicKey);
+    string PublicKey,
+    bool E2eSupported = false, string? E2ePublicKey = null, bool ClipboardE2eSupported = false,
+    bool IsServerAgent = false, bool FullFolderSyncSupported = false);

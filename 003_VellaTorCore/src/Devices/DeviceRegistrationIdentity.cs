@@ -62,6 +62,9 @@ public static class DeviceRegistrationIdentity
         /// names a pending join-code row.
         /// </summary>
         RejectPendingJoinDeviceId,
+
+        /// <summary>The names the server's register route reads for the members above.</summary>
+        Allowed = Allow, DeviceIdMismatch = RejectDeviceIdMismatch, PendingJoin = RejectPendingJoinDeviceId,
     }
 
     /// <summary>
