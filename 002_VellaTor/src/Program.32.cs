@@ -1113,6 +1113,7 @@ deviceControl.MapAccountRoutes(app);
 deviceControl.MapPreAccountRoutes(app);
 deviceControl.MapPairRoutes(app);
 
+#endif // START_PENDING
 app.MapGet("/files", async Task<IResult> (HttpRequest request) =>
 {
     var accessFailure = await ValidateApiAccessAsync(request, options.Token, metadataDbPath);
@@ -1127,7 +1128,6 @@ app.MapGet("/files", async Task<IResult> (HttpRequest request) =>
     return Results.Ok(files.OrderBy(x => x.RelativePath, StringComparer.OrdinalIgnoreCase));
 });
 
-#endif // START_PENDING
 app.MapPost("/devices/register", async Task<IResult> (HttpRequest request, DeviceRegistrationRequest payload) =>
 {
     AuthAccessValidation? bearerSession = null;
