@@ -72,7 +72,8 @@ public partial class MainWindow : Window
         CloudPlaceholder,
         Failure,
         Deferred,
-        DiskFull
+        DiskFull,
+        RootUnavailable
     }
 
     internal enum IdentityReadFailure

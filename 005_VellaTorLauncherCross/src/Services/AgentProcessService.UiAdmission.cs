@@ -42,7 +42,7 @@ internal sealed record AgentUiEvent(
             256L + 2L * (FolderId.Length + SourcePath.Length + Line.Length + (RefusedEnvelope?.Instance.Length ?? 0)))));
 
     internal bool IsControl =>
-        UiOrigin || Kind is AgentUiEventKind.Rejected or AgentUiEventKind.ProcessExited or AgentUiEventKind.ProcessStopped;
+        UiOrigin || Kind is AgentUiEventKind.Rejected or AgentUiEventKind.Exited or AgentUiEventKind.AllStopped;
 
     internal AgentUiEvent Prepare(int maximumBytes) =>
         PayloadBytes <= maximumBytes
