@@ -784,7 +784,7 @@ public sealed class FolderRunnerService : IFolderRunner
                 folder.FolderId,
                 folderPath,
                 probeContext,
-                startIfUnlockedAsynchronously: true);
+                preserveUnlockedPermit: true);
             // Locked and any other state that is not Unlocked count as a pending probe. The folder
             // is retried through FolderLockAvailable when the background probe finds it unlocked.
             if (lockProbe.State != FolderAgentLockState.Unlocked)
@@ -1102,7 +1102,7 @@ public sealed class FolderRunnerService : IFolderRunner
     internal static bool TryPublishAuthoritativeRole(string handoffPath, string folderId, string userId, string role)
     {
         // Unrecognised roles are refused and never written to the handoff file.
-        if (ContactFolderVocabulary.ParseRole(role) == FolderMembershipRole.Unknown)
+        if (ContactFolderVocabulary.ParseRole(role) == FolderRole.Unknown)
         {
             return false;
         }
@@ -1130,7 +1130,7 @@ public sealed class FolderRunnerService : IFolderRunner
         // A member who is missing, not active, or has an unrecognised role is written as
         // "unauthorized", so the agent's fences stay closed.
         var role = selected is not null
-            && ContactFolderVocabulary.ParseRole(selected.Role) != FolderMembershipRole.Unknown
+            && ContactFolderVocabulary.ParseRole(selected.Role) != FolderRole.Unknown
                 ? selected.Role
                 : "unauthorized";
         return FolderRoleHandoff.TryWrite(handoffPath, folderId, userId, role);
@@ -1529,7 +1529,7 @@ public sealed class FolderRunnerService : IFolderRunner
         {
             return false;
         }
-        if (_lockProbes.Observe(folderId, path, null, startIfUnlockedAsynchronously: false).State == FolderAgentLockState.Locked)
+        if (_lockProbes.Observe(folderId, path, null, preserveUnlockedPermit: false).State == FolderAgentLockState.Locked)
         {
             return true;
         }
@@ -1577,7 +1577,7 @@ public sealed class FolderRunnerService : IFolderRunner
         {
             _lockProbes.Invalidate(folderId);
         }
-        _lockProbes.Observe(folderId, folderPath, context, startIfUnlockedAsynchronously: false);
+        _lockProbes.Observe(folderId, folderPath, context, preserveUnlockedPermit: false);
     }
 
     public bool IsExternallyOwnedFor(string folderId)
@@ -1598,7 +1598,7 @@ public sealed class FolderRunnerService : IFolderRunner
         }
         // The "held elsewhere" answer needs both a recorded path and a fresh Locked probe.
         return !string.IsNullOrWhiteSpace(path)
-            && _lockProbes.Observe(folderId, path, null, startIfUnlockedAsynchronously: false).State == FolderAgentLockState.Locked;
+            && _lockProbes.Observe(folderId, path, null, preserveUnlockedPermit: false).State == FolderAgentLockState.Locked;
     }
 
     private void HandleLockProbeCompleted(FolderAgentLockProbeCompletion completion)

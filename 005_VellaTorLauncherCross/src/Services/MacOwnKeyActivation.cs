@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -15,4 +16,26 @@ internal static class MacOwnKeyActivation
     /// </summary>
     internal static string Digest(string? value) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value ?? string.Empty))).ToLowerInvariant();
+
+    /// <summary>Lowercase hex SHA-256 of a file's bytes, the executable digest identities carry.</summary>
+    internal static string FileDigest(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+    }
+
+    /// <summary>
+    /// A live process's identity: its id, its start time in UTC ticks and the digest of its
+    /// executable. A process whose start time or executable cannot be read throws, so no partial
+    /// identity is ever recorded.
+    /// </summary>
+    internal static MacCustodyProcessIdentity CaptureProcess(Process process)
+    {
+        ArgumentNullException.ThrowIfNull(process);
+        var startUtcTicks = process.StartTime.ToUniversalTime().Ticks;
+        var executable = process.MainModule?.FileName;
+        if (string.IsNullOrWhiteSpace(executable))
+            throw new InvalidOperationException("The process executable is unavailable.");
+        return new MacCustodyProcessIdentity(process.Id, startUtcTicks, FileDigest(executable));
+    }
 }
