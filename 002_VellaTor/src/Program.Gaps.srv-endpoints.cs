@@ -191,32 +191,19 @@ LIMIT @limit;
     }
 
     /// <summary>
-    /// The traffic type of a device registration: "real" unless the caller proves the traffic
-    /// marker token, in which case the marked type ("qa" or "internal") is taken.
+    /// The traffic type of a device registration: the same rule as <see cref="ResolveTrafficType"/>
+    /// (the marker token in the header the clients send it in).
     /// </summary>
-    internal static string NormalizeTrafficMarkerAuthorization(HttpRequest request, string? trafficMarkerToken)
-    {
-        if (string.IsNullOrEmpty(trafficMarkerToken))
-            return "real";
-        var presented = request.Headers["X-VellaTor-Traffic-Token"].FirstOrDefault();
-        if (presented is null
-            || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.UTF8.GetBytes(presented),
-                System.Text.Encoding.UTF8.GetBytes(trafficMarkerToken)))
-            return "real";
-        var marked = request.Headers["X-VellaTor-Traffic-Type"].FirstOrDefault()?.Trim().ToLowerInvariant();
-        return marked is "qa" or "internal" ? marked : "real";
-    }
+    internal static string NormalizeTrafficMarkerAuthorization(HttpRequest request, string? trafficMarkerToken) =>
+        ResolveTrafficType(request, trafficMarkerToken);
 
     /// <summary>
-    /// The client version a local-API write names in its header, normalized: trimmed, at most 64
-    /// characters, "unknown" when absent.
+    /// The client version a local-API write names (<see cref="ResolveClientVersion"/>), cut to at
+    /// most 64 characters.
     /// </summary>
     internal static string NormalizedLocalApiWriteCapability(HttpRequest request)
     {
-        var value = request.Headers["X-VellaTor-Client-Version"].FirstOrDefault()?.Trim();
-        if (string.IsNullOrEmpty(value))
-            return "unknown";
+        var value = ResolveClientVersion(request);
         return value.Length > 64 ? value[..64] : value;
     }
 
