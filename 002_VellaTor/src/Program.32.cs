@@ -337,6 +337,8 @@ builder.Services.AddRateLimiter(rateLimiter =>
             QueueProcessingOrder = QueueProcessingOrder.OldestFirst
         });
     });
+    // One window per credential for the routes that name it (/changelog/ack).
+    AddPerIdentityRateLimitPolicy(rateLimiter);
 });
 
 builder.WebHost.ConfigureKestrel(kestrel =>
@@ -1864,10 +1866,10 @@ app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
 app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
 app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
 app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
-#if START_PENDING_HANDLERS // Program.36
 // /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
 MapUploadSessionRoutes(app);
-#endif // START_PENDING_HANDLERS
+// PUT /upload-sessions/{id}/chunks/{index} and POST /upload-sessions/{id}/complete.
+MapUploadSessionChunkRoutes(app);
 // Maintenance: the startup storage audit, then the periodic sweep (Program.28).
 StartStartupStorageAudit();
 if (options.MaintenanceSweepEnabled)

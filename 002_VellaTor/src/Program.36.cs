@@ -321,10 +321,10 @@ app.MapPost("/upload-sessions", async (HttpRequest request, CreateUploadSessionR
             var user = await GetUserByIdAsync(metadataDbPath, reservationUserId);
             var effectiveQuota = EffectiveRelayQuotaBytes(user, options.RelayQuotaBytes);
             var reservationRequest = new DurableUploadReservationRequest(
-                BlobStagingPurpose: "sync-upload-session",
+                Scope: "sync-upload-session",
                 OperationId: operationId,
                 UserId: reservationUserId,
-                SemanticReservationKey: BuildUploadSessionSemanticKey(
+                Fingerprint: BuildUploadSessionSemanticKey(
                     reservationUserId,
                     folderId,
                     relativePath,
@@ -334,16 +334,61 @@ app.MapPost("/upload-sessions", async (HttpRequest request, CreateUploadSessionR
                     transferType,
                     baseBlobHash,
                     fullSizeBytes),
-                LogicalBytes: reservedBytes,
-                PhysicalBytes: reservedPhysicalGlobalBytes,
-                ActorQuotaBytes: effectiveQuota,
-                GlobalCapBytes: options.MaxTotalStagedBytes,
-                OperationExpiresAtUtc: DateTimeOffset.UtcNow.AddHours(options.UploadSessionTtlHours),
-                OutcomeMetadataJson: null);
+                UserBytes: reservedBytes,
+                GlobalBytes: reservedPhysicalGlobalBytes,
+                UserLimitBytes: effectiveQuota,
+                GlobalLimitBytes: options.MaxTotalStagedBytes,
+                ExpiresAtUtc: DateTimeOffset.UtcNow.AddHours(options.UploadSessionTtlHours));
 
             var proposedSessionId = Guid.NewGuid().ToString("N");
             var proposedSessionCreatedAtUtc = DateTimeOffset.UtcNow;
             UploadSessionRecord? reservedSession = null;
+            // The user's committed bytes (less what this path's new version replaces, plus share-link
+            // and retained contact-batch bytes) and the relay's, read inside the admission.
+            async Task<DurableUploadCommittedUsage> MeasureCommittedUsageAsync(
+                System.Data.Common.DbConnection connection,
+                System.Data.Common.DbTransaction transaction,
+                CancellationToken cancellationToken)
+            {
+                var contactUserBytes = await VellaTor.Server.Transfers.ManualContactBatchMaintenance.GetRetainedBytesAsync(connection, transaction, reservationUserId, cancellationToken);
+                var contactGlobalBytes = await VellaTor.Server.Transfers.ManualContactBatchMaintenance.GetRetainedBytesAsync(connection, transaction, null, cancellationToken);
+                return new DurableUploadCommittedUsage(
+                    AddSaturating(
+                        QuotaGate.EffectiveStagedBytes(
+                            GetUserAbsoluteStorageBytes(metadataDbPath, reservationUserId, contactUserBytes),
+                            GetReplaceableStagedBytes(metadataDbPath, reservationUserId, folderId, relativePath)),
+                        GetUserShareLinkBytes(metadataDbPath, reservationUserId)),
+                    AddSaturating(GetStagedLedgerBytes(metadataDbPath), contactGlobalBytes));
+            }
+
+            // The session row is written in the reservation's own transaction, so a granted hold
+            // always has its session and a refused one leaves none.
+            async Task InsertReservedSessionAsync(
+                System.Data.Common.DbConnection connection,
+                System.Data.Common.DbTransaction transaction,
+                CancellationToken cancellationToken)
+            {
+                reservedSession = await GetOrCreateUploadSessionAsync(
+                    connection,
+                    transaction,
+                    proposedSessionId,
+                    operationId,
+                    folderId,
+                    relativePath,
+                    string.IsNullOrWhiteSpace(payload.OriginalFileName)
+                        ? Path.GetFileName(relativePath)
+                        : payload.OriginalFileName,
+                    contentHash.ToUpperInvariant(),
+                    payload.SizeBytes,
+                    chunkSizeBytes,
+                    transferType,
+                    baseBlobHash,
+                    fullSizeBytes,
+                    reservationUserId,
+                    proposedSessionCreatedAtUtc,
+                    cancellationToken);
+            }
+
             var durableReservation = await durableUploadReservationStore.TryReserveAsync(
                 reservationRequest,
                 MeasureCommittedUsageAsync,
@@ -428,8 +473,8 @@ app.MapPost("/upload-sessions", async (HttpRequest request, CreateUploadSessionR
             // Any other disposition means the operation id belongs to a different or terminal
             // reservation. The exception is turned into a 409 by the catch below.
             if (durableReservation.Disposition is not (
-                DurableUploadReservationDisposition.Reserved or
-                DurableUploadReservationDisposition.CompletedReplay))
+                DurableUploadReservationDisposition.Granted or
+                DurableUploadReservationDisposition.Replay))
             {
                 throw new InvalidOperationException("Upload session operation id is already reserved by a different or terminal operation.");
             }
@@ -534,10 +579,10 @@ async Task<(DurableUploadReservationResult Reservation, string UserId)> AdoptUpl
         ? AddSaturating(session.FullSizeBytes, session.SizeBytes)
         : session.SizeBytes;
     var durableReservation = new DurableUploadReservationRequest(
-        BlobStagingPurpose: "sync-upload-session",
+        Scope: "sync-upload-session",
         OperationId: session.OperationId,
         UserId: userId,
-        SemanticReservationKey: BuildUploadSessionSemanticKey(
+        Fingerprint: BuildUploadSessionSemanticKey(
             userId,
             session.FolderId,
             session.RelativePath,
@@ -547,20 +592,19 @@ async Task<(DurableUploadReservationResult Reservation, string UserId)> AdoptUpl
             session.TransferType,
             session.BaseBlobHash,
             session.FullSizeBytes),
-        LogicalBytes: logicalBytes,
-        PhysicalBytes: physicalBytes,
-        ActorQuotaBytes: effectiveQuota,
-        GlobalCapBytes: options.MaxTotalStagedBytes,
-        OperationExpiresAtUtc: DateTimeOffset.UtcNow.AddHours(options.UploadSessionTtlHours),
-        OutcomeMetadataJson: null);
+        UserBytes: logicalBytes,
+        GlobalBytes: physicalBytes,
+        UserLimitBytes: effectiveQuota,
+        GlobalLimitBytes: options.MaxTotalStagedBytes,
+        ExpiresAtUtc: DateTimeOffset.UtcNow.AddHours(options.UploadSessionTtlHours));
     var durableResult = await durableUploadReservationStore.AdoptExistingAsync(
         durableReservation,
         cancellationToken);
     // The resolved user is written back only while the session is still open and unowned. The
     // WHERE clause makes concurrent adopters idempotent, and the first writer wins.
     if ((durableResult.Disposition is
-            DurableUploadReservationDisposition.Reserved or
-            DurableUploadReservationDisposition.CompletedReplay)
+            DurableUploadReservationDisposition.Granted or
+            DurableUploadReservationDisposition.Replay)
         && string.IsNullOrWhiteSpace(session.UserId))
     {
         await using var connection = ServerDb.Create(metadataDbPath);
@@ -615,10 +659,10 @@ app.MapDelete("/upload-sessions/{sessionId}", async (HttpRequest request, string
         // Unavailable quota or occupancy data does not block an abort, so a session can still be
         // cancelled while accounting is degraded. Other dispositions indicate an active writer.
         if (adoption.Reservation.Disposition is not (
-            DurableUploadReservationDisposition.Reserved or
-            DurableUploadReservationDisposition.CompletedReplay or
-            DurableUploadReservationDisposition.QuotaPolicyUnavailable or
-            DurableUploadReservationDisposition.PhysicalOccupancyUnavailable))
+            DurableUploadReservationDisposition.Granted or
+            DurableUploadReservationDisposition.Replay or
+            DurableUploadReservationDisposition.CleanupPending or
+            DurableUploadReservationDisposition.Released))
         {
             return Results.Conflict(new { error = "upload_chunks_in_progress", sessionId });
         }
@@ -634,9 +678,9 @@ app.MapDelete("/upload-sessions/{sessionId}", async (HttpRequest request, string
             session.OperationId,
             request.HttpContext.RequestAborted);
         if (cleanupDisposition is not (
-            DurableUploadCleanupDisposition.Started or
-            DurableUploadCleanupDisposition.AlreadyCompleted or
-            DurableUploadCleanupDisposition.NotFound))
+            DurableUploadCleanupDisposition.CleanupPending or
+            DurableUploadCleanupDisposition.Released or
+            DurableUploadCleanupDisposition.Missing))
         {
             return Results.Conflict(new { error = "upload_chunks_in_progress", sessionId });
         }
