@@ -563,7 +563,7 @@ WHERE session_id = @session_id
         // the quota hold in place.
         cleanupComplete = cleanupComplete && remaining.Count == 0;
         if (cleanupComplete)
-            await CompleteUploadSessionCleanupAsync(dbPath, blobStorage, sessionId, operationId, CancellationToken.None);
+            await CompleteUploadSessionCleanupAsync(dbPath, sessionId, operationId, blobStorage, CancellationToken.None);
 
         // The first field is always 1 because this call handles exactly one session.
         return new UploadSessionCleanupResult(1, deletedChunks, cleanupComplete);

@@ -443,10 +443,6 @@ internal partial class Program
             return Results.NotFound(new { error = "not_found", sessionId });
         if (session.State != UploadSessionState.Open)
             return await CompletedUploadSessionResultAsync(session);
-        // No delta is reconstructed here: the agent answers this code by uploading the whole file
-        // under a fresh operation.
-        if (string.Equals(session.TransferType, "delta", StringComparison.OrdinalIgnoreCase))
-            return Results.Conflict(new { error = "delta_base_unavailable", sessionId });
 
         var chunks = await ListUploadSessionChunksAsync(metadataDbPath, sessionId);
         var missingChunks = Enumerable.Range(0, session.TotalChunks)
@@ -471,12 +467,14 @@ internal partial class Program
             return await CompletedUploadSessionResultAsync(session);
 
         var userId = string.IsNullOrWhiteSpace(session.UserId) ? "anonymous-relay" : session.UserId;
-        // While the joined object is written the chunks still exist: the peak is twice the size.
+        var isDelta = string.Equals(session.TransferType, "delta", StringComparison.OrdinalIgnoreCase);
+        // While the joined object is written the chunks still exist: the peak is the chunks plus
+        // the whole file (the uploaded size twice, or a delta plus the file it rebuilds).
         var finalization = await durableUploadReservationStore.TryBeginFinalizationWithGlobalPeakAndWriterAsync(
             UploadSessionReservationScope,
             session.OperationId,
             userId,
-            AddSaturating(session.SizeBytes, session.SizeBytes),
+            AddSaturating(session.SizeBytes, isDelta ? session.FullSizeBytes : session.SizeBytes),
             options.MaxTotalStagedBytes,
             (_, _, _) => Task.FromResult(GetStagedLedgerBytes(metadataDbPath)),
             cancellationToken);
@@ -512,6 +510,28 @@ internal partial class Program
                 assembled = await AssembleUploadSessionToTempFileAsync(storageRoot, stagedBlobStorage, session, chunks, cancellationToken);
                 if (assembled.SizeBytes != session.SizeBytes)
                     return Results.UnprocessableEntity(new { error = "upload_size_mismatch", sessionId, expectedBytes = session.SizeBytes, actualBytes = assembled.SizeBytes });
+                var expectedBytes = session.SizeBytes;
+                if (isDelta)
+                {
+                    // The chunks are a delta against an earlier version of the path; the file it
+                    // rebuilds must have the declared full size and hash. Without that version the
+                    // agent uploads the whole file under a fresh operation.
+                    var delta = assembled;
+                    assembled = null;
+                    try
+                    {
+                        assembled = await RebuildUploadFromDeltaAsync(session, delta.Path, cancellationToken);
+                    }
+                    finally
+                    {
+                        TryDelete(delta.Path);
+                    }
+                    if (assembled is null)
+                        return Results.Conflict(new { error = "delta_base_unavailable", sessionId });
+                    expectedBytes = session.FullSizeBytes;
+                    if (assembled.SizeBytes != expectedBytes)
+                        return Results.UnprocessableEntity(new { error = "upload_size_mismatch", sessionId, expectedBytes, actualBytes = assembled.SizeBytes });
+                }
                 if (!string.Equals(assembled.ContentHash, session.ContentHash, StringComparison.OrdinalIgnoreCase))
                     return Results.UnprocessableEntity(new { error = "content_hash_mismatch", sessionId });
 
@@ -528,7 +548,7 @@ internal partial class Program
                         finalBlobName, content, assembled.SizeBytes, assembled.ContentHash!.ToLowerInvariant(), cancellationToken);
                 }
                 record = new FileRecord(
-                    recordId, session.RelativePath, session.OriginalFileName, finalBlobName, session.SizeBytes,
+                    recordId, session.RelativePath, session.OriginalFileName, finalBlobName, expectedBytes,
                     session.ContentHash, 0, DateTimeOffset.UtcNow, false, null, session.FolderId);
             }
 
@@ -642,6 +662,67 @@ internal partial class Program
         return snapshot?.Status == "finalizing"
             ? Results.Conflict(new { error = "upload_finalization_in_progress", sessionId = session.SessionId })
             : Results.Conflict(new { error = "session_expired", sessionId = session.SessionId });
+    }
+
+    /// <summary>
+    /// Rebuilds the file a delta session describes: the delta (at <paramref name="deltaPath"/>)
+    /// applied to the newest live version of the session's path whose content hash is the session's
+    /// base hash. Null when no such version with a plain stored object is held, or the delta does
+    /// not apply to it. The rebuilt file lies in the upload temp area, with its size and SHA-256.
+    /// </summary>
+    private static async Task<AssembledUploadTempFile?> RebuildUploadFromDeltaAsync(
+        UploadSessionRecord session,
+        string deltaPath,
+        CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(session.BaseBlobHash))
+            return null;
+        FileRecord? baseRecord = null;
+        await using (var connection = ServerDb.Create(metadataDbPath))
+        {
+            await connection.OpenAsync(cancellationToken);
+            await using var select = connection.CreateCommand();
+            select.CommandText = "SELECT " + FileRecordColumns + """
+                 FROM file_records
+                WHERE folder_id = @folder_id AND relative_path = @relative_path COLLATE NOCASE
+                  AND content_hash = @content_hash COLLATE NOCASE AND is_deleted = 0
+                ORDER BY version DESC
+                LIMIT 1;
+                """;
+            select.AddParam("@folder_id", session.FolderId);
+            select.AddParam("@relative_path", session.RelativePath);
+            select.AddParam("@content_hash", session.BaseBlobHash);
+            await using var reader = await select.ExecuteReaderAsync(cancellationToken);
+            if (await reader.ReadAsync(cancellationToken))
+                baseRecord = ReadFileRecord(reader);
+        }
+        if (baseRecord is null
+            || await PackageObjectStore.LoadAsync(metadataDbPath, baseRecord.Id) is not null
+            || !await stagedBlobStorage.ExistsAsync(baseRecord.StoredFileName, cancellationToken))
+            return null;
+
+        var tempRoot = GetStorageTempDirectory(storageRoot, "upload-assembly");
+        Directory.CreateDirectory(tempRoot);
+        var outputPath = Path.Combine(tempRoot, $"{session.SessionId}-{Guid.NewGuid():N}.rebuilt");
+        try
+        {
+            await using (var basis = await stagedBlobStorage.OpenReadAsync(baseRecord.StoredFileName, cancellationToken))
+            await using (var delta = File.OpenRead(deltaPath))
+            await using (var output = new FileStream(outputPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            {
+                new FastRsync.Delta.DeltaApplier(4 * 1024 * 1024).Apply(
+                    basis, new FastRsync.Delta.BinaryDeltaReader(delta, null, 4 * 1024 * 1024), output);
+            }
+            await using var rebuilt = File.OpenRead(outputPath);
+            var hash = Convert.ToHexString(await SHA256.HashDataAsync(rebuilt, cancellationToken));
+            return new AssembledUploadTempFile(outputPath, rebuilt.Length, hash);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            TryDelete(outputPath);
+            Log.Warning(ex, "Upload delta did not apply to its base sessionId={SessionId}", session.SessionId);
+            return null;
+        }
     }
 
     /// <summary>The newest version of a path in a folder (path compared without case); null when it has none.</summary>
