@@ -1897,6 +1897,7 @@ if (options.MaintenanceSweepEnabled)
 }
 
 MapAgentRoutes(app);
+MapDownloadRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).
 RegisterInviteEndpoints(app);

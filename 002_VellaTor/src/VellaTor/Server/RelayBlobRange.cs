@@ -3,13 +3,6 @@ using Microsoft.Extensions.Primitives;
 
 namespace VellaTor.Server;
 
-internal enum RelayBlobRangeKind
-{
-    Full,
-    Partial,
-    Unsatisfiable,
-}
-
 internal readonly record struct RelayBlobRange(
     RelayBlobRangeKind Kind, long Offset, long Count)
 {
@@ -58,11 +51,3 @@ internal readonly record struct RelayBlobRange(
     }
 }
 
-/// <summary>
-/// Delta downloads are served only for an object whose length is known.
-/// </summary>
-internal static class RelayDeltaDownload
-{
-    public static bool CanServe(VellaTor.Core.Storage.BlobObjectDescriptor? descriptor) =>
-        descriptor is not null && descriptor.LengthKnown;
-}

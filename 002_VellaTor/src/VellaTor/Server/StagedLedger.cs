@@ -862,38 +862,3 @@ internal sealed class StagedPlateauDetector
         _reportedThisEpisode = false;
     }
 }
-
-/// <summary>
-/// Environment switch for direct blob downloads during sync.
-/// </summary>
-internal static class SyncDownloadDeliveryPolicy
-{
-    internal const string DirectBlobDownloadsEnvironmentVariable = "VELLATOR_SYNC_DIRECT_BLOB_DOWNLOADS";
-
-    internal static bool DirectBlobDownloadsEnabled() =>
-        IsEnabled(Environment.GetEnvironmentVariable(DirectBlobDownloadsEnvironmentVariable));
-
-    internal static bool IsEnabled(string value)
-    {
-        string trimmed = value?.Trim();
-        // Only "true" in any case or "1" enables the switch, after trimming. Null, empty and every
-        // other value leave it off.
-        return string.Equals(trimmed, "true", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(trimmed, "1", StringComparison.Ordinal);
-    }
-}
-
-/// <summary>
-/// The caller behind one HTTP request's sync mutations. Equality includes
-/// every member.
-/// </summary>
-internal sealed record SyncMutationActor(
-    string UserId,
-    string DeviceId,
-    string SessionId,
-    string Role,
-    string ClientVersion,
-    string ClientPlatform,
-    string RequestCorrelationId)
-{
-}
