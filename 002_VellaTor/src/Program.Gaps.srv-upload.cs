@@ -32,6 +32,12 @@ internal partial class Program
     private static readonly SemaphoreSlim uploadChunkBufferGate = new(Math.Clamp(Environment.ProcessorCount, 2, 16));
 
     /// <summary>
+    /// The disk a completion is about to use (the joined temp file, and the stored object) counted
+    /// per volume against its real free space, so concurrent completions cannot together fill it.
+    /// </summary>
+    private static readonly UploadScratchReservationLedger uploadScratchLedger = new(lowWaterReserveBytes: 0);
+
+    /// <summary>
     /// Registers <see cref="PerIdentityRateLimitPolicyName"/>: a fixed one-minute window per bearer
     /// token or API token (hashed), or per client address for a request that carries neither. The
     /// permit is VELLATOR_PER_IDENTITY_PERMIT, 600 when unset or not a positive number.
@@ -507,6 +513,12 @@ internal partial class Program
             }
             else
             {
+                var wholeBytes = isDelta ? session.FullSizeBytes : session.SizeBytes;
+                using var scratch = uploadScratchLedger.TryReserve(
+                    (GetStorageTempDirectory(storageRoot, "upload-assembly"), AddSaturating(session.SizeBytes, isDelta ? wholeBytes : 0)),
+                    (Path.GetFullPath(Path.Combine(storageRoot, "staged")), wholeBytes));
+                if (scratch is null)
+                    return Results.Json(new { error = "relay_disk_full", sessionId, requiredBytes = wholeBytes }, statusCode: StatusCodes.Status507InsufficientStorage);
                 assembled = await AssembleUploadSessionToTempFileAsync(storageRoot, stagedBlobStorage, session, chunks, cancellationToken);
                 if (assembled.SizeBytes != session.SizeBytes)
                     return Results.UnprocessableEntity(new { error = "upload_size_mismatch", sessionId, expectedBytes = session.SizeBytes, actualBytes = assembled.SizeBytes });
