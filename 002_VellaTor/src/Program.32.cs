@@ -1816,23 +1816,9 @@ app.Lifetime.ApplicationStarted.Register(() =>
 #endif // START_PENDING
 // Routes whose handlers compile now. The other Map calls follow as their files come into the
 // build (see the README, "server start").
-// The manual transfer routes (E2E state and preflight, /me/key-store-status, and the batch routes of
-// ManualTransferBatchEndpoints.Map) wait for the quota and temp-file handlers their Dependencies
-// take: GetUserByIdAsync, GetEffectiveQuotaBytes, IsMonetizationEnabled, GetUserQuotaBytes,
-// GetGlobalCommittedPayloadBytes, GetRemainingStorageBytes, BuildRelayQuotaExceededResponse,
-// StreamUploadToTempFileAsync, OpenTempFileForReadAndDeleteOnClose, nothing declares them yet.
-#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
-var manualTransferDependencies = new VellaTor.Server.Transfers.ManualTransferEndpoints.Dependencies(
-    options,
-    metadataDbPath,
-    stagedBlobStorage,
-    pushSender,
-    ServerCapabilities.IsTransfersToContactsEnabled(),
-    RequireBearerSessionAsync,
-    VellaTor.Server.Transfers.ManualTransferProjection.ReadRow);
-VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDependencies);
-VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
-#endif // START_PENDING
+// Share links (/share-links, /dl/{token}, /s/{token}), public downloads, the manual transfer
+// batch and E2E routes and /me/key-store-status (Program.Gaps.srv-share).
+MapShareAndTransferRoutes(app);
 
 // The Map calls and loops below wait, block by block, for the held-out file each names; drop a
 // block's #if when its file builds.
