@@ -118,10 +118,9 @@ internal static partial class ManualTransferE2eEndpoints
                 if (relay is null) context.Items[RelayItem] = null;
                 else
                 {
-                    var expected = relay + Prefix;
                     context.Items[RelayItem] = string.Equals(
                         context.Request.Scheme + "://" + context.Request.Host.Value.ToLowerInvariant(),
-                        expected, StringComparison.OrdinalIgnoreCase) ? relay : null;
+                        relay, StringComparison.OrdinalIgnoreCase) ? relay : null;
                 }
             }
             await next(context);
