@@ -1816,9 +1816,6 @@ app.Lifetime.ApplicationStarted.Register(() =>
 #endif // START_PENDING
 // Routes whose handlers compile now. The other Map calls follow as their files come into the
 // build (see the README, "server start").
-// Share links (/share-links, /dl/{token}, /s/{token}), public downloads, the manual transfer
-// batch and E2E routes and /me/key-store-status (Program.Gaps.srv-share).
-MapShareAndTransferRoutes(app);
 
 // The Map calls and loops below wait, block by block, for the held-out file each names; drop a
 // block's #if when its file builds.
@@ -1826,6 +1823,10 @@ MapShareAndTransferRoutes(app);
 contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
     options.PublicUrl ?? string.Empty,
     options.ContactClipboardEnabled);
+// Share links (/share-links, /dl/{token}, /s/{token}), public downloads, the manual transfer
+// batch and E2E routes, /me/key-store-status, contacts, /invites/create and the contact-clipboard
+// routes (Program.Gaps.srv-share).
+MapShareAndTransferRoutes(app);
 // The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);

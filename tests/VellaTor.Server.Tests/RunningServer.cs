@@ -48,7 +48,8 @@ internal sealed class RunningServer : IAsyncDisposable
         start.ArgumentList.Add(port.ToString());
         start.ArgumentList.Add("--storage");
         start.ArgumentList.Add(storageRoot);
-        foreach (var arg in extraArgs) start.ArgumentList.Add(arg);
+        // "{port}" in an argument stands for the port picked here (e.g. a public URL of this server).
+        foreach (var arg in extraArgs) start.ArgumentList.Add(arg.Replace("{port}", port.ToString()));
         // The test run's own settings must not leak into the server's.
         foreach (var key in start.Environment.Keys.Where(k => k.StartsWith("VELLATOR_", StringComparison.Ordinal)).ToList())
             start.Environment.Remove(key);
