@@ -1818,23 +1818,6 @@ app.Lifetime.ApplicationStarted.Register(() =>
 #endif // START_PENDING
 // Routes whose handlers compile now. The other Map calls follow as their files come into the
 // build (see the README, "server start").
-// The manual transfer routes (E2E state and preflight, /me/key-store-status, and the batch routes of
-// ManualTransferBatchEndpoints.Map) wait for the quota and temp-file handlers their Dependencies
-// take: GetUserByIdAsync, GetEffectiveQuotaBytes, IsMonetizationEnabled, GetUserQuotaBytes,
-// GetGlobalCommittedPayloadBytes, GetRemainingStorageBytes, BuildRelayQuotaExceededResponse,
-// StreamUploadToTempFileAsync, OpenTempFileForReadAndDeleteOnClose, nothing declares them yet.
-#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
-var manualTransferDependencies = new VellaTor.Server.Transfers.ManualTransferEndpoints.Dependencies(
-    options,
-    metadataDbPath,
-    stagedBlobStorage,
-    pushSender,
-    ServerCapabilities.IsTransfersToContactsEnabled(),
-    RequireBearerSessionAsync,
-    VellaTor.Server.Transfers.ManualTransferProjection.ReadRow);
-VellaTor.Server.Transfers.ManualTransferE2eEndpoints.Map(app, manualTransferDependencies);
-VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferDependencies);
-#endif // START_PENDING
 
 // The Map calls and loops below wait, block by block, for the held-out file each names; drop a
 // block's #if when its file builds.
@@ -1842,6 +1825,10 @@ VellaTor.Server.Transfers.DeviceKeyStoreStatusEndpoints.Map(app, manualTransferD
 contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardEndpoints.ResolveRelayDomain(
     options.PublicUrl ?? string.Empty,
     options.ContactClipboardEnabled);
+// Share links (/share-links, /dl/{token}, /s/{token}), public downloads, the manual transfer
+// batch and E2E routes, /me/key-store-status, contacts, /invites/create and the contact-clipboard
+// routes (Program.Gaps.srv-share).
+MapShareAndTransferRoutes(app);
 // The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
