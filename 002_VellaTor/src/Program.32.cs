@@ -1508,7 +1508,6 @@ app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest paylo
     accountEligible => IsMonetizationEligible(accountEligible),
     folderId => OnFolderMembershipChanged(folderId)));
 
-#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/anonymous", async Task<IResult> (HttpRequest request, AnonymousAuthRequest payload) =>
 {
     if (payload?.Device is null)
@@ -1729,7 +1728,6 @@ app.MapPost("/auth/link/info", async Task<IResult> (AuthResolveRequest payload) 
     return LinkExpiredResult();
 });
 
-#endif // START_PENDING
 app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
 {
     var bearerToken = ExtractBearerToken(request);
@@ -1897,6 +1895,8 @@ if (options.MaintenanceSweepEnabled)
 }
 
 MapAgentRoutes(app);
+// Identity, account, device-clipboard and billing routes (Program.IdentityRoutes.cs).
+MapIdentityRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).
 RegisterInviteEndpoints(app);

@@ -16,4 +16,11 @@ public enum EmailOtpVerifyResult
     Matched = Ok,
     /// <summary>Name the checkout verify uses for <see cref="TooManyAttempts"/>.</summary>
     Locked = TooManyAttempts,
+    /// <summary>Name the sign-in link pages (/auth/link/resolve, /auth/link/info) use for <see cref="Ok"/>.</summary>
+    Valid = Ok,
+    /// <summary>
+    /// Name the sign-in link pages use for <see cref="DeviceLimit"/>: the link's secret matched, but
+    /// the account already holds its enrolled devices (the limit is reported at verify).
+    /// </summary>
+    ValidForEnrolledAccount = DeviceLimit,
 }

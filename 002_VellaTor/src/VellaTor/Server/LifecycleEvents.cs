@@ -98,7 +98,7 @@ internal static class LifecycleCauses
     };
 }
 
-internal sealed record LifecycleEventInput(
+internal sealed partial record LifecycleEventInput(
     string EventType,
     string AccountId,
     string DeviceId,
