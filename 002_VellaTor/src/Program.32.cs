@@ -96,7 +96,7 @@ paddleCatalog = PaddleCatalog.FromEnvironment();
 paddleEnvironment = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_ENVIRONMENT")?.Trim();
 paddleApiKey = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_API_KEY")?.Trim();
 paddleWebhookSecret = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_WEBHOOK_SECRET")?.Trim();
-paddleHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+paddleHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30), BaseAddress = PaddleApiBaseAddress(options) };
 paddleWebhookSources = new PaddleWebhookSourceAllowlist(
     paddleHttpClient,
     paddleEnvironment,

@@ -15,5 +15,44 @@ partial class Program
         app.MapGet("/clipboard/latest", handlers.GetLatestClipboardAsync);
         app.MapPost("/clipboard/applied", handlers.MarkClipboardAppliedAsync);
         app.MapPost("/clipboard/skipped", handlers.MarkClipboardSkippedAsync);
+        MapBillingRoutes(app);
+    }
+
+    /// <summary>
+    /// The billing routes (under /billing, as the checkout's e-mail verify path in
+    /// PublicRequestBodyLimits names it): checkout and its correlation reads (Program.29), the
+    /// customer portal and the Paddle webhook (Program.30, its sender allow-list in force) and the
+    /// subscription change (Program.49). Without VELLATOR_PADDLE_ENVIRONMENT and
+    /// VELLATOR_PADDLE_API_KEY they answer "not configured"; with them, the Paddle loops
+    /// (Program.46) run, calling Paddle or the host ServerOptions.PaddleApiBaseUrl names.
+    /// </summary>
+    static void MapBillingRoutes(WebApplication app)
+    {
+        var checkout = new EndpointHandlers();
+        app.MapPost("/billing/checkout", checkout.CreateCheckoutAsync);
+        app.MapPost("/billing/checkout/email", checkout.CreateEmailCheckoutAsync);
+        app.MapGet("/billing/checkout/{correlationId}", checkout.GetCheckoutCorrelationAsync);
+        app.MapGet("/billing/checkout/{correlationId}/conversion", checkout.GetCheckoutConversionAsync);
+        app.MapPost("/billing/portal", PaddleCustomerPortal);
+        app.MapPost("/billing/subscription/change", HandleChangePaddleSubscriptionAsync);
+        app.MapPost("/billing/paddle/webhook", PaddleWebhook).RequireRateLimiting("paddle-webhook");
+
+        if (string.IsNullOrWhiteSpace(paddleEnvironment) || string.IsNullOrWhiteSpace(paddleApiKey))
+        {
+            return;
+        }
+
+        var host = new ServerHostContext();
+        _ = Task.Run(host.RunScheduledPlanChangeLoopAsync);
+        if (PaddleApiClient.ShouldRunBackgroundReconciliation(
+                string.Equals(options.EnvironmentName, "Testing", StringComparison.Ordinal),
+                options.PublicUrl,
+                Environment.GetEnvironmentVariable("VELLATOR_ALLOW_LOOPBACK_PADDLE_RECONCILE"),
+                options.PaymentsMode,
+                paddleEnvironment,
+                Environment.GetEnvironmentVariable("VELLATOR_PADDLE_RECONCILE")))
+        {
+            _ = Task.Run(host.RunSubscriptionReconciliationLoopAsync);
+        }
     }
 }

@@ -30,7 +30,11 @@ internal sealed class RunningServer : IAsyncDisposable
     }
 
     /// <summary>Starts the server and waits until it answers HTTP (at most 60 s).</summary>
-    public static async Task<RunningServer> StartAsync(params string[] extraArgs)
+    public static Task<RunningServer> StartAsync(params string[] extraArgs) =>
+        StartAsync(new Dictionary<string, string>(), extraArgs);
+
+    /// <summary>Starts the server with these environment variables set (after the test run's own are removed).</summary>
+    public static async Task<RunningServer> StartAsync(IReadOnlyDictionary<string, string> environment, params string[] extraArgs)
     {
         var storageRoot = Path.Combine(Path.GetTempPath(), "vellator-server-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(storageRoot);
@@ -52,6 +56,7 @@ internal sealed class RunningServer : IAsyncDisposable
         // The test run's own settings must not leak into the server's.
         foreach (var key in start.Environment.Keys.Where(k => k.StartsWith("VELLATOR_", StringComparison.Ordinal)).ToList())
             start.Environment.Remove(key);
+        foreach (var (key, value) in environment) start.Environment[key] = value;
 
         var process = Process.Start(start)!;
         var server = new RunningServer(process, storageRoot, port);

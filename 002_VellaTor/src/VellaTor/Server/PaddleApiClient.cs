@@ -47,7 +47,19 @@ internal sealed class PaddleApiClient
     /// Evaluated on every access, so a key whose prefix does not match the environment throws
     /// before any request is built and never reaches the other host.
     /// </summary>
-    private Uri BaseUri => _environment switch
+    private Uri BaseUri
+    {
+        get
+        {
+            // The environment and key-prefix check runs first either way; a client whose
+            // HttpClient carries a base address (ServerOptions.PaddleApiBaseUrl, the billing
+            // stand-in) sends there instead of Paddle's host.
+            var paddleHost = PaddleHost;
+            return _httpClient.BaseAddress ?? paddleHost;
+        }
+    }
+
+    private Uri PaddleHost => _environment switch
     {
         "sandbox" when _apiKey.StartsWith("pdl_sdbx_apikey_", StringComparison.Ordinal)
             => new Uri("https://sandbox-api.paddle.com/"),

@@ -85,6 +85,12 @@ public sealed class ServerOptions
     /// <summary>"off" (default: no billing), "sandbox" or "live".</summary>
     public string PaymentsMode { get; init; } = "off";
     public int? FounderLifetimeCap { get; init; }
+    /// <summary>
+    /// Where billing calls go instead of Paddle's own API host (--paddle-api-base-url or
+    /// VELLATOR_PADDLE_API_BASE_URL), e.g. the billing stand-in in stubs/BillingStandIn; unset:
+    /// Paddle's host for the configured environment.
+    /// </summary>
+    public string? PaddleApiBaseUrl { get; init; }
     public string? BootstrapCheckoutPath { get; init; }
     public bool CloudInitiatedAccountChanges { get; init; }
     public string[] ReviewAccountEmails { get; init; } = [];
@@ -215,6 +221,7 @@ public sealed class ServerOptions
             ClientDownloadUrl = Get("client-download-url"),
 
             PaymentsMode = (Get("payments-mode") ?? defaults.PaymentsMode).ToLowerInvariant(),
+            PaddleApiBaseUrl = Get("paddle-api-base-url"),
             FounderLifetimeCap = founderCap is null ? null : ParseInt("founder-lifetime-cap", founderCap, 0),
             BootstrapCheckoutPath = Get("bootstrap-checkout-path"),
             CloudInitiatedAccountChanges = Bool("cloud-initiated-account-changes", defaults.CloudInitiatedAccountChanges),
