@@ -104,7 +104,9 @@ WHERE fm.folder_id = @folder_id
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
-        if (requireActorOwner)
+        // An operator (control-token) add names no actor and skips the owner check, as its caller
+        // (Program.34's AddMember) documents.
+        if (requireActorOwner && actorUserId is not null)
         {
             await using var owner = connection.CreateCommand();
             owner.Transaction = transaction;

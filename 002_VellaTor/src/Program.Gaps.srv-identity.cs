@@ -1,4 +1,6 @@
+using System.Data.Common;
 using Microsoft.AspNetCore.Http;
+using VellaTor.Core.Data;
 using VellaTor.Server;
 
 /// <summary>Program members the identity, account and billing handlers read (branch srv-identity).</summary>
@@ -32,4 +34,128 @@ internal partial class Program
 
         return baseAddress;
     }
+
+    /// <summary>A bearer access token's session (see <see cref="ValidateAccessTokenAsync(string, string?, DateTimeOffset)"/>), under the name the account handlers use.</summary>
+    internal static Task<AuthAccessValidation?> GetAccessTokenSessionAsync(string dbPath, string? accessToken, DateTimeOffset nowUtc) =>
+        ValidateAccessTokenAsync(dbPath, accessToken, nowUtc);
+
+    /// <summary>Rotates a device's session for its refresh token (see <see cref="RefreshAuthSessionAsync"/>).</summary>
+    internal static Task<IResult> RefreshAccessTokenAsync(string dbPath, string deviceId, string refreshToken) =>
+        RefreshAuthSessionAsync(new AuthRefreshTokenRequest(deviceId, refreshToken), dbPath);
+
+    /// <summary>The revoke of one device with its end-state cleanup (see <see cref="RevokeAndRetireDeviceTransactionalAsync"/>).</summary>
+    internal static Task<DeviceRevokeOutcome> RevokeDeviceAsync(string dbPath, string deviceId, DateTimeOffset nowUtc, bool selfSignOut) =>
+        RevokeAndRetireDeviceTransactionalAsync(dbPath, deviceId, nowUtc, selfSignOut);
+
+    /// <summary>The account a device belongs to, revoked or not; null for an unknown device.</summary>
+    internal static async Task<string?> GetUserIdForDeviceAsync(string dbPath, string deviceId)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT user_id FROM devices WHERE id = @id LIMIT 1;";
+        command.AddParam("@id", deviceId);
+        return await command.ExecuteScalarAsync() as string;
+    }
+
+    /// <summary>A bearer access token's session, under the name the invite envelope handler uses.</summary>
+    internal static Task<AuthAccessValidation?> GetAuthAccessValidationAsync(string dbPath, string? accessToken, DateTimeOffset nowUtc) =>
+        ValidateAccessTokenAsync(dbPath, accessToken, nowUtc);
+
+    /// <summary>
+    /// Whether the request's bearer session still holds inside the caller's transaction (after the
+    /// account lock): the token resolves, its device is not revoked, and it is the same device and
+    /// account the request was first authenticated as.
+    /// </summary>
+    internal static async Task<bool> ValidateClipboardSessionInTransactionAsync(
+        HttpRequest request,
+        DbConnection connection,
+        DbTransaction transaction,
+        AuthAccessValidation session)
+    {
+        var token = ExtractBearerToken(request);
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            return false;
+        }
+
+        var current = await ValidateAccessTokenAsync(connection, transaction, token.Trim(), DateTimeOffset.UtcNow);
+        return current is not null
+            && !current.DeviceRevoked
+            && string.Equals(current.DeviceId, session.DeviceId, StringComparison.Ordinal)
+            && string.Equals(current.UserId, session.UserId, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// A device row written inside the caller's transaction, under the name the device-join approval
+    /// uses (see <see cref="UpsertDeviceRegistrationInTransactionAsync"/>).
+    /// </summary>
+    internal static Task<DeviceRegistrationRecord> UpsertDeviceRecordAsync(
+        DbConnection connection,
+        DbTransaction transaction,
+        string deviceId,
+        string userId,
+        string deviceName,
+        string platform,
+        string publicKey,
+        DateTimeOffset nowUtc,
+        bool allowUnrevoke,
+        bool? e2eSupported,
+        string? e2ePublicKey,
+        bool? clipboardE2eSupported,
+        bool? isServerAgent,
+        bool? fullFolderSyncSupported,
+        string trafficType,
+        LifecycleLedgerService? lifecycleLedger,
+        string clientVersion,
+        CancellationToken cancellationToken,
+        EmailDeviceBindingProof? emailBindingProof,
+        VellaTor.Server.ContactClipboard.ContactClipboardKeysetStore.TrustedDeviceKeyReplacement? trustedReplacement) =>
+        UpsertDeviceRegistrationInTransactionAsync(connection, transaction, deviceId, userId, deviceName, platform,
+            publicKey, nowUtc, allowUnrevoke, e2eSupported, e2ePublicKey, clipboardE2eSupported, isServerAgent,
+            fullFolderSyncSupported, trafficType, lifecycleLedger, clientVersion, cancellationToken, emailBindingProof,
+            trustedReplacement, null);
+
+    /// <summary>The client version a request carries, as the lifecycle ledger records it (see <see cref="ResolveClientVersion"/>).</summary>
+    internal static string GetLifecycleCommitCommand(HttpRequest request) => ResolveClientVersion(request);
+
+    /// <summary>
+    /// The answer when a device-join decision lost its compare-and-set: the transaction is rolled
+    /// back and the request's current status is reported as 409 already_decided (404 when the
+    /// request is gone).
+    /// </summary>
+    internal static async Task<IResult> DeviceJoinDecisionCasConflictAsync(
+        DbTransaction transaction,
+        string requestId,
+        string decision,
+        CancellationToken cancellationToken)
+    {
+        var connection = transaction.Connection!;
+        await transaction.RollbackAsync(cancellationToken);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT status FROM device_join_requests WHERE id = @id;";
+        command.AddParam("@id", requestId);
+        var status = await command.ExecuteScalarAsync(cancellationToken) as string;
+        Serilog.Log.Information(
+            "Lifecycle: {Event} {JoinRequestId} {Status} decision={Decision}",
+            "device_join_request_decide", requestId, "lost_race", decision);
+        return status is null
+            ? Results.NotFound(new { error = "join_request_not_found", joinRequestId = requestId })
+            : Results.Conflict(new { error = "already_decided", status });
+    }
+
+    /// <summary>
+    /// Subscribes an approved joining device to the account's folders shared with all its devices
+    /// (see <see cref="SetEnabledFolderDeviceIdsAsync"/>); the folder ids it was subscribed to.
+    /// </summary>
+    internal static Task<IReadOnlyList<string>> AutoSubscribeUserToPeerSpaceMembersAsync(
+        string dbPath,
+        string userId,
+        string deviceId,
+        DateTimeOffset nowUtc) =>
+        SetEnabledFolderDeviceIdsAsync(dbPath, userId, deviceId, nowUtc);
+
+    /// <summary>The folder key an invite carries for an E2E folder (sealed by the inviter), or null when it carries none.</summary>
+    internal static string? ResolveE2eFolderKeyCiphertext(InviteRecord invite) =>
+        string.IsNullOrWhiteSpace(invite.E2eFolderKeyCiphertext) ? null : invite.E2eFolderKeyCiphertext;
 }

@@ -6,7 +6,12 @@ partial class Program
     /// <summary>
     /// Maps the routes of the closure class <c>wt</c> that clients call: the device clipboard
     /// (Program.41; the launcher's ClipboardSyncService publishes to /clipboard, long-polls
-    /// /clipboard/latest and acknowledges with /clipboard/applied and /clipboard/skipped).
+    /// /clipboard/latest and acknowledges with /clipboard/applied and /clipboard/skipped), the
+    /// account's device list and names (Program.Endpoints.Identity; the launcher's
+    /// ClipboardSyncService and MacOwnKeyOwnership read GET /me/devices, AccountNameClient sends
+    /// PUT /me/name and PUT /devices/{id}/name), and the folder roster and member removal
+    /// (Program.34 and Program-Membership-Transitions; the launcher reads GET /folders/{id}/members
+    /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}).
     /// </summary>
     static void MapIdentityRoutes(WebApplication app)
     {
@@ -15,6 +20,15 @@ partial class Program
         app.MapGet("/clipboard/latest", handlers.GetLatestClipboardAsync);
         app.MapPost("/clipboard/applied", handlers.MarkClipboardAppliedAsync);
         app.MapPost("/clipboard/skipped", handlers.MarkClipboardSkippedAsync);
+        app.MapGet("/me/devices", handlers.nby);
+        app.MapPut("/me/name", handlers.nbw);
+        app.MapPut("/devices/{deviceId}/name", handlers.nbv);
+
+        var members = new ServerEndpoints();
+        var membership = new RouteHandlers();
+        app.MapGet("/folders/{folderId}/members", members.ListMembers);
+        app.MapPost("/folders/{folderId}/members", members.AddMember);
+        app.MapDelete("/folders/{folderId}/members/{userId}", membership.RemoveFolderMemberAsync);
         MapBillingRoutes(app);
     }
 

@@ -321,7 +321,7 @@ static class DeferredDeviceLinkClaim
     /// </summary>
     internal static async Task<DecisionClaim> ClaimForDecisionAsync(
         DbConnection db, DbTransaction transaction, string requestId, string inviteId,
-        bool approve, DateTimeOffset nowUtc, string? decidedByDeviceId, CancellationToken ct)
+        bool approved, DateTimeOffset nowUtc, string? decidedByDeviceId, CancellationToken ct)
     {
         await using var read = db.CreateCommand();
         read.Transaction = transaction;
@@ -330,14 +330,14 @@ static class DeferredDeviceLinkClaim
         var flag = await read.ExecuteScalarAsync(ct);
         if (flag is null or DBNull || Convert.ToInt64(flag) == 0)
         {
-            if (approve && await EndSpentLinkRequestIfExpiredAsync(db, transaction, requestId, inviteId, nowUtc, decidedByDeviceId, ct))
+            if (approved && await EndSpentLinkRequestIfExpiredAsync(db, transaction, requestId, inviteId, nowUtc, decidedByDeviceId, ct))
                 return DecisionClaim.Expired;
             return DecisionClaim.NotDeferred;
         }
         // Denying while another deferred request still waits leaves the link unconsumed for that
         // sibling. On servers other than SQLite, the link row is locked first, so the sibling
         // check and the consume see the same state.
-        if (!approve)
+        if (!approved)
         {
             if (db is not Microsoft.Data.Sqlite.SqliteConnection)
             {
@@ -391,7 +391,7 @@ static class DeferredDeviceLinkClaim
             }
             // A failed approval ends the request itself, as expired or cancelled to match the
             // link. A failed denial leaves the row for the caller.
-            if (approve)
+            if (approved)
             {
                 end.CommandText = $"""
                     UPDATE device_join_requests
@@ -404,7 +404,7 @@ static class DeferredDeviceLinkClaim
             return gone;
         }
         // A successful approval cancels every other deferred request waiting on the same link.
-        if (approve)
+        if (approved)
         {
             end.CommandText = """
                 UPDATE device_join_requests

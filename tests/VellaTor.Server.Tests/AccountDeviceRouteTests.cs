@@ -1,0 +1,37 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace VellaTor.Server.Tests;
+
+/// <summary>
+/// The account's device list and names as the launcher reads and sets them: GET /me/devices,
+/// PUT /me/name and PUT /devices/{id}/name, only for the caller's own account.
+/// </summary>
+public sealed class AccountDeviceRouteTests
+{
+    [Fact]
+    public async Task A_session_lists_and_renames_only_its_own_devices()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var (userId, token) = await AnonymousSignIn.SignInAsync(server, "me-device-1");
+        var (_, otherToken) = await AnonymousSignIn.SignInAsync(server, "me-device-2");
+
+        using var rename = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Put, "/devices/me-device-1/name", token, new { name = "Laptop" }));
+        using var foreign = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Put, "/devices/me-device-1/name", otherToken, new { name = "Mine" }));
+        using var myName = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Put, "/me/name", token, new { name = "  " }));
+        using var list = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Get, "/me/devices", token));
+        using var anonymous = await server.Client.GetAsync("/me/devices");
+
+        Assert.Equal(HttpStatusCode.OK, rename.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, foreign.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, myName.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, list.StatusCode);
+        var body = await list.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(userId, body.GetProperty("userId").GetString());
+        var device = Assert.Single(body.GetProperty("devices").EnumerateArray());
+        Assert.Equal("Laptop", device.GetProperty("name").GetString());
+        Assert.True(device.GetProperty("isCurrentDevice").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+    }
+}
