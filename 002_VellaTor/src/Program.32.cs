@@ -96,7 +96,7 @@ paddleCatalog = PaddleCatalog.FromEnvironment();
 paddleEnvironment = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_ENVIRONMENT")?.Trim();
 paddleApiKey = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_API_KEY")?.Trim();
 paddleWebhookSecret = Environment.GetEnvironmentVariable("VELLATOR_PADDLE_WEBHOOK_SECRET")?.Trim();
-paddleHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+paddleHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30), BaseAddress = PaddleApiBaseAddress(options) };
 paddleWebhookSources = new PaddleWebhookSourceAllowlist(
     paddleHttpClient,
     paddleEnvironment,
@@ -1510,7 +1510,6 @@ app.MapPost("/auth/email/verify", (HttpRequest request, EmailVerifyRequest paylo
     accountEligible => IsMonetizationEligible(accountEligible),
     folderId => OnFolderMembershipChanged(folderId)));
 
-#if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 app.MapPost("/auth/anonymous", async Task<IResult> (HttpRequest request, AnonymousAuthRequest payload) =>
 {
     if (payload?.Device is null)
@@ -1731,7 +1730,6 @@ app.MapPost("/auth/link/info", async Task<IResult> (AuthResolveRequest payload) 
     return LinkExpiredResult();
 });
 
-#endif // START_PENDING
 app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
 {
     var bearerToken = ExtractBearerToken(request);
@@ -1887,6 +1885,8 @@ if (options.MaintenanceSweepEnabled)
 
 MapAgentRoutes(app);
 MapDownloadRoutes(app);
+// Identity, account, device-clipboard and billing routes (Program.IdentityRoutes.cs).
+MapIdentityRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).
 RegisterInviteEndpoints(app);
