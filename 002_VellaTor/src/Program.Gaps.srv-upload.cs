@@ -505,6 +505,11 @@ internal partial class Program
         var committed = false;
         try
         {
+            // Finalizing admits no chunk writer, so the chunks read now are the ones joined.
+            chunks = await ListUploadSessionChunksAsync(metadataDbPath, sessionId);
+            missingChunks = Enumerable.Range(0, session.TotalChunks).Except(chunks.Select(chunk => chunk.ChunkIndex)).ToArray();
+            if (missingChunks.Length > 0)
+                return Results.Conflict(new { error = "upload_incomplete", sessionId, missingChunks });
             FileRecord record;
             var reused = head.ExistingBlobPresent && head.Head is not null;
             if (reused)
