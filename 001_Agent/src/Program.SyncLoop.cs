@@ -1,15 +1,16 @@
-using System.Collections.Concurrent;
 using System.Net;
 using VellaTor.Agent;
+using VellaTor.Agent.Lan;
 using VellaTor.Core.Accounts;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Sync;
 
 internal partial class Program
 {
     /// <summary>
-    /// The folder's sync loop once the device session and upload queue are ready: the watcher marks
-    /// paths dirty and wakes the loop, the background change stream wakes it on relay changes, and
-    /// every <paramref name="pollSeconds" /> (or on a wake) one cycle runs: scan (renames first,
+    /// The folder's sync loop once the device session and upload queue are ready: the watcher's
+    /// handlers (SyncSession) reconcile each changed path and wake the loop, the background change
+    /// stream wakes it on relay changes, and every <paramref name="pollSeconds" /> (or on a wake) one cycle runs: scan (renames first,
     /// then local changes and deletes), fetch the change feed, download and apply, acknowledge,
     /// drain the upload queue, and print the status line the launcher reads.
     /// </summary>
@@ -68,21 +69,57 @@ internal partial class Program
         ajn(httpClient, authSession.AccessToken);
         UploadOperationConflictRecovery.BeginScope(serverUrl, folderId, authSession.OwnerUserId ?? userId, deviceId);
 
+        // The watcher's events go to the session's handlers (each reconciles its path on the one
+        // ordered watcher queue); renames go through the rename pump, in order, as the delete of
+        // the old name and the create of the new one (the relay keeps the old path: automatic
+        // shared rename is off). Every included event also wakes the loop.
+        var session = new SyncSession
+        {
+            folderPath = folderPath, serverUrl = serverUrl, httpClient = httpClient, configuredFolderId = folderId,
+            deviceId = deviceId, stateStore = stateStore, localTrash = localTrash, objectsRoot = objectsRoot,
+            knownHashes = knownHashes, suppressUntilUtc = suppressUntilUtc, inMemoryStateGate = gate, pathLocks = pathLocks,
+            excludePatterns = excludePatterns, uploadQueue = uploadQueue, maxUploadBytes = GetAgentMaxUploadBytes(),
+            retryCount = retryCount, retryBaseDelay = retryBaseDelay, mutationQuarantine = quarantine,
+            inboundMoveSuppressions = inboundMoves, shutdown = new ShutdownHandler { cts = cts },
+            remoteDirectoryRetirementEffects = new RemoteDirectoryRetirementEffects(),
+            watcherDeliveryBarrier = new WatcherDeliveryBarrier(),
+            localFilesystemGeneration = new LocalFilesystemSnapshotGeneration(),
+            fingerprintVerificationLatch = new FingerprintVerificationLatch(), fullScanScheduler = new FullScanScheduler(),
+            authSession = authSession,
+        };
+        using var lateRenames = session.lateRenameConvergence = LateRenameAgentWiring.Create(folderPath,
+            Path.Combine(serviceRoot, "state", "late-rename.db"), folderId, stateStore.Get, session.IsUsableLocalPath,
+            (path, _) => ComputeFileHash(path), inboundMoves, serviceRoot, session.SuppressPath);
         long filesystemGeneration = 0;
-        var dirty = new ConcurrentDictionary<string, byte>(StringComparer.Ordinal);
-        void MarkDirty(string fullPath)
+        void Wake(string fullPath)
         {
             if (!IsWatcherPathIncluded(fullPath, folderPath, excludePatterns)) return;
             Interlocked.Increment(ref filesystemGeneration);
-            dirty[fullPath] = 0;
             BackgroundChangeStreamWake.Signal();
         }
+        using var renames = session.renameObservationPump =
+            new RenameObservationPump<(RenamedEventArgs Event, LocalMutationAuthorizationObservation Observation, bool Held)>(
+                observed =>
+                {
+                    var e = observed.Event;
+                    session.OnWatcherDeleted(null, new FileSystemEventArgs(WatcherChangeTypes.Deleted,
+                        Path.GetDirectoryName(e.OldFullPath)!, Path.GetFileName(e.OldFullPath)));
+                    session.OnWatcherCreated(null!, new FileSystemEventArgs(WatcherChangeTypes.Created,
+                        Path.GetDirectoryName(e.FullPath)!, Path.GetFileName(e.FullPath)));
+                },
+                session.fullScanScheduler.RequestIntegrityHeal);
         using var watcher = new FileSystemWatcher(folderPath) { IncludeSubdirectories = true };
-        watcher.Created += (_, e) => MarkDirty(e.FullPath);
-        watcher.Changed += (_, e) => MarkDirty(e.FullPath);
-        watcher.Deleted += (_, e) => MarkDirty(e.FullPath);
-        watcher.Renamed += (_, e) => { MarkDirty(e.OldFullPath); MarkDirty(e.FullPath); };
+        watcher.Created += session.OnWatcherCreated;
+        watcher.Changed += session.OnWatcherChanged;
+        watcher.Deleted += session.OnWatcherDeleted;
+        watcher.Renamed += (_, e) => renames.TryPost((e, AgentReaderMode.PeekMutationAuthorization(), false));
+        watcher.Error += (_, e) => renames.ReportCallbackFailure(e.GetException());
+        watcher.Created += (_, e) => Wake(e.FullPath);
+        watcher.Changed += (_, e) => Wake(e.FullPath);
+        watcher.Deleted += (_, e) => Wake(e.FullPath);
+        watcher.Renamed += (_, e) => { Wake(e.OldFullPath); Wake(e.FullPath); };
         watcher.EnableRaisingEvents = true;
+        Volatile.Write(ref session.localEventsReady, true);
 
         using var browseCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var backgroundTasks = new List<Task>
@@ -94,6 +131,26 @@ internal partial class Program
                 TimeSpan.FromHours(ReadEnvInt("VELLATOR_OBJECT_GC_INTERVAL_HOURS", 6, 1, 168)),
                 TimeSpan.FromHours(ReadEnvInt("VELLATOR_OBJECT_GC_GRACE_HOURS", 24, 1, 720)), Console.WriteLine, ct),
         };
+
+        // LAN peers of an end-to-end folder read its synced files from this agent directly; their
+        // requests are signed with a secret derived from the folder key.
+        await using var lanServer = new LanServer();
+        if (folderId != "default-folder" && FolderKeyHandoff.TryReadConfigured(folderPath) is { } lanKey)
+        {
+            LanAuth.Configure(folderId, lanKey);
+            try
+            {
+                await lanServer.StartAsync(0, folderId, folderPath,
+                    () => stateStore.ListAll().Where(entry => !string.IsNullOrEmpty(entry.LastSyncedHash))
+                        .Select(entry => new LanFileInfo(entry.RelativePath, entry.LastSyncedHash!, entry.SizeBytes ?? 0, entry.Version))
+                        .ToList(),
+                    BackgroundChangeStreamWake.Signal, ct);
+            }
+            catch (IOException ex)
+            {
+                Console.WriteLine($"[sync][LAN] HTTP server not started: {LogValue.Escape(ex.Message)}");
+            }
+        }
 
         var cursor = stateStore.GetSyncCursor();
         var fullManifest = true;
@@ -111,14 +168,19 @@ internal partial class Program
                 authSession = await RefreshIfNeededAsync(httpClient, serverUrl, apiToken, deviceId, userId, folderId,
                     authSessionPath, authSession, allowReRegister: true, ct);
                 ajn(httpClient, authSession.AccessToken);
+                session.authSession = authSession;
                 await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
 
-                // Scan: the watcher's dirty paths, every included file without synced state or whose
-                // size or time moved (all files on the first pass, the reconcile skips unchanged
+                // Watcher work queued so far finishes first; a rename-pump loss or a held watcher
+                // event asks for a full pass.
+                await ScheduleRootedWatcherMutation(() => Task.CompletedTask);
+                if (session.fullScanScheduler.TryTakeDue(DateTimeOffset.UtcNow, out _))
+                    fullScan = true;
+                // Scan: every included file without synced state or whose size
+                // or time moved (all files on the first pass, the reconcile skips unchanged
                 // content), and tracked files that vanished (renames claimed first).
                 var files = RenameCandidateTraversal.Files(folderPath, path => IsWatcherPathIncluded(path, folderPath, excludePatterns), ct).ToList();
-                var changed = new List<string>(dirty.Keys);
-                dirty.Clear();
+                var changed = new List<string>();
                 foreach (var file in files)
                 {
                     if (!TryGetRelativePath(folderPath, file, out var relative)) continue;
@@ -220,9 +282,15 @@ internal partial class Program
                 if (blockedLine is not null)
                     Console.WriteLine(blockedLine);
             }
+            // A file seen changing uploads once it held still (two seconds): its full pass may
+            // come before the next poll.
+            session.ScheduleIntegrityHealIfPending();
+            var wait = TimeSpan.FromSeconds(pollSeconds);
+            if (session.fullScanScheduler.DueUtc is { } due && due - DateTimeOffset.UtcNow < wait)
+                wait = due > DateTimeOffset.UtcNow ? due - DateTimeOffset.UtcNow : TimeSpan.Zero;
             try
             {
-                await BackgroundChangeStreamWake.WaitAsync(TimeSpan.FromSeconds(pollSeconds), ct);
+                await BackgroundChangeStreamWake.WaitAsync(wait, ct);
             }
             catch (OperationCanceledException)
             {

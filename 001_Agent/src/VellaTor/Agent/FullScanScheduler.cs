@@ -33,6 +33,16 @@ internal sealed class FullScanScheduler
     internal void RequestScheduled(TimeSpan delay) =>
         Request(_utcNow() + (delay < TimeSpan.Zero ? TimeSpan.Zero : delay), "scheduled");
 
+    /// <summary>When the earliest pending request falls due; null when none is pending.</summary>
+    internal DateTimeOffset? DueUtc
+    {
+        get
+        {
+            lock (_gate)
+                return _dueUtc;
+        }
+    }
+
     /// <summary>
     /// True, with the reason of the earliest request, when a requested scan is due at
     /// <paramref name="nowUtc" />; the request is consumed.
