@@ -9,7 +9,8 @@ namespace VellaTor.Agent.Tests;
 public class JoinVerbTests
 {
     /// <summary>Answers POST /invites/consume the way the server's consume route does for a folder
-    /// invite with device fields (the server itself has no start yet).</summary>
+    /// invite with device fields (the real server maps no /invites/create yet, so no invite can be
+    /// issued on it; the last test reads its refusal).</summary>
     private static async Task<(WebApplication App, string Url, List<JsonElement> Requests)> StartConsumeEndpointAsync(
         InviteEnvelope.Sealed? folderKeyEnvelope = null)
     {
@@ -101,5 +102,21 @@ public class JoinVerbTests
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("[join] Stored E2E folder key for folder folder-1.", result.StdoutLines);
         Assert.Equal(key.ToBase64(), FolderKeyHandoff.TryRead(folder)?.ToBase64());
+    }
+
+    [Fact]
+    public async Task Join_against_the_running_server_passes_on_its_refusal_of_an_unknown_invite()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var folder = Path.Combine(AgentProcess.TempDir(), "joined");
+
+        var result = await Task.Run(() => AgentProcess.Run(["join", "invite-unknown", "secret-1", server.Url, folder],
+            new Dictionary<string, string> { ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir() }));
+
+        Assert.Equal(1, result.ExitCode);
+        Assert.Contains(result.StdoutLines, line => line.StartsWith("[join] Invite consume failed (HTTP 409)", StringComparison.Ordinal)
+                                                    && line.Contains("invite_not_found", StringComparison.Ordinal));
+        Assert.False(File.Exists(Path.Combine(folder, ".vellator", "state", "auth-session.json")));
+        Assert.DoesNotContain("secret-1", result.Stdout);
     }
 }
