@@ -102,6 +102,10 @@ internal partial class Program
                 observed =>
                 {
                     var e = observed.Event;
+                    // A rename the agent made itself (a download landing under its name) is not a local change.
+                    if (IsWatcherSuppressedAnyPath(e.FullPath, suppressUntilUtc, gate)
+                        || IsWatcherSuppressedAnyPath(e.OldFullPath, suppressUntilUtc, gate))
+                        return;
                     session.OnWatcherDeleted(null, new FileSystemEventArgs(WatcherChangeTypes.Deleted,
                         Path.GetDirectoryName(e.OldFullPath)!, Path.GetFileName(e.OldFullPath)));
                     session.OnWatcherCreated(null!, new FileSystemEventArgs(WatcherChangeTypes.Created,
