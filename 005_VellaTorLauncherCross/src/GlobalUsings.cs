@@ -1,2 +1,4 @@
 // Namespaces of VellaTor.Core whose types the launcher's files name without a using line of their own.
 global using VellaTor.Core.Folders;
+// The shell-menu services, named ShellActions.X by the MainWindow pieces.
+global using ShellActions = VellaTor.Launcher.Cross.Services.ShellActions;

@@ -42,10 +42,7 @@ using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 using AppFileMode = System.IO.FileMode;
-using AppConsoleProcessCreation = VellaTor.Core.Process.ConsoleProcessCreation;
 using AppDiagLog = VellaTor.Launcher.Cross.Diagnostics.DiagLog;
-using AppVellatorConfig = VellaTor.Core.Tls.Config;
-using AppProcessCredentialHygiene = VellaTor.Core.Process.ProcessCredentialHygiene;
 
 namespace VellaTor.Launcher.Cross
 {

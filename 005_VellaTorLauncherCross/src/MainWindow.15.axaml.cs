@@ -312,25 +312,6 @@ namespace VellaTor.Launcher.Cross
             };
         }
 
-        internal static bool IsAutomaticAttentionEligible(
-            SyncStatusReport report,
-            SyncCause candidateCause)
-        {
-            // A present-but-unusable peer raises automatic attention only when the donor gave a
-            // partial response. Conflict, mixed-outcome and unsupported-Android causes never raise
-            // it.
-            if (candidateCause == SyncCause.PeerPresentUnusable)
-            {
-                return report.DonorEvidence == DonorWaitEvidence.PartialResponse;
-            }
-            if (candidateCause == SyncCause.AndroidKeepMyPhoneUnsupported
-                || candidateCause is SyncCause.ConflictDecisionRequired or SyncCause.MixedOutcome)
-            {
-                return false;
-            }
-            return true;
-        }
-
         /// <summary>
         /// Orders two status reports for one folder. Reports without an agent instance id or a
         /// positive sequence are always accepted, whether incoming or previous, so there is nothing

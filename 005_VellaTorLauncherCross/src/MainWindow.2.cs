@@ -30,8 +30,6 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using DeviceCatalogService = VellaTor.Launcher.Cross.Services.DeviceCatalogService;
-using RelayApiService = VellaTor.Launcher.Cross.Services.RelayApiService;
 
 namespace VellaTor.Launcher.Cross;
 

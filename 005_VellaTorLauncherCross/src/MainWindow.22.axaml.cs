@@ -34,10 +34,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.RemoteDesktop;
 using VellaTor.Launcher.Cross.State;
-using AgentServiceClient = VellaTor.Launcher.Cross.Services.AgentServiceClient;
-using AgentServiceException = VellaTor.Launcher.Cross.Services.AgentServiceException;
-using AgentServicePhase = VellaTor.Launcher.Cross.Services.AgentServicePhase;
-using AgentServiceStatus = VellaTor.Launcher.Cross.Services.AgentServiceStatus;
 
 namespace VellaTor.Launcher.Cross;
 

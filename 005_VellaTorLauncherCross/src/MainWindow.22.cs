@@ -32,9 +32,6 @@ using System.Net.NetworkInformation;
 using VellaTor.Core;
 using VellaTor.Core.Transfers;
 using VellaTor.Core.Paths;
-using HostsFileManager = VellaTor.Core.Hosts.HostsFileManager;
-using WireGuardConfigScanner = VellaTor.Core.WireGuard.WireGuardConfigScanner;
-using AppUpdateInstaller = VellaTor.DesktopUpdate.AppUpdateInstaller;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -44,7 +44,6 @@ using Microsoft.Win32;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ModernCountdown = VellaTor.Launcher.Cross.Controls.ModernCountdown;
 
 namespace VellaTor.Launcher.Cross;
 

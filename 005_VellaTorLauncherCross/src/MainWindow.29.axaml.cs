@@ -3,7 +3,6 @@ using Microsoft.Data.Sqlite;
 using Sentry;
 using VellaTor.Core.Sync;
 using VellaTor.DesktopUpdate;
-using static VellaTor.Launcher.Setup.LauncherSetupCopy;
 using Avalonia.Media;
 using System.ComponentModel;
 using System.Buffers;

@@ -26,7 +26,6 @@ using System.Xml.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Web;
-using AgentAuthSessionFile = VellaTor.Launcher.Cross.Services.AgentAuthSessionFile;
 using VellaTor.Core;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Diagnostics;

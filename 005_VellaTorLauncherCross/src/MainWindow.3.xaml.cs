@@ -27,7 +27,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.RemoteDesktop;
 using VellaTor.Core.Transfers;
-using RelayClipboardPayload = VellaTor.Core.Transfers.ClipboardPayload;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Crypto;

@@ -29,7 +29,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using VellaTor.Core.Devices;
-using Ft = VellaTor.DesktopUpdate.TbReleaseFeeds;
 using VellaTor.Core.Localization;
 using System.Threading.Channels;
 using VellaTor.Core.Sync;

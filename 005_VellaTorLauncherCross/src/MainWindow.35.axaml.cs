@@ -36,7 +36,6 @@ using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using LauncherSettings = VellaTor.Core.LauncherSettings;
 
 namespace VellaTor.Launcher.Cross;
 

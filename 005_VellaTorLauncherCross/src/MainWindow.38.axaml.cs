@@ -41,8 +41,6 @@ using AvaloniaColor = Avalonia.Media.Color;
 using AvaloniaHorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
 using AvaloniaOrientation = Avalonia.Layout.Orientation;
 using AvaloniaVerticalAlignment = Avalonia.Layout.VerticalAlignment;
-using Packaging = VellaTor.Launcher.Cross.Services.Packaging;
-using TransferRef = VellaTor.Launcher.Cross.Models.TransferRef;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -47,15 +47,6 @@ using Microsoft.Win32;
 using QRCoder;
 using SkiaSharp;
 using static VellaTor.Core.Localization.Loc;
-using PairingPayload = VellaTor.Core.Pairing.PairingPayload;
-using PairingPayloadService = VellaTor.Core.Persistence.PairingPayloadService;
-using SessionStore = VellaTor.Core.Persistence.SessionStore;
-using SettingsStore = VellaTor.Core.Persistence.SettingsStore;
-using TelemetryDeliveryState = VellaTor.Core.Models.TelemetryDeliveryState;
-using TelemetryDeliveryStateStore = VellaTor.Core.Persistence.TelemetryDeliveryStateStore;
-using TelemetryUploadJournal = VellaTor.Core.Persistence.TelemetryUploadJournal;
-using TransferIntentJournal = VellaTor.Core.Persistence.TransferIntentJournal;
-using AppSettings = VellaTor.Core.Models.AppSettings;
 using Globalization = System.Globalization;
 
 public partial class MainWindow : Window

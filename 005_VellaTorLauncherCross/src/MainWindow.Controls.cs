@@ -349,4 +349,13 @@ public partial class MainWindow : Window
     internal global::Avalonia.Controls.Border RevokeAccessConfirmOverlay = null!;
     internal global::Avalonia.Controls.TextBlock RevokeAccessConfirmBodyText = null!;
     internal global::Avalonia.Controls.Button RevokeAccessConfirmButton = null!;
+
+    internal global::VellaTor.Launcher.Cross.Controls.UpdateBanner UpdateBannerControl = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.UpgradeMomentBanner SecondDeviceBanner = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.AppShell Shell = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.UpgradeMomentBanner FolderDetailUpgradeBanner = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.EmailSignInView OnboardingSignInView = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.EmailSignInView SignInDialogView = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.UpgradeMomentBanner ManageRelayUpgradeBanner = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.UpgradeMomentBanner AddDeviceUpgradeBanner = null!;
 }

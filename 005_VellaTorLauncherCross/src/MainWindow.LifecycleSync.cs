@@ -9,7 +9,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
-using PeersViewModel = VellaTor.Launcher.Cross.ViewModels.PeersViewModel;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;

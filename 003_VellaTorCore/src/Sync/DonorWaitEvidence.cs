@@ -18,4 +18,7 @@ public enum DonorWaitEvidence
 
     /// <summary>The launcher's name: the wait ran out with every source checked and none found.</summary>
     Expired = CheckedSourcesMissing,
+
+    /// <summary>A donor answered but gave only part of what the wait needs (the launcher's attention rule reads it).</summary>
+    PartialResponse = 4,
 }

@@ -23,6 +23,8 @@ internal enum ShellSendAdmission
     Admitted,
     ComposerBusy,
     TargetGone,
+    /// <summary>The name the shell's clipboard send uses for an admitted send.</summary>
+    Ready = Admitted,
 }
 
 /// <summary>
