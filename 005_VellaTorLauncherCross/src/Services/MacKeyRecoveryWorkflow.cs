@@ -12,6 +12,7 @@ internal enum MacOwnKeyPreparation
     Corrupt,
     Interrupted,
     NoExistingKeys,
+    Superseded,
 }
 
 /// <summary>
@@ -24,6 +25,7 @@ internal enum MacKeyRecoveryResult
     Changed,
     NoExistingKeys,
     AccessRestored,
+    ConfirmationRequired,
     Prepared,
     Conflict,
     Restarting,

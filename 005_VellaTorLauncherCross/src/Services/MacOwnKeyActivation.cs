@@ -38,4 +38,44 @@ internal static class MacOwnKeyActivation
             throw new InvalidOperationException("The process executable is unavailable.");
         return new MacCustodyProcessIdentity(process.Id, startUtcTicks, FileDigest(executable));
     }
+
+    /// <summary>
+    /// Compares a recorded identity with the live process table. Gone only when provable: no
+    /// process has the id, or the process under it started at another time or runs another
+    /// executable. Anything unreadable is Unknown, so callers never act on a guess.
+    /// </summary>
+    internal static CustodyProcessState InspectProcess(MacCustodyProcessIdentity identity)
+    {
+        ArgumentNullException.ThrowIfNull(identity);
+        Process process;
+        try
+        {
+            process = Process.GetProcessById(identity.Pid);
+        }
+        catch (ArgumentException)
+        {
+            return CustodyProcessState.Gone;
+        }
+        catch
+        {
+            return CustodyProcessState.Unknown;
+        }
+        using (process)
+        {
+            try
+            {
+                if (process.HasExited) return CustodyProcessState.Gone;
+                if (process.StartTime.ToUniversalTime().Ticks != identity.StartUtcTicks) return CustodyProcessState.Gone;
+                var executable = process.MainModule?.FileName;
+                if (string.IsNullOrWhiteSpace(executable)) return CustodyProcessState.Unknown;
+                return string.Equals(FileDigest(executable), identity.ExecutableSha256, StringComparison.Ordinal)
+                    ? CustodyProcessState.Running
+                    : CustodyProcessState.Gone;
+            }
+            catch
+            {
+                return CustodyProcessState.Unknown;
+            }
+        }
+    }
 }

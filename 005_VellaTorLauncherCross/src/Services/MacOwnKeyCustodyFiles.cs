@@ -315,8 +315,16 @@ internal sealed class MacOwnKeyCustodyFiles
         string directory,
         bool prepare = false,
         MacCustodyDirectoryIdentity? expected = null,
-        bool privateDirectory = true)
+        bool privateDirectory = true,
+        bool repairPendingTemporaries = false,
+        bool allowMissing = false,
+        MacCustodyDirectoryIdentity? accept = null,
+        bool logDiagnostics = false)
     {
+        // allowMissing creates an absent directory (as prepare does); accept names the identity
+        // the caller expects, as expected does.
+        prepare |= allowMissing;
+        expected ??= accept;
         try
         {
             if (!OperatingSystem.IsMacOS() && !OperatingSystem.IsLinux()
@@ -335,9 +343,34 @@ internal sealed class MacOwnKeyCustodyFiles
             if (expected is not null && expected != identity) return null;
             var store = new MacOwnKeyCustodyFiles(directory, identity, privateDirectory);
             store.Validate(retained);
+            if (repairPendingTemporaries) store.RemovePendingTemporaries(retained);
             return store;
         }
-        catch { return null; }
+        catch (Exception ex)
+        {
+            if (logDiagnostics) Diagnostics.DiagLog.Fail("custody", "open " + Path.GetFileName(directory), ex.GetType().Name, ex);
+            return null;
+        }
+    }
+    /// <summary>
+    /// Unlinks the ".pending" and interrupted ".tmp-" temporaries an interrupted WriteAsset left
+    /// behind; finished assets are never touched.
+    /// </summary>
+    private void RemovePendingTemporaries(SafeFileHandle retained)
+    {
+        var names = ListEntries();
+        if (names is null) return;
+        var handle = retained.DangerousGetHandle().ToInt32();
+        var removed = false;
+        foreach (var name in names)
+        {
+            var temporary = IsInterruptedWriteName(name)
+                || (name.Length is 40 && name.EndsWith(".pending", StringComparison.Ordinal)
+                    && Guid.TryParseExact(name[..32], "N", out _));
+            if (temporary && Native.UnlinkAt(handle, name, 0) is 0) removed = true;
+        }
+        if (removed) Native.Sync(handle);
+        Validate(retained);
     }
     internal SecureStoreRead<string> Read(string name)
     {

@@ -152,8 +152,11 @@ internal sealed class MacOwnKeyMigration
         string accountId,
         string deviceId,
         Func<Func<bool>, bool>? publishIfCurrent = null,
-        bool requireExistingKeys = false)
+        bool requireExistingKeys = false,
+        bool negotiate = false)
     {
+        // A negotiated recovery (MacKeyOwnershipRecovery) reports NoExistingKeys the same way.
+        requireExistingKeys |= negotiate;
         if (!TryBinding(accountId, deviceId, out var binding)) return MacOwnKeyPreparation.WrongBinding;
 
         using var mutex = SecureStoreMutex.TryAcquire("mac-key-preparation:" + _scope);

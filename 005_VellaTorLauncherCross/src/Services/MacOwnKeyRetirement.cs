@@ -245,7 +245,7 @@ internal static class MacOwnKeyRetirement
             return pending.Binding == binding && Resume(lease, ledger, pending, timeout.Token, afterCarrier);
         if (!MacOwnKeyCustody.AdmissionOpen(lease)) return false;
         if (ledger.Work.Count >= 128) return false;
-        var generation = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).GenerationState;
+        var generation = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).State;
         if (generation.ActivePartition != binding.PartitionId ||
             !generation.Partitions.TryGetValue(binding.PartitionId, out var active) ||
             active.Binding != binding)
@@ -322,7 +322,7 @@ internal static class MacOwnKeyRetirement
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         using var lease = ProfileEpochGuard.AcquireAsync(profile, timeout.Token).GetAwaiter().GetResult();
         if (!MacOwnKeyCustody.AdmissionOpen(lease)) return false;
-        var state = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).GenerationState;
+        var state = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).State;
         return state.Partitions.Values
             .Where(partition => partition.Binding.AccountId == accountId)
             .All(partition => partition.Slots.Count == 0 &&
@@ -345,7 +345,7 @@ internal static class MacOwnKeyRetirement
         {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         using var lease = ProfileEpochGuard.AcquireAsync(profile, timeout.Token).GetAwaiter().GetResult();
-        var state = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).GenerationState;
+        var state = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).State;
         return state.Partitions.Values
             .Where(partition => partition.Binding.AccountId == accountId &&
                                 (partition.Slots.Count != 0 ||
@@ -381,7 +381,7 @@ internal static class MacOwnKeyRetirement
         try
         {
             using var lease = ProfileEpochGuard.Acquire(profile, TimeSpan.FromSeconds(2));
-            var generation = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).GenerationState;
+            var generation = MacOwnKeyCustody.CaptureActiveGeneration(lease, deviceId).State;
             var matching = generation.Partitions.Values
                 .Where(partition =>
                     EnrollmentFingerprint(partition.Binding, partition.Enrollment) == fingerprint)
@@ -427,7 +427,7 @@ internal static class MacOwnKeyRetirement
                 {
                     var owedSlots = listed.ToHashSet(StringComparer.Ordinal);
                     var generation = MacOwnKeyCustody.CaptureActiveGeneration(
-                        lease, deviceId).GenerationState;
+                        lease, deviceId).State;
                     owedNames = (generation.Partitions.TryGetValue(
                             binding.PartitionId, out var partition)
                             ? partition.Slots
