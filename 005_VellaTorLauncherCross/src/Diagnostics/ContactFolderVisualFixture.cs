@@ -83,8 +83,8 @@ internal static class ContactFolderVisualFixture
             "~/VellaTor/Design Assets",
             CurrentUser,
             "Вы",
-            isOwner: true,
-            enabledOwnDeviceCount: 3,
+            IsOwner: true,
+            EnabledOwnDeviceCount: 3,
             [
                 new FolderPersonAccess(DesignAssets, "Design Assets", Maria,
                     FolderRole.Editor, MembershipState.Active),
@@ -99,8 +99,8 @@ internal static class ContactFolderVisualFixture
             "~/Documents/Invoices 2026",
             CurrentUser,
             "Вы",
-            isOwner: true,
-            enabledOwnDeviceCount: 2,
+            IsOwner: true,
+            EnabledOwnDeviceCount: 2,
             [],
             FolderRole.Unknown,
             MembershipState.Unknown),
@@ -110,8 +110,8 @@ internal static class ContactFolderVisualFixture
             "/Volumes/Archive/Family",
             CurrentUser,
             "Вы",
-            isOwner: true,
-            enabledOwnDeviceCount: 1,
+            IsOwner: true,
+            EnabledOwnDeviceCount: 1,
             [
                 new FolderPersonAccess(FamilyArchive, "Family Archive", Maria,
                     FolderRole.Reader, MembershipState.Active)
@@ -124,8 +124,8 @@ internal static class ContactFolderVisualFixture
             "~/Pictures/Photos 2025",
             CurrentUser,
             "Вы",
-            isOwner: true,
-            enabledOwnDeviceCount: 2,
+            IsOwner: true,
+            EnabledOwnDeviceCount: 2,
             [
                 new FolderPersonAccess(Photos, "Photos 2025", Maria,
                     FolderRole.Editor, MembershipState.Pending)
@@ -138,8 +138,8 @@ internal static class ContactFolderVisualFixture
             "~/VellaTor/Brand Library",
             Maria,
             "Мария Котова",
-            isOwner: false,
-            enabledOwnDeviceCount: 1,
+            IsOwner: false,
+            EnabledOwnDeviceCount: 1,
             [
                 new FolderPersonAccess(BrandLibrary, "Brand Library", Boris,
                     FolderRole.Reader, MembershipState.Active)

@@ -18,6 +18,12 @@ public sealed record FolderPersonAccess(
     string? SourceInvitationId = null,
     ContactStatus ContactStatus = ContactStatus.Unknown)
 {
+    /// <summary>A contact's access to a folder that contact does not own.</summary>
+    public FolderPersonAccess(string FolderId, string FolderDisplayName, string ContactUserId, FolderRole Role, MembershipState State)
+        : this(FolderId, FolderDisplayName, ContactUserId, Role, State, IsFolderOwner: false)
+    {
+    }
+
     /// <summary>Zugang ist tatsächlich gewährt (aktiv oder bereits verpflichtet).</summary>
     public bool IsGranted => State is MembershipState.Active or MembershipState.Committed;
 

@@ -11,4 +11,10 @@ public enum DeviceCoherenceKind
     Connected,
     Blocked,
     Unreachable,
+    /// <summary>The device's status could not be read.</summary>
+    Unavailable,
+    /// <summary>The status read did not answer in time.</summary>
+    TimedOut,
+    /// <summary>The device waits on another device before it can sync.</summary>
+    Waiting,
 }

@@ -71,6 +71,9 @@ namespace VellaTor.Launcher.Cross.State
                 ? Loc.T("Devices_Coherence_Syncing_One")
                 : Loc.TF("Devices_Coherence_Syncing_Many", Count),
             DeviceCoherenceKind.UpToDate => Loc.T("Devices_Coherence_UpToDate"),
+            DeviceCoherenceKind.Unavailable => Loc.T("Devices_Coherence_Unavailable"),
+            DeviceCoherenceKind.TimedOut => Loc.T("Devices_Coherence_TimedOut"),
+            DeviceCoherenceKind.Waiting => Loc.T("Devices_Coherence_Waiting"),
             _ => Loc.T("Devices_Status_Online"),
         };
     }
