@@ -18,7 +18,7 @@ public sealed record FolderPersonAccess(
     string? SourceInvitationId = null,
     ContactStatus ContactStatus = ContactStatus.Unknown)
 {
-    /// <summary>A person's access to a folder they do not own (the form the QA fixtures build).</summary>
+    /// <summary>A contact's access to a folder that contact does not own.</summary>
     public FolderPersonAccess(string FolderId, string FolderDisplayName, string ContactUserId, FolderRole Role, MembershipState State)
         : this(FolderId, FolderDisplayName, ContactUserId, Role, State, IsFolderOwner: false)
     {
