@@ -202,7 +202,8 @@ public static class ClipboardHtmlSanitizer
         string context,
         int start,
         int end,
-        bool allowImageCompanion = false)
+        bool allowImageCompanion = false,
+        bool requireHydration = false)
     {
         ArgumentNullException.ThrowIfNull(context);
         // start and end are UTF-16 offsets into context, and end is exclusive. An empty or
@@ -218,6 +219,14 @@ public static class ClipboardHtmlSanitizer
         foreach (var child in source.Children)
         {
             if (ExtractSelection(child, context, start, end) is { } node) root.Children.Add(node);
+        }
+
+        // With requireHydration, the selection must resolve inside the document's element tree
+        // (it is rebuilt from its ancestor elements); a range that yields only bare top-level
+        // text, or nothing, throws.
+        if (requireHydration && !root.Children.Any(static child => child.Tag is not null))
+        {
+            throw new ClipboardBundleFormatException("Native clipboard selection lies outside the document's elements.");
         }
 
         // With allowImageCompanion, a selection without text yields the "<img>" marker and empty
