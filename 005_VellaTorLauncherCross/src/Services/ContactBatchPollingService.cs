@@ -229,7 +229,7 @@ internal sealed partial class ContactBatchPollingService : IDisposable
         IDisposable? operation = null;
         // The verified operation hands back a disposable through ref. The using block disposes it
         // after the receive completes, and it tolerates null.
-        var transfer = session.Client.CreateVerifiedOperation(ref operation);
+        var transfer = session.Client.CreateVerifiedOperation(out operation);
         using (operation)
         {
             return await ContactBatchReceiver.ReceiveAsync(

@@ -8,4 +8,4 @@ namespace VellaTor.Launcher.Cross.Services;
 /// </summary>
 internal sealed record ContactBatchReceiveResult(
     ReceivedContactBatchRecord? Receipt,
-    string? Error);
+    string? Error = null);

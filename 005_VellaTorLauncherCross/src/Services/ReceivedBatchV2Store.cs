@@ -105,4 +105,8 @@ internal sealed class ReceivedBatchV2Store
     }
     internal static bool SafeExistingAncestor(string path) { var directory = new DirectoryInfo(path); while (!directory.Exists && directory.Parent is not null) directory = directory.Parent; return FolderSessionPathSafety.IsSafeFolderSessionPath(directory.FullName); }
 }
-internal sealed record ReceivedContactBatchSlot(int Index, string LocalFileName, ManualTransferEncryptedManifest Logical, ReceivedTransferRecord? Receipt = null, bool EverPublished = false, string? LocalError = null);
+internal sealed record ReceivedContactBatchSlot(int Index, string LocalFileName, ManualTransferEncryptedManifest Logical, ReceivedTransferRecord? Receipt = null, bool EverPublished = false, string? LocalError = null)
+{
+    /// <summary>Settable: a refresh forces the changed-locally error onto a rebuilt slot.</summary>
+    public string? LocalError { get; set; } = LocalError;
+}
