@@ -320,7 +320,7 @@ internal static class ManualTransferBatchV2Receiver
             slot.TransferId!, _journal.LocalSlots[slot.Index].LocalFileName, _journal.Manifest.SenderDeviceName, slot.SizeBytes!.Value,
             DateTimeOffset.UtcNow.ToString("O"), FinalPath(slot.Index), context.OwnerAccountId, context.OwnerRelay,
             ReceivedTransferAckState.Pending, slot.NoteText, context.DeviceId, context.AccountGeneration, slot.ContentHash!,
-            _journal.Manifest.BatchId, slot.Index, false, false, false, SchemaVersion: 2);
+            _journal.Manifest.BatchId, slot.Index, false, false, false, ProtocolVersion: 2);
 
         private async Task<bool> MatchesAsync(string path, ManualTransferBatchSlotV2 slot)
         {

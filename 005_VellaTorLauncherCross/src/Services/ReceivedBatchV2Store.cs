@@ -40,6 +40,15 @@ internal sealed class ReceivedBatchV2Store
         if (value is null || value.Version != 2 || value.Manifest is null || value.Manifest.BatchId != batchId || !context.Owns(value.OwnerAccountId, value.RelayBaseUrl, value.OwnerDeviceId, value.OwnerGeneration) || ManualTransferBatchV2Validator.Validate(value.Manifest, context, null) is not null || value.LocalSlots is null || value.LocalSlots.Count != value.Manifest.OriginalItemCount || value.LocalSlots.Where((slot, index) => slot is null || slot.Index != index || string.IsNullOrWhiteSpace(slot.LocalFileName) || !SafeName(slot.LocalFileName)).Any() || value.LocalSlots.Select(s => s.LocalFileName).Distinct(value.CaseSensitiveRoot == true ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase).Count() != value.LocalSlots.Count || !Guid.TryParseExact(value.PublishToken, "N", out _) || !ValidPathsAndMirrors(value, context))throw new InvalidDataException("Batch receipt journal is malformed or belongs to a different scope.");
         return value;
     }
+    /// <summary>
+    /// The journal of this batch for the context, or null when there is none or it cannot be
+    /// read or validated.
+    /// </summary>
+    internal ReceivedBatchRecordV2? Find(string batchId, TransferOperationContext context)
+    {
+        try { return Load(context, batchId); }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException) { return null; }
+    }
     private static bool SafeName(string name) => name is not "." and not ".." && !name.Contains('/') && !name.Contains('\\') && Path.GetFileName(name) == name;
     private static bool ValidPathsAndMirrors(ReceivedBatchRecordV2 value, TransferOperationContext context)
     {
