@@ -26,5 +26,7 @@ public enum OperationEligibility
     /// <summary>
     /// Unknown is 8, not 0, so default(OperationEligibility) is Eligible.
     /// </summary>
-    Unknown = 8
+    Unknown = 8,
+    /// <summary>No eligibility applies: the outcome does not belong to a resumable operation (a sync-check verdict).</summary>
+    None = 9
 }

@@ -125,6 +125,14 @@ public enum SyncCheckCellState {
     SentMatches = Match,
     Sending = Busy,
     Unavailable = MissingFolder,
+
+    // The sync-check dialog's names for the same cells.
+    Agree = Match,
+    Disagree = Differs,
+    ResponseThenBusy = Busy,
+    Donor = WaitingForDonor,
+    Missing = MissingFolder,
+    Quarantined = Blocked,
 }
 
 /// <summary>
@@ -144,4 +152,12 @@ public enum SyncCheckStatus {
     Waiting = WaitingForDonor,
     LocalUnindexed = Divergence,
     Unavailable = Blocked,
+
+    // The sync-check service's and dialog's names for the statuses above.
+    Divergent = Divergence,
+    Match = Pass,
+    MatchOffline = PassOffline,
+    NotResponding = Incomplete,
+    InProgress = Busy,
+    Donor = WaitingForDonor,
 }
