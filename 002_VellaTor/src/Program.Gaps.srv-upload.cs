@@ -97,8 +97,8 @@ internal partial class Program
 
     /// <summary>
     /// The check for requests that change relay data (upload sessions, chunks, completion): the same
-    /// credentials as <see cref="RequireTokenAsync"/>; a request whose body is still arriving after
-    /// the server began stopping is refused with 503 so it is retried against the next instance.
+    /// credentials as <see cref="RequireTokenAsync"/>; once the server has begun stopping a write is
+    /// refused with 503 and a retry hint, so the client repeats it against the next instance.
     /// </summary>
     internal static async Task<IResult?> RequireWriteTokenAsync(HttpRequest request, string? apiToken, string dbPath)
     {
