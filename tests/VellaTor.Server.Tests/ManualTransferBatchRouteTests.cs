@@ -7,20 +7,21 @@ namespace VellaTor.Server.Tests;
 
 /// <summary>
 /// Manual transfer batches between two devices of one account: the sender sees its other device as
-/// a target, a batch whose items carry no end-to-end admission is refused, and the sender's
-/// history stays empty.
+/// a target; without the account's end-to-end key set a device cannot announce batch support, a
+/// batch whose items carry no end-to-end admission is refused, and the sender's history stays empty.
 /// </summary>
 public sealed class ManualTransferBatchRouteTests
 {
     [Fact]
     public async Task The_other_device_is_a_target_and_a_plaintext_batch_is_refused()
     {
-        await using var server = await RunningServer.StartAsync();
+        await using var server = await RunningServer.StartAsync("--public-url", "http://127.0.0.1:{port}");
         var sender = await ShareLinkRouteTests.RegisterDeviceAsync(server, "u1", "desk-1");
         await ShareLinkRouteTests.RegisterDeviceAsync(server, "u1", "laptop-1");
         server.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", sender);
 
         using var targets = await server.Client.GetAsync("/manual-transfer-batches/targets");
+        using var capability = await server.Client.PutAsync("/manual-transfer-batches/capability", null);
         using var plaintext = await server.Client.PostAsJsonAsync("/manual-transfer-batches", new
         {
             clientBatchId = "batch-1",
@@ -41,6 +42,8 @@ public sealed class ManualTransferBatchRouteTests
         Assert.Equal(HttpStatusCode.OK, targets.StatusCode);
         var listed = (await targets.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("targets");
         Assert.Equal(["laptop-1"], listed.EnumerateArray().Select(target => target.GetProperty("id").GetString()));
+        Assert.Equal(HttpStatusCode.Conflict, capability.StatusCode);
+        Assert.Contains("manual_e2e_account_key_approval_required", await capability.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, plaintext.StatusCode);
         Assert.Contains("manual_batch_limit_exceeded", await plaintext.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.OK, history.StatusCode);

@@ -101,8 +101,9 @@ internal static partial class ManualTransferE2eEndpoints
                 context.Request.Path.Value!.StartsWith(Prefix, StringComparison.Ordinal);
             // Own-account uploads and batch routes validate against the same relay and read the
             // admission header's context before their body (Admitted).
-            if (e2ePath || context.Request.Path.StartsWithSegments("/manual-transfers", StringComparison.Ordinal)
-                || context.Request.Path.StartsWithSegments("/manual-transfer-batches", StringComparison.Ordinal))
+            var manualPath = e2ePath || context.Request.Path.StartsWithSegments("/manual-transfers", StringComparison.Ordinal)
+                || context.Request.Path.StartsWithSegments("/manual-transfer-batches", StringComparison.Ordinal);
+            if (manualPath)
             {
                 // Responses carry key material and signed capabilities, so they must never be
                 // cached.
@@ -123,7 +124,17 @@ internal static partial class ManualTransferE2eEndpoints
                         relay, StringComparison.OrdinalIgnoreCase) ? relay : null;
                 }
             }
-            await next(context);
+            // A refused E2E check answers with its code (Failure's error/reasonCode/accountScope
+            // shape) instead of failing the request.
+            try
+            {
+                await next(context);
+            }
+            catch (VellaTor.Core.Transfers.ManualTransferE2eException refused) when (manualPath && !context.Response.HasStarted)
+            {
+                await Failure(refused.Code, StatusCodes.Status409Conflict, refused.ReasonCode, refused.AccountScope)
+                    .ExecuteAsync(context);
+            }
         });
         app.MapGet("/manual-transfers/e2e/state", async (HttpRequest request) =>
         {
