@@ -34,8 +34,8 @@ internal partial class Program
                 historyOnly
             )
         {
-            ClipboardEventProjection
-                projection = new ClipboardEventProjection
+            ClipboardProjectionScope
+                projection = new ClipboardProjectionScope
                 (
                 );
             var accountCheck = await RequireAccountAsync(request, metadataDbPath);
@@ -198,7 +198,7 @@ internal partial class Program
                       new
                       {
                           limit = resolvedLimit,
-                          events = events.Select(projection.ToResponse),
+                          events = events.Select(projection.ToView),
                           applies = applies.Select
                                    (
                                        applied =>

@@ -158,4 +158,122 @@ internal partial class Program
     /// <summary>The folder key an invite carries for an E2E folder (sealed by the inviter), or null when it carries none.</summary>
     internal static string? ResolveE2eFolderKeyCiphertext(InviteRecord invite) =>
         string.IsNullOrWhiteSpace(invite.E2eFolderKeyCiphertext) ? null : invite.E2eFolderKeyCiphertext;
+
+    /// <summary>A refused device-key proof, as the other problem answers (see <see cref="ProblemResult"/>).</summary>
+    internal static IResult ProofFailure(int statusCode, string reasonCode, string detail) =>
+        ProblemResult(statusCode, reasonCode, detail);
+
+    /// <summary>The explicit recipients of each event, under the name the history handlers use (see <see cref="ListClipboardRecipientsAsync"/>).</summary>
+    internal static Task<Dictionary<long, IReadOnlyList<string>>> GetEventRecipientDeviceIdsAsync(string dbPath, string? userId, IReadOnlyList<long> eventIds) =>
+        ListClipboardRecipientsAsync(dbPath, userId, eventIds);
+
+    /// <summary>
+    /// The account's clipboard events, newest first, at most <paramref name="limit"/>: with
+    /// <paramref name="includeAccountWide"/> every event of the account, else those the device may
+    /// see (its own, broadcast ones and those naming it, as <see cref="ListClipboardEventsAsync"/>);
+    /// with <paramref name="historyOnly"/> only history-eligible ones; with a positive
+    /// <paramref name="beforeEventId"/> only events up to that id.
+    /// </summary>
+    internal static async Task<List<ClipboardEventRecord>> GetClipboardEventsAsync(
+        string dbPath,
+        int limit,
+        string? userId,
+        string deviceId,
+        bool historyOnly,
+        bool includeAccountWide,
+        long beforeEventId)
+    {
+        var result = new List<ClipboardEventRecord>();
+        if (string.IsNullOrWhiteSpace(userId))
+        {
+            return result;
+        }
+
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT id, origin_platform, origin_device_id, content_type, text, payload_base64, created_at_utc, folder_id,
+                   encrypted, client_event_id, key_version, save_to_history
+            FROM clipboard_events
+            WHERE user_id = @user_id
+              AND (@before_event_id = 0 OR id <= @before_event_id)
+              AND (@history_only = 0 OR save_to_history = 1)
+              AND (
+                  @account_wide = 1
+                  OR origin_device_id = @device_id
+                  OR NOT EXISTS (SELECT 1 FROM clipboard_event_recipients cer WHERE cer.event_id = clipboard_events.id)
+                  OR EXISTS (SELECT 1 FROM clipboard_event_recipients cer WHERE cer.event_id = clipboard_events.id AND cer.device_id = @device_id)
+              )
+            ORDER BY id DESC
+            LIMIT @limit;
+            """;
+        command.AddParam("@user_id", userId.Trim());
+        command.AddParam("@device_id", deviceId);
+        command.AddParam("@before_event_id", Math.Max(0, beforeEventId));
+        command.AddParam("@history_only", historyOnly ? 1 : 0);
+        command.AddParam("@account_wide", includeAccountWide ? 1 : 0);
+        command.AddParam("@limit", Math.Max(1, limit));
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            result.Add(new ClipboardEventRecord(
+                reader.GetI64(0),
+                reader.GetString(1),
+                reader.GetString(2),
+                reader.IsDBNull(3) ? "text/plain" : reader.GetString(3),
+                reader.GetString(4),
+                reader.IsDBNull(5) ? null : reader.GetString(5),
+                DateTimeOffset.Parse(reader.GetString(6)),
+                reader.IsDBNull(7) ? null : reader.GetString(7),
+                !reader.IsDBNull(8) && reader.GetI64(8) != 0,
+                reader.IsDBNull(9) ? null : reader.GetString(9),
+                reader.IsDBNull(10) ? 0 : reader.GetI32(10),
+                reader.GetI64(11) != 0));
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Restores a history event to the account's clipboard: a copy of it (content, origin, folder,
+    /// encryption, history eligibility and recipients) becomes the newest event, which the devices'
+    /// long polls then deliver. False when the account holds no such event.
+    /// </summary>
+    internal static async Task<bool> MarkClipboardEventRestoredAsync(string dbPath, long eventId, string userId)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var transaction = await connection.BeginTransactionAsync();
+        await using var copy = connection.CreateCommand();
+        copy.Transaction = transaction;
+        copy.CommandText = """
+            INSERT INTO clipboard_events(origin_platform, origin_device_id, content_type, text, payload_base64, created_at_utc, folder_id, user_id, encrypted, client_event_id, key_version, save_to_history)
+            SELECT origin_platform, origin_device_id, content_type, text, payload_base64, @created_at_utc, folder_id, user_id, encrypted, NULL, key_version, save_to_history
+            FROM clipboard_events
+            WHERE id = @event_id AND user_id = @user_id
+            RETURNING id;
+            """;
+        copy.AddParam("@created_at_utc", DateTimeOffset.UtcNow.UtcDateTime.ToString("O"));
+        copy.AddParam("@event_id", eventId);
+        copy.AddParam("@user_id", userId);
+        var restoredId = await copy.ExecuteScalarAsync();
+        if (restoredId is null or DBNull)
+        {
+            await transaction.RollbackAsync();
+            return false;
+        }
+
+        await using var recipients = connection.CreateCommand();
+        recipients.Transaction = transaction;
+        recipients.CommandText = """
+            INSERT INTO clipboard_event_recipients(event_id, device_id)
+            SELECT @restored_id, device_id FROM clipboard_event_recipients WHERE event_id = @event_id;
+            """;
+        recipients.AddParam("@restored_id", Convert.ToInt64(restoredId));
+        recipients.AddParam("@event_id", eventId);
+        await recipients.ExecuteNonQueryAsync();
+        await transaction.CommitAsync();
+        return true;
+    }
 }
