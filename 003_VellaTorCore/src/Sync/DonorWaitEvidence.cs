@@ -18,4 +18,7 @@ public enum DonorWaitEvidence
 
     /// <summary>The launcher's name: the wait ran out with every source checked and none found.</summary>
     Expired = CheckedSourcesMissing,
+
+    /// <summary>The projector's name: no other source holds the files, so this copy is the only one.</summary>
+    OnlyCopy = CheckedSourcesMissing,
 }

@@ -27,6 +27,12 @@ public sealed record SyncStatusReport
         MaxDepth = 16,
     };
 
+    /// <summary>The status-line contract this build writes.</summary>
+    public const int ContractVersion = 1;
+
+    /// <summary>The contract version the line was written under (serialized as "v").</summary>
+    public int V { get; init; } = ContractVersion;
+
     public string FolderId { get; init; } = string.Empty;
     public SyncPhase Phase { get; init; }
     public SyncCause Cause { get; init; }
