@@ -591,19 +591,4 @@ public partial class MainWindow : Window
             && (accountPoll == DeviceCatalogRefreshResult.Unreachable
                 || reports.Any(r => r.Cause == SyncCause.AgentBlocked));
     }
-
-    /// <summary>Human attention reason — no raw report text.</summary>
-    internal static string DescribeTerminalWait(
-        FolderRowKind kind,
-        SyncStatusReport r,
-        DonorWaitPeers peers = default)
-        => kind switch
-        {
-            FolderRowKind.NoSubscriber => r.QueuedUploads > 0
-                ? Loc.TF("Dash_Attention_NoSubscriber", r.QueuedUploads)
-                : Loc.T("Dash_Attention_NoSubscriberNone"),
-            FolderRowKind.WaitingDonor => DescribeDonorWait(r, peers),
-            FolderRowKind.StrandedNoDonor => DescribeDonorWait(r, peers),
-            _ => string.Empty,
-        };
 }

@@ -21,4 +21,7 @@ public enum DonorWaitEvidence
 
     /// <summary>A donor answered but gave only part of what the wait needs (the launcher's attention rule reads it).</summary>
     PartialResponse = 4,
+
+    /// <summary>This device holds the only copy of a file a peer is waiting for (a stranded folder's critical risk).</summary>
+    OnlyCopy = 5,
 }

@@ -27,6 +27,12 @@ public sealed record SyncStatusReport
         MaxDepth = 16,
     };
 
+    /// <summary>The version of this report's contract the agent wrote it in ("v" in the line).</summary>
+    public const int CurrentContractVersion = 1;
+
+    /// <summary>The contract version the report was written in; the launcher's folder diagnosis shows it.</summary>
+    public int V { get; init; } = CurrentContractVersion;
+
     public string FolderId { get; init; } = string.Empty;
     public SyncPhase Phase { get; init; }
     public SyncCause Cause { get; init; }

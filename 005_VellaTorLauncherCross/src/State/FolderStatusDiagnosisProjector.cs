@@ -1781,7 +1781,7 @@ internal static class FolderStatusDiagnosisProjector
     {
         return new FolderStatusAction(id, Loc.T(ActionKey(id)),
             IsEnabled: false,
-            DisabledReason: Loc.T("FolderDiagnosis_Action_Unavailable"));
+            UnavailableReason: Loc.T("FolderDiagnosis_Action_Unavailable"));
     }
 
     private static string ActionKey(FolderStatusActionId id)
