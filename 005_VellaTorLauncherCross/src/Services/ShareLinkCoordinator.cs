@@ -292,11 +292,11 @@ internal sealed class ShareLinkCoordinator
                         guardedProgress,
                         operation.Cancellation.Token,
                         expiresInHours,
-                        operationId: operationId,
-                        contentHash: contentHash,
-                        noteText: normalizedNote,
-                        encryptionKey: encryptionKey,
-                        noncePrefix: noncePrefix));
+                        OperationId: operationId,
+                        ContentHash: contentHash,
+                        NoteText: normalizedNote,
+                        EncryptionKey: encryptionKey,
+                        NoncePrefix: noncePrefix));
 
                 if (!IsCurrent(operation))
                 {
@@ -590,7 +590,7 @@ internal sealed class ShareLinkCoordinator
                 var retryKeyMatches = _retryIntentStore.TryLoadOrCreateE2eKeys(
                     identity.AccountScope,
                     _retryIdentity.OperationId,
-                    createIfMissing: false,
+                    allowCreate: false,
                     out var loadedEncryptionKey,
                     out var loadedNoncePrefix)
                     && IsCurrent(operation)
@@ -651,7 +651,7 @@ internal sealed class ShareLinkCoordinator
                 : _retryIntentStore.TryLoadOrCreateE2eKeys(
                     identity.AccountScope,
                     operationId,
-                    createIfMissing: false,
+                    allowCreate: false,
                     out encryptionKey,
                     out noncePrefix);
             if (!keyMaterialAvailable || string.IsNullOrWhiteSpace(operationId))
@@ -891,7 +891,7 @@ internal sealed class ShareLinkCoordinator
             expiresInHours: request.ExpiresInHours,
             noteText: request.NoteText,
             operationId: request.OperationId,
-            contentHash: request.ContentHash,
+            expectedContentHash: request.ContentHash,
             encryptionKey: request.EncryptionKey
                 ?? throw new InvalidOperationException("Share-link E2E key is missing."),
             noncePrefix: request.NoncePrefix
