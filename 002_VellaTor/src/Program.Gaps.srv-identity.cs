@@ -1,5 +1,7 @@
 using System.Data.Common;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using VellaTor.Core.Storage;
 using VellaTor.Core.Data;
 using VellaTor.Server;
 
@@ -275,5 +277,290 @@ internal partial class Program
         await recipients.ExecuteNonQueryAsync();
         await transaction.CommitAsync();
         return true;
+    }
+
+    // ---- The legacy sync handlers of Program.37 (trash, additive rename, rename hints, changes
+    // batch, manual sweep and repair), under the machine names they call.
+
+    /// <summary>The folder a legacy sync request acts in (see <see cref="GetRequestFolderId"/>).</summary>
+    internal static string ekb(HttpRequest request) => GetRequestFolderId(request);
+
+    /// <summary>The folder whose trash is listed (see <see cref="GetRequestFolderId"/>).</summary>
+    internal static string ejx(HttpRequest request) => GetRequestFolderId(request);
+
+    /// <summary>The read check of a legacy sync request (see <see cref="RequireTokenAsync"/>).</summary>
+    internal static Task<IResult?> ekk(HttpRequest request, string? apiToken, string dbPath) =>
+        RequireTokenAsync(request, apiToken, dbPath);
+
+    /// <summary>The write check of a legacy sync request (see <see cref="RequireWriteTokenAsync"/>).</summary>
+    internal static Task<IResult?> ekl(HttpRequest request, string? apiToken, string dbPath) =>
+        RequireWriteTokenAsync(request, apiToken, dbPath);
+
+    /// <summary>Whether the request carries the operator's API token (see <see cref="IsAuthorized"/>).</summary>
+    internal static bool ekf(HttpRequest request, string? apiToken) => IsAuthorized(request, apiToken);
+
+    /// <summary>The request's usable bearer session, or null (see <see cref="ValidateSessionAsync(HttpRequest, string)"/>).</summary>
+    internal static Task<AuthAccessValidation?> eky(HttpRequest request, string dbPath) =>
+        ValidateSessionAsync(request, dbPath);
+
+    /// <summary>The actor id the audit records for an operator-token change that names no account or device.</summary>
+    private const string OperatorActorId = "operator";
+
+    /// <summary>
+    /// Who makes a sync mutation and in which role, or the refusal: the operator's API token acts as
+    /// the folder's owner on behalf of the device it names (X-Device-Id; "operator" when none); a bearer session acts in
+    /// its account's live role in the request's folder (403 folder_access_denied without one; a
+    /// named X-Device-Id must be the session's device).
+    /// </summary>
+    internal static async Task<(SyncMutationActor? Actor, IResult? Failure)> ekn(HttpRequest request, string? apiToken, string dbPath)
+    {
+        var folderId = GetRequestFolderId(request);
+        var claimedDevice = request.Headers["X-Device-Id"].FirstOrDefault()?.Trim();
+        var clientVersion = ResolveClientVersion(request);
+        var platform = request.Headers["X-VellaTor-Platform"].FirstOrDefault()?.Trim();
+        if (string.IsNullOrEmpty(platform))
+        {
+            platform = "unknown";
+        }
+        if (IsAuthorized(request, apiToken))
+        {
+            var folder = await GetFolderAsync(dbPath, folderId);
+            return (new SyncMutationActor(folder?.UserId ?? OperatorActorId, string.IsNullOrEmpty(claimedDevice) ? OperatorActorId : claimedDevice,
+                null, FolderRoleVocabulary.Owner, clientVersion, platform, request.HttpContext.TraceIdentifier), null);
+        }
+
+        var (session, failure) = await AuthorizeBearerSessionAsync(request, dbPath);
+        if (failure is not null)
+        {
+            return (null, failure);
+        }
+
+        if (!string.IsNullOrEmpty(claimedDevice) && !string.Equals(claimedDevice, session!.DeviceId, StringComparison.Ordinal))
+        {
+            return (null, EndpointSecurityResponses.DeviceSessionMismatch(claimedDevice));
+        }
+
+        var role = await GetFolderRoleAsync(dbPath, session!.UserId, folderId);
+        if (role is null)
+        {
+            return (null, Results.Json(new { error = "folder_access_denied", folderId }, statusCode: StatusCodes.Status403Forbidden));
+        }
+
+        return (new SyncMutationActor(session.UserId, session.DeviceId, session.SessionId, role, clientVersion, platform,
+            request.HttpContext.TraceIdentifier), null);
+    }
+
+    /// <summary>Whether a folder role may change content: the owner and members (editors); a viewer may not.</summary>
+    internal static bool enf(string? role) =>
+        (role ?? string.Empty).Trim().ToLowerInvariant() is FolderRoleVocabulary.Owner
+        || FolderRoleVocabulary.NormalizeGrantableStorageRole(role) == FolderRoleVocabulary.Member;
+
+    /// <summary>403 content_mutation_role_denied: the caller's role in the folder may not change its content.</summary>
+    internal static IResult ekm(string folderId, string? role) =>
+        Results.Problem(
+            detail: "This folder role can read but not change the folder's content.",
+            statusCode: StatusCodes.Status403Forbidden,
+            title: "Content changes not allowed",
+            extensions: new Dictionary<string, object?>
+            {
+                ["error"] = "content_mutation_role_denied",
+                ["reasonCode"] = "content_mutation_role_denied",
+                ["folderId"] = folderId,
+                ["role"] = FolderRoleVocabulary.ToPresentationRole(role ?? string.Empty)
+            });
+
+    /// <summary>The highest version any record of the path holds in the folder; 0 when it has none.</summary>
+    internal static async Task<int> eqh(string dbPath, string folderId, string relativePath)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COALESCE(MAX(version), 0) FROM file_records WHERE folder_id = @folder_id AND relative_path = @relative_path;";
+        command.AddParam("@folder_id", folderId);
+        command.AddParam("@relative_path", relativePath);
+        return Convert.ToInt32(await command.ExecuteScalarAsync());
+    }
+
+    /// <summary>
+    /// The record whose content a path's restore or rename copies: with
+    /// <paramref name="skipDeletions"/> (a restore from trash) the newest record that still holds
+    /// content, past the deletion; without, the path's newest record, null when that is a deletion.
+    /// </summary>
+    internal static async Task<FileRecord?> eql(string dbPath, string folderId, string relativePath, bool skipDeletions)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT " + FileRecordColumns + """
+             FROM file_records
+            WHERE folder_id = @folder_id AND relative_path = @relative_path
+              AND (@skip_deletions = 0 OR is_deleted = 0)
+            ORDER BY version DESC
+            LIMIT 1;
+            """;
+        command.AddParam("@folder_id", folderId);
+        command.AddParam("@relative_path", relativePath);
+        command.AddParam("@skip_deletions", skipDeletions ? 1 : 0);
+        await using var reader = await command.ExecuteReaderAsync();
+        if (!await reader.ReadAsync())
+        {
+            return null;
+        }
+
+        var record = ReadFileRecord(reader);
+        return record.IsDeleted ? null : record;
+    }
+
+    /// <summary>A record copied from a source's staged content (see <see cref="CommitDerivedFileRecordAsync"/>).</summary>
+    internal static Task<bool> eqt(
+        string dbPath,
+        string sourceRecordId,
+        FileRecord derivedRecord,
+        int historyPerPath,
+        SyncMutationAuditWrite? mutationAudit,
+        string? derivedOriginDeviceId,
+        CancellationToken cancellationToken) =>
+        CommitDerivedFileRecordAsync(dbPath, sourceRecordId, derivedRecord, historyPerPath, mutationAudit!, derivedOriginDeviceId!, cancellationToken);
+
+    /// <summary>
+    /// After a copy was refused because the source's content is gone: when the source's staged blob
+    /// file is missing its row is expired (as the staged repair does), so the uploader is asked to
+    /// restage it.
+    /// </summary>
+    internal static async Task ndr(FileRecord source)
+    {
+        if (string.IsNullOrWhiteSpace(source.StoredFileName)
+            || await stagedBlobStorage.ExistsAsync(source.StoredFileName, CancellationToken.None))
+        {
+            return;
+        }
+
+        await using var connection = ServerDb.Create(metadataDbPath);
+        await connection.OpenAsync();
+        await using var transaction = await connection.BeginTransactionAsync();
+        await using var update = connection.CreateCommand();
+        update.Transaction = transaction;
+        update.CommandText = "UPDATE staged_blobs SET status = 'expired' WHERE id = @id AND status = 'staged' AND stored_file_name = @stored_file_name;";
+        update.AddParam("@id", source.Id);
+        update.AddParam("@stored_file_name", source.StoredFileName);
+        if (await update.ExecuteNonQueryAsync() > 0)
+        {
+            await RecordUploadOperationStateAsync(connection, transaction, source.Id, UploadOperationState.Expired,
+                "expired due to missing staged blob file");
+            Interlocked.Increment(ref stagedBlobsExpiredRepairCounter);
+        }
+
+        await transaction.CommitAsync();
+    }
+
+    /// <summary>Starts a maintenance sweep in the background (the write-count trigger); its failures are recorded by the sweep.</summary>
+    internal static void myy()
+    {
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await RunMaintenanceSweepAsync("write_count");
+            }
+            catch (Exception exception)
+            {
+                app.Logger.LogError(exception, "Maintenance sweep after writes failed");
+            }
+        });
+    }
+
+    /// <summary>A maintenance sweep now (see <see cref="RunMaintenanceSweepAsync"/>).</summary>
+    internal static Task<MaintenanceSweepResult> mzg(string trigger) => RunMaintenanceSweepAsync(trigger);
+
+    /// <summary>After a staged repair: blob files no row refers to any more are removed (see <see cref="CleanupLooseBlobsAsync"/>).</summary>
+    internal static Task<int> erl(string dbPath, IBlobStorage blobStorage) => CleanupLooseBlobsAsync(dbPath, blobStorage);
+
+    /// <summary>Whether the same rename hint (source path and version to the same target) is already in the folder's change feed.</summary>
+    internal static async Task<bool> eqm(string dbPath, string folderId, string oldPath, int sourceVersion, string newPath)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT 1 FROM change_events
+            WHERE folder_id = @folder_id AND relative_path = @old_path AND version = @version
+              AND renamed_to_relative_path = @new_path AND operation IN ('renamehint', 'upsert')
+            LIMIT 1;
+            """;
+        command.AddParam("@folder_id", folderId);
+        command.AddParam("@old_path", oldPath);
+        command.AddParam("@version", sourceVersion);
+        command.AddParam("@new_path", newPath);
+        return await command.ExecuteScalarAsync() is not null;
+    }
+
+    private const string TrashItemColumns =
+        "id, relative_path, deleted_record_id, deleted_version, deleted_at_utc, expires_at_utc, restored_at_utc, restore_record_id, folder_id";
+
+    private static TrashItemRecord ReadTrashItem(DbDataReader reader) => new(
+        reader.GetString(0),
+        reader.GetString(1),
+        reader.GetString(2),
+        reader.GetI32(3),
+        DateTimeOffset.Parse(reader.GetString(4)),
+        DateTimeOffset.Parse(reader.GetString(5)),
+        reader.IsDBNull(6) ? null : DateTimeOffset.Parse(reader.GetString(6)),
+        reader.IsDBNull(7) ? null! : reader.GetString(7),
+        reader.GetString(8));
+
+    /// <summary>The folder's trash: entries not restored and not expired at <paramref name="nowUtc"/>, newest deletion first.</summary>
+    internal static async Task<List<TrashItemRecord>> eqc(string dbPath, string folderId, DateTimeOffset nowUtc)
+    {
+        var items = new List<TrashItemRecord>();
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT " + TrashItemColumns + """
+             FROM trash_items
+            WHERE folder_id = @folder_id AND restored_at_utc IS NULL AND expires_at_utc > @now
+            ORDER BY deleted_at_utc DESC;
+            """;
+        command.AddParam("@folder_id", folderId);
+        command.AddParam("@now", nowUtc.UtcDateTime.ToString("O"));
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            items.Add(ReadTrashItem(reader));
+        }
+
+        return items;
+    }
+
+    /// <summary>The path's newest trash entry still restorable at <paramref name="nowUtc"/>; null when there is none.</summary>
+    internal static async Task<TrashItemRecord?> eqd(string dbPath, string folderId, string relativePath, DateTimeOffset nowUtc)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT " + TrashItemColumns + """
+             FROM trash_items
+            WHERE folder_id = @folder_id AND relative_path = @relative_path
+              AND restored_at_utc IS NULL AND expires_at_utc > @now
+            ORDER BY deleted_at_utc DESC
+            LIMIT 1;
+            """;
+        command.AddParam("@folder_id", folderId);
+        command.AddParam("@relative_path", relativePath);
+        command.AddParam("@now", nowUtc.UtcDateTime.ToString("O"));
+        await using var reader = await command.ExecuteReaderAsync();
+        return await reader.ReadAsync() ? ReadTrashItem(reader) : null;
+    }
+
+    /// <summary>Links a trash entry to the record that restored it; an entry restored already keeps its first restore.</summary>
+    internal static async Task eqe(string dbPath, string trashItemId, string restoreRecordId, DateTimeOffset nowUtc)
+    {
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "UPDATE trash_items SET restored_at_utc = @now, restore_record_id = @restore_record_id WHERE id = @id AND restored_at_utc IS NULL;";
+        command.AddParam("@now", nowUtc.UtcDateTime.ToString("O"));
+        command.AddParam("@restore_record_id", restoreRecordId);
+        command.AddParam("@id", trashItemId);
+        await command.ExecuteNonQueryAsync();
     }
 }

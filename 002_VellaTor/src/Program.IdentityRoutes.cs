@@ -15,7 +15,8 @@ partial class Program
     /// device keys and clipboard reads of Program.42 (the launcher's ClipboardSyncService reads
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
-    /// /me/device-key-proof).
+    /// /me/device-key-proof), and the agent's legacy sync changes of Program.37 (POST /rename,
+    /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names).
     /// </summary>
     static void MapIdentityRoutes(WebApplication app)
     {
@@ -24,6 +25,9 @@ partial class Program
         app.MapGet("/clipboard/latest", handlers.GetLatestClipboardAsync);
         app.MapPost("/clipboard/applied", handlers.MarkClipboardAppliedAsync);
         app.MapPost("/clipboard/skipped", handlers.MarkClipboardSkippedAsync);
+        app.MapPost("/rename", handlers.HandleLegacyRenameAsync);
+        app.MapPost("/delete", handlers.HandleLegacyDeleteAsync);
+        app.MapPost("/changes/batch", handlers.ApplyChangesBatchAsync);
         app.MapGet("/me/devices", handlers.nby);
         app.MapPut("/me/name", handlers.nbw);
         app.MapPut("/devices/{deviceId}/name", handlers.nbv);
