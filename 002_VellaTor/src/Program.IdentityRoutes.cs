@@ -44,6 +44,22 @@ partial class Program
         app.MapPost("/me/device-e2e-key", membership.PutDeviceE2eKeyAsync);
         app.MapPost("/me/device-key-proof", membership.ProveDeviceKeyAsync);
         MapBillingRoutes(app);
+        MapTunnelRoutes(app);
+    }
+
+    /// <summary>
+    /// The remote-access tunnel broker's websocket routes (Program.29's EndpointHandlers over
+    /// TunnelBroker): a target device holds /v1/tunnel/control open, an initiator asks for a tunnel
+    /// with /v1/tunnel/open?target={deviceId}&amp;port=22, and the target dials back on
+    /// /v1/tunnel/data/{tunnelId}, the one path TunnelBroker names; the other two follow it (its
+    /// older twin TunnelBroker.2 named the three .../control, .../open and .../data).
+    /// </summary>
+    static void MapTunnelRoutes(WebApplication app)
+    {
+        var tunnel = new EndpointHandlers();
+        app.MapGet("/v1/tunnel/control", tunnel.HandleTunnelControlAsync);
+        app.MapGet("/v1/tunnel/open", tunnel.HandleTunnelOpenAsync);
+        app.MapGet("/v1/tunnel/data/{tunnelId}", tunnel.HandleTunnelDataAsync);
     }
 
     /// <summary>
