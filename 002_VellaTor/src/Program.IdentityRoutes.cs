@@ -45,6 +45,23 @@ partial class Program
         app.MapPost("/me/device-key-proof", membership.ProveDeviceKeyAsync);
         MapBillingRoutes(app);
         MapTunnelRoutes(app);
+        MapRemoteBrowseRoutes(app);
+    }
+
+    /// <summary>
+    /// Remote browse between two devices (Program.44's RelayEndpoints): the requester asks for a
+    /// listing or a file on a target device, the target's agent polls its queue and posts the
+    /// answer, the requester reads it. No client or handler names these paths; they are chosen
+    /// here from the handlers' parameters (the target device, the request id).
+    /// </summary>
+    static void MapRemoteBrowseRoutes(WebApplication app)
+    {
+        var relay = new RelayEndpoints();
+        app.MapPost("/devices/{deviceId}/browse", relay.CreateBrowseRequestAsync);
+        app.MapGet("/devices/{deviceId}/browse/pending", relay.PollBrowseRequestsAsync);
+        app.MapPost("/browse/{requestId}/result", relay.SubmitBrowseResultAsync);
+        app.MapGet("/browse/{requestId}", relay.GetBrowseRequestAsync);
+        app.MapGet("/browse/{requestId}/file", relay.DownloadBrowseFileAsync);
     }
 
     /// <summary>

@@ -14,13 +14,13 @@ public sealed class AccountDeviceRouteTests
     public async Task A_session_lists_and_renames_only_its_own_devices()
     {
         await using var server = await RunningServer.StartAsync();
-        var (userId, token) = await AnonymousSignIn.SignInAsync(server, "me-device-1");
-        var (_, otherToken) = await AnonymousSignIn.SignInAsync(server, "me-device-2");
+        var (userId, token) = await TestSessions.SignInAnonymouslyAsync(server, "me-device-1");
+        var (_, otherToken) = await TestSessions.SignInAnonymouslyAsync(server, "me-device-2");
 
-        using var rename = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Put, "/devices/me-device-1/name", token, new { name = "Laptop" }));
-        using var foreign = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Put, "/devices/me-device-1/name", otherToken, new { name = "Mine" }));
-        using var myName = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Put, "/me/name", token, new { name = "  " }));
-        using var list = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Get, "/me/devices", token));
+        using var rename = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Put, "/devices/me-device-1/name", token, new { name = "Laptop" }));
+        using var foreign = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Put, "/devices/me-device-1/name", otherToken, new { name = "Mine" }));
+        using var myName = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Put, "/me/name", token, new { name = "  " }));
+        using var list = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/me/devices", token));
         using var anonymous = await server.Client.GetAsync("/me/devices");
 
         Assert.Equal(HttpStatusCode.OK, rename.StatusCode);

@@ -14,11 +14,11 @@ public sealed class AnonymousAuthRouteTests
     {
         await using var server = await RunningServer.StartAsync();
 
-        var (userId, accessToken) = await AnonymousSignIn.SignInAsync(server, "anon-device-1");
+        var (userId, accessToken) = await TestSessions.SignInAnonymouslyAsync(server, "anon-device-1");
         using var again = await server.Client.PostAsJsonAsync("/auth/anonymous",
             new { device = new { deviceId = "anon-device-1", deviceName = "x", platform = "linux", publicKey = "pk" } });
         using var missingDevice = await server.Client.PostAsJsonAsync("/auth/anonymous", new { });
-        using var folders = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Get, "/folders", accessToken));
+        using var folders = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders", accessToken));
 
         Assert.Matches("^[0-9a-f]{32}$", userId);
         Assert.Equal(HttpStatusCode.Unauthorized, again.StatusCode);

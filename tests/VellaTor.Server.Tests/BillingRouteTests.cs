@@ -16,9 +16,9 @@ public sealed class BillingRouteTests
     public async Task Without_billing_settings_a_subscription_change_is_refused()
     {
         await using var server = await RunningServer.StartAsync();
-        var (_, accessToken) = await AnonymousSignIn.SignInAsync(server, "billing-off-device");
+        var (_, accessToken) = await TestSessions.SignInAnonymouslyAsync(server, "billing-off-device");
 
-        using var change = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post,
+        using var change = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "pro", billingPeriod = "monthly" }));
         using var anonymous = await server.Client.PostAsJsonAsync("/billing/subscription/change", new { plan = "pro", billingPeriod = "monthly" });
 
@@ -42,12 +42,12 @@ public sealed class BillingRouteTests
             ["VELLATOR_PADDLE_PRO_ANNUAL_PRICE_ID"] = "pri_pro_annual",
             ["VELLATOR_PADDLE_API_BASE_URL"] = $"http://127.0.0.1:{standInPort}",
         });
-        var (_, accessToken) = await AnonymousSignIn.SignInAsync(server, "billing-standin-device");
+        var (_, accessToken) = await TestSessions.SignInAnonymouslyAsync(server, "billing-standin-device");
 
-        using var change = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post,
+        using var change = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "pro", billingPeriod = "monthly" }));
-        using var portal = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post, "/billing/portal", accessToken));
-        using var unknownPlan = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post,
+        using var portal = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/billing/portal", accessToken));
+        using var unknownPlan = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "gold", billingPeriod = "monthly" }));
 
         Assert.Equal(HttpStatusCode.NotFound, change.StatusCode);

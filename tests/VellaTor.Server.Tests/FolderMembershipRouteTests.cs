@@ -14,16 +14,16 @@ public sealed class FolderMembershipRouteTests
     public async Task A_member_cannot_remove_the_owner_and_the_owner_can_remove_a_member()
     {
         await using var server = await RunningServer.StartAsync();
-        var ownerToken = await RegisterAsync(server, "owner", "device-owner");
-        var memberToken = await RegisterAsync(server, "member", "device-member");
-        await Operator(server, HttpMethod.Post, "/folders/create", new { folderId = "f-shared", userId = "owner", displayName = "Shared" });
-        await Operator(server, HttpMethod.Post, "/folders/f-shared/members", new { userId = "member", role = "member" });
+        var ownerToken = await TestSessions.RegisterDeviceAsync(server, "owner", "device-owner");
+        var memberToken = await TestSessions.RegisterDeviceAsync(server, "member", "device-member");
+        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f-shared", userId = "owner", displayName = "Shared" });
+        await TestSessions.OperatorPostAsync(server, "/folders/f-shared/members", new { userId = "member", role = "member" });
 
-        using var roster = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Get, "/folders/f-shared/members", memberToken));
+        using var roster = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders/f-shared/members", memberToken));
         var rosterText = await roster.Content.ReadAsStringAsync();
-        using var removeOwner = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Delete, "/folders/f-shared/members/owner", memberToken));
-        using var removeMember = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Delete, "/folders/f-shared/members/member", ownerToken));
-        using var rosterAfter = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Get, "/folders/f-shared/members", memberToken));
+        using var removeOwner = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Delete, "/folders/f-shared/members/owner", memberToken));
+        using var removeMember = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Delete, "/folders/f-shared/members/member", ownerToken));
+        using var rosterAfter = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders/f-shared/members", memberToken));
         using var anonymous = await server.Client.GetAsync("/folders/f-shared/members");
 
         Assert.Equal(HttpStatusCode.OK, roster.StatusCode);
@@ -32,23 +32,5 @@ public sealed class FolderMembershipRouteTests
         Assert.True(removeMember.IsSuccessStatusCode, await removeMember.Content.ReadAsStringAsync());
         Assert.False(rosterAfter.IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
-    }
-
-    private static async Task<string> RegisterAsync(RunningServer server, string userId, string deviceId)
-    {
-        await Operator(server, HttpMethod.Post, "/users/upsert", new { userId, email = userId + "@local.vellator", displayName = userId });
-        var registered = await Operator(server, HttpMethod.Post, "/devices/register",
-            new { deviceId, userId, deviceName = deviceId, platform = "linux", publicKey = "pk-" + deviceId });
-        return JsonDocument.Parse(registered).RootElement.GetProperty("accessToken").GetString()!;
-    }
-
-    private static async Task<string> Operator(RunningServer server, HttpMethod method, string path, object body)
-    {
-        using var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body) };
-        request.Headers.Add("X-Api-Token", "dev-token");
-        using var response = await server.Client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
-        return text;
     }
 }

@@ -15,7 +15,7 @@ public sealed class LegacySyncChangeRouteTests
     public async Task Deletes_are_ignored_missing_renames_are_reported_and_outsiders_are_refused()
     {
         await using var server = await RunningServer.StartAsync();
-        var (_, outsiderToken) = await AnonymousSignIn.SignInAsync(server, "legacy-outsider");
+        var (_, outsiderToken) = await TestSessions.SignInAnonymouslyAsync(server, "legacy-outsider");
 
         using var delete = await Operator(server, "/delete", new { relativePath = "docs/a.txt" });
         using var rename = await Operator(server, "/rename", new { oldRelativePath = "docs/a.txt", newRelativePath = "docs/b.txt" });
@@ -28,7 +28,7 @@ public sealed class LegacySyncChangeRouteTests
                 new { op = "chmod", relativePath = "docs/c.txt" },
             }
         });
-        using var outsiderRequest = AnonymousSignIn.Authorized(HttpMethod.Post, "/delete", outsiderToken, new { relativePath = "docs/a.txt" });
+        using var outsiderRequest = TestSessions.Authorized(HttpMethod.Post, "/delete", outsiderToken, new { relativePath = "docs/a.txt" });
         outsiderRequest.Headers.Add("X-Folder-Id", "f-legacy");
         using var outsider = await server.Client.SendAsync(outsiderRequest);
 

@@ -16,8 +16,8 @@ public sealed class TunnelRelayRouteTests
     public async Task An_opened_tunnel_relays_bytes_between_two_devices_of_one_account()
     {
         await using var server = await RunningServer.StartAsync();
-        var targetToken = await RegisterAsync(server, "tunnel-target");
-        var initiatorToken = await RegisterAsync(server, "tunnel-initiator");
+        var targetToken = await TestSessions.RegisterDeviceAsync(server, "tunnel-user", "tunnel-target");
+        var initiatorToken = await TestSessions.RegisterDeviceAsync(server, "tunnel-user", "tunnel-initiator");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
         using var control = await ConnectAsync(server, "/v1/tunnel/control", targetToken, "tunnel-target", timeout.Token);
@@ -61,23 +61,5 @@ public sealed class TunnelRelayRouteTests
         }
         while (!result.EndOfMessage);
         return text.ToString();
-    }
-
-    private static async Task<string> RegisterAsync(RunningServer server, string deviceId)
-    {
-        await SendAsync(server, "/users/upsert", new { userId = "tunnel-user", email = "tunnel-user@local.vellator", displayName = "tunnel-user" });
-        var registered = await SendAsync(server, "/devices/register",
-            new { deviceId, userId = "tunnel-user", deviceName = deviceId, platform = "linux", publicKey = "pk-" + deviceId });
-        return JsonDocument.Parse(registered).RootElement.GetProperty("accessToken").GetString()!;
-    }
-
-    private static async Task<string> SendAsync(RunningServer server, string path, object body)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
-        request.Headers.Add("X-Api-Token", "dev-token");
-        using var response = await server.Client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
-        return text;
     }
 }
