@@ -57,6 +57,21 @@ public sealed class BillingRouteTests
         Assert.Equal(HttpStatusCode.BadRequest, unknownPlan.StatusCode);
     }
 
+    [Fact]
+    public async Task A_webhook_from_an_address_outside_paddles_list_is_refused()
+    {
+        await using var server = await RunningServer.StartAsync(new Dictionary<string, string>
+        {
+            ["VELLATOR_PADDLE_ENVIRONMENT"] = "sandbox",
+            ["VELLATOR_PADDLE_WEBHOOK_SECRET"] = "stand-in-webhook-secret",
+        });
+
+        using var webhook = await server.Client.PostAsJsonAsync("/billing/paddle/webhook", new { event_type = "subscription.activated" });
+
+        // Refused either way: 403 for a sender off Paddle's list, 503 while the list can't be read.
+        Assert.Contains((int)webhook.StatusCode, new[] { 403, 503 });
+    }
+
     private static StandIn StartStandIn(int port)
     {
         var dll = Path.Combine(AppContext.BaseDirectory, "BillingStandIn.dll");
