@@ -58,6 +58,33 @@ public sealed class ShareLinkRouteTests
         Assert.Contains("share_link_e2e_required", await plaintext.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task A_chunked_share_upload_completes_only_with_every_chunk()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var accessToken = await RegisterDeviceAsync(server, "u3", "share-device-3");
+        server.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        var payload = Enumerable.Range(0, 10_000).Select(i => (byte)(i * 7)).ToArray();
+
+        using var begun = await server.Client.PostAsJsonAsync("/share-links/uploads",
+            new { sizeBytes = payload.Length, chunkSizeBytes = 4096, encryptionVersion = 1 });
+        var uploadId = (await begun.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("upload_id").GetString();
+        for (var index = 0; index < 2; index++)
+            (await server.Client.PutAsync($"/share-links/uploads/{uploadId}/chunks/{index}",
+                new ByteArrayContent(payload[(index * 4096)..((index + 1) * 4096)]))).EnsureSuccessStatusCode();
+        using var incomplete = await server.Client.PostAsJsonAsync($"/share-links/uploads/{uploadId}/complete", new { });
+        (await server.Client.PutAsync($"/share-links/uploads/{uploadId}/chunks/2", new ByteArrayContent(payload[8192..]))).EnsureSuccessStatusCode();
+        using var completed = await server.Client.PostAsJsonAsync($"/share-links/uploads/{uploadId}/complete", new { });
+        var token = (await completed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        server.Client.DefaultRequestHeaders.Authorization = null;
+        var downloaded = await server.Client.GetByteArrayAsync($"/dl/{token}");
+
+        Assert.Equal(HttpStatusCode.Conflict, incomplete.StatusCode);
+        Assert.Contains("\"missingChunks\":[2]", await incomplete.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, completed.StatusCode);
+        Assert.Equal(payload, downloaded);
+    }
+
     private static MultipartFormDataContent ShareForm(byte[] payload, string encryptionVersion = "1") => new()
     {
         { new StringContent(encryptionVersion), "encryptionVersion" },
