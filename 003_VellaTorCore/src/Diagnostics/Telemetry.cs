@@ -625,7 +625,7 @@ public static class Telemetry
         catch { /* the probe's reporter is best-effort */ }
     }
 
-    private static readonly TimeSpan RegexTimeout = TimeSpan.FromMilliseconds(200);
+    private static readonly TimeSpan RegexTimeout = TimeSpan.FromSeconds(2);
     private static readonly Regex EmailValue = new(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}", RegexOptions.Compiled, RegexTimeout);
     private static readonly Regex BearerValue = new(@"(?<scheme>\b(?:Bearer|Basic))\s+[A-Za-z0-9\-._~+/]+=*", RegexOptions.Compiled | RegexOptions.IgnoreCase, RegexTimeout);
     private static readonly Regex SecretPair = new(@"(?<key>\b(?:token|access_token|refresh_token|api[_-]?key|password|passwd|secret|authorization|otp|code_verifier)\b)(?<sep>\s*[=:]\s*)[^\s&,;""']+", RegexOptions.Compiled | RegexOptions.IgnoreCase, RegexTimeout);
