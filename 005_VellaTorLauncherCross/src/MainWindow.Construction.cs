@@ -386,7 +386,6 @@ public partial class MainWindow : Window
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
     private DeviceLinkMintResult? _lastDeviceLinkMint;
     private ManualSendRequest? _lastManualSendRequest;
-    private UploadsHeldBannerKind _lastUploadsHeldBannerKind;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private readonly ObservableCollection<ManageRelayLinkRowViewModel> _manageRelayLinks = new();
     private RemoteDesktopCredentialStore? _managedRemoteDesktopCredentials;
@@ -399,7 +398,6 @@ public partial class MainWindow : Window
     private readonly ReceivedAckReplay _receivedAckReplay = new();
     private ReceivedContactBatchStore _receivedContactBatchStore;
     private ReceivedFolderSaveCoordinator? _receivedFolderSaveCoordinator;
-    private readonly RelayHealthPolicy _relayHealthPolicy = new();
     private RemoteAccessInvalidation? _remoteAccessShownInvalidation;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
@@ -408,7 +406,7 @@ public partial class MainWindow : Window
     private ShareLinkCoordinator _shareLinkCoordinator;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private SingleCollectionController _singleCollectionController;
-    private SingleCollectionReceipt? _singleCollectionReceipt;
+    private PendingSingleCollection? _singleCollectionReceipt;
     private SyncCheckService? _syncCheck;
     private DataRootService _tbDataRootService;
     private ThemeService _themeService;

@@ -722,4 +722,6 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<TransferViewModel> _transferViewModels = new();
     private UpdateChecker? _updateChecker;
     private UploadPillState? _uploadPillState;
+    private readonly RelayHealthIndicatorPolicy _relayHealthPolicy = new();
+    private UploadLedgerFailureKind _lastUploadsHeldBannerKind;
 }
