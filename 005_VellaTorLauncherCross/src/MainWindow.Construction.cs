@@ -388,7 +388,6 @@ public partial class MainWindow : Window
     private ManualSendRequest? _lastManualSendRequest;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private readonly ObservableCollection<ManageRelayLinkRowViewModel> _manageRelayLinks = new();
-    private RemoteDesktopCredentialStore? _managedRemoteDesktopCredentials;
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
     private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
     private readonly ManualTransferE2eClientCache _manualTransferE2eClientCache = new();

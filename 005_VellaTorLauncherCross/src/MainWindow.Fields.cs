@@ -724,4 +724,5 @@ public partial class MainWindow : Window
     private UploadPillState? _uploadPillState;
     private readonly RelayHealthIndicatorPolicy _relayHealthPolicy = new();
     private UploadLedgerFailureKind _lastUploadsHeldBannerKind;
+    private IRemoteDesktopCredentialStore? _managedRemoteDesktopCredentials;
 }

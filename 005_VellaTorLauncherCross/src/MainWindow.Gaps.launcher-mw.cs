@@ -141,4 +141,22 @@ public partial class MainWindow
             FolderRowKind.StrandedNoDonor => DescribeDonorWait(r, peers),
             _ => string.Empty,
         };
+
+    /// <summary>
+    /// What an own-device key request runs under, gathered once by ResolveOwnDeviceKeyContextAsync
+    /// and re-checked by CheckOwnDeviceKeyContext: the account generation, the relay's API address,
+    /// the account owner, this device, its participant id and prepared participant bearer, its
+    /// E2E public key and that key's pairing code, and the contact-security directory the request
+    /// record is kept in. (MainWindow.30.axaml.cs declares the other part of this record.)
+    /// </summary>
+    private sealed partial record OwnDeviceKeyContext(
+        long Generation,
+        string Server,
+        string Owner,
+        string Device,
+        Guid Participant,
+        string Token,
+        string E2eKey,
+        string Code,
+        string Directory);
 }
