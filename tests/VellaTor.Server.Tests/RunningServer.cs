@@ -30,7 +30,11 @@ internal sealed class RunningServer : IAsyncDisposable
     }
 
     /// <summary>Starts the server and waits until it answers HTTP (at most 60 s).</summary>
-    public static async Task<RunningServer> StartAsync(params string[] extraArgs)
+    public static Task<RunningServer> StartAsync(params string[] extraArgs) =>
+        StartAsync(new Dictionary<string, string>(), extraArgs);
+
+    /// <summary>Starts the server with these environment variables set (after the test run's own are removed).</summary>
+    public static async Task<RunningServer> StartAsync(IReadOnlyDictionary<string, string> environment, params string[] extraArgs)
     {
         var storageRoot = Path.Combine(Path.GetTempPath(), "vellator-server-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(storageRoot);
@@ -48,10 +52,12 @@ internal sealed class RunningServer : IAsyncDisposable
         start.ArgumentList.Add(port.ToString());
         start.ArgumentList.Add("--storage");
         start.ArgumentList.Add(storageRoot);
-        foreach (var arg in extraArgs) start.ArgumentList.Add(arg);
+        // "{port}" in an argument stands for the port picked here (e.g. a public URL of this server).
+        foreach (var arg in extraArgs) start.ArgumentList.Add(arg.Replace("{port}", port.ToString()));
         // The test run's own settings must not leak into the server's.
         foreach (var key in start.Environment.Keys.Where(k => k.StartsWith("VELLATOR_", StringComparison.Ordinal)).ToList())
             start.Environment.Remove(key);
+        foreach (var (key, value) in environment) start.Environment[key] = value;
 
         var process = Process.Start(start)!;
         var server = new RunningServer(process, storageRoot, port);
