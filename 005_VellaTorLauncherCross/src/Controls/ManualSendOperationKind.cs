@@ -9,4 +9,7 @@ internal enum ManualSendOperationKind
     File,
     Clipboard,
     Link,
+
+    /// <summary>The composer's name for a share-link upload.</summary>
+    ShareLink = Link,
 }

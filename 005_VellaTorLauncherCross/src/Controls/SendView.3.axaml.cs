@@ -22,7 +22,7 @@ public partial class SendView
     public void SetLinkResultError(string message)
     {
         LinkResultPanel.IsVisible = false;
-        SetLinkUploadFailed(message, retryable: true);
+        SetLinkUploadFailed(message, canRetry: true);
     }
 
     private void OnDragOver(object? sender, DragEventArgs e)

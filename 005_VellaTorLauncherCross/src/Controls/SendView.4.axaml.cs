@@ -281,7 +281,7 @@ public partial class SendView : UserControl
     {
         try
         {
-            return await RevalidateRestoredSourcesCoreAsync();
+            return await RevalidateRestoredFilesAsync();
         }
         catch (Exception ex)
         {
@@ -488,10 +488,10 @@ public partial class SendView : UserControl
         if (_batchStatusText is { } status)
         {
             SendProgressPercent.Text = string.Empty;
-            PaintStatusText(BatchProgressLine(status, progress.Percent), false);
+            PaintStatusText(BatchProgressLine(status, (int)progress.Percent), false);
             return;
         }
-        SendProgressPercent.Text = $"{progress.Percent}%";
+        SendProgressPercent.Text = $"{(int)progress.Percent}%";
         PaintStatusText(
             Loc.TF("Main_SendingFile", _fileUploadName ?? string.Empty),
             false

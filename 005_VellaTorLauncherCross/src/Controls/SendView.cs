@@ -478,9 +478,9 @@ namespace VellaTor.Launcher.Cross.Controls
                     // back files the new selection dropped.
                     IReadOnlyList<SendFileDraftItem> desired = retained.Concat(restored
                         .Where(validated => validated.IsValid
-                            && retained.Any(current => PathScope.SamePath(current.Path, validated.Path))))
+                            && retained.Any(current => StarterFolderPlacement.SamePath(current.SourcePath, validated.SourcePath))))
                         .ToArray();
-                    _composer.SetFileSet(SendFileSet.FromItems(desired));
+                    _composer.SetFiles(desired);
                     BeginDraftEdit();
                     _contentSwitchNoticeKey = null;
                     // A sendable file set makes file mode the payload, so the frozen clipboard

@@ -6,7 +6,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// Checks the files picked for sending on this desktop. A link (symlink, junction or other reparse
 /// point) is never sent: its target could change between selection and upload.
 /// </summary>
-internal sealed class DesktopFileSelectionValidator
+internal sealed partial class DesktopFileSelectionValidator
 {
     /// <summary>
     /// True when <paramref name="path"/> is a link (including a dangling one) or another reparse
