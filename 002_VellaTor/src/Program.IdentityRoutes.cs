@@ -16,7 +16,11 @@ partial class Program
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
     /// /me/device-key-proof), and the agent's legacy sync changes of Program.37 (POST /rename,
-    /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names).
+    /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names), the contact
+    /// nickname (AccountNameClient: PUT /me/contacts/{id}/nickname) and the key custody reads and
+    /// writes of Program.43's MetadataEndpoints (ClipboardSyncService and the folder key flows:
+    /// the account-key grants under both paths clients use, the folder-key envelopes, their ack and
+    /// rearm, the pending folder-key grants, the clipboard E2E policy and toggle).
     /// </summary>
     static void MapIdentityRoutes(WebApplication app)
     {
@@ -31,6 +35,18 @@ partial class Program
         app.MapGet("/me/devices", handlers.nby);
         app.MapPut("/me/name", handlers.nbw);
         app.MapPut("/devices/{deviceId}/name", handlers.nbv);
+        app.MapPut("/me/contacts/{contactUserId}/nickname", handlers.nbx);
+
+        var keys = new MetadataEndpoints();
+        app.MapGet("/me/account-key-grants/pending", keys.ListClipboardKeyTargetsAsync);
+        app.MapGet("/me/account-key/pending-grants", keys.ListClipboardKeyTargetsAsync);
+        app.MapPut("/me/folder-key-envelopes", keys.PutFolderKeyEnvelopesAsync);
+        app.MapGet("/me/folder-key-envelope", keys.GetFolderKeyEnvelopeAsync);
+        app.MapPost("/me/folder-key-envelope/ack", keys.AcknowledgeFolderKeyEnvelopeAsync);
+        app.MapPost("/me/folder-key-envelope/rearm", keys.RearmFolderKeyEnvelopeAsync);
+        app.MapGet("/me/folder-key/pending-grants", keys.ListPendingFolderKeyGrantsAsync);
+        app.MapGet("/me/clipboard-e2e-policy", keys.GetClipboardE2ePolicyAsync);
+        app.MapPost("/me/clipboard-e2e", keys.SetClipboardE2eAsync);
 
         var members = new ServerEndpoints();
         var membership = new RouteHandlers();

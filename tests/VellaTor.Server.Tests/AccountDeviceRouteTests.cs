@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace VellaTor.Server.Tests;
 
 /// <summary>
-/// The account's device list and names as the launcher reads and sets them: GET /me/devices,
+/// The account's device list, names and key custody reads as the launcher calls them: GET /me/devices,
 /// PUT /me/name and PUT /devices/{id}/name, only for the caller's own account.
 /// </summary>
 public sealed class AccountDeviceRouteTests
@@ -32,6 +32,21 @@ public sealed class AccountDeviceRouteTests
         var device = Assert.Single(body.GetProperty("devices").EnumerateArray());
         Assert.Equal("Laptop", device.GetProperty("name").GetString());
         Assert.True(device.GetProperty("isCurrentDevice").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+    }
+
+    [Fact]
+    public async Task Key_custody_reads_answer_the_session_and_refuse_a_caller_without_one()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var (_, token) = await TestSessions.SignInAnonymouslyAsync(server, "keys-device-1");
+
+        using var policy = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/me/clipboard-e2e-policy", token));
+        using var grants = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/me/folder-key/pending-grants", token));
+        using var anonymous = await server.Client.GetAsync("/me/account-key-grants/pending");
+
+        Assert.True(policy.IsSuccessStatusCode, await policy.Content.ReadAsStringAsync());
+        Assert.True(grants.IsSuccessStatusCode, await grants.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }
 }
