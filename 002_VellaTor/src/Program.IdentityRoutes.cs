@@ -33,6 +33,9 @@ partial class Program
         app.MapPost("/delete", handlers.HandleLegacyDeleteAsync);
         app.MapPost("/changes/batch", handlers.ApplyChangesBatchAsync);
         app.MapGet("/me/devices", handlers.nby);
+        // The account's plan, quota and billing state (Program.33); the launcher, the agent and
+        // 003's TransferSendAdmission read it.
+        app.MapGet("/me/quota", (HttpRequest request) => GetCurrentUserQuota(request, options, metadataDbPath, paddleCatalog!));
         app.MapPut("/me/name", handlers.nbw);
         app.MapPut("/devices/{deviceId}/name", handlers.nbv);
         app.MapPut("/me/contacts/{contactUserId}/nickname", handlers.nbx);

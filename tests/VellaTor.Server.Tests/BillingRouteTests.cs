@@ -49,12 +49,17 @@ public sealed class BillingRouteTests
         using var portal = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/billing/portal", accessToken));
         using var unknownPlan = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "gold", billingPeriod = "monthly" }));
+        using var quota = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/me/quota", accessToken));
+        var account = await quota.Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.Equal(HttpStatusCode.NotFound, change.StatusCode);
         Assert.Contains("active_subscription_not_found", await change.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, portal.StatusCode);
         Assert.Contains("paddle_customer_not_found", await portal.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, unknownPlan.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, quota.StatusCode);
+        Assert.Equal("free", account.GetProperty("plan").GetString());
+        Assert.Equal(JsonValueKind.Null, account.GetProperty("personalManagedSubscription").ValueKind);
     }
 
     [Fact]
