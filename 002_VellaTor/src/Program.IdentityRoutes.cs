@@ -11,7 +11,8 @@ partial class Program
     /// ClipboardSyncService and MacOwnKeyOwnership read GET /me/devices, AccountNameClient sends
     /// PUT /me/name and PUT /devices/{id}/name), and the folder roster and member removal
     /// (Program.34 and Program-Membership-Transitions; the launcher reads GET /folders/{id}/members
-    /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}), and the
+    /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}; its
+    /// FolderSubscriptionClient reads GET /folders/{id}/subscriptions), and the
     /// device keys and clipboard reads of Program.42 (the launcher's ClipboardSyncService reads
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
@@ -56,6 +57,8 @@ partial class Program
         app.MapGet("/folders/{folderId}/members", members.ListMembers);
         app.MapPost("/folders/{folderId}/members", members.AddMember);
         app.MapDelete("/folders/{folderId}/members/{userId}", membership.RemoveFolderMemberAsync);
+        // The caller's devices and whether each receives the folder (FolderSubscriptionClient).
+        app.MapGet("/folders/{folderId}/subscriptions", membership.GetFolderSubscriptionsAsync);
         app.MapGet("/clipboard/{eventId:long}", membership.GetClipboardEventAsync);
         app.MapPut("/me/account-key-envelopes", membership.PutAccountKeyEnvelopesAsync);
         app.MapGet("/me/account-key-envelope", membership.GetAccountKeyEnvelopeAsync);

@@ -19,6 +19,7 @@ public sealed class FolderMembershipRouteTests
         await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f-shared", userId = "owner", displayName = "Shared" });
         await TestSessions.OperatorPostAsync(server, "/folders/f-shared/members", new { userId = "member", role = "member" });
 
+        using var subscriptions = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders/f-shared/subscriptions", ownerToken));
         using var roster = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders/f-shared/members", memberToken));
         var rosterText = await roster.Content.ReadAsStringAsync();
         using var removeOwner = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Delete, "/folders/f-shared/members/owner", memberToken));
@@ -26,6 +27,8 @@ public sealed class FolderMembershipRouteTests
         using var rosterAfter = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders/f-shared/members", memberToken));
         using var anonymous = await server.Client.GetAsync("/folders/f-shared/members");
 
+        Assert.Equal(HttpStatusCode.OK, subscriptions.StatusCode);
+        Assert.Contains("device-owner", await subscriptions.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.OK, roster.StatusCode);
         Assert.Contains("member", rosterText);
         Assert.Equal(HttpStatusCode.Forbidden, removeOwner.StatusCode);
