@@ -1701,7 +1701,8 @@ app.MapPost("/auth/link/resolve", async Task<IResult> (AuthResolveRequest payloa
     return ProblemResult(404, "link_expired", "The link is invalid or expired. Request a new one.");
 });
 
-app.MapPost("/auth/link/info", async Task<IResult> (AuthResolveRequest payload) =>
+// The launcher asks for the same link details under /auth/link/preview (EmailAuthClient).
+var linkInfo = async Task<IResult> (AuthResolveRequest payload) =>
 {
     var authId = payload?.AuthId?.Trim();
     var secret = payload?.Secret?.Trim();
@@ -1728,7 +1729,9 @@ app.MapPost("/auth/link/info", async Task<IResult> (AuthResolveRequest payload) 
     }
 
     return LinkExpiredResult();
-});
+};
+app.MapPost("/auth/link/info", linkInfo);
+app.MapPost("/auth/link/preview", linkInfo);
 
 app.MapPost("/auth/link", async Task<IResult> (HttpRequest request) =>
 {
