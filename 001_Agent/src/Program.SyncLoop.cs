@@ -226,7 +226,7 @@ internal partial class Program
                     foreach (var record in batch.Files)
                     {
                         if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
-                                localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
+                                uploadQueue, localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
                             phase = SyncPhase.Pull;
                     }
                     fullManifest = false;
@@ -311,10 +311,10 @@ internal partial class Program
 
     /// <summary>
     /// Applies one relay record: a delete removes the local file when it still holds the synced
-    /// content; a newer version downloads (as a delta from the local base when there is one) unless
-    /// the local file changed since it last synced, which is left for the upload side to publish
-    /// as a conflict. The landed version is recorded and queued for acknowledgement. True when the
-    /// record changed the folder.
+    /// content; a newer version downloads (as a delta from the local base when there is one); a
+    /// local file that changed since it last synced first moves to a conflict copy beside it. The
+    /// landed version is recorded and queued for acknowledgement. True when the record changed the
+    /// folder.
     /// </summary>
     private static async Task<bool> ApplyRemoteRecordAsync(
         ServerFileRecord record,
@@ -323,6 +323,7 @@ internal partial class Program
         string downloadsRoot,
         HttpClient httpClient,
         LocalStateStore stateStore,
+        DurableUploadQueueStore uploadQueue,
         LocalTrashStore localTrash,
         InboundMoveSuppressionRegistry inboundMoves,
         Dictionary<string, string> knownHashes,
@@ -368,8 +369,15 @@ internal partial class Program
         var remoteHash = GetFileRecordContentHash(record);
         if (locallyEdited && !string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
         {
-            Console.WriteLine($"[sync][CONFLICT] Local edit of {LogValue.Escape(relative)} kept; relay v{record.Version} is newer.");
-            return false;
+            // Both sides changed: the local edit moves to a conflict copy beside the file (the scan
+            // publishes it as a file of its own) and its queued upload goes; the relay's version
+            // then lands under the name.
+            var conflictPath = BuildConflictPath(target);
+            LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
+            uploadQueue.RemovePending(relative);
+            File.Move(target, conflictPath);
+            Console.WriteLine($"[sync][CONFLICT] Local edit of {LogValue.Escape(relative)} kept as {LogValue.Escape(Path.GetFileName(conflictPath))}; relay v{record.Version} lands under the name.");
+            localHash = null;
         }
         var landed = false;
         if (!string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))

@@ -165,4 +165,19 @@ public class AgentVerbTests
         Assert.Contains("[sync][ROOT-BINDING] result=refused", result.StdoutLines);
         Assert.False(Directory.Exists(Path.Combine(target, "folder")));
     }
+
+    [Fact]
+    public void Sync_against_an_unreachable_server_reports_it_blocked_in_the_launcher_status_line()
+    {
+        var folder = AgentProcess.TempDir();
+
+        var result = AgentProcess.Run(["sync", folder, "http://127.0.0.1:9", "5", ""],
+            new Dictionary<string, string> { ["VELLATOR_TOKEN"] = "dev-token", ["VELLATOR_USER_ID"] = "u1", ["VELLATOR_FOLDER_ID"] = "f1" });
+
+        Assert.Equal(1, result.ExitCode);
+        var status = Assert.Single(result.StdoutLines, line => line.StartsWith("[sync][STATUS] ", StringComparison.Ordinal));
+        Assert.Contains("\"phase\":\"Blocked\"", status);
+        Assert.Contains("\"cause\":\"ServerUnreachable\"", status);
+        Assert.Contains(result.StdoutLines, line => line.StartsWith("[sync][BLOCKED] ", StringComparison.Ordinal));
+    }
 }

@@ -20,9 +20,23 @@ public class SyncRoundTripTests
 
     private static async Task<JsonElement?> ServerRecordAsync(RunningServer server, string relativePath)
     {
+        // The latest version of the path (the server keeps a row per version).
         var files = await server.Client.GetFromJsonAsync<List<JsonElement>>("/files?userId=u1");
-        return files!.Cast<JsonElement?>().FirstOrDefault(file =>
-            file!.Value.GetProperty("relativePath").GetString() == relativePath);
+        return files!.Where(file => file.GetProperty("relativePath").GetString() == relativePath)
+            .OrderByDescending(file => file.GetProperty("version").GetInt32()).Cast<JsonElement?>().FirstOrDefault();
+    }
+
+    /// <summary>The file's text, or null while it is missing or being replaced.</summary>
+    private static string? ReadOrNull(string path)
+    {
+        try
+        {
+            return File.ReadAllText(path);
+        }
+        catch (IOException)
+        {
+            return null;
+        }
     }
 
     private static async Task<bool> ServerHoldsAsync(RunningServer server, string relativePath)
@@ -48,10 +62,11 @@ public class SyncRoundTripTests
         // The second device's copy receives both, and its own new file lands in the first copy.
         using var agentB = new RunningAgent(["sync", second, server.Url, "1", ""], Env(ledgerRoot));
         await agentB.WaitUntilAsync(() => Task.FromResult(File.Exists(Path.Combine(second, "notes.txt"))), "notes.txt in the second copy");
-        Assert.Equal("there before the agent", File.ReadAllText(Path.Combine(second, "before.txt")));
+        await agentB.WaitUntilAsync(() => Task.FromResult(ReadOrNull(Path.Combine(second, "before.txt")) == "there before the agent"),
+            "before.txt in the second copy");
         File.WriteAllText(Path.Combine(second, "from-b.txt"), "from the second device");
-        await agentA.WaitUntilAsync(() => Task.FromResult(File.Exists(Path.Combine(first, "from-b.txt"))
-            && File.ReadAllText(Path.Combine(first, "from-b.txt")) == "from the second device"), "from-b.txt in the first copy");
+        await agentA.WaitUntilAsync(() => Task.FromResult(ReadOrNull(Path.Combine(first, "from-b.txt")) == "from the second device"),
+            "from-b.txt in the first copy");
         Assert.Null(await ServerRecordAsync(server, "scratch.tmp"));
         Assert.False(File.Exists(Path.Combine(second, "scratch.tmp")));
 
@@ -65,5 +80,38 @@ public class SyncRoundTripTests
         Assert.True(await ServerHoldsAsync(server, "before.txt"));
         await agentB.WaitUntilAsync(() => Task.FromResult(File.Exists(Path.Combine(second, "renamed.txt"))), "renamed.txt in the second copy");
         Assert.Contains("[sync][STATUS] ", agentA.Output);
+    }
+
+    [Fact]
+    public async Task An_edit_on_both_sides_keeps_the_local_one_as_a_conflict_copy_beside_the_relay_version()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var ledgerRoot = AgentProcess.TempDir();
+        var first = AgentProcess.TempDir();
+        var second = AgentProcess.TempDir();
+        File.WriteAllText(Path.Combine(first, "x.txt"), "base");
+        using var agentA = new RunningAgent(["sync", first, server.Url, "1", ""], Env(ledgerRoot));
+        using (var agentB = new RunningAgent(["sync", second, server.Url, "1", ""], Env(ledgerRoot)))
+        {
+            await agentB.WaitUntilAsync(() => Task.FromResult(File.Exists(Path.Combine(second, "x.txt"))), "x.txt in the second copy");
+            await Task.Delay(1000);
+        }
+
+        // The first device publishes its edit while the second is stopped and edits its own copy.
+        File.WriteAllText(Path.Combine(first, "x.txt"), "edit on the first device");
+        await agentA.WaitUntilAsync(async () => await ServerRecordAsync(server, "x.txt") is { } record
+                                                && record.GetProperty("version").GetInt32() >= 2, "the first device's edit on the server");
+        File.WriteAllText(Path.Combine(second, "x.txt"), "edit on the second device");
+        using var agentB2 = new RunningAgent(["sync", second, server.Url, "1", ""], Env(ledgerRoot));
+
+        string? Copy(string folder) => Directory.GetFiles(folder, "x.conflict-*.txt").SingleOrDefault();
+        await agentB2.WaitUntilAsync(() => Task.FromResult(Copy(second) is not null
+            && ReadOrNull(Path.Combine(second, "x.txt")) == "edit on the first device"), "the conflict copy in the second copy");
+        Assert.Equal("edit on the second device", File.ReadAllText(Copy(second)!));
+        // The copy is a file of its own: it reaches the first device too.
+        await agentA.WaitUntilAsync(() => Task.FromResult(Copy(first) is { } copy
+            && ReadOrNull(copy) == "edit on the second device"), "the conflict copy in the first copy");
+        Assert.Equal("edit on the first device", File.ReadAllText(Path.Combine(first, "x.txt")));
+        Assert.Contains("[sync][CONFLICT] Local edit of x.txt kept as x.conflict-", agentB2.Output);
     }
 }
