@@ -1,3 +1,5 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -9,8 +11,7 @@ namespace VellaTor.Agent.Tests;
 public class JoinVerbTests
 {
     /// <summary>Answers POST /invites/consume the way the server's consume route does for a folder
-    /// invite with device fields (the real server maps no /invites/create yet, so no invite can be
-    /// issued on it; the last test reads its refusal).</summary>
+    /// invite with device fields; the last two tests use the running server itself.</summary>
     private static async Task<(WebApplication App, string Url, List<JsonElement> Requests)> StartConsumeEndpointAsync(
         InviteEnvelope.Sealed? folderKeyEnvelope = null)
     {
@@ -118,5 +119,32 @@ public class JoinVerbTests
                                                     && line.Contains("invite_not_found", StringComparison.Ordinal));
         Assert.False(File.Exists(Path.Combine(folder, ".vellator", "state", "auth-session.json")));
         Assert.DoesNotContain("secret-1", result.Stdout);
+    }
+
+    [Fact]
+    public async Task Join_against_the_running_server_consumes_its_folder_invite()
+    {
+        await using var server = await RunningServer.StartAsync();
+        (await server.Client.PostAsJsonAsync("/users/upsert", new { userId = "u1", email = "u1@local.vellator", displayName = "u1" })).EnsureSuccessStatusCode();
+        (await server.Client.PostAsJsonAsync("/folders/create", new { folderId = "f1", userId = "u1", displayName = "F1" })).EnsureSuccessStatusCode();
+        var owner = await (await server.Client.PostAsJsonAsync("/devices/register",
+            new { deviceId = "device-owner", userId = "u1", deviceName = "box", platform = "linux", publicKey = "pk" })).Content.ReadFromJsonAsync<JsonElement>();
+        using var create = new HttpRequestMessage(HttpMethod.Post, "/invites/create")
+        {
+            Content = JsonContent.Create(new { folderId = "f1", createdByDeviceId = "device-owner", createdByDeviceName = "box", expiresInMinutes = 60 }),
+        };
+        create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", owner.GetProperty("accessToken").GetString());
+        var invite = await (await server.Client.SendAsync(create)).Content.ReadFromJsonAsync<JsonElement>();
+        var secret = invite.GetProperty("joinUrl").GetString()!.Split("#secret=")[1];
+        var folder = Path.Combine(AgentProcess.TempDir(), "joined");
+
+        var result = await Task.Run(() => AgentProcess.Run(["join", invite.GetProperty("inviteId").GetString()!, secret, server.Url, folder],
+            new Dictionary<string, string> { ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir() }));
+
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains(result.StdoutLines, line => line.StartsWith("[join] Successfully joined folder f1 as device ", StringComparison.Ordinal));
+        var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, ".vellator", "state", "auth-session.json"))).RootElement;
+        Assert.False(string.IsNullOrEmpty(session.GetProperty("AccessToken").GetString()));
+        Assert.DoesNotContain(secret, result.Stdout);
     }
 }
