@@ -31,8 +31,9 @@ internal partial class Program
     {
         var serviceRoot = Path.Combine(folderPath, ".vellator");
         // Reader mode: nothing local is published until the quarantine store is attached and the
-        // folder role allows it (owner or editor; a launcher-started agent without its role stays
-        // unauthorized, a hand-started one without VELLATOR_FOLDER_ROLE runs as the folder's owner).
+        // folder role allows it (owner or editor, from VELLATOR_FOLDER_ROLE or the launcher's role
+        // file; a launcher-started agent without its role stays unauthorized until the file names
+        // it, a hand-started one without either runs as the folder's owner).
         var quarantineFailed = false;
         using var quarantine = AuthorizationMutationQuarantineStore.OpenForStartup(
             Path.Combine(serviceRoot, "state", "authorization-quarantine.db"),
@@ -44,9 +45,12 @@ internal partial class Program
         if (quarantineFailed)
             return 1;
         AgentReaderMode.Attach(quarantine);
+        var rolePath = ReadEnvString("VELLATOR_FOLDER_ROLE_PATH");
         var roleText = ReadEnvString("VELLATOR_FOLDER_ROLE")
-                       ?? (ReadEnvString("VELLATOR_FOLDER_ROLE_PATH") is null ? nameof(FolderMemberRole.Owner) : null);
-        if (Enum.TryParse<FolderMemberRole>(roleText, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer)
+                       ?? (rolePath is null ? nameof(FolderMemberRole.Owner) : ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId));
+        static bool Publishes(string? text) => Enum.TryParse<FolderMemberRole>(text, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer;
+        var authorized = Publishes(roleText);
+        if (authorized)
             quarantine.RestoreAuthorization();
         else
         {
@@ -173,6 +177,14 @@ internal partial class Program
                     authSessionPath, authSession, allowReRegister: true, ct);
                 ajn(httpClient, authSession.AccessToken);
                 session.authSession = authSession;
+                // A role the launcher hands over later (its role file) lifts reader mode.
+                if (!authorized && rolePath is not null
+                    && Publishes(ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId)))
+                {
+                    authorized = true;
+                    quarantine.RestoreAuthorization();
+                    Console.WriteLine("[sync][READER] Folder role arrived: local changes are published.");
+                }
                 await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
 
                 // Watcher work queued so far finishes first; a rename-pump loss or a held watcher
@@ -398,6 +410,28 @@ internal partial class Program
             knownHashes[target] = remoteHash;
         stateStore.EnqueueDownloadAck(record.Id, record.Version);
         return landed;
+    }
+
+    /// <summary>
+    /// The member's role the launcher handed over in its role file (VELLATOR_FOLDER_ROLE_PATH, a
+    /// FolderId/UserId/Role record), when it was written for this folder and account; else null.
+    /// </summary>
+    private static string? ReadHandedOverRole(string path, string folderId, string userId)
+    {
+        if (!FolderSessionPathSafety.TryReadTextFile(path, out var raw))
+            return null;
+        try
+        {
+            var record = System.Text.Json.JsonDocument.Parse(raw).RootElement;
+            return string.Equals(record.GetProperty("FolderId").GetString(), folderId, StringComparison.OrdinalIgnoreCase)
+                   && string.Equals(record.GetProperty("UserId").GetString(), userId, StringComparison.OrdinalIgnoreCase)
+                ? record.GetProperty("Role").GetString()
+                : null;
+        }
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     /// <summary>The structured status line the launcher's SyncStatusReport reads, once per change.</summary>

@@ -114,4 +114,26 @@ public class SyncRoundTripTests
         Assert.Equal("edit on the first device", File.ReadAllText(Path.Combine(first, "x.txt")));
         Assert.Contains("[sync][CONFLICT] Local edit of x.txt kept as x.conflict-", agentB2.Output);
     }
+
+    [Fact]
+    public async Task A_viewer_publishes_nothing_until_the_launcher_hands_over_an_editor_role()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var folder = AgentProcess.TempDir();
+        var rolePath = Path.Combine(AgentProcess.TempDir(), "f1.role");
+        void HandOver(string role) => File.WriteAllText(rolePath, $"{{\"FolderId\":\"f1\",\"UserId\":\"u1\",\"Role\":\"{role}\"}}");
+        HandOver("viewer");
+        File.WriteAllText(Path.Combine(folder, "draft.txt"), "not yet shared");
+        var env = Env(AgentProcess.TempDir());
+        env["VELLATOR_FOLDER_ROLE_PATH"] = rolePath;
+
+        using var agent = new RunningAgent(["sync", folder, server.Url, "1", ""], env);
+        await agent.WaitUntilAsync(() => Task.FromResult(agent.Output.Contains("[sync][READER] Folder role viewer")), "reader mode");
+        await Task.Delay(4000);
+        Assert.Null(await ServerRecordAsync(server, "draft.txt"));
+
+        HandOver("editor");
+        await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "draft.txt"), "draft.txt on the server");
+        Assert.Contains("[sync][READER] Folder role arrived: local changes are published.", agent.Output);
+    }
 }
