@@ -136,4 +136,30 @@ public class SyncRoundTripTests
         await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "draft.txt"), "draft.txt on the server");
         Assert.Contains("[sync][READER] Folder role arrived: local changes are published.", agent.Output);
     }
+
+    [Fact]
+    public async Task An_edit_of_a_large_file_travels_as_a_delta_and_rebuilds_the_same_bytes()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var ledgerRoot = AgentProcess.TempDir();
+        var first = AgentProcess.TempDir();
+        var second = AgentProcess.TempDir();
+        var bytes = new byte[300_000];
+        new Random(11).NextBytes(bytes);
+        File.WriteAllBytes(Path.Combine(first, "big.bin"), bytes);
+        using var agentA = new RunningAgent(["sync", first, server.Url, "1", ""], Env(ledgerRoot));
+        using var agentB = new RunningAgent(["sync", second, server.Url, "1", ""], Env(ledgerRoot));
+        bool SecondHolds(byte[] expected)
+        {
+            try { return File.ReadAllBytes(Path.Combine(second, "big.bin")).AsSpan().SequenceEqual(expected); }
+            catch (IOException) { return false; }
+        }
+        await agentB.WaitUntilAsync(() => Task.FromResult(SecondHolds(bytes)), "big.bin in the second copy");
+
+        bytes[1000] ^= 0xFF;
+        File.WriteAllBytes(Path.Combine(first, "big.bin"), bytes);
+
+        await agentB.WaitUntilAsync(() => Task.FromResult(SecondHolds(bytes)), "the edited big.bin in the second copy");
+        Assert.Contains("[sync][DELTA][UPLOAD] Uploaded delta for big.bin", agentA.Output);
+    }
 }
