@@ -346,8 +346,9 @@ public partial class MainWindow : Window
             && !_isClosing
             && publicationBinding.Matches(_accountGeneration.Capture(), ResolveDeviceE2ePublicationPrincipal(), _deviceId);
 
+    // Fields whose types do not compile yet (they stand in files still held out of the build).
+    // Once a type compiles, move its field line into MainWindow.Fields.cs.
     // Named controls of MainWindow.axaml whose control types are still held out (see MainWindow.Controls.cs).
-    internal global::VellaTor.Launcher.Cross.Controls.FolderAccessDrawer FolderAccessDrawerHost = null!;
     internal global::VellaTor.Launcher.Cross.Controls.MembershipPickerView MembershipPickerHost = null!;
 
     private AppSettings? _appSettings;
@@ -360,7 +361,6 @@ public partial class MainWindow : Window
     private CollectionStore _collectionStore;
     private ConnectServerDialog? _connectServerDialog;
     private IReadOnlyList<IncomingContactBatchOffer> _contactBatchIncoming = Array.Empty<IncomingContactBatchOffer>();
-    private ContactBatchPollingService? _contactBatchReceive;
     private readonly ContactBatchReceiveCoordinator _contactBatchReceiveCoordinator = new();
     private ContactBookView _contactBookView;
     private ContactClipboardCoordinator _contactClipboard;
@@ -385,17 +385,14 @@ public partial class MainWindow : Window
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
     private DeviceLinkMintResult? _lastDeviceLinkMint;
-    private ManualSendRequest? _lastManualSendRequest;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private readonly ObservableCollection<ManageRelayLinkRowViewModel> _manageRelayLinks = new();
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
-    private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
     private readonly ManualTransferE2eClientCache _manualTransferE2eClientCache = new();
     private readonly ManualTransferQuarantine _manualTransferQuarantine = new();
     private ContactCardViewModel? _pendingRemoveContactCard;
     private readonly ReceivedReceiptJournal _receiptJournal = new();
     private readonly ReceivedAckReplay _receivedAckReplay = new();
-    private ReceivedContactBatchStore _receivedContactBatchStore;
     private ReceivedFolderSaveCoordinator? _receivedFolderSaveCoordinator;
     private RemoteAccessInvalidation? _remoteAccessShownInvalidation;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;

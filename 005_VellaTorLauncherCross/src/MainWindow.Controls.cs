@@ -358,4 +358,5 @@ public partial class MainWindow : Window
     internal global::VellaTor.Launcher.Cross.Controls.EmailSignInView SignInDialogView = null!;
     internal global::VellaTor.Launcher.Cross.Controls.UpgradeMomentBanner ManageRelayUpgradeBanner = null!;
     internal global::VellaTor.Launcher.Cross.Controls.UpgradeMomentBanner AddDeviceUpgradeBanner = null!;
+    internal global::VellaTor.Launcher.Cross.Controls.FolderAccessDrawer FolderAccessDrawerHost = null!;
 }

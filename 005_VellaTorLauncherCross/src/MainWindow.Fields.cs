@@ -725,4 +725,8 @@ public partial class MainWindow : Window
     private readonly RelayHealthIndicatorPolicy _relayHealthPolicy = new();
     private UploadLedgerFailureKind _lastUploadsHeldBannerKind;
     private IRemoteDesktopCredentialStore? _managedRemoteDesktopCredentials;
+    private ContactBatchPollingService? _contactBatchReceive;
+    private ManualSendRequest? _lastManualSendRequest;
+    private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
+    private ReceivedContactBatchStore _receivedContactBatchStore;
 }

@@ -1,6 +1,7 @@
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Models;
+using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -159,4 +160,27 @@ public partial class MainWindow
         string E2eKey,
         string Code,
         string Directory);
+
+    /// <summary>
+    /// Whether the "not syncing" banner shows, whether it suggests installing the available
+    /// update, and why it shows (EvaluateDeviceSyncBanner).
+    /// </summary>
+    internal sealed record DeviceSyncBannerState(bool Show, bool SuggestUpdate, DeviceSyncBannerReason Reason);
+
+    /// <summary>
+    /// Where a user who reached the plan's collaborator limit is sent (the roster to free a seat, or
+    /// the plans screen), the message key shown, and the plan suggested (null when none is larger).
+    /// </summary>
+    internal sealed record CollaboratorCapacityPrompt(CollaboratorCapacityRoute Route, string MessageKey, string? NextPlan);
+
+    /// <summary>
+    /// The last manual file send, kept so its retry resends the same file to the same target under
+    /// the same client transfer id and note, and the native-tester proof can name it.
+    /// </summary>
+    private sealed record ManualSendRequest(
+        string FilePath,
+        string FileName,
+        ManualSendTarget Target,
+        string? ClientTransferId,
+        string? NoteText);
 }
