@@ -27,11 +27,11 @@ public sealed record SyncStatusReport
         MaxDepth = 16,
     };
 
-    /// <summary>The version of this report's contract the agent wrote it in ("v" in the line).</summary>
-    public const int CurrentContractVersion = 1;
+    /// <summary>The status-line contract this build writes.</summary>
+    public const int ContractVersion = 1;
 
-    /// <summary>The contract version the report was written in; the launcher's folder diagnosis shows it.</summary>
-    public int V { get; init; } = CurrentContractVersion;
+    /// <summary>The contract version the line was written under (serialized as "v").</summary>
+    public int V { get; init; } = ContractVersion;
 
     public string FolderId { get; init; } = string.Empty;
     public SyncPhase Phase { get; init; }
