@@ -40,7 +40,7 @@ public partial class SendView : UserControl
     /// them and their mark.
     /// </summary>
     private readonly ContactReachabilityMarks _unreachableContacts = new();
-    private readonly SendComposerViewModel _composer;
+    private readonly SendComposerViewModel _composer = new();
 
 
     private string? _selectedFilePath;
