@@ -26,7 +26,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     {
         // A retained poll may complete after this service has been replaced. Capture its
         // account generation before any observation, restore, user dialog, or state write.
-        uint runGeneration = received?.Context.Generation
+        long runGeneration = received?.Context.Generation
             ?? Volatile.Read(ref _automaticRunGeneration);
         // A run from a replaced generation exits before touching backoff, the in-progress flag or
         // any field it does not own.
@@ -69,7 +69,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 
         // This is read once at the start. Later comparisons of its ReceiveEpoch against the live
         // epoch can then tell whether a publish in this tick invalidated the parked wait.
-        AutomaticClipboardOperationContext? activeOperation = _activeLongPollContext;
+        LongPollContext? activeOperation = _activeLongPollContext;
         var stageTimer = System.Diagnostics.Stopwatch.StartNew();
         var slowTickStage = "session";
         // Stage times feed only the slow-tick warning written in the finally block. The current
@@ -641,7 +641,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                                                 // attempt, so the next tick seals a fresh one once a
                                                 // key is ready.
                                                 _pendingLocalPublish = null;
-                                                ClipboardKeyStore? store = _keyStore;
+                                                FolderKeyStore? store = _keyStore;
                                                 if (store is not null && !store.IsSecureStoreAvailable)
                                                 {
                                                     // A missing encrypted body while the account key is

@@ -329,7 +329,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         _activeLongPollContext = null;
         Volatile.Write(ref _longPollWaiting, 0);
         Volatile.Write(ref _longPollWoke, 0);
-        if (disposing)
+        if (disposeCancellation)
         {
             // A pending response is disposed only when disposing; otherwise it stays in place for
             // the sync loop to use.
