@@ -369,17 +369,17 @@ public partial class MainWindow : Window
             return false;
         }
 
-        internal bool IsOk(be<FolderScopeChange, SubscriptionOutcome> result)
+        internal bool IsOk(ChangeResult<FolderScopeChange, SubscriptionOutcome> result)
         {
             return result.Outcome == SubscriptionOutcome.Ok;
         }
 
-        internal bool IsUnsupportedDevice(be<FolderScopeChange, SubscriptionOutcome> result)
+        internal bool IsUnsupportedDevice(ChangeResult<FolderScopeChange, SubscriptionOutcome> result)
         {
             return result.Outcome == SubscriptionOutcome.DeviceCannotFullFolderSync;
         }
 
-        internal bool IsNotOk(be<FolderScopeChange, SubscriptionOutcome> result)
+        internal bool IsNotOk(ChangeResult<FolderScopeChange, SubscriptionOutcome> result)
         {
             return result.Outcome != SubscriptionOutcome.Ok;
         }

@@ -183,4 +183,8 @@ public partial class MainWindow
         ManualSendTarget Target,
         string? ClientTransferId,
         string? NoteText);
+
+    /// <summary>One requested change and the outcome the relay gave it (a folder-scope device
+    /// subscription change and its SubscriptionOutcome). The decompiled closure helpers name it be.</summary>
+    internal sealed record ChangeResult<TChange, TOutcome>(TChange Change, TOutcome Outcome);
 }
