@@ -371,7 +371,6 @@ public partial class MainWindow : Window
     private readonly ContactClipboardQaScenarios _contactClipboardQaScenarios = new();
     private readonly Dictionary<string, ContactSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
     private AccountSecuritySnapshot _contactSecurity;
-    private DesktopBatchSendCoordinator? _desktopBatchSend;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
     private DisplayNameChangeNotice? _displayNameChangeNotice;
@@ -399,11 +398,9 @@ public partial class MainWindow : Window
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
     private AccountSessionStore _sessionStore;
     private SettingsStore _settingsStore;
-    private ShareLinkCoordinator _shareLinkCoordinator;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private SingleCollectionController _singleCollectionController;
     private PendingSingleCollection? _singleCollectionReceipt;
-    private SyncCheckService? _syncCheck;
     private DataRootService _tbDataRootService;
     private ThemeService _themeService;
     private TransferQueue? _transferQueue;

@@ -729,4 +729,7 @@ public partial class MainWindow : Window
     private ManualSendRequest? _lastManualSendRequest;
     private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
     private ReceivedContactBatchStore _receivedContactBatchStore;
+    private DesktopBatchSendCoordinator? _desktopBatchSend;
+    private ShareLinkCoordinator _shareLinkCoordinator;
+    private SyncCheckService? _syncCheck;
 }
