@@ -360,7 +360,6 @@ public partial class MainWindow : Window
     private ClipboardSyncService _clipboardSync;
     private CollectionStore _collectionStore;
     private ConnectServerDialog? _connectServerDialog;
-    private IReadOnlyList<IncomingContactBatchOffer> _contactBatchIncoming = Array.Empty<IncomingContactBatchOffer>();
     private readonly ContactBatchReceiveCoordinator _contactBatchReceiveCoordinator = new();
     private ContactBookView _contactBookView;
     private ContactClipboardCoordinator _contactClipboard;
@@ -369,7 +368,6 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, ContactClipboardLifecycle> _contactClipboardLifecycles = new(StringComparer.Ordinal);
     private readonly ContactClipboardOperationRegistry _contactClipboardOperations = new();
     private readonly ContactClipboardQaScenarios _contactClipboardQaScenarios = new();
-    private readonly Dictionary<string, ContactSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
     private AccountSecuritySnapshot _contactSecurity;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();

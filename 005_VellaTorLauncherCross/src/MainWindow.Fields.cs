@@ -732,4 +732,6 @@ public partial class MainWindow : Window
     private DesktopBatchSendCoordinator? _desktopBatchSend;
     private ShareLinkCoordinator _shareLinkCoordinator;
     private SyncCheckService? _syncCheck;
+    private IReadOnlyList<ContactBatchIncoming> _contactBatchIncoming = Array.Empty<ContactBatchIncoming>();
+    private readonly Dictionary<string, ContactClipboardSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
 }

@@ -187,4 +187,10 @@ public partial class MainWindow
     /// <summary>One requested change and the outcome the relay gave it (a folder-scope device
     /// subscription change and its SubscriptionOutcome). The decompiled closure helpers name it be.</summary>
     internal sealed record ChangeResult<TChange, TOutcome>(TChange Change, TOutcome Outcome);
+
+    /// <summary>
+    /// The account identity the relay reports for a bearer (GET /me/quota): its user id, its
+    /// e-mail, and whether the relay included the account identity in the answer.
+    /// </summary>
+    private sealed record AuthoritativeAccountIdentity(string? UserId, string? AccountEmail, bool AccountIdentityIncluded);
 }
