@@ -147,7 +147,7 @@ public partial class MainWindow : Window
 
     private bool IsOtherDevice(FolderSubDevice device) => device.DeviceId != _deviceId;
 
-    private bool IsCurrentShareLinkTransfer(TransferContext context, string? linkId) =>
+    private bool IsCurrentShareLinkTransfer(TransferOperationContext context, string? linkId) =>
         !_isClosing
         && IsCurrentTransferContext(context)
         && string.Equals(_shareLinkId, linkId, StringComparison.OrdinalIgnoreCase);
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
         long generation,
         string profilePath,
         string rawEndpoint,
-        TransferContext context,
+        TransferOperationContext context,
         AgentAuthSessionFile session)
     {
         // Every identity input is compared again, because a late tester session counts only if the

@@ -193,4 +193,17 @@ public partial class MainWindow
     /// e-mail, and whether the relay included the account identity in the answer.
     /// </summary>
     private sealed record AuthoritativeAccountIdentity(string? UserId, string? AccountEmail, bool AccountIdentityIncluded);
+
+    /// <summary>
+    /// The state a manual-transfer E2E preparation runs against, captured on the UI thread before
+    /// the work moves off it: the account generation, the owner and device, the synced folders'
+    /// local paths it may recover a session from (empty when recovery is not allowed), and the
+    /// active folder of the auth session.
+    /// </summary>
+    private sealed record ManualTransferPreparationContext(
+        long Generation,
+        string? Owner,
+        string Device,
+        string[] FolderPaths,
+        string? ActiveFolder);
 }

@@ -69,7 +69,7 @@ public partial class MainWindow
     // the next reconcile cycle.
     private async Task RetrySelfRenameAsync(Func<bool>? isCurrent = null)
     {
-        TransferContext? owner = CaptureTransferContext();
+        TransferOperationContext? owner = CaptureTransferContext();
         // The queued name is read once, so the value sent, logged and cleared is the one queued
         // when this attempt began, even if the field changes during the request.
         var pending = _pendingSelfRename;
