@@ -4,6 +4,8 @@ internal enum BatchTransferAttentionStage
 {
     IncomingSnapshot,
     SavedLocally,
+    /// <summary>The poll's name for <see cref="SavedLocally"/>: a batch's items were materialized.</summary>
+    Materialized = SavedLocally,
     LocalCopyChanged,
     V2Outcome,
 }
