@@ -21,4 +21,7 @@ public enum DonorWaitEvidence
 
     /// <summary>A donor answered but gave only part of what the wait needs (the launcher's attention rule reads it).</summary>
     PartialResponse = 4,
+
+    /// <summary>The projector's name: no other source holds the files, so this copy is the only one.</summary>
+    OnlyCopy = CheckedSourcesMissing,
 }
