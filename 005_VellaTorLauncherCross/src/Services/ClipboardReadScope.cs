@@ -7,7 +7,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// Reads a fresh native clipboard transfer for one request and releases
 /// platform-owned handles before returning.
 /// </summary>
-internal sealed class ClipboardReadScope : IDisposable
+internal sealed class ClipboardReadScope : IDisposable, IAsyncDisposable
 {
     private readonly bool _ownsData;
 
@@ -88,5 +88,12 @@ internal sealed class ClipboardReadScope : IDisposable
         {
             Data?.Dispose();
         }
+    }
+
+    /// <summary>For <c>await using</c>: the release itself is synchronous.</summary>
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
     }
 }
