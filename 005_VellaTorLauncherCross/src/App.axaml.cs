@@ -81,7 +81,7 @@ namespace VellaTor.Launcher.Cross
             // The queue is bounded for defence in depth, but native shell
             // intents carry no app payload and are cheap to reissue. It is
             // therefore a real capacity notice, not user-facing failure UI.
-            _ = VellaTor.Core.Diagnostics.Telemetry.CaptureNotice(
+            VellaTor.Core.Diagnostics.Telemetry.CaptureNotice(
                 "Right-click menu actions piled up before the window opened; one was dropped",
                 "shell-action",
                 ["launcher-shell-action-queue-full"]);
