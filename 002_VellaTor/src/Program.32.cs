@@ -1125,7 +1125,7 @@ app.MapGet("/files", async Task<IResult> (HttpRequest request) =>
     }
 
     var requestedUserId = RequestedUserId(request);
-    var files = await LoadFileRecordsAsync(metadataDbPath, requestedUserId);
+    var files = await LoadFileRecordsAsync(metadataDbPath, requestedUserId, GetFolderId(request));
     // File records are sorted by relative path ignoring case.
     return Results.Ok(files.OrderBy(x => x.RelativePath, StringComparer.OrdinalIgnoreCase));
 });

@@ -37,11 +37,14 @@ internal partial class Program
 
     /// <summary>
     /// Every file record with no user; otherwise those of the folders the user owns or is an active
-    /// member of (<see cref="ListFoldersAsync"/>).
+    /// member of (<see cref="ListFoldersAsync"/>); only the folder <paramref name="folderId"/> when a
+    /// client names one (the agent's X-Folder-Id).
     /// </summary>
-    internal static async Task<List<FileRecord>> LoadFileRecordsAsync(string dbPath, string? userId)
+    internal static async Task<List<FileRecord>> LoadFileRecordsAsync(string dbPath, string? userId, string folderId = "")
     {
         var records = await LoadAllFileRecordsAsync(dbPath);
+        if (folderId.Length > 0)
+            records = records.Where(record => string.Equals(record.FolderId, folderId, StringComparison.Ordinal)).ToList();
         if (userId is null)
             return records;
         var folderIds = (await ListFoldersAsync(dbPath, userId)).Select(folder => folder.FolderId).ToHashSet(StringComparer.Ordinal);

@@ -34,6 +34,10 @@ public sealed class UploadSessionRouteTests
 
         var files = await server.Client.GetFromJsonAsync<JsonElement>("/files");
         using var head = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, "/blobs/" + record.GetProperty("id").GetString()));
+        using var otherFolder = new HttpRequestMessage(HttpMethod.Get, "/files");
+        otherFolder.Headers.Remove("X-Folder-Id");
+        otherFolder.Headers.Add("X-Folder-Id", "f2");
+        using var otherFolderList = await server.Client.SendAsync(otherFolder);
 
         var listed = Assert.Single(files.EnumerateArray());
         Assert.Equal("docs/note.txt", listed.GetProperty("relativePath").GetString());
@@ -41,6 +45,7 @@ public sealed class UploadSessionRouteTests
         Assert.Equal(content.Length, listed.GetProperty("size").GetInt64());
         Assert.Equal(HttpStatusCode.OK, head.StatusCode);
         Assert.Equal(content.Length, head.Content.Headers.ContentLength);
+        Assert.Equal("[]", await otherFolderList.Content.ReadAsStringAsync());
     }
 
     [Fact]
