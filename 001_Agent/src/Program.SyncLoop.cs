@@ -10,9 +10,10 @@ internal partial class Program
     /// <summary>
     /// The folder's sync loop once the device session and upload queue are ready: the watcher's
     /// handlers (SyncSession) reconcile each changed path and wake the loop, the background change
-    /// stream wakes it on relay changes, and every <paramref name="pollSeconds" /> (or on a wake) one cycle runs: scan (renames first,
-    /// then local changes and deletes), fetch the change feed, download and apply, acknowledge,
-    /// drain the upload queue, and print the status line the launcher reads.
+    /// stream wakes it on relay changes, and every <paramref name="pollSeconds" /> (or on a wake)
+    /// one cycle runs: scan (renames first, then local changes and deletes), fetch the change feed,
+    /// download and apply, acknowledge, drain the upload queue, and print the status line the
+    /// launcher reads.
     /// </summary>
     private static async Task<int> RunSyncLoopAsync(
         string folderPath,
