@@ -352,7 +352,6 @@ public partial class MainWindow : Window
     internal global::VellaTor.Launcher.Cross.Controls.MembershipPickerView MembershipPickerHost = null!;
 
     private AppSettings? _appSettings;
-    private readonly AttentionTracker _attention = new();
     private ManualTransferBatchPollingService? _batchTransferPolling;
     private Func<string, string, IReadOnlyList<MacOwnKeySlot>, (MacOwnKeyEnrollment? Enrollment, MacOwnKeyBinding? Binding)> _classifyOwedMacPartition;
     private readonly ClipboardCopyService _clipboardCopyService = new();

@@ -734,4 +734,5 @@ public partial class MainWindow : Window
     private SyncCheckService? _syncCheck;
     private IReadOnlyList<ContactBatchIncoming> _contactBatchIncoming = Array.Empty<ContactBatchIncoming>();
     private readonly Dictionary<string, ContactClipboardSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
+    private readonly AttentionCenter _attention = new();
 }
