@@ -370,7 +370,6 @@ public partial class MainWindow : Window
     private AccountSecuritySnapshot _contactSecurity;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
-    private DisplayNameChangeNotice? _displayNameChangeNotice;
     private readonly FileSendCoordinator _fileSendCoordinator = new();
     private FileTabController _fileTabController;
     private readonly FolderAddAuthority _folderAddAuthority = new();
@@ -380,7 +379,6 @@ public partial class MainWindow : Window
     private GuiExecutor _guiExecutor;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
-    private DeviceLinkMintResult? _lastDeviceLinkMint;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private readonly ObservableCollection<ManageRelayLinkRowViewModel> _manageRelayLinks = new();
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
@@ -390,7 +388,6 @@ public partial class MainWindow : Window
     private readonly ReceivedReceiptJournal _receiptJournal = new();
     private readonly ReceivedAckReplay _receivedAckReplay = new();
     private ReceivedFolderSaveCoordinator? _receivedFolderSaveCoordinator;
-    private RemoteAccessInvalidation? _remoteAccessShownInvalidation;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
     private AccountSessionStore _sessionStore;

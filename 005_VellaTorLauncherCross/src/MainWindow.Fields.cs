@@ -735,4 +735,7 @@ public partial class MainWindow : Window
     private IReadOnlyList<ContactBatchIncoming> _contactBatchIncoming = Array.Empty<ContactBatchIncoming>();
     private readonly Dictionary<string, ContactClipboardSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
     private readonly AttentionCenter _attention = new();
+    private DeviceLinkValue? _lastDeviceLinkMint;
+    private (long Generation, string NameBefore, string EmailLocalPart)? _displayNameChangeNotice;
+    private RemoteAccessTunnelValidationStatus? _remoteAccessShownInvalidation;
 }
