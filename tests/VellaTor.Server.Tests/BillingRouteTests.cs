@@ -16,9 +16,9 @@ public sealed class BillingRouteTests
     public async Task Without_billing_settings_a_subscription_change_is_refused()
     {
         await using var server = await RunningServer.StartAsync();
-        var (_, accessToken) = await AnonymousSignIn.SignInAsync(server, "billing-off-device");
+        var (_, accessToken) = await TestSessions.SignInAnonymouslyAsync(server, "billing-off-device");
 
-        using var change = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post,
+        using var change = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "pro", billingPeriod = "monthly" }));
         using var anonymous = await server.Client.PostAsJsonAsync("/billing/subscription/change", new { plan = "pro", billingPeriod = "monthly" });
 
@@ -42,12 +42,12 @@ public sealed class BillingRouteTests
             ["VELLATOR_PADDLE_PRO_ANNUAL_PRICE_ID"] = "pri_pro_annual",
             ["VELLATOR_PADDLE_API_BASE_URL"] = $"http://127.0.0.1:{standInPort}",
         });
-        var (_, accessToken) = await AnonymousSignIn.SignInAsync(server, "billing-standin-device");
+        var (_, accessToken) = await TestSessions.SignInAnonymouslyAsync(server, "billing-standin-device");
 
-        using var change = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post,
+        using var change = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "pro", billingPeriod = "monthly" }));
-        using var portal = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post, "/billing/portal", accessToken));
-        using var unknownPlan = await server.Client.SendAsync(AnonymousSignIn.Authorized(HttpMethod.Post,
+        using var portal = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/billing/portal", accessToken));
+        using var unknownPlan = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "gold", billingPeriod = "monthly" }));
 
         Assert.Equal(HttpStatusCode.NotFound, change.StatusCode);
@@ -55,6 +55,21 @@ public sealed class BillingRouteTests
         Assert.Equal(HttpStatusCode.NotFound, portal.StatusCode);
         Assert.Contains("paddle_customer_not_found", await portal.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, unknownPlan.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_webhook_from_an_address_outside_paddles_list_is_refused()
+    {
+        await using var server = await RunningServer.StartAsync(new Dictionary<string, string>
+        {
+            ["VELLATOR_PADDLE_ENVIRONMENT"] = "sandbox",
+            ["VELLATOR_PADDLE_WEBHOOK_SECRET"] = "stand-in-webhook-secret",
+        });
+
+        using var webhook = await server.Client.PostAsJsonAsync("/billing/paddle/webhook", new { event_type = "subscription.activated" });
+
+        // Refused either way: 403 for a sender off Paddle's list, 503 while the list can't be read.
+        Assert.Contains((int)webhook.StatusCode, new[] { 403, 503 });
     }
 
     private static StandIn StartStandIn(int port)
