@@ -352,7 +352,6 @@ public partial class MainWindow : Window
     internal global::VellaTor.Launcher.Cross.Controls.MembershipPickerView MembershipPickerHost = null!;
 
     private AppSettings? _appSettings;
-    private readonly AttentionTracker _attention = new();
     private ManualTransferBatchPollingService? _batchTransferPolling;
     private Func<string, string, IReadOnlyList<MacOwnKeySlot>, (MacOwnKeyEnrollment? Enrollment, MacOwnKeyBinding? Binding)> _classifyOwedMacPartition;
     private readonly ClipboardCopyService _clipboardCopyService = new();
@@ -371,7 +370,6 @@ public partial class MainWindow : Window
     private AccountSecuritySnapshot _contactSecurity;
     private readonly DeviceE2ePublicationService _deviceE2ePublication = new();
     private readonly DeviceFolderOptOuts _deviceFolderOptOuts = new();
-    private DisplayNameChangeNotice? _displayNameChangeNotice;
     private readonly FileSendCoordinator _fileSendCoordinator = new();
     private FileTabController _fileTabController;
     private readonly FolderAddAuthority _folderAddAuthority = new();
@@ -381,7 +379,6 @@ public partial class MainWindow : Window
     private GuiExecutor _guiExecutor;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
-    private DeviceLinkMintResult? _lastDeviceLinkMint;
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private readonly ObservableCollection<ManageRelayLinkRowViewModel> _manageRelayLinks = new();
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
@@ -391,7 +388,6 @@ public partial class MainWindow : Window
     private readonly ReceivedReceiptJournal _receiptJournal = new();
     private readonly ReceivedAckReplay _receivedAckReplay = new();
     private ReceivedFolderSaveCoordinator? _receivedFolderSaveCoordinator;
-    private RemoteAccessInvalidation? _remoteAccessShownInvalidation;
     private ReplacementEpochMintRunner _replacementEpochMintRunner;
     private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
     private AccountSessionStore _sessionStore;
