@@ -264,9 +264,9 @@ internal static partial class ManualTransferBatchReceiver
             {
                 continue;
             }
-            // Staging still named by a receipt that is not yet materialized stays for its receive.
-            if (store.ForOwner(context).Any(record => record.BatchId == batchId && record.HasMaterializedProof is false
-                    && ReceivedTransferMaterialization.PathsEqual(Path.GetDirectoryName(record.LocalPath), folder)))
+            // A batch with a publication intent still pending in the receipt index keeps its
+            // staging until that receive finishes.
+            if (store.ForOwner(context).Any(record => record.BatchId == batchId && record.Materialized == false))
             {
                 continue;
             }
