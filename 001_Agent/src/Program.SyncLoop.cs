@@ -10,9 +10,10 @@ internal partial class Program
     /// <summary>
     /// The folder's sync loop once the device session and upload queue are ready: the watcher's
     /// handlers (SyncSession) reconcile each changed path and wake the loop, the background change
-    /// stream wakes it on relay changes, and every <paramref name="pollSeconds" /> (or on a wake) one cycle runs: scan (renames first,
-    /// then local changes and deletes), fetch the change feed, download and apply, acknowledge,
-    /// drain the upload queue, and print the status line the launcher reads.
+    /// stream wakes it on relay changes, and every <paramref name="pollSeconds" /> (or on a wake)
+    /// one cycle runs: scan (renames first, then local changes and deletes), fetch the change feed,
+    /// download and apply, acknowledge, drain the upload queue, and print the status line the
+    /// launcher reads.
     /// </summary>
     private static async Task<int> RunSyncLoopAsync(
         string folderPath,
@@ -31,8 +32,9 @@ internal partial class Program
     {
         var serviceRoot = Path.Combine(folderPath, ".vellator");
         // Reader mode: nothing local is published until the quarantine store is attached and the
-        // folder role allows it (owner or editor; a launcher-started agent without its role stays
-        // unauthorized, a hand-started one without VELLATOR_FOLDER_ROLE runs as the folder's owner).
+        // folder role allows it (owner or editor, from VELLATOR_FOLDER_ROLE or the launcher's role
+        // file; a launcher-started agent without its role stays unauthorized until the file names
+        // it, a hand-started one without either runs as the folder's owner).
         var quarantineFailed = false;
         using var quarantine = AuthorizationMutationQuarantineStore.OpenForStartup(
             Path.Combine(serviceRoot, "state", "authorization-quarantine.db"),
@@ -44,9 +46,12 @@ internal partial class Program
         if (quarantineFailed)
             return 1;
         AgentReaderMode.Attach(quarantine);
+        var rolePath = ReadEnvString("VELLATOR_FOLDER_ROLE_PATH");
         var roleText = ReadEnvString("VELLATOR_FOLDER_ROLE")
-                       ?? (ReadEnvString("VELLATOR_FOLDER_ROLE_PATH") is null ? nameof(FolderMemberRole.Owner) : null);
-        if (Enum.TryParse<FolderMemberRole>(roleText, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer)
+                       ?? (rolePath is null ? nameof(FolderMemberRole.Owner) : ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId));
+        static bool Publishes(string? text) => Enum.TryParse<FolderMemberRole>(text, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer;
+        var authorized = Publishes(roleText);
+        if (authorized)
             quarantine.RestoreAuthorization();
         else
         {
@@ -173,6 +178,14 @@ internal partial class Program
                     authSessionPath, authSession, allowReRegister: true, ct);
                 ajn(httpClient, authSession.AccessToken);
                 session.authSession = authSession;
+                // A role the launcher hands over later (its role file) lifts reader mode.
+                if (!authorized && rolePath is not null
+                    && Publishes(ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId)))
+                {
+                    authorized = true;
+                    quarantine.RestoreAuthorization();
+                    Console.WriteLine("[sync][READER] Folder role arrived: local changes are published.");
+                }
                 await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
 
                 // Watcher work queued so far finishes first; a rename-pump loss or a held watcher
@@ -226,7 +239,7 @@ internal partial class Program
                     foreach (var record in batch.Files)
                     {
                         if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
-                                localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
+                                uploadQueue, localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
                             phase = SyncPhase.Pull;
                     }
                     fullManifest = false;
@@ -311,10 +324,10 @@ internal partial class Program
 
     /// <summary>
     /// Applies one relay record: a delete removes the local file when it still holds the synced
-    /// content; a newer version downloads (as a delta from the local base when there is one) unless
-    /// the local file changed since it last synced, which is left for the upload side to publish
-    /// as a conflict. The landed version is recorded and queued for acknowledgement. True when the
-    /// record changed the folder.
+    /// content; a newer version downloads (as a delta from the local base when there is one); a
+    /// local file that changed since it last synced first moves to a conflict copy beside it. The
+    /// landed version is recorded and queued for acknowledgement. True when the record changed the
+    /// folder.
     /// </summary>
     private static async Task<bool> ApplyRemoteRecordAsync(
         ServerFileRecord record,
@@ -323,6 +336,7 @@ internal partial class Program
         string downloadsRoot,
         HttpClient httpClient,
         LocalStateStore stateStore,
+        DurableUploadQueueStore uploadQueue,
         LocalTrashStore localTrash,
         InboundMoveSuppressionRegistry inboundMoves,
         Dictionary<string, string> knownHashes,
@@ -368,8 +382,15 @@ internal partial class Program
         var remoteHash = GetFileRecordContentHash(record);
         if (locallyEdited && !string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
         {
-            Console.WriteLine($"[sync][CONFLICT] Local edit of {LogValue.Escape(relative)} kept; relay v{record.Version} is newer.");
-            return false;
+            // Both sides changed: the local edit moves to a conflict copy beside the file (the scan
+            // publishes it as a file of its own) and its queued upload goes; the relay's version
+            // then lands under the name.
+            var conflictPath = BuildConflictPath(target);
+            LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
+            uploadQueue.RemovePending(relative);
+            File.Move(target, conflictPath);
+            Console.WriteLine($"[sync][CONFLICT] Local edit of {LogValue.Escape(relative)} kept as {LogValue.Escape(Path.GetFileName(conflictPath))}; relay v{record.Version} lands under the name.");
+            localHash = null;
         }
         var landed = false;
         if (!string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
@@ -390,6 +411,28 @@ internal partial class Program
             knownHashes[target] = remoteHash;
         stateStore.EnqueueDownloadAck(record.Id, record.Version);
         return landed;
+    }
+
+    /// <summary>
+    /// The member's role the launcher handed over in its role file (VELLATOR_FOLDER_ROLE_PATH, a
+    /// FolderId/UserId/Role record), when it was written for this folder and account; else null.
+    /// </summary>
+    private static string? ReadHandedOverRole(string path, string folderId, string userId)
+    {
+        if (!FolderSessionPathSafety.TryReadTextFile(path, out var raw))
+            return null;
+        try
+        {
+            var record = System.Text.Json.JsonDocument.Parse(raw).RootElement;
+            return string.Equals(record.GetProperty("FolderId").GetString(), folderId, StringComparison.OrdinalIgnoreCase)
+                   && string.Equals(record.GetProperty("UserId").GetString(), userId, StringComparison.OrdinalIgnoreCase)
+                ? record.GetProperty("Role").GetString()
+                : null;
+        }
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     /// <summary>The structured status line the launcher's SyncStatusReport reads, once per change.</summary>

@@ -1,6 +1,7 @@
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Models;
+using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -159,4 +160,50 @@ public partial class MainWindow
         string E2eKey,
         string Code,
         string Directory);
+
+    /// <summary>
+    /// Whether the "not syncing" banner shows, whether it suggests installing the available
+    /// update, and why it shows (EvaluateDeviceSyncBanner).
+    /// </summary>
+    internal sealed record DeviceSyncBannerState(bool Show, bool SuggestUpdate, DeviceSyncBannerReason Reason);
+
+    /// <summary>
+    /// Where a user who reached the plan's collaborator limit is sent (the roster to free a seat, or
+    /// the plans screen), the message key shown, and the plan suggested (null when none is larger).
+    /// </summary>
+    internal sealed record CollaboratorCapacityPrompt(CollaboratorCapacityRoute Route, string MessageKey, string? NextPlan);
+
+    /// <summary>
+    /// The last manual file send, kept so its retry resends the same file to the same target under
+    /// the same client transfer id and note, and the native-tester proof can name it.
+    /// </summary>
+    private sealed record ManualSendRequest(
+        string FilePath,
+        string FileName,
+        ManualSendTarget Target,
+        string? ClientTransferId,
+        string? NoteText);
+
+    /// <summary>One requested change and the outcome the relay gave it (a folder-scope device
+    /// subscription change and its SubscriptionOutcome). The decompiled closure helpers name it be.</summary>
+    internal sealed record ChangeResult<TChange, TOutcome>(TChange Change, TOutcome Outcome);
+
+    /// <summary>
+    /// The account identity the relay reports for a bearer (GET /me/quota): its user id, its
+    /// e-mail, and whether the relay included the account identity in the answer.
+    /// </summary>
+    private sealed record AuthoritativeAccountIdentity(string? UserId, string? AccountEmail, bool AccountIdentityIncluded);
+
+    /// <summary>
+    /// The state a manual-transfer E2E preparation runs against, captured on the UI thread before
+    /// the work moves off it: the account generation, the owner and device, the synced folders'
+    /// local paths it may recover a session from (empty when recovery is not allowed), and the
+    /// active folder of the auth session.
+    /// </summary>
+    private sealed record ManualTransferPreparationContext(
+        long Generation,
+        string? Owner,
+        string Device,
+        string[] FolderPaths,
+        string? ActiveFolder);
 }
