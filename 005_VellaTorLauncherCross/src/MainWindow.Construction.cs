@@ -364,7 +364,6 @@ public partial class MainWindow : Window
     private ContactClipboardCoordinator _contactClipboard;
     private readonly ContactClipboardAcknowledgementLedger _contactClipboardAcknowledgements = new();
     private readonly ContactClipboardActionGeneration _contactClipboardActionGeneration = new();
-    private readonly Dictionary<string, ContactClipboardLifecycle> _contactClipboardLifecycles = new(StringComparer.Ordinal);
     private readonly ContactClipboardOperationRegistry _contactClipboardOperations = new();
     private readonly ContactClipboardQaScenarios _contactClipboardQaScenarios = new();
     private AccountSecuritySnapshot _contactSecurity;

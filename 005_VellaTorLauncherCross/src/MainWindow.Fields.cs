@@ -738,4 +738,5 @@ public partial class MainWindow : Window
     private DeviceLinkValue? _lastDeviceLinkMint;
     private (long Generation, string NameBefore, string EmailLocalPart)? _displayNameChangeNotice;
     private RemoteAccessTunnelValidationStatus? _remoteAccessShownInvalidation;
+    private readonly Dictionary<string, ContactClipboardLifecycleProjection> _contactClipboardLifecycles = new(StringComparer.Ordinal);
 }
