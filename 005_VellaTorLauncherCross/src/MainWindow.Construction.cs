@@ -363,7 +363,6 @@ public partial class MainWindow : Window
     private ContactBookView _contactBookView;
     private ContactClipboardCoordinator _contactClipboard;
     private readonly ContactClipboardAcknowledgementLedger _contactClipboardAcknowledgements = new();
-    private readonly ContactClipboardActionGeneration _contactClipboardActionGeneration = new();
     private readonly ContactClipboardOperationRegistry _contactClipboardOperations = new();
     private readonly ContactClipboardQaScenarios _contactClipboardQaScenarios = new();
     private AccountSecuritySnapshot _contactSecurity;
@@ -379,7 +378,6 @@ public partial class MainWindow : Window
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
-    private readonly ObservableCollection<ManageRelayLinkRowViewModel> _manageRelayLinks = new();
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
     private readonly ManualTransferE2eClientCache _manualTransferE2eClientCache = new();
     private readonly ManualTransferQuarantine _manualTransferQuarantine = new();

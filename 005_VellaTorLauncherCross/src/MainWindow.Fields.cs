@@ -739,4 +739,6 @@ public partial class MainWindow : Window
     private (long Generation, string NameBefore, string EmailLocalPart)? _displayNameChangeNotice;
     private RemoteAccessTunnelValidationStatus? _remoteAccessShownInvalidation;
     private readonly Dictionary<string, ContactClipboardLifecycleProjection> _contactClipboardLifecycles = new(StringComparer.Ordinal);
+    private readonly ObservableCollection<ShareLinkItemViewModel> _manageRelayLinks = new();
+    private readonly PerTransferGenerationGate _contactClipboardActionGeneration = new();
 }
