@@ -1,9 +1,10 @@
+using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross.Helpers;
 
 // The helpers the MainWindow pieces call on LauncherHelpers (self-name reconcile, device name,
-// add-folder picker start, folder management failure texts).
+// add-folder picker start, folder management failure texts, the folder action policy).
 internal static partial class LauncherHelpers
 {
     /// <summary>What the launcher does with the device name the server reports for this device.</summary>
@@ -75,4 +76,33 @@ internal static partial class LauncherHelpers
     /// <summary>The message key for a folder reset that failed for any other reason.</summary>
     public static string ResolveFolderResetFallbackKey(SubscriptionOutcome outcome)
         => outcome == SubscriptionOutcome.Busy ? "Main_ServerBusyTryAgain" : "Main_ResetFailed";
+
+    /// <summary>
+    /// The folder menu's action policy for <paramref name="folderId"/> from the contact snapshot:
+    /// an owned folder counts as the owner's active membership (its role and state are not sent for
+    /// the owner); a shared folder uses this account's role and membership state; a folder the
+    /// snapshot does not list has neither.
+    /// </summary>
+    public static FolderActionPolicyResult ResolveFolderActionPolicy(
+        ContactSnapshotHealth snapshotHealth,
+        IReadOnlyList<FolderAccessItem> folders,
+        string folderId,
+        bool hasLocalMapping,
+        FolderSyncDirection direction,
+        FolderSessionState session)
+    {
+        var folder = folders.FirstOrDefault(item => string.Equals(item.FolderId, folderId, StringComparison.Ordinal));
+        var isOwner = folder?.IsOwner == true;
+        var role = isOwner ? FolderRole.Owner : folder?.MyRole ?? FolderRole.Unknown;
+        var membership = isOwner ? MembershipState.Active : folder?.MyState ?? MembershipState.Unknown;
+        return FolderActionPolicy.Resolve(new FolderActionPolicyInput(
+            snapshotHealth, role, membership, isOwner, hasLocalMapping, direction, session));
+    }
+
+    /// <summary>
+    /// The settings entry of a folder the launcher discovered on the account and bound to a local
+    /// folder that exists on disk: auto-discovered, with its root established.
+    /// </summary>
+    public static FolderEntry CreateMaterializedAutoDiscoveredFolderEntry(string localPath, string folderId, string displayName)
+        => new(localPath, folderId, displayName, AutoDiscovered: true, RootEstablished: true);
 }
