@@ -4,4 +4,11 @@ namespace VellaTor.Launcher.Cross.Services;
 /// Safe is the zero default.
 /// </summary>
 internal enum RootBindingCheck { Safe, BindingRefused, IoUnavailable, Unavailable }
-public enum RootSpawnDecision { Spawn, Materialize, ParkRootMissing, SkipParked }
+public enum RootSpawnDecision
+{
+    Spawn, Materialize, ParkRootMissing, SkipParked,
+
+    // The session seed's names: an established root that is gone (not recreated), and a parked one.
+    SkipConfirmedMissing = ParkRootMissing,
+    SkipMissingParked = SkipParked,
+}
