@@ -390,11 +390,11 @@ internal partial class Program
             var renameSourceEntry = stateStore.Get(renameSourceRelativePath);
             var renameResponse = await SendWithRetryAsync(
                 ct => httpClient.PostAsync(
-                    "/v1/rename",
+                    serverUrl + "/rename",
                     JsonContent.Create(new
                     {
-                        old_relative_path = renameSourceRelativePath,
-                        new_relative_path = relativePath
+                        oldRelativePath = renameSourceRelativePath,
+                        newRelativePath = relativePath
                     }),
                     ct),
                 retryCount,

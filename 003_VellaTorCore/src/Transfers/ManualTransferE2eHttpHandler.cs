@@ -987,6 +987,8 @@ public sealed partial class ManualTransferE2eHttpHandler : HttpMessageHandler
         // This runs before Range and If-Range are set, so those two values are the ones the chunk
         // carries.
         TspuTransportBudget.ConfigureChunkRequest(chunk, forceCloseConnection);
+        chunk.Headers.Remove(ManualTransferE2eProtocol.LifetimeHeader);
+        chunk.Headers.Add(ManualTransferE2eProtocol.LifetimeHeader, ManualTransferLifetimeSupport.ExtendedProfile);
         // Range ends are inclusive: 0 to 4194303 covers the first 4 MiB.
         chunk.Headers.Range = new RangeHeaderValue(offset, end);
         // The first chunk goes unconditioned. Later chunks carry If-Range, so a changed entity is

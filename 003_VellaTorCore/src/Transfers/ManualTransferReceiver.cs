@@ -87,7 +87,8 @@ public static class ManualTransferReceiver
         Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory,
         Func<Stream, CancellationToken, Task> sink, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get,
-                serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/download"),
+                serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/download")
+            { Headers = { { ManualTransferE2eProtocol.LifetimeHeader, ManualTransferLifetimeSupport.ExtendedProfile } } },
             readBody: false, sink, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
 
     /// <summary>Acknowledge that this device finished downloading a transfer.</summary>

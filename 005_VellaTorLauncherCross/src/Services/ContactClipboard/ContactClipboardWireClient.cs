@@ -106,8 +106,8 @@ internal sealed class ContactClipboardWireClient
             new
             {
                 expectedDirectoryRevision,
-                includeRekey = true,
-                sealedGrant = new
+                comparedCodeConfirmed = true,
+                grant = new
                 {
                     relayDomain = envelope.Transcript.RelayDomain,
                     ownerParticipantId = ContactClipboardCanonical.ParticipantIdText(
@@ -115,19 +115,19 @@ internal sealed class ContactClipboardWireClient
                     joinRequestId = ContactClipboardCanonical.ParticipantIdText(
                         envelope.Transcript.JoinRequestId),
                     grantingDeviceId = envelope.Transcript.GrantingDeviceId,
-                    grantingDevicePublicSpkiBase64Url =
+                    grantingDevicePublicKey =
                         ContactClipboardCanonical.Base64Url(
                             envelope.Transcript.GrantingDevicePublicSpki),
                     joiningDeviceId = envelope.Transcript.JoiningDeviceId,
-                    joiningDevicePublicSpkiBase64Url =
+                    joiningDevicePublicKey =
                         ContactClipboardCanonical.Base64Url(
                             envelope.Transcript.JoiningDevicePublicSpki),
                     grantEpoch = envelope.GrantEpoch,
-                    keySetHashBase64Url = ContactClipboardCanonical.Base64Url(
+                    keySetHash = ContactClipboardCanonical.Base64Url(
                         envelope.KeySetHash),
-                    nonceBase64Url = ContactClipboardCanonical.Base64Url(
+                    nonce = ContactClipboardCanonical.Base64Url(
                         envelope.Nonce),
-                    ciphertextBase64Url = ContactClipboardCanonical.Base64Url(
+                    ciphertext = ContactClipboardCanonical.Base64Url(
                         envelope.Ciphertext),
                 },
             },
@@ -187,12 +187,12 @@ internal sealed class ContactClipboardWireClient
                 relayDomain = keySet.RelayDomain,
                 participantId = ContactClipboardCanonical.ParticipantIdText(keySet.ParticipantId),
                 keySetId = ContactClipboardCanonical.ParticipantIdText(keySet.KeySetId),
-                receivePublicKeyBase64Url = ContactClipboardCanonical.Base64Url(keySet.ReceivePublicKey),
-                signingPublicKeyBase64Url = ContactClipboardCanonical.Base64Url(keySet.SigningPublicKey),
-                selfSignatureBase64Url = ContactClipboardCanonical.Base64Url(keySet.SelfSignature),
+                receivePublicKey = ContactClipboardCanonical.Base64Url(keySet.ReceivePublicKey),
+                signingPublicKey = ContactClipboardCanonical.Base64Url(keySet.SigningPublicKey),
+                selfSignature = ContactClipboardCanonical.Base64Url(keySet.SelfSignature),
                 expectedDirectoryRevision = expectedRevision,
                 expectedGrantEpoch,
-                includeRekey = true,
+                explicitOwnerIntent = true,
             },
             cancellationToken);
 
@@ -211,7 +211,7 @@ internal sealed class ContactClipboardWireClient
                 resetId = ContactClipboardCanonical.ParticipantIdText(resetId),
                 expectedDirectoryRevision = expectedRevision,
                 expectedGrantEpoch,
-                includeRekey = true,
+                explicitOwnerIntent = true,
             },
             cancellationToken);
 
@@ -229,27 +229,27 @@ internal sealed class ContactClipboardWireClient
                 envelope.Header.SenderParticipantId),
             recipientParticipantId = ContactClipboardCanonical.ParticipantIdText(
                 envelope.Header.RecipientParticipantId),
-            senderKeySetHashBase64Url = ContactClipboardCanonical.Base64Url(
+            senderKeySetHash = ContactClipboardCanonical.Base64Url(
                 envelope.Header.SenderKeySetHash),
-            recipientKeySetHashBase64Url = ContactClipboardCanonical.Base64Url(
+            recipientKeySetHash = ContactClipboardCanonical.Base64Url(
                 envelope.Header.RecipientKeySetHash),
             createdAtUnixMs = envelope.Header.CreatedAtUnixMs,
             expiresAtUnixMs = envelope.Header.ExpiresAtUnixMs,
             format = envelope.Header.Format,
-            plaintextLength = envelope.Header.BundleLength,
-            ephemeralPublicKeyBase64Url = ContactClipboardCanonical.Base64Url(
+            bundleLength = envelope.Header.BundleLength,
+            ephemeralPublicKey = ContactClipboardCanonical.Base64Url(
                 envelope.EphemeralPublicKey),
-            contentNonceBase64Url = ContactClipboardCanonical.Base64Url(
+            contentNonce = ContactClipboardCanonical.Base64Url(
                 envelope.ContentNonce),
-            contentCiphertextSha256Base64Url = ContactClipboardCanonical.Base64Url(
+            contentDigest = ContactClipboardCanonical.Base64Url(
                 SHA256.HashData(envelope.ContentCiphertext)),
-            wrapNonceBase64Url = ContactClipboardCanonical.Base64Url(
+            wrapNonce = ContactClipboardCanonical.Base64Url(
                 envelope.WrapNonce),
-            wrappedKeyBase64Url = ContactClipboardCanonical.Base64Url(
+            wrappedKey = ContactClipboardCanonical.Base64Url(
                 envelope.WrappedKey),
-            senderSignatureBase64Url = ContactClipboardCanonical.Base64Url(
+            senderSignature = ContactClipboardCanonical.Base64Url(
                 envelope.SenderSignature),
-            envelopeDigestBase64Url = ContactClipboardCanonical.Base64Url(
+            envelopeDigest = ContactClipboardCanonical.Base64Url(
                 envelope.Digest()),
         };
         using var form = new MultipartFormDataContent();
@@ -355,8 +355,8 @@ internal sealed class ContactClipboardWireClient
             new
             {
                 applyAttemptId = ContactClipboardCanonical.ParticipantIdText(attemptId),
-                expectedDirectoryRevision = offer.Revision,
-                envelopeDigest = offer.EnvelopeDigest,
+                expectedRevision = offer.Revision,
+                expectedEnvelopeDigest = offer.EnvelopeDigest,
             },
             cancellationToken);
 
@@ -502,7 +502,7 @@ internal sealed class ContactClipboardWireClient
         SendJsonAsync<ContactClipboardOfferDto>(
             HttpMethod.Post,
             "/contact-clipboard/v1/offers/" + offer.OfferId + "/decline",
-            new { expectedDirectoryRevision = offer.Revision },
+            new { expectedRevision = offer.Revision },
             cancellationToken);
 
     public Task<ContactClipboardWireResult<ContactClipboardOfferDto>> RecallAsync(
@@ -511,7 +511,7 @@ internal sealed class ContactClipboardWireClient
         SendJsonAsync<ContactClipboardOfferDto>(
             HttpMethod.Post,
             "/contact-clipboard/v1/offers/" + offer.OfferId + "/recall",
-            new { expectedDirectoryRevision = offer.Revision },
+            new { expectedRevision = offer.Revision },
             cancellationToken);
 
     private Task<ContactClipboardWireResult<T>> SendJsonAsync<T>(
