@@ -383,7 +383,7 @@ internal static partial class ManualTransferBatchSlotStore
         }
     }
 
-    private static async Task BumpManifestRevisionAsync(
+    internal static async Task BumpManifestRevisionAsync(
         DbConnection db,
         DbTransaction? tx,
         string batchId,

@@ -282,11 +282,11 @@ UPDATE manual_transfer_e2e_capabilities SET lifetime_registration_json=@dual, ex
                 await supplement.ExecuteNonQueryAsync(request.HttpContext.RequestAborted);
             }
             await tx.CommitAsync(request.HttpContext.RequestAborted);
-            return dual is null ? Results.Json(new { sharedRevision = 1 }) :
+            return dual is null ? Results.Json(new { protocolVersion = 1 }) :
                 Results.Json(new
                 {
-                    sharedRevision = 1,
-                    selected = "manual-v1-lifetime-30d7d-v1"
+                    protocolVersion = 1,
+                    selectedLifetimeProfile = "manual-v1-lifetime-30d7d-v1"
                 });
         });
         app.MapGet("/manual-transfers/e2e/preflight", async (
