@@ -15,7 +15,12 @@ partial class Program
     /// device keys and clipboard reads of Program.42 (the launcher's ClipboardSyncService reads
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
-    /// /me/device-key-proof).
+    /// /me/device-key-proof), and the agent's legacy sync changes of Program.37 (POST /rename,
+    /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names), the contact
+    /// nickname (AccountNameClient: PUT /me/contacts/{id}/nickname) and the key custody reads and
+    /// writes of Program.43's MetadataEndpoints (ClipboardSyncService and the folder key flows:
+    /// the account-key grants under both paths clients use, the folder-key envelopes, their ack and
+    /// rearm, the pending folder-key grants, the clipboard E2E policy and toggle).
     /// </summary>
     static void MapIdentityRoutes(WebApplication app)
     {
@@ -24,9 +29,27 @@ partial class Program
         app.MapGet("/clipboard/latest", handlers.GetLatestClipboardAsync);
         app.MapPost("/clipboard/applied", handlers.MarkClipboardAppliedAsync);
         app.MapPost("/clipboard/skipped", handlers.MarkClipboardSkippedAsync);
+        app.MapPost("/rename", handlers.HandleLegacyRenameAsync);
+        app.MapPost("/delete", handlers.HandleLegacyDeleteAsync);
+        app.MapPost("/changes/batch", handlers.ApplyChangesBatchAsync);
         app.MapGet("/me/devices", handlers.nby);
+        // The account's plan, quota and billing state (Program.33); the launcher, the agent and
+        // 003's TransferSendAdmission read it.
+        app.MapGet("/me/quota", (HttpRequest request) => GetCurrentUserQuota(request, options, metadataDbPath, paddleCatalog!));
         app.MapPut("/me/name", handlers.nbw);
         app.MapPut("/devices/{deviceId}/name", handlers.nbv);
+        app.MapPut("/me/contacts/{contactUserId}/nickname", handlers.nbx);
+
+        var keys = new MetadataEndpoints();
+        app.MapGet("/me/account-key-grants/pending", keys.ListClipboardKeyTargetsAsync);
+        app.MapGet("/me/account-key/pending-grants", keys.ListClipboardKeyTargetsAsync);
+        app.MapPut("/me/folder-key-envelopes", keys.PutFolderKeyEnvelopesAsync);
+        app.MapGet("/me/folder-key-envelope", keys.GetFolderKeyEnvelopeAsync);
+        app.MapPost("/me/folder-key-envelope/ack", keys.AcknowledgeFolderKeyEnvelopeAsync);
+        app.MapPost("/me/folder-key-envelope/rearm", keys.RearmFolderKeyEnvelopeAsync);
+        app.MapGet("/me/folder-key/pending-grants", keys.ListPendingFolderKeyGrantsAsync);
+        app.MapGet("/me/clipboard-e2e-policy", keys.GetClipboardE2ePolicyAsync);
+        app.MapPost("/me/clipboard-e2e", keys.SetClipboardE2eAsync);
 
         var members = new ServerEndpoints();
         var membership = new RouteHandlers();
@@ -40,6 +63,39 @@ partial class Program
         app.MapPost("/me/device-e2e-key", membership.PutDeviceE2eKeyAsync);
         app.MapPost("/me/device-key-proof", membership.ProveDeviceKeyAsync);
         MapBillingRoutes(app);
+        MapTunnelRoutes(app);
+        MapRemoteBrowseRoutes(app);
+    }
+
+    /// <summary>
+    /// Remote browse between two devices (Program.44's RelayEndpoints): the requester asks for a
+    /// listing or a file on a target device, the target's agent polls its queue and posts the
+    /// answer, the requester reads it. No client or handler names these paths; they are chosen
+    /// here from the handlers' parameters (the target device, the request id).
+    /// </summary>
+    static void MapRemoteBrowseRoutes(WebApplication app)
+    {
+        var relay = new RelayEndpoints();
+        app.MapPost("/devices/{deviceId}/browse", relay.CreateBrowseRequestAsync);
+        app.MapGet("/devices/{deviceId}/browse/pending", relay.PollBrowseRequestsAsync);
+        app.MapPost("/browse/{requestId}/result", relay.SubmitBrowseResultAsync);
+        app.MapGet("/browse/{requestId}", relay.GetBrowseRequestAsync);
+        app.MapGet("/browse/{requestId}/file", relay.DownloadBrowseFileAsync);
+    }
+
+    /// <summary>
+    /// The remote-access tunnel broker's websocket routes (Program.29's EndpointHandlers over
+    /// TunnelBroker): a target device holds /v1/tunnel/control open, an initiator asks for a tunnel
+    /// with /v1/tunnel/open?target={deviceId}&amp;port=22, and the target dials back on
+    /// /v1/tunnel/data/{tunnelId}, the one path TunnelBroker names; the other two follow it (its
+    /// older twin TunnelBroker.2 named the three .../control, .../open and .../data).
+    /// </summary>
+    static void MapTunnelRoutes(WebApplication app)
+    {
+        var tunnel = new EndpointHandlers();
+        app.MapGet("/v1/tunnel/control", tunnel.HandleTunnelControlAsync);
+        app.MapGet("/v1/tunnel/open", tunnel.HandleTunnelOpenAsync);
+        app.MapGet("/v1/tunnel/data/{tunnelId}", tunnel.HandleTunnelDataAsync);
     }
 
     /// <summary>
