@@ -63,7 +63,8 @@ public sealed class ContactClipboardRouteTests
         var attempt = Guid.NewGuid();
         using var claimed = await bob.SendAsync(server, HttpMethod.Post, $"/contact-clipboard/v1/offers/{offerId}/claim",
             new { applyAttemptId = attempt.ToString("D"), expectedRevision = 2 });
-        var claimToken = (await claimed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("claimToken").GetString()!;
+        var claim = await claimed.Content.ReadFromJsonAsync<JsonElement>();
+        var claimToken = claim.GetProperty("claimToken").GetString()!;
         using var content = await ReadContentAsync(server, bob, offerId, attempt, claimToken);
         using var stranger = await ReadContentAsync(server, carol, offerId, attempt, claimToken);
         var appliedAt = (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -79,6 +80,7 @@ public sealed class ContactClipboardRouteTests
         Assert.Equal(offerId, (await incoming.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("items")[0].GetProperty("offerId").GetString());
         Assert.Equal(offerId, (await sent.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("items")[0].GetProperty("offerId").GetString());
         Assert.Equal(HttpStatusCode.OK, claimed.StatusCode);
+        Assert.Equal(attempt.ToString("D"), claim.GetProperty("offer").GetProperty("claim").GetProperty("applyAttemptId").GetString());
         Assert.Equal(HttpStatusCode.OK, content.StatusCode);
         var opened = ContactClipboardEnvelope.Open(envelope with { ContentCiphertext = await content.Content.ReadAsByteArrayAsync() },
             aliceKeys.ExportPublic(), bobKeys);

@@ -131,7 +131,7 @@ internal static partial class ContactClipboardEndpoints
         {
             claim = new
             {
-                claimAttemptId = ContactClipboardCanonical.ParticipantIdText(viewerClaimAttemptId),
+                applyAttemptId = ContactClipboardCanonical.ParticipantIdText(viewerClaimAttemptId),
                 claimDeadlineUnixMs = value.ClaimDeadlineUnixMs
             };
         }
@@ -144,7 +144,7 @@ internal static partial class ContactClipboardEndpoints
         {
             receipt = new
             {
-                claimAttemptId = ContactClipboardCanonical.ParticipantIdText(claimAttemptId),
+                applyAttemptId = ContactClipboardCanonical.ParticipantIdText(claimAttemptId),
                 appliedAtUnixMs,
                 signature = ContactClipboardCanonical.Base64Url(signature),
                 appliedFormat = ContactClipboardEnvelope.ResolveAppliedFormat(
