@@ -133,7 +133,6 @@ public sealed class ManualTransferE2eRouteTests
         await laptopClient.RecordNativeCommitAsync(transferIds[0], saved, CancellationToken.None);
         var ackRequest = new HttpRequestMessage(HttpMethod.Post, $"/manual-transfers/{transferIds[0]}/ack");
         ackRequest.Headers.Add("X-VellaTor-Manual-Receipt", await laptopClient.ReceiptAsync(laptopControl, transferIds[0], CancellationToken.None));
-        ackRequest.Headers.Add(ManualTransferE2eProtocol.LifetimeHeader, "manual-v1-lifetime-30d7d-v1");
         using var acked = await SendAsync(server, laptop, "laptop-1", ackRequest, CancellationToken.None);
 
         Assert.Contains(transferIds[0], await incoming.Content.ReadAsStringAsync());
