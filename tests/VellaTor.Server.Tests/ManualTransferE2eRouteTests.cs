@@ -120,13 +120,14 @@ public sealed class ManualTransferE2eRouteTests
         // The laptop finds the batch, downloads and opens the first item, then acknowledges it.
         using var incoming = await SendAsync(server, laptop, "laptop-1", HttpMethod.Get, "/manual-transfer-batches/incoming");
         using var stranger = await SendAsync(server, desk, "desk-1", HttpMethod.Get, $"/manual-transfers/{transferIds[0]}/download");
-        // Like the 003 client's own E2E calls, the download names the lifetime profile it reads.
-        var downloadRequest = new HttpRequestMessage(HttpMethod.Get, $"/manual-transfers/{transferIds[0]}/download");
-        downloadRequest.Headers.Add(ManualTransferE2eProtocol.LifetimeHeader, "manual-v1-lifetime-30d7d-v1");
-        using var download = await SendAsync(server, laptop, "laptop-1", downloadRequest, CancellationToken.None);
-        Assert.True(download.StatusCode == HttpStatusCode.OK, await download.Content.ReadAsStringAsync());
+        // The laptop downloads through the 003 receiver, which names the 30-day lifetime profile it reads.
+        await using var wire = new MemoryStream();
+        var download = await ManualTransferReceiver.DownloadAsync(server.Client.BaseAddress!.ToString(), transferIds[0],
+            () => Task.FromResult<string?>(laptop), _ => new HttpClient { DefaultRequestHeaders = { { "X-Device-Id", "laptop-1" } } },
+            (body, ct) => body.CopyToAsync(wire, ct), CancellationToken.None);
+        Assert.True(download.Ok, download.ErrorBody);
         var received = await laptopClient.LoadForDownloadAsync(laptopControl, transferIds[0], CancellationToken.None);
-        await using var wire = new MemoryStream(await download.Content.ReadAsByteArrayAsync());
+        wire.Position = 0;
         await using var plain = await laptopClient.DecryptDownloadAsync(wire, received, CancellationToken.None);
         var saved = Path.Combine(server.StorageRoot, "received-0.txt");
         await using (var file = File.Create(saved)) await plain.CopyToAsync(file);
