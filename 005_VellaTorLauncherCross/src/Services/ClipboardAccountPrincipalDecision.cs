@@ -9,4 +9,8 @@ internal enum ClipboardAccountPrincipalDecision
     AllowAndPersistOwner,
     HoldUnresolved,
     HoldMismatch,
+    Accepted = Allow,
+    ConfigUpgrade = AllowAndPersistOwner,
+    PendingRetire = HoldUnresolved,
+    Mismatch = HoldMismatch,
 }

@@ -42,6 +42,7 @@ public enum ClipboardSnapshotChoice
     PlainText,
     RichText,
     Image,
+    Text = PlainText,
 }
 
 internal enum ClipboardWriteFailure

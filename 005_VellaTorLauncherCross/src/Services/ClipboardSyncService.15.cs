@@ -80,10 +80,10 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 selected,
                 imageSource,
                 !borrowed || ClipboardImageDataTransfer.IsOwnedImage(data),
-                imageReadMayTouchNativeBackend: true,
-                clipboardReadMayMutateOwnership:
+                allowNativeFallback: true,
+                foreignSelection:
                     !borrowed && !ClipboardImageDataTransfer.IsOwnedImage(data),
-                preflightBackendRevision: before);
+                snapshotRevision: before);
             var imageRead = await GuardClipboardOperationAsync(
                 () => TryReadClipboardImageAsPngBase64Async(clipboard, itemImage));
             if (!imageRead.Succeeded) return null;

@@ -10,6 +10,9 @@ namespace VellaTor.Launcher.Cross.Services
             External,
             AppWritten,
             Unknown,
+            Local = External,
+            Remote = AppWritten,
+            LocalOrUnknown = External,
         }
 
         internal enum EncryptedOpenResult
@@ -47,6 +50,9 @@ namespace VellaTor.Launcher.Cross.Services
             Committed,
             RolledBack,
             RollbackFailed,
+            ServerAccepted,
+            ServerFailed,
+            Refused,
         }
 
         internal enum ClipboardPublishConflictResolution

@@ -243,7 +243,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             Helpers.LauncherHelpers.ComputeHash(text),
             HasRemoteOriginMarker: false,
             PlainText: text,
-            RichTextAvailable: false);
+            IsRich: false);
     }
 
     internal static LocalClipboardSnapshot? CreatePlainFallbackLocalSnapshot(
@@ -413,7 +413,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 textBundle!.BundleSha256,
                 HasRemoteOriginMarker: hasRemoteOriginMarker,
                 PlainText: textBundle.PlainText,
-                RichTextAvailable: true,
+                IsRich: true,
                 ImageHash: imageHash);
         }
         var useImage = choice == ClipboardSnapshotChoice.Image;
@@ -430,7 +430,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             useImage ? imageHash! : Helpers.LauncherHelpers.ComputeHash(payload),
             HasRemoteOriginMarker: hasRemoteOriginMarker,
             PlainText: plainText,
-            RichTextAvailable: false,
+            IsRich: false,
             ImageHash: imageHash);
     }
 

@@ -388,7 +388,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     // On 401 or 403 the token is marked as rejected, so later polls skip
                     // registering until the token changes.
                     _rejectedApiToken = apiToken;
-                    if (ShouldSignalAuthDeadEnd(await ClipboardStorageAsync(_auth.HasLiveAccountSession), hasFolder: ResolveClipboardFolder() is not null, false))
+                    if (ShouldSignalAuthDeadEnd(await ClipboardStorageAsync(_auth.HasLiveAccountSession), hasConfiguredFolder: ResolveClipboardFolder() is not null, false))
                         SignalAuthDeadEnd();
                     return false;
                 }

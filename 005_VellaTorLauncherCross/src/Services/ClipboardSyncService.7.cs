@@ -295,7 +295,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 
         if (ClipboardE2e.ShouldDriveAccountEnable(
                 LauncherRuntimeOptions.ClipboardE2eEnabled,
-                captureEligible: true, carrierPendingAck: false, rank,
+                allDevicesSupport: true, accountAlreadyE2eMode: false, rank,
                 now - _enableCandidateSinceUtc, now - _lastEnableAttemptUtc,
                 AccountEnableTiming))
         {
@@ -400,7 +400,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         var rank = await GuardClipboardOperationAsync(() => ResolveKeylessRankAsync(client, serverUrl, keyVersion));
         var now = DateTime.UtcNow;
         if (!ClipboardE2e.ShouldDriveAccountRekey(
-                captureEligible: true, carrierPendingAck: false, rank,
+                accountIsE2eMode: true, holdsCurrentKey: false, rank,
                 now - _keylessSinceUtc, now - _lastRekeyAttemptUtc,
                 AccountKeyRecoveryTiming)) return;
 

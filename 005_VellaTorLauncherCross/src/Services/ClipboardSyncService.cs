@@ -306,8 +306,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             data,
             nativeImageSource,
             read.OwnsData || ClipboardImageDataTransfer.IsOwnedImage(data),
-            kernelPreservedUnknownSource: !ownPublication,
-            retainUnknownSourceIdentity: read.OwnsData
+            allowNativeFallback: !ownPublication,
+            foreignSelection: read.OwnsData
                 && !ClipboardImageDataTransfer.IsOwnedImage(data),
             captureRevision);
         try
@@ -499,11 +499,11 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             var avaloniaPlainText = await data.TryGetTextAsync();
             // Successful native text wins, and a null native result defers to Avalonia. A failed
             // native read uses Avalonia only.
-            plainText = pasteboardRead.Success
+            plainText = pasteboardRead.Succeeded
                 ? pasteboardRead.Text ?? avaloniaPlainText
                 : avaloniaPlainText;
             // In plain-only mode, losing both sources is an error rather than an empty capture.
-            if (plainOnly && !pasteboardRead.Success && avaloniaPlainText is null)
+            if (plainOnly && !pasteboardRead.Succeeded && avaloniaPlainText is null)
                 throw new InvalidOperationException("Native clipboard text could not be read.");
             // Advertising plain text and returning none is treated as a read failure, not as an
             // empty clipboard.

@@ -8,6 +8,9 @@ internal enum ManualCaptureBackend
     WindowsProvider,
     OtherProvider,
     OwnPublication,
+    NativeAppKit = MacNative,
+    NativeWin32 = WindowsProvider,
+    AvaloniaX11 = OtherProvider,
 }
 
 /// <summary>
@@ -40,4 +43,5 @@ internal enum ManualCaptureStage
     SnapshotValidate,
     BundleSelect,
     UiCommit,
+    TextOrImage = TextPrepare,
 }
