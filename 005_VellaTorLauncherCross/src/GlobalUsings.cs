@@ -2,3 +2,6 @@
 global using VellaTor.Core.Folders;
 // The shell-menu services, named ShellActions.X by the MainWindow pieces.
 global using ShellActions = VellaTor.Launcher.Cross.Services.ShellActions;
+// The clipboard pieces name the Core clipboard bundle by its rich-content role.
+global using ClipboardRichBundle = VellaTor.Core.Clipboard.ClipboardBundle;
+global using ClipboardRichContentBundle = VellaTor.Core.Clipboard.ClipboardBundle;

@@ -47,8 +47,6 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     /// <summary>
     /// Pairs the request body with the local snapshot key it was built from.
     /// </summary>
-    internal sealed record ClipboardApplyProof(string ApplyClassSecret, string AckSecret, string DeviceId);
-
     internal sealed record ClipboardPublishAttempt(string SnapshotKey, ClipboardPublishBody Body);
 
     internal sealed record LocalClipboardSnapshot(

@@ -39,7 +39,7 @@ public sealed partial class ClipboardSyncService
             cancellationToken.ThrowIfCancellationRequested();
             var serverUrl = ServerUrl;
             if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out _))
-                return TargetedClipboardPublishResult.Failure("server_url_invalid", retryable: false);
+                return TargetedClipboardPublishResult.Failure("server_url_invalid");
             using var client = CreateClipboardHttpClient();
             client.Timeout = TimeSpan.FromSeconds(30);
             // The HttpClient is only told to cancel through this registration, so cancellation
@@ -57,7 +57,7 @@ public sealed partial class ClipboardSyncService
                 cancellationToken.ThrowIfCancellationRequested();
                 if (session is null || string.IsNullOrWhiteSpace(session.AccessToken))
                     return TargetedClipboardPublishResult.Failure(
-                        "authentication_required", retryable: false);
+                        "authentication_required");
                 _effectiveDeviceId = await ClipboardStorageAsync(ResolveEffectiveDeviceId);
                 var deviceId = DeviceId;
                 ApplyClipboardHeaders(client, session.AccessToken);
@@ -74,7 +74,7 @@ public sealed partial class ClipboardSyncService
                     case ClipboardAccountPrincipalDecision.PendingRetire:
                     case ClipboardAccountPrincipalDecision.Mismatch:
                         return TargetedClipboardPublishResult.Failure(
-                            "account_identity_unavailable", retryable: false);
+                            "account_identity_unavailable");
                     case ClipboardAccountPrincipalDecision.Accepted:
                         _accountBindingEstablished = true;
                         break;
@@ -112,7 +112,7 @@ public sealed partial class ClipboardSyncService
                 {
                     return TargetedClipboardPublishResult.Failure(
                         await ClipboardStorageAsync(ResolveTargetedAccountE2eFailure),
-                        retryable: false);
+                        expected: false);
                 }
                 var roster = await ResolveClipboardTargetRosterAsync(
                     client, serverUrl, cancellationToken);
@@ -121,10 +121,10 @@ public sealed partial class ClipboardSyncService
                 // the target could not decrypt.
                 if (roster.IncompatibleDeviceIds.Contains(targetDeviceId))
                     return TargetedClipboardPublishResult.Failure(
-                        "target_e2e_incompatible", retryable: false);
+                        "target_e2e_incompatible");
                 if (roster.PendingDeviceIds.Contains(targetDeviceId))
                     return TargetedClipboardPublishResult.Failure(
-                        "account_key_envelope_pending", retryable: false);
+                        "account_key_envelope_pending");
                 var eligibleDeviceIds = roster.EligiblePlatforms.Keys
                     .ToHashSet(StringComparer.Ordinal);
                 // When the target is not in the eligible roster this leaves targetPlatform null
@@ -171,7 +171,7 @@ public sealed partial class ClipboardSyncService
         {
             // Source admission/detach and the account/replacement lifecycle token can
             // stop an in-flight send before endpoint or target observation.
-            return TargetedClipboardPublishResult.Failure("clipboard_send_cancelled", retryable: false);
+            return TargetedClipboardPublishResult.Failure("clipboard_send_cancelled");
         }
     }
 
