@@ -91,7 +91,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             }
 
             await SafeSetStatusAsync();
-            var deviceId = await ClipboardStorageAsync(() => ClipboardStorage.EnsureDeviceId(serverUrl));
+            var deviceId = await ClipboardStorageAsync(() => ResolveEffectiveDeviceId());
             _effectiveDeviceId = deviceId;
             ApplyClipboardHeaders(httpClient, session.AccessToken);
             await EnsureAccountUserIdAsync(httpClient, serverUrl);

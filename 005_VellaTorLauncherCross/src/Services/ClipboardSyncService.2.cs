@@ -240,7 +240,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         // The baseline is only needed to judge a later plain retry, and only rich bundles can
         // retry. Plain bundles skip the extra clipboard read.
-        var baseline = bundle.IsRich ? await ReadContactFallbackAsync() : null;
+        var baseline = bundle.IsRich ? await ReadContactFallbackAsync(clipboard) : null;
         cancellationToken.ThrowIfCancellationRequested();
         try
         {
@@ -256,7 +256,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             var nativeVerified = await VerifyAppliedClipboardBundleAsync(
                 clipboard, bundle, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            var postNative = await ReadContactFallbackAsync();
+            var postNative = await ReadContactFallbackAsync(clipboard);
             cancellationToken.ThrowIfCancellationRequested();
             if (nativeVerified && postNative is { IsRemote: true, HtmlReadable: true })
             {
@@ -287,7 +287,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         if (!bundle.IsRich) return null;
         // This recapture happens after verification, so activity that arrived in the meantime is
         // seen before anything is rewritten.
-        var current = await ReadContactFallbackAsync();
+        var current = await ReadContactFallbackAsync(clipboard);
         cancellationToken.ThrowIfCancellationRequested();
         if (!MayRetryContactPlain(
             bundle,
@@ -309,7 +309,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         RequireCurrent();
         await WriteLocalTextAsync(clipboard, bundle.PlainText, liveOwner, RequireCurrent);
         cancellationToken.ThrowIfCancellationRequested();
-        var plainOnly = await ReadContactFallbackAsync();
+        var plainOnly = await ReadContactFallbackAsync(clipboard);
         cancellationToken.ThrowIfCancellationRequested();
         // The plain write counts only when readback shows this app's owned, remote-marked text
         // with no HTML and no image.

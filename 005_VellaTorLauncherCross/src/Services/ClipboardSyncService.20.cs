@@ -289,7 +289,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     else
                     {
                         await GuardClipboardOperationAsync(RefreshPublishKeyHintAsync);
-                        await MaintainClipboardE2eAsync(client, serverUrl, refreshPolicy: true, ensureKeys: false);
+                        await MaintainClipboardE2eAsync(client, serverUrl, allowAccountMutation: false, fulfillPendingGrants: false);
                         if (await clipboardOperation.RunStorageReadAsync(HasReadyClipboardKey))
                         {
                             QueueReadyMaintenance(serverUrl, token);

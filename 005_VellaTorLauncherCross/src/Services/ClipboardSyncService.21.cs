@@ -60,6 +60,7 @@ namespace VellaTor.Launcher.Cross.Services
             RetryWithFreshBody,
             RetryWhenSenderReady,
             SuppressUntilClipboardChanges,
+            RefreshPolicyForMissingBody,
         }
 
         internal enum PlaintextClipboardEventDecision

@@ -463,30 +463,12 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         var mutation = await CurrentClipboardOperation.RunBackgroundAsync(async () =>
         {
             mintedCandidate = AccountKey.Generate();
-            AccountKey? carriedG14 = null;
-            // A carried key is sealed only when the store is bound with a wallet id and the root
-            // seed has exactly the expected length; otherwise the rotation proceeds without it.
-            if (_keyStore!.GetBoundState(_launcherApi.ServerUrl) is { WalletId: not null } bound &&
-                _keyStore.TryGetAccountRootSeed(
-                    bound.AccountId!, bound.WalletId!) is { Length: DeviceKeyStore.AccountRootSeedLength } carriedSeed)
-            {
-                carriedG14 = clipboard_g14.SealCarriedInheritorG14Key(carriedSeed);
-            }
-            try
-            {
-                var result = await PostClipboardE2ePolicyAsync(
-                    client, serverUrl, enabled: true, candidateVersion,
-                    () => DriveAtomicRotationRedistributeAsync(client, serverUrl, candidateVersion, mintedCandidate, carriedG14));
-                policy = result.Policy;
-                rotateRefused = result.State == ClipboardPolicyMutationState.Refused;
-                return result;
-            }
-            finally
-            {
-                // The carried key is disposed whether the policy post succeeds, is refused or
-                // throws.
-                carriedG14?.Dispose();
-            }
+            var result = await PostClipboardE2ePolicyAsync(
+                client, serverUrl, enabled: true, candidateVersion,
+                () => DriveAtomicRotationRedistributeAsync(client, serverUrl, candidateVersion, mintedCandidate));
+            policy = result.Policy;
+            rotateRefused = result.State == ClipboardPolicyMutationState.Refused;
+            return result;
         }).ConfigureAwait(false);
 
         // A candidate exists only once the background body ran; when the relay refused the

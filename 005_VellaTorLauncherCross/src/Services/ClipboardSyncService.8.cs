@@ -144,6 +144,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 return;
             }
             // Unwrap with our device key FIRST; only acknowledge an envelope we can decrypt.
+            bool keyConflict = false, keyStoreRefused = false;
             var acknowledgement = acknowledgementIsDurablyImported
                 ? new AccountKeyEnvelopeAcknowledgement(
                     dto.KeyVersion,
@@ -162,8 +163,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                         dto.EnvelopeFingerprint,
                         dto.RecipientPublicKeyFingerprint,
                         dto.RecipientPublicKeyRevision),
-                    out var keyConflict,
-                    out var keyStoreRefused,
+                    out keyConflict,
+                    out keyStoreRefused,
                     serverUrl);
             // A refused store is checked before a conflict, and marks device custody unavailable
             // so callers stop depending on this device's key store.
@@ -544,10 +545,10 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         var serverUrl = ServerUrl;
         if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out _)) return false;
 
-        var session = await this.GuardClipboardOperationAsync(() => AgentAuthStore.TryReadSessionAsync());
+        var session = await this.GuardClipboardOperationAsync(() => ResolveClipboardAccountSessionAsync(serverUrl));
         if (session is null || string.IsNullOrWhiteSpace(session.AccessToken)) return false;
 
-        _effectiveDeviceId = await ClipboardStorageAsync(() => DeviceService.GetDeviceId(_log));
+        _effectiveDeviceId = await ClipboardStorageAsync(() => ResolveEffectiveDeviceId());
         using var client = _httpClientFactoryForQa?.Invoke() ?? CreateClipboardHttpClient();
         ApplyClipboardHeaders(client, session.AccessToken);
 
@@ -559,8 +560,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             await CurrentClipboardOperation.RunBackgroundAsync(async () =>
             {
                 _keyStore.GetOrCreateDeviceKeyPair();
-                _publishedDeviceE2ePublicKey = _keyStore.GetDeviceKeyPair()?.ExportPublicKeyBase64();
-                await RegisterDeviceAsync(client, serverUrl);   // await-ordering: have to be registered
+                _publishedDeviceE2ePublicKey = _keyStore.GetOrCreateDeviceKeyPair().ExportPublicKeyBase64();
+                await EnsureDeviceE2eKeyPublishedAsync(client, serverUrl);   // await-ordering: have to be registered
             });                                                 // before anything can wrap to us
         }
         catch (SecureStoreException)

@@ -85,8 +85,8 @@ public sealed partial class ClipboardSyncService
                 await MaintainClipboardE2eAsync(
                     client,
                     serverUrl,
-                    silentCredentialWant: true,
-                    silentGrant: true);
+                    allowAccountMutation: true,
+                    fulfillPendingGrants: true);
                 // Resolved again because the key maintenance above can change which pairing user
                 // is configured.
                 await ResolveConfiguredPairingUserIdAsync();
@@ -94,16 +94,10 @@ public sealed partial class ClipboardSyncService
                 var (targetEligible, targetAccountKey, targetKeyVersion, targetSuiteId) =
                     await ClipboardStorageAsync(() =>
                     {
-                        var key = AccountKeys.TryLoadForUser(ConfigDir, pairingUser);
                         // -1 marks "no key", so the later check that the version is greater than
                         // zero rejects it.
-                        var keyVersion = key is not null ? AccountKeys.KeyVersion(ConfigDir) : -1;
-                        var record = key is not null
-                            ? E2eKeyring.TryReadActiveOriginRecordForUser(pairingUser)
-                            : null;
-                        return (_e2e.IsEnabled && key is not null && _e2e.Status == E2eStatus.On &&
-                                _e2e.LocalFingerprint is { Length: > 0 },
-                                key, keyVersion, record?.SuiteId);
+                        var eligible = TryGetActiveAccountKey(out var key, out var keyVersion, out var accountId);
+                        return (eligible, key, eligible ? keyVersion : -1, (string?)accountId);
                     });
                 // Any missing piece fails before the roster request, and the failure code is
                 // chosen from the stored E2E state.
