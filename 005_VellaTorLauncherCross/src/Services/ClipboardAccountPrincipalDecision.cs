@@ -13,4 +13,6 @@ internal enum ClipboardAccountPrincipalDecision
     ConfigUpgrade = AllowAndPersistOwner,
     PendingRetire = HoldUnresolved,
     Mismatch = HoldMismatch,
+    RejectUnknown = HoldUnresolved,
+    RejectMismatch = HoldMismatch,
 }

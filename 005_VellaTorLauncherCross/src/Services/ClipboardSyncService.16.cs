@@ -61,12 +61,11 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 return false;
             }
 
-            var session = await GuardClipboardOperationAsync(
-                () => AuthTokenService.LoadSessionAsync(serverUrl));
+            var session = await GuardClipboardOperationAsync(LoadClipboardSessionAsync);
             if (session is null || string.IsNullOrWhiteSpace(session.AccessToken))
             {
                 if (!await GuardClipboardOperationAsync(
-                        () => AuthTokenService.TryRestoreSessionAsync(serverUrl)))
+                        TryLogInForClipboardAsync))
                 {
                     return false;
                 }
@@ -78,15 +77,14 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             else if (session.AccessTokenExpiresAtUtc <= DateTimeOffset.UtcNow.AddMinutes(1))
             {
                 if (!await GuardClipboardOperationAsync(
-                        () => AuthTokenService.TryRefreshSessionAsync(serverUrl, session)))
+                        RefreshClipboardSessionAsync))
                 {
                     return false;
                 }
 
                 // The session is reloaded after a refresh so the new access token and expiry are
                 // used below.
-                session = await GuardClipboardOperationAsync(
-                    () => AuthTokenService.LoadSessionAsync(serverUrl));
+                session = await GuardClipboardOperationAsync(LoadClipboardSessionAsync);
             }
 
             if (session is null || string.IsNullOrWhiteSpace(session.AccessToken))
@@ -95,10 +93,10 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             }
 
             _effectiveDeviceId = await ClipboardStorageAsync(
-                () => ResolveEffectiveDeviceId(session));
+                () => ResolveSessionDeviceId(session));
             ApplyClipboardHeaders(_httpClient, session.AccessToken);
             await GuardClipboardOperationAsync(
-                () => RefreshServerAccountUserIdAsync(serverUrl, session));
+                () => EnsureAccountUserIdAsync(_httpClient, serverUrl));
 
             var decision = ClipboardAccountPrincipalPolicy.Decide(
                 _serverAccountUserId,
@@ -118,7 +116,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 // The owner stamped into the session is the user id the server reported.
                 session = session with { OwnerUserId = _serverAccountUserId };
                 var refusal = await ClipboardStorageAsync(
-                    () => AuthTokenService.PersistAccountSession(session));
+                    () => StoreClipboardAccountSession(session));
                 NoteOwnerStampRefused(refusal);
             }
 
