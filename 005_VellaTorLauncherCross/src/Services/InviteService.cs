@@ -1,4 +1,5 @@
 using System;
+using VellaTor.Core.Invites;
 
 namespace VellaTor.Launcher.Cross.Services;
 
@@ -18,52 +19,9 @@ public sealed class InviteService
     /// </summary>
     public static bool TryParseInviteLink(string? link, out ParsedInviteLink? parsed)
     {
-        parsed = null;
-        var text = (link ?? string.Empty).Trim();
-        if (text.Length == 0 || text.Length > 4096)
-            return false;
-        if (!Uri.TryCreate(text, UriKind.Absolute, out var uri)
-            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)
-            || string.IsNullOrEmpty(uri.Host))
-            return false;
-
-        var segments = uri.AbsolutePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        if (segments.Length == 0)
-            return false;
-        var inviteId = Uri.UnescapeDataString(segments[^1]).Trim();
-        if (inviteId.Length == 0 || !IsTokenText(inviteId))
-            return false;
-
-        string? secret = null;
-        string? wrap = null;
-        foreach (var part in (uri.Query.TrimStart('?') + "&" + uri.Fragment.TrimStart('#')).Split('&', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var eq = part.IndexOf('=');
-            if (eq <= 0)
-                continue;
-            var key = part[..eq];
-            var value = Uri.UnescapeDataString(part[(eq + 1)..]).Trim();
-            if (value.Length == 0)
-                continue;
-            if (string.Equals(key, "secret", StringComparison.Ordinal))
-                secret ??= value;
-            else if (string.Equals(key, "k", StringComparison.Ordinal))
-                wrap ??= value;
-        }
-
-        if (string.IsNullOrEmpty(secret))
-            return false;
-        parsed = new ParsedInviteLink(inviteId, secret, wrap);
-        return true;
-    }
-
-    private static bool IsTokenText(string value)
-    {
-        foreach (var c in value)
-        {
-            if (!char.IsAsciiLetterOrDigit(c) && c is not '-' and not '_' and not '.')
-                return false;
-        }
-        return true;
+        parsed = InviteLinkBuilder.TryParseJoinUrl(link, out var inviteId, out var inviteSecret, out var wrapSecret)
+            ? new ParsedInviteLink(inviteId, inviteSecret, wrapSecret)
+            : null;
+        return parsed is not null;
     }
 }

@@ -4,11 +4,11 @@ using VellaTor.Core;
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 /// <summary>
-/// Only Status and ErrorCode are required; the other details default to null or false.
+/// Only Status is required; the error code and the other details default to null or false.
 /// </summary>
 internal sealed record ContactClipboardDeviceGrantOutcome(
     ContactClipboardDeviceGrantStatus Status,
-    string? ErrorCode,
+    string? ErrorCode = null,
     string? SecurityCode = null,
     bool ConfirmationRecorded = false,
     string? Cause = null,

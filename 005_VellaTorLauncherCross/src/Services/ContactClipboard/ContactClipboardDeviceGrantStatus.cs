@@ -7,4 +7,6 @@ internal enum ContactClipboardDeviceGrantStatus
     ConfirmationRequired,
     Imported,
     Failed,
+    Inspected,
+    Blocked,
 }

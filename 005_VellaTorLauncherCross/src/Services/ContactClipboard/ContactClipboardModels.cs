@@ -29,7 +29,7 @@ internal sealed record ContactClipboardSendOutcome(
     ContactClipboardOfferDto? Offer,
     ContactClipboardSecuritySnapshot Security,
     string? ErrorCode,
-    int? RetryAfterSeconds);
+    int? RetryAfterSeconds = null);
 
 internal sealed record ContactClipboardApplyOutcome(
     ContactClipboardOperationStatus Status,
@@ -41,4 +41,4 @@ internal sealed record ContactClipboardApplyOutcome(
     bool AppliedPersisted = false,
     int? RetryAfterSeconds = null);
 
-internal sealed record ContactClipboardRecoveryOutcome(bool Succeeded, string? ErrorCode);
+internal sealed record ContactClipboardRecoveryOutcome(bool Succeeded, string? ErrorCode = null);
