@@ -37,9 +37,11 @@ public enum EmailAuthOutcome
     EmailDeliveryFailed,
     ExistingDevice,
     Error,
-    CodeSent,
-    Success,
-    Verified,
+    // The client answers Ok for a sent code, a verified sign-in and a minted guest alike; callers
+    // name that answer by their step.
+    CodeSent = Ok,
+    Success = Ok,
+    Verified = Ok,
 }
 
 /// <summary>
