@@ -1,0 +1,126 @@
+using VellaTor.Core.Folders;
+using VellaTor.Core.Sync;
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Services;
+using static VellaTor.Launcher.Cross.MainWindow;
+
+namespace VellaTor.Launcher.Tests;
+
+/// <summary>The rules the launcher's jobs rest on: which folder agents may start, how an agent's
+/// oversized status is refused, how a sync check reads its devices, one launcher per profile.</summary>
+public sealed class LauncherRuleTests
+{
+    [Fact]
+    public void No_agent_is_started_for_a_nested_root_a_left_folder_or_a_paused_one()
+    {
+        using var profile = new LauncherProfile();
+        var outer = Directory.CreateDirectory(Path.Combine(profile.Root, "Work")).FullName;
+        var nested = Directory.CreateDirectory(Path.Combine(outer, "Sub")).FullName;
+        var left = Directory.CreateDirectory(Path.Combine(profile.Root, "Left")).FullName;
+        var paused = Directory.CreateDirectory(Path.Combine(profile.Root, "Paused")).FullName;
+        var folders = new[]
+        {
+            new FolderEntry(outer, "outer", "Work"),
+            new FolderEntry(nested, "nested", "Sub"),
+            new FolderEntry(left, "left", "Left", AccessRemovalReason: FolderAccessRemovalReason.LeftByCurrentUser),
+            new FolderEntry(paused, "paused", "Paused"),
+        };
+        var runner = new FolderRunnerService();
+        runner.SetPaused("paused", true);
+        var log = new List<string>();
+        try
+        {
+            foreach (var id in new[] { "nested", "left", "paused" })
+                Assert.Equal(0, runner.StartProcessForFolder(id, folders, "http://127.0.0.1:9", "token", 3, "",
+                    "dev-rules", "Test PC", "u1", "", log.Add));
+
+            // Two agents never sync nested roots; a left or paused folder gets no start intent at all.
+            Assert.Contains(log, line => line.StartsWith("Folder start blocked: ", StringComparison.Ordinal) && line.Contains(nested));
+            Assert.False(runner.HasPendingStart);
+            Assert.Equal(0, runner.LiveProcessCount);
+        }
+        finally
+        {
+            runner.Close();
+        }
+    }
+
+    [Fact]
+    public void An_oversized_agent_status_is_refused_keeping_only_its_own_folders_critical_signal()
+    {
+        var now = DateTimeOffset.UtcNow;
+        AgentUiEvent Event(string folderId, SyncCause cause) => new(AgentUiEventKind.Output, "f1", Guid.NewGuid(), 1, now,
+            new SyncStatusReport
+            {
+                FolderId = folderId, Phase = SyncPhase.Blocked, Cause = cause, ReportedAtUtc = now,
+                AssignmentGeneration = 1, AgentInstanceId = "dev:42", ReportSequence = 3,
+            }.ToLogLine());
+
+        var diskFull = Event("f1", SyncCause.DiskAdmission).Prepare(maximumBytes: 1024);
+        var otherFolder = Event("f2", SyncCause.DiskAdmission).Prepare(maximumBytes: 1024);
+        var rootGone = Event("f1", SyncCause.RootBinding).Prepare(maximumBytes: 1024);
+        var small = Event("f1", SyncCause.DiskAdmission).Prepare(maximumBytes: AgentUiAdmission.MaximumRecordBytes);
+
+        Assert.Equal(AgentUiEventKind.Rejected, diskFull.Kind);
+        Assert.StartsWith("ERR: Agent UI observation exceeded the admission limit", diskFull.Line);
+        Assert.Equal(FolderStatusSignal.DiskFull, diskFull.Critical);
+        Assert.Equal(3, diskFull.RefusedEnvelope?.Sequence); // kept to mark the current offer
+        Assert.Equal(FolderStatusSignal.None, otherFolder.Critical);
+        Assert.Equal(FolderStatusSignal.RootMissing, rootGone.Critical);
+        Assert.Equal(AgentUiEventKind.Output, small.Kind);
+    }
+
+    [Fact]
+    public void A_sync_check_ignores_a_stale_devices_report_and_names_the_differing_device()
+    {
+        var now = DateTimeOffset.UtcNow;
+        SyncCheckDeviceState Device(string id, bool self, DateTimeOffset seen, params (string Folder, string Digest)[] reports) =>
+            new(id, id, "linux", self, false, true, seen,
+                reports.Select(r => new SyncCheckFolderState(r.Folder, r.Digest, 1, 10, "idle", true, false, false)).ToList());
+        var devices = new[]
+        {
+            Device("laptop", true, now, ("f1", "aaa"), ("f2", "ccc")),
+            Device("desktop", false, now, ("f1", "aaa"), ("f2", "ddd")),
+            // Gone for an hour: its report neither keeps nor fakes agreement.
+            Device("old-phone", false, now.AddHours(-1), ("f1", "bbb"), ("f2", "ccc")),
+        };
+
+        // The round compares each folder across its subscribed devices (the relay's memberships).
+        IReadOnlySet<string> all = new HashSet<string> { "laptop", "desktop", "old-phone" };
+        var outcome = SyncCheckEvaluator.Evaluate(["f1", "f2"], devices, now.AddMinutes(-5),
+            new Dictionary<string, IReadOnlySet<string>> { ["f1"] = all, ["f2"] = all });
+
+        var f1 = outcome.Folders.Single(f => f.FolderId == "f1");
+        Assert.Equal(SyncCheckStatus.PassOffline, f1.Status);
+        Assert.Equal(SyncCheckCellState.Offline, f1.Cells.Single(c => c.DeviceId == "old-phone").State);
+        var f2 = outcome.Folders.Single(f => f.FolderId == "f2");
+        Assert.Equal(SyncCheckStatus.Divergence, f2.Status);
+        Assert.Equal("Differing devices: desktop", f2.Detail);
+        // The worst folder decides the round, and a divergence ends it.
+        Assert.Equal(SyncCheckStatus.Divergence, outcome.Overall);
+        Assert.True(SyncCheckEvaluator.ShouldFinalizeRound(outcome, expired: false, graceElapsed: false));
+        Assert.Equal(["old-phone"], outcome.OfflineDeviceNames);
+    }
+
+    [Fact]
+    public void A_second_launcher_start_hands_its_link_to_the_running_one()
+    {
+        var name = "vellator-test-" + Guid.NewGuid().ToString("N");
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using (var first = SingleInstanceGuard.TryAcquire(name))
+        {
+            Assert.NotNull(first);
+            first.UrlReceived += url => received.TrySetResult(url);
+            first.StartListening();
+
+            Assert.True(SingleInstanceGuard.TryForwardUrl("vellator://join/abc", name));
+            Assert.True(received.Task.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal("vellator://join/abc", received.Task.Result);
+            // A line break would split the one-line protocol: refused before it is sent.
+            Assert.False(SingleInstanceGuard.TryForwardUrl("vellator://a\nactivate", name));
+        }
+
+        // With no instance running, nothing takes the link: the new start runs itself.
+        Assert.False(SingleInstanceGuard.TryForwardUrl("vellator://join/abc", name));
+    }
+}
