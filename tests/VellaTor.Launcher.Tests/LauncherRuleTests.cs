@@ -1,7 +1,9 @@
 using VellaTor.Core.Folders;
+using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
 using static VellaTor.Launcher.Cross.MainWindow;
 
 namespace VellaTor.Launcher.Tests;
@@ -68,6 +70,29 @@ public sealed class LauncherRuleTests
         Assert.Equal(FolderStatusSignal.None, otherFolder.Critical);
         Assert.Equal(FolderStatusSignal.RootMissing, rootGone.Critical);
         Assert.Equal(AgentUiEventKind.Output, small.Kind);
+    }
+
+    [Fact]
+    public void A_folder_status_is_shown_as_fact_only_while_its_evidence_is_current()
+    {
+        var now = DateTimeOffset.UtcNow;
+        FolderStatusDiagnosisSnapshot Syncing(DateTimeOffset received) => new()
+        {
+            State = FolderSyncState.Syncing, RowKind = FolderRowKind.Syncing, NowUtc = now,
+            Report = new SyncStatusReport { FolderId = "f1", Phase = SyncPhase.Push, ReportedAtUtc = received },
+            ReportReceivedUtc = received,
+        };
+
+        Assert.Equal("folder.syncing", FolderStatusDiagnosisProjector.Project(Syncing(now)).Code);
+        // An hour-old "syncing" report is quoted as the last known state, not shown as current.
+        var stale = FolderStatusDiagnosisProjector.Project(Syncing(now.AddHours(-1)));
+        Assert.Equal("folder.status_stale", stale.Code);
+        Assert.Equal(Loc.TF("Invitations_LastKnownFmt", FolderStatusDiagnosisProjector.Project(Syncing(now)).Headline), stale.Headline);
+        // Checking cannot stay on screen once its deadline passed.
+        Assert.Equal("folder.checking_timed_out", FolderStatusDiagnosisProjector.Project(new FolderStatusDiagnosisSnapshot
+        {
+            State = FolderSyncState.Checking, RowKind = FolderRowKind.Checking, NowUtc = now, CheckingDeadlineUtc = now.AddMinutes(-1),
+        }).Code);
     }
 
     [Fact]
