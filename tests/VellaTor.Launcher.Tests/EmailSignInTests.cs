@@ -35,6 +35,11 @@ public sealed class EmailSignInTests
         var status = view.FindControl<TextBlock>("StatusTextBlock")!;
         void Click(string button) => view.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+        // The view's texts come from the English table, not the key names Loc falls back to.
+        var sendText = view.FindControl<Button>("SendCodeButton")!.Content as string;
+        Assert.Equal(Loc.T("SignIn_SendCode"), sendText);
+        Assert.NotEqual("SignIn_SendCode", sendText);
+
         email.Text = "carol@example.com";
         Click("SendCodeButton");
         await UntilAsync(() => codePanel.IsVisible, () => "the code field; status: " + status.Text);

@@ -31,7 +31,7 @@ public sealed class UploadBudgetBootstrapTests
         // it is read (a build or test host) counts as a possible agent (exit 76): retried, as the
         // launcher's startup window retries it.
         (int ExitCode, string Stdout, string Stderr) result = default;
-        for (var attempt = 0; attempt < 15; attempt++)
+        for (var attempt = 0; attempt < 30; attempt++)
         {
             var info = AgentProcessFactory.BuildStartInfo(BootstrapCommand)!;
             info.Environment["VELLATOR_BOOTSTRAP_FIRST_SETUP"] = "1"; // first setup: no upload budget was ever ready
