@@ -51,6 +51,8 @@ public sealed class FolderRunnerTests
         runner.LogEmitted += (_, line, _) => { lock (lines) lines.Add(line); };
         runner.ErrorEmitted += (_, line, _) => { lock (lines) lines.Add("ERR: " + line); };
         runner.FolderLockAvailable += (id, _, _) => { if (id == folderId) lockFree.TrySetResult(); };
+        var allStopped = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        runner.AllStopped += manual => allStopped.TrySetResult(manual);
         var folders = new[] { new FolderEntry(folderPath, folderId, "Documents") };
         var uiLog = new List<string>();
         int Start() => runner.StartProcessForFolder(folderId, folders, server.Url, session.AccessToken, 1, "",
@@ -80,13 +82,17 @@ public sealed class FolderRunnerTests
             Assert.True(report is not null, "No status line from the agent:\n" + Output());
             Assert.True(await ServerHoldsAsync(server, session.AccessToken, folderId, "hello.txt"),
                 "hello.txt never reached the server:\n" + Output());
+
+            // The user's stop ends the agent and is reported as a manual stop (not a crash).
+            runner.StopProcesses(manuallyRequested: true);
+            Assert.True(await allStopped.Task.WaitAsync(TimeSpan.FromSeconds(60)));
+            Assert.False(runner.IsRunningFor(folderId));
         }
         finally
         {
             runner.StopProcesses(manuallyRequested: true);
             runner.Close();
         }
-        Assert.False(runner.IsRunningFor(folderId));
     }
 
     private static async Task<bool> ServerHoldsAsync(RunningServer server, string accessToken, string folderId, string relativePath)
