@@ -724,4 +724,14 @@ public partial class MainWindow : Window
     private UploadPillState? _uploadPillState;
     private readonly RelayHealthIndicatorPolicy _relayHealthPolicy = new();
     private UploadLedgerFailureKind _lastUploadsHeldBannerKind;
+    private IRemoteDesktopCredentialStore? _managedRemoteDesktopCredentials;
+    private ContactBatchPollingService? _contactBatchReceive;
+    private ManualSendRequest? _lastManualSendRequest;
+    private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
+    private ReceivedContactBatchStore _receivedContactBatchStore;
+    private DesktopBatchSendCoordinator? _desktopBatchSend;
+    private ShareLinkCoordinator _shareLinkCoordinator;
+    private SyncCheckService? _syncCheck;
+    private IReadOnlyList<ContactBatchIncoming> _contactBatchIncoming = Array.Empty<ContactBatchIncoming>();
+    private readonly Dictionary<string, ContactClipboardSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
 }
