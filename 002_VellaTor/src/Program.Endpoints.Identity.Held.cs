@@ -1,11 +1,10 @@
 using System.Text.Json;
 using VellaTor.Core.Data;
 
-// Handlers of the closure class wt moved unchanged out of Program.Endpoints.Identity.cs, which
-// wait for what nothing declares yet: the account deletion and reset (nbp, nbq, nbr) for the
-// account cascade (DeleteAccountSqliteInternal, ClearAccountDataAsync and its cleanups), and the
-// sealed push token (nbu) for a store of opaque tokens (device_push_tokens holds a platform and
-// a plain token).
+// Handlers of the closure class wt moved unchanged out of Program.Endpoints.Identity.cs: the
+// account deletion and reset (nbp, nbq, nbr) over the account cascade of
+// Program.Gaps.srv-account.cs. The sealed push token (nbu) waits in
+// Program.Endpoints.Identity.PushToken.Held.cs.
 internal partial class Program
 {
     private sealed partial class wt
@@ -271,42 +270,6 @@ internal partial class Program
             var userIdHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(session.UserId)));
             Serilog.Log.Information("Lifecycle: {Event} {UserIdHash}", "account_reset", userIdHash);
             return Results.NoContent();
-        }
-
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbu(
-            Microsoft.AspNetCore.Http.HttpRequest request,
-            string deviceId,
-            VellaTor.Core.Auth.PushTokenRequest payload)
-        {
-            var accessToken = BearerTokenFromRequest(request);
-            if (String.IsNullOrWhiteSpace(accessToken))
-            {
-                return Results.Unauthorized();
-            }
-            var session = await GetAccessTokenSessionAsync(metadataDbPath, accessToken, DateTimeOffset.UtcNow);
-            if (session is null)
-            {
-                return Results.Unauthorized();
-            }
-            if (session.DeviceRevoked)
-            {
-                return RevokedDeviceResult(session.DeviceId);
-            }
-            // TokenLimit bounds the declared length before storage; the message states it as 192
-            // KiB.
-            if (payload.CiphertextLength > TokenLimit)
-            {
-                return Results.BadRequest(new { error = "ciphertext token cannot exceed 192 KiB" });
-            }
-            // A non-null outcome from the store is an error result and is returned as is.
-            var (outcome, error) = await SetDevicePushTokenAsync(metadataDbPath, deviceId, session.UserId, payload.CiphertextToken, payload.CiphertextLength);
-            if (outcome is not null)
-            {
-                return outcome;
-            }
-            // "absent" means the token was cleared by sending null; otherwise the stored token is
-            // opaque to the server.
-            return Results.Ok(new { deviceId, registered = true, lifecycle = payload.CiphertextToken is null ? "absent" : "opaque", updatedAtUtc = DateTimeOffset.UtcNow });
         }
     }
 }
