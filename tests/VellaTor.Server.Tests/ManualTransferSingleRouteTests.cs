@@ -1,0 +1,185 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Transfers;
+
+namespace VellaTor.Server.Tests;
+
+/// <summary>
+/// A single manual transfer between two devices of one account, sealed and opened by the 003 E2E
+/// client: the desk uploads it (POST /manual-transfers), the laptop finds it incoming, downloads,
+/// opens and acknowledges it, and the desk's sent list shows it downloaded. The sending device
+/// cannot download it, and a transfer the laptop declined is no longer served.
+/// </summary>
+public sealed class ManualTransferSingleRouteTests
+{
+    [Fact]
+    public async Task A_file_sent_to_the_accounts_other_device_is_delivered_and_shown_downloaded()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var (desk, laptop) = await Account.CreateAsync(server);
+
+        var transferId = await desk.SendAsync(server, "for the laptop", "hello.txt", "laptop-1");
+        using var incoming = await laptop.CallAsync(server, HttpMethod.Get, "/manual-transfers/incoming?deviceId=laptop-1");
+        using var stranger = await desk.CallAsync(server, HttpMethod.Get, $"/manual-transfers/{transferId}/download");
+        // Like the 003 client's own E2E calls, the download names the lifetime profile it reads.
+        using var download = await laptop.CallAsync(server, HttpMethod.Get, $"/manual-transfers/{transferId}/download",
+            (ManualTransferE2eProtocol.LifetimeHeader, "manual-v1-lifetime-30d7d-v1"));
+        Assert.True(download.StatusCode == HttpStatusCode.OK, await download.Content.ReadAsStringAsync());
+        var received = await laptop.Client.LoadForDownloadAsync(laptop.Control, transferId, CancellationToken.None);
+        await using var wire = new MemoryStream(await download.Content.ReadAsByteArrayAsync());
+        await using var plain = await laptop.Client.DecryptDownloadAsync(wire, received, CancellationToken.None);
+        var saved = Path.Combine(server.StorageRoot, "received.txt");
+        await using (var file = File.Create(saved)) await plain.CopyToAsync(file);
+        await laptop.Client.RecordNativeCommitAsync(transferId, saved, CancellationToken.None);
+        using var acked = await laptop.CallAsync(server, HttpMethod.Post, $"/manual-transfers/{transferId}/ack",
+            ("X-VellaTor-Manual-Receipt", await laptop.Client.ReceiptAsync(laptop.Control, transferId, CancellationToken.None)));
+        using var sent = await desk.CallAsync(server, HttpMethod.Get, $"/manual-transfers/sent?deviceId=desk-1&ids={transferId}");
+
+        Assert.Contains(transferId, await incoming.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Conflict, stranger.StatusCode);
+        Assert.Equal("for the laptop", await File.ReadAllTextAsync(saved));
+        Assert.True(acked.StatusCode == HttpStatusCode.OK, await acked.Content.ReadAsStringAsync());
+        var row = Assert.Single((await sent.Content.ReadFromJsonAsync<JsonElement>()).EnumerateArray());
+        Assert.Equal("downloaded", row.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task A_declined_transfer_is_not_downloaded()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var (desk, laptop) = await Account.CreateAsync(server);
+        var transferId = await desk.SendAsync(server, "not wanted", "unwanted.txt", "laptop-1");
+
+        using var declined = await laptop.CallAsync(server, HttpMethod.Post, $"/manual-transfers/{transferId}/decline");
+        using var download = await laptop.CallAsync(server, HttpMethod.Get, $"/manual-transfers/{transferId}/download");
+        using var incoming = await laptop.CallAsync(server, HttpMethod.Get, "/manual-transfers/incoming?deviceId=laptop-1");
+
+        Assert.Equal(HttpStatusCode.OK, declined.StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, download.StatusCode);
+        Assert.Contains("offer_declined", await download.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(transferId, await incoming.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>One registered device of the test account with its 003 E2E client.</summary>
+    private sealed record Account(string Token, string DeviceId, ManualTransferE2eClient Client)
+    {
+        public ManualTransferControl Control => (factory, ct) => Send(factory(), ct);
+        private RunningServer? _server;
+
+        /// <summary>The desk and laptop of one account: the key set is published and granted to the laptop, both register their E2E certificates.</summary>
+        public static async Task<(Account Desk, Account Laptop)> CreateAsync(RunningServer server)
+        {
+            var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Client.BaseAddress!.ToString());
+            var userId = Guid.NewGuid().ToString("N");
+            var deskKey = DeviceKeyPair.Generate();
+            var laptopKey = DeviceKeyPair.Generate();
+            var keys = ContactClipboardKeySet.Generate(relay, Guid.ParseExact(userId, "N"));
+            var desk = new Account(await RegisterAsync(server, userId, "desk-1", deskKey), "desk-1", ClientOf(server, relay, keys, userId, "desk-1", deskKey)) { _server = server };
+            var laptop = new Account(await RegisterAsync(server, userId, "laptop-1", laptopKey), "laptop-1", ClientOf(server, relay, keys, userId, "laptop-1", laptopKey)) { _server = server };
+            var pub = keys.ExportPublic();
+            using var published = await desk.CallAsync(server, HttpMethod.Put, "/contact-clipboard/v1/me/keyset", body: new
+            {
+                relayDomain = relay, participantId = ContactClipboardCanonical.ParticipantIdText(keys.ParticipantId),
+                keySetId = keys.KeySetId.ToString("D"), receivePublicKey = ContactClipboardCanonical.Base64Url(pub.ReceivePublicKey),
+                signingPublicKey = ContactClipboardCanonical.Base64Url(pub.SigningPublicKey), selfSignature = ContactClipboardCanonical.Base64Url(pub.SelfSignature),
+                expectedDirectoryRevision = 0, expectedGrantEpoch = 1, explicitOwnerIntent = true,
+            });
+            var directory = await published.Content.ReadFromJsonAsync<JsonElement>();
+            var transcript = new ContactClipboardDeviceGrantTranscript(relay, keys.ParticipantId, Guid.NewGuid(), "desk-1",
+                Convert.FromBase64String(deskKey.ExportPublicKeyBase64()), "laptop-1", Convert.FromBase64String(laptopKey.ExportPublicKeyBase64()));
+            var grant = ContactClipboardDeviceGrant.Seal(ContactClipboardDeviceGrantAuthorization.ConfirmComparedCode(
+                transcript, directory.GetProperty("grantEpoch").GetUInt64(), transcript.SecurityCode()), keys, deskKey);
+            using var granted = await desk.CallAsync(server, HttpMethod.Put, "/contact-clipboard/v1/me/device-grants/auto", body: new
+            {
+                expectedDirectoryRevision = directory.GetProperty("directoryRevision").GetInt64(),
+                grants = new[]
+                {
+                    new
+                    {
+                        relayDomain = relay, ownerParticipantId = ContactClipboardCanonical.ParticipantIdText(keys.ParticipantId),
+                        joinRequestId = ContactClipboardCanonical.ParticipantIdText(transcript.JoinRequestId), grantingDeviceId = "desk-1",
+                        grantingDevicePublicKey = ContactClipboardCanonical.Base64Url(transcript.GrantingDevicePublicSpki), joiningDeviceId = "laptop-1",
+                        joiningDevicePublicKey = ContactClipboardCanonical.Base64Url(transcript.JoiningDevicePublicSpki), grantEpoch = grant.GrantEpoch,
+                        keySetHash = ContactClipboardCanonical.Base64Url(grant.KeySetHash), nonce = ContactClipboardCanonical.Base64Url(grant.Nonce),
+                        ciphertext = ContactClipboardCanonical.Base64Url(grant.Ciphertext),
+                    },
+                },
+            });
+            Assert.True(granted.IsSuccessStatusCode, await granted.Content.ReadAsStringAsync());
+            await desk.Client.EnsureRegisteredAsync(desk.Control, CancellationToken.None);
+            await laptop.Client.EnsureRegisteredAsync(laptop.Control, CancellationToken.None);
+            return (desk, laptop);
+        }
+
+        /// <summary>Seals <paramref name="text"/> for the receiver and uploads it as the 003 uploader does; returns the transfer id.</summary>
+        public async Task<string> SendAsync(RunningServer server, string text, string fileName, string receiverDeviceId)
+        {
+            var source = Path.Combine(server.StorageRoot, "source-" + fileName);
+            await File.WriteAllTextAsync(source, text);
+            var prepared = await Client.PrepareAsync(Control, source, fileName, Guid.NewGuid().ToString("N"), receiverDeviceId, null, null, CancellationToken.None);
+            var request = new HttpRequestMessage(HttpMethod.Post, "/manual-transfers")
+            {
+                Content = new MultipartFormDataContent
+                {
+                    { new ByteArrayContent(await File.ReadAllBytesAsync(prepared.WirePath)), "file", fileName },
+                    { new StringContent(receiverDeviceId), "receiverDeviceId" },
+                    { new StringContent(prepared.Envelope.Admission.Context.OperationId), "clientTransferId" },
+                    { new StringContent(JsonSerializer.Serialize(prepared.Envelope, ManualTransferE2eProtocol.Json), System.Text.Encoding.UTF8, "application/json"), "e2e" },
+                },
+            };
+            request.Headers.Add("X-VellaTor-Manual-E2E", "1");
+            request.Headers.Add("X-VellaTor-Manual-Admission", ManualTransferE2eProtocol.Header(prepared.Envelope.Admission));
+            using var uploaded = await Send(request, CancellationToken.None);
+            Assert.True(uploaded.IsSuccessStatusCode, await uploaded.Content.ReadAsStringAsync());
+            return (await uploaded.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        }
+
+        public Task<HttpResponseMessage> CallAsync(RunningServer server, HttpMethod method, string path, (string Name, string Value)? header = null, object? body = null)
+        {
+            _server ??= server;
+            var request = new HttpRequestMessage(method, path);
+            if (body is not null) request.Content = JsonContent.Create(body);
+            if (header is { } h) request.Headers.Add(h.Name, h.Value);
+            return Send(request, CancellationToken.None);
+        }
+
+        private Task<HttpResponseMessage> Send(HttpRequestMessage request, CancellationToken ct)
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+            request.Headers.Remove("X-Device-Id");
+            request.Headers.Add("X-Device-Id", DeviceId);
+            return _server!.Client.SendAsync(request, ct);
+        }
+
+        private static ManualTransferE2eClient ClientOf(RunningServer server, string relay, ContactClipboardKeySet keys, string userId, string deviceId, DeviceKeyPair deviceKey) =>
+            new(server.Client.BaseAddress!.ToString(), userId, deviceId, Path.Combine(server.StorageRoot, "client-" + deviceId),
+                _ => Task.FromResult(ContactClipboardKeySet.Import(relay, keys.ParticipantId, keys.KeySetId,
+                    keys.ExportReceivePrivatePkcs8(), keys.ExportSigningPrivatePkcs8())),
+                (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+                () => DeviceKeyPair.FromPrivateKeyBase64(deviceKey.ExportPrivateKeyBase64()),
+                () => true);
+
+        private static async Task<string> RegisterAsync(RunningServer server, string userId, string deviceId, DeviceKeyPair deviceKey)
+        {
+            using var user = await OperatorAsync(server, "/users/upsert", new { userId, email = deviceId + "@local.vellator", displayName = deviceId });
+            Assert.True(user.IsSuccessStatusCode, await user.Content.ReadAsStringAsync());
+            using var registered = await OperatorAsync(server, "/devices/register", new
+            {
+                deviceId, userId, deviceName = deviceId, platform = "linux", publicKey = "pk",
+                e2eSupported = true, e2ePublicKey = deviceKey.ExportPublicKeyBase64(),
+            });
+            Assert.True(registered.IsSuccessStatusCode, await registered.Content.ReadAsStringAsync());
+            return (await registered.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString()!;
+        }
+
+        private static Task<HttpResponseMessage> OperatorAsync(RunningServer server, string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
+            request.Headers.Add("X-Api-Token", "dev-token");
+            return server.Client.SendAsync(request);
+        }
+    }
+}
