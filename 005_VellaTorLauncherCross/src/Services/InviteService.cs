@@ -8,7 +8,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// <c>{joinBase}/{inviteId}#secret={inviteSecret}[&amp;scope=account|contact]</c>; the inviting launcher may
 /// append the folder-key wrap secret as <c>k={wrapSecret}</c>.
 /// </summary>
-public sealed class InviteService
+public sealed partial class InviteService
 {
     /// <summary>The parts of a join link the launcher needs: which invite, its secret and the key wrap secret.</summary>
     public sealed record ParsedInviteLink(string InviteId, string InviteSecret, string? WrapSecret);
