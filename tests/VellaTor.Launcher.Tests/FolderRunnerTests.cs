@@ -40,6 +40,8 @@ public sealed class FolderRunnerTests
         FolderKeyHandoff.WriteToPath(FolderRunnerService.GetFolderKeyHandoffPath(folderId), FolderKey.Generate());
         Assert.True(FolderRunnerService.TryPublishCreatedFolderOwnerRole(
             FolderRunnerService.GetFolderRoleHandoffPath(folderId), folderId, session.UserId));
+        // The folder's agent session as the launcher's AgentAuthSessionFile (AuthTokenService's
+        // WriteAgentAuthSession, which the main window calls, is not written yet).
         var stateRoot = Directory.CreateDirectory(Path.Combine(folderPath, ".vellator", "state")).FullName;
         File.WriteAllText(Path.Combine(stateRoot, "auth-session.json"), JsonSerializer.Serialize(new AgentAuthSessionFile(
             session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken, session.RefreshTokenExpiresAtUtc,

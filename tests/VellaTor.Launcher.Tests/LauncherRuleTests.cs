@@ -9,7 +9,8 @@ using static VellaTor.Launcher.Cross.MainWindow;
 namespace VellaTor.Launcher.Tests;
 
 /// <summary>The rules the launcher's jobs rest on: which folder agents may start, how an agent's
-/// oversized status is refused, how a sync check reads its devices, one launcher per profile.</summary>
+/// oversized status is refused, how a folder's status and a sync check read their evidence, how a second start reaches the
+/// running launcher.</summary>
 public sealed class LauncherRuleTests
 {
     [Fact]
