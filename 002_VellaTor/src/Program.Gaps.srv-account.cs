@@ -217,6 +217,8 @@ internal partial class Program
     private static readonly string[] UserDataDeletes =
     [
         "DELETE FROM folder_members WHERE user_id = @user;",
+        "DELETE FROM folder_device_subs WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
+        "DELETE FROM folder_key_envelopes WHERE target_device_id IN (SELECT id FROM devices WHERE user_id = @user);",
         "DELETE FROM clipboard_event_recipients WHERE event_id IN (SELECT id FROM clipboard_events WHERE user_id = @user);",
         "DELETE FROM clipboard_applies WHERE event_id IN (SELECT id FROM clipboard_events WHERE user_id = @user);",
         "DELETE FROM clipboard_skips WHERE event_id IN (SELECT id FROM clipboard_events WHERE user_id = @user);",
@@ -249,8 +251,6 @@ internal partial class Program
         "DELETE FROM staged_blob_acks WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
         "DELETE FROM clipboard_event_recipients WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
         "DELETE FROM device_sync_cursors WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
-        "DELETE FROM folder_device_subs WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
-        "DELETE FROM folder_key_envelopes WHERE target_device_id IN (SELECT id FROM devices WHERE user_id = @user);",
         "DELETE FROM email_otp_device_enrollments WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
         "DELETE FROM email_otp_device_enrollments_v2 WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",
         "DELETE FROM email_otp_device_enrollments_v3 WHERE device_id IN (SELECT id FROM devices WHERE user_id = @user);",

@@ -7,7 +7,7 @@ namespace VellaTor.Server.Tests;
 /// <summary>
 /// The launcher's account deletion (a "delete" code by e-mail, then its confirmation) and account
 /// reset: the account's session and folders go, another account's stay; a wrong code deletes
-/// nothing.
+/// nothing, and a folder shared with others blocks both.
 /// </summary>
 public sealed class AccountDeletionRouteTests
 {
@@ -29,7 +29,7 @@ public sealed class AccountDeletionRouteTests
         using var afterStay = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders", stayToken));
 
         Assert.Equal(HttpStatusCode.Accepted, requested.StatusCode);
-        Assert.False(wrong.IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
         Assert.Contains("f-leaver", await stillThere.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NoContent, confirmed.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, afterGone.StatusCode);
@@ -53,6 +53,23 @@ public sealed class AccountDeletionRouteTests
         Assert.Equal(HttpStatusCode.OK, folders.StatusCode);
         Assert.DoesNotContain("f-reset", await folders.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+    }
+
+    [Fact]
+    public async Task An_owner_of_a_shared_folder_cannot_reset_until_ownership_moves()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var ownerToken = await TestSessions.RegisterDeviceAsync(server, "sharer", "device-sharer");
+        await TestSessions.RegisterDeviceAsync(server, "guest", "device-guest");
+        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f-shared", userId = "sharer", displayName = "Shared" });
+        await TestSessions.OperatorPostAsync(server, "/folders/f-shared/members", new { userId = "guest", role = "member" });
+
+        using var reset = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/account/reset", ownerToken, new { }));
+        using var folders = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/folders", ownerToken));
+
+        Assert.Equal(HttpStatusCode.Conflict, reset.StatusCode);
+        Assert.Contains("ownership_transfer_required", await reset.Content.ReadAsStringAsync());
+        Assert.Contains("f-shared", await folders.Content.ReadAsStringAsync());
     }
 
     private static async Task<string> WaitForCodeAsync(RunningServer server, string email)
