@@ -15,6 +15,9 @@ namespace VellaTor.Server.Tests;
 /// </summary>
 public sealed class ManualTransferSingleRouteTests
 {
+    /// <summary>The lifetime profile the 003 client's E2E reads name.</summary>
+    private static readonly (string, string) Lifetime = (ManualTransferE2eProtocol.LifetimeHeader, "manual-v1-lifetime-30d7d-v1");
+
     [Fact]
     public async Task A_file_sent_to_the_accounts_other_device_is_delivered_and_shown_downloaded()
     {
@@ -26,7 +29,7 @@ public sealed class ManualTransferSingleRouteTests
         using var stranger = await desk.CallAsync(server, HttpMethod.Get, $"/manual-transfers/{transferId}/download");
         // Like the 003 client's own E2E calls, the download names the lifetime profile it reads.
         using var download = await laptop.CallAsync(server, HttpMethod.Get, $"/manual-transfers/{transferId}/download",
-            (ManualTransferE2eProtocol.LifetimeHeader, "manual-v1-lifetime-30d7d-v1"));
+            [Lifetime]);
         Assert.True(download.StatusCode == HttpStatusCode.OK, await download.Content.ReadAsStringAsync());
         var received = await laptop.Client.LoadForDownloadAsync(laptop.Control, transferId, CancellationToken.None);
         await using var wire = new MemoryStream(await download.Content.ReadAsByteArrayAsync());
@@ -35,7 +38,7 @@ public sealed class ManualTransferSingleRouteTests
         await using (var file = File.Create(saved)) await plain.CopyToAsync(file);
         await laptop.Client.RecordNativeCommitAsync(transferId, saved, CancellationToken.None);
         using var acked = await laptop.CallAsync(server, HttpMethod.Post, $"/manual-transfers/{transferId}/ack",
-            ("X-VellaTor-Manual-Receipt", await laptop.Client.ReceiptAsync(laptop.Control, transferId, CancellationToken.None)));
+            [("X-VellaTor-Manual-Receipt", await laptop.Client.ReceiptAsync(laptop.Control, transferId, CancellationToken.None))]);
         using var sent = await desk.CallAsync(server, HttpMethod.Get, $"/manual-transfers/sent?deviceId=desk-1&ids={transferId}");
 
         Assert.Contains(transferId, await incoming.Content.ReadAsStringAsync());
@@ -44,6 +47,41 @@ public sealed class ManualTransferSingleRouteTests
         Assert.True(acked.StatusCode == HttpStatusCode.OK, await acked.Content.ReadAsStringAsync());
         var row = Assert.Single((await sent.Content.ReadFromJsonAsync<JsonElement>()).EnumerateArray());
         Assert.Equal("downloaded", row.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task A_file_offered_to_a_contact_is_accepted_on_its_device_and_delivered()
+    {
+        await using var server = await RunningServer.StartAsync(new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1" }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var alice = await Account.SoloAsync(server, "alice-1");
+        var bob = await Account.SoloAsync(server, "bob-1");
+        using var invited = await alice.CallAsync(server, HttpMethod.Post, "/invites/create",
+            body: new { scope = "contact", createdByDeviceId = "alice-1", createdByDeviceName = "alice-1" });
+        var invite = await invited.Content.ReadFromJsonAsync<JsonElement>();
+        var joinUrl = invite.GetProperty("joinUrl").GetString()!;
+        using var consumed = await bob.CallAsync(server, HttpMethod.Post, "/invites/consume", body: new
+        {
+            inviteId = invite.GetProperty("inviteId").GetString(),
+            inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]), expectScope = "contact",
+            joiningUserId = bob.UserId, joiningDeviceId = "bob-1", joiningDeviceName = "bob-1", joiningPlatform = "linux", joiningPublicKey = "pk",
+        });
+        Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
+        // Both compared their security codes: each pins the other's key set.
+        alice.Trusted[Guid.ParseExact(bob.UserId, "N")] = bob.PublicKeys!;
+        bob.Trusted[Guid.ParseExact(alice.UserId, "N")] = alice.PublicKeys!;
+
+        var transferId = await alice.SendAsync(server, "for bob", "offer.txt", "", bob.UserId);
+        using var offers = await bob.CallAsync(server, HttpMethod.Get, "/manual-transfers/offers");
+        using var accepted = await bob.CallAsync(server, HttpMethod.Post, $"/manual-transfers/{transferId}/accept",
+            [(ManualTransferE2eProtocol.ClaimHeader, await bob.Client.AcceptProofAsync(bob.Control, transferId, CancellationToken.None)), Lifetime]);
+        using var download = await bob.CallAsync(server, HttpMethod.Get, $"/manual-transfers/{transferId}/download",
+            [Lifetime]);
+        using var offersAfter = await bob.CallAsync(server, HttpMethod.Get, "/manual-transfers/offers");
+
+        Assert.Contains(transferId, await offers.Content.ReadAsStringAsync());
+        Assert.True(accepted.StatusCode == HttpStatusCode.OK, await accepted.Content.ReadAsStringAsync());
+        Assert.True(download.StatusCode == HttpStatusCode.OK, await download.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(transferId, await offersAfter.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -64,8 +102,12 @@ public sealed class ManualTransferSingleRouteTests
     }
 
     /// <summary>One registered device of the test account with its 003 E2E client.</summary>
-    private sealed record Account(string Token, string DeviceId, ManualTransferE2eClient Client)
+    private sealed record Account(string UserId, string Token, string DeviceId, ManualTransferE2eClient Client)
     {
+        /// <summary>The contacts' key sets this device confirmed (its pinned trust).</summary>
+        public Dictionary<Guid, ContactClipboardPublicKeySet> Trusted => _trusted;
+        private Dictionary<Guid, ContactClipboardPublicKeySet> _trusted = new();
+        public ContactClipboardPublicKeySet? PublicKeys { get; private set; }
         public ManualTransferControl Control => (factory, ct) => Send(factory(), ct);
         private RunningServer? _server;
 
@@ -77,16 +119,9 @@ public sealed class ManualTransferSingleRouteTests
             var deskKey = DeviceKeyPair.Generate();
             var laptopKey = DeviceKeyPair.Generate();
             var keys = ContactClipboardKeySet.Generate(relay, Guid.ParseExact(userId, "N"));
-            var desk = new Account(await RegisterAsync(server, userId, "desk-1", deskKey), "desk-1", ClientOf(server, relay, keys, userId, "desk-1", deskKey)) { _server = server };
-            var laptop = new Account(await RegisterAsync(server, userId, "laptop-1", laptopKey), "laptop-1", ClientOf(server, relay, keys, userId, "laptop-1", laptopKey)) { _server = server };
-            var pub = keys.ExportPublic();
-            using var published = await desk.CallAsync(server, HttpMethod.Put, "/contact-clipboard/v1/me/keyset", body: new
-            {
-                relayDomain = relay, participantId = ContactClipboardCanonical.ParticipantIdText(keys.ParticipantId),
-                keySetId = keys.KeySetId.ToString("D"), receivePublicKey = ContactClipboardCanonical.Base64Url(pub.ReceivePublicKey),
-                signingPublicKey = ContactClipboardCanonical.Base64Url(pub.SigningPublicKey), selfSignature = ContactClipboardCanonical.Base64Url(pub.SelfSignature),
-                expectedDirectoryRevision = 0, expectedGrantEpoch = 1, explicitOwnerIntent = true,
-            });
+            var desk = new Account(userId, await RegisterAsync(server, userId, "desk-1", deskKey), "desk-1", ClientOf(server, relay, keys, userId, "desk-1", deskKey)) { _server = server };
+            var laptop = new Account(userId, await RegisterAsync(server, userId, "laptop-1", laptopKey), "laptop-1", ClientOf(server, relay, keys, userId, "laptop-1", laptopKey)) { _server = server };
+            using var published = await desk.PublishAsync(server, relay, keys);
             var directory = await published.Content.ReadFromJsonAsync<JsonElement>();
             var transcript = new ContactClipboardDeviceGrantTranscript(relay, keys.ParticipantId, Guid.NewGuid(), "desk-1",
                 Convert.FromBase64String(deskKey.ExportPublicKeyBase64()), "laptop-1", Convert.FromBase64String(laptopKey.ExportPublicKeyBase64()));
@@ -114,18 +149,48 @@ public sealed class ManualTransferSingleRouteTests
             return (desk, laptop);
         }
 
+        /// <summary>An account of one device that published its own key set and registered its E2E certificate.</summary>
+        public static async Task<Account> SoloAsync(RunningServer server, string deviceId)
+        {
+            var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Client.BaseAddress!.ToString());
+            var userId = Guid.NewGuid().ToString("N");
+            var deviceKey = DeviceKeyPair.Generate();
+            var keys = ContactClipboardKeySet.Generate(relay, Guid.ParseExact(userId, "N"));
+            var trusted = new Dictionary<Guid, ContactClipboardPublicKeySet>();
+            var account = new Account(userId, await RegisterAsync(server, userId, deviceId, deviceKey), deviceId,
+                ClientOf(server, relay, keys, userId, deviceId, deviceKey, trusted)) { _server = server, PublicKeys = keys.ExportPublic() };
+            account._trusted = trusted;
+            using var published = await account.PublishAsync(server, relay, keys);
+            Assert.True(published.IsSuccessStatusCode, await published.Content.ReadAsStringAsync());
+            await account.Client.EnsureRegisteredAsync(account.Control, CancellationToken.None);
+            return account;
+        }
+
+        private Task<HttpResponseMessage> PublishAsync(RunningServer server, string relay, ContactClipboardKeySet keys)
+        {
+            var pub = keys.ExportPublic();
+            return CallAsync(server, HttpMethod.Put, "/contact-clipboard/v1/me/keyset", body: new
+            {
+                relayDomain = relay, participantId = ContactClipboardCanonical.ParticipantIdText(keys.ParticipantId),
+                keySetId = keys.KeySetId.ToString("D"), receivePublicKey = ContactClipboardCanonical.Base64Url(pub.ReceivePublicKey),
+                signingPublicKey = ContactClipboardCanonical.Base64Url(pub.SigningPublicKey), selfSignature = ContactClipboardCanonical.Base64Url(pub.SelfSignature),
+                expectedDirectoryRevision = 0, expectedGrantEpoch = 1, explicitOwnerIntent = true,
+            });
+        }
+
         /// <summary>Seals <paramref name="text"/> for the receiver and uploads it as the 003 uploader does; returns the transfer id.</summary>
-        public async Task<string> SendAsync(RunningServer server, string text, string fileName, string receiverDeviceId)
+        public async Task<string> SendAsync(RunningServer server, string text, string fileName, string receiverDeviceId, string? recipientUserId = null)
         {
             var source = Path.Combine(server.StorageRoot, "source-" + fileName);
             await File.WriteAllTextAsync(source, text);
-            var prepared = await Client.PrepareAsync(Control, source, fileName, Guid.NewGuid().ToString("N"), receiverDeviceId, null, null, CancellationToken.None);
+            var prepared = await Client.PrepareAsync(Control, source, fileName, Guid.NewGuid().ToString("N"), receiverDeviceId, recipientUserId, null, CancellationToken.None);
             var request = new HttpRequestMessage(HttpMethod.Post, "/manual-transfers")
             {
                 Content = new MultipartFormDataContent
                 {
                     { new ByteArrayContent(await File.ReadAllBytesAsync(prepared.WirePath)), "file", fileName },
-                    { new StringContent(receiverDeviceId), "receiverDeviceId" },
+                    // The uploader names a contact or a device, never both.
+                    { new StringContent(recipientUserId ?? receiverDeviceId), recipientUserId is null ? "receiverDeviceId" : "recipientUserId" },
                     { new StringContent(prepared.Envelope.Admission.Context.OperationId), "clientTransferId" },
                     { new StringContent(JsonSerializer.Serialize(prepared.Envelope, ManualTransferE2eProtocol.Json), System.Text.Encoding.UTF8, "application/json"), "e2e" },
                 },
@@ -137,12 +202,12 @@ public sealed class ManualTransferSingleRouteTests
             return (await uploaded.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
         }
 
-        public Task<HttpResponseMessage> CallAsync(RunningServer server, HttpMethod method, string path, (string Name, string Value)? header = null, object? body = null)
+        public Task<HttpResponseMessage> CallAsync(RunningServer server, HttpMethod method, string path, (string Name, string Value)[]? headers = null, object? body = null)
         {
             _server ??= server;
             var request = new HttpRequestMessage(method, path);
             if (body is not null) request.Content = JsonContent.Create(body);
-            if (header is { } h) request.Headers.Add(h.Name, h.Value);
+            foreach (var (name, value) in headers ?? []) request.Headers.Add(name, value);
             return Send(request, CancellationToken.None);
         }
 
@@ -154,11 +219,12 @@ public sealed class ManualTransferSingleRouteTests
             return _server!.Client.SendAsync(request, ct);
         }
 
-        private static ManualTransferE2eClient ClientOf(RunningServer server, string relay, ContactClipboardKeySet keys, string userId, string deviceId, DeviceKeyPair deviceKey) =>
+        private static ManualTransferE2eClient ClientOf(RunningServer server, string relay, ContactClipboardKeySet keys, string userId, string deviceId, DeviceKeyPair deviceKey,
+            Dictionary<Guid, ContactClipboardPublicKeySet>? trusted = null) =>
             new(server.Client.BaseAddress!.ToString(), userId, deviceId, Path.Combine(server.StorageRoot, "client-" + deviceId),
                 _ => Task.FromResult(ContactClipboardKeySet.Import(relay, keys.ParticipantId, keys.KeySetId,
                     keys.ExportReceivePrivatePkcs8(), keys.ExportSigningPrivatePkcs8())),
-                (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+                (id, _) => Task.FromResult(trusted?.GetValueOrDefault(id)),
                 () => DeviceKeyPair.FromPrivateKeyBase64(deviceKey.ExportPrivateKeyBase64()),
                 () => true);
 
