@@ -601,4 +601,49 @@ public partial class MainWindow : Window
         _deviceId = deviceId ?? string.Empty;
         RefreshDevicesView();
     }
+
+    // ----- Own-key store reads (MainWindow.3.xaml.cs holds the closure's read and notice steps). -----
+
+    /// <summary>The reads of this device's own key slots, so an unreadable slot is reported once an episode.</summary>
+    private SecureStoreReadMonitor? _ownKeyOperationReads;
+
+    /// <summary>Bumped for each unreadable-key notice scheduled; a notice whose revision moved on is dropped.</summary>
+    private long _ownKeyNoticeRevision;
+
+    /// <summary>The captured state of one own-key operation: the window, the slot and the operation.</summary>
+    private sealed partial class za<T> where T : class
+    {
+        public MainWindow iyr = null!;
+        public Func<T> operation = null!;
+        public string slot = string.Empty;
+    }
+
+    /// <summary>
+    /// Runs an operation on one of this device's own key slots (its E2E key pair, a folder key)
+    /// through the store read monitor. A found value is returned and clears the recovery
+    /// navigation once no slot is unreadable; an unreadable store schedules the key-store notice
+    /// and, like an absent slot, throws SecureStoreException: no key is ever created or replaced
+    /// over a store that could not be read.
+    /// </summary>
+    private T RunOwnKeyOperation<T>(string slot, Func<T> operation) where T : class
+    {
+        var call = new za<T> { iyr = this, operation = operation, slot = slot };
+        _ownKeyOperationReads ??= new SecureStoreReadMonitor("own-key");
+        var read = _ownKeyOperationReads.Read(slot, call.ReadSlot);
+        if (read.State == SecureStoreState.Found && read.Value is { } value)
+        {
+            call.RefreshRecoveryNavigation();
+            return value;
+        }
+        if (read.IsFailure)
+        {
+            var notice = new OwnKeyNoticeScope<T>
+            {
+                revision = Interlocked.Increment(ref _ownKeyNoticeRevision),
+                read = call,
+            };
+            Dispatcher.UIThread.Post(notice.ShowUnreadableNotice);
+        }
+        throw new SecureStoreException(read.State);
+    }
 }
