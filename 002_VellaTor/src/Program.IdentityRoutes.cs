@@ -11,12 +11,17 @@ partial class Program
     /// ClipboardSyncService and MacOwnKeyOwnership read GET /me/devices, AccountNameClient sends
     /// PUT /me/name and PUT /devices/{id}/name), and the folder roster and member removal
     /// (Program.34 and Program-Membership-Transitions; the launcher reads GET /folders/{id}/members
-    /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}), and the
+    /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}; its
+    /// FolderSubscriptionClient reads GET /folders/{id}/subscriptions), and the
     /// device keys and clipboard reads of Program.42 (the launcher's ClipboardSyncService reads
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
     /// /me/device-key-proof), and the agent's legacy sync changes of Program.37 (POST /rename,
-    /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names).
+    /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names), the contact
+    /// nickname (AccountNameClient: PUT /me/contacts/{id}/nickname) and the key custody reads and
+    /// writes of Program.43's MetadataEndpoints (ClipboardSyncService and the folder key flows:
+    /// the account-key grants under both paths clients use, the folder-key envelopes, their ack and
+    /// rearm, the pending folder-key grants, the clipboard E2E policy and toggle).
     /// </summary>
     static void MapIdentityRoutes(WebApplication app)
     {
@@ -29,14 +34,31 @@ partial class Program
         app.MapPost("/delete", handlers.HandleLegacyDeleteAsync);
         app.MapPost("/changes/batch", handlers.ApplyChangesBatchAsync);
         app.MapGet("/me/devices", handlers.nby);
+        // The account's plan, quota and billing state (Program.33); the launcher, the agent and
+        // 003's TransferSendAdmission read it.
+        app.MapGet("/me/quota", (HttpRequest request) => GetCurrentUserQuota(request, options, metadataDbPath, paddleCatalog!));
         app.MapPut("/me/name", handlers.nbw);
         app.MapPut("/devices/{deviceId}/name", handlers.nbv);
+        app.MapPut("/me/contacts/{contactUserId}/nickname", handlers.nbx);
+
+        var keys = new MetadataEndpoints();
+        app.MapGet("/me/account-key-grants/pending", keys.ListClipboardKeyTargetsAsync);
+        app.MapGet("/me/account-key/pending-grants", keys.ListClipboardKeyTargetsAsync);
+        app.MapPut("/me/folder-key-envelopes", keys.PutFolderKeyEnvelopesAsync);
+        app.MapGet("/me/folder-key-envelope", keys.GetFolderKeyEnvelopeAsync);
+        app.MapPost("/me/folder-key-envelope/ack", keys.AcknowledgeFolderKeyEnvelopeAsync);
+        app.MapPost("/me/folder-key-envelope/rearm", keys.RearmFolderKeyEnvelopeAsync);
+        app.MapGet("/me/folder-key/pending-grants", keys.ListPendingFolderKeyGrantsAsync);
+        app.MapGet("/me/clipboard-e2e-policy", keys.GetClipboardE2ePolicyAsync);
+        app.MapPost("/me/clipboard-e2e", keys.SetClipboardE2eAsync);
 
         var members = new ServerEndpoints();
         var membership = new RouteHandlers();
         app.MapGet("/folders/{folderId}/members", members.ListMembers);
         app.MapPost("/folders/{folderId}/members", members.AddMember);
         app.MapDelete("/folders/{folderId}/members/{userId}", membership.RemoveFolderMemberAsync);
+        // The caller's devices and whether each receives the folder (FolderSubscriptionClient).
+        app.MapGet("/folders/{folderId}/subscriptions", membership.GetFolderSubscriptionsAsync);
         app.MapGet("/clipboard/{eventId:long}", membership.GetClipboardEventAsync);
         app.MapPut("/me/account-key-envelopes", membership.PutAccountKeyEnvelopesAsync);
         app.MapGet("/me/account-key-envelope", membership.GetAccountKeyEnvelopeAsync);

@@ -9,4 +9,10 @@ internal enum ClipboardAccountPrincipalDecision
     AllowAndPersistOwner,
     HoldUnresolved,
     HoldMismatch,
+    Accepted = Allow,
+    ConfigUpgrade = AllowAndPersistOwner,
+    PendingRetire = HoldUnresolved,
+    Mismatch = HoldMismatch,
+    RejectUnknown = HoldUnresolved,
+    RejectMismatch = HoldMismatch,
 }
