@@ -1890,6 +1890,7 @@ MapAgentRoutes(app);
 MapDownloadRoutes(app);
 // Identity, account, device-clipboard and billing routes (Program.IdentityRoutes.cs).
 MapIdentityRoutes(app);
+MapSyncCheckRoutes(app);
 MapAccountLifecycleRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).

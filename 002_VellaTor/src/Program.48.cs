@@ -66,7 +66,7 @@ internal sealed partial class Program
             }
 
             var folders = new List<SyncCheckStoredFolder>();
-            foreach (var folder in payload.PerFolder ?? Array.Empty<SyncCheckFolderReport>())
+            foreach (var folder in payload.PerFolder ?? payload.Folders ?? Array.Empty<SyncCheckFolderReport>())
             {
                 var folderId = (folder.FolderId ?? string.Empty).Trim();
                 // An entry with a blank id or an id longer than 128 characters is skipped, not

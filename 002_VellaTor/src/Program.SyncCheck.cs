@@ -3,4 +3,4 @@
 /// </summary>
 internal sealed record SyncCheckStartRequest(string[] FolderIds, bool? Deep, string? Purpose = null);
 internal sealed record DiagnosticConsentRequest(string Scope, bool Granted, string[] Capabilities);
-internal sealed record SyncCheckReportRequest(SyncCheckFolderReport[] PerFolder);
+internal sealed record SyncCheckReportRequest(SyncCheckFolderReport[] PerFolder, SyncCheckFolderReport[]? Folders = null);
