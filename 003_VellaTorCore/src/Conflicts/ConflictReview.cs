@@ -17,16 +17,19 @@ public static class ConflictReview
         TimeSpan.FromMilliseconds(100));
 
     /// <summary>How many conflict copies lie under <paramref name="rootPath"/>; 0 when it does not exist.</summary>
-    public static int Count(string? rootPath)
+    public static int Count(string? rootPath) => Find(rootPath).Count;
+
+    /// <summary>The full paths of the conflict copies under <paramref name="rootPath"/>; none when it does not exist.</summary>
+    public static IReadOnlyList<string> Find(string? rootPath)
     {
-        if (string.IsNullOrWhiteSpace(rootPath) || !Directory.Exists(rootPath)) return 0;
+        if (string.IsNullOrWhiteSpace(rootPath) || !Directory.Exists(rootPath)) return Array.Empty<string>();
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = false,
             IgnoreInaccessible = true,
             AttributesToSkip = FileAttributes.ReparsePoint,
         };
-        var count = 0;
+        var found = new List<string>();
         var pending = new Stack<string>();
         pending.Push(rootPath);
         while (pending.Count > 0)
@@ -35,7 +38,7 @@ public static class ConflictReview
             try
             {
                 foreach (var file in Directory.EnumerateFiles(directory, "*", options))
-                    if (IsConflictCopy(Path.GetFileName(file))) count++;
+                    if (IsConflictCopy(Path.GetFileName(file))) found.Add(file);
                 foreach (var child in Directory.EnumerateDirectories(directory, "*", options))
                     if (!string.Equals(Path.GetFileName(child), StateDirectoryName, StringComparison.OrdinalIgnoreCase))
                         pending.Push(child);
@@ -45,7 +48,7 @@ public static class ConflictReview
                 // A folder removed or locked while counting is skipped; the rest still counts.
             }
         }
-        return count;
+        return found;
     }
 
     /// <summary>Whether <paramref name="fileName"/> has the shape of a conflict copy.</summary>
