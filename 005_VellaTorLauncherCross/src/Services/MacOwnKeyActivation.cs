@@ -8,7 +8,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// Activation of a macOS own-key custody generation. Its digest is the one every custody record,
 /// seal and carrier is compared by: lowercase hex SHA-256 of the UTF-8 text.
 /// </summary>
-internal static class MacOwnKeyActivation
+internal static partial class MacOwnKeyActivation
 {
     /// <summary>
     /// A null value digests as the empty text, so a missing carrier never matches a recorded
