@@ -5,7 +5,7 @@ namespace VellaTor.Launcher.Cross;
 /// <summary>
 /// A device asking to join this account, as listed by the relay for an approving device: who is
 /// joining (device id, name, platform and clipboard E2E public key), through which invite, and
-/// whether the join is bound to a bearer token. The relay names the request id "requestId".
+/// whether the join is bound to a bearer token (null when the relay did not say). The relay names the request id "requestId".
 /// </summary>
 public sealed record PendingJoinRequest(
     [property: JsonPropertyName("requestId")] string JoinRequestId,
@@ -14,6 +14,6 @@ public sealed record PendingJoinRequest(
     [property: JsonPropertyName("joiningPlatform")] string? JoiningPlatform,
     [property: JsonPropertyName("createdAtUtc")] DateTimeOffset CreatedAtUtc,
     [property: JsonPropertyName("joiningE2ePublicKey")] string? JoiningE2ePublicKey,
-    [property: JsonPropertyName("bearerBound")] bool BearerBound,
+    [property: JsonPropertyName("bearerBound")] bool? BearerBound,
     [property: JsonPropertyName("inviteId")] string InviteId,
     [property: JsonPropertyName("isServerAgent")] bool IsServerAgent = false);
