@@ -646,4 +646,21 @@ public partial class MainWindow : Window
         }
         throw new SecureStoreException(read.State);
     }
+
+    /// <summary>
+    /// Rolls this device's folder states up into the Devices page's "this device" status: an
+    /// identity block and an unreachable relay come first (the banner's rule), and "up to date" is
+    /// not claimed while the own-key store cannot be read.
+    /// </summary>
+    private void UpdateThisDeviceCoherence()
+    {
+        if (_isClosing || _devicesView is null) return;
+        var summary = DeviceStatusSummary
+            .FromFolderStates(
+                _folderViewModels.Select(folder => folder.SyncState).ToList(),
+                identityBlocked: IsDeviceIdentityBlocked,
+                serverUnreachable: CurrentDeviceServerUnreachable())
+            .WithKeyStoreUnavailable(_ownKeyOperationReads?.HasFailures == true);
+        _devicesView.SetThisDeviceCoherence(summary);
+    }
 }
