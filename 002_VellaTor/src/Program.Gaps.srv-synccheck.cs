@@ -6,7 +6,8 @@ partial class Program
     /// Maps the sync-check rounds (the launcher's SyncCheckService): POST /sync-check opens a round
     /// and GET /sync-check/pending lists the rounds this device has not answered (Program.45),
     /// GET /sync-check/{roundId} reads a round's status and POST /sync-check/{roundId}/report
-    /// stores this device's report (Program.48).
+    /// stores this device's report (Program.48); POST /diagnostics/consent sets this device's consent
+    /// to automatic rounds and outcome diagnostics (Program.45).
     /// </summary>
     static void MapSyncCheckRoutes(WebApplication app)
     {
@@ -16,5 +17,6 @@ partial class Program
         app.MapGet("/sync-check/pending", runtime.ListPendingSyncChecksAsync);
         app.MapGet("/sync-check/{roundId}", scope.GetSyncCheckStatusAsync);
         app.MapPost("/sync-check/{roundId}/report", scope.ReportSyncCheckAsync);
+        app.MapPost("/diagnostics/consent", runtime.SetDiagnosticConsentAsync);
     }
 }

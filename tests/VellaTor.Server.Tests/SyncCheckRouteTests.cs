@@ -7,7 +7,8 @@ namespace VellaTor.Server.Tests;
 /// <summary>
 /// A sync-check round between two devices of one account: the initiator opens it, the other
 /// device finds it pending and reports (in the launcher's body), the initiator reads that report;
-/// a device of another account can neither read nor report to it.
+/// a device of another account can neither read nor report to it. An automatic round needs the
+/// device's diagnostic consent (POST /diagnostics/consent, in the launcher's body).
 /// </summary>
 public sealed class SyncCheckRouteTests
 {
@@ -43,5 +44,26 @@ public sealed class SyncCheckRouteTests
         var folder = Assert.Single(reported.GetProperty("folders").EnumerateArray());
         Assert.Equal("abc", folder.GetProperty("digest").GetString());
         Assert.Equal("idle", folder.GetProperty("phase").GetString());
+    }
+
+    [Fact]
+    public async Task An_automatic_round_is_refused_without_consent_and_accepted_once_the_device_consents()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var a = await TestSessions.RegisterDeviceAsync(server, "auto-user", "auto-a");
+        var b = await TestSessions.RegisterDeviceAsync(server, "auto-user", "auto-b");
+        var autoRound = new { folderIds = new[] { "folder-1" }, deep = false, purpose = "diagnostic-auto" };
+
+        using var refused = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/sync-check", a, autoRound));
+        using var consent = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/diagnostics/consent", a,
+            new { scope = "outcome-diagnostics-v1", granted = true, capabilities = new[] { "auto-sync-check-v1", "outcome-diagnostics-v1" } }));
+        using var accepted = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/sync-check", a, autoRound));
+        using var poll = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/sync-check/pending", b));
+
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.True(consent.IsSuccessStatusCode, await consent.Content.ReadAsStringAsync());
+        Assert.True(accepted.IsSuccessStatusCode, await accepted.Content.ReadAsStringAsync());
+        // Device B never consented: the automatic round is not offered to it.
+        Assert.Empty((await poll.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("rounds").EnumerateArray());
     }
 }

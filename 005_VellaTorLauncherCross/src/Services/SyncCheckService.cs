@@ -159,7 +159,7 @@ public sealed partial class SyncCheckService
                 {
                     scope = "outcome-diagnostics-v1",
                     granted,
-                    purposes = new[] { "auto-sync-check-v1", "outcome-diagnostics-v1" }
+                    capabilities = new[] { "auto-sync-check-v1", "outcome-diagnostics-v1" }
                 },
                 linked.Token);
             return response.IsSuccessStatusCode;
@@ -604,9 +604,9 @@ public sealed partial class SyncCheckService
 
     private sealed record StartResponse(string RoundId, string[] FolderIds, bool Deep, System.DateTimeOffset ExpiresAtUtc);
     private sealed record PendingResponse(System.Collections.Generic.List<PendingRound> Rounds);
-    private sealed record PendingRound(string RoundId, string[] FolderIds, bool Deep, string RequestedByDeviceId, System.DateTimeOffset ExpiresAtUtc);
+    private sealed record PendingRound([property: System.Text.Json.Serialization.JsonPropertyName("id")] string RoundId, string[] FolderIds, bool Deep, string RequestedByDeviceId, System.DateTimeOffset ExpiresAtUtc);
     private sealed record RoundResponse(string RoundId, string RequestedByDeviceId, System.DateTimeOffset RequestedAtUtc, string[] FolderIds, bool Deep, System.DateTimeOffset ExpiresAtUtc, bool Expired, System.Collections.Generic.List<RoundDevice> Devices);
-    private sealed record RoundDevice(string DeviceId, string DeviceName, string Platform, System.DateTimeOffset? LastSeenAtUtc, bool IsServerAgent, bool IsThisDevice, bool HasReported, System.DateTimeOffset? ReportedAtUtc, System.Collections.Generic.List<RoundFolder> Folders);
+    private sealed record RoundDevice(string DeviceId, [property: System.Text.Json.Serialization.JsonPropertyName("name")] string DeviceName, string Platform, [property: System.Text.Json.Serialization.JsonPropertyName("participatedAtUtc")] System.DateTimeOffset? LastSeenAtUtc, bool IsServerAgent, [property: System.Text.Json.Serialization.JsonPropertyName("isCurrentDevice")] bool IsThisDevice, [property: System.Text.Json.Serialization.JsonPropertyName("reported")] bool HasReported, System.DateTimeOffset? ReportedAtUtc, System.Collections.Generic.List<RoundFolder> Folders);
     private sealed record RoundFolder(string FolderId, string? Digest, int FileCount, long TotalBytes, string Phase, bool SubscriptionEnabled, bool Deep, bool Busy, System.DateTimeOffset? ComputedAtUtc, bool WaitingForDonor, int WaitingForDonorFiles, int DonorWaitHours);
     private sealed record AccountContext(
         string ServerUrl,
