@@ -1886,6 +1886,12 @@ if (options.MaintenanceSweepEnabled)
     });
 }
 
+// Program.27's loops: the operation-outcome monitor, and the lifecycle outbox's PostHog delivery
+// (armed only when VELLATOR_POSTHOG_TOKEN is set).
+StartOperationOutcomeMonitor(app, operationOutcomeMonitor);
+StartLifecyclePostHogOutboxPump(app, new LifecyclePostHogOutboxPump(lifecycleLedger, metadataDbPath,
+    Environment.GetEnvironmentVariable("VELLATOR_POSTHOG_TOKEN"),
+    Environment.GetEnvironmentVariable("VELLATOR_POSTHOG_HOST") ?? "https://eu.i.posthog.com", app.Logger));
 MapAgentRoutes(app);
 MapDownloadRoutes(app);
 // Identity, account, device-clipboard and billing routes (Program.IdentityRoutes.cs).
