@@ -73,6 +73,7 @@ public sealed partial class AuthTokenService
                     cancellationToken).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
+                    await NoteAccountRefreshRefusalAsync(session, response, cancellationToken).ConfigureAwait(false);
                     return null;
                 }
                 payload = await response.Content.ReadFromJsonAsync<RefreshResponse>(cancellationToken).ConfigureAwait(false);
