@@ -39,6 +39,9 @@ internal sealed record ContactClipboardApplyOutcome(
     uint? AppliedFormat = null,
     bool NativeWritePerformed = false,
     bool AppliedPersisted = false,
-    int? RetryAfterSeconds = null);
+    int? RetryAfterSeconds = null)
+{
+    public bool Succeeded => Status == ContactClipboardOperationStatus.Succeeded;
+}
 
 internal sealed record ContactClipboardRecoveryOutcome(bool Succeeded, string? ErrorCode = null);
