@@ -18,6 +18,9 @@ internal static partial class MacOwnKeyActivation
     private const string ResumeArgument = "--resume";
     internal const string OperationPointerSlot = "own-key-activation-current-operation";
     internal const string HandoffSlot = "own-key-activation-handoff-v1";
+    private const string ReadyLine = "READY";
+    private static readonly TimeSpan ReadyTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan IndependentAbortBudget = TimeSpan.FromSeconds(10);
     private const int ExitActivated = 0;
     private const int ExitBadArguments = 2;
     private const int ExitRefused = 72;
@@ -112,6 +115,13 @@ internal static partial class MacOwnKeyActivation
                 if (read.Outcome != PendingOutcome.Found)
                     return read.Outcome == PendingOutcome.None ? ExitActivated : ExitRefused;
                 handoff = read.Handoff!;
+            }
+            if (!resume)
+            {
+                // The staging process waits for this line before it exits; nothing else is
+                // written, since its end of the pipe closes with it.
+                Console.Out.WriteLine(ReadyLine);
+                Console.Out.Flush();
             }
 
             var released = WaitForRelease(handoff);
@@ -215,5 +225,100 @@ internal static partial class MacOwnKeyActivation
             return false;
         }
         return value is not null;
+    }
+
+    /// <summary>
+    /// Records a staged activation for the helper: the handoff, then the pointer naming its
+    /// operation, generation and digest. Written under the lease that staged the generation.
+    /// </summary>
+    internal static void WriteHandoff(ProfileEpochGuard.ProfileEpochLease lease, MacCustodyActivationHandoff handoff)
+    {
+        ArgumentNullException.ThrowIfNull(lease);
+        ArgumentNullException.ThrowIfNull(handoff);
+        if (handoff.Protocol != 1 || handoff.OperationId == Guid.Empty || handoff.Prepared.ProfileRoot != lease.ProfileRoot)
+            throw new InvalidDataException("The activation handoff does not belong to this profile.");
+        var files = MacOwnKeyCustodyFiles.Open(
+                        Path.Combine(lease.ProfileRoot, MacOwnKeyCustody.DirectoryName), false, handoff.Prepared.ControlIdentity, true)
+                    ?? throw new IOException("Custody control directory changed.");
+        var text = JsonSerializer.Serialize(handoff, Json);
+        var pointer = JsonSerializer.Serialize(
+            new MacCustodyOperationPointer(1, handoff.OperationId, handoff.Prepared.Journal.Generation, Digest(text)), Json);
+        if (!files.Write(HandoffSlot, text) || !files.Write(OperationPointerSlot, pointer))
+            throw new IOException("The activation handoff could not be made durable.");
+        if (files.Read(OperationPointerSlot).Value != pointer)
+            throw new IOException("The activation handoff readback changed.");
+        lease.FlushProfileDirectory();
+    }
+
+    /// <summary>
+    /// Starts the helper for a written handoff and waits until it has checked the handoff and
+    /// answered READY. False when it cannot start, ends or stays silent first, or is cancelled; the
+    /// caller then aborts the staged generation.
+    /// </summary>
+    internal static async Task<bool> StartHelperAndAwaitReadyAsync(
+        MacCustodyActivationHandoff handoff, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(handoff);
+        var executable = Environment.ProcessPath;
+        if (!OperatingSystem.IsMacOS() || string.IsNullOrWhiteSpace(executable))
+            return false;
+        var start = new ProcessStartInfo(executable) { UseShellExecute = false, RedirectStandardOutput = true };
+        start.ArgumentList.Add(HelperArgument);
+        start.ArgumentList.Add(handoff.OperationId.ToString("D"));
+        Process? helper;
+        try
+        {
+            helper = Process.Start(start);
+        }
+        catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            return false;
+        }
+        if (helper is null)
+            return false;
+        using (helper)
+        using (var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+        {
+            wait.CancelAfter(ReadyTimeout);
+            try
+            {
+                var line = await helper.StandardOutput.ReadLineAsync(wait.Token).ConfigureAwait(false);
+                if (string.Equals(line, ReadyLine, StringComparison.Ordinal))
+                    return true;
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            // A helper that did not answer must not commit later behind the caller's abort.
+            try
+            {
+                helper.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Aborts a staged generation under a lease of its own time budget, whatever the caller's
+    /// cancellation, and clears a handoff that names it.
+    /// </summary>
+    internal static async Task AbortWithIndependentBudgetAsync(MacOwnKeyPreparedGeneration prepared)
+    {
+        ArgumentNullException.ThrowIfNull(prepared);
+        using var budget = new CancellationTokenSource(IndependentAbortBudget);
+        using var lease = await ProfileEpochGuard.AcquireAsync(prepared.ProfileRoot, budget.Token).ConfigureAwait(false);
+        MacOwnKeyCustody.AbortPreparedGeneration(lease, prepared);
+        var files = MacOwnKeyCustodyFiles.Open(
+            Path.Combine(lease.ProfileRoot, MacOwnKeyCustody.DirectoryName), false, prepared.ControlIdentity, true);
+        if (files is null)
+            return;
+        var pointer = files.Read(OperationPointerSlot);
+        if (pointer.State == SecureStoreState.Found
+            && TryParse<MacCustodyOperationPointer>(pointer.Value, out var parsed)
+            && parsed!.Generation == prepared.Journal.Generation)
+            ClearPending(lease, files);
     }
 }
