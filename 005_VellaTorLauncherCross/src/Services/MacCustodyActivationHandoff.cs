@@ -21,11 +21,11 @@ internal sealed record MacCustodyActivationHandoff(
     string SourceSnapshotSha256,
     string SettingsSha256,
     string AccountSessionSha256,
-    string BootstrapValueSha256,
+    string? Bootstrap,
     string ApprovalSha256,
-    DateTimeOffset ExpiresAtUtc,
-    string[] FolderPaths,
-    MacCustodyProcessIdentity[] Agents,
+    DateTimeOffset HelperDeadlineUtc,
+    string[] IsolatedFolders,
+    MacCustodyProcessIdentity[] ApprovedAgentProcesses,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     Guid? ReplacementOperationId = null);
 

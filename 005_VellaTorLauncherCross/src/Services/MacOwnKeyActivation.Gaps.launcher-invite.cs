@@ -109,12 +109,14 @@ internal static partial class MacOwnKeyActivation
         try
         {
             MacCustodyActivationHandoff handoff;
+            string handoffSha256;
             using (var lease = ProfileEpochGuard.Acquire(profile, LeaseTimeout))
             {
                 var read = ReadPending(lease, operationId);
                 if (read.Outcome != PendingOutcome.Found)
                     return read.Outcome == PendingOutcome.None ? ExitActivated : ExitRefused;
                 handoff = read.Handoff!;
+                handoffSha256 = read.HandoffSha256!;
             }
             if (!resume)
             {
@@ -128,7 +130,8 @@ internal static partial class MacOwnKeyActivation
             using (var lease = ProfileEpochGuard.Acquire(profile, LeaseTimeout))
             {
                 var read = ReadPending(lease, operationId);
-                if (read.Outcome != PendingOutcome.Found || read.Handoff != handoff)
+                // The same handoff by its digest: a record holding arrays never equals a fresh read of itself.
+                if (read.Outcome != PendingOutcome.Found || read.HandoffSha256 != handoffSha256)
                     return read.Outcome == PendingOutcome.None ? ExitActivated : ExitRefused;
                 if (!released)
                 {
@@ -159,7 +162,8 @@ internal static partial class MacOwnKeyActivation
 
     private enum PendingOutcome { None, Found, Invalid }
 
-    private sealed record PendingRead(PendingOutcome Outcome, MacCustodyActivationHandoff? Handoff = null, MacOwnKeyCustodyFiles? Files = null);
+    private sealed record PendingRead(
+        PendingOutcome Outcome, MacCustodyActivationHandoff? Handoff = null, MacOwnKeyCustodyFiles? Files = null, string? HandoffSha256 = null);
 
     /// <summary>
     /// The pending handoff of this operation: its pointer names this operation, the handoff's digest
@@ -183,7 +187,7 @@ internal static partial class MacOwnKeyActivation
             || handoff.Prepared.Journal.Generation != pointer.Generation
             || handoff.Prepared.ProfileRoot != lease.ProfileRoot)
             return new PendingRead(PendingOutcome.Invalid);
-        return new PendingRead(PendingOutcome.Found, handoff, files);
+        return new PendingRead(PendingOutcome.Found, handoff, files, pointer.HandoffSha256);
     }
 
     /// <summary>
@@ -194,10 +198,10 @@ internal static partial class MacOwnKeyActivation
     {
         while (true)
         {
-            var states = handoff.Agents.Append(handoff.Parent).Select(InspectProcess).ToList();
+            var states = handoff.ApprovedAgentProcesses.Append(handoff.Parent).Select(InspectProcess).ToList();
             if (states.All(state => state == CustodyProcessState.Gone))
                 return true;
-            if (DateTimeOffset.UtcNow >= handoff.ExpiresAtUtc)
+            if (DateTimeOffset.UtcNow >= handoff.HelperDeadlineUtc)
                 return false;
             Thread.Sleep(ParentPollInterval);
         }
