@@ -9,7 +9,8 @@ namespace VellaTor.Launcher.Cross.Services;
 /// The Keychain access confirmation of macOS key recovery, run in a sub-process of the launcher's
 /// own executable so the system prompts name it and no profile epoch is held while they wait. The
 /// helper confirms the profile is still the one whose identity it was given and still in legacy
-/// custody, then asks the user to allow each own-key item in turn. It writes
+/// custody, then asks the user to allow each own-key item this app cannot read silently yet
+/// (Imported once all are allowed; AlreadyUsesDeviceKey when none needed it). It writes
 /// <c>progress {done}/{total}</c> lines and one <c>result {MacKeyRecoveryResult}</c> line.
 /// </summary>
 internal static class MacKeyAccessRecoveryProcess
@@ -131,9 +132,15 @@ internal static class MacKeyAccessRecoveryProcess
             lease.Dispose();
         }
         var keys = new NativeMacNoPromptGenericPasswordApi();
-        return MacKeyAccessRecovery.CheckExistingAccess(
+        // Keys this app can already read without a prompt need no confirmation.
+        var silent = MacKeyAccessRecovery.CheckExistingAccess(
+            keys, (service, account) => keys.Read(service, account).Status, CancellationToken.None);
+        if (silent != MacKeyRecoveryResult.Unavailable)
+            return silent == MacKeyRecoveryResult.AccessRestored ? MacKeyRecoveryResult.AlreadyUsesDeviceKey : silent;
+        var confirmed = MacKeyAccessRecovery.CheckExistingAccess(
             keys, keys.AuthorizeExistingItem, CancellationToken.None,
             (done, total) => write($"{ProgressPrefix}{done}/{total}"));
+        return confirmed == MacKeyRecoveryResult.AccessRestored ? MacKeyRecoveryResult.Imported : confirmed;
     }
 
     private static bool TryReadIdentity(string text, out ProfileEpochLeaseIdentity? identity)

@@ -32,6 +32,8 @@ internal enum MacKeyRecoveryResult
     PausedForRestart,
     FileCustodyActive,
     ActivationUnresolved,
+    Imported,
+    AlreadyUsesDeviceKey,
 }
 
 internal interface IMacRecipientCustody
