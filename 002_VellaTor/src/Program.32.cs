@@ -1897,6 +1897,7 @@ MapDownloadRoutes(app);
 // Identity, account, device-clipboard and billing routes (Program.IdentityRoutes.cs).
 MapIdentityRoutes(app);
 MapSyncCheckRoutes(app);
+MapLauncherRoutes(app);
 MapAccountLifecycleRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).
