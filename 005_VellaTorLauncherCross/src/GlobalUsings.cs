@@ -5,3 +5,7 @@ global using ShellActions = VellaTor.Launcher.Cross.Services.ShellActions;
 // The clipboard pieces name the Core clipboard bundle by its rich-content role.
 global using ClipboardRichBundle = VellaTor.Core.Clipboard.ClipboardBundle;
 global using ClipboardRichContentBundle = VellaTor.Core.Clipboard.ClipboardBundle;
+// The MainWindow pieces name the launcher settings record and the owed-enrollment classification
+// of a mac key partition by their older names.
+global using AppSettings = VellaTor.Launcher.Cross.LauncherSettings;
+global using MacOwnKeyEnrollment = VellaTor.Launcher.Cross.Services.MacOwnKeyRetirement.OwedEnrollment;
