@@ -99,6 +99,8 @@ partial class Program
         app.MapGet("/v1/tunnel/control", tunnel.HandleTunnelControlAsync);
         app.MapGet("/v1/tunnel/open", tunnel.HandleTunnelOpenAsync);
         app.MapGet("/v1/tunnel/data/{tunnelId}", tunnel.HandleTunnelDataAsync);
+        // The launcher's remote access asks whether a device's control channel is live (?target=).
+        app.MapGet("/v1/tunnel/target", tunnel.GetTunnelTargetInfoAsync);
     }
 
     /// <summary>

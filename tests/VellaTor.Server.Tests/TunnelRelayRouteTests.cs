@@ -21,6 +21,10 @@ public sealed class TunnelRelayRouteTests
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
         using var control = await ConnectAsync(server, "/v1/tunnel/control", targetToken, "tunnel-target", timeout.Token);
+        using var targetQuery = new HttpRequestMessage(HttpMethod.Get, "/v1/tunnel/target?target=tunnel-target");
+        targetQuery.Headers.Add("Authorization", "Bearer " + initiatorToken);
+        targetQuery.Headers.Add("X-Device-Id", "tunnel-initiator");
+        using var targetInfo = await server.Client.SendAsync(targetQuery);
         using var refused = await ConnectAsync(server, "/v1/tunnel/open?target=tunnel-target&port=23", initiatorToken, "tunnel-initiator", timeout.Token);
         var refusal = await refused.ReceiveAsync(new byte[256], timeout.Token);
         using var initiator = await ConnectAsync(server, "/v1/tunnel/open?target=tunnel-target&port=22", initiatorToken, "tunnel-initiator", timeout.Token);
@@ -32,6 +36,7 @@ public sealed class TunnelRelayRouteTests
         await data.SendAsync(Encoding.UTF8.GetBytes("SSH-2.0-server"), WebSocketMessageType.Binary, true, timeout.Token);
         var atInitiator = await ReceiveTextAsync(initiator, timeout.Token);
 
+        Assert.Contains("\"isOnline\":true", await targetInfo.Content.ReadAsStringAsync());
         Assert.Equal(WebSocketMessageType.Close, refusal.MessageType);
         Assert.Equal("port_not_allowed", refused.CloseStatusDescription);
         Assert.Equal("dial", dial.RootElement.GetProperty("type").GetString()!.ToLowerInvariant());
