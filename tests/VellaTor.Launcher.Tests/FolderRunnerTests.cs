@@ -40,12 +40,10 @@ public sealed class FolderRunnerTests
         FolderKeyHandoff.WriteToPath(FolderRunnerService.GetFolderKeyHandoffPath(folderId), FolderKey.Generate());
         Assert.True(FolderRunnerService.TryPublishCreatedFolderOwnerRole(
             FolderRunnerService.GetFolderRoleHandoffPath(folderId), folderId, session.UserId));
-        // The folder's agent session as the launcher's AgentAuthSessionFile (AuthTokenService's
-        // WriteAgentAuthSession, which the main window calls, is not written yet).
-        var stateRoot = Directory.CreateDirectory(Path.Combine(folderPath, ".vellator", "state")).FullName;
-        File.WriteAllText(Path.Combine(stateRoot, "auth-session.json"), JsonSerializer.Serialize(new AgentAuthSessionFile(
+        // The folder's agent session, written where the agent reads it, as the main window does.
+        Assert.True(new AuthTokenService(new SettingsService()).WriteAgentAuthSession(
             session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken, session.RefreshTokenExpiresAtUtc,
-            session.DeviceId, session.UserId, server.Url)));
+            folderPath, session.DeviceId, session.UserId, false, false, server.Url));
 
         var runner = new FolderRunnerService();
         var lines = new List<string>();
