@@ -58,6 +58,7 @@ internal static class MacOwnKeyRetirement
         Active,
         Inactive,
         Unknown,
+        None,
     }
 
     internal sealed record OwedPartition(
