@@ -1,0 +1,12 @@
+namespace VellaTor.Launcher.Cross.ViewModels;
+
+/// <summary>
+/// One folder the contact can reach, shown as a chip on the contact card. A pending chip is an
+/// invitation the contact has not accepted yet; revoking it uninvites instead of removing a member.
+/// </summary>
+public sealed class ContactFolderChipViewModel
+{
+    /// <summary>Null when the chip stands for access whose folder id is unknown.</summary>
+    public string? FolderId { get; init; }
+    public bool IsPending { get; init; }
+}
