@@ -42,9 +42,7 @@ internal partial class Program
     /// </summary>
     internal static async Task<List<FileRecord>> LoadFileRecordsAsync(string dbPath, string? userId, string folderId = "")
     {
-        var records = await LoadAllFileRecordsAsync(dbPath);
-        if (folderId.Length > 0)
-            records = records.Where(record => string.Equals(record.FolderId, folderId, StringComparison.Ordinal)).ToList();
+        var records = await LoadFolderFileRecordsAsync(dbPath, folderId);
         if (userId is null)
             return records;
         var folderIds = (await ListFoldersAsync(dbPath, userId)).Select(folder => folder.FolderId).ToHashSet(StringComparer.Ordinal);

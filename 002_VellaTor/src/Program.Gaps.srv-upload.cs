@@ -113,8 +113,8 @@ internal partial class Program
     /// <summary>The folder a request acts in: its X-Folder-Id header, trimmed; "default-folder" when it names none.</summary>
     internal static string GetRequestFolderId(HttpRequest request)
     {
-        var folderId = request.Headers["X-Folder-Id"].FirstOrDefault()?.Trim();
-        return string.IsNullOrEmpty(folderId) ? DefaultRequestFolderId : folderId;
+        var folderId = GetFolderId(request);
+        return folderId.Length == 0 ? DefaultRequestFolderId : folderId;
     }
 
     /// <summary>
