@@ -7,7 +7,6 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using static VellaTor.Launcher.Cross.Services.ProgressFormat;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;

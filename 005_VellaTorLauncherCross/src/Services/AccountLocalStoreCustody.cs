@@ -9,7 +9,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// owner id, the old id is recorded as an alias of the new one in <c>account-owner-aliases.json</c>
 /// beside the stores, so rows written under the old id keep belonging to the same account.
 /// </summary>
-internal static class AccountLocalStoreCustody
+internal static partial class AccountLocalStoreCustody
 {
     internal const string OwnerAliasesFileName = "account-owner-aliases.json";
 
