@@ -9,3 +9,5 @@ global using ClipboardRichContentBundle = VellaTor.Core.Clipboard.ClipboardBundl
 // of a mac key partition by their older names.
 global using AppSettings = VellaTor.Launcher.Cross.LauncherSettings;
 global using MacOwnKeyEnrollment = VellaTor.Launcher.Cross.Services.MacOwnKeyRetirement.OwedEnrollment;
+// The folder discovery piece names the transfer owner context by its older name.
+global using TransferOwnerContext = VellaTor.Launcher.Cross.Services.TransferOperationContext;

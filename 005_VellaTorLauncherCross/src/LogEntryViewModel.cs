@@ -12,13 +12,18 @@ public sealed class LogEntryViewModel : ObservableObject
     private DateTime _timestamp;
     private string _level;
     private string _message;
+    private string? _rawText;
 
-    public LogEntryViewModel(DateTime timestamp, string level, string message)
+    public LogEntryViewModel(DateTime timestamp, string level, string message, string? rawText = null)
     {
         _timestamp = timestamp;
         _level = level ?? string.Empty;
         _message = message ?? string.Empty;
+        _rawText = rawText;
     }
+
+    /// <summary>The line as logged (for the raw log view and the log file); the card's text when none was kept.</summary>
+    public string RawText => _rawText ?? _message;
 
     public DateTime Timestamp
     {
@@ -81,9 +86,10 @@ public sealed class LogEntryViewModel : ObservableObject
         Timestamp = other._timestamp;
         Level = other._level;
         Message = other._message;
+        _rawText = other._rawText;
     }
 
     /// <summary>A separate card with the same content, so the source list and the display never share
     /// an instance.</summary>
-    public LogEntryViewModel CreateDisplayCopy() => new(_timestamp, _level, _message);
+    public LogEntryViewModel CreateDisplayCopy() => new(_timestamp, _level, _message, _rawText);
 }

@@ -197,10 +197,16 @@ public partial class MainWindow : Window
         _scopeDraft.Clear();
         _scopeFolderId = null;
         _scopeRequiresSource = false;
+        _folderScopeStatusPersistent = false;
     }
 
-    private void SetFolderScopeStatus(string text, bool visible = true, bool isError = false)
+    private void SetFolderScopeStatus(string text, bool visible = true, bool isError = false, bool persistent = false)
     {
+        // A persistent message outlives the overlay's routine clears; only a new message or closing
+        // the overlay replaces it.
+        if (_folderScopeStatusPersistent && !persistent && !visible)
+            return;
+        _folderScopeStatusPersistent = persistent && visible;
         FolderScopeStatusText.Text = text;
         // Whitespace-only text is always hidden, even when visible is true.
         FolderScopeStatusText.IsVisible = visible && !string.IsNullOrWhiteSpace(text);

@@ -434,10 +434,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        var accountGeneration = _accountGeneration.Capture();
+        var accountGeneration = _accountGeneration.Capture(_verifiedUserId);
         // A null result means another rename is already running; the lease is released and the
         // folder states are redrawn.
-        var operation = _folderRenameOperations.TryBegin(accountGeneration, serverUrl);
+        var operation = _folderRenameOperations.TryBegin(accountGeneration.Value, serverUrl);
         if (operation is null)
         {
             lease.Dispose();

@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         {
             consumed++;
             consumedCharacters += entryCharacters;
-            var logEntry = new LogEntryViewModel(entry.Timestamp, entry.Level, entry.Message);
+            var logEntry = new LogEntryViewModel(entry.Timestamp, entry.Level, entry.Message, entry.Text);
             _logEntries.Add(logEntry);
         }
 
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         {
             diagConsumed++;
             diagConsumedCharacters += diagCharacters;
-            _diagnosticLogEntries.Add(new LogEntryViewModel(diagEntry.Timestamp, diagEntry.Level, diagEntry.Message));
+            _diagnosticLogEntries.Add(new LogEntryViewModel(diagEntry.Timestamp, diagEntry.Level, diagEntry.Message, diagEntry.Text));
         }
 
         // Trimming drops the oldest lines from the front, keeping each collection at MaxLogLines

@@ -425,13 +425,8 @@ public partial class MainWindow : Window
                     folderId,
                     Core.Localization.Loc.T("Main_MyFolderDefault"),
                     string.Empty,
-                    IsPaused: false,
-                    IsShared: false,
-                    IsDisconnected: false,
-                    IsLocationUnavailable: false,
-                    IsSelectiveSyncEnabled: false,
-                    RemovalReason: FolderAccessRemovalReason.None,
-                    IsReadOnly: false));
+                    Paused: false,
+                    AccessRemovalReason: FolderAccessRemovalReason.None));
             }
             else
             {

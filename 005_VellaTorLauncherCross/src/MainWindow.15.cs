@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         ApplyResetTransferUi();
     }
 
-    private void AppendLogCore(string text, bool reportTelemetry, string? friendly = null)
+    private void AppendLogCore(string text, bool reportTelemetry = false, string? friendly = null, bool userVisible = true)
     {
         if (_isClosing) return;
         if (reportTelemetry) QaLogMirror.Write(text);
@@ -307,7 +307,18 @@ public partial class MainWindow : Window
             _pendingDiagnosticLogEntries.Enqueue((DateTime.Now, text, friendly));
             return;
         }
-        _pendingLogEntries.Enqueue((DateTime.Now, text, friendly));
+        if (userVisible)
+        {
+            _pendingLogEntries.Enqueue((DateTime.Now, text, friendly));
+        }
+        else
+        {
+            // A diagnostic-only line: the raw text goes to the diagnostic log and the activity log
+            // shows only its friendly text, when it has one.
+            _pendingDiagnosticLogEntries.Enqueue((DateTime.Now, text, null));
+            if (!string.IsNullOrWhiteSpace(friendly))
+                _pendingLogEntries.Enqueue((DateTime.Now, friendly, null));
+        }
         if (reportTelemetry) Telemetry.IngestAgentLine(text);
     }
 

@@ -347,7 +347,7 @@ public partial class MainWindow
     /// <summary>
     /// Load projected management state and present it through <see cref="FolderAccessDrawer.Load"/>.
     /// </summary>
-    private async Task OpenFolderAccessDrawerAsync(string folderId, string? highlightContactUserId, IInputElement? focusRestoreTarget = null, bool takeFocus = true)
+    private async Task OpenFolderAccessDrawerAsync(string folderId, string? highlightContactUserId = null, IInputElement? focusRestoreTarget = null, bool takeFocus = true, bool requestMemberManagement = false)
     {
         if (string.IsNullOrWhiteSpace(folderId))
             return;
@@ -440,6 +440,9 @@ public partial class MainWindow
         _folderAccessOpeningFolderId = null;
         if (takeFocus)
             FolderAccessDrawerHost.FocusInitialControl();
+        // Opened to manage members: the people list is brought into view once it is filled.
+        if (requestMemberManagement)
+            FolderAccessDrawerHost.PeopleList.BringIntoView();
         // The cached invitation list was shown first; the server refresh for owners runs in the
         // background without being awaited.
         if (folder.IsOwner)

@@ -73,7 +73,9 @@ public partial class MainWindow : Window
         Failure,
         Deferred,
         DiskFull,
-        RootUnavailable
+        RootUnavailable,
+        Error,
+        FolderPathError
     }
 
     internal enum IdentityReadFailure
@@ -197,6 +199,24 @@ internal sealed class ShareLinkEventViewModel
 
 internal sealed class FolderFileEventViewModel
 {
+    public FolderFileEventViewModel()
+    {
+    }
+
+    /// <summary>
+    /// One activity-trail row as the file events list shows it: the event type, the device's name (its id
+    /// when the server knows no name), the file and the local time.
+    /// </summary>
+    public FolderFileEventViewModel(VellaTor.Launcher.Cross.Services.FolderFileEvent fileEvent)
+    {
+        TypeText = fileEvent.Type ?? string.Empty;
+        DeviceText = string.IsNullOrWhiteSpace(fileEvent.DeviceName) ? fileEvent.DeviceId ?? string.Empty : fileEvent.DeviceName.Trim();
+        RelativePath = fileEvent.RelativePath ?? string.Empty;
+        TimeText = fileEvent.AtUtc == default
+            ? string.Empty
+            : fileEvent.AtUtc.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture);
+    }
+
     public string TypeText { get; init; } = string.Empty;
     public string DeviceText { get; init; } = string.Empty;
     public string RelativePath { get; init; } = string.Empty;

@@ -8,4 +8,7 @@ public enum DevicePresence
     Unknown = 0,
     Offline = 1,
     Online = 2,
+
+    /// <summary>The launcher's name for <see cref="Unknown"/>: no presence opinion.</summary>
+    None = Unknown,
 }

@@ -24,4 +24,7 @@ public enum DonorWaitEvidence
 
     /// <summary>The projector's name: no other source holds the files, so this copy is the only one.</summary>
     OnlyCopy = CheckedSourcesMissing,
+
+    /// <summary>The row classifier's name: the richer device verified that no candidate exists.</summary>
+    Verified = CheckedSourcesMissing,
 }

@@ -160,4 +160,5 @@ public enum SyncCheckStatus {
     NotResponding = Incomplete,
     InProgress = Busy,
     Donor = WaitingForDonor,
+    TimedOut = Incomplete,
 }

@@ -85,6 +85,10 @@ internal sealed class AgentUiRunLedger
     internal bool IsLive(AgentUiEvent item) =>
         _runs.TryGetValue(item.FolderId, out var run) && run.Id == item.RunId && run.Alive;
 
+    /// <summary>True when the folder's run carries an unhealed gap (an overflow or a refused status).</summary>
+    internal bool IsIncomplete(string folderId) =>
+        _runs.TryGetValue(folderId, out var run) && run.IncompleteRun is not null;
+
     internal bool IsComplete(AgentUiEvent item) =>
         IsLive(item) && _runs[item.FolderId].IncompleteRun is null;
 

@@ -44,4 +44,10 @@ public interface IDeviceCatalog
     System.Collections.ObjectModel.ReadOnlyObservableCollection<DeviceViewModel> Devices { get; }
     string LocalDeviceId { get; }
     Task RefreshAsync();
+
+    /// <summary>
+    /// Re-reads the cached device roster from the account's local stores, after those stores moved to
+    /// another owner (a park, switch or merge), so the list never shows the previous owner's devices.
+    /// </summary>
+    void ReloadRosterCache();
 }

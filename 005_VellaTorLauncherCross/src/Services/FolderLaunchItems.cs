@@ -3,7 +3,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// <summary>
 /// Safe is the zero default.
 /// </summary>
-internal enum RootBindingCheck { Safe, BindingRefused, IoUnavailable, Unavailable }
+internal enum RootBindingCheck { Safe, BindingRefused, IoUnavailable, Unavailable, Ok = Safe }
 public enum RootSpawnDecision
 {
     Spawn, Materialize, ParkRootMissing, SkipParked,

@@ -66,13 +66,18 @@ internal static class FolderServiceBinding
     /// <summary>
     /// Begins and commits in one step. If Commit finds the binding changed since it was written,
     /// its IOException is not caught here and reaches the caller, with backups kept for recovery.
+    /// <paramref name="ownershipComplete"/> (the folder list proved the folder is this account's) and
+    /// <paramref name="allowPairedCoreCredential"/> (the path is rebound to the replacement of a folder
+    /// this device already held) both let retained state of an unknown binding be reset and adopted;
+    /// a binding to one of <paramref name="parkedFolderIds"/> is refused as another account's.
     /// </summary>
     public static FolderServiceBindingResult Prepare(
         string folderRoot,
         string folderId,
-        bool resetUnknownState,
-        IReadOnlySet<string>? previousAccountFolderIds = null)
-        => PrepareDetailed(folderRoot, folderId, resetUnknownState, previousAccountFolderIds).Result;
+        bool ownershipComplete = false,
+        IReadOnlySet<string>? parkedFolderIds = null,
+        bool allowPairedCoreCredential = false)
+        => PrepareDetailed(folderRoot, folderId, ownershipComplete || allowPairedCoreCredential, parkedFolderIds).Result;
 
     public static (FolderServiceBindingResult Result, FolderServiceBindingRefusal Refusal) PrepareDetailed(
         string folderRoot,
@@ -92,8 +97,9 @@ internal static class FolderServiceBinding
         return (transaction.Result, FolderServiceBindingRefusal.None);
     }
 
-    public static FolderServiceBindingTransaction Begin(string folderRoot, string folderId, bool resetUnknownState)
-        => Begin(folderRoot, folderId, resetUnknownState, FolderSessionPathSafety.IsMaterializationPending);
+    /// <summary>A new folder's binding treats retained state of an unknown binding as unknown and resets it.</summary>
+    public static FolderServiceBindingTransaction Begin(string folderRoot, string folderId, bool isNewFolder)
+        => Begin(folderRoot, folderId, isNewFolder, FolderSessionPathSafety.IsMaterializationPending);
 
     internal static FolderServiceBindingTransaction Begin(
         string folderRoot,

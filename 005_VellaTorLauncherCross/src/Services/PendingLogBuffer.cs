@@ -95,9 +95,26 @@ namespace VellaTor.Launcher.Cross.Services
             }
         }
         /// <summary>
-        /// Once closed, the buffer stays closed, and every later Enqueue is ignored.
+        /// Once closed, the buffer stays closed, and every later Enqueue is ignored. With
+        /// <paramref name="requestDrain"/> an open buffer counts the dropped entries as omitted, so the
+        /// next drain reports them in its summary line; without it the clear leaves nothing to drain.
         /// </summary>
-        internal void Clear(bool close = false) { lock (_gate) { _closed |= close; _entries.Clear(); _bytes = 0; _omitted = _omittedCritical = _truncated = 0; } }
+        internal void Clear(bool close = false, bool requestDrain = true)
+        {
+            lock (_gate)
+            {
+                _closed |= close;
+                if (requestDrain && !_closed)
+                {
+                    foreach (var entry in _entries) Omit(entry.Critical);
+                }
+                else
+                {
+                    _omitted = _omittedCritical = _truncated = 0;
+                }
+                _entries.Clear(); _bytes = 0;
+            }
+        }
         public IEnumerator<(DateTime Timestamp, string Text, string? Friendly)> GetEnumerator()
         { lock (_gate) return _entries.Select(e => (e.Timestamp, e.Text, e.Friendly)).ToArray().AsEnumerable().GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -11,6 +11,9 @@ public enum RemoteAccessTunnelValidationStatus
     UsernameUnavailable,
     TargetUnverified,
     ListenerUnavailable,
+
+    // The connect flow's name for TargetOffline.
+    Offline = TargetOffline,
 }
 
 /// <summary>

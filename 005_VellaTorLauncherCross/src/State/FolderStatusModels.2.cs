@@ -14,6 +14,8 @@ public enum FolderStatusSeverity
     Attention,
     Choice,
     Info,
+    Working,
+    CheckingLocalChanges,
 }
 
 public enum FolderStatusTone
@@ -58,6 +60,10 @@ public enum FolderStatusActionId
     KeepSharedCopiesAndAcknowledgeRemoval,
     OpenRecovery,
     CopyDiagnostics,
+    RetrySync,
+    SeeForNewDevice,
+    ViewSharingStatus,
+    AfterMigration,
 }
 
 public enum FolderStatusEvidenceFreshness
