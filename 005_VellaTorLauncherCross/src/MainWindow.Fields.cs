@@ -342,7 +342,7 @@ public partial class MainWindow : Window
     private long _heldCardSeq;
     private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
     private (EmailVerifyOutcome, bool)? _heldFirstRunMint;
-    private readonly Dictionary<string, int> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, HeldLocalChanges> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
     private bool _holdClipboardNoticeForNewAccount;
     private readonly HttpClient _http = new();
     private long _identityRetryLoopGeneration;
@@ -565,7 +565,7 @@ public partial class MainWindow : Window
     private bool _revokedDeviceSessionHandled;
     private int _revokedRequesterReported;
     private readonly Dictionary<string, string> _rootBindingRefusals = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, long> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Guid> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _rootMissingSinceUtc = new(StringComparer.Ordinal);
     private readonly HashSet<string> _rootOverlapRearmFailedReported = new(StringComparer.Ordinal);
     private readonly ObservableCollection<FolderDeviceSubViewModel> _scopeDevices = new();

@@ -20,6 +20,12 @@ internal sealed class ConnectivityNoticeGate
     bool _published;
     long _episode;
 
+    /// <summary>True while an outage episode is open (a failure was observed and no healthy signal since).</summary>
+    public bool IsActive
+    {
+        get { lock (_sync) return _kind is not null; }
+    }
+
     public ConnectivityNoticeObservation Observe(ConnectivityNoticeKind kind)
     {
         lock (_sync)
