@@ -540,7 +540,7 @@ public partial class MainWindow : Window
     private bool _relayOfflineNoticeSent;
     private readonly DiagNoticeEpisode _relayProbeUnknownEpisode = new();
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
-    private (string OperationId, int Line, string Key, long Revision)? _releasedKeyStoreBatch;
+    private (string OperationId, string Line, bool Key, long Revision)? _releasedKeyStoreBatch;
     private RemoteDesktopBridgeSession? _remoteAccessCommandBridgeSession;
     private string? _remoteAccessCommandDeviceId;
     private string? _remoteAccessCommandDisplayName;

@@ -184,6 +184,17 @@ internal static partial class BatchSendPresentation
             ? batch with { ReceiverKeyStoreBlocked = true }
             : batch;
 
+    /// <summary>
+    /// The batch as the send panel shows it for the live roster: the receiver's key-store block is
+    /// folded in only while the receiver is not known to be offline (an offline receiver waits to be
+    /// reachable, not for its keys).
+    /// </summary>
+    internal static BatchSendOperationSnapshot ForDisplay(
+        BatchSendOperationSnapshot batch,
+        bool rosterKeyStoreBlocked,
+        bool receiverKnownOffline)
+        => WithRosterKeyStore(batch, rosterKeyStoreBlocked && !receiverKnownOffline);
+
     /// <summary>True only while a flight's picture names a peer known to be offline. A picture that
     /// says neither is tracking nor the receiver not being tracked — it simply has not been fetched
     /// yet — so it reads as the state it actually is rather than naming nobody.</summary>

@@ -3,6 +3,8 @@ namespace VellaTor.Launcher.Cross.Services;
 internal enum BatchTransferAttentionStage
 {
     IncomingSnapshot,
+    /// <summary>The attention ledger's name for <see cref="IncomingSnapshot"/>.</summary>
+    Snapshot = IncomingSnapshot,
     SavedLocally,
     /// <summary>The poll's name for <see cref="SavedLocally"/>: a batch's items were materialized.</summary>
     Materialized = SavedLocally,

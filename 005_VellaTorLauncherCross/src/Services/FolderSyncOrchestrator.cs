@@ -1,6 +1,6 @@
 namespace VellaTor.Launcher.Cross.Services;
 
-internal enum ManualTransferPollSource { Sent, Received, Batch, ContactOffers }
+internal enum ManualTransferPollSource { Sent, Received, Batch, ContactOffers, SentHistory = Sent, ReceivedQueue = Received }
 
 /// <summary>
 /// None is zero and means the start was not refused.

@@ -8,7 +8,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// whether it concerns the whole account. <see cref="State"/> is what the polled source becomes; a
 /// changed session only supersedes the poll, a missing sign-in leaves it unauthenticated.
 /// </summary>
-internal sealed record ManualTransferPollRefusal(string Code, bool? AccountScope)
+internal sealed record ManualTransferPollRefusal(string Code, bool? AccountScope = null)
 {
     /// <summary>The code as a telemetry fingerprint part.</summary>
     public string Fingerprint => ManualTransferE2eRefusal.FingerprintCode(Code);
@@ -40,7 +40,7 @@ internal sealed record ManualTransferPollRefusal(string Code, bool? AccountScope
 
     /// <summary>Reads a refusal from a relay response body; null when the body names no
     /// encrypted-transfer code.</summary>
-    public static async Task<ManualTransferPollRefusal?> ReadAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    public static async Task<ManualTransferPollRefusal?> ReadAsync(HttpResponseMessage response, CancellationToken cancellationToken = default)
     {
         string body;
         try

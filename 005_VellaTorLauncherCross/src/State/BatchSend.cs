@@ -129,6 +129,9 @@ internal sealed partial record BatchSendOperationSnapshot(
     // "Paused" and "OutcomeUnknown", which are not counted here.
     public bool IsTerminal => Phase is
         "Delivered" or "Cancelled" or "Declined" or "Recalled" or "Expired" or "Revoked" or "FailedTerminal";
+    // The relay confirmed the commit: delivery is the relay's from here on, so the sender's
+    // foreground may let go of the batch.
+    public bool HasDurableHandoff => CommitConfirmedAtUtc.HasValue;
     // Any destination kind other than "ownDevice" is sent down the contact route. Validate limits
     // the kind to "ownDevice" or "contactAccount" to match RouteKind.
     public VellaTor.Core.Transfers.SendOperation TypedOperation(string? note = null) =>
