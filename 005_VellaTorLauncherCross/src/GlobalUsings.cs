@@ -11,3 +11,5 @@ global using AppSettings = VellaTor.Launcher.Cross.LauncherSettings;
 global using MacOwnKeyEnrollment = VellaTor.Launcher.Cross.Services.MacOwnKeyRetirement.OwedEnrollment;
 // The folder discovery piece names the transfer owner context by its older name.
 global using TransferOwnerContext = VellaTor.Launcher.Cross.Services.TransferOperationContext;
+// The contact clipboard accept flow names the operation status by its apply role.
+global using ContactClipboardApplyStatus = VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardOperationStatus;

@@ -426,7 +426,7 @@ public partial class MainWindow : Window
     // The banner reads differently for the two Transfers tabs: a received
     // transfer and a sent one each get their own title and wording.
     internal static (string Title, string Message) FileGoneToast(TransferDirection direction) =>
-        direction == VellaTor.Core.Client.TransferDirection.Received
+        direction == TransferDirection.Received
             ? (Core.Localization.Loc.T("Shell_NavTransfers"), Core.Localization.Loc.T("Transfers_ReceivedFileGone"))
             : (Core.Localization.Loc.T("Main_ToastTitle_Send"), Core.Localization.Loc.T("Main_FileNoLongerHere"));
 

@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         FolderSyncState.NoDevices => FolderRowKind.PausedForYou,
         FolderSyncState.Offline when report is { Cause: SyncCause.AllPeersOffline } => FolderRowKind.WaitingForDevices,
         FolderSyncState.Offline => FolderRowKind.PausedForYou,
-        FolderSyncState.Error when report != null => FolderPresentationReducer.ClassifyStatusRow(report, ownerAcceptanceProven: false, ownerNameProvenInError: false),
+        FolderSyncState.Error when report != null => FolderPresentationReducer.ClassifyStatusRow(report, restingWins: false, hasUnknownPeer: false),
         _ => FolderRowKind.RestingUnchanged
     };
 
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
 
         // Intent-first detail: show the clean path as secondary context
         // under the name, with the full path available on hover.
-        FolderDetailTitle.Text = string.IsNullOrWhiteSpace(folder?.LocalPath) ? vm.Title : vm.Title + " · " + Launcher.Cross.ViewModels.FolderPathDisplay.Shorten(folder.LocalPath, 46);
+        FolderDetailTitle.Text = string.IsNullOrWhiteSpace(folder?.LocalPath) ? vm.Title : vm.Title + " · " + FolderPathDisplay.Shorten(folder.LocalPath, 46);
         Avalonia.Controls.ToolTip.SetTip(FolderDetailTitle, string.IsNullOrWhiteSpace(folder?.LocalPath) ? null : folder.LocalPath);
         FolderDetailSeverity.Text = vm.SeverityText;
         FolderDetailHeadline.Text = vm.Headline;

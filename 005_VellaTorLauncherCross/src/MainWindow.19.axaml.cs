@@ -210,7 +210,7 @@ public partial class MainWindow : Window
                 FileName = row.FileName,
                 SenderDisplayName = row.DeviceName,
                 SizeText = row.SizeText,
-                SizeBytes = row.SizeBytes,
+                SizeBytes = row.SizeBytes ?? 0,
                 ContentKind = TransferContentKind.File,
                 ContentHash = row.BatchRootDonationHash,
                 CanAccept = row.CanAcceptContactBatch,
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
                 CanArchive = row.CanArchiveContactBatch,
                 CreatedText = row.TimeAgo,
                 StatusText = row.Status,
-                IsAcknowledgementRetry = row.BatchStatus == "faulted"
+                IsAcknowledgementRetry = row.BatchStatus == TransferActivityStatus.Failed
             })
             : Enumerable.Empty<ViewModels.ContactOfferViewModel>();
 

@@ -427,8 +427,12 @@ public partial class MainWindow : Window
         Func<CancellationToken, Task<string?>> Operation,
         Func<string, TimeSpan, HttpClient> Create)
         CreateManualTransferBearerProviders(
-            string server, CancellationToken operationToken = default, bool allowFolderRecovery = true)
+            string server, CancellationToken operationToken = default, bool allowFolderRecovery = true,
+            bool authRefreshAllowed = true)
     {
+        // Without auth refresh the providers use only the session as it stands: no folder-session
+        // candidates are offered to recover it.
+        allowFolderRecovery &= authRefreshAllowed;
         var preparationContext = CaptureManualTransferPreparationContext(allowFolderRecovery);
         var owner = preparationContext.Owner;
         var device = preparationContext.Device;

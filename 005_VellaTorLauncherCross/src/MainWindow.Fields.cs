@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, bool> _contactClipboardOfferAckOnly = new(StringComparer.Ordinal);
     private readonly HashSet<string> _contactClipboardOfferActions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, bool> _contactClipboardOfferCanAccept = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (string? DisplayName, string? Email)> _contactClipboardOfferLabels = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (Guid SenderId, string? Email)> _contactClipboardOfferLabels = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _contactClipboardOfferStatus = new(StringComparer.Ordinal);
     private readonly Dictionary<string, long> _contactClipboardOfferStatusRevision = new(StringComparer.Ordinal);
     private readonly HashSet<string> _contactClipboardProcessedOffers = new(StringComparer.Ordinal);

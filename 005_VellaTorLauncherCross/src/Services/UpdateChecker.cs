@@ -56,6 +56,15 @@ public sealed class UpdateChecker : INotifyPropertyChanged, IDisposable
     public string MicrosoftStoreUrl { get => _microsoftStoreUrl; private set => Set(ref _microsoftStoreUrl, value); }
     public bool MicrosoftStorePreferred { get => _microsoftStorePreferred; private set => Set(ref _microsoftStorePreferred, value); }
 
+    /// <summary>
+    /// The page that installs the update: the Microsoft Store listing where the store is preferred and
+    /// available, else the release page, else the direct download; empty when the check found none.
+    /// </summary>
+    public string UpdatePageUrl =>
+        MicrosoftStorePreferred && MicrosoftStoreAvailable && !string.IsNullOrWhiteSpace(MicrosoftStoreUrl)
+            ? MicrosoftStoreUrl
+            : !string.IsNullOrWhiteSpace(ReleasePageUrl) ? ReleasePageUrl : DownloadUrl;
+
     /// <summary>Checks now and then every interval until disposed; a second call does nothing.</summary>
     public void Start()
     {

@@ -7,4 +7,6 @@ internal enum ContactClipboardOperationStatus
     ApplyUnknown,
     RetryableFailure,
     Failed,
+    /// <summary>The apply waits for the user to confirm the sender's changed identity.</summary>
+    NeedsIdentityConfirmation,
 }
