@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace VellaTor.Launcher.Cross;
 
 /// <summary>
-/// Positional record read from the server's device list. The first seven parameters carry no
+/// Positional record read from the server's device list. The first six parameters carry no
 /// default, so a reply must supply them. Later ones carry defaults so a reply without them still
 /// gives a usable record. IsThisDevice and IsRevoked are separate flags, so a revoked entry can
 /// still be the local device.
@@ -15,7 +15,8 @@ public sealed record AccountDeviceInfo(
     DateTimeOffset LastSeenAtUtc,
     bool IsRevoked,
     bool ClipboardEnabled,
-    bool IsThisDevice,
+    // Defaults false: a roster built from the local cache names no device as this one.
+    bool IsThisDevice = false,
     // Whether the peer is a server-run agent rather than a human desktop.
     // Defaults false so a server that omits the field still parses.
     bool IsServerAgent = false,

@@ -487,8 +487,25 @@ public partial class MainWindow : Window
         bool showSuccessFeedback = true,
         bool useDefaultDestination = false,
         Action<InviteFailureReason> onFailure = null,
-        Action onMembershipAccepted = null)
+        Action onMembershipAccepted = null,
+        bool autoAcceptPeerGrantRequests = false,
+        bool useKeyRecoveryPath = false,
+        bool expectedSenderVerified = false,
+        bool clipboardResultToast = true,
+        Action<InviteFailureReason>? reportFailure = null)
     {
+        // reportFailure is the newer callers' name for onFailure; both are told. A caller that
+        // turns the result toast off also turns the success feedback off, and a caller that
+        // auto-accepts what the peer granted takes the default destination without a dialog.
+        onFailure = onFailure is null ? reportFailure : onFailure + reportFailure;
+        showSuccessFeedback &= clipboardResultToast;
+        useDefaultDestination |= autoAcceptPeerGrantRequests;
+        if (expectedSenderVerified && !IsMembershipSenderActiveContact(folderId))
+        {
+            AppendUserLog($"Invitation to folder '{folderId}' was not accepted: its sender is not an active contact.");
+            onFailure?.Invoke(InviteFailureReason.RequestDenied);
+            return false;
+        }
         var operationContext = CaptureTransferContext();
         var accountGeneration = _accountGeneration.Capture(myUserId);
         var accountToken = _membershipAcceptCancellation.Token;
@@ -522,7 +539,7 @@ public partial class MainWindow : Window
         }
         try
         {
-            return await AcceptMembershipCoreAsync(
+            var accepted = await AcceptMembershipCoreAsync(
                 folderId,
                 myUserId,
                 showSuccessFeedback,
@@ -531,6 +548,11 @@ public partial class MainWindow : Window
                 accountGeneration,
                 accountToken,
                 onMembershipAccepted);
+            // The key recovery path re-reads this account's own keys right after the accept, so
+            // the folder key the sender shared to the account is usable at once.
+            if (accepted && useKeyRecoveryPath && IsMembershipAcceptanceCurrent(accountGeneration, myUserId, accountToken))
+                await RecoverOwnAccountKeysAsync(false);
+            return accepted;
         }
         finally
         {

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     /// Posts to the upload sessions endpoint only to learn account and plan details; every failure
     /// yields an empty probe instead of throwing.
     /// </summary>
-    private async Task<RelaySessionProbe> ProbeUploadSessionAsync(string apiBaseUrl, string accessToken)
+    private async Task<UploadSessionProbe> ProbeUploadSessionAsync(string apiBaseUrl, string accessToken)
     {
         try
         {
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             var resp = await _http.SendAsync(req).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
             {
-                return new RelaySessionProbe(
+                return new UploadSessionProbe(
                     HttpStatus: (int)resp.StatusCode,
                     HasAgentAccount: false,
                     PlanName: null,
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         }
         catch
         {
-            return new RelaySessionProbe(
+            return new UploadSessionProbe(
                 HttpStatus: 0,
                 HasAgentAccount: false,
                 PlanName: null,

@@ -48,6 +48,12 @@ internal sealed record ShareLinkSummary(
     public ShareLinkLocalContent? OwnerCopy { get; init; }
 
     /// <summary>
+    /// The role this device played on the link as the relay reports it ("sender" for links this
+    /// device created); null when the relay omits it.
+    /// </summary>
+    public string? Actor { get; init; }
+
+    /// <summary>
     /// The record's generated ToString would print every member, including NoteText and
     /// RecipientEmail; this override limits output to the id, which may be null.
     /// </summary>

@@ -228,6 +228,43 @@ public sealed partial class TransferViewModel : ObservableObject
     /// snapshot; null means the embedded snapshot is still initializing.</summary>
     public TransferActivityStatus? BatchStatus { get; set; }
 
+    /// <summary>The relay transfer id of the row (its <see cref="Id"/>).</summary>
+    public string TransferId => Id;
+
+    /// <summary>Bytes of the item received so far; null when nothing was counted.</summary>
+    public long? ReceivedBytes { get; set; }
+
+    /// <summary>The item's size: sets <see cref="SizeBytes"/> and its display text together.</summary>
+    public long? FileSize
+    {
+        get => SizeBytes;
+        set
+        {
+            SizeBytes = value;
+            SizeText = value is { } bytes ? LauncherHelpers.FormatSize(bytes) : string.Empty;
+        }
+    }
+
+    /// <summary>The row's status wording: the batch status text the badge shows.</summary>
+    public string? StatusText
+    {
+        get => BatchStatusText;
+        set => BatchStatusText = value;
+    }
+
+    /// <summary>The content hash the batch's root offer names; null when none was given.</summary>
+    public string? BatchRootDonationHash { get; set; }
+
+    /// <summary>
+    /// A contact batch row can be archived once no decision is open on it: it names a relay batch,
+    /// is no longer receiving and can be neither accepted nor declined.
+    /// </summary>
+    public bool CanArchiveContactBatch =>
+        !string.IsNullOrWhiteSpace(BatchRemoteId)
+        && !IsPendingReceive
+        && !CanAcceptContactBatch
+        && !CanDeclineContactBatch;
+
     /// <summary>Passive source of shared sender-history wording. Populated
     /// only with a rendering client's admitted authorized/offer reconciliation
     /// evidence via bounded V2-current staging — never an HTTP or ciphertext
@@ -375,6 +412,8 @@ public sealed partial class TransferViewModel : ObservableObject
                 return TransferActivityStatus.Expired;
             if (IsReceived && string.Equals(Status, "declined", StringComparison.OrdinalIgnoreCase))
                 return TransferActivityStatus.Declined;
+            if (IsReceived && string.Equals(Status, "cancelled", StringComparison.OrdinalIgnoreCase))
+                return TransferActivityStatus.Cancelled;
             if (IsReceived && string.Equals(Status, "pending", StringComparison.OrdinalIgnoreCase))
                 return TransferActivityStatus.Waiting;
             if (IsReceived && IsPendingReceive)

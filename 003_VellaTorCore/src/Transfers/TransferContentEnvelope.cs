@@ -24,6 +24,12 @@ public sealed record ManualTransferEncryptedManifest(
     string Hash,
     string? Note)
 {
+    /// <summary>
+    /// The bytes the item occupies once received. Manual transfer items travel as they are (no
+    /// compression layer), so this equals <see cref="Length"/>.
+    /// </summary>
+    public long CompressedByteCount => Length;
+
     public byte[] Encode()
     {
         ManualTransferE2eProtocol.Require(Length >= 0 &&

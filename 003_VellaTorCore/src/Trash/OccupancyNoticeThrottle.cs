@@ -13,6 +13,7 @@ public sealed class OccupancyNoticeThrottle
 {
     private readonly TimeSpan _interval;
     private DateTimeOffset? _lastLoggedAt;
+    private string? _lastStateKey;
 
     /// <summary>
     /// The cooldown between warning logs. Default 24h.
@@ -49,6 +50,21 @@ public sealed class OccupancyNoticeThrottle
 
         // Only logged warnings restart the cooldown, so suppressed calls never extend it.
         _lastLoggedAt = nowUtc;
+        return true;
+    }
+
+    /// <summary>
+    /// The state-change form: true only when stateKey differs (ordinally) from the key last
+    /// logged, so repeated ticks in the same state stay silent and each change logs once.
+    /// </summary>
+    public bool ShouldLog(string stateKey)
+    {
+        if (string.Equals(_lastStateKey, stateKey, StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        _lastStateKey = stateKey;
         return true;
     }
 }

@@ -143,6 +143,10 @@ internal sealed class AccountAttentionLedger
         if (changed) Save();
     }
 
+    internal void Retire(string id) => Retire([id]);
+
+    internal void Reopen(string id, DateTimeOffset notedAt) => Reopen([id], notedAt);
+
     internal void Reopen(IEnumerable<string> ids, DateTimeOffset notedAt)
     {
         var changed = false;

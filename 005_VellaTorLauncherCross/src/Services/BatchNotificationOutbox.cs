@@ -70,7 +70,7 @@ internal sealed class BatchNotificationOutbox
     }
 
     internal async Task DispatchAsync(TransferOperationContext context, string id, IKeyedBatchNotificationSink? keyedSink,
-        Func<BatchNotificationEntry, Task>? popup, Func<Func<bool>, bool> mutationGuard, CancellationToken ct)
+        Func<BatchNotificationEntry, Task>? popup, Func<Func<bool>, bool> mutationGuard, CancellationToken ct = default)
     {
         // A busy lease means another caller holds this entry, so dispatch quietly returns here,
         // while Upsert throws.

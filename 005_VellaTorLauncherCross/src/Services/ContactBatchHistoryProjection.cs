@@ -40,6 +40,30 @@ internal static class ContactBatchHistoryProjection
             _ => TransferActivityStatus.Waiting
         };
 
+    /// <summary>
+    /// Wording for a batch row from its outcome flags: an accepted batch reads saved when its items
+    /// were verified and accepted otherwise; declined and paused batches say so; an unavailable
+    /// one reads not delivered (expired when only the expiry applies); else it is still receiving.
+    /// </summary>
+    internal static string StatusText(
+        BatchStatusProjection projection,
+        bool verified,
+        bool accepted,
+        bool declined,
+        bool unavailable,
+        bool paused)
+    {
+        if (accepted)
+            return Loc.T(verified ? "Batch_ReceivedSaved" : "Transfers_Status_Accepted");
+        if (declined)
+            return Loc.T("Transfers_Outcome_Declined");
+        if (paused)
+            return Loc.T("Batch_RetryPending");
+        if (unavailable || projection == BatchStatusProjection.Unavailable)
+            return Loc.T("Batch_NotDelivered");
+        return Loc.T("Batch_Receiving");
+    }
+
     internal static string OfferHeadline(ManualContactBatchOfferSummary summary)
     {
         // Offer summaries always show zero received against the original item count.

@@ -118,4 +118,31 @@ internal sealed record ReceivedContactBatchSlot(int Index, string LocalFileName,
 {
     /// <summary>Settable: a refresh forces the changed-locally error onto a rebuilt slot.</summary>
     public string? LocalError { get; set; } = LocalError;
+
+    /// <summary>The relay transfer id of the item, known once a receipt exists.</summary>
+    public string? TransferId => Receipt?.Id;
+
+    /// <summary>The name the item is saved under in the batch folder.</summary>
+    public string DisplayName => LocalFileName;
+
+    /// <summary>
+    /// Received once a receipt exists; Unavailable when the item has none and carries an error;
+    /// Pending otherwise.
+    /// </summary>
+    public ContactBatchSlotKind Kind =>
+        Receipt is not null ? ContactBatchSlotKind.Received
+        : LocalError is not null ? ContactBatchSlotKind.Unavailable
+        : ContactBatchSlotKind.Pending;
+
+    /// <summary>
+    /// The item's own state: a local copy changed after receipt reads as tampering found by the
+    /// recipient scan; a proven copy is delivered; an item without receipt but with an error is
+    /// not delivered; anything else still waits.
+    /// </summary>
+    public TransferActivityStatus Status =>
+        Receipt?.LocalCopyChanged == true || LocalError == "received_batch_item_changed_locally"
+            ? TransferActivityStatus.RecipientScanTamperingDetected
+            : Receipt?.HasMaterializedProof == true ? TransferActivityStatus.Delivered
+            : Receipt is null && LocalError is not null ? TransferActivityStatus.NotDelivered
+            : TransferActivityStatus.Waiting;
 }

@@ -26,6 +26,20 @@ public sealed record ReceivedTransferRecord(
     bool LocalCopyChangeAnnounced = false,
     int ProtocolVersion = 1)
 {
+    /// <summary>The relay's transfer id (the record's <see cref="Id"/>).</summary>
+    public string TransferId => Id;
+    /// <summary>The item's file name as received.</summary>
+    public string ItemName => FileName;
+    /// <summary>Where the received copy was saved on this device.</summary>
+    public string SavedPath => LocalPath;
+    /// <summary>The bytes received for the item.</summary>
+    public long ReceivedByteCount => SizeBytes;
+    /// <summary>When the copy was saved; MinValue when the stored text does not parse.</summary>
+    public DateTimeOffset CreatedAtUtc =>
+        DateTimeOffset.TryParse(SavedAtUtc, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var saved)
+            ? saved
+            : DateTimeOffset.MinValue;
     /// <summary>
     /// Proof needs the explicit flag, an unchanged local copy and a complete identity; a null flag
     /// never proves anything.
