@@ -597,8 +597,10 @@ public partial class MainWindow : Window
                string.Equals(inviteId, request.InviteId.Trim(), StringComparison.Ordinal);
     }
 
-    private void MarkAddDeviceLinkConsumed(bool declined = false)
+    private void MarkAddDeviceLinkConsumed(bool declined = false, bool wasDenied = false)
     {
+        // A denied join request retires the link as declined.
+        declined |= wasDenied;
         // With no link on show there is nothing to retire, so the status message stays as it was.
         if (string.IsNullOrWhiteSpace(_deviceLinkUrl))
         {

@@ -180,9 +180,16 @@ public partial class MainWindow
 
     private async void HandleSignedIn(
         EmailVerifyOutcome value,
-        bool fromRecovery,
-        bool firstRunMint = false)
+        bool fromRecovery = false,
+        bool firstRunMint = false,
+        bool isBackup = false,
+        bool showWelcome = true,
+        bool isFirstRunAnonymousAdoption = false)
     {
+        // The sign-in dialog is the backup (recovery) receiver; a first-run anonymous adoption
+        // is a first-run mint.
+        fromRecovery |= isBackup;
+        firstRunMint |= isFirstRunAnonymousAdoption;
         // Lets an overlapping finish defer its overlay settle while THIS finish is still running,
         // so the two cannot close the onboarding from opposite directions. The first finish of a
         // batch forgets the account an earlier batch committed.
@@ -193,7 +200,7 @@ public partial class MainWindow
 
         try
         {
-            await HandleSignedInCoreAsync(value, fromRecovery, firstRunMint);
+            await HandleSignedInCoreAsync(value, fromRecovery, firstRunMint, showWelcome);
         }
         finally
         {
@@ -406,7 +413,8 @@ public partial class MainWindow
     private async Task HandleSignedInCoreAsync(
         EmailVerifyOutcome value,
         bool fromRecovery,
-        bool firstRunMint)
+        bool firstRunMint,
+        bool showWelcome = true)
     {
         CancelFirstRunMintRetry("signed in");
         var signInClock = Stopwatch.StartNew();
@@ -697,7 +705,8 @@ public partial class MainWindow
             StartRemoteAccessListener(clearPromptMemo: true);
         }
 
-        AppendUserLog(Loc.T("Log_SignedInThisDevice"));
+        if (showWelcome)
+            AppendUserLog(Loc.T("Log_SignedInThisDevice"));
         SetSessionExpiredBannerVisible(false);
         MarkAccountSessionRecovered();
 

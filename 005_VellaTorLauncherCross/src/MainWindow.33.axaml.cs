@@ -76,7 +76,7 @@ public partial class MainWindow : Window
                 // A verified receipt can change the apply journal, so the journal is read again
                 // after proof succeeds. Otherwise the projection would use the journal state from
                 // before the receipt.
-                var proof = await coordinator.VerifyIncomingReceiptAsync(offer, cancellationToken);
+                var proof = await coordinator.VerifyReceiptAsync(offer, cancellationToken);
                 if (proof)
                 {
                     appliedJournalReadable = coordinator.TryGetApplyJournal(

@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             new List<FolderEntry>(), null, null, null, false, null, null, false, null, false, false, true,
             null, null, null, 0L, null, true, null, null, false, null, null, null, 0L);
         var clean = AccountTeardownSettings.Create(
-            settings with { SignedOutFolderBindings = _signedOutFolderBindings },
+            settings with { SignedOutFolderBindings = _signedOutFolderBindings.ToList() },
             (ServerUrlTextBox.Text ?? string.Empty).Trim(),
             _deviceId ?? string.Empty,
             _deviceName,

@@ -226,11 +226,11 @@ public partial class MainWindow : Window
         if (!source.TryCommit(request, context, state, rows))
             return false;
         if (ReferenceEquals(source, _manualTransferSource))
-            _lastFetchedTransferSources.Manual = state;
+            _lastFetchedTransferSources = _lastFetchedTransferSources with { Manual = state };
         else if (ReferenceEquals(source, _clipboardTransferSource))
-            _lastFetchedTransferSources.Clipboard = state;
+            _lastFetchedTransferSources = _lastFetchedTransferSources with { Clipboard = state };
         else if (ReferenceEquals(source, _shareLinkSource))
-            _lastFetchedTransferSources.ShareLinks = state;
+            _lastFetchedTransferSources = _lastFetchedTransferSources with { ShareLinks = state };
         return true;
     }
 

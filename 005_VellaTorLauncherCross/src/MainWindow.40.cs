@@ -61,7 +61,7 @@ namespace VellaTor.Launcher.Cross
                 var journalResult = coordinator.TryGetApplyJournal(offer, out var journal);
                 // A confirmed receipt can change the apply journal, so the journal is read again
                 // afterwards rather than reusing the first result.
-                var messageReceived = await coordinator.VerifyIncomingReceiptAsync(
+                var messageReceived = await coordinator.VerifyReceiptAsync(
                     offer,
                     cancellationToken);
                 if (messageReceived) journalResult = coordinator.TryGetApplyJournal(

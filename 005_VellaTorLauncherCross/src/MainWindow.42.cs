@@ -32,7 +32,7 @@ public partial class MainWindow
 			await devicePublicationGate.WaitAsync(ct);
 			try
 			{
-				var publication = jbq(ct);
+				var publication = ReadDeviceKeyPublication(ct);
 				// A publication identical to the one already confirmed by the server is returned
 				// without another request; reference equality is used, so a freshly built
 				// publication always goes to the server.
@@ -56,7 +56,7 @@ public partial class MainWindow
 				// If the local publication changed during the request, the key the server now
 				// holds may not match it, so the call fails instead of recording a key that was
 				// never confirmed.
-				if (publication != jbq(ct))
+				if (publication != ReadDeviceKeyPublication(ct))
 					throw new VellaTor.Core.Transfers.ManualTransferE2eException("manual_e2e_session_changed");
 				Volatile.Write(ref publishedDeviceKey, publication);
 				return publication.PublicKey;

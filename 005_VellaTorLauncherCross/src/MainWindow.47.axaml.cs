@@ -106,7 +106,11 @@ public partial class MainWindow : Window
         Accepted,
         Refused,
         Unreachable,
-        RefreshedUnconfirmed
+        RefreshedUnconfirmed,
+        /// <summary>The relay answered, but neither accepted nor refused the session.</summary>
+        Unknown,
+        Ok = Accepted,
+        Refreshed = RefreshedUnconfirmed
     }
 
 

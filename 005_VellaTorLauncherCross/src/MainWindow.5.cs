@@ -54,7 +54,8 @@ public partial class MainWindow : Window
     private async Task<ShareLinkRefreshResult> RefreshShareLinksAsync(
         long? expectedGeneration = null,
         bool updateTransferRows = true,
-        TransferSourceRequest? sourceRequest = null)
+        TransferSourceRequest? sourceRequest = null,
+        bool fetchCreatorAccess = true)
     {
         var context = EnsureTransferSourceOwner();
         var request = sourceRequest ?? _shareLinkSource.Begin(context);
@@ -148,7 +149,8 @@ public partial class MainWindow : Window
             links ??= [];
             // Owner copies are only resolved when the context has an account id; without one the
             // links keep whatever OwnerCopy the server sent.
-            if (!string.IsNullOrWhiteSpace(context.AccountId))
+            // A refresh that skips creator access keeps the OwnerCopy the server sent.
+            if (fetchCreatorAccess && !string.IsNullOrWhiteSpace(context.AccountId))
                 links = await ShareLinkOwnerCopySync.ResolveAsync(
                     http, serverUrl, context.AccountId, links,
                     read.Payload?.OwnerCopies,

@@ -266,7 +266,7 @@ public partial class MainWindow
     /// Opens the join overlay in whichever mode the caller's entry point assumed — the
     /// real scope is only known once the link has been submitted.
     /// </summary>
-    private void OpenJoinFolderOverlay(string? prefilledUrl, bool isAccountLinkAttempt)
+    private void OpenJoinFolderOverlay(string? prefilledUrl = null, bool isAccountLinkAttempt = false)
     {
         JoinWithLinkTitleText.Text = Loc.T(isAccountLinkAttempt
             ? "Main_JoinThisDevice" : "Main_JoinWithLinkTitle");

@@ -706,8 +706,17 @@ public partial class MainWindow : Window
         OpenJoinFolderOverlay(null, false);
     }
 
-    private void OpenSignInDialog(bool preferLink = false)
+    private void OpenSignInDialog(bool preferLink = false, bool startOffline = false,
+        bool returnToOnboarding = false, bool initialSendEmail = true,
+        bool speakInviteLanguage = false, bool useDeviceLinkLayout = false)
     {
+        // The device-link and invite layouts are link-first; a dialog opened from onboarding
+        // sends a later skip-warning close back there.
+        preferLink |= useDeviceLinkLayout || speakInviteLanguage;
+        if (returnToOnboarding)
+            _skipEmailWarnReturnsToOnboarding = true;
+        if (startOffline)
+            AppendUserLog(Loc.T("Shell_RelayOffline"));
         // The generation counter invalidates focus callbacks posted by earlier opens; only the
         // latest call may move focus.
         var focusGeneration = ++_signInDialogFocusGeneration;
@@ -729,7 +738,7 @@ public partial class MainWindow : Window
         var titleKey = preferLink
             ? "Main_JoinThisDevice"
             : EmailAuthDialogTitleKey(isRecentDevice, IsEmailBound);
-        SignInDialogTitle.Text = Loc.T(titleKey);
+        SignInDialogTitle.Text = Loc.T(speakInviteLanguage ? "Main_JoinWithLinkTitle" : titleKey);
         SignInDialogView.AddsEmailToSignedInAccount = titleKey == "Main_AddEmail";
         SignInDialogEmailHint.IsVisible = !preferLink;
         SignInDialogLinkHint.IsVisible = preferLink;
@@ -739,7 +748,8 @@ public partial class MainWindow : Window
         SignInDialogOverlay.IsVisible = true;
         Dispatcher.UIThread.Post(() =>
         {
-            if (focusGeneration != _signInDialogFocusGeneration ||
+            // A dialog opened without the email step first leaves focus where it is.
+            if (!initialSendEmail || focusGeneration != _signInDialogFocusGeneration ||
                 !SignInDialogOverlay.IsVisible)
                 return;
             var topLayer = TopmostVisibleLayer();

@@ -286,7 +286,7 @@ public partial class MainWindow
     /// Probe the relay's /version capabilities and update the contact send, clipboard and file-note surfaces.
     /// Answers are cached per server URL until they expire.
     /// </summary>
-    private async Task RefreshContactSendCapabilityAsync(string serverUrl, bool forceProbe = false)
+    private async Task RefreshContactSendCapabilityAsync(string serverUrl, bool forceProbe = false, bool force = false)
     {
         var probeContext = CaptureTransferContext();
         var probeGeneration = _contactCapabilityGeneration.Begin();
@@ -349,7 +349,7 @@ public partial class MainWindow
         // The cached path is taken only when send, clipboard and file-note answers are all still
         // valid; one expired answer forces a full probe, since one request returns all four
         // features.
-        if (!forceProbe && _contactSendCapability is not null && !clipboardProbeRequired && !fileNotesProbeRequired)
+        if (!forceProbe && !force && _contactSendCapability is not null && !clipboardProbeRequired && !fileNotesProbeRequired)
         {
             if (!StillCurrent()) return;
             _manualSendView?.SetContactSendAvailable(_contactSendCapability.Value);

@@ -28,8 +28,10 @@ public partial class MainWindow
     /// flips to the past-tense confirmation and a toast reports the result, then the
     /// button falls back to its idle state.
     /// </summary>
-    private void ShowCopyLogsResult(bool copied, bool empty = false)
+    private void ShowCopyLogsResult(bool copied, bool empty = false, bool noRows = false)
     {
+        // An export that found no log rows has nothing to copy either.
+        empty |= noRows;
         _copyLogsFeedbackKey = copied ? "Main_Copied" : "Main_Copy";
         RefreshCopyLogsFeedback();
         ShowLocalizedToast(

@@ -467,8 +467,12 @@ public partial class MainWindow : Window
     /// <summary>What the user may do with <paramref name="folderId"/> now, from the contact
     /// snapshot and this device's mapping; <paramref name="judgeSession"/> also weighs the
     /// account session (actions do, the access drawer's read-only view does not).</summary>
-    private FolderActionPolicyResult ResolveCurrentFolderActionPolicy(string folderId, bool judgeSession = true)
+    private FolderActionPolicyResult ResolveCurrentFolderActionPolicy(string folderId, bool judgeSession = true,
+        bool allowRefresh = false, bool subscribed = false)
     {
+        // allowRefresh: a snapshot that is not fresh is re-read in the background for the next ask.
+        if (allowRefresh && _contactStore.Health != ContactSnapshotHealth.Fresh)
+            _ = RefreshContactsAsync(folderId);
         var folder = _folders.FirstOrDefault(f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
         var session = judgeSession
             ? ResolveFolderActionSessionState(
@@ -481,7 +485,8 @@ public partial class MainWindow : Window
             _contactStore.Health,
             _contactStore.Current.Folders,
             folderId,
-            folder is not null && !string.IsNullOrWhiteSpace(folder.LocalPath),
+            // subscribed: the caller already holds this device's subscription to the folder.
+            subscribed || folder is not null && !string.IsNullOrWhiteSpace(folder.LocalPath),
             FolderSyncDirection.Unknown,
             session);
     }

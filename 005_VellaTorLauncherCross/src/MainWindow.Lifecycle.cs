@@ -296,11 +296,11 @@ public partial class MainWindow
     internal static string DeviceIdentityBlockedMessageKey(bool transient) =>
         transient ? "Dash_NotSyncing_CantReachServer" : "Main_DeviceIdentityBlocked";
 
-    private void SetDeviceIdentityBlockedReason(string? reason, bool transient = false)
+    private void SetDeviceIdentityBlockedReason(string? reason, bool transient = false, bool reportToThread = true)
     {
         if (!Dispatcher.UIThread.CheckAccess())
         {
-            Dispatcher.UIThread.Post(() => SetDeviceIdentityBlockedReason(reason, transient));
+            Dispatcher.UIThread.Post(() => SetDeviceIdentityBlockedReason(reason, transient, reportToThread));
             return;
         }
 
@@ -318,11 +318,12 @@ public partial class MainWindow
 
         _deviceIdentityBlockedReason = normalized;
         _deviceIdentityBlockTransient = banner;
-        if (isBlocked && (!wasBlocked || bannerChanged))
+        // A caller that reports the block itself (toast) keeps the change out of the user log.
+        if (reportToThread && isBlocked && (!wasBlocked || bannerChanged))
         {
             AppendUserLog(Loc.T(DeviceIdentityBlockedMessageKey(banner)));
         }
-        else if (!isBlocked && wasBlocked)
+        else if (reportToThread && !isBlocked && wasBlocked)
         {
             AppendUserLog(Loc.T("Main_DeviceIdentityRecovered"));
         }

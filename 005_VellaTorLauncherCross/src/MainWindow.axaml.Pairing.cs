@@ -559,8 +559,10 @@ public partial class MainWindow
 
     internal Func<PendingJoinRequest, Task<ContactClipboardDeviceGrantOutcome>>? JoinGrantStepOverride { get; set; }
 
-    internal void DismissLinkGoneRequest(string requestId, string joiningDeviceName, bool keyRequest, bool expired = false)
+    internal void DismissLinkGoneRequest(string requestId, string joiningDeviceName, bool keyRequest, bool expired = false, bool expiredInvite = false)
     {
+        // A relay refusal naming the invite as expired is the expired-link case.
+        expired |= expiredInvite;
         DropDecidedJoinRequest(requestId);
         DiagLog.Warn("JOIN", "approve refused: the link of joinRequest=" + requestId + " was used or revoked — dismissed");
         // The add-device link is marked as used only when a join link is gone, never for key

@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         return true;
     }
 
-    private async Task<AgentAuthSessionFile?> EnsureBootstrapSessionAsync(string rawServerUrl, bool newAccountChosen = false, Func<bool>? admissionCurrent = null)
+    private async Task<AgentAuthSessionFile?> EnsureBootstrapSessionAsync(string rawServerUrl, bool newAccountChosen = false, Func<bool>? admissionCurrent = null, bool forceRefresh = false)
     {
         // A start-fresh mint is consumed exactly once. Every early exit hands it to
         // HoldUnadoptedStartFreshMint so it is not lost.
@@ -416,7 +416,9 @@ public partial class MainWindow : Window
             return HoldUnadoptedStartFreshMint(preMinted, requestedRelay, "admission");
         }
 
-        if (existing is not null && !string.IsNullOrWhiteSpace(existing.AccessToken) && _auth.SessionAllowsRelay(existing, requestedRelay))
+        // A forced refresh never settles for the live session already held: the fresh mint is
+        // adopted instead.
+        if (!forceRefresh && existing is not null && !string.IsNullOrWhiteSpace(existing.AccessToken) && _auth.SessionAllowsRelay(existing, requestedRelay))
         {
             DiagLog.Ok("AUTH", "EnsureBootstrapSessionAsync: reused an existing live session");
             // When a live session is reused for a different account than the pre-minted one, the

@@ -42,8 +42,11 @@ internal sealed class AgentUiBoundaryProbe
         bool? incomplete = null,
         bool? reportFolderMatches = null,
         bool? cached = null,
-        DateTimeOffset? nowUtc = null)
+        DateTimeOffset? nowUtc = null,
+        bool? admission = null)
     {
+        // The admission verdict is the admitted flag under the name the UI boundary uses.
+        admitted ??= admission;
         // Every failure is swallowed so that diagnostics can never interrupt the caller.
         try
         {

@@ -109,8 +109,14 @@ internal sealed class FirstRunMintRetry
         Func<EmailVerifyDeviceInfo, Task<AnonymousMintAttempt>> attempt,
         Func<TimeSpan, CancellationToken, Task> delay,
         Action<AnonymousMintAttempt, TimeSpan>? onRetryScheduled = null,
-        Action<int, AnonymousMintAttempt>? onPersistentFailure = null)
+        Action<int, AnonymousMintAttempt>? onPersistentFailure = null,
+        Action<AnonymousMintAttempt, TimeSpan>? onFailedAttempt = null,
+        Action<int, AnonymousMintAttempt>? onSustainedFailure = null)
     {
+        // A failed attempt is what schedules the next retry; a sustained failure is the
+        // persistent-failure report.
+        onRetryScheduled ??= onFailedAttempt;
+        onPersistentFailure ??= onSustainedFailure;
         // Only one loop runs per instance; a second start returns null instead of running two
         // mints side by side.
         if (_cts is not null) return null;
