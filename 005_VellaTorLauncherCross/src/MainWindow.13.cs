@@ -336,7 +336,7 @@ public partial class MainWindow : Window
 
     // One shared presentation for a fresh device-link mint AND a reused one,
     // so both paths show identical content.
-    private void PublishAddDeviceMint(Services.DeviceLinkValue value, bool reused)
+    private void PublishAddDeviceMint(Services.DeviceLinkValue value, bool fromCache)
     {
         AddDeviceCodeHeaderText.IsVisible = true;
         AddDeviceCodeText.IsVisible = true;
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
         var remaining = value.ExpiresAtUtc - DateTimeOffset.UtcNow;
         AddDeviceCodeTtlText.Text = Core.Localization.Loc.TF("Main_LinkAndCodeExpire", LauncherHelpers.FormatDurationWords(remaining));
         SetAddDeviceStatus(string.Empty, visible: false);
-        DiagLog.Ok("AUTH", $"device-link {(reused ? "reused" : "created")} authId={value.AuthId}");
+        DiagLog.Ok("AUTH", $"device-link {(fromCache ? "reused" : "created")} authId={value.AuthId}");
     }
 
     private void ShowAddDeviceFootnote(bool linkOnly)
@@ -358,10 +358,12 @@ public partial class MainWindow : Window
         AddDeviceLinkOnlyFootnoteText.IsVisible = linkOnly;
     }
 
-    private void ShowAddDeviceSubtitle(bool atDeviceLimit)
+    private void ShowAddDeviceSubtitle(bool? atDeviceLimit = null, bool visible = true)
     {
-        AddDeviceSubtitleText.IsVisible = !atDeviceLimit;
-        AddDeviceSubtitleAtLimitText.IsVisible = atDeviceLimit;
+        // Without an explicit answer the plan's own cap decides which subtitle shows.
+        var atLimit = atDeviceLimit ?? IsAtDeviceCap(_planState);
+        AddDeviceSubtitleText.IsVisible = visible && !atLimit;
+        AddDeviceSubtitleAtLimitText.IsVisible = visible && atLimit;
     }
 
     private void ShowAddDeviceLink(string url)
@@ -534,8 +536,9 @@ public partial class MainWindow : Window
         return AccountLinkInviteFallbackResult.Ready;
     }
 
-    private void PublishAccountLinkInvite(string shareUrl, DateTimeOffset expiresAtUtc, bool reused)
+    private void PublishAccountLinkInvite(string shareUrl, DateTimeOffset expiresAtUtc, bool reused = false, bool fromCache = false)
     {
+        reused |= fromCache;
         _deviceLinkUrl = shareUrl;
         AddDeviceCodeHeaderText.IsVisible = false;
         AddDeviceCodeText.IsVisible = false;
@@ -632,9 +635,11 @@ public partial class MainWindow : Window
         SetAddDeviceStatus(text);
     }
 
-    private void SetAddDeviceStatus(string text, bool visible = true)
+    private void SetAddDeviceStatus(string text, bool visible = true, bool warn = false)
     {
         AddDeviceStatusText.Text = text;
+        // A warning (a retry in progress, a pending mint) is styled apart from a plain notice.
+        AddDeviceStatusText.Classes.Set("warn", warn);
         // An empty or whitespace text always hides the label, whatever visible says.
         AddDeviceStatusText.IsVisible = visible && !string.IsNullOrWhiteSpace(text);
     }

@@ -79,12 +79,12 @@ public partial class MainWindow
         // consumed once a new link is minted.
         var fallbackAfterInviteFailure = false;
         if (_lastAccountLinkInvite is { } cachedInvite
-            && DeviceLinkMintPolicy.CanReuseLink(cachedInvite.Value, cachedInvite.ExpiresAt, DateTimeOffset.UtcNow))
+            && DeviceLinkMintPolicy.CanReuseLink(cachedInvite.ShareUrl, cachedInvite.ExpiresAtUtc, DateTimeOffset.UtcNow))
         {
             var reuse = await VerifyCachedAccountLinkInviteAsync(relayBase, cachedInvite);
             if (reuse == AccountLinkInviteReuseResult.Reused)
             {
-                PublishAccountLinkInvite(cachedInvite.Value, cachedInvite.ExpiresAt, fromCache: true);
+                PublishAccountLinkInvite(cachedInvite.ShareUrl, cachedInvite.ExpiresAtUtc, fromCache: true);
                 ShowAddDeviceMoment();
                 if (generation != _addDeviceOpenGeneration) return;
                 AddDeviceOverlay.IsVisible = true;

@@ -109,8 +109,8 @@ public partial class MainWindow
         // follows the self-first order shown in the drawer.
         var distinctNames = DeviceViewModel.ResolveDistinctNames(
             orderedDevices,
-            d => d.DeviceLabel,
-            d => d.PlatformHint);
+            d => d.DeviceId,
+            d => d.DeviceLabel);
         // The returned list holds one row per device in self-first order; the InvalidServerUrl
         // flag is false on every path except the invalid-address return above.
         return (orderedDevices

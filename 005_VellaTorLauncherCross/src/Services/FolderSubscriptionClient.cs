@@ -58,7 +58,8 @@ public sealed partial class FolderSubscriptionClient
                     device.DeviceName ?? string.Empty,
                     device.Platform ?? string.Empty,
                     device.IsSubscribed,
-                    device.SupportsFullFolderSync ?? true))
+                    device.SupportsFullFolderSync ?? true,
+                    string.IsNullOrWhiteSpace(device.Mode) ? FolderSubDevice.StoredMode : device.Mode.Trim()))
                 .ToList();
             return (SubscriptionOutcome.Ok, new FolderSubscriptions(
                 body.DefaultScope ?? string.Empty,
@@ -94,6 +95,7 @@ public sealed partial class FolderSubscriptionClient
         HttpStatusCode.Conflict => SubscriptionOutcome.Conflict,
         HttpStatusCode.TooManyRequests => SubscriptionOutcome.Busy,
         HttpStatusCode.ServiceUnavailable => SubscriptionOutcome.ServerBusy,
+        HttpStatusCode.Gone => SubscriptionOutcome.Gone,
         _ => SubscriptionOutcome.Error,
     };
 
@@ -109,5 +111,6 @@ public sealed partial class FolderSubscriptionClient
         string? DeviceName,
         string? Platform,
         bool IsSubscribed,
-        bool? SupportsFullFolderSync);
+        bool? SupportsFullFolderSync,
+        string? Mode = null);
 }

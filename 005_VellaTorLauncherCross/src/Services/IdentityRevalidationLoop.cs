@@ -138,6 +138,40 @@ internal static class IdentityRevalidationLoop
     }
 
     /// <summary>
+    /// Runs the loop the launcher schedules for one account generation: the default ladder, then
+    /// the steady cadence, each attempt through <see cref="IdentityAttempt"/> so an attempt that
+    /// notes a non-transient failure (a refusal that only a new sign-in heals) ends the loop.
+    /// </summary>
+    public static async Task<IdentityRevalidationOutcome> DriveAsync(
+        long generation,
+        Func<bool> stillNeeded,
+        Func<Task<bool>> attempt,
+        CancellationToken cancellationToken = default)
+    {
+        var lastTransient = true;
+        var (outcome, attempts) = await RunAsync(
+            async () =>
+            {
+                var (succeeded, transient) = await IdentityAttempt.RunAsync(attempt).ConfigureAwait(false);
+                lastTransient = transient;
+                return succeeded;
+            },
+            stillNeeded,
+            (wait, token) => Task.Delay(wait, token),
+            DefaultDelays,
+            cancellationToken,
+            DefaultSteadyDelay,
+            spent => VellaTor.Launcher.Cross.Diagnostics.DiagLog.Warn(
+                "AUTH",
+                $"identity revalidation for generation {generation}: {spent} attempts without recovery; retrying every {DefaultSteadyDelay.TotalMinutes:0} minutes"),
+            () => lastTransient).ConfigureAwait(false);
+        VellaTor.Launcher.Cross.Diagnostics.DiagLog.Step(
+            "AUTH",
+            $"identity revalidation for generation {generation} ended: {outcome} after {attempts} attempt(s)");
+        return outcome;
+    }
+
+    /// <summary>
     /// Turns one failed refresh attempt into the decision the loop is allowed
     /// to make about it, and nothing more.
     ///

@@ -76,12 +76,18 @@ internal static class RemoteDesktopBridgeCommand
     }
 }
 
+/// <summary>
+/// One open VellaTor-over-SSH bridge to a device. <c>SshKeyPath</c> is the private key the
+/// launcher's own ssh uses for the tunnel, or null when ssh authenticates by its own means
+/// (agent, default keys).
+/// </summary>
 internal sealed record RemoteDesktopBridgeSession(
     string DeviceId,
     int VellaTorSshPort,
     string SshUsername,
     string RemotePlatform,
-    int LocalDesktopPort);
+    int LocalDesktopPort,
+    string? SshKeyPath = null);
 
 internal sealed record RemoteDesktopBridgeInstructions(
     string Command,

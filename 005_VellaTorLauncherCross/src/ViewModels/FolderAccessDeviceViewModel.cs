@@ -12,6 +12,32 @@ public sealed partial class FolderAccessDeviceViewModel : ObservableObject
 {
     private readonly bool _isEnabled;
 
+    public FolderAccessDeviceViewModel()
+    {
+    }
+
+    /// <summary>
+    /// A row of the folder-access drawer for one of the owner's devices: the roster's subscription
+    /// state is the initial staged choice, and the detail names the device's mode (the given
+    /// localized text for a device that stores the files, the roster's own word otherwise).
+    /// </summary>
+    public FolderAccessDeviceViewModel(
+        string deviceId,
+        string displayName,
+        bool isEnabled,
+        string mode,
+        string storedModeText)
+    {
+        DeviceId = deviceId;
+        DisplayName = displayName;
+        Initials = FolderStackAvatarViewModel.For(deviceId, displayName).Initials;
+        IsEnabled = isEnabled;
+        var stored = string.IsNullOrWhiteSpace(mode)
+            || string.Equals(mode, Services.FolderSubDevice.StoredMode, StringComparison.OrdinalIgnoreCase);
+        DetailText = stored ? storedModeText : mode;
+        DetailTextKey = stored ? "Access_Mode_Stored" : null;
+    }
+
     public string DeviceId { get; init; } = string.Empty;
     public string DisplayName { get; init; } = string.Empty;
     public string Initials { get; init; } = string.Empty;
