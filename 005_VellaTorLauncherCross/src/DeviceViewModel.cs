@@ -51,6 +51,9 @@ public sealed class DeviceViewModel : INotifyPropertyChanged
         set => SetField(ref _deviceId, value);
     }
 
+    /// <summary>The device's id (<see cref="DeviceId"/>), as catalog lookups name it.</summary>
+    public string Id => _deviceId;
+
     public string DeviceName
     {
         get => _deviceName;

@@ -246,6 +246,45 @@ internal static class LauncherRuntimeOptions
     }
 
     /// <summary>
+    /// The native tester identity channel: on only for a disposable QA profile (a safe
+    /// VELLATOR_APPDATA_DIR), with a loopback port in VELLATOR_NATIVE_TESTER_PORT and a shared key of
+    /// at least 32 bytes, base64, in VELLATOR_NATIVE_TESTER_KEY. Read anew on every call, so a changed
+    /// or removed setting ends the channel for the next request.
+    /// </summary>
+    public static bool TryGetNativeTesterIdentityConfiguration(
+        [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out string? profilePath,
+        out int port,
+        [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out byte[]? key)
+    {
+        profilePath = null;
+        port = 0;
+        key = null;
+        var profile = ResolveSafeQaStorageProfile(
+            Environment.GetEnvironmentVariable("VELLATOR_APPDATA_DIR"),
+            GetDefaultAppDataFolder());
+        if (profile is null) return false;
+        if (!int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_NATIVE_TESTER_PORT"), out var configuredPort)
+            || configuredPort is <= 0 or >= 65536)
+            return false;
+        var rawKey = Environment.GetEnvironmentVariable("VELLATOR_NATIVE_TESTER_KEY");
+        if (string.IsNullOrWhiteSpace(rawKey)) return false;
+        byte[] decoded;
+        try
+        {
+            decoded = Convert.FromBase64String(rawKey.Trim());
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
+        if (decoded.Length < 32) return false;
+        profilePath = profile;
+        port = configuredPort;
+        key = decoded;
+        return true;
+    }
+
+    /// <summary>
     /// Whether the disposable clipboard marker is accepted. Defaults to on;
     /// setting VELLATOR_CLIPBOARD_E2E_ENABLED=0 or false turns it off.
     /// </summary>

@@ -586,8 +586,26 @@ public partial class MainWindow : Window
         FolderSyncState? diagnosisState = null,
         FolderStatusLocalCondition localCondition = FolderStatusLocalCondition.None,
         DateTimeOffset? nowUtc = null,
-        DateTimeOffset? reportObservedUtc = null)
+        DateTimeOffset? reportObservedUtc = null,
+        SyncStatusReport? runStatus = null,
+        string? fallbackMain = null,
+        FolderSyncState? resting = null,
+        FolderStatusLocalCondition local = FolderStatusLocalCondition.None,
+        DateTimeOffset? observedUtc = null,
+        DateTimeOffset? syncedUtc = null,
+        DateTimeOffset? unverifiableSnapshotUtc = null)
     {
+        // The later callers' names: runStatus is the report, resting the diagnosis state, local the
+        // local condition, observedUtc the report's observation time; an unverifiable snapshot is
+        // projected at the moment it became unverifiable; syncedUtc is when the report's state was
+        // last verified.
+        report ??= runStatus;
+        diagnosisState ??= resting;
+        if (localCondition == FolderStatusLocalCondition.None) localCondition = local;
+        reportObservedUtc ??= observedUtc;
+        nowUtc ??= unverifiableSnapshotUtc;
+        if (report is not null && syncedUtc is not null && report.LastVerifiedUtc is null)
+            report = report with { LastVerifiedUtc = syncedUtc };
         report ??= _lastStatusByFolder.GetValueOrDefault(vm.FolderId);
         _lastFolderRowKindByFolder[vm.FolderId] = rowKind;
         // A folder with no recorded report keeps default here, which the snapshot later turns into
@@ -599,9 +617,9 @@ public partial class MainWindow : Window
 
         // An explicit observation time from the caller wins over the stored receive time for this
         // one projection.
-        if (reportObservedUtc is { } observedUtc)
+        if (reportObservedUtc is { } explicitObservedUtc)
         {
-            reportReceivedUtc = observedUtc;
+            reportReceivedUtc = explicitObservedUtc;
         }
 
         _lastLegacyStatusByFolder.TryGetValue(vm.FolderId, out var legacyStatus);
@@ -723,6 +741,9 @@ public partial class MainWindow : Window
         _lastDiagnosisSnapshotByFolder[vm.FolderId] = snapshot;
         var diagnosis = FolderStatusDiagnosisProjector.Project(snapshot);
         vm.ApplyStatusDiagnosis(diagnosis);
+        // A caller's fallback line stands in only when the diagnosis gave the row no text.
+        if (!string.IsNullOrWhiteSpace(fallbackMain) && string.IsNullOrWhiteSpace(diagnosis.RowText))
+            vm.StatusText = fallbackMain;
 
         // The next wake-up is the earliest of the diagnosis's own deadline and the report's
         // timing, so the row is re-evaluated when one of them expires.

@@ -242,12 +242,13 @@ public partial class MainWindow : Window
         var leaf = Path.GetFileName(value.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         return string.IsNullOrWhiteSpace(leaf) ? value : leaf;
     }
-    private void ShowNotificationCard(NotificationCategory category, string title, string body, int eventCount = 1)
+    private void ShowNotificationCard(NotificationCategory category, string title, string body, int eventCount = 1, int priority = 0)
     {
         title = NotificationDisplayText(title);
         body = NotificationDisplayText(body);
-        // Non-coalescing categories are delivered at once and never enter a burst.
-        if (!Coalesces(category)) { DeliverNotificationCard(category, title, body); return; }
+        // Non-coalescing categories, and a card raised with a priority above the default, are
+        // delivered at once and never enter a burst.
+        if (!Coalesces(category) || priority > 0) { DeliverNotificationCard(category, title, body); return; }
         // Only the first event of a burst starts a delivery task. Later events within the 450 ms
         // window just add to it.
         if (_notificationBursts.TryGetValue(category, out var burst)) { burst.Add(title, body, eventCount); return; }

@@ -516,8 +516,11 @@ public partial class MainWindow
         SaveSettingsWithFolderRefresh(refreshFolderViewModels: true);
     }
 
-    private void SaveSettingsWithFolderRefresh(bool refreshFolderViewModels)
+    private void SaveSettingsWithFolderRefresh(bool refreshFolderViewModels = true, bool? refreshFolderDiscovery = null)
     {
+        // refreshFolderDiscovery is the clipboard-device caller's name for the same choice: false
+        // saves without rebuilding the folder rows.
+        refreshFolderViewModels = refreshFolderDiscovery ?? refreshFolderViewModels;
         var email = _settingsService.Raw?.EmailSkipped ?? false;
         // EmailSkipped is only carried over while no verified user id is set. A verified sign-in
         // always saves it as false.

@@ -3,11 +3,13 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using VellaTor.Launcher.Cross.Localization;
+using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls
 {

@@ -12,4 +12,7 @@ internal enum ManualSendOperationKind
 
     /// <summary>The composer's name for a share-link upload.</summary>
     ShareLink = Link,
+
+    /// <summary>A link upload started from the file composer (its FileComposerLinkRequest): the composer's link operation.</summary>
+    FileComposerLink = Link,
 }

@@ -257,11 +257,19 @@ public partial class SettingsView : UserControl
         RenderBrowseRootStatus();
     }
 
+    /// <summary>Whether the loaded profile was told its folder sharing is discovered read-only (set by each load).</summary>
+    public bool ReadonlySharingDiscovered { get; private set; }
+
     public void LoadValues(string serverUrl, string token, string pollSeconds,
         string excludePatterns, string deviceName, string browseRoots = "", string receivedFolder = "",
         bool remoteAccessEnabled = false, bool errorReportingEnabled = true, string profileName = "",
-        bool startAtLoginEnabled = true)
+        bool startAtLoginEnabled = true, string? startAtLoginPreference = null, bool readonlySharingDiscovered = false)
     {
+        // A stored start-at-login preference ("true"/"false") wins over the flag; an empty one
+        // (first run, nothing stored) keeps it.
+        if (bool.TryParse(startAtLoginPreference?.Trim(), out var preferred))
+            startAtLoginEnabled = preferred;
+        ReadonlySharingDiscovered = readonlySharingDiscovered;
         // Bumped so immediate-setting work started against the previous values can tell it is
         // stale.
         _immediateSettingsVersion++;

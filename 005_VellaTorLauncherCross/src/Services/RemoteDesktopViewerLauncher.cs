@@ -14,7 +14,7 @@ internal static class RemoteDesktopViewerLauncher
     /// <summary>
     /// Never throws; every failure comes back as (false, message).
     /// </summary>
-    public static async Task<(bool Success, string? Error)> TryOpenAsync(
+    public static async Task<RemoteDesktopViewerOpenResult> TryOpenAsync(
         RemoteDesktopViewerKind viewerKind,
         string viewerAddress)
     {
@@ -35,11 +35,11 @@ internal static class RemoteDesktopViewerLauncher
                 process.ExitCode != 0)
                 throw new InvalidOperationException($"The viewer exited with code {process.ExitCode}.");
 
-            return (true, null);
+            return new RemoteDesktopViewerOpenResult(true, null);
         }
         catch (Exception ex)
         {
-            return (false, ex.Message);
+            return new RemoteDesktopViewerOpenResult(false, ex.Message);
         }
     }
 

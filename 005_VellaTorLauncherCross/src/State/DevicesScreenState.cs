@@ -7,6 +7,9 @@ public enum DevicesScreenState
     /// </summary>
     Loading,
     Populated,
+
+    /// <summary>The roster path's name for a list with devices to show.</summary>
+    Content = Populated,
     Empty,
     Error,
     NotSignedIn,

@@ -1,0 +1,133 @@
+using System.Text.Json;
+using VellaTor.Core.Localization;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// The invite exchanges the main window's join, approve and presence flows call: the folder-key
+/// envelope of an invite (<c>PUT /invites/{id}/envelope</c>), the poll of a join request waiting for
+/// another device's approval (<c>GET /device-join-requests/{id}</c>), a folder's device list
+/// (<c>GET /folders/{id}/devices</c>), and the verdicts and messages the flows read from their replies.
+/// </summary>
+public sealed partial class InviteService
+{
+    /// <summary>Account-scoped work of this service runs one at a time.</summary>
+    private readonly SemaphoreSlim _accountScopeGate = new(1, 1);
+
+    /// <summary>The relay address this service was made for, as given (trimmed, no trailing slash).</summary>
+    public string ServerUrl { get; }
+
+    /// <summary>
+    /// Uploads the invite's folder key, wrapped for the link's wrap secret. The secret itself never
+    /// goes to the relay: only the ciphertext and its nonce.
+    /// </summary>
+    public async Task<InviteResult<bool>> SetInviteEnvelopeAsync(
+        string inviteId, string ciphertextBase64, string nonceBase64, string? accessToken,
+        CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(inviteId))
+            return InviteResult<bool>.Fail(InviteFailureReason.InviteNotFound, "an invite id is required");
+        if (string.IsNullOrWhiteSpace(ciphertextBase64) || string.IsNullOrWhiteSpace(nonceBase64))
+            return InviteResult<bool>.Fail(InviteFailureReason.UnexpectedError, "an envelope needs its ciphertext and nonce");
+        var result = await SendAsync<JsonElement>(
+            HttpMethod.Put, $"/invites/{Uri.EscapeDataString(inviteId.Trim())}/envelope",
+            new SetInviteEnvelopeRequest(ciphertextBase64.Trim(), nonceBase64.Trim()),
+            accessToken, "set invite envelope", cancellationToken).ConfigureAwait(false);
+        return result.IsSuccess
+            ? InviteResult<bool>.Ok(true)
+            : InviteResult<bool>.Fail(result.FailureReason, result.ErrorMessage);
+    }
+
+    /// <summary>
+    /// The state of this device's join request that waits for another device's approval; once
+    /// approved it carries the registered device and its session.
+    /// </summary>
+    public Task<InviteResult<JoinApprovalPollResponse>> PollJoinRequestAsync(
+        string joinRequestId, string? accessToken, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(joinRequestId))
+            return Task.FromResult(InviteResult<JoinApprovalPollResponse>.Fail(InviteFailureReason.NotFound, "a join request id is required"));
+        return SendAsync<JoinApprovalPollResponse>(
+            HttpMethod.Get, $"/device-join-requests/{Uri.EscapeDataString(joinRequestId.Trim())}",
+            null, accessToken, "poll join request", cancellationToken);
+    }
+
+    /// <summary>
+    /// Runs account-scoped work (a settings save and its server copy) one at a time on this
+    /// service; work not yet started when <paramref name="cancellationToken"/> fires does not run.
+    /// </summary>
+    public async Task RunAccountScopedAsync(Func<Task> work, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(work);
+        await _accountScopeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            await work().ConfigureAwait(false);
+        }
+        finally
+        {
+            _accountScopeGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// An "already_used" resolve whose reason is the relay's "request_denied": this device's request
+    /// on an account link was declined on another device, not spent by someone else.
+    /// </summary>
+    public static bool IsDeclinedResolve(ResolveInviteResponse? resolve)
+        => resolve is not null
+           && string.Equals(resolve.ReasonCode?.Trim(), "request_denied", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// A membership the consume left "pending" (an invitation still to accept): the join does not
+    /// wait for the folder's device list to show this device before it stores anything locally.
+    /// </summary>
+    public static bool NeedsImmediateMembershipAccept(string? membershipStatus)
+        => string.Equals(membershipStatus?.Trim(), "pending", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>An approve refused because the link the request came by was used, revoked, expired or is gone.</summary>
+    public static bool IsLinkGoneApproveRefusal(InviteFailureReason reason) => reason is
+        InviteFailureReason.InviteAlreadyConsumed
+        or InviteFailureReason.InviteConsumed
+        or InviteFailureReason.InviteRevoked
+        or InviteFailureReason.InviteExpired
+        or InviteFailureReason.InviteNotFound;
+
+    /// <summary>The approver's line when an approve or deny of a join request failed.</summary>
+    public static string JoinDecisionFailureMessage(InviteFailureReason reason, bool approve, string? joiningDeviceName)
+    {
+        var name = DeviceNameOrDefault(joiningDeviceName);
+        return reason switch
+        {
+            InviteFailureReason.RequestDenied => Loc.T("Main_JoinRequestDenied"),
+            InviteFailureReason.JoinAlreadyDecided => Loc.T("Main_JoinAlreadyHandled"),
+            InviteFailureReason.Expired => Loc.T("Main_RequestExpired"),
+            InviteFailureReason.AuthRejected => Loc.T("Main_SessionExpiredSignInAgain"),
+            InviteFailureReason.NotFound => LinkGoneMessage(name),
+            _ when IsLinkGoneApproveRefusal(reason) => reason == InviteFailureReason.InviteExpired
+                ? LinkExpiredMessage(name)
+                : LinkGoneMessage(name),
+            _ => Loc.TF("Main_JoinFailedDetail", (approve ? Loc.T("Main_ApproveFailed") : Loc.T("Main_Denying")) + " (" + reason + ")"),
+        };
+    }
+
+    /// <summary>The toast when a join request's link was used or revoked before it was approved.</summary>
+    public static string LinkGoneMessage(string? joiningDeviceName)
+        => Loc.T("Main_JoinLinkRevokedElsewhere") + ": " + DeviceNameOrDefault(joiningDeviceName);
+
+    /// <summary>The toast when a join request's link expired before it was approved.</summary>
+    public static string LinkExpiredMessage(string? joiningDeviceName)
+        => Loc.T("Main_RequestExpired") + ": " + DeviceNameOrDefault(joiningDeviceName);
+
+    /// <summary>The toast when the requesting device was removed from the account before its request was approved.</summary>
+    public static string RequesterRevokedMessage(string? joiningDeviceName)
+        => Loc.TF("Main_DeviceRevoked", DeviceNameOrDefault(joiningDeviceName));
+
+    /// <summary>The approver's line when the relay refuses the approve because the device is still active on the account.</summary>
+    public static string DeviceStillActiveMessage(string? joiningDeviceName)
+        => Loc.T("Main_ApproveJoinExistingDevice") + ": " + DeviceNameOrDefault(joiningDeviceName);
+
+    private static string DeviceNameOrDefault(string? joiningDeviceName)
+        => string.IsNullOrWhiteSpace(joiningDeviceName) ? Loc.T("Main_JoinPreviewFromUnknown") : joiningDeviceName.Trim();
+}
