@@ -237,6 +237,50 @@ public static class ContactClipboardCanonical
 
     public static byte[] Sha256(ReadOnlySpan<byte> value) => SHA256.HashData(value);
 
+    /// <summary>
+    /// The bytes a signature under <paramref name="label"/> covers: the length-prefixed label, then
+    /// the length-prefixed <paramref name="body"/>, so no body can pass for one under another label.
+    /// </summary>
+    public static byte[] SigningInput(string label, ReadOnlySpan<byte> body) => Encode(label, Bytes(body));
+
+    /// <summary>
+    /// Verifies an ECDSA P-256 / SHA-256 signature (64-byte IEEE P1363) over
+    /// <paramref name="signingInput"/>. The key is a 65-byte uncompressed point or P-256 SPKI. A
+    /// malformed key or signature verifies as false instead of throwing.
+    /// </summary>
+    public static bool VerifyWithChallenge(ReadOnlySpan<byte> publicKey, ReadOnlySpan<byte> signature,
+        ReadOnlySpan<byte> signingInput)
+    {
+        if (signature.Length != 64 || publicKey.IsEmpty) return false;
+        try
+        {
+            using var verifier = publicKey.Length == 65 ? ImportEcdsaPublic(publicKey) : ImportEcdsaSpki(publicKey);
+            return verifier.VerifyData(signingInput, signature, HashAlgorithmName.SHA256,
+                DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        }
+        catch (CryptographicException)
+        {
+            return false;
+        }
+    }
+
+    private static ECDsa ImportEcdsaSpki(ReadOnlySpan<byte> spki)
+    {
+        var key = ECDsa.Create();
+        try
+        {
+            key.ImportSubjectPublicKeyInfo(spki, out var read);
+            RequireP256(key.ExportParameters(false), "Device signing key");
+            if (read != spki.Length) throw new CryptographicException("Device signing key has trailing bytes.");
+            return key;
+        }
+        catch
+        {
+            key.Dispose();
+            throw;
+        }
+    }
+
     public static string FormatSecurityCode(ReadOnlySpan<byte> digest)
     {
         if (digest.Length < 20)

@@ -23,6 +23,12 @@ internal sealed record ContactClipboardSealRandomness(
 public static class ContactClipboardEnvelope
 {
     private const int TagLength = 16;
+
+    /// <summary>
+    /// The label of a same-participant device grant, the one its transcript is encoded under; a
+    /// signature or key-set check made for a device grant names it.
+    /// </summary>
+    public const string DeviceGrantLabel = "vellator-contact-device-grant-v1";
     private const string PlaintextV1Label = "vellator-contact-plaintext-v1";
     private const string PlaintextV2Label = "vellator-contact-plaintext-v2";
 

@@ -135,6 +135,31 @@ public sealed class ContactClipboardKeySet : IDisposable
         }
     }
 
+    /// <summary>
+    /// A key set from its two private scalars alone, the public points derived from them. The
+    /// caller checks the result against the public key set it expects (hash or canonical bytes).
+    /// </summary>
+    internal static ContactClipboardKeySet FromScalars(string relayDomain, Guid participantId, Guid keySetId,
+        ReadOnlySpan<byte> receiveScalar, ReadOnlySpan<byte> signingScalar)
+    {
+        if (receiveScalar.Length is not 32 || signingScalar.Length is not 32)
+            throw new CryptographicException("Contact private scalars must be 32 bytes.");
+        var receive = ECDiffieHellman.Create();
+        var signing = ECDsa.Create();
+        try
+        {
+            receive.ImportParameters(PrivateParameters(receiveScalar));
+            signing.ImportParameters(PrivateParameters(signingScalar));
+            return new(relayDomain, participantId, keySetId, receive, signing);
+        }
+        catch
+        {
+            receive.Dispose();
+            signing.Dispose();
+            throw;
+        }
+    }
+
     public ContactClipboardPublicKeySet ExportPublic()
     {
         // the empty signature is a placeholder. CanonicalBytes ignores it, so it does not affect

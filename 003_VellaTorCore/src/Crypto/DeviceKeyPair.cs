@@ -44,6 +44,12 @@ public sealed class DeviceKeyPair : IDisposable
 
     public string ExportPublicKeyBase64() => Convert.ToBase64String(Agreement.ExportSubjectPublicKeyInfo());
 
+    /// <summary>The public key as base64 SubjectPublicKeyInfo (the same text as <see cref="ExportPublicKeyBase64"/>).</summary>
+    public string PublicKeyBase64 => ExportPublicKeyBase64();
+
+    /// <summary>The device id this key names (<see cref="DeviceKeyRegistry.KeyDeviceId"/> of its SPKI).</summary>
+    public string DeviceId => DeviceKeyRegistry.KeyDeviceId(Agreement.ExportSubjectPublicKeyInfo());
+
     public string ExportPrivateKeyBase64()
     {
         var raw = Agreement.ExportPkcs8PrivateKey();

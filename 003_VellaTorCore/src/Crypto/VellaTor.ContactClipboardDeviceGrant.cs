@@ -38,6 +38,32 @@ public sealed record ContactClipboardDeviceGrantTranscript(
             ContactClipboardCanonical.Bytes(JoiningDevicePublicSpki));
     }
 
+    /// <summary>
+    /// The transcript of <paramref name="joinRequestId"/> from the ids and base64 SPKI keys the two
+    /// devices published (the form <see cref="DeviceKeyPair.PublicKeyBase64"/> gives); the relay
+    /// origin is normalised. A key that is not base64 or not canonical P-256 SPKI throws.
+    /// </summary>
+    public static ContactClipboardDeviceGrantTranscript Create(
+        string relayDomain,
+        Guid joinRequestId,
+        Guid ownerParticipantId,
+        string joiningDeviceId,
+        string joiningDevicePublicKeyBase64,
+        string grantingDeviceId,
+        string grantingDevicePublicKeyBase64)
+    {
+        var transcript = new ContactClipboardDeviceGrantTranscript(
+            ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain),
+            ownerParticipantId,
+            joinRequestId,
+            grantingDeviceId,
+            Convert.FromBase64String(grantingDevicePublicKeyBase64 ?? string.Empty),
+            joiningDeviceId,
+            Convert.FromBase64String(joiningDevicePublicKeyBase64 ?? string.Empty));
+        transcript.Validate();
+        return transcript;
+    }
+
     public string SecurityCode() =>
         ContactClipboardCanonical.FormatSecurityCode(ContactClipboardCanonical.Sha256(CanonicalBytes()));
 
@@ -172,6 +198,116 @@ public sealed record ContactClipboardDeviceGrantEnvelope(
             Transcript.CanonicalBytes(),
             ContactClipboardCanonical.U64(GrantEpoch),
             KeySetHash);
+    }
+
+    /// <summary>Length of the big-endian length prefix in front of the label of <see cref="CanonicalBytes"/>.</summary>
+    public const int LengthSize = 4;
+
+    /// <summary>The device the grant is sealed to: the joining device of the transcript.</summary>
+    public string RecipientDeviceId => Transcript.JoiningDeviceId;
+
+    /// <summary>The device that sealed the grant.</summary>
+    public string GrantingDeviceId => Transcript.GrantingDeviceId;
+
+    /// <summary>The granting device's public key (SPKI) as compared in the transcript.</summary>
+    public byte[] GrantingSigningKey => Transcript.GrantingDevicePublicSpki;
+
+    /// <summary>
+    /// A signature of the granting device over the grant. The v1 custody carrier the relay stores
+    /// has none: its authenticity is the AEAD tag that only the compared joining device can check
+    /// when it opens the grant (<see cref="ContactClipboardVerifiedDeviceGrant.ValidateClaimedNewDevice"/>).
+    /// So this is empty, and a signature check over it fails closed.
+    /// </summary>
+    public byte[] Signature => [];
+
+    /// <summary>
+    /// The carrier bytes the relay's envelope digest is the SHA-256 of: label, transcript, epoch,
+    /// key-set hash, nonce and ciphertext.
+    /// </summary>
+    public byte[] CanonicalBytes()
+    {
+        ValidateShape();
+        return ContactClipboardCanonical.Encode(
+            "vellator-contact-custody-carrier-v1",
+            Transcript.CanonicalBytes(),
+            ContactClipboardCanonical.U64(GrantEpoch),
+            KeySetHash,
+            Nonce,
+            Ciphertext);
+    }
+
+    /// <summary>
+    /// Checks what binds this grant to the account as the relay's directory shows it now: owner
+    /// participant and relay, the current grant epoch (non-zero), the hash of the directory's key
+    /// set, a well-formed directory signing key, the joining device key the relay presents, and a
+    /// local key set of the same account. Throws <see cref="CryptographicException"/> on any
+    /// mismatch; the AEAD tag itself is checked when the joining device opens the grant.
+    /// </summary>
+    public ContactClipboardVerifiedDeviceGrant ValidateAuthenticator(
+        string relayDomain,
+        Guid participantId,
+        long directoryRevision,
+        long grantEpoch,
+        byte[] directorySigningKey,
+        byte[] directoryKeySetHash,
+        string peerPublicKeyBase64,
+        ContactClipboardKeySet localKeySet)
+    {
+        ArgumentNullException.ThrowIfNull(directorySigningKey);
+        ArgumentNullException.ThrowIfNull(directoryKeySetHash);
+        ArgumentNullException.ThrowIfNull(localKeySet);
+        ValidateShape();
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain);
+        if (directoryRevision < 1 || grantEpoch < 1 || GrantEpoch != (ulong)grantEpoch)
+            throw new CryptographicException("Contact device grant epoch is not current.");
+        if (!string.Equals(Transcript.RelayDomain, relay, StringComparison.Ordinal) ||
+            Transcript.OwnerParticipantId != participantId ||
+            localKeySet.ParticipantId != participantId ||
+            !string.Equals(localKeySet.RelayDomain, relay, StringComparison.Ordinal))
+            throw new CryptographicException("Contact device grant belongs to another account.");
+        if (!CryptographicOperations.FixedTimeEquals(KeySetHash, directoryKeySetHash))
+            throw new CryptographicException("Contact device grant carries another key set.");
+        using (ContactClipboardCanonical.ImportEcdsaPublic(directorySigningKey)) { }
+        if (!Convert.FromBase64String(peerPublicKeyBase64 ?? string.Empty).AsSpan()
+                .SequenceEqual(Transcript.JoiningDevicePublicSpki))
+            throw new CryptographicException("Contact device grant joining key does not match.");
+        return new ContactClipboardVerifiedDeviceGrant(this);
+    }
+
+    /// <summary>
+    /// Checks that the key set this grant carries is the directory's active current key set:
+    /// <paramref name="current"/> validates, belongs to the grant's relay and owner, has the grant's
+    /// key-set hash and the directory's signing key, the epoch is the grant's, the grant was sealed
+    /// by <paramref name="grantingDeviceId"/>, and <paramref name="label"/> is the device-grant label.
+    /// Throws <see cref="CryptographicException"/> otherwise.
+    /// </summary>
+    public void ValidateActiveCurrentKeySet(
+        string relayDomain,
+        Guid participantId,
+        long directoryRevision,
+        long grantEpoch,
+        string grantingDeviceId,
+        byte[] directorySigningKey,
+        ContactClipboardPublicKeySet current,
+        string label)
+    {
+        ArgumentNullException.ThrowIfNull(current);
+        ArgumentNullException.ThrowIfNull(directorySigningKey);
+        ValidateShape();
+        current.Validate();
+        if (!string.Equals(label, ContactClipboardEnvelope.DeviceGrantLabel, StringComparison.Ordinal))
+            throw new CryptographicException("Contact device grant label is invalid.");
+        if (directoryRevision < 1 || grantEpoch < 1 || GrantEpoch != (ulong)grantEpoch)
+            throw new CryptographicException("Contact device grant epoch is not current.");
+        if (!string.Equals(current.RelayDomain, ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain), StringComparison.Ordinal) ||
+            !string.Equals(current.RelayDomain, Transcript.RelayDomain, StringComparison.Ordinal) ||
+            current.ParticipantId != participantId || Transcript.OwnerParticipantId != participantId)
+            throw new CryptographicException("Contact device grant belongs to another account.");
+        if (!string.Equals(grantingDeviceId, Transcript.GrantingDeviceId, StringComparison.Ordinal))
+            throw new CryptographicException("Contact device grant was sealed by another device.");
+        if (!CryptographicOperations.FixedTimeEquals(KeySetHash, current.Hash()) ||
+            !CryptographicOperations.FixedTimeEquals(directorySigningKey, current.SigningPublicKey))
+            throw new CryptographicException("Contact device grant key set is not the active current key set.");
     }
 
     public void ValidateShape()
@@ -317,6 +453,84 @@ public static class ContactClipboardDeviceGrant
             if (!embedded.AsSpan().SequenceEqual(publicKeySet.CanonicalBytes()))
                 throw new CryptographicException("Contact device grant key-set bytes are invalid.");
             return ContactClipboardKeySet.ImportScalars(publicKeySet, receiveKey, signingKey);
+        }
+        finally
+        {
+            if (shared is not null) CryptographicOperations.ZeroMemory(shared);
+            if (key is not null) CryptographicOperations.ZeroMemory(key);
+            if (plaintext is not null) CryptographicOperations.ZeroMemory(plaintext);
+            if (receiveKey is not null) CryptographicOperations.ZeroMemory(receiveKey);
+            if (signingKey is not null) CryptographicOperations.ZeroMemory(signingKey);
+        }
+    }
+
+    /// <summary>
+    /// Opens <paramref name="envelope"/> on the compared joining device without a public key set at
+    /// hand: the AEAD tag authenticates the grant, and the key set is rebuilt from the sealed scalars
+    /// and accepted only when its canonical bytes are exactly the embedded ones and hash to the
+    /// envelope's key-set hash (which the caller bound to the directory beforehand).
+    /// </summary>
+    internal static ContactClipboardKeySet OpenCarried(
+        ContactClipboardDeviceGrantEnvelope envelope,
+        DeviceKeyPair joiningDevice,
+        ContactClipboardDeviceGrantAuthorization authorization)
+    {
+        ArgumentNullException.ThrowIfNull(envelope);
+        ArgumentNullException.ThrowIfNull(joiningDevice);
+        ArgumentNullException.ThrowIfNull(authorization);
+        envelope.ValidateShape();
+        authorization.ValidateFor(envelope.Transcript, envelope.GrantEpoch);
+        if (!Convert.FromBase64String(joiningDevice.ExportPublicKeyBase64())
+                .AsSpan().SequenceEqual(envelope.Transcript.JoiningDevicePublicSpki))
+            throw new CryptographicException("Contact device grant binding is invalid.");
+        byte[]? shared = null, key = null, plaintext = null, receiveKey = null, signingKey = null;
+        try
+        {
+            using (var granting = ContactClipboardDeviceGrantTranscript.ImportSpki(envelope.Transcript.GrantingDevicePublicSpki))
+                shared = joiningDevice.Agreement.DeriveRawSecretAgreement(granting.PublicKey);
+            var aad = envelope.Aad();
+            key = ContactClipboardCanonical.DeriveKey(
+                shared,
+                ContactClipboardCanonical.Sha256(aad),
+                ContactClipboardCanonical.Text("vellator-contact-custody-v1"));
+            var cipherLength = envelope.Ciphertext.Length - TagLength;
+            plaintext = new byte[cipherLength];
+            using (var aesGcm = new AesGcm(key, TagLength))
+                aesGcm.Decrypt(envelope.Nonce, envelope.Ciphertext.AsSpan(0, cipherLength), envelope.Ciphertext.AsSpan(cipherLength), plaintext, aad);
+            var reader = new GrantReader(plaintext);
+            reader.ExpectLabel("vellator-contact-custody-plaintext-v1");
+            receiveKey = reader.ReadFixed(32);
+            signingKey = reader.ReadFixed(32);
+            var embedded = reader.ReadBytes(512);
+            reader.ExpectEnd();
+            if (!CryptographicOperations.FixedTimeEquals(ContactClipboardCanonical.Sha256(embedded), envelope.KeySetHash))
+                throw new CryptographicException("Contact device grant key-set bytes are invalid.");
+            // The embedded set: label, relay origin, owner and key-set ids, then the two raw points.
+            var keySetReader = new GrantReader(embedded);
+            keySetReader.ExpectLabel("vellator-contact-keyset-v1");
+            var relay = ContactClipboardCanonical.ReadStrictUtf8(keySetReader.ReadBytes(512));
+            var owner = new Guid(keySetReader.ReadFixed(16), bigEndian: true);
+            var keySetId = new Guid(keySetReader.ReadFixed(16), bigEndian: true);
+            keySetReader.ReadFixed(65);
+            keySetReader.ReadFixed(65);
+            keySetReader.ExpectEnd();
+            if (owner != envelope.Transcript.OwnerParticipantId ||
+                !ContactClipboardCanonical.NormalizeRelayOrigin(relay).Equals(envelope.Transcript.RelayDomain, StringComparison.Ordinal))
+                throw new CryptographicException("Contact device grant binding is invalid.");
+            var keySet = ContactClipboardKeySet.FromScalars(relay, owner, keySetId, receiveKey, signingKey);
+            try
+            {
+                var rebuilt = keySet.ExportPublic();
+                rebuilt.Validate();
+                if (!rebuilt.CanonicalBytes().AsSpan().SequenceEqual(embedded))
+                    throw new CryptographicException("Contact private scalars do not match the public key set.");
+                return keySet;
+            }
+            catch
+            {
+                keySet.Dispose();
+                throw;
+            }
         }
         finally
         {

@@ -386,6 +386,21 @@ internal sealed partial class ContactClipboardCoordinator
     }
 
     /// <summary>
+    /// The compared code in the transcript's own spelling: 40 hex digits, uppercase, in 10 groups of
+    /// 4 joined by single spaces. Whitespace and dashes the user typed or pasted are dropped first;
+    /// anything that is not 40 hex digits then is returned as cleaned, so it cannot match.
+    /// </summary>
+    private static string NormalizeSecurityCode(string? code)
+    {
+        var digits = new string((code ?? string.Empty)
+            .Where(ch => !char.IsWhiteSpace(ch) && ch is not ('-' or '\u2010' or '\u2011' or '\u2012' or '\u2013'))
+            .ToArray()).ToUpperInvariant();
+        if (digits.Length != 40 || !digits.All(char.IsAsciiHexDigit))
+            return digits;
+        return string.Join(' ', Enumerable.Range(0, 10).Select(index => digits.Substring(index * 4, 4)));
+    }
+
+    /// <summary>
     /// Cancellation is checked before the caller-supplied currency check, which may itself throw.
     /// </summary>
     private void CheckGrantCurrent(CancellationToken ct)

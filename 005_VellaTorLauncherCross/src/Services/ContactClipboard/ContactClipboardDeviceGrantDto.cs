@@ -22,6 +22,16 @@ internal sealed record ContactClipboardDeviceGrantDto(
     string EnvelopeDigest,
     DateTimeOffset? CreatedAtUtc)
 {
+    /// <summary>The grant envelope rebuilt from these fields (<see cref="ToEnvelope"/>; digest checked).</summary>
+    public ContactClipboardDeviceGrantEnvelope Grant => ToEnvelope();
+
+    /// <summary>The device id the relay claims for the joining (new) device.</summary>
+    public string ClaimedDeviceId => JoiningDeviceId;
+
+    /// <summary>The joining device's public key as base64 SPKI (the form <see cref="DeviceKeyPair.PublicKeyBase64"/> has).</summary>
+    public string PeerPublicKeyBase64 => Convert.ToBase64String(
+        ParseVariableBase64Url(JoiningDevicePublicKey, 80, 160, nameof(JoiningDevicePublicKey)));
+
     public ContactClipboardDeviceGrantEnvelope ToEnvelope()
     {
         var envelope = new ContactClipboardDeviceGrantEnvelope(

@@ -50,6 +50,12 @@ internal sealed record ContactClipboardKeySetDto(
     public bool CustodyApprovalRequired => string.Equals(
         Custody, "approval_required", StringComparison.Ordinal);
 
+    /// <summary>The owner participant, parsed from <see cref="ParticipantId"/>.</summary>
+    public Guid Participant => ContactClipboardCanonical.ParseParticipantId(ParticipantId);
+
+    /// <summary>The key set's signing public key (65-byte uncompressed point), parsed from <see cref="SigningPublicKey"/>.</summary>
+    public byte[] SigningKey => ContactClipboardCanonical.ParseBase64Url(SigningPublicKey, 65, nameof(SigningPublicKey));
+
     /// <summary>
     /// Parsing enforces fixed lengths: 65-byte keys, a 64-byte signature and a 32-byte hash. Any
     /// malformed field throws before validation runs.

@@ -1,5 +1,5 @@
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard {
-internal sealed record ContactClipboardOfferDto(
+internal sealed partial record ContactClipboardOfferDto(
     string RelayDomain,
     string OfferId,
     string SenderParticipantId,

@@ -15,6 +15,12 @@ namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 internal sealed class ContactClipboardWireClient
 {
     /// <summary>
+    /// The normalised code of the relay's contact_clipboard_device_approval_required refusal: this
+    /// device holds no approved key set yet and needs a device grant first.
+    /// </summary>
+    internal const string DeviceGrantRequired = "device_key_approval_required";
+
+    /// <summary>
     /// Web defaults give camelCase names on the wire; case-insensitive matching is switched off so
     /// response fields must match exactly.
     /// </summary>
@@ -133,15 +139,30 @@ internal sealed class ContactClipboardWireClient
             },
             cancellationToken);
 
-    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantDto>> GetOwnDeviceGrantAsync(
+    public async Task<ContactClipboardWireResult<ContactClipboardDeviceGrantDto>> GetOwnDeviceGrantAsync(
         Guid joinRequestId,
-        CancellationToken cancellationToken) =>
-        SendJsonAsync<ContactClipboardDeviceGrantDto>(
+        CancellationToken cancellationToken)
+    {
+        var result = await SendJsonAsync<ContactClipboardDeviceGrantDto>(
             HttpMethod.Get,
             "/contact-clipboard/v1/me/device-grants/" +
                 ContactClipboardCanonical.ParticipantIdText(joinRequestId),
             body: null,
-            cancellationToken);
+            cancellationToken).ConfigureAwait(false);
+        if (!result.Succeeded) return result;
+        // A grant whose fields do not rebuild the envelope, or whose digest does not match, is an
+        // invalid response here, so callers never meet a malformed relay grant.
+        try
+        {
+            _ = result.Value!.Grant;
+            _ = result.Value.PeerPublicKeyBase64;
+            return result;
+        }
+        catch (Exception error) when (error is FormatException or CryptographicException or ArgumentException)
+        {
+            return new(null, new ContactClipboardWireError(HttpStatusCode.OK, "invalid_response", false));
+        }
+    }
 
     public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantStateDto>> GetOwnDeviceGrantStateAsync(
         Guid joinRequestId,
@@ -176,7 +197,7 @@ internal sealed class ContactClipboardWireClient
 
     public Task<ContactClipboardWireResult<ContactClipboardKeySetDto>> PublishOwnKeySetAsync(
         ContactClipboardPublicKeySet keySet,
-        long expectedRevision,
+        long expectedDirectoryRevision,
         long expectedGrantEpoch,
         CancellationToken cancellationToken) =>
         SendJsonAsync<ContactClipboardKeySetDto>(
@@ -190,7 +211,7 @@ internal sealed class ContactClipboardWireClient
                 receivePublicKey = ContactClipboardCanonical.Base64Url(keySet.ReceivePublicKey),
                 signingPublicKey = ContactClipboardCanonical.Base64Url(keySet.SigningPublicKey),
                 selfSignature = ContactClipboardCanonical.Base64Url(keySet.SelfSignature),
-                expectedDirectoryRevision = expectedRevision,
+                expectedDirectoryRevision,
                 expectedGrantEpoch,
                 explicitOwnerIntent = true,
             },

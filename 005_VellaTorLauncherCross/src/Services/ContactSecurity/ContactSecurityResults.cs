@@ -30,7 +30,11 @@ internal sealed record ContactSecurityMutationResult(
     ContactSecurityMutationStatus Status,
     long Revision);
 
+/// <summary>
+/// The own key-set row (revision, base64 hash; 0 and empty when there is none) and the pending
+/// key-recovery record (null when none) as seen before a granted key set is imported.
+/// </summary>
 internal sealed record ContactKeySetImportCheckpoint(
     long Revision,
     string KeySetHash,
-    ContactKeyRecoveryRecord Recovery);
+    ContactKeyRecoveryRecord? Recovery);

@@ -14,7 +14,7 @@ namespace VellaTor.Launcher.Cross.Services.ContactSecurity;
 /// target. A file that cannot be read or parsed makes every answer Unavailable and blocks writes, so
 /// it is never clobbered.
 /// </summary>
-internal sealed class ContactSecurityStore
+internal sealed partial class ContactSecurityStore
 {
     internal const string TrustFileName = "contact-trust-v2.json";
     internal const string KeySetFileName = "contact-keysets-v2.json";
