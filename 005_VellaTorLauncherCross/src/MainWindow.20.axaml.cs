@@ -237,7 +237,7 @@ public partial class MainWindow : Window
                 // An offer is skipped if a user action ran after the refresh started, or if its
                 // live phase differs from the placeholder. Either case means something newer has
                 // written it, and that write is left in place.
-                if (ActionSequenceChanged(offerId) ||
+                if (ActionSequenceChanged(offerId, actionSequence) ||
                     _contactClipboardLifecycles.TryGetValue(offerId, out var live) && live != target.Unknown)
                     continue;
                 if (!_contactClipboardOffers.TryGetValue(offerId, out var retainedOffer))

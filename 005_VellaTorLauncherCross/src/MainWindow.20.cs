@@ -83,7 +83,7 @@ namespace VellaTor.Launcher.Cross
                 {
                     try
                     {
-                        var e2e = new VellaTor.Core.Transfers.ManualTransferControl(executor);
+                        var e2e = new VellaTor.Core.Transfers.ManualTransferControl(executor.SendAsync);
                         var ownClient = new Services.OwnBatchTransferClient(context.RelayBaseUrl, e2e, token => ThrowIfBatchHistoryStale(context, token));
                         // A mutation may race with snapshot construction. Recall only local tombstones,
                         // and submit each once to the same observer idempotency namespace as the mutation.
@@ -155,13 +155,13 @@ namespace VellaTor.Launcher.Cross
                                 "contact-history:" + context.RelayBaseUrl + "|" + context.Host + "|" + context.DeviceId,
                                 () => Session.GetValidAccessTokenAsync()),
                             token => new HttpClient(new OAuthTokenRefreshCoalescer.CoalescedTokenHandler(
-                                () => Session.RefreshAsync(), new FolderRelaySocketsHttpHandler())) { BaseAddress = context.RelayBaseUrl, Timeout = TimeSpan.FromSeconds(30) },
+                                () => Session.RefreshAsync(), new FolderRelaySocketsHttpHandler())) { BaseAddress = new Uri(context.RelayBaseUrl), Timeout = TimeSpan.FromSeconds(30) },
                             ct => CheckSessionHybridAsync(context, ct));
                         if (contactExecutor == null) throw new VellaTor.Core.Transfers.ManualTransferE2eException("manual_e2e_sign_in_required");
                         try
                         {
                             var contactClient = new Services.ContactBatchTransferClient(
-                                contact, new VellaTor.Core.Transfers.ManualTransferControl(contactExecutor), token => ThrowIfBatchHistoryStale(context, token));
+                                contact, new VellaTor.Core.Transfers.ManualTransferControl(contactExecutor.SendAsync), token => ThrowIfBatchHistoryStale(context, token));
                             // Receipt lookup is account-owned, so one exact recall also serves this initial read.
                             var recalledOwnBatchIds = await RecallPendingHistoryBatchesAsync(context, "contact-account:", contactClient, ct);
                             // As on the own-device route, a successful recall restarts from the
@@ -172,7 +172,7 @@ namespace VellaTor.Launcher.Cross
                             // The registered state is fetched only when there is at least one
                             // batch to verify, so an empty page costs no extra request.
                             var root = page.Batches.Count == 0 ? null
-                                : (await service.GetRegisteredStateAsync(new VellaTor.Core.Transfers.ManualTransferControl(executor), ct, requireReadyDevices: true)).Root;
+                                : (await service.GetRegisteredStateAsync(new VellaTor.Core.Transfers.ManualTransferControl(executor.SendAsync), ct, requireReadyDevices: true)).Root;
                             foreach (var summary in page.Batches)
                             {
                                 try

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         var client = prepared.CreateContactBatchClient();
         var contacts = await Dispatcher.UIThread.InvokeAsync(() => _contactsView.CurrentItems.ToArray());
         var displayNames = await Dispatcher.UIThread.InvokeAsync(AcceptOwnedDisplayNamesSnapshot);
-        var control = new ManualTransferControl(lifecycle);
+        var control = CreateAccountManualTransferControl(lifecycle);
         var folder = ReceivedFolderFallback.Resolve(
             raw!.ReceivedFolder,
             LauncherHelpers.GetDefaultReceivedFolder(),

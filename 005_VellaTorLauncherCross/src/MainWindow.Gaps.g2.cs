@@ -226,4 +226,173 @@ public partial class MainWindow
                 window.NoteTransferAttention(row.Id);
             }).GetTask();
     }
+
+    /// <summary>
+    /// True when a clipboard action began after a refresh captured <paramref name="actionSequence"/>,
+    /// or an action is still running on the offer: the refresh must not overwrite that offer.
+    /// </summary>
+    private bool ActionSequenceChanged(string offerId, long actionSequence) =>
+        Interlocked.Read(ref _contactClipboardActionSequence) != actionSequence
+        || _contactClipboardOfferActions.Contains(offerId);
+
+    /// <summary>The account participant keys the clipboard history is read under.</summary>
+    private AccountParticipantKeys SyncKeyManager => new(this);
+
+    private readonly record struct AccountParticipantKeys(MainWindow Window)
+    {
+        /// <summary>The keys of the window's current account.</summary>
+        internal AccountParticipantKeys Instance => this;
+
+        /// <summary>
+        /// The relay participant id bound to the user in this account generation; Guid.Empty when
+        /// the user is not the bound owner nor a resolvable active contact.
+        /// </summary>
+        internal Guid ComputeParticipantId(string userId) =>
+            Window.TryResolveParticipantId(userId, out var participant) ? participant : Guid.Empty;
+    }
+
+    /// <summary>
+    /// Whether the relationship behind a sender's key set is active: key sets of contacts that were
+    /// removed or blocked while still connected are noted as inactive.
+    /// </summary>
+    private static class ContactClipboardRelationshipActivity
+    {
+        internal const string Active = "active";
+        internal const string InactiveConnected = "inactive-connected";
+
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> InactiveByKeySet =
+            new(StringComparer.Ordinal);
+
+        /// <summary>Notes whether the relationship behind a key set is inactive.</summary>
+        internal static void Note(string senderKeySetHash, bool inactive) =>
+            InactiveByKeySet[senderKeySetHash] = inactive;
+
+        /// <summary>
+        /// The noted activity of the key set; a key set never noted counts as inactive only when
+        /// <paramref name="assumeInactive"/> says so.
+        /// </summary>
+        internal static string Probe(string senderKeySetHash, bool assumeInactive) =>
+            (InactiveByKeySet.TryGetValue(senderKeySetHash ?? string.Empty, out var inactive) ? inactive : assumeInactive)
+                ? InactiveConnected
+                : Active;
+    }
+
+    /// <summary>Localized text for deferred row builders (read when the row is built).</summary>
+    private static class LocProxy
+    {
+        internal static string T(string key) => Loc.T(key);
+    }
+
+    /// <summary>The signed-in account's session: its live access token and its refresh.</summary>
+    private AccountSessionAccess Session => new(this);
+
+    private sealed class AccountSessionAccess(MainWindow window)
+    {
+        /// <summary>A live account access token for the configured relay, refreshed when due; null when none.</summary>
+        public Task<string?> GetValidAccessTokenAsync(CancellationToken cancellationToken = default)
+            => window._auth.AcquireAccessTokenAsync(cancellationToken);
+
+        /// <summary>Rotates the account session at the relay; the new access token, or null when refused.</summary>
+        public async Task<string?> RefreshAsync(CancellationToken cancellationToken = default)
+        {
+            var refreshed = await window._auth.TryRefreshAccountSessionAsync(window._auth.ServerUrl, cancellationToken)
+                .ConfigureAwait(false);
+            return string.IsNullOrWhiteSpace(refreshed?.AccessToken) ? null : refreshed.AccessToken;
+        }
+    }
+
+    /// <summary>
+    /// An HTTP client for the account API of the configured relay, presenting the stored account
+    /// token for it.
+    /// </summary>
+    private HttpClient CreateApiClient()
+    {
+        var client = _auth.BuildBearerClient(_auth.GetAccountAccessTokenForRelay(_auth.ServerUrl), RelayRequestTimeout);
+        if (Uri.TryCreate(_auth.ApiBase, UriKind.Absolute, out var baseAddress))
+            client.BaseAddress = baseAddress;
+        return client;
+    }
+
+    /// <summary>
+    /// The token to retry with after the relay refused one, for work bound to a transfer context:
+    /// the rotated account token, else a live folder session of the same owner ("hybrid"). Null
+    /// when neither is had or the context is no longer current.
+    /// </summary>
+    private async Task<string?> CheckSessionHybridAsync(TransferOperationContext context, CancellationToken cancellationToken)
+    {
+        if (!IsCurrentTransferContext(context))
+            return null;
+        var refreshed = await _auth.TryRefreshAccountSessionAsync(context.RelayBaseUrl, cancellationToken);
+        if (!IsCurrentTransferContext(context))
+            return null;
+        if (!string.IsNullOrWhiteSpace(refreshed?.AccessToken))
+            return refreshed.AccessToken;
+        var folderSession = await GetOrRefreshAnyFolderAuthSessionAsync(context.RelayBaseUrl);
+        return IsCurrentTransferContext(context)
+            && folderSession is not null
+            && !string.IsNullOrWhiteSpace(folderSession.AccessToken)
+            && string.Equals(folderSession.OwnerUserId?.Trim(), context.OwnerAccountId, StringComparison.OrdinalIgnoreCase)
+                ? folderSession.AccessToken
+                : null;
+    }
+
+    /// <summary>Continues a pending single collection under the given cancellation source.</summary>
+    private Task ContinueSingleCollectionAsync(PendingSingleCollection pending, CancellationTokenSource cancellation)
+        => ContinueSingleCollectionAsync(pending, cancellation.Token);
+
+    /// <summary>The directions a transfer history row is told apart by.</summary>
+    private static class TransferRowDirection
+    {
+        /// <summary>A row this account sent.</summary>
+        internal const TransferDirection OutgoingSend = TransferDirection.Sent;
+    }
+
+    /// <summary>
+    /// A manual-transfer control that sends each request with the account's live bearer for the
+    /// configured relay, and stops when the folder-E2E lifecycle ends.
+    /// </summary>
+    private ManualTransferControl CreateAccountManualTransferControl(CancellationToken lifecycle) =>
+        async (requestFactory, ct) =>
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(lifecycle, ct);
+            var token = await _auth.AcquireAccessTokenAsync(linked.Token).ConfigureAwait(false)
+                ?? throw new ManualTransferE2eException("manual_e2e_sign_in_required");
+            using var http = _auth.BuildBearerClient(token, RelayRequestTimeout);
+            using var request = requestFactory();
+            return await http.SendAsync(request, linked.Token).ConfigureAwait(false);
+        };
+
+    /// <summary>
+    /// A copy of the contact display names (user id to name) the caller owns; read on the UI
+    /// thread, where the live map is changed.
+    /// </summary>
+    private IReadOnlyDictionary<string, string> AcceptOwnedDisplayNamesSnapshot() =>
+        new Dictionary<string, string>(_contactDisplayNames, StringComparer.Ordinal);
+
+    /// <summary>
+    /// Whether this device is (still) added to the signed-in account: the stored account session
+    /// names this device and the configured user, for this relay, and the user did not sign out.
+    /// Without <paramref name="allowPasswordPrompt"/> nothing is asked of the user; a missing
+    /// session then answers false.
+    /// </summary>
+    private async Task<bool> TryAddDeviceToAccountAsync(bool allowPasswordPrompt, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        bool added()
+        {
+            var raw = _settingsService.Raw;
+            return raw?.SignedOutDeliberately != true
+                && _auth.ReadAccountSession() is { } session
+                && !string.IsNullOrWhiteSpace(session.OwnerUserId)
+                && session.OwnerUserId.Trim() == raw?.UserId?.Trim()
+                && session.DeviceId == _deviceId
+                && _auth.SessionAllowsRelay(session, _auth.ServerUrl);
+        }
+        if (added() || !allowPasswordPrompt)
+            return added();
+        // With a prompt allowed, a refreshable session is rotated first; a sign-in is never
+        // started from here.
+        await _auth.TryRefreshAccountSessionAsync(_auth.ServerUrl, ct);
+        return added();
+    }
 }

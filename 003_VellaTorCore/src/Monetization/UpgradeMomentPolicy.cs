@@ -15,14 +15,15 @@ public static class UpgradeMomentPolicy
     public const int SessionAutoShowCap = 1;
 
     /// <summary>
-    /// The reason names only the first failing check, in this order.
+    /// The reason names only the first failing check, in this order. A caller whose moment itself
+    /// proves first value (a second device connected) may leave <paramref name="firstValueDone"/> out.
     /// </summary>
     public static UpgradeMomentDecision CanAutoShow(
         DateTimeOffset nowUtc,
         DateTimeOffset? lastShownUtc,
         int sessionAutoShownCount,
         bool healthOk,
-        bool firstValueDone)
+        bool firstValueDone = true)
     {
         // Protect first-run experience: no surprise upsell before the user has
         // seen the app work for them.

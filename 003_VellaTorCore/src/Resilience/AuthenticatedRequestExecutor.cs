@@ -143,6 +143,21 @@ public sealed class AuthenticatedRequestExecutor : IDisposable
             TransportFailure: lastException is not null);
     }
 
+    /// <summary>
+    /// The manual-transfer form (a <c>ManualTransferControl</c>): one attempt with the bearer, the
+    /// token refreshed once on a 401, and the response returned whatever its status. A request that
+    /// fails in transport throws <see cref="HttpRequestException"/>.
+    /// </summary>
+    public async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> requestFactory, CancellationToken ct)
+    {
+        var result = await SendAsync(requestFactory, new RetryPolicy(MaxAttempts: 1), _ => false, ct).ConfigureAwait(false);
+        return result.Response
+            ?? throw new HttpRequestException(
+                "The relay could not be reached (" + (result.TransportErrorType ?? result.Status.ToString()) + ").",
+                result.Exception,
+                result.Status);
+    }
+
     public void Dispose()
     {
         lock (_gate)

@@ -319,7 +319,9 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     internal Task<ContactClipboardKeySet> LoadLocalForMetadataAsync(CancellationToken ct, bool poll) => (poll ? _loadLocalForPoll : _loadLocal)(ct);
 
     public ManualContactBatchE2eClient CreateContactBatchClient() => new(this, Path.Combine(_root, "contact-batches"), _loadLocal, _loadTrusted, _loadDevice, _firstUse);
-    public async Task<ManualTransferE2eState> GetRegisteredStateAsync(ManualTransferControl control, CancellationToken ct, bool poll = false) { await EnsureRegisteredAsync(control, ct, poll); CheckCurrent(ct); return _state!; }
+    // requireReadyDevices: the caller needs this device's registration proven by the full keys,
+    // so the poll-only freshness shortcut is not taken.
+    public async Task<ManualTransferE2eState> GetRegisteredStateAsync(ManualTransferControl control, CancellationToken ct, bool poll = false, bool requireReadyDevices = false) { await EnsureRegisteredAsync(control, ct, poll && !requireReadyDevices); CheckCurrent(ct); return _state!; }
 
     public async Task<ManualTransferE2ePreflight> GetPreflightAsync(ManualTransferControl control, string receiverDeviceId, CancellationToken ct) {
         await EnsureRegisteredAsync(control, ct);

@@ -63,6 +63,15 @@ internal partial class ContactsView : UserControl
         }
     }
 
+    /// <summary>
+    /// The members the view shows now: the approved list, then the pending one. Empty before the
+    /// first load.
+    /// </summary>
+    public IReadOnlyList<MemberViewModel> CurrentItems =>
+        (MembersList.ItemsSource as IEnumerable<MemberViewModel> ?? [])
+            .Concat(PendingList.ItemsSource as IEnumerable<MemberViewModel> ?? [])
+            .ToList();
+
     public void LoadMembers(
         ObservableCollection<MemberViewModel> members,
         ObservableCollection<MemberViewModel> pending,

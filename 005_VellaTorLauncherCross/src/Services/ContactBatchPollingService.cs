@@ -54,8 +54,11 @@ internal sealed partial class ContactBatchPollingService : IDisposable
         Func<TransferOperationContext, ReceivedContactBatchRecord, Task> outcome,
         ReceivedTransferStore? items = null,
         ReceivedContactBatchStore? batches = null,
-        bool startLoop = true)
+        bool startLoop = true,
+        bool? enabled = null)
     {
+        // enabled is the window's name for startLoop; when given it decides.
+        startLoop = enabled ?? startLoop;
         _capture = capture; _offers = offers; _outcome = outcome;
         _items = items ?? new ReceivedTransferStore();
         _batches = batches ?? new ReceivedContactBatchStore();

@@ -230,11 +230,11 @@ sealed class ContactBatchTransferClient : OwnBatchTransferClient
 
     public override async Task RecallRemoteAsync(
         string remoteBatchId,
-        string manifestIdentity,
-        CancellationToken ct)
+        string? manifestIdentity = null,
+        CancellationToken cancellationToken = default)
         => await RequestJsonAsync(HttpMethod.Post,
             Prefix + "/" + Uri.EscapeDataString(remoteBatchId) + "/recall",
-            JsonSerializer.SerializeToElement(new { manifestIdentity }), ct);
+            JsonSerializer.SerializeToElement(new { manifestIdentity }), cancellationToken);
 
     public override async Task CommitAsync(BatchSendOperationSnapshot operation, CancellationToken ct)
         => await RequestJsonAsync(HttpMethod.Post,

@@ -116,8 +116,15 @@ internal sealed class KeyStoreStatusReporter
         string relay,
         bool blocked,
         CancellationToken ct = default,
-        Func<bool>? stillCurrent = null)
+        Func<bool>? stillCurrent = null,
+        Func<bool>? isCurrent = null)
     {
+        // isCurrent is the window's name for stillCurrent; both must hold when both are given.
+        if (isCurrent is not null)
+        {
+            var given = stillCurrent;
+            stillCurrent = given is null ? isCurrent : () => given() && isCurrent();
+        }
         lock (_gate)
         {
             // A new scope forgets the reported value, the backoff and any unsupported-route

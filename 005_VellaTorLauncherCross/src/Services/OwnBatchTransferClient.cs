@@ -76,7 +76,7 @@ namespace VellaTor.Launcher.Cross.Services; internal partial class OwnBatchTrans
  /// Recall needs a relay id, so a batch that was never created cannot be recalled.
  /// </summary>
  public Task RecallAsync(BatchSendOperationSnapshot operation,CancellationToken ct)=>RecallRemoteAsync(operation.RemoteBatchId??throw new InvalidOperationException("The batch has no relay id."),operation.ManifestIdentity,ct);
- public virtual async Task RecallRemoteAsync(string remoteBatchId,string? manifestIdentity,CancellationToken ct)=>await RequestJsonAsync(HttpMethod.Post,Prefix+"/"+Uri.EscapeDataString(remoteBatchId)+"/recall",null,ct);
+ public virtual async Task RecallRemoteAsync(string remoteBatchId,string? manifestIdentity=null,CancellationToken cancellationToken=default)=>await RequestJsonAsync(HttpMethod.Post,Prefix+"/"+Uri.EscapeDataString(remoteBatchId)+"/recall",null,cancellationToken);
  public async Task CancelAsync(BatchSendOperationSnapshot operation,CancellationToken ct)=>await RequestJsonAsync(HttpMethod.Delete,Prefix+"/"+operation.RemoteBatchId,null,ct);
  protected virtual void ConfigureRequest(HttpRequestMessage request,string path){}
  protected async Task<JsonElement> RequestJsonAsync(HttpMethod method,string path,JsonElement? body,CancellationToken ct,Action? markRequestMayHaveEscaped=null)

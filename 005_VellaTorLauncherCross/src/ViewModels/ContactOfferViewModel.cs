@@ -33,14 +33,73 @@ public sealed partial class ContactOfferViewModel : ObservableObject
     public string? StatusText { get; init; }
     public TransferContentKind ContentKind { get; init; } = TransferContentKind.File;
     public string? ClipboardContentType { get; init; }
-    public long? DecisionDeadlineUnixMs { get; init; }
+    public long? DecisionDeadlineUnixMs { get; set; }
     public bool IsAwaitingDecision { get; init; } = true;
-    public bool CanAccept { get; init; } = true;
+    public bool CanAccept { get; set; } = true;
     public bool CanDecline { get; init; } = true;
     public bool CanArchive { get; init; }
     public bool IsAcknowledgementRetry { get; init; }
     public bool IsPreparationRecovery { get; init; }
     public bool SecurityReviewAvailable { get; init; }
+
+    /// <summary>The lifecycle phase of a clipboard offer's card; null for file and batch offers.</summary>
+    internal Services.ContactClipboard.ContactClipboardPresentationPhase? Phase { get; set; }
+    /// <summary>The clipboard offer's lifecycle status as last projected.</summary>
+    public string? Status { get; set; }
+    /// <summary>The localization key of the clipboard card's lifecycle text.</summary>
+    public string? TextKey { get; set; }
+    /// <summary>The decision deadline as the lifecycle refresh last projected it (unix ms).</summary>
+    public long? DeadlineUnixMs
+    {
+        get => DecisionDeadlineUnixMs;
+        set => DecisionDeadlineUnixMs = value;
+    }
+
+    /// <summary>Whether the card is open with its note shown (the card's expansion).</summary>
+    public bool NoteExpanded
+    {
+        get => IsExpanded;
+        set => IsExpanded = value;
+    }
+
+    /// <summary>The card's title: the offered item's name.</summary>
+    public string Title => FileName;
+
+    /// <summary>
+    /// A copy of this card with the given busy state, so a list that replaces the row re-binds it.
+    /// </summary>
+    public ContactOfferViewModel WithBusy(bool busy) => new()
+    {
+        IsBusy = busy,
+        IsExpanded = IsExpanded,
+        Id = Id,
+        FileName = FileName,
+        SenderDisplayName = SenderDisplayName,
+        SenderUserId = SenderUserId,
+        SenderEmail = SenderEmail,
+        SenderIsKnownContact = SenderIsKnownContact,
+        SizeText = SizeText,
+        SizeBytes = SizeBytes,
+        ContentHash = ContentHash,
+        NoteText = NoteText,
+        ExpiresAtUtc = ExpiresAtUtc,
+        ExpiresText = ExpiresText,
+        CreatedText = CreatedText,
+        StatusText = StatusText,
+        ContentKind = ContentKind,
+        ClipboardContentType = ClipboardContentType,
+        DecisionDeadlineUnixMs = DecisionDeadlineUnixMs,
+        IsAwaitingDecision = IsAwaitingDecision,
+        CanAccept = CanAccept,
+        CanDecline = CanDecline,
+        CanArchive = CanArchive,
+        IsAcknowledgementRetry = IsAcknowledgementRetry,
+        IsPreparationRecovery = IsPreparationRecovery,
+        SecurityReviewAvailable = SecurityReviewAvailable,
+        Phase = Phase,
+        Status = Status,
+        TextKey = TextKey,
+    };
 
     public bool HasNote => !string.IsNullOrWhiteSpace(NoteText);
     public bool HasStatus => !string.IsNullOrWhiteSpace(StatusText);

@@ -48,6 +48,16 @@ internal static class ContactClipboardUiText
         _ => Loc.T("ContactSecurity_Unavailable")
     };
 
+    /// <summary>
+    /// The text key of a history row whose outcome is not known: an expired offer says so; while
+    /// history is paused (archived, not writable, or the refresh went stale) the row reads as
+    /// unavailable rather than unknown; otherwise it reads unknown.
+    /// </summary>
+    public static string HistoryUnknownKey(string status, bool paused) =>
+        status == "expired" ? "ContactClipboard_Expired"
+        : paused ? "ContactSecurity_Unavailable"
+        : "ContactClipboard_HistoryUnknown";
+
     // Shared code→copy mapping for the accept/recall/decline messages.
     public static string Error(string code, bool canRetry) =>
         Mapped(code) ?? Loc.T(canRetry

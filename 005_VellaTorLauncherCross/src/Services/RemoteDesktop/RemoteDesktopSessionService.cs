@@ -8,11 +8,30 @@ using VellaTor.Core.Diagnostics;
 
 namespace VellaTor.Launcher.Cross.Services.RemoteDesktop;
 
-internal sealed record RemoteDesktopSessionStatus(
-    RemoteDesktopSessionState State,
-    string ReasonCode = "ok",
-    string? TargetDeviceId = null)
+internal sealed record RemoteDesktopSessionStatus
 {
+    /// <summary>
+    /// A status with its machine reason code; <paramref name="reason"/> is the user's text for it
+    /// when the caller already resolved one (null leaves the wording to the code).
+    /// </summary>
+    public RemoteDesktopSessionStatus(
+        RemoteDesktopSessionState state,
+        string? reason = null,
+        string reasonCode = "ok",
+        string? targetDeviceId = null)
+    {
+        State = state;
+        Reason = reason;
+        ReasonCode = reasonCode;
+        TargetDeviceId = targetDeviceId;
+    }
+
+    public RemoteDesktopSessionState State { get; init; }
+    /// <summary>The resolved user-facing text for the reason; null when none was resolved.</summary>
+    public string? Reason { get; init; }
+    public string ReasonCode { get; init; }
+    public string? TargetDeviceId { get; init; }
+
     public static readonly RemoteDesktopSessionStatus Idle = new(RemoteDesktopSessionState.Idle);
 
     public bool IsConnected => State == RemoteDesktopSessionState.Connected;
@@ -40,6 +59,7 @@ internal sealed class RemoteDesktopSessionService : IDisposable
     private Task<RemoteDesktopSessionStatus>? _sessionTask;
     private long _sessionGeneration;
     private RemoteDesktopSessionStatus? _sessionFailure;
+    private string? _lastTargetDeviceId;
 
     public RemoteDesktopSessionStatus Status { get; private set; } = RemoteDesktopSessionStatus.Idle;
     public event Action<RemoteDesktopSessionStatus>? StatusChanged;
@@ -137,6 +157,7 @@ internal sealed class RemoteDesktopSessionService : IDisposable
             // compare against it, so work left over from an earlier run becomes a no-op.
             generation = ++_sessionGeneration;
             _sessionFailure = null;
+            _lastTargetDeviceId = targetDeviceId;
         }
 
         var task = RunAsync(targetDeviceId, viewerKind, sessionCts.Token, generation);
@@ -337,6 +358,37 @@ internal sealed class RemoteDesktopSessionService : IDisposable
         }
     }
 
+    /// <summary>
+    /// Opens the target this session last opened again, with the platform's native viewer, and
+    /// returns once the session ended. Throws InvalidOperationException when no target was opened
+    /// yet, and <see cref="RemoteDesktopSessionTimeoutException"/> when the viewer never attached
+    /// in time.
+    /// </summary>
+    public async Task<RemoteDesktopViewerAdmission> AdmitAndOpenNativeViewerAsync(CancellationToken cancellationToken = default)
+    {
+        string? targetDeviceId;
+        lock (_gate)
+        {
+            targetDeviceId = _lastTargetDeviceId;
+        }
+        if (string.IsNullOrWhiteSpace(targetDeviceId))
+        {
+            throw new InvalidOperationException("no_target");
+        }
+
+        var status = await OpenAsync(
+            targetDeviceId,
+            RemoteDesktopBridgeCommand.GetDefaultViewer(OperatingSystem.IsMacOS()),
+            cancellationToken).ConfigureAwait(false);
+        if (status.State == RemoteDesktopSessionState.Failed
+            && status.ReasonCode == RemoteDesktopReason.ViewerNeverAttached)
+        {
+            throw new RemoteDesktopSessionTimeoutException(status.ReasonCode);
+        }
+
+        return new RemoteDesktopViewerAdmission(status);
+    }
+
     public void Disconnect()
     {
         long generation;
@@ -395,7 +447,7 @@ internal sealed class RemoteDesktopSessionService : IDisposable
         string? targetDeviceId,
         long generation)
     {
-        var status = new RemoteDesktopSessionStatus(state, reasonCode, targetDeviceId);
+        var status = new RemoteDesktopSessionStatus(state, reasonCode: reasonCode, targetDeviceId: targetDeviceId);
         lock (_gate)
         {
             // A publish from an older session is dropped. Status keeps whatever the current
