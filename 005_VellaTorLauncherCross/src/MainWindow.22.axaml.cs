@@ -423,9 +423,7 @@ public partial class MainWindow : Window
     /// One generation-pinned token authority for the native CRT and System.Net.Http adapter. The adapter
     /// may request a fresh token for each signed relay request without re-reading the active folder.
     /// </summary>
-    private (Func<Task<string?>> Default,
-        Func<CancellationToken, Task<string?>> Operation,
-        Func<string, TimeSpan, HttpClient> Create)
+    private ManualTransferBearerProviders
         CreateManualTransferBearerProviders(
             string server, CancellationToken operationToken = default, bool allowFolderRecovery = true)
     {
@@ -457,7 +455,7 @@ public partial class MainWindow : Window
 
         // Default uses the operation token captured at creation. Operation takes a per-request
         // token. Create builds a client pinned to the captured device.
-        return (() => ResolveFor(operationToken), ResolveFor,
+        return new(() => ResolveFor(operationToken), ResolveFor,
             (token, timeout) => CreateEncryptedManualTransferClient(token, timeout, device));
     }
 

@@ -397,7 +397,7 @@ public partial class MainWindow
             CloseFolderAccessDrawer();
             ShowFailureToast(
                 Loc.T("Access_Toast_Title"),
-                Loc.T(FolderAccessLoadFailureResourceKey(owners.HolderCoordinationStatus, owners.AuthenticationRejected)));
+                Loc.T(FolderAccessLoadFailureResourceKey(owners.Outcome, owners.InvalidServerUrl)));
             return;
         }
 

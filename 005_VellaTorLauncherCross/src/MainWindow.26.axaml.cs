@@ -227,7 +227,7 @@ public partial class MainWindow : Window
 
     // A join-grant recovery still applies only while the same approval card,
     // credentials, account and device are showing.
-    private bool IsJoinGrantRecoveryCurrent(long lifecycle, long generation, PendingJoinRequest request,
+    private bool IsJoinGrantRecoveryCurrent(CancellationTokenSource lifecycle, long generation, PendingJoinRequest request,
         string? token, string? server, string? owner, string device)
     {
         if (IsCurrentContactClipboardLifecycle(lifecycle, generation)

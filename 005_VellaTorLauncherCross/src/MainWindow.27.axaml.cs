@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         TransferSourceRefreshState state,
         List<TransferViewModel> rows,
         bool pageRead,
-        long current)
+        TransferOperationContext current)
     {
         // A page that was read must commit as Succeeded first; if that commit is refused, the
         // final state is not written either.

@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         var blockActionContext = CaptureTransferContext();
         bool IsCurrentBlockOfferContext() => IsCurrentTransferContext(blockActionContext);
         if (!BeginOfferAction(transferId)) return;
-        CancellationTokenSource? actionCancellation = null;
+        PerTransferActionLease? actionCancellation = null;
         try
         {
             actionCancellation = _contactOfferActionGate.Begin(transferId, blockActionContext);

@@ -724,13 +724,22 @@ public partial class MainWindow : Window
     /// the default folder, then seeds the folders with the session. Each step
     /// re-checks that the sign-in is still current.
     /// </summary>
+    /// <param name="updateUi">Repaint the folder list once the folders are seeded.</param>
+    /// <param name="confirmsAccountReadBoundary">The stored account session must belong to the
+    /// session's owner before any folder is restored; a resume from a bootstrap session skips it.</param>
     private async Task<bool> InitializeFoldersForSignedInSessionAsync(
-        AgentAuthSessionFile session, bool boundKeyWait = false)
+        AgentAuthSessionFile session, bool boundKeyWait = false, bool updateUi = false,
+        bool confirmsAccountReadBoundary = true)
     {
         // The generation is captured once. Every later check compares against it, so an account
         // change during any await ends the finish.
         long generation = _accountGeneration.Capture();
         if (!SignInFinishStillCurrent(session, generation))
+        {
+            return false;
+        }
+        if (confirmsAccountReadBoundary
+            && !SameAccountId(_auth.ReadAccountSession()?.OwnerUserId, session.OwnerUserId))
         {
             return false;
         }
@@ -770,6 +779,10 @@ public partial class MainWindow : Window
         }
         SeedFoldersWithSession(current.AccessToken, current.AccessTokenExpiresAtUtc,
             current.RefreshToken, current.RefreshTokenExpiresAtUtc, _deviceId, current.ServerUrl);
+        if (updateUi)
+        {
+            RefreshFolderViewModels();
+        }
         return true;
     }
 

@@ -266,17 +266,23 @@ public partial class MainWindow
     /// Opens the join overlay in whichever mode the caller's entry point assumed — the
     /// real scope is only known once the link has been submitted.
     /// </summary>
-    private void OpenJoinFolderOverlay(string? prefilledUrl, bool isAccountLinkAttempt)
+    /// <param name="updateBrowserStatus">False keeps the status line as it is (a link handed over
+    /// from the browser sign-in already says what is happening).</param>
+    private void OpenJoinFolderOverlay(string? prefilledUrl = null, bool isAccountLinkAttempt = false,
+        bool updateBrowserStatus = true)
     {
         JoinWithLinkTitleText.Text = Loc.T(isAccountLinkAttempt
             ? "Main_JoinThisDevice" : "Main_JoinWithLinkTitle");
         JoinWithLinkSubtitleText.Text = Loc.T(isAccountLinkAttempt
             ? "Main_LinkDeviceSubtitle" : "Main_JoinWithLinkSubtitle");
         JoinLinkTextBox.Text = prefilledUrl ?? string.Empty;
-        JoinStatusTextBlock.Text = isAccountLinkAttempt
-            ? Loc.T("Main_ResolvingInvite")
-            : string.Empty;
-        _joinStatusIsDestinationVerdict = false;
+        if (updateBrowserStatus)
+        {
+            JoinStatusTextBlock.Text = isAccountLinkAttempt
+                ? Loc.T("Main_ResolvingInvite")
+                : string.Empty;
+            _joinStatusIsDestinationVerdict = false;
+        }
         // What the entry point assumed; what the server reports can overrule it.
         _joinEntryPointDeclaredAccountLink = isAccountLinkAttempt;
         _joinIsAccountLinkAttempt = isAccountLinkAttempt;

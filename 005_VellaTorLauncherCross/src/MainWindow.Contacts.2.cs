@@ -285,8 +285,17 @@ public partial class MainWindow
     /// Chatter, and reconnect paths keep it so admin changes made from another
     /// own device still reach this device's pending surfaces.
     /// </summary>
-    private async Task<bool> RefreshContactProjectionAsync(bool refreshOutgoingInvitations = true)
+    /// <param name="reloadLocal">Repaint the contact book from the stored snapshot before the fetch.</param>
+    /// <param name="immediate">Same as reloadLocal: show what is stored now, not after the round trip.</param>
+    /// <param name="force">Repaint after the fetch even when the snapshot came back unchanged.</param>
+    /// <param name="forceViewMigration">Same repaint, for callers whose change moved rows between views.</param>
+    private async Task<bool> RefreshContactProjectionAsync(bool refreshOutgoingInvitations = true,
+        bool force = false, bool forceViewMigration = false, bool immediate = false, bool reloadLocal = false)
     {
+        if ((reloadLocal || immediate) && !_isClosing)
+        {
+            RenderContactBook();
+        }
         if (_qaVisualFixtureActive)
         {
             // QA performs no network; retained relay data would replace this run's controlled cohort.
@@ -323,7 +332,12 @@ public partial class MainWindow
 
         // Generation and closing are checked again because the outgoing-invitation await can span
         // an account switch; true means the projection read succeeded and is still current.
-        return refreshed && !_isClosing && _accountGeneration.IsCurrent(accountGeneration);
+        var current = refreshed && !_isClosing && _accountGeneration.IsCurrent(accountGeneration);
+        if (current && (force || forceViewMigration))
+        {
+            RenderContactBook();
+        }
+        return current;
     }
 
     /// <summary>

@@ -293,6 +293,7 @@ public partial class MainWindow : Window
     {
         var view = JoinPreviewPresentation.For(preview, resolved);
         _joinPreviewInviteId = inviteId;
+        _joinPreviewShown = (preview, resolved);
         JoinPreviewFolderText.Text = view.Folder;
         JoinPreviewFromText.Text = view.From;
         JoinPreviewRoleText.Text = view.Role;
@@ -311,6 +312,7 @@ public partial class MainWindow : Window
     private void ResetJoinPreview()
     {
         _joinPreviewInviteId = null;
+        _joinPreviewShown = null;
         _joinPreviewConfirmedInviteId = null;
         JoinPreviewCard.IsVisible = false;
         JoinPreviewFolderText.Text = string.Empty;

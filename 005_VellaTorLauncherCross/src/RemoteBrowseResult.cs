@@ -14,4 +14,7 @@ public sealed record RemoteBrowseResult(
     /// without checking Ok.
     /// </summary>
     public static RemoteBrowseResult Fail(string error) => new(false, error, System.Array.Empty<RemoteBrowseEntry>());
+
+    /// <summary>The browse callbacks' name for <see cref="Fail"/>.</summary>
+    public static RemoteBrowseResult Fault(string error) => Fail(error);
 }

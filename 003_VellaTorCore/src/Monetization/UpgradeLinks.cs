@@ -7,23 +7,26 @@ namespace VellaTor.Core.Monetization;
 /// marketing site instead of force-downloading an installer.</summary>
 public static class UpgradeLinks
 {
-    public static string BuildWaitlistUrl(string baseUrl, string? moment = null, string? targetPlan = null, string? period = null)
-        => BuildAttributedUrl(BuildSiteUrl(baseUrl, "/waitlist"), moment, targetPlan, period);
+    /// <param name="plainLink">The site the link starts from; blank means the default site.</param>
+    /// <param name="utmContent">Names the surface that sent the user, as utm_content.</param>
+    public static string BuildWaitlistUrl(string plainLink, string? moment = null, string? requestedPlan = null, string? utmContent = null, string? period = null)
+        => BuildAttributedUrl(BuildSiteUrl(plainLink, "/waitlist"), moment, requestedPlan, period, utmContent);
 
     /// <summary>
     /// Unlike the waitlist link, the base is only trimmed here: there is no scheme check and no
     /// path is appended.
     /// </summary>
-    public static string BuildPricingUrl(string baseUrl, string? moment = null, string? targetPlan = null, string? period = null)
-        => BuildAttributedUrl(string.IsNullOrWhiteSpace(baseUrl) ? "https://vendor-site.example/pricing" : baseUrl.Trim(), moment, targetPlan, period);
+    public static string BuildPricingUrl(string plainLink, string? moment = null, string? requestedPlan = null, string? utmContent = null, string? period = null)
+        => BuildAttributedUrl(string.IsNullOrWhiteSpace(plainLink) ? "https://vendor-site.example/pricing" : plainLink.Trim(), moment, requestedPlan, period, utmContent);
 
-    static string BuildAttributedUrl(string root, string? moment, string? targetPlan, string? period)
+    static string BuildAttributedUrl(string root, string? moment, string? targetPlan, string? period, string? utmContent = null)
     {
         // src=app is always first, so the query after "?" is never empty.
         var query = new List<string> { "src=app" };
         AddIfPresent(query, "moment", moment);
         AddIfPresent(query, "plan", targetPlan);
         AddIfPresent(query, "period", period);
+        AddIfPresent(query, "utm_content", utmContent);
         return root + "?" + string.Join("&", query);
     }
 

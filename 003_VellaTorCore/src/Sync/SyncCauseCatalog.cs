@@ -133,6 +133,8 @@ public enum SyncCheckCellState {
     Donor = WaitingForDonor,
     Missing = MissingFolder,
     Quarantined = Blocked,
+    // The folder detail's name for a matching cell.
+    Matched = Match,
 }
 
 /// <summary>

@@ -49,34 +49,38 @@ public static class ManualTransferReceiver
     }
 
     /// <summary>Fetch this device's pending offers.</summary>
+    /// <param name="accessTokenRevalidator">The refresh asked after a 401, under its offer-side name.</param>
     public static Task<Outcome> FetchOffersAsync(string serverUrl, Func<Task<string?>> tokenProvider,
-        Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<string, HttpClient> clientFactory, CancellationToken ct = default, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? accessTokenRevalidator = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get, serverUrl.TrimEnd('/') + "/manual-transfers/offers"),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? accessTokenRevalidator);
 
     /// <summary>Accept an offer addressed to this device.</summary>
     public static Task<Outcome> AcceptOfferAsync(string serverUrl, string transferId,
-        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? accessTokenRevalidator = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Post,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/accept"),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? accessTokenRevalidator);
 
     /// <summary>Decline an offer addressed to this device.</summary>
     public static Task<Outcome> DeclineOfferAsync(string serverUrl, string transferId,
-        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Task<string?>> tokenProvider, Func<string, HttpClient> bearerHttpClientFactory, CancellationToken cancellationToken, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Post,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/decline"),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, bearerHttpClientFactory, cancellationToken, backoff, refreshTokenProvider);
 
     /// <summary>
     /// Withdraw a <b>pending offer</b> this account's device sent; the sender-side counterpart of
     /// decline.
     /// </summary>
     public static Task<Outcome> WithdrawOfferAsync(string serverUrl, string transferId,
-        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? accessTokenRevalidator = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Delete,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId)),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? accessTokenRevalidator);
 
     /// <summary>
     /// Download the shared body to <paramref name="sink"/>. <c>Json</c> is empty on success, where

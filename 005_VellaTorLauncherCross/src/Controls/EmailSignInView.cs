@@ -1063,9 +1063,11 @@ public partial class EmailSignInView : UserControl
     }
 
     /// <summary>Shows a localized status and keeps its key for culture changes.</summary>
-    internal void SetLocalizedStatus(string resource, bool visible = true)
+    /// <param name="isFailure">A failure status is shown in the danger tone; any other status clears it.</param>
+    internal void SetLocalizedStatus(string resource, bool visible = true, bool isFailure = false)
     {
         SetStatus(Loc.T(resource), visible);
+        StatusTextBlock.Classes.Set("danger", isFailure);
         // Stored after SetStatus, which clears the key.
         _statusResource = resource;
         _localizedStatusVisible = visible;

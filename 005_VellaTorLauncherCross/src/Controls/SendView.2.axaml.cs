@@ -129,11 +129,30 @@ public partial class SendView
         RaiseSendSettled(sent, message, completedTarget, completedMode);
     }
 
-    public void SetSendFailed(string message, bool canRetry = true, bool danger = false)
+    public void SetSendFailed(string message, bool canRetry = true, bool danger = false,
+        bool restoreRichState = false, bool explainTargetFormatLimit = false,
+        bool toast = true, bool allowResume = true, bool? allowRetry = null)
     {
-        PaintSendFailure(message, canRetry, danger);
+        // allowRetry is the retry switch under its other name; a send that may not resume offers no retry.
+        PaintSendFailure(message, (allowRetry ?? canRetry) && allowResume, danger);
+        // A failed contact clipboard send keeps its captured bundle: show it as ready again so the
+        // retry sends the same rich content instead of an emptied draft.
+        if (restoreRichState && _clipboardBundle is not null)
+        {
+            ClipboardSnapshotStatusText.Text = ClipboardSnapshotReadyText(_clipboardBundle, richWasDiscarded: false);
+            SetClipboardSnapshotTone(ready: true, error: false);
+            ClipboardSnapshotStatusText.IsVisible = true;
+        }
+        // A targeted device send may refuse a format the device cannot take; say so under the
+        // snapshot rather than leave a bare failure.
+        if (explainTargetFormatLimit && _clipboardBundle is not null)
+        {
+            ClipboardSnapshotStatusText.Text = Loc.T("Send_ClipboardTargetUnsupportedFormat");
+            SetClipboardSnapshotTone(ready: false, error: false);
+            ClipboardSnapshotStatusText.IsVisible = true;
+        }
         // Internal container repair owns the composer and keeps the file explicitly actionable for retry.
-        RaiseSendSettled(false, message, _selectedTarget, _operationKind);
+        RaiseSendSettled(false, message, _selectedTarget, _operationKind, toast);
     }
 
     private void PaintSendFailure(string message, bool canRetry, bool danger = false)

@@ -88,7 +88,8 @@ public partial class SendView : UserControl
         bool sent,
         string? message,
         ManualSendTarget target,
-        ManualSendOperationKind kind
+        ManualSendOperationKind kind,
+        bool toast = true
     )
     {
         SendSettled?.Invoke(
@@ -97,7 +98,8 @@ public partial class SendView : UserControl
                 sent,
                 message ?? string.Empty,
                 target,
-                kind
+                kind,
+                toast
             )
         );
     }

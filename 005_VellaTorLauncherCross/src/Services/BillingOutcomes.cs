@@ -3,6 +3,8 @@ namespace VellaTor.Launcher.Cross.Services;
 public enum BillingCheckoutOutcome
 {
     Ok,
+    /// <summary>The checkout caller's name for Ok: a checkout was created.</summary>
+    Created = Ok,
     Unauthorized,
     NotLive,
     Unavailable,

@@ -58,13 +58,13 @@ internal static class ContactOfferPresentation
     /// accepted: the warning line describes the refusal and the flag says whether the contact's key
     /// changed. Without one the offer can be accepted and there is no warning.
     /// </summary>
-    public static (bool CanAccept, string Warning, bool IsKeyChange) Refusal(string? e2eRefusal)
+    public static ContactOfferRefusal Refusal(string? e2eRefusal)
     {
         return e2eRefusal is { } refusal
-            ? (false,
+            ? new(false,
                ManualTransferE2eRefusal.DescribeReceive(refusal),
                ManualTransferE2eRefusal.IsContactKeyChanged(refusal))
-            : (true, string.Empty, false);
+            : new(true, string.Empty, false);
     }
 
     /// <summary>

@@ -1,5 +1,10 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using VellaTor.Core;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross.Services;
 
@@ -60,6 +65,93 @@ internal static class ManualTransferAccountSessionRecovery
         {
             response.Dispose();
             throw;
+        }
+    }
+
+    /// <summary>
+    /// A relay client for <paramref name="service"/>'s device carrying <paramref name="token"/>.
+    /// With <paramref name="checkCurrent"/> every request made through it first rechecks that the
+    /// operation that built it is still current, so a client kept past an account switch sends
+    /// nothing.
+    /// </summary>
+    internal static HttpClient CreateBoundClient(
+        ManualTransferE2eClient service,
+        string token,
+        TimeSpan timeout,
+        Action<CancellationToken>? checkCurrent,
+        CancellationToken ct)
+    {
+        checkCurrent?.Invoke(ct);
+        service.CheckCurrent(ct);
+        HttpMessageHandler handler = new ManualTransferE2eHttpHandler(service, null, ObservePayloadFailure);
+        if (checkCurrent is not null)
+        {
+            handler = new CurrencyCheckingHandler(checkCurrent, ct) { InnerHandler = handler };
+        }
+        var client = ClientVersionInfo.CreateGuardedClient(handler);
+        client.Timeout = timeout;
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token ?? "");
+        client.DefaultRequestHeaders.Add("X-Device-Id", service.DeviceId);
+        return client;
+    }
+
+    /// <summary>
+    /// Refuses a prepared client that no longer belongs to the participant, device and relay the
+    /// preparation resolved: such a client would encrypt for another identity.
+    /// </summary>
+    internal static void RequirePreparedClient(
+        ManualTransferE2eClient service,
+        Guid ownParticipant,
+        string device,
+        string server,
+        CancellationToken ct)
+    {
+        service.CheckCurrent(ct);
+        if (ownParticipant == Guid.Empty ||
+            !string.Equals(service.Participant, ownParticipant.ToString("D"), StringComparison.Ordinal) ||
+            !string.Equals(service.DeviceId, device, StringComparison.Ordinal) ||
+            !string.Equals(
+                service.Relay,
+                ContactClipboardCanonical.NormalizeRelayOrigin(server),
+                StringComparison.Ordinal))
+        {
+            throw new ManualTransferE2eException("manual_e2e_session_changed");
+        }
+    }
+
+    /// <summary>
+    /// Reads the device key pair. A protected store that is unavailable or holds an unreadable key
+    /// is a storage refusal, not a sign-in problem; the key itself is never replaced here.
+    /// </summary>
+    internal static DeviceKeyPair ReadDeviceKey(Func<DeviceKeyPair> read)
+    {
+        try
+        {
+            return read();
+        }
+        catch (SecureStoreException ex)
+        {
+            throw new ManualTransferE2eException(
+                "manual_e2e_protected_storage_unavailable", ex.State.ToString(), inner: ex);
+        }
+    }
+
+    /// <summary>Logs where an encrypted payload failed; only the stage and kind, never content.</summary>
+    internal static void ObservePayloadFailure(ManualTransferPayloadDiagnostic diagnostic)
+    {
+        DiagLog.Warn("MANUAL-E2E",
+            $"payload-failure stage={diagnostic.Stage} kind={diagnostic.Kind}");
+    }
+
+    /// <summary>Runs the currency check before each request leaves.</summary>
+    private sealed class CurrencyCheckingHandler(Action<CancellationToken> checkCurrent, CancellationToken operation)
+        : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(
+            HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            checkCurrent(operation);
+            return base.SendAsync(request, cancellationToken);
         }
     }
 }

@@ -11,6 +11,11 @@ internal enum ContactSecurityMutationStatus
     Stale,
     Blocked,
     Unavailable,
+    // The confirmation path's names: a saved decision is Updated, one already in place is Unchanged.
+    Persisted = Updated,
+    AlreadyApplied = Unchanged,
+    // Saved, but telling the contact failed; this store does not notify, so it never answers it.
+    NotifyFailed = Unavailable + 1,
 }
 
 internal enum ContactSecurityStoragePhase
