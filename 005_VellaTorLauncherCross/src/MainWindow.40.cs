@@ -35,7 +35,7 @@ namespace VellaTor.Launcher.Cross
             HashSet<Guid> Offers,
             bool CompleteRows,
             bool WriteHistory)> PrepareContactClipboardIncomingRefreshAsync(
-            long localId,
+            Guid localId,
             long nowMs,
             Dictionary<string, ContactClipboardOfferDto> incoming,
             HashSet<string> unavailableJournals,

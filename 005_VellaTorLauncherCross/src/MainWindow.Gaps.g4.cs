@@ -328,4 +328,334 @@ public partial class MainWindow : Window
             return RelaySessionProbe.Unreachable;
         }
     }
+
+    /// <summary>
+    /// The account bearer a presence poll reads the roster with: the account token the auth
+    /// service holds for its own relay, or null when it holds none.
+    /// </summary>
+    private static string? ResolveBearerToken(AuthTokenService auth)
+    {
+        var relay = RelayEndpointResolver.ResolveApiBaseUrl(auth.ServerUrl);
+        var token = auth.GetAccountAccessTokenForRelay(relay);
+        return string.IsNullOrWhiteSpace(token) ? null : token;
+    }
+
+    /// <summary>
+    /// The user id this device knows for a relay: the owner of the account session when that
+    /// session belongs to the relay, else the user id stored in settings for the same server.
+    /// </summary>
+    private string? ReadKnownUserId(string server)
+    {
+        var session = _auth.ReadAccountSession();
+        if (session is not null && !string.IsNullOrWhiteSpace(session.OwnerUserId) &&
+            _auth.SessionAllowsRelay(session, server))
+            return session.OwnerUserId.Trim();
+        var settings = _settingsService.Raw;
+        return settings is not null && !string.IsNullOrWhiteSpace(settings.UserId) &&
+            string.Equals(
+                RelayEndpointResolver.ResolveApiBaseUrl((settings.ServerUrl ?? string.Empty).Trim().TrimEnd('/')),
+                server,
+                StringComparison.OrdinalIgnoreCase)
+            ? settings.UserId.Trim()
+            : null;
+    }
+
+    /// <summary>The unexpired token the folder's agent holds for this relay; empty otherwise.</summary>
+    private string ReadFolderAccessToken(string server, string folderPath) =>
+        _auth.GetFolderAccessTokenForRelay(folderPath, server);
+
+    /// <summary>
+    /// Builds the folder-key handoff step of an agent start: for every folder handed in, while the
+    /// account generation and the start request are still current and the caller's predicate
+    /// holds, the verified folder key is written where the folder's agent reads it. A folder
+    /// without a readable key is skipped; its agent waits for the key through folder-key
+    /// maintenance.
+    /// </summary>
+    private Action<IReadOnlyList<FolderEntry>> PrepareStartupFolderKeyHandoffs(
+        long generation,
+        string? ownerUserId,
+        string? deviceId,
+        string serverUrl,
+        int? startEpoch,
+        Func<FolderEntry, bool>? isFolderCurrent = null)
+    {
+        bool IsCurrent() =>
+            !_isClosing &&
+            _accountGeneration.IsCurrent(generation) &&
+            (startEpoch is not { } epoch || Volatile.Read(ref _agentStartRequestEpoch) == epoch);
+
+        return folders =>
+        {
+            foreach (var folder in folders)
+            {
+                if (!IsCurrent()) return;
+                if (isFolderCurrent is not null && !isFolderCurrent(folder)) continue;
+                var folderId = (folder.FolderId ?? string.Empty).Trim();
+                if (folderId.Length == 0) continue;
+                var store = _folderKeyStore ??= FolderKeyStore.Create();
+                var read = store.ReadFolderKey(folderId);
+                if (read.State != SecureStoreState.Found || read.Value is null)
+                {
+                    if (read.IsFailure &&
+                        !store.IsFolderRecipientPending(ownerUserId ?? string.Empty, serverUrl, deviceId ?? string.Empty, folderId))
+                        DiagLog.Warn("E2E", $"startup key handoff skipped for {folderId}: protected store {read.State}");
+                    continue;
+                }
+                if (!IsCurrent()) return;
+                try
+                {
+                    WriteGlobalFolderKeyHandoff(folderId, read.Value);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+                {
+                    DiagLog.Warn("E2E", $"startup key handoff failed for {folderId}: {ex.GetType().Name}");
+                }
+            }
+        };
+    }
+
+    /// <summary>
+    /// Read states of the folder-key store under the names the E2E enable pass compares: a
+    /// legacy record the store normalized reads back as Corrupt in the current format.
+    /// </summary>
+    private static class SecureStoreReadState
+    {
+        internal const SecureStoreState LegacyNormalized = SecureStoreState.Corrupt;
+    }
+
+    // The folder E2E work of the current account: its relay, its account bearer, the folder-key
+    // maintenance cancellation and the device-key publication binding it runs under.
+    private string serverUrl => RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl);
+
+    private string accessToken => _auth.GetAccountAccessTokenForRelay(serverUrl);
+
+    private CancellationToken cancellationToken => _folderKeyMaintenanceCts.Token;
+
+    private DeviceE2ePublicationBinding publicationBinding => CaptureDeviceE2ePublicationBinding();
+
+    /// <summary>
+    /// The folder E2E work may go on while the window is open, folder-key maintenance is not
+    /// cancelled and the device-key publication binding is still the current one.
+    /// </summary>
+    private bool CurrentWork() =>
+        !_isClosing &&
+        !cancellationToken.IsCancellationRequested &&
+        IsPublicationBindingCurrent(publicationBinding);
+
+    /// <summary>
+    /// The history row of one file received into this account's Received folder. The saved time
+    /// is read as UTC, an unreadable one sorting last; the row opens the saved copy only while a
+    /// saved receipt's file is still on disk and shows the missing-copy note otherwise.
+    /// </summary>
+    private TransferViewModel BuildReceivedTransferRow(ReceivedTransferRecord record)
+    {
+        var savedAt = DateTimeOffset.TryParse(
+            record.SavedAtUtc,
+            System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal,
+            out var parsed)
+            ? parsed
+            : DateTimeOffset.MinValue;
+        var (path, missing) = ReceivedRowFile(record);
+        return new TransferViewModel
+        {
+            Id = record.Id,
+            FileName = record.FileName,
+            Direction = TransferDirection.Received,
+            ContentKind = TransferContentKind.File,
+            DeviceName = record.SenderDeviceName,
+            SizeBytes = record.SizeBytes,
+            SizeText = LauncherHelpers.FormatSize(record.SizeBytes),
+            CreatedAtUtc = savedAt,
+            TimeAgo = LauncherHelpers.FormatTimeAgo(savedAt),
+            Status = "received",
+            LocalPath = path,
+            LocalFileMissing = missing,
+            NoteText = record.NoteText,
+        };
+    }
+
+    /// <summary>
+    /// Loads the preview of one clipboard history row for the transfer context it was published
+    /// under: the account's own clipboard event from the relay, or an accepted contact item from
+    /// this device's encrypted history content. A row of a context that is no longer current, or
+    /// without readable content, previews as unavailable.
+    /// </summary>
+    private async Task<ClipboardHistoryPreview> LoadClipboardHistoryAsync(
+        ClipboardHistorySource source,
+        TransferOperationContext context,
+        CancellationToken cancellationToken)
+    {
+        if (!IsCurrentTransferContext(context))
+            return ClipboardHistoryPreview.Unavailable();
+        switch (source)
+        {
+            case ClipboardHistorySource.OwnEvent own when own.EventId > 0:
+                return await _clipboardSync.ReadHistoryPreviewAsync(own.EventId, cancellationToken).ConfigureAwait(true);
+            case ClipboardHistorySource.AcceptedContact accepted when accepted.Record.HasLocalContent:
+                var now = ContactClipboardNowUnixMs();
+                using (var bundle = await Task.Run(() =>
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    return _contactClipboardHistory.ReadContent(context, accepted.Record.Participant, accepted.Record, now);
+                }, cancellationToken).ConfigureAwait(true))
+                {
+                    return bundle is null || !IsCurrentTransferContext(context)
+                        ? ClipboardHistoryPreview.Unavailable()
+                        : ClipboardHistoryPreview.FromBundle(bundle);
+                }
+            default:
+                return ClipboardHistoryPreview.Unavailable();
+        }
+    }
+
+    /// <summary>
+    /// Applies one batch-history source's refresh attempt to its snapshot under the captured
+    /// context. A page that was read replaces the rows; the attempt's state is then recorded
+    /// (states other than Succeeded keep the rows). False when the snapshot refused the attempt
+    /// as belonging to another owner or an older request.
+    /// </summary>
+    private static bool ApplyBatchHistoryRefreshAttempt(
+        TransferSourceSnapshot<TransferViewModel> source,
+        TransferSourceRequest request,
+        TransferSourceRefreshState state,
+        List<TransferViewModel> rows,
+        bool pageRead,
+        ref TransferOperationContext current)
+    {
+        if (state == TransferSourceRefreshState.Succeeded)
+            return source.TryCommit(request, current, state, pageRead ? rows : source.RowsFor(current));
+        if (pageRead && !source.TryCommit(request, current, TransferSourceRefreshState.Succeeded, rows))
+            return false;
+        return source.TryCommit(request, current, state);
+    }
+
+    /// <summary>
+    /// Grants the joining device this account's contact-clipboard custody as part of approving
+    /// its join request, under this device's own key: a grant stuck behind an earlier prepared
+    /// grant is recovered first (its code shown once), and a retry after a refused protected
+    /// store retries that store before approving again. Any step that cannot run answers Failed
+    /// with its cause; nothing is granted then.
+    /// </summary>
+    private async Task<ContactClipboardDeviceGrantOutcome> ApproveJoinWithContactCustodyAsync(
+        PendingJoinRequest request,
+        string comparedJoiningDeviceCode,
+        string serverUrl,
+        string? accessToken,
+        CancellationToken cancellationToken,
+        bool retryProtectedStorage,
+        bool isMembershipApproval)
+    {
+        static ContactClipboardDeviceGrantOutcome Failed(string cause) =>
+            new(ContactClipboardDeviceGrantStatus.Failed, cause, FailureCause: cause);
+
+        if (!Guid.TryParse(request.JoinRequestId, out var joinRequestId) || joinRequestId == Guid.Empty)
+            return Failed("join_request_invalid");
+        if (string.IsNullOrWhiteSpace(request.JoiningE2ePublicKey))
+            return Failed("joining_device_key_missing");
+        if (string.IsNullOrWhiteSpace(accessToken))
+            return Failed("account_session_unavailable");
+        var (coordinator, miss) = await TryCreateContactClipboardCoordinatorAsync(cancellationToken).ConfigureAwait(true);
+        if (coordinator is null)
+            return Failed("contact_clipboard_" + miss.ToString().ToLowerInvariant());
+
+        async Task<IReadOnlyCollection<Guid>> ListPendingAsync(CancellationToken ct) =>
+            await ListPendingJoinRequestIdsAsync(serverUrl, accessToken, ct).ConfigureAwait(true)
+            ?? throw new InvalidOperationException("The pending join requests could not be listed.");
+
+        Task ShowRecoveredCodeAsync(string code) =>
+            ShowContactDeviceGrantCodeAsync(
+                code,
+                asKeyRequest: false,
+                keyApproved: false,
+                cancellationToken,
+                requestId: null,
+                apiServerUrl: serverUrl,
+                joiningDeviceName: request.JoiningDeviceName);
+
+        try
+        {
+            _folderKeyStore ??= FolderKeyStore.Create();
+            using var grantingDevice = _folderKeyStore.GetOrCreateDeviceKeyPair();
+            return retryProtectedStorage
+                ? await coordinator.RetryProtectedStorageAndApproveAsync(
+                    joinRequestId,
+                    request.JoiningDeviceId,
+                    request.JoiningE2ePublicKey,
+                    comparedJoiningDeviceCode,
+                    grantingDevice,
+                    ListPendingAsync,
+                    ShowRecoveredCodeAsync,
+                    cancellationToken,
+                    isMembershipApproval).ConfigureAwait(true)
+                : await coordinator.ApproveJoiningDeviceRecoveringAsync(
+                    joinRequestId,
+                    request.JoiningDeviceId,
+                    request.JoiningE2ePublicKey,
+                    comparedJoiningDeviceCode,
+                    grantingDevice,
+                    ListPendingAsync,
+                    ShowRecoveredCodeAsync,
+                    cancellationToken,
+                    isMembershipApproval).ConfigureAwait(true);
+        }
+        catch (InvalidOperationException ex)
+        {
+            DiagLog.Warn("JOIN", $"contact custody grant for joinRequest={request.JoinRequestId} not made: {ex.Message}");
+            return Failed("grant_step_unavailable");
+        }
+    }
+
+    /// <summary>
+    /// An authenticated account refresh begun under <paramref name="generation"/> may still
+    /// complete only while the window is open, the account generation, the typed relay address
+    /// and the transfer context are unchanged, and the account session is unexpired and belongs
+    /// to this context's device; the session is handed back then.
+    /// </summary>
+    private bool CanCompleteAuthenticatedAccountRefresh(
+        long generation,
+        string rawEndpoint,
+        TransferOperationContext context,
+        out AgentAuthSessionFile? currentSession)
+    {
+        currentSession = null;
+        if (_isClosing ||
+            !_accountGeneration.IsCurrent(generation) ||
+            !string.Equals((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'), rawEndpoint, StringComparison.Ordinal) ||
+            !IsCurrentTransferContext(context))
+            return false;
+        var session = _auth.ReadAccountSession();
+        if (session is null ||
+            string.IsNullOrWhiteSpace(session.AccessToken) ||
+            session.AccessTokenExpiresAtUtc <= DateTimeOffset.UtcNow ||
+            !string.Equals(session.DeviceId, context.DeviceId, StringComparison.Ordinal))
+            return false;
+        currentSession = session;
+        return true;
+    }
+
+    /// <summary>
+    /// Resumes the sync this launch found persisted (signed in, folders configured, not stopped by
+    /// the user) once the upload ledger lets folder agents run. True when nothing is left to
+    /// resume: sync runs or starts, the user stopped it, or there is nothing to start. False while
+    /// the ledger still blocks the agents; with <paramref name="growLedgerOnBlock"/> the ledger is
+    /// asked to check again so the next retry sees its fresh state.
+    /// </summary>
+    private async Task<bool> ResumePersistedSyncOnLaunchAsync(bool growLedgerOnBlock)
+    {
+        if (_isClosing || _syncStoppedByUser)
+            return true;
+        if (!IsSignedIn || _folders.Count == 0)
+            return true;
+        if (_folderRunner.IsRunning || _folderRunner.HasPendingStart)
+            return true;
+        if (UploadLedgerStartup.BlocksFolderAgents)
+        {
+            if (growLedgerOnBlock)
+                await UploadLedgerStartup.RetryNow().ConfigureAwait(true);
+            if (UploadLedgerStartup.BlocksFolderAgents || _isClosing)
+                return false;
+        }
+        return await StartAllAgentsAsync().ConfigureAwait(true);
+    }
 }

@@ -87,7 +87,7 @@ internal static class NativeTesterIdentityService
     /// The lower-case hex SHA-256 and the size of a file up to <see cref="MaxHashedFileBytes"/>;
     /// null for a larger file or one that cannot be read.
     /// </summary>
-    public static async Task<(string Sha256, long SizeBytes)?> HashSmallFileAsync(string path, CancellationToken ct = default)
+    public static async Task<(string ContentHash, long SizeBytes)?> HashSmallFileAsync(string path, CancellationToken ct = default)
     {
         try
         {
