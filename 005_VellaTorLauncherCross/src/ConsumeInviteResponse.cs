@@ -18,4 +18,6 @@ public sealed record ConsumeInviteResponse
     public string? E2eFolderKeyCiphertext { get; init; }
     public string? E2eFolderKeyNonce { get; init; }
     public string? JoinRequestId { get; init; }
+    /// <summary>The secret the joining device polls its pending join request with.</summary>
+    public string? PollToken { get; init; }
 }

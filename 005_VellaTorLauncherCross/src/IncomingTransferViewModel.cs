@@ -8,6 +8,8 @@ internal sealed class IncomingTransferViewModel
     /// SizeBytes, not computed from it here.
     /// </summary>
     public string Id { get; set; } = "";
+    /// <summary>The relay transfer id (the row's <see cref="Id"/>).</summary>
+    public string TransferId => Id;
     public string FileName { get; set; } = "";
     public long SizeBytes { get; set; }
     public string SenderDeviceName { get; set; } = "";

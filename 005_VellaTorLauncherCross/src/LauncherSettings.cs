@@ -41,4 +41,23 @@ public sealed record LauncherSettings(
     ClipboardHistoryDeletePreference? ClipboardHistoryDeletePreference = null,
     List<StoppedFolderBinding>? StoppedFolderBindings = null,
     string? ClipboardPendingOffUserId = null,
-    long ClipboardPendingOffStampMs = 0);
+    long ClipboardPendingOffStampMs = 0)
+{
+    // Settable: an account reset empties the folder list and re-points the routing device id
+    // in place before the one synchronous save.
+    public string DeviceId { get; set; } = DeviceId;
+
+    public List<FolderEntry> Folders { get; set; } = Folders;
+
+    /// <summary>The account's own user id as the account session reported it (trimmed, lowercase).</summary>
+    public string? AccountUserId { get; set; }
+
+    /// <summary>Where the account inbox poll resumes; 0 polls the account's inbox from its start.</summary>
+    public long AccountPollInboxCursor { get; set; }
+
+    /// <summary>
+    /// A record captured for a launcher that never verified an account carries the pristine flag
+    /// in EmailSkipped (see MainWindow.CaptureSettingsRecord).
+    /// </summary>
+    public bool IsPristine() => EmailSkipped;
+}

@@ -166,7 +166,7 @@ public partial class MainWindow : Window
     // Builds the name client: the account bearer is resolved fresh on each call, the legacy
     // X-Api-Token client is only offered while the stored relay token still matches the one
     // captured by the caller, and a refreshed account session supplies a new bearer on demand.
-    private AccountNameClient BuildAccountNameClient(string apiServerUrl, string legacyToken, Func<bool>? isCurrent = null)
+    private AccountNameClient BuildAccountNameClient(string apiServerUrl, string legacyToken = "", Func<bool>? isCurrent = null)
     {
         return new AccountNameClient(
             // Resolve the current stored account token, not a captured rename-time value.

@@ -363,8 +363,11 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ForgetClipboardSwitchForAccountChange(bool keepPendingOffForLeavingAccount = false)
+    private void ForgetClipboardSwitchForAccountChange(bool keepPendingOffForLeavingAccount = false, bool disableSync = false)
     {
+        // disableSync: the caller leaves the account, so the clipboard service stops as well.
+        if (disableSync)
+            _clipboardSync.Disable();
         // Pending-off is kept only for the leaving account, and only when a self-disable was in
         // flight.
         _clipboardPendingOffUserId = keepPendingOffForLeavingAccount && _clipboardSelfDisablePending

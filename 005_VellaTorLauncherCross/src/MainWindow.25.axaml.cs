@@ -691,7 +691,7 @@ public partial class MainWindow : Window
     /// when asked, the composer. A newer attempt makes an older one stale, so
     /// its late reports and completion are skipped.
     /// </summary>
-    internal long BeginShareUpload(ShareUploadRequest request, bool paintComposer)
+    internal long BeginShareUpload(ShareUploadRequest request, bool paintComposer = false)
     {
         // An attempt of 0 is never current, so callers that get 0 see all later reports and
         // completions ignored.
@@ -842,7 +842,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Same gate as CompleteShareUploadUi, but shows the Failed state.
     /// </summary>
-    internal void FailShareUploadUi(long attempt, string message, bool canRetry = true)
+    internal void FailShareUploadUi(long attempt, string message, bool allowRetry = true)
     {
         if (!IsCurrentShareUpload(attempt) || !_uploadInProgress) return;
         _uploadInProgress = false;
@@ -850,7 +850,7 @@ public partial class MainWindow : Window
         ShareLinkStatusText.IsVisible = true;
         // The create button is enabled again so the user can start a new attempt after a failure.
         ShareLinkCreateButton.IsEnabled = true;
-        if (_shareUploadOwnsComposer) _manualSendView.SetLinkUploadFailed(message, canRetry);
+        if (_shareUploadOwnsComposer) _manualSendView.SetLinkUploadFailed(message, allowRetry);
         ShowUploadPill(UploadPillState.Failed, 0);
     }
 }

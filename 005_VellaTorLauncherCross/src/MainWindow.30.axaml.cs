@@ -67,5 +67,23 @@ public partial class MainWindow : Window
 
     /// <summary>One share upload's inputs.</summary>
     internal sealed record ShareUploadRequest(
-        string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText, bool FromSend);
+        string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText, bool FromSend = true,
+        bool SendLinkEmail = false)
+    {
+        /// <summary>
+        /// A share of a ready local file or folder: the server is given when the upload starts,
+        /// recipient and expiry through the initializer. Title and hint head the share overlay.
+        /// </summary>
+        public ShareUploadRequest(string FilePath, string Title, string Hint, bool IsFolder)
+            : this(string.Empty, FilePath, string.Empty, 0, string.Empty, false)
+        {
+            this.Title = Title;
+            this.Hint = Hint;
+            this.IsFolder = IsFolder;
+        }
+
+        public string? Title { get; init; }
+        public string? Hint { get; init; }
+        public bool IsFolder { get; init; }
+    }
 }

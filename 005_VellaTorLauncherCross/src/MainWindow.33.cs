@@ -101,7 +101,8 @@ public partial class MainWindow : Window
     }
 
     // Remembers the hint state so it can be redrawn when the culture changes.
-    private void SetWaitingForApprovalHint(string? joiningDeviceName, bool removeOldDevice, bool notSaved)
+    private void SetWaitingForApprovalHint(string? joiningDeviceName, bool removeOldDevice, bool notSaved = false,
+        bool waitingForQuota = false)
     {
         _waitingHintDeviceName = joiningDeviceName;
         _waitingHintRemoveOldDevice = removeOldDevice;
@@ -118,6 +119,9 @@ public partial class MainWindow : Window
             Closed += (_, _) => Loc.Instance.CultureChanged -= RelocalizeWaitingForApprovalHint;
         }
         WaitingForApprovalHintText.Text = ComposeWaitingForApprovalHint(joiningDeviceName, removeOldDevice, notSaved);
+        // A join held by the plan's device limit says so after the approval line.
+        if (waitingForQuota)
+            WaitingForApprovalHintText.Text += " " + Loc.T("SignIn_Error_PlanDeviceLimit");
     }
 
     // Switches the hint to the not-saved wording, keeping the joining name and remove option.

@@ -296,6 +296,7 @@ namespace VellaTor.Launcher.Cross
                 // The receipt scope is captured before the fetch and compared again after it;
                 // pending-sent tracking is skipped if the scope changed during the await.
                 var deliveryReceiptScope = DeliveryReceiptScope();
+                using var httpClient = _auth.BuildBearerClient(accessToken, RelayRequestTimeout);
                 var manualRows = new List<(DateTimeOffset Value, TransferViewModel Item)>();
                 var sentHistoryItems = new List<ManualTransferDto>();
                 var manualState = await LoadManualTransfersAsync(

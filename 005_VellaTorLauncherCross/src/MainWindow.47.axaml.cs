@@ -47,7 +47,12 @@ public partial class MainWindow : Window
     {
         Uploading,
         Done,
-        Failed
+        Failed,
+        /// <summary>The link was refused (by the server's policy or the recipient); nothing to retry.</summary>
+        Declined,
+        /// <summary>Names used by the pill's visibility rules for the same states.</summary>
+        Working = Uploading,
+        Success = Done,
     }
 
     internal enum CollaboratorCapacityRoute

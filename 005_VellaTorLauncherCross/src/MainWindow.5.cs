@@ -610,7 +610,7 @@ public partial class MainWindow : Window
                         accepted.Record with { HasLocalContent = false },
                         null,
                         lifecycle,
-                        new());
+                        new Dictionary<Guid, string>());
                 PublishTransferProjection(context);
             }
             ShowToast(T("Main_ToastTitle_Send"),

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         {
             var bearers = CreateManualTransferBearerProviders(baseUrl, providedLifecycle, true);
             Func<Task<string>> tokenProvider = () => bearers.Item1();
-            Func<string, HttpClient> httpFactory = _ => bearers.Item3();
+            Func<string, HttpClient> httpFactory = token => bearers.Item3(token, RelayRequestTimeout);
 
             var download = await Core.Transfers.ManualTransferReceiver.DownloadAsync(
                 baseUrl, transferId, tokenProvider, httpFactory,

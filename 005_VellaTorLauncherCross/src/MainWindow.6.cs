@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         // True only while the same account is signed in and no later RefreshRelayUsageAsync has
         // begun. Every await below is followed by this check.
         bool IsCurrent() =>
-            generation.StillCurrent() && _relayUsageRefreshGeneration.IsCurrent(requestGeneration);
+            _accountGeneration.IsCurrent(generation) && _relayUsageRefreshGeneration.IsCurrent(requestGeneration);
 
         // Runs the UI update only when the request is still current and reports whether it ran, so
         // callers can log a discarded result.
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var response = await _shareLinkCoordinator.ListAsync(CancellationToken.None);
+        var response = await _shareLinkCoordinator.ListAsync(serverUrl, CancellationToken.None);
         // A null response means the list could not be fetched. It gets its own "unavailable"
         // footnote, unlike an empty list.
         if (response is null)
@@ -595,8 +595,13 @@ public partial class MainWindow : Window
         ShareLinkStatusText.IsVisible = true;
     }
 
-    private void SetShareLinkStage(bool created)
+    private void SetShareLinkStage(bool created = false, bool showResult = true)
     {
+        // showResult false keeps the result line (status and link) hidden while the stage resets.
+        if (!showResult)
+        {
+            ShareLinkStatusText.IsVisible = false;
+        }
         ShareLinkCancelButton.IsVisible = !created;
         ShareLinkCreateButton.IsVisible = !created;
         ShareLinkRevokeButton.IsVisible = created;

@@ -538,8 +538,12 @@ public partial class MainWindow : Window
         String bodyKey,
         Object?[]? args = null,
         Boolean failure = false,
-        Boolean userAction = true)
+        Boolean userAction = true,
+        Boolean error = false,
+        Boolean isError = false)
     {
+        // error and isError are the names other pieces use for the same failure styling.
+        failure = failure || error || isError;
         var values = args ?? Array.Empty<Object?>();
         var title = VellaTor.Core.Localization.Loc.T(titleKey);
         var body = VellaTor.Core.Localization.Loc.TF(bodyKey, values);

@@ -14,4 +14,16 @@ internal sealed record ShareLinkLocalContent(
     /// shows only the type name.
     /// </summary>
     public override string ToString() => "ShareLinkLocalContent";
+
+    /// <summary>
+    /// The kind of content the link carries, read from the original file name: plain-text files
+    /// are Text, common image types Image, everything else File.
+    /// </summary>
+    internal MainWindow.TransferClipboardClass ClipboardClass =>
+        System.IO.Path.GetExtension(OriginalFileName ?? string.Empty).ToLowerInvariant() switch
+        {
+            ".txt" or ".md" or ".csv" or ".log" => MainWindow.TransferClipboardClass.Text,
+            ".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp" or ".webp" or ".tif" or ".tiff" => MainWindow.TransferClipboardClass.Image,
+            _ => MainWindow.TransferClipboardClass.File,
+        };
 }

@@ -40,4 +40,18 @@ public sealed class ShareLinkSummaryViewModel
     /// </summary>
     public bool CanCopyLink => !string.IsNullOrWhiteSpace(Url);
     public bool CanRevealFile => !string.IsNullOrWhiteSpace(SourcePath);
+    /// <summary>"Created ... ago" line.</summary>
+    public string CreatedText { get; set; } = "";
+    /// <summary>"Expires in ..." line.</summary>
+    public string ExpiresText { get; set; } = "";
+    /// <summary>Active, expired or revoked, as shown to the user.</summary>
+    public string StatusText { get; set; } = "";
+    /// <summary>Downloads used of the allowed number.</summary>
+    public string DownloadText { get; set; } = "";
+    /// <summary>Whether the row's actions (copy, revoke, reveal) accept clicks.</summary>
+    public bool ActionsEnabled { get; set; } = true;
+    /// <summary>The link URL without its fixed link prefix, for display.</summary>
+    public string? ShortUrl { get; set; }
+    /// <summary>Whether the file name line is shown (hidden for content that is shown in full).</summary>
+    public bool FileNameVisible { get; set; } = true;
 }

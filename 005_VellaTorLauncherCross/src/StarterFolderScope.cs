@@ -16,7 +16,26 @@ public sealed record FolderEntry(
     bool RootMissingParked = false,
     FolderAccessRemovalReason AccessRemovalReason =
         FolderAccessRemovalReason.None,
-    bool StarterFolder = false);
+    bool StarterFolder = false)
+{
+    /// <summary>An empty entry, filled through the initializer aliases below. Internal so JSON keeps
+    /// binding through the positional constructor.</summary>
+    internal FolderEntry() : this(string.Empty, string.Empty, string.Empty)
+    {
+    }
+
+    /// <summary>The folder id (alias of <see cref="FolderId"/>).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Id => FolderId;
+
+    /// <summary>The local folder path (alias of <see cref="LocalPath"/>).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Path { get => LocalPath; init => LocalPath = value; }
+
+    /// <summary>The folder's display name (alias of <see cref="DisplayName"/>).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Name { get => DisplayName; init => DisplayName = value; }
+}
 public sealed record StoppedFolderBinding(
     string UserId,
     string ServerUrl,

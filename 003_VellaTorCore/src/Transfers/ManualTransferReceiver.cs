@@ -85,18 +85,20 @@ public static class ManualTransferReceiver
     /// </summary>
     public static Task<Outcome> DownloadAsync(string serverUrl, string transferId,
         Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory,
-        Func<Stream, CancellationToken, Task> sink, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Stream, CancellationToken, Task> sink, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/download")
             { Headers = { { ManualTransferE2eProtocol.LifetimeHeader, ManualTransferLifetimeSupport.ExtendedProfile } } },
-            readBody: false, sink, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: false, sink, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync);
 
     /// <summary>Acknowledge that this device finished downloading a transfer.</summary>
     public static Task<Outcome> AckAsync(string serverUrl, string transferId,
-        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Post,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/ack"),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync);
 
     // Idle caps for response bodies: the bulk one for the download body, the default one for the
     // small text bodies. The overrides are test hooks.

@@ -17,7 +17,8 @@ namespace VellaTor.Launcher.Cross.Controls;
 
 public partial class SendView
 {
-    public void SetSendInProgress(string message, bool keepBatchProgress = false)
+    public void SetSendInProgress(string message, bool keepBatchProgress = false, bool indeterminate = true,
+        bool showProgress = true)
     {
         // Starting or resuming a send owns the composer. Invalidate any older file-acquisition retry so a late cancellation or
         // grant completion cannot reopen this same draft later (which would duplicate the first enqueued item).
@@ -38,10 +39,12 @@ public partial class SendView
         if (_operationKind == ManualSendOperationKind.None)
             _operationKind = _contentMode == SendContentMode.Clipboard ? ManualSendOperationKind.Clipboard : ManualSendOperationKind.File;
         SendProgressPanel.IsVisible = true;
-        SendProgressBar.IsVisible = true;
+        // showProgress false: a send without byte progress (a clipboard publish) shows only its
+        // status line.
+        SendProgressBar.IsVisible = showProgress;
         // Indeterminate until real byte progress arrives; the percent text stays empty so no
-        // misleading 0% is shown.
-        SendProgressBar.IsIndeterminate = true;
+        // misleading 0% is shown. A caller that reports its own steps asks for a determinate bar.
+        SendProgressBar.IsIndeterminate = indeterminate;
         SendProgressBar.Value = 0;
         PaintStatusText(message);
         SendProgressPercent.Text = string.Empty;
@@ -325,7 +328,7 @@ public partial class SendView
     // Fail-closed replica state: a copied snapshot may outlive its destinations and phase before this controller is brought back
     // into sync. A failure needs no security review, but it must revoke that stale snapshot and its destination immediately.
     // A running send/link composer remains owned by the operation the user started; creation validates its snapshot later.
-    public void SetClipboardSnapshotFailed(string message, bool isError = true)
+    public void SetClipboardSnapshotFailed(string message, bool isError = true, bool allowRetry = false)
     {
         // Same gate as SetClipboardSnapshot: a running send keeps its snapshot and validates it
         // itself.
@@ -336,6 +339,8 @@ public partial class SendView
         ClipboardSnapshotStatusText.Text = message;
         SetClipboardSnapshotTone(ready: false, error: isError);
         ClipboardSnapshotStatusText.IsVisible = true;
+        // A failure that a new read can fix (clipboard busy or unreadable) offers the retry button.
+        ManualSendRetryButton.IsVisible = allowRetry;
         UpdateUi();
     }
 

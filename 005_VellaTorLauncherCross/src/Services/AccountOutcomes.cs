@@ -28,4 +28,10 @@ public enum AccountResetOutcome
     TimedOut,
     ServerUnreachable,
     Error,
+    /// <summary>The account was already deleted (410 Gone): nothing is left to reset.</summary>
+    AlreadyDeleted,
+    /// <summary>The server does not know the account (404).</summary>
+    UnknownAccount,
+    /// <summary>The request's session was rejected as malformed (400).</summary>
+    InvalidSession,
 }

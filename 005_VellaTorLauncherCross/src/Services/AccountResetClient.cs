@@ -39,6 +39,9 @@ public sealed class AccountResetClient
                 HttpStatusCode.Unauthorized => AccountResetOutcome.Unauthorized,
                 HttpStatusCode.Forbidden => AccountResetOutcome.DeviceRevoked,
                 HttpStatusCode.Conflict => AccountResetOutcome.OwnershipTransferRequired,
+                HttpStatusCode.Gone => AccountResetOutcome.AlreadyDeleted,
+                HttpStatusCode.NotFound => AccountResetOutcome.UnknownAccount,
+                HttpStatusCode.BadRequest => AccountResetOutcome.InvalidSession,
                 >= HttpStatusCode.InternalServerError => AccountResetOutcome.ServerUnreachable,
                 _ => AccountResetOutcome.Error,
             };

@@ -191,4 +191,56 @@ public sealed partial class AuthTokenService
         return expectedOwnerUserId is null
             || string.Equals(session.OwnerUserId, expectedOwnerUserId, StringComparison.Ordinal);
     }
+
+    /// <summary>
+    /// The device id a token refresh runs under: the session's device id, then the refresh state's,
+    /// then the settings id. Placeholders and malformed ids are skipped; null when none is usable.
+    /// </summary>
+    public static string? ResolveRefreshDeviceId(string? sessionDeviceId, AgentAuthSessionFile? state, string? deviceId)
+    {
+        foreach (var candidate in new[] { sessionDeviceId, state?.DeviceId, deviceId })
+        {
+            if (!IsPlaceholderDeviceId(candidate) && DeviceAuthContracts.IsValidDeviceId(candidate))
+                return candidate!.Trim();
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Startup preparation of one folder's agent session from the shared account session: a folder
+    /// whose membership the relay did not confirm is marked for rejoin; a member folder gets the
+    /// account session written into its own session file under this device. The read returns no
+    /// session when the account session is missing or belongs to another relay.
+    /// </summary>
+    internal StartupFolderSessionRead PrepareStartupFolderSession(
+        FolderEntry folder,
+        string owner,
+        string device,
+        string relay,
+        bool member,
+        Func<bool> current)
+    {
+        var session = ReadAccountSession();
+        if (session is null || !SessionAllowsRelay(session, relay))
+            return new StartupFolderSessionRead(null!, null, false);
+        if (!member)
+            return new StartupFolderSessionRead(session, null, true);
+        if (!current())
+            return new StartupFolderSessionRead(session, null, false);
+        var written = WriteAgentAuthSession(
+            session.AccessToken,
+            session.AccessTokenExpiresAtUtc,
+            session.RefreshToken,
+            session.RefreshTokenExpiresAtUtc,
+            folder.LocalPath,
+            device,
+            string.IsNullOrWhiteSpace(owner) ? session.OwnerUserId : owner,
+            activateCurrentFolderProfile: false,
+            pruneUnreferencedFolderStates: false,
+            serverUrl: relay);
+        return new StartupFolderSessionRead(
+            session,
+            written ? ReadAgentAuthSession(folder.LocalPath) : null,
+            false);
+    }
 }

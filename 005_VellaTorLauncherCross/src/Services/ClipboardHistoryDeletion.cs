@@ -143,7 +143,8 @@ internal sealed class ClipboardHistoryDeletion
             // while a prompt or request is pending.
             if (!Current()) return ClipboardHistoryDeleteOutcome.Ignored;
             var decision = shouldConfirm ? await confirm() : new ClipboardHistoryDeleteDecision(true, false);
-            if (!decision.Confirmed || !Current()) return ClipboardHistoryDeleteOutcome.Ignored;
+            if (!Current()) return ClipboardHistoryDeleteOutcome.Ignored;
+            if (!decision.Confirmed) return ClipboardHistoryDeleteOutcome.Cancelled;
             var deleted = await delete(cancellationToken);
             // A stale result is reported as Ignored even if the server deleted the row, so an old
             // outcome is not shown in a newer view.

@@ -31,6 +31,8 @@ internal enum ClipboardHistoryDeleteOutcome
     Failed,
     Deleted,
     DeletedPreferenceNotSaved,
+    /// <summary>The user declined the delete confirmation.</summary>
+    Cancelled,
 }
 
 /// <summary>

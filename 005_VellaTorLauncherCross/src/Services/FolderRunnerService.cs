@@ -1143,9 +1143,20 @@ public sealed class FolderRunnerService : IFolderRunner
             folderId);
     }
 
-    public void StopProcesses(bool manuallyRequested)
+    /// <summary>
+    /// Stops every agent. <paramref name="forceHard"/> skips the per-agent wait for exit after the
+    /// kill (the registry drops them at once). This runner keeps no pending acknowledgements and no
+    /// generated token files of its own (tokens reach agents through their environment), so
+    /// <paramref name="clearPendingAcks"/> and <paramref name="removeGeneratedTokens"/> have nothing
+    /// to clear here; callers pass false to state that what they own survives the stop.
+    /// </summary>
+    public void StopProcesses(
+        bool manuallyRequested = false,
+        bool forceHard = false,
+        bool clearPendingAcks = false,
+        bool removeGeneratedTokens = false)
     {
-        _ = StopProcessesCore(manuallyRequested);
+        _ = StopProcessesCore(manuallyRequested, waitForExit: !forceHard);
     }
 
     internal bool StopProcessesForCustody(TimeSpan exitBudget)
@@ -1306,7 +1317,7 @@ public sealed class FolderRunnerService : IFolderRunner
         return true;
     }
 
-    private List<KeyValuePair<string, Process>> StopProcessesCore(bool manuallyRequested)
+    private List<KeyValuePair<string, Process>> StopProcessesCore(bool manuallyRequested, bool waitForExit = true)
     {
         List<KeyValuePair<string, Process>> snapshot;
         bool emitAllStopped;
@@ -1388,6 +1399,8 @@ public sealed class FolderRunnerService : IFolderRunner
 
         foreach (var entry in snapshot)
         {
+            if (!waitForExit)
+                break;
             var process = entry.Value;
             try
             {

@@ -27,6 +27,54 @@ public sealed record ReceivedTransferRecord(
     int ProtocolVersion = 1)
 {
     /// <summary>
+    /// A receipt named the way the manual-save path names it: the transfer id, the receive time,
+    /// the owning relay/account/device/generation, the ack state, and whether the stored content
+    /// hash was verified against the saved bytes (which is the materialization proof).
+    /// </summary>
+    public ReceivedTransferRecord(
+        string TransferId,
+        string FileName,
+        string SenderDeviceName,
+        long SizeBytes,
+        string ReceivedAtUtc,
+        string LocalPath,
+        string? OwnerAccountId,
+        string? OwnerRelay,
+        ReceivedTransferAckState AckState,
+        string? NoteText,
+        string? RecipientDeviceId,
+        long? AccountGeneration,
+        string? ContentHash,
+        string? ManifestHash,
+        int? ChunkSize,
+        bool ContentHashVerified)
+        : this(
+            TransferId,
+            FileName,
+            SenderDeviceName,
+            SizeBytes,
+            ReceivedAtUtc,
+            LocalPath,
+            OwnerAccountId,
+            OwnerRelay,
+            AckState,
+            NoteText,
+            RecipientDeviceId,
+            AccountGeneration,
+            ContentHash,
+            Materialized: ContentHashVerified)
+    {
+        this.ManifestHash = ManifestHash;
+        this.ChunkSize = ChunkSize;
+    }
+
+    /// <summary>Hash of a chunked transfer's manifest, when the transfer had one.</summary>
+    public string? ManifestHash { get; init; }
+
+    /// <summary>Chunk size of a chunked transfer, when the transfer had one.</summary>
+    public int? ChunkSize { get; init; }
+
+    /// <summary>
     /// Proof needs the explicit flag, an unchanged local copy and a complete identity; a null flag
     /// never proves anything.
     /// </summary>

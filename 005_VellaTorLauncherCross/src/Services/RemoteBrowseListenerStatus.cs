@@ -13,4 +13,11 @@ public sealed record RemoteBrowseListenerStatus(
     string ApprovedRoots,
     BrowseRootAccess[]? RootAccess = null,
     DateTimeOffset? CheckedAt = null,
-    string? FailureCode = null);
+    string? FailureCode = null)
+{
+    /// <summary>A failed or refused start, named by its failure code only.</summary>
+    public RemoteBrowseListenerStatus(RemoteBrowseListenerPhase phase, string approvedRoots, string failureCode)
+        : this(phase, approvedRoots, null, null, failureCode)
+    {
+    }
+}

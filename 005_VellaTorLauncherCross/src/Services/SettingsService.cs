@@ -373,6 +373,57 @@ public sealed class SettingsService : ISettingsService, ISettingsWriteBarrier
     internal Task<bool> TrySaveRawAsync(LauncherSettings record) =>
         EnqueueWriteAsync(() => SaveRawCoreAsync(record));
 
+    public void EnsureReady(string purpose)
+    {
+        if (Raw is null)
+            throw new InvalidOperationException($"{purpose}: launcher settings are not loaded yet.");
+    }
+
+    public bool Save()
+    {
+        if (Raw is not { } raw)
+            return false;
+        // Run off the caller's context so a UI-thread caller cannot deadlock on the write queue.
+        return Task.Run(() => TrySaveRawAsync(raw)).GetAwaiter().GetResult();
+    }
+
+    public bool SaveAndProtect()
+    {
+        if (!Save())
+            return false;
+        if (!OperatingSystem.IsWindows() && File.Exists(_settingsPath))
+        {
+            try
+            {
+                File.SetUnixFileMode(_settingsPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                DiagLog.Warn("SETTINGS", $"could not restrict the settings file: {ex.GetType().Name}");
+                return false;
+            }
+        }
+        return true;
+    }
+
+    public async Task<bool> LoadIntoAsync(LauncherSettingsAccountFacts facts, Func<bool> isCurrent)
+    {
+        if (!isCurrent())
+            return false;
+        await LoadAsync().ConfigureAwait(false);
+        if (!isCurrent() || Raw is not { } loaded)
+            return false;
+        // A facts value that is unknown does not constrain the reload.
+        bool userMatches = string.IsNullOrWhiteSpace(facts.UserId)
+            || string.Equals(loaded.UserId?.Trim(), facts.UserId.Trim(), StringComparison.OrdinalIgnoreCase);
+        bool deviceMatches = string.IsNullOrWhiteSpace(facts.DeviceId)
+            || string.Equals(loaded.DeviceId, facts.DeviceId, StringComparison.Ordinal);
+        return userMatches && deviceMatches;
+    }
+
+    public Task<bool> SaveRecordGatedAsync(LauncherSettings record, Func<bool> canWrite) =>
+        EnqueueWriteAsync(() => SaveRawCoreAsync(record, canWrite: canWrite));
+
     internal Task<bool> TryRememberClipboardHistoryDeletionAsync(
         TransferOperationContext context,
         Func<bool> isOperationCurrent) =>

@@ -468,6 +468,43 @@ internal sealed class ShareLinkCoordinator
         }
     }
 
+    /// <summary>
+    /// Lists the account's share links on the relay (at most 100), or null when there is no account
+    /// session, the request failed, or the coordinator was closed.
+    /// </summary>
+    public async Task<ShareLinksResponse?> ListAsync(string serverUrl, CancellationToken cancellationToken)
+    {
+        var normalizedServerUrl = serverUrl.Trim().TrimEnd('/');
+        if (IsClosed() || string.IsNullOrWhiteSpace(normalizedServerUrl) ||
+            !Uri.TryCreate(normalizedServerUrl, UriKind.Absolute, out _))
+        {
+            return null;
+        }
+
+        var bearer = await _resolveFreshAccountBearer(normalizedServerUrl);
+        if (string.IsNullOrWhiteSpace(bearer) || IsClosed())
+        {
+            return null;
+        }
+
+        using var client = _clientFactory(bearer, TimeSpan.FromSeconds(15));
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifecycleCancellation.Token);
+        try
+        {
+            using var response = await client.GetAsync(normalizedServerUrl + "/share-links?limit=100", linked.Token);
+            if (!response.IsSuccessStatusCode || IsClosed())
+            {
+                return null;
+            }
+            return await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<ShareLinksResponse>(response.Content,
+                new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true }, linked.Token);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
     public async Task<ShareLinkRevokeOutcome> RevokeAsync(string serverUrl, string linkId, string? accountToken)
     {
         var normalizedServerUrl = serverUrl.Trim().TrimEnd('/');
