@@ -201,6 +201,20 @@ public partial class MainWindow : Window
 
 internal sealed class ShareLinkEventViewModel
 {
+    public ShareLinkEventViewModel()
+    {
+    }
+
+    /// <summary>One link event as the events list shows it: its type, the recipient and the local time.</summary>
+    public ShareLinkEventViewModel(ShareLinkEvent linkEvent)
+    {
+        TypeText = linkEvent.Type ?? string.Empty;
+        RecipientEmail = string.IsNullOrWhiteSpace(linkEvent.RecipientEmail) ? null : linkEvent.RecipientEmail.Trim();
+        TimeText = linkEvent.AtUtc == default
+            ? string.Empty
+            : linkEvent.AtUtc.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture);
+    }
+
     public string TypeText { get; init; } = string.Empty;
     public string? RecipientEmail { get; init; }
     public string TimeText { get; init; } = string.Empty;

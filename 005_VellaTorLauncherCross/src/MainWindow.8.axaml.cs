@@ -491,7 +491,7 @@ public partial class MainWindow : Window
         var operationContext = CaptureTransferContext();
         using var lease = BeginFolderOperation(
             operationContext,
-            new { existing.FolderId },
+            [existing.FolderId],
             "Access_Toast_Busy");
         if (lease == null)
             return;

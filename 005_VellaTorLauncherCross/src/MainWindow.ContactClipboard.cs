@@ -28,7 +28,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow
 {
-    private void NoteOwnDeviceKeyApprovalRequired(bool fromUserAction)
+    private void NoteOwnDeviceKeyApprovalRequired(bool fromUserAction = false)
     {
         var generation = _accountGeneration.Capture();
         // Deferred to the UI thread; the generation check drops the request if the account changed

@@ -360,7 +360,7 @@ public partial class MainWindow : Window
     private bool _invitePopulatingFolderChoice;
     private FolderRole? _inviteRoleOverride;
     private int _inviteScenarioGeneration;
-    private EventHandler<string>? _inviteUrlHandler;
+    private Action<string>? _inviteUrlHandler;
     private bool _joinCancellationApprovalWon;
     private bool _joinEntryPointDeclaredAccountLink;
     private bool _joinGrantRecoveryRequired;

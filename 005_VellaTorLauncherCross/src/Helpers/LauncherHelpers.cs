@@ -185,4 +185,14 @@ internal static partial class LauncherHelpers
 
     private static string Plural(int count, string unit) =>
         count.ToString(CultureInfo.CurrentCulture) + " " + (count == 1 ? unit : unit + "s");
+
+    /// <summary>
+    /// The bearer for a folder-management request: the account token when one is live (folder
+    /// management is an account action), otherwise the folder's own agent token; empty when neither.
+    /// </summary>
+    public static string ResolveFolderManagementAccessToken(string? accountToken, string? folderToken)
+    {
+        if (!string.IsNullOrWhiteSpace(accountToken)) return accountToken.Trim();
+        return string.IsNullOrWhiteSpace(folderToken) ? string.Empty : folderToken.Trim();
+    }
 }

@@ -39,7 +39,7 @@ internal static class AcceptShareDestination
         AcceptShareDestinationCollisionKind kind,
         string? existingPath,
         string? freshSiblingPath,
-        string? pickedPath)
+        string? pickedPath = null)
     {
         // UseExistingDirectory is honoured only for a Directory collision; for a File or None kind
         // it falls to null. KeepBoth and UseExistingDirectory rely on the caller passing a

@@ -243,4 +243,31 @@ public sealed partial class AuthTokenService
             written ? ReadAgentAuthSession(folder.LocalPath) : null,
             false);
     }
+
+    /// <summary>
+    /// <see cref="WriteAgentAuthSession(string, DateTimeOffset, string, DateTimeOffset, string?, string?, string?, bool, bool, string?)"/>
+    /// for a server reply that carries the expiry times as ISO-8601 text (an invite join's device
+    /// tokens). False, with nothing written, when a time cannot be read.
+    /// </summary>
+    public bool WriteAgentAuthSession(
+        string accessToken,
+        string accessTokenExpiresAtUtc,
+        string refreshToken,
+        string refreshTokenExpiresAtUtc,
+        string? folderPath,
+        string? deviceId,
+        string? ownerUserId,
+        bool activateCurrentFolderProfile,
+        bool pruneUnreferencedFolderStates,
+        string? serverUrl)
+    {
+        const System.Globalization.DateTimeStyles styles = System.Globalization.DateTimeStyles.AssumeUniversal;
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        if (!DateTimeOffset.TryParse(accessTokenExpiresAtUtc, culture, styles, out var accessExpires)
+            || !DateTimeOffset.TryParse(refreshTokenExpiresAtUtc, culture, styles, out var refreshExpires))
+            return false;
+        return WriteAgentAuthSession(
+            accessToken, accessExpires, refreshToken, refreshExpires, folderPath, deviceId, ownerUserId,
+            activateCurrentFolderProfile, pruneUnreferencedFolderStates, serverUrl);
+    }
 }
