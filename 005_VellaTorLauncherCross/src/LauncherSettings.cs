@@ -41,4 +41,41 @@ public sealed record LauncherSettings(
     ClipboardHistoryDeletePreference? ClipboardHistoryDeletePreference = null,
     List<StoppedFolderBinding>? StoppedFolderBindings = null,
     string? ClipboardPendingOffUserId = null,
-    long ClipboardPendingOffStampMs = 0);
+    long ClipboardPendingOffStampMs = 0)
+{
+    /// <summary>The exclude pattern that leaves hidden (dot) files and folders out of sync.</summary>
+    public const string HiddenEntriesPattern = ".*";
+
+    /// <summary>
+    /// A first record for a new install: no account, no folders, clipboard sync off. Without
+    /// <paramref name="includeHidden"/> the hidden-entry pattern joins the exclude patterns.
+    /// </summary>
+    public LauncherSettings(
+        string serverUrl,
+        string token,
+        int pollSeconds,
+        string excludePatterns,
+        bool includeHidden,
+        string deviceId)
+        : this(
+            serverUrl,
+            token,
+            pollSeconds,
+            WithHiddenEntries(excludePatterns, includeHidden),
+            false,
+            deviceId,
+            string.Empty,
+            new List<FolderEntry>())
+    {
+    }
+
+    private static string WithHiddenEntries(string? excludePatterns, bool includeHidden)
+    {
+        var patterns = (excludePatterns ?? string.Empty)
+            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .ToList();
+        if (!includeHidden && !patterns.Contains(HiddenEntriesPattern, StringComparer.Ordinal))
+            patterns.Add(HiddenEntriesPattern);
+        return string.Join(";", patterns);
+    }
+}

@@ -606,8 +606,9 @@ public partial class MainWindow : Window
     ///     Fold one engine status report onto its folder (AT-003) through the single
     ///     press-triggered mapper — never the periodic Ready decoration path.
     /// </summary>
+    // Without flags: a repaint of a report already seen (not a fresh observation).
     private void ApplyFolderStatusReport(
-        SyncStatusReport r, bool isRelocalize, bool isFreshObservation) =>
+        SyncStatusReport r, bool isRelocalize = true, bool isFreshObservation = false) =>
         ApplyFolderStatusReportAt(r, isRelocalize, isFreshObservation, DateTimeOffset.UtcNow);
 
     /// <summary>

@@ -37,7 +37,7 @@ public partial class MainWindow
         // list is used so the check still runs over the requested operations.
         var confirmation = MembershipRevokeConfirmation.For(
             request.Operations,
-            MembershipPickerHost?.Model?.Rows ?? Array.Empty<MembershipPickerRowViewModel>());
+            (IReadOnlyList<MembershipPickerRowViewModel>?)MembershipPickerHost?.Model?.Rows ?? Array.Empty<MembershipPickerRowViewModel>());
         if (confirmation.IsRequired)
         {
             // The overlay holds one pending action. Clearing the folder-access save means

@@ -795,7 +795,7 @@ public partial class MainWindow
             clipboardSelfServerStampMs,
             SnapshotFolderRestingStates(_folderRestingStates),
             _startAtLoginEnabled,
-            signedOutFolderBindings,
+            signedOutFolderBindings?.ToList(),
             _remoteDesktopPreferences.Count > 0 ? _remoteDesktopPreferences.Values
                 .OrderBy(value => value.DeviceId, StringComparer.OrdinalIgnoreCase)
                 .ToList() : null,

@@ -296,7 +296,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, DateTimeOffset> _folderCheckingSinceUtc = new(StringComparer.Ordinal);
     private bool _folderDeleteImpactLoading;
     private bool _folderDeleteSubmitting;
-    private readonly HashSet<string> _folderDeletionReads = new(StringComparer.Ordinal);
+    private readonly HashSet<FolderOperationKey> _folderDeletionReads = new();
     private string? _folderDetailOpenFolderId;
     private IInputElement? _folderDetailReturnFocus;
     private bool _folderDiscoveryInProgress;

@@ -423,8 +423,10 @@ public partial class MainWindow : Window
             securityCode, requireConfirmation, closeWhenJoinerCompletes, grantServerUrl,
             approvedExistingDevice: approvedExistingDevice);
 
-    private Task OpenScopeOverlayAsync(string folderId, bool addMode = false)
-        => OpenFolderScopeAsync(folderId, addMode);
+    /// <summary>The scope overlay; <paramref name="forNewFolder"/> opens it in add mode for a
+    /// folder just created.</summary>
+    private Task OpenScopeOverlayAsync(string folderId, bool forNewFolder = false)
+        => OpenFolderScopeAsync(folderId, forNewFolder);
 
     private Task RetryJoinGrantStorageAsync() => ApproveJoinRetryStorageAsync();
 

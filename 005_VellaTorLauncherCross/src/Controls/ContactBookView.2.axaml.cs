@@ -34,11 +34,6 @@ public partial class ContactBookView : UserControl
     public event EventHandler? StaleRetryRequested;
     public event EventHandler? InviteRejected;
 
-    /// <summary>
-    /// Fires when the operator clicks the add-contact button.
-    /// </summary>
-    public event EventHandler? AddContactRequested;
-
     internal StackPanel PageContent = null!;
     internal Button AddContactButton = null!;
     internal Border CapacityPanel = null!;
@@ -630,11 +625,6 @@ public partial class ContactBookView : UserControl
 
         public object? GetService(Type serviceType)
             => serviceType == typeof(IProvideValueTarget) ? this : null;
-    }
-
-    private void AddContactClicked(object? sender, RoutedEventArgs e)
-    {
-        AddContactRequested?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>

@@ -106,6 +106,20 @@ public partial class FolderAccessDrawer : UserControl
         ApplyActionAvailability();
     }
 
+    /// <summary>
+    /// Tells that an invitation went out from this drawer: the status line names the person, and
+    /// carries the same text as its accessible name so a screen reader announces it.
+    /// </summary>
+    public void AnnounceInviteSent(string person)
+    {
+        var text = string.IsNullOrWhiteSpace(person)
+            ? Loc.T("Contacts_InviteSent")
+            : Loc.T("Contacts_InviteSent") + " · " + person.Trim();
+        SubmissionStatus.Text = text;
+        Avalonia.Automation.AutomationProperties.SetName(SubmissionStatus, text);
+        SubmissionStatus.IsVisible = true;
+    }
+
     /// <summary>Narrow windows stack the sections in one column of <see cref="CompactWidth"/>.</summary>
     public void SetCompact(bool compact)
     {

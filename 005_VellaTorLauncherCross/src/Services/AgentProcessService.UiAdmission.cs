@@ -354,15 +354,18 @@ internal sealed class AgentUiAdmission
         }
     }
 
-    /// <summary>Close starts a boot epoch. Later Admit calls from the old one are ignored.</summary>
-    internal void Reset(bool close = false)
+    /// <summary>
+    /// Closing (the agent's UI server is going away) starts a boot epoch. Later Admit calls from
+    /// the old one are ignored.
+    /// </summary>
+    internal void Reset(bool closeServer = false)
     {
         lock (_gate)
         {
             _revision++;
             // Closing is permanent: once closed, no later Reset reopens the queue. Stop marks are
             // wiped along with queued items.
-            _closed |= close;
+            _closed |= closeServer;
             _queue.Clear();
             _bytes = _dataCount = _controlCount = 0;
             _overflow = false;

@@ -29,6 +29,33 @@ public static class ContactWireCapabilities
     }
 
     /// <summary>
+    /// The reader for a relay's /version envelope: the same strict checks, and with
+    /// <paramref name="quarantineUnknown"/> the tokens this launcher does not know are set aside
+    /// (left out of <paramref name="capabilities"/>) rather than passed on.
+    /// </summary>
+    public static bool TryReadCapabilities(
+        string? versionBody,
+        bool quarantineUnknown,
+        out IReadOnlyList<string> capabilities,
+        bool requireVersion = false)
+    {
+        if (!TryReadCapabilities(versionBody, requireVersion, out capabilities))
+            return false;
+        if (quarantineUnknown)
+            capabilities = capabilities.Where(Known.Contains).ToArray();
+        return true;
+    }
+
+    private static readonly HashSet<string> Known = new(StringComparer.Ordinal)
+    {
+        ContactsV1,
+        TransfersToContactsV1,
+        ContactClipboardV1,
+        ContactClipboardImagesV1,
+        FileNotesV1,
+    };
+
+    /// <summary>
     /// Returns false, with an empty list, on any malformed input. The whole array is rejected if
     /// any element is bad, rather than keeping the good tokens.
     /// </summary>

@@ -23,4 +23,11 @@ internal interface IRemoteDesktopViewerLauncher
         RemoteDesktopViewerKind viewerKind,
         RemoteDesktopLoopbackGateway gateway,
         CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Opens the viewer through an SSH bridge the launcher runs itself (see
+    /// <see cref="ManagedRemoteDesktopLaunch"/>), rather than through a relay gateway.
+    /// </summary>
+    Task<ManagedRemoteDesktopLaunchResult> LaunchAsync(ManagedRemoteDesktopRequest request) =>
+        ManagedRemoteDesktopLaunch.LaunchAsync(request);
 }
