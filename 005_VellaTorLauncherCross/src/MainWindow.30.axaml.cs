@@ -67,5 +67,5 @@ public partial class MainWindow : Window
 
     /// <summary>One share upload's inputs.</summary>
     internal sealed record ShareUploadRequest(
-        string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText, bool FromSend);
+        string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText = "", bool FromSend = false);
 }

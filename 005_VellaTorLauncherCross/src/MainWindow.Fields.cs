@@ -341,7 +341,7 @@ public partial class MainWindow : Window
     private string? _foregroundBatchOperationId;
     private long _heldCardSeq;
     private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
-    private (EmailVerifyOutcome, bool)? _heldFirstRunMint;
+    private (EmailVerifyOutcome, string)? _heldFirstRunMint;
     private readonly Dictionary<string, int> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
     private bool _holdClipboardNoticeForNewAccount;
     private readonly HttpClient _http = new();

@@ -36,11 +36,11 @@ public partial class MainWindow
             return MacKeyRecoveryResult.Unavailable;
         // The account generation is captured once. Every later check compares against this
         // snapshot.
-        string profile = VellaTor.Core.Server.LauncherRuntimeOptions.GetVellaTorPath();
+        string profile = LauncherRuntimeOptions.GetVellaTorPath();
         // Prompt transport and the shared XPC/AppKit wait happen while the
         // current account state is quiesced, but without a profile or device
         // epoch.
-        AccountGenerationSnapshot generation = _accountGeneration.Capture();
+        AccountGenerationSnapshot generation = _accountGeneration.Capture(_verifiedUserId);
         LauncherSettings? raw = _settingsService.Raw;
         string owner = _verifiedUserId;
         // Recovery requires a verified user, and the settings' user and device must both match

@@ -423,7 +423,7 @@ namespace VellaTor.Launcher.Cross.Controls
         // This entry is also used by the QA automation path from other files;
         // keep it non-private to the assembly.
         internal async Task AcquireFilesAsync(IReadOnlyList<(string Path, string DisplayName)> files,
-            bool append, CancellationToken cancellationToken = default)
+            bool append = false, CancellationToken cancellationToken = default)
         {
             if (_sendInFlight || _contentMode != SendContentMode.File || files.Count == 0)
                 return;

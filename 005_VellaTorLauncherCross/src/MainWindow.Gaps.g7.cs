@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.Diagnostics;
+using VellaTor.Launcher.Cross.Models;
+using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.ViewModels;
+using VellaTor.DesktopUpdate;
+
+namespace VellaTor.Launcher.Cross;
+
+/// <summary>
+/// Members of MainWindow that its pieces call and no piece declares (group 7): the self-name and
+/// folder-card steps of the members refresh, the single-collection send's endings, the shell
+/// menu's send cores, the join and approval entry points, the Mac custody checks and the QA and
+/// native tester hooks.
+/// </summary>
+public partial class MainWindow
+{
+    // ----- transfer context -----
+
+    /// <summary>
+    /// The owner context a rename attempt captured is still the live one and the caller's own
+    /// check (when it gave one) still holds. No captured context is never current.
+    /// </summary>
+    private bool IsTransferContextCurrent(TransferOperationContext? owner, Func<bool>? isCurrent)
+        => owner is { } context
+           && IsTransferContextCurrent(context, isCurrent ?? (static () => true));
+
+    // ----- self name -----
+
+    /// <summary>
+    /// The server's record of this device's name wins when no rename is queued here: the local
+    /// name, its label, the device list and the saved settings take it.
+    /// </summary>
+    private void AdoptServerSelfName(string serverName)
+    {
+        var name = (serverName ?? string.Empty).Trim();
+        if (name.Length == 0 || string.Equals(_deviceName, name, StringComparison.Ordinal)) return;
+        DiagLog.Step("AUTH", $"adopting the server's name for this device '{name}'");
+        _deviceName = name;
+        ThisDeviceNameTextBlock.Text = DisplayDeviceName;
+        RefreshDevicesView();
+        SaveSettings();
+        _settingsView.UpdateDeviceName(name);
+    }
+
+    // ----- folder members refresh -----
+
+    /// <summary>
+    /// The bearer for a folder's member and subscription reads: the unexpired token its agent holds
+    /// for the relay, else a session refreshed for it. Null when the folder has no local binding
+    /// or no session can be had.
+    /// </summary>
+    private async Task<string?> BuildFolderApiTokenAsync(string folderId, string apiBase)
+    {
+        var folder = _folders.FirstOrDefault(f =>
+            string.Equals(f.FolderId, folderId, StringComparison.OrdinalIgnoreCase));
+        var folderPath = folder?.LocalPath;
+        if (string.IsNullOrWhiteSpace(folderPath)) return null;
+        var token = _auth.GetFolderAccessTokenForRelay(folderPath, apiBase);
+        if (!string.IsNullOrWhiteSpace(token)) return token;
+        var refreshed = await _auth.TryRefreshSessionAsync(apiBase, folderPath).ConfigureAwait(false);
+        return string.IsNullOrWhiteSpace(refreshed?.AccessToken) ? null : refreshed.AccessToken;
+    }
+
+    /// <summary>
+    /// A share this account only reads (viewer role) and that this device never bound to a local
+    /// folder: taking part here is optional, so its card shows no member count of its own.
+    /// </summary>
+    private static bool IsFolderMembershipOptionalViewOnly(FolderViewModel vm)
+        => vm.OwnershipKnown
+           && !vm.IsOwner
+           && vm.MyRole is FolderRole.Reader or FolderRole.Viewer
+           && string.IsNullOrWhiteSpace(vm.LocalPath);
+
+    /// <summary>Repaints a card's shared flag from a measured roster; a change refreshes its presence.</summary>
+    private void SetFolderSharedness(FolderViewModel vm, bool hasActiveCollaborator)
+    {
+        if (vm.IsShared == hasActiveCollaborator) return;
+        vm.IsShared = hasActiveCollaborator;
+        DiagLog.Step("FOLDER-MEMBERS", $"folder={vm.FolderId} shared={hasActiveCollaborator}");
+    }
+
+    /// <summary>
+    /// A folder whose device list could not be measured (no credential, a failed read) keeps no
+    /// old subscription list: the stored snapshot is dropped and the card shows no devices of
+    /// other people's making until a measured list arrives.
+    /// </summary>
+    private void SetUnmeasuredDeviceListLocal(FolderViewModel vm, string reason)
+    {
+        _folderSubscriptionSnapshots.Remove(vm.FolderId);
+        vm.DeviceChips.Clear();
+        vm.OverflowCount = 0;
+        vm.DeviceSummary = string.Empty;
+        DiagLog.Step("FOLDER-MEMBERS", $"device list not measured folder={vm.FolderId}: {reason}");
+    }
+
+    /// <summary>
+    /// Publishes one subscription read onto the folder's card: a listing replaces the stored
+    /// snapshot and repaints the card; no listing leaves the card unmeasured with the reason.
+    /// </summary>
+    private void PublishMeasuredSubscriptionState(FolderViewModel vm, FolderSubscriptions? subscriptions, string reason)
+    {
+        if (subscriptions is null)
+        {
+            SetUnmeasuredDeviceListLocal(vm, reason);
+            return;
+        }
+
+        _folderSubscriptionSnapshots[vm.FolderId] = subscriptions;
+        ApplyFolderSubscriptionSnapshotToCard(vm.FolderId, subscriptions);
+    }
+
+    /// <summary>Removes the only-on-this-device banner from a folder's card.</summary>
+    private void ClearBannerFromCard(string folderId)
+    {
+        var vm = FolderCard(folderId);
+        if (vm is null || !vm.ShowAddDevices) return;
+        vm.ShowAddDevices = false;
+        if (string.Equals(vm.DeviceSummary, Loc.T("Dash_DeviceSummary_OnlyThis"), StringComparison.Ordinal))
+            vm.DeviceSummary = string.Empty;
+    }
+
+    /// <summary>
+    /// A folder whose measured device list holds no enabled device but this one, and that nobody
+    /// else shares, is orphaned here: its card offers adding devices. Otherwise the banner goes.
+    /// </summary>
+    private void PublishOrphanBannerForFolder(string folderId)
+    {
+        var vm = FolderCard(folderId);
+        if (vm is null) return;
+        if (!_folderSubscriptionSnapshots.TryGetValue(folderId, out var subscriptions))
+        {
+            ClearBannerFromCard(folderId);
+            return;
+        }
+
+        var otherEnabled = subscriptions.Devices.Any(device => device.Enabled
+            && !string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase));
+        if (otherEnabled || vm.IsShared || vm.IsPaused)
+        {
+            ClearBannerFromCard(folderId);
+            return;
+        }
+
+        vm.ShowAddDevices = true;
+        vm.DeviceSummary = Loc.T("Dash_DeviceSummary_OnlyThis");
+    }
+
+    private FolderViewModel? FolderCard(string folderId)
+        => _folderViewModels.FirstOrDefault(f =>
+            string.Equals(f.FolderId, folderId, StringComparison.OrdinalIgnoreCase));
+
+    // ----- send target dropdown -----
+
+    /// <summary>The (id, name) list the device dropdown last showed; the dropdown is rebuilt only when it changes.</summary>
+    private string? _sendTargetDropdownSignature;
+
+    /// <summary>
+    /// Rebuilds the device dropdown of the send panel from the reconciled transfer targets when
+    /// their ids or names changed, keeping the selected device when it is still listed.
+    /// </summary>
+    private void RefreshSendTargetDropdownIfChanged()
+    {
+        var targets = _manualTransferTargets
+            .Where(device => !device.IsThisDevice && !string.IsNullOrWhiteSpace(device.DeviceId))
+            .ToList();
+        var signature = string.Join("\n", targets.Select(device => device.DeviceId + "\t" + device.DeviceName));
+        if (string.Equals(signature, _sendTargetDropdownSignature, StringComparison.Ordinal)) return;
+        _sendTargetDropdownSignature = signature;
+
+        var combo = SendTargetDeviceComboBox;
+        var selectedId = (combo.SelectedItem as ComboBoxItem)?.Tag as string;
+        var items = targets
+            .Select(device => new ComboBoxItem
+            {
+                Tag = device.DeviceId,
+                Content = string.IsNullOrWhiteSpace(device.DeviceName) ? device.DeviceId : device.DeviceName,
+            })
+            .ToList();
+        combo.ItemsSource = items;
+        combo.SelectedItem = items.FirstOrDefault(item =>
+            string.Equals(item.Tag as string, selectedId, StringComparison.OrdinalIgnoreCase));
+    }
+
+    // ----- join approval -----
+
+    /// <summary>Approves or denies the pending join request shown in the approval overlay.</summary>
+    private Task DecidePendingJoinAsync(bool approved, bool allowSharedKeyStorageRetry)
+        => ApproveJoinButton_ClickAsync(approved, allowSharedKeyStorageRetry);
+
+    // ----- shell menu sends -----
+
+    /// <summary>A menu send of files to a named target, run behind the menu's send gate.</summary>
+    private Task SendFileFromShellCoreAsync(Services.ShellActions.ShellActionRequest request)
+        => new ShellSendRequest
+        {
+            window = this,
+            request = request,
+            failedTitle = Loc.T("Shell_Send_FailedTitle"),
+        }.SendAsync();
+
+    /// <summary>
+    /// A menu send of one file's text to a contact's clipboard: the named contact must turn up
+    /// among the contacts the clipboard can reach, then the file goes through the clipboard send.
+    /// </summary>
+    private async Task SendClipboardFromShellCoreAsync(Services.ShellActions.ShellActionRequest request, string filePath)
+    {
+        var closure = new aco
+        {
+            window = this,
+            request = request,
+            failedTitle = Loc.T("Shell_Clip_FailedTitle"),
+            filePath = filePath,
+        };
+        if (_isClosing || string.IsNullOrWhiteSpace(request.Target)) return;
+        if (closure.IsComposerBusy())
+        {
+            ShowShellActionResult(closure.failedTitle, Loc.T("Shell_Send_ComposerBusy"), true);
+            return;
+        }
+
+        if (await WaitForShellTargetAsync(request.Target, closure.ContactTargets) is not { } target)
+        {
+            ShowShellActionResult(closure.failedTitle, _manualSendView.ContactClipboardAvailable
+                ? Loc.T("Shell_Send_TargetGone")
+                : Loc.T("Shell_Clip_Unavailable"), true);
+            return;
+        }
+
+        await RunShellClipboardFileSendAsync(closure.failedTitle, filePath, target);
+    }
+
+    // ----- Mac key custody -----
+
+    /// <summary>
+    /// A Mac key recovery may go on only while the window is open, the account generation and
+    /// principal it started under are still current, and the settings still name this account
+    /// and device and were not signed out deliberately.
+    /// </summary>
+    private bool CurrentAccountStillAllowsMacKeyRecovery(AccountGenerationSnapshot generation)
+    {
+        if (_isClosing || _signOutInProgress) return false;
+        var owner = _verifiedUserId;
+        if (string.IsNullOrWhiteSpace(owner) || !_accountGeneration.IsCurrent(generation, owner)) return false;
+        var raw = _settingsService.Raw;
+        return raw is not null
+            && string.Equals(raw.UserId, owner, StringComparison.Ordinal)
+            && string.Equals(raw.DeviceId, _deviceId, StringComparison.Ordinal)
+            && !raw.SignedOutDeliberately;
+    }
+
+    /// <summary>Aborts a staged custody generation on its own budget, independent of any caller's cancellation.</summary>
+    private static Task AbortMacCustodyWithIndependentBudgetAsync(MacOwnKeyPreparedGeneration prepared)
+        => MacOwnKeyActivation.AbortWithIndependentBudgetAsync(prepared);
+
+    // ----- QA and native tester hooks -----
+
+    /// <summary>QA: accepts this account's pending folder membership (the self-serve accept).</summary>
+    internal Task<(bool Ok, string? Detail)> QaAcceptPendingMembershipAsync()
+        => SelfServeInviteAcceptAsync();
+
+    /// <summary>QA: mints an invite to a folder (the self-serve mint) and answers its join link.</summary>
+    internal Task<(bool Ok, string? Detail, string? JoinUrl)> QaCreateFolderInviteAsync(string? folderId)
+        => SelfServeInviteMintAsync(folderId);
+
+    /// <summary>The native tester's proof of one manual transfer for the given challenge.</summary>
+    internal Task<NativeTesterManualProof?> GetNativeTesterManualProofAsync(
+        string challenge, string profilePath, DateTimeOffset processStartedAtUtc, string? transferId)
+        => RefreshNativeTesterManualProofAsync(profilePath, challenge, processStartedAtUtc, transferId);
+}
