@@ -274,4 +274,146 @@ public partial class MainWindow
     internal Task<NativeTesterManualProof?> GetNativeTesterManualProofAsync(
         string challenge, string profilePath, DateTimeOffset processStartedAtUtc, string? transferId)
         => RefreshNativeTesterManualProofAsync(profilePath, challenge, processStartedAtUtc, transferId);
+
+    // ----- account link (approved join) -----
+
+    /// <summary>
+    /// The folder checks an approved account link must pass before its session is applied: the
+    /// approval names the folder the request waited on, and the new bearer's own folder list
+    /// proves membership of it.
+    /// </summary>
+    internal static class AccountLinkRehomeAuthorization
+    {
+        /// <summary>Both ids are present and name the same folder (ids compare without case).</summary>
+        public static bool MatchesPendingFolder(string? pendingFolderId, string? returnedFolderId)
+        {
+            var pending = (pendingFolderId ?? string.Empty).Trim();
+            var returned = (returnedFolderId ?? string.Empty).Trim();
+            return pending.Length > 0
+                && returned.Length > 0
+                && string.Equals(pending, returned, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The folder ids the server listed for the new bearer include the pending folder.</summary>
+        public static bool HasFreshMembership(string? pendingFolderId, IReadOnlySet<string>? bearerFolderIds)
+        {
+            var pending = (pendingFolderId ?? string.Empty).Trim();
+            return pending.Length > 0
+                && bearerFolderIds is { Count: > 0 }
+                && bearerFolderIds.Any(id => string.Equals(id?.Trim(), pending, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    /// <summary>
+    /// Writes the approved device's session into every local folder of this profile whose folder
+    /// the new bearer is a member of (real, non-internal paths with access). False on the first
+    /// folder that could not be written, on unreadable token expiries, or once cancelled.
+    /// </summary>
+    private bool WriteAccountLinkFolderSessions(
+        ConsumeInviteDeviceResponse device,
+        InviteService service,
+        IReadOnlySet<string> rehomeFolderIds,
+        CancellationToken cancellationToken)
+    {
+        if (cancellationToken.IsCancellationRequested) return false;
+        if (!TryParseUtc(device.AccessTokenExpiresAtUtc, out var accessExpires)
+            || !TryParseUtc(device.RefreshTokenExpiresAtUtc, out var refreshExpires))
+        {
+            DiagLog.Fail("JOIN", "session-write", "approved device tokens carry no readable expiry", null);
+            return false;
+        }
+
+        foreach (var folder in _folders.ToList())
+        {
+            if (string.IsNullOrWhiteSpace(folder.LocalPath)
+                || IsInternalVellatorPath(folder.LocalPath)
+                || folder.AccessRemovalReason != FolderAccessRemovalReason.None
+                || !rehomeFolderIds.Contains(folder.FolderId))
+                continue;
+            if (cancellationToken.IsCancellationRequested) return false;
+            if (!_auth.WriteAgentAuthSession(
+                    device.AccessToken,
+                    accessExpires,
+                    device.RefreshToken,
+                    refreshExpires,
+                    folder.LocalPath,
+                    _deviceId,
+                    device.UserId,
+                    false,
+                    true,
+                    service.ServerUrl))
+            {
+                DiagLog.Fail("JOIN", "session-write", "folder session not written folder=" + folder.FolderId, null);
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    private static bool TryParseUtc(string? text, out DateTimeOffset value)
+        => DateTimeOffset.TryParse(
+            text,
+            System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
+            out value);
+
+    // ----- anonymous first-run account -----
+
+    /// <summary>The user id of the anonymous account this process minted last (null until one is minted).</summary>
+    private string? _freshlyMintedAccountUserId;
+
+    /// <summary>
+    /// Records that this process minted a new anonymous account, so the steps that seed a fresh
+    /// account's key custody can tell it from an account that existed before.
+    /// </summary>
+    private void NoteAnonymousAccountMinted(EmailVerifyOutcome? minted)
+    {
+        if (minted is null || string.IsNullOrWhiteSpace(minted.UserId)) return;
+        _freshlyMintedAccountUserId = minted.UserId.Trim();
+        DiagLog.Step("ONBOARD", "anonymous account minted; fresh account key custody may be seeded");
+    }
+
+    // ----- single collection endings -----
+
+    /// <summary>The failure code of a collection pass that did not send every file.</summary>
+    private static string FailureCode(SingleCollectionRunResult result)
+    {
+        if (result.AllSucceeded) return string.Empty;
+        var outcome = result.Collection.LastOutcome;
+        if (outcome is { AdmissionFailure: not null } or { RefusedLocally: true }) return "CollectionAdmissionRefused";
+        if (outcome is { NoSession: true }) return "CollectionNoSession";
+        return "CollectionSendFailed";
+    }
+
+    /// <summary>
+    /// Ends the pending single collection as failed: a cancelled one says so, an admission refusal
+    /// cannot be retried as it stands, and a failed send is described from its last outcome.
+    /// </summary>
+    private void OnSingleCollectionFailed(string failureCode)
+    {
+        var pending = _pendingSingleCollection;
+        if (pending is null) return;
+        var cancelled = string.Equals(failureCode, "CollectionCancelled", StringComparison.Ordinal);
+        var admission = string.Equals(failureCode, "CollectionAdmissionRefused", StringComparison.Ordinal);
+        SingleCollectionFailed(
+            pending,
+            canRetry: !admission,
+            cancelled: cancelled,
+            useOutcome: !cancelled);
+    }
+
+    /// <summary>
+    /// Shows the finished collection's sent/delivered line and keeps it as the receipt holder, so
+    /// later delivery receipts keep updating the line.
+    /// </summary>
+    private void FinishSingleCollectionSuccess()
+    {
+        var pending = _pendingSingleCollection;
+        if (pending is null) return;
+        _singleCollectionReceipt = pending;
+        _manualSendView.SetSendCompleted(SingleCollectionText(pending.Plan));
+        _singleCollectionStatusRevision = _manualSendView.StatusRevision;
+        DiagLog.Ok("SEND", "individual-collection-sent count=" + pending.Plan.Count);
+    }
 }
