@@ -67,7 +67,7 @@ public partial class MainWindow : Window
 
     /// <summary>One share upload's inputs.</summary>
     internal sealed record ShareUploadRequest(
-        string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText, bool FromSend = true,
+        string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText = "", bool FromSend = true,
         bool SendLinkEmail = false)
     {
         /// <summary>
