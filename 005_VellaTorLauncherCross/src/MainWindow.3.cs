@@ -856,7 +856,7 @@ public partial class MainWindow : Window
             RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/')),
             ResolveTransferOwnerAccountId(),
             _deviceId ?? string.Empty,
-            _accountGeneration.Capture()));
+            _accountGeneration.Capture()) { DeviceName = _deviceName });
     }
 
     /// <summary>

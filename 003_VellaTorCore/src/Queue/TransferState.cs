@@ -20,4 +20,6 @@ public enum TransferState
     Failed,
     Cancelled,
     Expired,
+    /// <summary>Received and kept: the transfer's content is in the receiver's inbox.</summary>
+    Completed,
 }

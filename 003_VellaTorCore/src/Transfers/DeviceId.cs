@@ -7,7 +7,20 @@ public sealed class ManualTransferE2eException : System.Security.Cryptography.Cr
     /// When accountScope is given it takes precedence over accountScoped. If it is not given, a
     /// false accountScoped leaves AccountScope null instead of false.
     /// </summary>
-    public ManualTransferE2eException(string code, string? reasonCode = null, bool accountScoped = false, System.Exception? inner = null, bool? accountScope = null, string? DiagnosticText = null) : base(code,inner){Code=code;AccountScope=accountScope??(accountScoped?true:null);ReasonCode=reasonCode;this.DiagnosticText=DiagnosticText;} public string Code{get;} public string? DiagnosticText{get;} public bool AccountScoped=>AccountScope==true;public bool? AccountScope{get;} public string? ReasonCode{get;}
+    public ManualTransferE2eException(string code, string? reasonCode = null, bool accountScoped = false, System.Exception? inner = null, bool? accountScope = null, string? DiagnosticText = null) : base(code,inner){Code=code;AccountScope=accountScope??(accountScoped?true:null);ReasonCode=reasonCode;this.DiagnosticText=DiagnosticText;}
+    /// <summary>
+    /// A relay refusal: the launcher's code, what the relay answered (as diagnostic text), whether
+    /// another attempt may succeed, and the relay's own code for the refusal (the reason code).
+    /// </summary>
+    public ManualTransferE2eException(string code, string? diagnosticText, bool transient, string? nativeCode)
+        : this(code, reasonCode: nativeCode, DiagnosticText: diagnosticText)
+    {
+        IsTransient = transient;
+    }
+
+    /// <summary>Whether the failure may pass on another attempt (a 5xx, 408 or 429 answer).</summary>
+    public bool IsTransient { get; }
+ public string Code{get;} public string? DiagnosticText{get;} public bool AccountScoped=>AccountScope==true;public bool? AccountScope{get;} public string? ReasonCode{get;}
 }
 
 /// <summary>Transfer context encoded as domain-separated canonical bytes.</summary>
