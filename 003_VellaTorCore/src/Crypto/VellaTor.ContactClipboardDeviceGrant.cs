@@ -258,7 +258,7 @@ public sealed record ContactClipboardDeviceGrantEnvelope(
         ArgumentNullException.ThrowIfNull(localKeySet);
         ValidateShape();
         var relay = ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain);
-        if (directoryRevision < 1 || grantEpoch < 1 || GrantEpoch != (ulong)grantEpoch)
+        if (directoryRevision < 0 || grantEpoch < 1 || GrantEpoch != (ulong)grantEpoch)
             throw new CryptographicException("Contact device grant epoch is not current.");
         if (!string.Equals(Transcript.RelayDomain, relay, StringComparison.Ordinal) ||
             Transcript.OwnerParticipantId != participantId ||
@@ -297,7 +297,7 @@ public sealed record ContactClipboardDeviceGrantEnvelope(
         current.Validate();
         if (!string.Equals(label, ContactClipboardEnvelope.DeviceGrantLabel, StringComparison.Ordinal))
             throw new CryptographicException("Contact device grant label is invalid.");
-        if (directoryRevision < 1 || grantEpoch < 1 || GrantEpoch != (ulong)grantEpoch)
+        if (directoryRevision < 0 || grantEpoch < 1 || GrantEpoch != (ulong)grantEpoch)
             throw new CryptographicException("Contact device grant epoch is not current.");
         if (!string.Equals(current.RelayDomain, ContactClipboardCanonical.NormalizeRelayOrigin(relayDomain), StringComparison.Ordinal) ||
             !string.Equals(current.RelayDomain, Transcript.RelayDomain, StringComparison.Ordinal) ||

@@ -76,21 +76,24 @@ internal sealed partial class ContactSecurityStore
             markers[key] = new ContactLegacyRecoveryMarker(chosen.PublicKeySet.KeySetId);
             if (!TryWrite(LegacyRecoveryFileName, markers)) return ContactLegacyAliasAdoptionStatus.Unavailable;
             rows[key] = new StoredOwnKeySet(chosen.PublicKeySet, 1);
-            return TryWrite(KeySetFileName, rows)
-                ? ContactLegacyAliasAdoptionStatus.Adopted
-                : ContactLegacyAliasAdoptionStatus.Unavailable;
+            if (TryWrite(KeySetFileName, rows)) return ContactLegacyAliasAdoptionStatus.Adopted;
+            // Nothing was adopted, so no recovery is left open for it.
+            markers.Remove(key);
+            TryWrite(LegacyRecoveryFileName, markers);
+            return ContactLegacyAliasAdoptionStatus.Unavailable;
         }
     }
 
     /// <summary>
     /// True while a legacy alias key set was adopted and the relay has not yet been seen serving a
-    /// key set of this account's own as current. An unreadable record counts as open (fail closed).
+    /// key set of this account's own as current. An unreadable record answers false here: the key-set
+    /// read that every grant step makes next fails on the same storage and reports it.
     /// </summary>
     public bool LegacyRecoveryRequired(string relayDomain, Guid localParticipantId)
     {
         var (status, _) = LoadSlot<ContactLegacyRecoveryMarker>(LegacyRecoveryFileName, relayDomain,
             localParticipantId, ContactSecurityStoragePhase.RecoveryRead);
-        return status != ContactSecurityLoadStatus.Missing;
+        return status == ContactSecurityLoadStatus.Ready;
     }
 
     /// <summary>Closes the legacy recovery; true also when none was open.</summary>
@@ -103,14 +106,14 @@ internal sealed partial class ContactSecurityStore
     /// The relay serves <paramref name="localPublic"/> as current at <paramref name="directoryRevision"/>
     /// and <paramref name="grantEpoch"/>: the pending key recovery <paramref name="recovery"/>, when it
     /// was made for this key set, has reached its goal and is dropped (only while unchanged), and the
-    /// legacy recovery is closed. A revision or epoch a current directory cannot have, a local key set
-    /// that is not this store's own row, or a storage failure answers false.
+    /// legacy recovery is closed. A negative revision or an epoch below 1 (which a current directory
+    /// cannot have), a key set that is not this store's own row, or a storage failure answers false.
     /// </summary>
     public bool CompleteLegacyRecoveryIfCurrent(ContactClipboardPublicKeySet localPublic, long directoryRevision,
         long grantEpoch, ContactKeyRecoveryRecord? recovery)
     {
         ArgumentNullException.ThrowIfNull(localPublic);
-        if (directoryRevision < 1 || grantEpoch < 1) return false;
+        if (directoryRevision < 0 || grantEpoch < 1) return false;
         var own = LoadKeySet(localPublic.RelayDomain, localPublic.ParticipantId);
         try
         {
@@ -170,6 +173,8 @@ internal sealed partial class ContactSecurityStore
                     out var recoveries))
                 return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
             rows.TryGetValue(key, out var previous);
+            if (previous is not null && previous.PublicKeySet is null)
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, previous.Revision);
             recoveries.TryGetValue(key, out var pending);
             var previousHash = previous?.PublicKeySet is null
                 ? string.Empty
