@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -23,12 +24,15 @@ internal sealed record ContactClipboardDeviceGrantDto(
     DateTimeOffset? CreatedAtUtc)
 {
     /// <summary>The grant envelope rebuilt from these fields (<see cref="ToEnvelope"/>; digest checked).</summary>
+    [JsonIgnore]
     public ContactClipboardDeviceGrantEnvelope Grant => ToEnvelope();
 
     /// <summary>The device id the relay claims for the joining (new) device.</summary>
+    [JsonIgnore]
     public string ClaimedDeviceId => JoiningDeviceId;
 
     /// <summary>The joining device's public key as base64 SPKI (the form <see cref="DeviceKeyPair.PublicKeyBase64"/> has).</summary>
+    [JsonIgnore]
     public string PeerPublicKeyBase64 => Convert.ToBase64String(
         ParseVariableBase64Url(JoiningDevicePublicKey, 80, 160, nameof(JoiningDevicePublicKey)));
 

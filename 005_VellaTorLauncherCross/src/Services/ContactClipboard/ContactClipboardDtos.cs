@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 using VellaTor.Core.Crypto;
 
@@ -51,9 +52,11 @@ internal sealed record ContactClipboardKeySetDto(
         Custody, "approval_required", StringComparison.Ordinal);
 
     /// <summary>The owner participant, parsed from <see cref="ParticipantId"/>.</summary>
+    [JsonIgnore]
     public Guid Participant => ContactClipboardCanonical.ParseParticipantId(ParticipantId);
 
     /// <summary>The key set's signing public key (65-byte uncompressed point), parsed from <see cref="SigningPublicKey"/>.</summary>
+    [JsonIgnore]
     public byte[] SigningKey => ContactClipboardCanonical.ParseBase64Url(SigningPublicKey, 65, nameof(SigningPublicKey));
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using VellaTor.Core.Crypto;
 
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
@@ -11,15 +12,19 @@ namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 internal sealed partial record ContactClipboardOfferDto
 {
     /// <summary>The relay's state of the offer (pending, claimed, apply_unknown, ...).</summary>
+    [JsonIgnore]
     public string Status => State;
 
     /// <summary>The contact of a received offer: the participant who sent it.</summary>
+    [JsonIgnore]
     public string ContactId => SenderParticipantId;
 
     /// <summary>When this device copied the offer's content, or null.</summary>
+    [JsonIgnore]
     public ulong? CopiedAtUnixMs => ContactClipboardCredentialCache.CopiedAtUnixMs(this);
 
     /// <summary>The copy time kept for restoring the offer's content, or null.</summary>
+    [JsonIgnore]
     public ulong? RecoverableCopiedAtUnixMs => ContactClipboardCredentialCache.RecoverableCopiedAtUnixMs(this);
 
     /// <summary>
