@@ -296,7 +296,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, DateTimeOffset> _folderCheckingSinceUtc = new(StringComparer.Ordinal);
     private bool _folderDeleteImpactLoading;
     private bool _folderDeleteSubmitting;
-    private readonly HashSet<string> _folderDeletionReads = new(StringComparer.Ordinal);
+    private readonly HashSet<FolderOperationKey> _folderDeletionReads = new();
     private string? _folderDetailOpenFolderId;
     private IInputElement? _folderDetailReturnFocus;
     private bool _folderDiscoveryInProgress;
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
     private string? _foregroundBatchOperationId;
     private long _heldCardSeq;
     private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
-    private (EmailVerifyOutcome, bool)? _heldFirstRunMint;
+    private (EmailVerifyOutcome, string)? _heldFirstRunMint;
     private readonly Dictionary<string, HeldLocalChanges> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
     private bool _holdClipboardNoticeForNewAccount;
     private readonly HttpClient _http = new();
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
     private bool _invitePopulatingFolderChoice;
     private FolderRole? _inviteRoleOverride;
     private int _inviteScenarioGeneration;
-    private EventHandler<string>? _inviteUrlHandler;
+    private Action<string>? _inviteUrlHandler;
     private bool _joinCancellationApprovalWon;
     private bool _joinEntryPointDeclaredAccountLink;
     private bool _joinGrantRecoveryRequired;
