@@ -25,6 +25,9 @@ public sealed class FolderRunnerService : IFolderRunner
     private int _custodyParkHolds;
     private TaskCompletionSource<bool>? _custodyStartsIdle;
     private readonly List<Process> _custodySurvivors = new();
+    // The last batch start, replayed by StartMonitoring; forgotten with the account's bookkeeping.
+    private StartRequest? _lastStartRequest;
+    private bool _accountForgottenSinceStart;
     private long _nextFolderLockGeneration;
 
     // Test seam: production behavior is the Win32 TerminateProcess via Kill(true); tests substitute it
@@ -393,6 +396,9 @@ public sealed class FolderRunnerService : IFolderRunner
             // ForgetAll keeps running processes and custody state. Only per-folder bookkeeping and
             // the manual-stop flag are reset.
             _manualStopRequested = false;
+            // A remembered start belongs to the account whose bookkeeping is forgotten here.
+            _accountForgottenSinceStart |= _lastStartRequest is not null;
+            _lastStartRequest = null;
         }
         _lockProbes.InvalidateAll();
     }
@@ -512,6 +518,12 @@ public sealed class FolderRunnerService : IFolderRunner
         Action<string> uiLog,
         long accountGeneration = 0)
     {
+        lock (_processesGate)
+        {
+            _lastStartRequest = new StartRequest(folders.ToArray(), serverUrl, token, pollSeconds, excludes,
+                deviceId, deviceName, userId, browseRoots, uiLog, accountGeneration);
+            _accountForgottenSinceStart = false;
+        }
         try
         {
             return StartProcessesCore(
@@ -1276,6 +1288,59 @@ public sealed class FolderRunnerService : IFolderRunner
             }
         }
     }
+
+    /// <summary>True while a custody release (QuiesceForCustodyAsync) holds the agents stopped with admission closed.</summary>
+    internal bool IsReleaseInFlight
+    {
+        get { lock (_processesGate) return _custodyPaused; }
+    }
+
+    /// <summary>True while at least one custody park hold keeps agent starts closed.</summary>
+    internal bool CustodyHoldInProgress
+    {
+        get { lock (_processesGate) return _custodyParkHolds > 0; }
+    }
+
+    /// <summary>
+    /// True when the account's bookkeeping was forgotten (sign-out, account switch) after the last start
+    /// request, so that request must not be replayed for whoever is signed in now.
+    /// </summary>
+    internal bool AccountChangedFromPending
+    {
+        get { lock (_processesGate) return _accountForgottenSinceStart; }
+    }
+
+    /// <summary>
+    /// Resumes monitoring after a custody park: replays the last batch start (same folders, relay, bearer
+    /// and settings) when nothing runs or is starting. Returns the number of agents started; 0 when there
+    /// is no start to replay, agents already run, or the account changed since.
+    /// </summary>
+    internal int StartMonitoring()
+    {
+        StartRequest? request;
+        lock (_processesGate)
+        {
+            request = _accountForgottenSinceStart ? null : _lastStartRequest;
+        }
+        if (request is null || IsRunning || HasPendingStart)
+            return 0;
+        return StartProcessesWithOutcome(request.Folders, request.ServerUrl, request.Token, request.PollSeconds,
+            request.Excludes, request.DeviceId, request.DeviceName, request.UserId, request.BrowseRoots,
+            request.UiLog, request.AccountGeneration).Started;
+    }
+
+    private sealed record StartRequest(
+        IReadOnlyList<FolderEntry> Folders,
+        string ServerUrl,
+        string Token,
+        int PollSeconds,
+        string Excludes,
+        string DeviceId,
+        string DeviceName,
+        string UserId,
+        string BrowseRoots,
+        Action<string> UiLog,
+        long AccountGeneration);
 
     internal void HoldCustodyPark()
     {
