@@ -426,11 +426,11 @@ public partial class MainWindow : Window
     private ManualTransferBearerProviders
         CreateManualTransferBearerProviders(
             string server, CancellationToken operationToken = default, bool allowFolderRecovery = true,
-            bool authRefreshAllowed = true)
+            bool authRefreshAllowed = true, bool firstPartyOnly = false)
     {
-        // Without auth refresh the providers use only the session as it stands: no folder-session
-        // candidates are offered to recover it.
-        allowFolderRecovery &= authRefreshAllowed;
+        // Without auth refresh the providers use only the session as it stands, and a first-party-only
+        // bearer comes from the account's own session: neither offers folder-session candidates.
+        allowFolderRecovery &= authRefreshAllowed && !firstPartyOnly;
         var preparationContext = CaptureManualTransferPreparationContext(allowFolderRecovery);
         var owner = preparationContext.Owner;
         var device = preparationContext.Device;
