@@ -145,6 +145,10 @@ internal static partial class AccountLocalStoreCustody
                 return steps;
             }
 
+            // The stores already belong to the incoming account: nothing moves.
+            if (string.Equals(outgoing, incoming, StringComparison.Ordinal))
+                return steps;
+
             var park = outgoing is null
                 ? MoveStores(root, UnattributedDestination(root))
                 : MoveStores(root, Path.Combine(root, ParkedDirectoryName, outgoing));
