@@ -11,3 +11,5 @@ global using AppSettings = VellaTor.Launcher.Cross.LauncherSettings;
 global using MacOwnKeyEnrollment = VellaTor.Launcher.Cross.Services.MacOwnKeyRetirement.OwedEnrollment;
 // The folder discovery piece names the transfer owner context by its older name.
 global using TransferOwnerContext = VellaTor.Launcher.Cross.Services.TransferOperationContext;
+// MainWindow's manual-transfer client names the device-key publication record by its short name.
+global using DeviceKeyPublication = VellaTor.Launcher.Cross.Services.ManualTransferDeviceKeyPublication;

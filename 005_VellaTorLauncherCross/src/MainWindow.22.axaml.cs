@@ -450,7 +450,7 @@ public partial class MainWindow : Window
                 : Array.Empty<string>();
             return await _folderE2eClient.ResolveManualTransferTokenAsync(
                 server.TrimEnd('/'), owner, device, generation,
-                explicitCandidates.Length > 0 ? explicitCandidates : null,
+                explicitCandidates.Count > 0 ? explicitCandidates : null,
                 _auth.ActiveFolderPath, lifecycle,
                 operation);
         }

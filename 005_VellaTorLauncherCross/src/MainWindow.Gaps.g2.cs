@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
@@ -395,4 +396,152 @@ public partial class MainWindow
         await _auth.TryRefreshAccountSessionAsync(_auth.ServerUrl, ct);
         return added();
     }
+
+    // The key closure (zv) the cached manual-transfer client's key callbacks run through; remade
+    // whenever the cached client is replaced.
+    private zv? _manualE2eKeys;
+
+    /// <summary>
+    /// The key closure of the cached manual-transfer client: its relay, the account participant,
+    /// its own verification cache and device-key publication gate. Throws session_changed when no
+    /// client is cached or the account no longer matches it.
+    /// </summary>
+    private zv CurrentManualTransferKeys()
+    {
+        lock (_manualE2eGate)
+        {
+            var service = _manualE2e ?? throw new ManualTransferE2eException("manual_e2e_session_changed");
+            if (_manualE2eKeys is { } keys && ReferenceEquals(keys.service, service))
+                return keys;
+            var owner = _settingsService.Raw?.UserId?.Trim();
+            if (string.IsNullOrWhiteSpace(owner) || !Guid.TryParseExact(service.Participant, "D", out var participant))
+                throw new ManualTransferE2eException("manual_e2e_session_changed");
+            keys = new zv
+            {
+                service = service,
+                relay = service.Relay,
+                keyVerification = new LocalKeyVerificationCache(LocalKeyVerificationCache.DefaultTtl),
+                devicePublicationGate = new SemaphoreSlim(1, 1),
+                access = new RemoteAccessScope
+                {
+                    host = this,
+                    generation = _accountGeneration.Capture(),
+                    deviceId = service.DeviceId,
+                    owner = owner,
+                    server = service.BaseUrl,
+                    participant = participant,
+                    scope = _manualE2eScope ?? string.Empty,
+                },
+            };
+            _manualE2eKeys = keys;
+            return keys;
+        }
+    }
+
+    /// <summary>The account's own contact key set for the manual-transfer client (verified, else recovered).</summary>
+    private async Task<ContactClipboardKeySet> AuthenticateContactKeyDiscoveryAsync(CancellationToken ct)
+        => await CurrentManualTransferKeys().GetKeySetAsync(ct)
+            ?? throw new ManualTransferE2eException("manual_e2e_key_unavailable");
+
+    /// <summary>The pinned key set of a contact, or null when none is pinned.</summary>
+    private Task<ContactClipboardPublicKeySet?> AuthenticatePeerDeviceKeyDiscoveryAsync(Guid remote, CancellationToken ct)
+        => CurrentManualTransferKeys().ReadPeerPublicKeyAsync(remote, ct);
+
+    /// <summary>Pins a contact's key set on first use (when asked) and returns the key set in force.</summary>
+    private Task<ContactClipboardPublicKeySet?> PublishDeviceKeyForRecipientGenerationAsync(
+        Guid remote, ContactClipboardPublicKeySet candidate, bool pin, CancellationToken ct)
+        => CurrentManualTransferKeys().PinPeerPublicKeyAsync(remote, candidate, pin, ct);
+
+    /// <summary>
+    /// Whether the cached manual-transfer client still belongs to the signed-in account: the window
+    /// is open, no teardown runs, and relay, owner, device and generation equal its scope.
+    /// </summary>
+    private bool ApplyCurrentEncryptionProtocol()
+    {
+        if (_isClosing || Volatile.Read(ref _accountTeardownInProgress)
+            || _settingsService.Raw?.SignedOutDeliberately == true)
+            return false;
+        var scope = Volatile.Read(ref _manualE2eScope);
+        if (string.IsNullOrEmpty(scope))
+            return false;
+        var server = RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/'));
+        var owner = _settingsService.Raw?.UserId?.Trim();
+        return scope.StartsWith($"{server}\n{owner}\n{_deviceId}\n{_accountGeneration.Capture()}\n", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The own key set for the poll path of the manual-transfer client of this relay, owner and
+    /// device; refused when the client no longer accepts keys for the namespace.
+    /// </summary>
+    private async Task<ContactClipboardKeySet> TrustAccountRelayForManualTransferAsync(
+        string keyNamespace,
+        string relay,
+        string owner,
+        string deviceId,
+        CancellationToken ct,
+        Func<string, ContactClipboardKeySet, bool> canAccept)
+    {
+        var keys = CurrentManualTransferKeys();
+        if (!string.Equals(keys.relay, relay, StringComparison.Ordinal)
+            || !string.Equals(keys.access.owner, owner, StringComparison.Ordinal)
+            || !string.Equals(keys.access.deviceId, deviceId, StringComparison.Ordinal))
+            throw new ManualTransferE2eException("manual_e2e_session_changed");
+        var keySet = await keys.GetKeySetAsync(ct)
+            ?? throw new ManualTransferE2eException("manual_e2e_key_unavailable");
+        if (!canAccept(keyNamespace, keySet))
+        {
+            keySet.Dispose();
+            throw new ManualTransferE2eException("manual_e2e_session_changed");
+        }
+        return keySet;
+    }
+
+    /// <summary>
+    /// Drops the client's verified key state, so the next poll re-verifies the own key set and the
+    /// device-key publication instead of reusing them.
+    /// </summary>
+    private void ScheduleEncryptionRecoveryProbe(ManualTransferE2eClient service)
+    {
+        zv? keys;
+        lock (_manualE2eGate)
+            keys = _manualE2eKeys;
+        if (keys is not null && ReferenceEquals(keys.service, service))
+        {
+            keys.InvalidateKeyState();
+            DiagLog.Step("MANUAL-E2E", "local key state invalidated; the next poll re-verifies it");
+        }
+    }
+
+    /// <summary>The key namespaces the account's E2E clients use.</summary>
+    private static class MomentsE2eClient
+    {
+        /// <summary>The namespace of manual transfers.</summary>
+        internal const string ManualTransferNamespace = "manual-transfer";
+    }
+
+    /// <summary>
+    /// The account lifecycle a manual-transfer request belongs to: the folder-E2E lifecycle token,
+    /// cancelled when the account's E2E lifecycle is advanced (sign-out, switch, teardown).
+    /// </summary>
+    private CancellationToken AccountLifecycleEpoch => CaptureFolderE2eLifecycleToken();
+
+    /// <summary>
+    /// A manual-transfer request is current while its lifecycle is not cancelled, its generation
+    /// holds, and relay, owner and device are still the configured ones.
+    /// </summary>
+    private bool IsCurrentTransferRequest(
+        string server,
+        string? owner,
+        string device,
+        long generation,
+        CancellationToken lifecycle) =>
+        !lifecycle.IsCancellationRequested
+        && !_isClosing
+        && _accountGeneration.IsCurrent(generation)
+        && string.Equals(_deviceId, device, StringComparison.Ordinal)
+        && string.Equals(_settingsService.Raw?.UserId?.Trim(), owner, StringComparison.Ordinal)
+        && string.Equals(
+            RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/')),
+            server.TrimEnd('/'),
+            StringComparison.OrdinalIgnoreCase);
 }

@@ -72,6 +72,12 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     public string Relay { get; }
     public string Participant { get; }
     public string DeviceId { get; }
+    /// <summary>The account participant this client acts for (its <see cref="Participant"/>).</summary>
+    public string ParticipantAccountId => Participant;
+    /// <summary>The hashed relay/participant/device scope that names this client's local storage.</summary>
+    public string TransferScope => Path.GetFileName(_root);
+    /// <summary>Whether the client's session is still current, so a key may be accepted for it.</summary>
+    public bool CanAcceptKey() => _isCurrent();
 
     public void CheckCurrent(CancellationToken ct) { ct.ThrowIfCancellationRequested(); ManualTransferE2eProtocol.Require(_isCurrent(), "manual_e2e_session_changed"); }
     /// <summary>

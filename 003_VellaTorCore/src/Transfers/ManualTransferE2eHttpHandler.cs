@@ -31,6 +31,12 @@ public sealed partial class ManualTransferE2eHttpHandler : HttpMessageHandler
         ManualTransferE2eClient client,
         HttpMessageHandler? transport = null) : this(client, transport, null) { }
 
+    /// <summary>The pooled transport, with payload failures told to <paramref name="onPayloadFailure"/>.</summary>
+    public ManualTransferE2eHttpHandler(
+        ManualTransferE2eClient client,
+        Action<ManualTransferPayloadDiagnostic> onPayloadFailure,
+        HttpMessageHandler? transport = null) : this(client, transport, onPayloadFailure) { }
+
     public ManualTransferE2eHttpHandler(
         ManualTransferE2eClient client,
         HttpMessageHandler? transport,
