@@ -299,8 +299,14 @@ public partial class MainWindow
         UpsertAndActivateFolderCoreAsync(localPath, folderId, displayName, true, cancellationToken, null, false);
 
     private async Task<bool> UpsertAndActivateFolderCoreAsync(string localPath, string folderId, string displayName,
-        bool received, CancellationToken cancellationToken, Func<bool>? isCurrent = null, bool paused = false)
+        bool received, CancellationToken cancellationToken, Func<bool>? isCurrent = null, bool paused = false,
+        Func<bool>? isCurrentRun = null, bool updateDiagnostics = true, bool requireInteractiveApproval = false)
     {
+        // isCurrentRun is the rebind loop's name for isCurrent. A folder that needs the user's
+        // approval before it syncs is activated paused; without diagnostics updates the folder's
+        // reported opt-out refusals stay as they are.
+        isCurrent ??= isCurrentRun;
+        paused |= requireInteractiveApproval;
         // Checked again after each await because the caller may have been cancelled or superseded
         // meanwhile.
         if (cancellationToken.IsCancellationRequested || isCurrent?.Invoke() == false) return false;
@@ -345,7 +351,8 @@ public partial class MainWindow
             RootMissingParked = false,
             AccessRemovalReason = FolderAccessRemovalReason.None
         };
-        _optOutRefusalsReported.Remove(folderId);
+        if (updateDiagnostics)
+            _optOutRefusalsReported.Remove(folderId);
         _deviceFolderOptOuts.Forget(folderId);
         // A paused activation stops the running process now, not only on the next sync.
         if (paused)

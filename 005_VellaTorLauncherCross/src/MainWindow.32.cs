@@ -367,7 +367,7 @@ public partial class MainWindow : Window
 
     /// <summary>The presence of one device, computed from the in-memory last-seen
     /// snapshot.</summary>
-    private (bool Online, string Text, string Label, IBrush Color) PresenceFor(
+    private PresenceReading PresenceFor(
         string deviceId, DateTimeOffset now)
     {
         var fact = _presenceFacts.Get(deviceId);

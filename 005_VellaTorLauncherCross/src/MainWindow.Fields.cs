@@ -565,7 +565,7 @@ public partial class MainWindow : Window
     private bool _revokedDeviceSessionHandled;
     private int _revokedRequesterReported;
     private readonly Dictionary<string, string> _rootBindingRefusals = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, long> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Guid> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _rootMissingSinceUtc = new(StringComparer.Ordinal);
     private readonly HashSet<string> _rootOverlapRearmFailedReported = new(StringComparer.Ordinal);
     private readonly ObservableCollection<FolderDeviceSubViewModel> _scopeDevices = new();

@@ -544,4 +544,51 @@ public partial class MainWindow
             RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/')),
             server.TrimEnd('/'),
             StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Raises the key-store notice for a request of this generation and lifecycle, if still current.</summary>
+    private void SetKeyStoreUnavailable(string source, long generation, CancellationToken lifecycle)
+    {
+        if (lifecycle.IsCancellationRequested || !_accountGeneration.IsCurrent(generation))
+            return;
+        SetKeyStoreUnavailable(source, CaptureTransferContext());
+    }
+
+    /// <summary>Raises the encryption-recovery state for the current transfer context.</summary>
+    private void SetEncryptionRecoveryRequired(string code)
+        => SetEncryptionRecoveryRequired(code, CaptureTransferContext());
+
+    /// <summary>Raises the encryption-recovery state for a request of this generation and lifecycle, if still current.</summary>
+    private void SetEncryptionRecoveryRequired(string code, long generation, CancellationToken lifecycle)
+    {
+        if (lifecycle.IsCancellationRequested || !_accountGeneration.IsCurrent(generation))
+            return;
+        SetEncryptionRecoveryRequired(code, CaptureTransferContext());
+    }
+
+    /// <summary>
+    /// Raises the encryption-recovery state for the account a preparation captured: its owner,
+    /// device and generation on the configured relay, so a changed account is never flagged.
+    /// </summary>
+    private void SetEncryptionRecoveryRequired(string code, ManualTransferPreparationContext context)
+        => SetEncryptionRecoveryRequired(code, new TransferOperationContext(
+            RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/')),
+            context.Owner ?? string.Empty,
+            context.Device,
+            context.Generation));
+
+    /// <summary>
+    /// One device's presence as the rows show it: online, the status text and label, the dot colour.
+    /// Deconstructs like the tuple it is made from.
+    /// </summary>
+    private readonly record struct PresenceReading(bool Online, string Text, string Label, Avalonia.Media.IBrush Color)
+    {
+        public bool IsOnline => Online;
+
+        /// <summary>The presence state as a stable token: "ONLINE", "OFFLINE" or "UNKNOWN".</summary>
+        public string Fingerprint => Label;
+
+        public static implicit operator PresenceReading(
+            (bool IsOnline, string StatusText, string StatusLabel, Avalonia.Media.IBrush StatusColor) presence) =>
+            new(presence.IsOnline, presence.StatusText, presence.StatusLabel, presence.StatusColor);
+    }
 }

@@ -18,8 +18,8 @@ internal static class ContactSecurityReview
     /// The review surface opens only while the contact clipboard feature is on
     /// AND the contact's clipboard capability is positively known.
     /// </summary>
-    public static bool CanOpen(bool contactClipboardFeature, bool? contactClipboardCapability) =>
-        contactClipboardFeature && contactClipboardCapability == true;
+    public static bool CanOpen(bool supportsContactClipboard, bool? contactClipboardCapability) =>
+        supportsContactClipboard && contactClipboardCapability == true;
 
     /// <summary>
     /// Only the clipboard origin needs the clipboard capability; file key change and receive
