@@ -13,6 +13,7 @@ using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
@@ -590,5 +591,95 @@ public partial class MainWindow
         public static implicit operator PresenceReading(
             (bool IsOnline, string StatusText, string StatusLabel, Avalonia.Media.IBrush StatusColor) presence) =>
             new(presence.IsOnline, presence.StatusText, presence.StatusLabel, presence.StatusColor);
+    }
+
+    /// <summary>
+    /// The device page's refresh: reads the account roster from the relay and applies it to the
+    /// Devices page and the Send targets (through the clipboard reconcile, which guards the roster's
+    /// owner), or shows the page's error state when the roster cannot be read and nothing is shown
+    /// yet. <paramref name="reachedTerminalState"/> is called once the page shows a final state.
+    /// Nothing is applied once the account generation moved or the refresh was cancelled.
+    /// </summary>
+    private async Task RefreshDevicesCoreAsync(long generation, CancellationToken cancellationToken, Action reachedTerminalState)
+    {
+        bool current() => !cancellationToken.IsCancellationRequested && _accountGeneration.IsCurrent(generation);
+        void showFailure(string stateKey, string message)
+        {
+            if (!current())
+                return;
+            LogDeviceStatusOnce(stateKey, message);
+            // Rows already on screen stay; an empty page says it could not load.
+            if (_devices.Count == 0)
+                _devicesView.SetScreenState(DevicesScreenState.Error);
+            reachedTerminalState();
+        }
+
+        var server = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+        if (!Uri.TryCreate(server, UriKind.Absolute, out _))
+        {
+            showFailure("devices-no-server", "Devices: no server is configured.");
+            return;
+        }
+        if (_devices.Count == 0)
+            _devicesView.SetScreenState(DevicesScreenState.Loading);
+        var accessToken = await _auth.ResolveFreshAccountAccessTokenAsync(server, BuildSessionCandidateFolders());
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!current())
+            return;
+        if (string.IsNullOrWhiteSpace(accessToken))
+        {
+            showFailure("devices-no-session", "Devices: not signed in, the device list cannot be read.");
+            return;
+        }
+        InviteFailureReason? failure = null;
+        var applied = false;
+        await ReconcileClipboardDevicesAsync(
+            server,
+            accessToken,
+            generation,
+            rosterReady: devices =>
+            {
+                ReconcileAccountDevicesPage(devices);
+                ReconcileManualTransferTargets(devices);
+                applied = true;
+                LogDeviceStatusOnce("devices-ok", $"Devices: {devices.Count(d => !d.IsRevoked)} device(s) on this account.");
+                reachedTerminalState();
+            },
+            rosterFailure: reason => failure = reason,
+            cancellationToken: cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (applied || !current())
+            return;
+        if (failure is { } reason)
+        {
+            showFailure("devices-failed-" + reason, reason == InviteFailureReason.AuthRejected
+                ? "Devices: the server refused this session; sign in again to see the device list."
+                : $"Devices: the device list could not be read ({reason}).");
+            return;
+        }
+        // The roster was discarded (another account's) or the read ended without an answer; the
+        // page already shows what the discard left.
+        reachedTerminalState();
+    }
+
+    /// <summary>
+    /// Sends a multi-file collection: through the desktop batch coordinator when it stands (it runs
+    /// each operation on runtimes from <paramref name="runtimeFactory"/>, the factory it was built
+    /// with), else through the single-collection path, which keeps a durable record and can resume.
+    /// </summary>
+    private async Task RunDesktopCollectionWithFallbackAsync(
+        IReadOnlyList<SendFileDraftItem> files,
+        ManualSendTarget target,
+        string? note,
+        Func<State.BatchSendOperationSnapshot, Action<CancellationToken>, CancellationToken, Task<BatchSendRuntime>> runtimeFactory)
+    {
+        ArgumentNullException.ThrowIfNull(runtimeFactory);
+        if (_desktopBatchSend is not null)
+        {
+            await SubmitDesktopCollectionAsync(files, target, note ?? string.Empty);
+            return;
+        }
+        DiagLog.Step("SEND", "batch coordinator unavailable; sending the collection as a single collection");
+        await SubmitSingleCollectionFromViewAsync(files.Select(file => file.SourcePath).ToList(), target.Id, note);
     }
 }
