@@ -606,9 +606,22 @@ public partial class MainWindow : Window
     ///     Fold one engine status report onto its folder (AT-003) through the single
     ///     press-triggered mapper — never the periodic Ready decoration path.
     /// </summary>
+    /// <remarks>
+    ///     The callers' other names: <c>forceRelabel</c> repaints only the derived copy (a
+    ///     relocalize); a report re-applied from cache or replayed (<c>acceptStateJump</c>,
+    ///     <c>logTransition</c>, <c>allowCongestionFastPath</c> or <c>recordTelemetry</c> false,
+    ///     <c>replayed</c> true) is not a fresh observation, so it logs no transition and records
+    ///     no telemetry or stuck-progress sample.
+    /// </remarks>
     private void ApplyFolderStatusReport(
-        SyncStatusReport r, bool isRelocalize, bool isFreshObservation) =>
-        ApplyFolderStatusReportAt(r, isRelocalize, isFreshObservation, DateTimeOffset.UtcNow);
+        SyncStatusReport r, bool isRelocalize = false, bool isFreshObservation = true,
+        bool forceRelabel = false, bool acceptStateJump = true, bool logTransition = true,
+        bool allowCongestionFastPath = true, bool replayed = false, bool recordTelemetry = true) =>
+        ApplyFolderStatusReportAt(r,
+            isRelocalize || forceRelabel,
+            isFreshObservation && acceptStateJump && logTransition && allowCongestionFastPath
+                && !replayed && recordTelemetry,
+            DateTimeOffset.UtcNow);
 
     /// <summary>
     /// An id that is null or only whitespace is described as the empty id.

@@ -191,16 +191,16 @@ public partial class MainWindow : Window
 internal sealed class ShareLinkEventViewModel
 {
     public string TypeText { get; init; } = string.Empty;
-    public string? RecipientEmail { get; init; }
-    public string TimeText { get; init; } = string.Empty;
+    public string? RecipientEmail { get; set; }
+    public string TimeText { get; set; } = string.Empty;
 }
 
 internal sealed class FolderFileEventViewModel
 {
-    public string TypeText { get; init; } = string.Empty;
-    public string DeviceText { get; init; } = string.Empty;
-    public string RelativePath { get; init; } = string.Empty;
-    public string TimeText { get; init; } = string.Empty;
+    public string TypeText { get; set; } = string.Empty;
+    public string DeviceText { get; set; } = string.Empty;
+    public string RelativePath { get; set; } = string.Empty;
+    public string TimeText { get; set; } = string.Empty;
 }
 
 // The "Review join request" dialog's text composition. `existingRole` is the

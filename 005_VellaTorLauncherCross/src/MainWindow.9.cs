@@ -230,11 +230,18 @@ namespace VellaTor.Launcher.Cross
             return resolved;
         }
 
-        private void StartRemoteAccessListener(bool accountSessionOnly = false, bool forceRestart = false)
+        /// <param name="clearPromptMemo">Forget that the sign-in prompt was already logged, so a
+        /// new account that still lacks a session is told again.</param>
+        private void StartRemoteAccessListener(bool accountSessionOnly = false, bool forceRestart = false,
+            bool clearPromptMemo = false)
         {
             if (_isClosing)
             {
                 return;
+            }
+            if (clearPromptMemo)
+            {
+                _remoteAccessSessionPromptLogged = false;
             }
 
             // The listener stays off while the upload ledger blocks the folder agents.
@@ -329,7 +336,11 @@ namespace VellaTor.Launcher.Cross
                         // retry.
                         if (attempt == retryDelays.Length)
                         {
-                            LogRemoteAccess("Remote access: session still unavailable — sign in and use Apply and check again.");
+                            if (!_remoteAccessSessionPromptLogged)
+                            {
+                                _remoteAccessSessionPromptLogged = true;
+                                LogRemoteAccess("Remote access: session still unavailable — sign in and use Apply and check again.");
+                            }
                             return;
                         }
                         await Task.Delay(retryDelays[attempt]);

@@ -688,7 +688,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, ViewModels.ContactOfferViewModel> _contactClipboardOfferRows = new(StringComparer.Ordinal);
     private ContactSecurityStoreCache _contactClipboardSecurityStore;
     private readonly Dictionary<string, TransferViewModel> _contactClipboardSentRows = new(StringComparer.Ordinal);
-    private readonly TransferSourceSnapshot<TransferViewModel> _contactOfferSource = new();
+    private readonly TransferSourceSnapshot<ContactOfferViewModel> _contactOfferSource = new();
     private readonly List<ViewModels.ContactOfferViewModel> _contactOffers = new();
     private ContactFolderProjectionClient? _contactProjection;
     private DiscoveredStartRequest? _discoveredFolderStartPending;

@@ -3,7 +3,9 @@ using System.Net.Http;
 using Avalonia.Controls;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Services.ContactSecurity;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 
@@ -292,4 +294,289 @@ public partial class MainWindow
         }
         return participant.ToString("D");
     }
+
+    // ----- Small helpers -----
+
+    /// <summary>Folder ids as the launcher accepts them from stores and parked records.</summary>
+    private static class FolderIds
+    {
+        /// <summary>
+        /// A non-blank id of at most 128 ASCII letters, digits, '-' or '_': the id names key-store
+        /// entries and paths, so anything else is a damaged record, not a folder.
+        /// </summary>
+        internal static bool IsValidFolderId(string? folderId) =>
+            !string.IsNullOrWhiteSpace(folderId)
+            && folderId.Length <= 128
+            && folderId.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_');
+    }
+
+    /// <summary>Runs window reads on the UI thread, inline when already there.</summary>
+    private static class UiThreadMarshal
+    {
+        internal static T Run<T>(Func<T> read) =>
+            Dispatcher.UIThread.CheckAccess() ? read() : Dispatcher.UIThread.Invoke(read);
+    }
+
+    private sealed partial class zv
+    {
+        /// <summary>
+        /// The slow path behind <see cref="GetKeySetAsync"/>: the local key set is recovered
+        /// through the contact-clipboard coordinator, reloaded, and remembered as verified for this
+        /// device's public key. Null when no verified key set could be had for this session.
+        /// </summary>
+        private async Task<ContactClipboardKeySet?> jbo(CancellationToken ct)
+        {
+            service.CheckCurrent(ct);
+            var coordinator = await access.host.CreateContactClipboardCoordinatorAsync(ct);
+            service.CheckCurrent(ct);
+            if (coordinator is null)
+                return null;
+            var recovered = await coordinator.RecoverLocalKeySetAsync(ct);
+            service.CheckCurrent(ct);
+            if (!recovered.Succeeded)
+            {
+                DiagLog.Warn("MANUAL-E2E", "local key set recovery failed code=" + (recovered.ErrorCode ?? "(none)"));
+                return null;
+            }
+            string publicKey;
+            using (var key = ManualTransferAccountSessionRecovery.ReadDeviceKey(
+                () => FolderKeyStore.Create().GetOrCreateDeviceKeyPair()))
+            {
+                publicKey = key.ExportPublicKeyBase64();
+            }
+            var loaded = access.host
+                .GetOrCreateContactClipboardSecurityStore(ct)
+                .LoadKeySet(relay, access.participant);
+            if (loaded.Status == ContactSecurityLoadStatus.Ready && loaded.KeySet is { } keySet)
+            {
+                service.CheckCurrent(ct);
+                keyVerification.MarkVerified(LocalKeyVerificationCache.Fingerprint(publicKey, keySet));
+                return keySet;
+            }
+            loaded.KeySet?.Dispose();
+            return null;
+        }
+    }
+
+    // ----- Share link overlay -----
+
+    /// <summary>
+    /// Brings the share-link overlay in line with the upload now running, from the window's current
+    /// upload fields: inline when <paramref name="immediate"/>, otherwise on the next UI pass, where
+    /// the state read then wins over the state at the call.
+    /// </summary>
+    private void SyncShareLinkOverlayToCurrentState(bool immediate)
+    {
+        if (immediate)
+        {
+            SyncShareLinkOverlayToCurrentState(_uploadInProgress, _uploadLastPct);
+            return;
+        }
+        Dispatcher.UIThread.Post(() => SyncShareLinkOverlayToCurrentState(_uploadInProgress, _uploadLastPct));
+    }
+
+    // ----- Mac key custody -----
+
+    /// <summary>
+    /// Shows or hides the banner that leads to macOS key recovery, shown while protected key slots
+    /// could not be read; where recovery is not supported the banner says the key store is unavailable.
+    /// </summary>
+    internal void ShowMacCustodyRecoveryNavigation(bool visible)
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => ShowMacCustodyRecoveryNavigation(visible));
+            return;
+        }
+        if (visible)
+        {
+            MacCustodyRecoveryBannerText.Text = Loc.T(MacKeyAccessRecoveryProcess.IsSupported
+                ? "MacKeyRecovery_NavigationBody"
+                : "Security_KeyStoreUnavailable_Body");
+        }
+        MacCustodyRecoveryBanner.IsVisible = visible;
+    }
+
+    // ----- Contact security refresh -----
+
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset> _contactSecurityRequestedUtc =
+        new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Notes that this contact's identity was just resolved afresh from the server, so the contact
+    /// list can tell a contact whose security was asked for from one never checked.
+    /// </summary>
+    private void MarkContactSecurityRequested(string contactUserId)
+    {
+        if (!string.IsNullOrWhiteSpace(contactUserId))
+            _contactSecurityRequestedUtc[contactUserId.Trim()] = DateTimeOffset.UtcNow;
+    }
+
+    private OperationCancellationScope? _operationCancellation;
+
+    /// <summary>The cancellation account-scoped work started from the window runs under.</summary>
+    private OperationCancellationScope OperationCancellation => _operationCancellation ??= new(this);
+
+    private sealed class OperationCancellationScope(MainWindow owner)
+    {
+        /// <summary>Cancelled when the window closes, so no account-scoped save outlives it.</summary>
+        public CancellationToken Current => owner._lifetimeCancellation.Token;
+    }
+
+    /// <summary>
+    /// Reports which thread each stage of a transfer-side operation continues on: a resolve that
+    /// resumes off the UI thread and then touches window state shows up in the diagnostics log.
+    /// </summary>
+    private static class TransferOperationThreadObserver
+    {
+        internal static Action<string> Current { get; } = stage =>
+            DiagLog.Step("TRANSFER-THREAD",
+                $"{stage} on {(Dispatcher.UIThread.CheckAccess() ? "ui" : "pool")} thread {Environment.CurrentManagedThreadId}");
+    }
+
+    // ----- Fresh account key custody -----
+
+    /// <summary>
+    /// The protected store's backend, the state of this device's identity key in it, and whether the
+    /// store is reachable at all: what decides if a fresh account may create its identity anew.
+    /// </summary>
+    internal static (SecureTokenBackendState BackendState, SecureStoreState State, bool Available) ObserveFreshAccountIdentity(
+        ISecureTokenStore store) =>
+        (store.BackendState,
+         store.ReadSecretState(FreshAccountKeyCustodyGrant.DeviceKeyName).State,
+         store.IsAvailable);
+
+    /// <summary>
+    /// An account minted on this device while the platform keystore refuses its identity (the
+    /// recovery backend is active, or code signing refused the primary store, and no identity
+    /// exists yet) is granted custody of its own fresh keys. True when such a grant now stands.
+    /// </summary>
+    private bool GrantFreshAccountKeyCustodyIfMinted(string userId)
+    {
+        var store = SecureTokenStore.Create();
+        var (backend, identity, _) = ObserveFreshAccountIdentity(store);
+        if (!FreshAccountKeyCustodyGrant.IdentityMayBeCreatedFresh(backend, identity, store.PrimaryRefusedByCodeSigning))
+            return false;
+        return FreshAccountKeyCustodyGrant.Record(
+            FreshAccountKeyCustodyGrant.DefaultPath, userId, _deviceId,
+            FreshAccountKeyCustodyGrant.ProcessRecoveryService, identityAbsent: true);
+    }
+
+    private Func<bool>? _freshEmailGrantApplies;
+
+    /// <summary>
+    /// The local half of the email-account grant rule: the identity may be created fresh and this
+    /// device holds no folders. The roster half runs in <see cref="GrantFreshEmailAccountKeyCustodyAsync"/>.
+    /// </summary>
+    private Func<bool>? FreshEmailGrantApplies => _freshEmailGrantApplies ??= () =>
+    {
+        var store = SecureTokenStore.Create();
+        var (backend, identity, _) = ObserveFreshAccountIdentity(store);
+        return _folders.Count == 0
+            && FreshAccountKeyCustodyGrant.IdentityMayBeCreatedFresh(backend, identity, store.PrimaryRefusedByCodeSigning);
+    };
+
+    /// <summary>
+    /// Grants an email account custody of its fresh keys when the full rule holds: this device is
+    /// the account's only active device, it has no folders, and either a key reset is pending for it
+    /// on this device or its device row is new and neither the previous owner nor the legacy key
+    /// owner of this device is this account.
+    /// </summary>
+    private async Task GrantFreshEmailAccountKeyCustodyAsync(EmailVerifyOutcome value)
+    {
+        // Read before the sign-in saves its settings, so this is the previous owner of the device.
+        var priorOwner = _settingsService.Raw?.UserId;
+        var deviceId = _deviceId;
+        var folderCount = _folders.Count;
+        try
+        {
+            var server = RelayEndpointResolver.ResolveApiBaseUrl((value.ServerUrl ?? _auth.ServerUrl ?? string.Empty).Trim().TrimEnd('/'));
+            var roster = await new InviteService(server, string.Empty, AppendLog)
+                .GetMyDevicesAsync(value.AccessToken, CancellationToken.None, bypassCache: true)
+                .ConfigureAwait(true);
+            if (!roster.IsSuccess || roster.Value is null)
+            {
+                DiagLog.Warn("AUTH", "fresh email key grant skipped: device roster unavailable (" + roster.FailureReason + ")");
+                return;
+            }
+            var active = roster.Value.Devices
+                .Where(device => !device.IsRevoked && !device.IsServerAgent)
+                .Select(device => device.DeviceId)
+                .ToArray();
+            var legacy = LegacyAccountKeyOwnerRecord.ReadAt(LegacyAccountKeyOwnerRecord.DefaultPath);
+            var resetPending = AccountKeyResetPendingRecord.ReadAt(AccountKeyResetPendingRecord.DefaultPath)?
+                .Contains(value.UserId, StringComparer.Ordinal) == true;
+            if (!FreshAccountKeyCustodyGrant.EmailAccountQualifies(
+                    value.UserId, deviceId, active, folderCount, priorOwner, legacy.Owner,
+                    resetPending, value.DeviceRowCreated))
+                return;
+            if (FreshAccountKeyCustodyGrant.Record(
+                    FreshAccountKeyCustodyGrant.DefaultPath, value.UserId, deviceId,
+                    FreshAccountKeyCustodyGrant.ProcessRecoveryService, identityAbsent: true))
+                DiagLog.Ok("AUTH", "fresh email account key custody granted");
+            else
+                DiagLog.Warn("AUTH", "fresh email account key custody could not be recorded");
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            DiagLog.Fail("AUTH", "fresh-email-key-grant", "grant check failed", ex);
+        }
+    }
+
+    /// <summary>
+    /// Removes the previous account's key material from the launcher's data folder: the folder-key
+    /// handoff files and the pending folder-key, key-recovery and own-device key-request records.
+    /// The key-reset obligation and the legacy key owner marker are kept on purpose (they outlive
+    /// the account); anything that could not be removed is reported, never retried silently.
+    /// </summary>
+    private static class AccountKeyMaterialTeardown
+    {
+        private static readonly string[] RemovedItems =
+        [
+            "folder-keys",
+            "pending-folder-keys.json",
+            "folder-key-recovery.json",
+            "own-device-key-request-v1.json",
+        ];
+
+        private static readonly string[] RetainedItems =
+        [
+            AccountKeyResetPendingRecord.FileName,
+            LegacyAccountKeyOwnerRecord.FileName,
+        ];
+
+        internal static AccountKeyMaterialTeardownReport Purge(string dataRoot)
+        {
+            var removed = new List<string>();
+            var failed = new List<string>();
+            foreach (var item in RemovedItems)
+            {
+                var path = Path.Combine(dataRoot, item);
+                try
+                {
+                    if (Directory.Exists(path))
+                    {
+                        Directory.Delete(path, recursive: true);
+                        removed.Add(item);
+                    }
+                    else if (File.Exists(path))
+                    {
+                        File.Delete(path);
+                        removed.Add(item);
+                    }
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    failed.Add(item);
+                }
+            }
+            var retained = RetainedItems
+                .Where(item => File.Exists(Path.Combine(dataRoot, item)))
+                .ToArray();
+            return new AccountKeyMaterialTeardownReport(removed, failed, retained.Length > 0 ? retained : null);
+        }
+    }
+
+    /// <summary>The remote-access sign-in prompt was logged; it is logged once until a new account clears it.</summary>
+    private bool _remoteAccessSessionPromptLogged;
 }

@@ -16,4 +16,7 @@ public enum InitialSyncOutlook
 
     /// <summary>Bounded abandonment, insufficient coverage, no progress, hold-behind-local-publish, or donor exhausted.</summary>
     Stalled,
+
+    /// <summary>The launcher's name for <see cref="Connected"/>: under way, nothing to surface.</summary>
+    Progressing = Connected,
 }

@@ -51,4 +51,10 @@ public sealed class OccupancyNoticeThrottle
         _lastLoggedAt = nowUtc;
         return true;
     }
+
+    /// <summary>
+    /// Forgets the last logged warning, the same as a non-warning decision: the next warning logs
+    /// at once.
+    /// </summary>
+    public void Reset() => _lastLoggedAt = null;
 }

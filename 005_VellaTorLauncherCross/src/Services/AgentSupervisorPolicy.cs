@@ -44,14 +44,14 @@ public sealed class AgentSupervisorPolicy
     }
 
     public AgentSupervisorDecision Evaluate(
-        string folderId, bool agentRunning, DateTimeOffset nowUtc)
+        string folderId, bool isRunning, DateTimeOffset nowUtc)
     {
         if (string.IsNullOrWhiteSpace(folderId))
             return AgentSupervisorDecision.Healthy;
 
         // A running agent clears all state, so the next outage restarts from attempt 0 and can
         // notify again.
-        if (agentRunning)
+        if (isRunning)
         {
             _states.Remove(folderId);
             return AgentSupervisorDecision.Healthy;

@@ -21,6 +21,8 @@ public enum ContactSnapshotHealth
     Fresh,
     StaleWithError,
     Unavailable,
+    /// <summary>The refresh callers' name for <see cref="NeverLoaded"/>: the first snapshot is still loading.</summary>
+    Loading = NeverLoaded,
 }
 
 /// <summary>

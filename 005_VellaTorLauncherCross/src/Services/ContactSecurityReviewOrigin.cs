@@ -1,3 +1,4 @@
 namespace VellaTor.Launcher.Cross.Services;
 
-internal enum ContactSecurityReviewOrigin { Clipboard, FileKeyChange, OfferKeyChange }
+/// <summary>Where a contact security review was opened from; ContactMenu is the contact's own menu in the contact book.</summary>
+internal enum ContactSecurityReviewOrigin { Clipboard, FileKeyChange, OfferKeyChange, ContactMenu }

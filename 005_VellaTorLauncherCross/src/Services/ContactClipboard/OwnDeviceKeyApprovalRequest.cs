@@ -25,7 +25,7 @@ internal static class OwnDeviceKeyApprovalRequest
         string e2ePublicKeyBase64,
         CancellationToken cancellationToken,
         bool allowCreate = true,
-        Action<CancellationToken>? checkCurrent = null)
+        Action<CancellationToken>? check = null)
     {
         ArgumentNullException.ThrowIfNull(invites);
         // The cancellation token and the checkCurrent callback are consulted before and after
@@ -95,7 +95,7 @@ internal static class OwnDeviceKeyApprovalRequest
         void CheckCurrent()
         {
             cancellationToken.ThrowIfCancellationRequested();
-            checkCurrent?.Invoke(cancellationToken);
+            check?.Invoke(cancellationToken);
         }
     }
 
@@ -378,14 +378,14 @@ internal static class OwnDeviceKeyApprovalRequest
         string? liveRequestId,
         string? retiredRequestId,
         CancellationToken cancellationToken,
-        Action<CancellationToken> checkCurrent,
-        Action<InviteResult<bool>> onDeny)
+        Action<CancellationToken> check,
+        Action<InviteResult<bool>> reportDenied)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        checkCurrent(cancellationToken);
+        check(cancellationToken);
         var pending = await invites.ListPendingJoinRequestsAsync(accessToken, cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
-        checkCurrent(cancellationToken);
+        check(cancellationToken);
         // A failed listing withdraws nothing and reports nothing.
         if (!pending.IsSuccess || pending.Value is null)
             return;
@@ -396,11 +396,11 @@ internal static class OwnDeviceKeyApprovalRequest
                      e2ePublicKey, liveRequestId, retiredRequestId))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            checkCurrent(cancellationToken);
+            check(cancellationToken);
             var denied = await invites.DenyJoinRequestAsync(id, accessToken, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
-            checkCurrent(cancellationToken);
-            onDeny(denied);
+            check(cancellationToken);
+            reportDenied(denied);
         }
     }
 
@@ -479,6 +479,90 @@ internal static class OwnDeviceKeyApprovalRequest
         NotPending,
         DenyFailed,
         Unknown,
+        /// <summary>The withdraw callers' names: the deny failed, or the outcome is not confirmed.</summary>
+        Failed = DenyFailed,
+        Unconfirmed = Unknown,
+    }
+
+    /// <summary>
+    /// The requests a withdraw waits on: key requests still waiting for their claim. A request
+    /// explicitly not bound to a bearer is the existing device outside its session, not one.
+    /// </summary>
+    internal static readonly Func<PendingJoinRequest, bool> FindWaitsForClaim =
+        request => request.BearerBound != false;
+
+    /// <summary>
+    /// Whether the request <paramref name="joinRequestId"/> is still pending, counting only the
+    /// listed requests <paramref name="knownActive"/> accepts (all when null).
+    /// <paramref name="check"/> runs before and after the listing.
+    /// </summary>
+    internal static async Task<PendingCheck> FindAsync(
+        InviteService invites,
+        string accessToken,
+        string? joinRequestId,
+        CancellationToken cancellationToken,
+        Func<PendingJoinRequest, bool>? knownActive = null,
+        Action<CancellationToken>? check = null)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        check?.Invoke(cancellationToken);
+        if (NormalizeRequestId(joinRequestId) is null)
+            return new PendingCheck(false, false, "invalid_request");
+        var pending = await invites.ListPendingJoinRequestsAsync(accessToken, cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
+        check?.Invoke(cancellationToken);
+        if (!pending.IsSuccess || pending.Value is null)
+            return new PendingCheck(false, false, $"list_failed_{pending.FailureReason}");
+        return new PendingCheck(true, pending.Value.Requests.Any(request =>
+            SameRequestId(request.JoinRequestId, joinRequestId)
+            && (knownActive?.Invoke(request) ?? true)), null);
+    }
+
+    /// <summary>
+    /// The denial's binding: the device and key whose own request is being withdrawn. A denial is
+    /// only sent for a listed request that still carries exactly this device and key.
+    /// </summary>
+    internal static string BuildDenialPayloadJson(string deviceId, string e2ePublicKeyBase64) =>
+        System.Text.Json.JsonSerializer.Serialize(new DenialBinding(deviceId, e2ePublicKeyBase64));
+
+    private sealed record DenialBinding(
+        [property: System.Text.Json.Serialization.JsonPropertyName("deviceId")] string DeviceId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("e2ePublicKey")] string E2ePublicKey);
+
+    /// <summary>
+    /// Denies <paramref name="joinRequestId"/> when it is still listed as this device's own
+    /// request for the key named in <paramref name="denialPayloadJson"/>; a request that is gone,
+    /// or belongs to another device or key, is not denied.
+    /// </summary>
+    internal static async Task<InviteResult<bool>> TryDenyRequestAsync(
+        InviteService invites,
+        string accessToken,
+        string? joinRequestId,
+        string denialPayloadJson,
+        CancellationToken cancellationToken)
+    {
+        DenialBinding? binding;
+        try
+        {
+            binding = System.Text.Json.JsonSerializer.Deserialize<DenialBinding>(denialPayloadJson);
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            binding = null;
+        }
+        if (binding is null || NormalizeRequestId(joinRequestId) is not { } id)
+            return InviteResult<bool>.Fail(InviteFailureReason.UnexpectedError, "invalid denial");
+        var pending = await invites.ListPendingJoinRequestsAsync(accessToken, cancellationToken);
+        if (!pending.IsSuccess || pending.Value is null)
+            return InviteResult<bool>.Fail(pending.FailureReason, pending.ErrorMessage);
+        var own = pending.Value.Requests.FirstOrDefault(request =>
+            SameRequestId(request.JoinRequestId, id)
+            && string.Equals(request.JoiningDeviceId, binding.DeviceId, StringComparison.Ordinal)
+            && string.Equals(request.JoiningE2ePublicKey?.Trim(), binding.E2ePublicKey?.Trim(), StringComparison.Ordinal));
+        if (own is null)
+            return InviteResult<bool>.Fail(InviteFailureReason.NotFound, "not this device's pending request");
+        cancellationToken.ThrowIfCancellationRequested();
+        return await invites.DenyJoinRequestAsync(own.JoinRequestId, accessToken, cancellationToken);
     }
 
     internal sealed record PendingCheck(bool Succeeded, bool StillPending, string? ErrorCode);

@@ -10,7 +10,7 @@ internal sealed record OwnDeviceKeyRequestRecord(
     string OwnerUserId,
     string DeviceId,
     string E2ePublicKey,
-    string? JoinRequestId,
+    string? JoinRequestId = null,
     DateTimeOffset? LastAutoCreatedUtc = null,
     DateTimeOffset? LastGoneUtc = null,
     bool? CreatedByThisDevice = null)
