@@ -45,6 +45,9 @@ namespace VellaTor.Launcher.Cross
 
         internal static void RaiseInviteUrlReceived(string url) => InviteUrlReceived?.Invoke(url);
 
+        /// <summary>Writes one line to the launcher's diagnostic log.</summary>
+        internal static void Log(string line) => DiagLog.Write(line);
+
         private static int _pendingWindowActivation;
         // A native context menu can unregister itself after opening MainWindow.
         // Keep the bounded action intent until MainWindow is activated.

@@ -20,4 +20,12 @@ public sealed class FolderMemberDto
     [JsonPropertyName("participantId")] public string? ParticipantId { get; set; }
     [JsonPropertyName("email")] public string? Email { get; set; }
     [JsonPropertyName("lastSeenAtUtc")] public string? LastSeenAtUtc { get; set; }
+    /// <summary>The member's device, on rows the relay reports per device.</summary>
+    [JsonPropertyName("deviceId")] public string? DeviceId { get; set; }
+    /// <summary>True when the relay counts this row as a member under the current account authority.</summary>
+    [JsonPropertyName("isCurrentAccountAuthorityMember")] public bool IsCurrentAccountAuthorityMember { get; set; }
+
+    /// <summary>Whether the row is a pending invitation; null when the relay sent no status.</summary>
+    [JsonIgnore]
+    public bool? Pending => Status is null ? null : string.Equals(Status, "pending", StringComparison.OrdinalIgnoreCase);
 }

@@ -60,6 +60,11 @@ public sealed class FolderViewModel : INotifyPropertyChanged
     /// as ~/... and a long absolute path is an ellipsis-middle form rather than a mid-word cut.
     /// The full raw path remains in LocalPath for the tooltip and editor field.</summary>
     public string LocalPathDisplay => FolderPathDisplay.Shorten(_localPath, 46);
+    /// <summary>The folder id as the folder-detail actions look a card up by.</summary>
+    public string FolderIdValue => FolderId;
+    /// <summary>True when this device binds the folder to a local root (a discovered share it
+    /// never joined has none).</summary>
+    public bool HasLocalBinding => !IsProjectionOnly && !string.IsNullOrWhiteSpace(_localPath);
 
     private FolderSyncState _syncState;
     public FolderSyncState SyncState

@@ -70,8 +70,7 @@ public partial class MainWindow : Window
                 && !string.IsNullOrWhiteSpace(folderBearer.OwnerUserId)
                 && _auth.SessionAllowsRelay(folderBearer, continueApi))
             {
-                var resolved = continueContext;
-                resolved.AccountId = folderBearer.OwnerUserId.Trim();
+                var resolved = continueContext with { AccountId = folderBearer.OwnerUserId.Trim() };
                 resolvedContinueContext = resolved;
             }
             // The bearer fetch awaited, so close, sign-out, teardown or an account switch may have

@@ -658,4 +658,234 @@ public partial class MainWindow : Window
         }
         return await StartAllAgentsAsync().ConfigureAwait(true);
     }
+
+    /// <summary>
+    /// The Transfers row of one clipboard item this account sent to a contact. The relay's offer
+    /// state becomes the sent-row status (taken or applied reads as delivered, recalled as
+    /// withdrawn); a pending offer past its expiry, or older than <paramref name="windowMs"/>,
+    /// reads as expired.
+    /// </summary>
+    private TransferViewModel ProjectContactClipboardOfferRow(
+        ContactClipboardOfferDto offer,
+        long nowUnixMs,
+        long windowMs)
+    {
+        var created = checked((long)offer.CreatedAtUnixMs);
+        var expires = Math.Min(checked((long)offer.ExpiresAtUnixMs), created + windowMs);
+        var status = offer.State switch
+        {
+            "pending" => nowUnixMs >= expires ? "expired" : "pending",
+            "claimed" or "applied" or "apply_unknown" or "acknowledged" => "downloaded",
+            "recalled" => "withdrawn",
+            "invalidated" or "invalidated_key" => "expired",
+            var other => other,
+        };
+        var createdAt = DateTimeOffset.FromUnixTimeMilliseconds(created);
+        return new TransferViewModel
+        {
+            Id = ContactClipboardRowId.ForOffer(offer.OfferId),
+            Direction = TransferDirection.Sent,
+            ContentKind = TransferContentKind.Clipboard,
+            FileName = Loc.T("Transfers_Type_Clipboard"),
+            DeviceName = LookupContactClipboardDisplayName(offer.ParsedRecipientId, string.Empty) ?? string.Empty,
+            ClipboardEncrypted = true,
+            ClipboardContentType = ContactClipboardOfferContentType(offer.Format),
+            SizeBytes = offer.BundleLength,
+            SizeText = LauncherHelpers.FormatSize(ContactClipboardContentBytes(offer.Format, offer.BundleLength)),
+            CreatedAtUtc = createdAt,
+            TimeAgo = LauncherHelpers.FormatTimeAgo(createdAt),
+            ExpiresAtUtc = DateTimeOffset.FromUnixTimeMilliseconds(expires).ToString("O"),
+            Status = status,
+        };
+    }
+
+    /// <summary>
+    /// Reads the clipboard items contacts offered to this account and hands them to the known
+    /// lifecycle refresh, for the transfer context and clipboard lifecycle current when it began.
+    /// A relay without contact clipboard leaves the source NotSupported; an unreadable page marks
+    /// it Failed and keeps the offers already shown.
+    /// </summary>
+    private async Task PollContactClipboardOffersAsync()
+    {
+        if (_isClosing || _signOutInProgress)
+            return;
+        var context = CaptureTransferContext();
+        if (_contactClipboardCapability == false)
+        {
+            _contactClipboardIncomingState = TransferSourceRefreshState.NotSupported;
+            return;
+        }
+        var lifecycle = CaptureContactClipboardLifecycle(out var generation);
+        bool IsCurrent() =>
+            !_isClosing &&
+            IsCurrentContactClipboardLifecycle(lifecycle, generation) &&
+            IsCurrentTransferContext(context);
+        try
+        {
+            var (coordinator, miss) = await TryCreateContactClipboardCoordinatorAsync(lifecycle.Token).ConfigureAwait(true);
+            if (!IsCurrent())
+                return;
+            if (coordinator is null)
+            {
+                _contactClipboardIncomingState = miss == ContactClipboardCoordinatorMiss.Unauthenticated
+                    ? TransferSourceRefreshState.Unauthenticated
+                    : TransferSourceRefreshState.Unavailable;
+                PublishTransferProjection(context);
+                return;
+            }
+            var page = await coordinator.ListIncomingAsync(lifecycle.Token).ConfigureAwait(true);
+            if (!IsCurrent())
+                return;
+            // The page is read for this account's bound participant only.
+            if (!page.Succeeded || string.IsNullOrWhiteSpace(_verifiedUserId) ||
+                !TryGetOwnParticipant(_verifiedUserId, out var participant))
+            {
+                _contactClipboardIncomingState = TransferSourceRefreshState.Failed;
+                PublishTransferProjection(context);
+                return;
+            }
+            var selection = ContactClipboardOfferIsolation.Select(
+                page.Value!,
+                context.RelayBaseUrl,
+                participant,
+                incoming: true);
+            _contactClipboardOffers.Clear();
+            foreach (var offer in selection.Items)
+                _contactClipboardOffers[offer.OfferId] = offer;
+            _contactClipboardIncomingOwner = context;
+            _contactClipboardIncomingState = selection.RejectedItems.Count == 0
+                ? TransferSourceRefreshState.Loaded
+                : TransferSourceRefreshState.Degraded;
+            ReportContactClipboardMalformedOffers(selection, true);
+            await RefreshKnownContactClipboardLifecycleAsync(context, coordinator, IsCurrent, lifecycle.Token).ConfigureAwait(true);
+            if (!IsCurrent())
+                return;
+            LoadAllContactOffers();
+            PublishTransferProjection(context);
+        }
+        catch (OperationCanceledException) when (lifecycle.IsCancellationRequested || !IsCurrent())
+        {
+        }
+        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or System.Text.Json.JsonException or OperationCanceledException)
+        {
+            DiagLog.Warn("CONTACT-CLIPBOARD", $"incoming clipboard poll failed ({ex.GetType().Name})");
+            if (IsCurrent())
+            {
+                _contactClipboardIncomingState = TransferSourceRefreshState.Failed;
+                PublishTransferProjection(context);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reads the clipboard items this account sent to contacts and publishes them as sent rows.
+    /// With <paramref name="allowCapabilityProbe"/> a relay whose contact clipboard support is not
+    /// known yet is asked first; a relay without it leaves the source NotSupported.
+    /// </summary>
+    private async Task PollContactClipboardSentCoreAsync(bool allowCapabilityProbe)
+    {
+        if (_isClosing || _signOutInProgress)
+            return;
+        var context = CaptureTransferContext();
+        if (_contactClipboardCapability is null && allowCapabilityProbe)
+        {
+            await RefreshContactSendCapabilityAsync(context.RelayBaseUrl).ConfigureAwait(true);
+            if (_isClosing || !IsCurrentTransferContext(context))
+                return;
+        }
+        if (_contactClipboardCapability == false)
+        {
+            _contactClipboardSentState = TransferSourceRefreshState.NotSupported;
+            return;
+        }
+        var lifecycle = CaptureContactClipboardLifecycle(out var generation);
+        var sentGeneration = _contactClipboardSentGeneration.Begin();
+        bool IsCurrent() =>
+            !_isClosing &&
+            IsCurrentContactClipboardLifecycle(lifecycle, generation) &&
+            _contactClipboardSentGeneration.IsCurrent(sentGeneration) &&
+            IsCurrentTransferContext(context);
+        try
+        {
+            var (coordinator, miss) = await TryCreateContactClipboardCoordinatorAsync(lifecycle.Token).ConfigureAwait(true);
+            if (!IsCurrent())
+                return;
+            if (coordinator is null)
+            {
+                _contactClipboardSentState = miss == ContactClipboardCoordinatorMiss.Unauthenticated
+                    ? TransferSourceRefreshState.Unauthenticated
+                    : TransferSourceRefreshState.Unavailable;
+                PublishTransferProjection(context);
+                return;
+            }
+            var page = await coordinator.ListSentAsync(lifecycle.Token).ConfigureAwait(true);
+            if (!IsCurrent())
+                return;
+            // The page is read for this account's bound participant only.
+            if (!page.Succeeded || string.IsNullOrWhiteSpace(_verifiedUserId) ||
+                !TryGetOwnParticipant(_verifiedUserId, out var participant))
+            {
+                _contactClipboardSentState = TransferSourceRefreshState.Failed;
+                PublishTransferProjection(context);
+                return;
+            }
+            var selection = ContactClipboardOfferIsolation.Select(
+                page.Value!,
+                context.RelayBaseUrl,
+                participant,
+                incoming: false);
+            var now = ContactClipboardNowUnixMs();
+            _contactClipboardSentRows.Clear();
+            _contactClipboardSentOffers.Clear();
+            foreach (var offer in selection.Items)
+            {
+                // The row window is one day, as for the sent lifecycle transition.
+                var row = ProjectContactClipboardOfferRow(offer, now, 24L * 60L * 60L * 1_000L);
+                _contactClipboardSentRows[row.Id] = row;
+                _contactClipboardSentOffers[row.Id] = offer;
+            }
+            _contactClipboardRowsOwner = context;
+            _contactClipboardSentState = selection.RejectedItems.Count > 0
+                ? TransferSourceRefreshState.Failed
+                : TransferSourceRefreshState.Loaded;
+            ReportContactClipboardMalformedOffers(selection, false);
+            PublishTransferProjection(context);
+        }
+        catch (OperationCanceledException) when (lifecycle.IsCancellationRequested || !IsCurrent())
+        {
+        }
+        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or System.Text.Json.JsonException or OperationCanceledException)
+        {
+            DiagLog.Warn("CONTACT-CLIPBOARD", $"sent clipboard poll failed ({ex.GetType().Name})");
+            if (IsCurrent())
+            {
+                _contactClipboardSentState = TransferSourceRefreshState.Failed;
+                PublishTransferProjection(context);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Waits for the target a shell action named to turn up at the composer, matched by its
+    /// shell token (kind and id), bounded like the token-based wait.
+    /// </summary>
+    private Task<ManualSendTarget?> WaitForShellTargetAsync(
+        ManualSendTarget expected, Func<IEnumerable<ManualSendTarget>> available)
+        => WaitForShellTargetAsync(Services.ShellActions.ShellTarget.Token(expected), available);
+
+    /// <summary>
+    /// The key an incoming offer's acknowledgement is archived under: the offer's envelope in the
+    /// exact relay, account, device and account generation of the transfer context, so an
+    /// acknowledgement noted under one owner never archives another owner's row.
+    /// </summary>
+    private static string ContactClipboardAcknowledgementKey(
+        TransferOperationContext context,
+        ContactClipboardOfferDto offer) =>
+        string.Join('\u001F',
+            ContactClipboardHistoryRecord.RelayForContext(context),
+            context.OwnerAccountId ?? string.Empty,
+            context.DeviceId,
+            context.AccountGeneration.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            offer.OfferId,
+            offer.EnvelopeDigest);
 }

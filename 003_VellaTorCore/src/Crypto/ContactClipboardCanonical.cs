@@ -370,7 +370,11 @@ public enum ContactClipboardRecoveryAction
     ResumePreparation = 1,
     ReportUnknown = 2,
     RetryAcknowledgement = 3,
-    Complete = 4
+    Complete = 4,
+    // Names the launcher's incoming refresh uses: an applied entry waits for its acknowledgement
+    // heartbeat, and an unknown write outcome is verified again before anything is copied.
+    AwaitHeartbeat = RetryAcknowledgement,
+    VerifyAtomically = ReportUnknown
 }
 
 /// <summary>

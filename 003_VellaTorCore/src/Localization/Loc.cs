@@ -99,6 +99,9 @@ public sealed class Loc
 
     public static string T(string key) => Instance[key];
 
+    /// <summary>The current UTC time in unix milliseconds, the clock relative times are shown against.</summary>
+    public static long NowUnixMs() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
     public static string TF(string key, params object?[] args) => Instance.Format(key, args);
 
     public static string F(string key, params object?[] args) => Instance.Format(key, args);

@@ -6,6 +6,8 @@ namespace VellaTor.Launcher.Cross.Services;
 public enum AccountDeleteOutcome
 {
     Ok,
+    /// <summary>The name the account-delete flow reads a completed deletion by.</summary>
+    Success = Ok,
     InvalidCode,
     CodeExpired,
     TooManyAttempts,

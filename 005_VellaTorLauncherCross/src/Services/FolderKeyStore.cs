@@ -326,6 +326,47 @@ internal sealed class FolderKeyStore
         return "folder-key." + folderId;
     }
 
+    /// <summary>
+    /// A folder id that can name a protected key slot: non-blank, already trimmed, at most 128
+    /// characters of letters, digits, '-', '_' and '.', and not a dot path segment.
+    /// </summary>
+    internal static bool ValidFolderId(string? folderId)
+    {
+        if (string.IsNullOrEmpty(folderId) || folderId.Length > 128 || folderId is "." or "..")
+        {
+            return false;
+        }
+        foreach (char c in folderId)
+        {
+            if (!(char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.'))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// The ids of every folder this store holds a key slot for, read from the protected store's
+    /// own inventory. An inventory that cannot be read throws: a missing answer is no authority
+    /// to report that no folder keys are held.
+    /// </summary>
+    internal IReadOnlyList<string> ReadAuthoritativeFolderIds()
+    {
+        SecureStoreRead<IReadOnlyList<string>> enumerated = _store.EnumerateSecretNames();
+        if (enumerated.State != SecureStoreState.Found && enumerated.State != SecureStoreState.NotFound)
+        {
+            throw new SecureStoreException(enumerated.State);
+        }
+        const string prefix = "folder-key.";
+        return (enumerated.Value ?? Array.Empty<string>())
+            .Where(name => name.StartsWith(prefix, StringComparison.Ordinal))
+            .Select(name => name[prefix.Length..])
+            .Where(ValidFolderId)
+            .Distinct(StringComparer.Ordinal)
+            .ToArray();
+    }
+
     public SecureStoreRead<FolderKey> ReadFolderKey(string folderId)
     {
         if (string.IsNullOrWhiteSpace(folderId))

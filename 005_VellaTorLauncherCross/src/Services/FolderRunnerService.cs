@@ -1143,7 +1143,7 @@ public sealed class FolderRunnerService : IFolderRunner
             folderId);
     }
 
-    public void StopProcesses(bool manuallyRequested)
+    public void StopProcesses(bool manuallyRequested = false)
     {
         _ = StopProcessesCore(manuallyRequested);
     }

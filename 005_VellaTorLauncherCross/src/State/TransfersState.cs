@@ -11,4 +11,6 @@ public enum TransfersState
     Unauthenticated,
     Partial,
     Error,
+    /// <summary>A list ready to show: the populated state under the name the signed-out rule reads.</summary>
+    Ready = Populated,
 }

@@ -52,6 +52,39 @@ internal sealed partial class ContactClipboardCoordinator
 
     public static void ClearCachedOffers() => ContactClipboardSendLease.RetireAll();
 
+    private static readonly object CachedSnapshotGate = new();
+
+    /// <summary>
+    /// Runs one device-grant mutation and publishes it to the cached send snapshots: mutations
+    /// run one at a time, and a mutation that took effect retires every cached offer lease so
+    /// the next send reads the changed security state instead of the cached one.
+    /// </summary>
+    internal static bool PublishCachedSnapshot(Func<bool> mutation)
+    {
+        ArgumentNullException.ThrowIfNull(mutation);
+        lock (CachedSnapshotGate)
+        {
+            if (!mutation())
+                return false;
+            ClearCachedOffers();
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// The apply-journal state of an incoming offer for the QA lab: null for an offer not
+    /// addressed to this participant on this relay, "unavailable" when its journal cannot be
+    /// read (or names another envelope), "none" before any apply, else the journal state.
+    /// </summary>
+    internal string? QaOfferJournalState(ContactClipboardOfferDto offer)
+    {
+        if (offer.ParsedRecipientId != _localParticipantId || offer.RelayDomain != _relayDomain)
+            return null;
+        if (!TryGetApplyJournal(offer, out var entry))
+            return "unavailable";
+        return entry is null ? "none" : entry.State.ToString().ToLowerInvariant();
+    }
+
     public async Task<ContactClipboardDeviceGrantOutcome> ApproveJoiningDeviceAsync(
         Guid joinRequestId,
         string joiningDeviceId,

@@ -1,0 +1,10 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// The body of a device E2E public-key publication: this device's public key and the publication
+/// scopes of every folder whose key the protected store holds, so the relay's grant inbox follows
+/// the store's own inventory rather than a synthetic absence.
+/// </summary>
+internal sealed record DevicePublicKeyAuthority(
+    string PublicKey,
+    IReadOnlyList<string> FolderScopes);
