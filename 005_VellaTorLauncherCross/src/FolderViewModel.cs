@@ -178,11 +178,15 @@ public sealed class FolderViewModel : INotifyPropertyChanged
     private bool _canManageAccess;
     // The card shows Access only when the account's own share-manage flag is affirmatively true.
     public bool CanManageAccess { get => _canManageAccess; set { if (_canManageAccess == value) return; _canManageAccess = value; Raise(nameof(CanManageAccess)); Raise(nameof(CanRename)); } }
-    private int _memberCount = 1;
-    public int MemberCount { get => _memberCount; set { _memberCount = value; Raise(nameof(MemberCount)); Raise(nameof(MemberCountText)); } }
+    private int? _memberCount = 1;
+    // Null when the folder shows no count at all (an optional view-only folder without a credential).
+    public int? MemberCount { get => _memberCount; set { _memberCount = value; Raise(nameof(MemberCount)); Raise(nameof(MemberCountText)); } }
+    private bool _memberCountIsMeasured;
+    /// <summary>True when MemberCount came from the relay's member roster rather than an estimate.</summary>
+    public bool MemberCountIsMeasured { get => _memberCountIsMeasured; set { if (_memberCountIsMeasured == value) return; _memberCountIsMeasured = value; Raise(nameof(MemberCountIsMeasured)); } }
     // Prebuilt so it can be bound with a plain {Binding MemberCountText} instead of an inline
     // {Binding MemberCount, StringFormat=...}.
-    public string MemberCountText => $"{MemberCount} members";
+    public string MemberCountText => MemberCount is { } count ? $"{count} members" : string.Empty;
     // "You" only when the live-account projection says this account is the owner. Unknown ownership
     // hides owner/sharing/access affordances.
     private bool _ownershipKnown;

@@ -8,9 +8,18 @@ internal sealed record ContactClipboardRejectedOffer(
     Guid? OfferId,
     ContactClipboardMalformedShape Shape);
 
+/// <summary>
+/// The offers of one relay page that passed isolation, the rejected ones, and whether the page
+/// listed offers received (true) or sent (false).
+/// </summary>
 internal sealed record ContactClipboardOfferSelection(
     IReadOnlyList<ContactClipboardOfferDto> Items,
-    IReadOnlyList<ContactClipboardRejectedOffer> RejectedItems);
+    IReadOnlyList<ContactClipboardRejectedOffer> RejectedItems,
+    bool Incoming = false)
+{
+    /// <summary>The selected offers, under the name the sent-row refresh reads.</summary>
+    public IReadOnlyList<ContactClipboardOfferDto> Offers => Items;
+}
 
 internal static class ContactClipboardOfferIsolation
 {
@@ -68,7 +77,7 @@ internal static class ContactClipboardOfferIsolation
             selected.Add(id.Value, offer!);
         }
 
-        return new ContactClipboardOfferSelection(selected.Values.ToArray(), rejected);
+        return new ContactClipboardOfferSelection(selected.Values.ToArray(), rejected, incoming);
     }
 
     internal static Guid? TryReadIdentity(string? value)
