@@ -442,4 +442,122 @@ public partial class MainWindow
             return new Decision(userId, email, changed);
         }
     }
+
+    // ----- Agents, folders and pending joins -----
+
+    /// <summary>
+    /// Restarts running (or starting) agents so a changed setting reaches them. Stopped sync only
+    /// notes that the change applies at the next start.
+    /// </summary>
+    private async Task RestartAgentsForSettingsChange(string diagnosticTag, string reason, string pendingRestartText)
+    {
+        if (!_folderRunner.IsRunning && !HasPreparingAgentStart)
+            return;
+        if (_syncStoppedByUser)
+        {
+            AppendUserLog(pendingRestartText);
+            return;
+        }
+        DiagLog.Step("AGENT", $"{diagnosticTag}: restarting agents ({reason})");
+        // A newer start request makes any start still preparing under the old settings stale.
+        Interlocked.Increment(ref _agentStartRequestEpoch);
+        _folderRunner.StopProcesses();
+        if (!await StartAllAgentsAsync())
+            AppendUserLog(pendingRestartText);
+    }
+
+    /// <summary>Starts agents for discovered folders: one folder, or all when the request names none.</summary>
+    private async Task StartAgentsForDiscoveredFoldersAsync(DiscoveredStartRequest request)
+    {
+        var serverUrl = (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/');
+        if (string.IsNullOrWhiteSpace(serverUrl) || string.IsNullOrWhiteSpace(request.Token)
+            || !IsDiscoveredStartCurrent(request))
+            return;
+        var pollSeconds = int.TryParse(_settingsView.CommittedPollSeconds.Trim(), out var parsed) && parsed > 0 ? parsed : 3;
+        var excludes = _settingsView.CommittedExcludePatterns.Trim();
+        IReadOnlyList<FolderEntry>? candidates = string.IsNullOrWhiteSpace(request.OnlyFolderId)
+            ? null
+            : _folders.Where(folder => string.Equals(folder.FolderId, request.OnlyFolderId, StringComparison.Ordinal)).ToArray();
+        if (candidates is { Count: 0 })
+            return;
+        var outcome = await SeedFoldersThenStartAgents(
+            serverUrl, request.Token, pollSeconds, excludes, _auth.ReadAccountSession(),
+            allowAccountLinkRehome: false, accountLinkRehomeFolderIds: null, phase: "discovered", candidates: candidates);
+        DiagLog.Step("AGENT", $"discovered folders: started={outcome.Started} deferred={outcome.Deferred} unseeded={outcome.Unseeded}");
+    }
+
+    /// <summary>Removes a folder from this device (its files stay) and waits until the removal is saved.</summary>
+    private async Task RemoveFolderByIdAsync(string folderId)
+    {
+        if (string.IsNullOrWhiteSpace(folderId) || !RemoveFolderAndQueuePersistence(folderId))
+            return;
+        if (!await SaveSettingsVerifiedAsync())
+        {
+            DiagLog.Warn("FOLDERS", $"folder {folderId} removed in memory; the settings write was not confirmed");
+            return;
+        }
+        AppendUserLog($"Folder '{ResolveFolderUserFacingName(folderId)}' was removed from this device; its files stay on disk.");
+    }
+
+    /// <summary>
+    /// "Use an existing local copy" for a server folder this device has no entry for: the user picks
+    /// the local folder, which is bound to the server folder and activated.
+    /// </summary>
+    private async Task HandleRebindOfFolderNotOnThisDeviceAsync(string folderId)
+    {
+        if (string.IsNullOrWhiteSpace(folderId))
+            return;
+        var generation = _accountGeneration.Capture();
+        var displayName = ResolveFolderUserFacingName(folderId);
+        var picked = await PickJoinDestinationAsync(string.Empty);
+        if (string.IsNullOrWhiteSpace(picked) || _isClosing || !_accountGeneration.IsCurrent(generation))
+            return;
+        var activated = await UpsertAndActivateFolderCoreAsync(
+            picked.Trim(), folderId, displayName, received: true, CancellationToken.None,
+            () => !_isClosing && _accountGeneration.IsCurrent(generation));
+        if (!activated)
+            return;
+        await SaveSettingsVerifiedAsync();
+        RefreshFolderViewModels();
+        if (_folderRunner.IsRunning)
+            await StartAllAgentsAsync();
+    }
+
+    /// <summary>
+    /// Cancels the pending join on this device. The cancellation is recorded before polling stops,
+    /// so a restart in between resumes as a cancel; if the approval already won, that is shown.
+    /// </summary>
+    private async Task CancelWaitingForApprovalAsync()
+    {
+        var pending = _volatilePendingJoin ?? PendingJoinStore.Load();
+        if (pending is { CancellationRequested: false })
+        {
+            pending = pending with { CancellationRequested = true };
+            _volatilePendingJoin = pending;
+            if (!PendingJoinStore.Save(pending))
+            {
+                SetWaitingForApprovalStatus(Loc.T("Main_JoinCancelFailed"), terminal: true);
+                return;
+            }
+        }
+        await _pendingJoinPollingOwner.CancelAsync();
+        if (pending is { CancellationApprovalWon: true })
+        {
+            ShowCancelledJoinApprovalWinner();
+            return;
+        }
+        PendingJoinStore.Clear();
+        _volatilePendingJoin = null;
+        HideWaitingForApprovalOverlay();
+        DiagLog.Step("JOIN", "pending approval cancelled on this device");
+    }
+
+    /// <summary>The approval landed before the cancel did: the device is in, and the overlay says so.</summary>
+    private void ShowCancelledJoinApprovalWinner()
+    {
+        PendingJoinStore.Clear();
+        _volatilePendingJoin = null;
+        SetWaitingForApprovalStatus(Loc.T("Main_ApprovedYoureIn"), terminal: true);
+        DiagLog.Step("JOIN", "cancel lost to an approval that already landed");
+    }
 }

@@ -1096,11 +1096,31 @@ public partial class EmailSignInView : UserControl
         StatusTextBlock.IsVisible = _localizedStatusVisible && !string.IsNullOrEmpty(StatusTextBlock.Text);
     }
 
-    internal void SetStatus(string text, bool visible = true)
+    internal void SetStatus(string text, bool visible = true, bool isError = false)
     {
         // Direct text replaces any localized status.
         _statusResource = null;
         StatusTextBlock.Text = text;
         StatusTextBlock.IsVisible = visible && !string.IsNullOrEmpty(text);
+        // An error status takes the error tone.
+        StatusTextBlock.Classes.Set("error", isError);
     }
+
+    /// <summary>Puts an address into the e-mail field.</summary>
+    internal void SetEmail(string email) => EmailTextBox.Text = email;
+
+    /// <summary>
+    /// Sets the form's sign-in secret; in this passwordless form that is the one-time code field.
+    /// </summary>
+    internal void SetPassword(string password) => CodeTextBox.Text = password;
+
+    /// <summary>The repeated secret of a form that asks for one; kept with the form's state.</summary>
+    internal string PasswordConfirm { get; private set; } = string.Empty;
+
+    internal void SetPasswordConfirm(string passwordConfirm) => PasswordConfirm = passwordConfirm;
+
+    /// <summary>Whether the terms were accepted on this form.</summary>
+    internal bool TermsAccepted { get; private set; }
+
+    internal void SetTermsAccepted(bool accepted) => TermsAccepted = accepted;
 }
