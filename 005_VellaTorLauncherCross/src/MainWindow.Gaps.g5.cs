@@ -560,4 +560,205 @@ public partial class MainWindow
         SetWaitingForApprovalStatus(Loc.T("Main_ApprovedYoureIn"), terminal: true);
         DiagLog.Step("JOIN", "cancel lost to an approval that already landed");
     }
+
+    // ----- Manual send routing and refusals -----
+
+    /// <summary>
+    /// Picks the path of a multi-file send: the account's batch owner for one of the user's own
+    /// devices, otherwise the desktop collection upload (one for a contact, one for any other
+    /// target).
+    /// </summary>
+    internal static class CollectionSendRouting
+    {
+        internal static Task SendAsync(
+            ViewModels.ManualSendTarget target,
+            Func<CancellationToken, Task> ownerBatchSend,
+            Func<Task> contactCollectionSend,
+            Func<Task> deviceCollectionSend,
+            CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (target.Kind == ViewModels.ManualSendTargetKind.Device)
+                return ownerBatchSend(cancellationToken);
+            return target.IsContact ? contactCollectionSend() : deviceCollectionSend();
+        }
+    }
+
+    /// <summary>
+    /// A relay refusal of a manual send caused by the sender's own state (its plan, its device, its
+    /// own retry identity) rather than by the file or the receiver: the stable reason, the text to
+    /// show, and whether trying again can help.
+    /// </summary>
+    internal static class ManualSendSenderRefusal
+    {
+        internal enum ReasonKind
+        {
+            ContactTransfersDisabled,
+            SenderDeviceRevoked,
+            DuplicateTransfer,
+        }
+
+        internal sealed record Refusal(ReasonKind Reason, string Message, bool CanRetry)
+        {
+            /// <summary>A privacy-safe telemetry fingerprint: the reason only, never the body.</summary>
+            public string Fingerprint => "manual-send-refusal-" + Reason.ToString().ToLowerInvariant();
+        }
+
+        /// <summary>Classifies the relay's error code; null when the refusal is not about the sender.</summary>
+        internal static Refusal? TryClassify(HttpStatusCode status, string? body)
+        {
+            var code = ExtractErrorCode(body);
+            return code switch
+            {
+                "transfers_to_contacts_disabled" => new Refusal(ReasonKind.ContactTransfersDisabled, Loc.T("Main_SendContactNotAuthorized"), false),
+                "device_revoked" when status is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized
+                    => new Refusal(ReasonKind.SenderDeviceRevoked, Loc.T("Main_DeviceRevoked"), false),
+                "client_transfer_id_conflict" when status == HttpStatusCode.Conflict
+                    => new Refusal(ReasonKind.DuplicateTransfer, Loc.T("Send_BatchDuplicateSkipped"), false),
+                _ => null,
+            };
+        }
+
+        /// <summary>
+        /// A contact is marked unreachable only when the relay could not find the receiving side
+        /// (404) and the refusal is neither about the sender nor an end-to-end key question.
+        /// </summary>
+        internal static bool MarksContactUnreachable(HttpStatusCode status, string? e2eCode, Refusal? refusal) =>
+            refusal is null && status == HttpStatusCode.NotFound && string.IsNullOrWhiteSpace(e2eCode);
+
+        private static string? ExtractErrorCode(string? body)
+        {
+            if (string.IsNullOrWhiteSpace(body)) return null;
+            try
+            {
+                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                return doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty("error", out var error)
+                    && error.ValueKind == System.Text.Json.JsonValueKind.String
+                        ? error.GetString()
+                        : null;
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return null;
+            }
+        }
+    }
+
+    // ----- Device identity retirement and approved joins -----
+
+    /// <summary>Retires (revokes) this device's identity on the relay it leaves.</summary>
+    internal static class DeviceRehomeRetirement
+    {
+        /// <summary>
+        /// Posts the revoke for <paramref name="deviceId"/> with the leaving account's token. True
+        /// when the relay dropped the device (or no longer knows it); false when it could not be
+        /// confirmed, including a missing token or relay.
+        /// </summary>
+        internal static async Task<bool> TryRetireAsync(
+            string apiBaseUrl,
+            string accessToken,
+            string? deviceId,
+            Action<string> log,
+            string reason,
+            CancellationToken cancellationToken)
+        {
+            var relay = (apiBaseUrl ?? string.Empty).Trim().TrimEnd('/');
+            if (string.IsNullOrWhiteSpace(relay) || !Uri.TryCreate(relay, UriKind.Absolute, out _)
+                || string.IsNullOrWhiteSpace(accessToken) || string.IsNullOrWhiteSpace(deviceId)
+                || AuthTokenService.IsPlaceholderDeviceId(deviceId))
+            {
+                log($"[device] retirement skipped ({reason}): no relay, token or device id");
+                return false;
+            }
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+            http.DefaultRequestHeaders.Authorization =
+                new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken.Trim());
+            using var body = new StringContent(
+                System.Text.Json.JsonSerializer.Serialize(new { reason }),
+                System.Text.Encoding.UTF8,
+                "application/json");
+            using var response = await http.PostAsync(
+                relay + "/devices/" + Uri.EscapeDataString(deviceId.Trim()) + "/revoke", body, cancellationToken);
+            var dropped = response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.NotFound;
+            log($"[device] retirement ({reason}) HTTP {(int)response.StatusCode}");
+            return dropped;
+        }
+    }
+
+    /// <summary>
+    /// Applies an approved join: the joined account's device tokens become this device's account
+    /// session, the approved folder is bound to the chosen local folder with its folder key, the
+    /// pending join ends, and agents start for the joined account.
+    /// </summary>
+    private async Task ApplyJoinedDeviceSession(
+        InviteService service,
+        ConsumeInviteDeviceResponse? device,
+        string approvedFolderId,
+        string joinFolderInput,
+        string joinRequestId,
+        JoinApprovalPollResponse poll,
+        string wrapSecret,
+        PendingJoinPollingOwner.Lease pollingLease)
+    {
+        var serverUrl = _volatilePendingJoin?.ServerUrl ?? (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/');
+        void EndWithoutSession()
+        {
+            _volatilePendingJoin = null;
+            PendingJoinStore.Clear();
+            _pendingJoinPollingOwner.Complete(pollingLease);
+            SetWaitingForApprovalStatus(Loc.T("Main_ApprovedNoSession"), true);
+        }
+        if (device is null || string.IsNullOrWhiteSpace(device.AccessToken) || string.IsNullOrWhiteSpace(device.RefreshToken))
+        {
+            EndWithoutSession();
+            return;
+        }
+        AgentAuthSessionFile session;
+        try
+        {
+            session = new AgentAuthSessionFile(
+                device.AccessToken,
+                device.AccessTokenExpiresAtUtc,
+                device.RefreshToken,
+                device.RefreshTokenExpiresAtUtc,
+                _deviceId,
+                device.UserId,
+                serverUrl);
+        }
+        catch (FormatException)
+        {
+            EndWithoutSession();
+            return;
+        }
+        if (!_auth.PersistAccountSession(session))
+        {
+            EndWithoutSession();
+            return;
+        }
+
+        _verifiedUserId = device.UserId;
+        if (!string.IsNullOrWhiteSpace(poll.AccountEmail))
+            _accountEmail = poll.AccountEmail.Trim();
+        NoteSignInCommitted(_verifiedUserId, _deviceId);
+        _volatilePendingJoin = null;
+        PendingJoinStore.Clear();
+        _pendingJoinPollingOwner.Complete(pollingLease);
+
+        var localPath = joinFolderInput?.Trim();
+        if (!string.IsNullOrWhiteSpace(localPath) && !string.IsNullOrWhiteSpace(approvedFolderId)
+            && await UpsertAndActivateFolderCoreAsync(
+                localPath, approvedFolderId, ResolveFolderUserFacingName(approvedFolderId), received: true, CancellationToken.None))
+        {
+            var keyImport = TryStoreJoinedFolderKeyCore(
+                approvedFolderId, poll.E2eFolderKeyCiphertext ?? string.Empty, poll.E2eFolderKeyNonce ?? string.Empty,
+                wrapSecret, localPath);
+            NotePendingFolderKeyImport(approvedFolderId, keyImport);
+        }
+        SaveSettings();
+        HideWaitingForApprovalOverlay();
+        RefreshAccountStatus();
+        DiagLog.Ok("JOIN", $"approved join applied request={joinRequestId}");
+        await StartAgentsAfterJoinAsync(device.AccessToken, session);
+    }
 }
