@@ -56,6 +56,17 @@ public sealed record AgentAuthSessionFile(
     /// The account's user id: the owner id when one was stored, otherwise the logged-in
     /// sentinel that stands in for an account id that was never stored.
     /// </summary>
+    /// <summary>The session a reset account continues with, stored as the account session.</summary>
+    public static implicit operator AgentAuthSessionFile(VellaTor.Core.AccountGenerationSession session) =>
+        new(
+            session.AccessToken,
+            session.AccessTokenExpiresAtUtc,
+            session.RefreshToken,
+            session.RefreshTokenExpiresAtUtc,
+            session.DeviceId,
+            session.UserId,
+            session.ServerUrl);
+
     [JsonIgnore]
     public string UserId => string.IsNullOrWhiteSpace(OwnerUserId)
         ? MainWindow.CatchupUserCoordinator.LoggedInSentinel

@@ -761,4 +761,362 @@ public partial class MainWindow
         DiagLog.Ok("JOIN", $"approved join applied request={joinRequestId}");
         await StartAgentsAfterJoinAsync(device.AccessToken, session);
     }
+
+    // ----- Account reset (start over) -----
+
+    /// <summary>The status line of the reset overlay; null clears it. A busy state disables the confirm button.</summary>
+    private void SetWorking(string? text, bool isBusy = false)
+    {
+        SetStartOverStatus(text);
+        if (isBusy)
+            StartOverConfirmButton.IsEnabled = false;
+    }
+
+    /// <summary>
+    /// Records this device's own clipboard switch-off before a reset publishes, with the time it
+    /// was decided, so the pending self-disable survives a restart in between.
+    /// </summary>
+    private void StampSelfDisabledBeforeReset()
+    {
+        _clipboardSelfDisablePending = true;
+        _clipboardSelfServerStampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        _clipboardPendingOffUserId = _verifiedUserId?.Trim();
+        _clipboardPendingOffStampMs = _clipboardSelfServerStampMs;
+        SaveSettings();
+    }
+
+    /// <summary>Applies the clipboard switch state now: a pending self-disable stops clipboard sync at once.</summary>
+    private void ApplyClipboardStateNow()
+    {
+        if (!_clipboardSelfDisablePending)
+            return;
+        _clipboardSync.Disable();
+        if (ClipboardSyncCheckBox.IsChecked == true)
+            ClipboardSyncCheckBox.IsChecked = false;
+    }
+
+    private readonly Dictionary<Guid, (VellaTor.Core.AccountWork.Purpose Purpose, VellaTor.Core.AccountSession Session)> _accountWorkForeground = new();
+    private readonly Dictionary<string, VellaTor.Core.AccountWork.EmailTag> _accountWorkEmailTags = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Registers foreground account work (a reset or delete) and hands out the account session it
+    /// runs under. The relay calls of that work authenticate with this window's account bearer and
+    /// rotate the stored account session.
+    /// </summary>
+    private Guid BeginAccountWorkForeground(
+        VellaTor.Core.AccountWork.Purpose purpose,
+        string? ownerUserId,
+        string userId,
+        out VellaTor.Core.AccountSession session)
+    {
+        VellaTor.Core.AccountClient.DefaultBearerProvider = async (apiBase, _) => await ResolveAccountBearerAsync(apiBase);
+        VellaTor.Core.AccountClient.DefaultSessionRotator = async (apiBase, cancellationToken) =>
+            await _auth.TryRefreshAccountSessionAsync(apiBase, cancellationToken) is { } rotated
+                ? new VellaTor.Core.AccountGenerationSession(
+                    rotated.AccessToken,
+                    rotated.AccessTokenExpiresAtUtc,
+                    rotated.RefreshToken,
+                    rotated.RefreshTokenExpiresAtUtc,
+                    rotated.DeviceId,
+                    rotated.UserId,
+                    rotated.ServerUrl)
+                : null;
+        session = new VellaTor.Core.AccountSession(
+            string.IsNullOrWhiteSpace(ownerUserId) ? userId : ownerUserId.Trim(),
+            userId,
+            _accountEmail);
+        var workId = Guid.NewGuid();
+        lock (_accountWorkForeground)
+            _accountWorkForeground[workId] = (purpose, session);
+        DiagLog.Step("ACCOUNT", $"account work started purpose={purpose}");
+        return workId;
+    }
+
+    /// <summary>Ends foreground account work registered by <see cref="BeginAccountWorkForeground"/>.</summary>
+    private void EndAccountWorkForeground(Guid workId)
+    {
+        bool removed;
+        lock (_accountWorkForeground)
+            removed = _accountWorkForeground.Remove(workId, out var work)
+                && _accountWorkEmailTags.Remove(work.Session.OwnerUserId);
+        DiagLog.Step("ACCOUNT", $"account work ended tagged={removed}");
+    }
+
+    /// <summary>Marks the account's epoch fence with the reset's e-mail tag for the length of the work.</summary>
+    private void StampEmailTagOnEpochFence(VellaTor.Core.AccountSession session, VellaTor.Core.AccountWork.EmailTag emailTag)
+    {
+        lock (_accountWorkForeground)
+            _accountWorkEmailTags[session.OwnerUserId] = emailTag;
+    }
+
+    /// <summary>
+    /// Rebuilds the snapshot of the shares the account owes visibility for from the given settings:
+    /// the account's own (not received) folders.
+    /// </summary>
+    private void RefreshVisibilityOwedSnapshotAt(LauncherSettings? settings)
+    {
+        var accountId = settings?.UserId?.Trim();
+        if (string.IsNullOrWhiteSpace(accountId))
+        {
+            _visibilityOwedSnapshot = null;
+            return;
+        }
+        _visibilityOwedSnapshot = new VisibilityOwedSnapshot(
+            new VisibilityOwedSnapshot.OwnerIdentity(accountId),
+            (settings!.Folders ?? new List<FolderEntry>())
+                .Where(folder => !folder.Received && !string.IsNullOrWhiteSpace(folder.FolderId))
+                .Select(folder => new VisibilityOwedSnapshot.OwedShare(folder.FolderId, folder.LocalPath, folder.DisplayName))
+                .ToArray());
+    }
+
+    /// <summary>
+    /// Reports, before the teardown, whether the local contact names (nicknames) of the account are
+    /// covered by the teardown: they live in the account-scoped contact store that is cleared with it.
+    /// </summary>
+    private async Task EmitNicknameSinkCoverageVerdictForTeardownAsync(LauncherSettings? settings)
+    {
+        await Task.Yield();
+        var contacts = _contactStore.Current.Contacts.Count;
+        var scoped = !string.IsNullOrWhiteSpace(settings?.UserId);
+        Telemetry.CaptureNotice(
+            scoped
+                ? "account teardown: local contact names are held in the account-scoped store and are cleared with it"
+                : "account teardown: no account id in settings; local contact names are cleared with the contact store",
+            "account-teardown",
+            new[] { "nickname-sink-coverage", contacts == 0 ? "no-contacts" : "contacts-present" });
+    }
+
+    /// <summary>Drops the contact identities of the ended account; the store refills from the new one.</summary>
+    private void BeginContactIdentityRebuild()
+    {
+        _contactStore.ResetForAccountChange();
+        RefreshAccountStatus();
+    }
+
+    private void ReloadFoldersUi() => RefreshFolderViewModels();
+
+    /// <summary>Repaints the share links list for the (now empty) account.</summary>
+    private void RebuildSharesUi() => _ = RefreshShareLinksAsync();
+
+    /// <summary>Lets this account's other devices learn the change (the device list is read again).</summary>
+    private void SchedulePeerSend(string reason)
+    {
+        DiagLog.Step("ACCOUNT", $"peer refresh scheduled: {reason}");
+        Dispatcher.UIThread.Post(() => _ = RefreshDevicesAsync());
+    }
+
+    /// <summary>
+    /// Stops the folder agents. <paramref name="force"/> also forgets their runtime state;
+    /// <paramref name="waitForDrain"/> waits for each agent to exit. True when none is left running.
+    /// </summary>
+    private bool TryStopWatcher(bool force, bool waitForDrain)
+    {
+        try
+        {
+            _folderRunner.StopProcesses(manuallyRequested: false, forceHard: !waitForDrain);
+            if (force)
+                _folderRunner.ForgetAll();
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Warn("AGENT", $"stopping agents failed: {ex.GetType().Name}");
+        }
+        return !_folderRunner.IsRunning;
+    }
+
+    /// <summary>Privacy-safe telemetry wording for id-map maintenance after an account teardown.</summary>
+    internal static class IdMapMaintenance
+    {
+        internal static readonly string[] Tags = { "id-map-maintenance", "account-teardown" };
+
+        internal static string Descriptor(string outcome, string reason) =>
+            $"account id map maintenance: outcome={outcome} reason={reason}";
+    }
+
+    /// <summary>
+    /// Remembers the token version an account generation starts at, so a fresh device's first
+    /// workspace read cannot mistake a zero-valued generation for a stale delivery.
+    /// </summary>
+    private void SaveAccountGenerationMemory(string? ownerUserId, long tokenVersion)
+    {
+        if (string.IsNullOrWhiteSpace(ownerUserId))
+            return;
+        try
+        {
+            var path = LauncherRuntimeOptions.GetVellaTorPath("account-generation-memory.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
+            {
+                ownerUserId = ownerUserId.Trim(),
+                tokenVersion,
+                savedAtUtc = DateTimeOffset.UtcNow,
+            }));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            DiagLog.Warn("ACCOUNT", $"account generation memory not saved: {ex.GetType().Name}");
+        }
+    }
+
+    /// <summary>After the real account id was stored, the per-account local state catches up with it.</summary>
+    private void RunOnboardingLoginDbCatchup()
+    {
+        _verifiedUserId = _settingsService.Raw?.AccountUserId ?? _verifiedUserId;
+        RefreshSettingsIdentityForNewAccount();
+        RefreshAccountStatus();
+    }
+
+    /// <summary>
+    /// The relay ended this session (account reset or delete): its access token is marked refused
+    /// so no folder fallback offers it again, when it belongs to that account and to this device or
+    /// one of the devices the teardown retired.
+    /// </summary>
+    private void RetireSessionEndedByServerAction(string? accountId, string? deviceId, IReadOnlyList<string>? teardownDeviceIds = null)
+    {
+        var session = _auth.ReadAccountSession();
+        if (session is null)
+            return;
+        var ownerMatches = string.IsNullOrWhiteSpace(accountId)
+            || string.Equals(session.OwnerUserId?.Trim(), accountId.Trim(), StringComparison.Ordinal);
+        var deviceMatches = string.IsNullOrWhiteSpace(session.DeviceId)
+            || string.Equals(session.DeviceId, deviceId, StringComparison.Ordinal)
+            || (teardownDeviceIds?.Contains(session.DeviceId, StringComparer.Ordinal) ?? false);
+        if (ownerMatches && deviceMatches)
+            AuthTokenService.NoteSessionRefusedByRelay(session.AccessToken);
+    }
+
+    /// <summary>
+    /// Once the reset account's new session is the stored one, the device id this machine used before
+    /// the reset is revoked on the relay and dropped from the prior-id history.
+    /// </summary>
+    private async Task PurgePriorDevicesIfAcceptedAsync(
+        LauncherSettings? capturedSettings,
+        string? fencedOutgoingDeviceId,
+        VellaTor.Core.AccountGenerationSession expectedNewSession)
+    {
+        var stored = _auth.ReadAccountSession();
+        if (stored is null || !string.Equals(stored.AccessToken, expectedNewSession.AccessToken, StringComparison.Ordinal)
+            || string.IsNullOrWhiteSpace(fencedOutgoingDeviceId)
+            || string.Equals(fencedOutgoingDeviceId, stored.DeviceId, StringComparison.Ordinal))
+            return;
+        var relay = RelayEndpointResolver.ResolveApiBaseUrl(expectedNewSession.ServerUrl ?? capturedSettings?.ServerUrl ?? _auth.ServerUrl);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+        try
+        {
+            if (await DeviceRehomeRetirement.TryRetireAsync(
+                    relay, stored.AccessToken, fencedOutgoingDeviceId, AppendLog, "account_reset", timeout.Token))
+                PriorDeviceIdHistory.Remove(PriorDeviceIdHistory.DefaultPath, fencedOutgoingDeviceId);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            DiagLog.Warn("ACCOUNT", $"prior device not retired after reset: {ex.GetType().Name}");
+        }
+    }
+
+    /// <summary>Signs the local account out and removes its state; the labels of what could not be removed.</summary>
+    private Task<IReadOnlyList<string>> CompleteLocalAccountTeardownAsync() => TearDownLocalAccountAsync();
+
+    /// <summary>Local per-folder control state (the .vellator directory) of a folder the account leaves.</summary>
+    internal static class AccountLocalFolderState
+    {
+        internal static bool TryWipeControlDirectory(string folderPath, out string? reason)
+        {
+            reason = null;
+            if (string.IsNullOrWhiteSpace(folderPath))
+            {
+                reason = "no folder path";
+                return false;
+            }
+            var control = Path.Combine(folderPath, ".vellator");
+            try
+            {
+                if (Directory.Exists(control))
+                    Directory.Delete(control, recursive: true);
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                reason = ex.GetType().Name;
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// How a replacement-epoch mint before a reset ends, and why it stopped. The abort reasons name
+    /// the share-baseline checks the mint runs before anything is published.
+    /// </summary>
+    internal static class ReplacementEpochParticipation
+    {
+        internal const string VisibilityRefreshFailedError = "visibility_refresh_failed";
+
+        internal enum AbortReason
+        {
+            None,
+            ExpectedEncryptedShareBaselineRefreshFailed,
+            AmbiguousBaseline,
+            ExpectedFolderMissing,
+        }
+
+        internal sealed record PrepareResult(bool Ok, string? Error, AbortReason Reason);
+    }
+
+    /// <summary>
+    /// The check around the account keys that a reset runs on the relay: the pulse confirms that the
+    /// relay accepts the account session, retrying per the policy; retiring revokes this machine's
+    /// earlier device identities still listed for the account.
+    /// </summary>
+    internal static class PreWriteKeyAccountFence
+    {
+        internal sealed record FencePolicy(int Attempts, TimeSpan Delay);
+
+        internal static FencePolicy ForegroundPolicy { get; } = new(3, TimeSpan.FromSeconds(1));
+
+        internal static async Task<VellaTor.Core.AccountSession> CompletePulseAsync(
+            VellaTor.Core.AccountClient client,
+            VellaTor.Core.AccountSession session,
+            FencePolicy policy,
+            CancellationToken cancellationToken)
+        {
+            for (var attempt = 0; attempt < Math.Max(1, policy.Attempts); attempt++)
+            {
+                if (attempt > 0)
+                    await Task.Delay(policy.Delay, cancellationToken);
+                if (await client.ProbeAsync(cancellationToken))
+                    return session with { PulsedAtUtc = client.NowUtc };
+            }
+            DiagLog.Warn("ACCOUNT", "account fence pulse not confirmed by the relay");
+            return session;
+        }
+
+        internal static async Task RetireAccountAsync(
+            VellaTor.Core.AccountClient client,
+            VellaTor.Core.AccountSession session,
+            FencePolicy policy,
+            CancellationToken cancellationToken)
+        {
+            var active = await client.ListActiveDeviceIdsAsync(cancellationToken);
+            if (active is null)
+                return;
+            foreach (var priorId in PriorDeviceIdHistory.Read(PriorDeviceIdHistory.DefaultPath)
+                         .Where(id => active.Contains(id, StringComparer.Ordinal)))
+            {
+                for (var attempt = 0; attempt < Math.Max(1, policy.Attempts); attempt++)
+                {
+                    if (await client.RevokeDeviceAsync(priorId, "account_reset", cancellationToken))
+                        break;
+                    await Task.Delay(policy.Delay, cancellationToken);
+                }
+            }
+            DiagLog.Step("ACCOUNT", $"account fence retired pulsed={session.PulsedAtUtc is not null}");
+        }
+    }
+
+    // Error labels of the e-mail/password onboarding form. This onboarding view signs in by code or
+    // link and shows its errors in its own status line, so these stay detached and hidden.
+    private readonly TextBlock OnboardingSignInEmailError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInPasswordError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInPasswordConfirmError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInTermsError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInConnectionError = new() { IsVisible = false };
 }

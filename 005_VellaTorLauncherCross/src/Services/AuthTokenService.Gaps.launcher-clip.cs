@@ -246,7 +246,7 @@ public sealed partial class AuthTokenService
     }
 
     /// <summary>Writes the account session through a temporary file; false when it could not be written.</summary>
-    private bool WriteAccountSession(AgentAuthSessionFile session)
+    internal bool WriteAccountSession(AgentAuthSessionFile session)
     {
         try
         {
