@@ -754,7 +754,7 @@ public sealed partial class TransferViewModel : ObservableObject
         && ContentKind == TransferContentKind.File
         && !string.IsNullOrWhiteSpace(LocalPath);
 
-    public bool LocalFileMissing { get; init; }
+    public bool LocalFileMissing { get; set; }
     public string LocalFileMissingText => Loc.T("Transfers_SavedCopyMissing");
 
     public string Status

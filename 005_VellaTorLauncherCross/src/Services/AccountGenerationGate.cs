@@ -43,6 +43,23 @@ internal sealed class AccountGenerationGate
         }
     }
 
+    /// <summary>
+    /// <see cref="TryExecuteIfCurrent"/> for an action that touches the window: it runs on the UI
+    /// thread, under the same lock, and only while the generation still matches.
+    /// </summary>
+    internal async Task<bool> TryExecuteIfCurrentAsync(long value, Action action)
+    {
+        ArgumentNullException.ThrowIfNull(action);
+        bool Commit() => TryExecuteIfCurrent(value, () =>
+        {
+            action();
+            return true;
+        });
+        return Avalonia.Threading.Dispatcher.UIThread.CheckAccess()
+            ? Commit()
+            : await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(Commit);
+    }
+
     public AccountGenerationSnapshot Capture(string? principalId)
         => new(Capture(), NormalizePrincipal(principalId));
 
