@@ -342,7 +342,7 @@ public partial class MainWindow : Window
     private long _heldCardSeq;
     private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
     private (EmailVerifyOutcome, string)? _heldFirstRunMint;
-    private readonly Dictionary<string, int> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, HeldLocalChanges> _heldLocalChangesByFolder = new(StringComparer.Ordinal);
     private bool _holdClipboardNoticeForNewAccount;
     private readonly HttpClient _http = new();
     private long _identityRetryLoopGeneration;
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
     private bool _invitePopulatingFolderChoice;
     private FolderRole? _inviteRoleOverride;
     private int _inviteScenarioGeneration;
-    private EventHandler<string>? _inviteUrlHandler;
+    private Action<string>? _inviteUrlHandler;
     private bool _joinCancellationApprovalWon;
     private bool _joinEntryPointDeclaredAccountLink;
     private bool _joinGrantRecoveryRequired;
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
     private bool _relayOfflineNoticeSent;
     private readonly DiagNoticeEpisode _relayProbeUnknownEpisode = new();
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
-    private (string OperationId, int Line, string Key, long Revision)? _releasedKeyStoreBatch;
+    private (string OperationId, string Line, bool Key, long Revision)? _releasedKeyStoreBatch;
     private RemoteDesktopBridgeSession? _remoteAccessCommandBridgeSession;
     private string? _remoteAccessCommandDeviceId;
     private string? _remoteAccessCommandDisplayName;
@@ -565,7 +565,7 @@ public partial class MainWindow : Window
     private bool _revokedDeviceSessionHandled;
     private int _revokedRequesterReported;
     private readonly Dictionary<string, string> _rootBindingRefusals = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, long> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Guid> _rootBindingRetiredRefusalRuns = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _rootMissingSinceUtc = new(StringComparer.Ordinal);
     private readonly HashSet<string> _rootOverlapRearmFailedReported = new(StringComparer.Ordinal);
     private readonly ObservableCollection<FolderDeviceSubViewModel> _scopeDevices = new();
