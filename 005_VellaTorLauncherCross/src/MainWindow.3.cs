@@ -856,7 +856,12 @@ public partial class MainWindow : Window
             RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/')),
             ResolveTransferOwnerAccountId(),
             _deviceId ?? string.Empty,
-            _accountGeneration.Capture()) { DeviceName = _deviceName });
+            _accountGeneration.Capture())
+        {
+            DeviceName = _deviceName,
+            GatewayClient = TransportGateway.Client,
+            SessionStateVersion = TransportGateway.StateVersion,
+        });
     }
 
     /// <summary>
