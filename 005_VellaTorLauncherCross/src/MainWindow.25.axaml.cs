@@ -691,7 +691,7 @@ public partial class MainWindow : Window
     /// when asked, the composer. A newer attempt makes an older one stale, so
     /// its late reports and completion are skipped.
     /// </summary>
-    internal long BeginShareUpload(ShareUploadRequest request, bool paintComposer)
+    internal long BeginShareUpload(ShareUploadRequest request, bool paintComposer = false)
     {
         // An attempt of 0 is never current, so callers that get 0 see all later reports and
         // completions ignored.

@@ -7,7 +7,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// the profile's custody control directory, whether it closes ordinary custody admission, whether
 /// it authorizes a source capture, and whether startup must open only the recovery window.
 /// </summary>
-internal static class MacOwnKeyReplacement
+internal static partial class MacOwnKeyReplacement
 {
     /// <summary>The control-directory slot that holds the one pending replacement record.</summary>
     internal const string RecordSlot = "own-key-replacement-v1";

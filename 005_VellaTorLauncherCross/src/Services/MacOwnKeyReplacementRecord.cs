@@ -15,4 +15,8 @@ internal sealed record MacOwnKeyReplacementRecord(
     string CandidatePrivateKey,
     string GrantProofSha256,
     ProfileFenceSnapshot BeforeFence,
-    string? DestinationGeneration);
+    string? DestinationGeneration)
+{
+    /// <summary>The account sign-in this replacement carries, when it needed one; null otherwise.</summary>
+    public MacOwnKeyReplacementCredential? Credential { get; init; }
+}
