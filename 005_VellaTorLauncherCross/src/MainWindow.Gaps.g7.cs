@@ -416,4 +416,34 @@ public partial class MainWindow
         _singleCollectionStatusRevision = _manualSendView.StatusRevision;
         DiagLog.Ok("SEND", "individual-collection-sent count=" + pending.Plan.Count);
     }
+
+    // ----- join approval key recovery -----
+
+    /// <summary>
+    /// The approval overlay's key recovery: runs this device's own account key recovery for the
+    /// pending request, then, while that request is still the one shown, offers the comparison
+    /// checkbox; Allow opens only once the user confirms the comparison.
+    /// </summary>
+    private async Task RecoverJoinGrantKeysAsync()
+    {
+        if (!_joinGrantRecoveryRequired || _joinGrantRecoveryRequestId is not { } requestId) return;
+        ApproveJoinKeyRecoveryButton.IsEnabled = false;
+        try
+        {
+            await RecoverOwnAccountKeysAsync(allowReplacementForMissingKeys: true);
+        }
+        finally
+        {
+            ApproveJoinKeyRecoveryButton.IsEnabled = true;
+        }
+
+        // A request that changed, or a recovery no longer required, keeps Allow as it is.
+        if (_isClosing || !_joinGrantRecoveryRequired
+            || !string.Equals(requestId, _pendingJoinRequestId, StringComparison.Ordinal))
+            return;
+        _joinGrantRecoveryReturned = true;
+        ApproveJoinRecoveryComparedCheckBox.IsChecked = false;
+        ApproveJoinRecoveryComparedCheckBox.IsVisible = true;
+        ApproveJoinAllowButton.IsEnabled = JoinGrantRecoveryAllowsApproval();
+    }
 }
