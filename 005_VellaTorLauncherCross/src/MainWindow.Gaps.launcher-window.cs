@@ -293,6 +293,7 @@ public partial class MainWindow : Window
     {
         var view = JoinPreviewPresentation.For(preview, resolved);
         _joinPreviewInviteId = inviteId;
+        _joinPreviewShown = (preview, resolved);
         JoinPreviewFolderText.Text = view.Folder;
         JoinPreviewFromText.Text = view.From;
         JoinPreviewRoleText.Text = view.Role;
@@ -311,6 +312,7 @@ public partial class MainWindow : Window
     private void ResetJoinPreview()
     {
         _joinPreviewInviteId = null;
+        _joinPreviewShown = null;
         _joinPreviewConfirmedInviteId = null;
         JoinPreviewCard.IsVisible = false;
         JoinPreviewFolderText.Text = string.Empty;
@@ -423,8 +425,10 @@ public partial class MainWindow : Window
             securityCode, requireConfirmation, closeWhenJoinerCompletes, grantServerUrl,
             approvedExistingDevice: approvedExistingDevice);
 
-    private Task OpenScopeOverlayAsync(string folderId, bool addMode = false)
-        => OpenFolderScopeAsync(folderId, addMode);
+    /// <summary>The scope overlay; <paramref name="forNewFolder"/> opens it in add mode for a
+    /// folder just created.</summary>
+    private Task OpenScopeOverlayAsync(string folderId, bool forNewFolder = false)
+        => OpenFolderScopeAsync(folderId, forNewFolder);
 
     private Task RetryJoinGrantStorageAsync() => ApproveJoinRetryStorageAsync();
 
