@@ -130,4 +130,61 @@ public sealed partial class InviteService
 
     private static string DeviceNameOrDefault(string? joiningDeviceName)
         => string.IsNullOrWhiteSpace(joiningDeviceName) ? Loc.T("Main_JoinPreviewFromUnknown") : joiningDeviceName.Trim();
+
+    /// <summary>How often a folder-device read retries a transient failure when asked to.</summary>
+    private const int FolderDevicesRetryAttempts = 3;
+
+    private static readonly TimeSpan FolderDevicesRetryDelay = TimeSpan.FromSeconds(1);
+
+    /// <summary>
+    /// The devices of a folder as the relay lists them, with the relay's clock offset (its Date
+    /// header against this machine's clock) when it sent one. A <paramref name="background"/> read
+    /// (the presence poll) is named as such in the failure log; with <paramref name="retryTransient"/>
+    /// a busy, slow or unreachable relay is asked again a few times before the failure is answered
+    /// (a join that just landed must not fail on one dropped reply).
+    /// </summary>
+    public async Task<InviteResult<FolderDevicesResponse>> GetFolderDevicesAsync(
+        string folderId, string? accessToken, CancellationToken cancellationToken = default,
+        bool background = false, bool retryTransient = false)
+    {
+        if (string.IsNullOrWhiteSpace(folderId))
+            return InviteResult<FolderDevicesResponse>.Fail(InviteFailureReason.FolderNotFound, "a folder id is required");
+        var path = $"/folders/{Uri.EscapeDataString(folderId.Trim())}/devices";
+        var attempts = retryTransient ? FolderDevicesRetryAttempts : 1;
+        var result = InviteResult<FolderDevicesResponse>.Fail(InviteFailureReason.UnexpectedError);
+        for (var attempt = 1; attempt <= attempts; attempt++)
+        {
+            TimeSpan? clockOffset = null;
+            result = await SendAsync<FolderDevicesResponse>(
+                HttpMethod.Get, path, null, accessToken, background ? "folder devices (background)" : "folder devices",
+                cancellationToken,
+                response => clockOffset = response.Headers.Date is { } serverNow ? serverNow - DateTimeOffset.UtcNow : null)
+                .ConfigureAwait(false);
+            if (result is { IsSuccess: true, Value: { } value })
+                return InviteResult<FolderDevicesResponse>.Ok(value with
+                {
+                    Devices = value.Devices ?? Array.Empty<AccountDeviceInfo>(),
+                    ServerClockOffset = clockOffset,
+                });
+            if (!IsTransient(result.FailureReason) || attempt == attempts)
+                break;
+            await Task.Delay(FolderDevicesRetryDelay, cancellationToken).ConfigureAwait(false);
+        }
+
+        return result;
+    }
+
+    /// <summary>The folder's device list was read and shows this device, not revoked: the join landed on the relay.</summary>
+    public static bool JoinLandedServerSide(InviteResult<FolderDevicesResponse>? folderDevices, string? deviceId)
+        => folderDevices is { IsSuccess: true, Value: { } value }
+           && !string.IsNullOrWhiteSpace(deviceId)
+           && value.Devices is { } devices
+           && devices.Any(d => !d.IsRevoked && string.Equals(d.DeviceId, deviceId.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    private static bool IsTransient(InviteFailureReason reason) => reason is
+        InviteFailureReason.ServerBusy
+        or InviteFailureReason.ServerTimeout
+        or InviteFailureReason.ServerUnreachable
+        or InviteFailureReason.ConnectionError
+        or InviteFailureReason.RateLimited;
 }
