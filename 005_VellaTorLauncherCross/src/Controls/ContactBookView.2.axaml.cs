@@ -47,16 +47,9 @@ public partial class ContactBookView : UserControl
     internal Border InvitationActionErrorPanel = null!;
     internal TextBlock InvitationActionErrorText = null!;
     internal Border InvitationsPanel = null!;
-    internal TextBlock InvitationsTitle = null!;
-    internal ItemsControl InvitationRows = null!;
-    internal Border SentInvitationsPanel = null!;
-    internal TextBlock SentInvitationsTitle = null!;
-    internal TextBlock SentInvitationsWarning = null!;
-    internal ItemsControl SentInvitationRows = null!;
     internal Border ContactsListCard = null!;
     internal ItemsControl ContactCards = null!;
     internal Border UnavailablePanel = null!;
-    internal EmptyStateView ContactsEmptyState = null!;
 
     public ContactBookView()
     {

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 
@@ -12,6 +13,17 @@ public partial class ContactBookView
 
     /// <summary>The health of the sent-invitation snapshot that <see cref="_sentInvitations"/> came from.</summary>
     private ContactSnapshotHealth _sentInvitationHealth;
+
+    // Named parts of the page's invitation sections and empty state, moved from the held-out
+    // layout twin (ContactBookView.2), which builds and places them; until a layout places them
+    // they stand alone, in that layout's initial state (panels and notices hidden).
+    internal TextBlock InvitationsTitle = new() { TextWrapping = TextWrapping.Wrap };
+    internal ItemsControl InvitationRows = new();
+    internal Border SentInvitationsPanel = new() { IsVisible = false };
+    internal TextBlock SentInvitationsTitle = new() { TextWrapping = TextWrapping.Wrap };
+    internal TextBlock SentInvitationsWarning = new() { IsVisible = false, TextWrapping = TextWrapping.Wrap };
+    internal ItemsControl SentInvitationRows = new();
+    internal EmptyStateView ContactsEmptyState = new() { IsVisible = false };
 
     /// <summary>Raised when the user accepts a pending folder invitation; carries its <c>FolderId</c>.</summary>
     public event EventHandler<string>? AcceptFolderInvitationRequested;
