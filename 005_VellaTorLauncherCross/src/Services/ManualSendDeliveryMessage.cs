@@ -2,22 +2,29 @@ using VellaTor.Core.Localization;
 
 namespace VellaTor.Launcher.Cross.Services;
 
-/// <summary>
-/// The status line after a manual send was accepted by the relay: what is known about delivery
-/// now, from the offer state first and the receiver's presence second.
-/// </summary>
+/// <summary>The send panel's and toasts' wording for a sent file's delivery state.</summary>
 internal static class ManualSendDeliveryMessage
 {
-    /// <summary>A file offered to a contact waits for the contact to accept it.</summary>
-    internal static string OfferedToContact(string fileName, string? contactName)
-    {
-        var line = fileName + ": " + Loc.T("Send_BatchWaitingAccept");
-        return string.IsNullOrWhiteSpace(contactName) ? line : line + " (" + contactName.Trim() + ")";
-    }
+    /// <summary>The contact declined the offered file.</summary>
+    internal static string Declined(string fileName, string? contactName) =>
+        Compose(Loc.T("Transfers_Outcome_Declined"), fileName, contactName);
+
+    /// <summary>The file expired on the relay before the recipient fetched it.</summary>
+    internal static string Expired(string fileName, string? recipientName) =>
+        Compose(Loc.T("Transfers_Outcome_Expired"), fileName, recipientName);
+
+    /// <summary>The offer was withdrawn before the contact took it.</summary>
+    internal static string Withdrawn(string fileName, string? contactName) =>
+        Compose(Loc.T("Transfers_Outcome_Withdrawn"), fileName, contactName);
+
+    /// <summary>The file is offered to a contact and waits for them to accept it.</summary>
+    internal static string OfferedToContact(string fileName, string? contactName) =>
+        Compose(Loc.T("Send_BatchWaitingAccept"), fileName, contactName);
 
     /// <summary>
-    /// A file sent to one of the user's own devices waits on the relay for that device: an offline
-    /// device or one whose key store is locked says so; an online device shows its presence text.
+    /// The file waits for one of this account's devices: offline when the device is, unable to take
+    /// the file while its key store is blocked, else waiting, with the device's own status when it
+    /// has one.
     /// </summary>
     internal static string Waiting(
         string fileName,
@@ -27,14 +34,17 @@ internal static class ManualSendDeliveryMessage
         string? statusLabel,
         bool keyStoreBlocked)
     {
-        var line = fileName + ": " + Loc.T("Send_BatchWaitingDevice");
-        if (!string.IsNullOrWhiteSpace(deviceName))
-            line += " (" + deviceName.Trim() + ")";
-        if (keyStoreBlocked)
-            return line + " — " + Loc.T("Send_ClipboardKeyStoreUnavailable");
-        if (!isOnline)
-            return line + " — " + Loc.T("Main_Offline");
-        var presence = string.IsNullOrWhiteSpace(statusText) ? statusLabel : statusText;
-        return string.IsNullOrWhiteSpace(presence) ? line : line + " — " + presence.Trim();
+        var state = keyStoreBlocked
+            ? Loc.T("Send_ClipboardKeyStoreUnavailable")
+            : isOnline ? Loc.T("Send_BatchWaitingDevice") : Loc.T("Main_Offline");
+        var message = Compose(state, fileName, deviceName);
+        var detail = !string.IsNullOrWhiteSpace(statusLabel) ? statusLabel!.Trim()
+            : !string.IsNullOrWhiteSpace(statusText) ? statusText!.Trim() : null;
+        return detail is null || keyStoreBlocked || !isOnline ? message : message + " (" + detail + ")";
     }
+
+    private static string Compose(string state, string fileName, string? who) =>
+        string.IsNullOrWhiteSpace(who)
+            ? $"{state}: {fileName}"
+            : $"{state}: {fileName} - {who.Trim()}";
 }
