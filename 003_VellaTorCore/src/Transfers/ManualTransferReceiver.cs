@@ -18,12 +18,14 @@ public static class ManualTransferReceiver
     public const int MaxAttempts = 3;
 
     /// <summary>Fetch this device's incoming manual transfers.</summary>
+    /// <param name="tokenInvalidated">Told that the relay refused the bearer; answers the bearer to retry with.</param>
     public static Task<Outcome> FetchIncomingAsync(string serverUrl, string deviceId,
         Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct,
-        Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? tokenInvalidated = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get,
                 serverUrl.TrimEnd('/') + "/manual-transfers/incoming?deviceId=" + Uri.EscapeDataString(deviceId)),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? tokenInvalidated);
 
     /// <summary>
     /// Fetch the manual transfers sent from <paramref name="deviceId"/>. When
@@ -31,10 +33,11 @@ public static class ManualTransferReceiver
     /// <c>ids</c>.
     /// </summary>
     public static Task<Outcome> FetchSentAsync(string serverUrl, string deviceId, string? transferIds,
-        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct,
-        Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct = default,
+        Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get, BuildSentUrl(serverUrl, deviceId, transferIds)),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync);
 
     internal static string BuildSentUrl(string serverUrl, string deviceId, string? transferIds)
     {
