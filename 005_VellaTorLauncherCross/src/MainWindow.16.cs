@@ -607,14 +607,14 @@ public partial class MainWindow : Window
     ///     press-triggered mapper — never the periodic Ready decoration path.
     /// </summary>
     /// <remarks>
-    ///     The callers' other names: <c>forceRelabel</c> repaints only the derived copy (a
+    ///     Without flags: a repaint of a report already seen. The callers' other names: <c>forceRelabel</c> repaints only the derived copy (a
     ///     relocalize); a report re-applied from cache or replayed (<c>acceptStateJump</c>,
     ///     <c>logTransition</c>, <c>allowCongestionFastPath</c> or <c>recordTelemetry</c> false,
     ///     <c>replayed</c> true) is not a fresh observation, so it logs no transition and records
     ///     no telemetry or stuck-progress sample.
     /// </remarks>
     private void ApplyFolderStatusReport(
-        SyncStatusReport r, bool isRelocalize = false, bool isFreshObservation = true,
+        SyncStatusReport r, bool isRelocalize = false, bool isFreshObservation = false,
         bool forceRelabel = false, bool acceptStateJump = true, bool logTransition = true,
         bool allowCongestionFastPath = true, bool replayed = false, bool recordTelemetry = true) =>
         ApplyFolderStatusReportAt(r,

@@ -47,7 +47,12 @@ public partial class MainWindow : Window
     {
         Uploading,
         Done,
-        Failed
+        Failed,
+        /// <summary>The link was refused (by the server's policy or the recipient); nothing to retry.</summary>
+        Declined,
+        /// <summary>Names used by the pill's visibility rules for the same states.</summary>
+        Working = Uploading,
+        Success = Done,
     }
 
     internal enum CollaboratorCapacityRoute
@@ -73,7 +78,9 @@ public partial class MainWindow : Window
         Failure,
         Deferred,
         DiskFull,
-        RootUnavailable
+        RootUnavailable,
+        Error,
+        FolderPathError
     }
 
     internal enum IdentityReadFailure
@@ -106,7 +113,11 @@ public partial class MainWindow : Window
         Accepted,
         Refused,
         Unreachable,
-        RefreshedUnconfirmed
+        RefreshedUnconfirmed,
+        /// <summary>The relay answered, but neither accepted nor refused the session.</summary>
+        Unknown,
+        Ok = Accepted,
+        Refreshed = RefreshedUnconfirmed
     }
 
 
@@ -190,6 +201,20 @@ public partial class MainWindow : Window
 
 internal sealed class ShareLinkEventViewModel
 {
+    public ShareLinkEventViewModel()
+    {
+    }
+
+    /// <summary>One link event as the events list shows it: its type, the recipient and the local time.</summary>
+    public ShareLinkEventViewModel(ShareLinkEvent linkEvent)
+    {
+        TypeText = linkEvent.Type ?? string.Empty;
+        RecipientEmail = string.IsNullOrWhiteSpace(linkEvent.RecipientEmail) ? null : linkEvent.RecipientEmail.Trim();
+        TimeText = linkEvent.AtUtc == default
+            ? string.Empty
+            : linkEvent.AtUtc.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture);
+    }
+
     public string TypeText { get; init; } = string.Empty;
     public string? RecipientEmail { get; set; }
     public string TimeText { get; set; } = string.Empty;
@@ -197,6 +222,24 @@ internal sealed class ShareLinkEventViewModel
 
 internal sealed class FolderFileEventViewModel
 {
+    public FolderFileEventViewModel()
+    {
+    }
+
+    /// <summary>
+    /// One activity-trail row as the file events list shows it: the event type, the device's name (its id
+    /// when the server knows no name), the file and the local time.
+    /// </summary>
+    public FolderFileEventViewModel(VellaTor.Launcher.Cross.Services.FolderFileEvent fileEvent)
+    {
+        TypeText = fileEvent.Type ?? string.Empty;
+        DeviceText = string.IsNullOrWhiteSpace(fileEvent.DeviceName) ? fileEvent.DeviceId ?? string.Empty : fileEvent.DeviceName.Trim();
+        RelativePath = fileEvent.RelativePath ?? string.Empty;
+        TimeText = fileEvent.AtUtc == default
+            ? string.Empty
+            : fileEvent.AtUtc.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture);
+    }
+
     public string TypeText { get; set; } = string.Empty;
     public string DeviceText { get; set; } = string.Empty;
     public string RelativePath { get; set; } = string.Empty;

@@ -162,4 +162,5 @@ public enum SyncCheckStatus {
     NotResponding = Incomplete,
     InProgress = Busy,
     Donor = WaitingForDonor,
+    TimedOut = Incomplete,
 }

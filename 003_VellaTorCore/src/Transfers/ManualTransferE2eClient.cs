@@ -72,6 +72,12 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     public string Relay { get; }
     public string Participant { get; }
     public string DeviceId { get; }
+    /// <summary>The account participant this client acts for (its <see cref="Participant"/>).</summary>
+    public string ParticipantAccountId => Participant;
+    /// <summary>The hashed relay/participant/device scope that names this client's local storage.</summary>
+    public string TransferScope => Path.GetFileName(_root);
+    /// <summary>Whether the client's session is still current, so a key may be accepted for it.</summary>
+    public bool CanAcceptKey() => _isCurrent();
 
     public void CheckCurrent(CancellationToken ct) { ct.ThrowIfCancellationRequested(); ManualTransferE2eProtocol.Require(_isCurrent(), "manual_e2e_session_changed"); }
     /// <summary>
@@ -319,7 +325,9 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     internal Task<ContactClipboardKeySet> LoadLocalForMetadataAsync(CancellationToken ct, bool poll) => (poll ? _loadLocalForPoll : _loadLocal)(ct);
 
     public ManualContactBatchE2eClient CreateContactBatchClient() => new(this, Path.Combine(_root, "contact-batches"), _loadLocal, _loadTrusted, _loadDevice, _firstUse);
-    public async Task<ManualTransferE2eState> GetRegisteredStateAsync(ManualTransferControl control, CancellationToken ct, bool poll = false) { await EnsureRegisteredAsync(control, ct, poll); CheckCurrent(ct); return _state!; }
+    // requireReadyDevices: the caller needs this device's registration proven by the full keys,
+    // so the poll-only freshness shortcut is not taken.
+    public async Task<ManualTransferE2eState> GetRegisteredStateAsync(ManualTransferControl control, CancellationToken ct, bool poll = false, bool requireReadyDevices = false) { await EnsureRegisteredAsync(control, ct, poll && !requireReadyDevices); CheckCurrent(ct); return _state!; }
 
     public async Task<ManualTransferE2ePreflight> GetPreflightAsync(ManualTransferControl control, string receiverDeviceId, CancellationToken ct) {
         await EnsureRegisteredAsync(control, ct);

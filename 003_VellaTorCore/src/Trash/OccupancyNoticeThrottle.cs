@@ -13,6 +13,7 @@ public sealed class OccupancyNoticeThrottle
 {
     private readonly TimeSpan _interval;
     private DateTimeOffset? _lastLoggedAt;
+    private string? _lastStateKey;
 
     /// <summary>
     /// The cooldown between warning logs. Default 24h.
@@ -53,6 +54,19 @@ public sealed class OccupancyNoticeThrottle
     }
 
     /// <summary>
+    /// The state-change form: true only when stateKey differs (ordinally) from the key last
+    /// logged, so repeated ticks in the same state stay silent and each change logs once.
+    /// </summary>
+    public bool ShouldLog(string stateKey)
+    {
+        if (string.Equals(_lastStateKey, stateKey, StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        _lastStateKey = stateKey;
+        return true;
+    }
     /// Forgets the last logged warning, the same as a non-warning decision: the next warning logs
     /// at once.
     /// </summary>

@@ -34,11 +34,6 @@ public partial class ContactBookView : UserControl
     public event EventHandler? StaleRetryRequested;
     public event EventHandler? InviteRejected;
 
-    /// <summary>
-    /// Fires when the operator clicks the add-contact button.
-    /// </summary>
-    public event EventHandler? AddContactRequested;
-
     internal StackPanel PageContent = null!;
     internal Button AddContactButton = null!;
     internal Border CapacityPanel = null!;
@@ -52,16 +47,9 @@ public partial class ContactBookView : UserControl
     internal Border InvitationActionErrorPanel = null!;
     internal TextBlock InvitationActionErrorText = null!;
     internal Border InvitationsPanel = null!;
-    internal TextBlock InvitationsTitle = null!;
-    internal ItemsControl InvitationRows = null!;
-    internal Border SentInvitationsPanel = null!;
-    internal TextBlock SentInvitationsTitle = null!;
-    internal TextBlock SentInvitationsWarning = null!;
-    internal ItemsControl SentInvitationRows = null!;
     internal Border ContactsListCard = null!;
     internal ItemsControl ContactCards = null!;
     internal Border UnavailablePanel = null!;
-    internal EmptyStateView ContactsEmptyState = null!;
 
     public ContactBookView()
     {
@@ -630,11 +618,6 @@ public partial class ContactBookView : UserControl
 
         public object? GetService(Type serviceType)
             => serviceType == typeof(IProvideValueTarget) ? this : null;
-    }
-
-    private void AddContactClicked(object? sender, RoutedEventArgs e)
-    {
-        AddContactRequested?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>

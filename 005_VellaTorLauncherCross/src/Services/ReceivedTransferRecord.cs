@@ -26,6 +26,68 @@ public sealed record ReceivedTransferRecord(
     bool LocalCopyChangeAnnounced = false,
     int ProtocolVersion = 1)
 {
+    /// <summary>The relay's transfer id (the record's <see cref="Id"/>).</summary>
+    public string TransferId => Id;
+    /// <summary>The item's file name as received.</summary>
+    public string ItemName => FileName;
+    /// <summary>Where the received copy was saved on this device.</summary>
+    public string SavedPath => LocalPath;
+    /// <summary>The bytes received for the item.</summary>
+    public long ReceivedByteCount => SizeBytes;
+    /// <summary>When the copy was saved; MinValue when the stored text does not parse.</summary>
+    public DateTimeOffset CreatedAtUtc =>
+        DateTimeOffset.TryParse(SavedAtUtc, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var saved)
+            ? saved
+            : DateTimeOffset.MinValue;
+    /// <summary>
+    /// A receipt named the way the manual-save path names it: the transfer id, the receive time,
+    /// the owning relay/account/device/generation, the ack state, and whether the stored content
+    /// hash was verified against the saved bytes (which is the materialization proof).
+    /// </summary>
+    public ReceivedTransferRecord(
+        string TransferId,
+        string FileName,
+        string SenderDeviceName,
+        long SizeBytes,
+        string ReceivedAtUtc,
+        string LocalPath,
+        string? OwnerAccountId,
+        string? OwnerRelay,
+        ReceivedTransferAckState AckState,
+        string? NoteText,
+        string? RecipientDeviceId,
+        long? AccountGeneration,
+        string? ContentHash,
+        string? ManifestHash,
+        int? ChunkSize,
+        bool ContentHashVerified)
+        : this(
+            TransferId,
+            FileName,
+            SenderDeviceName,
+            SizeBytes,
+            ReceivedAtUtc,
+            LocalPath,
+            OwnerAccountId,
+            OwnerRelay,
+            AckState,
+            NoteText,
+            RecipientDeviceId,
+            AccountGeneration,
+            ContentHash,
+            Materialized: ContentHashVerified)
+    {
+        this.ManifestHash = ManifestHash;
+        this.ChunkSize = ChunkSize;
+    }
+
+    /// <summary>Hash of a chunked transfer's manifest, when the transfer had one.</summary>
+    public string? ManifestHash { get; init; }
+
+    /// <summary>Chunk size of a chunked transfer, when the transfer had one.</summary>
+    public int? ChunkSize { get; init; }
+
     /// <summary>
     /// Proof needs the explicit flag, an unchanged local copy and a complete identity; a null flag
     /// never proves anything.

@@ -52,6 +52,39 @@ internal sealed partial class ContactClipboardCoordinator
 
     public static void ClearCachedOffers() => ContactClipboardSendLease.RetireAll();
 
+    private static readonly object CachedSnapshotGate = new();
+
+    /// <summary>
+    /// Runs one device-grant mutation and publishes it to the cached send snapshots: mutations
+    /// run one at a time, and a mutation that took effect retires every cached offer lease so
+    /// the next send reads the changed security state instead of the cached one.
+    /// </summary>
+    internal static bool PublishCachedSnapshot(Func<bool> mutation)
+    {
+        ArgumentNullException.ThrowIfNull(mutation);
+        lock (CachedSnapshotGate)
+        {
+            if (!mutation())
+                return false;
+            ClearCachedOffers();
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// The apply-journal state of an incoming offer for the QA lab: null for an offer not
+    /// addressed to this participant on this relay, "unavailable" when its journal cannot be
+    /// read (or names another envelope), "none" before any apply, else the journal state.
+    /// </summary>
+    internal string? QaOfferJournalState(ContactClipboardOfferDto offer)
+    {
+        if (offer.ParsedRecipientId != _localParticipantId || offer.RelayDomain != _relayDomain)
+            return null;
+        if (!TryGetApplyJournal(offer, out var entry))
+            return "unavailable";
+        return entry is null ? "none" : entry.State.ToString().ToLowerInvariant();
+    }
+
     public async Task<ContactClipboardDeviceGrantOutcome> ApproveJoiningDeviceAsync(
         Guid joinRequestId,
         string joiningDeviceId,
@@ -383,6 +416,21 @@ internal sealed partial class ContactClipboardCoordinator
             CryptographicOperations.ZeroMemory(expectedBytes);
             CryptographicOperations.ZeroMemory(actualBytes);
         }
+    }
+
+    /// <summary>
+    /// The compared code in the transcript's own spelling: 40 hex digits, uppercase, in 10 groups of
+    /// 4 joined by single spaces. Whitespace and dashes the user typed or pasted are dropped first;
+    /// anything that is not 40 hex digits then is returned as cleaned, so it cannot match.
+    /// </summary>
+    private static string NormalizeSecurityCode(string? code)
+    {
+        var digits = new string((code ?? string.Empty)
+            .Where(ch => !char.IsWhiteSpace(ch) && ch is not ('-' or '\u2010' or '\u2011' or '\u2012' or '\u2013'))
+            .ToArray()).ToUpperInvariant();
+        if (digits.Length != 40 || !digits.All(char.IsAsciiHexDigit))
+            return digits;
+        return string.Join(' ', Enumerable.Range(0, 10).Select(index => digits.Substring(index * 4, 4)));
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 using VellaTor.Core.Crypto;
 
@@ -49,6 +50,14 @@ internal sealed record ContactClipboardKeySetDto(
 {
     public bool CustodyApprovalRequired => string.Equals(
         Custody, "approval_required", StringComparison.Ordinal);
+
+    /// <summary>The owner participant, parsed from <see cref="ParticipantId"/>.</summary>
+    [JsonIgnore]
+    public Guid Participant => ContactClipboardCanonical.ParseParticipantId(ParticipantId);
+
+    /// <summary>The key set's signing public key (65-byte uncompressed point), parsed from <see cref="SigningPublicKey"/>.</summary>
+    [JsonIgnore]
+    public byte[] SigningKey => ContactClipboardCanonical.ParseBase64Url(SigningPublicKey, 65, nameof(SigningPublicKey));
 
     /// <summary>
     /// Parsing enforces fixed lengths: 65-byte keys, a 64-byte signature and a 32-byte hash. Any
