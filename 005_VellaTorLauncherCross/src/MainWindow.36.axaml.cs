@@ -180,7 +180,8 @@ public partial class MainWindow : Window
 
             // All three ManualTransferControl instances resolve the executor through this one
             // function so they use the same executor.
-            Core.Resilience.AuthenticatedRequestExecutor CurrentExecutor() => executor;
+            Task<HttpResponseMessage> CurrentExecutor(Func<HttpRequestMessage> request, CancellationToken ct) =>
+                executor.SendAsync(request, ct);
 
             Services.IBatchTransferClient client = contact is null
                 ? new Services.OwnBatchTransferClient(
