@@ -425,8 +425,12 @@ public partial class MainWindow : Window
     /// </summary>
     private ManualTransferBearerProviders
         CreateManualTransferBearerProviders(
-            string server, CancellationToken operationToken = default, bool allowFolderRecovery = true)
+            string server, CancellationToken operationToken = default, bool allowFolderRecovery = true,
+            bool authRefreshAllowed = true)
     {
+        // Without auth refresh the providers use only the session as it stands: no folder-session
+        // candidates are offered to recover it.
+        allowFolderRecovery &= authRefreshAllowed;
         var preparationContext = CaptureManualTransferPreparationContext(allowFolderRecovery);
         var owner = preparationContext.Owner;
         var device = preparationContext.Device;
@@ -448,7 +452,7 @@ public partial class MainWindow : Window
                 : Array.Empty<string>();
             return await _folderE2eClient.ResolveManualTransferTokenAsync(
                 server.TrimEnd('/'), owner, device, generation,
-                explicitCandidates.Length > 0 ? explicitCandidates : null,
+                explicitCandidates.Count > 0 ? explicitCandidates : null,
                 _auth.ActiveFolderPath, lifecycle,
                 operation);
         }

@@ -216,8 +216,8 @@ internal sealed class ShareLinkEventViewModel
     }
 
     public string TypeText { get; init; } = string.Empty;
-    public string? RecipientEmail { get; init; }
-    public string TimeText { get; init; } = string.Empty;
+    public string? RecipientEmail { get; set; }
+    public string TimeText { get; set; } = string.Empty;
 }
 
 internal sealed class FolderFileEventViewModel
@@ -240,10 +240,10 @@ internal sealed class FolderFileEventViewModel
             : fileEvent.AtUtc.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture);
     }
 
-    public string TypeText { get; init; } = string.Empty;
-    public string DeviceText { get; init; } = string.Empty;
-    public string RelativePath { get; init; } = string.Empty;
-    public string TimeText { get; init; } = string.Empty;
+    public string TypeText { get; set; } = string.Empty;
+    public string DeviceText { get; set; } = string.Empty;
+    public string RelativePath { get; set; } = string.Empty;
+    public string TimeText { get; set; } = string.Empty;
 }
 
 // The "Review join request" dialog's text composition. `existingRole` is the
