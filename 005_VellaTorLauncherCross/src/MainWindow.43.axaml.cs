@@ -29,6 +29,7 @@ public partial class MainWindow : Window
         // Reset before any await can see it: a drop during the composing round
         // must reach the collection branch, never a stale single-file request.
         _pendingSingleCollection = null;
+        ConfigureFileSendCoordinator();
         var url = (ServerUrlTextBox.Text ?? "").Trim().TrimEnd('/');
         // operationStarted and uploadAttempt are set only by the request callback, so they stay
         // false and 0 when the coordinator refuses before building a request.

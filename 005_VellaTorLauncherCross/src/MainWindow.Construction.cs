@@ -353,7 +353,7 @@ public partial class MainWindow : Window
 
     private AppSettings? _appSettings;
     private ManualTransferBatchPollingService? _batchTransferPolling;
-    private Func<string, string, IReadOnlyList<MacOwnKeySlot>, (MacOwnKeyEnrollment? Enrollment, MacOwnKeyBinding? Binding)> _classifyOwedMacPartition;
+    private Func<string, string, IReadOnlyCollection<string>, (MacOwnKeyEnrollment? Enrollment, MacOwnKeyBinding? Binding)> _classifyOwedMacPartition;
     private readonly ClipboardCopyService _clipboardCopyService = new();
     private readonly ClipboardHistoryObservation _clipboardHistoryObservation = new();
     private ClipboardSyncService _clipboardSync;

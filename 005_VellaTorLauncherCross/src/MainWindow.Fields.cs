@@ -429,7 +429,7 @@ public partial class MainWindow : Window
     private readonly object _macPartitionOwedGate = new();
     private readonly TimeSpan _macPartitionOwedGateWait = TimeSpan.FromSeconds(5);
     private string _macPartitionOwedPath;
-    private (string, IReadOnlyList<string>)? _macTeardownOwedSnapshot;
+    private (string, IReadOnlyList<(string Enrollment, IReadOnlyCollection<string> Slots)>?)? _macTeardownOwedSnapshot;
     private string? _managedRemoteDesktopServerUrl;
     private RemoteDesktopCapability? _managedRemoteDesktopTargetCapability;
     private string? _managedRemoteDesktopTargetDeviceId;
@@ -462,7 +462,7 @@ public partial class MainWindow : Window
     private readonly OutstandingDeliveryReceipts _outstandingDeliveryReceipts = new();
     private int _outstandingReceiptPollFailures;
     private OwedMergeRetryScheduler? _owedLinkedMergeScheduler;
-    private Func<string, string, IReadOnlyList<string>> _owedMacEnrollments;
+    private Func<string, string, IReadOnlyList<(string Enrollment, IReadOnlyCollection<string> Slots)>?> _owedMacEnrollments;
     private bool _ownDeviceKeyActivationHooked;
     private DateTimeOffset _ownDeviceKeyApprovalLastAutoAttempt;
     private CancellationTokenSource? _ownDeviceKeyApprovalPoll;
@@ -560,7 +560,7 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _reportedLeftBehindFolders = new(StringComparer.Ordinal);
     private readonly HashSet<string> _reportedReceiveFailures = new(StringComparer.Ordinal);
     private readonly HashSet<string> _reportedStalledFolderKeyGrants = new(StringComparer.Ordinal);
-    private Func<string, string, IReadOnlyList<string>, bool> _retireOwedMacPartitions;
+    private Func<string[], string, Func<string, bool>, Func<string, IReadOnlyCollection<string>>, IReadOnlyList<string>?> _retireOwedMacPartitions;
     private bool _revocationResyncInProgress;
     private bool _revokedDeviceSessionHandled;
     private int _revokedRequesterReported;
@@ -574,7 +574,7 @@ public partial class MainWindow : Window
     private bool _scopeRequiresSource;
     private int _scopeScenarioGeneration;
     private bool _scopeSuppressEvents;
-    private Func<MacOwnKeyBinding, string, IReadOnlyList<string>, bool> _scrubReturningMacPartition;
+    private Func<MacOwnKeyBinding, string, IReadOnlyCollection<string>, bool> _scrubReturningMacPartition;
     private string _selectedTeamPlan = "team_10";
     private long _sendPanelRevision;
     private bool _sendRecipientRefreshBusy;

@@ -120,6 +120,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> EnsureUniqueLocalDeviceIdentityAsync()
     {
+        ConfigureFileSendCoordinator();
         await Task.Yield();
         if (AuthTokenService.IsPlaceholderDeviceId(_deviceId)
             || !VellaTor.Core.Auth.DeviceAuthContracts.IsValidDeviceId(_deviceId))
@@ -1119,4 +1120,11 @@ public partial class MainWindow
     private readonly TextBlock OnboardingSignInPasswordConfirmError = new() { IsVisible = false };
     private readonly TextBlock OnboardingSignInTermsError = new() { IsVisible = false };
     private readonly TextBlock OnboardingSignInConnectionError = new() { IsVisible = false };
+
+    /// <summary>Gives the file-send coordinator this window's bearers, end-to-end client and lifecycle.</summary>
+    private void ConfigureFileSendCoordinator() =>
+        _fileSendCoordinator.Configure(
+            (apiBase, operation) => CreateManualTransferBearerProviders(apiBase, operation),
+            GetManualTransferE2eClient,
+            CaptureFolderE2eLifecycleToken);
 }

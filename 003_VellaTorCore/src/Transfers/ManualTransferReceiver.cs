@@ -90,19 +90,21 @@ public static class ManualTransferReceiver
     public static Task<Outcome> DownloadAsync(string serverUrl, string transferId,
         Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory,
         Func<Stream, CancellationToken, Task> sink, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
-        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null)
+        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null,
+        Func<CancellationToken, Task<string?>>? tokenInvalidated = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/download")
             { Headers = { { ManualTransferE2eProtocol.LifetimeHeader, ManualTransferLifetimeSupport.ExtendedProfile } } },
-            readBody: false, sink, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync);
+            readBody: false, sink, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync ?? tokenInvalidated);
 
     /// <summary>Acknowledge that this device finished downloading a transfer.</summary>
     public static Task<Outcome> AckAsync(string serverUrl, string transferId,
         Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
-        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null)
+        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null,
+        Func<CancellationToken, Task<string?>>? tokenInvalidated = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Post,
                 serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/ack"),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync ?? tokenInvalidated);
 
     // Idle caps for response bodies: the bulk one for the download body, the default one for the
     // small text bodies. The overrides are test hooks.
