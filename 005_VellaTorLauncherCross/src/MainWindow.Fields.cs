@@ -429,7 +429,7 @@ public partial class MainWindow : Window
     private readonly object _macPartitionOwedGate = new();
     private readonly TimeSpan _macPartitionOwedGateWait = TimeSpan.FromSeconds(5);
     private string _macPartitionOwedPath;
-    private (string, IReadOnlyList<string>)? _macTeardownOwedSnapshot;
+    private (string, IReadOnlyList<(string Enrollment, IReadOnlyCollection<string> Slots)>?)? _macTeardownOwedSnapshot;
     private string? _managedRemoteDesktopServerUrl;
     private RemoteDesktopCapability? _managedRemoteDesktopTargetCapability;
     private string? _managedRemoteDesktopTargetDeviceId;
@@ -462,7 +462,7 @@ public partial class MainWindow : Window
     private readonly OutstandingDeliveryReceipts _outstandingDeliveryReceipts = new();
     private int _outstandingReceiptPollFailures;
     private OwedMergeRetryScheduler? _owedLinkedMergeScheduler;
-    private Func<string, string, IReadOnlyList<string>> _owedMacEnrollments;
+    private Func<string, string, IReadOnlyList<(string Enrollment, IReadOnlyCollection<string> Slots)>?> _owedMacEnrollments;
     private bool _ownDeviceKeyActivationHooked;
     private DateTimeOffset _ownDeviceKeyApprovalLastAutoAttempt;
     private CancellationTokenSource? _ownDeviceKeyApprovalPoll;
