@@ -97,10 +97,6 @@ public partial class ContactBookView
     /// <summary>Whether any snapshot was ever loaded, so "no contacts" can be told from "not loaded".</summary>
     public bool HasEverLoaded { get; private set; }
 
-    /// <summary>True when the plan's collaborator seats are all taken.</summary>
-    public bool IsAtCollaboratorCapacity =>
-        CollaboratorLimit >= 0 && ActiveCollaborators >= 0 && ActiveCollaborators >= CollaboratorLimit;
-
     /// <summary>
     /// The control that raised the last folder access request, so the access drawer can return
     /// focus to it when it closes.
