@@ -124,12 +124,18 @@ public partial class MainWindow : AvaloniaControls.Window
     /// line is printed and the contact is shown as unavailable. Every other invocation shape has
     /// no caller waiting on the result and is not bounded.
     /// </summary>
-    private async Task RefreshContactClipboardSecurityAsync(string contactUserId, bool openDialog, ContactSecurityReviewOrigin origin = ContactSecurityReviewOrigin.Clipboard, bool fromPeople = false)
+    /// <param name="showErrors">A review the person asked for: the dialog opens and problems are
+    /// shown (the same as <paramref name="openDialog"/>).</param>
+    /// <param name="allowWhenUnavailable">The review goes ahead when contact clipboard is unavailable:
+    /// the reason no review can be shown is reported rather than the contact only being marked
+    /// unavailable.</param>
+    private async Task RefreshContactClipboardSecurityAsync(string contactUserId, bool openDialog = false, ContactSecurityReviewOrigin origin = ContactSecurityReviewOrigin.Clipboard, bool fromPeople = false, bool showErrors = false, bool allowWhenUnavailable = false)
     {
+        openDialog |= showErrors;
         // Each refresh takes a new id from the shared counter, so only the latest refresh may
         // write the contact's status or trip the timeout.
         using var progress = new ContactSecurityRefreshProgress(Interlocked.Increment(ref _contactSecurityRefreshLatest));
-        var work = RefreshContactClipboardSecurityCoreAsync(contactUserId, openDialog, origin, fromPeople, progress);
+        var work = RefreshContactClipboardSecurityCoreAsync(contactUserId, openDialog, origin, fromPeople, progress, allowWhenUnavailable);
         // Only a clipboard refresh without a dialog has the send button waiting on it, so only
         // that case is bounded by the watchdog.
         if (origin == ContactSecurityReviewOrigin.Clipboard && !openDialog)
@@ -164,7 +170,7 @@ public partial class MainWindow : AvaloniaControls.Window
         await work;
     }
 
-    private async Task RefreshContactClipboardSecurityCoreAsync(string contactUserId, bool openDialog, ContactSecurityReviewOrigin origin, bool fromPeople, ContactSecurityRefreshProgress progress)
+    private async Task RefreshContactClipboardSecurityCoreAsync(string contactUserId, bool openDialog, ContactSecurityReviewOrigin origin, bool fromPeople, ContactSecurityRefreshProgress progress, bool allowWhenUnavailable = false)
     {
         var lifecycle = CaptureContactClipboardLifecycle(out var accountGeneration);
         // The work stops either when the account lifecycle ends or when the watchdog gives up,
@@ -186,7 +192,7 @@ public partial class MainWindow : AvaloniaControls.Window
             var coordinator = await CreateContactClipboardCoordinatorAsync(cancellationToken, origin);
             if (coordinator is null)
             {
-                if (origin != ContactSecurityReviewOrigin.Clipboard)
+                if (origin != ContactSecurityReviewOrigin.Clipboard || allowWhenUnavailable)
                 {
                     // A review requested outside the clipboard flow explains why no review
                     // can be shown instead of marking the clipboard target unavailable.
