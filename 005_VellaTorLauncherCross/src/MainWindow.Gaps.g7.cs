@@ -168,6 +168,8 @@ public partial class MainWindow
     /// </summary>
     private void RefreshSendTargetDropdownIfChanged()
     {
+        // The dropdown lives in a hosted view that may not carry it; without it there is nothing to refresh.
+        if (SendTargetDeviceComboBox is not { } combo) return;
         var targets = _manualTransferTargets
             .Where(device => !device.IsThisDevice && !string.IsNullOrWhiteSpace(device.DeviceId))
             .ToList();
@@ -175,7 +177,6 @@ public partial class MainWindow
         if (string.Equals(signature, _sendTargetDropdownSignature, StringComparison.Ordinal)) return;
         _sendTargetDropdownSignature = signature;
 
-        var combo = SendTargetDeviceComboBox;
         var selectedId = (combo.SelectedItem as ComboBoxItem)?.Tag as string;
         var items = targets
             .Select(device => new ComboBoxItem
