@@ -214,7 +214,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, bool> _contactClipboardOfferAckOnly = new(StringComparer.Ordinal);
     private readonly HashSet<string> _contactClipboardOfferActions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, bool> _contactClipboardOfferCanAccept = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (string? DisplayName, string? Email)> _contactClipboardOfferLabels = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (Guid SenderId, string? Email)> _contactClipboardOfferLabels = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _contactClipboardOfferStatus = new(StringComparer.Ordinal);
     private readonly Dictionary<string, long> _contactClipboardOfferStatusRevision = new(StringComparer.Ordinal);
     private readonly HashSet<string> _contactClipboardProcessedOffers = new(StringComparer.Ordinal);
@@ -688,7 +688,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, ViewModels.ContactOfferViewModel> _contactClipboardOfferRows = new(StringComparer.Ordinal);
     private ContactSecurityStoreCache _contactClipboardSecurityStore;
     private readonly Dictionary<string, TransferViewModel> _contactClipboardSentRows = new(StringComparer.Ordinal);
-    private readonly TransferSourceSnapshot<TransferViewModel> _contactOfferSource = new();
+    private readonly TransferSourceSnapshot<ContactOfferViewModel> _contactOfferSource = new();
     private readonly List<ViewModels.ContactOfferViewModel> _contactOffers = new();
     private ContactFolderProjectionClient? _contactProjection;
     private DiscoveredStartRequest? _discoveredFolderStartPending;

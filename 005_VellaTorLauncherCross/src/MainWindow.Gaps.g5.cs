@@ -442,4 +442,681 @@ public partial class MainWindow
             return new Decision(userId, email, changed);
         }
     }
+
+    // ----- Agents, folders and pending joins -----
+
+    /// <summary>
+    /// Restarts running (or starting) agents so a changed setting reaches them. Stopped sync only
+    /// notes that the change applies at the next start.
+    /// </summary>
+    private async Task RestartAgentsForSettingsChange(string diagnosticTag, string reason, string pendingRestartText)
+    {
+        if (!_folderRunner.IsRunning && !HasPreparingAgentStart)
+            return;
+        if (_syncStoppedByUser)
+        {
+            AppendUserLog(pendingRestartText);
+            return;
+        }
+        DiagLog.Step("AGENT", $"{diagnosticTag}: restarting agents ({reason})");
+        // A newer start request makes any start still preparing under the old settings stale.
+        Interlocked.Increment(ref _agentStartRequestEpoch);
+        _folderRunner.StopProcesses();
+        if (!await StartAllAgentsAsync())
+            AppendUserLog(pendingRestartText);
+    }
+
+    /// <summary>Starts agents for discovered folders: one folder, or all when the request names none.</summary>
+    private async Task StartAgentsForDiscoveredFoldersAsync(DiscoveredStartRequest request)
+    {
+        var serverUrl = (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/');
+        if (string.IsNullOrWhiteSpace(serverUrl) || string.IsNullOrWhiteSpace(request.Token)
+            || !IsDiscoveredStartCurrent(request))
+            return;
+        var pollSeconds = int.TryParse(_settingsView.CommittedPollSeconds.Trim(), out var parsed) && parsed > 0 ? parsed : 3;
+        var excludes = _settingsView.CommittedExcludePatterns.Trim();
+        IReadOnlyList<FolderEntry>? candidates = string.IsNullOrWhiteSpace(request.OnlyFolderId)
+            ? null
+            : _folders.Where(folder => string.Equals(folder.FolderId, request.OnlyFolderId, StringComparison.Ordinal)).ToArray();
+        if (candidates is { Count: 0 })
+            return;
+        var outcome = await SeedFoldersThenStartAgents(
+            serverUrl, request.Token, pollSeconds, excludes, _auth.ReadAccountSession(),
+            allowAccountLinkRehome: false, accountLinkRehomeFolderIds: null, phase: "discovered", candidates: candidates);
+        DiagLog.Step("AGENT", $"discovered folders: started={outcome.Started} deferred={outcome.Deferred} unseeded={outcome.Unseeded}");
+    }
+
+    /// <summary>Removes a folder from this device (its files stay) and waits until the removal is saved.</summary>
+    private async Task RemoveFolderByIdAsync(string folderId)
+    {
+        if (string.IsNullOrWhiteSpace(folderId) || !RemoveFolderAndQueuePersistence(folderId))
+            return;
+        if (!await SaveSettingsVerifiedAsync())
+        {
+            DiagLog.Warn("FOLDERS", $"folder {folderId} removed in memory; the settings write was not confirmed");
+            return;
+        }
+        AppendUserLog($"Folder '{ResolveFolderUserFacingName(folderId)}' was removed from this device; its files stay on disk.");
+    }
+
+    /// <summary>
+    /// "Use an existing local copy" for a server folder this device has no entry for: the user picks
+    /// the local folder, which is bound to the server folder and activated.
+    /// </summary>
+    private async Task HandleRebindOfFolderNotOnThisDeviceAsync(string folderId)
+    {
+        if (string.IsNullOrWhiteSpace(folderId))
+            return;
+        var generation = _accountGeneration.Capture();
+        var displayName = ResolveFolderUserFacingName(folderId);
+        var picked = await PickJoinDestinationAsync(string.Empty);
+        if (string.IsNullOrWhiteSpace(picked) || _isClosing || !_accountGeneration.IsCurrent(generation))
+            return;
+        var activated = await UpsertAndActivateFolderCoreAsync(
+            picked.Trim(), folderId, displayName, received: true, CancellationToken.None,
+            () => !_isClosing && _accountGeneration.IsCurrent(generation));
+        if (!activated)
+            return;
+        await SaveSettingsVerifiedAsync();
+        RefreshFolderViewModels();
+        if (_folderRunner.IsRunning)
+            await StartAllAgentsAsync();
+    }
+
+    /// <summary>
+    /// Cancels the pending join on this device. The cancellation is recorded before polling stops,
+    /// so a restart in between resumes as a cancel; if the approval already won, that is shown.
+    /// </summary>
+    private async Task CancelWaitingForApprovalAsync()
+    {
+        var pending = _volatilePendingJoin ?? PendingJoinStore.Load();
+        if (pending is { CancellationRequested: false })
+        {
+            pending = pending with { CancellationRequested = true };
+            _volatilePendingJoin = pending;
+            if (!PendingJoinStore.Save(pending))
+            {
+                SetWaitingForApprovalStatus(Loc.T("Main_JoinCancelFailed"), terminal: true);
+                return;
+            }
+        }
+        await _pendingJoinPollingOwner.CancelAsync();
+        if (pending is { CancellationApprovalWon: true })
+        {
+            ShowCancelledJoinApprovalWinner();
+            return;
+        }
+        PendingJoinStore.Clear();
+        _volatilePendingJoin = null;
+        HideWaitingForApprovalOverlay();
+        DiagLog.Step("JOIN", "pending approval cancelled on this device");
+    }
+
+    /// <summary>The approval landed before the cancel did: the device is in, and the overlay says so.</summary>
+    private void ShowCancelledJoinApprovalWinner()
+    {
+        PendingJoinStore.Clear();
+        _volatilePendingJoin = null;
+        SetWaitingForApprovalStatus(Loc.T("Main_ApprovedYoureIn"), terminal: true);
+        DiagLog.Step("JOIN", "cancel lost to an approval that already landed");
+    }
+
+    // ----- Manual send routing and refusals -----
+
+    /// <summary>
+    /// Picks the path of a multi-file send: the account's batch owner for one of the user's own
+    /// devices, otherwise the desktop collection upload (one for a contact, one for any other
+    /// target).
+    /// </summary>
+    internal static class CollectionSendRouting
+    {
+        internal static Task SendAsync(
+            ViewModels.ManualSendTarget target,
+            Func<CancellationToken, Task> ownerBatchSend,
+            Func<Task> contactCollectionSend,
+            Func<Task> deviceCollectionSend,
+            CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (target.Kind == ViewModels.ManualSendTargetKind.Device)
+                return ownerBatchSend(cancellationToken);
+            return target.IsContact ? contactCollectionSend() : deviceCollectionSend();
+        }
+    }
+
+    /// <summary>
+    /// A relay refusal of a manual send caused by the sender's own state (its plan, its device, its
+    /// own retry identity) rather than by the file or the receiver: the stable reason, the text to
+    /// show, and whether trying again can help.
+    /// </summary>
+    internal static class ManualSendSenderRefusal
+    {
+        internal enum ReasonKind
+        {
+            ContactTransfersDisabled,
+            SenderDeviceRevoked,
+            DuplicateTransfer,
+        }
+
+        internal sealed record Refusal(ReasonKind Reason, string Message, bool CanRetry)
+        {
+            /// <summary>A privacy-safe telemetry fingerprint: the reason only, never the body.</summary>
+            public string Fingerprint => "manual-send-refusal-" + Reason.ToString().ToLowerInvariant();
+        }
+
+        /// <summary>Classifies the relay's error code; null when the refusal is not about the sender.</summary>
+        internal static Refusal? TryClassify(HttpStatusCode status, string? body)
+        {
+            var code = ExtractErrorCode(body);
+            return code switch
+            {
+                "transfers_to_contacts_disabled" => new Refusal(ReasonKind.ContactTransfersDisabled, Loc.T("Main_SendContactNotAuthorized"), false),
+                "device_revoked" when status is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized
+                    => new Refusal(ReasonKind.SenderDeviceRevoked, Loc.T("Main_DeviceRevoked"), false),
+                "client_transfer_id_conflict" when status == HttpStatusCode.Conflict
+                    => new Refusal(ReasonKind.DuplicateTransfer, Loc.T("Send_BatchDuplicateSkipped"), false),
+                _ => null,
+            };
+        }
+
+        /// <summary>
+        /// A contact is marked unreachable only when the relay could not find the receiving side
+        /// (404) and the refusal is neither about the sender nor an end-to-end key question.
+        /// </summary>
+        internal static bool MarksContactUnreachable(HttpStatusCode status, string? e2eCode, Refusal? refusal) =>
+            refusal is null && status == HttpStatusCode.NotFound && string.IsNullOrWhiteSpace(e2eCode);
+
+        private static string? ExtractErrorCode(string? body)
+        {
+            if (string.IsNullOrWhiteSpace(body)) return null;
+            try
+            {
+                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                return doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty("error", out var error)
+                    && error.ValueKind == System.Text.Json.JsonValueKind.String
+                        ? error.GetString()
+                        : null;
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return null;
+            }
+        }
+    }
+
+    // ----- Device identity retirement and approved joins -----
+
+    /// <summary>Retires (revokes) this device's identity on the relay it leaves.</summary>
+    internal static class DeviceRehomeRetirement
+    {
+        /// <summary>
+        /// Posts the revoke for <paramref name="deviceId"/> with the leaving account's token. True
+        /// when the relay dropped the device (or no longer knows it); false when it could not be
+        /// confirmed, including a missing token or relay.
+        /// </summary>
+        internal static async Task<bool> TryRetireAsync(
+            string apiBaseUrl,
+            string accessToken,
+            string? deviceId,
+            Action<string> log,
+            string reason,
+            CancellationToken cancellationToken)
+        {
+            var relay = (apiBaseUrl ?? string.Empty).Trim().TrimEnd('/');
+            if (string.IsNullOrWhiteSpace(relay) || !Uri.TryCreate(relay, UriKind.Absolute, out _)
+                || string.IsNullOrWhiteSpace(accessToken) || string.IsNullOrWhiteSpace(deviceId)
+                || AuthTokenService.IsPlaceholderDeviceId(deviceId))
+            {
+                log($"[device] retirement skipped ({reason}): no relay, token or device id");
+                return false;
+            }
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+            http.DefaultRequestHeaders.Authorization =
+                new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken.Trim());
+            using var body = new StringContent(
+                System.Text.Json.JsonSerializer.Serialize(new { reason }),
+                System.Text.Encoding.UTF8,
+                "application/json");
+            using var response = await http.PostAsync(
+                relay + "/devices/" + Uri.EscapeDataString(deviceId.Trim()) + "/revoke", body, cancellationToken);
+            var dropped = response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.NotFound;
+            log($"[device] retirement ({reason}) HTTP {(int)response.StatusCode}");
+            return dropped;
+        }
+    }
+
+    /// <summary>
+    /// Applies an approved join: the joined account's device tokens become this device's account
+    /// session, the approved folder is bound to the chosen local folder with its folder key, the
+    /// pending join ends, and agents start for the joined account.
+    /// </summary>
+    private async Task ApplyJoinedDeviceSession(
+        InviteService service,
+        ConsumeInviteDeviceResponse? device,
+        string approvedFolderId,
+        string joinFolderInput,
+        string joinRequestId,
+        JoinApprovalPollResponse poll,
+        string wrapSecret,
+        PendingJoinPollingOwner.Lease pollingLease)
+    {
+        var serverUrl = _volatilePendingJoin?.ServerUrl ?? (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/');
+        void EndWithoutSession()
+        {
+            _volatilePendingJoin = null;
+            PendingJoinStore.Clear();
+            _pendingJoinPollingOwner.Complete(pollingLease);
+            SetWaitingForApprovalStatus(Loc.T("Main_ApprovedNoSession"), true);
+        }
+        if (device is null || string.IsNullOrWhiteSpace(device.AccessToken) || string.IsNullOrWhiteSpace(device.RefreshToken))
+        {
+            EndWithoutSession();
+            return;
+        }
+        AgentAuthSessionFile session;
+        try
+        {
+            session = new AgentAuthSessionFile(
+                device.AccessToken,
+                device.AccessTokenExpiresAtUtc,
+                device.RefreshToken,
+                device.RefreshTokenExpiresAtUtc,
+                _deviceId,
+                device.UserId,
+                serverUrl);
+        }
+        catch (FormatException)
+        {
+            EndWithoutSession();
+            return;
+        }
+        if (!_auth.PersistAccountSession(session))
+        {
+            EndWithoutSession();
+            return;
+        }
+
+        _verifiedUserId = device.UserId;
+        if (!string.IsNullOrWhiteSpace(poll.AccountEmail))
+            _accountEmail = poll.AccountEmail.Trim();
+        NoteSignInCommitted(_verifiedUserId, _deviceId);
+        _volatilePendingJoin = null;
+        PendingJoinStore.Clear();
+        _pendingJoinPollingOwner.Complete(pollingLease);
+
+        var localPath = joinFolderInput?.Trim();
+        if (!string.IsNullOrWhiteSpace(localPath) && !string.IsNullOrWhiteSpace(approvedFolderId)
+            && await UpsertAndActivateFolderCoreAsync(
+                localPath, approvedFolderId, ResolveFolderUserFacingName(approvedFolderId), received: true, CancellationToken.None))
+        {
+            var keyImport = TryStoreJoinedFolderKeyCore(
+                approvedFolderId, poll.E2eFolderKeyCiphertext ?? string.Empty, poll.E2eFolderKeyNonce ?? string.Empty,
+                wrapSecret, localPath);
+            NotePendingFolderKeyImport(approvedFolderId, keyImport);
+        }
+        SaveSettings();
+        HideWaitingForApprovalOverlay();
+        RefreshAccountStatus();
+        DiagLog.Ok("JOIN", $"approved join applied request={joinRequestId}");
+        await StartAgentsAfterJoinAsync(device.AccessToken, session);
+    }
+
+    // ----- Account reset (start over) -----
+
+    /// <summary>The status line of the reset overlay; null clears it. A busy state disables the confirm button.</summary>
+    private void SetWorking(string? text, bool isBusy = false)
+    {
+        SetStartOverStatus(text);
+        if (isBusy)
+            StartOverConfirmButton.IsEnabled = false;
+    }
+
+    /// <summary>
+    /// Records this device's own clipboard switch-off before a reset publishes, with the time it
+    /// was decided, so the pending self-disable survives a restart in between.
+    /// </summary>
+    private void StampSelfDisabledBeforeReset()
+    {
+        _clipboardSelfDisablePending = true;
+        _clipboardSelfServerStampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        _clipboardPendingOffUserId = _verifiedUserId?.Trim();
+        _clipboardPendingOffStampMs = _clipboardSelfServerStampMs;
+        SaveSettings();
+    }
+
+    /// <summary>Applies the clipboard switch state now: a pending self-disable stops clipboard sync at once.</summary>
+    private void ApplyClipboardStateNow()
+    {
+        if (!_clipboardSelfDisablePending)
+            return;
+        _clipboardSync.Disable();
+        if (ClipboardSyncCheckBox.IsChecked == true)
+            ClipboardSyncCheckBox.IsChecked = false;
+    }
+
+    private readonly Dictionary<Guid, (VellaTor.Core.AccountWork.Purpose Purpose, VellaTor.Core.AccountSession Session)> _accountWorkForeground = new();
+    private readonly Dictionary<string, VellaTor.Core.AccountWork.EmailTag> _accountWorkEmailTags = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Registers foreground account work (a reset or delete) and hands out the account session it
+    /// runs under. The relay calls of that work authenticate with this window's account bearer and
+    /// rotate the stored account session.
+    /// </summary>
+    private Guid BeginAccountWorkForeground(
+        VellaTor.Core.AccountWork.Purpose purpose,
+        string? ownerUserId,
+        string userId,
+        out VellaTor.Core.AccountSession session)
+    {
+        VellaTor.Core.AccountClient.DefaultBearerProvider = async (apiBase, _) => await ResolveAccountBearerAsync(apiBase);
+        VellaTor.Core.AccountClient.DefaultSessionRotator = async (apiBase, cancellationToken) =>
+            await _auth.TryRefreshAccountSessionAsync(apiBase, cancellationToken) is { } rotated
+                ? new VellaTor.Core.AccountGenerationSession(
+                    rotated.AccessToken,
+                    rotated.AccessTokenExpiresAtUtc,
+                    rotated.RefreshToken,
+                    rotated.RefreshTokenExpiresAtUtc,
+                    rotated.DeviceId,
+                    rotated.UserId,
+                    rotated.ServerUrl)
+                : null;
+        session = new VellaTor.Core.AccountSession(
+            string.IsNullOrWhiteSpace(ownerUserId) ? userId : ownerUserId.Trim(),
+            userId,
+            _accountEmail);
+        var workId = Guid.NewGuid();
+        lock (_accountWorkForeground)
+            _accountWorkForeground[workId] = (purpose, session);
+        DiagLog.Step("ACCOUNT", $"account work started purpose={purpose}");
+        return workId;
+    }
+
+    /// <summary>Ends foreground account work registered by <see cref="BeginAccountWorkForeground"/>.</summary>
+    private void EndAccountWorkForeground(Guid workId)
+    {
+        bool removed;
+        lock (_accountWorkForeground)
+            removed = _accountWorkForeground.Remove(workId, out var work)
+                && _accountWorkEmailTags.Remove(work.Session.OwnerUserId);
+        DiagLog.Step("ACCOUNT", $"account work ended tagged={removed}");
+    }
+
+    /// <summary>Marks the account's epoch fence with the reset's e-mail tag for the length of the work.</summary>
+    private void StampEmailTagOnEpochFence(VellaTor.Core.AccountSession session, VellaTor.Core.AccountWork.EmailTag emailTag)
+    {
+        lock (_accountWorkForeground)
+            _accountWorkEmailTags[session.OwnerUserId] = emailTag;
+    }
+
+    /// <summary>
+    /// Rebuilds the snapshot of the shares the account owes visibility for from the given settings:
+    /// the account's own (not received) folders.
+    /// </summary>
+    private void RefreshVisibilityOwedSnapshotAt(LauncherSettings? settings)
+    {
+        var accountId = settings?.UserId?.Trim();
+        if (string.IsNullOrWhiteSpace(accountId))
+        {
+            _visibilityOwedSnapshot = null;
+            return;
+        }
+        _visibilityOwedSnapshot = new VisibilityOwedSnapshot(
+            new VisibilityOwedSnapshot.OwnerIdentity(accountId),
+            (settings!.Folders ?? new List<FolderEntry>())
+                .Where(folder => !folder.Received && !string.IsNullOrWhiteSpace(folder.FolderId))
+                .Select(folder => new VisibilityOwedSnapshot.OwedShare(folder.FolderId, folder.LocalPath, folder.DisplayName))
+                .ToArray());
+    }
+
+    /// <summary>
+    /// Reports, before the teardown, whether the local contact names (nicknames) of the account are
+    /// covered by the teardown: they live in the account-scoped contact store that is cleared with it.
+    /// </summary>
+    private async Task EmitNicknameSinkCoverageVerdictForTeardownAsync(LauncherSettings? settings)
+    {
+        await Task.Yield();
+        var contacts = _contactStore.Current.Contacts.Count;
+        var scoped = !string.IsNullOrWhiteSpace(settings?.UserId);
+        Telemetry.CaptureNotice(
+            scoped
+                ? "account teardown: local contact names are held in the account-scoped store and are cleared with it"
+                : "account teardown: no account id in settings; local contact names are cleared with the contact store",
+            "account-teardown",
+            new[] { "nickname-sink-coverage", contacts == 0 ? "no-contacts" : "contacts-present" });
+    }
+
+    /// <summary>Drops the contact identities of the ended account; the store refills from the new one.</summary>
+    private void BeginContactIdentityRebuild()
+    {
+        _contactStore.ResetForAccountChange();
+        RefreshAccountStatus();
+    }
+
+    private void ReloadFoldersUi() => RefreshFolderViewModels();
+
+    /// <summary>Repaints the share links list for the (now empty) account.</summary>
+    private void RebuildSharesUi() => _ = RefreshShareLinksAsync();
+
+    /// <summary>Lets this account's other devices learn the change (the device list is read again).</summary>
+    private void SchedulePeerSend(string reason)
+    {
+        DiagLog.Step("ACCOUNT", $"peer refresh scheduled: {reason}");
+        Dispatcher.UIThread.Post(() => _ = RefreshDevicesAsync());
+    }
+
+    /// <summary>
+    /// Stops the folder agents. <paramref name="force"/> also forgets their runtime state;
+    /// <paramref name="waitForDrain"/> waits for each agent to exit. True when none is left running.
+    /// </summary>
+    private bool TryStopWatcher(bool force, bool waitForDrain)
+    {
+        try
+        {
+            _folderRunner.StopProcesses(manuallyRequested: false, forceHard: !waitForDrain);
+            if (force)
+                _folderRunner.ForgetAll();
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Warn("AGENT", $"stopping agents failed: {ex.GetType().Name}");
+        }
+        return !_folderRunner.IsRunning;
+    }
+
+    /// <summary>Privacy-safe telemetry wording for id-map maintenance after an account teardown.</summary>
+    internal static class IdMapMaintenance
+    {
+        internal static readonly string[] Tags = { "id-map-maintenance", "account-teardown" };
+
+        internal static string Descriptor(string outcome, string reason) =>
+            $"account id map maintenance: outcome={outcome} reason={reason}";
+    }
+
+    /// <summary>
+    /// Remembers the token version an account generation starts at, so a fresh device's first
+    /// workspace read cannot mistake a zero-valued generation for a stale delivery.
+    /// </summary>
+    private void SaveAccountGenerationMemory(string? ownerUserId, long tokenVersion)
+    {
+        if (string.IsNullOrWhiteSpace(ownerUserId))
+            return;
+        try
+        {
+            var path = LauncherRuntimeOptions.GetVellaTorPath("account-generation-memory.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
+            {
+                ownerUserId = ownerUserId.Trim(),
+                tokenVersion,
+                savedAtUtc = DateTimeOffset.UtcNow,
+            }));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            DiagLog.Warn("ACCOUNT", $"account generation memory not saved: {ex.GetType().Name}");
+        }
+    }
+
+    /// <summary>After the real account id was stored, the per-account local state catches up with it.</summary>
+    private void RunOnboardingLoginDbCatchup()
+    {
+        _verifiedUserId = _settingsService.Raw?.AccountUserId ?? _verifiedUserId;
+        RefreshSettingsIdentityForNewAccount();
+        RefreshAccountStatus();
+    }
+
+    /// <summary>
+    /// The relay ended this session (account reset or delete): its access token is marked refused
+    /// so no folder fallback offers it again, when it belongs to that account and to this device or
+    /// one of the devices the teardown retired.
+    /// </summary>
+    private void RetireSessionEndedByServerAction(string? accountId, string? deviceId, IReadOnlyList<string>? teardownDeviceIds = null)
+    {
+        var session = _auth.ReadAccountSession();
+        if (session is null)
+            return;
+        var ownerMatches = string.IsNullOrWhiteSpace(accountId)
+            || string.Equals(session.OwnerUserId?.Trim(), accountId.Trim(), StringComparison.Ordinal);
+        var deviceMatches = string.IsNullOrWhiteSpace(session.DeviceId)
+            || string.Equals(session.DeviceId, deviceId, StringComparison.Ordinal)
+            || (teardownDeviceIds?.Contains(session.DeviceId, StringComparer.Ordinal) ?? false);
+        if (ownerMatches && deviceMatches)
+            AuthTokenService.NoteSessionRefusedByRelay(session.AccessToken);
+    }
+
+    /// <summary>
+    /// Once the reset account's new session is the stored one, the device id this machine used before
+    /// the reset is revoked on the relay and dropped from the prior-id history.
+    /// </summary>
+    private async Task PurgePriorDevicesIfAcceptedAsync(
+        LauncherSettings? capturedSettings,
+        string? fencedOutgoingDeviceId,
+        VellaTor.Core.AccountGenerationSession expectedNewSession)
+    {
+        var stored = _auth.ReadAccountSession();
+        if (stored is null || !string.Equals(stored.AccessToken, expectedNewSession.AccessToken, StringComparison.Ordinal)
+            || string.IsNullOrWhiteSpace(fencedOutgoingDeviceId)
+            || string.Equals(fencedOutgoingDeviceId, stored.DeviceId, StringComparison.Ordinal))
+            return;
+        var relay = RelayEndpointResolver.ResolveApiBaseUrl(expectedNewSession.ServerUrl ?? capturedSettings?.ServerUrl ?? _auth.ServerUrl);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+        try
+        {
+            if (await DeviceRehomeRetirement.TryRetireAsync(
+                    relay, stored.AccessToken, fencedOutgoingDeviceId, AppendLog, "account_reset", timeout.Token))
+                PriorDeviceIdHistory.Remove(PriorDeviceIdHistory.DefaultPath, fencedOutgoingDeviceId);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            DiagLog.Warn("ACCOUNT", $"prior device not retired after reset: {ex.GetType().Name}");
+        }
+    }
+
+    /// <summary>Signs the local account out and removes its state; the labels of what could not be removed.</summary>
+    private Task<IReadOnlyList<string>> CompleteLocalAccountTeardownAsync() => TearDownLocalAccountAsync();
+
+    /// <summary>Local per-folder control state (the .vellator directory) of a folder the account leaves.</summary>
+    internal static class AccountLocalFolderState
+    {
+        internal static bool TryWipeControlDirectory(string folderPath, out string? reason)
+        {
+            reason = null;
+            if (string.IsNullOrWhiteSpace(folderPath))
+            {
+                reason = "no folder path";
+                return false;
+            }
+            var control = Path.Combine(folderPath, ".vellator");
+            try
+            {
+                if (Directory.Exists(control))
+                    Directory.Delete(control, recursive: true);
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                reason = ex.GetType().Name;
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// How a replacement-epoch mint before a reset ends, and why it stopped. The abort reasons name
+    /// the share-baseline checks the mint runs before anything is published.
+    /// </summary>
+    internal static class ReplacementEpochParticipation
+    {
+        internal const string VisibilityRefreshFailedError = "visibility_refresh_failed";
+
+        internal enum AbortReason
+        {
+            None,
+            ExpectedEncryptedShareBaselineRefreshFailed,
+            AmbiguousBaseline,
+            ExpectedFolderMissing,
+        }
+
+        internal sealed record PrepareResult(bool Ok, string? Error, AbortReason Reason);
+    }
+
+    /// <summary>
+    /// The check around the account keys that a reset runs on the relay: the pulse confirms that the
+    /// relay accepts the account session, retrying per the policy; retiring revokes this machine's
+    /// earlier device identities still listed for the account.
+    /// </summary>
+    internal static class PreWriteKeyAccountFence
+    {
+        internal sealed record FencePolicy(int Attempts, TimeSpan Delay);
+
+        internal static FencePolicy ForegroundPolicy { get; } = new(3, TimeSpan.FromSeconds(1));
+
+        internal static async Task<VellaTor.Core.AccountSession> CompletePulseAsync(
+            VellaTor.Core.AccountClient client,
+            VellaTor.Core.AccountSession session,
+            FencePolicy policy,
+            CancellationToken cancellationToken)
+        {
+            for (var attempt = 0; attempt < Math.Max(1, policy.Attempts); attempt++)
+            {
+                if (attempt > 0)
+                    await Task.Delay(policy.Delay, cancellationToken);
+                if (await client.ProbeAsync(cancellationToken))
+                    return session with { PulsedAtUtc = client.NowUtc };
+            }
+            DiagLog.Warn("ACCOUNT", "account fence pulse not confirmed by the relay");
+            return session;
+        }
+
+        internal static async Task RetireAccountAsync(
+            VellaTor.Core.AccountClient client,
+            VellaTor.Core.AccountSession session,
+            FencePolicy policy,
+            CancellationToken cancellationToken)
+        {
+            var active = await client.ListActiveDeviceIdsAsync(cancellationToken);
+            if (active is null)
+                return;
+            foreach (var priorId in PriorDeviceIdHistory.Read(PriorDeviceIdHistory.DefaultPath)
+                         .Where(id => active.Contains(id, StringComparer.Ordinal)))
+            {
+                for (var attempt = 0; attempt < Math.Max(1, policy.Attempts); attempt++)
+                {
+                    if (await client.RevokeDeviceAsync(priorId, "account_reset", cancellationToken))
+                        break;
+                    await Task.Delay(policy.Delay, cancellationToken);
+                }
+            }
+            DiagLog.Step("ACCOUNT", $"account fence retired pulsed={session.PulsedAtUtc is not null}");
+        }
+    }
+
+    // Error labels of the e-mail/password onboarding form. This onboarding view signs in by code or
+    // link and shows its errors in its own status line, so these stay detached and hidden.
+    private readonly TextBlock OnboardingSignInEmailError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInPasswordError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInPasswordConfirmError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInTermsError = new() { IsVisible = false };
+    private readonly TextBlock OnboardingSignInConnectionError = new() { IsVisible = false };
 }

@@ -67,4 +67,8 @@ public sealed class OccupancyNoticeThrottle
         _lastStateKey = stateKey;
         return true;
     }
+    /// Forgets the last logged warning, the same as a non-warning decision: the next warning logs
+    /// at once.
+    /// </summary>
+    public void Reset() => _lastLoggedAt = null;
 }
