@@ -359,7 +359,6 @@ public partial class MainWindow : Window
     private ClipboardSyncService _clipboardSync;
     private CollectionStore _collectionStore;
     private ConnectServerDialog? _connectServerDialog;
-    private readonly ContactBatchReceiveCoordinator _contactBatchReceiveCoordinator = new();
     private ContactBookView _contactBookView;
     private ContactClipboardCoordinator _contactClipboard;
     private readonly ContactClipboardAcknowledgementLedger _contactClipboardAcknowledgements = new();
@@ -376,10 +375,8 @@ public partial class MainWindow : Window
     private FolderOperationCoordinator _folderOperations;
     private GuiExecutor _guiExecutor;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
-    private readonly IncomingContactBatchOfferLedger _incomingContactBatchOffers = new();
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
-    private readonly ManualTransferE2eClientCache _manualTransferE2eClientCache = new();
     private readonly ManualTransferQuarantine _manualTransferQuarantine = new();
     private ContactCardViewModel? _pendingRemoveContactCard;
     private readonly ReceivedReceiptJournal _receiptJournal = new();
