@@ -7,11 +7,13 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
@@ -394,5 +396,290 @@ public partial class MainWindow
         // started from here.
         await _auth.TryRefreshAccountSessionAsync(_auth.ServerUrl, ct);
         return added();
+    }
+
+    // The key closure (zv) the cached manual-transfer client's key callbacks run through; remade
+    // whenever the cached client is replaced.
+    private zv? _manualE2eKeys;
+
+    /// <summary>
+    /// The key closure of the cached manual-transfer client: its relay, the account participant,
+    /// its own verification cache and device-key publication gate. Throws session_changed when no
+    /// client is cached or the account no longer matches it.
+    /// </summary>
+    private zv CurrentManualTransferKeys()
+    {
+        lock (_manualE2eGate)
+        {
+            var service = _manualE2e ?? throw new ManualTransferE2eException("manual_e2e_session_changed");
+            if (_manualE2eKeys is { } keys && ReferenceEquals(keys.service, service))
+                return keys;
+            var owner = _settingsService.Raw?.UserId?.Trim();
+            if (string.IsNullOrWhiteSpace(owner) || !Guid.TryParseExact(service.Participant, "D", out var participant))
+                throw new ManualTransferE2eException("manual_e2e_session_changed");
+            keys = new zv
+            {
+                service = service,
+                relay = service.Relay,
+                keyVerification = new LocalKeyVerificationCache(LocalKeyVerificationCache.DefaultTtl),
+                devicePublicationGate = new SemaphoreSlim(1, 1),
+                access = new RemoteAccessScope
+                {
+                    host = this,
+                    generation = _accountGeneration.Capture(),
+                    deviceId = service.DeviceId,
+                    owner = owner,
+                    server = service.BaseUrl,
+                    participant = participant,
+                    scope = _manualE2eScope ?? string.Empty,
+                },
+            };
+            _manualE2eKeys = keys;
+            return keys;
+        }
+    }
+
+    /// <summary>The account's own contact key set for the manual-transfer client (verified, else recovered).</summary>
+    private async Task<ContactClipboardKeySet> AuthenticateContactKeyDiscoveryAsync(CancellationToken ct)
+        => await CurrentManualTransferKeys().GetKeySetAsync(ct)
+            ?? throw new ManualTransferE2eException("manual_e2e_key_unavailable");
+
+    /// <summary>The pinned key set of a contact, or null when none is pinned.</summary>
+    private Task<ContactClipboardPublicKeySet?> AuthenticatePeerDeviceKeyDiscoveryAsync(Guid remote, CancellationToken ct)
+        => CurrentManualTransferKeys().ReadPeerPublicKeyAsync(remote, ct);
+
+    /// <summary>Pins a contact's key set on first use (when asked) and returns the key set in force.</summary>
+    private Task<ContactClipboardPublicKeySet?> PublishDeviceKeyForRecipientGenerationAsync(
+        Guid remote, ContactClipboardPublicKeySet candidate, bool pin, CancellationToken ct)
+        => CurrentManualTransferKeys().PinPeerPublicKeyAsync(remote, candidate, pin, ct);
+
+    /// <summary>
+    /// Whether the cached manual-transfer client still belongs to the signed-in account: the window
+    /// is open, no teardown runs, and relay, owner, device and generation equal its scope.
+    /// </summary>
+    private bool ApplyCurrentEncryptionProtocol()
+    {
+        if (_isClosing || Volatile.Read(ref _accountTeardownInProgress)
+            || _settingsService.Raw?.SignedOutDeliberately == true)
+            return false;
+        var scope = Volatile.Read(ref _manualE2eScope);
+        if (string.IsNullOrEmpty(scope))
+            return false;
+        var server = RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/'));
+        var owner = _settingsService.Raw?.UserId?.Trim();
+        return scope.StartsWith($"{server}\n{owner}\n{_deviceId}\n{_accountGeneration.Capture()}\n", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The own key set for the poll path of the manual-transfer client of this relay, owner and
+    /// device; refused when the client no longer accepts keys for the namespace.
+    /// </summary>
+    private async Task<ContactClipboardKeySet> TrustAccountRelayForManualTransferAsync(
+        string keyNamespace,
+        string relay,
+        string owner,
+        string deviceId,
+        CancellationToken ct,
+        Func<string, ContactClipboardKeySet, bool> canAccept)
+    {
+        var keys = CurrentManualTransferKeys();
+        if (!string.Equals(keys.relay, relay, StringComparison.Ordinal)
+            || !string.Equals(keys.access.owner, owner, StringComparison.Ordinal)
+            || !string.Equals(keys.access.deviceId, deviceId, StringComparison.Ordinal))
+            throw new ManualTransferE2eException("manual_e2e_session_changed");
+        var keySet = await keys.GetKeySetAsync(ct)
+            ?? throw new ManualTransferE2eException("manual_e2e_key_unavailable");
+        if (!canAccept(keyNamespace, keySet))
+        {
+            keySet.Dispose();
+            throw new ManualTransferE2eException("manual_e2e_session_changed");
+        }
+        return keySet;
+    }
+
+    /// <summary>
+    /// Drops the client's verified key state, so the next poll re-verifies the own key set and the
+    /// device-key publication instead of reusing them.
+    /// </summary>
+    private void ScheduleEncryptionRecoveryProbe(ManualTransferE2eClient service)
+    {
+        zv? keys;
+        lock (_manualE2eGate)
+            keys = _manualE2eKeys;
+        if (keys is not null && ReferenceEquals(keys.service, service))
+        {
+            keys.InvalidateKeyState();
+            DiagLog.Step("MANUAL-E2E", "local key state invalidated; the next poll re-verifies it");
+        }
+    }
+
+    /// <summary>The key namespaces the account's E2E clients use.</summary>
+    private static class MomentsE2eClient
+    {
+        /// <summary>The namespace of manual transfers.</summary>
+        internal const string ManualTransferNamespace = "manual-transfer";
+    }
+
+    /// <summary>
+    /// The account lifecycle a manual-transfer request belongs to: the folder-E2E lifecycle token,
+    /// cancelled when the account's E2E lifecycle is advanced (sign-out, switch, teardown).
+    /// </summary>
+    private CancellationToken AccountLifecycleEpoch => CaptureFolderE2eLifecycleToken();
+
+    /// <summary>
+    /// A manual-transfer request is current while its lifecycle is not cancelled, its generation
+    /// holds, and relay, owner and device are still the configured ones.
+    /// </summary>
+    private bool IsCurrentTransferRequest(
+        string server,
+        string? owner,
+        string device,
+        long generation,
+        CancellationToken lifecycle) =>
+        !lifecycle.IsCancellationRequested
+        && !_isClosing
+        && _accountGeneration.IsCurrent(generation)
+        && string.Equals(_deviceId, device, StringComparison.Ordinal)
+        && string.Equals(_settingsService.Raw?.UserId?.Trim(), owner, StringComparison.Ordinal)
+        && string.Equals(
+            RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/')),
+            server.TrimEnd('/'),
+            StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Raises the key-store notice for a request of this generation and lifecycle, if still current.</summary>
+    private void SetKeyStoreUnavailable(string source, long generation, CancellationToken lifecycle)
+    {
+        if (lifecycle.IsCancellationRequested || !_accountGeneration.IsCurrent(generation))
+            return;
+        SetKeyStoreUnavailable(source, CaptureTransferContext());
+    }
+
+    /// <summary>Raises the encryption-recovery state for the current transfer context.</summary>
+    private void SetEncryptionRecoveryRequired(string code)
+        => SetEncryptionRecoveryRequired(code, CaptureTransferContext());
+
+    /// <summary>Raises the encryption-recovery state for a request of this generation and lifecycle, if still current.</summary>
+    private void SetEncryptionRecoveryRequired(string code, long generation, CancellationToken lifecycle)
+    {
+        if (lifecycle.IsCancellationRequested || !_accountGeneration.IsCurrent(generation))
+            return;
+        SetEncryptionRecoveryRequired(code, CaptureTransferContext());
+    }
+
+    /// <summary>
+    /// Raises the encryption-recovery state for the account a preparation captured: its owner,
+    /// device and generation on the configured relay, so a changed account is never flagged.
+    /// </summary>
+    private void SetEncryptionRecoveryRequired(string code, ManualTransferPreparationContext context)
+        => SetEncryptionRecoveryRequired(code, new TransferOperationContext(
+            RelayEndpointResolver.ResolveApiBaseUrl(_auth.ServerUrl.TrimEnd('/')),
+            context.Owner ?? string.Empty,
+            context.Device,
+            context.Generation));
+
+    /// <summary>
+    /// One device's presence as the rows show it: online, the status text and label, the dot colour.
+    /// Deconstructs like the tuple it is made from.
+    /// </summary>
+    private readonly record struct PresenceReading(bool Online, string Text, string Label, Avalonia.Media.IBrush Color)
+    {
+        public bool IsOnline => Online;
+
+        /// <summary>The presence state as a stable token: "ONLINE", "OFFLINE" or "UNKNOWN".</summary>
+        public string Fingerprint => Label;
+
+        public static implicit operator PresenceReading(
+            (bool IsOnline, string StatusText, string StatusLabel, Avalonia.Media.IBrush StatusColor) presence) =>
+            new(presence.IsOnline, presence.StatusText, presence.StatusLabel, presence.StatusColor);
+    }
+
+    /// <summary>
+    /// The device page's refresh: reads the account roster from the relay and applies it to the
+    /// Devices page and the Send targets (through the clipboard reconcile, which guards the roster's
+    /// owner), or shows the page's error state when the roster cannot be read and nothing is shown
+    /// yet. <paramref name="reachedTerminalState"/> is called once the page shows a final state.
+    /// Nothing is applied once the account generation moved or the refresh was cancelled.
+    /// </summary>
+    private async Task RefreshDevicesCoreAsync(long generation, CancellationToken cancellationToken, Action reachedTerminalState)
+    {
+        bool current() => !cancellationToken.IsCancellationRequested && _accountGeneration.IsCurrent(generation);
+        void showFailure(string stateKey, string message)
+        {
+            if (!current())
+                return;
+            LogDeviceStatusOnce(stateKey, message);
+            // Rows already on screen stay; an empty page says it could not load.
+            if (_devices.Count == 0)
+                _devicesView.SetScreenState(DevicesScreenState.Error);
+            reachedTerminalState();
+        }
+
+        var server = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+        if (!Uri.TryCreate(server, UriKind.Absolute, out _))
+        {
+            showFailure("devices-no-server", "Devices: no server is configured.");
+            return;
+        }
+        if (_devices.Count == 0)
+            _devicesView.SetScreenState(DevicesScreenState.Loading);
+        var accessToken = await _auth.ResolveFreshAccountAccessTokenAsync(server, BuildSessionCandidateFolders());
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!current())
+            return;
+        if (string.IsNullOrWhiteSpace(accessToken))
+        {
+            showFailure("devices-no-session", "Devices: not signed in, the device list cannot be read.");
+            return;
+        }
+        InviteFailureReason? failure = null;
+        var applied = false;
+        await ReconcileClipboardDevicesAsync(
+            server,
+            accessToken,
+            generation,
+            rosterReady: devices =>
+            {
+                ReconcileAccountDevicesPage(devices);
+                ReconcileManualTransferTargets(devices);
+                applied = true;
+                LogDeviceStatusOnce("devices-ok", $"Devices: {devices.Count(d => !d.IsRevoked)} device(s) on this account.");
+                reachedTerminalState();
+            },
+            rosterFailure: reason => failure = reason,
+            cancellationToken: cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (applied || !current())
+            return;
+        if (failure is { } reason)
+        {
+            showFailure("devices-failed-" + reason, reason == InviteFailureReason.AuthRejected
+                ? "Devices: the server refused this session; sign in again to see the device list."
+                : $"Devices: the device list could not be read ({reason}).");
+            return;
+        }
+        // The roster was discarded (another account's) or the read ended without an answer; the
+        // page already shows what the discard left.
+        reachedTerminalState();
+    }
+
+    /// <summary>
+    /// Sends a multi-file collection: through the desktop batch coordinator when it stands (it runs
+    /// each operation on runtimes from <paramref name="runtimeFactory"/>, the factory it was built
+    /// with), else through the single-collection path, which keeps a durable record and can resume.
+    /// </summary>
+    private async Task RunDesktopCollectionWithFallbackAsync(
+        IReadOnlyList<SendFileDraftItem> files,
+        ManualSendTarget target,
+        string? note,
+        Func<State.BatchSendOperationSnapshot, Action<CancellationToken>, CancellationToken, Task<BatchSendRuntime>> runtimeFactory)
+    {
+        ArgumentNullException.ThrowIfNull(runtimeFactory);
+        if (_desktopBatchSend is not null)
+        {
+            await SubmitDesktopCollectionAsync(files, target, note ?? string.Empty);
+            return;
+        }
+        DiagLog.Step("SEND", "batch coordinator unavailable; sending the collection as a single collection");
+        await SubmitSingleCollectionFromViewAsync(files.Select(file => file.SourcePath).ToList(), target.Id, note);
     }
 }

@@ -168,6 +168,8 @@ public partial class MainWindow
     /// </summary>
     private void RefreshSendTargetDropdownIfChanged()
     {
+        // The dropdown lives in a hosted view that may not carry it; without it there is nothing to refresh.
+        if (SendTargetDeviceComboBox is not { } combo) return;
         var targets = _manualTransferTargets
             .Where(device => !device.IsThisDevice && !string.IsNullOrWhiteSpace(device.DeviceId))
             .ToList();
@@ -175,7 +177,6 @@ public partial class MainWindow
         if (string.Equals(signature, _sendTargetDropdownSignature, StringComparison.Ordinal)) return;
         _sendTargetDropdownSignature = signature;
 
-        var combo = SendTargetDeviceComboBox;
         var selectedId = (combo.SelectedItem as ComboBoxItem)?.Tag as string;
         var items = targets
             .Select(device => new ComboBoxItem
@@ -415,5 +416,35 @@ public partial class MainWindow
         _manualSendView.SetSendCompleted(SingleCollectionText(pending.Plan));
         _singleCollectionStatusRevision = _manualSendView.StatusRevision;
         DiagLog.Ok("SEND", "individual-collection-sent count=" + pending.Plan.Count);
+    }
+
+    // ----- join approval key recovery -----
+
+    /// <summary>
+    /// The approval overlay's key recovery: runs this device's own account key recovery for the
+    /// pending request, then, while that request is still the one shown, offers the comparison
+    /// checkbox; Allow opens only once the user confirms the comparison.
+    /// </summary>
+    private async Task RecoverJoinGrantKeysAsync()
+    {
+        if (!_joinGrantRecoveryRequired || _joinGrantRecoveryRequestId is not { } requestId) return;
+        ApproveJoinKeyRecoveryButton.IsEnabled = false;
+        try
+        {
+            await RecoverOwnAccountKeysAsync(allowReplacementForMissingKeys: true);
+        }
+        finally
+        {
+            ApproveJoinKeyRecoveryButton.IsEnabled = true;
+        }
+
+        // A request that changed, or a recovery no longer required, keeps Allow as it is.
+        if (_isClosing || !_joinGrantRecoveryRequired
+            || !string.Equals(requestId, _pendingJoinRequestId, StringComparison.Ordinal))
+            return;
+        _joinGrantRecoveryReturned = true;
+        ApproveJoinRecoveryComparedCheckBox.IsChecked = false;
+        ApproveJoinRecoveryComparedCheckBox.IsVisible = true;
+        ApproveJoinAllowButton.IsEnabled = JoinGrantRecoveryAllowsApproval();
     }
 }
