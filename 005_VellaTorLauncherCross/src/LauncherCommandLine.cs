@@ -509,7 +509,7 @@ internal static class LauncherRuntimeOptions
             return null;
         }
     }
-    private static string GetDefaultAppDataFolder()
+    internal static string GetDefaultAppDataFolder()
     {
         // On macOS the default is ~/Library/Application Support.
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))

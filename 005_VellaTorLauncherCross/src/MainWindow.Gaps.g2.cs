@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using Avalonia.Threading;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Crypto;
@@ -520,23 +521,36 @@ public partial class MainWindow
         internal const string ManualTransferNamespace = "manual-transfer";
     }
 
-    /// <summary>
-    /// The account lifecycle a manual-transfer request belongs to: the folder-E2E lifecycle token,
-    /// cancelled when the account's E2E lifecycle is advanced (sign-out, switch, teardown).
-    /// </summary>
-    private CancellationToken AccountLifecycleEpoch => CaptureFolderE2eLifecycleToken();
+    // Each folder-E2E lifecycle source gets the next epoch number the first time it is read.
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<CancellationTokenSource, object> _lifecycleEpochs = new();
+    private long _lastLifecycleEpoch;
 
     /// <summary>
-    /// A manual-transfer request is current while its lifecycle is not cancelled, its generation
-    /// holds, and relay, owner and device are still the configured ones.
+    /// The account lifecycle a manual-transfer request belongs to: the number of the folder-E2E
+    /// lifecycle now in force. Every lifecycle advance (sign-out, switch, teardown) installs a new
+    /// source, which reads as a higher number.
+    /// </summary>
+    private long AccountLifecycleEpoch
+    {
+        get
+        {
+            var lifecycle = Volatile.Read(ref _folderE2eLifecycleCts);
+            return (long)_lifecycleEpochs.GetValue(lifecycle, _ => Interlocked.Increment(ref _lastLifecycleEpoch));
+        }
+    }
+
+    /// <summary>
+    /// A manual-transfer request is current while its lifecycle epoch is still in force and not
+    /// cancelled, its generation holds, and relay, owner and device are still the configured ones.
     /// </summary>
     private bool IsCurrentTransferRequest(
         string server,
         string? owner,
         string device,
         long generation,
-        CancellationToken lifecycle) =>
-        !lifecycle.IsCancellationRequested
+        long lifecycleEpoch) =>
+        AccountLifecycleEpoch == lifecycleEpoch
+        && !CaptureFolderE2eLifecycleToken().IsCancellationRequested
         && !_isClosing
         && _accountGeneration.IsCurrent(generation)
         && string.Equals(_deviceId, device, StringComparison.Ordinal)
@@ -546,10 +560,10 @@ public partial class MainWindow
             server.TrimEnd('/'),
             StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Raises the key-store notice for a request of this generation and lifecycle, if still current.</summary>
-    private void SetKeyStoreUnavailable(string source, long generation, CancellationToken lifecycle)
+    /// <summary>Raises the key-store notice for a request of this generation and lifecycle epoch, if still current.</summary>
+    private void SetKeyStoreUnavailable(string source, long generation, long lifecycleEpoch)
     {
-        if (lifecycle.IsCancellationRequested || !_accountGeneration.IsCurrent(generation))
+        if (AccountLifecycleEpoch != lifecycleEpoch || !_accountGeneration.IsCurrent(generation))
             return;
         SetKeyStoreUnavailable(source, CaptureTransferContext());
     }
@@ -558,10 +572,10 @@ public partial class MainWindow
     private void SetEncryptionRecoveryRequired(string code)
         => SetEncryptionRecoveryRequired(code, CaptureTransferContext());
 
-    /// <summary>Raises the encryption-recovery state for a request of this generation and lifecycle, if still current.</summary>
-    private void SetEncryptionRecoveryRequired(string code, long generation, CancellationToken lifecycle)
+    /// <summary>Raises the encryption-recovery state for a request of this generation and lifecycle epoch, if still current.</summary>
+    private void SetEncryptionRecoveryRequired(string code, long generation, long lifecycleEpoch)
     {
-        if (lifecycle.IsCancellationRequested || !_accountGeneration.IsCurrent(generation))
+        if (AccountLifecycleEpoch != lifecycleEpoch || !_accountGeneration.IsCurrent(generation))
             return;
         SetEncryptionRecoveryRequired(code, CaptureTransferContext());
     }
@@ -681,5 +695,125 @@ public partial class MainWindow
         }
         DiagLog.Step("SEND", "batch coordinator unavailable; sending the collection as a single collection");
         await SubmitSingleCollectionFromViewAsync(files.Select(file => file.SourcePath).ToList(), target.Id, note);
+    }
+
+    /// <summary>
+    /// The QA workspace of an isolated QA run: its own profile folder (VELLATOR_APPDATA_DIR when it
+    /// is a safe disposable profile); null in a normal install.
+    /// </summary>
+    private static class QaWorkspaceProbe
+    {
+        internal static string? Read() =>
+            LauncherRuntimeOptions.HasIsolatedQaStorage
+                ? LauncherRuntimeOptions.ResolveSafeQaStorageProfile(
+                    Environment.GetEnvironmentVariable("VELLATOR_APPDATA_DIR"),
+                    LauncherRuntimeOptions.GetDefaultAppDataFolder())
+                : null;
+    }
+
+    /// <summary>
+    /// Checkpoints a QA lab harness can watch: reaching one leaves a marker file
+    /// (qa-signals/&lt;checkpoint&gt;.reached) in the QA workspace. Nothing happens outside a QA run.
+    /// </summary>
+    private static class QaLabSignals
+    {
+        internal const string AwaitingReceiptSigning = "awaiting-receipt-signing";
+
+        /// <summary>Marks the checkpoint as reached; false outside a QA run or when the marker cannot be written.</summary>
+        internal static bool TryPauseAfterCheckpoint(string checkpoint)
+        {
+            if (QaWorkspaceProbe.Read() is not { } workspace)
+                return false;
+            try
+            {
+                var directory = Path.Combine(workspace, "qa-signals");
+                Directory.CreateDirectory(directory);
+                File.WriteAllText(Path.Combine(directory, checkpoint + ".reached"),
+                    DateTimeOffset.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>The contact-clipboard faults a QA run can arm (VELLATOR_QA_FAULTS).</summary>
+    private static class ContactClipboardQaFaults
+    {
+        internal const string PauseBeforeReceiptSigning = "contact-clipboard-pause-before-receipt-signing";
+        internal const string DurableAckResponseLost = "contact-clipboard-durable-ack-response-lost";
+        internal const string IncomingListingLags = "contact-clipboard-incoming-listing-lags";
+        private static readonly TimeSpan MaxPause = TimeSpan.FromMinutes(5);
+
+        /// <summary>
+        /// With the pause fault armed in a QA workspace, waits before the receipt is signed until the
+        /// harness drops qa-signals/awaiting-receipt-signing.release (or five minutes pass, or the
+        /// operation is cancelled). Returns at once otherwise.
+        /// </summary>
+        internal static async Task MaybePauseBeforeReceiptSigningAsync(
+            string? workspace, TransferFaultInjection faults, CancellationToken ct)
+        {
+            if (workspace is null || !faults.IsArmed(PauseBeforeReceiptSigning))
+                return;
+            var release = Path.Combine(workspace, "qa-signals", QaLabSignals.AwaitingReceiptSigning + ".release");
+            var deadline = DateTimeOffset.UtcNow + MaxPause;
+            while (!File.Exists(release) && DateTimeOffset.UtcNow < deadline)
+                await Task.Delay(TimeSpan.FromMilliseconds(100), ct);
+        }
+    }
+
+    /// <summary>
+    /// QA fault: the copied acknowledgement reaches the relay (it is durable there) but its answer
+    /// is lost on the way back, for an offer of a contact whose operation is still running here.
+    /// </summary>
+    private static class ContactClipboardDurableAckQaFilter
+    {
+        internal static ContactClipboardWireResult<ContactClipboardOfferDto> HideAcknowledgement(
+            TransferOperationContext scope,
+            ContactClipboardOfferDto offer,
+            ContactClipboardWireResult<ContactClipboardOfferDto> result,
+            bool? contactClipboardCapability,
+            IReadOnlyCollection<string> runningOfferIds,
+            TransferFaultInjection faults)
+        {
+            if (!faults.IsArmed(ContactClipboardQaFaults.DurableAckResponseLost)
+                || contactClipboardCapability != true
+                || !result.Succeeded
+                || !runningOfferIds.Contains(offer.OfferId, StringComparer.Ordinal))
+                return result;
+            DiagLog.Step("QA", $"durable acknowledgement answer hidden offer={offer.OfferId} relay={scope.RelayBaseUrl}");
+            return new ContactClipboardWireResult<ContactClipboardOfferDto>(
+                default, new ContactClipboardWireError(System.Net.HttpStatusCode.GatewayTimeout, "qa_ack_response_lost", true, null));
+        }
+    }
+
+    /// <summary>
+    /// QA fault: the recipient's incoming listing lags behind, leaving out the offers of a sender
+    /// that still have an operation running here.
+    /// </summary>
+    private static class TargetOwnerContactClipboardFilter
+    {
+        internal static ContactClipboardWireResult<ContactClipboardOfferPage> Filter(
+            TransferOperationContext scope,
+            bool? contactClipboardCapability,
+            ContactClipboardWireResult<ContactClipboardOfferPage> page,
+            Func<string?, IReadOnlyCollection<string>> runningOfferIds,
+            TransferFaultInjection faults)
+        {
+            if (!faults.IsArmed(ContactClipboardQaFaults.IncomingListingLags)
+                || contactClipboardCapability != true
+                || !page.Succeeded
+                || page.Value is not { } value)
+                return page;
+            var kept = value.Items
+                .Where(item => !runningOfferIds(item.SenderParticipantId).Contains(item.OfferId, StringComparer.Ordinal))
+                .ToList();
+            if (kept.Count == value.Items.Count)
+                return page;
+            DiagLog.Step("QA", $"incoming listing lags: {value.Items.Count - kept.Count} offer(s) held back relay={scope.RelayBaseUrl}");
+            return new ContactClipboardWireResult<ContactClipboardOfferPage>(value with { Items = kept }, null);
+        }
     }
 }

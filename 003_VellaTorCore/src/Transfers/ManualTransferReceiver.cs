@@ -31,10 +31,11 @@ public static class ManualTransferReceiver
     /// <c>ids</c>.
     /// </summary>
     public static Task<Outcome> FetchSentAsync(string serverUrl, string deviceId, string? transferIds,
-        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct,
-        Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null)
+        Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct = default,
+        Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
+        Func<CancellationToken, Task<string?>>? refreshAccessTokenAsync = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Get, BuildSentUrl(serverUrl, deviceId, transferIds)),
-            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider);
+            readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? refreshAccessTokenAsync);
 
     internal static string BuildSentUrl(string serverUrl, string deviceId, string? transferIds)
     {

@@ -58,6 +58,20 @@ internal static class ContactClipboardUiText
         : paused ? "ContactSecurity_Unavailable"
         : "ContactClipboard_HistoryUnknown";
 
+    /// <summary>
+    /// The Send panel's line for a contact's clipboard security: a usable relationship (mutual,
+    /// accepted here, upgraded) reads as its trust level, verified or trusted on first use; a
+    /// blocked one names its error code's message when it carries one, else its state's text.
+    /// </summary>
+    public static string SecurityMessage(ContactClipboardSecuritySnapshot snapshot) =>
+        snapshot.CanProceed
+            ? Loc.T(snapshot.State == ContactClipboardSecurityState.Verified
+                ? "ContactSecurity_Verified"
+                : "ContactSecurity_Tofu")
+            : snapshot.ErrorCode is { } code && Mapped(code) is { } mapped
+                ? mapped
+                : SecurityState(snapshot.State, string.Empty);
+
     // Shared code→copy mapping for the accept/recall/decline messages.
     public static string Error(string code, bool canRetry) =>
         Mapped(code) ?? Loc.T(canRetry
