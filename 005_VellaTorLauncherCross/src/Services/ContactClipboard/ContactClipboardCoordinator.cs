@@ -72,6 +72,31 @@ internal sealed partial class ContactClipboardCoordinator
     }
 
     /// <summary>
+    /// The locally cached apply result of an incoming offer, read from this installation's apply
+    /// journal without any relay request. Asked for another relay, or by a transport with no
+    /// identity, the journal counts as unreadable, so nothing cached under another owner is used.
+    /// </summary>
+    internal ContactClipboardCachedApply CachedResult(
+        string relayBaseUrl,
+        ContactClipboardOfferDto offer,
+        string transportIdentity)
+    {
+        string relay;
+        try
+        {
+            relay = ContactClipboardCanonical.NormalizeRelayOrigin(relayBaseUrl);
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        {
+            return new ContactClipboardCachedApply(false, null);
+        }
+        if (relay != _relayDomain || string.IsNullOrWhiteSpace(transportIdentity))
+            return new ContactClipboardCachedApply(false, null);
+        var available = TryGetApplyJournal(offer, out var journal);
+        return new ContactClipboardCachedApply(available, available ? journal : null);
+    }
+
+    /// <summary>
     /// The apply-journal state of an incoming offer for the QA lab: null for an offer not
     /// addressed to this participant on this relay, "unavailable" when its journal cannot be
     /// read (or names another envelope), "none" before any apply, else the journal state.

@@ -45,3 +45,12 @@ internal sealed record ContactClipboardApplyOutcome(
 }
 
 internal sealed record ContactClipboardRecoveryOutcome(bool Succeeded, string? ErrorCode = null);
+
+/// <summary>
+/// What this installation holds locally about applying one incoming offer: whether its apply
+/// journal could be read, and the journal entry when there is one. No network read stands behind
+/// it.
+/// </summary>
+internal sealed record ContactClipboardCachedApply(
+    bool JournalAvailable,
+    ContactClipboardApplyJournalEntry? Journal);

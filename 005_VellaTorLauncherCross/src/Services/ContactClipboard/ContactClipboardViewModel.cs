@@ -65,6 +65,40 @@ internal static class ContactClipboardLifecyclePolicy
                nowUnixMs < checked((long)createdAtUnixMs + HistoryLifetimeUnixMs);
     }
 
+    /// <summary>
+    /// Projects an offer from the installation's cached apply result alone: no receipt proof is
+    /// in hand and no apply is in progress. An offer of another relay, or asked for without a
+    /// signed-in user, projects as if its journal could not be read.
+    /// </summary>
+    public static ContactClipboardLifecycleProjection Project(
+        ContactClipboardOfferDto offer,
+        string relayBaseUrl,
+        string userId,
+        long nowUnixMs,
+        bool archived,
+        ContactClipboardCachedApply cached)
+    {
+        bool sameRelay;
+        try
+        {
+            sameRelay = ContactClipboardCanonical.NormalizeRelayOrigin(offer.RelayDomain) ==
+                        ContactClipboardCanonical.NormalizeRelayOrigin(relayBaseUrl);
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        {
+            sameRelay = false;
+        }
+        var own = sameRelay && !string.IsNullOrWhiteSpace(userId);
+        return Project(
+            offer,
+            own ? cached.Journal : null,
+            own && cached.JournalAvailable,
+            receiptVerified: false,
+            applying: false,
+            archived,
+            nowUnixMs);
+    }
+
     public static ContactClipboardLifecycleProjection Project(
         ContactClipboardOfferDto offer,
         ContactClipboardApplyJournalEntry? journal,
