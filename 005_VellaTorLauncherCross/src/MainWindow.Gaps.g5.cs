@@ -1127,4 +1127,17 @@ public partial class MainWindow
             (apiBase, operation) => CreateManualTransferBearerProviders(apiBase, operation),
             GetManualTransferE2eClient,
             CaptureFolderE2eLifecycleToken);
+
+    /// <summary>
+    /// Starts the transfer readout for a file-send attempt under the coordinator's attempt id, while
+    /// that attempt is still the current one.
+    /// </summary>
+    internal void BeginManualUploadProgress(
+        long attemptId, long currentAttempt, string fileName, string serverUrl, ViewModels.ManualSendTarget target)
+    {
+        if (attemptId != currentAttempt || !_manualUploads.Begin(attemptId, fileName))
+            return;
+        DiagLog.Step("SEND", $"upload attempt={attemptId} kind={target.Kind} relay-set={!string.IsNullOrWhiteSpace(serverUrl)}");
+        RenderTransferReadout();
+    }
 }

@@ -26,6 +26,17 @@ internal sealed class ManualUploadReadout
         return id;
     }
 
+    /// <summary>
+    /// Starts tracking an upload under an id its sender assigned; later generated ids stay above it.
+    /// False when that id is tracked already.
+    /// </summary>
+    public bool Begin(long id, string fileName)
+    {
+        if (!_entries.TryAdd(id, new Entry(fileName, _now()))) return false;
+        _next = Math.Max(_next, id);
+        return true;
+    }
+
     public bool Contains(long id) => _entries.ContainsKey(id);
 
     public bool Report(long id, UploadByteProgress progress)
