@@ -593,16 +593,18 @@ public partial class MainWindow : Window
         FolderStatusLocalCondition local = FolderStatusLocalCondition.None,
         DateTimeOffset? observedUtc = null,
         DateTimeOffset? syncedUtc = null,
-        DateTimeOffset? unverifiableSnapshotUtc = null)
+        DateTimeOffset? unverifiableSnapshotUtc = null,
+        DateTimeOffset? coordinationStartedUtc = null)
     {
         // The later callers' names: runStatus is the report, resting the diagnosis state, local the
         // local condition, observedUtc the report's observation time; an unverifiable snapshot is
         // projected at the moment it became unverifiable; syncedUtc is when the report's state was
-        // last verified.
+        // last verified; a held report's coordination start stands as its observation time, ahead of
+        // the newest report's.
         report ??= runStatus;
         diagnosisState ??= resting;
         if (localCondition == FolderStatusLocalCondition.None) localCondition = local;
-        reportObservedUtc ??= observedUtc;
+        reportObservedUtc ??= coordinationStartedUtc ?? observedUtc;
         nowUtc ??= unverifiableSnapshotUtc;
         if (report is not null && syncedUtc is not null && report.LastVerifiedUtc is null)
             report = report with { LastVerifiedUtc = syncedUtc };
