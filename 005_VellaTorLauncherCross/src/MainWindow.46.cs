@@ -34,7 +34,6 @@ public partial class MainWindow : Window
             // receipts reflect only this send.
             _pendingSingleCollection = null;
             _singleCollectionReceipt = null;
-            ConfigureFileSendCoordinator();
             // Contact targets, a disabled flag or no capturable owner all fall through to the
             // older collection submitter below.
             if (!target.IsContact
