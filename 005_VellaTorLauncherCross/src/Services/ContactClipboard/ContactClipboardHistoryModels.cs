@@ -29,6 +29,17 @@ internal sealed record ContactClipboardHistoryRecord(
     public bool HasLocalContent { get; init; }
 
     /// <summary>
+    /// The offer's content reached this device's clipboard: the row was saved as copied, or as
+    /// applied but not yet confirmed.
+    /// </summary>
+    [JsonIgnore]
+    public bool PlaintextReleased => Status is "copied" or "unconfirmed";
+
+    /// <summary>The offer's recipient: the participant this history row belongs to.</summary>
+    [JsonIgnore]
+    public Guid ParsedRecipientId => Participant;
+
+    /// <summary>
     /// Matches only when the owner relay normalizes to a non-empty origin, the participant and
     /// relay agree exactly (ordinal), and the context accepts this account, device and generation.
     /// </summary>
@@ -55,4 +66,15 @@ internal sealed record ContactClipboardHistoryRecord(
 
 internal sealed record ContactClipboardHistoryLoad(
     bool Available,
-    IReadOnlyList<ContactClipboardHistoryRecord> Items);
+    IReadOnlyList<ContactClipboardHistoryRecord> Items)
+{
+    /// <summary>
+    /// The loaded rows as history lifecycle states (their saved status and text), each carrying
+    /// its offer id in "D" form.
+    /// </summary>
+    public IReadOnlyList<ContactClipboardLifecycleProjection> States =>
+        Items.Select(row => new ContactClipboardLifecycleProjection(
+                ContactClipboardPresentationPhase.History, row.Status, row.TextKey)
+            { OfferId = row.OfferId.ToString("D") })
+            .ToList();
+}

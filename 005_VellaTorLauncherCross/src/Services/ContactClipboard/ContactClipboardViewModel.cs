@@ -19,6 +19,9 @@ internal sealed record ContactClipboardLifecycleProjection(
     long? DeadlineUnixMs = null)
 {
     public bool IsHistory => Phase == ContactClipboardPresentationPhase.History;
+
+    /// <summary>The offer the state belongs to, when it was read from stored history; null otherwise.</summary>
+    public string? OfferId { get; init; }
 }
 
 internal static class ContactClipboardLifecyclePolicy
