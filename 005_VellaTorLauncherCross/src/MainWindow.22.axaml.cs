@@ -344,7 +344,7 @@ public partial class MainWindow : Window
                 // rechecks that the transfer context is still current.
                 var tokenTask = CreateManualTransferBearerProviders(
                     server, ct, allowFolderRecovery).Item1;
-                var prepared = await _folderE2eClient.PrepareManualTransferAsync(
+                var prepared = await PrepareManualTransferAsync(
                     server.TrimEnd('/'), owner, device, generation,
                     candidateFolders, activeFolder, AccountLifecycleEpoch,
                     tokenTask,
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
             var explicitCandidates = allowFolderRecovery
                 ? BuildSessionCandidateFolders()
                 : Array.Empty<string>();
-            return await _folderE2eClient.ResolveManualTransferTokenAsync(
+            return await ResolveManualTransferTokenAsync(
                 server.TrimEnd('/'), owner, device, generation,
                 explicitCandidates.Count > 0 ? explicitCandidates : null,
                 _auth.ActiveFolderPath, lifecycle,
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
     {
         // This provider is deliberately account/signature ONLY. No ContactClipboard key custody,
         // v4 adapter or historical key reset is reachable from auth recovery or the desktop client.
-        var token = await _folderE2eClient.ResolveManualTransferTokenAsync(
+        var token = await ResolveManualTransferTokenAsync(
             server, service.ParticipantAccountId, service.DeviceId, service.TransferScope,
             allowSessionRecovery: false, ct);
         return token;

@@ -816,4 +816,153 @@ public partial class MainWindow
             return new ContactClipboardWireResult<ContactClipboardOfferPage>(value with { Items = kept }, null);
         }
     }
+
+    /// <summary>Why a manual-transfer preparation ended without a client (a manual_e2e_* code).</summary>
+    private sealed record ManualTransferPreparationFailure(string ReasonCode);
+
+    /// <summary>A preparation step that failed but left the client usable (registration is retried on use).</summary>
+    private sealed record ManualTransferPreparationDegradation(string Step, string ReasonCode);
+
+    /// <summary>A preparation's result: the account's manual-transfer client, or the failure that ended it.</summary>
+    private sealed record ManualTransferPreparation(
+        ManualTransferE2eClient? Client,
+        ManualTransferPreparationFailure? TerminalFailure);
+
+    /// <summary>
+    /// Prepares the account's manual-transfer client for a request captured as server, owner,
+    /// device, generation and lifecycle epoch: a bearer must be had (from the provider, else from
+    /// the candidate folders' sessions), the client is taken from the window's cache, and its
+    /// registration with the relay is ensured. A missing sign-in, a changed request or a local key
+    /// failure ends it (told to <paramref name="onTerminalFailure"/>); a registration the relay
+    /// could not confirm now is told to <paramref name="onDegradation"/> and the client still
+    /// returned.
+    /// </summary>
+    private async Task<ManualTransferPreparation> PrepareManualTransferAsync(
+        string server,
+        string? owner,
+        string device,
+        long generation,
+        string[]? candidateFolders,
+        string? activeFolder,
+        long lifecycleEpoch,
+        Func<Task<string?>> accessToken,
+        CancellationToken ct,
+        Action<ManualTransferPreparationFailure> onTerminalFailure,
+        Action<ManualTransferPreparationDegradation> onDegradation)
+    {
+        ManualTransferPreparation fail(string reasonCode)
+        {
+            var failure = new ManualTransferPreparationFailure(reasonCode);
+            onTerminalFailure(failure);
+            return new ManualTransferPreparation(null, failure);
+        }
+
+        if (!IsCurrentTransferRequest(server, owner, device, generation, lifecycleEpoch))
+            return fail("manual_e2e_session_changed");
+        var token = await accessToken();
+        ct.ThrowIfCancellationRequested();
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            IEnumerable<string?>? folders = candidateFolders ?? (activeFolder is null ? null : new[] { activeFolder });
+            token = await _auth.ResolveFreshAccountAccessTokenAsync(server, folders, ct);
+        }
+        if (string.IsNullOrWhiteSpace(token))
+            return fail("manual_e2e_sign_in_required");
+        if (!IsCurrentTransferRequest(server, owner, device, generation, lifecycleEpoch))
+            return fail("manual_e2e_session_changed");
+
+        ManualTransferE2eClient client;
+        try
+        {
+            client = GetManualTransferE2eClient();
+        }
+        catch (ManualTransferE2eException error)
+        {
+            return fail(error.Code);
+        }
+        try
+        {
+            await client.EnsureRegisteredAsync(CreateAccountManualTransferControl(CaptureFolderE2eLifecycleToken()), ct);
+        }
+        catch (ManualTransferE2eException error) when (
+            error.Code == "manual_e2e_session_changed"
+            || ManualTransferE2eRefusal.NeedsLocalKeyRecovery(error.Code)
+            || ManualTransferE2eRefusal.IsLocalKeyStoreUnavailable(error.Code))
+        {
+            return fail(error.Code);
+        }
+        catch (ManualTransferE2eException error)
+        {
+            onDegradation(new ManualTransferPreparationDegradation("register", error.Code));
+        }
+        catch (ManualTransferE2eHttpException error)
+        {
+            onDegradation(new ManualTransferPreparationDegradation("register", "HTTP " + (int)error.Status));
+        }
+        catch (HttpRequestException error)
+        {
+            onDegradation(new ManualTransferPreparationDegradation("register", error.GetType().Name));
+        }
+        return new ManualTransferPreparation(client, null);
+    }
+
+    /// <summary>
+    /// The account bearer for a manual-transfer request of this server, owner, device and
+    /// generation: fresh from the account session, recovering it from the candidate folders (else
+    /// the active folder) when needed. Null once the request is no longer current or its lifecycle
+    /// ended.
+    /// </summary>
+    private async Task<string?> ResolveManualTransferTokenAsync(
+        string server,
+        string? owner,
+        string device,
+        long generation,
+        IReadOnlyList<string>? candidateFolders,
+        string? activeFolder,
+        CancellationToken lifecycle,
+        CancellationToken operation)
+    {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(lifecycle, operation);
+        bool current() => !lifecycle.IsCancellationRequested
+            && _accountGeneration.IsCurrent(generation)
+            && string.Equals(_deviceId, device, StringComparison.Ordinal)
+            && string.Equals(_settingsService.Raw?.UserId?.Trim(), owner, StringComparison.Ordinal);
+        if (!current())
+            return null;
+        IEnumerable<string?>? folders = candidateFolders ?? (activeFolder is null ? null : new[] { activeFolder });
+        var token = await _auth.ResolveFreshAccountAccessTokenAsync(server, folders, linked.Token);
+        return current() && !string.IsNullOrWhiteSpace(token) ? token : null;
+    }
+
+    /// <summary>
+    /// The account bearer for the manual-transfer client of this participant, device and scope
+    /// (only while it is the window's cached client): the account session rotated at the relay;
+    /// with <paramref name="allowSessionRecovery"/> a folder session may stand in when rotation
+    /// fails. Null otherwise.
+    /// </summary>
+    private async Task<string?> ResolveManualTransferTokenAsync(
+        string server,
+        string participantAccountId,
+        string deviceId,
+        string transferScope,
+        bool allowSessionRecovery,
+        CancellationToken ct)
+    {
+        ManualTransferE2eClient? cached;
+        lock (_manualE2eGate)
+            cached = _manualE2e;
+        if (cached is null
+            || cached.ParticipantAccountId != participantAccountId
+            || cached.DeviceId != deviceId
+            || cached.TransferScope != transferScope
+            || _auth.ReadAccountSession()?.DeviceId != deviceId)
+            return null;
+        var refreshed = await _auth.TryRefreshAccountSessionAsync(server, ct);
+        if (!string.IsNullOrWhiteSpace(refreshed?.AccessToken))
+            return refreshed.AccessToken;
+        if (!allowSessionRecovery)
+            return null;
+        var token = await _auth.ResolveFreshAccountAccessTokenAsync(server, BuildSessionCandidateFolders(), ct);
+        return string.IsNullOrWhiteSpace(token) ? null : token;
+    }
 }

@@ -79,6 +79,13 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     /// <summary>Whether the client's session is still current, so a key may be accepted for it.</summary>
     public bool CanAcceptKey() => _isCurrent();
 
+    /// <summary>
+    /// Releases the operation-scoped key verification of a client made by
+    /// <see cref="CreateVerifiedOperation"/>; the account's shared client holds none, so this leaves
+    /// it usable.
+    /// </summary>
+    public void Dispose() => _operationVerification?.Dispose();
+
     public void CheckCurrent(CancellationToken ct) { ct.ThrowIfCancellationRequested(); ManualTransferE2eProtocol.Require(_isCurrent(), "manual_e2e_session_changed"); }
     /// <summary>
     /// Creates the operation-scoped verified candidate client for a later
