@@ -300,14 +300,8 @@ public partial class MainWindow
     /// <summary>Folder ids as the launcher accepts them from stores and parked records.</summary>
     private static class FolderIds
     {
-        /// <summary>
-        /// A non-blank id of at most 128 ASCII letters, digits, '-' or '_': the id names key-store
-        /// entries and paths, so anything else is a damaged record, not a folder.
-        /// </summary>
-        internal static bool IsValidFolderId(string? folderId) =>
-            !string.IsNullOrWhiteSpace(folderId)
-            && folderId.Length <= 128
-            && folderId.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_');
+        /// <summary>The key store's rule: an id that can name a protected key slot.</summary>
+        internal static bool IsValidFolderId(string? folderId) => FolderKeyStore.ValidFolderId(folderId);
     }
 
     /// <summary>Runs window reads on the UI thread, inline when already there.</summary>
