@@ -26,6 +26,7 @@ public partial class AddServerFolderDialog : Window
     private Func<string, string, string?>? _existingBinding;
     private Func<string, string, string, Task<RemoteBrowseResult>>? _rename;
     private Func<string, string, Task<RemoteBrowseResult>>? _delete;
+    private Func<string, string, string?>? _createLocalFolder;
 
     /// <summary>Target of the armed delete. Deleting is destructive, so the first click arms it and a second click confirms.</summary>
     private string? _pendingDeletePath;
@@ -100,6 +101,24 @@ public partial class AddServerFolderDialog : Window
         UpdateAddEnabled();
         UpdateNewFolderEnabled();
         UpdateManageEnabled();
+    }
+
+    /// <summary>
+    /// The form the server-folder flow uses: the agent's top level lists its shared fields through
+    /// <paramref name="browseFields"/>; inside a field the agent's own disk is listed through
+    /// <paramref name="browseLocal"/> (device, path on its disk, the field it lies under).
+    /// <paramref name="createLocalFolder"/> (parent, name) makes the chosen local folder again when it
+    /// vanished between picking it and confirming.
+    /// </summary>
+    public void Configure(IReadOnlyList<AgentChoice> agents,
+                          Func<string, string, Task<RemoteBrowseResult>> browseFields,
+                          Func<string, string?, string, Task<RemoteBrowseResult>> browseLocal,
+                          Func<string, string, string?> createLocalFolder)
+    {
+        _createLocalFolder = createLocalFolder;
+        Configure(agents, (deviceId, path) => string.IsNullOrEmpty(path)
+            ? browseFields(deviceId, path)
+            : browseLocal(deviceId, path, path.Split('/')[0]));
     }
 
     private AgentChoice? CurrentAgent => AgentCombo.SelectedItem as AgentChoice;
@@ -447,6 +466,19 @@ public partial class AddServerFolderDialog : Window
         DisplayName = string.IsNullOrWhiteSpace(typedName) ? LeafName() : typedName;
         // A path picked earlier is discarded if the option was unchecked afterwards.
         LocalPath = AlsoSyncCheck.IsChecked == true ? LocalPath : null;
+        // A picked local folder that has since vanished is made again, or the add stops here.
+        if (LocalPath != null && _createLocalFolder != null && !System.IO.Directory.Exists(LocalPath))
+        {
+            var trimmed = LocalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+            var recreated = _createLocalFolder(
+                System.IO.Path.GetDirectoryName(trimmed) ?? string.Empty, System.IO.Path.GetFileName(trimmed));
+            if (recreated == null)
+            {
+                SetStatus(Loc.TF("AddServerFolder_CreateFailed", LocalPath));
+                return;
+            }
+            LocalPath = recreated;
+        }
         Confirmed = true;
         Close();
     }

@@ -594,4 +594,31 @@ public partial class MainWindow
 
     /// <summary>The remote-access sign-in prompt was logged; it is logged once until a new account clears it.</summary>
     private bool _remoteAccessSessionPromptLogged;
+
+    /// <summary>Folders on this machine for the "also sync here" choice.</summary>
+    private static class LocalFolderPicker
+    {
+        /// <summary>
+        /// Makes <paramref name="name"/> under <paramref name="parent"/> (an existing folder is
+        /// fine) and returns its full path; null for a name that is not one folder name, or when
+        /// the folder cannot be made.
+        /// </summary>
+        internal static string? CreateFolder(string parent, string name)
+        {
+            var folderName = (name ?? string.Empty).Trim();
+            if (string.IsNullOrWhiteSpace(parent) || folderName.Length == 0 || folderName is "." or ".."
+                || folderName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
+                || folderName.IndexOfAny(['/', '\\']) >= 0)
+                return null;
+            try
+            {
+                return Directory.CreateDirectory(Path.Combine(parent, folderName)).FullName;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+            {
+                DiagLog.Warn("FOLDERS", "local folder could not be made (" + ex.GetType().Name + ")");
+                return null;
+            }
+        }
+    }
 }
