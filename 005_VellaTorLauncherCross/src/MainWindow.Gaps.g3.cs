@@ -300,14 +300,8 @@ public partial class MainWindow
     /// <summary>Folder ids as the launcher accepts them from stores and parked records.</summary>
     private static class FolderIds
     {
-        /// <summary>
-        /// A non-blank id of at most 128 ASCII letters, digits, '-' or '_': the id names key-store
-        /// entries and paths, so anything else is a damaged record, not a folder.
-        /// </summary>
-        internal static bool IsValidFolderId(string? folderId) =>
-            !string.IsNullOrWhiteSpace(folderId)
-            && folderId.Length <= 128
-            && folderId.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_');
+        /// <summary>The key store's rule: an id that can name a protected key slot.</summary>
+        internal static bool IsValidFolderId(string? folderId) => FolderKeyStore.ValidFolderId(folderId);
     }
 
     /// <summary>Runs window reads on the UI thread, inline when already there.</summary>
@@ -600,4 +594,31 @@ public partial class MainWindow
 
     /// <summary>The remote-access sign-in prompt was logged; it is logged once until a new account clears it.</summary>
     private bool _remoteAccessSessionPromptLogged;
+
+    /// <summary>Folders on this machine for the "also sync here" choice.</summary>
+    private static class LocalFolderPicker
+    {
+        /// <summary>
+        /// Makes <paramref name="name"/> under <paramref name="parent"/> (an existing folder is
+        /// fine) and returns its full path; null for a name that is not one folder name, or when
+        /// the folder cannot be made.
+        /// </summary>
+        internal static string? CreateFolder(string parent, string name)
+        {
+            var folderName = (name ?? string.Empty).Trim();
+            if (string.IsNullOrWhiteSpace(parent) || folderName.Length == 0 || folderName is "." or ".."
+                || folderName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
+                || folderName.IndexOfAny(['/', '\\']) >= 0)
+                return null;
+            try
+            {
+                return Directory.CreateDirectory(Path.Combine(parent, folderName)).FullName;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+            {
+                DiagLog.Warn("FOLDERS", "local folder could not be made (" + ex.GetType().Name + ")");
+                return null;
+            }
+        }
+    }
 }
