@@ -66,9 +66,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>One share upload's inputs.</summary>
+    /// <remarks>SendLinkEmail false creates the link without mailing it to RecipientEmail.</remarks>
     internal sealed record ShareUploadRequest(
         string ServerUrl, string FilePath, string RecipientEmail, int ExpiryHours, string NoteText = "", bool FromSend = true,
-        bool SendLinkEmail = false)
+        bool SendLinkEmail = true)
     {
         /// <summary>
         /// A share of a ready local file or folder: the server is given when the upload starts,

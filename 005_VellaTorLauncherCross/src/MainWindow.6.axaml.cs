@@ -357,7 +357,7 @@ public partial class MainWindow : Window
             ReportShareLinkPreflightFailure(request, paintComposer, Loc.T("Main_ServerUrlInvalid"));
             return;
         }
-        var recipientEmail = request.RecipientEmail;
+        var recipientEmail = request.SendLinkEmail ? request.RecipientEmail : null;
         var expiryHours = request.ExpiryHours;
 
         // Total 0 is truthful for a zero-byte file and still lets the card stop

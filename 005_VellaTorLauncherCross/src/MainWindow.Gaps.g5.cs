@@ -213,6 +213,13 @@ public partial class MainWindow
         string serverUrl,
         bool closePendingShareOverlayOnSuccess)
     {
+        // A link carries one file; a folder is refused the way a multi-file selection is.
+        if (request.IsFolder)
+        {
+            ShareLinkStatusText.Text = Loc.T("Send_BatchLinkUnavailable");
+            ShareLinkStatusText.IsVisible = true;
+            return;
+        }
         var normalized = request with { ServerUrl = serverUrl.Trim().TrimEnd('/') };
         if (!string.IsNullOrWhiteSpace(request.Title))
         {
