@@ -127,8 +127,12 @@ public partial class MainWindow
         {
             var fresh = Guid.NewGuid().ToString("N");
             DiagLog.Step("AUTH", "device id was a placeholder or malformed; a fresh one was minted");
-            SetDeviceId(fresh);
-            SaveSettings();
+            // The id and the settings it is saved with belong to the UI thread.
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                SetDeviceId(fresh);
+                SaveSettings();
+            });
         }
 
         var session = _auth.ReadAccountSession();
