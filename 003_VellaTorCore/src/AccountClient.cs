@@ -75,7 +75,10 @@ public sealed class AccountClient
         return response.IsSuccessStatusCode;
     }
 
-    /// <summary>The ids of the account's devices that are not revoked, or null when the list could not be read.</summary>
+    /// <summary>
+    /// The ids of the account's other devices (not revoked, not the calling one), or null when the
+    /// list could not be read.
+    /// </summary>
     public async Task<IReadOnlyList<string>?> ListActiveDeviceIdsAsync(CancellationToken cancellationToken = default)
     {
         using var http = await CreateClientAsync(cancellationToken).ConfigureAwait(false);
@@ -88,8 +91,14 @@ public sealed class AccountClient
         var ids = new List<string>();
         foreach (var device in devices.EnumerateArray())
         {
-            var revoked = device.TryGetProperty("isRevoked", out var flag) && flag.ValueKind == JsonValueKind.True;
-            if (!revoked && device.TryGetProperty("deviceId", out var id) && id.ValueKind == JsonValueKind.String
+            var revoked = (device.TryGetProperty("revoked", out var flag) || device.TryGetProperty("isRevoked", out flag))
+                && flag.ValueKind == JsonValueKind.True;
+            // The calling device is never listed, so nothing built on this list can revoke the
+            // session it runs under.
+            var calling = device.TryGetProperty("isCurrentDevice", out var current) && current.ValueKind == JsonValueKind.True;
+            if (!revoked && !calling
+                && (device.TryGetProperty("id", out var id) || device.TryGetProperty("deviceId", out id))
+                && id.ValueKind == JsonValueKind.String
                 && !string.IsNullOrWhiteSpace(id.GetString()))
                 ids.Add(id.GetString()!);
         }
