@@ -127,8 +127,12 @@ public partial class MainWindow
         {
             var fresh = Guid.NewGuid().ToString("N");
             DiagLog.Step("AUTH", "device id was a placeholder or malformed; a fresh one was minted");
-            SetDeviceId(fresh);
-            SaveSettings();
+            // The id and the settings it is saved with belong to the UI thread.
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                SetDeviceId(fresh);
+                SaveSettings();
+            });
         }
 
         var session = _auth.ReadAccountSession();
@@ -213,6 +217,13 @@ public partial class MainWindow
         string serverUrl,
         bool closePendingShareOverlayOnSuccess)
     {
+        // A link carries one file; a folder is refused the way a multi-file selection is.
+        if (request.IsFolder)
+        {
+            ShareLinkStatusText.Text = Loc.T("Send_BatchLinkUnavailable");
+            ShareLinkStatusText.IsVisible = true;
+            return;
+        }
         var normalized = request with { ServerUrl = serverUrl.Trim().TrimEnd('/') };
         if (!string.IsNullOrWhiteSpace(request.Title))
         {
