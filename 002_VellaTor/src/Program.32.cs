@@ -1834,6 +1834,10 @@ MapShareAndTransferRoutes(app);
 // /v1/tunnel/data/{tunnelId}.
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
 WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
+// The managed Remote Desktop relay (Program.27) and its routes (/remote-desktop/...).
+remoteDesktopBroker = CreateRemoteDesktopBroker(app, metadataDbPath);
+WireRemoteDesktopBrokerShutdown(remoteDesktopBroker, app.Lifetime, app.Logger);
+MapRemoteDesktopRoutes(app);
 // Readiness probes and counters (Program.30); the launcher tries /health/ready, /ready,
 // /health/live and /health in that order.
 app.MapGet("/health/ready", Ready);
