@@ -4,6 +4,7 @@ using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -112,7 +113,8 @@ public partial class MainWindow
 
     /// <summary>
     /// The folder ids the folder poll has confirmed live on the relay, as one snapshot taken on
-    /// the calling thread: the folders an own participant lookup may consult.
+    /// the calling thread, together with the folders bound in the settings: the folders an own
+    /// participant lookup may consult.
     /// </summary>
     private IReadOnlyList<String> PollFingerprintsSnapshot()
     {
@@ -120,7 +122,19 @@ public partial class MainWindow
             .Select(folder => (folder.FolderId ?? String.Empty).Trim())
             .Where(folderId => folderId.Length > 0)
             .ToArray() ?? Array.Empty<String>();
-        return _knownLiveServerFolderIds
+        String[] live;
+        try
+        {
+            live = _knownLiveServerFolderIds.ToArray();
+        }
+        catch (InvalidOperationException)
+        {
+            // The poll replaced the set while it was copied off the UI thread; the settings
+            // folders still name every folder bound on this device.
+            live = Array.Empty<String>();
+        }
+
+        return live
             .Concat(settingsFolders)
             .Distinct(StringComparer.Ordinal)
             .ToArray();
@@ -183,5 +197,180 @@ public partial class MainWindow
 
         Volatile.Write(ref _accountParticipantBinding, resolved);
         return participant;
+    }
+
+    /// <summary>
+    /// Imports the Contact Clipboard key set another device of the joined account sealed for this
+    /// device's join request. The joined account's own participant is resolved with the new
+    /// bearer, the relay-served grant is inspected, its security code is compared inline in the
+    /// waiting-for-approval overlay, and only a confirmed grant is imported with this device's key
+    /// pair. False leaves clipboard custody closed; the join itself goes on.
+    /// </summary>
+    private async Task<bool> ImportJoinedContactCustodyAsync(
+        String serverUrl,
+        String accessToken,
+        String userId,
+        String joinRequestId,
+        IReadOnlyList<String> folderIds,
+        Func<bool> isCurrent,
+        CancellationToken cancellationToken)
+    {
+        if (!Guid.TryParse(joinRequestId, out var requestId) || requestId == Guid.Empty
+            || String.IsNullOrWhiteSpace(accessToken) || String.IsNullOrWhiteSpace(userId)
+            || String.IsNullOrWhiteSpace(_deviceId))
+        {
+            DiagLog.Warn("JOIN", "contact custody import skipped: no usable join request, bearer or device");
+            return false;
+        }
+
+        void CheckCurrent(CancellationToken token)
+        {
+            token.ThrowIfCancellationRequested();
+            if (!isCurrent())
+            {
+                throw new ManualTransferE2eException("manual_e2e_session_changed");
+            }
+        }
+
+        try
+        {
+            var relay = RelayEndpointResolver.ResolveApiBaseUrl(serverUrl.Trim().TrimEnd('/')).TrimEnd('/');
+            Guid participant;
+            using (var http = CreateRelayClient(accessToken, RelayRequestTimeout))
+            {
+                participant = await AccountParticipantIdentity.ResolveAsync(
+                    userId.Trim(), relay, folderIds,
+                    (path, token) => http.GetAsync(relay + path, token),
+                    CheckCurrent, cancellationToken);
+            }
+
+            CheckCurrent(cancellationToken);
+            var coordinator = new ContactClipboardCoordinator(
+                GetOrCreateContactClipboardSecurityStore(cancellationToken),
+                new ContactClipboardWireClient(relay, accessToken, _deviceId, BuildAccountBearerClient),
+                relay,
+                participant,
+                CheckCurrent,
+                action => isCurrent() && action());
+            var inspected = await coordinator.InspectJoiningDeviceGrantAsync(requestId, cancellationToken);
+            CheckCurrent(cancellationToken);
+            var securityCode = inspected.SecurityCode;
+            if (String.IsNullOrWhiteSpace(securityCode)
+                || inspected.Status is not (ContactClipboardDeviceGrantStatus.ConfirmationRequired or ContactClipboardDeviceGrantStatus.Inspected))
+            {
+                DiagLog.Warn("JOIN", "contact custody grant not available code=" + (inspected.ErrorCode ?? inspected.Status.ToString()));
+                return false;
+            }
+
+            // Nothing is imported before the user compared the code with the approving device's.
+            if (!inspected.ConfirmationRecorded)
+            {
+                if (!await ConfirmJoiningCodeInlineAsync(securityCode, cancellationToken) || !isCurrent())
+                {
+                    DiagLog.Warn("JOIN", "contact custody grant code not confirmed");
+                    return false;
+                }
+
+                if (!coordinator.ConfirmInspectedJoiningDeviceGrant(requestId, securityCode))
+                {
+                    DiagLog.Warn("JOIN", "contact custody grant confirmation could not be saved");
+                    return false;
+                }
+            }
+
+            _folderKeyStore ??= FolderKeyStore.Create();
+            using var deviceKey = RunOwnKeyOperation(FolderKeyStore.DeviceKeyPairName,
+                () => _folderKeyStore.GetOrCreateDeviceKeyPair());
+            var imported = await coordinator.ImportJoiningDeviceGrantAsync(
+                requestId, deviceKey, securityCode, cancellationToken, isCurrent);
+            if (imported.Status != ContactClipboardDeviceGrantStatus.Imported)
+            {
+                DiagLog.Fail("JOIN", "contact-custody", "grant import failed code=" + imported.ErrorCode);
+                return false;
+            }
+
+            DiagLog.Ok("JOIN", "contact custody imported joinRequest=" + requestId);
+            return true;
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            DiagLog.Fail("JOIN", "contact-custody", "contact custody import unavailable", error);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Folder keys in the protected store name no account of their own. Once the bearer folder
+    /// list of <paramref name="requestedFor"/> proves which live folders that account owns, the
+    /// held key of each such folder bound on this device is handed back to its agent through the
+    /// folder-key handoff. Keys of folders not live, not owned by that account or not bound here
+    /// stay untouched; nothing runs once the account generation moved on.
+    /// </summary>
+    private void RestoreUnattributedFolderKeysForAccount(
+        IReadOnlyCollection<String> liveFolderIds,
+        AccountGenerationSnapshot requestedFor,
+        IReadOnlyCollection<String> ownedFolderIds)
+    {
+        bool StillCurrent() => !_isClosing && requestedFor.PrincipalId is not null
+            && _accountGeneration.IsCurrent(requestedFor, requestedFor.PrincipalId)
+            && String.Equals(_settingsService.Raw?.UserId?.Trim(), requestedFor.PrincipalId, StringComparison.Ordinal);
+
+        if (!StillCurrent() || ownedFolderIds.Count == 0)
+        {
+            return;
+        }
+
+        _folderKeyStore ??= FolderKeyStore.Create();
+        if (!_folderKeyStore.IsSecureStoreAvailable)
+        {
+            return;
+        }
+
+        IReadOnlyList<String> held;
+        try
+        {
+            held = _folderKeyStore.ReadAuthoritativeFolderIds();
+        }
+        catch (SecureStoreException)
+        {
+            // An unreadable inventory is no authority to hand any key out.
+            return;
+        }
+
+        var live = liveFolderIds.ToHashSet(StringComparer.Ordinal);
+        var owned = ownedFolderIds.ToHashSet(StringComparer.Ordinal);
+        var bound = _folders
+            .Select(folder => (folder.FolderId ?? String.Empty).Trim())
+            .Where(folderId => folderId.Length > 0)
+            .ToHashSet(StringComparer.Ordinal);
+        var restored = 0;
+        foreach (var folderId in held.Where(id => live.Contains(id) && owned.Contains(id) && bound.Contains(id)))
+        {
+            if (!StillCurrent())
+            {
+                return;
+            }
+
+            var key = _folderKeyStore.ReadFolderKey(folderId);
+            if (key.State != SecureStoreState.Found || key.Value is null)
+            {
+                continue;
+            }
+
+            try
+            {
+                WriteGlobalFolderKeyHandoff(folderId, key.Value);
+                restored++;
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                DiagLog.Warn("E2E", $"folder-key handoff for {folderId} deferred: {error.GetType().Name}");
+            }
+        }
+
+        if (restored > 0)
+        {
+            DiagLog.Ok("E2E", $"restored {restored} held folder key(s) for the account's live folders");
+        }
     }
 }
