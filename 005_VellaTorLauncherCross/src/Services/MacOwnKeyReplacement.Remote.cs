@@ -89,6 +89,16 @@ internal static partial class MacOwnKeyReplacement
             if (published.StatusCode == HttpStatusCode.NotFound)
                 return new MacReplacementProgress("retry-request", pairing);
             RequireSuccess(published);
+            // A relay that asks this device to prove custody of the key it now lists gets a
+            // challenge-bound proof made with the candidate key; a replacement still waiting for
+            // approval is an expected answer and keeps the request awaiting.
+            if (await CustodyProofRequiredAsync(published, cancellationToken))
+            {
+                var cause = await DeviceKeyProofClient.TryProveCustodyAsync(http, origin, record.Binding.DeviceId,
+                    CandidateProof(record), cancellationToken);
+                if (cause is not null && !DeviceKeyProofClient.IsExpectedCustodyProofOutcome(cause))
+                    throw new HttpRequestException("The candidate key custody proof failed (" + cause + ").");
+            }
         }
 
         var envelope = await ReadEnvelopeAsync(http, origin, cancellationToken);
@@ -217,7 +227,7 @@ internal static partial class MacOwnKeyReplacement
         var (outcome, verified) = await client.VerifyAsync(
             email, code.Trim(),
             new EmailVerifyDeviceInfo(binding.DeviceId, Environment.MachineName, VellaTor.Launcher.Cross.Helpers.LauncherHelpers.GetPlatformToken(), record.CandidatePublicKey),
-            RequestTimeout, cancellationToken);
+            RequestTimeout, cancellationToken, keyProof: CandidateProof(record));
         if (outcome != EmailAuthOutcome.Ok || verified is null)
             throw new HttpRequestException("The sign-in code was refused (" + outcome + ").", null,
                 client.LastFailureStatus is { } status ? (HttpStatusCode?)status : null);
@@ -323,6 +333,25 @@ internal static partial class MacOwnKeyReplacement
         if (!string.IsNullOrWhiteSpace(accessToken))
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         return http;
+    }
+
+    private static DeviceKeyProofClient.ProofFactory CandidateProof(MacOwnKeyReplacementRecord record)
+        => DeviceKeyProofClient.FromKeyPair(() => DeviceKeyPair.FromPrivateKeyBase64(record.CandidatePrivateKey));
+
+    /// <summary>Whether the key publication answer asks for a custody proof (either spelling the relay uses).</summary>
+    private static async Task<bool> CustodyProofRequiredAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                && ((document.RootElement.TryGetProperty("custodyProofRequired", out var proof) && proof.ValueKind == JsonValueKind.True)
+                    || (document.RootElement.TryGetProperty("custodyRequired", out var custody) && custody.ValueKind == JsonValueKind.True));
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
     }
 
     private static void RequireSuccess(HttpResponseMessage response)
