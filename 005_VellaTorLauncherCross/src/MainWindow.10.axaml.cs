@@ -506,9 +506,9 @@ public partial class MainWindow : Window
         onFailure = onFailure is null ? reportFailure : onFailure + reportFailure;
         showSuccessFeedback &= clipboardResultToast;
         useDefaultDestination |= autoAcceptPeerGrantRequests;
-        if (expectedSenderVerified && !IsMembershipSenderActiveContact(folderId))
+        if (expectedSenderVerified && IsMembershipSenderInactiveContact(folderId))
         {
-            AppendUserLog($"Invitation to folder '{folderId}' was not accepted: its sender is not an active contact.");
+            AppendUserLog($"Invitation to folder '{folderId}' was not accepted: its sender was removed or blocked as a contact.");
             onFailure?.Invoke(InviteFailureReason.RequestDenied);
             return false;
         }

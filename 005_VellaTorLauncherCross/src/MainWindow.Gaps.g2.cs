@@ -70,10 +70,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// True when the folder's owner, who sent the invitation, is an active contact of this account
-    /// (neither removed nor blocked nor unknown).
+    /// True when the folder's owner, who sent the invitation, is known as a contact of this account
+    /// that was since removed or blocked: an invitation the user accepts from a verified sender
+    /// must not go through once that sender lost standing. An owner the contact list does not know
+    /// is not judged here.
     /// </summary>
-    private bool IsMembershipSenderActiveContact(string folderId)
+    private bool IsMembershipSenderInactiveContact(string folderId)
     {
         var snapshot = _contactStore.Current;
         var folder = snapshot.Folders.FirstOrDefault(f =>
@@ -82,7 +84,7 @@ public partial class MainWindow
             return false;
         return snapshot.Contacts.Any(c =>
             string.Equals(c.ContactUserId, folder.OwnerUserId, StringComparison.Ordinal)
-            && c.Status == ContactStatus.Active);
+            && c.Status is ContactStatus.Removed or ContactStatus.Blocked);
     }
 
     /// <summary>
