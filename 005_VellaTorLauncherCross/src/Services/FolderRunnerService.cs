@@ -1157,10 +1157,11 @@ public sealed class FolderRunnerService : IFolderRunner
 
     /// <summary>
     /// Stops every agent. <paramref name="forceHard"/> skips the per-agent wait for exit after the
-    /// kill (the registry drops them at once). This runner keeps no pending acknowledgements and no
-    /// generated token files of its own (tokens reach agents through their environment), so
-    /// <paramref name="clearPendingAcks"/> and <paramref name="removeGeneratedTokens"/> have nothing
-    /// to clear here; callers pass false to state that what they own survives the stop.
+    /// kill (the registry drops them at once). <paramref name="removeGeneratedTokens"/> also forgets
+    /// the remembered start (it holds the token handed to the agents), so monitoring cannot replay
+    /// it. This runner keeps no acknowledgement queue of its own, so <paramref name="clearPendingAcks"/>
+    /// has nothing to clear here; callers pass false to state that the acknowledgements they own
+    /// survive the stop.
     /// </summary>
     public void StopProcesses(
         bool manuallyRequested = false,
@@ -1169,6 +1170,13 @@ public sealed class FolderRunnerService : IFolderRunner
         bool removeGeneratedTokens = false)
     {
         _ = StopProcessesCore(manuallyRequested, waitForExit: !forceHard);
+        if (removeGeneratedTokens)
+        {
+            lock (_processesGate)
+            {
+                _lastStartRequest = null;
+            }
+        }
     }
 
     internal bool StopProcessesForCustody(TimeSpan exitBudget)
