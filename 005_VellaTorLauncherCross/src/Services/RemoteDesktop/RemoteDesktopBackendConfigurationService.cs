@@ -36,6 +36,57 @@ internal sealed class RemoteDesktopBackendConfigurationService {
     public RemoteDesktopBackendConfiguration Current => _readConfiguration();
 
     /// <summary>
+    /// The signed-in owner scope of this device's backend secret; <see cref="RemoteDesktopTargetService"/>
+    /// binds it, since it holds the account and device ids. Null answers "signed out".
+    /// </summary>
+    internal Func<RemoteDesktopCredentialScope?>? ScopeSource { get; set; }
+
+    /// <summary>
+    /// Called after a ready setup with the result; answers whether this device is now offered over
+    /// the relay. <see cref="RemoteDesktopTargetService"/> binds it and starts itself there.
+    /// </summary>
+    internal Func<RemoteDesktopSetupResult, bool>? AfterReadySetup { get; set; }
+
+    /// <summary>
+    /// The setup panel's step: the typed port and password are checked, the secret is stored and
+    /// probed for the bound scope (<see cref="CompleteSetupAsync"/>), and the outcome is worded as a
+    /// <see cref="RemoteDesktopSetupReason"/>. Only the port of the current configuration changes.
+    /// </summary>
+    public async Task<RemoteDesktopSetupApplyResult> ApplyAsync(
+        string password,
+        string port,
+        CancellationToken cancellationToken)
+    {
+        if (!int.TryParse(port?.Trim(), System.Globalization.NumberStyles.None,
+                System.Globalization.CultureInfo.InvariantCulture, out var backendPort)
+            || backendPort is < 1 or > 65535
+            || string.IsNullOrEmpty(password)) {
+            return new RemoteDesktopSetupApplyResult(RemoteDesktopSetupReason.InvalidInput, null);
+        }
+        if (ScopeSource?.Invoke() is not { IsValid: true } scope) {
+            return new RemoteDesktopSetupApplyResult(RemoteDesktopSetupReason.SignedOut, null);
+        }
+        var result = await CompleteSetupAsync(
+            scope,
+            Current with { BackendPort = backendPort },
+            password,
+            cancellationToken).ConfigureAwait(false);
+        if (result.IsReady) {
+            var served = AfterReadySetup?.Invoke(result) ?? false;
+            return new RemoteDesktopSetupApplyResult(
+                served ? RemoteDesktopSetupReason.Ready : RemoteDesktopSetupReason.ReadyDownloadsOnly,
+                result);
+        }
+        var reason = result.ReasonCode switch {
+            "protected_store_unavailable" => RemoteDesktopSetupReason.ProtectedStoreUnavailable,
+            "configuration_write_failed" => RemoteDesktopSetupReason.ConfigurationWriteFailed,
+            "offer_malformed" => RemoteDesktopSetupReason.InvalidInput,
+            _ => RemoteDesktopSetupReason.BackendFailed,
+        };
+        return new RemoteDesktopSetupApplyResult(reason, result);
+    }
+
+    /// <summary>
     /// Finishes first-time backend setup only after both storage of the backend
     /// secret in the protected store and a probe with that secret succeed.
     /// Plaintext never enters the configuration model.
