@@ -114,6 +114,11 @@ public partial class MainWindow : Window
             BuildAccountBearerClient,
             accountGenerationGate: _accountGeneration);
         _syncCheck = new SyncCheckService(_auth, AppendLog);
+        _settingsStore = new SettingsStore(_settingsService);
+        // The single-collection send: its runner, its durable store and the send view's File tab.
+        _singleCollectionController = new SingleCollectionController();
+        _collectionStore = new CollectionStore();
+        _fileTabController = new FileTabController(_manualSendView);
 
         // Agent telemetry feeds the dashboard counters, the transfer readout and the notices.
         _telemetry.SyncStatusUpdated += SyncStatusUpdated;

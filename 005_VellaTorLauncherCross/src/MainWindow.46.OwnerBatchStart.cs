@@ -1,3 +1,4 @@
+// The older owner-route batch start (BatchSendOwner.StartAsync): nothing calls it (the send view goes through SendDesktopCollectionWithFallbackAsync / SubmitDesktopCollectionAsync); held out of the build, see README.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
