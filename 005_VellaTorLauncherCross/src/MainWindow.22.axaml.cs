@@ -426,7 +426,8 @@ public partial class MainWindow : Window
     private ManualTransferBearerProviders
         CreateManualTransferBearerProviders(
             string server, CancellationToken operationToken = default, bool allowFolderRecovery = true,
-            bool authRefreshAllowed = true, bool firstPartyOnly = false)
+            bool authRefreshAllowed = true, bool firstPartyOnly = false,
+            bool includeRawRegistration = false, bool allowAppRegistration = false)
     {
         // Without auth refresh the providers use only the session as it stands, and a first-party-only
         // bearer comes from the account's own session: neither offers folder-session candidates.
@@ -450,11 +451,14 @@ public partial class MainWindow : Window
             var explicitCandidates = allowFolderRecovery
                 ? BuildSessionCandidateFolders()
                 : Array.Empty<string>();
-            return await _folderE2eClient.ResolveManualTransferTokenAsync(
+            var deviceBearer = await _folderE2eClient.ResolveManualTransferTokenAsync(
                 server.TrimEnd('/'), owner, device, generation,
                 explicitCandidates.Count > 0 ? explicitCandidates : null,
                 _auth.ActiveFolderPath, lifecycle,
                 operation);
+            return string.IsNullOrWhiteSpace(deviceBearer) && (includeRawRegistration || allowAppRegistration)
+                ? await ResolveAccountRegistrationBearerAsync(server, explicitCandidates, authRefreshAllowed, admission, operation)
+                : deviceBearer;
         }
 
         // Default uses the operation token captured at creation. Operation takes a per-request

@@ -61,7 +61,7 @@ public partial class MainWindow : Window
                 }
                 AnonymousMintFlight attemptFlight;
                 EmailVerifyOutcome? outcome = await JoinOrStartAnonymousMint(
-                    rawServerUrl, linkMint: false, dryProbe: false, pinned, out attemptFlight);
+                    rawServerUrl, newAccountChosen: false, deviceIdKnownRefused: false, pinned, out attemptFlight);
                 // Each attempt keeps its flight, so only the last attempt's flight is waited on
                 // after the retry ends.
                 lastFlight = attemptFlight;

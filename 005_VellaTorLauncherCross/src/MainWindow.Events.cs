@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -287,7 +287,8 @@ public partial class MainWindow : Window
     private string? _fileEventsFolderId;
     private bool? _fileNotesCapability;
     private DateTimeOffset _fileNotesCapabilityNegativeUntil;
-    private TimeSpan _firstRunMintDelay;
+    // The wait between first-run mint attempts; it observes the retry loop's cancellation.
+    private readonly Func<TimeSpan, CancellationToken, Task> _firstRunMintDelay = Task.Delay;
     private readonly FirstRunMintRetry _firstRunMintRetry = new();
     private bool _firstRunSetupActive;
     private IInputElement? _folderAccessFocusRestoreTarget;

@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         string? ownerUserId,
         string? deviceId,
         string serverUrl,
-        int? startEpoch,
+        long? startEpoch,
         Func<FolderEntry, bool>? isFolderCurrent = null)
     {
         bool IsCurrent() =>

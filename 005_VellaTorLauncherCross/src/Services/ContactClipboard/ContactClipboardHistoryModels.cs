@@ -29,6 +29,17 @@ internal sealed record ContactClipboardHistoryRecord(
     public bool HasLocalContent { get; init; }
 
     /// <summary>
+    /// The offer's plaintext was released on this device: its content is stored here (only an
+    /// accepted copy is stored) or the copy was confirmed.
+    /// </summary>
+    [JsonIgnore]
+    public bool PlaintextReleased => HasLocalContent || Status == "copied";
+
+    /// <summary>The recipient of the offer: history is kept under the receiving participant.</summary>
+    [JsonIgnore]
+    public Guid ParsedRecipientId => Participant;
+
+    /// <summary>
     /// Matches only when the owner relay normalizes to a non-empty origin, the participant and
     /// relay agree exactly (ordinal), and the context accepts this account, device and generation.
     /// </summary>
@@ -55,4 +66,16 @@ internal sealed record ContactClipboardHistoryRecord(
 
 internal sealed record ContactClipboardHistoryLoad(
     bool Available,
-    IReadOnlyList<ContactClipboardHistoryRecord> Items);
+    IReadOnlyList<ContactClipboardHistoryRecord> Items)
+{
+    /// <summary>
+    /// The stored lifecycle of each loaded row, by its offer id: stored rows are history, with the
+    /// status and text they were saved with.
+    /// </summary>
+    public IReadOnlyList<ContactClipboardHistoryState> States => Items
+        .Select(static row => new ContactClipboardHistoryState(
+            ContactClipboardCanonical.ParticipantIdText(row.OfferId),
+            new ContactClipboardLifecycleProjection(
+                ContactClipboardPresentationPhase.History, row.Status, row.TextKey, false, false)))
+        .ToArray();
+}
