@@ -29,13 +29,13 @@ internal sealed record ContactClipboardHistoryRecord(
     public bool HasLocalContent { get; init; }
 
     /// <summary>
-    /// The offer's plaintext was released on this device: its content is stored here (only an
-    /// accepted copy is stored) or the copy was confirmed.
+    /// The offer's content reached this device's clipboard: the row was saved as copied, or as
+    /// applied but not yet confirmed.
     /// </summary>
     [JsonIgnore]
-    public bool PlaintextReleased => HasLocalContent || Status == "copied";
+    public bool PlaintextReleased => Status is "copied" or "unconfirmed";
 
-    /// <summary>The recipient of the offer: history is kept under the receiving participant.</summary>
+    /// <summary>The offer's recipient: the participant this history row belongs to.</summary>
     [JsonIgnore]
     public Guid ParsedRecipientId => Participant;
 
@@ -69,13 +69,12 @@ internal sealed record ContactClipboardHistoryLoad(
     IReadOnlyList<ContactClipboardHistoryRecord> Items)
 {
     /// <summary>
-    /// The stored lifecycle of each loaded row, by its offer id: stored rows are history, with the
-    /// status and text they were saved with.
+    /// The loaded rows as history lifecycle states (their saved status and text), each carrying
+    /// its offer id in "D" form.
     /// </summary>
-    public IReadOnlyList<ContactClipboardHistoryState> States => Items
-        .Select(static row => new ContactClipboardHistoryState(
-            ContactClipboardCanonical.ParticipantIdText(row.OfferId),
-            new ContactClipboardLifecycleProjection(
-                ContactClipboardPresentationPhase.History, row.Status, row.TextKey, false, false)))
-        .ToArray();
+    public IReadOnlyList<ContactClipboardLifecycleProjection> States =>
+        Items.Select(row => new ContactClipboardLifecycleProjection(
+                ContactClipboardPresentationPhase.History, row.Status, row.TextKey)
+            { OfferId = row.OfferId.ToString("D") })
+            .ToList();
 }
