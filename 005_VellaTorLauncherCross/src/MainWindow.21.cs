@@ -138,6 +138,8 @@ namespace VellaTor.Launcher.Cross
 
         private void ReleaseSingleCollectionForAccountChange()
         {
+            if (_pendingSingleCollection is { } released)
+                _ = AbandonLocalSendAsync((released.Collection, ExportRootFor("files")));
             _pendingSingleCollection = null;
             _singleCollectionReceipt = null;
             _manualSendView?.ReleaseSingleCollectionRetry();
