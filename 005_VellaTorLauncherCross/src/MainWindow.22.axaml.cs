@@ -457,7 +457,7 @@ public partial class MainWindow : Window
                 _auth.ActiveFolderPath, lifecycle,
                 operation);
             return string.IsNullOrWhiteSpace(deviceBearer) && (includeRawRegistration || allowAppRegistration)
-                ? await ResolveAccountRegistrationBearerAsync(server, explicitCandidates, authRefreshAllowed, admission, operation)
+                ? ReadAccountRegistrationBearer(server, owner, device, admission)
                 : deviceBearer;
         }
 
