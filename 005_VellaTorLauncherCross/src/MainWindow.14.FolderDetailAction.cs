@@ -1,4 +1,4 @@
-// Held out of the build: the older folder-detail action handler; nothing calls it (the buttons go to CopyFolderErrorDetailClicked, which handles the actions the diagnosis offers) and it needs GuiExecutor.ExecuteAsync, NameProblemSnapshotCommand, ShowFolderAfterMigration and SyncStatusReport members that exist nowhere.
+// Held out of the build: the older folder-detail action handler; nothing calls it (the buttons go to CopyFolderErrorDetailClicked, which handles the actions the diagnosis offers) and it needs GuiExecutor.ExecuteAsync, NameProblemSnapshotCommand, ShowFolderAfterMigration and SyncStatusReport members that exist nowhere, and a _guiExecutor field (its GuiExecutor type is written nowhere either).
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;

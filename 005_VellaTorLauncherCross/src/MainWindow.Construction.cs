@@ -378,7 +378,6 @@ public partial class MainWindow : Window
     private readonly FolderE2eClient _folderE2eClient = new();
     private FolderKeyStore? _folderKeyStore;
     private FolderOperationCoordinator _folderOperations;
-    private GuiExecutor _guiExecutor;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
     private readonly LinkedDevicesJanitor _linkedDevicesJanitor = new();
     private RemoteDesktopTargetService? _managedRemoteDesktopTarget;
