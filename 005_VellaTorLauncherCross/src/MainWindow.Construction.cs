@@ -375,7 +375,6 @@ public partial class MainWindow : Window
     private readonly FileSendCoordinator _fileSendCoordinator = new();
     private FileTabController _fileTabController;
     private readonly FolderAddAuthority _folderAddAuthority = new();
-    private readonly FolderE2eClient _folderE2eClient = new();
     private FolderKeyStore? _folderKeyStore;
     private FolderOperationCoordinator _folderOperations;
     private readonly IdleAutoConfirmPackage _idleAutoConfirmPackage = new();
