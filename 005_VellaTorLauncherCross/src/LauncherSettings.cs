@@ -68,7 +68,7 @@ public sealed record LauncherSettings(
     /// A first record for a new install: no account, no folders, clipboard sync off. Without
     /// <paramref name="includeHidden"/> the hidden-entry pattern joins the exclude patterns.
     /// </summary>
-    public LauncherSettings(
+    internal LauncherSettings(
         string serverUrl,
         string token,
         int pollSeconds,
