@@ -120,6 +120,68 @@ public partial class MainWindow : Window
         _collectionStore = new CollectionStore();
         _fileTabController = new FileTabController(_manualSendView);
 
+        // Stores and services the other pieces read from the first event on.
+        _settingsPath = LauncherRuntimeOptions.GetVellaTorPath("launcher-settings.json");
+        _accountSettingsService = _settingsService;
+        _themeService = new ThemeService();
+        _shareLinkLocalStore = new ShareLinkLocalStore();
+        _sessionStore = new AccountSessionStore();
+        _contactSecurity = new AccountSecuritySnapshot(AccountSecurityState.Normal);
+        _receivedContactBatchStore = new ReceivedContactBatchStore();
+        _contactClipboardSecurityStore = new ContactSecurityStoreCache(ContactSecurityStore.Create);
+        _folderOperations = new FolderOperationCoordinator(FolderDeletionJournal.CreateDefault());
+        _remoteDesktopViewers = new ProcessRemoteDesktopViewerLauncher();
+        _status = _manualSendView.FindControl<TextBlock>("SendProgressText")!;
+        _deviceCatalog = new WindowDeviceCatalog(
+            _devices,
+            () => _deviceId,
+            RefreshDevicesAsync,
+            () =>
+            {
+                _devices.Clear();
+                _deviceRosterSeeded = false;
+                SeedDeviceRosterFromCache();
+            });
+        _backupNudgeDataProbe = new BackupNudgeDataProbeCoordinator(
+            Callbacks.Instance.ProbeBackupNudge,
+            Callbacks.Instance.PostToUiThread);
+        _folderKeyStore ??= FolderKeyStore.Create();
+        _clipboardSync = new ClipboardSyncService(
+            _settingsService,
+            _auth,
+            _folderKeyStore,
+            () => Clipboard,
+            AppendLog,
+            ShowToast,
+            ShowClipboardArrivalToast,
+            (healthy, detailKey) => Dispatcher.UIThread.Post(() =>
+            {
+                if (!_isClosing)
+                    Shell.SetRelayHealthStatus(healthy, detailKey is null ? null : () => Loc.T(detailKey));
+            }),
+            () => Dispatcher.UIThread.Post(() => SetSessionExpiredBannerVisible(true)));
+        _persistClipboardForClose = window => WindowsClipboardPersistence.TryPersistOwnedClipboard(
+            window.Clipboard,
+            WindowsClipboardPersistence.GetRegisteredBackend(Application.Current) ?? string.Empty,
+            window.TryGetPlatformHandle());
+
+        // The macOS keychain partition work; each Mac* service keeps its own platform checks.
+        var profilePath = LauncherRuntimeOptions.GetVellaTorPath(Array.Empty<string>());
+        _macPartitionOwedPath = MacPartitionRetireOwedRecord.DefaultPath;
+        _retireMacPartitionForTeardown = RetireMacPartitionForTeardown;
+        _owedMacEnrollments = (accountId, deviceId) => MacOwnKeyRetirement.OwedPartitions(profilePath, deviceId, accountId)
+            ?.Select(partition => (partition.Enrollment, (IReadOnlyCollection<string>)partition.Slots))
+            .ToArray();
+        _retireOwedMacPartitions = (owed, deviceId, stillOwed, listed) =>
+            MacOwnKeyRetirement.RetireOwedPartitions(profilePath, deviceId, owed, stillOwed, listed);
+        _scrubReturningMacPartition = (binding, deviceId, slots) =>
+            MacOwnKeyRetirement.ScrubReturningPartition(profilePath, deviceId, binding, slots);
+        _classifyOwedMacPartition = (fingerprint, deviceId, slots) =>
+        {
+            var enrollment = MacOwnKeyRetirement.ClassifyOwed(profilePath, deviceId, fingerprint, slots, out var binding, out _);
+            return (enrollment, binding);
+        };
+
         // Agent telemetry feeds the dashboard counters, the transfer readout and the notices.
         _telemetry.SyncStatusUpdated += SyncStatusUpdated;
         _telemetry.FileCountersChanged += SyncCountersUpdated;
@@ -385,8 +447,8 @@ public partial class MainWindow : Window
     private readonly ReceivedReceiptJournal _receiptJournal = new();
     private readonly ReceivedAckReplay _receivedAckReplay = new();
     private ReceivedFolderSaveCoordinator? _receivedFolderSaveCoordinator;
-    private ReplacementEpochMintRunner _replacementEpochMintRunner;
-    private Func<AppSettings, string?, bool> _retireMacPartitionForTeardown;
+    private ReplacementEpochMintRunner? _replacementEpochMintRunner;
+    private Func<AppSettings?, string, bool?> _retireMacPartitionForTeardown;
     private AccountSessionStore _sessionStore;
     private SettingsStore _settingsStore;
     private ShareLinkLocalStore _shareLinkLocalStore;

@@ -38,7 +38,7 @@ public sealed partial class ClipboardSyncService
     private static readonly TimeSpan DefaultAdmissionWait = TimeSpan.FromSeconds(60);
 
     // ----- Collaborators -----
-    private readonly SettingsService _settings;
+    private readonly ISettingsService _settings;
     private readonly AuthTokenService _auth;
     private readonly FolderKeyStore _keyStore;
     private readonly Func<IClipboard?> _clipboardResolver;
@@ -196,7 +196,7 @@ public sealed partial class ClipboardSyncService
     /// refreshed.
     /// </summary>
     internal ClipboardSyncService(
-        SettingsService settings,
+        ISettingsService settings,
         AuthTokenService auth,
         FolderKeyStore keyStore,
         Func<IClipboard?> clipboardResolver,

@@ -90,7 +90,8 @@ public sealed partial class ClipboardSyncService
     /// </summary>
     private async Task ResolveConfiguredPairingUserIdAsync()
     {
-        await _settings.DrainWritesAsync();
+        if (_settings is ISettingsWriteBarrier barrier)
+            await barrier.DrainWritesAsync();
         await RequireCurrentClipboardOperationAsync();
     }
 
