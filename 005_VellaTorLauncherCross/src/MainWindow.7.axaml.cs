@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         DisposeBatchSend();
         DisposeContactBatchReceive();
         _pendingFolderSessionRecovery?.Dispose();
-        _batchTransferPolling.Dispose();
+        _batchTransferPolling?.Dispose();
         _folderKeyMaintenanceCts.Cancel();
         CancelFolderE2eLifecycle();
         _deviceE2ePublication.Close();

@@ -160,6 +160,22 @@ public partial class MainWindow : Window
                     Shell.SetRelayHealthStatus(healthy, detailKey is null ? null : () => Loc.T(detailKey));
             }),
             () => Dispatcher.UIThread.Post(() => SetSessionExpiredBannerVisible(true)));
+        _accountSessionUiProbe = new AccountSessionUiProbe(
+            () => _auth.HasLiveAccountSession(),
+            action => Dispatcher.UIThread.Post(action));
+        _agentUiAdmission = new AgentUiAdmission(
+            action => Dispatcher.UIThread.Post(action),
+            ConsumeAgentUiEvent,
+            _accountGeneration.IsCurrent,
+            OnAgentUiControlOverflow);
+        _receivedFolderSaveCoordinator = new ReceivedFolderSaveCoordinator(async receivedFolder =>
+        {
+            var raw = _settingsService.Raw;
+            if (raw is null)
+                return false;
+            await _settingsService.SaveRawAsync(ImmediateSettingChange.PreserveCommitted(raw with { ReceivedFolder = receivedFolder }, _settingsService.Raw));
+            return string.Equals(_settingsService.Raw?.ReceivedFolder, receivedFolder, StringComparison.Ordinal);
+        });
         _persistClipboardForClose = window => WindowsClipboardPersistence.TryPersistOwnedClipboard(
             window.Clipboard,
             WindowsClipboardPersistence.GetRegisteredBackend(Application.Current) ?? string.Empty,

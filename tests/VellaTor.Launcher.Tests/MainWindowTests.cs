@@ -1,0 +1,102 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Helpers;
+using VellaTor.Launcher.Cross.Services;
+
+namespace VellaTor.Launcher.Tests;
+
+/// <summary>
+/// The launcher's main window built as App builds it (ServiceLocator.Bootstrap, Loc, then
+/// new MainWindow()) in an isolated profile, against the real server: it opens on the sign-in
+/// view (UI automation mode, which shows the sign-in gate instead of minting an anonymous
+/// session), and signing in there by e-mail code lands on the home screen.
+/// </summary>
+public sealed class MainWindowTests
+{
+    [AvaloniaFact]
+    public async Task The_window_opens_on_the_sign_in_view()
+    {
+        using var profile = new LauncherProfile();
+        await using var server = await RunningServer.StartAsync();
+        using var launch = new LaunchEnvironment(server.Url);
+        var window = OpenWindow();
+
+        var overlay = window.FindControl<Border>("OnboardingOverlay")!;
+        await UntilAsync(() => overlay.IsVisible, () => "the sign-in overlay");
+        var signIn = window.FindControl<EmailSignInView>("OnboardingSignInView")!;
+        Assert.True(signIn.IsEffectivelyVisible);
+        Assert.Equal(Loc.T("SignIn_SendCode"), signIn.FindControl<Button>("SendCodeButton")!.Content as string);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Signing_in_by_e_mail_code_in_the_window_lands_on_the_home_screen()
+    {
+        using var profile = new LauncherProfile();
+        await using var server = await RunningServer.StartAsync();
+        using var launch = new LaunchEnvironment(server.Url);
+        var window = OpenWindow();
+        var overlay = window.FindControl<Border>("OnboardingOverlay")!;
+        await UntilAsync(() => overlay.IsVisible, () => "the sign-in overlay");
+        var view = window.FindControl<EmailSignInView>("OnboardingSignInView")!;
+        var status = view.FindControl<TextBlock>("StatusTextBlock")!;
+        void Click(string button) => view.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        view.FindControl<TextBox>("EmailTextBox")!.Text = "dana@example.com";
+        Click("SendCodeButton");
+        await UntilAsync(() => view.FindControl<StackPanel>("CodePanel")!.IsVisible, () => "the code field; status: " + status.Text);
+        view.FindControl<TextBox>("CodeTextBox")!.Text = await server.WaitForSignInCodeAsync("dana@example.com");
+        Click("VerifyButton");
+
+        var shell = window.FindControl<AppShell>("Shell")!;
+        await UntilAsync(() => !overlay.IsVisible && shell.CurrentRoute == "home",
+            () => $"home; overlay {overlay.IsVisible}, route {shell.CurrentRoute}, status: {status.Text}");
+        var settings = ServiceLocator.GetOptional<ISettingsService>()!;
+        await UntilAsync(() => !string.IsNullOrEmpty(settings.Current.UserId), () => "the signed-in user in the settings");
+        window.Close();
+    }
+
+    private static MainWindow OpenWindow()
+    {
+        ServiceLocator.Bootstrap();
+        Loc.Instance.Initialize(LauncherRuntimeOptions.GetLocalizationSettingsDirectory(), LauncherHelpers.GetSystemPreferredLanguages());
+        var window = new MainWindow();
+        window.Show();
+        return window;
+    }
+
+    private static async Task UntilAsync(Func<bool> done, Func<string> what, int timeoutSeconds = 60)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Not reached: " + what());
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>VELLATOR_SERVER_URL at the test server and UI automation on, restored at dispose.</summary>
+    private sealed class LaunchEnvironment : IDisposable
+    {
+        private readonly string? _serverUrl = Environment.GetEnvironmentVariable("VELLATOR_SERVER_URL");
+        private readonly string? _automation = Environment.GetEnvironmentVariable("VELLATOR_UI_AUTOMATION");
+
+        public LaunchEnvironment(string serverUrl)
+        {
+            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", serverUrl);
+            Environment.SetEnvironmentVariable("VELLATOR_UI_AUTOMATION", "1");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", _serverUrl);
+            Environment.SetEnvironmentVariable("VELLATOR_UI_AUTOMATION", _automation);
+        }
+    }
+}
