@@ -21,10 +21,16 @@ public sealed class TunnelRelayRouteTests
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
         using var control = await ConnectAsync(server, "/v1/tunnel/control", targetToken, "tunnel-target", timeout.Token);
-        using var targetQuery = new HttpRequestMessage(HttpMethod.Get, "/v1/tunnel/target?target=tunnel-target");
-        targetQuery.Headers.Add("Authorization", "Bearer " + initiatorToken);
-        targetQuery.Headers.Add("X-Device-Id", "tunnel-initiator");
-        using var targetInfo = await server.Client.SendAsync(targetQuery);
+        // The server registers the control channel just after the socket is accepted: ask until it shows.
+        var targetInfo = "";
+        for (var attempt = 0; attempt < 50 && !targetInfo.Contains("\"isOnline\":true"); attempt++, await Task.Delay(100))
+        {
+            using var targetQuery = new HttpRequestMessage(HttpMethod.Get, "/v1/tunnel/target?target=tunnel-target");
+            targetQuery.Headers.Add("Authorization", "Bearer " + initiatorToken);
+            targetQuery.Headers.Add("X-Device-Id", "tunnel-initiator");
+            using var answer = await server.Client.SendAsync(targetQuery);
+            targetInfo = await answer.Content.ReadAsStringAsync();
+        }
         using var refused = await ConnectAsync(server, "/v1/tunnel/open?target=tunnel-target&port=23", initiatorToken, "tunnel-initiator", timeout.Token);
         var refusal = await refused.ReceiveAsync(new byte[256], timeout.Token);
         using var initiator = await ConnectAsync(server, "/v1/tunnel/open?target=tunnel-target&port=22", initiatorToken, "tunnel-initiator", timeout.Token);
@@ -36,7 +42,7 @@ public sealed class TunnelRelayRouteTests
         await data.SendAsync(Encoding.UTF8.GetBytes("SSH-2.0-server"), WebSocketMessageType.Binary, true, timeout.Token);
         var atInitiator = await ReceiveTextAsync(initiator, timeout.Token);
 
-        Assert.Contains("\"isOnline\":true", await targetInfo.Content.ReadAsStringAsync());
+        Assert.Contains("\"isOnline\":true", targetInfo);
         Assert.Equal(WebSocketMessageType.Close, refusal.MessageType);
         Assert.Equal("port_not_allowed", refused.CloseStatusDescription);
         Assert.Equal("dial", dial.RootElement.GetProperty("type").GetString()!.ToLowerInvariant());
