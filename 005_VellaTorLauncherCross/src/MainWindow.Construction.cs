@@ -105,6 +105,7 @@ public partial class MainWindow : Window
         // Services the window owns for its lifetime.
         _folderRunner = new FolderRunnerService();
         _folderRunner.UiEventEmitted += HandleAgentEvent;
+        _folderRunner.FolderLockAvailable += StartExactFolderAgentIfSelected;
         _remoteAccess = new RemoteAccessService();
         _remoteAccess.TunnelClosed += RemoteTunnelClosed;
         _remoteAccess.TunnelStateChanged += RemoteTunnelStateChanged;
