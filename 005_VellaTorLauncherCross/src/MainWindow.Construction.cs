@@ -267,6 +267,8 @@ public partial class MainWindow : Window
         ApplyMonetizationFlags();
         LoadSettings();
         StartPresenceClock();
+        // The shell's current route starts as home but is applied only on a change: show its page now.
+        Shell.NavigateTo(Shell.CurrentRoute ?? HomeRoute);
 
         Opened += async (_, _) =>
         {

@@ -54,7 +54,7 @@ public sealed class MainWindowTests
         Click("VerifyButton");
 
         var shell = window.FindControl<AppShell>("Shell")!;
-        await UntilAsync(() => !overlay.IsVisible && shell.CurrentRoute == "home",
+        await UntilAsync(() => !overlay.IsVisible && shell.CurrentRoute == "home" && shell.GetRouteView<SyncDashboardView>("home") is { IsEffectivelyVisible: true },
             () => $"home; overlay {overlay.IsVisible}, route {shell.CurrentRoute}, status: {status.Text}");
         var settings = ServiceLocator.GetOptional<ISettingsService>()!;
         await UntilAsync(() => !string.IsNullOrEmpty(settings.Current.UserId), () => "the signed-in user in the settings");
