@@ -36,10 +36,10 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     /// false.
     /// </summary>
     private sealed record MeDeviceDto(
-        string DeviceId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("id")] string DeviceId,
         bool ClipboardEnabled,
         bool ClipboardE2eReady,
-        bool IsRevoked,
+        [property: System.Text.Json.Serialization.JsonPropertyName("revoked")] bool IsRevoked,
         string? Platform = null,
         bool? ClipboardE2eSupported = null);
 
