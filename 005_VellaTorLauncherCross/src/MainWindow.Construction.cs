@@ -93,6 +93,8 @@ public partial class MainWindow : Window
         _folderMembersView = new FolderMembersView();
         _contactsView = new ContactsView();
         _contactStore = new ContactFolderSnapshotStore();
+        // The home page lists the window's folder rows (its row template binds to each row).
+        _dashboard.FindControl<ItemsControl>("FoldersList")!.ItemsSource = _folderViewModels;
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(DashboardViewContent));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(SendViewContent));
         Shell.RegisterRoute(TransfersRoute, new Lazy<Control>(TransfersViewContent));
