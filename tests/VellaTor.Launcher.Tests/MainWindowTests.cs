@@ -23,7 +23,7 @@ public sealed class MainWindowTests
     {
         using var profile = new LauncherProfile();
         await using var server = await RunningServer.StartAsync();
-        using var launch = new LaunchEnvironment(server.Url);
+        using var launch = new LaunchEnvironment(server.Url, profile.Root);
         var window = OpenWindow();
 
         var overlay = window.FindControl<Border>("OnboardingOverlay")!;
@@ -39,7 +39,7 @@ public sealed class MainWindowTests
     {
         using var profile = new LauncherProfile();
         await using var server = await RunningServer.StartAsync();
-        using var launch = new LaunchEnvironment(server.Url);
+        using var launch = new LaunchEnvironment(server.Url, profile.Root);
         var window = OpenWindow();
         var overlay = window.FindControl<Border>("OnboardingOverlay")!;
         await UntilAsync(() => overlay.IsVisible, () => "the sign-in overlay");
@@ -81,22 +81,25 @@ public sealed class MainWindowTests
         }
     }
 
-    /// <summary>VELLATOR_SERVER_URL at the test server and UI automation on, restored at dispose.</summary>
+    /// <summary>
+    /// VELLATOR_SERVER_URL at the test server, UI automation on, and HOME inside the profile (the
+    /// starter folder a sign-in creates goes to ~/VellaTor); restored at dispose.
+    /// </summary>
     private sealed class LaunchEnvironment : IDisposable
     {
-        private readonly string? _serverUrl = Environment.GetEnvironmentVariable("VELLATOR_SERVER_URL");
-        private readonly string? _automation = Environment.GetEnvironmentVariable("VELLATOR_UI_AUTOMATION");
+        private static readonly string[] Variables = ["VELLATOR_SERVER_URL", "VELLATOR_UI_AUTOMATION", "HOME"];
+        private readonly Dictionary<string, string?> _previous = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
 
-        public LaunchEnvironment(string serverUrl)
+        public LaunchEnvironment(string serverUrl, string profileRoot)
         {
             Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", serverUrl);
             Environment.SetEnvironmentVariable("VELLATOR_UI_AUTOMATION", "1");
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(profileRoot, "home")).FullName);
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", _serverUrl);
-            Environment.SetEnvironmentVariable("VELLATOR_UI_AUTOMATION", _automation);
+            foreach (var (name, value) in _previous) Environment.SetEnvironmentVariable(name, value);
         }
     }
 }
