@@ -9,14 +9,14 @@ namespace VellaTor.Launcher.Cross;
 /// still be the local device.
 /// </summary>
 public sealed record AccountDeviceInfo(
-    string DeviceId,
-    string DeviceName,
+    [property: JsonPropertyName("id")] string DeviceId,
+    [property: JsonPropertyName("name")] string DeviceName,
     string Platform,
-    DateTimeOffset LastSeenAtUtc,
-    bool IsRevoked,
+    [property: JsonPropertyName("lastSeenUtc")] DateTimeOffset LastSeenAtUtc,
+    [property: JsonPropertyName("revoked")] bool IsRevoked,
     bool ClipboardEnabled,
     // Defaults false: a roster built from the local cache names no device as this one.
-    bool IsThisDevice = false,
+    [property: JsonPropertyName("isCurrentDevice")] bool IsThisDevice = false,
     // Whether the peer is a server-run agent rather than a human desktop.
     // Defaults false so a server that omits the field still parses.
     bool IsServerAgent = false,

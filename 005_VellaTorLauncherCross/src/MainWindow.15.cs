@@ -553,7 +553,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private static Task<ServerHealthCheckResult> CheckServerHealthAsync(string serverUrl, TimeSpan timeout)
+    internal static Task<ServerHealthCheckResult> CheckServerHealthAsync(string serverUrl, TimeSpan timeout)
         => ServerHealthChecker.CheckAsync(serverUrl, timeout);
 
     internal static bool IsRelayHeartbeatStarved(

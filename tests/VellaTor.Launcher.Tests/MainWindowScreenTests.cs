@@ -1,0 +1,158 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Services;
+
+namespace VellaTor.Launcher.Tests;
+
+/// <summary>
+/// Each screen of the launcher window's shell against the real server: an account signed in by
+/// e-mail code through the launcher's sign-in view, with a folder, a contact and a second device
+/// put on the server through its routes; the window opens signed in and each route shows them.
+/// </summary>
+public sealed class MainWindowScreenTests
+{
+    private const string Email = "dana@example.com";
+
+    [AvaloniaFact]
+    public async Task Send_lists_the_other_device_as_a_destination() =>
+        await OnScreenAsync("send", texts => texts.Contains("Dana Laptop"));
+
+    [AvaloniaFact]
+    public async Task Devices_lists_the_second_device() =>
+        await OnScreenAsync("devices", texts => texts.Contains("Dana Laptop"));
+
+    [AvaloniaFact]
+    public async Task Settings_shows_the_signed_in_account() =>
+        await OnScreenAsync("settings", texts => texts.Any(t => t.Contains(Email)));
+
+    /// <summary>
+    /// Signs in, seeds the server, opens the window, goes to <paramref name="route"/> and waits
+    /// until the visible texts of the shell satisfy <paramref name="shows"/>.
+    /// </summary>
+    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows)
+    {
+        using var profile = new LauncherProfile();
+        await using var server = await RunningServer.StartAsync();
+        var deviceId = "dev-" + Guid.NewGuid().ToString("N")[..12];
+        var signedIn = await SignInThroughViewAsync(server, deviceId);
+        await SeedAsync(server, signedIn);
+
+        var settings = new SettingsService();
+        await settings.LoadAsync();
+        await settings.SaveAsync(LauncherSettingsSnapshot.Empty with
+        {
+            ServerUrl = server.Url, DeviceId = deviceId, DeviceName = "Dana PC", UserId = signedIn.UserId,
+        });
+        await settings.SaveRawAsync(settings.Raw! with { AccountEmail = Email });
+        Assert.True(MainWindow.PersistVerifiedProfileSession(new AuthTokenService(settings), signedIn, deviceId));
+
+        // The window over this profile's settings (the service locator may hold an earlier test's).
+        var window = new MainWindow(MainWindow.CheckServerHealthAsync, settings);
+        window.Show();
+        try
+        {
+            await UntilAsync(() => window.Shell.CurrentRoute is not null, () => "the shell's first route");
+            window.Shell.NavigateTo(route);
+            await UntilAsync(() => window.Shell.CurrentRoute == route && shows(VisibleTexts(window)),
+                () => $"the {route} screen's data; it shows:\n" + string.Join("\n", VisibleTexts(window)));
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+
+    /// <summary>Every visible text of the shell (the current route's screen and the navigation).</summary>
+    private static IReadOnlyList<string> VisibleTexts(MainWindow window) =>
+        window.Shell.GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => t.IsEffectivelyVisible && !string.IsNullOrWhiteSpace(t.Text))
+            .Select(t => t.Text!)
+            .ToList();
+
+    /// <summary>Signs <see cref="Email"/> in by code through the launcher's sign-in view.</summary>
+    private static async Task<EmailVerifyOutcome> SignInThroughViewAsync(RunningServer server, string deviceId)
+    {
+        var view = new EmailSignInView
+        {
+            ServerUrl = server.Url, DeviceId = deviceId, DeviceName = "Dana PC", PlatformName = "linux", PublicKey = "pk-" + deviceId,
+        };
+        var window = new Window { Content = view };
+        window.Show();
+        EmailVerifyOutcome? signedIn = null;
+        view.SignedIn += (_, outcome) => signedIn = outcome;
+        void Click(string button) => view.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        view.FindControl<TextBox>("EmailTextBox")!.Text = Email;
+        Click("SendCodeButton");
+        await UntilAsync(() => view.FindControl<StackPanel>("CodePanel")!.IsVisible, () => "the code field");
+        view.FindControl<TextBox>("CodeTextBox")!.Text = await server.WaitForSignInCodeAsync(Email);
+        Click("VerifyButton");
+        await UntilAsync(() => signedIn is not null, () => "SignedIn");
+        window.Close();
+        return signedIn!;
+    }
+
+    /// <summary>
+    /// Through the server's routes: the folder "Photos", a second device "Dana Laptop" of the same
+    /// account, and the contact fay@example.com (she accepts Dana's contact invite).
+    /// </summary>
+    private static async Task SeedAsync(RunningServer server, EmailVerifyOutcome dana)
+    {
+        await PostAsync(server, dana.AccessToken, "/folders/create", new { folderId = "fold-photos", userId = "", displayName = "Photos" });
+        await ApiSignInAsync(server, Email, "dev-laptop0001", "Dana Laptop");
+        var fay = await ApiSignInAsync(server, "fay@example.com", "dev-fay000001", "Fay PC");
+        var invite = await PostAsync(server, dana.AccessToken, "/invites/create",
+            new { folderId = "", createdByDeviceId = dana.DeviceId, createdByDeviceName = "Dana PC", expiresInMinutes = 60, scope = "contact" });
+        var joinUrl = invite.GetProperty("joinUrl").GetString()!;
+        var secret = joinUrl[(joinUrl.IndexOf("secret=", StringComparison.Ordinal) + 7)..].Split('&')[0];
+        await PostAsync(server, fay.GetProperty("accessToken").GetString()!, "/invites/consume", new
+        {
+            inviteId = invite.GetProperty("inviteId").GetString(), inviteSecret = secret, expectScope = "contact",
+            joiningUserId = fay.GetProperty("userId").GetString(),
+            joiningDeviceId = "dev-fay000001", joiningDeviceName = "Fay PC", joiningPlatform = "linux", joiningPublicKey = "pk-fay",
+        });
+    }
+
+    /// <summary>A sign-in by e-mail code straight through the server's auth routes (another device).</summary>
+    private static async Task<JsonElement> ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
+    {
+        var before = server.Log.Length;
+        await PostAsync(server, null, "/auth/email/start", new { email });
+        var pattern = new Regex($@"to={Regex.Escape(email)} subject=""[^""]*?(\d{{6}})""");
+        await UntilAsync(() => pattern.IsMatch(server.Log[before..]), () => "the sign-in code for " + email);
+        var code = pattern.Match(server.Log[before..]).Groups[1].Value;
+        return await PostAsync(server, null, "/auth/email/verify", new
+        {
+            email, code, device = new { deviceId, deviceName, platform = "linux", publicKey = "pk-" + deviceId },
+        });
+    }
+
+    private static async Task<JsonElement> PostAsync(RunningServer server, string? bearer, string path, object body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
+        if (bearer is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        using var response = await server.Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"POST {path}: {(int)response.StatusCode} {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private static async Task UntilAsync(Func<bool> done, Func<string> what, int timeoutSeconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Not reached: " + what());
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(100);
+        }
+    }
+}
