@@ -47,11 +47,13 @@ public sealed class FolderViewModel : INotifyPropertyChanged
     private string _displayName = "";
     public string DisplayName { get => _displayName; set {
         if (_displayName == value) return;
-        _displayName = value; Raise(nameof(DisplayName)); Raise(nameof(DisplayLabel)); } }
+        _displayName = value; Raise(nameof(DisplayName)); Raise(nameof(DisplayLabel)); Raise(nameof(Name)); } }
     private string? _displayLabel;
     /// <summary>Compound identity label such as "Work / Device Sync". Defaults to DisplayName.</summary>
     public string DisplayLabel { get => _displayLabel ?? DisplayName; set
-    { if (_displayLabel == value) return; _displayLabel = value; Raise(nameof(DisplayLabel)); } }
+    { if (_displayLabel == value) return; _displayLabel = value; Raise(nameof(DisplayLabel)); Raise(nameof(Name)); } }
+    /// <summary>The row's name as the folder rows bind it (alias of <see cref="DisplayLabel"/>).</summary>
+    public string Name => DisplayLabel;
     private string _localPath = "";
     public string LocalPath { get => _localPath; set
     { if (_localPath == value) return; _localPath = value; Raise(nameof(LocalPath)); Raise(nameof(LocalPathDisplay)); } }

@@ -476,7 +476,12 @@ public partial class MainWindow : Window
 
     // Shell page content.
 
-    private Control DashboardViewContent() => _dashboard;
+    private Control DashboardViewContent()
+    {
+        // The home screen lists the window's folder rows.
+        _dashboard.FindControl<ItemsControl>("FoldersList")!.ItemsSource = _folderViewModels;
+        return _dashboard;
+    }
 
     private Control SendViewContent() => _manualSendView;
 

@@ -517,6 +517,8 @@ public partial class MainWindow : Window
                 _startAtLoginEnabled);
             RefreshDevicesView();
             RefreshAccountStatus();
+            // The saved folders' rows (home and folders screens) are built from what was loaded.
+            RefreshFolderViewModels();
         }
         catch (Exception ex)
         {

@@ -15,16 +15,29 @@ namespace VellaTor.Launcher.Tests;
 
 /// <summary>
 /// Each screen of the launcher window's shell against the real server: an account signed in by
-/// e-mail code through the launcher's sign-in view, with a folder, a contact and a second device
-/// put on the server through its routes; the window opens signed in and each route shows them.
+/// e-mail code through the launcher's sign-in view, with a folder (bound on this device), a contact
+/// and a second device put on the server through its routes; the window opens signed in and each
+/// route shows them.
 /// </summary>
 public sealed class MainWindowScreenTests
 {
     private const string Email = "dana@example.com";
 
     [AvaloniaFact]
+    public async Task Home_lists_the_folder_of_this_device() =>
+        await OnScreenAsync("home", texts => texts.Contains("Photos"));
+
+    [AvaloniaFact]
+    public async Task Folders_lists_the_account_s_folder() =>
+        await OnScreenAsync("folders", texts => texts.Contains("Photos"));
+
+    [AvaloniaFact]
     public async Task Send_lists_the_other_device_as_a_destination() =>
         await OnScreenAsync("send", texts => texts.Contains("Dana Laptop"));
+
+    [AvaloniaFact]
+    public async Task People_lists_the_contact() =>
+        await OnScreenAsync("people", texts => texts.Contains("fay@example.com"));
 
     [AvaloniaFact]
     public async Task Devices_lists_the_second_device() =>
@@ -52,7 +65,9 @@ public sealed class MainWindowScreenTests
         {
             ServerUrl = server.Url, DeviceId = deviceId, DeviceName = "Dana PC", UserId = signedIn.UserId,
         });
-        await settings.SaveRawAsync(settings.Raw! with { AccountEmail = Email });
+        // "Photos" was added on this device earlier: the profile binds it to a local folder.
+        var photos = Directory.CreateDirectory(Path.Combine(profile.Root, "Photos")).FullName;
+        await settings.SaveRawAsync(settings.Raw! with { AccountEmail = Email, Folders = [new FolderEntry(photos, "fold-photos", "Photos")] });
         Assert.True(MainWindow.PersistVerifiedProfileSession(new AuthTokenService(settings), signedIn, deviceId));
 
         // The window over this profile's settings (the service locator may hold an earlier test's).
