@@ -278,6 +278,10 @@ public partial class MainWindow : Window
             _deviceRefreshTimer.Start();
             _relayHealthTimer.Start();
             await LoadUiStateAsync();
+            // A persisted session resumes its folders' agents now; while the upload ledger still
+            // holds them, the retry timer tries again until the resume goes through.
+            if (!await ResumePersistedSyncOnLaunchAsync(growLedgerOnBlock: false))
+                _uploadBudgetRetryTimer.Start();
             StartUpdateChecker();
             await LoadTransfersAsync();
             ShowOnboardingIfFirstRun();
