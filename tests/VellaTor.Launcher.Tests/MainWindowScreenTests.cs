@@ -47,11 +47,17 @@ public sealed class MainWindowScreenTests
     public async Task Settings_shows_the_signed_in_account() =>
         await OnScreenAsync("settings", texts => texts.Any(t => t.Contains(Email)));
 
+    [AvaloniaFact]
+    public async Task Opening_the_window_resumes_the_agent_of_the_bound_folder() =>
+        await OnScreenAsync("home", texts => texts.Contains("Photos"),
+            photos => Directory.Exists(Path.Combine(photos, ".vellator")));
+
     /// <summary>
     /// Signs in, seeds the server, opens the window, goes to <paramref name="route"/> and waits
-    /// until the visible texts of the shell satisfy <paramref name="shows"/>.
+    /// until the visible texts of the shell satisfy <paramref name="shows"/> (and the bound folder
+    /// <paramref name="folder"/>).
     /// </summary>
-    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows)
+    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows, Func<string, bool>? folder = null)
     {
         using var profile = new LauncherProfile();
         await using var server = await RunningServer.StartAsync();
@@ -77,7 +83,7 @@ public sealed class MainWindowScreenTests
         {
             await UntilAsync(() => window.Shell.CurrentRoute is not null, () => "the shell's first route");
             window.Shell.NavigateTo(route);
-            await UntilAsync(() => window.Shell.CurrentRoute == route && shows(VisibleTexts(window)),
+            await UntilAsync(() => window.Shell.CurrentRoute == route && shows(VisibleTexts(window)) && (folder?.Invoke(photos) ?? true),
                 () => $"the {route} screen's data; it shows:\n" + string.Join("\n", VisibleTexts(window)));
         }
         finally
