@@ -391,42 +391,6 @@ public partial class MainWindow
         MacCustodyRecoveryBanner.IsVisible = visible;
     }
 
-    // ----- Contact security refresh -----
-
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset> _contactSecurityRequestedUtc =
-        new(StringComparer.Ordinal);
-
-    /// <summary>
-    /// Notes that this contact's identity was just resolved afresh from the server, so the contact
-    /// list can tell a contact whose security was asked for from one never checked.
-    /// </summary>
-    private void MarkContactSecurityRequested(string contactUserId)
-    {
-        if (!string.IsNullOrWhiteSpace(contactUserId))
-            _contactSecurityRequestedUtc[contactUserId.Trim()] = DateTimeOffset.UtcNow;
-    }
-
-    /// <summary>Resolves once every settings save queued so far has been written and read back.</summary>
-    private Task WaitForSettingsTransactionAsync() => SaveSettingsVerifiedAsync();
-
-    /// <summary>
-    /// A confirmed key change: every contact whose identity was resolved afresh for it counts as
-    /// having its announced key confirmed now, provided <paramref name="settings"/> still belong to
-    /// the signed-in account.
-    /// </summary>
-    private Task RecordTrustedAdvancesForSettingsAsync(AppSettings? settings)
-    {
-        if (settings is null || !SameAccountId(settings.UserId, _verifiedUserId))
-            return Task.CompletedTask;
-        var now = DateTimeOffset.UtcNow;
-        foreach (var requested in _contactSecurityRequestedUtc.ToArray())
-        {
-            if (_contactSecurityRequestedUtc.TryRemove(requested))
-                _contactKeyConfirmations.Stamp(requested.Key, now);
-        }
-        return Task.CompletedTask;
-    }
-
     private OperationCancellationScope? _operationCancellation;
 
     /// <summary>The cancellation account-scoped work started from the window runs under.</summary>

@@ -576,27 +576,6 @@ public partial class MainWindow
     // ----- Manual send routing and refusals -----
 
     /// <summary>
-    /// Picks the path of a multi-file send: the account's batch owner for one of the user's own
-    /// devices, otherwise the desktop collection upload (one for a contact, one for any other
-    /// target).
-    /// </summary>
-    internal static class CollectionSendRouting
-    {
-        internal static Task SendAsync(
-            ViewModels.ManualSendTarget target,
-            Func<CancellationToken, Task> ownerBatchSend,
-            Func<Task> contactCollectionSend,
-            Func<Task> deviceCollectionSend,
-            CancellationToken cancellationToken)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            if (target.Kind == ViewModels.ManualSendTargetKind.Device)
-                return ownerBatchSend(cancellationToken);
-            return target.IsContact ? contactCollectionSend() : deviceCollectionSend();
-        }
-    }
-
-    /// <summary>
     /// A relay refusal of a manual send caused by the sender's own state (its plan, its device, its
     /// own retry identity) rather than by the file or the receiver: the stable reason, the text to
     /// show, and whether trying again can help.
