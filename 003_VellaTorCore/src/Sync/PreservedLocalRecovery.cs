@@ -53,8 +53,11 @@ public enum PreservedLocalOutcome
     /// <summary>The request was taken and will be carried out.</summary>
     Accepted,
 
-    /// <summary>The resolution was carried out on disk and in the store.</summary>
-    Applied,
+    /// <summary>
+    /// The resolver's name for <see cref="Resolved"/>: the resolution was carried out on disk and
+    /// in the store (Classify's go-ahead and the resolver's success are one state).
+    /// </summary>
+    Applied = Resolved,
 
     /// <summary>The local copy could not be captured before resolving.</summary>
     CaptureFailed,
