@@ -131,10 +131,13 @@ internal partial class Program
         Volatile.Write(ref session.localEventsReady, true);
 
         using var browseCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // A 401 from the change stream or a cycle asks for a refresh on the next cycle.
+        var authRefresh = session.backgroundAuthRefresh = new BackgroundAuthRefreshSignal();
+        var preservedListing = new PreservedLocalListingPublisher();
         var backgroundTasks = new List<Task>
         {
             StartBackgroundChangeStreamAsync(serverUrl, [], () => authSession, deviceId, new ManagedAuthState(),
-                message => Console.WriteLine("[sync][NOTICE] " + message), browseCts, () => { },
+                message => Console.WriteLine("[sync][NOTICE] " + message), browseCts, authRefresh.Request,
                 "Presence heartbeat stopped for this process; folder sync continues.", forceHeartbeat: true),
             ObjectStoreGc.RunLoopAsync(objectsRoot, stateStore.EnumerateSyncedHashes, TimeSpan.FromMinutes(5),
                 TimeSpan.FromHours(ReadEnvInt("VELLATOR_OBJECT_GC_INTERVAL_HOURS", 6, 1, 168)),
@@ -175,7 +178,7 @@ internal partial class Program
             try
             {
                 authSession = await RefreshIfNeededAsync(httpClient, serverUrl, apiToken, deviceId, userId, folderId,
-                    authSessionPath, authSession, allowReRegister: true, ct);
+                    authSessionPath, authSession, allowReRegister: true, ct, force: authRefresh.TryConsume());
                 ajn(httpClient, authSession.AccessToken);
                 session.authSession = authSession;
                 // A role the launcher hands over later (its role file) lifts reader mode.
@@ -187,6 +190,7 @@ internal partial class Program
                     Console.WriteLine("[sync][READER] Folder role arrived: local changes are published.");
                 }
                 await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
+                await ServePreservedLocalAsync(folderPath, stateStore, localTrash, quarantine, knownHashes, gate, preservedListing, ct);
 
                 // Watcher work queued so far finishes first; a rename-pump loss or a held watcher
                 // event asks for a full pass.
@@ -278,6 +282,8 @@ internal partial class Program
             catch (HttpRequestException ex)
             {
                 var authFailed = ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
+                if (ex.StatusCode == HttpStatusCode.Unauthorized)
+                    authRefresh.Request();
                 phase = SyncPhase.Blocked;
                 cause = authFailed ? SyncCause.AuthExpired : SyncCause.ServerUnreachable;
                 blockedLine =
@@ -358,9 +364,15 @@ internal partial class Program
         var locallyEdited = localHash is not null && !string.Equals(localHash, state?.LastSyncedHash, StringComparison.OrdinalIgnoreCase);
         if (record.IsDeleted)
         {
-            // A local file that never synced or changed since is not the relay's to delete.
+            // A local file that never synced or changed since is not the relay's to delete: it is
+            // held back as a preserved local copy (its hash as kept) until the user keeps or
+            // deletes it.
             if (locallyEdited)
             {
+                uploadQueue.RemovePending(relative);
+                var kept = new FileInfo(target);
+                stateStore.Upsert(relative, record.Version, localHash, kept.Length, kept.LastWriteTimeUtc.Ticks, preservedLocal: true);
+                stateStore.EnqueueDownloadAck(record.Id, record.Version);
                 Console.WriteLine($"[sync][CONFLICT] Local copy of {LogValue.Escape(relative)} kept; the relay deleted v{record.Version}.");
                 return false;
             }

@@ -67,7 +67,8 @@ internal partial class Program
         string authSessionPath,
         AgentAuthSession current,
         bool allowReRegister,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        bool force = false)
     {
         // Prefer a session another process rotated on disk, but only when its token differs and
         // expires later, so an older file never replaces a newer in-memory session.
@@ -84,9 +85,10 @@ internal partial class Program
         EnsureSessionCanUseRelay(current, serverUrl);
         await ajm(authSessionPath, current, cancellationToken);
 
-        // Tokens with more than five minutes left are reused as is; anything inside that window is
-        // refreshed now so requests do not start with a token about to lapse.
-        if (current.AccessTokenExpiresAtUtc > DateTimeOffset.UtcNow.AddMinutes(5))
+        // Tokens with more than five minutes left are reused as is, unless the relay already refused
+        // this one (force); anything inside that window is refreshed now so requests do not start
+        // with a token about to lapse.
+        if (!force && current.AccessTokenExpiresAtUtc > DateTimeOffset.UtcNow.AddMinutes(5))
         {
             ajn(httpClient, current.AccessToken);
             return current;
