@@ -207,7 +207,7 @@ public sealed class RemoteAccessService
 
         var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         var watcher = new AgentExitWatcher();
-        var target = await FetchTargetInfoAsync(serverUrl, accessToken, deviceId).ConfigureAwait(false);
+        var target = await FetchTargetInfoAsync(serverUrl, accessToken, deviceId, consumerDeviceId).ConfigureAwait(false);
         var handle = new RemoteConnectHandle(process, localPort, deviceId, target.SshUsername, watcher);
         handle.ApplyTargetInfo(target);
         var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -308,7 +308,7 @@ public sealed class RemoteAccessService
         {
             if (string.Equals(handle.DeviceId, localDeviceId, StringComparison.OrdinalIgnoreCase))
                 continue;
-            handle.ApplyTargetInfo(await FetchTargetInfoAsync(serverUrl, accessToken, handle.DeviceId).ConfigureAwait(false));
+            handle.ApplyTargetInfo(await FetchTargetInfoAsync(serverUrl, accessToken, handle.DeviceId, localDeviceId).ConfigureAwait(false));
         }
     }
 
@@ -329,7 +329,7 @@ public sealed class RemoteAccessService
             return RemoteAccessTunnelValidationResult.Failed(RemoteAccessTunnelValidationStatus.TunnelClosed);
         }
 
-        handle.ApplyTargetInfo(await FetchTargetInfoAsync(serverUrl, accessToken, deviceId).ConfigureAwait(false));
+        handle.ApplyTargetInfo(await FetchTargetInfoAsync(serverUrl, accessToken, deviceId, localDeviceId).ConfigureAwait(false));
         if (!handle.IsRunning)
             return RemoteAccessTunnelValidationResult.Failed(RemoteAccessTunnelValidationStatus.TunnelClosed);
         if (!await IsListeningAsync(handle.LocalPort).ConfigureAwait(false)
@@ -465,9 +465,10 @@ public sealed class RemoteAccessService
 
     /// <summary>
     /// GET /v1/tunnel/target?target={deviceId}: the relay's owner-scoped view of the target's live
-    /// control channel ({ isOnline, sshUsername }). A missing or foreign device answers 404 → Offline.
+    /// control channel ({ isOnline, sshUsername }), asked as this device (X-Device-Id, the token's device,
+    /// as the relay's tunnel routes require). A missing or foreign device answers 404 → Offline.
     /// </summary>
-    private static async Task<RemoteTargetInfoResult> FetchTargetInfoAsync(string serverUrl, string accessToken, string deviceId)
+    private static async Task<RemoteTargetInfoResult> FetchTargetInfoAsync(string serverUrl, string accessToken, string deviceId, string localDeviceId)
     {
         try
         {
@@ -475,6 +476,7 @@ public sealed class RemoteAccessService
                 HttpMethod.Get,
                 $"{serverUrl.TrimEnd('/')}/v1/tunnel/target?target={Uri.EscapeDataString(deviceId)}");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            request.Headers.TryAddWithoutValidation("X-Device-Id", localDeviceId);
             using var response = await Http.SendAsync(request).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return RemoteTargetInfoResult.Offline;
