@@ -159,7 +159,7 @@ public partial class MainWindow : Window
     private DispatcherTimer? _batchSendRecoveryTimer;
     private string? _billingCheckoutIdempotencyKey;
     private string? _billingCheckoutIntent;
-    private string _browseRoots;
+    private string _browseRoots = string.Empty;
     private string? _clientBlockDownloadUrl;
     private bool _clientBlockSubscribed;
     private bool _clipboardBaselineForgotten;
