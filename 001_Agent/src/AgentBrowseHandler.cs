@@ -23,4 +23,4 @@ internal sealed record AgentBrowseEntry(
     string Path,
     bool IsDirectory,
     long SizeBytes,
-    string ModifiedAtUtc);
+    string? ModifiedAtUtc);

@@ -31,9 +31,9 @@ internal partial class Program
                 return new AgentBrowseEntry(
                     string.IsNullOrEmpty(name) ? root : name,
                     index.ToString(),
-                    IsFolder: true,
-                    Size: 0,
-                    LastModified: null);
+                    IsDirectory: true,
+                    SizeBytes: 0,
+                    ModifiedAtUtc: null);
             }).ToList();
         }
 
@@ -56,7 +56,7 @@ internal partial class Program
             if (entries.Count >= 500) break;
             // The child path is built by appending to the caller's virtual path, so it stays in
             // the index-based form the resolver accepts.
-            entries.Add(new AgentBrowseEntry(dir.Name, $"{virtualPath}/{dir.Name}", IsFolder: true, Size: 0, LastModified: null));
+            entries.Add(new AgentBrowseEntry(dir.Name, $"{virtualPath}/{dir.Name}", IsDirectory: true, SizeBytes: 0, ModifiedAtUtc: null));
         }
         foreach (var file in info.EnumerateFiles()
             .Where(f => !f.Name.StartsWith('.') && (f.Attributes & FileAttributes.ReparsePoint) == 0)
@@ -65,7 +65,7 @@ internal partial class Program
             if (entries.Count >= 500) break;
             // Only files carry a size and a round-trip "O" UTC timestamp. Folders always report 0
             // and null.
-            entries.Add(new AgentBrowseEntry(file.Name, $"{virtualPath}/{file.Name}", IsFolder: false, Size: file.Length, LastModified: file.LastWriteTimeUtc.ToString("O")));
+            entries.Add(new AgentBrowseEntry(file.Name, $"{virtualPath}/{file.Name}", IsDirectory: false, SizeBytes: file.Length, ModifiedAtUtc: file.LastWriteTimeUtc.ToString("O")));
         }
         return entries;
     }

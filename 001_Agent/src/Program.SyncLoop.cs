@@ -154,6 +154,12 @@ internal partial class Program
                         .Select(entry => new LanFileInfo(entry.RelativePath, entry.LastSyncedHash!, entry.SizeBytes ?? 0, entry.Version))
                         .ToList(),
                     BackgroundChangeStreamWake.Signal, ct);
+                var lanPeers = new LanPeerRegistry(deviceId, folderId);
+                LanState.DeviceId = deviceId;
+                LanState.TransferClient = new LanTransferClient(lanPeers, folderId, deviceId);
+                LanState.Enabled = true;
+                backgroundTasks.Add(LanDiscovery.RunAsync(lanPeers, deviceId,
+                    ReadEnvString("VELLATOR_DEVICE_NAME") ?? Environment.MachineName, folderId, lanServer.Port, ct));
             }
             catch (IOException ex)
             {

@@ -68,6 +68,22 @@ partial class Program
         MapBillingRoutes(app);
         MapTunnelRoutes(app);
         MapRemoteBrowseRoutes(app);
+        MapAgentCommandRoutes(app);
+    }
+
+    /// <summary>
+    /// Agent commands (Program.44's RelayEndpoints and Program.45's ServerRuntime): the launcher
+    /// queues a command for another device of its account (ServerFolderService) and reads it back;
+    /// the target device's agent polls its queue and acks each command.
+    /// </summary>
+    static void MapAgentCommandRoutes(WebApplication app)
+    {
+        var relay = new RelayEndpoints();
+        var runtime = new ServerRuntime();
+        app.MapPost("/devices/{deviceId}/commands", relay.CreateAgentCommandAsync);
+        app.MapGet("/devices/{deviceId}/commands/pending", relay.PollAgentCommandsAsync);
+        app.MapGet("/commands/{commandId}", runtime.GetAgentCommandAsync);
+        app.MapPost("/commands/{commandId}/ack", runtime.AckAgentCommandAsync);
     }
 
     /// <summary>

@@ -43,4 +43,31 @@ public class LanTransferTests
         Assert.Contains("\"RelativePath\":\"shared.txt\"", await files.Content.ReadAsStringAsync());
         Assert.Equal("over the lan", await download.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task Two_agents_of_a_keyed_folder_find_each_other_and_the_second_is_told_of_the_first_ones_new_file()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var key = FolderKey.Generate();
+        var discoveryPort = Random.Shared.Next(40000, 50000).ToString();
+        RunningAgent Start(string deviceId, out string folder)
+        {
+            folder = AgentProcess.TempDir();
+            FolderKeyHandoff.Write(folder, key);
+            return new RunningAgent(["sync", folder, server.Url, "1", ""], new Dictionary<string, string>
+            {
+                ["VELLATOR_TOKEN"] = "dev-token", ["VELLATOR_USER_ID"] = "u1", ["VELLATOR_FOLDER_ID"] = "f-peers",
+                ["VELLATOR_DEVICE_ID"] = deviceId, ["VELLATOR_DEVICE_NAME"] = deviceId,
+                ["VELLATOR_LAN_DISCOVERY_PORT"] = discoveryPort, ["VELLATOR_LAN_ANNOUNCE_ADDRESS"] = "127.255.255.255",
+                ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir(), ["VELLATOR_UPLOAD_LEDGER_DIR"] = AgentProcess.TempDir(),
+            });
+        }
+        using var first = Start("lan-a", out var firstFolder);
+        using var second = Start("lan-b", out _);
+
+        await first.WaitUntilAsync(() => Task.FromResult(first.Output.Contains("[sync][LAN] Peer found: lan-b")), "lan-b found");
+        File.WriteAllText(Path.Combine(firstFolder, "news.txt"), "told over the lan");
+
+        await second.WaitUntilAsync(() => Task.FromResult(second.Output.Contains("[sync][LAN] Change notification: news.txt")), "lan-b notified");
+    }
 }

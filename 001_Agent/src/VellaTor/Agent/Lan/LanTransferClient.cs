@@ -38,7 +38,8 @@ internal sealed class LanTransferClient
             using var request = new HttpRequestMessage(HttpMethod.Post,
                 new UriBuilder(Uri.UriSchemeHttp, peer.Address, peer.Port, "/lan/notify").Uri)
             {
-                Content = JsonContent.Create(notification),
+                // LanServer reads the notification with the serializer's default (PascalCase) names.
+                Content = JsonContent.Create(notification, options: new System.Text.Json.JsonSerializerOptions()),
             };
             request.Headers.Add("X-Lan-Token", token);
             request.Headers.Add("X-Lan-Timestamp", timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture));
