@@ -77,7 +77,9 @@ internal partial class Program
             !string.Equals(persisted.AccessToken, current.AccessToken, StringComparison.Ordinal) &&
             persisted.AccessTokenExpiresAtUtc > current.AccessTokenExpiresAtUtc)
         {
+            // A rotated session is not the token the relay refused (force).
             current = persisted;
+            force = false;
         }
 
         // Checked before the save below so a session bound to a different relay is never written
