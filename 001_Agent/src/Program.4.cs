@@ -34,13 +34,38 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         return null;
     }
 
-    // Holds the delta signature snapshot minted for this upload.
+    // Owns the sealed artifact of an encrypted folder's upload; disposed after the snapshots over it.
+    using var encryptedArtifacts = new EncryptedUploadArtifactSet();
+    // Holds the delta signature snapshot (or the sealed artifact's) minted for this upload.
     using var wireSnapshots = new ValidatedUploadSnapshotSet();
 
     ValidatedUploadSnapshot? deltaSnapshot = null;
     // Chunk size defaults to 4 MiB and is clamped to between 64 KiB and 128 MiB.
     var uploadChunkSizeBytes = ReadEnvLong("VELLATOR_UPLOAD_CHUNK_SIZE_BYTES", 4L * 1024 * 1024, 65536L, 128L * 1024 * 1024);
     var deltaEnabled = !forceFullUpload && ReadEnvLong("VELLATOR_DELTA_ENABLED", 1L, 0L, 1L) == 1L;
+
+    // A folder whose key this device holds (VELLATOR_FOLDER_KEY_PATH or .vellator/state/folder-key)
+    // reaches the relay sealed: the session names and carries the sealed bytes, and no delta is
+    // made (the stored signatures describe plaintext, the relay holds only sealed bodies).
+    var wireSnapshot = plaintextSnapshot;
+    (string ContentHash, long SizeBytes)? sealedWire = null;
+    var uploadFolderId = ReadEnvString("VELLATOR_FOLDER_ID");
+    var sealingRoot = rootFolder ?? RootFolderForObjectPath(entry.ObjectPath);
+    if (sealingRoot is not null && !string.IsNullOrWhiteSpace(uploadFolderId) && uploadFolderId != "default-folder"
+        && FolderKeyHandoff.TryReadConfigured(sealingRoot) is { } folderKey)
+    {
+        var artifact = encryptedArtifacts.Create(entry.ObjectPath, sealingRoot, uploadFolderId, entry.ContentHash, folderKey,
+            () => OpenAuthorizedUploadSnapshot(plaintextSnapshot, entry, rootFolder));
+        var sealedSnapshot = wireSnapshots.TryCreate(sealingRoot, artifact.Path, artifact.Identity.ContentHash, artifact.Identity.Length, isDelta: false, cancellationToken);
+        if (sealedSnapshot is null)
+        {
+            return null;
+        }
+        wireSnapshot = sealedSnapshot;
+        sealedWire = (artifact.Identity.ContentHash, artifact.Identity.Length);
+        deltaEnabled = false;
+        Console.WriteLine($"[sync][E2E] Sealed upload path={LogValue.Escape(entry.RelativePath)} ({FormatBytes(artifact.Identity.Length)} sealed)");
+    }
     string? temporaryDeltaSignaturePath = null;
     var deltaSize = 0L;
     string? expectedDeltaHash = null;
@@ -113,7 +138,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
             if (session is null)
             {
                 // Delta base missing or delta failed, clean up and fall back to full
-                session = await CreateUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, entry, uploadChunkSizeBytes, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization);
+                session = await CreateUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, entry, uploadChunkSizeBytes, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization, sealedWire);
                 // The signature is deleted early and then nulled, so the finally block does not
                 // delete it a second time and isDelta stays false.
                 TryDeleteLocalFile(temporaryDeltaSignaturePath);
@@ -122,7 +147,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         }
         else
         {
-            session = await CreateUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, entry, uploadChunkSizeBytes, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization);
+            session = await CreateUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, entry, uploadChunkSizeBytes, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization, sealedWire);
         }
 
         if (session is null)
@@ -152,7 +177,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         // "delta" transfer type. Otherwise the full plaintext is sent, even if a delta was
         // prepared.
         var isDelta = temporaryDeltaSignaturePath is not null && string.Equals(session.TransferType, "delta", StringComparison.OrdinalIgnoreCase);
-        var uploadFileSize = isDelta ? deltaSize : entry.SizeBytes;
+        var uploadFileSize = isDelta ? deltaSize : sealedWire?.SizeBytes ?? entry.SizeBytes;
 
         // This set holds the chunk indexes the server already acknowledged for this session, which
         // is what allows a resume. A null list means nothing has been uploaded yet.
@@ -172,7 +197,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
 
         // The snapshot chosen here must match uploadFileSize. The chunk offsets and the last
         // chunk's length are derived from that size.
-        var uploadSnapshot = isDelta ? deltaSnapshot! : plaintextSnapshot;
+        var uploadSnapshot = isDelta ? deltaSnapshot! : wireSnapshot;
         var uploadProgress = new UploadProgressReporter(
             UploadProgressReporter.KeyFor(entry.RelativePath, entry.ContentHash),
             entry.RelativePath,
@@ -403,11 +428,14 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
     int retryCount,
     TimeSpan retryBaseDelay,
     CancellationToken cancellationToken,
-    LocalMutationAuthorizationObservation? expectedAuthorization = null)
+    LocalMutationAuthorizationObservation? expectedAuthorization = null,
+    (string ContentHash, long SizeBytes)? sealedWire = null)
 {
     var authorization = expectedAuthorization
         ?? AgentReaderMode.ObserveMutationAuthorization();
     EnsureDispatchAuthorityCurrent(authorization, sessionScope, cancellationToken);
+    // A sealed upload's session names the sealed bytes the relay receives and stores.
+    var (declaredHash, declaredSize) = sealedWire ?? (entry.ContentHash, entry.SizeBytes);
 
     UploadSessionDto? existingSession = null;
     if (!string.IsNullOrWhiteSpace(entry.UploadSessionId))
@@ -431,8 +459,8 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
     // size all match. Any mismatch creates a new session instead.
     if (existingSession is not null
         && string.Equals(existingSession.RelativePath, entry.RelativePath, StringComparison.Ordinal)
-        && string.Equals(existingSession.ContentHash, entry.ContentHash, StringComparison.OrdinalIgnoreCase)
-        && existingSession.SizeBytes == entry.SizeBytes)
+        && string.Equals(existingSession.ContentHash, declaredHash, StringComparison.OrdinalIgnoreCase)
+        && existingSession.SizeBytes == declaredSize)
     {
         // A matching session that is no longer usable is not silently replaced. The exception lets
         // the caller clear it and re-mint the operation id.
@@ -453,8 +481,8 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
                 entry.OperationId,
                 entry.RelativePath,
                 Path.GetFileName(entry.RelativePath),
-                entry.ContentHash,
-                entry.SizeBytes,
+                declaredHash,
+                declaredSize,
                 chunkSizeBytes)),
         };
         try
@@ -493,7 +521,7 @@ internal static async Task<UploadSessionDto?> CreateUploadSessionAsync(
         }
 
         // This handler only acts on a 413. Other statuses fall through to the quota check.
-        if (HandleUploadLimitRefusal(createResponse.StatusCode, createBody, uploadQueue, entry, rootFolder: null, serverUrl, entry.SizeBytes, "upload-session-create"))
+        if (HandleUploadLimitRefusal(createResponse.StatusCode, createBody, uploadQueue, entry, rootFolder: null, serverUrl, declaredSize, "upload-session-create"))
         {
             return null;
         }

@@ -10,9 +10,10 @@ internal partial class Program
     /// as <paramref name="parallelStreams" /> byte ranges when the relay answers a range probe;
     /// otherwise one stream resumes the part file (a record id names immutable bytes). The body is
     /// checked against the wire size and hash it must have, then handed to
-    /// <see cref="DownloadCandidateFinalizer.FinalizeAsync" />.
+    /// <see cref="DownloadCandidateFinalizer.FinalizeAsync" />. Returns the SHA-256 of the bytes
+    /// installed (an encrypted folder's sealed body lands opened).
     /// </summary>
-    internal static async Task ajs(
+    internal static async Task<string?> ajs(
         HttpClient httpClient,
         string serverUrl,
         string id,
@@ -52,7 +53,7 @@ internal partial class Program
                         expectedLogicalSizeBytes, expectedWireSizeBytes, expectedWireContentHash,
                         inboundMoveSuppression, retryCount, retryBaseDelay, cancellationToken, target))
                 {
-                    return;
+                    return expectedContentHash;
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException
@@ -90,12 +91,13 @@ internal partial class Program
         if (aju(expectedWireContentHash!))
             await RequireStagedHashAsync(id, downloadsRoot, partPath, expectedWireContentHash!, cancellationToken);
 
-        await DownloadCandidateFinalizer.FinalizeAsync(
+        var installedHash = await DownloadCandidateFinalizer.FinalizeAsync(
             new DownloadCandidate(id, partPath, [], downloadsRoot, targetPath, target,
                 expectedContentHash, encFolderRoot, encFolderId, inboundMoveSuppression, expectedContentHash,
                 logicalSize, expectedWireContentHash, DownloadPayloadRepresentation.AutoDetect, expectedWireSizeBytes),
             cancellationToken);
         ajq(progressRelativePath, expectedContentHash);
+        return installedHash;
     }
 
     /// <summary>

@@ -393,22 +393,24 @@ internal partial class Program
             localHash = null;
         }
         var landed = false;
+        // What the local file holds once the record landed (an encrypted folder's body lands opened).
+        var landedHash = remoteHash;
         if (!string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
-            await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, remoteHash, record.Size, retryCount, retryBaseDelay, ct,
+            landedHash = await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, remoteHash, record.Size, retryCount, retryBaseDelay, ct,
                 deltaBaseHash: localHash, localBasePath: localHash is null ? null : target, encFolderRoot: folderPath,
                 encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,
                 expectedWireSizeBytes: record.WireSizeBytes, expectedWireContentHash: record.WireContentHash,
-                inboundMoveSuppression: inboundMoves, progressRelativePath: relative);
+                inboundMoveSuppression: inboundMoves, progressRelativePath: relative) ?? remoteHash;
             Console.WriteLine($"[sync][IMPORTANT][DOWNLOAD] size={record.Size} path={LogValue.Escape(relative)} v{record.Version}");
             landed = true;
         }
         var info = new FileInfo(target);
-        stateStore.Upsert(relative, record.Version, remoteHash, info.Length, info.LastWriteTimeUtc.Ticks);
+        stateStore.Upsert(relative, record.Version, landedHash, info.Length, info.LastWriteTimeUtc.Ticks);
         lock (gate)
-            knownHashes[target] = remoteHash;
+            knownHashes[target] = landedHash;
         stateStore.EnqueueDownloadAck(record.Id, record.Version);
         return landed;
     }

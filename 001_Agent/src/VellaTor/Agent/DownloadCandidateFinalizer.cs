@@ -23,39 +23,43 @@ internal static class DownloadCandidateFinalizer
         Telemetry.CaptureNotice(message, "agent-download-poison", "agent-download-poison-" + reason);
     }
     /// <summary>
-    /// Checks the staged body (plaintext, the expected size, the expected hash) and installs it at
-    /// its target through the rooted commit, which refuses a target that changed since the
-    /// download's snapshot (<see cref="LocalFileChangedDuringDownloadException" />). The install is
-    /// registered with the inbound-move suppression so the watcher does not report it back as a
-    /// local change. Bytes that cannot become the object are poison: reported once and thrown as
+    /// Checks the staged body (the expected size, the expected hash, as the relay names the object
+    /// it holds) and installs it at its target through the rooted commit, which refuses a target
+    /// that changed since the download's snapshot (<see cref="LocalFileChangedDuringDownloadException" />).
+    /// A sealed body (an encrypted folder's TBE0 payload) is first opened with the folder key
+    /// (<see cref="FolderKeyHandoff.TryReadConfigured(string)" /> of the candidate's folder): without
+    /// the key it is <see cref="FolderKeyUnavailableForDownloadException" />, and a body that does
+    /// not open under it is poison, so ciphertext never becomes the file. The install is registered
+    /// with the inbound-move suppression so the watcher does not report it back as a local change.
+    /// Bytes that cannot become the object are poison: reported once and thrown as
     /// <see cref="DownloadPoisonException" />. Every failure removes the staging files, so the next
-    /// cycle downloads afresh.
+    /// cycle downloads afresh. Returns the SHA-256 of the installed bytes.
     /// </summary>
-    internal static async Task FinalizeAsync(DownloadCandidate candidate, CancellationToken cancellationToken)
+    internal static async Task<string> FinalizeAsync(DownloadCandidate candidate, CancellationToken cancellationToken)
     {
+        var installPath = candidate.StagedPath;
+        string actualHash;
         try
         {
             var expectedHash = ExpectedPlaintextHash(candidate);
-            var (length, encrypted, actualHash) = await InspectAsync(candidate, cancellationToken);
-            if (encrypted)
-            {
-                // The tree holds the framing (PayloadCipher) but no folder payload decryptor.
-                throw new FolderKeyUnavailableForDownloadException(
-                    candidate.Id, "the body is an encrypted folder payload and this agent has no payload decryptor");
-            }
-
+            (var length, var encrypted, actualHash) = await InspectAsync(candidate, cancellationToken);
             if (candidate.ExpectedLogicalSizeBytes is long expectedSize && expectedSize >= 0 && length != expectedSize)
                 throw Poison(candidate, "size-mismatch", $"expected={expectedSize} actual={length}");
             if (!string.IsNullOrWhiteSpace(expectedHash)
                 && !string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
                 throw Poison(candidate, "hash-mismatch", $"expected={expectedHash} actual={actualHash}");
+            if (encrypted)
+            {
+                installPath = candidate.StagedPath + ".opened";
+                actualHash = Open(candidate, installPath);
+            }
 
             var registration = candidate.InboundMoveSuppression?.Register(
-                candidate.StagedPath, candidate.TargetPath, actualHash, candidate.Target.ContentHash);
+                installPath, candidate.TargetPath, actualHash, candidate.Target.ContentHash);
             try
             {
                 await RootedInboundMutation.CommitFileAsync(
-                    candidate.StagedPath,
+                    installPath,
                     candidate.Target,
                     cancellationToken,
                     actualHash,
@@ -71,11 +75,39 @@ internal static class DownloadCandidateFinalizer
         }
         catch
         {
-            DeleteStaging(candidate.DownloadsRoot, [candidate.StagedPath, .. candidate.CompanionStagedPaths]);
+            DeleteStaging(candidate.DownloadsRoot, [candidate.StagedPath, installPath, .. candidate.CompanionStagedPaths]);
             throw;
         }
 
-        DeleteStaging(candidate.DownloadsRoot, candidate.CompanionStagedPaths);
+        DeleteStaging(candidate.DownloadsRoot, [candidate.StagedPath, .. candidate.CompanionStagedPaths]);
+        return actualHash;
+    }
+
+    /// <summary>
+    /// Opens the sealed staged body into <paramref name="openedPath" /> with the folder's key and
+    /// returns the plaintext's hash.
+    /// </summary>
+    private static string Open(DownloadCandidate candidate, string openedPath)
+    {
+        var key = string.IsNullOrWhiteSpace(candidate.EncFolderRoot) ? null : FolderKeyHandoff.TryReadConfigured(candidate.EncFolderRoot);
+        if (key is null || string.IsNullOrWhiteSpace(candidate.EncFolderId))
+            throw new FolderKeyUnavailableForDownloadException(
+                candidate.Id, "the body is sealed with the folder key and this device holds no key for the folder");
+        try
+        {
+            using var sealedBody = RootedInboundMutation.OpenStagedFile(
+                candidate.DownloadsRoot, Path.GetRelativePath(candidate.DownloadsRoot, candidate.StagedPath));
+            using var opened = RootedInboundMutation.OpenPartialFile(
+                candidate.DownloadsRoot, Path.GetRelativePath(candidate.DownloadsRoot, openedPath));
+            opened.SetLength(0);
+            var hash = PayloadCipher.Open(sealedBody, opened, key.AsSpan(), candidate.EncFolderId);
+            opened.Flush(flushToDisk: true);
+            return hash;
+        }
+        catch (Exception ex) when (ex is CryptographicException or InvalidDataException)
+        {
+            throw Poison(candidate, "unsealable", $"the body does not open under this folder's key ({ex.GetType().Name})");
+        }
     }
 
     /// <summary>
