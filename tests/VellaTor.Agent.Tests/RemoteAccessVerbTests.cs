@@ -87,4 +87,53 @@ public class RemoteAccessVerbTests
         Assert.Contains("REMOTE_STATE event=data_started active=1 unexpected=false", connect.Output);
         service.Stop();
     }
+
+    [Fact]
+    public async Task Remote_listen_answers_a_browse_of_its_approved_root_and_runs_an_add_folder_command()
+    {
+        await using var server = await RunningServer.StartAsync();
+        (await server.Client.PostAsJsonAsync("/users/upsert", new { userId = "u1", email = "u1@local.vellator", displayName = "u1" })).EnsureSuccessStatusCode();
+        (await server.Client.PostAsJsonAsync("/folders/create", new { folderId = "f1", userId = "u1", displayName = "F1" })).EnsureSuccessStatusCode();
+        var target = await RegisterDeviceAsync(server, "device-target");
+        var requester = (await RegisterDeviceAsync(server, "device-requester")).GetProperty("accessToken").GetString()!;
+        var root = AgentProcess.TempDir();
+        Directory.CreateDirectory(Path.Combine(root, "Docs"));
+        File.WriteAllText(Path.Combine(root, "notes.txt"), "notes");
+        async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body = null)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", requester);
+            using var response = await server.Client.SendAsync(request);
+            return await response.Content.ReadFromJsonAsync<JsonElement>();
+        }
+        var invite = await SendAsync(HttpMethod.Post, "/invites/create",
+            new { folderId = "f1", createdByDeviceId = "device-requester", createdByDeviceName = "box", expiresInMinutes = 60 });
+        var env = Env(target, server.Url);
+        env["VELLATOR_BROWSE_ROOTS"] = root;
+        using var listen = new RunningAgent(["remote-listen", server.Url, "device-target"], env);
+        await listen.WaitUntilAsync(() => Task.FromResult(listen.Output.Contains("remote-listen: control channel up")), "the control channel");
+
+        var browseId = (await SendAsync(HttpMethod.Post, "/devices/device-target/browse", new { folderId = "", path = "0", kind = "list" }))
+            .GetProperty("requestId").GetString();
+        var commandId = (await SendAsync(HttpMethod.Post, "/devices/device-target/commands", new
+        {
+            type = "add-folder",
+            payload = new
+            {
+                inviteId = invite.GetProperty("inviteId").GetString(), inviteSecret = invite.GetProperty("joinUrl").GetString()!.Split("#secret=")[1],
+                virtualPath = "0/Docs/Joined", folderId = "f1", createIfMissing = true,
+            },
+        })).GetProperty("commandId").GetString();
+        JsonElement browse = default, command = default;
+        await listen.WaitUntilAsync(async () =>
+        {
+            browse = await SendAsync(HttpMethod.Get, $"/browse/{browseId}");
+            command = await SendAsync(HttpMethod.Get, $"/commands/{commandId}");
+            return browse.GetProperty("status").GetString() == "done" && command.GetProperty("status").GetString() is "completed" or "failed";
+        }, "the browse answer and the command's ack");
+
+        Assert.Equal(["Docs", "notes.txt"], browse.GetProperty("entries").EnumerateArray().Select(entry => entry.GetProperty("name").GetString()));
+        Assert.True(command.GetProperty("status").GetString() == "completed", listen.Output);
+        Assert.True(File.Exists(Path.Combine(root, "Docs", "Joined", ".vellator", "state", "auth-session.json")));
+    }
 }
