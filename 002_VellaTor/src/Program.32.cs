@@ -1902,6 +1902,9 @@ MapDownloadRoutes(app);
 MapIdentityRoutes(app);
 MapSyncCheckRoutes(app);
 MapLauncherRoutes(app);
+// The launcher's calls whose handlers stood unmapped, and the folder delete, reset and
+// deletion impact (Program.Routes.srv-clientcalls.cs).
+MapClientCallRoutes(app);
 MapAccountLifecycleRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).
