@@ -54,7 +54,7 @@ internal partial class Program
                 metadataDbPath,
                 folder,
                 nowUtc,
-                TrackedFolderHasRemoteCopy));
+                ActiveFolderTransferCounter(fid, nowUtc)));
         }
 
         /// <summary>
@@ -106,6 +106,13 @@ internal partial class Program
                 "true",
                 StringComparison.OrdinalIgnoreCase);
 
+            // The caller confirms the impact it read (If-Match; Program.49.FolderDeletion.cs).
+            var (impactRefusal, _) = await CheckFolderDeletionImpactAsync(folder, fid, cancelTransfers, request);
+            if (impactRefusal is not null)
+            {
+                return impactRefusal;
+            }
+
             // Set by the leased phase when an upload session could not be fenced;
             // the loop below then backs off and retries outside the lease.
             var fenceBusy = false;
@@ -128,7 +135,7 @@ internal partial class Program
                         folderRecord,
                         DateTimeOffset.UtcNow,
                         measureRelayPayloads: false,
-                        TrackedFolderHasRemoteCopy);
+                        ActiveFolderTransferCounter(fid, nowUtc));
                     // Zero relay byte sizes means the pending deletion has nothing left to
                     // measure, so the size and missing-payload checks are skipped.
                     if (already.RelayByteSizes.Count == 0)
@@ -145,7 +152,7 @@ internal partial class Program
                          folderRecord,
                          DateTimeOffset.UtcNow,
                          measureRelayPayloads: false,
-                         TrackedFolderHasRemoteCopy);
+                         ActiveFolderTransferCounter(fid, nowUtc));
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
@@ -389,7 +396,7 @@ internal partial class Program
                 return validationRefusal;
             }
 
-            var preMeasuredSessionFootprints = await BuildMeasuredFootprintsAsync(
+            var preMeasuredSessionFootprints = await GetUploadSessionFootprintsAsync(
                 durableUploadReservationStore,
                 metadataDbPath,
                 stagedBlobStorage,
@@ -488,7 +495,7 @@ internal partial class Program
             // Relay payloads are measured before the folder's write lease is taken,
             // so the lease is not held during that relay I/O.
             var preMeasuredSizes = await folderPayloadMeasurer.EnsureFolderMeasuredAsync(fid);
-            var preMeasuredFootprints = await BuildMeasuredFootprintsAsync(
+            var preMeasuredFootprints = await GetUploadSessionFootprintsAsync(
                 durableUploadReservationStore,
                 metadataDbPath,
                 stagedBlobStorage,

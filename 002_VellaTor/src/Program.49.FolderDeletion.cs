@@ -18,7 +18,7 @@ static Task<WriteLease> AcquireFolderWriteLeaseAsync(string folderId)
   return locker.WaitAsync(FolderLeaseScope(folderId));
 }
 
-Func<IReadOnlySet<string>, int> ActiveFolderTransferCounter(string fid, DateTimeOffset nowUtc)
+static Func<IReadOnlySet<string>, int> ActiveFolderTransferCounter(string fid, DateTimeOffset nowUtc)
 {
   return ownerDeviceIds => CountActiveFolderTransfers(fid, nowUtc, ownerDeviceIds);
 }

@@ -9,7 +9,8 @@ partial class Program
     /// maintenance restage listing (Program.38), the joining device's poll of its join request
     /// (Program.40's GetDeviceLinkStatusAsync, the poll token as its bearer), a targeted clipboard
     /// event's delivery to one device and the deletion of a clipboard event (Program.7's store
-    /// helpers).
+    /// helpers); and the owner's folder deletion for everyone, its reset and the deletion-impact
+    /// preview (Program-Membership-Destructive.cs).
     /// </summary>
     static void MapClientCallRoutes(WebApplication app)
     {
@@ -24,6 +25,10 @@ partial class Program
             GetDeviceLinkStatusAsync(id, TryGetBearerToken(request), options, app, releaseCatalog, metadataDbPath, locker, storageRoot));
         app.MapGet("/clipboard/{eventId:long}/delivery/{deviceId}", GetClipboardDeliveryAsync);
         app.MapDelete("/clipboard/{eventId:long}", DeleteClipboardEventRouteAsync);
+        var folders = new RouteHandlers();
+        app.MapGet("/folders/{folderId}/deletion-impact", folders.GetFolderDeletionImpactAsync);
+        app.MapDelete("/folders/{folderId}", folders.DeleteFolderAsync);
+        app.MapPost("/folders/{folderId}/reset", folders.ResetFolderAsync);
     }
 
     /// <summary>

@@ -107,15 +107,16 @@ ORDER BY operation_id;
                     return (false, Array.Empty<(string, string)>(), newlyFenced, "upload_session_payload_exists_without_active_hold");
 
                 var cleanup = await reservationStore.TryBeginCleanupWithKnownFootprintAsync("sync-upload-session", session.OperationId, session.UserId ?? "anonymous-relay", userBytes, physicalBytes);
-                // Only fences started by this call are recorded. AlreadyInProgress and
-                // AlreadyCompleted are accepted without being added, so callers can tell which
-                // fences they own.
-                if (cleanup == DurableUploadCleanupDisposition.Started) newlyFenced.Add(session.OperationId);
-                if (cleanup is DurableUploadCleanupDisposition.WriterBusy or DurableUploadCleanupDisposition.HoldBusy)
+                // The store answers CleanupPending once the fence stands (it can't tell a fence this
+                // call placed from one already there, so both are recorded as this call's),
+                // Released or Missing when no hold is left to fence, ActiveWriters for a writer and
+                // InProgress for a finalizer.
+                if (cleanup == DurableUploadCleanupDisposition.CleanupPending) newlyFenced.Add(session.OperationId);
+                if (cleanup is DurableUploadCleanupDisposition.ActiveWriters or DurableUploadCleanupDisposition.InProgress)
                     return (false, Array.Empty<(string, string)>(), newlyFenced, "upload_session_writer_or_finalizer_active");
-                // Any disposition other than Started, AlreadyInProgress or AlreadyCompleted stops
-                // the loop. Fences already started stay listed in newlyFenced.
-                if (cleanup is not DurableUploadCleanupDisposition.Started and not DurableUploadCleanupDisposition.AlreadyInProgress and not DurableUploadCleanupDisposition.AlreadyCompleted)
+                // Any other disposition stops the loop. Fences already placed stay listed in
+                // newlyFenced.
+                if (cleanup is not DurableUploadCleanupDisposition.CleanupPending and not DurableUploadCleanupDisposition.Released and not DurableUploadCleanupDisposition.Missing)
                     return (false, Array.Empty<(string, string)>(), newlyFenced, "upload_session_cleanup_fence_unavailable");
             }
             // On success every session key is returned in operation_id order, including keys that

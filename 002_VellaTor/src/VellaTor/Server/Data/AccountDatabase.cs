@@ -36,6 +36,19 @@ internal sealed record FolderDeletionImpact(
     public bool CanDelete => ActiveTransferCount == 0;
     public bool EmptyStrayGuardSupported => true;
     public bool CancelTransfersSupported => true;
+
+    /// <summary>
+    /// The measured size of each relay payload the folder names (set by the delete's own
+    /// measurement; not part of the preview the client reads).
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyDictionary<string, long> RelayByteSizes { get; init; } = new Dictionary<string, long>();
+    /// <summary>Payloads the folder names whose measurement found nothing in storage.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyList<string> UnknownReferencedPayloadSizes { get; init; } = Array.Empty<string>();
+    /// <summary>The bytes this relay holds for the folder: the sum of <see cref="RelayByteSizes"/>.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public long OurRelayBytes => RelayByteSizes.Values.Sum();
 }
 
 /// <summary>
