@@ -8,7 +8,8 @@ namespace VellaTor.Server.Tests;
 
 /// <summary>
 /// The billing routes: off by default; with billing pointed at the stand-in for Paddle's API
-/// (stubs/BillingStandIn, VELLATOR_PADDLE_API_BASE_URL), a new account reads unpaid.
+/// (stubs/BillingStandIn, VELLATOR_PADDLE_API_BASE_URL), a new account reads unpaid, and a plan
+/// change or its preview finds no subscription.
 /// </summary>
 public sealed class BillingRouteTests
 {
@@ -46,6 +47,8 @@ public sealed class BillingRouteTests
 
         using var change = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "pro", billingPeriod = "monthly" }));
+        using var preview = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
+            "/billing/subscription/change/preview", accessToken, new { plan = "pro", billingPeriod = "monthly" }));
         using var portal = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/billing/portal", accessToken));
         using var unknownPlan = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post,
             "/billing/subscription/change", accessToken, new { plan = "gold", billingPeriod = "monthly" }));
@@ -54,6 +57,8 @@ public sealed class BillingRouteTests
 
         Assert.Equal(HttpStatusCode.NotFound, change.StatusCode);
         Assert.Contains("active_subscription_not_found", await change.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, preview.StatusCode);
+        Assert.Contains("active_subscription_not_found", await preview.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, portal.StatusCode);
         Assert.Contains("paddle_customer_not_found", await portal.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, unknownPlan.StatusCode);

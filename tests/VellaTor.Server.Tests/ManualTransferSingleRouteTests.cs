@@ -50,6 +50,27 @@ public sealed class ManualTransferSingleRouteTests
     }
 
     [Fact]
+    public async Task A_transfer_to_an_earlier_device_id_moves_to_the_re_homed_device()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var (desk, laptop) = await Account.CreateAsync(server);
+        var transferId = await desk.SendAsync(server, "for the laptop", "hello.txt", "laptop-1");
+        var registered = await TestSessions.OperatorPostAsync(server, "/devices/register",
+            new { deviceId = "laptop-2", userId = desk.UserId, deviceName = "laptop-2", platform = "linux", publicKey = "pk" });
+        var rehomed = JsonDocument.Parse(registered).RootElement.GetProperty("accessToken").GetString()!;
+
+        using var recovery = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/manual-transfers/rehome-recovery", rehomed,
+            new { previousDeviceIds = new[] { "laptop-1", "never-seen" } }));
+        using var again = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/manual-transfers/rehome-recovery", rehomed,
+            new { previousDeviceIds = new[] { "laptop-1" } }));
+        using var incoming = await laptop.CallAsync(server, HttpMethod.Get, "/manual-transfers/incoming?deviceId=laptop-1");
+
+        Assert.Equal("[\"laptop-1\"]", (await recovery.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("recoveredDeviceIds").GetRawText());
+        Assert.Equal("[]", (await again.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("recoveredDeviceIds").GetRawText());
+        Assert.DoesNotContain(transferId, await incoming.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task A_file_offered_to_a_contact_is_accepted_on_its_device_and_delivered()
     {
         await using var server = await RunningServer.StartAsync(new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1" }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
