@@ -1903,6 +1903,9 @@ MapIdentityRoutes(app);
 MapSyncCheckRoutes(app);
 MapLauncherRoutes(app);
 MapAccountLifecycleRoutes(app);
+// The public site: download, install and release pages, the e-mailed and invite link pages,
+// /update/check, and the contact, waitlist and funnel posts (Program.PublicRoutes).
+MapPublicRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
 // folder profiles (Program.33).
 RegisterInviteEndpoints(app);

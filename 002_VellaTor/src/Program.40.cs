@@ -530,8 +530,9 @@ internal partial class Program
         app.Logger.LogInformation("Contact form submission saved: {Id}", submission.id[..8]);
 
         // Send email notification (best-effort, don't fail if SMTP isn't configured)
+        // Without SMTP the server's e-mail sender writes the message to the log.
         var notification = VellaTor.Core.Contact.ContactNotificationPlan.Plan(
-            options.SmtpConfigured, options.ContactEmail, submission.email);
+            emailSender is not null, options.ContactEmail, submission.email);
         if (!notification.ShouldSend)
         {
             app.Logger.LogWarning("Contact submission {Id} saved but no email sent: {Reason}", submission.id[..8], notification.SkipReason);
@@ -540,46 +541,14 @@ internal partial class Program
         {
             // The mail goes out fire-and-forget after the submission is already on disk. The
             // request returns ok whether sending succeeds or not, and failures are only logged.
-            _ = Task.Run(async () =>
+            var email = new ContactEmailScope
             {
-                try
-                {
-                    using var client = new SmtpClient(options.SmtpHost!, options.SmtpPort)
-                    {
-                        EnableSsl = options.SmtpTls,
-                        DeliveryMethod = SmtpDeliveryMethod.Network,
-                        UseDefaultCredentials = false,
-                        Credentials = new System.Net.NetworkCredential(options.SmtpUser!, options.SmtpPass)
-                    };
-
-                    var from = options.SmtpUser!;
-                    var to = notification.To!;
-                    var subjectLine = $"Tether Contact: {(string.IsNullOrWhiteSpace(submission.subject) ? "New message" : submission.subject)}";
-
-                    var body = new StringBuilder();
-                    body.AppendLine($"From: {submission.name} <{submission.email}>");
-                    body.AppendLine($"Subject: {submission.subject}");
-                    body.AppendLine($"IP: {submission.ipAddress ?? "unknown"}");
-                    body.AppendLine($"Time: {submission.submittedAtUtc}");
-                    body.AppendLine($"ID: {submission.id}");
-                    body.AppendLine();
-                    body.AppendLine("Message:");
-                    body.AppendLine(submission.message);
-
-                    var msg = new MailMessage(from, to, subjectLine, body.ToString());
-                    // ReplyTo is the submitter's address, and the sender is the SMTP account.
-                    // MailAddress throws on an empty or malformed email, and the catch below turns
-                    // that into a logged failure.
-                    msg.ReplyToList.Add(new MailAddress(submission.email, submission.name));
-
-                    await client.SendMailAsync(msg);
-                    app.Logger.LogInformation("Contact email sent to {To} for submission {Id}", to, submission.id[..8]);
-                }
-                catch (Exception ex)
-                {
-                    app.Logger.LogError(ex, "Failed to send contact email for submission {Id}", submission.id[..8]);
-                }
-            });
+                submission = new ContactSubmission(submission.id, submission.name, submission.email, submission.subject,
+                    submission.message, submission.ipAddress ?? "unknown", submission.submittedAtUtc),
+                notification = notification,
+                routes = new RouteScope { options = options, app = app, emailSender = emailSender! },
+            };
+            _ = Task.Run(email.SendContactEmailAsync);
         }
 
         return Results.Ok(new { status = "ok", message = "Thank you! We'll get back to you soon." });

@@ -320,7 +320,7 @@ internal sealed class FunnelAnalyticsForwarder
         });
     }
 
-    private static string? SanitizeLandingPath(string? path)
+    internal static string? SanitizeLandingPath(string? path)
     {
         if (string.IsNullOrWhiteSpace(path))
         {

@@ -195,9 +195,9 @@ public static class ReleaseHtml
     };
 
     /// <summary>
-    /// An empty list yields no heading at all.
+    /// An empty or absent list (a manifest's corrections may be null) yields no heading at all.
     /// </summary>
-    static string List(string heading, IReadOnlyList<string> values) => values.Count == 0 ? string.Empty : $"<h2>{H(heading)}</h2><ul>{String.Join("", values.Select(value => "<li>" + H(value) + "</li>"))}</ul>";
+    static string List(string heading, IReadOnlyList<string>? values) => values is not { Count: > 0 } ? string.Empty : $"<h2>{H(heading)}</h2><ul>{String.Join("", values.Select(value => "<li>" + H(value) + "</li>"))}</ul>";
     static string H(string value) => WebUtility.HtmlEncode(value);
     /// <summary>
     /// SecurityElement.Escape returns null for null input, and this turns that into an empty

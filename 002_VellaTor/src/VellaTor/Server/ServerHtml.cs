@@ -164,7 +164,7 @@ internal static class ServerHtml
     /// </summary>
     internal const string ReleaseNotesLanguage = "en";
 
-    private const string StoreListingUrl = "https://apps.microsoft.com/detail/STORE_PRODUCT_ID";
+    internal const string StoreListingUrl = "https://apps.microsoft.com/detail/STORE_PRODUCT_ID";
 
     /// <summary>
     /// Rendered by GetChangelogPage when the changelog file is missing or unreadable, so the page
