@@ -187,6 +187,8 @@ partial class Program
                 reasonCode,
                 inviteId,
                 folderId = revealMetadata ? resolution.Invite?.FolderId : null,
+                // The joining launcher consumes only an invite whose scope the server states.
+                scope = revealMetadata && resolution.Invite is not null ? InviteScope(resolution.Invite) : null,
                 createdByDeviceId = revealMetadata ? resolution.Invite?.CreatedByDeviceId : null,
                 createdByDeviceName = revealMetadata ? resolution.Invite?.CreatedByDeviceName : null,
                 createdByDisplayName,

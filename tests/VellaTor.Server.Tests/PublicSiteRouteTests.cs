@@ -69,10 +69,17 @@ public sealed class PublicSiteRouteTests
         var invite = await (await server.Client.SendAsync(create)).Content.ReadFromJsonAsync<JsonElement>();
 
         var signInPage = await server.Client.GetStringAsync(signIn.Groups[1].Value);
-        var joinPage = await server.Client.GetStringAsync(new Uri(invite.GetProperty("joinUrl").GetString()!).AbsolutePath);
+        var joinUrl = new Uri(invite.GetProperty("joinUrl").GetString()!);
+        var joinPage = await server.Client.GetStringAsync(joinUrl.AbsolutePath);
+        // What the join page (and then the joining launcher) asks with the link's fragment.
+        using var resolve = await server.Client.PostAsJsonAsync("/invites/resolve",
+            new { inviteId = joinUrl.AbsolutePath.Trim('/'), inviteSecret = joinUrl.Fragment.Split("secret=")[1] });
+        var resolved = await resolve.Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.Contains("/auth/link/resolve", signInPage);
         Assert.Contains("/invites/resolve", joinPage);
+        Assert.Equal("ok", resolved.GetProperty("status").GetString());
+        Assert.Equal("folder", resolved.GetProperty("scope").GetString());
     }
 
     [Fact]
