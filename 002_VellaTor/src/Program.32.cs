@@ -1902,6 +1902,9 @@ MapDownloadRoutes(app);
 MapIdentityRoutes(app);
 MapSyncCheckRoutes(app);
 MapLauncherRoutes(app);
+// The launcher's calls whose handlers stood unmapped, and the folder delete, reset and
+// deletion impact (Program.Routes.srv-clientcalls.cs).
+MapClientCallRoutes(app);
 MapAccountLifecycleRoutes(app);
 // The public site: download, install and release pages, the e-mailed and invite link pages,
 // /update/check, and the contact, waitlist and funnel posts (Program.PublicRoutes).
