@@ -477,7 +477,7 @@ public partial class MainWindow : Window
     /// The per-device public key string: a base64 SHA-256 of the device id
     /// (or "unknown-device" when the id is empty).
     /// </summary>
-    private static string BuildDevicePublicKey(string deviceId) =>
+    internal static string BuildDevicePublicKey(string deviceId) =>
         Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(
                 "vellator-device:" + (string.IsNullOrWhiteSpace(deviceId) ? "unknown-device" : deviceId.Trim()))));

@@ -5,8 +5,9 @@ using System.Text.Json;
 namespace VellaTor.Server.Tests;
 
 /// <summary>
-/// POST /devices/register as the sync agent calls it: the operator token registers a device under
-/// an existing account and gets a session back; an unknown account is refused.
+/// POST /devices/register as the sync agent (camelCase) and the launcher's clipboard session
+/// (snake_case) call it: the operator token registers a device under an existing account and gets a
+/// session back; an unknown account is refused.
 /// </summary>
 public sealed class DeviceRegistrationRouteTests
 {
@@ -31,5 +32,29 @@ public sealed class DeviceRegistrationRouteTests
         Assert.False(string.IsNullOrEmpty(body.GetProperty("accessToken").GetString()));
         Assert.Equal(HttpStatusCode.Forbidden, unknown.StatusCode);
         Assert.Contains("unknown_user_id", await unknown.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_launcher_s_snake_case_clipboard_session_body_registers_its_device()
+    {
+        await using var server = await RunningServer.StartAsync();
+        server.Client.DefaultRequestHeaders.Add("X-Api-Token", "dev-token");
+        using var user = await server.Client.PostAsJsonAsync("/users/upsert",
+            new { userId = "u1", email = "u1@local.vellator", displayName = "u1" });
+        Assert.True(user.IsSuccessStatusCode, await user.Content.ReadAsStringAsync());
+
+        // The body ClipboardSyncService's RegisterClipboardSessionAsync sends.
+        using var response = await server.Client.PostAsJsonAsync("/devices/register", new
+        {
+            device_id = "launcher-1", user_id = "u1", device_name = "Launcher PC", platform = "linux",
+            public_key = "pk", role = "clipboard-session", reset = true,
+        });
+
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var body = JsonDocument.Parse(text).RootElement;
+        Assert.Equal("launcher-1", body.GetProperty("deviceId").GetString());
+        Assert.Equal("Launcher PC", body.GetProperty("deviceName").GetString());
+        Assert.False(string.IsNullOrEmpty(body.GetProperty("refreshToken").GetString()));
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace VellaTor.Core.Auth;
 
 /// <summary>Body of <c>POST /devices/register</c>.</summary>
@@ -8,4 +10,12 @@ public sealed record DeviceRegistrationRequest(
     string Platform,
     string PublicKey,
     bool E2eSupported = false, string? E2ePublicKey = null, bool ClipboardE2eSupported = false,
-    bool IsServerAgent = false, bool FullFolderSyncSupported = false);
+    bool IsServerAgent = false, bool FullFolderSyncSupported = false)
+{
+    // The launcher's clipboard-session registration (ClipboardSyncService) writes these fields in
+    // snake_case; the agent writes them in camelCase.
+    [JsonPropertyName("device_id")] public string? LauncherDeviceId { init => DeviceId = value!; }
+    [JsonPropertyName("user_id")] public string? LauncherUserId { init => UserId = value!; }
+    [JsonPropertyName("device_name")] public string? LauncherDeviceName { init => DeviceName = value!; }
+    [JsonPropertyName("public_key")] public string? LauncherPublicKey { init => PublicKey = value!; }
+}

@@ -376,6 +376,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                         ? Environment.MachineName
                         : _settings.Raw!.DeviceName,
                     platform = LauncherHelpers.GetPlatformToken(),
+                    public_key = MainWindow.BuildDevicePublicKey(SettingsDeviceId),
                     role = "clipboard-session",
                     reset = true
                 }));
@@ -696,11 +697,11 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 CurrentClipboardOperation.CheckMemory();
                 ackTask = client.PostAsJsonAsync(serverUrl + "/clipboard/applied", new
                 {
-                    id = eventId,
-                    token = _platformToken,
-                    device_id = DeviceId,
-                    content_type = contentType,
-                    applied_format = appliedFormat
+                    eventId,
+                    receiverPlatform = _platformToken,
+                    receiverDeviceId = DeviceId,
+                    contentType,
+                    appliedFormat
                 }, cancellationToken: appliedCts.Token);
             }
             using var ackRes = await ackTask;

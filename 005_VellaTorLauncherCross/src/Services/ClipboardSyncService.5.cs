@@ -45,8 +45,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     new
                     {
                         eventId,
-                        platformToken = _platformToken,
-                        deviceId = DeviceId,
+                        receiverPlatform = _platformToken,
+                        receiverDeviceId = DeviceId,
                         reason,
                     },
                     skippedCts.Token);
