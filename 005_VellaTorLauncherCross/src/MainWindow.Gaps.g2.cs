@@ -612,7 +612,7 @@ public partial class MainWindow
     /// <summary>
     /// The device page's refresh: reads the account roster from the relay and applies it to the
     /// Devices page and the Send targets (through the clipboard reconcile, which guards the roster's
-    /// owner), or shows the page's error state when the roster cannot be read and nothing is shown
+    /// owner) and then lists the pending device join requests, or shows the page's error state when the roster cannot be read and nothing is shown
     /// yet. <paramref name="reachedTerminalState"/> is called once the page shows a final state.
     /// Nothing is applied once the account generation moved or the refresh was cancelled.
     /// </summary>
@@ -664,6 +664,10 @@ public partial class MainWindow
             rosterFailure: reason => failure = reason,
             cancellationToken: cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
+        // With the roster applied, the account's pending device join requests fill the join banner
+        // (and the first one's approval prompt).
+        if (applied && current())
+            await MaybePromptPendingJoinAsync(new InviteService(server, string.Empty, AppendLog), server, accessToken, cancellationToken, current);
         if (applied || !current())
             return;
         if (failure is { } reason)

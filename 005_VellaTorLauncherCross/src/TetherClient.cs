@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 namespace VellaTor.Launcher.Cross;
 
 public sealed record PendingJoinRequestsResponse(
-    [property: JsonPropertyName("requests")] IReadOnlyList<PendingJoinRequest> Requests);
+    [property: JsonPropertyName("joinRequests")] IReadOnlyList<PendingJoinRequest> Requests);
 
 /// <summary>
 /// Only the JSON name "reason" is fixed here; a null Reason is serialized as null unless the

@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Core.Invites;
 using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Tests;
@@ -44,6 +45,10 @@ public sealed class MainWindowScreenTests
         await OnScreenAsync("devices", texts => texts.Contains("Dana Laptop"));
 
     [AvaloniaFact]
+    public async Task Devices_shows_the_pending_join_request_of_a_new_device() =>
+        await OnScreenAsync("devices", texts => texts.Any(t => t.Contains("Dana Tablet")), seed: RequestJoinAsync);
+
+    [AvaloniaFact]
     public async Task Settings_shows_the_signed_in_account() =>
         await OnScreenAsync("settings", texts => texts.Any(t => t.Contains(Email)));
 
@@ -53,17 +58,19 @@ public sealed class MainWindowScreenTests
             photos => Directory.Exists(Path.Combine(photos, ".vellator")));
 
     /// <summary>
-    /// Signs in, seeds the server, opens the window, goes to <paramref name="route"/> and waits
-    /// until the visible texts of the shell satisfy <paramref name="shows"/> (and the bound folder
-    /// <paramref name="folder"/>).
+    /// Signs in, seeds the server (and <paramref name="seed"/>), opens the window, goes to
+    /// <paramref name="route"/> and waits until the visible texts of the window satisfy
+    /// <paramref name="shows"/> (and the bound folder <paramref name="folder"/>).
     /// </summary>
-    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows, Func<string, bool>? folder = null)
+    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows, Func<string, bool>? folder = null,
+        Func<RunningServer, EmailVerifyOutcome, Task>? seed = null)
     {
         using var profile = new LauncherProfile();
         await using var server = await RunningServer.StartAsync();
         var deviceId = "dev-" + Guid.NewGuid().ToString("N")[..12];
         var signedIn = await SignInThroughViewAsync(server, deviceId);
         await SeedAsync(server, signedIn);
+        if (seed is not null) await seed(server, signedIn);
 
         var settings = new SettingsService();
         await settings.LoadAsync();
@@ -92,9 +99,9 @@ public sealed class MainWindowScreenTests
         }
     }
 
-    /// <summary>Every visible text of the shell (the current route's screen and the navigation).</summary>
+    /// <summary>Every visible text of the window (its banners, the current route's screen and the navigation).</summary>
     private static IReadOnlyList<string> VisibleTexts(MainWindow window) =>
-        window.Shell.GetVisualDescendants().OfType<TextBlock>()
+        window.GetVisualDescendants().OfType<TextBlock>()
             .Where(t => t.IsEffectivelyVisible && !string.IsNullOrWhiteSpace(t.Text))
             .Select(t => t.Text!)
             .ToList();
@@ -140,6 +147,21 @@ public sealed class MainWindowScreenTests
             joiningUserId = fay.GetProperty("userId").GetString(),
             joiningDeviceId = "dev-fay000001", joiningDeviceName = "Fay PC", joiningPlatform = "linux", joiningPublicKey = "pk-fay",
         });
+    }
+
+    /// <summary>
+    /// A new device, "Dana Tablet", asks to join Dana's account: it consumes an account invite of
+    /// "Photos" through the joining launcher's InviteService, which leaves a pending join request.
+    /// </summary>
+    private static async Task RequestJoinAsync(RunningServer server, EmailVerifyOutcome dana)
+    {
+        var invite = await PostAsync(server, dana.AccessToken, "/invites/create",
+            new { folderId = "fold-photos", createdByDeviceId = dana.DeviceId, createdByDeviceName = "Dana PC", expiresInMinutes = 60, scope = "account" });
+        Assert.True(InviteLinkBuilder.TryParseJoinUrl(invite.GetProperty("joinUrl").GetString(), out var inviteId, out var secret));
+        var consumed = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
+            inviteId, secret, "dev-tablet0001", "Dana Tablet", "linux", null, null, "pk-tablet", null);
+        Assert.True(consumed.IsSuccess, consumed.ErrorMessage);
+        Assert.Equal("pending_approval", consumed.Value!.Status);
     }
 
     /// <summary>A sign-in by e-mail code straight through the server's auth routes (another device).</summary>
