@@ -19,9 +19,9 @@ internal partial class Program
 
         internal Task<HttpResponseMessage> SendRenameAsync(CancellationToken ct)
         {
-            // The rename is sent as a JSON object with "from" as the old path and "to" as the new
-            // path.
-            var content = new StringContent(JsonSerializer.Serialize(new Dictionary<string, string> { ["from"] = renameSourceRelativePath, ["to"] = relativePath }), Encoding.UTF8, "application/json");
+            // The rename is sent as a JSON object with "oldRelativePath" as the old path and
+            // "newRelativePath" as the new path.
+            var content = new StringContent(JsonSerializer.Serialize(new Dictionary<string, string> { ["oldRelativePath"] = renameSourceRelativePath, ["newRelativePath"] = relativePath }), Encoding.UTF8, "application/json");
             return endpoint.httpClient.PostAsync(endpoint.serverUrl + "/rename", content, ct);
         }
     }

@@ -341,7 +341,7 @@ internal partial class Program
                 {
                     // Authority is re-checked on every retry attempt, not only the first.
                     LocalSnapshotReconcileGuard.EnsureCurrent(deleteIsSafe);
-                    var deletePayload = new { path = relativePath };
+                    var deletePayload = new { relativePath };
                     var deleteJson = JsonSerializer.Serialize(deletePayload);
                     var deleteContent = new StringContent(deleteJson, Encoding.UTF8, "application/json");
 
