@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text.Json;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -98,6 +100,28 @@ internal sealed class RunningServer : IAsyncDisposable
             await Task.Delay(100);
         }
         throw new TimeoutException("No sign-in code in the server log:\n" + Log);
+    }
+
+    /// <summary>
+    /// Creates the account (if new) and registers a device in it with the operator token, as the
+    /// agent registers; the device's access token.
+    /// </summary>
+    public async Task<string> RegisterDeviceAsync(string userId, string deviceId)
+    {
+        await OperatorPostAsync("/users/upsert", new { userId, email = userId + "@local.vellator", displayName = userId });
+        var registered = await OperatorPostAsync("/devices/register",
+            new { deviceId, userId, deviceName = deviceId, platform = "linux", publicKey = "pk-" + deviceId });
+        return JsonDocument.Parse(registered).RootElement.GetProperty("accessToken").GetString()!;
+
+        async Task<string> OperatorPostAsync(string path, object body)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
+            request.Headers.Add("X-Api-Token", "dev-token");
+            using var response = await Client.SendAsync(request);
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, $"POST {path}: {(int)response.StatusCode} {text}");
+            return text;
+        }
     }
 
     private void Append(string? line)

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Resilience;
 
@@ -124,10 +125,11 @@ public static class ShareLinkChunkedUploader {
     public sealed record Outcome(HttpStatusCode Status, string? ErrorBody, string? SuccessJson,
         string? E2eFragment = null, long? PlainSizeBytes = null, bool StaleOperation = false, bool NoResponse = false);
 
-    private sealed record BeginResponse(string UploadId, long ChunkSizeBytes, int TotalChunks, bool Reused = false);
-    private sealed record UploadLimitsResponse(long MaxUploadBytes);
+    private sealed record BeginResponse(string UploadId, long ChunkSizeBytes, int TotalChunks,
+        [property: JsonPropertyName("reusable")] bool Reused = false);
+    private sealed record UploadLimitsResponse([property: JsonPropertyName("max_upload_size_bytes")] long MaxUploadBytes);
     private sealed record LookupResponse(
-        string Status, string? ReasonCode, string ActivityId, string? Token, string? OriginalFileName,
+        string Status, string? ReasonCode, string ActivityId, [property: JsonPropertyName("public_token")] string? Token, string? OriginalFileName,
         long? SizeBytes, string? ContentHash, int EncryptionVersion, string? CreatedAtUtc,
         string? ExpiresAtUtc, string? RecipientEmail);
 
@@ -137,7 +139,7 @@ public static class ShareLinkChunkedUploader {
         Invalid,
         Incomplete
     }
-    private sealed record BeginRefusal(string? Code);
+    private sealed record BeginRefusal([property: JsonPropertyName("error")] string? Code);
     /// <summary>SHA-256 over the file, read once, as upper-case hex.</summary>
     public static async Task<string> ComputeContentHashAsync(string filePath, CancellationToken ct = default) {
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -178,7 +180,7 @@ public static class ShareLinkChunkedUploader {
             return new Outcome(HttpStatusCode.BadRequest, "Empty files cannot be shared as a link.", null);
         using var executor = await AuthenticatedRequestExecutor.CreateAsync(tokenProvider, clientFactory);
         if (executor is null) return new Outcome(HttpStatusCode.Unauthorized, "No usable account session.", null);
-        var jsonOpts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+        var jsonOpts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
         var requestPolicy = new RetryPolicy(MaxAttempts, 500, 8000, 2d, 0d);
 
         // The relay's share-link size ceiling comes from the server config — read it once up front
