@@ -35,6 +35,18 @@ public sealed class ContactRouteTests
         Assert.Contains("contact_unavailable", await refused.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task Removing_a_contact_id_that_names_no_account_answers_not_found()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var alice = await ShareLinkRouteTests.RegisterDeviceAsync(server, "alice", "alice-phone");
+
+        using var removed = await Send(server, HttpMethod.Delete, "/me/contacts/nobody-at-all", alice);
+
+        Assert.Equal(HttpStatusCode.NotFound, removed.StatusCode);
+        Assert.Contains("contact_not_found", await removed.Content.ReadAsStringAsync());
+    }
+
     private static async Task<(string InviteId, string Secret)> CreateContactInviteAsync(RunningServer server, string accessToken, string deviceId)
     {
         using var created = await Send(server, HttpMethod.Post, "/invites/create", accessToken,

@@ -2,6 +2,7 @@ using System.Data.Common;
 using Microsoft.AspNetCore.Routing;
 using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
+using VellaTor.Core.Transfers;
 using VellaTor.Server.Membership;
 
 namespace VellaTor.Server.Contacts;
@@ -192,12 +193,21 @@ internal static class ContactsEndpoints
             await using var connection = ServerDb.Create(metadataDbPath);
             await connection.OpenAsync(cancellationToken);
 
-            var removed = await ContactWrites.RemoveByContactUserIdAsync(
-                connection,
-                session.UserId,
-                target,
-                DateTimeOffset.UtcNow,
-                cancellationToken);
+            bool removed;
+            try
+            {
+                removed = await ContactWrites.RemoveByContactUserIdAsync(
+                    connection,
+                    session.UserId,
+                    target,
+                    DateTimeOffset.UtcNow,
+                    cancellationToken);
+            }
+            catch (ManualTransferE2eException)
+            {
+                // The pair lock refuses a contact id that names no account.
+                return Results.NotFound(new { error = "contact_not_found" });
+            }
             return removed
                 ? Results.Ok(new { status = "removed" })
                 : Results.NotFound(new { error = "contact_not_found" });
