@@ -102,7 +102,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, $"{apiBaseUrl.TrimEnd('/')}/upload/sessions");
+            using var req = new HttpRequestMessage(HttpMethod.Post, $"{apiBaseUrl.TrimEnd('/')}/upload-sessions");
             req.Headers.TryAddWithoutValidation("X-Account-Token", accessToken);
             // ConfigureAwait(false) means parsing may continue off the UI thread, so the result
             // must not touch controls.

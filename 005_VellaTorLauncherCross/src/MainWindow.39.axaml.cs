@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                                 return true;
                             }
                             return await http.PostAsJsonAsync(
-                                $"{serverUrl}/me/e2e-public-key",
+                                $"{serverUrl}/me/device-e2e-key",
                                 new DevicePublicKeyAuthority(
                                     pair.ExportPublicKeyBase64(),
                                     folderIds

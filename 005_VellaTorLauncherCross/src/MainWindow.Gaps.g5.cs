@@ -106,11 +106,24 @@ public partial class MainWindow
         return await _settingsService.SaveRecordGatedAsync(merged, Current);
     }
 
-    /// <summary>URLs of the relay's manual-files routes.</summary>
+    /// <summary>
+    /// The relay routes behind the transfers screen's manual-file paths: <c>received/{device}</c>
+    /// (with <c>includeHistory=1</c>) is the account's manual-transfer history, served at
+    /// <c>/manual-transfers/sent</c> in account scope (this device's sends and the account's other
+    /// devices' sends, those to this device among them); other paths stay under
+    /// <c>/manual-files/</c>, which no relay route serves.
+    /// </summary>
     internal static class ManualFilesApiUrls
     {
-        internal static string Build(string apiBaseUrl, string relativePath) =>
-            apiBaseUrl.Trim().TrimEnd('/') + "/manual-files/" + relativePath.TrimStart('/');
+        internal static string Build(string apiBaseUrl, string relativePath)
+        {
+            var baseUrl = apiBaseUrl.Trim().TrimEnd('/');
+            var path = relativePath.TrimStart('/');
+            var segments = path.Split('?')[0].Split('/');
+            return segments is ["received", var device]
+                ? ManualSentHistoryUrl(baseUrl, Uri.UnescapeDataString(device))
+                : baseUrl + "/manual-files/" + path;
+        }
     }
 
     /// <summary>

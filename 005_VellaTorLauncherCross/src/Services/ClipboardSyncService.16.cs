@@ -126,7 +126,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             using var cts = new CancellationTokenSource(ShortRequestTimeout);
             using var response = await GuardClipboardOperationAsync(
                 () => _httpClient.GetAsync(
-                    new Uri(new Uri(serverUrl), "api/v1/me/devices"),
+                    new Uri(new Uri(serverUrl), "me/devices"),
                     cts.Token));
             if (!response.IsSuccessStatusCode)
             {
