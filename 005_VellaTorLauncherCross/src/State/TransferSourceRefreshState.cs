@@ -22,9 +22,11 @@ public enum TransferSourceRefreshState
     Degraded,
     Fresh,
     Idle,
-    Loaded,
     NoSession,
     Ready,
     Unauthorized,
     Unavailable,
+
+    /// <summary>The transfers screen's name for a source read that succeeded.</summary>
+    Loaded = Succeeded,
 }
