@@ -612,8 +612,9 @@ public partial class MainWindow
     /// <summary>
     /// The device page's refresh: reads the account roster from the relay and applies it to the
     /// Devices page and the Send targets (through the clipboard reconcile, which guards the roster's
-    /// owner) and then lists the pending device join requests, or shows the page's error state when the roster cannot be read and nothing is shown
-    /// yet. <paramref name="reachedTerminalState"/> is called once the page shows a final state.
+    /// owner) and then lists the pending device join requests, or shows the page's error state when
+    /// the roster cannot be read and nothing is shown yet. <paramref name="reachedTerminalState"/> is
+    /// called once the page shows a final state.
     /// Nothing is applied once the account generation moved or the refresh was cancelled.
     /// </summary>
     private async Task RefreshDevicesCoreAsync(long generation, CancellationToken cancellationToken, Action reachedTerminalState)
