@@ -50,6 +50,40 @@ public sealed class ManualTransferSingleRouteTests
     }
 
     [Fact]
+    public async Task A_file_over_8_MiB_crosses_as_a_staged_body_the_003_stager_hands_off_and_is_delivered()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var (desk, laptop) = await Account.CreateAsync(server);
+        var source = Path.Combine(server.StorageRoot, "big.bin");
+        await File.WriteAllBytesAsync(source, System.Security.Cryptography.RandomNumberGenerator.GetBytes(9 * 1024 * 1024));
+        var prepared = await desk.Client.PrepareAsync(desk.Control, source, "big.bin", Guid.NewGuid().ToString("N"), "laptop-1", null, null, CancellationToken.None);
+        var identity = prepared.Envelope.Admission.Context.OperationId;
+        var admission = ManualTransferE2eProtocol.Header(prepared.Envelope.Admission);
+        var wire = await File.ReadAllBytesAsync(prepared.WirePath);
+        // As the uploader does after a stalled single POST: the body goes piecewise and the
+        // finalize names the staged body instead of carrying it.
+        ManualTransferStagedBody.NoteSinglePostStalled(identity);
+        var staged = await ManualTransferStagedBody.TrySendAsync(desk.Control, server.Client.BaseAddress!.ToString(), identity,
+            () => new MultipartFormDataContent(ManualTransferStagedBody.Boundary(identity))
+            {
+                { new ByteArrayContent(wire), "file", "big.bin" },
+                { new StringContent("laptop-1"), "receiverDeviceId" },
+                { new StringContent(identity), "clientTransferId" },
+                { new StringContent(JsonSerializer.Serialize(prepared.Envelope, ManualTransferE2eProtocol.Json), System.Text.Encoding.UTF8, "application/json"), "e2e" },
+            },
+            identity + "|" + admission,
+            id => desk.CallAsync(server, HttpMethod.Post, "/manual-transfers",
+                [(ManualTransferStagedBody.Header, id), ("X-VellaTor-Manual-E2E", "1"), ("X-VellaTor-Manual-Admission", admission)]),
+            null, CancellationToken.None);
+
+        Assert.NotNull(staged?.Response);
+        Assert.True(staged.Response.IsSuccessStatusCode, await staged.Response.Content.ReadAsStringAsync());
+        var transferId = (await staged.Response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        using var incoming = await laptop.CallAsync(server, HttpMethod.Get, "/manual-transfers/incoming?deviceId=laptop-1");
+        Assert.Contains(transferId, await incoming.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task A_file_offered_to_a_contact_is_accepted_on_its_device_and_delivered()
     {
         await using var server = await RunningServer.StartAsync(new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1" }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");

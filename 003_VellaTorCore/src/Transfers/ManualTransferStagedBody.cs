@@ -200,10 +200,10 @@ public static class ManualTransferStagedBody
             Environment.TickCount64 - remembered.At <
                 (remembered.Supported ? OfferedMemory : NotOfferedMemory).TotalMilliseconds)
             return remembered.Supported;
-        var key = baseUrl + Route;
         try
         {
-            using var response = await control.Invoke(() => new HttpRequestMessage(HttpMethod.Get, key + "/version"), ct).ConfigureAwait(false);
+            // The server's /version lists the capabilities it advertises.
+            using var response = await control.Invoke(() => new HttpRequestMessage(HttpMethod.Get, baseUrl + "/version"), ct).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
                 using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
@@ -246,7 +246,7 @@ public static class ManualTransferStagedBody
                 {
                     var request = new HttpRequestMessage(HttpMethod.Post, baseUrl + Route) { Content = JsonContent(new
                     {
-                        byteLength = total, contentType, clientKey,
+                        totalBytes = total, contentType, clientKey,
                     }) };
                     AddAdmission(request, finalizeShape);
                     return request;
@@ -374,10 +374,10 @@ public static class ManualTransferStagedBody
             throw new InvalidDataException("Staged body answer too large.");
         using var document = JsonDocument.Parse(data);
         var root = document.RootElement;
-        var id = root.TryGetProperty("uploadId", out var id2) && id2.ValueKind == JsonValueKind.String ? id2.GetString() : null;
+        var id = root.TryGetProperty("id", out var id2) && id2.ValueKind == JsonValueKind.String ? id2.GetString() : null;
         // A missing or non-numeric receivedBytes reads as 0.
         var received = root.TryGetProperty("receivedBytes", out var received2) && received2.ValueKind == JsonValueKind.Number ? received2.GetInt64() : 0;
-        var finalized = root.TryGetProperty("finalized", out var finalized2) && finalized2.ValueKind == JsonValueKind.True;
+        var finalized = root.TryGetProperty("consumed", out var finalized2) && finalized2.ValueKind == JsonValueKind.True;
         return (id, received, finalized);
     }
 
@@ -409,7 +409,7 @@ public static class ManualTransferStagedBody
         {
             using var document = JsonDocument.Parse(text);
             return document.RootElement.ValueKind == JsonValueKind.Object &&
-                document.RootElement.TryGetProperty("code", out var code) && code.ValueKind == JsonValueKind.String &&
+                document.RootElement.TryGetProperty("error", out var code) && code.ValueKind == JsonValueKind.String &&
                 refusals.Any(refusal => refusal.Status == response.StatusCode && refusal.Code == code.GetString());
         }
         catch (JsonException)

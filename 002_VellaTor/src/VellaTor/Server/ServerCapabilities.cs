@@ -142,6 +142,7 @@ internal static class ServerCapabilities
         capabilities.Add(ManualTransferBatchRecoveryV1);
         capabilities.Add(ManualContactBatchV1);
         capabilities.Add("manual-transfer-e2e-v2");
+        capabilities.Add(VellaTor.Core.Transfers.ManualTransferStagedBody.Capability);
         if (manualTransferBatchV2Enabled)
         {
             capabilities.Add(ManualTransferBatchV2);
