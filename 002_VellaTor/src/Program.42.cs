@@ -630,7 +630,7 @@ internal partial class Program
             (
                 new
                 {
-                    version = envelope.KeyVersion,
+                    keyVersion = envelope.KeyVersion,
                     ephemeralPublicKey = envelope.EphemeralPublicKey,
                     ciphertext = envelope.Ciphertext,
                     nonce = envelope.Nonce,

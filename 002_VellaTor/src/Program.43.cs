@@ -67,8 +67,8 @@ ORDER BY d.id;";
                     {
                         deviceId = reader.GetString(0),
                         e2ePublicKey = publicKey,
-                        e2ePublicKeyFingerprint = fingerprint,
-                        e2ePublicKeyRevision = revision
+                        recipientPublicKeyFingerprint = fingerprint,
+                        recipientPublicKeyRevision = revision
                     });
                 }
             }

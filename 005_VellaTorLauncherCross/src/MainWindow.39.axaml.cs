@@ -538,11 +538,11 @@ public partial class MainWindow : Window
                                     var sealedEnvelope = FolderKeyEnvelope.Wrap(folderKey, e2e, folderId, version, deviceId);
                                     payload.Add(new
                                     {
-                                        deviceId,
+                                        targetDeviceId = deviceId,
                                         ephemeralPublicKey = sealedEnvelope.EphemeralPublicKeyBase64,
                                         ciphertext = sealedEnvelope.CiphertextBase64,
                                         nonce = sealedEnvelope.NonceBase64,
-                                        envelopeFingerprint =
+                                        recipientPublicKeyFingerprint =
                                             FolderKeyGrantIdentity.FingerprintPublicKey(e2e)
                                     });
                                     deliveries.Add((deviceId, e2e));

@@ -393,7 +393,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                         continue;
                     }
                     var sealed_ = AccountKeyEnvelope.Wrap(key, device.E2ePublicKey, accountId, grants.KeyVersion, device.DeviceId);
-                    envelopes.Add(new { deviceId = device.DeviceId, ephemeralPublicKey = sealed_.EphemeralPublicKeyBase64, ciphertext = sealed_.CiphertextBase64, nonce = sealed_.NonceBase64, recipientPublicKeyFingerprint = fingerprint, recipientPublicKeyRevision = device.RecipientPublicKeyRevision });
+                    envelopes.Add(new { targetDeviceId = device.DeviceId, ephemeralPublicKey = sealed_.EphemeralPublicKeyBase64, ciphertext = sealed_.CiphertextBase64, nonce = sealed_.NonceBase64, recipientPublicKeyFingerprint = fingerprint, recipientPublicKeyRevision = device.RecipientPublicKeyRevision });
                 }
                 catch (Exception ex) { await RequireCurrentClipboardOperationAsync(); LogSyncErrorThrottled("Clipboard: failed to wrap account key for device " + device.DeviceId + ": " + FormatExceptionForLog(ex)); }
             }
