@@ -42,8 +42,9 @@ internal sealed class RunningServer : IAsyncDisposable
         return Path.Combine(repoRoot, "002_VellaTor", "bin", configuration, framework, "VellaTor.Server.dll");
     }
 
-    /// <summary>Starts the server and waits until it answers HTTP (at most 90 s).</summary>
-    public static async Task<RunningServer> StartAsync()
+    /// <summary>Starts the server and waits until it answers HTTP (at most 90 s); "{port}" in an extra
+    /// argument stands for the port picked here (e.g. a public URL of this server).</summary>
+    public static async Task<RunningServer> StartAsync(params string[] extraArgs)
     {
         var storageRoot = LauncherProfile.TempDir("server");
         var port = FreePort();
@@ -57,6 +58,7 @@ internal sealed class RunningServer : IAsyncDisposable
         };
         foreach (var arg in new[] { serverDll, "--port", port.ToString(), "--storage", storageRoot })
             start.ArgumentList.Add(arg);
+        foreach (var arg in extraArgs) start.ArgumentList.Add(arg.Replace("{port}", port.ToString()));
         foreach (var key in start.Environment.Keys.Where(k => k.StartsWith("VELLATOR_", StringComparison.Ordinal)).ToList())
             start.Environment.Remove(key);
 

@@ -128,7 +128,7 @@ internal sealed partial class ContactClipboardCoordinator
         {
             var transcript = ContactClipboardDeviceGrantTranscript.Create(
                 _relayDomain, joinRequestId, _localParticipantId, joiningDeviceId,
-                joiningDevicePublicKeyBase64, grantingDevice.DeviceId, grantingDevice.PublicKeyBase64);
+                joiningDevicePublicKeyBase64, _wire.DeviceId, grantingDevice.PublicKeyBase64);
             // The code the user compared must equal the transcript code after normalisation. A
             // mismatch fails before anything is stored or sent.
             if (!transcript.SecurityCode().Equals(NormalizeSecurityCode(comparedJoiningDeviceCode), StringComparison.Ordinal))
@@ -517,9 +517,8 @@ internal sealed partial class ContactClipboardCoordinator
                 RequestFinal: IsFinalClientRejection(presentation.Error) ||
                               KeySetAbsent(presentation.Error));
         var presented = presentation.Value;
-        // The grant must be addressed to the device that owns the directory's signing key.
-        if (!presented.Grant.RecipientDeviceId.Equals(DeviceKeyRegistry.KeyDeviceId(localDirectory.Value.SigningKey),
-                StringComparison.OrdinalIgnoreCase))
+        // The grant must be addressed to this device, under the id the relay knows it by.
+        if (!presented.Grant.RecipientDeviceId.Equals(_wire.DeviceId, StringComparison.Ordinal))
             return new ContactClipboardDeviceGrantOutcome(ContactClipboardDeviceGrantStatus.Failed, "security_unavailable");
         var keySet = _securityStore.LoadKeySet(_relayDomain, _localParticipantId);
         if (keySet.Status != ContactSecurityLoadStatus.Ready || keySet.KeySet is null)

@@ -1,0 +1,93 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using VellaTor.Core.Crypto;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
+using VellaTor.Launcher.Cross.Services.ContactSecurity;
+
+namespace VellaTor.Launcher.Tests;
+
+/// <summary>
+/// The launcher's ContactClipboardCoordinator against the real server: the desk approves the
+/// laptop's pending join request with the compared code and seals the account's contact key set
+/// to it (PUT /contact-clipboard/v1/me/device-grants/{id}), which the server stores.
+/// </summary>
+public sealed class ContactDeviceGrantTests
+{
+    [Fact]
+    public async Task The_desks_approval_seals_the_key_set_to_the_joining_laptop_and_the_server_stores_the_grant()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        var participant = Guid.NewGuid();
+        var userId = participant.ToString("N");
+        using var deskKey = DeviceKeyPair.Generate();
+        using var laptopKey = DeviceKeyPair.Generate();
+        var deskToken = await RegisterAsync(server, userId, "desk-1", deskKey);
+        var desk = Coordinator(server, relay, participant, "desk-1", deskToken);
+        Assert.True((await desk.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+
+        // The laptop of the account asks to join through the desk's account invite.
+        await RegisterAsync(server, userId, "laptop-1", laptopKey);
+        await Operator(server, "/folders/create", new { folderId = "f-" + userId[..8], userId, displayName = "Home" });
+        using var invite = await Send(server, deskToken, HttpMethod.Post, "/invites/create",
+            new { folderId = "f-" + userId[..8], scope = "account", createdByDeviceId = "desk-1", createdByDeviceName = "desk-1" });
+        var joinUrl = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        using var consumed = await server.Client.PostAsJsonAsync("/invites/consume", new
+        {
+            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'),
+            inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]),
+            expectScope = "account", joiningDeviceId = "laptop-1", joiningDeviceName = "laptop-1", joiningPlatform = "linux",
+            joiningPublicKey = "pk", joiningE2ePublicKey = laptopKey.PublicKeyBase64,
+        });
+        Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
+        var joinRequestId = Guid.ParseExact((await consumed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinRequestId").GetString()!, "N");
+        // The code the laptop shows and the user types on the desk; the transcript names both
+        // devices by the ids the server knows them by.
+        var code = ContactClipboardDeviceGrantTranscript.Create(relay, joinRequestId, participant, "laptop-1", laptopKey.PublicKeyBase64,
+            "desk-1", deskKey.PublicKeyBase64).SecurityCode();
+
+        var approved = await desk.ApproveJoiningDeviceAsync(joinRequestId, "laptop-1", laptopKey.PublicKeyBase64, code, deskKey, CancellationToken.None);
+        var state = await new ContactClipboardWireClient(server.Url, deskToken, "desk-1", (_, timeout) => new HttpClient { Timeout = timeout })
+            .GetOwnDeviceGrantStateAsync(joinRequestId, CancellationToken.None);
+
+        Assert.Equal(ContactClipboardDeviceGrantStatus.ApprovedByGrant, approved.Status);
+        Assert.Equal(code, approved.SecurityCode);
+        Assert.True(state.Succeeded, state.Error?.Code);
+    }
+
+    private static ContactClipboardCoordinator Coordinator(RunningServer server, string relay, Guid participant, string deviceId, string token)
+    {
+        var store = new ContactSecurityStore(LauncherProfile.TempDir("contact-security-" + deviceId));
+        var wire = new ContactClipboardWireClient(server.Url, token, deviceId, (_, timeout) => new HttpClient { Timeout = timeout });
+        return new ContactClipboardCoordinator(store, wire, relay, participant);
+    }
+
+    private static async Task<string> RegisterAsync(RunningServer server, string userId, string deviceId, DeviceKeyPair key)
+    {
+        await Operator(server, "/users/upsert", new { userId, email = userId + "@local.vellator", displayName = userId });
+        var registered = await Operator(server, "/devices/register", new
+        {
+            deviceId, userId, deviceName = deviceId, platform = "linux", publicKey = "pk",
+            e2eSupported = true, e2ePublicKey = key.PublicKeyBase64, clipboardE2eSupported = true,
+        });
+        return registered.GetProperty("accessToken").GetString()!;
+    }
+
+    private static async Task<JsonElement> Operator(RunningServer server, string path, object body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
+        request.Headers.Add("X-Api-Token", "dev-token");
+        using var response = await server.Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"POST {path}: {(int)response.StatusCode} {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private static Task<HttpResponseMessage> Send(RunningServer server, string token, HttpMethod method, string path, object body)
+    {
+        var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body) };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return server.Client.SendAsync(request);
+    }
+}
