@@ -15,7 +15,9 @@ internal enum ContactClipboardSecurityState
     PeerNotProvisioned,
     TemporarilyUnavailable,
     TrustBindingRejected,
-    LocalAccepted,
-    Mutual,
     Upgraded,
+    // The names the send and apply gates use for a pinned (trusted on first use) and a verified
+    // contact key, the two states the security inspection gives a usable contact.
+    LocalAccepted = Tofu,
+    Mutual = Verified,
 }

@@ -10,9 +10,10 @@ namespace VellaTor.Launcher.Tests;
 /// <summary>
 /// The launcher's ContactClipboardCoordinator against the real server: the desk approves the
 /// laptop's pending join request with the compared code and seals the account's contact key set
-/// to it (PUT /contact-clipboard/v1/me/device-grants/{id}), which the server stores.
+/// to it (PUT /contact-clipboard/v1/me/device-grants/{id}), which the server stores; a contact's
+/// clipboard offer reaches the other contact's incoming list.
 /// </summary>
-public sealed class ContactDeviceGrantTests
+public sealed class ContactClipboardCoordinatorTests
 {
     [Fact]
     public async Task The_desks_approval_seals_the_key_set_to_the_joining_laptop_and_the_server_stores_the_grant()
@@ -54,6 +55,45 @@ public sealed class ContactDeviceGrantTests
         Assert.Equal(ContactClipboardDeviceGrantStatus.ApprovedByGrant, approved.Status);
         Assert.Equal(code, approved.SecurityCode);
         Assert.True(state.Succeeded, state.Error?.Code);
+    }
+
+    [Fact]
+    public async Task A_clipboard_offer_sent_by_one_contacts_coordinator_reaches_the_others_incoming_list()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        var (alice, aliceToken) = await SoloAsync(server, relay, "alice-1");
+        var (bob, bobToken) = await SoloAsync(server, relay, "bob-1");
+        using var invite = await Send(server, aliceToken, HttpMethod.Post, "/invites/create", new { scope = "contact", createdByDeviceId = "alice-1", createdByDeviceName = "alice-1" });
+        var joinUrl = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        using var accepted = await Send(server, bobToken, HttpMethod.Post, "/invites/consume", new
+        {
+            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'),
+            inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]),
+            expectScope = "contact", joiningUserId = bob.Participant.ToString("N"), joiningDeviceId = "bob-1", joiningDeviceName = "bob-1",
+            joiningPlatform = "linux", joiningPublicKey = "pk",
+        });
+        Assert.True(accepted.IsSuccessStatusCode, await accepted.Content.ReadAsStringAsync());
+
+        using var bundle = VellaTor.Core.Clipboard.ClipboardBundle.Create("hello bob");
+        var offerId = Guid.NewGuid();
+        var sent = await alice.Coordinator.SendAsync(bundle, bob.Participant, "alice-1", offerId, new ContactClipboardSendLease(), CancellationToken.None);
+        var incoming = await bob.Coordinator.ListIncomingAsync(CancellationToken.None);
+
+        Assert.True(sent.Status == ContactClipboardOperationStatus.Succeeded, sent.ErrorCode);
+        var offer = Assert.Single(incoming.Value!.Items);
+        Assert.Equal(offerId, offer.ParsedOfferId);
+        Assert.Equal(alice.Participant, offer.ParsedSenderId);
+    }
+
+    private static async Task<((ContactClipboardCoordinator Coordinator, Guid Participant) Account, string Token)> SoloAsync(RunningServer server, string relay, string deviceId)
+    {
+        var participant = Guid.NewGuid();
+        using var key = DeviceKeyPair.Generate();
+        var token = await RegisterAsync(server, participant.ToString("N"), deviceId, key);
+        var coordinator = Coordinator(server, relay, participant, deviceId, token);
+        Assert.True((await coordinator.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+        return ((coordinator, participant), token);
     }
 
     private static ContactClipboardCoordinator Coordinator(RunningServer server, string relay, Guid participant, string deviceId, string token)
