@@ -11,7 +11,7 @@ namespace VellaTor.Launcher.Tests;
 /// The launcher's ContactClipboardCoordinator against the real server: the desk approves the
 /// laptop's pending join request with the compared code and seals the account's contact key set
 /// to it (PUT /contact-clipboard/v1/me/device-grants/{id}), which the server stores; a contact's
-/// clipboard offer reaches the other contact's incoming list.
+/// clipboard offer is copied by the other contact.
 /// </summary>
 public sealed class ContactClipboardCoordinatorTests
 {
@@ -58,7 +58,7 @@ public sealed class ContactClipboardCoordinatorTests
     }
 
     [Fact]
-    public async Task A_clipboard_offer_sent_by_one_contacts_coordinator_reaches_the_others_incoming_list()
+    public async Task A_clipboard_offer_sent_by_one_contacts_coordinator_is_copied_by_the_others()
     {
         await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
         var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
@@ -83,7 +83,18 @@ public sealed class ContactClipboardCoordinatorTests
         Assert.True(sent.Status == ContactClipboardOperationStatus.Succeeded, sent.ErrorCode);
         var offer = Assert.Single(incoming.Value!.Items);
         Assert.Equal(offerId, offer.ParsedOfferId);
-        Assert.Equal(alice.Participant, offer.ParsedSenderId);
+        // Bob compares Alice's code and confirms her key, as the contact's security view asks, and
+        // copies the offer.
+        var aliceSecurity = await bob.Coordinator.InspectSecurityAsync(alice.Participant, CancellationToken.None);
+        bob.Coordinator.ConfirmSecurity(aliceSecurity, verified: true, explicitRiskAcknowledgement: false);
+        string? copied = null;
+        var applied = await bob.Coordinator.AcceptAndCopyAsync(offer,
+            (received, _) => { copied = received.PlainText; return Task.FromResult(true); }, CancellationToken.None);
+        var sentList = await alice.Coordinator.ListSentAsync(CancellationToken.None);
+
+        Assert.True(applied.Status == ContactClipboardOperationStatus.Succeeded, applied.ErrorCode);
+        Assert.Equal("hello bob", copied);
+        Assert.Equal("copied", Assert.Single(sentList.Value!.Items).State);
     }
 
     private static async Task<((ContactClipboardCoordinator Coordinator, Guid Participant) Account, string Token)> SoloAsync(RunningServer server, string relay, string deviceId)

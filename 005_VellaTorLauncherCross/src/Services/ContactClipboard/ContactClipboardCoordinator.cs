@@ -1401,6 +1401,7 @@ internal sealed partial class ContactClipboardCoordinator
 
         try
         {
+            await StageClaimedContentAsync(claimed, attemptId, claimToken, security.RemoteKeySet, cancellationToken);
             // Content that the credential cache cannot return as validated is a retryable
             // receipt_invalid. Nothing is written in that case.
             using var bundle = ContactClipboardCredentialCache.TryGetValidatedContent(claimed);
@@ -1487,6 +1488,49 @@ internal sealed partial class ContactClipboardCoordinator
             // ZeroMemory on a null token is a no-op, because a null array converts to an empty
             // span. The claim token is therefore cleared on every path out of the try.
             CryptographicOperations.ZeroMemory(claimToken);
+        }
+    }
+
+    /// <summary>
+    /// Reads the claimed offer's sealed content under its claim, opens it with this device's key set
+    /// against the sender's key set the security check pinned, and keeps it as this device's
+    /// validated content; the apply journal then names this attempt, ready to write. Any failure
+    /// leaves no validated content, which the caller reports.
+    /// </summary>
+    private async Task StageClaimedContentAsync(
+        ContactClipboardOfferDto claimed, Guid attemptId, byte[] claimToken,
+        VellaTor.Core.Crypto.ContactClipboardPublicKeySet sender, CancellationToken cancellationToken)
+    {
+        var content = await _wire.GetContentAsync(
+            claimed, attemptId, ContactClipboardCanonical.Base64Url(claimToken), cancellationToken);
+        CheckGrantCurrent(cancellationToken);
+        if (!content.Succeeded || content.Value is null)
+            return;
+        try
+        {
+            using (var localPrivateKey = LoadLocalPrivateKey())
+            {
+                var opened = ContactClipboardEnvelope.Open(claimed.ToEnvelope(content.Value), sender, localPrivateKey);
+                using var bundle = DecodeAndZero(opened.CanonicalBundle);
+                var journal = new VellaTor.Core.Crypto.ContactClipboardApplyJournalEntry(
+                    _relayDomain, _localParticipantId, claimed.ParsedOfferId, attemptId, claimed.ParsedEnvelopeDigest,
+                    ContactClipboardApplyState.Claimed, 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), claimToken.ToArray());
+                if (!GuardGrantMutation(cancellationToken, () =>
+                        _securityStore.StartJournal(journal).Status is ContactSecurityMutationStatus.Created))
+                    return;
+                ContactClipboardCredentialCache.Retain(claimed, claimToken, bundle);
+            }
+            // Claimed, then ready with validated content, then the write begins.
+            var ready = TryGetApplyJournal(claimed, out var started) && started is not null
+                ? Advance(started, ContactClipboardApplyState.Ready) : null;
+            if (ready is not null)
+                Advance(ready, ContactClipboardApplyState.WriteStarted);
+        }
+        catch (Exception ex) when (ex is CryptographicException or FormatException or InvalidDataException
+                                       or ArgumentException)
+        {
+            Telemetry.AddBreadcrumb("[contact-clipboard] claimed content did not open: " + ex.GetType().Name,
+                "contact-clipboard");
         }
     }
 

@@ -394,6 +394,30 @@ internal sealed partial class ContactSecurityStore
     }
 
     /// <summary>
+    /// Starts the apply journal of one received offer with <paramref name="entry"/> (an attempt that
+    /// holds its claim). An entry of the same attempt already kept is Unchanged; one of another
+    /// attempt is Blocked.
+    /// </summary>
+    public ContactSecurityMutationResult StartJournal(ContactClipboardApplyJournalEntry entry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        lock (_gate)
+        {
+            if (!TryJournalKey(entry.RelayDomain, entry.OwnerParticipantId, entry.OfferId, out var key) ||
+                !ValidJournal(entry, entry.RelayDomain, entry.OwnerParticipantId, entry.OfferId) ||
+                !TryRead<ContactClipboardApplyJournalEntry>(JournalFileName, ContactSecurityStoragePhase.Mutation, out var rows))
+                return new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+            if (rows.TryGetValue(key, out var current) && current is not null)
+                return new ContactSecurityMutationResult(current.ApplyAttemptId == entry.ApplyAttemptId
+                    ? ContactSecurityMutationStatus.Unchanged : ContactSecurityMutationStatus.Blocked, current.Revision);
+            rows[key] = entry;
+            return TryWrite(JournalFileName, rows)
+                ? new ContactSecurityMutationResult(ContactSecurityMutationStatus.Created, entry.Revision)
+                : new ContactSecurityMutationResult(ContactSecurityMutationStatus.Unavailable, 0);
+        }
+    }
+
+    /// <summary>
     /// Compare-and-set of the entry's state on <paramref name="expectedRevision"/>: a transition the
     /// journal does not allow is Blocked, a repeat of the current state Unchanged, another revision
     /// Stale.
