@@ -13,6 +13,7 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
+using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 
@@ -639,6 +640,13 @@ public partial class MainWindow : Window
 
     private void ShowSignOutConfirm(bool anonymousWarning)
     {
+        // The dialog's texts follow the language like the skip-email warning's.
+        SignOutWarnTitleText.Bind(TextBlock.TextProperty, TrExtension.Binding("Main_SignOutWarnTitle"));
+        SignOutWarnSubtitleText.Bind(TextBlock.TextProperty, TrExtension.Binding("Main_SignOutWarnSubtitle"));
+        SignOutWarnWarningText.Bind(TextBlock.TextProperty, TrExtension.Binding("Main_SignOutWarnWarning"));
+        SignOutConfirmTitleText.Bind(TextBlock.TextProperty, TrExtension.Binding("Main_SignOutConfirmTitle"));
+        SignOutConfirmSubtitleText.Bind(TextBlock.TextProperty, TrExtension.Binding("Main_SignOutConfirmSubtitle"));
+        SignOutConfirmBodyText.Bind(TextBlock.TextProperty, TrExtension.Binding("Main_SignOutConfirmBody"));
         SignOutWarnTitleText.IsVisible = anonymousWarning;
         SignOutWarnSubtitleText.IsVisible = anonymousWarning;
         SignOutWarnWarningText.IsVisible = anonymousWarning;

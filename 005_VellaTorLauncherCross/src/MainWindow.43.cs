@@ -122,6 +122,10 @@ public partial class MainWindow : Window
                         ForgetDeliveryReceiptsForAccountChange();
 
                         _accountEmail = null;
+                        // The relay retired this device id above; the next sign-in registers a
+                        // new one, as a re-home does (a retired id stays refused to other accounts).
+                        _deviceId = Guid.NewGuid().ToString("N");
+                        VellaTor.Core.Diagnostics.ProductAnalytics.Configure(_deviceId, null, _planState?.Plan);
                         _lastDeviceLinkMint = null;          // a new account needs its own link mint
                         _lastAccountLinkInvite = null;       // a new account needs its own invitation
                         // Marking the sign-out as deliberate before saving settings keeps the

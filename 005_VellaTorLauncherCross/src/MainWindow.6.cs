@@ -521,6 +521,81 @@ public partial class MainWindow : Window
         InviteEmailOverlay.IsVisible = false;
     }
 
+    /// <summary>
+    /// The invite overlay's Create: an invite to the chosen folder with the chosen role (and the
+    /// optional recipient address) through InviteService, its folder key sealed for the link, and
+    /// the link shown in the invite dialog. A newer open or close of the overlay drops the result.
+    /// </summary>
+    private async void InviteCreateClicked(object? sender, RoutedEventArgs e)
+    {
+        var folderId = _inviteFolderIdOverride;
+        if (string.IsNullOrWhiteSpace(folderId)) return;
+        void ShowStatus(string text)
+        {
+            InviteEmailStatusText.Text = text;
+            InviteEmailStatusText.IsVisible = true;
+        }
+        if (!TryNormalizeOptionalEmail(InviteEmailTextBox.Text, out var email))
+        {
+            ShowStatus(VellaTor.Core.Localization.Loc.T("SignIn_Status_InvalidEmail"));
+            return;
+        }
+        if (IsOwnAccountEmail(email, _accountEmail))
+        {
+            ShowStatus(VellaTor.Core.Localization.Loc.T("Main_InviteRecipientIsSelf"));
+            return;
+        }
+        var generation = _inviteScenarioGeneration;
+        var context = CaptureTransferContext();
+        bool Current() => generation == _inviteScenarioGeneration && !_isClosing && IsCurrentTransferContext(context);
+        var apiBaseUrl = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+        InviteCreateButton.IsEnabled = false;
+        try
+        {
+            var accessToken = await _auth.ResolveFreshAccountAccessTokenAsync(apiBaseUrl, BuildSessionCandidateFolders());
+            if (!Current()) return;
+            if (string.IsNullOrWhiteSpace(accessToken))
+            {
+                ShowStatus(VellaTor.Core.Localization.Loc.T("Main_DeviceNotSignedIn"));
+                return;
+            }
+            var inviteService = new InviteService(apiBaseUrl, string.Empty, AppendLog);
+            var role = _inviteRoleOverride ?? FolderRole.Reader;
+            var created = await inviteService.CreateInviteAsync(
+                folderId, _deviceId, EnsureLocalDeviceName(), 60 * 24 * 7,
+                accessToken: accessToken,
+                folderRole: ContactFolderVocabulary.ToShareableWireRole(role),
+                email: email);
+            if (!Current()) return;
+            if (!created.IsSuccess || created.Value is null)
+            {
+                ShowStatus(created.FailureReason == InviteFailureReason.AuthRejected
+                    ? VellaTor.Core.Localization.Loc.T("Main_DeviceNotSignedIn")
+                    : VellaTor.Core.Localization.Loc.T("Main_LinkFailedTryAgain"));
+                return;
+            }
+            // The folder key travels sealed with the invite; its secret rides in the link's fragment.
+            var wrapSecret = await TryUploadInviteEnvelopeAsync(inviteService, folderId, created.Value, accessToken);
+            if (!Current()) return;
+            var joinUrl = AppendWrapSecretToJoinUrl(created.Value.JoinUrl, wrapSecret ?? string.Empty);
+            InviteEmailOverlay.IsVisible = false;
+            AppendUserLog($"Created an invite link to folder '{folderId}'.");
+            var dialog = new InviteDialog();
+            dialog.SetGrantedRole(role);
+            dialog.SetInviteData(QrCodeGenerator.GenerateQrCode(joinUrl), joinUrl, created.Value.ExpiresAtUtc,
+                created.Value.InviteId, apiBaseUrl, null, created.Value.ShortCode, accessToken);
+            if (email is not null)
+                dialog.SetEmailStatus(email, created.Value.EmailSent, created.Value.EmailPending);
+            dialog.LinkCopySucceeded += () => ShowToast(
+                VellaTor.Core.Localization.Loc.T("Main_ToastTitle_Link"), VellaTor.Core.Localization.Loc.T("Invite_Copied"));
+            await dialog.ShowDialog(this);
+        }
+        finally
+        {
+            InviteCreateButton.IsEnabled = true;
+        }
+    }
+
     private void InviteEmailTextChanged(object? sender, TextChangedEventArgs e)
     {
         var trimmed = (InviteEmailTextBox.Text ?? string.Empty).Trim();

@@ -301,6 +301,33 @@ public partial class MainWindow : Window
         _dashboard.FolderRecoverDeletedClicked += OnRecoverDeletedClick;
         _dashboard.FolderOpenFailed += FolderOpenFailed;
         _dashboard.IncomingSaveClicked += OnSaveIncomingFileClick;
+        _dashboard.FolderUseExistingLocalCopyClicked += OnRebindFolderClick;
+        _dashboard.FolderEnableHereClicked += (s, _) => RowMenuEnableHereRequested(s, (s as Control)?.Tag?.ToString() ?? string.Empty);
+
+        // The Folders page: header commands, and row commands whose row holds its folder.
+        _folderMembersView.AddFolderRequested += AddFolderClicked;
+        _folderMembersView.JoinFolderRequested += JoinFolderClicked;
+        _folderMembersView.FolderOpenFailed += FolderOpenFailed;
+        _folderMembersView.FolderDetailsRequested += (s, _) => OpenFolderDetailFromControl(RowFolderId(s), s as IInputElement);
+        _folderMembersView.ManageMembersRequested += (s, _) => ManageMembersRequestedFromFolderMembersView(_folderMembersView, RowFolderId(s));
+        _folderMembersView.FolderEnableHereClicked += (s, _) => RowMenuEnableHereRequested(s, RowFolderId(s));
+        _folderMembersView.FolderReselectClicked += (s, _) => RowMenuReselectFolderRequested(s, RowFolderId(s));
+        _folderMembersView.FolderScopeClicked += (s, _) => ScopeFolderClicked(s, RowFolderId(s));
+        _folderMembersView.FolderShareClicked += (s, _) => InviteFolderClicked(s, RowFolderId(s));
+        _folderMembersView.FolderRenameClicked += (s, _) => RenameFolderClicked(s, RowFolderId(s));
+        _folderMembersView.FolderRemoveClicked += (s, _) => RemoveFolderClicked(s, RowFolderId(s));
+        FolderAccessDrawerHost.SaveRequested += FolderAccessSaveRequested;
+        FolderAccessDrawerHost.AddPeopleRequested += FolderAccessAddPeopleRequested;
+        FolderAccessDrawerHost.CloseRequested += (_, _) => CloseFolderAccessDrawer();
+        MembershipPickerHost.SaveRequested += MembershipPickerSaveRequested;
+        MembershipPickerHost.EmailInviteRequested += MembershipPickerEmailInviteRequested;
+        MembershipPickerHost.CloseRequested += (_, _) => CloseMembershipPicker();
+        FolderScopeDoneButton.Click += (_, _) => SaveFolderScope();
+
+        // Share links and joins.
+        ShareLinkRevokeButton.Click += (_, _) => RevokeShareLinkAsync();
+        JoiningCodeMatchesButton.Click += (_, _) => _joiningCodeConfirmation?.TrySetResult(true);
+        WaitingForApprovalCompleteJoinButton.Click += (_, _) => ResumeJoinAfterCancellationApprovalWon();
 
         _settingsView.SettingsSaved += OnSettingsSaved;
         _settingsView.CheckSyncStatusRequested += OnCheckSyncStatusRequested;
@@ -312,6 +339,8 @@ public partial class MainWindow : Window
         _settingsView.RemoteAccessToggled += OnRemoteAccessToggled;
         _settingsView.SignOutRequested += OnSignOutRequested;
         _settingsView.StartOverRequested += OnStartOverRequested;
+        _settingsView.AddEmailRequested += (_, _) => OpenSignInDialog();
+        _settingsView.UseLinkRequested += (_, _) => OpenSignInDialog(preferLink: true);
 
         _manualSendView.SendRequested += OnManualFileSendRequested;
         _manualSendView.ClipboardSnapshotRequested += OnSendClipboardCaptureRequested;
@@ -323,6 +352,13 @@ public partial class MainWindow : Window
         _manualSendView.ShareLinkCopyRequested += OnSendViewCopyShareLink;
         _manualSendView.ShareLinkRevealFileRequested += OnSendViewRevealShareFile;
         _manualSendView.ShareLinkRevokeRequested += OnSendViewRevokeShareLink;
+        _manualSendView.CancelSendRequested += CancelClicked;
+        _manualSendView.RetrySendRequested += RetryClicked;
+        _manualSendView.ShareLinkRequested += UploadShareLinksClicked;
+        _manualSendView.ShareLinkDetailsRequested += InlineShareLinkRefreshAccessClicked;
+        _manualSendView.FinishedOperationDismissed += OnSendPanelClosed;
+        _manualSendView.FilePickerFailed += InlineShareLinksChanged;
+        _manualSendView.KeyRecoveryRequested += InlineSessionRecoveryClicked;
 
         _devicesView.AddDeviceRequested += AddDeviceRequestedFromDevicesView;
         _devicesView.JoinRequested += JoinRequestedFromDevicesView;
@@ -346,6 +382,10 @@ public partial class MainWindow : Window
         SignInDialogView.InviteLinkPasted += OnInviteLinkPasted;
     }
 
+    /// <summary>The folder of a Folders-page row control (its DataContext is the row's folder).</summary>
+    private static string RowFolderId(object? sender)
+        => ((sender as Control)?.DataContext as FolderViewModel)?.FolderId ?? string.Empty;
+
     /// <summary>An upgrade moment's "See plans" opens the plans screen for that moment.</summary>
     private void MomentSeePlans(object? sender, UpgradeMomentCtaEventArgs e) => OnUpgradeMomentCtaRequested(sender, e);
 
@@ -365,7 +405,7 @@ public partial class MainWindow : Window
     private Button ImportantLogsFilterButton => ViewControl<Button>("ImportantLogsFilterButton");
     private Button RawLogsButton => ViewControl<Button>("RawLogsButton");
     private Button RelayGetMoreSpaceButton => ViewControl<Button>("RelayGetMoreSpaceButton");
-    private Button SendFileButton => ViewControl<Button>("SendFileButton");
+    private Button SendFileButton => ViewControl<Button>("SendButton");
     private Button StartButton => ViewControl<Button>("StartButton");
     private Button StopButton => ViewControl<Button>("StopButton");
     private Button SyncAttentionActionButton => ViewControl<Button>("SyncAttentionActionButton");

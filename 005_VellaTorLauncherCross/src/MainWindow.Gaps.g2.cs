@@ -664,6 +664,10 @@ public partial class MainWindow
             rosterFailure: reason => failure = reason,
             cancellationToken: cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
+        // With the roster read, the account's pending device join requests are listed and the
+        // first one prompted (the approval overlay and the join-request banner).
+        if (applied && current())
+            await MaybePromptPendingJoinAsync(new InviteService(server, string.Empty, AppendLog), server, accessToken, cancellationToken, current);
         if (applied || !current())
             return;
         if (failure is { } reason)
