@@ -63,6 +63,10 @@ public partial class MainWindow
                         SetFolderScopeStatus(Loc.T("Main_ScopeThisDeviceStillOff"), true, true);
                         return;
                     }
+                    // A new folder's add ends here: its scope stands as the server holds it, so
+                    // its agent starts now, as after a saved change.
+                    if (_scopeRequiresSource)
+                        StartAgentsForDiscoveredFolders(accessToken, folderId);
                     CloseFolderScopeOverlay();
                     return;
                 }

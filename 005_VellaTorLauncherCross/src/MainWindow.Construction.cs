@@ -95,6 +95,7 @@ public partial class MainWindow : Window
         _contactStore = new ContactFolderSnapshotStore();
         // The home page lists the window's folder rows (its row template binds to each row).
         _dashboard.FindControl<ItemsControl>("FoldersList")!.ItemsSource = _folderViewModels;
+        FolderScopeDeviceList.ItemsSource = _scopeDevices;
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(DashboardViewContent));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(SendViewContent));
         Shell.RegisterRoute(TransfersRoute, new Lazy<Control>(TransfersViewContent));
