@@ -116,7 +116,9 @@ public partial class MainWindow : Window
         _shareLinkCoordinator = new ShareLinkCoordinator(
             ResolveAccountBearerAsync,
             BuildAccountBearerClient,
-            accountGenerationGate: _accountGeneration);
+            resolveAccountSession: ResolveCandidateAccountSessionAsync,
+            accountGenerationGate: _accountGeneration,
+            persistCompletedLink: Callbacks.Instance.RecordShareLinkLocally);
         _syncCheck = new SyncCheckService(_auth, AppendLog);
         _settingsStore = new SettingsStore(_settingsService);
         // The single-collection send: its runner, its durable store and the send view's File tab.

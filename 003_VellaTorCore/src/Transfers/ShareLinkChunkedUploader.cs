@@ -125,7 +125,8 @@ public static class ShareLinkChunkedUploader {
         string? E2eFragment = null, long? PlainSizeBytes = null, bool StaleOperation = false, bool NoResponse = false);
 
     private sealed record BeginResponse(string UploadId, long ChunkSizeBytes, int TotalChunks, bool Reused = false);
-    private sealed record UploadLimitsResponse(long MaxUploadBytes);
+    private sealed record UploadLimitsResponse(
+        [property: System.Text.Json.Serialization.JsonPropertyName("max_upload_size_bytes")] long MaxUploadBytes);
     private sealed record LookupResponse(
         string Status, string? ReasonCode, string ActivityId, string? Token, string? OriginalFileName,
         long? SizeBytes, string? ContentHash, int EncryptionVersion, string? CreatedAtUtc,

@@ -481,6 +481,8 @@ namespace VellaTor.Launcher.Cross.Controls
                             && retained.Any(current => StarterFolderPlacement.SamePath(current.SourcePath, validated.SourcePath))))
                         .ToArray();
                     _composer.SetFiles(desired);
+                    // The single-file paths (the share link) read the first file, as after a removal.
+                    _selectedFilePath = SelectedFiles.FirstOrDefault()?.SourcePath;
                     BeginDraftEdit();
                     _contentSwitchNoticeKey = null;
                     // A sendable file set makes file mode the payload, so the frozen clipboard
@@ -520,6 +522,9 @@ namespace VellaTor.Launcher.Cross.Controls
             }
             finally
             {
+                // The source is disposed when this call ends, so a later pick must not cancel it.
+                if (ReferenceEquals(_fileAcquisitionCancellation, cancellation))
+                    _fileAcquisitionCancellation = null;
                 // The checking flag is cleared only by the acquisition that still owns it. A newer
                 // acquisition has set the flag for itself, and CancelFileAcquisition has already
                 // cleared it.
