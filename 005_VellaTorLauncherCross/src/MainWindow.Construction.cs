@@ -439,7 +439,7 @@ public partial class MainWindow : Window
     private Border LogBodyBorder => ViewControl<Border>("LogBodyBorder");
     private ProgressBar SendProgressBar => ViewControl<ProgressBar>("SendProgressBar");
     private ProgressBar SyncProgressBar => ViewControl<ProgressBar>("SyncProgressBar");
-    private Panel SendProgressPanel => ViewControl<Panel>("SendProgressPanel");
+    private Control SendProgressPanel => ViewControl<Control>("SendProgressPanel");
     private Panel SyncProgressPanel => ViewControl<Panel>("SyncProgressPanel");
     private ComboBox SendTargetDeviceComboBox => ViewControl<ComboBox>("SendTargetDeviceComboBox");
     private CheckBox ClipboardSyncCheckBox => ViewControl<CheckBox>("ClipboardSyncCheckBox");

@@ -70,7 +70,7 @@ public sealed class MainWindowTests
         return window;
     }
 
-    private static async Task UntilAsync(Func<bool> done, Func<string> what, int timeoutSeconds = 60)
+    internal static async Task UntilAsync(Func<bool> done, Func<string> what, int timeoutSeconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
         while (!done())
@@ -85,7 +85,7 @@ public sealed class MainWindowTests
     /// VELLATOR_SERVER_URL at the test server, UI automation on, and HOME inside the profile (the
     /// starter folder a sign-in creates goes to ~/VellaTor); restored at dispose.
     /// </summary>
-    private sealed class LaunchEnvironment : IDisposable
+    internal sealed class LaunchEnvironment : IDisposable
     {
         private static readonly string[] Variables = ["VELLATOR_SERVER_URL", "VELLATOR_UI_AUTOMATION", "HOME"];
         private readonly Dictionary<string, string?> _previous = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);

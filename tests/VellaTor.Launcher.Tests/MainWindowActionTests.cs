@@ -1,0 +1,141 @@
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Helpers;
+using VellaTor.Launcher.Cross.Services;
+using static VellaTor.Launcher.Tests.MainWindowTests;
+
+namespace VellaTor.Launcher.Tests;
+
+/// <summary>
+/// The main actions of the sign-in and folder screens through the window as App builds it
+/// (as MainWindowTests.OpenWindow, UI automation on) against the real server.
+/// </summary>
+public sealed class MainWindowActionTests
+{
+    [AvaloniaFact]
+    public async Task Signing_out_and_in_with_another_account_lands_on_home() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var dana = await SignInAsync(window, settings, server, "dana@example.com");
+
+        // Settings' Sign out asks first (an e-mail account: the confirm texts and button).
+        window.Shell.NavigateTo("settings");
+        var settingsView = window.Shell.GetRouteView<SettingsView>("settings")!;
+        await UntilAsync(() => Buttons(settingsView, Loc.T("Settings_SignOut")).Any(), () => "Settings' Sign out");
+        Click(settingsView, Loc.T("Settings_SignOut"));
+        Assert.Equal(Loc.T("Main_SignOutConfirmTitle"), window.FindControl<TextBlock>("SignOutConfirmTitleText")!.Text);
+        window.FindControl<Button>("SignOutConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("OnboardingOverlay")!.IsVisible
+            && string.IsNullOrEmpty(settings.Current.UserId), () => "the signed-out sign-in view");
+
+        // The relay retired the signed-out device, so another account's sign-in must not reuse it.
+        var erin = await SignInAsync(window, settings, server, "erin@example.com");
+        Assert.NotEqual(dana, erin);
+    });
+
+    [AvaloniaFact]
+    public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // The starter folder the sign-in created: its row's "Share with people", then Create.
+        window.Shell.NavigateTo("folders");
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_ShareWithPeople")).Any(), () => "the starter folder's row");
+        Click(folders, Loc.T("Folders_Menu_ShareWithPeople"));
+        Assert.True(window.FindControl<Border>("InviteEmailOverlay")!.IsVisible);
+        window.FindControl<Button>("InviteCreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        await UntilAsync(() => window.OwnedWindows.OfType<InviteDialog>().Any(), () => "the invite dialog");
+        var link = window.OwnedWindows.OfType<InviteDialog>().Single().FindControl<TextBox>("JoinUrlTextBox")!.Text;
+        Assert.Contains("#secret=", link);
+    });
+
+    [AvaloniaFact]
+    public async Task A_refused_send_to_the_other_device_shows_its_failure_and_frees_the_send_button() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop");
+
+        // A file to the laptop, which published no transfer key: the relay refuses the send.
+        window.Shell.NavigateTo("send");
+        var send = window.Shell.GetRouteView<ManualSendView>("send")!;
+        var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "note.txt");
+        await File.WriteAllTextAsync(file, "hello");
+        await send.AcquireFilesAsync([(file, "note.txt")]);
+        await UntilAsync(() => Buttons(send, null).Any(b => b.DataContext is DeviceViewModel { DeviceName: "Dana Laptop" }), () => "the laptop as a destination");
+        Buttons(send, null).First(b => b.DataContext is DeviceViewModel { DeviceName: "Dana Laptop" }).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var sendButton = send.FindControl<Button>("SendButton")!;
+        Assert.True(sendButton.IsEnabled);
+        sendButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var status = send.FindControl<Control>("SendProgressPanel")!;
+        await UntilAsync(() => status.IsVisible && sendButton.IsEnabled, () => "the failed send's status and the send button enabled again");
+    });
+
+    /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes.</summary>
+    private static async Task ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
+    {
+        using var start = await server.Client.PostAsJsonAsync("/auth/email/start", new { email });
+        await UntilAsync(() => Regex.Matches(server.Log, $@"to={Regex.Escape(email)} subject=""[^""]*?(\d{{6}})""").Count >= 2, () => "a second code for " + email);
+        var code = Regex.Matches(server.Log, $@"to={Regex.Escape(email)} subject=""[^""]*?(\d{{6}})""")[^1].Groups[1].Value;
+        using var verify = await server.Client.PostAsJsonAsync("/auth/email/verify", new
+        {
+            email, code, device = new { deviceId, deviceName, platform = "linux", publicKey = "pk-" + deviceId },
+        });
+        Assert.True(verify.IsSuccessStatusCode, await verify.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>
+    /// A fresh profile and server, and the window opened over them as OpenWindow does, with a
+    /// settings service of this profile (the service locator keeps an earlier test's); closed at the end.
+    /// </summary>
+    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act)
+    {
+        using var profile = new LauncherProfile();
+        await using var server = await RunningServer.StartAsync();
+        using var launch = new LaunchEnvironment(server.Url, profile.Root);
+        ServiceLocator.Bootstrap();
+        Loc.Instance.Initialize(LauncherRuntimeOptions.GetLocalizationSettingsDirectory(), LauncherHelpers.GetSystemPreferredLanguages());
+        var settings = new SettingsService();
+        await settings.LoadAsync();
+        var window = new MainWindow(MainWindow.CheckServerHealthAsync, settings);
+        window.Show();
+        try
+        {
+            await act(window, settings, server);
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+
+    /// <summary>Signs <paramref name="email"/> in by code through the window's sign-in view; answers the user id.</summary>
+    private static async Task<string> SignInAsync(MainWindow window, ISettingsService settings, RunningServer server, string email)
+    {
+        var overlay = window.FindControl<Border>("OnboardingOverlay")!;
+        await UntilAsync(() => overlay.IsVisible, () => "the sign-in overlay");
+        var view = window.FindControl<EmailSignInView>("OnboardingSignInView")!;
+        view.FindControl<TextBox>("EmailTextBox")!.Text = email;
+        view.FindControl<Button>("SendCodeButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => view.FindControl<StackPanel>("CodePanel")!.IsVisible, () => "the code field");
+        view.FindControl<TextBox>("CodeTextBox")!.Text = await server.WaitForSignInCodeAsync(email);
+        view.FindControl<Button>("VerifyButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => !overlay.IsVisible && !string.IsNullOrEmpty(settings.Current.UserId),
+            () => "signed in as " + email + "; status: " + view.FindControl<TextBlock>("StatusTextBlock")!.Text);
+        return settings.Current.UserId!;
+    }
+
+    private static IEnumerable<Button> Buttons(Control root, string? content) =>
+        root.GetVisualDescendants().OfType<Button>().Where(b => content is null || b.Content as string == content);
+
+    private static void Click(Control root, string content) =>
+        Buttons(root, content).First().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+}
