@@ -19,5 +19,6 @@ public sealed record ConsumeInviteResponse
     public string? E2eFolderKeyNonce { get; init; }
     public string? JoinRequestId { get; init; }
     /// <summary>The secret the joining device polls its pending join request with.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("pollSecret")]
     public string? PollToken { get; init; }
 }

@@ -73,7 +73,9 @@ public class SyncRecoveryTests
         var serviceRoot = Path.Combine(folder, ".vellator");
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "shared");
         using (var first = new RunningAgent(["sync", folder, server.Url, "1", ""], Env(ledgerRoot)))
-            await first.WaitUntilAsync(() => ServerHoldsAsync(server, "notes.txt"), "notes.txt on the server");
+            // Stopped only once its cycle after the upload reports in sync, so its own state holds v1.
+            await first.WaitUntilAsync(() => Task.FromResult(first.Output.Split("[sync][IMPORTANT][UPLOAD]") is [_, .., var after]
+                && after.Contains("\"phase\":\"InSync\"")), "notes.txt uploaded and the folder in sync");
 
         // While the agent is stopped the file is edited here and deleted on the relay (v2, a
         // tombstone with its change event: no server route deletes while automatic shared removal

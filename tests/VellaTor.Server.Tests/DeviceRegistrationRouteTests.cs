@@ -6,8 +6,8 @@ namespace VellaTor.Server.Tests;
 
 /// <summary>
 /// POST /devices/register as the sync agent (camelCase) and the launcher's clipboard session
-/// (snake_case) call it: the operator token registers a device under an existing account and gets a
-/// session back; an unknown account is refused.
+/// (snake_case, with the account's bearer session) call it: the device is registered under the
+/// account and gets a session back; an unknown account is refused.
 /// </summary>
 public sealed class DeviceRegistrationRouteTests
 {
@@ -38,23 +38,20 @@ public sealed class DeviceRegistrationRouteTests
     public async Task The_launcher_s_snake_case_clipboard_session_body_registers_its_device()
     {
         await using var server = await RunningServer.StartAsync();
-        server.Client.DefaultRequestHeaders.Add("X-Api-Token", "dev-token");
-        using var user = await server.Client.PostAsJsonAsync("/users/upsert",
-            new { userId = "u1", email = "u1@local.vellator", displayName = "u1" });
-        Assert.True(user.IsSuccessStatusCode, await user.Content.ReadAsStringAsync());
+        var (userId, accessToken) = await TestSessions.SignInAnonymouslyAsync(server, "launcher-1");
 
-        // The body ClipboardSyncService's RegisterClipboardSessionAsync sends.
-        using var response = await server.Client.PostAsJsonAsync("/devices/register", new
+        // The body ClipboardSyncService's RegisterClipboardSessionAsync sends, with the account's session.
+        using var response = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/devices/register", accessToken, new
         {
-            device_id = "launcher-1", user_id = "u1", device_name = "Launcher PC", platform = "linux",
+            device_id = "launcher-1", user_id = userId, device_name = "Launcher PC", platform = "linux",
             public_key = "pk", role = "clipboard-session", reset = true,
-        });
+        }));
 
         var text = await response.Content.ReadAsStringAsync();
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var body = JsonDocument.Parse(text).RootElement;
         Assert.Equal("launcher-1", body.GetProperty("deviceId").GetString());
-        Assert.Equal("Launcher PC", body.GetProperty("deviceName").GetString());
+        Assert.Equal(userId, body.GetProperty("userId").GetString());
         Assert.False(string.IsNullOrEmpty(body.GetProperty("refreshToken").GetString()));
     }
 }

@@ -364,8 +364,9 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         {
             using var client = EmailAuthClient.CreateStrictRelayClient(_registerTransportForQa);
             client.Timeout = TimeSpan.FromSeconds(8);
-            // Identify this desktop to the relay with the API token header.
-            client.DefaultRequestHeaders.Add("X-Api-Token", apiToken);
+            // Identify this desktop to the relay with its account session (the relay binds the
+            // registration to the bearer session's account).
+            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiToken);
             using var response = await GuardClipboardOperationAsync(() => client.PostAsJsonAsync(
                 serverUrl + "/devices/register",
                 new
