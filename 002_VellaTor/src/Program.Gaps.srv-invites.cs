@@ -136,37 +136,23 @@ internal partial class Program
     }
 
     /// <summary>
-    /// For a join request made by the target account's own session on the joining device: revokes
-    /// that device's registration and its live sessions and access tokens inside the insert
-    /// transaction, so the device re-joins only through the approved request.
+    /// For a join request made by the target account's own session on the joining device (a key
+    /// request of a device that stays signed in): withdraws that device's earlier pending bound
+    /// requests inside the insert transaction, so only the newest one can be approved.
     /// </summary>
     internal static async Task RevokeBoundDeviceInTransactionAsync(
         DbConnection connection,
         DbTransaction transaction,
         DeviceJoinRequestRecord joinRequest)
     {
-        var now = joinRequest.CreatedAtUtc.UtcDateTime.ToString("O");
-        var revoke = connection.CreateCommand();
-        revoke.Transaction = transaction;
-        revoke.CommandText =
-            "UPDATE devices SET revoked_at_utc = @now WHERE id = @id AND user_id = @user AND revoked_at_utc IS NULL;";
-        revoke.AddParam("@now", now);
-        revoke.AddParam("@id", joinRequest.JoiningDeviceId);
-        revoke.AddParam("@user", joinRequest.AccountUserId);
-        await revoke.ExecuteNonQueryAsync();
-
-        var sessions = connection.CreateCommand();
-        sessions.Transaction = transaction;
-        sessions.CommandText =
-            "UPDATE auth_sessions SET revoked_at_utc = @now WHERE device_id = @id AND revoked_at_utc IS NULL;";
-        sessions.AddParam("@now", now);
-        sessions.AddParam("@id", joinRequest.JoiningDeviceId);
-        await sessions.ExecuteNonQueryAsync();
-
-        var tokens = connection.CreateCommand();
-        tokens.Transaction = transaction;
-        tokens.CommandText = "DELETE FROM auth_access_tokens WHERE device_id = @id;";
-        tokens.AddParam("@id", joinRequest.JoiningDeviceId);
-        await tokens.ExecuteNonQueryAsync();
+        var cancel = connection.CreateCommand();
+        cancel.Transaction = transaction;
+        cancel.CommandText =
+            "UPDATE device_join_requests SET status = 'cancelled', decided_at_utc = @now, decided_by_device_id = @id\n" +
+            "WHERE account_user_id = @user AND joining_device_id = @id AND status = 'pending' AND bearer_bound = 1;";
+        cancel.AddParam("@now", joinRequest.CreatedAtUtc.UtcDateTime.ToString("O"));
+        cancel.AddParam("@id", joinRequest.JoiningDeviceId);
+        cancel.AddParam("@user", joinRequest.AccountUserId);
+        await cancel.ExecuteNonQueryAsync();
     }
 }

@@ -463,8 +463,8 @@ internal partial class Program
 
                         // Bound means the request is made by the target account's session on the
                         // joining device itself. That decides how the link is held, whether the
-                        // claim is deferred, and whether the device is revoked in the insert
-                        // transaction.
+                        // claim is deferred, and whether the device's earlier bound requests are
+                        // withdrawn in the insert transaction.
                         var bearerBound = consumeBearerSession is not null
                             && string.Equals(consumeBearerSession.UserId, targetUserId, StringComparison.Ordinal)
                             && string.Equals(consumeBearerSession.DeviceId, joiningDeviceId, StringComparison.Ordinal);

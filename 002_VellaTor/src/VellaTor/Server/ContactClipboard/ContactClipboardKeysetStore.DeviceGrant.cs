@@ -13,8 +13,8 @@ internal static partial class ContactClipboardKeysetStore
     /// on its registered key, the join request must still be pending for exactly the joining device
     /// and key the transcript names, and the envelope must bind the current revision, grant epoch and
     /// key-set hash. Writing the same envelope again is Unchanged; another envelope for the same join
-    /// request is a Conflict. The joining device reads it once its join is approved
-    /// (<see cref="LoadDeviceGrantAsync"/>).
+    /// request is a Conflict. A bearer-bound request is approved with it. The joining device reads
+    /// it once its join is approved (<see cref="LoadDeviceGrantAsync"/>).
     /// </summary>
     public static async Task<(ContactClipboardDirectoryMutation Mutation, ContactClipboardStoredGrant? Grant)> PutDeviceGrantAsync(
         string dbPath,
@@ -72,6 +72,17 @@ internal static partial class ContactClipboardKeysetStore
             + " @nonce, @ciphertext, @digest, @now);";
         AddGrantParameters(insert, command, digest, nowUtc);
         await insert.ExecuteNonQueryAsync(cancellationToken);
+        // For a key request of a device that stays signed in (bearer-bound) the grant is the
+        // approval: the launcher makes no separate approve call for a shared grant.
+        var approve = db.CreateCommand();
+        approve.Transaction = tx;
+        approve.CommandText = "UPDATE device_join_requests SET status='approved', decided_at_utc=@now, decided_by_device_id=@caller\n"
+            + "WHERE id=@request AND account_user_id=@owner AND status='pending' AND bearer_bound=1;";
+        approve.AddParam("@now", nowUtc.UtcDateTime.ToString("O"));
+        approve.AddParam("@caller", command.CallerDeviceId);
+        approve.AddParam("@request", transcript.JoinRequestId.ToString("N"));
+        approve.AddParam("@owner", command.OwnerUserId);
+        await approve.ExecuteNonQueryAsync(cancellationToken);
         await tx.CommitAsync(cancellationToken);
         return (ContactClipboardDirectoryMutation.Created,
             new ContactClipboardStoredGrant(command.OwnerUserId, command.Envelope, digest, nowUtc));
