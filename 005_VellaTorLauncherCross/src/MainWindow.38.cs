@@ -83,7 +83,7 @@ public partial class MainWindow : Window
                 serverUrl + "/me/device-e2e-key",
                 new
                 {
-                    publicKey = pair.ExportPublicKeyBase64(),
+                    e2ePublicKey = pair.ExportPublicKeyBase64(),
                     e2eCapable = true,
                     custodyProofCapable = true
                 },

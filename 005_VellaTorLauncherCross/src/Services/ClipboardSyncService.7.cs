@@ -543,7 +543,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         using var resp = await GuardClipboardOperationAsync(
             () => client.PostAsJsonAsync(
                 $"{serverUrl}/me/device-e2e-key",
-                new { publicKey, clipboardE2eSupported = true, clipboardE2eReady = true }, cts.Token));
+                new { e2ePublicKey = publicKey, clipboardE2eSupported = true, clipboardE2eReady = true }, cts.Token));
         // The published values are stored only on success, so a failed post is retried on the next
         // pass.
         if (resp.IsSuccessStatusCode)

@@ -523,15 +523,16 @@ internal sealed partial class ContactClipboardCoordinator
         var keySet = _securityStore.LoadKeySet(_relayDomain, _localParticipantId);
         if (keySet.Status != ContactSecurityLoadStatus.Ready || keySet.KeySet is null)
             return new ContactClipboardDeviceGrantOutcome(ContactClipboardDeviceGrantStatus.Failed, "security_unavailable");
+        string securityCode;
         try
         {
             using (var localPrivateKey = keySet.KeySet)
             {
-                presented.Grant.ValidateAuthenticator(
+                securityCode = presented.Grant.ValidateAuthenticator(
                     _relayDomain, localDirectory.Value.Participant,
                     localDirectory.Value.DirectoryRevision, localDirectory.Value.GrantEpoch,
                     localDirectory.Value.SigningKey, localDirectory.Value.ToPublicKeySet().Hash(),
-                    presented.PeerPublicKeyBase64, localPrivateKey);
+                    presented.PeerPublicKeyBase64, localPrivateKey).SecurityCode();
             }
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException
@@ -556,9 +557,9 @@ internal sealed partial class ContactClipboardCoordinator
                     ? presented.Grant.GrantingSigningKey
                     : localDirectory.Value.SigningKey,
                 presented.Grant.Signature, signingInput);
-        // ClaimedKeyIsAuthentic is reported, not enforced. The grant is returned as Inspected
-        // either way, and the caller decides what to do with it.
-        return new ContactClipboardDeviceGrantOutcome(ContactClipboardDeviceGrantStatus.Inspected)
+        // ClaimedKeyIsAuthentic is reported, not enforced. The grant awaits the user's comparison
+        // of its code either way, and the caller decides what to do with it.
+        return new ContactClipboardDeviceGrantOutcome(ContactClipboardDeviceGrantStatus.ConfirmationRequired, SecurityCode: securityCode)
         {
             ClaimedDeviceId = presented.ClaimedDeviceId,
             ClaimedPeerPublicKeyBase64 = presented.PeerPublicKeyBase64,
