@@ -2,6 +2,9 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using VellaTor.Core.Crypto;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.ViewModels;
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
 
@@ -56,6 +59,91 @@ public sealed class ContactClipboardCoordinatorTests
         Assert.Equal(code, approved.SecurityCode);
         Assert.True(state.Succeeded, state.Error?.Code);
     }
+
+    [Fact]
+    public async Task A_second_own_device_signed_in_to_the_account_gets_the_key_set_through_its_own_key_request()
+    {
+        await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        var participant = Guid.NewGuid();
+        var userId = participant.ToString("N");
+        using var deskKey = DeviceKeyPair.Generate();
+        using var laptopKey = DeviceKeyPair.Generate();
+        var deskToken = await RegisterAsync(server, userId, "desk-1", deskKey);
+        var deskStore = new ContactSecurityStore(LauncherProfile.TempDir("contact-security-desk-1"));
+        var desk = new ContactClipboardCoordinator(deskStore,
+            new ContactClipboardWireClient(server.Url, deskToken, "desk-1", (_, timeout) => new HttpClient { Timeout = timeout }), relay, participant);
+        Assert.True((await desk.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+        await Operator(server, "/folders/create", new { folderId = "f-" + userId[..8], userId, displayName = "Home" });
+
+        // The laptop, signed in to the same account, raises its own key request with its session.
+        var laptopToken = await RegisterAsync(server, userId, "laptop-1", laptopKey);
+        var laptopStore = new ContactSecurityStore(LauncherProfile.TempDir("contact-security-laptop-1"));
+        var laptop = new ContactClipboardCoordinator(laptopStore,
+            new ContactClipboardWireClient(server.Url, laptopToken, "laptop-1", (_, timeout) => new HttpClient { Timeout = timeout }), relay, participant);
+        // Its recovery only makes a local key set: the relay already serves the desk's.
+        await laptop.RecoverLocalKeySetAsync(CancellationToken.None);
+        var invites = new InviteService(server.Url, string.Empty, null);
+        var raised = await OwnDeviceKeyApprovalRequest.FindOrCreateAsync(invites, laptopToken, "f-" + userId[..8], "laptop-1",
+            "laptop-1", "linux", laptopKey.PublicKeyBase64, CancellationToken.None);
+        Assert.True(raised.Succeeded, raised.ErrorCode);
+        var joinRequestId = Guid.ParseExact(raised.JoinRequestId!, "N");
+        var code = ContactClipboardDeviceGrantTranscript.Create(relay, joinRequestId, participant, "laptop-1", laptopKey.PublicKeyBase64,
+            "desk-1", deskKey.PublicKeyBase64).SecurityCode();
+        var approved = await desk.ApproveJoiningDeviceAsync(joinRequestId, "laptop-1", laptopKey.PublicKeyBase64, code, deskKey, CancellationToken.None);
+        Assert.Equal(ContactClipboardDeviceGrantStatus.ApprovedByGrant, approved.Status);
+
+        // The laptop's resume finds the sealed grant with the code to compare, and imports it.
+        var record = new OwnDeviceKeyRequestRecord(relay, userId, "laptop-1", laptopKey.PublicKeyBase64, raised.JoinRequestId);
+        var resumed = await OwnDeviceKeyApprovalRequest.ResumeAsync(laptop, invites, laptopToken, record, CancellationToken.None);
+        Assert.True(resumed.State == OwnDeviceKeyApprovalRequest.ResumeState.ConfirmationRequired, resumed.ErrorCode);
+        Assert.Equal(code, resumed.SecurityCode);
+        Assert.True(laptop.ConfirmInspectedJoiningDeviceGrant(joinRequestId, code));
+        var imported = await laptop.ImportJoiningDeviceGrantAsync(joinRequestId, laptopKey, code, CancellationToken.None);
+        Assert.Equal(ContactClipboardDeviceGrantStatus.Imported, imported.Status);
+
+        // A file the desk sends to the laptop through the launcher's send coordinator arrives
+        // there and opens with the imported key set.
+        var deskE2e = E2eClient(server, relay, deskStore, participant, "desk-1", deskKey);
+        var laptopE2e = E2eClient(server, relay, laptopStore, participant, "laptop-1", laptopKey);
+        await laptopE2e.EnsureRegisteredAsync(Control(server, laptopToken, "laptop-1"), CancellationToken.None);
+        var source = Path.Combine(LauncherProfile.TempDir("send"), "hello.txt");
+        await File.WriteAllTextAsync(source, "for the laptop");
+        var sender = new FileSendCoordinator();
+        sender.Configure((_, _) => new ManualTransferBearerProviders(() => Task.FromResult<string?>(deskToken), _ => Task.FromResult<string?>(deskToken),
+            (token, timeout) => EncryptedClient(server, deskE2e, token, "desk-1", timeout)), () => deskE2e, () => CancellationToken.None);
+        var sent = await sender.SendAsync(server.Url, source, "hello.txt", new ManualSendTarget(ManualSendTargetKind.Device, "laptop-1", "laptop-1"),
+            Guid.NewGuid().ToString("N"), _ => { });
+        Assert.True(sent.Ok, $"{sent.Status} {sent.ErrorBody}");
+        var transferId = JsonDocument.Parse(sent.SuccessJson!).RootElement.GetProperty("id").GetString()!;
+        var received = await laptopE2e.LoadForDownloadAsync(Control(server, laptopToken, "laptop-1"), transferId, CancellationToken.None);
+        using var download = await EncryptedClient(server, laptopE2e, laptopToken, "laptop-1", TimeSpan.FromMinutes(1))
+            .GetAsync($"/manual-transfers/{transferId}/download");
+        Assert.True(download.IsSuccessStatusCode, await download.Content.ReadAsStringAsync());
+        Assert.Equal("for the laptop", await download.Content.ReadAsStringAsync());
+    }
+
+    private static ManualTransferE2eClient E2eClient(RunningServer server, string relay, ContactSecurityStore store, Guid participant, string deviceId, DeviceKeyPair key) =>
+        new(server.Url, participant.ToString("D"), deviceId, LauncherProfile.TempDir("manual-" + deviceId),
+            _ => Task.FromResult(store.LoadKeySet(relay, participant).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+            () => DeviceKeyPair.FromPrivateKeyBase64(key.ExportPrivateKeyBase64()), () => true);
+
+    /// <summary>The window's encrypted relay client (CreateEncryptedManualTransferClient): the E2E handler, the bearer and the device.</summary>
+    private static HttpClient EncryptedClient(RunningServer server, ManualTransferE2eClient e2e, string token, string deviceId, TimeSpan timeout)
+    {
+        var client = new HttpClient(new ManualTransferE2eHttpHandler(e2e)) { BaseAddress = new Uri(server.Url), Timeout = timeout };
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        client.DefaultRequestHeaders.Add("X-Device-Id", deviceId);
+        return client;
+    }
+
+    private static ManualTransferControl Control(RunningServer server, string token, string deviceId) => (factory, ct) =>
+    {
+        var request = factory();
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        request.Headers.Add("X-Device-Id", deviceId);
+        return server.Client.SendAsync(request, ct);
+    };
 
     [Fact]
     public async Task A_clipboard_offer_sent_by_one_contacts_coordinator_is_copied_by_the_others()
