@@ -123,14 +123,11 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The toast shows the name captured when the dialog opened, falling back to the device id.
-        // It does not show newName.
-        var newNameToShow = _pendingRenameDeviceName ?? targetDeviceId;
         RenameDeviceOverlay.IsVisible = false;
         _pendingRenameDeviceId = null;
         _pendingRenameDeviceName = null;
 
-        ShowToast(Loc.T("Main_ToastTitle_Rename"), Loc.TF("Main_DeviceRenamed", newNameToShow));
+        ShowToast(Loc.T("Main_ToastTitle_Rename"), Loc.TF("Main_DeviceRenamed", newName));
         await RefreshDevicesAsync();
     }
 

@@ -95,6 +95,7 @@ public partial class MainWindow : Window
         _contactStore = new ContactFolderSnapshotStore();
         // The home page lists the window's folder rows (its row template binds to each row).
         _dashboard.FindControl<ItemsControl>("FoldersList")!.ItemsSource = _folderViewModels;
+        _dashboard.FindControl<ListBox>("LogsList")!.ItemsSource = _visibleLogEntries;
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(DashboardViewContent));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(SendViewContent));
         Shell.RegisterRoute(TransfersRoute, new Lazy<Control>(TransfersViewContent));
@@ -117,6 +118,10 @@ public partial class MainWindow : Window
             BuildAccountBearerClient,
             accountGenerationGate: _accountGeneration);
         _syncCheck = new SyncCheckService(_auth, AppendLog);
+        // Rounds this device starts or answers report the window's folder rows.
+        _syncCheck.FolderSnapshotProvider = BuildSyncCheckFolderInputs;
+        _syncCheck.BindAccountGeneration(_accountGeneration);
+        _syncCheck.StartParticipation();
         _settingsStore = new SettingsStore(_settingsService);
         // The single-collection send: its runner, its durable store and the send view's File tab.
         _singleCollectionController = new SingleCollectionController();
@@ -249,6 +254,9 @@ public partial class MainWindow : Window
         Closed += StopObservingDeferredResetClearStuck;
         Closed += StopRefreshingUploadsHeldBanner;
         SizeChanged += OnWindowSizeChanged;
+        // A vellator:// link delivered while the window is open (OnClosing unsubscribes it).
+        _inviteUrlHandler = url => Dispatcher.UIThread.Post(() => HandleDeepLinkUrl(url));
+        App.InviteUrlReceived += _inviteUrlHandler;
         PropertyChanged += OnWindowPropertyChangedForTimerViewport;
         ServerUrlTextBox.PropertyChanged += OnServerUrlPropertyChanged;
 
@@ -301,6 +309,23 @@ public partial class MainWindow : Window
         _dashboard.FolderRecoverDeletedClicked += OnRecoverDeletedClick;
         _dashboard.FolderOpenFailed += FolderOpenFailed;
         _dashboard.IncomingSaveClicked += OnSaveIncomingFileClick;
+        StartButton.Click += StartClicked;
+        StopButton.Click += StopClicked;
+        TestButton.Click += TestClicked;
+        ConflictsButton.Click += ConflictsButtonClicked;
+        UnsyncedFilesButton.Click += UnsyncedFilesButtonClicked;
+        SyncAttentionActionButton.Click += SyncAttentionActionClicked;
+        RelayGetMoreSpaceButton.Click += RelayGetMoreSpaceClicked;
+        ToggleLogsButton.Click += ToggleLogsClicked;
+        AllLogsFilterButton.Click += OnLogFilterAllClick;
+        ImportantLogsFilterButton.Click += OnLogFilterImportantClick;
+        ErrorLogsFilterButton.Click += OnLogFilterErrorsClick;
+        RawLogsButton.Click += RawLogsClicked;
+        CopyLogsButton.Click += CopyLogsClicked;
+        _dashboard.FindControl<Button>("RenameThisDeviceButton")!.Click += RenameThisDeviceClicked;
+        _dashboard.FindControl<Button>("PublicIpHomeButton")!.Click += OnCopyPublicIpButtonClick;
+        // The clipboard switch writes the check box, whose change turns clipboard sync on or off.
+        ClipboardSyncCheckBox.IsCheckedChanged += ClipboardSyncCheckBoxChanged;
 
         _settingsView.SettingsSaved += OnSettingsSaved;
         _settingsView.CheckSyncStatusRequested += OnCheckSyncStatusRequested;
@@ -324,6 +349,21 @@ public partial class MainWindow : Window
         _manualSendView.ShareLinkRevealFileRequested += OnSendViewRevealShareFile;
         _manualSendView.ShareLinkRevokeRequested += OnSendViewRevokeShareLink;
 
+        _transfersView.RefreshRequested += OnTransfersRefreshRequested;
+        _transfersView.FileNoLongerAvailable += OnTransferFileGone;
+        _transfersView.FileOpenFailed += OnTransferFileOpenFailed;
+        _transfersView.LinkCopyRequested += OnTransfersCopyLink;
+        _transfersView.LinkRevokeRequested += OnTransfersRevokeLink;
+        _transfersView.ClipboardCopyAgainRequested += OnTransfersCopyClipboardAgain;
+        _transfersView.ClipboardDeleteRequested += OnTransfersDeleteClipboard;
+        _transfersView.TransferWithdrawRequested += OnTransferWithdrawRequested;
+        _transfersView.TransferAcceptRequested += OnTransferAcceptRequested;
+        _transfersView.TransferDeclineRequested += OnTransferDeclineRequested;
+        _transfersView.TransferBlockRequested += OnTransferBlockRequested;
+        _transfersView.ContactClipboardRowAcceptRequested += OnContactClipboardRowAcceptRequested;
+        _transfersView.ContactClipboardArchiveRequested += OnContactClipboardArchiveRequested;
+        _transfersView.OfferKeyChangeReviewRequested += OnOfferKeyChangeReviewRequested;
+
         _devicesView.AddDeviceRequested += AddDeviceRequestedFromDevicesView;
         _devicesView.JoinRequested += JoinRequestedFromDevicesView;
         _devicesView.KeyRecoveryRequested += OnRecoverOwnAccountKeysRequested;
@@ -335,6 +375,7 @@ public partial class MainWindow : Window
 
         _contactsView.AcceptMembershipRequested += AcceptMembershipRequestedFromContactsView;
         _contactsView.CancelInviteRequested += CancelInviteRequestedFromContactsView;
+        _contactsView.ChangeRoleRequested += ChangeRoleRequestedFromContactsView;
         _contactsView.InviteRequested += InviteRequestedFromContactsView;
         _contactsView.LeaveFolderRequested += LeaveFolderRequestedFromContactsView;
         _contactsView.NicknameRequested += NicknameRequestedFromContactsView;

@@ -113,6 +113,7 @@ public partial class MainWindow
                 origin: VellaTor.Launcher.Cross.Services.ContactSecurityReviewOrigin.Clipboard,
                 allowWhenUnavailable: true);
         _contactBookView.RemoveContactRequested += ContactBookRemoveContactRequested;
+        _contactBookView.NicknameRequested += NicknameRequestedFromContactsView;
         _contactBookView.BlockContactRequested += async (_, card) => await SetContactBlockedAsync(card, true);
         _contactBookView.UnblockContactRequested += async (_, card) => await SetContactBlockedAsync(card, false);
         _contactBookView.FolderAccessRequested += ContactBookFolderAccessRequested;

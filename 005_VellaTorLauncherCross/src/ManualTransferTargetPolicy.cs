@@ -9,9 +9,9 @@ namespace VellaTor.Launcher.Cross;
 internal static class ManualTransferTargetPolicy
 {
     /// <summary>
-    /// The Devices page rows: every device of the account that is not revoked, one row per device
-    /// id (the first wins, blank ids are dropped), this device first, then online devices, then by
-    /// name.
+    /// The Devices page rows, the account's other devices (the page shows this device in its own
+    /// header): every one that is not revoked, one row per device id (the first wins, blank ids are
+    /// dropped), online devices first, then by name.
     /// </summary>
     public static IReadOnlyList<DeviceViewModel> ForDevicesPage(
         IEnumerable<AccountDeviceInfo> accountDevices,
@@ -22,19 +22,17 @@ internal static class ManualTransferTargetPolicy
             .GroupBy(device => device.DeviceId, StringComparer.OrdinalIgnoreCase)
             .Select(group => DeviceViewModel.FromAccountDevice(
                 group.First(), localDeviceId ?? string.Empty, now, DevicePresencePolicy.OnlineWindow))
-            .OrderByDescending(device => device.IsThisDevice)
-            .ThenByDescending(device => device.IsOnline)
+            .Where(device => !device.IsThisDevice)
+            .OrderByDescending(device => device.IsOnline)
             .ThenBy(device => device.DeviceName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 
-    /// <summary>The manual Send targets: the Devices page's devices except this one (a file is not sent to itself).</summary>
+    /// <summary>The manual Send targets: the Devices page's devices (a file is not sent to this one).</summary>
     public static IReadOnlyList<DeviceViewModel> FromAccountDevices(
         IEnumerable<AccountDeviceInfo> accountDevices,
         string? localDeviceId,
         DateTimeOffset now)
-        => ForDevicesPage(accountDevices, localDeviceId, now)
-            .Where(device => !device.IsThisDevice)
-            .ToList();
+        => ForDevicesPage(accountDevices, localDeviceId, now);
 
     /// <summary>True when the roster's owner is the account the request was made for.</summary>
     public static bool IsRosterOwnedByExpectedAccount(string? rosterUserId, string? expectedUserId)

@@ -2,24 +2,42 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Layout;
+using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
 /// <summary>
 /// The page's plainest layout over the parts the built pieces keep (its full layout stands in the
-/// held-out twin ContactBookView.2): the contact cards by name, the empty state, the pending
-/// folder invitations with their accept and decline rows, and the sent invitations panel.
+/// held-out twin ContactBookView.2): the add-contact button, the contact cards by name with their
+/// nickname, block and remove actions, the empty state, the pending folder invitations with their
+/// accept and decline rows, and the sent invitations panel.
 /// </summary>
 public partial class ContactBookView
 {
+    /// <summary>Raised from a card's nickname action; carries the contact's user id.</summary>
+    public event EventHandler<string>? NicknameRequested;
+
     public ContactBookView()
     {
+        var addContact = new Button { Name = "AddContactButton", [!ContentControl.ContentProperty] = TrExtension.Binding("Main_InviteAddContactCta") };
+        addContact.Click += AddContactClicked;
         var cards = new ItemsControl
         {
             Name = "ContactCards",
-            ItemTemplate = new FuncDataTemplate<ContactCardViewModel>((_, _) =>
-                new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(ContactCardViewModel.DisplayName)) }),
+            ItemTemplate = new FuncDataTemplate<ContactCardViewModel>((_, _) => new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                Children =
+                {
+                    new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding(nameof(ContactCardViewModel.DisplayName)) },
+                    CardAction("Contacts_Nickname", card => NicknameRequested?.Invoke(this, card.ContactUserId)),
+                    CardAction("Transfers_Offer_Block", card => RequestBlock(card, true)),
+                    CardAction("Contacts_Remove", RequestRemove),
+                },
+            }),
         };
         cards.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(Cards)) { Source = this });
         InvitationRows.ItemTemplate = new FuncDataTemplate<IncomingFolderInvitationViewModel>((_, _) => BuildInvitationRow(null!));
@@ -32,8 +50,22 @@ public partial class ContactBookView
             {
                 Margin = new Thickness(24),
                 Spacing = 12,
-                Children = { cards, ContactsEmptyState, InvitationsTitle, InvitationRows, SentInvitationsPanel },
+                Children = { addContact, cards, ContactsEmptyState, InvitationsTitle, InvitationRows, SentInvitationsPanel },
             },
         };
+    }
+
+    /// <summary>A card's action button: raises its request for the card it stands on.</summary>
+    private static Button CardAction(string key, Action<ContactCardViewModel> request)
+    {
+        var button = new Button { [!ContentControl.ContentProperty] = TrExtension.Binding(key) };
+        button.Classes.Add("ghost");
+        button.Classes.Add("sm");
+        button.Click += (_, _) =>
+        {
+            if (button.DataContext is ContactCardViewModel card)
+                request(card);
+        };
+        return button;
     }
 }

@@ -95,13 +95,17 @@ public sealed partial class ClipboardSyncService
         await RequireCurrentClipboardOperationAsync();
     }
 
-    /// <summary>Refreshes the cached relay policy, which says whether a key is needed to publish.</summary>
+    /// <summary>
+    /// Refreshes the relay's view of the account user id (the tick's principal decision reads it)
+    /// and the cached relay policy, which says whether a key is needed to publish.
+    /// </summary>
     private async Task RefreshPublishKeyHintAsync()
     {
         if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out _))
         {
             return;
         }
+        await EnsureAccountUserIdAsync(_httpClient, ServerUrl);
         await FetchPolicyThrottledAsync(_httpClient, ServerUrl);
     }
 
