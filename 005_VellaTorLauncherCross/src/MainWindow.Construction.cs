@@ -286,8 +286,10 @@ public partial class MainWindow : Window
             _deviceRefreshTimer.Start();
             _relayHealthTimer.Start();
             await LoadUiStateAsync();
-            // A persisted session resumes its folders' agents now; while the upload ledger still
-            // holds them, the retry timer tries again until the resume goes through.
+            // A persisted session resumes its account work (the sync check) and its folders'
+            // agents now; while the upload ledger still holds them, the retry timer tries again
+            // until the resume goes through.
+            _syncCheck.ResumeAccountWork(_verifiedUserId);
             if (!await ResumePersistedSyncOnLaunchAsync(growLedgerOnBlock: false))
                 _uploadBudgetRetryTimer.Start();
             StartUpdateChecker();

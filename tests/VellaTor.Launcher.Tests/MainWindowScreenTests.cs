@@ -7,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
@@ -16,8 +17,8 @@ namespace VellaTor.Launcher.Tests;
 /// <summary>
 /// Each screen of the launcher window's shell against the real server: an account signed in by
 /// e-mail code through the launcher's sign-in view, with a folder (bound on this device), a contact
-/// and a second device put on the server through its routes; the window opens signed in and each
-/// route shows them.
+/// and a second device put on the server through its routes; the window opens signed in, each
+/// route shows them, and a screen's main action reaches its handler.
 /// </summary>
 public sealed class MainWindowScreenTests
 {
@@ -52,12 +53,63 @@ public sealed class MainWindowScreenTests
         await OnScreenAsync("home", texts => texts.Contains("Photos"),
             photos => Directory.Exists(Path.Combine(photos, ".vellator")));
 
+    [AvaloniaFact]
+    public async Task Home_stop_stops_the_agent_and_the_log_panel_lists_it() =>
+        await OnScreenAsync("home", texts => texts.Contains("Photos"),
+            photos => Directory.Exists(Path.Combine(photos, ".vellator")),
+            async (window, _, _) =>
+            {
+                var home = window.Shell.GetRouteView<SyncDashboardView>("home")!;
+                Click(home.FindControl<Button>("ToggleLogsButton")!);
+                Click(home.FindControl<Button>("StopButton")!);
+                await UntilAsync(() => VisibleTexts(window).Any(t => t.EndsWith(Loc.T("Main_AgentManuallyStopped"), StringComparison.Ordinal)),
+                    () => "the stop in the log panel; it shows:\n" + string.Join("\n", VisibleTexts(window)));
+            });
+
+    [AvaloniaFact]
+    public async Task Devices_lists_only_the_other_device_and_renames_it() =>
+        await OnScreenAsync("devices", texts => texts.Contains(Loc.TF("Devices_OtherDevices_TitleCount", 1)), act: async (window, server, dana) =>
+        {
+            Click(window.Shell.GetVisualDescendants().OfType<Button>()
+                .Single(b => Equals(b.Tag, "dev-laptop0001") && Equals(b.Content, Loc.T("Devices_Rename"))));
+            window.RenameDeviceTextBox.Text = "Dana Work";
+            Click(window.RenameDeviceSaveButton);
+            var toast = Loc.TF("Main_DeviceRenamed", "Dana Work");
+            await UntilAsync(() => WindowTexts(window).Contains(toast), () => "the rename toast; the window shows:\n" + string.Join("\n", WindowTexts(window)));
+            Assert.Contains("Dana Work", (await GetAsync(server, dana.AccessToken, "/me/devices")).GetRawText());
+        });
+
+    [AvaloniaFact]
+    public async Task People_card_nickname_reaches_the_server() =>
+        await OnScreenAsync("people", texts => texts.Contains("fay@example.com"), act: async (window, server, dana) =>
+        {
+            Click(window.Shell.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, Loc.T("Contacts_Nickname"))));
+            window.RenameDeviceTextBox.Text = "Fay Work";
+            Click(window.RenameDeviceSaveButton);
+            await UntilAsync(() => !window.RenameDeviceOverlay.IsVisible, () => "the nickname saved");
+            Assert.Contains("Fay Work", (await GetAsync(server, dana.AccessToken, "/me/contacts")).GetRawText());
+        });
+
+    [AvaloniaFact]
+    public async Task Settings_check_sync_status_opens_a_round_over_the_folder() =>
+        await OnScreenAsync("settings", texts => texts.Contains(Loc.T("Settings_CheckSyncStatus")), act: async (window, _, _) =>
+        {
+            Click(window.Shell.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Loc.T("Settings_CheckSyncStatus"))));
+            SyncCheckDialog? dialog = null;
+            IReadOnlyList<string> Texts() => dialog?.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList() ?? [];
+            await UntilAsync(() => (dialog = window.OwnedWindows.OfType<SyncCheckDialog>().FirstOrDefault()) is not null && Texts().Contains("Photos"),
+                () => "the round's folder; the dialog shows:\n" + string.Join("\n", Texts()));
+            Assert.DoesNotContain(Loc.T("SyncCheck_Start_Failed_Title"), Texts());
+            dialog!.Close();
+        });
+
     /// <summary>
     /// Signs in, seeds the server, opens the window, goes to <paramref name="route"/> and waits
     /// until the visible texts of the shell satisfy <paramref name="shows"/> (and the bound folder
-    /// <paramref name="folder"/>).
+    /// <paramref name="folder"/>); then runs <paramref name="act"/> on that screen.
     /// </summary>
-    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows, Func<string, bool>? folder = null)
+    private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows, Func<string, bool>? folder = null,
+        Func<MainWindow, RunningServer, EmailVerifyOutcome, Task>? act = null)
     {
         using var profile = new LauncherProfile();
         await using var server = await RunningServer.StartAsync();
@@ -85,6 +137,7 @@ public sealed class MainWindowScreenTests
             window.Shell.NavigateTo(route);
             await UntilAsync(() => window.Shell.CurrentRoute == route && shows(VisibleTexts(window)) && (folder?.Invoke(photos) ?? true),
                 () => $"the {route} screen's data; it shows:\n" + string.Join("\n", VisibleTexts(window)));
+            if (act is not null) await act(window, server, signedIn);
         }
         finally
         {
@@ -98,6 +151,15 @@ public sealed class MainWindowScreenTests
             .Where(t => t.IsEffectivelyVisible && !string.IsNullOrWhiteSpace(t.Text))
             .Select(t => t.Text!)
             .ToList();
+
+    /// <summary>Every visible text of the window (the shell, its overlays and toasts).</summary>
+    private static IReadOnlyList<string> WindowTexts(MainWindow window) =>
+        window.GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => t.IsEffectivelyVisible && !string.IsNullOrWhiteSpace(t.Text))
+            .Select(t => t.Text!)
+            .ToList();
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Signs <see cref="Email"/> in by code through the launcher's sign-in view.</summary>
     private static async Task<EmailVerifyOutcome> SignInThroughViewAsync(RunningServer server, string deviceId)
@@ -154,6 +216,16 @@ public sealed class MainWindowScreenTests
         {
             email, code, device = new { deviceId, deviceName, platform = "linux", publicKey = "pk-" + deviceId },
         });
+    }
+
+    private static async Task<JsonElement> GetAsync(RunningServer server, string bearer, string path)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        using var response = await server.Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"GET {path}: {(int)response.StatusCode} {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
     }
 
     private static async Task<JsonElement> PostAsync(RunningServer server, string? bearer, string path, object body)
