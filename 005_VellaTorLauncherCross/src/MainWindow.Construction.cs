@@ -160,8 +160,9 @@ public partial class MainWindow : Window
             _folderKeyStore,
             () => Clipboard,
             AppendLog,
-            ShowToast,
-            ShowClipboardArrivalToast,
+            // The service raises its toasts from its background reads too.
+            (title, message) => Dispatcher.UIThread.Post(() => ShowToast(title, message)),
+            (title, message) => Dispatcher.UIThread.Post(() => ShowClipboardArrivalToast(title, message)),
             (healthy, detailKey) => Dispatcher.UIThread.Post(() =>
             {
                 if (!_isClosing)
