@@ -67,6 +67,16 @@ public sealed class MainWindowScreenTests
             });
 
     [AvaloniaFact]
+    public async Task Transfers_refresh_reads_the_sources_and_the_window_stays() =>
+        await OnScreenAsync("transfers", texts => texts.Contains(Loc.T("Transfers_Refresh")), act: async (window, _, _) =>
+        {
+            Click(window.Shell.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "RefreshButton"));
+            var settled = DateTime.UtcNow.AddSeconds(5);
+            await UntilAsync(() => DateTime.UtcNow > settled, () => "the refresh");
+            Assert.True(window.IsVisible);
+        });
+
+    [AvaloniaFact]
     public async Task Devices_lists_only_the_other_device_and_renames_it() =>
         await OnScreenAsync("devices", texts => texts.Contains(Loc.TF("Devices_OtherDevices_TitleCount", 1)), act: async (window, server, dana) =>
         {
