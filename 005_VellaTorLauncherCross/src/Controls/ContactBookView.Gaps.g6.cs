@@ -106,7 +106,7 @@ public partial class ContactBookView
     /// <summary>
     /// Renders the account snapshot: one card per contact that is not removed, self excluded,
     /// each with a chip per folder the contact can reach (a pending chip for an invitation not yet
-    /// accepted), ordered by name.
+    /// accepted), ordered by name; and one invitation row per folder awaiting this account's answer.
     /// </summary>
     public void Load(
         IReadOnlyList<ContactListItem> contacts,
@@ -132,6 +132,11 @@ public partial class ContactBookView
                 && contact.Status != ContactStatus.Removed)
             .Select(BuildCard)
             .OrderBy(card => card.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+            .ToArray();
+        // The folders this account was invited to and has not answered yet, with who invited.
+        InvitationRows.ItemsSource = Folders
+            .Where(folder => folder.IsMyMembershipPending)
+            .Select(folder => new IncomingFolderInvitationViewModel(folder.FolderId, folder.DisplayName, folder.OwnerDisplayName))
             .ToArray();
     }
 
