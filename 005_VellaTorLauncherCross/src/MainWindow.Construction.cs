@@ -169,6 +169,7 @@ public partial class MainWindow : Window
                     Shell.SetRelayHealthStatus(healthy, detailKey is null ? null : () => Loc.T(detailKey));
             }),
             () => Dispatcher.UIThread.Post(() => SetSessionExpiredBannerVisible(true)));
+        _clipboardSync.RegistrationStoppedChanged += ClipboardSyncOnLinkChanged;
         _accountSessionUiProbe = new AccountSessionUiProbe(
             () => _auth.HasLiveAccountSession(),
             action => Dispatcher.UIThread.Post(action));
@@ -218,6 +219,7 @@ public partial class MainWindow : Window
         _telemetry.ConflictCopyNotification += ShowConflictCopyNotification;
         _telemetry.OwnEditCopyNotification += ShowOwnEditConflictNotification;
         _telemetry.ConnectionStateChanged += UpdateLocalConnectionBadge;
+        _telemetry.UpgradeStatusChanged += ShowClipboardTransferAttention;
 
         // UI timers; each handler checks _isClosing itself.
         _logFlushTimer = new DispatcherTimer { Interval = LogFlushInterval };
@@ -255,9 +257,12 @@ public partial class MainWindow : Window
         Closed += StopObservingDeferredResetClearStuck;
         Closed += StopRefreshingUploadsHeldBanner;
         SizeChanged += OnWindowSizeChanged;
-        // A vellator:// link delivered while the window is open (OnClosing unsubscribes it).
-        _inviteUrlHandler = url => Dispatcher.UIThread.Post(() => HandleDeepLinkUrl(url));
+        // A link delivered while the window is open, and network changes for clipboard sync and
+        // the relay probe (OnClosing unsubscribes both).
+        _inviteUrlHandler = HandleRemoteDeepLink;
         App.InviteUrlReceived += _inviteUrlHandler;
+        _networkAddressChangedHandler = ClipboardSyncOnNetworkAvailable;
+        NetworkChange.NetworkAddressChanged += _networkAddressChangedHandler;
         PropertyChanged += OnWindowPropertyChangedForTimerViewport;
         ServerUrlTextBox.PropertyChanged += OnServerUrlPropertyChanged;
 
