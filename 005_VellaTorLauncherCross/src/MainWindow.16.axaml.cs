@@ -256,7 +256,7 @@ public partial class MainWindow : Window
     {
         // Repeated clicks while a copy is running are ignored, so only one copy task exists at a
         // time.
-        if (!PendingCopyLogs.IsCompleted)
+        if (PendingCopyLogs is { IsCompleted: false })
         {
             return;
         }
