@@ -10,6 +10,7 @@ using Avalonia.VisualTree;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Core.Invites;
 using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Tests;
@@ -45,6 +46,10 @@ public sealed class MainWindowScreenTests
         await OnScreenAsync("devices", texts => texts.Contains("Dana Laptop"));
 
     [AvaloniaFact]
+    public async Task Devices_shows_the_pending_join_request_of_a_new_device() =>
+        await OnScreenAsync("devices", texts => texts.Any(t => t.Contains("Dana Tablet")), seed: RequestJoinAsync);
+
+    [AvaloniaFact]
     public async Task Settings_shows_the_signed_in_account() =>
         await OnScreenAsync("settings", texts => texts.Any(t => t.Contains(Email)));
 
@@ -57,7 +62,7 @@ public sealed class MainWindowScreenTests
     public async Task Home_stop_stops_the_agent_and_the_log_panel_lists_it() =>
         await OnScreenAsync("home", texts => texts.Contains("Photos"),
             photos => Directory.Exists(Path.Combine(photos, ".vellator")),
-            async (window, _, _) =>
+            act: async (window, _, _) =>
             {
                 var home = window.Shell.GetRouteView<SyncDashboardView>("home")!;
                 Click(home.FindControl<Button>("ToggleLogsButton")!);
@@ -85,7 +90,7 @@ public sealed class MainWindowScreenTests
             window.RenameDeviceTextBox.Text = "Dana Work";
             Click(window.RenameDeviceSaveButton);
             var toast = Loc.TF("Main_DeviceRenamed", "Dana Work");
-            await UntilAsync(() => WindowTexts(window).Contains(toast), () => "the rename toast; the window shows:\n" + string.Join("\n", WindowTexts(window)));
+            await UntilAsync(() => VisibleTexts(window).Contains(toast), () => "the rename toast; the window shows:\n" + string.Join("\n", VisibleTexts(window)));
             Assert.Contains("Dana Work", (await GetAsync(server, dana.AccessToken, "/me/devices")).GetRawText());
         });
 
@@ -114,18 +119,20 @@ public sealed class MainWindowScreenTests
         });
 
     /// <summary>
-    /// Signs in, seeds the server, opens the window, goes to <paramref name="route"/> and waits
-    /// until the visible texts of the shell satisfy <paramref name="shows"/> (and the bound folder
-    /// <paramref name="folder"/>); then runs <paramref name="act"/> on that screen.
+    /// Signs in, seeds the server (and <paramref name="seed"/>), opens the window, goes to
+    /// <paramref name="route"/> and waits until the visible texts of the window satisfy
+    /// <paramref name="shows"/> (and the bound folder <paramref name="folder"/>); then runs
+    /// <paramref name="act"/> on that screen.
     /// </summary>
     private static async Task OnScreenAsync(string route, Func<IReadOnlyList<string>, bool> shows, Func<string, bool>? folder = null,
-        Func<MainWindow, RunningServer, EmailVerifyOutcome, Task>? act = null)
+        Func<RunningServer, EmailVerifyOutcome, Task>? seed = null, Func<MainWindow, RunningServer, EmailVerifyOutcome, Task>? act = null)
     {
         using var profile = new LauncherProfile();
         await using var server = await RunningServer.StartAsync();
         var deviceId = "dev-" + Guid.NewGuid().ToString("N")[..12];
         var signedIn = await SignInThroughViewAsync(server, deviceId);
         await SeedAsync(server, signedIn);
+        if (seed is not null) await seed(server, signedIn);
 
         var settings = new SettingsService();
         await settings.LoadAsync();
@@ -155,15 +162,8 @@ public sealed class MainWindowScreenTests
         }
     }
 
-    /// <summary>Every visible text of the shell (the current route's screen and the navigation).</summary>
+    /// <summary>Every visible text of the window (its banners, the current route's screen and the navigation).</summary>
     private static IReadOnlyList<string> VisibleTexts(MainWindow window) =>
-        window.Shell.GetVisualDescendants().OfType<TextBlock>()
-            .Where(t => t.IsEffectivelyVisible && !string.IsNullOrWhiteSpace(t.Text))
-            .Select(t => t.Text!)
-            .ToList();
-
-    /// <summary>Every visible text of the window (the shell, its overlays and toasts).</summary>
-    private static IReadOnlyList<string> WindowTexts(MainWindow window) =>
         window.GetVisualDescendants().OfType<TextBlock>()
             .Where(t => t.IsEffectivelyVisible && !string.IsNullOrWhiteSpace(t.Text))
             .Select(t => t.Text!)
@@ -212,6 +212,21 @@ public sealed class MainWindowScreenTests
             joiningUserId = fay.GetProperty("userId").GetString(),
             joiningDeviceId = "dev-fay000001", joiningDeviceName = "Fay PC", joiningPlatform = "linux", joiningPublicKey = "pk-fay",
         });
+    }
+
+    /// <summary>
+    /// A new device, "Dana Tablet", asks to join Dana's account: it consumes an account invite of
+    /// "Photos" through the joining launcher's InviteService, which leaves a pending join request.
+    /// </summary>
+    private static async Task RequestJoinAsync(RunningServer server, EmailVerifyOutcome dana)
+    {
+        var invite = await PostAsync(server, dana.AccessToken, "/invites/create",
+            new { folderId = "fold-photos", createdByDeviceId = dana.DeviceId, createdByDeviceName = "Dana PC", expiresInMinutes = 60, scope = "account" });
+        Assert.True(InviteLinkBuilder.TryParseJoinUrl(invite.GetProperty("joinUrl").GetString(), out var inviteId, out var secret));
+        var consumed = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
+            inviteId, secret, "dev-tablet0001", "Dana Tablet", "linux", null, null, "pk-tablet", null);
+        Assert.True(consumed.IsSuccess, consumed.ErrorMessage);
+        Assert.Equal("pending_approval", consumed.Value!.Status);
     }
 
     /// <summary>A sign-in by e-mail code straight through the server's auth routes (another device).</summary>
