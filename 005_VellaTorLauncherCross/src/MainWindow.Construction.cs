@@ -266,6 +266,10 @@ public partial class MainWindow : Window
         App.InviteUrlReceived += _inviteUrlHandler;
         _networkAddressChangedHandler = ClipboardSyncOnNetworkAvailable;
         NetworkChange.NetworkAddressChanged += _networkAddressChangedHandler;
+        // Key-store and session signals the window's close unsubscribes.
+        FolderKeyStore.DeferredResetClearStuck += OnDeferredResetClearStuck;
+        FolderKeyStore.UiDeferredClearCompleted += OnUiDeferredKeyClearCompleted;
+        _auth.SessionFanOutPending += SchedulePendingFolderSessions;
         PropertyChanged += OnWindowPropertyChangedForTimerViewport;
         ServerUrlTextBox.PropertyChanged += OnServerUrlPropertyChanged;
 
