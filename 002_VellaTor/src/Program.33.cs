@@ -603,7 +603,7 @@ private static async Task<IResult> GetUserQuota(
             userId = user.UserId,
             userEmail = string.IsNullOrWhiteSpace(user.Email) ? null : user.Email,
             userEmailIsPlaceholder = true,
-            planId = user.ParticipantId,
+            participantId = user.ParticipantId,
             plan = personalPlan,
             paymentsMode = options.PaymentsMode,
             paidCheckoutEnabled = salesLiveForUser,

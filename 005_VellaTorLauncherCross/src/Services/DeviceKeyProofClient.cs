@@ -45,7 +45,7 @@ public static class DeviceKeyProofClient
         {
             try
             {
-                using var response = await http.PostAsJsonAsync(serverUrl + "/auth/device-challenge", new { deviceId }, ct);
+                using var response = await http.PostAsJsonAsync(serverUrl + "/auth/device-challenge", new { device_id = deviceId }, ct);
                 if (response.StatusCode == HttpStatusCode.ServiceUnavailable && attempt == 0)
                 {
                     DiagLog.Warn("AUTH", "device-challenge busy (503); retrying once");
