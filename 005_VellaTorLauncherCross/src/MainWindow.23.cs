@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         // Keep the same URL scheme/host-port identity as Invite.cs.
         var serverUrl = VellaTor.Launcher.Cross.Services.RelayEndpointResolver
             .ResolveApiBaseUrl(
-                (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+                (UiThreadMarshal.Run(() => ServerUrlTextBox.Text) ?? string.Empty).Trim().TrimEnd('/'));
         if (string.IsNullOrWhiteSpace(serverUrl))
             return (null, ContactClipboardCoordinatorMiss.NotReady);
         // A factory override skips token and participant resolution entirely but keeps the same
