@@ -418,7 +418,7 @@ ORDER BY last_seen_utc DESC;
                     isServerAgent = row.IsServerAgent,
                     e2eSupported = row.E2eSupported,
                     clipboardE2eSupported = row.ClipboardE2eSupported,
-                    folderKeyCustodyReady,
+                    clipboardE2eReady = folderKeyCustodyReady,
                     fullFolderSyncSupported = row.FullFolderSyncSupported,
                     e2ePublicKey = row.E2ePublicKey,
                     // Null where the viewer cannot judge trust, as for a revoked row.
