@@ -61,6 +61,24 @@ public sealed class ContactClipboardCoordinatorTests
     }
 
     [Fact]
+    public async Task The_window_s_own_participant_lookup_binds_a_signed_in_device_with_no_key_set_and_no_folder_from_its_quota()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var userId = Guid.NewGuid().ToString("N");
+        using var key = DeviceKeyPair.Generate();
+        var token = await RegisterAsync(server, userId, "desk-1", key);
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+        // KnownOwnParticipantAsync's lookup: /me/quota must name the participant, since a fresh
+        // account has no contact key set (404) and no folder to read it from.
+        var participant = await AccountParticipantIdentity.ResolveAsync(userId, server.Url, Array.Empty<string>(),
+            (path, ct) => http.GetAsync(server.Url + path, ct), _ => { }, CancellationToken.None);
+
+        Assert.Equal(Guid.ParseExact(userId, "N"), participant);
+    }
+
+    [Fact]
     public async Task A_second_own_device_signed_in_to_the_account_gets_the_key_set_through_its_own_key_request()
     {
         await using var server = await RunningServer.StartAsync("--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
