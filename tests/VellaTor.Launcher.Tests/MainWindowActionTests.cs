@@ -79,6 +79,33 @@ public sealed class MainWindowActionTests
         await UntilAsync(() => status.IsVisible && sendButton.IsEnabled, () => "the failed send's status and the send button enabled again");
     });
 
+    [AvaloniaFact]
+    public async Task A_share_link_sent_from_the_send_view_downloads_byte_for_byte() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // A file to a share link: the link row, then Send; the link shows in the result panel.
+        window.Shell.NavigateTo("send");
+        var send = window.Shell.GetRouteView<ManualSendView>("send")!;
+        var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "report.bin");
+        var bytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(300_017);
+        await File.WriteAllBytesAsync(file, bytes);
+        await send.AcquireFilesAsync([(file, "report.bin")]);
+        send.FindControl<Button>("ShareLinkEntryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        send.FindControl<Button>("SendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var url = send.FindControl<TextBox>("LinkUrlTextBox")!;
+        await UntilAsync(() => !string.IsNullOrEmpty(url.Text), () => "the link; status: " + send.FindControl<TextBlock>("LinkResultStatusText")!.Text);
+
+        // /s/{token}#tbsl1.<key>.<metadata>: the wire from /dl/{token} opens with the fragment's key.
+        var match = Regex.Match(url.Text!, @"/s/([^#/?]+)#tbsl1\.([^.]+)\.");
+        Assert.True(match.Success, url.Text);
+        var key = Convert.FromBase64String(match.Groups[2].Value.Replace('-', '+').Replace('_', '/').PadRight((match.Groups[2].Value.Length + 3) / 4 * 4, '='));
+        await using var wire = await server.Client.GetStreamAsync($"/dl/{match.Groups[1].Value}");
+        using var plain = new MemoryStream();
+        await VellaTor.Core.Transfers.ShareLinkE2eProtocol.DecryptAsync(wire, plain, "report.bin", bytes.Length, key);
+        Assert.Equal(bytes, plain.ToArray());
+    });
+
     /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes.</summary>
     private static async Task ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
     {
