@@ -58,6 +58,51 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task A_folder_link_carries_the_folder_key_and_its_joiner_is_withdrawn_from_the_members_drawer() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // The starter folder's "Create link" through InviteService, its key envelope sealed for the link.
+        window.Shell.NavigateTo("folders");
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_ShareWithPeople")).Any(), () => "the starter folder's row");
+        Click(folders, Loc.T("Folders_Menu_ShareWithPeople"));
+        window.FindControl<Button>("InviteCreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<InviteDialog>().Any(), () => "the invite dialog");
+        var dialog = window.OwnedWindows.OfType<InviteDialog>().Single();
+        var link = dialog.FindControl<TextBox>("JoinUrlTextBox")!.Text!;
+        dialog.Close();
+
+        // Another account joins with the link; its consume answer opens to the owner's folder key.
+        Assert.True(VellaTor.Core.Invites.InviteLinkBuilder.TryParseJoinUrl(link, out var inviteId, out var secret), link);
+        var bob = await server.RegisterDeviceAsync("bob", "bob-pc");
+        var joined = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
+            inviteId, secret, "bob-pc", "bob-pc", "linux", "bob", null, "pk-bob", bob, expectScope: "folder");
+        Assert.True(joined.IsSuccess, joined.ErrorMessage);
+        var folderId = joined.Value!.FolderId!;
+        var key = VellaTor.Core.Crypto.InviteEnvelope.Unwrap(new(joined.Value.E2eFolderKeyCiphertext!, joined.Value.E2eFolderKeyNonce!),
+            Regex.Match(link, "[#&]k=([0-9A-F]+)").Groups[1].Value, folderId);
+        Assert.Equal(FolderKeyStore.Create().GetOrCreateFolderKey(folderId).ToBase64(), key.ToBase64());
+
+        // Manage access lists the pending joiner; withdrawing them removes the membership.
+        Click(folders, Loc.T("Folders_Menu_ManageAccess"));
+        var drawer = window.FindControl<FolderAccessDrawer>("FolderAccessDrawerHost")!;
+        await UntilAsync(() => drawer.IsVisible && drawer.Model?.People.Any(p => p.ContactUserId == "bob") == true,
+            () => "bob in the members drawer (visible: " + drawer.IsVisible + ")");
+        drawer.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is VellaTor.Launcher.Cross.ViewModels.FolderAccessPersonViewModel { ContactUserId: "bob" } && b.IsVisible)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(drawer, "Save");
+        window.FindControl<Button>("RevokeAccessConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var withdrawn = Task.Run(async () =>
+        {
+            while ((await (await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/me/contacts")
+                { Headers = { { "Authorization", "Bearer " + joined.Value.Device!.AccessToken } } })).Content.ReadAsStringAsync()).Contains(folderId))
+                await Task.Delay(200);
+        });
+        await UntilAsync(() => withdrawn.IsCompleted, () => "bob's membership withdrawn");
+    });
+
+    [AvaloniaFact]
     public async Task A_refused_send_to_the_other_device_shows_its_failure_and_frees_the_send_button() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");

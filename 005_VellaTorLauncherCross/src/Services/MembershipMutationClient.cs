@@ -204,7 +204,8 @@ public sealed class MembershipMutationClient
                 MembershipOperation.Grant =>
                     await GrantAsync(http, baseUrl, operation, observedSnapshotRevision, cancellationToken)
                         .ConfigureAwait(false),
-                MembershipOperation.Revoke or MembershipOperation.RemoveEffective =>
+                MembershipOperation.RevokeAccess or MembershipOperation.RevokeInvitation
+                    or MembershipOperation.Revoke or MembershipOperation.RemoveEffective =>
                     await RevokeAsync(http, baseUrl, operation, cancellationToken).ConfigureAwait(false),
                 _ => new MembershipMutationResult(operation, MembershipMutationOutcome.AlreadySatisfied)
             };
