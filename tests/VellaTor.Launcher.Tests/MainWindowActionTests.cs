@@ -103,6 +103,24 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task The_owner_deletes_a_folder_for_everyone_from_the_remove_sheet() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // The starter folder's Stop sync: the sheet knows dana owns it and offers Delete for everyone.
+        window.Shell.NavigateTo("folders");
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_StopSync")).Any(), () => "the starter folder's row");
+        Click(folders, Loc.T("Folders_Menu_StopSync"));
+        var deleteForEveryone = window.FindControl<Button>("RemoveFolderDeleteEveryoneButton")!;
+        await UntilAsync(() => deleteForEveryone.IsVisible, () => "Delete for everyone on the remove sheet");
+        deleteForEveryone.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("RemoveFolderConfirmDeleteOverlay")!.IsVisible, () => "the delete confirmation");
+        window.FindControl<Button>("RemoveFolderConfirmDeleteButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => server.Log.Contains("Lifecycle: folder_deleted "), () => "the relay's folder deletion");
+    });
+
+    [AvaloniaFact]
     public async Task A_refused_send_to_the_other_device_shows_its_failure_and_frees_the_send_button() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
