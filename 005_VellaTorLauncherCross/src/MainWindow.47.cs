@@ -415,18 +415,18 @@ public partial class MainWindow : Window
                 true,
                 true,
                 service.ServerUrl);
-        } else {
-            // With no local root, the tokens are kept as an account session, so the device stays
-            // signed in to the joined account.
-            _auth.PersistAccountSession(new AgentAuthSessionFile(
-                joined.Device.AccessToken,
-                joined.Device.AccessTokenExpiresAtUtc,
-                joined.Device.RefreshToken,
-                joined.Device.RefreshTokenExpiresAtUtc,
-                _deviceId,
-                joined.Device.UserId,
-                service.ServerUrl));
         }
+
+        // The consume replaced this device's session at the relay, so the tokens are kept as the
+        // account session too: the device stays signed in to the joined account.
+        _auth.PersistAccountSession(new AgentAuthSessionFile(
+            joined.Device.AccessToken,
+            joined.Device.AccessTokenExpiresAtUtc,
+            joined.Device.RefreshToken,
+            joined.Device.RefreshTokenExpiresAtUtc,
+            _deviceId,
+            joined.Device.UserId,
+            service.ServerUrl));
 
         _verifiedUserId = joined.Device.UserId;
         NoteSignInCommitted(_verifiedUserId, _deviceId);

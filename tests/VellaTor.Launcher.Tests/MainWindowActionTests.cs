@@ -103,6 +103,47 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task Joining_another_account_s_folder_link_activates_the_membership_and_closes_the_dialog() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var olga = await server.RegisterDeviceAsync("olga", "olga-pc");
+        using var folder = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/folders/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", userId = "", displayName = "Docs" }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        Assert.True(folder.IsSuccessStatusCode, await folder.Content.ReadAsStringAsync());
+        using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", createdByDeviceId = "olga-pc", createdByDeviceName = "Olga PC", expiresInMinutes = 60 }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var link = (await created.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("joinUrl").GetString();
+
+        // "Join folder": the link and a destination, Join for the preview, Join again to join.
+        window.Shell.NavigateTo("folders");
+        window.Shell.GetRouteView<FolderMembersView>("folders")!.FindControl<Button>("JoinFolderButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var overlay = window.FindControl<Border>("JoinFolderOverlay")!;
+        Assert.True(overlay.IsVisible);
+        window.FindControl<TextBox>("JoinLinkTextBox")!.Text = link;
+        window.FindControl<TextBox>("JoinFolderPathTextBox")!.Text = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Docs");
+        var join = window.FindControl<Button>("JoinConfirmButton")!;
+        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("JoinPreviewCard")!.IsVisible && join.IsEnabled, () => "the join preview");
+        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // The consume replaced this device's session; the account session must be the new one, or
+        // the membership accept that follows is refused and the membership stays pending.
+        await UntilAsync(() => !overlay.IsVisible, () => "the join dialog closed; status: " + window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
+        using var members = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
+        {
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var body = await members.Content.ReadAsStringAsync();
+        Assert.Matches("\"status\":\"active\"[^}]*\"userId\":\"" + settings.Current.UserId + "\"|\"userId\":\"" + settings.Current.UserId + "\"[^}]*\"status\":\"active\"", body);
+    });
+
+    [AvaloniaFact]
     public async Task The_owner_deletes_a_folder_for_everyone_from_the_remove_sheet() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
