@@ -115,6 +115,9 @@ public class RemoteAccessVerbTests
 
         var browseId = (await SendAsync(HttpMethod.Post, "/devices/device-target/browse", new { folderId = "", path = "0", kind = "list" }))
             .GetProperty("requestId").GetString();
+        JsonElement browse = default, command = default;
+        await listen.WaitUntilAsync(async () => (browse = await SendAsync(HttpMethod.Get, $"/browse/{browseId}")).GetProperty("status").GetString() == "done",
+            "the browse answer");
         var commandId = (await SendAsync(HttpMethod.Post, "/devices/device-target/commands", new
         {
             type = "add-folder",
@@ -124,13 +127,8 @@ public class RemoteAccessVerbTests
                 virtualPath = "0/Docs/Joined", folderId = "f1", createIfMissing = true,
             },
         })).GetProperty("commandId").GetString();
-        JsonElement browse = default, command = default;
-        await listen.WaitUntilAsync(async () =>
-        {
-            browse = await SendAsync(HttpMethod.Get, $"/browse/{browseId}");
-            command = await SendAsync(HttpMethod.Get, $"/commands/{commandId}");
-            return browse.GetProperty("status").GetString() == "done" && command.GetProperty("status").GetString() is "completed" or "failed";
-        }, "the browse answer and the command's ack");
+        await listen.WaitUntilAsync(async () => (command = await SendAsync(HttpMethod.Get, $"/commands/{commandId}"))
+            .GetProperty("status").GetString() is "completed" or "failed", "the command's ack");
 
         Assert.Equal(["Docs", "notes.txt"], browse.GetProperty("entries").EnumerateArray().Select(entry => entry.GetProperty("name").GetString()));
         Assert.True(command.GetProperty("status").GetString() == "completed", listen.Output);
