@@ -95,6 +95,7 @@ public partial class MainWindow : Window
         _contactStore = new ContactFolderSnapshotStore();
         // The home page lists the window's folder rows (its row template binds to each row).
         _dashboard.FindControl<ItemsControl>("FoldersList")!.ItemsSource = _folderViewModels;
+        _dashboard.FindControl<ListBox>("LogsList")!.ItemsSource = _visibleLogEntries;
         FolderScopeDeviceList.ItemsSource = _scopeDevices;
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(DashboardViewContent));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(SendViewContent));
@@ -120,6 +121,10 @@ public partial class MainWindow : Window
             accountGenerationGate: _accountGeneration,
             persistCompletedLink: Callbacks.Instance.RecordShareLinkLocally);
         _syncCheck = new SyncCheckService(_auth, AppendLog);
+        // Rounds this device starts or answers report the window's folder rows.
+        _syncCheck.FolderSnapshotProvider = BuildSyncCheckFolderInputs;
+        _syncCheck.BindAccountGeneration(_accountGeneration);
+        _syncCheck.StartParticipation();
         _settingsStore = new SettingsStore(_settingsService);
         // The single-collection send: its runner, its durable store and the send view's File tab.
         _singleCollectionController = new SingleCollectionController();
@@ -158,14 +163,16 @@ public partial class MainWindow : Window
             _folderKeyStore,
             () => Clipboard,
             AppendLog,
-            ShowToast,
-            ShowClipboardArrivalToast,
+            // The service raises its toasts from its background reads too.
+            (title, message) => Dispatcher.UIThread.Post(() => ShowToast(title, message)),
+            (title, message) => Dispatcher.UIThread.Post(() => ShowClipboardArrivalToast(title, message)),
             (healthy, detailKey) => Dispatcher.UIThread.Post(() =>
             {
                 if (!_isClosing)
                     Shell.SetRelayHealthStatus(healthy, detailKey is null ? null : () => Loc.T(detailKey));
             }),
             () => Dispatcher.UIThread.Post(() => SetSessionExpiredBannerVisible(true)));
+        _clipboardSync.RegistrationStoppedChanged += ClipboardSyncOnLinkChanged;
         _accountSessionUiProbe = new AccountSessionUiProbe(
             () => _auth.HasLiveAccountSession(),
             action => Dispatcher.UIThread.Post(action));
@@ -215,6 +222,7 @@ public partial class MainWindow : Window
         _telemetry.ConflictCopyNotification += ShowConflictCopyNotification;
         _telemetry.OwnEditCopyNotification += ShowOwnEditConflictNotification;
         _telemetry.ConnectionStateChanged += UpdateLocalConnectionBadge;
+        _telemetry.UpgradeStatusChanged += ShowClipboardTransferAttention;
 
         // UI timers; each handler checks _isClosing itself.
         _logFlushTimer = new DispatcherTimer { Interval = LogFlushInterval };
@@ -252,6 +260,16 @@ public partial class MainWindow : Window
         Closed += StopObservingDeferredResetClearStuck;
         Closed += StopRefreshingUploadsHeldBanner;
         SizeChanged += OnWindowSizeChanged;
+        // A link delivered while the window is open, and network changes for clipboard sync and
+        // the relay probe (OnClosing unsubscribes both).
+        _inviteUrlHandler = HandleRemoteDeepLink;
+        App.InviteUrlReceived += _inviteUrlHandler;
+        _networkAddressChangedHandler = ClipboardSyncOnNetworkAvailable;
+        NetworkChange.NetworkAddressChanged += _networkAddressChangedHandler;
+        // Key-store and session signals the window's close unsubscribes.
+        FolderKeyStore.DeferredResetClearStuck += OnDeferredResetClearStuck;
+        FolderKeyStore.UiDeferredClearCompleted += OnUiDeferredKeyClearCompleted;
+        _auth.SessionFanOutPending += SchedulePendingFolderSessions;
         PropertyChanged += OnWindowPropertyChangedForTimerViewport;
         ServerUrlTextBox.PropertyChanged += OnServerUrlPropertyChanged;
 
@@ -281,8 +299,10 @@ public partial class MainWindow : Window
             _deviceRefreshTimer.Start();
             _relayHealthTimer.Start();
             await LoadUiStateAsync();
-            // A persisted session resumes its folders' agents now; while the upload ledger still
-            // holds them, the retry timer tries again until the resume goes through.
+            // A persisted session resumes its account work (the sync check) and its folders'
+            // agents now; while the upload ledger still holds them, the retry timer tries again
+            // until the resume goes through.
+            _syncCheck.ResumeAccountWork(_verifiedUserId);
             if (!await ResumePersistedSyncOnLaunchAsync(growLedgerOnBlock: false))
                 _uploadBudgetRetryTimer.Start();
             StartUpdateChecker();
@@ -304,6 +324,23 @@ public partial class MainWindow : Window
         _dashboard.FolderRecoverDeletedClicked += OnRecoverDeletedClick;
         _dashboard.FolderOpenFailed += FolderOpenFailed;
         _dashboard.IncomingSaveClicked += OnSaveIncomingFileClick;
+        StartButton.Click += StartClicked;
+        StopButton.Click += StopClicked;
+        TestButton.Click += TestClicked;
+        ConflictsButton.Click += ConflictsButtonClicked;
+        UnsyncedFilesButton.Click += UnsyncedFilesButtonClicked;
+        SyncAttentionActionButton.Click += SyncAttentionActionClicked;
+        RelayGetMoreSpaceButton.Click += RelayGetMoreSpaceClicked;
+        ToggleLogsButton.Click += ToggleLogsClicked;
+        AllLogsFilterButton.Click += OnLogFilterAllClick;
+        ImportantLogsFilterButton.Click += OnLogFilterImportantClick;
+        ErrorLogsFilterButton.Click += OnLogFilterErrorsClick;
+        RawLogsButton.Click += RawLogsClicked;
+        CopyLogsButton.Click += CopyLogsClicked;
+        _dashboard.FindControl<Button>("RenameThisDeviceButton")!.Click += RenameThisDeviceClicked;
+        _dashboard.FindControl<Button>("PublicIpHomeButton")!.Click += OnCopyPublicIpButtonClick;
+        // The clipboard switch writes the check box, whose change turns clipboard sync on or off.
+        ClipboardSyncCheckBox.IsCheckedChanged += ClipboardSyncCheckBoxChanged;
         _dashboard.FolderUseExistingLocalCopyClicked += OnRebindFolderClick;
         _dashboard.FolderEnableHereClicked += (s, _) => RowMenuEnableHereRequested(s, (s as Control)?.Tag?.ToString() ?? string.Empty);
 
@@ -363,6 +400,21 @@ public partial class MainWindow : Window
         _manualSendView.FilePickerFailed += InlineShareLinksChanged;
         _manualSendView.KeyRecoveryRequested += InlineSessionRecoveryClicked;
 
+        _transfersView.RefreshRequested += OnTransfersRefreshRequested;
+        _transfersView.FileNoLongerAvailable += OnTransferFileGone;
+        _transfersView.FileOpenFailed += OnTransferFileOpenFailed;
+        _transfersView.LinkCopyRequested += OnTransfersCopyLink;
+        _transfersView.LinkRevokeRequested += OnTransfersRevokeLink;
+        _transfersView.ClipboardCopyAgainRequested += OnTransfersCopyClipboardAgain;
+        _transfersView.ClipboardDeleteRequested += OnTransfersDeleteClipboard;
+        _transfersView.TransferWithdrawRequested += OnTransferWithdrawRequested;
+        _transfersView.TransferAcceptRequested += OnTransferAcceptRequested;
+        _transfersView.TransferDeclineRequested += OnTransferDeclineRequested;
+        _transfersView.TransferBlockRequested += OnTransferBlockRequested;
+        _transfersView.ContactClipboardRowAcceptRequested += OnContactClipboardRowAcceptRequested;
+        _transfersView.ContactClipboardArchiveRequested += OnContactClipboardArchiveRequested;
+        _transfersView.OfferKeyChangeReviewRequested += OnOfferKeyChangeReviewRequested;
+
         _devicesView.AddDeviceRequested += AddDeviceRequestedFromDevicesView;
         _devicesView.JoinRequested += JoinRequestedFromDevicesView;
         _devicesView.KeyRecoveryRequested += OnRecoverOwnAccountKeysRequested;
@@ -374,6 +426,7 @@ public partial class MainWindow : Window
 
         _contactsView.AcceptMembershipRequested += AcceptMembershipRequestedFromContactsView;
         _contactsView.CancelInviteRequested += CancelInviteRequestedFromContactsView;
+        _contactsView.ChangeRoleRequested += ChangeRoleRequestedFromContactsView;
         _contactsView.InviteRequested += InviteRequestedFromContactsView;
         _contactsView.LeaveFolderRequested += LeaveFolderRequestedFromContactsView;
         _contactsView.NicknameRequested += NicknameRequestedFromContactsView;
