@@ -58,6 +58,110 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task A_folder_link_carries_the_folder_key_and_its_joiner_is_withdrawn_from_the_members_drawer() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // The starter folder's "Create link" through InviteService, its key envelope sealed for the link.
+        window.Shell.NavigateTo("folders");
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_ShareWithPeople")).Any(), () => "the starter folder's row");
+        Click(folders, Loc.T("Folders_Menu_ShareWithPeople"));
+        window.FindControl<Button>("InviteCreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<InviteDialog>().Any(), () => "the invite dialog");
+        var dialog = window.OwnedWindows.OfType<InviteDialog>().Single();
+        var link = dialog.FindControl<TextBox>("JoinUrlTextBox")!.Text!;
+        dialog.Close();
+
+        // Another account joins with the link; its consume answer opens to the owner's folder key.
+        Assert.True(VellaTor.Core.Invites.InviteLinkBuilder.TryParseJoinUrl(link, out var inviteId, out var secret), link);
+        var bob = await server.RegisterDeviceAsync("bob", "bob-pc");
+        var joined = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
+            inviteId, secret, "bob-pc", "bob-pc", "linux", "bob", null, "pk-bob", bob, expectScope: "folder");
+        Assert.True(joined.IsSuccess, joined.ErrorMessage);
+        var folderId = joined.Value!.FolderId!;
+        var key = VellaTor.Core.Crypto.InviteEnvelope.Unwrap(new(joined.Value.E2eFolderKeyCiphertext!, joined.Value.E2eFolderKeyNonce!),
+            Regex.Match(link, "[#&]k=([0-9A-F]+)").Groups[1].Value, folderId);
+        Assert.Equal(FolderKeyStore.Create().GetOrCreateFolderKey(folderId).ToBase64(), key.ToBase64());
+
+        // Manage access lists the pending joiner; withdrawing them removes the membership.
+        Click(folders, Loc.T("Folders_Menu_ManageAccess"));
+        var drawer = window.FindControl<FolderAccessDrawer>("FolderAccessDrawerHost")!;
+        await UntilAsync(() => drawer.IsVisible && drawer.Model?.People.Any(p => p.ContactUserId == "bob") == true,
+            () => "bob in the members drawer (visible: " + drawer.IsVisible + ")");
+        drawer.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is VellaTor.Launcher.Cross.ViewModels.FolderAccessPersonViewModel { ContactUserId: "bob" } && b.IsVisible)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(drawer, "Save");
+        window.FindControl<Button>("RevokeAccessConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var withdrawn = Task.Run(async () =>
+        {
+            while ((await (await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/me/contacts")
+                { Headers = { { "Authorization", "Bearer " + joined.Value.Device!.AccessToken } } })).Content.ReadAsStringAsync()).Contains(folderId))
+                await Task.Delay(200);
+        });
+        await UntilAsync(() => withdrawn.IsCompleted, () => "bob's membership withdrawn");
+    });
+
+    [AvaloniaFact]
+    public async Task Joining_another_account_s_folder_link_activates_the_membership_and_closes_the_dialog() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var olga = await server.RegisterDeviceAsync("olga", "olga-pc");
+        using var folder = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/folders/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", userId = "", displayName = "Docs" }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        Assert.True(folder.IsSuccessStatusCode, await folder.Content.ReadAsStringAsync());
+        using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", createdByDeviceId = "olga-pc", createdByDeviceName = "Olga PC", expiresInMinutes = 60 }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var link = (await created.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("joinUrl").GetString();
+
+        // "Join folder": the link and a destination, Join for the preview, Join again to join.
+        window.Shell.NavigateTo("folders");
+        window.Shell.GetRouteView<FolderMembersView>("folders")!.FindControl<Button>("JoinFolderButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var overlay = window.FindControl<Border>("JoinFolderOverlay")!;
+        Assert.True(overlay.IsVisible);
+        window.FindControl<TextBox>("JoinLinkTextBox")!.Text = link;
+        window.FindControl<TextBox>("JoinFolderPathTextBox")!.Text = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Docs");
+        var join = window.FindControl<Button>("JoinConfirmButton")!;
+        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("JoinPreviewCard")!.IsVisible && join.IsEnabled, () => "the join preview");
+        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // The consume replaced this device's session; the account session must be the new one, or
+        // the membership accept that follows is refused and the membership stays pending.
+        await UntilAsync(() => !overlay.IsVisible, () => "the join dialog closed; status: " + window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
+        using var members = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
+        {
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var body = await members.Content.ReadAsStringAsync();
+        Assert.Matches("\"status\":\"active\"[^}]*\"userId\":\"" + settings.Current.UserId + "\"|\"userId\":\"" + settings.Current.UserId + "\"[^}]*\"status\":\"active\"", body);
+    });
+
+    [AvaloniaFact]
+    public async Task The_owner_deletes_a_folder_for_everyone_from_the_remove_sheet() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // The starter folder's Stop sync: the sheet knows dana owns it and offers Delete for everyone.
+        window.Shell.NavigateTo("folders");
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_StopSync")).Any(), () => "the starter folder's row");
+        Click(folders, Loc.T("Folders_Menu_StopSync"));
+        var deleteForEveryone = window.FindControl<Button>("RemoveFolderDeleteEveryoneButton")!;
+        await UntilAsync(() => deleteForEveryone.IsVisible, () => "Delete for everyone on the remove sheet");
+        deleteForEveryone.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("RemoveFolderConfirmDeleteOverlay")!.IsVisible, () => "the delete confirmation");
+        window.FindControl<Button>("RemoveFolderConfirmDeleteButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => server.Log.Contains("Lifecycle: folder_deleted "), () => "the relay's folder deletion");
+    });
+
+    [AvaloniaFact]
     public async Task A_refused_send_to_the_other_device_shows_its_failure_and_frees_the_send_button() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
@@ -77,6 +181,33 @@ public sealed class MainWindowActionTests
 
         var status = send.FindControl<Control>("SendProgressPanel")!;
         await UntilAsync(() => status.IsVisible && sendButton.IsEnabled, () => "the failed send's status and the send button enabled again");
+    });
+
+    [AvaloniaFact]
+    public async Task A_share_link_sent_from_the_send_view_downloads_byte_for_byte() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // A file to a share link: the link row, then Send; the link shows in the result panel.
+        window.Shell.NavigateTo("send");
+        var send = window.Shell.GetRouteView<ManualSendView>("send")!;
+        var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "report.bin");
+        var bytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(300_017);
+        await File.WriteAllBytesAsync(file, bytes);
+        await send.AcquireFilesAsync([(file, "report.bin")]);
+        send.FindControl<Button>("ShareLinkEntryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        send.FindControl<Button>("SendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var url = send.FindControl<TextBox>("LinkUrlTextBox")!;
+        await UntilAsync(() => !string.IsNullOrEmpty(url.Text), () => "the link; status: " + send.FindControl<TextBlock>("LinkResultStatusText")!.Text);
+
+        // /s/{token}#tbsl1.<key>.<metadata>: the wire from /dl/{token} opens with the fragment's key.
+        var match = Regex.Match(url.Text!, @"/s/([^#/?]+)#tbsl1\.([^.]+)\.");
+        Assert.True(match.Success, url.Text);
+        var key = Convert.FromBase64String(match.Groups[2].Value.Replace('-', '+').Replace('_', '/').PadRight((match.Groups[2].Value.Length + 3) / 4 * 4, '='));
+        await using var wire = await server.Client.GetStreamAsync($"/dl/{match.Groups[1].Value}");
+        using var plain = new MemoryStream();
+        await VellaTor.Core.Transfers.ShareLinkE2eProtocol.DecryptAsync(wire, plain, "report.bin", bytes.Length, key);
+        Assert.Equal(bytes, plain.ToArray());
     });
 
     /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes.</summary>
