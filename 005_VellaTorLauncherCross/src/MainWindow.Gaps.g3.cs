@@ -330,6 +330,9 @@ public partial class MainWindow
             if (!recovered.Succeeded)
             {
                 DiagLog.Warn("MANUAL-E2E", "local key set recovery failed code=" + (recovered.ErrorCode ?? "(none)"));
+                // Another device holds the account's key set: this device asks it for approval.
+                if (recovered.ErrorCode == ContactClipboardCoordinator.DeviceKeyApprovalRequired)
+                    access.host.NoteOwnDeviceKeyApprovalRequired();
                 return null;
             }
             string publicKey;
