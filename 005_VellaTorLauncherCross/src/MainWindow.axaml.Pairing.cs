@@ -503,21 +503,53 @@ public partial class MainWindow
         };
         ApproveJoinBodyText.Text = body + rosterNote;
 
-        // When no fingerprint can be derived from the key, the code is hidden and the hint tells
+        // When no code can be derived for the request, the code is hidden and the hint tells
         // the approver it is unavailable, instead of showing an empty code.
-        var fingerprint = VellaTor.Core.Crypto.PairingFingerprint.TryFromPublicKeyBase64(_pendingJoinApprovalRequest.JoiningE2ePublicKey);
-        _pendingJoinApprovalFingerprint = fingerprint ?? string.Empty;
-        ApproveJoinFingerprintText.Text = fingerprint ?? string.Empty;
-        ApproveJoinFingerprintText.IsVisible = fingerprint is not null;
-        ApproveJoinFingerprintHintText.Text = fingerprint is not null
-            ? Loc.T("Main_PairingCodeExplainApprover")
-            : Loc.T("Main_PairingCodeUnavailable");
+        SetApproveJoinCode(null);
+        _ = ShowJoiningDeviceCodeAsync(_pendingJoinApprovalRequest);
 
         ApproveJoinStatusText.Text = string.Empty;
         // Both buttons are re-enabled, because a previous decision may have left them disabled.
         ApproveJoinAllowButton.IsEnabled = true;
         ApproveJoinDenyButton.IsEnabled = true;
         ApproveJoinOverlay.IsVisible = true;
+    }
+
+    /// <summary>
+    /// Shows the joining device's grant security code: the one the approval checks and the
+    /// joining device shows, worked out by the contact-clipboard coordinator under this device's
+    /// key. Nothing is shown once another request is being decided.
+    /// </summary>
+    private async Task ShowJoiningDeviceCodeAsync(PendingJoinRequest req)
+    {
+        string? code = null;
+        if (Guid.TryParse(req.JoinRequestId, out var joinRequestId)
+            && VellaTor.Core.Crypto.PairingFingerprint.TryFromPublicKeyBase64(req.JoiningE2ePublicKey) is not null)
+        {
+            try
+            {
+                var (coordinator, _) = await TryCreateContactClipboardCoordinatorAsync(CancellationToken.None).ConfigureAwait(true);
+                _folderKeyStore ??= FolderKeyStore.Create();
+                using var grantingDevice = _folderKeyStore.GetOrCreateDeviceKeyPair();
+                code = coordinator?.JoiningDeviceSecurityCode(joinRequestId, req.JoiningDeviceId, req.JoiningE2ePublicKey, grantingDevice);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or FormatException or ArgumentException)
+            {
+                DiagLog.Warn("JOIN", $"security code for joinRequest={req.JoinRequestId} unavailable: {ex.Message}");
+            }
+        }
+        if (ReferenceEquals(req, _pendingJoinApprovalRequest))
+            SetApproveJoinCode(code);
+    }
+
+    private void SetApproveJoinCode(string? code)
+    {
+        _pendingJoinApprovalFingerprint = code ?? string.Empty;
+        ApproveJoinFingerprintText.Text = code ?? string.Empty;
+        ApproveJoinFingerprintText.IsVisible = code is not null;
+        ApproveJoinFingerprintHintText.Text = code is not null
+            ? Loc.T("Main_PairingCodeExplainApprover")
+            : Loc.T("Main_PairingCodeUnavailable");
     }
 
     private void JoinRequestReviewClicked(object? sender, RoutedEventArgs e)

@@ -48,8 +48,8 @@ public sealed class ContactClipboardCoordinatorTests
         var joinRequestId = Guid.ParseExact((await consumed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinRequestId").GetString()!, "N");
         // The code the laptop shows and the user types on the desk; the transcript names both
         // devices by the ids the server knows them by.
-        var code = ContactClipboardDeviceGrantTranscript.Create(relay, joinRequestId, participant, "laptop-1", laptopKey.PublicKeyBase64,
-            "desk-1", deskKey.PublicKeyBase64).SecurityCode();
+        // The desk's approve prompt shows the code its coordinator works out for the request; Allow passes it on.
+        var code = desk.JoiningDeviceSecurityCode(joinRequestId, "laptop-1", laptopKey.PublicKeyBase64, deskKey);
 
         var approved = await desk.ApproveJoiningDeviceAsync(joinRequestId, "laptop-1", laptopKey.PublicKeyBase64, code, deskKey, CancellationToken.None);
         var state = await new ContactClipboardWireClient(server.Url, deskToken, "desk-1", (_, timeout) => new HttpClient { Timeout = timeout })
@@ -106,8 +106,8 @@ public sealed class ContactClipboardCoordinatorTests
             "laptop-1", "linux", laptopKey.PublicKeyBase64, CancellationToken.None);
         Assert.True(raised.Succeeded, raised.ErrorCode);
         var joinRequestId = Guid.ParseExact(raised.JoinRequestId!, "N");
-        var code = ContactClipboardDeviceGrantTranscript.Create(relay, joinRequestId, participant, "laptop-1", laptopKey.PublicKeyBase64,
-            "desk-1", deskKey.PublicKeyBase64).SecurityCode();
+        // The desk's approve prompt shows the code its coordinator works out for the request; Allow passes it on.
+        var code = desk.JoiningDeviceSecurityCode(joinRequestId, "laptop-1", laptopKey.PublicKeyBase64, deskKey);
         var approved = await desk.ApproveJoiningDeviceAsync(joinRequestId, "laptop-1", laptopKey.PublicKeyBase64, code, deskKey, CancellationToken.None);
         Assert.Equal(ContactClipboardDeviceGrantStatus.ApprovedByGrant, approved.Status);
 
@@ -115,7 +115,7 @@ public sealed class ContactClipboardCoordinatorTests
         var record = new OwnDeviceKeyRequestRecord(relay, userId, "laptop-1", laptopKey.PublicKeyBase64, raised.JoinRequestId);
         var resumed = await OwnDeviceKeyApprovalRequest.ResumeAsync(laptop, invites, laptopToken, record, CancellationToken.None);
         Assert.True(resumed.State == OwnDeviceKeyApprovalRequest.ResumeState.ConfirmationRequired, resumed.ErrorCode);
-        Assert.Equal(code, resumed.SecurityCode);
+        Assert.Equal(code, resumed.SecurityCode); // the laptop shows the code the desk showed
         Assert.True(laptop.ConfirmInspectedJoiningDeviceGrant(joinRequestId, code));
         var imported = await laptop.ImportJoiningDeviceGrantAsync(joinRequestId, laptopKey, code, CancellationToken.None);
         Assert.Equal(ContactClipboardDeviceGrantStatus.Imported, imported.Status);

@@ -110,6 +110,20 @@ internal sealed partial class ContactClipboardCoordinator
         return entry is null ? "none" : entry.State.ToString().ToLowerInvariant();
     }
 
+    /// <summary>
+    /// The security code the approver compares for a joining device: the code of the grant
+    /// transcript ApproveJoiningDeviceAsync checks, which the joining device shows too.
+    /// </summary>
+    internal string JoiningDeviceSecurityCode(
+        Guid joinRequestId, string joiningDeviceId, string joiningDevicePublicKeyBase64, DeviceKeyPair grantingDevice)
+        => JoiningDeviceTranscript(joinRequestId, joiningDeviceId, joiningDevicePublicKeyBase64, grantingDevice).SecurityCode();
+
+    private ContactClipboardDeviceGrantTranscript JoiningDeviceTranscript(
+        Guid joinRequestId, string joiningDeviceId, string joiningDevicePublicKeyBase64, DeviceKeyPair grantingDevice)
+        => ContactClipboardDeviceGrantTranscript.Create(
+            _relayDomain, joinRequestId, _localParticipantId, joiningDeviceId,
+            joiningDevicePublicKeyBase64, _wire.DeviceId, grantingDevice.PublicKeyBase64);
+
     public async Task<ContactClipboardDeviceGrantOutcome> ApproveJoiningDeviceAsync(
         Guid joinRequestId,
         string joiningDeviceId,
@@ -126,9 +140,7 @@ internal sealed partial class ContactClipboardCoordinator
         var prepared = _securityStore.LoadDeviceGrantApproval(_relayDomain, _localParticipantId);
         if (prepared.Status == ContactSecurityLoadStatus.Missing)
         {
-            var transcript = ContactClipboardDeviceGrantTranscript.Create(
-                _relayDomain, joinRequestId, _localParticipantId, joiningDeviceId,
-                joiningDevicePublicKeyBase64, _wire.DeviceId, grantingDevice.PublicKeyBase64);
+            var transcript = JoiningDeviceTranscript(joinRequestId, joiningDeviceId, joiningDevicePublicKeyBase64, grantingDevice);
             // The code the user compared must equal the transcript code after normalisation. A
             // mismatch fails before anything is stored or sent.
             if (!transcript.SecurityCode().Equals(NormalizeSecurityCode(comparedJoiningDeviceCode), StringComparison.Ordinal))
