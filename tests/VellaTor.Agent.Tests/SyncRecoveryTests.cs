@@ -11,25 +11,10 @@ namespace VellaTor.Agent.Tests;
 /// </summary>
 public class SyncRecoveryTests
 {
-    private static Dictionary<string, string> Env(string ledgerRoot) => new()
-    {
-        ["VELLATOR_TOKEN"] = "dev-token",
-        ["VELLATOR_USER_ID"] = "u1",
-        ["VELLATOR_FOLDER_ID"] = "f1",
-        ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir(),
-        ["VELLATOR_UPLOAD_LEDGER_DIR"] = ledgerRoot,
-    };
+    private static Dictionary<string, string> Env(string ledgerRoot) => SyncRoundTripTests.Env(ledgerRoot);
 
-    private static async Task<JsonElement?> ServerRecordAsync(RunningServer server, string relativePath)
-    {
-        var files = await server.Client.GetFromJsonAsync<List<JsonElement>>("/files?userId=u1");
-        return files!.Where(file => file.GetProperty("relativePath").GetString() == relativePath)
-            .OrderByDescending(file => file.GetProperty("version").GetInt32()).Cast<JsonElement?>().FirstOrDefault();
-    }
-
-    private static async Task<bool> ServerHoldsAsync(RunningServer server, string relativePath, int? version = null)
-        => await ServerRecordAsync(server, relativePath) is { } record && !record.GetProperty("isDeleted").GetBoolean()
-           && (version is null || record.GetProperty("version").GetInt32() == version);
+    private static Task<bool> ServerHoldsAsync(RunningServer server, string relativePath, int? version = null)
+        => SyncRoundTripTests.ServerHoldsAsync(server, relativePath, version);
 
     /// <summary>Runs SQL on the server's database (what an expiry or a deletion leaves there).</summary>
     private static void OnServerDb(RunningServer server, string sql, params (string Name, string Value)[] values)

@@ -9,7 +9,7 @@ namespace VellaTor.Agent.Tests;
 /// </summary>
 public class SyncRoundTripTests
 {
-    private static Dictionary<string, string> Env(string ledgerRoot) => new()
+    internal static Dictionary<string, string> Env(string ledgerRoot) => new()
     {
         ["VELLATOR_TOKEN"] = "dev-token",
         ["VELLATOR_USER_ID"] = "u1",
@@ -18,7 +18,7 @@ public class SyncRoundTripTests
         ["VELLATOR_UPLOAD_LEDGER_DIR"] = ledgerRoot,
     };
 
-    private static async Task<JsonElement?> ServerRecordAsync(RunningServer server, string relativePath)
+    internal static async Task<JsonElement?> ServerRecordAsync(RunningServer server, string relativePath)
     {
         // The latest version of the path (the server keeps a row per version).
         var files = await server.Client.GetFromJsonAsync<List<JsonElement>>("/files?userId=u1");
@@ -39,8 +39,9 @@ public class SyncRoundTripTests
         }
     }
 
-    private static async Task<bool> ServerHoldsAsync(RunningServer server, string relativePath)
-        => await ServerRecordAsync(server, relativePath) is { } record && !record.GetProperty("isDeleted").GetBoolean();
+    internal static async Task<bool> ServerHoldsAsync(RunningServer server, string relativePath, int? version = null)
+        => await ServerRecordAsync(server, relativePath) is { } record && !record.GetProperty("isDeleted").GetBoolean()
+           && (version is null || record.GetProperty("version").GetInt32() == version);
 
     [Fact]
     public async Task Two_folders_stay_in_step_through_the_server()
