@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 
 namespace VellaTor.Agent.RemoteAccess;
@@ -13,10 +12,8 @@ internal static class BrowseResultPoster
         HttpClient http, string serverUrl, string deviceId, string accessToken, string requestId,
         object body, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post,
-            $"{serverUrl.TrimEnd('/')}/browse/{Uri.EscapeDataString(requestId)}/result");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-        request.Headers.TryAddWithoutValidation("X-Device-Id", deviceId);
+        using var request = Program.NewDeviceRequest(HttpMethod.Post,
+            $"{serverUrl.TrimEnd('/')}/browse/{Uri.EscapeDataString(requestId)}/result", deviceId, accessToken);
         request.Content = JsonContent.Create(body);
         return await http.SendAsync(request, cancellationToken).ConfigureAwait(false);
     }
