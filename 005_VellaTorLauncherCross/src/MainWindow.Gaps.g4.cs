@@ -757,6 +757,14 @@ public partial class MainWindow : Window
                 ? TransferSourceRefreshState.Loaded
                 : TransferSourceRefreshState.Degraded;
             ReportContactClipboardMalformedOffers(selection, true);
+            // Each offer is projected (a new one gets its row here), then the known lifecycles are refreshed.
+            var now = ContactClipboardNowUnixMs();
+            var statusSequence = _contactClipboardStatusSequence;
+            var actionSequence = Interlocked.Read(ref _contactClipboardActionSequence);
+            var prepared = await PrepareContactClipboardOffersAsync(
+                _contactClipboardOffers.Values.Select(CaptureContactClipboardOfferSnapshot).ToArray(),
+                coordinator, context, now, actionSequence, lifecycle.Token).ConfigureAwait(true);
+            ApplyPreparedContactClipboardOffers(context, now, actionSequence, statusSequence, IsCurrent, prepared);
             await RefreshKnownContactClipboardLifecycleAsync(context, coordinator, IsCurrent, lifecycle.Token).ConfigureAwait(true);
             if (!IsCurrent())
                 return;

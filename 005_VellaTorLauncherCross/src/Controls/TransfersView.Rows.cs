@@ -176,7 +176,7 @@ public partial class TransfersView
         titles.Children.Add(meta);
         header.Children.Add(titles);
 
-        var status = new Border { VerticalAlignment = VerticalAlignment.Center, Child = Bound(new TextBlock(), TextBlock.TextProperty, nameof(TransferViewModel.DirectionText)) };
+        var status = new Border { VerticalAlignment = VerticalAlignment.Center, Child = Bound(new TextBlock(), TextBlock.TextProperty, nameof(TransferViewModel.ActivityStatusText)) };
         status.Classes.Add("statusPill");
         status.Classes.Add("neutral");
         Grid.SetColumn(status, 2);
@@ -252,7 +252,8 @@ public partial class TransfersView
             actions.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ContactOfferViewModel.IsBusy)) { Converter = BoolConverters.Not });
             stack.Children.Add(actions);
             actions.Children.Add(OfferAction("Transfers_Offer_Accept", nameof(ContactOfferViewModel.CanAccept),
-                offer => (offer.IsClipboard ? ContactClipboardRowAcceptRequested : TransferAcceptRequested)?.Invoke(this, offer.Id)));
+                offer => (offer.IsClipboard ? ContactClipboardRowAcceptRequested : TransferAcceptRequested)?.Invoke(this,
+                    offer.IsClipboard ? ContactClipboardRowId.ForOffer(offer.Id) : offer.Id)));
             actions.Children.Add(OfferAction("Transfers_Offer_Decline", nameof(ContactOfferViewModel.CanDecline),
                 offer => TransferDeclineRequested?.Invoke(this, offer.Id)));
             actions.Children.Add(OfferAction("Transfers_Offer_Archive", nameof(ContactOfferViewModel.CanArchive),
