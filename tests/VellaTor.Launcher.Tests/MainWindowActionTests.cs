@@ -1,14 +1,20 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
+using VellaTor.Launcher.Cross.Services.ContactSecurity;
+using VellaTor.Launcher.Cross.ViewModels;
 using static VellaTor.Launcher.Tests.MainWindowTests;
 
 namespace VellaTor.Launcher.Tests;
@@ -184,6 +190,66 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task A_contact_s_clipboard_offer_accepted_on_the_transfers_screen_is_copied_and_the_sender_reads_copied() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // Bob signs in; his launcher registers its device key and publishes his contact key set.
+        var bob = await SignInAsync(window, settings, server, "bob@example.com");
+        var bobToken = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
+
+        // Alice: another account's device with the launcher's coordinator; Bob accepts her contact invite.
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        var alice = Guid.NewGuid();
+        using var aliceKey = DeviceKeyPair.Generate();
+        var aliceToken = await ContactClipboardCoordinatorTests.RegisterAsync(server, alice.ToString("N"), "alice-1", aliceKey);
+        var aliceCoordinator = new ContactClipboardCoordinator(new ContactSecurityStore(LauncherProfile.TempDir("contact-security-alice-1")),
+            new ContactClipboardWireClient(server.Url, aliceToken, "alice-1", (_, timeout) => new HttpClient { Timeout = timeout }), relay, alice);
+        Assert.True((await aliceCoordinator.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+        using var invite = await ContactClipboardCoordinatorTests.Send(server, aliceToken, HttpMethod.Post, "/invites/create",
+            new { scope = "contact", createdByDeviceId = "alice-1", createdByDeviceName = "alice-1" });
+        var joinUrl = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        using var consumed = await ContactClipboardCoordinatorTests.Send(server, bobToken, HttpMethod.Post, "/invites/consume", new
+        {
+            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]),
+            expectScope = "contact", joiningUserId = bob, joiningDeviceId = settings.Current.DeviceId, joiningDeviceName = "bob", joiningPlatform = "linux", joiningPublicKey = "pk",
+        });
+        Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
+
+        // Alice offers her clipboard once Bob's key set is on the relay.
+        using var bundle = VellaTor.Core.Clipboard.ClipboardBundle.Create("hello bob");
+        var offerId = Guid.NewGuid();
+        var lease = new ContactClipboardSendLease();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        ContactClipboardSendOutcome sent;
+        while ((sent = await aliceCoordinator.SendAsync(bundle, Guid.ParseExact(bob, "N"), "alice-1", offerId, lease, CancellationToken.None))
+                   .Status != ContactClipboardOperationStatus.Succeeded && DateTime.UtcNow < deadline)
+        {
+            var retry = DateTime.UtcNow.AddSeconds(1);
+            await UntilAsync(() => DateTime.UtcNow > retry, () => "the next try");
+        }
+        Assert.True(sent.Status == ContactClipboardOperationStatus.Succeeded, sent.ErrorCode);
+
+        // Bob compares Alice's code on the People screen and confirms it.
+        window.Shell.NavigateTo("people");
+        var book = window.GetVisualDescendants().OfType<ContactBookView>().Single();
+        await UntilAsync(() => book.Cards.Count > 0, () => "Alice's card");
+        book.RequestSecurityReview(book.Cards[0]);
+        await UntilAsync(() => window.OwnedWindows.OfType<ContactSecurityDialog>().Any(), () => "the security dialog");
+        var dialog = window.OwnedWindows.OfType<ContactSecurityDialog>().Single();
+        dialog.FindControl<CheckBox>("ComparedCheckBox")!.IsChecked = true;
+        dialog.FindControl<Button>("ConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // Bob's transfers screen shows the offer; Accept copies it, and Alice's sent list reads copied.
+        window.Shell.NavigateTo("transfers");
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        await UntilAsync(() => Buttons(transfers, Loc.T("Transfers_Offer_Accept")).Any(), () => "the offer card's Accept");
+        Click(transfers, Loc.T("Transfers_Offer_Accept"));
+        await UntilAsync(() => transfers.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == Loc.T("Transfers_Status_Copied")),
+            () => "the copied row");
+        Assert.Equal("hello bob", await window.Clipboard!.GetTextAsync());
+        Assert.Equal("copied", Assert.Single((await aliceCoordinator.ListSentAsync(CancellationToken.None)).Value!.Items).State);
+    }, new Dictionary<string, string> { ["VELLATOR_CONTACT_CLIPBOARD"] = "1" }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    [AvaloniaFact]
     public async Task A_share_link_sent_from_the_send_view_downloads_byte_for_byte() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
@@ -227,10 +293,11 @@ public sealed class MainWindowActionTests
     /// A fresh profile and server, and the window opened over them as OpenWindow does, with a
     /// settings service of this profile (the service locator keeps an earlier test's); closed at the end.
     /// </summary>
-    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act)
+    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act,
+        IReadOnlyDictionary<string, string>? serverEnvironment = null, params string[] serverArgs)
     {
         using var profile = new LauncherProfile();
-        await using var server = await RunningServer.StartAsync();
+        await using var server = await RunningServer.StartAsync(serverEnvironment ?? new Dictionary<string, string>(), serverArgs);
         using var launch = new LaunchEnvironment(server.Url, profile.Root);
         ServiceLocator.Bootstrap();
         Loc.Instance.Initialize(LauncherRuntimeOptions.GetLocalizationSettingsDirectory(), LauncherHelpers.GetSystemPreferredLanguages());
