@@ -231,8 +231,8 @@ public sealed class MainWindowActionTests
         // Bob compares Alice's code on the People screen and confirms it.
         window.Shell.NavigateTo("people");
         var book = window.GetVisualDescendants().OfType<ContactBookView>().Single();
-        await UntilAsync(() => book.Cards.Count > 0, () => "Alice's card");
-        book.RequestSecurityReview(book.Cards[0]);
+        await UntilAsync(() => Buttons(book, Loc.T("Send_ContactSecurityReview")).Any(), () => "Alice's card");
+        Click(book, Loc.T("Send_ContactSecurityReview"));
         await UntilAsync(() => window.OwnedWindows.OfType<ContactSecurityDialog>().Any(), () => "the security dialog");
         var dialog = window.OwnedWindows.OfType<ContactSecurityDialog>().Single();
         dialog.FindControl<CheckBox>("ComparedCheckBox")!.IsChecked = true;

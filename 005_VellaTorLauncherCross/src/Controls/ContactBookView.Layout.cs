@@ -11,8 +11,8 @@ namespace VellaTor.Launcher.Cross.Controls;
 /// <summary>
 /// The page's plainest layout over the parts the built pieces keep (its full layout stands in the
 /// held-out twin ContactBookView.2): the add-contact button, the contact cards by name with their
-/// nickname, block and remove actions, the empty state, the pending folder invitations with their
-/// accept and decline rows, and the sent invitations panel.
+/// nickname, security review, block and remove actions, the empty state, the pending folder
+/// invitations with their accept and decline rows, and the sent invitations panel.
 /// </summary>
 public partial class ContactBookView
 {
@@ -34,6 +34,7 @@ public partial class ContactBookView
                 {
                     new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding(nameof(ContactCardViewModel.DisplayName)) },
                     CardAction("Contacts_Nickname", card => NicknameRequested?.Invoke(this, card.ContactUserId)),
+                    CardAction("Send_ContactSecurityReview", RequestSecurityReview),
                     CardAction("Transfers_Offer_Block", card => RequestBlock(card, true)),
                     CardAction("Contacts_Remove", RequestRemove),
                 },
