@@ -61,6 +61,37 @@ public sealed class MainWindowTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task A_published_release_shows_the_update_banner()
+    {
+        using var profile = new LauncherProfile();
+        await using var server = await RunningServer.StartAsync();
+        PublishRelease(server.StorageRoot, "99.1.0");
+        using var launch = new LaunchEnvironment(server.Url, profile.Root);
+        var window = OpenWindow();
+
+        // UpdateChecker asks /update/check; its answer shows in the banner slot above the shell.
+        var banner = window.FindControl<UpdateBanner>("UpdateBannerControl")!;
+        await UntilAsync(() => banner.IsEffectivelyVisible, () => "the update banner (shown: " + banner.IsVisible + ")");
+        Assert.Contains("99.1.0", banner.BannerTextBlock.Text);
+        window.Close();
+    }
+
+    /// <summary>A release the server's catalog serves for Linux: releases/{version}.json (approved) named by latest.json.</summary>
+    private static void PublishRelease(string storageRoot, string version)
+    {
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var artifact = $$"""{"fileName":"VellaTor-{{version}}.tar.gz","url":"https://vellator.example/downloads/VellaTor-{{version}}.tar.gz","sha256":"{{new string('a', 64)}}","sizeBytes":7}""";
+        Directory.CreateDirectory(Path.Combine(storageRoot, "releases"));
+        File.WriteAllText(Path.Combine(storageRoot, "releases", version + ".json"), $$"""
+            {"schemaVersion":1,"version":"{{version}}","channel":"stable","datePublished":"{{today}}","dateModified":"{{today}}","summary":"Faster sync.",
+             "compatibility":{"minimumClientVersion":"0.1.0","protocolMinimum":1,"protocolMaximum":2,"mandatory":false},"source":{"gitCommit":"0123456789abcdef"},
+             "platforms":[{"id":"linux-x64","status":"published","artifact":{{artifact}} },{"id":"linux-arm64","status":"published","artifact":{{artifact}} }],
+             "approval":{"status":"approved","reviewer":"release-review","approvedAt":"{{today}}T00:00:00Z"} }
+            """);
+        File.WriteAllText(Path.Combine(storageRoot, "releases", "latest.json"), $"\"{version}\"");
+    }
+
     private static MainWindow OpenWindow()
     {
         ServiceLocator.Bootstrap();
