@@ -288,7 +288,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Shows what joining the invite gives (folder, sender, role) and waits for the
-    /// user's confirming Join click.</summary>
+    /// user's confirming Join click; the resolve is over, so its progress line goes.</summary>
     private void ShowJoinPreview(string inviteId, InvitePreviewResponse preview, ResolveInviteResponse resolved)
     {
         var view = JoinPreviewPresentation.For(preview, resolved);
@@ -298,6 +298,7 @@ public partial class MainWindow : Window
         JoinPreviewFromText.Text = view.From;
         JoinPreviewRoleText.Text = view.Role;
         JoinPreviewCard.IsVisible = true;
+        JoinStatusTextBlock.Text = string.Empty;
         ApplyJoinStatusTone(isError: false);
         JoinConfirmButton.IsEnabled = true;
     }

@@ -130,6 +130,8 @@ public sealed class MainWindowActionTests
         var join = window.FindControl<Button>("JoinConfirmButton")!;
         join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await UntilAsync(() => window.FindControl<Border>("JoinPreviewCard")!.IsVisible && join.IsEnabled, () => "the join preview");
+        // The invite is resolved: no "Resolving invite" beside its preview.
+        Assert.True(string.IsNullOrEmpty(window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text), window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
         join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         // The consume replaced this device's session; the account session must be the new one, or
@@ -141,6 +143,20 @@ public sealed class MainWindowActionTests
         });
         var body = await members.Content.ReadAsStringAsync();
         Assert.Matches("\"status\":\"active\"[^}]*\"userId\":\"" + settings.Current.UserId + "\"|\"userId\":\"" + settings.Current.UserId + "\"[^}]*\"status\":\"active\"", body);
+    });
+
+    [AvaloniaFact]
+    public async Task A_join_link_a_second_start_hands_over_opens_in_the_join_box() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+
+        // The OS hands a second start the app-scheme form of a relay join link; the running
+        // launcher gets it through App.InviteUrlReceived (Program's single-instance pipe).
+        const string link = "vellator://relay.example/inv-0001#secret=s3cret";
+        App.RaiseInviteUrlReceived(link);
+
+        await UntilAsync(() => window.FindControl<Border>("JoinFolderOverlay")!.IsVisible, () => "the join box");
+        Assert.Equal(link, window.FindControl<TextBox>("JoinLinkTextBox")!.Text);
     });
 
     [AvaloniaFact]

@@ -2,19 +2,23 @@ namespace VellaTor.Core.Invites;
 
 /// <summary>
 /// Join links of the relay's form <c>{joinBase}/{inviteId}#secret={inviteSecret}[&amp;scope=account|contact]</c>;
-/// the inviting launcher may append the folder-key wrap secret as <c>k={wrapSecret}</c>.
+/// the inviting launcher may append the folder-key wrap secret as <c>k={wrapSecret}</c>. The same link under
+/// the app's <c>vellator://</c> scheme (as the OS hands it to the launcher) reads alike.
 /// </summary>
 public static class InviteLinkBuilder
 {
     /// <summary>Longest link text read; anything longer is refused unread.</summary>
     public const int MaxLinkLength = 4096;
 
+    /// <summary>The scheme the desktop app registers for its links (Uri lowercases it).</summary>
+    private const string AppScheme = "vellator";
+
     /// <summary>Reads the invite id and secret of a join link.</summary>
     public static bool TryParseJoinUrl(string? joinUrl, out string inviteId, out string inviteSecret)
         => TryParseJoinUrl(joinUrl, out inviteId, out inviteSecret, out _);
 
     /// <summary>
-    /// Reads a join link. False for anything that is not an absolute http(s) link whose last path segment
+    /// Reads a join link. False for anything that is not an absolute http(s) or vellator link whose last path segment
     /// names an invite and whose fragment (or query) carries its secret.
     /// </summary>
     public static bool TryParseJoinUrl(string? joinUrl, out string inviteId, out string inviteSecret, out string? wrapSecret)
@@ -26,7 +30,7 @@ public static class InviteLinkBuilder
         if (text.Length == 0 || text.Length > MaxLinkLength)
             return false;
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri)
-            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)
+            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != AppScheme)
             || string.IsNullOrEmpty(uri.Host))
             return false;
 
