@@ -84,10 +84,10 @@ public partial class MainWindow : Window
             // Open the listener FIRST so the command is usable as soon as it
             // is shown. Surfaces failures before we open the modal.
             var handle = await _remoteAccess.ConnectAsync(
-                accountId: context.Value.AccountId,
+                accountId: context.Value.ServerUrl,
                 deviceId: deviceId,
                 remotePort: 22,
-                accessToken: context.Value.SessionToken,
+                accessToken: context.Value.AccessToken,
                 log: AppendLog,
                 credentialPath: _auth.AccountSessionPath,
                 consumerDeviceId: _deviceCatalog.LocalDeviceId);
@@ -99,8 +99,8 @@ public partial class MainWindow : Window
             // also needing to click the Copy button.
             var copyResult = await _remoteAccess.CopySshCommandAsync(
                 deviceId,
-                context.Value.AccountId,
-                context.Value.SessionToken,
+                context.Value.ServerUrl,
+                context.Value.AccessToken,
                 localDeviceId: _deviceCatalog.LocalDeviceId);
             if (!IsCurrentRemoteConnectSurface())
                 return;

@@ -127,8 +127,8 @@ public partial class MainWindow
         // explicit sign-in elsewhere in the tray/settings flow.
         return await _remoteAccess.ValidateTunnelAsync(
             _remoteAccessCommandDeviceId,
-            context.Value.TargetUserId,
-            context.Value.AccountSessionToken,
+            context.Value.ServerUrl,
+            context.Value.AccessToken,
             _deviceCatalog.LocalDeviceId,
             managedRemoteDesktopExecutablePath: null);
     }
