@@ -43,7 +43,7 @@ public partial class MainWindow
 				Interlocked.Exchange(ref publishedDeviceKey, null);
 				using var http = jbl.jbj(token, TimeSpan.FromSeconds(25));
 				using var response = await http.PostAsJsonAsync(jbl.server + "/me/device-e2e-key",
-					new { publicKey = publication.PublicKey, replace = true }, ct);
+					new { e2ePublicKey = publication.PublicKey, replace = true }, ct);
 				// The session is checked again after the await, because the account or session may
 				// have changed while the request was in flight.
 				service.CheckCurrent(ct);

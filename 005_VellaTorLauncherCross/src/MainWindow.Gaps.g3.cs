@@ -314,9 +314,11 @@ public partial class MainWindow
     private sealed partial class zv
     {
         /// <summary>
-        /// The slow path behind <see cref="GetKeySetAsync"/>: the local key set is recovered
-        /// through the contact-clipboard coordinator, reloaded, and remembered as verified for this
-        /// device's public key. Null when no verified key set could be had for this session.
+        /// The slow path behind <see cref="GetKeySetAsync"/>: this device's key is published (the
+        /// relay checks key sets and grants against it), the local key set is recovered through the
+        /// contact-clipboard coordinator's automatic path (a set another device holds is asked for,
+        /// never reset), reloaded, and remembered as verified for this device's public key. Null
+        /// when no verified key set could be had for this session.
         /// </summary>
         private async Task<ContactClipboardKeySet?> jbo(CancellationToken ct)
         {
@@ -325,14 +327,19 @@ public partial class MainWindow
             service.CheckCurrent(ct);
             if (coordinator is null)
                 return null;
-            var recovered = await coordinator.RecoverLocalKeySetAsync(ct);
+            await PublishDeviceKeyAsync(await access.ResolveBearerAsync(), ct);
+            var recovered = await coordinator.TryAutoRecoverRekeyRequiredAsync(ct);
             service.CheckCurrent(ct);
             if (!recovered.Succeeded)
             {
                 DiagLog.Warn("MANUAL-E2E", "local key set recovery failed code=" + (recovered.ErrorCode ?? "(none)"));
-                // Another device holds the account's key set: this device asks it for approval.
+                // Another device holds the account's key set: this device asks it for approval. Its
+                // own local key set is what the grant's authenticator is checked against on import.
                 if (recovered.ErrorCode == ContactClipboardCoordinator.DeviceKeyApprovalRequired)
+                {
+                    access.host.GetOrCreateContactClipboardSecurityStore(ct).InitializeKeySet(relay, access.participant);
                     access.host.NoteOwnDeviceKeyApprovalRequired();
+                }
                 return null;
             }
             string publicKey;
