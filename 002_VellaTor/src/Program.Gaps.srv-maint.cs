@@ -169,10 +169,11 @@ internal partial class Program
     static long stagedLedgerOrphansExpiredCounter;
     static long stagedLedgerReconcileRepairedCounter;
 
-    // Capabilities that /version reports, from the same environment switches the endpoints read.
+    // Capabilities that /version reports, from the same switches the endpoints read (contact
+    // clipboard: the option --contact-clipboard or its environment variable, as its routes are mapped).
     static readonly bool contactsV1Enabled = ServerCapabilities.IsContactsV1Enabled();
     static readonly bool transfersToContactsEnabled = ServerCapabilities.IsTransfersToContactsEnabled();
-    static readonly bool contactClipboardEnabled = ServerCapabilities.IsContactClipboardEnabled();
+    static bool contactClipboardEnabled => options.ContactClipboardEnabled;
     static readonly bool manualTransferBatchV2Enabled = ServerCapabilities.IsManualTransferBatchV2Enabled();
 
     /// <summary>

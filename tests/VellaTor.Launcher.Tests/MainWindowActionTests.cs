@@ -1,14 +1,19 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
+using VellaTor.Launcher.Cross.Services.ContactSecurity;
 using static VellaTor.Launcher.Tests.MainWindowTests;
 
 namespace VellaTor.Launcher.Tests;
@@ -210,6 +215,72 @@ public sealed class MainWindowActionTests
         Assert.Equal(bytes, plain.ToArray());
     });
 
+    [AvaloniaFact]
+    public async Task A_second_own_device_s_window_gets_the_account_key_set_through_its_key_request() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // The desk of erin's account holds the account's contact key set.
+        var participant = Guid.NewGuid();
+        var userId = participant.ToString("N");
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        using var deskKey = DeviceKeyPair.Generate();
+        await Operator(server, "/users/upsert", new { userId, email = "erin@example.com", displayName = "Erin" });
+        var deskToken = (await Operator(server, "/devices/register", new
+        {
+            deviceId = "desk-1", userId, deviceName = "desk-1", platform = "linux", publicKey = "pk",
+            e2eSupported = true, e2ePublicKey = deskKey.PublicKeyBase64, clipboardE2eSupported = true,
+        })).GetProperty("accessToken").GetString()!;
+        using var deskHttp = new HttpClient { BaseAddress = new Uri(server.Url) };
+        deskHttp.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", deskToken);
+        var desk = new ContactClipboardCoordinator(new ContactSecurityStore(LauncherProfile.TempDir("contact-security-desk")),
+            new ContactClipboardWireClient(server.Url, deskToken, "desk-1", (_, timeout) => new HttpClient { Timeout = timeout }), relay, participant);
+        Assert.True((await desk.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+
+        // The window signs in to the account; its key discovery publishes its device key and raises its key request.
+        await SignInAsync(window, settings, server, "erin@example.com");
+        window.Shell.NavigateTo("send");
+        JsonElement request = default;
+        await UntilServerAsync(async () => (request = (await deskHttp.GetFromJsonAsync<JsonElement>("/device-join-requests"))
+            .GetProperty("joinRequests").EnumerateArray().FirstOrDefault()).ValueKind == JsonValueKind.Object, "the window's key request");
+        var joinRequestId = Guid.ParseExact(request.GetProperty("id").GetString()!, "N");
+        var device = request.GetProperty("joiningDeviceId").GetString()!;
+        var key = request.GetProperty("joiningE2ePublicKey").GetString()!;
+
+        // The desk allows it with its prompt's code; the window shows that code, and once it is confirmed imports the set.
+        var code = desk.JoiningDeviceSecurityCode(joinRequestId, device, key, deskKey);
+        var approved = await desk.ApproveJoiningDeviceAsync(joinRequestId, device, key, code, deskKey, CancellationToken.None);
+        Assert.True(approved.Status == ContactClipboardDeviceGrantStatus.ApprovedByGrant, approved.ErrorCode);
+        Window? prompt = null;
+        await UntilAsync(() => (prompt = window.OwnedWindows.FirstOrDefault(w => Named<Button>(w, "ContactDeviceGrantConfirmButton") is not null)) is not null,
+            () => "the window's grant code prompt", 90);
+        Assert.Equal(code, Named<TextBlock>(prompt!, "ContactDeviceGrantSecurityCode")!.Text);
+        Named<Button>(prompt!, "ContactDeviceGrantConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var wire = new ContactClipboardWireClient(server.Url, deskToken, "desk-1", (_, timeout) => new HttpClient { Timeout = timeout });
+        await UntilServerAsync(async () => (await wire.GetOwnDeviceGrantStateAsync(joinRequestId, CancellationToken.None)).Value?.State == "completed",
+            "the grant completed by the window's import");
+    }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    private static T? Named<T>(Window window, string name) where T : Control =>
+        window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
+
+    private static async Task UntilServerAsync(Func<Task<bool>> done, string what)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !await done(); await Task.Delay(200))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Not reached: " + what);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static async Task<JsonElement> Operator(RunningServer server, string path, object body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
+        request.Headers.Add("X-Api-Token", "dev-token");
+        using var response = await server.Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"POST {path}: {(int)response.StatusCode} {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
     /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes.</summary>
     private static async Task ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
     {
@@ -227,10 +298,10 @@ public sealed class MainWindowActionTests
     /// A fresh profile and server, and the window opened over them as OpenWindow does, with a
     /// settings service of this profile (the service locator keeps an earlier test's); closed at the end.
     /// </summary>
-    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act)
+    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act, params string[] serverArgs)
     {
         using var profile = new LauncherProfile();
-        await using var server = await RunningServer.StartAsync();
+        await using var server = await RunningServer.StartAsync(serverArgs);
         using var launch = new LaunchEnvironment(server.Url, profile.Root);
         ServiceLocator.Bootstrap();
         Loc.Instance.Initialize(LauncherRuntimeOptions.GetLocalizationSettingsDirectory(), LauncherHelpers.GetSystemPreferredLanguages());
