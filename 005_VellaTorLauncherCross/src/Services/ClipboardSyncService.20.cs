@@ -277,19 +277,19 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 
                     slowTickStage = "key_readiness";
                     stageTimes.Enter(slowTickStage);
-                    // With a ready key, only background refresh is queued. Without one, a policy
-                    // refresh runs without creating keys, because acquiring a key needs the user's
-                    // consent.
+                    // With a ready key, only background refresh is queued. Without one, the pass may
+                    // change the account: once every clipboard device supports encryption it turns
+                    // it on and makes the account key (rank and hold allowing), or recovers a lost one.
                     if (await clipboardOperation!.RunStorageReadAsync(HasReadyClipboardKey))
                     {
-                        // Pulled-only key refresh for existing keys. Missing/revoked-key acquisition remains
-                        // manual and consent-driven; unrelated accounts never enter this client-owned scope.
+                        // Pulled-only key refresh for existing keys. Missing/revoked-key acquisition is the
+                        // keyless pass below; unrelated accounts never enter this client-owned scope.
                         QueueReadyMaintenance(serverUrl, token);
                     }
                     else
                     {
                         await GuardClipboardOperationAsync(RefreshPublishKeyHintAsync);
-                        await MaintainClipboardE2eAsync(client, serverUrl, allowAccountMutation: false, fulfillPendingGrants: false);
+                        await MaintainClipboardE2eAsync(client, serverUrl, allowAccountMutation: true, fulfillPendingGrants: false);
                         if (await clipboardOperation.RunStorageReadAsync(HasReadyClipboardKey))
                         {
                             QueueReadyMaintenance(serverUrl, token);

@@ -278,7 +278,7 @@ public sealed partial class ClipboardSyncService
     /// Opens an operation for this flow and returns the scope that closes it (releasing the slot
     /// when it was admitted). An automatic operation follows the enable generation; every
     /// operation follows the session generation it was opened under and, when given, the account
-    /// check.
+    /// check. One opened inside an operation that holds the slot runs under that admission.
     /// </summary>
     private IDisposable BeginClipboardOperation(
         bool automatic = false,
@@ -292,6 +292,7 @@ public sealed partial class ClipboardSyncService
         var previous = _clipboardOperation.Value;
         var operation = new LocalClipboardOperation(
             this,
+            previous,
             automatic,
             Interlocked.Read(ref _automaticRunGeneration),
             sessionGeneration ?? Interlocked.Read(ref _clipboardSessionGeneration),
@@ -369,6 +370,7 @@ public sealed partial class ClipboardSyncService
     /// </summary>
     private sealed class LocalClipboardOperation(
         ClipboardSyncService owner,
+        LocalClipboardOperation? parent,
         bool automatic,
         long runGeneration,
         long sessionGeneration,
@@ -406,10 +408,21 @@ public sealed partial class ClipboardSyncService
         /// <summary>Checked under the consent gate by callers that are about to change shared memory.</summary>
         internal void CheckMemory() => Check();
 
-        /// <summary>Waits for the single operation slot; a superseded or timed-out wait throws.</summary>
+        /// <summary>Whether this operation, or the one it was opened inside, holds the slot.</summary>
+        private bool HoldsSlot => Volatile.Read(ref _admitted) == 1 || parent?.HoldsSlot == true;
+
+        /// <summary>
+        /// Waits for the single operation slot; a superseded or timed-out wait throws. Inside an
+        /// operation that holds the slot (the account enable a tick's maintenance starts) there is
+        /// nothing to wait for.
+        /// </summary>
         internal async Task AdmitAsync()
         {
             Check();
+            if (parent?.HoldsSlot == true)
+            {
+                return;
+            }
             if (Interlocked.CompareExchange(ref _admitted, 1, 0) != 0)
             {
                 return;

@@ -386,7 +386,8 @@ public sealed partial class ClipboardSyncService
 
     /// <summary>
     /// Records the receipt of the current event at the relay: skipped (with the reason of the
-    /// last apply) or applied; the caller completes the event only when this answers true.
+    /// last apply) or applied (the plain-text fallback, which names no hash, as "plain", the
+    /// format the relay reads); the caller completes the event only when this answers true.
     /// </summary>
     private async Task<bool> RecordRemoteApplyReceiptAndMaybeAcknowledgeAsync(
         string token, string contentType, string? contentHash)
@@ -407,7 +408,7 @@ public sealed partial class ClipboardSyncService
             _applyingEventId,
             contentType,
             Volatile.Read(ref _clipboardAppliedGeneration),
-            contentType == ContentTypeImagePng ? "image" : "text");
+            contentHash is null ? "plain" : null);
     }
 
     private Task<ClipboardAutomaticApplyOutcome> ApplyClipboardTextAsync(
