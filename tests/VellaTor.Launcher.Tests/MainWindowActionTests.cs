@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
@@ -210,8 +211,37 @@ public sealed class MainWindowActionTests
         Assert.Equal(bytes, plain.ToArray());
     });
 
-    /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes.</summary>
-    private static async Task ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
+    [AvaloniaFact]
+    public async Task Clipboard_sync_makes_the_account_clipboard_key_and_wraps_it_to_the_other_device() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var userId = await SignInAsync(window, settings, server, "dana@example.com");
+        // The laptop published its device key and shares its clipboard (the account has no clipboard key yet).
+        var laptopToken = await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop");
+        using var laptopKey = DeviceKeyPair.Generate();
+        using var laptop = new HttpClient { BaseAddress = new Uri(server.Url) };
+        laptop.DefaultRequestHeaders.Authorization = new("Bearer", laptopToken);
+        (await laptop.PostAsJsonAsync("/me/device-e2e-key", new { e2ePublicKey = laptopKey.ExportPublicKeyBase64(), clipboardE2eSupported = true, clipboardE2eReady = true })).EnsureSuccessStatusCode();
+        (await laptop.PutAsJsonAsync("/devices/dev-laptop0001/clipboard", new { enabled = true })).EnsureSuccessStatusCode();
+
+        // The home page's clipboard switch: automatic sync alone turns the account's clipboard
+        // encryption on (after its enable hold), makes the key and wraps it to the laptop.
+        window.GetVisualDescendants().OfType<TetherSwitch>().First(s => s.Name == "ClipboardSwitch").IsOn = true;
+        HttpResponseMessage? envelope = null;
+        await UntilAsync(() =>
+        {
+            envelope = laptop.GetAsync("/me/account-key-envelope").GetAwaiter().GetResult();
+            return envelope.StatusCode == System.Net.HttpStatusCode.OK;
+        }, () => "the laptop's account-key envelope", timeoutSeconds: 180);
+        var body = System.Text.Json.JsonDocument.Parse(await envelope!.Content.ReadAsStringAsync()).RootElement;
+        var sealedKey = new AccountKeyEnvelope.Sealed(body.GetProperty("ephemeralPublicKey").GetString()!,
+            body.GetProperty("ciphertext").GetString()!, body.GetProperty("nonce").GetString()!);
+        // Sealed to the laptop's key under this account and version: it opens with the laptop's private key.
+        Assert.Equal(1, body.GetProperty("keyVersion").GetInt32());
+        Assert.Equal(AccountKey.SizeBytes, AccountKeyEnvelope.Unwrap(sealedKey, laptopKey, userId, 1, "dev-laptop0001").AsSpan().Length);
+    });
+
+    /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes; its access token.</summary>
+    private static async Task<string> ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
     {
         using var start = await server.Client.PostAsJsonAsync("/auth/email/start", new { email });
         await UntilAsync(() => Regex.Matches(server.Log, $@"to={Regex.Escape(email)} subject=""[^""]*?(\d{{6}})""").Count >= 2, () => "a second code for " + email);
@@ -220,7 +250,9 @@ public sealed class MainWindowActionTests
         {
             email, code, device = new { deviceId, deviceName, platform = "linux", publicKey = "pk-" + deviceId },
         });
-        Assert.True(verify.IsSuccessStatusCode, await verify.Content.ReadAsStringAsync());
+        var verified = await verify.Content.ReadAsStringAsync();
+        Assert.True(verify.IsSuccessStatusCode, verified);
+        return System.Text.Json.JsonDocument.Parse(verified).RootElement.GetProperty("accessToken").GetString()!;
     }
 
     /// <summary>
