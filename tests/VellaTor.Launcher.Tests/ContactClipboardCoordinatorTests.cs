@@ -147,7 +147,7 @@ public sealed class ContactClipboardCoordinatorTests
             () => DeviceKeyPair.FromPrivateKeyBase64(key.ExportPrivateKeyBase64()), () => true);
 
     /// <summary>The window's encrypted relay client (CreateEncryptedManualTransferClient): the E2E handler, the bearer and the device.</summary>
-    internal static HttpClient EncryptedClient(RunningServer server, ManualTransferE2eClient e2e, string token, string deviceId, TimeSpan timeout)
+    private static HttpClient EncryptedClient(RunningServer server, ManualTransferE2eClient e2e, string token, string deviceId, TimeSpan timeout)
     {
         var client = new HttpClient(new ManualTransferE2eHttpHandler(e2e)) { BaseAddress = new Uri(server.Url), Timeout = timeout };
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -155,7 +155,7 @@ public sealed class ContactClipboardCoordinatorTests
         return client;
     }
 
-    internal static ManualTransferControl Control(RunningServer server, string token, string deviceId) => (factory, ct) =>
+    private static ManualTransferControl Control(RunningServer server, string token, string deviceId) => (factory, ct) =>
     {
         var request = factory();
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
