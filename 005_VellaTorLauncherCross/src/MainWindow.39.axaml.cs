@@ -116,11 +116,10 @@ public partial class MainWindow : Window
                         {
                             // Resource revisions are durable key-management authority. Missing
                             // protected-store state is not authority to publish a synthetic
-                            // absence over the grant inbox: without a verified lane the device key is
-                            // registered alone (no folder scopes).
+                            // absence over the grant inbox.
                             if (!_folderKeyStore.HasVerifiedRecipientLane)
                             {
-                                return await EnsureRegisteredAccountDeviceAsync(http, pair, ct);
+                                return false;
                             }
                             var folderIds = _folderKeyStore.ReadAuthoritativeFolderIds();
                             if (!IsPublicationBindingCurrent(publicationBinding))
