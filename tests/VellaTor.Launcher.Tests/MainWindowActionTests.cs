@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
