@@ -60,6 +60,9 @@ partial class Program
         // The caller's devices and whether each receives the folder (FolderSubscriptionClient).
         app.MapGet("/folders/{folderId}/subscriptions", membership.GetFolderSubscriptionsAsync);
         app.MapGet("/clipboard/{eventId:long}", membership.GetClipboardEventAsync);
+        // The transfers screen's clipboard history (MainWindow.45's records/received/{device}
+        // through ManualFilesApiUrls): the calling device's recent events and their applies.
+        app.MapGet("/manual-files/records/received/{deviceId}", membership.ListClipboardEventsAsync);
         app.MapPut("/me/account-key-envelopes", membership.PutAccountKeyEnvelopesAsync);
         app.MapGet("/me/account-key-envelope", membership.GetAccountKeyEnvelopeAsync);
         app.MapPost("/me/account-key-envelope/ack", membership.AckAccountKeyEnvelopeAsync);

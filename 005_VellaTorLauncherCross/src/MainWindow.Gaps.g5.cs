@@ -111,7 +111,8 @@ public partial class MainWindow
     /// (with <c>includeHistory=1</c>) is the account's manual-transfer history, served at
     /// <c>/manual-transfers/sent</c> in account scope (this device's sends and the account's other
     /// devices' sends, those to this device among them); other paths stay under
-    /// <c>/manual-files/</c>, which no relay route serves.
+    /// <c>/manual-files/</c>, where the relay serves <c>records/received/{device}</c> (the clipboard
+    /// history, Program.42's ListClipboardEventsAsync).
     /// </summary>
     internal static class ManualFilesApiUrls
     {

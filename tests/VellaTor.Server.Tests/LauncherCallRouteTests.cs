@@ -7,7 +7,8 @@ namespace VellaTor.Server.Tests;
 
 /// <summary>
 /// Launcher calls in the launcher's bodies: the invite's folder-key envelope and the joining
-/// device's poll of its join request by id, a targeted clipboard event's delivery and its deletion,
+/// device's poll of its join request by id, a targeted clipboard event's delivery, its place in the
+/// transfers screen's clipboard history and its deletion,
 /// and an operation outcome reported and read back by its episode.
 /// </summary>
 public sealed class LauncherCallRouteTests
@@ -69,6 +70,8 @@ public sealed class LauncherCallRouteTests
         }));
         var delivered = JsonDocument.Parse(await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, $"/clipboard/{eventId}/delivery/laptop", desk))).RootElement;
         using var notTargeted = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, $"/clipboard/{eventId}/delivery/desk", desk));
+        // The transfers screen's clipboard history, as MainWindow.45 asks it through ManualFilesApiUrls.
+        var history = JsonDocument.Parse(await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, "/manual-files/records/received/desk", desk))).RootElement;
         using var deleted = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Delete, $"/clipboard/{eventId}", desk));
         using var afterDelete = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, $"/clipboard/{eventId}", laptop));
 
@@ -78,6 +81,8 @@ public sealed class LauncherCallRouteTests
         Assert.True(delivered.GetProperty("applied").GetBoolean());
         Assert.Equal("plain", delivered.GetProperty("appliedFormat").GetString());
         Assert.Equal(HttpStatusCode.NotFound, notTargeted.StatusCode);
+        Assert.Equal(eventId, Assert.Single(history.GetProperty("events").EnumerateArray()).GetProperty("id").GetInt64());
+        Assert.Equal("laptop", Assert.Single(history.GetProperty("applies").EnumerateArray()).GetProperty("receiverDeviceId").GetString());
         Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, afterDelete.StatusCode);
     }
