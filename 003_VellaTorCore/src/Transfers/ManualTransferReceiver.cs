@@ -64,7 +64,8 @@ public static class ManualTransferReceiver
         Func<Task<string?>> tokenProvider, Func<string, HttpClient> clientFactory, CancellationToken ct, Func<int, CancellationToken, Task>? backoff = null, Func<CancellationToken, Task<string?>>? refreshTokenProvider = null,
         Func<CancellationToken, Task<string?>>? accessTokenRevalidator = null)
         => SendAsync(() => new HttpRequestMessage(HttpMethod.Post,
-                serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/accept"),
+                serverUrl.TrimEnd('/') + "/manual-transfers/" + Uri.EscapeDataString(transferId) + "/accept")
+            { Headers = { { ManualTransferE2eProtocol.LifetimeHeader, ManualTransferLifetimeSupport.ExtendedProfile } } },
             readBody: true, sink: null, tokenProvider, clientFactory, ct, backoff, refreshTokenProvider ?? accessTokenRevalidator);
 
     /// <summary>Decline an offer addressed to this device.</summary>

@@ -130,7 +130,7 @@ public static class ManualTransferUploader
             e2e.CheckCurrent(ct);
             prepared = await e2e.PrepareAsync(
                 new ManualTransferControl(Control), filePath, fileName, transferIdentity,
-                receiverDeviceId, recipientUserId, note.Text, ct);
+                receiverDeviceId ?? "", recipientUserId, note.Text, ct);
         }
         catch (ManualTransferE2eHttpException e)
         {

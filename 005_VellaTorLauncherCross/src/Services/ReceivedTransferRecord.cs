@@ -43,9 +43,10 @@ public sealed record ReceivedTransferRecord(
     /// <summary>
     /// A receipt named the way the manual-save path names it: the transfer id, the receive time,
     /// the owning relay/account/device/generation, the ack state, and whether the stored content
-    /// hash was verified against the saved bytes (which is the materialization proof).
+    /// hash was verified against the saved bytes (which is the materialization proof). Internal, so
+    /// the journal's JSON reader binds the one public (primary) constructor.
     /// </summary>
-    public ReceivedTransferRecord(
+    internal ReceivedTransferRecord(
         string TransferId,
         string FileName,
         string SenderDeviceName,
