@@ -282,13 +282,16 @@ public partial class MainWindow : Window
             approvedExistingDevice: keyApproved);
 
     /// <summary>
-    /// Share-link refresh of a transfers pass that already began its share request.
+    /// Share-link refresh of a transfers pass that already began its share request. The pass's
+    /// generation is the window's transfers-refresh generation, which the pass checks around this
+    /// call; the refresh's own expected generation is the account's (AuthTokenService), so it is
+    /// not passed on, and the begun request alone tells whether a newer pass took over.
     /// </summary>
     private Task<ShareLinkRefreshResult> RefreshShareLinksAsync(
-        long? expectedGeneration,
+        long? transfersGeneration,
         bool fetchCreatorAccess,
         TransferSourceRequest request)
-        => RefreshShareLinksAsync(expectedGeneration, true, request, fetchCreatorAccess);
+        => RefreshShareLinksAsync(null, true, request, fetchCreatorAccess);
 
     /// <summary>
     /// A share-link refresh the user asked for: the same refresh as the page's, and a
