@@ -147,7 +147,7 @@ public sealed class ContactClipboardCoordinatorTests
             () => DeviceKeyPair.FromPrivateKeyBase64(key.ExportPrivateKeyBase64()), () => true);
 
     /// <summary>The window's encrypted relay client (CreateEncryptedManualTransferClient): the E2E handler, the bearer and the device.</summary>
-    private static HttpClient EncryptedClient(RunningServer server, ManualTransferE2eClient e2e, string token, string deviceId, TimeSpan timeout)
+    internal static HttpClient EncryptedClient(RunningServer server, ManualTransferE2eClient e2e, string token, string deviceId, TimeSpan timeout)
     {
         var client = new HttpClient(new ManualTransferE2eHttpHandler(e2e)) { BaseAddress = new Uri(server.Url), Timeout = timeout };
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -155,7 +155,7 @@ public sealed class ContactClipboardCoordinatorTests
         return client;
     }
 
-    private static ManualTransferControl Control(RunningServer server, string token, string deviceId) => (factory, ct) =>
+    internal static ManualTransferControl Control(RunningServer server, string token, string deviceId) => (factory, ct) =>
     {
         var request = factory();
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -220,7 +220,7 @@ public sealed class ContactClipboardCoordinatorTests
         return new ContactClipboardCoordinator(store, wire, relay, participant);
     }
 
-    private static async Task<string> RegisterAsync(RunningServer server, string userId, string deviceId, DeviceKeyPair key)
+    internal static async Task<string> RegisterAsync(RunningServer server, string userId, string deviceId, DeviceKeyPair key)
     {
         await Operator(server, "/users/upsert", new { userId, email = userId + "@local.vellator", displayName = userId });
         var registered = await Operator(server, "/devices/register", new
@@ -241,7 +241,7 @@ public sealed class ContactClipboardCoordinatorTests
         return JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    private static Task<HttpResponseMessage> Send(RunningServer server, string token, HttpMethod method, string path, object body)
+    internal static Task<HttpResponseMessage> Send(RunningServer server, string token, HttpMethod method, string path, object body)
     {
         var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

@@ -1,14 +1,20 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
+using VellaTor.Launcher.Cross.Services.ContactSecurity;
+using VellaTor.Launcher.Cross.ViewModels;
 using static VellaTor.Launcher.Tests.MainWindowTests;
 
 namespace VellaTor.Launcher.Tests;
@@ -210,6 +216,64 @@ public sealed class MainWindowActionTests
         Assert.Equal(bytes, plain.ToArray());
     });
 
+    [AvaloniaFact]
+    public async Task A_contact_s_file_offer_accepted_on_the_transfers_screen_lands_in_downloads() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var bob = await SignInAsync(window, settings, server, "bob@example.com");
+        var bobDevice = settings.Current.DeviceId!;
+        var bobToken = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
+        // Clipboard sync on, as on Linux: Bob's device key and then his account's key set go on the relay.
+        window.Shell.GetRouteView<SyncDashboardView>("home")!.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
+
+        // Alice: another account's device with the launcher's coordinator, E2E client and send
+        // coordinator; Bob accepts her contact invite.
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        var alice = Guid.NewGuid();
+        using var aliceKey = DeviceKeyPair.Generate();
+        var aliceToken = await ContactClipboardCoordinatorTests.RegisterAsync(server, alice.ToString("N"), "alice-1", aliceKey);
+        var aliceStore = new ContactSecurityStore(LauncherProfile.TempDir("contact-security-alice-1"));
+        Assert.True((await new ContactClipboardCoordinator(aliceStore, new ContactClipboardWireClient(server.Url, aliceToken, "alice-1",
+            (_, timeout) => new HttpClient { Timeout = timeout }), relay, alice).RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+        using var invite = await ContactClipboardCoordinatorTests.Send(server, aliceToken, HttpMethod.Post, "/invites/create",
+            new { scope = "contact", createdByDeviceId = "alice-1", createdByDeviceName = "alice-1" });
+        var joinUrl = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        using var consumed = await ContactClipboardCoordinatorTests.Send(server, bobToken, HttpMethod.Post, "/invites/consume", new
+        {
+            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]),
+            expectScope = "contact", joiningUserId = bob, joiningDeviceId = bobDevice, joiningDeviceName = "bob", joiningPlatform = "linux", joiningPublicKey = "pk",
+        });
+        Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
+        var aliceE2e = new ManualTransferE2eClient(server.Url, alice.ToString("D"), "alice-1", LauncherProfile.TempDir("manual-alice-1"),
+            _ => Task.FromResult(aliceStore.LoadKeySet(relay, alice).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+            () => DeviceKeyPair.FromPrivateKeyBase64(aliceKey.ExportPrivateKeyBase64()), () => true,
+            firstUse: (_, keys, _, _) => Task.FromResult<ContactClipboardPublicKeySet?>(keys));
+        var sender = new FileSendCoordinator();
+        sender.Configure((_, _) => new ManualTransferBearerProviders(() => Task.FromResult<string?>(aliceToken), _ => Task.FromResult<string?>(aliceToken),
+            (token, timeout) => ContactClipboardCoordinatorTests.EncryptedClient(server, aliceE2e, token, "alice-1", timeout)), () => aliceE2e, () => CancellationToken.None);
+        var source = Path.Combine(LauncherProfile.TempDir("send"), "offer.txt");
+        await File.WriteAllTextAsync(source, "for bob");
+        // The offer goes once Bob's launcher has registered its E2E keys with the relay.
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        FileSendOutcome sent;
+        while (!(sent = await sender.SendAsync(server.Url, source, "offer.txt", new ManualSendTarget(ManualSendTargetKind.Contact, bob, "bob"),
+                   Guid.NewGuid().ToString("N"), _ => { })).Ok && DateTime.UtcNow < deadline)
+        {
+            var retry = DateTime.UtcNow.AddSeconds(1);
+            await UntilAsync(() => DateTime.UtcNow > retry, () => "the next try");
+        }
+        Assert.True(sent.Ok, $"{sent.Status} {sent.ErrorBody}");
+
+        // Bob's transfers screen shows the offer; Accept downloads it into ~/Downloads/VellaTor.
+        window.Shell.NavigateTo("transfers");
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        await UntilAsync(() => Buttons(transfers, Loc.T("Transfers_Offer_Accept")).Any(), () => "the offer card's Accept");
+        Click(transfers, Loc.T("Transfers_Offer_Accept"));
+        var received = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Downloads", "VellaTor", "offer.txt");
+        await UntilAsync(() => File.Exists(received), () => "the received file " + received);
+        Assert.Equal("for bob", await File.ReadAllTextAsync(received));
+    }, new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1", ["VELLATOR_CONTACT_CLIPBOARD"] = "1" },
+        "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
     /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes.</summary>
     private static async Task ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
     {
@@ -227,10 +291,11 @@ public sealed class MainWindowActionTests
     /// A fresh profile and server, and the window opened over them as OpenWindow does, with a
     /// settings service of this profile (the service locator keeps an earlier test's); closed at the end.
     /// </summary>
-    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act)
+    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act,
+        IReadOnlyDictionary<string, string>? serverEnvironment = null, params string[] serverArgs)
     {
         using var profile = new LauncherProfile();
-        await using var server = await RunningServer.StartAsync();
+        await using var server = await RunningServer.StartAsync(serverEnvironment ?? new Dictionary<string, string>(), serverArgs);
         using var launch = new LaunchEnvironment(server.Url, profile.Root);
         ServiceLocator.Bootstrap();
         Loc.Instance.Initialize(LauncherRuntimeOptions.GetLocalizationSettingsDirectory(), LauncherHelpers.GetSystemPreferredLanguages());

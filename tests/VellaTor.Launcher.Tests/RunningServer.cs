@@ -46,7 +46,10 @@ internal sealed class RunningServer : IAsyncDisposable
 
     /// <summary>Starts the server and waits until it answers HTTP (at most 90 s); "{port}" in an extra
     /// argument stands for the port picked here (e.g. a public URL of this server).</summary>
-    public static async Task<RunningServer> StartAsync(params string[] extraArgs)
+    public static Task<RunningServer> StartAsync(params string[] extraArgs) => StartAsync(new Dictionary<string, string>(), extraArgs);
+
+    /// <summary>As <see cref="StartAsync(string[])"/>, with these VELLATOR_* settings in the server's environment.</summary>
+    public static async Task<RunningServer> StartAsync(IReadOnlyDictionary<string, string> environment, params string[] extraArgs)
     {
         var storageRoot = LauncherProfile.TempDir("server");
         var port = FreePort();
@@ -63,6 +66,7 @@ internal sealed class RunningServer : IAsyncDisposable
         foreach (var arg in extraArgs) start.ArgumentList.Add(arg.Replace("{port}", port.ToString()));
         foreach (var key in start.Environment.Keys.Where(k => k.StartsWith("VELLATOR_", StringComparison.Ordinal)).ToList())
             start.Environment.Remove(key);
+        foreach (var (key, value) in environment) start.Environment[key] = value;
 
         var process = Process.Start(start)!;
         var server = new RunningServer(process, storageRoot, port);
