@@ -760,6 +760,14 @@ public partial class MainWindow : Window
                 ? TransferSourceRefreshState.Loaded
                 : TransferSourceRefreshState.Degraded;
             ReportContactClipboardMalformedOffers(selection, true);
+            // Each listed offer is projected (apply journal, receipt, history) and gets its row or
+            // history row; then the known lifecycles are refreshed and offers no longer listed go.
+            var now = ContactClipboardNowUnixMs();
+            var actionSequence = Interlocked.Read(ref _contactClipboardActionSequence);
+            var statusSequence = _contactClipboardStatusSequence;
+            var prepared = await PrepareContactClipboardOffersAsync(_contactClipboardOffers.Values
+                .Select(CaptureContactClipboardOfferSnapshot).ToArray(), coordinator, context, now, actionSequence, lifecycle.Token).ConfigureAwait(true);
+            ApplyPreparedContactClipboardOffers(context, now, actionSequence, statusSequence, IsCurrent, prepared);
             await RefreshKnownContactClipboardLifecycleAsync(context, coordinator, IsCurrent, lifecycle.Token).ConfigureAwait(true);
             if (!IsCurrent())
                 return;

@@ -34,6 +34,7 @@ public partial class ContactBookView
                 {
                     new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding(nameof(ContactCardViewModel.DisplayName)) },
                     CardAction("Contacts_Nickname", card => NicknameRequested?.Invoke(this, card.ContactUserId)),
+                    CardAction("Transfers_Action_ReviewSecurity", RequestSecurityReview),
                     CardAction("Transfers_Offer_Block", card => RequestBlock(card, true)),
                     CardAction("Contacts_Remove", RequestRemove),
                 },

@@ -215,6 +215,12 @@ public partial class TransfersView
         actions.Children.Add(RowAction("Transfers_Action_RevokeLink", RevokeLinkClicked, nameof(TransferViewModel.ShowDirectRevoke)));
         actions.Children.Add(RowAction("Transfers_Action_CopyAgain", CopyClipboardAgainClicked, nameof(TransferViewModel.CanCopyAgain)));
         actions.Children.Add(RowAction("Transfers_Action_Delete", DeleteClipboardClicked, nameof(TransferViewModel.ShowDirectDelete)));
+        // A contact clipboard item whose copy was not acknowledged: the retry goes by its row id.
+        actions.Children.Add(RowAction("ContactClipboard_RetryAcknowledgement", (sender, _) =>
+        {
+            if (sender is Button { DataContext: TransferViewModel transfer })
+                ContactClipboardRowAcceptRequested?.Invoke(this, transfer.Id);
+        }, nameof(TransferViewModel.CanRetryContactClipboardAcknowledgement)));
         var withdraw = RowAction("Transfers_Action_Withdraw", WithdrawTransferClicked, nameof(TransferViewModel.CanWithdraw));
         withdraw.Bind(Control.TagProperty, new Binding(nameof(TransferViewModel.Id)));
         actions.Children.Add(withdraw);
@@ -252,7 +258,7 @@ public partial class TransfersView
             actions.Bind(InputElement.IsEnabledProperty, new Binding(nameof(ContactOfferViewModel.IsBusy)) { Converter = BoolConverters.Not });
             stack.Children.Add(actions);
             actions.Children.Add(OfferAction("Transfers_Offer_Accept", nameof(ContactOfferViewModel.CanAccept),
-                offer => (offer.IsClipboard ? ContactClipboardRowAcceptRequested : TransferAcceptRequested)?.Invoke(this, offer.Id)));
+                offer => TransferAcceptRequested?.Invoke(this, offer.Id)));
             actions.Children.Add(OfferAction("Transfers_Offer_Decline", nameof(ContactOfferViewModel.CanDecline),
                 offer => TransferDeclineRequested?.Invoke(this, offer.Id)));
             actions.Children.Add(OfferAction("Transfers_Offer_Archive", nameof(ContactOfferViewModel.CanArchive),
