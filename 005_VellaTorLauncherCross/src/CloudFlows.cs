@@ -17,7 +17,8 @@ namespace VellaTor.Launcher.Cross;
 /// OwnerCopies is optional and defaults to null, so a reply that omits it still deserializes;
 /// callers must treat null as having no owner copies.
 /// </summary>
-internal sealed record ShareLinksResponse(IReadOnlyList<ShareLinkSummary> Links, Dictionary<string, ShareLinkOwnerCopy>? OwnerCopies = null);
+internal sealed record ShareLinksResponse(IReadOnlyList<ShareLinkSummary> Links,
+    [property: System.Text.Json.Serialization.JsonPropertyName("owner_copies")] Dictionary<string, ShareLinkOwnerCopy>? OwnerCopies = null);
 internal sealed record ResolveCodeRequest(string Code);
 /// <summary>
 /// JoiningDeviceId may be left out, and then it stays null.

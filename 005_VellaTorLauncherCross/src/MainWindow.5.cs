@@ -177,6 +177,7 @@ public partial class MainWindow : Window
                             && ClipboardPayloadLimits.TextCharLimit is int limit
                             && (limit is 0
                                 || (link.OwnerCopy.Url?.Length ?? 0) <= limit)),
+                    IsActive = !link.RevokedAtUtc.HasValue && link.ExpiresAtUtc > now,
                     IsRevoked = link.RevokedAtUtc is not null,
                     IsExpired = !link.RevokedAtUtc.HasValue && link.ExpiresAtUtc <= now,
                     Url = link.OwnerCopy?.Url,

@@ -21,24 +21,25 @@ internal sealed record ShareLinkEventsResponse(
     string Id,
     IReadOnlyList<ShareLinkEvent> Events);
 
-// Per-link view DTO. The [JsonIgnore] on OwnerCopy keeps the local copy out of any
-// serialized state, and ToString only prints the id.
+// Per-link view DTO, under the snake_case names the relay's GET /share-links writes. The
+// [JsonIgnore] on OwnerCopy keeps the local copy out of any serialized state, and ToString only
+// prints the id.
 internal sealed record ShareLinkSummary(
     string? Id,
-    string OriginalFileName,
-    long SizeBytes,
-    int? MaxDownloads,           // null = unlimited
-    int DownloadCount,
-    DateTimeOffset CreatedAtUtc,
-    DateTimeOffset ExpiresAtUtc,
-    DateTimeOffset? RevokedAtUtc,
-    string RecipientEmail,
-    int ViewedCount,
-    int DownloadedCount,
-    int UniqueViewers,
-    int UniqueDownloaders,
+    [property: JsonPropertyName("original_file_name")] string OriginalFileName,
+    [property: JsonPropertyName("size_bytes")] long SizeBytes,
+    [property: JsonPropertyName("max_downloads")] int? MaxDownloads,           // null = unlimited
+    [property: JsonPropertyName("download_count")] int DownloadCount,
+    [property: JsonPropertyName("created_at_utc")] DateTimeOffset CreatedAtUtc,
+    [property: JsonPropertyName("expires_at_utc")] DateTimeOffset ExpiresAtUtc,
+    [property: JsonPropertyName("revoked_at_utc")] DateTimeOffset? RevokedAtUtc,
+    [property: JsonPropertyName("recipient_email")] string RecipientEmail,
+    [property: JsonPropertyName("viewed_count")] int ViewedCount,
+    [property: JsonPropertyName("downloaded_count")] int DownloadedCount,
+    [property: JsonPropertyName("unique_viewers")] int UniqueViewers,
+    [property: JsonPropertyName("unique_downloaders")] int UniqueDownloaders,
     // The user-typed note set at creation.
-    string? NoteText = null)
+    [property: JsonPropertyName("note_text")] string? NoteText = null)
 {
     /// <summary>
     /// The owner's copy is attached in memory only; without this attribute System.Text.Json would

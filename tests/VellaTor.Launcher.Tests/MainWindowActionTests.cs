@@ -230,6 +230,11 @@ public sealed class MainWindowActionTests
         using var plain = new MemoryStream();
         await VellaTor.Core.Transfers.ShareLinkE2eProtocol.DecryptAsync(wire, plain, "report.bin", bytes.Length, key);
         Assert.Equal(bytes, plain.ToArray());
+
+        // The transfers screen lists the link from the relay's GET /share-links, with its Copy link.
+        window.Shell.NavigateTo("transfers");
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        await UntilAsync(() => Buttons(transfers, Loc.T("Transfers_Action_CopyLink")).Any(b => b.IsVisible), () => "the link row's Copy link");
     });
 
     [AvaloniaFact]
