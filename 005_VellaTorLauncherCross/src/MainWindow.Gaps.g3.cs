@@ -168,7 +168,12 @@ public partial class MainWindow
             offer,
             (bundle, token) => ClipboardSyncService.ApplyContactBundleAndVerifyWithFallbackAsync(
                 clipboard, bundle, isCurrent, token, () => IsActive),
-            lifecycle.Token);
+            lifecycle.Token,
+            // The accepted item and its content go to this account's clipboard history, where its
+            // row can copy it again or delete it.
+            (accepted, bundle, token) => PersistAcceptedContactHistoryRecord(isCurrent, context, accepted.ParsedRecipientId,
+                CreateContactClipboardHistoryRecord(context, accepted, new(ContactClipboardPresentationPhase.History,
+                    "copied", "ContactClipboard_HistoryConfirmed", false, false)), accepted, bundle, token));
         if (!isCurrent()) return;
         if (!outcome.Succeeded)
         {
