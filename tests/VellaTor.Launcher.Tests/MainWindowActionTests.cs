@@ -243,8 +243,10 @@ public sealed class MainWindowActionTests
         var bob = await SignInAsync(window, settings, server, "bob@example.com");
         var bobDevice = settings.Current.DeviceId!;
         var bobToken = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
-        // Clipboard sync on, as on Linux: Bob's device key and then his account's key set go on the relay.
+        // Clipboard sync on, as on Linux: Bob's device key and then his account's key set go on the
+        // relay; the transfers screen's refresh registers his device's E2E certificate.
         window.Shell.GetRouteView<SyncDashboardView>("home")!.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
+        window.Shell.NavigateTo("transfers");
 
         // Alice: another account's device with the launcher's coordinator, E2E client and send
         // coordinator; Bob accepts her contact invite.
@@ -285,7 +287,6 @@ public sealed class MainWindowActionTests
         Assert.True(sent.Ok, $"{sent.Status} {sent.ErrorBody}");
 
         // Bob's transfers screen shows the offer; Accept downloads it into ~/Downloads/VellaTor.
-        window.Shell.NavigateTo("transfers");
         var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
         await UntilAsync(() => Buttons(transfers, Loc.T("Transfers_Offer_Accept")).Any(), () => "the offer card's Accept");
         Click(transfers, Loc.T("Transfers_Offer_Accept"));
