@@ -43,8 +43,8 @@ public sealed record ReceivedTransferRecord(
     /// <summary>
     /// A receipt named the way the manual-save path names it: the transfer id, the receive time,
     /// the owning relay/account/device/generation, the ack state, and whether the stored content
-    /// hash was verified against the saved bytes (which is the materialization proof). Internal, so
-    /// the journal's JSON reader binds the one public (primary) constructor.
+    /// hash was verified against the saved bytes (which is the materialization proof). Internal,
+    /// so the journal's JSON reader keeps the record's one public (primary) constructor.
     /// </summary>
     internal ReceivedTransferRecord(
         string TransferId,
