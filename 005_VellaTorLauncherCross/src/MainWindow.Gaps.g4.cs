@@ -282,13 +282,16 @@ public partial class MainWindow : Window
             approvedExistingDevice: keyApproved);
 
     /// <summary>
-    /// Share-link refresh of a transfers pass that already began its share request.
+    /// Share-link refresh of a transfers pass that already began its share request. The pass's
+    /// generation is the window's transfers-refresh generation, which the pass checks around this
+    /// call; the refresh's own expected generation is the account's (AuthTokenService), so it is
+    /// not passed on, and the begun request alone tells whether a newer pass took over.
     /// </summary>
     private Task<ShareLinkRefreshResult> RefreshShareLinksAsync(
-        long? expectedGeneration,
+        long? transfersGeneration,
         bool fetchCreatorAccess,
         TransferSourceRequest request)
-        => RefreshShareLinksAsync(expectedGeneration, true, request, fetchCreatorAccess);
+        => RefreshShareLinksAsync(null, true, request, fetchCreatorAccess);
 
     /// <summary>
     /// A share-link refresh the user asked for: the same refresh as the page's, and a
@@ -757,13 +760,13 @@ public partial class MainWindow : Window
                 ? TransferSourceRefreshState.Loaded
                 : TransferSourceRefreshState.Degraded;
             ReportContactClipboardMalformedOffers(selection, true);
-            // Each offer is projected (a new one gets its row here), then the known lifecycles are refreshed.
+            // Each listed offer is projected (apply journal, receipt, history) and gets its row or
+            // history row; then the known lifecycles are refreshed and offers no longer listed go.
             var now = ContactClipboardNowUnixMs();
-            var statusSequence = _contactClipboardStatusSequence;
             var actionSequence = Interlocked.Read(ref _contactClipboardActionSequence);
-            var prepared = await PrepareContactClipboardOffersAsync(
-                _contactClipboardOffers.Values.Select(CaptureContactClipboardOfferSnapshot).ToArray(),
-                coordinator, context, now, actionSequence, lifecycle.Token).ConfigureAwait(true);
+            var statusSequence = _contactClipboardStatusSequence;
+            var prepared = await PrepareContactClipboardOffersAsync(_contactClipboardOffers.Values
+                .Select(CaptureContactClipboardOfferSnapshot).ToArray(), coordinator, context, now, actionSequence, lifecycle.Token).ConfigureAwait(true);
             ApplyPreparedContactClipboardOffers(context, now, actionSequence, statusSequence, IsCurrent, prepared);
             await RefreshKnownContactClipboardLifecycleAsync(context, coordinator, IsCurrent, lifecycle.Token).ConfigureAwait(true);
             if (!IsCurrent())

@@ -8,12 +8,14 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
+using VellaTor.Launcher.Cross.ViewModels;
 using static VellaTor.Launcher.Tests.MainWindowTests;
 
 namespace VellaTor.Launcher.Tests;
@@ -209,25 +211,8 @@ public sealed class MainWindowActionTests
     {
         // Bob signs in; his launcher registers its device key and publishes his contact key set.
         var bob = await SignInAsync(window, settings, server, "bob@example.com");
-        var bobToken = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
-
-        // Alice: another account's device with the launcher's coordinator; Bob accepts her contact invite.
-        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
-        var alice = Guid.NewGuid();
         using var aliceKey = DeviceKeyPair.Generate();
-        var aliceToken = await ContactClipboardCoordinatorTests.RegisterAsync(server, alice.ToString("N"), "alice-1", aliceKey);
-        var aliceCoordinator = new ContactClipboardCoordinator(new ContactSecurityStore(LauncherProfile.TempDir("contact-security-alice-1")),
-            new ContactClipboardWireClient(server.Url, aliceToken, "alice-1", (_, timeout) => new HttpClient { Timeout = timeout }), relay, alice);
-        Assert.True((await aliceCoordinator.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
-        using var invite = await ContactClipboardCoordinatorTests.Send(server, aliceToken, HttpMethod.Post, "/invites/create",
-            new { scope = "contact", createdByDeviceId = "alice-1", createdByDeviceName = "alice-1" });
-        var joinUrl = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
-        using var consumed = await ContactClipboardCoordinatorTests.Send(server, bobToken, HttpMethod.Post, "/invites/consume", new
-        {
-            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]),
-            expectScope = "contact", joiningUserId = bob, joiningDeviceId = settings.Current.DeviceId, joiningDeviceName = "bob", joiningPlatform = "linux", joiningPublicKey = "pk",
-        });
-        Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
+        var (_, _, _, aliceCoordinator) = await ContactAliceAsync(server, settings, bob, aliceKey);
 
         // Alice offers her clipboard once Bob's key set is on the relay.
         using var bundle = VellaTor.Core.Clipboard.ClipboardBundle.Create("hello bob");
@@ -246,8 +231,8 @@ public sealed class MainWindowActionTests
         // Bob compares Alice's code on the People screen and confirms it.
         window.Shell.NavigateTo("people");
         var book = window.GetVisualDescendants().OfType<ContactBookView>().Single();
-        await UntilAsync(() => Buttons(book, Loc.T("Send_ContactSecurityReview")).Any(), () => "Alice's card");
-        Click(book, Loc.T("Send_ContactSecurityReview"));
+        await UntilAsync(() => Buttons(book, Loc.T("Transfers_Action_ReviewSecurity")).Any(), () => "Alice's card");
+        Click(book, Loc.T("Transfers_Action_ReviewSecurity"));
         await UntilAsync(() => window.OwnedWindows.OfType<ContactSecurityDialog>().Any(), () => "the security dialog");
         var dialog = window.OwnedWindows.OfType<ContactSecurityDialog>().Single();
         dialog.FindControl<CheckBox>("ComparedCheckBox")!.IsChecked = true;
@@ -289,7 +274,56 @@ public sealed class MainWindowActionTests
         using var plain = new MemoryStream();
         await VellaTor.Core.Transfers.ShareLinkE2eProtocol.DecryptAsync(wire, plain, "report.bin", bytes.Length, key);
         Assert.Equal(bytes, plain.ToArray());
+
+        // The transfers screen lists the link from the relay's GET /share-links, with its Copy link.
+        window.Shell.NavigateTo("transfers");
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        await UntilAsync(() => Buttons(transfers, Loc.T("Transfers_Action_CopyLink")).Any(b => b.IsVisible), () => "the link row's Copy link");
     });
+
+    [AvaloniaFact]
+    public async Task A_contact_s_file_offer_accepted_on_the_transfers_screen_lands_in_downloads() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var bob = await SignInAsync(window, settings, server, "bob@example.com");
+        // Clipboard sync on, as on Linux: Bob's device key and then his account's key set go on the
+        // relay; the transfers screen's refresh registers his device's E2E certificate.
+        window.Shell.GetRouteView<SyncDashboardView>("home")!.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
+        window.Shell.NavigateTo("transfers");
+
+        // Alice: another account's device with the launcher's coordinator, E2E client and send
+        // coordinator; Bob accepts her contact invite.
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        using var aliceKey = DeviceKeyPair.Generate();
+        var (alice, aliceToken, aliceStore, _) = await ContactAliceAsync(server, settings, bob, aliceKey);
+        var aliceE2e = new ManualTransferE2eClient(server.Url, alice.ToString("D"), "alice-1", LauncherProfile.TempDir("manual-alice-1"),
+            _ => Task.FromResult(aliceStore.LoadKeySet(relay, alice).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+            () => DeviceKeyPair.FromPrivateKeyBase64(aliceKey.ExportPrivateKeyBase64()), () => true,
+            firstUse: (_, keys, _, _) => Task.FromResult<ContactClipboardPublicKeySet?>(keys));
+        var sender = new FileSendCoordinator();
+        sender.Configure((_, _) => new ManualTransferBearerProviders(() => Task.FromResult<string?>(aliceToken), _ => Task.FromResult<string?>(aliceToken),
+            (token, timeout) => ContactClipboardCoordinatorTests.EncryptedClient(server, aliceE2e, token, "alice-1", timeout)), () => aliceE2e, () => CancellationToken.None);
+        var source = Path.Combine(LauncherProfile.TempDir("send"), "offer.txt");
+        await File.WriteAllTextAsync(source, "for bob");
+        // The offer goes once Bob's launcher has registered its E2E keys with the relay.
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        FileSendOutcome sent;
+        while (!(sent = await sender.SendAsync(server.Url, source, "offer.txt", new ManualSendTarget(ManualSendTargetKind.Contact, bob, "bob"),
+                   Guid.NewGuid().ToString("N"), _ => { })).Ok && DateTime.UtcNow < deadline)
+        {
+            var retry = DateTime.UtcNow.AddSeconds(1);
+            await UntilAsync(() => DateTime.UtcNow > retry, () => "the next try");
+        }
+        Assert.True(sent.Ok, $"{sent.Status} {sent.ErrorBody}");
+
+        // Bob's transfers screen shows the offer; Accept downloads it into ~/Downloads/VellaTor.
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        await UntilAsync(() => Buttons(transfers, Loc.T("Transfers_Offer_Accept")).Any(), () => "the offer card's Accept");
+        Click(transfers, Loc.T("Transfers_Offer_Accept"));
+        var received = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Downloads", "VellaTor", "offer.txt");
+        await UntilAsync(() => File.Exists(received), () => "the received file " + received);
+        Assert.Equal("for bob", await File.ReadAllTextAsync(received));
+    }, new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1", ["VELLATOR_CONTACT_CLIPBOARD"] = "1" },
+        "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
 
     [AvaloniaFact]
     public async Task A_second_own_device_s_window_gets_the_account_key_set_through_its_key_request() => await InWindowAsync(async (window, settings, server) =>
@@ -386,6 +420,34 @@ public sealed class MainWindowActionTests
         Assert.Equal(AccountKey.SizeBytes, AccountKeyEnvelope.Unwrap(sealedKey, laptopKey, userId, 1, "dev-laptop0001").AsSpan().Length);
     });
 
+    /// <summary>
+    /// Alice: another account's device (alice-1, <paramref name="aliceKey"/>) with the launcher's
+    /// contact-clipboard coordinator, her key set on the relay; the window's account
+    /// <paramref name="bob"/> accepts her contact invite with its session.
+    /// </summary>
+    private static async Task<(Guid Alice, string AliceToken, ContactSecurityStore AliceStore, ContactClipboardCoordinator AliceCoordinator)>
+        ContactAliceAsync(RunningServer server, ISettingsService settings, string bob, DeviceKeyPair aliceKey)
+    {
+        var alice = Guid.NewGuid();
+        var aliceToken = await ContactClipboardCoordinatorTests.RegisterAsync(server, alice.ToString("N"), "alice-1", aliceKey);
+        var aliceStore = new ContactSecurityStore(LauncherProfile.TempDir("contact-security-alice-1"));
+        var coordinator = new ContactClipboardCoordinator(aliceStore, new ContactClipboardWireClient(server.Url, aliceToken, "alice-1",
+            (_, timeout) => new HttpClient { Timeout = timeout }), ContactClipboardCanonical.NormalizeRelayOrigin(server.Url), alice);
+        Assert.True((await coordinator.RecoverLocalKeySetAsync(CancellationToken.None)).Succeeded);
+        using var invite = await ContactClipboardCoordinatorTests.Send(server, aliceToken, HttpMethod.Post, "/invites/create",
+            new { scope = "contact", createdByDeviceId = "alice-1", createdByDeviceName = "alice-1" });
+        var joinUrl = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        using var consumed = await ContactClipboardCoordinatorTests.Send(server, new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url),
+            HttpMethod.Post, "/invites/consume", new
+            {
+                inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = Uri.UnescapeDataString(joinUrl.Split("#secret=")[1].Split('&')[0]),
+                expectScope = "contact", joiningUserId = bob, joiningDeviceId = settings.Current.DeviceId, joiningDeviceName = "bob",
+                joiningPlatform = "linux", joiningPublicKey = "pk",
+            });
+        Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
+        return (alice, aliceToken, aliceStore, coordinator);
+    }
+
     /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes; its access token.</summary>
     private static async Task<string> ApiSignInAsync(RunningServer server, string email, string deviceId, string deviceName)
     {
@@ -405,10 +467,14 @@ public sealed class MainWindowActionTests
     /// A fresh profile and server, and the window opened over them as OpenWindow does, with a
     /// settings service of this profile (the service locator keeps an earlier test's); closed at the end.
     /// </summary>
-    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act, params string[] serverArgs)
+    private static Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act, params string[] serverArgs)
+        => InWindowAsync(act, new Dictionary<string, string>(), serverArgs);
+
+    private static async Task InWindowAsync(Func<MainWindow, ISettingsService, RunningServer, Task> act,
+        IReadOnlyDictionary<string, string> serverEnvironment, params string[] serverArgs)
     {
         using var profile = new LauncherProfile();
-        await using var server = await RunningServer.StartAsync(serverArgs);
+        await using var server = await RunningServer.StartAsync(serverEnvironment, serverArgs);
         using var launch = new LaunchEnvironment(server.Url, profile.Root);
         ServiceLocator.Bootstrap();
         Loc.Instance.Initialize(LauncherRuntimeOptions.GetLocalizationSettingsDirectory(), LauncherHelpers.GetSystemPreferredLanguages());
