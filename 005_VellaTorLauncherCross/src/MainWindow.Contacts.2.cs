@@ -432,6 +432,9 @@ public partial class MainWindow
 
     private void RenderContactBook()
     {
+        // The Send view's contacts and the transfers rows' sender names read the contact
+        // directory, which the People view need not have been opened for.
+        RefreshContactSendTargets(_contactStore.Current.Contacts);
         if (_contactBookView is null)
         {
             return;
@@ -455,7 +458,6 @@ public partial class MainWindow
         RenderSentInvitations(store);
         ApplyProjectionSnapshotToFolderRows(store);
         ApplyFolderOperationStates();
-        RefreshContactSendTargets(store.Contacts);
         RefreshOwnProfileName();
     }
 

@@ -285,9 +285,7 @@ public sealed class MainWindowActionTests
     public async Task A_contact_s_file_offer_accepted_on_the_transfers_screen_lands_in_downloads() => await InWindowAsync(async (window, settings, server) =>
     {
         var bob = await SignInAsync(window, settings, server, "bob@example.com");
-        // Clipboard sync on, as on Linux: Bob's device key and then his account's key set go on the
-        // relay; the transfers screen's refresh registers his device's E2E certificate.
-        window.Shell.GetRouteView<SyncDashboardView>("home")!.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
+        // The transfers screen's refresh registers Bob's device's E2E certificate.
         window.Shell.NavigateTo("transfers");
 
         // Alice: another account's device with the launcher's coordinator, E2E client and send
@@ -322,6 +320,11 @@ public sealed class MainWindowActionTests
         var received = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Downloads", "VellaTor", "offer.txt");
         await UntilAsync(() => File.Exists(received), () => "the received file " + received);
         Assert.Equal("for bob", await File.ReadAllTextAsync(received));
+
+        // People was never opened: the send view lists Alice from the contact book all the same.
+        window.Shell.NavigateTo("send");
+        var send = window.Shell.GetRouteView<ManualSendView>("send")!;
+        await UntilAsync(() => send.ContactTargetsForTest.Any(c => c.ContactUserId == alice.ToString("N")), () => "Alice among the send view's contacts");
     }, new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1", ["VELLATOR_CONTACT_CLIPBOARD"] = "1" },
         "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
 
