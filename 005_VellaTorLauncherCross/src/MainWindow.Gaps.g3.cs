@@ -328,6 +328,12 @@ public partial class MainWindow
         private async Task<ContactClipboardKeySet?> jbo(CancellationToken ct)
         {
             service.CheckCurrent(ct);
+            // The coordinator is refused while the relay's contact-clipboard answer is unknown, as
+            // it is right after a launcher start (the transfers refresh asks later): ask it first.
+            if (access.host._contactClipboardCapability is null)
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                    access.host.RefreshContactSendCapabilityAsync(access.host.CaptureTransferContext().RelayBaseUrl));
+            service.CheckCurrent(ct);
             var coordinator = await access.host.CreateContactClipboardCoordinatorAsync(ct);
             service.CheckCurrent(ct);
             if (coordinator is null)

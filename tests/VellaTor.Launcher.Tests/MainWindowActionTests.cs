@@ -369,6 +369,37 @@ public sealed class MainWindowActionTests
             "the grant completed by the window's import");
     }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
 
+    [AvaloniaFact]
+    public async Task A_restarted_window_prepares_the_account_s_transfer_keys_without_a_recovery_pause() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // The window signs in; its key discovery puts the account's contact key set on the relay.
+        await SignInAsync(window, settings, server, "erin@example.com");
+        window.Shell.NavigateTo("send");
+        var wire = new ContactClipboardWireClient(server.Url, new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url),
+            settings.Current.DeviceId!, (_, timeout) => new HttpClient { Timeout = timeout });
+        await UntilServerAsync(async () => (await wire.GetOwnKeySetAsync(CancellationToken.None)).Succeeded, "the account's key set");
+        window.Close();
+
+        // A new start over the profile: its transfers refresh and contact-batch poll prepare the
+        // keys before the relay's capabilities are read, and must not pause encryption.
+        var restarted = new MainWindow(MainWindow.CheckServerHealthAsync, settings);
+        restarted.Show();
+        try
+        {
+            restarted.Shell.NavigateTo("transfers");
+            var banner = restarted.Shell.GetRouteView<TransfersView>("transfers")!.FindControl<StateBannerView>("EncryptionRecoveryBanner")!;
+            for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; await Task.Delay(100))
+            {
+                Dispatcher.UIThread.RunJobs();
+                Assert.Null(banner.BannerKind);
+            }
+        }
+        finally
+        {
+            restarted.Close();
+        }
+    }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
     private static T? Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
 
