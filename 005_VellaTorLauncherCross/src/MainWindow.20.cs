@@ -148,7 +148,7 @@ namespace VellaTor.Launcher.Cross
                     try
                     {
                         var service = await PrepareManualTransferE2eAsync(context.RelayBaseUrl, ct)
-                            ?? throw new VellaTor.Core.Transfers.ManualTransferE2eException("manual_e2e_sign_in_required");
+                            ?? throw new VellaTor.Core.Transfers.ManualTransferE2eException("manual_e2e_key_unavailable");
                         ThrowIfBatchHistoryStale(context, ct);
                         var contact = service.CreateContactBatchClient();
                         var contactExecutor = await VellaTor.Core.Resilience.AuthenticatedRequestExecutor.CreateAsync(

@@ -79,6 +79,7 @@ public sealed class MainWindowScreenTests
             var settled = DateTime.UtcNow.AddSeconds(5);
             await UntilAsync(() => DateTime.UtcNow > settled, () => "the refresh");
             Assert.True(window.IsVisible);
+            Assert.NotEqual(VellaTor.Launcher.Cross.State.TransfersState.Unauthenticated, window.Shell.GetRouteView<TransfersView>("transfers")!.ScreenState);
         });
 
     [AvaloniaFact]
