@@ -125,7 +125,6 @@ public partial class MainWindow : Window
         _syncCheck.FolderSnapshotProvider = BuildSyncCheckFolderInputs;
         _syncCheck.BindAccountGeneration(_accountGeneration);
         _syncCheck.StartParticipation();
-        _settingsStore = new SettingsStore(_settingsService);
         // The single-collection send: its runner, its durable store and the send view's File tab.
         _singleCollectionController = new SingleCollectionController();
         _collectionStore = new CollectionStore();
@@ -136,7 +135,6 @@ public partial class MainWindow : Window
         _accountSettingsService = _settingsService;
         _themeService = new ThemeService();
         _shareLinkLocalStore = new ShareLinkLocalStore();
-        _sessionStore = new AccountSessionStore();
         _contactSecurity = new AccountSecuritySnapshot(AccountSecurityState.Normal);
         _receivedContactBatchStore = new ReceivedContactBatchStore();
         _contactClipboardSecurityStore = new ContactSecurityStoreCache(ContactSecurityStore.Create);
@@ -570,8 +568,6 @@ public partial class MainWindow : Window
     private ReceivedFolderSaveCoordinator? _receivedFolderSaveCoordinator;
     private ReplacementEpochMintRunner? _replacementEpochMintRunner;
     private Func<AppSettings?, string, bool?> _retireMacPartitionForTeardown;
-    private AccountSessionStore _sessionStore;
-    private SettingsStore _settingsStore;
     private ShareLinkLocalStore _shareLinkLocalStore;
     private SingleCollectionController _singleCollectionController;
     private PendingSingleCollection? _singleCollectionReceipt;

@@ -423,17 +423,6 @@ public partial class MainWindow
         public CancellationToken Current => owner._lifetimeCancellation.Token;
     }
 
-    /// <summary>
-    /// Reports which thread each stage of a transfer-side operation continues on: a resolve that
-    /// resumes off the UI thread and then touches window state shows up in the diagnostics log.
-    /// </summary>
-    private static class TransferOperationThreadObserver
-    {
-        internal static Action<string> Current { get; } = stage =>
-            DiagLog.Step("TRANSFER-THREAD",
-                $"{stage} on {(Dispatcher.UIThread.CheckAccess() ? "ui" : "pool")} thread {Environment.CurrentManagedThreadId}");
-    }
-
     // ----- Fresh account key custody -----
 
     /// <summary>

@@ -83,33 +83,6 @@ public static class ServerDb
     public static DbConnection CreateForMigrations(string dbPath) => Create(dbPath, migrations: true);
 
     /// <summary>
-    /// Creates the database when it does not exist yet (the SQLite file and its folder, WAL
-    /// journal) and the <c>server_meta</c> table. Safe to call on every start.
-    /// </summary>
-    public static void EnsureCreated(string? dbPath)
-    {
-        if (Backend == DbBackend.Sqlite)
-        {
-            if (string.IsNullOrWhiteSpace(dbPath))
-                throw new ArgumentException("A server database path is required for SQLite.", nameof(dbPath));
-            var directory = Path.GetDirectoryName(Path.GetFullPath(dbPath));
-            if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-        }
-
-        using var connection = Create(dbPath ?? string.Empty);
-        connection.Open();
-        if (connection is SqliteConnection)
-        {
-            using var journal = connection.CreateCommand();
-            // WAL lets readers run while one writer commits; it is a property of the file, so
-            // setting it once persists.
-            journal.CommandText = "PRAGMA journal_mode=WAL;";
-            journal.ExecuteNonQuery();
-        }
-        EnsureMetaTable(connection);
-    }
-
-    /// <summary>
     /// A command whose <see cref="DbCommand.ExecuteScalar"/> returns a <see cref="List{T}"/> of three
     /// values: the stored schema version (or null), 1 when the meta table exists (else 0), and 1 when
     /// the change-events table exists (else 0). It works on an empty database.

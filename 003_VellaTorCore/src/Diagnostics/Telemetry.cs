@@ -51,8 +51,6 @@ public static class Telemetry
     private static volatile bool _blockNoticeCaptured;
     private static ConsentAwareSentryTransport? _transport;
     private static IDisposable? _sdk;
-    private static long _transferBytes;
-    private static long _transferMilliseconds;
 
     /// <summary>Receives one line per capture, breadcrumb and state change for the local diagnostics log.</summary>
     public static Action<string>? LocalDiagSink { get; set; }
@@ -434,34 +432,6 @@ public static class Telemetry
             }, SentryLevel.Error);
         }
         catch (Exception ex) { WriteLocal("[telemetry] agent exit capture failed: " + ex.GetType().Name); }
-    }
-
-    /// <summary>Records one finished transfer's size and duration (running totals go on the scope).</summary>
-    public static void AddTransferMetrics(long bytes, TimeSpan elapsed, string direction)
-    {
-        if (bytes < 0) return;
-        var totalBytes = Interlocked.Add(ref _transferBytes, bytes);
-        var totalMs = Interlocked.Add(ref _transferMilliseconds, (long)Math.Max(0, elapsed.TotalMilliseconds));
-        var seconds = Math.Max(elapsed.TotalSeconds, 0.001);
-        var rate = bytes / seconds;
-        var line = $"{direction} {bytes} bytes in {elapsed.TotalMilliseconds:0} ms ({rate / 1024:0.#} KiB/s)";
-        WriteLocal("[telemetry] transfer " + line);
-        if (!IsEnabled) return;
-        try
-        {
-            SentrySdk.AddBreadcrumb(line, "transfer", data: new Dictionary<string, string>
-            {
-                ["direction"] = direction,
-                ["bytes"] = bytes.ToString(CultureInfo.InvariantCulture),
-                ["duration_ms"] = ((long)elapsed.TotalMilliseconds).ToString(CultureInfo.InvariantCulture),
-            });
-            SentrySdk.ConfigureScope(scope =>
-            {
-                scope.SetExtra("transfer.total_bytes", totalBytes);
-                scope.SetExtra("transfer.total_ms", totalMs);
-            });
-        }
-        catch (Exception ex) { WriteLocal("[telemetry] transfer metrics failed: " + ex.GetType().Name); }
     }
 
     /// <summary>

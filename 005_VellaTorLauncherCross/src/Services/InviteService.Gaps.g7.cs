@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using VellaTor.Core.Localization;
 
 namespace VellaTor.Launcher.Cross.Services;
@@ -12,9 +11,6 @@ namespace VellaTor.Launcher.Cross.Services;
 /// </summary>
 public sealed partial class InviteService
 {
-    /// <summary>Account-scoped work of this service runs one at a time.</summary>
-    private readonly SemaphoreSlim _accountScopeGate = new(1, 1);
-
     /// <summary>The relay address this service was made for, as given (trimmed, no trailing slash).</summary>
     public string ServerUrl { get; }
 
@@ -51,25 +47,6 @@ public sealed partial class InviteService
         return SendAsync<JoinApprovalPollResponse>(
             HttpMethod.Get, $"/device-join-requests/{Uri.EscapeDataString(joinRequestId.Trim())}",
             null, accessToken, "poll join request", cancellationToken);
-    }
-
-    /// <summary>
-    /// Runs account-scoped work (a settings save and its server copy) one at a time on this
-    /// service; work not yet started when <paramref name="cancellationToken"/> fires does not run.
-    /// </summary>
-    public async Task RunAccountScopedAsync(Func<Task> work, CancellationToken cancellationToken = default)
-    {
-        ArgumentNullException.ThrowIfNull(work);
-        await _accountScopeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            await work().ConfigureAwait(false);
-        }
-        finally
-        {
-            _accountScopeGate.Release();
-        }
     }
 
     /// <summary>
@@ -188,58 +165,4 @@ public sealed partial class InviteService
         or InviteFailureReason.ServerUnreachable
         or InviteFailureReason.ConnectionError
         or InviteFailureReason.RateLimited;
-
-    /// <summary>
-    /// The identity versions the relay commits to for the given contacts (their identity public key,
-    /// security commitment version and last change), read with the service's bearer
-    /// (<c>POST /me/contacts/identity-versions</c>). Rows for users not asked about, or without a key,
-    /// are dropped. A failed read throws, as does a reply missing a requested contact when
-    /// <paramref name="requireAll"/> is set; <paramref name="observeStage"/> hears the request's start
-    /// and reply.
-    /// </summary>
-    internal async Task<IReadOnlyList<RecipientIdentityVersion>> ResolveRecipientIdentityVersionsAsync(
-        IReadOnlyList<string> recipientUserIds,
-        bool requireAll,
-        Action<string>? observeStage = null,
-        CancellationToken cancellationToken = default)
-    {
-        ArgumentNullException.ThrowIfNull(recipientUserIds);
-        var requested = recipientUserIds
-            .Where(id => !string.IsNullOrWhiteSpace(id))
-            .Select(id => id.Trim())
-            .Distinct(StringComparer.Ordinal)
-            .ToList();
-        if (requested.Count == 0) return Array.Empty<RecipientIdentityVersion>();
-        observeStage?.Invoke("recipient-identities:request");
-        var result = await SendAsync<RecipientIdentityVersionsReply>(
-            HttpMethod.Post, "/me/contacts/identity-versions", new { userIds = requested }, null,
-            "resolve recipient identities", cancellationToken).ConfigureAwait(false);
-        observeStage?.Invoke("recipient-identities:reply");
-        if (!result.IsSuccess || result.Value?.Recipients is not { } rows)
-            throw new InvalidOperationException("Recipient identities are unavailable (" + result.FailureReason + ").");
-        var versions = rows
-            .Where(row => row is not null
-                && !string.IsNullOrWhiteSpace(row.UserId)
-                && !string.IsNullOrWhiteSpace(row.IdentityPublicKey)
-                && requested.Contains(row.UserId.Trim(), StringComparer.Ordinal))
-            .Select(row => new RecipientIdentityVersion(
-                row.UserId!.Trim(),
-                row.IdentityPublicKey!.Trim(),
-                row.SecurityCommitmentVersion,
-                row.UserLastChangeUnixMs))
-            .ToList();
-        if (requireAll && requested.Any(id => !versions.Any(version => string.Equals(version.UserId, id, StringComparison.Ordinal))))
-            throw new InvalidOperationException("The relay did not answer every requested recipient identity.");
-        return versions;
-    }
-
-    /// <summary>The relay's answer to an identity-version read.</summary>
-    private sealed record RecipientIdentityVersionsReply(
-        [property: JsonPropertyName("recipients")] IReadOnlyList<RecipientIdentityVersionRow?>? Recipients);
-
-    private sealed record RecipientIdentityVersionRow(
-        [property: JsonPropertyName("userId")] string? UserId,
-        [property: JsonPropertyName("identityPublicKey")] string? IdentityPublicKey,
-        [property: JsonPropertyName("securityCommitmentVersion")] long SecurityCommitmentVersion,
-        [property: JsonPropertyName("userLastChangeUnixMs")] long UserLastChangeUnixMs);
 }
