@@ -325,7 +325,7 @@ internal partial class Program {
             },
             sessions = new {
                 open = uploadSessionStats.OpenCount,
-                activeConnections = Interlocked.Read(ref activeConnections)
+                activeConnections = Interlocked.Read(ref activeConnections.Value)
             },
             sweeps = new {
                 lastSweepUtc = lastSweepUtc?.ToString("O"),

@@ -231,7 +231,7 @@ internal partial class Program
             sb.Append("vellator_active_upload_sessions ").AppendLine(uploadSessionStats.OpenCount.ToString());
             sb.AppendLine("# HELP vellator_active_connections Active HTTP connections");
             sb.AppendLine("# TYPE vellator_active_connections gauge");
-            sb.Append("vellator_active_connections ").AppendLine(Interlocked.Read(ref activeConnections).ToString());
+            sb.Append("vellator_active_connections ").AppendLine(Interlocked.Read(ref activeConnections.Value).ToString());
             sb.AppendLine("# HELP vellator_storage_occupancy_ratio Storage used / configured max (0.0-1.0)");
             sb.AppendLine("# TYPE vellator_storage_occupancy_ratio gauge");
             // Invariant culture keeps the decimal point a '.', since a comma from some locales

@@ -353,6 +353,8 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 
 app = builder.Build();
+// The write lock's long-hold watchdog names a holder kept past the lease wait (30 s), every 10 s.
+_ = locker.RunLongHoldWatchdogAsync(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), app.Lifetime.ApplicationStopping);
 operationOutcomeMonitor = new VellaTor.Server.Diagnostics.OperationOutcomeMonitor(operationOutcomeStore, app.Logger);
 // Resolved ONCE at startup: the operator can enable this only for a deliberate #178-class
 // qualification; it pins on startup warnings no client should ever rely on (TB-2026-08-02).
@@ -477,6 +479,11 @@ app.UseWebSockets(new WebSocketOptions
 // pipeline stamps from CHANGELOG.md) and keep the protocol version as an explicit,
 // separately-bumped integer.
 app.UseRateLimiter();
+// The correlation id first, so the access log, the upload and auth lines and the write lock's
+// holder read it; then Program.27's per-route body limits, access log, client floor gate and
+// connection count.
+app.UseCorrelationId();
+RegisterApiEndpoints(app, options, releaseCatalog, activeConnections);
 
 app.Use(async (context, next) =>
 {
@@ -1862,32 +1869,15 @@ app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents
 MapUploadSessionRoutes(app);
 // PUT /upload-sessions/{id}/chunks/{index} and POST /upload-sessions/{id}/complete.
 MapUploadSessionChunkRoutes(app);
-// Maintenance: the startup storage audit, then the periodic sweep (Program.28).
+// Maintenance: the startup storage audit, the payload-receipt admission that waits for its
+// reconcile (Program.27), then the periodic sweep and proactive relay eviction (Program.45).
 StartStartupStorageAudit();
+RegisterPayloadReceiptAdmission(app, metadataDbPath, new System.Runtime.CompilerServices.StrongBox<bool>(), new SemaphoreSlim(1, 1),
+    shareLinkFinalizationCoordinator.ReconcileAbandonedDirectPreparationsAsync, stagedBlobStorage,
+    durableUploadReservationStore, physicalSidecarInventorySweepGate);
 if (options.MaintenanceSweepEnabled)
 {
-    _ = Task.Run(async () =>
-    {
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(Math.Max(1, options.MaintenanceSweepIntervalSeconds)));
-        try
-        {
-            while (await timer.WaitForNextTickAsync(app.Lifetime.ApplicationStopping).ConfigureAwait(false))
-            {
-                try
-                {
-                    await RunMaintenanceSweepAsync("timer");
-                }
-                catch (Exception exception)
-                {
-                    // RunMaintenanceSweepAsync has already counted and recorded the failure.
-                    app.Logger.LogError(exception, "Maintenance sweep failed");
-                }
-            }
-        }
-        catch (OperationCanceledException) when (app.Lifetime.ApplicationStopping.IsCancellationRequested)
-        {
-        }
-    });
+    _ = Task.Run(new ServerRuntime().RunMaintenanceSweepLoopAsync);
 }
 
 // Program.27's loops: the operation-outcome monitor, and the lifecycle outbox's PostHog delivery

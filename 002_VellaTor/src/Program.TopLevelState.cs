@@ -78,7 +78,7 @@ internal partial class Program
     internal static long renamesCounter;
     internal static long writesCounter;
     internal static long errorsCounter;
-    internal static long activeConnections;
+    internal static readonly StrongBox<long> activeConnections = new();
     internal static long uploadBytesTotalCounter;
     internal static long downloadBytesTotalCounter;
     internal static long drainedBlobDownloadsCounter;

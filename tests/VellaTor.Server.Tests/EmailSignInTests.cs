@@ -28,6 +28,24 @@ public sealed class EmailSignInTests
     }
 
     [Fact]
+    public async Task An_oversized_email_start_is_refused_and_logged_with_its_correlation_id()
+    {
+        await using var server = await RunningServer.StartAsync();
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/auth/email/start")
+        {
+            Content = JsonContent.Create(new { email = "carol@example.com", pad = new string('x', 70_000) })
+        };
+        request.Headers.Add("X-Correlation-Id", "corr-oversized-start");
+
+        using var response = await server.Client.SendAsync(request);
+        for (var i = 0; i < 50 && !server.Log.Contains("correlationId=corr-oversized-start"); i++) await Task.Delay(100);
+
+        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, response.StatusCode);
+        Assert.Contains("HTTP POST /auth/email/start => 413", server.Log);
+        Assert.Contains("correlationId=corr-oversized-start", server.Log);
+    }
+
+    [Fact]
     public async Task A_second_start_within_30_seconds_reuses_the_auth_id_and_sends_nothing()
     {
         await using var server = await RunningServer.StartAsync();
