@@ -116,6 +116,7 @@ internal partial class Program
             await CleanupDurableUploadReservationsForUserBestEffort(metadataDbPath, durableUploadReservationStore, userId, "account-delete");
             CleanupBrowseRequestsForUser(browseRequests!, userId);
             CleanupBrowseRequestsInDb(metadataDbPath, userId);
+            tunnelBroker?.AbortSessionsForUser(userId, "account_deleted");
             // Only the SHA-256 hex of the user id is logged, so lifecycle logs do not carry the
             // raw id; the same id always yields the same hash for correlation.
             var userIdHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(userId)));
