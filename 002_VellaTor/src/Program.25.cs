@@ -368,6 +368,13 @@ ON CONFLICT (device_id, user_id) DO UPDATE SET released_at_utc = NULL;";
                 ClientVersion: clientVersion,
                 TrafficType: traffic));
         }
+        // ... and its push tells the account's other devices (DeviceAddedPushScope, off the request path).
+        if (!deviceExisted)
+            _ = Task.Run(new DeviceAddedPushScope
+            {
+                notifyUserId = userId, addedDeviceId = deviceId, addedDeviceName = deviceName,
+                services = new ServerServicesScope { metadataDbPath = metadataDbPath, logger = app.Logger, pushSender = pushSender }
+            }.NotifyDeviceAddedAsync);
 
         // The pre-upsert key is returned trimmed, or null when it was blank, so callers can
         // compare it with the submitted key.
