@@ -10,7 +10,8 @@ partial class Program
     /// Maps the launcher's calls whose handlers were built but mapped by nothing: the invite's
     /// sealed folder-key envelope (Program.39), the outcome diagnostics (Program.45), the
     /// maintenance restage listing (Program.38), the joining device's poll of its join request
-    /// (Program.40's GetDeviceLinkStatusAsync, the poll token as its bearer), a targeted clipboard
+    /// (Program.40's GetDeviceLinkStatusAsync, the poll token as its bearer) and its cancel by that
+    /// device (HandleJoinCancel, its device id and poll token in the body), a targeted clipboard
     /// event's delivery to one device and the deletion of a clipboard event (Program.7's store
     /// helpers); the owner's folder deletion for everyone, its reset and the deletion-impact
     /// preview (Program-Membership-Destructive.cs); a device's folder subscription and the folder's
@@ -29,6 +30,8 @@ partial class Program
             RestageNeeded(request, options, metadataDbPath, stagedBlobStorage, app));
         app.MapGet("/device-join-requests/{id}", (HttpRequest request, string id) =>
             GetDeviceLinkStatusAsync(id, TryGetBearerToken(request), options, app, releaseCatalog, metadataDbPath, locker, storageRoot));
+        app.MapPost("/device-join-requests/{id}/cancel", (HttpRequest request, string id, DeviceJoinCancelRequest payload) =>
+            HandleJoinCancel(request, id, payload, options, app, releaseCatalog, metadataDbPath, locker, storageRoot));
         app.MapGet("/clipboard/{eventId:long}/delivery/{deviceId}", GetClipboardDeliveryAsync);
         app.MapDelete("/clipboard/{eventId:long}", DeleteClipboardEventRouteAsync);
         var folders = new RouteHandlers();

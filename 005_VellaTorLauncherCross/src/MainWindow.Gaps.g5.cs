@@ -550,7 +550,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Cancels the pending join on this device. The cancellation is recorded before polling stops,
+    /// Cancels the pending join on this device and on the relay. The cancellation is recorded before polling stops,
     /// so a restart in between resumes as a cancel; if the approval already won, that is shown.
     /// </summary>
     private async Task CancelWaitingForApprovalAsync()
@@ -567,6 +567,14 @@ public partial class MainWindow
             }
         }
         await _pendingJoinPollingOwner.CancelAsync();
+        // The relay withdraws the request too, so the owner's list no longer offers it to approve.
+        if (pending is { CancellationApprovalWon: false })
+        {
+            var withdrawn = await new InviteService(pending.ServerUrl, string.Empty, AppendLog)
+                .CancelJoinRequestAsync(pending.JoinRequestId, _deviceId ?? string.Empty, pending.PollToken);
+            if (!withdrawn.IsSuccess)
+                DiagLog.Warn("JOIN", "the relay did not cancel the pending request: " + withdrawn.FailureReason);
+        }
         if (pending is { CancellationApprovalWon: true })
         {
             ShowCancelledJoinApprovalWinner();

@@ -7,7 +7,7 @@ namespace VellaTor.Server.Tests;
 
 /// <summary>
 /// Launcher calls in the launcher's bodies: the invite's folder-key envelope and the joining
-/// device's poll of its join request by id, a targeted clipboard event's delivery, its place in the
+/// device's poll of its join request by id and its cancel, a targeted clipboard event's delivery, its place in the
 /// transfers screen's clipboard history and its deletion,
 /// and an operation outcome reported and read back by its episode.
 /// </summary>
@@ -46,6 +46,34 @@ public sealed class LauncherCallRouteTests
         Assert.Equal("Y2lwaGVy", approved.GetProperty("folderKeyCiphertext").GetString());
         Assert.Equal("edv_new", approved.GetProperty("session").GetProperty("deviceId").GetString());
         Assert.Equal(HttpStatusCode.NotFound, wrongToken.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_join_request_cancelled_by_its_device_is_gone_from_the_owners_list()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var owner = await TestSessions.RegisterDeviceAsync(server, "owner", "owner-device");
+        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f1", userId = "owner", displayName = "f1" });
+        using var created = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/invites/create", owner,
+            new { folderId = "f1", createdByDeviceId = "owner-device", createdByDeviceName = "owner-device", scope = "account" }));
+        var joinUrl = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        using var consumed = await server.Client.PostAsJsonAsync("/invites/consume", new
+        {
+            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = joinUrl.Split("#secret=")[1].Split('&')[0],
+            joiningDeviceId = "edv_new", joiningDeviceName = "new", joiningPlatform = "linux", joiningPublicKey = "pk-new"
+        });
+        var request = await consumed.Content.ReadFromJsonAsync<JsonElement>();
+        var id = request.GetProperty("joinRequestId").GetString()!;
+        var listed = await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, "/device-join-requests?status=pending", owner));
+
+        // As the launcher's CancelWaitingForApprovalAsync sends it through InviteService.CancelJoinRequestAsync.
+        using var cancelled = await server.Client.PostAsJsonAsync($"/device-join-requests/{id}/cancel",
+            new { device_id = "edv_new", poll_token = request.GetProperty("pollSecret").GetString() });
+        var after = await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, "/device-join-requests?status=pending", owner));
+
+        Assert.Contains(id, listed);
+        Assert.True(cancelled.IsSuccessStatusCode, await cancelled.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(id, after);
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// <summary>
 /// The invite exchanges the main window's join, approve and presence flows call: the folder-key
 /// envelope of an invite (<c>PUT /invites/{id}/envelope</c>), the poll of a join request waiting for
-/// another device's approval (<c>GET /device-join-requests/{id}</c>), a folder's device list
+/// another device's approval (<c>GET /device-join-requests/{id}</c>) and its cancel, a folder's device list
 /// (<c>GET /folders/{id}/devices</c>), and the verdicts and messages the flows read from their replies.
 /// </summary>
 public sealed partial class InviteService
@@ -52,6 +52,17 @@ public sealed partial class InviteService
             HttpMethod.Get, $"/device-join-requests/{Uri.EscapeDataString(joinRequestId.Trim())}",
             null, accessToken, "poll join request", cancellationToken);
     }
+
+    /// <summary>
+    /// Withdraws this device's join request while it still waits
+    /// (<c>POST /device-join-requests/{id}/cancel</c> with the joining device's id and the poll token),
+    /// so no other device can approve it any more.
+    /// </summary>
+    public Task<InviteResult<JsonElement>> CancelJoinRequestAsync(
+        string joinRequestId, string deviceId, string pollToken, CancellationToken cancellationToken = default)
+        => SendAsync<JsonElement>(
+            HttpMethod.Post, $"/device-join-requests/{Uri.EscapeDataString(joinRequestId.Trim())}/cancel",
+            new { device_id = deviceId, poll_token = pollToken }, null, "cancel join request", cancellationToken);
 
     /// <summary>
     /// Runs account-scoped work (a settings save and its server copy) one at a time on this
