@@ -238,7 +238,6 @@ public sealed class RemoteAccessService
             TunnelClosed?.Invoke(this, new RemoteTunnelClosedEventArgs(deviceId, localPort, handle.StoppedByRequest));
         };
 
-        Interlocked.Increment(ref _connectGeneration);
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
