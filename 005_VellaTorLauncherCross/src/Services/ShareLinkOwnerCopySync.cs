@@ -22,7 +22,8 @@ internal static class ShareLinkOwnerCopySync
     /// Fills each link's <see cref="ShareLinkSummary.OwnerCopy"/> from the owner copies the server
     /// sent, opened with the account key of the copy's version. A link this device created (it is in
     /// the local store) but that has no server copy yet gets one sealed and stored on the server, under
-    /// the newest key version the reply shows, so the owner's other devices can read it. Nothing is
+    /// the newest key version the reply shows, so the owner's other devices can read it; its row reads
+    /// its content from the local store meanwhile. Nothing is
     /// read or written once secrets may not be read or the snapshot stopped being current.
     /// </summary>
     internal static async Task<IReadOnlyList<ShareLinkSummary>> ResolveAsync(
@@ -72,7 +73,10 @@ internal static class ShareLinkOwnerCopySync
                 await TryStoreOwnerCopyAsync(http, normalizedServer, accountId, link.Id, local, currentKey, policy.KeyVersion)
                     .ConfigureAwait(true);
             }
-            resolved.Add(link);
+            resolved.Add(local is null ? link : link with
+            {
+                OwnerCopy = new ShareLinkLocalContent(local.Url, local.SourcePath, local.OriginalFileName, local.PlainSizeBytes),
+            });
         }
         return resolved;
     }
