@@ -11,7 +11,7 @@ namespace VellaTor.Launcher.Cross.Controls;
 /// <summary>
 /// The page's plainest layout over the parts the built pieces keep (its full layout stands in the
 /// held-out twin ContactBookView.2): the add-contact button, the contact cards by name with their
-/// nickname, security review, block and remove actions, the empty state, the pending folder
+/// nickname, blocked state, security review, block or unblock and remove actions, the empty state, the pending folder
 /// invitations with their accept and decline rows, and the sent invitations panel.
 /// </summary>
 public partial class ContactBookView
@@ -33,9 +33,11 @@ public partial class ContactBookView
                 Children =
                 {
                     new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding(nameof(ContactCardViewModel.DisplayName)) },
+                    new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = TrExtension.Binding("Contacts_Card_Blocked"), [!IsVisibleProperty] = new Binding(nameof(ContactCardViewModel.IsWarning)) },
                     CardAction("Contacts_Nickname", card => NicknameRequested?.Invoke(this, card.ContactUserId)),
                     CardAction("Transfers_Action_ReviewSecurity", RequestSecurityReview),
-                    CardAction("Transfers_Offer_Block", card => RequestBlock(card, true)),
+                    CardAction("Transfers_Offer_Block", card => RequestBlock(card, true), "!" + nameof(ContactCardViewModel.IsWarning)),
+                    CardAction("Contacts_Unblock", card => RequestBlock(card, false), nameof(ContactCardViewModel.IsWarning)),
                     CardAction("Contacts_Remove", RequestRemove),
                 },
             }),
@@ -56,10 +58,12 @@ public partial class ContactBookView
         };
     }
 
-    /// <summary>A card's action button: raises its request for the card it stands on.</summary>
-    private static Button CardAction(string key, Action<ContactCardViewModel> request)
+    /// <summary>A card's action button: raises its request for the card it stands on; shown while the card's <paramref name="shownWhen"/> path holds.</summary>
+    private static Button CardAction(string key, Action<ContactCardViewModel> request, string? shownWhen = null)
     {
         var button = new Button { [!ContentControl.ContentProperty] = TrExtension.Binding(key) };
+        if (shownWhen is not null)
+            button.Bind(IsVisibleProperty, new Binding(shownWhen));
         button.Classes.Add("ghost");
         button.Classes.Add("sm");
         button.Click += (_, _) =>
