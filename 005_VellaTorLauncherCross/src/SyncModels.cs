@@ -30,7 +30,7 @@ public sealed record CreateInviteResponse(
     string InviteId,
     System.DateTimeOffset ExpiresAtUtc,
     string JoinUrl,
-    bool EmailSent = false,
+    [property: System.Text.Json.Serialization.JsonPropertyName("emailed")] bool EmailSent = false,
     string ShortCode = null,
     bool EmailPending = false);
 
