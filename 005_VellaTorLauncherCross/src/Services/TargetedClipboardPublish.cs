@@ -112,7 +112,7 @@ internal sealed record TargetedClipboardPublishBody(
     bool Encrypted,
     [property:JsonPropertyName("clientEventId")]
     string ClientEventId,
-    [property:JsonPropertyName("accountKeyVersion")]
+    [property:JsonPropertyName("keyVersion")]
     int KeyVersion,
     [property:JsonPropertyName("recipientDeviceIds"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     IReadOnlyList<string> RecipientDeviceIds,
