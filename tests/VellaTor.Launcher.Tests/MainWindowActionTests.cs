@@ -403,6 +403,66 @@ public sealed class MainWindowActionTests
         }
     }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
 
+    [AvaloniaFact]
+    public async Task Connect_SSH_shows_the_command_and_its_local_port_reaches_the_other_device() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var laptop = "dev-ssh" + Guid.NewGuid().ToString("N")[..8];
+        var laptopToken = await ApiSignInAsync(server, "dana@example.com", laptop, "Dana Laptop");
+        // The laptop's remote-listen (as its remote access starts it) dials this port for SSH.
+        var ssh = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        ssh.Start();
+        var listen = AgentProcessFactory.BuildStartInfo($"remote-listen \"{server.Url}\" \"{laptop}\"")!;
+        listen.Environment["VELLATOR_ACCESS_TOKEN"] = laptopToken;
+        listen.Environment["VELLATOR_DEVICE_ID"] = laptop;
+        listen.Environment["VELLATOR_APPDATA_DIR"] = LauncherProfile.TempDir("laptop");
+        listen.Environment["VELLATOR_TUNNEL_SSH_PORT"] = ((System.Net.IPEndPoint)ssh.LocalEndpoint).Port.ToString();
+        using var listener = System.Diagnostics.Process.Start(listen)!;
+        try
+        {
+            window.Shell.NavigateTo("devices");
+            await UntilAsync(() => Buttons(window, null).Any(b => Equals(b.Tag, laptop) && b.IsVisible
+                && Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "DeviceConnectSshButton"), () => "the laptop's Connect SSH");
+            Buttons(window, null).First(b => Equals(b.Tag, laptop) && Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "DeviceConnectSshButton")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            // The dialog shows the ssh command; its local port carries a connection to the laptop's SSH port.
+            var command = window.FindControl<TextBox>("RemoteAccessCommandTextBox")!;
+            await UntilAsync(() => window.FindControl<Control>("RemoteAccessCommandPanel")!.IsVisible && command.Text?.Contains(" -p ") == true,
+                () => "the ssh command; the dialog reads: " + window.FindControl<TextBlock>("RemoteAccessGuideIntroText")!.Text);
+            using var client = new System.Net.Sockets.TcpClient();
+            await client.ConnectAsync(System.Net.IPAddress.Loopback, int.Parse(Regex.Match(command.Text!, @" -p (\d+) ").Groups[1].Value));
+            using var reached = await ssh.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            listener.Kill(entireProcessTree: true);
+            ssh.Stop();
+        }
+    });
+
+    [AvaloniaFact]
+    public async Task With_paid_plans_on_offer_Choose_Pro_hands_off_to_a_checkout_and_the_account_stays_free()
+    {
+        using var billing = BillingStandIn.Start();
+        await InWindowAsync(async (window, settings, server) =>
+        {
+            await SignInAsync(window, settings, server, "dana@example.com");
+
+            // The plans screen from the home page's relay card: Pro is offered; choosing it hands off to the checkout.
+            Named<Button>(window, "RelayGetMoreSpaceButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await UntilAsync(() => window.PlansOverlay.IsVisible && window.ProPlanButton.IsEnabled && Equals(window.ProPlanButton.Content, Loc.T("Plans_ChoosePro")),
+                () => "Choose Pro; the button reads " + window.ProPlanButton.Content);
+            window.ProPlanButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await UntilAsync(() => window.PlansHandoffText.Text == Loc.T("Plans_HandoffPending"), () => "the checkout handoff");
+
+            // Billing answers through the stand-in, which knows no payment: the account is still on the free plan.
+            using var account = new HttpClient { BaseAddress = new Uri(server.Url) };
+            account.DefaultRequestHeaders.Authorization = new("Bearer", new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url));
+            Assert.Equal("free", (await account.GetFromJsonAsync<JsonElement>("/me/quota")).GetProperty("plan").GetString());
+        }, billing.ServerEnvironment);
+    }
+
     private static T? Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
 
