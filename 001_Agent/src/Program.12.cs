@@ -729,7 +729,8 @@ internal partial class Program
                                     retryCount: retryCount,
                                     retryBaseDelay: retryBaseDelay,
                                     token: shutdown.cts.Token,
-                                    verboseWatcherLogs: verboseWatcherLogs);
+                                    verboseWatcherLogs: verboseWatcherLogs,
+                                    markerSelfWriteSuppression: markerSelfWriteSuppression);
                             }
                             finally
                             {

@@ -90,7 +90,7 @@ internal partial class Program
             watcherDeliveryBarrier = new WatcherDeliveryBarrier(),
             localFilesystemGeneration = new LocalFilesystemSnapshotGeneration(),
             fingerprintVerificationLatch = new FingerprintVerificationLatch(), fullScanScheduler = new FullScanScheduler(),
-            authSession = authSession,
+            authSession = authSession, markerSelfWriteSuppression = new LocalMarkerSelfWriteSuppression(), apiToken = apiToken,
         };
         using var lateRenames = session.lateRenameConvergence = LateRenameAgentWiring.Create(folderPath,
             Path.Combine(serviceRoot, "state", "late-rename.db"), folderId, stateStore.Get, session.IsUsableLocalPath,
@@ -170,6 +170,8 @@ internal partial class Program
             }
         }
 
+        var fullScanRequest = new ft { fullScanRequestPath = Path.Combine(serviceRoot, "fullscan.request") };
+        var uploadDrain = new gc { runScope = session, scanDrainTelemetry = new StreamingScanDrainTelemetry() };
         var cursor = stateStore.GetSyncCursor();
         var fullManifest = true;
         var fullScan = true;
@@ -201,12 +203,18 @@ internal partial class Program
                 // Watcher work queued so far finishes first; a rename-pump loss or a held watcher
                 // event asks for a full pass.
                 await ScheduleRootedWatcherMutation(() => Task.CompletedTask);
+                // The launcher's re-sync request (.vellator/fullscan.request) asks for one too.
+                if (fullScanRequest.AcceptFullScanRequest())
+                    session.fullScanScheduler.RequestManual();
                 if (session.fullScanScheduler.TryTakeDue(DateTimeOffset.UtcNow, out _))
                     fullScan = true;
                 // Scan: every included file without synced state or whose size
                 // or time moved (all files on the first pass, the reconcile skips unchanged
-                // content), and tracked files that vanished (renames claimed first).
+                // content), and tracked files that vanished (renames claimed first). Every folder
+                // first gets its directory marker, so an empty folder syncs like a file.
                 var files = RenameCandidateTraversal.Files(folderPath, path => IsWatcherPathIncluded(path, folderPath, excludePatterns), ct).ToList();
+                files = (await EnsureScanDirectoryMarkersAsync(new LocalFolderScanSnapshot(folderPath, files, stateStore.CreateScanSnapshot(),
+                    Interlocked.Read(ref filesystemGeneration)), folderPath, stateStore, session.markerSelfWriteSuppression, ct)).Files.ToList();
                 var changed = new List<string>();
                 foreach (var file in files)
                 {
@@ -273,8 +281,8 @@ internal partial class Program
                 if (cursor > 0)
                     await akc(serverUrl, httpClient, deviceId, cursor, retryCount, retryBaseDelay, ct);
 
-                await RunPendingUploadDrainCycleAsync(uploadQueue, serverUrl, httpClient, apiToken, stateStore, folderPath,
-                    retryCount, retryBaseDelay, false, 0, 0, 0, folderId, ct, null, null, 0, null);
+                // The drain runs exclusively, and reads the paths woken since the last one first.
+                await uploadDrain.DrainPendingUploadsAsync();
                 if (uploadQueue.CountPending() > 0)
                 {
                     phase = SyncPhase.Push;

@@ -113,7 +113,24 @@ internal partial class Program
             }
             catch (UploadOperationIdentityConflictException)
             {
-                Console.WriteLine($"[sync][HOLD] The relay holds another upload under this operation id; left for recovery. path={LogValue.Escape(entry.RelativePath)}");
+                // The relay holds another upload under this operation id: a relay head that is this
+                // entry's content completes it, else the entry takes a fresh operation id (a
+                // bounded number of times) for the next pass.
+                RelayHeadLookupResult conflict;
+                try
+                {
+                    conflict = await EnsureUploadConflictHeadReadAsync(uploadQueue, serverUrl, httpClient, entry, scope, cancellationToken);
+                }
+                catch (UploadIdentityHistoryUnavailableException ex)
+                {
+                    Console.WriteLine($"[sync][HOLD] Upload drain stopped: {ex.Message}");
+                    return;
+                }
+                if (conflict.HoldingHead is { } head)
+                    HandleSuccessfulUpload(uploadQueue, stateStore, rootFolder, entry, head.Version, entry.ContentHash,
+                        onUploadSucceeded, scanDrainOwnership, entry.OperationId);
+                else if (conflict.MustDefer || !UploadOperationConflictRecovery.TryRemint(uploadQueue, entry, httpClient, serverUrl))
+                    Console.WriteLine($"[sync][HOLD] The relay holds another upload under this operation id; left queued. path={LogValue.Escape(entry.RelativePath)}");
             }
             catch (HttpRequestException ex) when (ex.StatusCode is null or HttpStatusCode.ServiceUnavailable or HttpStatusCode.BadGateway or HttpStatusCode.GatewayTimeout or HttpStatusCode.TooManyRequests)
             {
