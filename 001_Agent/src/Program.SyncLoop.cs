@@ -423,8 +423,10 @@ internal partial class Program
         var landedHash = remoteHash;
         if (!string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            // Suppressed before its folder is made: the watcher's new-folder branch leaves the
+            // marker this download lands alone.
             LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             landedHash = await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, remoteHash, record.Size, retryCount, retryBaseDelay, ct,
                 deltaBaseHash: localHash, localBasePath: localHash is null ? null : target, encFolderRoot: folderPath,
                 encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,

@@ -190,8 +190,9 @@ app.MapPost("/upload-sessions", async (HttpRequest request, CreateUploadSessionR
         return Results.BadRequest("Invalid relativePath");
     }
 
-    // Zero-byte uploads are rejected along with oversized ones, and both return 413.
-    if (payload.SizeBytes <= 0 || payload.SizeBytes > options.MaxUploadBytes)
+    // Oversized uploads and negative sizes return 413 (a zero-byte upload, such as a folder's
+    // directory marker, is a session of no chunks).
+    if (payload.SizeBytes < 0 || payload.SizeBytes > options.MaxUploadBytes)
     {
         return Results.Json(new
         {

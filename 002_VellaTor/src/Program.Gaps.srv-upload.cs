@@ -522,7 +522,7 @@ internal partial class Program
                 using var scratch = uploadScratchLedger.TryReserve(
                     (GetStorageTempDirectory(storageRoot, "upload-assembly"), AddSaturating(session.SizeBytes, isDelta ? wholeBytes : 0)),
                     (Path.GetFullPath(Path.Combine(storageRoot, "staged")), wholeBytes));
-                if (scratch is null)
+                if (scratch is null && wholeBytes > 0)
                     return Results.Json(new { error = "relay_disk_full", sessionId, requiredBytes = wholeBytes }, statusCode: StatusCodes.Status507InsufficientStorage);
                 assembled = await AssembleUploadSessionToTempFileAsync(storageRoot, stagedBlobStorage, session, chunks, cancellationToken);
                 if (assembled.SizeBytes != session.SizeBytes)
