@@ -37,38 +37,6 @@ internal sealed class LocalMarkerSelfWriteSuppression
         }
     }
 
-    /// <summary>
-    /// True when <paramref name="changeType" /> at <paramref name="path" /> is the echo of a
-    /// registered marker write (consumed now, once); false for anything else.
-    /// </summary>
-    internal Task<bool> TryConsumeAsync(WatcherChangeTypes changeType, string path, CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        var fullPath = Path.GetFullPath(path);
-        Registration? registration;
-        lock (_gate)
-        {
-            PruneExpired(DateTimeOffset.UtcNow);
-            if (!_writes.TryGetValue(fullPath, out registration) || !registration.Pending.Contains(changeType))
-                return Task.FromResult(false);
-        }
-
-        var info = new FileInfo(fullPath);
-        var unchanged = info.Exists && info.Length == registration.Length && info.LastWriteTimeUtc == registration.LastWriteUtc;
-        lock (_gate)
-        {
-            if (!unchanged)
-            {
-                _writes.Remove(fullPath);
-                return Task.FromResult(false);
-            }
-            registration.Pending.Remove(changeType);
-            if (registration.Pending.Count == 0)
-                _writes.Remove(fullPath);
-            return Task.FromResult(true);
-        }
-    }
-
     private void PruneExpired(DateTimeOffset now)
     {
         foreach (var expired in _writes.Where(pair => pair.Value.ExpiresAtUtc <= now).Select(pair => pair.Key).ToList())
