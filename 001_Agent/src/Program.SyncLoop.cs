@@ -175,6 +175,7 @@ internal partial class Program
         var fullScan = true;
         long statusSequence = 1;
         string? lastSignature = null;
+        var restageNoDonor = 0;
         Console.WriteLine($"[sync] Syncing {LogValue.Escape(folderPath)} with {serverUrl} every {pollSeconds}s.");
         while (!ct.IsCancellationRequested)
         {
@@ -280,6 +281,9 @@ internal partial class Program
                     phase = SyncPhase.Push;
                     cause = SyncCause.LocalChangesNotShared;
                 }
+                // Files the relay lost that this device holds go up again for the devices that still need them.
+                restageNoDonor = await RunRestageAsync(folderId, folderPath, serverUrl, httpClient, stateStore, pathLocks, uploadQueue,
+                    knownHashes, gate, objectsRoot, retryCount, retryBaseDelay, restageNoDonor, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -303,11 +307,15 @@ internal partial class Program
                 Console.WriteLine($"[sync] Sync cycle failed; retrying next cycle: {ex.GetType().Name}: {LogValue.Escape(ex.Message)}");
             }
 
-            var signature = $"{phase}/{cause}";
+            // The folder's digest over what this device holds in step with the relay (the sync check compares it).
+            var digest = KeyedContentIdentity.ComputeFolderDigest(stateStore.ListAll()
+                .Where(entry => !string.IsNullOrEmpty(entry.LastSyncedHash) && !entry.PreservedLocal)
+                .Select(entry => new FolderManifestEntry(entry.RelativePath, entry.SizeBytes ?? 0, entry.LastSyncedHash)));
+            var signature = $"{phase}/{cause}/{digest?.Digest}";
             if (signature != lastSignature)
             {
                 lastSignature = signature;
-                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending());
+                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest);
                 if (blockedLine is not null)
                     Console.WriteLine(blockedLine);
             }
@@ -456,7 +464,8 @@ internal partial class Program
     }
 
     /// <summary>The structured status line the launcher's SyncStatusReport reads, once per change.</summary>
-    private static void WriteLoopStatus(string folderId, string deviceId, SyncPhase phase, SyncCause cause, long sequence, int queuedUploads)
+    private static void WriteLoopStatus(string folderId, string deviceId, SyncPhase phase, SyncCause cause, long sequence, int queuedUploads,
+        FolderDigestResult? digest)
     {
         var now = DateTimeOffset.UtcNow;
         var report = new SyncStatusReport
@@ -470,6 +479,9 @@ internal partial class Program
             QueuedUploads = queuedUploads,
             Verified = phase == SyncPhase.InSync,
             LastVerifiedUtc = phase == SyncPhase.InSync ? now : null,
+            Digest = digest?.Digest,
+            DigestFiles = digest?.FileCount ?? 0,
+            DigestBytes = digest?.TotalBytes ?? 0,
         };
         report = report with
         {

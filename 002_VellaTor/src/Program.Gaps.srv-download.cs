@@ -154,6 +154,29 @@ internal partial class Program
     }
 
     /// <summary>
+    /// The folder's restage listing (GET /api/transfers/restage-needed): at most
+    /// <paramref name="limit"/> latest live revisions whose staged payload expired (a download
+    /// found it gone and asked for a restage), with the device it came from; a device that holds
+    /// one uploads it again.
+    /// </summary>
+    internal static async Task<List<RestageNeededItem>> LoadRestageNeededItemsAsync(string dbPath, string folderId, int limit, CancellationToken cancellationToken)
+    {
+        var items = new List<RestageNeededItem>();
+        if (!MetadataDbExists(dbPath))
+            return items;
+        await using var connection = ServerDb.Create(dbPath);
+        await connection.OpenAsync(cancellationToken);
+        foreach (var candidate in await VellaTor.Server.RestageCandidates.LoadExpiredLatestPullableForFolderAsync(connection, folderId, limit, cancellationToken))
+        {
+            items.Add(new RestageNeededItem(
+                candidate.Id, candidate.RelativePath, candidate.ContentHash, candidate.Size,
+                candidate.OriginDeviceId ?? string.Empty, candidate.OriginDeviceName ?? string.Empty,
+                candidate.OriginHasFolderAccess, folderId, candidate.Version));
+        }
+        return items;
+    }
+
+    /// <summary>
     /// The delta answer, or null for the whole object: only plain (not encrypted) content has one,
     /// against a base the relay still stores in the record's folder, and only when it is smaller
     /// than the object. A delta the uploader sent against the same base is served as it is;

@@ -9,7 +9,7 @@ partial class Program
     /// <summary>
     /// Maps the launcher's calls whose handlers were built but mapped by nothing: the invite's
     /// sealed folder-key envelope (Program.39), the outcome diagnostics (Program.45), the
-    /// maintenance restage listing (Program.38), the joining device's poll of its join request
+    /// joining device's poll of its join request
     /// (Program.40's GetDeviceLinkStatusAsync, the poll token as its bearer), a targeted clipboard
     /// event's delivery to one device and the deletion of a clipboard event (Program.7's store
     /// helpers); the owner's folder deletion for everyone, its reset and the deletion-impact
@@ -25,8 +25,6 @@ partial class Program
         app.MapPut("/invites/{inviteId}/envelope", invites.SetInviteEnvelopeAsync);
         app.MapPost("/diagnostics/outcomes", runtime.ReportOperationOutcomeAsync);
         app.MapGet("/diagnostics/outcomes/{episodeId}", runtime.GetOperationOutcomeAsync);
-        app.MapGet("/api/transfers/restage-needed", (HttpRequest request) =>
-            RestageNeeded(request, options, metadataDbPath, stagedBlobStorage, app));
         app.MapGet("/device-join-requests/{id}", (HttpRequest request, string id) =>
             GetDeviceLinkStatusAsync(id, TryGetBearerToken(request), options, app, releaseCatalog, metadataDbPath, locker, storageRoot));
         app.MapGet("/clipboard/{eventId:long}/delivery/{deviceId}", GetClipboardDeliveryAsync);

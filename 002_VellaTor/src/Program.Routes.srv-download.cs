@@ -7,8 +7,9 @@ internal partial class Program
 {
 /// <summary>
 /// Maps the agent's download and change-feed routes that the kept start lacked: GET /blobs/{id}
-/// (<see cref="DownloadBlobAsync"/>) and GET /api/changes, moved from the older start
-/// Program.35.cs, which stays out of the build.
+/// (<see cref="DownloadBlobAsync"/>), and GET /api/changes and the folder's restage listing
+/// GET /api/transfers/restage-needed, moved from the older start Program.35.cs, which stays out of
+/// the build.
 /// </summary>
 internal static void MapDownloadRoutes(WebApplication app)
 {
@@ -90,6 +91,62 @@ app.MapGet("/api/changes", async (
         coalesced = feedPage.Coalesced,
         resetEpoch = resetEpoch,
         events = events
+    });
+});
+
+app.MapGet("/api/transfers/restage-needed", async (
+    HttpRequest request,
+    string? folderId,
+    CancellationToken requestAborted
+) =>
+{
+    // The operator's call that names no folder gets the listing over every folder (Program.38).
+    if (GetFolderId(request).Length == 0 && IsAuthorized(request, options.Token))
+    {
+        return await RestageNeeded(request, options, metadataDbPath, stagedBlobStorage, app);
+    }
+
+    IResult? rejected = await AuthorizeSyncRequestAsync(request, options.Token, metadataDbPath);
+    if (rejected != null)
+    {
+        return rejected;
+    }
+
+    string scopedFolderId = GetFolderId(request);
+    if (string.IsNullOrWhiteSpace(scopedFolderId))
+    {
+        return Results.BadRequest("folder scope is required");
+    }
+
+    int limit = 500;
+    if (int.TryParse(request.Query["limit"].ToString(), out int rawLimit))
+    {
+        limit = Math.Clamp(rawLimit, 1, 2000);
+    }
+
+    List<RestageNeededItem> rows = await RestageNeededCoalescer.GetAsync(
+        scopedFolderId,
+        limit,
+        ct => LoadRestageNeededItemsAsync(metadataDbPath, scopedFolderId, limit, ct),
+        requestAborted);
+
+    return Results.Ok(new
+    {
+        status = "ok",
+        generatedAtUtc = DateTimeOffset.UtcNow,
+        folderId = scopedFolderId,
+        count = rows.Count,
+        items = rows.Select(x => new
+        {
+            id = x.Id,
+            relativePath = x.RelativePath,
+            contentHash = x.ContentHash,
+            size = x.Size,
+            version = x.Version,
+            originDeviceId = x.OriginDeviceId,
+            originDeviceName = x.OriginDeviceName,
+            originHasFolderAccess = x.OriginHasFolderAccess
+        })
     });
 });
 }

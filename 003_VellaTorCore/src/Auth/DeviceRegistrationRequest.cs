@@ -10,7 +10,7 @@ public sealed record DeviceRegistrationRequest(
     string Platform,
     string PublicKey,
     bool E2eSupported = false, string? E2ePublicKey = null, bool ClipboardE2eSupported = false,
-    bool IsServerAgent = false, bool FullFolderSyncSupported = false)
+    bool IsServerAgent = false, bool? FullFolderSyncSupported = null)
 {
     // The launcher's clipboard-session registration (ClipboardSyncService) writes these fields in
     // snake_case; the agent writes them in camelCase.
