@@ -41,6 +41,7 @@ internal partial class Program
         if (listing?.Items is not { Count: > 0 } items)
             return 0;
 
+        var missing = 0;
         var held = 0;
         var confirmed = 0;
         var mismatch = 0;
@@ -50,6 +51,10 @@ internal partial class Program
             {
                 var path = Path.Combine(folderPath, item.RelativePath);
                 var state = stateStore.Get(item.RelativePath);
+                // A path this device already holds newer than listed was restaged (or changed) since.
+                if (state?.Version > item.Version)
+                    continue;
+                missing++;
                 if (state?.LastSyncedHash is null || !File.Exists(path))
                     continue;
                 // This device holds the listed version when its synced state is that version (an
@@ -81,15 +86,15 @@ internal partial class Program
             Console.WriteLine("[sync][RESTAGE] " + donor);
             Telemetry.CaptureNotice(donor, "agent-sync", "agent-restage-swept-blobs");
         }
-        if (held > 0)
+        if (held > 0 || missing == 0)
             return 0;
         // Said once for each listing this device cannot supply, not every cycle.
-        if (reportedNoDonor != items.Count)
+        if (reportedNoDonor != missing)
         {
-            var noDonor = $"Restage poll: {items.Count} missing blob(s) for folder {folderId} but this device is not a donor (mismatch={mismatch}).";
+            var noDonor = $"Restage poll: {missing} missing blob(s) for folder {folderId} but this device is not a donor (mismatch={mismatch}).";
             Console.WriteLine("[sync][RESTAGE] " + noDonor);
             Telemetry.CaptureNotice(noDonor, "agent-sync", "agent-restage-no-local-donor");
         }
-        return items.Count;
+        return missing;
     }
 }

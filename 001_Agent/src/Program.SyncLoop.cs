@@ -247,12 +247,26 @@ internal partial class Program
                 {
                     var batch = await FetchChangesAsync(serverUrl, httpClient, cursor, deviceId, retryCount, retryBaseDelay,
                         ct, fullManifest, 40, TimeSpan.FromSeconds(60));
-                    foreach (var record in batch.Files)
+                    // The newest record of each path (the file list holds each path's history); a
+                    // payload the relay lost (404, a restage is asked for) fails the cycle only once
+                    // the others landed, so every lost payload is asked for in one pass.
+                    HttpRequestException? blobMissing = null;
+                    foreach (var record in batch.Files.GroupBy(file => file.RelativePath, StringComparer.Ordinal)
+                                 .Select(path => path.MaxBy(file => file.Version)!))
                     {
-                        if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
-                                uploadQueue, localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
-                            phase = SyncPhase.Pull;
+                        try
+                        {
+                            if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
+                                    uploadQueue, localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
+                                phase = SyncPhase.Pull;
+                        }
+                        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
+                        {
+                            blobMissing = ex;
+                        }
                     }
+                    if (blobMissing is not null)
+                        throw blobMissing;
                     fullManifest = false;
                     var advanced = batch.NextCursor > cursor;
                     if (advanced)
