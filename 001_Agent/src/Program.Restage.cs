@@ -45,6 +45,7 @@ internal partial class Program
         var held = 0;
         var confirmed = 0;
         var mismatch = 0;
+        var donated = new List<RestageNeededEntry>();
         try
         {
             foreach (var item in items.Select(KeyedContentIdentity.FromRelay))
@@ -66,11 +67,25 @@ internal partial class Program
                     continue;
                 }
                 held++;
-                await UploadFile(path, httpClient, serverUrl, folderPath, pathLocks, ct, stateStore, GetAgentMaxUploadBytes(),
-                    uploadQueue, forceRestage: true, knownHashes: knownHashes, gate: gate, retryCount: retryCount,
-                    retryBaseDelay: retryBaseDelay, objectsRoot: objectsRoot);
-                if (stateStore.Get(item.RelativePath)?.Version > item.Version)
-                    confirmed++;
+                donated.Add(item);
+            }
+            // A forced restage uploads only a file that held still for the stability window (two
+            // seconds): the first pass observes each file, the second one uploads what waited.
+            for (var pass = 0; pass < 2 && donated.Count > 0; pass++)
+            {
+                if (pass > 0)
+                    await Task.Delay(TimeSpan.FromSeconds(2), ct);
+                foreach (var item in donated.ToList())
+                {
+                    await UploadFile(Path.Combine(folderPath, item.RelativePath), httpClient, serverUrl, folderPath, pathLocks, ct,
+                        stateStore, GetAgentMaxUploadBytes(), uploadQueue, forceRestage: true, knownHashes: knownHashes, gate: gate,
+                        retryCount: retryCount, retryBaseDelay: retryBaseDelay, objectsRoot: objectsRoot);
+                    if (stateStore.Get(item.RelativePath)?.Version > item.Version)
+                    {
+                        confirmed++;
+                        donated.Remove(item);
+                    }
+                }
             }
         }
         catch (IOException ex) when (ex.HResult is 28 or unchecked((int)0x80070070))
