@@ -7,7 +7,8 @@ namespace VellaTor.Agent.Tests;
 
 /// <summary>
 /// The sync verb against the real server when the server's state moves under it: a device
-/// session the server expired, and a file the relay deleted while this device edited it.
+/// session the server expired, a file the relay deleted while this device edited it, and a
+/// payload the relay dropped once every device it counted had it.
 /// </summary>
 public class SyncRecoveryTests
 {
@@ -85,5 +86,25 @@ public class SyncRecoveryTests
         await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "notes.txt", version: 3), "the kept copy back on the relay as v3");
         Assert.Equal("edited while the relay deleted it", File.ReadAllText(Path.Combine(folder, "notes.txt")));
         await agent.WaitUntilAsync(() => Task.FromResult(PreservedLocalListing.TryRead(serviceRoot)?.TotalCount == 0), "an empty listing");
+    }
+
+    [Fact]
+    public async Task A_device_that_comes_after_the_others_acknowledged_gets_the_file_a_donor_uploads_again()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var ledgerRoot = AgentProcess.TempDir();
+        var (first, second, late) = (AgentProcess.TempDir(), AgentProcess.TempDir(), AgentProcess.TempDir());
+        File.WriteAllText(Path.Combine(first, "a.txt"), "from the first device");
+        using var agentA = new RunningAgent(["sync", first, server.Url, "1", ""], Env(ledgerRoot));
+        await agentA.WaitUntilAsync(() => ServerHoldsAsync(server, "a.txt"), "a.txt on the server");
+        // The second device's acknowledgement is the last the relay waits for: it drops the payload.
+        using (var agentB = new RunningAgent(["sync", second, server.Url, "1", ""], Env(ledgerRoot)))
+            await agentB.WaitUntilAsync(() => Task.FromResult(File.Exists(Path.Combine(second, "a.txt"))
+                && !Directory.EnumerateFiles(Path.Combine(server.StorageRoot, "staged")).Any()), "a.txt acknowledged and its payload dropped");
+
+        using var agentC = new RunningAgent(["sync", late, server.Url, "1", ""], Env(ledgerRoot));
+        await agentC.WaitUntilAsync(() => Task.FromResult(File.Exists(Path.Combine(late, "a.txt"))), "a.txt in the late device's copy");
+        Assert.Equal("from the first device", File.ReadAllText(Path.Combine(late, "a.txt")));
+        Assert.Contains("Relay confirmed 1 donor restage upload(s) for folder f1 (reported=1).", agentA.Output);
     }
 }
