@@ -107,14 +107,21 @@ public sealed class MainWindowScreenTests
         });
 
     [AvaloniaFact]
-    public async Task Settings_check_sync_status_opens_a_round_over_the_folder() =>
-        await OnScreenAsync("settings", texts => texts.Contains(Loc.T("Settings_CheckSyncStatus")), act: async (window, _, _) =>
+    public async Task Settings_check_sync_status_reads_the_folder_in_step() =>
+        await OnScreenAsync("home", texts => texts.Contains("Photos"), act: async (window, _, _) =>
         {
+            // The folder's agent reports it in sync, with its digest, before the round opens.
+            await UntilAsync(() => window.Shell.GetRouteView<SyncDashboardView>("home")!.GetVisualDescendants()
+                .Select(control => control.DataContext).OfType<FolderViewModel>().Any(folder => folder.SyncState == FolderSyncState.InSync),
+                () => "the folder in sync", timeoutSeconds: 60);
+            window.Shell.NavigateTo("settings");
+            await UntilAsync(() => VisibleTexts(window).Contains(Loc.T("Settings_CheckSyncStatus")), () => "the settings screen");
             Click(window.Shell.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Loc.T("Settings_CheckSyncStatus"))));
             SyncCheckDialog? dialog = null;
             IReadOnlyList<string> Texts() => dialog?.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList() ?? [];
-            await UntilAsync(() => (dialog = window.OwnedWindows.OfType<SyncCheckDialog>().FirstOrDefault()) is not null && Texts().Contains("Photos"),
-                () => "the round's folder; the dialog shows:\n" + string.Join("\n", Texts()));
+            await UntilAsync(() => (dialog = window.OwnedWindows.OfType<SyncCheckDialog>().FirstOrDefault()) is not null
+                    && Texts().Contains("Photos") && Texts().Contains(Loc.T("SyncCheck_Folder_MatchOnline")),
+                () => "the folder in step on the online devices; the dialog shows:\n" + string.Join("\n", Texts()));
             Assert.DoesNotContain(Loc.T("SyncCheck_Start_Failed_Title"), Texts());
             dialog!.Close();
         });
