@@ -7,8 +7,9 @@ internal partial class Program
     /// The donor's restage run, once a cycle: lists the folder's files whose payload the relay no
     /// longer holds (GET /api/transfers/restage-needed, the folder in X-Folder-Id) and uploads again
     /// each one this device holds as that version (<see cref="UploadFile" /> with forceRestage), so
-    /// a device that comes after the others acknowledged still gets it. Answers the number of listed
-    /// files this device could not supply, 0 when it supplied them all or none was listed.
+    /// a device that comes after the others acknowledged still gets it. Answers how many listed
+    /// files are still missing when this device holds none of them (said once per count through
+    /// <paramref name="reportedNoDonor" />), else 0.
     /// </summary>
     private static async Task<int> RunRestageAsync(
         string folderId,
