@@ -177,6 +177,7 @@ internal partial class Program
         var fullScan = true;
         long statusSequence = 1;
         string? lastSignature = null;
+        var restageNoDonor = 0;
         Console.WriteLine($"[sync] Syncing {LogValue.Escape(folderPath)} with {serverUrl} every {pollSeconds}s.");
         while (!ct.IsCancellationRequested)
         {
@@ -254,12 +255,26 @@ internal partial class Program
                 {
                     var batch = await FetchChangesAsync(serverUrl, httpClient, cursor, deviceId, retryCount, retryBaseDelay,
                         ct, fullManifest, 40, TimeSpan.FromSeconds(60));
-                    foreach (var record in batch.Files)
+                    // The newest record of each path (the file list holds each path's history); a
+                    // payload the relay lost (404, a restage is asked for) fails the cycle only once
+                    // the others landed, so every lost payload is asked for in one pass.
+                    HttpRequestException? blobMissing = null;
+                    foreach (var record in batch.Files.GroupBy(file => file.RelativePath, StringComparer.Ordinal)
+                                 .Select(path => path.MaxBy(file => file.Version)!))
                     {
-                        if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
-                                uploadQueue, localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
-                            phase = SyncPhase.Pull;
+                        try
+                        {
+                            if (await ApplyRemoteRecordAsync(record, folderPath, serverUrl, downloadsRoot, httpClient, stateStore,
+                                    uploadQueue, localTrash, inboundMoves, knownHashes, suppressUntilUtc, gate, excludePatterns, retryCount, retryBaseDelay, ct))
+                                phase = SyncPhase.Pull;
+                        }
+                        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
+                        {
+                            blobMissing = ex;
+                        }
                     }
+                    if (blobMissing is not null)
+                        throw blobMissing;
                     fullManifest = false;
                     var advanced = batch.NextCursor > cursor;
                     if (advanced)
@@ -288,6 +303,9 @@ internal partial class Program
                     phase = SyncPhase.Push;
                     cause = SyncCause.LocalChangesNotShared;
                 }
+                // Files the relay lost that this device holds go up again for the devices that still need them.
+                restageNoDonor = await RunRestageAsync(folderId, folderPath, serverUrl, httpClient, stateStore, pathLocks, uploadQueue,
+                    knownHashes, gate, objectsRoot, retryCount, retryBaseDelay, restageNoDonor, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -311,11 +329,15 @@ internal partial class Program
                 Console.WriteLine($"[sync] Sync cycle failed; retrying next cycle: {ex.GetType().Name}: {LogValue.Escape(ex.Message)}");
             }
 
-            var signature = $"{phase}/{cause}";
+            // The folder's digest over what this device holds in step with the relay (the sync check compares it).
+            var digest = KeyedContentIdentity.ComputeFolderDigest(stateStore.ListAll()
+                .Where(entry => !string.IsNullOrEmpty(entry.LastSyncedHash) && !entry.PreservedLocal)
+                .Select(entry => new FolderManifestEntry(entry.RelativePath, entry.SizeBytes ?? 0, entry.LastSyncedHash)));
+            var signature = $"{phase}/{cause}/{digest?.Digest}";
             if (signature != lastSignature)
             {
                 lastSignature = signature;
-                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending());
+                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest);
                 if (blockedLine is not null)
                     Console.WriteLine(blockedLine);
             }
@@ -466,7 +488,8 @@ internal partial class Program
     }
 
     /// <summary>The structured status line the launcher's SyncStatusReport reads, once per change.</summary>
-    private static void WriteLoopStatus(string folderId, string deviceId, SyncPhase phase, SyncCause cause, long sequence, int queuedUploads)
+    private static void WriteLoopStatus(string folderId, string deviceId, SyncPhase phase, SyncCause cause, long sequence, int queuedUploads,
+        FolderDigestResult? digest)
     {
         var now = DateTimeOffset.UtcNow;
         var report = new SyncStatusReport
@@ -480,6 +503,9 @@ internal partial class Program
             QueuedUploads = queuedUploads,
             Verified = phase == SyncPhase.InSync,
             LastVerifiedUtc = phase == SyncPhase.InSync ? now : null,
+            Digest = digest?.Digest,
+            DigestFiles = digest?.FileCount ?? 0,
+            DigestBytes = digest?.TotalBytes ?? 0,
         };
         report = report with
         {
