@@ -339,6 +339,9 @@ public partial class MainWindow : Window
         CopyLogsButton.Click += CopyLogsClicked;
         _dashboard.FindControl<Button>("RenameThisDeviceButton")!.Click += RenameThisDeviceClicked;
         _dashboard.FindControl<Button>("PublicIpHomeButton")!.Click += OnCopyPublicIpButtonClick;
+        _dashboard.FindControl<Button>("FullScanButton")!.Click += FullScanClicked;
+        _dashboard.FindControl<Button>("ManageRelayButton")!.Click += ManageRelayClicked;
+        _dashboard.FindControl<Button>("ClearLogsButton")!.Click += ClearLogsClicked;
         // The clipboard switch writes the check box, whose change turns clipboard sync on or off.
         ClipboardSyncCheckBox.IsCheckedChanged += ClipboardSyncCheckBoxChanged;
         _dashboard.FolderUseExistingLocalCopyClicked += OnRebindFolderClick;
@@ -377,6 +380,8 @@ public partial class MainWindow : Window
         _settingsView.ReceivedFolderChosen += OnReceivedFolderChosenAsync;
         _settingsView.ReceivedFolderOpenFailed += OnOpenFolderFailed;
         _settingsView.RemoteAccessToggled += OnRemoteAccessToggled;
+        _settingsView.AddServerFolderRequested += AddServerFolderClicked;
+        _settingsView.ConnectServerRequested += ConnectServerClicked;
         _settingsView.SignOutRequested += OnSignOutRequested;
         _settingsView.StartOverRequested += OnStartOverRequested;
         _settingsView.AddEmailRequested += (_, _) => OpenSignInDialog();

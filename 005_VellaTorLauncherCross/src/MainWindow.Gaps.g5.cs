@@ -185,8 +185,9 @@ public partial class MainWindow
         var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
         var confirm = new Button { Content = title };
         var cancel = new Button { Content = Loc.T("Main_Cancel") };
-        confirm.Click += (_, _) => dialog.Close(true);
-        cancel.Click += (_, _) => dialog.Close(false);
+        var buttons = new ConfirmDialogButtons { dialog = dialog };
+        confirm.Click += buttons.OnConfirmClick;
+        cancel.Click += buttons.OnCancelClick;
         VellaTor.Launcher.Cross.Helpers.EscapeDismiss.Bind(dialog, cancel);
         actions.Children.Add(confirm);
         actions.Children.Add(cancel);

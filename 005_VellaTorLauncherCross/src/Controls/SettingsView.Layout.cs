@@ -172,6 +172,9 @@ public partial class SettingsView
         BrowseRootStatusBorder = new Border { Padding = new Thickness(10, 6), CornerRadius = new CornerRadius(6), Child = BrowseRootStatusText };
         BrowseRootStatusBorder.Bind(Border.BackgroundProperty, new DynamicResourceExtension("Ink1Brush"));
         remote.Children.Add(BrowseRootStatusBorder);
+        remote.Children.Add(Row(
+            ActionButton("AddServerFolder_Title", (s, e) => AddServerFolderRequested?.Invoke(s, e)),
+            ActionButton("ConnectServer_Title", (s, e) => ConnectServerRequested?.Invoke(s, e))));
 
         // Privacy and start-up: applied at once, outside the save bar.
         var privacy = Section(root, "Settings_PrivacyStartup");

@@ -42,6 +42,8 @@ public partial class SettingsView : UserControl
     public event EventHandler<string>? ReceivedFolderOpenFailed;
     public event EventHandler? Reverted;
     public event EventHandler<bool>? RemoteAccessToggled;
+    public event EventHandler<RoutedEventArgs>? AddServerFolderRequested;
+    public event EventHandler<RoutedEventArgs>? ConnectServerRequested;
     public event EventHandler? SeePlansRequested;
     public event EventHandler? ManageBillingRequested;
     public event EventHandler? CheckSyncStatusRequested;

@@ -78,6 +78,7 @@ public partial class SyncDashboardView
         actions.Children.Add(Named(new Button { Content = Named(new TextBlock(), "TestButtonText") }, "TestButton"));
         actions.Children.Add(Named(GhostButton("Dash_Conflicts"), "ConflictsButton"));
         actions.Children.Add(Named(GhostButton("Dash_UnsyncedFiles"), "UnsyncedFilesButton"));
+        actions.Children.Add(Named(GhostButton("Dash_FullScan"), "FullScanButton"));
         actions.Children.Add(Named(new Button { IsVisible = false }, "SyncAttentionActionButton"));
         statusStack.Children.Add(actions);
 
@@ -89,6 +90,7 @@ public partial class SyncDashboardView
         usageLine.Children.Add(Named(new TextBlock { FontSize = 12 }, "RelayUsageText"));
         usageLine.Children.Add(Named(new TextBlock { FontSize = 12 }, "RelayUsagePercentText"));
         usageLine.Children.Add(Named(GhostButton("Dash_GetMoreSpace"), "RelayGetMoreSpaceButton"));
+        usageLine.Children.Add(Named(GhostButton("Dash_ManageRelay"), "ManageRelayButton"));
         usageStack.Children.Add(usageLine);
         usageStack.Children.Add(Named(new UpgradeMomentBanner { IsVisible = false }, "RelayUpgradeBanner"));
         usageStack.Children.Add(Named(new Button { Content = Named(new TextBlock { FontSize = 12 }, "PublicIpHomeText"), IsVisible = false }, "PublicIpHomeButton"));
@@ -144,6 +146,7 @@ public partial class SyncDashboardView
         filters.Children.Add(Named(GhostButton("Dash_LogsErrors"), "ErrorLogsFilterButton"));
         filters.Children.Add(Named(GhostButton("Dash_LogsRaw"), "RawLogsButton"));
         filters.Children.Add(Named(GhostButton("Dash_CopyLogs"), "CopyLogsButton"));
+        filters.Children.Add(Named(GhostButton("Dash_ClearLogs"), "ClearLogsButton"));
         logStack.Children.Add(filters);
         logStack.Children.Add(Named(new ListBox
         {
