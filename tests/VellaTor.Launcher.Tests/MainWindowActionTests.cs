@@ -403,6 +403,89 @@ public sealed class MainWindowActionTests
         }
     }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
 
+    [AvaloniaFact]
+    public async Task Add_server_folder_browses_the_other_device_s_root_and_its_add_folder_joins_it_there() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var userId = await SignInAsync(window, settings, server, "dana@example.com");
+        var (listener, root) = await ServerAgentAsync(server, userId);
+        try
+        {
+            // Once Devices lists the box, Settings' Add server folder lists it with its approved root.
+            await BoxConnectButtonAsync(window);
+            window.Shell.NavigateTo("settings");
+            var settingsView = window.Shell.GetRouteView<SettingsView>("settings")!;
+            await UntilAsync(() => Buttons(settingsView, Loc.T("AddServerFolder_Title")).Any(), () => "Settings' Add server folder");
+            Click(settingsView, Loc.T("AddServerFolder_Title"));
+            await UntilAsync(() => window.OwnedWindows.OfType<AddServerFolderDialog>().Any(), () => "the add server folder dialog; " + window.FindControl<TextBlock>("InAppNotificationBody")!.Text);
+            var dialog = window.OwnedWindows.OfType<AddServerFolderDialog>().Single();
+            var entries = dialog.FindControl<ListBox>("EntriesList")!;
+            await UntilAsync(() => entries.ItemCount > 0, () => "the box's approved root");
+            entries.SelectedIndex = 0;
+            dialog.FindControl<Button>("AddButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            // The box ran the add-folder command: it joined the new folder at its root.
+            await UntilAsync(() => File.Exists(Path.Combine(root, ".vellator", "state", "auth-session.json")), () => "the box's joined folder");
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    });
+
+    [AvaloniaFact]
+    public async Task Remote_access_copy_puts_the_ssh_command_on_the_clipboard() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var userId = await SignInAsync(window, settings, server, "dana@example.com");
+        var (listener, _) = await ServerAgentAsync(server, userId);
+        try
+        {
+            // The box's Connect SSH opens the tunnel; the guide's Copy validates it and copies its command.
+            (await BoxConnectButtonAsync(window)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            // Until the tunnel is up a Copy finds nothing to copy; once it is, Copy reads Copied.
+            var copy = window.FindControl<Button>("RemoteAccessCopyCommandButton")!;
+            await UntilServerAsync(async () =>
+            {
+                copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                for (var i = 0; i < 20 && copy.Content as string != Loc.T("Main_Copied"); i++)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    await Task.Delay(100);
+                }
+                return copy.Content as string == Loc.T("Main_Copied");
+            }, "Copied");
+            var copied = await window.Clipboard!.GetTextAsync();
+            Assert.StartsWith("ssh ", copied);
+            Assert.Equal(window.FindControl<TextBox>("RemoteAccessCommandTextBox")!.Text, copied);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    });
+
+    /// <summary>The box's Connect SSH on the Devices page, once the device list shows it.</summary>
+    private static async Task<Button> BoxConnectButtonAsync(MainWindow window)
+    {
+        window.Shell.NavigateTo("devices");
+        var devices = window.Shell.GetRouteView<DevicesView>("devices")!;
+        Button? Connect() => Buttons(devices, null).FirstOrDefault(b => b.Tag as string == "box" && b.IsVisible
+            && Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "DeviceConnectSshButton");
+        await UntilAsync(() => Connect() is not null, () => "the box's Connect SSH");
+        return Connect()!;
+    }
+
+    /// <summary>The account's server agent "box" (marked so at its registration) listening with an approved root.</summary>
+    private static async Task<(RemoteAccessService Listener, string Root)> ServerAgentAsync(RunningServer server, string userId)
+    {
+        var box = await Operator(server, "/devices/register", new { deviceId = "box", userId, deviceName = "box", platform = "linux", publicKey = "pk-box", isServerAgent = true });
+        var root = LauncherProfile.TempDir("box-root");
+        var sessionFile = Path.Combine(root, "..", Path.GetFileName(root) + "-session.json");
+        File.WriteAllText(sessionFile, box.GetRawText());
+        var listener = new RemoteAccessService();
+        listener.Start(server.Url, "box", box.GetProperty("accessToken").GetString()!, _ => { }, sessionFile, root);
+        return (listener, root);
+    }
+
     private static T? Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
 
