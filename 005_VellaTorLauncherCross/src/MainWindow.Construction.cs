@@ -97,6 +97,7 @@ public partial class MainWindow : Window
         _dashboard.FindControl<ItemsControl>("FoldersList")!.ItemsSource = _folderViewModels;
         _dashboard.FindControl<ListBox>("LogsList")!.ItemsSource = _visibleLogEntries;
         FolderScopeDeviceList.ItemsSource = _scopeDevices;
+        ManageRelayLinksList.ItemsSource = _manageRelayLinks;
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(DashboardViewContent));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(SendViewContent));
         Shell.RegisterRoute(TransfersRoute, new Lazy<Control>(TransfersViewContent));

@@ -103,7 +103,10 @@ public partial class TransfersView
     private void ApplyFilter()
     {
         var shown = FilteredTransfers();
-        TransfersList.ItemsSource = shown;
+        // The same rows keep their containers: each poll's reload would otherwise rebuild every
+        // row and close an open More menu under the pointer.
+        if (TransfersList.ItemsSource is not IEnumerable<TransferViewModel> listed || !listed.SequenceEqual(shown))
+            TransfersList.ItemsSource = shown;
         TransferCountText.Text = shown.Count.ToString(System.Globalization.CultureInfo.CurrentCulture);
         TransferFilterSummaryText.Text = FilterSummary();
         TransferFilterSummaryText.IsVisible = _activeContentFilter is not null || _activeDirectionFilter is not null;
@@ -224,6 +227,19 @@ public partial class TransfersView
         var withdraw = RowAction("Transfers_Action_Withdraw", WithdrawTransferClicked, nameof(TransferViewModel.CanWithdraw));
         withdraw.Bind(Control.TagProperty, new Binding(nameof(TransferViewModel.Id)));
         actions.Children.Add(withdraw);
+        // In compact mode Reveal, Revoke link and Delete move into the row's More menu.
+        var more = RowAction("Dash_More", TransferMoreClicked, nameof(TransferViewModel.ShowMoreActions));
+        var menu = new StackPanel { Spacing = 4 };
+        menu.Bind(DataContextProperty, new Binding(nameof(DataContext)) { Source = more });
+        var menuReveal = RowAction("Transfers_Action_Reveal", RevealFileClicked, nameof(TransferViewModel.CanReveal));
+        menuReveal.Bind(Control.TagProperty, new Binding(nameof(TransferViewModel.LocalPath)));
+        menu.Children.Add(menuReveal);
+        menu.Children.Add(RowAction("Transfers_Action_RevokeLink", RevokeLinkClicked, nameof(TransferViewModel.CanRevokeLink)));
+        menu.Children.Add(RowAction("Transfers_Action_Delete", DeleteClipboardClicked, nameof(TransferViewModel.CanDeleteClipboard)));
+        var flyout = new Flyout { Content = menu };
+        flyout.Opened += TransferOverflowOpened;
+        more.Flyout = flyout;
+        actions.Children.Add(more);
         return row;
     }
 
