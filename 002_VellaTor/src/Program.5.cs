@@ -122,6 +122,13 @@ internal partial class Program
             tx.Rollback();
             return DeviceRevokeOutcome.NotFound;
         }
+        // Whether the device held the account's contact key, and how a counted self sign-out
+        // stands with it, are read before the update clears its key; the revoke route mails on them.
+        var wasContactKeyHolder = !state.Value.Revoked && await ContactClipboardKeysetStore.IsContactKeyHolderAsync(
+            conn, tx, ownerUserId, deviceId, CancellationToken.None);
+        var selfSignOutProof = selfSignOut && wasContactKeyHolder
+            ? await ContactClipboardKeysetStore.ClassifySelfSignOutAsync(conn, tx, ownerUserId, deviceId, CancellationToken.None)
+            : ContactClipboardKeysetStore.SelfSignOutProof.Proven;
         if (!state.Value.Revoked) {
             var revokeCmd = conn.CreateCommand();
             revokeCmd.Transaction = tx;
@@ -266,7 +273,12 @@ internal partial class Program
         tx.Commit();
         // The caller sees the requested scope, which can differ from the stored one when the owner
         // has no current key set.
-        return DeviceRevokeOutcome.Revoked(requestedKeyScope);
+        return DeviceRevokeOutcome.Revoked(requestedKeyScope) with
+        {
+            WasContactKeyHolder = wasContactKeyHolder,
+            CountedAsSelfSignOut = selfSignOut,
+            SelfSignOutProof = selfSignOutProof,
+        };
     }
 
     internal static async Task<(bool Revoked, string? KeyScope)?> ReadRevocationStateAsync(

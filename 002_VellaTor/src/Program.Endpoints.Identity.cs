@@ -1,5 +1,6 @@
 using System.Text.Json;
 using VellaTor.Core.Data;
+using VellaTor.Server.ContactClipboard;
 
 internal partial class Program
 {
@@ -40,6 +41,8 @@ internal partial class Program
             // Stays false on the admin-token path, so an admin revoke is never treated as a self
             // sign-out.
             var selfSignOut = false;
+            // The revoking device, named as the actor of a contact-key holder notice (none for the admin token).
+            string? actorDeviceId = null;
             if (!String.IsNullOrWhiteSpace(accessToken))
             {
                 var session = await GetAccessTokenSessionAsync(metadataDbPath, accessToken, DateTimeOffset.UtcNow);
@@ -53,6 +56,7 @@ internal partial class Program
                 }
                 // Self sign-out needs both the caller's own device and the exact reason
                 // "device_sign_out"; ordinal comparison means case matters.
+                actorDeviceId = session.DeviceId;
                 selfSignOut = string.Equals(session.DeviceId, deviceId.Trim(), StringComparison.Ordinal)
                     && string.Equals(payload.Reason?.Trim(), "device_sign_out", StringComparison.Ordinal);
                 var ownerId = await GetUserIdForDeviceAsync(metadataDbPath, deviceId.Trim());
@@ -83,6 +87,9 @@ internal partial class Program
                     request.HttpContext.RequestAborted);
             }
 
+            // The account's devices as they stand before the revoke name the removed one in a notice.
+            var ownerUserId = await GetUserIdForDeviceAsync(metadataDbPath, deviceId.Trim());
+            var devicesBeforeRevoke = ownerUserId is null ? [] : await GetAccountDevicesAsync(metadataDbPath, ownerUserId);
             var outcome = await RevokeDeviceAsync(
                 metadataDbPath,
                 deviceId.Trim(),
@@ -103,6 +110,21 @@ internal partial class Program
 
             // Cut off any active desktop-control session for the revoked device.
             var desktopSessionsAborted = remoteDesktopBroker!.AbortSessionsFor(deviceId.Trim(), "device_revoked");
+
+            // A revoke that removed a contact-key holder mails the account (ContactKeySecurityNotice):
+            // a counted self sign-out only when it had not proven its standing, any other removal always.
+            // This store makes no device wait to set up new keys, so they are available from the revoke.
+            if (outcome.Status == "revoked" && outcome.WasContactKeyHolder && ownerUserId is not null &&
+                !(outcome.CountedAsSelfSignOut && outcome.SelfSignOutProof == ContactClipboardKeysetStore.SelfSignOutProof.Proven))
+            {
+                var noticeAt = DateTimeOffset.UtcNow;
+                await SendContactKeyNoticeAsync(ownerUserId, outcome.CountedAsSelfSignOut ? "signed-out" : "holder-revoked",
+                    label => outcome.CountedAsSelfSignOut
+                        ? ContactKeySecurityNotice.RenderHolderSignedOut(label(deviceId.Trim()), noticeAt, noticeAt,
+                            outcome.SelfSignOutProof == ContactClipboardKeysetStore.SelfSignOutProof.NotYetReverified)
+                        : ContactKeySecurityNotice.RenderHolderRevoked(label(deviceId.Trim()), label(actorDeviceId ?? string.Empty), noticeAt, noticeAt),
+                    devicesBeforeRevoke);
+            }
 
             // The key scope is reported as applied only when this call performed the revoke; other
             // statuses report "none" and keep the stored scope as priorKeyScope.

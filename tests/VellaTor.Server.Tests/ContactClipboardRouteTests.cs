@@ -111,6 +111,25 @@ public sealed class ContactClipboardRouteTests
         Assert.Contains("state_conflict", await claimed.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task Removing_the_device_that_holds_the_contact_keys_mails_the_account()
+    {
+        await using var server = await RunningServer.StartAsync(
+            "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Client.BaseAddress!.ToString());
+        var alice = await Account.CreateAsync(server, "alice-desk");
+        using var aliceKeys = ContactClipboardKeySet.Generate(relay, alice.Participant);
+
+        using var published = await alice.SendAsync(server, HttpMethod.Put, "/contact-clipboard/v1/me/keyset", KeySetBody(aliceKeys.ExportPublic()));
+        using var revoked = await Account.Operator(server, $"/devices/{alice.DeviceId}/revoke", new { reason = "lost" });
+        for (var i = 0; i < 50 && !server.Log.Contains("[contact-key-notice] kind=holder-revoked"); i++) await Task.Delay(100);
+
+        Assert.Equal(HttpStatusCode.OK, published.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, revoked.StatusCode);
+        Assert.Contains($"to=alice-desk@local.vellator subject=\"{ContactKeySecurityNotice.HolderRevokedSubject}\"", server.Log);
+        Assert.Contains($"[contact-key-notice] kind=holder-revoked user={alice.UserId} outcome=", server.Log);
+    }
+
     /// <summary>Alice and Bob, mutual contacts, each with a published key set held by their device.</summary>
     private static async Task<(Account Alice, Account Bob, ContactClipboardKeySet AliceKeys, ContactClipboardKeySet BobKeys)> ContactsWithKeysAsync(RunningServer server)
     {
@@ -242,7 +261,7 @@ public sealed class ContactClipboardRouteTests
             return server.Client.SendAsync(request);
         }
 
-        private static Task<HttpResponseMessage> Operator(RunningServer server, string path, object body)
+        public static Task<HttpResponseMessage> Operator(RunningServer server, string path, object body)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
             request.Headers.Add("X-Api-Token", "dev-token");
