@@ -167,6 +167,23 @@ internal partial class Program
             ConsumedDeviceKeyProof.IsPresented(device.KeyProof),
             contactClipboardRelayDomain ?? string.Empty);
 
+        // "Add email" on an anonymous device: its account (proven by the device's own bearer) is
+        // merged into the verified one, so its folders, devices and sessions follow.
+        var merge = GhostMergeOutcome.NotMerged;
+        if (preVerifyDeviceOwner is not null && !string.Equals(preVerifyDeviceOwner, user.UserId, StringComparison.Ordinal))
+        {
+            try
+            {
+                merge = await TryMergeGhostIntoVerifiedUserAsync(dbPath, preVerifyDeviceOwner, user.UserId, payload.RebindableFolderIds, bindingProof);
+            }
+            catch (EmailDeviceBindingDeniedException denied)
+            {
+                var reasonCode = denied.Decision?.RefusalCode ?? "device_owned_by_other_account";
+                logger.LogWarning("Lifecycle: {Event} {DeviceId} {Status}", "email_verify", deviceId, "refused_" + reasonCode);
+                return ProblemResult(403, reasonCode, "This device cannot be signed in to this account. Sign in on it with its current account first.");
+            }
+        }
+
         DeviceRegistrationRecord registration;
         AuthSessionTokens tokens;
         await using (var connection = ServerDb.Create(dbPath))
@@ -257,7 +274,9 @@ internal partial class Program
             tokens.RefreshToken,
             tokens.RefreshTokenExpiresAtUtc.UtcDateTime.ToString("O"),
             registeredDevice,
-            user.Email));
+            user.Email,
+            LinkedFromUserId: merge.Merged ? preVerifyDeviceOwner : null,
+            RetiredFolders: merge.Merged && merge.RetiredFolders.Count > 0 ? merge.RetiredFolders : null));
 
         static IResult VerifyFailure(EmailOtpVerifyResult result) => result switch
         {

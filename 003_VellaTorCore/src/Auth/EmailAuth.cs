@@ -6,7 +6,7 @@ public sealed record EmailVerifyRequest(
     string AuthId,
     string Secret,
     EmailVerifyDevice Device,
-    IReadOnlyList<string>? RebindableFolderIds = null,
+    [property: System.Text.Json.Serialization.JsonPropertyName("rebindableEmptyFolderIds")] IReadOnlyList<string>? RebindableFolderIds = null,
     string? AccountIntent = null);
 
 public sealed record EmailVerifyResponse(
