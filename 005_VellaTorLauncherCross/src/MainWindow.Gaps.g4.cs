@@ -537,7 +537,8 @@ public partial class MainWindow : Window
     /// Grants the joining device this account's contact-clipboard custody as part of approving
     /// its join request, under this device's own key: a grant stuck behind an earlier prepared
     /// grant is recovered first (its code shown once), and a retry after a refused protected
-    /// store retries that store before approving again. Any step that cannot run answers Failed
+    /// store retries that store before approving again. An unbound (membership) request needs no
+    /// grant and answers NoGrantNeeded. Any step that cannot run answers Failed
     /// with its cause; nothing is granted then.
     /// </summary>
     private async Task<ContactClipboardDeviceGrantOutcome> ApproveJoinWithContactCustodyAsync(
@@ -554,6 +555,10 @@ public partial class MainWindow : Window
 
         if (!Guid.TryParse(request.JoinRequestId, out var joinRequestId) || joinRequestId == Guid.Empty)
             return Failed("join_request_invalid");
+        // An unbound request names a device the account does not hold yet, so no grant can name
+        // it: the join approval alone admits it (its own key request follows once it is signed in).
+        if (isMembershipApproval)
+            return new(ContactClipboardDeviceGrantStatus.NoGrantNeeded);
         if (string.IsNullOrWhiteSpace(request.JoiningE2ePublicKey))
             return Failed("joining_device_key_missing");
         if (string.IsNullOrWhiteSpace(accessToken))

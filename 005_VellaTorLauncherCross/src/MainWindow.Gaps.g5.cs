@@ -764,7 +764,9 @@ public partial class MainWindow
         HideWaitingForApprovalOverlay();
         RefreshAccountStatus();
         DiagLog.Ok("JOIN", $"approved join applied request={joinRequestId}");
-        await StartAgentsAfterJoinAsync(device.AccessToken, session);
+        // The approved folder is live for the joined account: its fresh tree may take the session.
+        await StartAgentsAfterJoinAsync(device.AccessToken, session, allowAccountLinkRehome: true,
+            accountLinkRehomeFolderIds: new HashSet<string>(StringComparer.Ordinal) { approvedFolderId });
     }
 
     // ----- Account reset (start over) -----
