@@ -315,6 +315,14 @@ public partial class MainWindow
             if (!_accountGeneration.IsCurrent(generation)) return;
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
+                // NotFound/Gone proves the folder is gone from the relay (IsStaleFolderAccessOutcome):
+                // it is parked (skipped by this refresh until its recheck, its agent stopped) and
+                // painted no longer shared.
+                if (errorCode is "404" or "410")
+                {
+                    ParkAccessRevokedFolder(vm.FolderId);
+                    return;
+                }
                 // The reason string goes into the published state, so an empty listing can be told
                 // apart from one that could not be fetched.
                 var reason = outcome switch
