@@ -47,6 +47,50 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task Add_email_on_an_anonymous_window_keeps_its_starter_folder_syncing_under_the_e_mail_account() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // Continue without e-mail: an anonymous account whose starter folder ~/VellaTor syncs.
+        await UntilAsync(() => window.FindControl<Border>("OnboardingOverlay")!.IsVisible, () => "the sign-in overlay");
+        window.FindControl<Button>("OnboardingSkipEmailButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.FindControl<Button>("SkipEmailWarnConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var starter = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "VellaTor");
+        await UntilAsync(() => !string.IsNullOrEmpty(settings.Current.UserId) && AgentRunsIn(starter), () => "the anonymous starter folder's agent");
+        var anonymous = settings.Current.UserId;
+
+        // Settings' Add email with the code from the log.
+        window.Shell.NavigateTo("settings");
+        var settingsView = window.Shell.GetRouteView<SettingsView>("settings")!;
+        await UntilAsync(() => Buttons(settingsView, Loc.T("Settings_AddEmail")).Any(b => b.IsEffectivelyVisible), () => "Settings' Add email");
+        Click(settingsView, Loc.T("Settings_AddEmail"));
+        var view = window.FindControl<EmailSignInView>("SignInDialogView")!;
+        view.FindControl<TextBox>("EmailTextBox")!.Text = "ann@example.com";
+        view.FindControl<Button>("SendCodeButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        view.FindControl<TextBox>("CodeTextBox")!.Text = await server.WaitForSignInCodeAsync("ann@example.com");
+        view.FindControl<Button>("VerifyButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => !window.FindControl<Border>("SignInDialogOverlay")!.IsVisible && settings.Current.UserId != anonymous,
+            () => "signed in with the e-mail; status: " + view.FindControl<TextBlock>("StatusTextBlock")!.Text);
+
+        // A new file in the starter folder reaches the e-mail account, whose other device lists the folder.
+        await File.WriteAllTextAsync(Path.Combine(starter, "after.txt"), "after");
+        var laptop = await ApiSignInAsync(server, "ann@example.com", "dev-laptop0001", "Ann Laptop");
+        await UntilServerAsync(async () =>
+        {
+            foreach (var folder in (await Get(server, laptop, "/folders", null)).EnumerateArray())
+                if ((await Get(server, laptop, "/files", folder.GetProperty("folderId").GetString())).ToString().Contains("after.txt"))
+                    return true;
+            return false;
+        }, "after.txt in a folder the e-mail account lists");
+
+        static async Task<JsonElement> Get(RunningServer server, string token, string path, string? folderId)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, path) { Headers = { { "Authorization", "Bearer " + token } } };
+            if (folderId is not null) request.Headers.Add("X-Folder-Id", folderId);
+            using var response = await server.Client.SendAsync(request);
+            return response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<JsonElement>() : default;
+        }
+    });
+
+    [AvaloniaFact]
     public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
@@ -113,6 +157,51 @@ public sealed class MainWindowActionTests
     public async Task Joining_another_account_s_folder_link_activates_the_membership_and_closes_the_dialog() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
+        var olga = await JoinOlgaDocsAsync(window, server);
+
+        // The consume replaced this device's session; the account session must be the new one, or
+        // the membership accept that follows is refused and the membership stays pending.
+        using var members = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
+        {
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var body = await members.Content.ReadAsStringAsync();
+        Assert.Matches("\"status\":\"active\"[^}]*\"userId\":\"" + settings.Current.UserId + "\"|\"userId\":\"" + settings.Current.UserId + "\"[^}]*\"status\":\"active\"", body);
+    });
+
+    [AvaloniaFact]
+    public async Task A_folder_its_owner_deleted_for_everyone_is_parked_on_the_member_s_window_and_its_agent_stops() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var olga = await JoinOlgaDocsAsync(window, server);
+        var docs = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Docs");
+        await UntilAsync(() => AgentRunsIn(docs), () => "the Docs agent");
+
+        // Olga deletes it for everyone with the revision she read.
+        var impact = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/deletion-impact")
+        {
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var revision = (await impact.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("revision").GetString();
+        using var delete = new HttpRequestMessage(HttpMethod.Delete, "/folders/olga-docs") { Headers = { { "Authorization", "Bearer " + olga } } };
+        delete.Headers.TryAddWithoutValidation("If-Match", "\"" + revision + "\"");
+        using var deleted = await server.Client.SendAsync(delete);
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+
+        // The window's folders refresh finds it gone: its row is parked as access revoked and its agent stops.
+        window.Shell.NavigateTo("folders");
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => !AgentRunsIn(docs) && folders.GetVisualDescendants().Select(c => c.DataContext).OfType<FolderViewModel>()
+            .Any(v => v.FolderId == "olga-docs" && v.AttentionIsSticky && v.StatusText == Loc.T("Dash_Attention_AccessRevoked")), () => "the Docs row parked, its agent stopped (agent: "
+            + AgentRunsIn(docs) + ", rows: " + string.Join(", ", folders.GetVisualDescendants().Select(c => c.DataContext).OfType<FolderViewModel>().Distinct().Select(v => v.FolderId + "=" + v.StatusText)) + ")", 90);
+    });
+
+    /// <summary>
+    /// Olga (another account) shares her folder olga-docs; the window joins it through "Join folder"
+    /// (the link and ~/Docs, Join for the preview, Join again). Olga's access token.
+    /// </summary>
+    private static async Task<string> JoinOlgaDocsAsync(MainWindow window, RunningServer server)
+    {
         var olga = await server.RegisterDeviceAsync("olga", "olga-pc");
         using var folder = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/folders/create")
         {
@@ -127,7 +216,6 @@ public sealed class MainWindowActionTests
         });
         var link = (await created.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("joinUrl").GetString();
 
-        // "Join folder": the link and a destination, Join for the preview, Join again to join.
         window.Shell.NavigateTo("folders");
         window.Shell.GetRouteView<FolderMembersView>("folders")!.FindControl<Button>("JoinFolderButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var overlay = window.FindControl<Border>("JoinFolderOverlay")!;
@@ -140,17 +228,18 @@ public sealed class MainWindowActionTests
         // The invite is resolved: no "Resolving invite" beside its preview.
         Assert.True(string.IsNullOrEmpty(window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text), window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
         join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-        // The consume replaced this device's session; the account session must be the new one, or
-        // the membership accept that follows is refused and the membership stays pending.
         await UntilAsync(() => !overlay.IsVisible, () => "the join dialog closed; status: " + window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
-        using var members = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
+        return olga;
+    }
+
+    /// <summary>Whether an agent process syncs <paramref name="folder"/> (its command line names it).</summary>
+    private static bool AgentRunsIn(string folder) =>
+        Directory.EnumerateDirectories("/proc").Any(dir =>
         {
-            Headers = { { "Authorization", "Bearer " + olga } },
+            try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("\0sync\0" + folder + "\0", StringComparison.Ordinal); }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
         });
-        var body = await members.Content.ReadAsStringAsync();
-        Assert.Matches("\"status\":\"active\"[^}]*\"userId\":\"" + settings.Current.UserId + "\"|\"userId\":\"" + settings.Current.UserId + "\"[^}]*\"status\":\"active\"", body);
-    });
 
     [AvaloniaFact]
     public async Task A_join_link_a_second_start_hands_over_opens_in_the_join_box() => await InWindowAsync(async (window, settings, server) =>
