@@ -91,6 +91,43 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task The_owner_window_s_Allow_approves_a_device_joining_by_its_account_link_and_Deny_refuses_the_next() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var owner = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
+        using var folders = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders") { Headers = { { "Authorization", "Bearer " + owner } } });
+        var folderId = (await folders.Content.ReadFromJsonAsync<JsonElement>())[0].GetProperty("folderId").GetString()!;
+
+        // A new device consumes the account's device link: its request waits for the window's decision.
+        async Task<(string Id, string Poll)> RequestAsync(string deviceId)
+        {
+            using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
+            {
+                Content = JsonContent.Create(new { folderId, createdByDeviceId = settings.Current.DeviceId, createdByDeviceName = "Dana PC", expiresInMinutes = 60, scope = "account" }),
+                Headers = { { "Authorization", "Bearer " + owner } },
+            });
+            var link = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+            Assert.True(VellaTor.Core.Invites.InviteLinkBuilder.TryParseJoinUrl(link, out var inviteId, out var secret), link);
+            using var key = DeviceKeyPair.Generate();
+            var consumed = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
+                inviteId, secret, deviceId, deviceId, "linux", null, null, key.PublicKeyBase64, null);
+            Assert.True(consumed.IsSuccess, consumed.ErrorMessage);
+            return (consumed.Value!.JoinRequestId!, consumed.Value.PollToken!);
+        }
+        async Task DecideAsync(string button, (string Id, string Poll) request, string status)
+        {
+            var overlay = window.FindControl<Border>("ApproveJoinOverlay")!;
+            await UntilAsync(() => overlay.IsVisible && window.FindControl<Button>(button)!.IsEnabled, () => "the approval prompt", 60);
+            window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await UntilServerAsync(async () => (await new InviteService(server.Url, null, null).PollJoinRequestAsync(request.Id, request.Poll)).Value?.Status == status,
+                request.Id + " " + status + "; prompt: " + window.FindControl<TextBlock>("ApproveJoinStatusText")!.Text);
+        }
+
+        await DecideAsync("ApproveJoinAllowButton", await RequestAsync("desk-0001"), "approved");
+        await DecideAsync("ApproveJoinDenyButton", await RequestAsync("desk-0002"), "denied");
+    });
+
+    [AvaloniaFact]
     public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
