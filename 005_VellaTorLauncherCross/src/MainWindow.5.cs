@@ -562,17 +562,26 @@ public partial class MainWindow : Window
                     _settingsService.Raw?.ClipboardHistoryDeletePreference,
                     context),
                 ShowClipboardDeleteConfirmationAsync,
-                async confirmationToken =>
+                async deleteToken => historySource switch
+                {
+                    // An own event is deleted on the server; an accepted contact item loses only
+                    // its local content.
+                    ClipboardHistorySource.OwnEvent own =>
+                        (await _clipboardSync.DeleteHistoryEventAsync(own.EventId, deleteToken)).Succeeded,
+                    ClipboardHistorySource.AcceptedContact contact =>
+                        _contactClipboardHistory.DeleteContent(context, contact.Record.Participant,
+                            contact.Record, ContactClipboardNowUnixMs(), deleteToken),
+                    _ => false
+                },
+                async () =>
                 {
                     // The preference is only persisted while the action is still current, and the
                     // result is discarded if the context changed during the save.
                     if (!CurrentActionContext()) return false;
                     var moved =
-                        await PersistClipboardDeletePreferenceAsync(confirmationToken);
+                        await PersistClipboardDeletePreferenceAsync(lifetime.Token);
                     return moved && CurrentActionContext();
                 },
-                () => Task.FromResult(IsCurrentTransferContext(context)
-                                      && CurrentActionContext()),
                 CurrentActionContext,
                 lifetime.Token);
             if (!CurrentActionContext() || lifetime.IsCancellationRequested ||

@@ -259,6 +259,22 @@ public partial class MainWindow : Window
         Closed += StopObservingUploadsHeld;
         Closed += StopObservingDeferredResetClearStuck;
         Closed += StopRefreshingUploadsHeldBanner;
+        Closed += UnsubscribeJoinPreviewRelocalization;
+        // A language switch retranslates the code-set texts (the handlers above detach them).
+        Loc.Instance.CultureChanged += RenderPlansReason;
+        Loc.Instance.CultureChanged += ReapplyDashboardButtonText;
+        Loc.Instance.CultureChanged += UpdatePreviousAccountFolderNotice;
+        Loc.Instance.CultureChanged += RelocalizeContactClipboardStorageStatus;
+        Loc.Instance.CultureChanged += RelocalizeApproveJoinStatusOnCultureChange;
+        Loc.Instance.CultureChanged += RelocalizeFolderWideConfirmation;
+        Loc.Instance.CultureChanged += RelocalizeFolderStatusRows;
+        Loc.Instance.CultureChanged += RelocalizeSettingsPanels;
+        Loc.Instance.CultureChanged += RelocalizeSyncCounters;
+        Loc.Instance.CultureChanged += RelocalizeTransferProjection;
+        Loc.Instance.CultureChanged += RelocalizeFolderScopeTitle;
+        Loc.Instance.CultureChanged += RelocalizePeerPresence;
+        Loc.Instance.CultureChanged += RefreshUploadsHeldBanner;
+        Loc.Instance.CultureChanged += RelocalizeJoinPreview;
         SizeChanged += OnWindowSizeChanged;
         // A link delivered while the window is open, and network changes for clipboard sync and
         // the relay probe (OnClosing unsubscribes both).
@@ -359,9 +375,11 @@ public partial class MainWindow : Window
         FolderAccessDrawerHost.SaveRequested += FolderAccessSaveRequested;
         FolderAccessDrawerHost.AddPeopleRequested += FolderAccessAddPeopleRequested;
         FolderAccessDrawerHost.CloseRequested += (_, _) => CloseFolderAccessDrawer();
+        FolderAccessDrawerHost.LeaveFolderRequested += FolderAccessLeaveFolderRequested;
         MembershipPickerHost.SaveRequested += MembershipPickerSaveRequested;
         MembershipPickerHost.EmailInviteRequested += MembershipPickerEmailInviteRequested;
         MembershipPickerHost.CloseRequested += (_, _) => CloseMembershipPicker();
+        MembershipPickerHost.FolderAccessRequested += OnMembershipPickerFolderAccessRequested;
         FolderScopeDoneButton.Click += (_, _) => SaveFolderScope();
 
         // Share links and joins.
@@ -414,6 +432,8 @@ public partial class MainWindow : Window
         _transfersView.ContactClipboardRowAcceptRequested += OnContactClipboardRowAcceptRequested;
         _transfersView.ContactClipboardArchiveRequested += OnContactClipboardArchiveRequested;
         _transfersView.OfferKeyChangeReviewRequested += OnOfferKeyChangeReviewRequested;
+        _transfersView.NavigateToSendRequested += OnNavigateToSendRequested;
+        _transfersView.HelpRequested += OnTransfersHelpRequested;
 
         _devicesView.AddDeviceRequested += AddDeviceRequestedFromDevicesView;
         _devicesView.JoinRequested += JoinRequestedFromDevicesView;
@@ -435,6 +455,8 @@ public partial class MainWindow : Window
         OnboardingSignInView.SignedIn += OnSignedIn;
         OnboardingSignInView.InviteLinkPasted += OnInviteLinkPastedFromGate;
         SignInDialogView.SignedIn += OnBackupSignedIn;
+        OnboardingSignInView.SeePlansRequested += (_, _) => OpenDeviceLimitPlans();
+        SignInDialogView.SeePlansRequested += (_, _) => OpenDeviceLimitPlans();
         SignInDialogView.InviteLinkPasted += OnInviteLinkPasted;
     }
 

@@ -103,6 +103,8 @@ public partial class TransfersView : UserControl
         Localize(TransfersEmptyState, EmptyStateView.BodyProperty, "Transfers_Empty_Body");
         Localize(TransfersEmptyState, EmptyStateView.PrimaryCtaTextProperty, "Transfers_Empty_Cta");
         Localize(TransfersEmptyState, EmptyStateView.SecondaryLinkTextProperty, "Transfers_Empty_Link");
+        TransfersEmptyState.PrimaryClicked += (_, _) => NavigateToSendRequested?.Invoke(this, EventArgs.Empty);
+        TransfersEmptyState.SecondaryLinkClicked += (_, _) => HelpRequested?.Invoke(this, EventArgs.Empty);
         root.Children.Add(TransfersEmptyState);
 
         root.Children.Add(CreateFilteredEmptyState(scope));

@@ -44,6 +44,9 @@ public partial class TransfersView
     public event EventHandler<string>? ContactClipboardRowAcceptRequested;
     public event EventHandler<string>? ContactClipboardArchiveRequested;
     public event EventHandler<string>? OfferKeyChangeReviewRequested;
+    // The empty state's "Send a file" and "How transfers work".
+    public event EventHandler? NavigateToSendRequested;
+    public event EventHandler? HelpRequested;
 
     private TransferContentKind? _activeContentFilter;
     private TransferDirection? _activeDirectionFilter;
