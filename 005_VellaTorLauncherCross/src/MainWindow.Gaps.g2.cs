@@ -658,6 +658,11 @@ public partial class MainWindow
             {
                 ReconcileAccountDevicesPage(devices);
                 ReconcileManualTransferTargets(devices);
+                // A device new to the account gets its card; this device's row adopts a rename made
+                // elsewhere or retries a self rename that failed.
+                NotifyNewAccountDevices(devices);
+                if (devices.FirstOrDefault(d => string.Equals(d.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)) is { } self)
+                    _ = ReconcileSelfNameAsync(self.DeviceName, current);
                 applied = true;
                 LogDeviceStatusOnce("devices-ok", $"Devices: {devices.Count(d => !d.IsRevoked)} device(s) on this account.");
                 reachedTerminalState();

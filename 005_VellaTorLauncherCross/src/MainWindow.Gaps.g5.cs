@@ -159,6 +159,25 @@ public partial class MainWindow
             return false;
         }
 
+        // The relay confirms the account: one it no longer knows, or a session it refuses, stops
+        // sync until a new sign-in; an outage retries on the revalidation loop.
+        if (session?.ServerUrl is { Length: > 0 } relay)
+        {
+            var server = RelayEndpointResolver.ResolveApiBaseUrl(relay).TrimEnd('/');
+            var token = await _auth.ResolveFreshAccountAccessTokenAsync(server, null);
+            var (_, failure) = await ReadAuthoritativeIdentityAsync(
+                server, string.IsNullOrWhiteSpace(token) ? session.AccessToken : token);
+            // The answers show on the window, so they are applied on the UI thread.
+            if (failure != IdentityReadFailure.None)
+                return await Dispatcher.UIThread.InvokeAsync(() => failure switch
+                {
+                    IdentityReadFailure.AccountGone => IdentityValidationAccountGone(),
+                    IdentityReadFailure.Outage => IdentityValidationTransientlyFailed(),
+                    IdentityReadFailure.Retryable => IdentityValidationTransientlyFailed(outage: false),
+                    _ => IdentityValidationNeedsSignIn("the relay refused this session"),
+                });
+        }
+
         _deviceIdentityBlocked = false;
         SetDeviceIdentityBlockedReason(null);
         return true;
