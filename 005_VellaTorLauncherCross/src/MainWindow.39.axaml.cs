@@ -154,6 +154,9 @@ public partial class MainWindow : Window
                 }
                 criticalDone.TrySetResult();
             }
+            // With the device key published, a folder whose first content-encryption enable was
+            // put off or failed catches up.
+            await EnableSatelliteFolderContentE2eForActiveDevicesAsync();
             foreach (var folder in _folders.ToList())
             {
                 var folderId = (folder.FolderId ?? string.Empty).Trim();

@@ -125,6 +125,9 @@ public partial class MainWindow : Window
         _syncCheck.FolderSnapshotProvider = BuildSyncCheckFolderInputs;
         _syncCheck.BindAccountGeneration(_accountGeneration);
         _syncCheck.StartParticipation();
+        // Automatic rounds run only with the device's diagnostics consent, handed on to the relay.
+        _syncCheck.StartAutomaticRounds();
+        _ = _syncCheck.SetDiagnosticConsentAsync(_errorReportingEnabled);
         _settingsStore = new SettingsStore(_settingsService);
         // The single-collection send: its runner, its durable store and the send view's File tab.
         _singleCollectionController = new SingleCollectionController();

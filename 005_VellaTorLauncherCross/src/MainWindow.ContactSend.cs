@@ -433,6 +433,8 @@ public partial class MainWindow
                     clipboardImagesAdvertised);
                 _manualSendView?.SetFileNotesAvailable(fileNotesAdvertised);
                 RenderContactBook();
+                // A relay that no longer serves contact clipboard leaves no offer rows behind.
+                ClearContactClipboardProjectionIfUnsupported();
             });
             if (!StillCurrent()) return;
             _contactCapabilityState = TransferSourceRefreshState.Succeeded;

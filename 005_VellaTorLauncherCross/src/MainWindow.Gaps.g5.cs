@@ -536,6 +536,18 @@ public partial class MainWindow
     {
         if (string.IsNullOrWhiteSpace(folderId) || !RemoveFolderAndQueuePersistence(folderId))
             return;
+        // This device's subscription is turned off on the relay; where there is no server identity
+        // or the relay did not take it, the local opt-out keeps auto-discovery from adding it back.
+        var server = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+        var token = Uri.TryCreate(server, UriKind.Absolute, out _)
+            ? await ResolveFolderManagementAccessTokenAsync(server, folderId)
+            : null;
+        var outcome = string.IsNullOrWhiteSpace(token)
+            ? SubscriptionOutcome.Unauthorized
+            : await new FolderSubscriptionClient(server).SetDeviceEnabledAsync(
+                token, folderId, _deviceId, false, TimeSpan.FromSeconds(15));
+        if (ShouldRecordDeviceFolderOptOut(!string.IsNullOrWhiteSpace(token), outcome))
+            _deviceFolderOptOuts.Record(folderId);
         if (!await SaveSettingsVerifiedAsync())
         {
             DiagLog.Warn("FOLDERS", $"folder {folderId} removed in memory; the settings write was not confirmed");

@@ -45,6 +45,23 @@ internal sealed class DeviceFolderOptOuts
         }
     }
 
+    /// <summary>
+    /// Records that this device left <paramref name="folderId"/> by user choice. False when the list
+    /// could not be written.
+    /// </summary>
+    public bool Record(string? folderId)
+    {
+        var id = (folderId ?? string.Empty).Trim();
+        if (id.Length == 0) return false;
+        lock (_gate)
+        {
+            var ids = new HashSet<string>(Loaded(), StringComparer.Ordinal) { id };
+            if (!TrySave(ids)) return false;
+            _folderIds = ids;
+            return true;
+        }
+    }
+
     private HashSet<string> Loaded()
     {
         if (_folderIds is not null) return _folderIds;
