@@ -152,6 +152,7 @@ public partial class ContactBookView
             .Select(group => new ContactFolderChipViewModel
             {
                 FolderId = group.Key,
+                Label = group.First().FolderDisplayName,
                 // A folder is pending only while no accepted access to it exists.
                 IsPending = group.All(access => access.State == MembershipState.Pending),
             })

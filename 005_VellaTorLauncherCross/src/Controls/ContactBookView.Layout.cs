@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.ViewModels;
 
@@ -12,7 +13,9 @@ namespace VellaTor.Launcher.Cross.Controls;
 /// The page's plainest layout over the parts the built pieces keep (its full layout stands in the
 /// held-out twin ContactBookView.2): the add-contact button, the contact cards by name with their
 /// nickname, security review, block and remove actions, the empty state, the pending folder
-/// invitations with their accept and decline rows, and the sent invitations panel.
+/// invitations with their accept and decline rows, and the sent invitations panel; the sent
+/// invitation rows (with their Access action) and the cards' folder chips are the first commit's
+/// row builders (XamlClosure_3).
 /// </summary>
 public partial class ContactBookView
 {
@@ -21,6 +24,7 @@ public partial class ContactBookView
 
     public ContactBookView()
     {
+        var rowServices = new RowServices(this);
         var addContact = new Button { Name = "AddContactButton", [!ContentControl.ContentProperty] = TrExtension.Binding("Main_InviteAddContactCta") };
         addContact.Click += AddContactClicked;
         var cards = new ItemsControl
@@ -37,13 +41,20 @@ public partial class ContactBookView
                     CardAction("Transfers_Action_ReviewSecurity", RequestSecurityReview),
                     CardAction("Transfers_Offer_Block", card => RequestBlock(card, true)),
                     CardAction("Contacts_Remove", RequestRemove),
+                    // The card's folder chips, from the first commit's row builders.
+                    new ItemsControl
+                    {
+                        ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_6(rowServices)),
+                        ItemTemplate = new FuncDataTemplate<ContactFolderChipViewModel>((_, _) => (Control)XamlClosure_3.Build_7(rowServices)),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(ContactCardViewModel.Chips)),
+                    },
                 },
             }),
         };
         cards.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(Cards)) { Source = this });
         InvitationRows.ItemTemplate = new FuncDataTemplate<IncomingFolderInvitationViewModel>((_, _) => BuildInvitationRow(null!));
         SentInvitationRows.ItemTemplate = new FuncDataTemplate<OutgoingFolderInvitationViewModel>((_, _) =>
-            new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(OutgoingFolderInvitationViewModel.FolderDisplayName)) });
+            (Control)XamlClosure_3.Build_3(rowServices));
         SentInvitationsPanel.Child = new StackPanel { Spacing = 4, Children = { SentInvitationsTitle, SentInvitationsWarning, SentInvitationRows } };
         Content = new ScrollViewer
         {
@@ -54,6 +65,14 @@ public partial class ContactBookView
                 Children = { addContact, cards, ContactsEmptyState, InvitationsTitle, InvitationRows, SentInvitationsPanel },
             },
         };
+    }
+
+    /// <summary>What the row builders ask of their service provider: this view as the root object.</summary>
+    private sealed class RowServices(ContactBookView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
     /// <summary>A card's action button: raises its request for the card it stands on.</summary>

@@ -20,6 +20,11 @@ public sealed record OutgoingFolderInvitationViewModel(
         }
     }
 
+    // The names the sent-invitation row builder (ContactBookView XamlClosure_3.Build_3) binds.
+    public string Current => FolderDisplayName;
+    public string CurrentLabel => SummaryText;
+    public string Folder => FolderId;
+
     public int PendingPeopleCount { get; init; }
     public bool CorrelationKnown { get; init; } = true;
     public int InvitationCount { get; init; }
