@@ -318,6 +318,10 @@ public partial class MainWindow : Window
             _deviceRefreshTimer.Start();
             _relayHealthTimer.Start();
             await LoadUiStateAsync();
+            // The launch-time identity probe: a persisted session's device identity and account
+            // are confirmed with the relay; the folders' start waits on it.
+            if (_auth.ReadAccountSession() is not null)
+                _deviceIdentityReadyTask = EnsureUniqueLocalDeviceIdentityAsync();
             // A persisted session resumes its account work (the sync check) and its folders'
             // agents now; while the upload ledger still holds them, the retry timer tries again
             // until the resume goes through.

@@ -113,37 +113,7 @@ public sealed class MainWindowActionTests
     public async Task Joining_another_account_s_folder_link_activates_the_membership_and_closes_the_dialog() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
-        var olga = await server.RegisterDeviceAsync("olga", "olga-pc");
-        using var folder = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/folders/create")
-        {
-            Content = JsonContent.Create(new { folderId = "olga-docs", userId = "", displayName = "Docs" }),
-            Headers = { { "Authorization", "Bearer " + olga } },
-        });
-        Assert.True(folder.IsSuccessStatusCode, await folder.Content.ReadAsStringAsync());
-        using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
-        {
-            Content = JsonContent.Create(new { folderId = "olga-docs", createdByDeviceId = "olga-pc", createdByDeviceName = "Olga PC", expiresInMinutes = 60 }),
-            Headers = { { "Authorization", "Bearer " + olga } },
-        });
-        var link = (await created.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("joinUrl").GetString();
-
-        // "Join folder": the link and a destination, Join for the preview, Join again to join.
-        window.Shell.NavigateTo("folders");
-        window.Shell.GetRouteView<FolderMembersView>("folders")!.FindControl<Button>("JoinFolderButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        var overlay = window.FindControl<Border>("JoinFolderOverlay")!;
-        Assert.True(overlay.IsVisible);
-        window.FindControl<TextBox>("JoinLinkTextBox")!.Text = link;
-        window.FindControl<TextBox>("JoinFolderPathTextBox")!.Text = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Docs");
-        var join = window.FindControl<Button>("JoinConfirmButton")!;
-        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await UntilAsync(() => window.FindControl<Border>("JoinPreviewCard")!.IsVisible && join.IsEnabled, () => "the join preview");
-        // The invite is resolved: no "Resolving invite" beside its preview.
-        Assert.True(string.IsNullOrEmpty(window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text), window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
-        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-        // The consume replaced this device's session; the account session must be the new one, or
-        // the membership accept that follows is refused and the membership stays pending.
-        await UntilAsync(() => !overlay.IsVisible, () => "the join dialog closed; status: " + window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
+        var olga = await JoinOlgaDocsAsync(window, server);
         using var members = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
         {
             Headers = { { "Authorization", "Bearer " + olga } },
@@ -402,6 +372,127 @@ public sealed class MainWindowActionTests
             restarted.Close();
         }
     }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    [AvaloniaFact]
+    public async Task Deleting_a_clipboard_history_row_deletes_the_relay_s_event() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        using var laptop = new HttpClient { BaseAddress = new Uri(server.Url) };
+        laptop.DefaultRequestHeaders.Authorization = new("Bearer", await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop"));
+        (await laptop.PutAsJsonAsync("/devices/dev-laptop0001/clipboard", new { enabled = true })).EnsureSuccessStatusCode();
+        using var published = await laptop.PostAsJsonAsync("/clipboard",
+            new { text = "hello", originPlatform = "linux", originDeviceId = "dev-laptop0001", contentType = "text/plain", payloadBase64 = "", saveToHistory = true });
+        var answer = await published.Content.ReadAsStringAsync();
+        Assert.True(published.IsSuccessStatusCode, answer);
+        var eventId = JsonDocument.Parse(answer).RootElement.GetProperty("id").GetInt64();
+
+        // With the window's clipboard switch on, the laptop's item is in its transfers history:
+        // Delete, confirmed, deletes it on the relay.
+        window.GetVisualDescendants().OfType<TetherSwitch>().First(s => s.Name == "ClipboardSwitch").IsOn = true;
+        window.Shell.NavigateTo("transfers");
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        var delete = Loc.T("Transfers_Action_Delete");
+        // Refresh (an earlier pass may have read the history before the laptop's copy) until the row shows.
+        await UntilAsync(() =>
+        {
+            if (Buttons(transfers, delete).Any(b => b.IsEffectivelyVisible)) return true;
+            transfers.FindControl<Button>("RefreshButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return false;
+        }, () => "the clipboard row's Delete");
+        Buttons(transfers, delete).First(b => b.IsEffectivelyVisible).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<ClipboardHistoryDeleteDialog>().Any(), () => "the delete confirmation");
+        window.OwnedWindows.OfType<ClipboardHistoryDeleteDialog>().Single().FindControl<Button>("DeleteButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilServerAsync(async () => (await laptop.GetAsync($"/clipboard/{eventId}")).StatusCode == System.Net.HttpStatusCode.NotFound,
+            "the relay's clipboard event deleted");
+        await UntilAsync(() => !Buttons(transfers, delete).Any(b => b.IsEffectivelyVisible), () => "the deleted row gone");
+    }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    [AvaloniaFact]
+    public async Task A_member_leaves_a_shared_folder_from_its_access_drawer() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var olga = await JoinOlgaDocsAsync(window, server);
+
+        // The joined folder's Manage access opens its drawer; Leave folder, confirmed, ends the membership.
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_ManageAccess")).Any(b => b.DataContext is FolderViewModel { FolderId: "olga-docs" }),
+            () => "the joined folder's row");
+        Buttons(folders, Loc.T("Folders_Menu_ManageAccess")).First(b => b.DataContext is FolderViewModel { FolderId: "olga-docs" })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var leave = window.FindControl<FolderAccessDrawer>("FolderAccessDrawerHost")!.FindControl<Button>("LeaveFolderButton")!;
+        await UntilAsync(() => leave.IsEffectivelyVisible && leave.IsEnabled, () => "the drawer's Leave folder");
+        leave.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<LeaveFolderConfirmationDialog>().Any(), () => "the leave confirmation");
+        window.OwnedWindows.OfType<LeaveFolderConfirmationDialog>().Single().FindControl<Button>("LeaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilServerAsync(async () => !(await (await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
+            { Headers = { { "Authorization", "Bearer " + olga } } })).Content.ReadAsStringAsync()).Contains(settings.Current.UserId!), "dana's membership gone");
+    });
+
+    [AvaloniaFact]
+    public async Task A_window_whose_account_was_deleted_elsewhere_asks_for_a_new_sign_in() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        window.Close();
+
+        // Another device deletes the account with its e-mail code.
+        using var otp = await server.Client.PostAsJsonAsync("/account/delete/request-otp", new { email = "dana@example.com" });
+        var codes = new Regex(@"to=dana@example\.com subject=""[^""]*?(\d{6})""");
+        await UntilAsync(() => codes.Matches(server.Log).Count >= 2, () => "the delete code");
+        using var deleted = await server.Client.PostAsJsonAsync("/account/delete/confirm", new { email = "dana@example.com", code = codes.Matches(server.Log)[^1].Groups[1].Value });
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+
+        // The next start's identity check hears it from the relay and asks for a new sign-in.
+        var restarted = new MainWindow(MainWindow.CheckServerHealthAsync, settings);
+        restarted.Show();
+        try
+        {
+            await UntilAsync(() => restarted.FindControl<Border>("SessionExpiredBanner")!.IsVisible, () => "the session-expired banner");
+        }
+        finally
+        {
+            restarted.Close();
+        }
+    });
+
+    /// <summary>
+    /// Olga's folder "olga-docs" joined through the window's Join folder with her link (preview, then
+    /// Join); answers olga's access token.
+    /// </summary>
+    private static async Task<string> JoinOlgaDocsAsync(MainWindow window, RunningServer server)
+    {
+        var olga = await server.RegisterDeviceAsync("olga", "olga-pc");
+        using var folder = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/folders/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", userId = "", displayName = "Docs" }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        Assert.True(folder.IsSuccessStatusCode, await folder.Content.ReadAsStringAsync());
+        using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", createdByDeviceId = "olga-pc", createdByDeviceName = "Olga PC", expiresInMinutes = 60 }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        var link = (await created.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("joinUrl").GetString();
+
+        // "Join folder": the link and a destination, Join for the preview, Join again to join.
+        window.Shell.NavigateTo("folders");
+        window.Shell.GetRouteView<FolderMembersView>("folders")!.FindControl<Button>("JoinFolderButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var overlay = window.FindControl<Border>("JoinFolderOverlay")!;
+        Assert.True(overlay.IsVisible);
+        window.FindControl<TextBox>("JoinLinkTextBox")!.Text = link;
+        window.FindControl<TextBox>("JoinFolderPathTextBox")!.Text = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Docs");
+        var join = window.FindControl<Button>("JoinConfirmButton")!;
+        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("JoinPreviewCard")!.IsVisible && join.IsEnabled, () => "the join preview");
+        // The invite is resolved: no "Resolving invite" beside its preview.
+        Assert.True(string.IsNullOrEmpty(window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text), window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
+        join.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // The consume replaced this device's session; the account session must be the new one, or
+        // the membership accept that follows is refused and the membership stays pending.
+        await UntilAsync(() => !overlay.IsVisible, () => "the join dialog closed; status: " + window.FindControl<TextBlock>("JoinStatusTextBlock")!.Text);
+        return olga;
+    }
 
     private static T? Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);

@@ -56,10 +56,10 @@ public static class FolderActionPolicy
             (input.Role == FolderRole.Owner || input.Role == FolderRole.Admin);
 
         // Non-owner active role: same conditions, role must be
-        // Writer/Viewer.
+        // Writer/Viewer (ContactFolderVocabulary reads the wire's roles as Editor/Reader).
         var nonOwnerActive =
             snapshotFresh && sessionValid && membershipActive && !input.IsOwner &&
-            (input.Role == FolderRole.Writer || input.Role == FolderRole.Viewer);
+            input.Role is FolderRole.Writer or FolderRole.Viewer or FolderRole.Editor or FolderRole.Reader;
 
         // "Preview" non-owner path: the snapshot is fresh but the
         // user holds no membership yet.
