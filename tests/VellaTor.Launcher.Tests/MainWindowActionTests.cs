@@ -446,7 +446,9 @@ public sealed class MainWindowActionTests
         restarted.Show();
         try
         {
-            await UntilAsync(() => restarted.FindControl<Border>("SessionExpiredBanner")!.IsVisible, () => "the session-expired banner");
+            // Sync stays stopped on the blocked identity until a new sign-in.
+            await UntilAsync(() => restarted.FindControl<Border>("SessionExpiredBanner")!.IsVisible && restarted.IsDeviceIdentityBlocked,
+                () => "the session-expired banner and the blocked identity");
         }
         finally
         {
