@@ -126,6 +126,9 @@ public partial class MainWindow : Window
         _syncCheck.FolderSnapshotProvider = BuildSyncCheckFolderInputs;
         _syncCheck.BindAccountGeneration(_accountGeneration);
         _syncCheck.StartParticipation();
+        // Automatic rounds run only with the device's diagnostics consent, handed on to the relay.
+        _syncCheck.StartAutomaticRounds();
+        _ = _syncCheck.SetDiagnosticConsentAsync(_errorReportingEnabled);
         // The single-collection send: its runner, its durable store and the send view's File tab.
         _singleCollectionController = new SingleCollectionController();
         _collectionStore = new CollectionStore();
@@ -258,6 +261,22 @@ public partial class MainWindow : Window
         Closed += StopObservingUploadsHeld;
         Closed += StopObservingDeferredResetClearStuck;
         Closed += StopRefreshingUploadsHeldBanner;
+        Closed += UnsubscribeJoinPreviewRelocalization;
+        // A language switch retranslates the code-set texts (the handlers above detach them).
+        Loc.Instance.CultureChanged += RenderPlansReason;
+        Loc.Instance.CultureChanged += ReapplyDashboardButtonText;
+        Loc.Instance.CultureChanged += UpdatePreviousAccountFolderNotice;
+        Loc.Instance.CultureChanged += RelocalizeContactClipboardStorageStatus;
+        Loc.Instance.CultureChanged += RelocalizeApproveJoinStatusOnCultureChange;
+        Loc.Instance.CultureChanged += RelocalizeFolderWideConfirmation;
+        Loc.Instance.CultureChanged += RelocalizeFolderStatusRows;
+        Loc.Instance.CultureChanged += RelocalizeSettingsPanels;
+        Loc.Instance.CultureChanged += RelocalizeSyncCounters;
+        Loc.Instance.CultureChanged += RelocalizeTransferProjection;
+        Loc.Instance.CultureChanged += RelocalizeFolderScopeTitle;
+        Loc.Instance.CultureChanged += RelocalizePeerPresence;
+        Loc.Instance.CultureChanged += RefreshUploadsHeldBanner;
+        Loc.Instance.CultureChanged += RelocalizeJoinPreview;
         SizeChanged += OnWindowSizeChanged;
         // A link delivered while the window is open, and network changes for clipboard sync and
         // the relay probe (OnClosing unsubscribes both).
@@ -298,6 +317,10 @@ public partial class MainWindow : Window
             _deviceRefreshTimer.Start();
             _relayHealthTimer.Start();
             await LoadUiStateAsync();
+            // The launch-time identity probe: a persisted session's device identity and account
+            // are confirmed with the relay; the folders' start waits on it.
+            if (_auth.ReadAccountSession() is not null)
+                _deviceIdentityReadyTask = EnsureUniqueLocalDeviceIdentityAsync();
             // A persisted session resumes its account work (the sync check) and its folders'
             // agents now; while the upload ledger still holds them, the retry timer tries again
             // until the resume goes through.
@@ -361,9 +384,11 @@ public partial class MainWindow : Window
         FolderAccessDrawerHost.SaveRequested += FolderAccessSaveRequested;
         FolderAccessDrawerHost.AddPeopleRequested += FolderAccessAddPeopleRequested;
         FolderAccessDrawerHost.CloseRequested += (_, _) => CloseFolderAccessDrawer();
+        FolderAccessDrawerHost.LeaveFolderRequested += FolderAccessLeaveFolderRequested;
         MembershipPickerHost.SaveRequested += MembershipPickerSaveRequested;
         MembershipPickerHost.EmailInviteRequested += MembershipPickerEmailInviteRequested;
         MembershipPickerHost.CloseRequested += (_, _) => CloseMembershipPicker();
+        MembershipPickerHost.FolderAccessRequested += OnMembershipPickerFolderAccessRequested;
         FolderScopeDoneButton.Click += (_, _) => SaveFolderScope();
 
         // Share links and joins.
@@ -418,6 +443,8 @@ public partial class MainWindow : Window
         _transfersView.ContactClipboardRowAcceptRequested += OnContactClipboardRowAcceptRequested;
         _transfersView.ContactClipboardArchiveRequested += OnContactClipboardArchiveRequested;
         _transfersView.OfferKeyChangeReviewRequested += OnOfferKeyChangeReviewRequested;
+        _transfersView.NavigateToSendRequested += OnNavigateToSendRequested;
+        _transfersView.HelpRequested += OnTransfersHelpRequested;
 
         _devicesView.AddDeviceRequested += AddDeviceRequestedFromDevicesView;
         _devicesView.JoinRequested += JoinRequestedFromDevicesView;
@@ -439,6 +466,8 @@ public partial class MainWindow : Window
         OnboardingSignInView.SignedIn += OnSignedIn;
         OnboardingSignInView.InviteLinkPasted += OnInviteLinkPastedFromGate;
         SignInDialogView.SignedIn += OnBackupSignedIn;
+        OnboardingSignInView.SeePlansRequested += (_, _) => OpenDeviceLimitPlans();
+        SignInDialogView.SeePlansRequested += (_, _) => OpenDeviceLimitPlans();
         SignInDialogView.InviteLinkPasted += OnInviteLinkPasted;
     }
 

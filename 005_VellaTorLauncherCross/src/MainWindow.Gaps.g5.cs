@@ -159,6 +159,25 @@ public partial class MainWindow
             return false;
         }
 
+        // The relay confirms the account: one it no longer knows, or a session it refuses, stops
+        // sync until a new sign-in; an outage retries on the revalidation loop.
+        if (session?.ServerUrl is { Length: > 0 } relay)
+        {
+            var server = RelayEndpointResolver.ResolveApiBaseUrl(relay).TrimEnd('/');
+            var token = await _auth.ResolveFreshAccountAccessTokenAsync(server, null);
+            var (_, failure) = await ReadAuthoritativeIdentityAsync(
+                server, string.IsNullOrWhiteSpace(token) ? session.AccessToken : token);
+            // The answers show on the window, so they are applied on the UI thread.
+            if (failure != IdentityReadFailure.None)
+                return await Dispatcher.UIThread.InvokeAsync(() => failure switch
+                {
+                    IdentityReadFailure.AccountGone => IdentityValidationAccountGone(),
+                    IdentityReadFailure.Outage => IdentityValidationTransientlyFailed(),
+                    IdentityReadFailure.Retryable => IdentityValidationTransientlyFailed(outage: false),
+                    _ => IdentityValidationNeedsSignIn("the relay refused this session"),
+                });
+        }
+
         _deviceIdentityBlocked = false;
         SetDeviceIdentityBlockedReason(null);
         return true;
@@ -518,6 +537,18 @@ public partial class MainWindow
     {
         if (string.IsNullOrWhiteSpace(folderId) || !RemoveFolderAndQueuePersistence(folderId))
             return;
+        // This device's subscription is turned off on the relay; where there is no server identity
+        // or the relay did not take it, the local opt-out keeps auto-discovery from adding it back.
+        var server = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+        var token = Uri.TryCreate(server, UriKind.Absolute, out _)
+            ? await ResolveFolderManagementAccessTokenAsync(server, folderId)
+            : null;
+        var outcome = string.IsNullOrWhiteSpace(token)
+            ? SubscriptionOutcome.Unauthorized
+            : await new FolderSubscriptionClient(server).SetDeviceEnabledAsync(
+                token, folderId, _deviceId, false, TimeSpan.FromSeconds(15));
+        if (ShouldRecordDeviceFolderOptOut(!string.IsNullOrWhiteSpace(token), outcome))
+            _deviceFolderOptOuts.Record(folderId);
         if (!await SaveSettingsVerifiedAsync())
         {
             DiagLog.Warn("FOLDERS", $"folder {folderId} removed in memory; the settings write was not confirmed");

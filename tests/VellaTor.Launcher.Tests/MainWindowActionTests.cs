@@ -672,6 +672,89 @@ public sealed class MainWindowActionTests
         return (listener, root);
     }
 
+    [AvaloniaFact]
+    public async Task Deleting_a_clipboard_history_row_deletes_the_relay_s_event() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        using var laptop = new HttpClient { BaseAddress = new Uri(server.Url) };
+        laptop.DefaultRequestHeaders.Authorization = new("Bearer", await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop"));
+        (await laptop.PutAsJsonAsync("/devices/dev-laptop0001/clipboard", new { enabled = true })).EnsureSuccessStatusCode();
+        using var published = await laptop.PostAsJsonAsync("/clipboard",
+            new { text = "hello", originPlatform = "linux", originDeviceId = "dev-laptop0001", contentType = "text/plain", payloadBase64 = "", saveToHistory = true });
+        var answer = await published.Content.ReadAsStringAsync();
+        Assert.True(published.IsSuccessStatusCode, answer);
+        var eventId = JsonDocument.Parse(answer).RootElement.GetProperty("id").GetInt64();
+
+        // With the window's clipboard switch on, the laptop's item is in its transfers history:
+        // Delete, confirmed, deletes it on the relay.
+        window.GetVisualDescendants().OfType<TetherSwitch>().First(s => s.Name == "ClipboardSwitch").IsOn = true;
+        window.Shell.NavigateTo("transfers");
+        var transfers = window.Shell.GetRouteView<TransfersView>("transfers")!;
+        var delete = Loc.T("Transfers_Action_Delete");
+        // Refresh (an earlier pass may have read the history before the laptop's copy) until the row shows.
+        await UntilAsync(() =>
+        {
+            if (Buttons(transfers, delete).Any(b => b.IsEffectivelyVisible)) return true;
+            transfers.FindControl<Button>("RefreshButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return false;
+        }, () => "the clipboard row's Delete");
+        Buttons(transfers, delete).First(b => b.IsEffectivelyVisible).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<ClipboardHistoryDeleteDialog>().Any(), () => "the delete confirmation");
+        window.OwnedWindows.OfType<ClipboardHistoryDeleteDialog>().Single().FindControl<Button>("DeleteButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilServerAsync(async () => (await laptop.GetAsync($"/clipboard/{eventId}")).StatusCode == System.Net.HttpStatusCode.NotFound,
+            "the relay's clipboard event deleted");
+        await UntilAsync(() => !Buttons(transfers, delete).Any(b => b.IsEffectivelyVisible), () => "the deleted row gone");
+    }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    [AvaloniaFact]
+    public async Task A_member_leaves_a_shared_folder_from_its_access_drawer() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var olga = await JoinOlgaDocsAsync(window, server);
+
+        // The joined folder's Manage access opens its drawer; Leave folder, confirmed, ends the membership.
+        var folders = window.Shell.GetRouteView<FolderMembersView>("folders")!;
+        await UntilAsync(() => Buttons(folders, Loc.T("Folders_Menu_ManageAccess")).Any(b => b.DataContext is FolderViewModel { FolderId: "olga-docs" }),
+            () => "the joined folder's row");
+        Buttons(folders, Loc.T("Folders_Menu_ManageAccess")).First(b => b.DataContext is FolderViewModel { FolderId: "olga-docs" })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var leave = window.FindControl<FolderAccessDrawer>("FolderAccessDrawerHost")!.FindControl<Button>("LeaveFolderButton")!;
+        await UntilAsync(() => leave.IsEffectivelyVisible && leave.IsEnabled, () => "the drawer's Leave folder");
+        leave.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<LeaveFolderConfirmationDialog>().Any(), () => "the leave confirmation");
+        window.OwnedWindows.OfType<LeaveFolderConfirmationDialog>().Single().FindControl<Button>("LeaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilServerAsync(async () => !(await (await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders/olga-docs/members")
+            { Headers = { { "Authorization", "Bearer " + olga } } })).Content.ReadAsStringAsync()).Contains(settings.Current.UserId!), "dana's membership gone");
+    });
+
+    [AvaloniaFact]
+    public async Task A_window_whose_account_was_deleted_elsewhere_asks_for_a_new_sign_in() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        window.Close();
+
+        // Another device deletes the account with its e-mail code.
+        using var otp = await server.Client.PostAsJsonAsync("/account/delete/request-otp", new { email = "dana@example.com" });
+        var codes = new Regex(@"to=dana@example\.com subject=""[^""]*?(\d{6})""");
+        await UntilAsync(() => codes.Matches(server.Log).Count >= 2, () => "the delete code");
+        using var deleted = await server.Client.PostAsJsonAsync("/account/delete/confirm", new { email = "dana@example.com", code = codes.Matches(server.Log)[^1].Groups[1].Value });
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+
+        // The next start's identity check hears it from the relay and asks for a new sign-in.
+        var restarted = new MainWindow(MainWindow.CheckServerHealthAsync, settings);
+        restarted.Show();
+        try
+        {
+            // Sync stays stopped on the blocked identity until a new sign-in.
+            await UntilAsync(() => restarted.FindControl<Border>("SessionExpiredBanner")!.IsVisible && restarted.IsDeviceIdentityBlocked,
+                () => "the session-expired banner and the blocked identity");
+        }
+        finally
+        {
+            restarted.Close();
+        }
+    });
+
     private static T? Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
 
