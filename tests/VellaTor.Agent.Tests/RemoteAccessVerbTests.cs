@@ -71,7 +71,8 @@ public class RemoteAccessVerbTests
         listenEnv["VELLATOR_TUNNEL_SSH_PORT"] = ((IPEndPoint)service.LocalEndpoint).Port.ToString();
 
         using var listen = new RunningAgent(["remote-listen", server.Url, "device-target"], listenEnv);
-        await listen.WaitUntilAsync(() => Task.FromResult(listen.Output.Contains("remote-listen: control channel up")), "the control channel");
+        // The relay routes to the target once it holds the control channel, which it logs after the socket opened.
+        await listen.WaitUntilAsync(() => Task.FromResult(server.Log.Contains("CONTROL up: device device-target")), "the control channel");
         var localPort = FreePort();
         using var connect = new RunningAgent(["remote-connect", server.Url, "device-target", "22", localPort.ToString()], Env(initiator, server.Url));
         await connect.WaitUntilAsync(() => Task.FromResult(connect.Output.Contains("REMOTE_STATE event=listener_ready active=0")), "the local listener");
