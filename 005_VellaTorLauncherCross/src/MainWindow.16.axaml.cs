@@ -201,6 +201,7 @@ public partial class MainWindow : Window
             // still leaves Devices showing Revoked.
             _revokedDeviceSessionHandled = false;
             _syncCheck?.ResumeAccountWork(_verifiedUserId);
+            _ = _syncCheck?.SetDiagnosticConsentAsync(_errorReportingEnabled);
             EnsureManagedRemoteDesktopServices();
         }
         RefreshAccountStatus();

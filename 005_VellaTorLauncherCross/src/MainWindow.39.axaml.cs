@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             }
             // With the device key published, a folder whose first content-encryption enable was
             // put off or failed catches up.
-            await EnableSatelliteFolderContentE2eForActiveDevicesAsync();
+            if (!await EnableSatelliteFolderContentE2eForActiveDevicesAsync()) return;
             foreach (var folder in _folders.ToList())
             {
                 var folderId = (folder.FolderId ?? string.Empty).Trim();

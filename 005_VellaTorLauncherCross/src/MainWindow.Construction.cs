@@ -126,9 +126,7 @@ public partial class MainWindow : Window
         _syncCheck.FolderSnapshotProvider = BuildSyncCheckFolderInputs;
         _syncCheck.BindAccountGeneration(_accountGeneration);
         _syncCheck.StartParticipation();
-        // Automatic rounds run only with the device's diagnostics consent, handed on to the relay.
         _syncCheck.StartAutomaticRounds();
-        _ = _syncCheck.SetDiagnosticConsentAsync(_errorReportingEnabled);
         // The single-collection send: its runner, its durable store and the send view's File tab.
         _singleCollectionController = new SingleCollectionController();
         _collectionStore = new CollectionStore();
@@ -325,6 +323,8 @@ public partial class MainWindow : Window
             // agents now; while the upload ledger still holds them, the retry timer tries again
             // until the resume goes through.
             _syncCheck.ResumeAccountWork(_verifiedUserId);
+            // The automatic rounds need this device's diagnostics consent on the relay: hand on the user's.
+            _ = _syncCheck.SetDiagnosticConsentAsync(_errorReportingEnabled);
             if (!await ResumePersistedSyncOnLaunchAsync(growLedgerOnBlock: false))
                 _uploadBudgetRetryTimer.Start();
             StartUpdateChecker();
