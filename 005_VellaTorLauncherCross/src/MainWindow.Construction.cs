@@ -280,6 +280,14 @@ public partial class MainWindow : Window
         InitializeFolderOperations();
         InitializeContactClients();
         InitializeContactBatchReceive();
+        // Multi-file sends go through the batch coordinator; incoming batches are polled beside it.
+        InitializeBatchSend();
+        _batchTransferPolling = ManualTransferBatchPollingService.Start(
+            _settingsService, _auth, _accountGeneration, _auth.CaptureAccountLifecycleToken,
+            ApplyBatchTransferAttentionAsync, Callbacks.Instance.CreateBoundClient,
+            async (server, ct) => await PrepareManualTransferE2eAsync(server, ct)
+                ?? throw new ManualTransferE2eException("manual_e2e_key_unavailable"),
+            OnBatchManualPollRefusal);
         InitializeSendRecipientRefresh();
         InitializeEncryptionRecoveryStatus();
         InitializeShellActions();

@@ -98,7 +98,8 @@ namespace VellaTor.Launcher.Cross
                             ExportRootFor("files"),
                             CancellationToken.None)
                         .ConfigureAwait(false);
-                    _manualSendView.SetManualCollectionCancelRelevant(false);
+                    // The await above may resume off the UI thread; the view is touched on it.
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => _manualSendView.SetManualCollectionCancelRelevant(false));
                 }
             }
 #endif

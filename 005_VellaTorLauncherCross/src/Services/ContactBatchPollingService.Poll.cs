@@ -39,6 +39,9 @@ internal sealed partial class ContactBatchPollingService
                 _busyStrikes.Clear();
             }
 
+            // The relay lists offers only to a device that registered its receiver capability (as
+            // the receiver's acknowledgement does before each ack).
+            await session.Client.RegisterCapabilityAsync(session.Control, ct).ConfigureAwait(false);
             var offers = new List<ContactBatchIncoming>();
             string? cursor = null;
             for (int page = 0; page < OfferPageMaximum; page++)
