@@ -203,6 +203,7 @@ internal static class ManualContactBatchEndpoints
         return Results.Ok(new
         {
             protocol = "manual-transfer-contact-batch-v1",
+            apiVersion = 1, cryptoVersion = 2,
             transportSerializer = 1,
             manifestVersion = 2,
             capacity = 100
