@@ -26,7 +26,9 @@ public sealed partial class ManualTransferE2eHttpHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var path = request.RequestUri?.AbsolutePath ?? string.Empty;
-        if (!IsManualPath(path, "/manual-transfers") || IsManualPath(path, "/manual-transfers/e2e"))
+        // The batch v2 incoming listing carries manifests whose slots open like listed rows.
+        var batchListing = request.Method == HttpMethod.Get && MatchesPath(path, "manual-transfer-batches", "v2", "incoming");
+        if (!batchListing && (!IsManualPath(path, "/manual-transfers") || IsManualPath(path, "/manual-transfers/e2e")))
             return await _transport.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
         var control = OuterControl(request);
@@ -42,7 +44,7 @@ public sealed partial class ManualTransferE2eHttpHandler
                 return await _transport.SendAsync(request, cancellationToken).ConfigureAwait(false);
             }
 
-            if (request.Method == HttpMethod.Get && MatchesPath(path, "manual-transfers", "incoming"))
+            if (batchListing || request.Method == HttpMethod.Get && MatchesPath(path, "manual-transfers", "incoming"))
                 return await ListingAsync(request, control, ListingKind.Incoming, cancellationToken).ConfigureAwait(false);
             if (request.Method == HttpMethod.Get && MatchesPath(path, "manual-transfers", "offers"))
                 return await ListingAsync(request, control, ListingKind.Offers, cancellationToken).ConfigureAwait(false);
