@@ -231,6 +231,9 @@ public partial class MainWindow : Window
                 note,
                 batch =>
                 {
+                    // The fingerprinted operation has started: its release names the send, not a
+                    // preparation failure.
+                    startedOperation = true;
                     // The callback can fire before SubmitAsync returns. Phases are forwarded only
                     // for the operation the panel is bound to, so a late callback from an earlier
                     // submit cannot overwrite a newer send's status.

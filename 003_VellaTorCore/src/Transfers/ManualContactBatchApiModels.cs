@@ -25,7 +25,7 @@ public sealed record ManualContactBatchManifest(
     string Status,
     string CreatedAtUtc,
     string ExpiresAtUtc,
-    ManualContactBatchClaimResult Claim,
+    ManualContactBatchClaimResult? Claim,
     IReadOnlyList<ManualContactBatchSlot> Slots);
 
 /// <summary>
