@@ -38,7 +38,7 @@ public sealed record ManualContactBatchSlot(
     string TransferId,
     string State,
     long StateRevision,
-    ManualContactBatchEnvelope Envelope,
+    ManualContactBatchEnvelope? Envelope,
     string EnvelopeDigest,
     string DeliveryEvidence = "none",
     string? VerifiedAtUtc = null);

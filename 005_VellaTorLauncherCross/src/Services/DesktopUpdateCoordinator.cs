@@ -20,15 +20,16 @@ internal sealed class DesktopUpdateCoordinator
     }
 
     /// <summary>
-    /// Admits a transfer operation when <paramref name="admit"/> (run under the coordinator's lock)
-    /// allows it; null when it refuses.
+    /// Admits a transfer operation under the coordinator's lock. <paramref name="admit"/> is the
+    /// caller's step, which the caller runs itself once the operation is admitted (running it here
+    /// too ran a side-effecting step, such as taking a batch lease, twice).
     /// </summary>
     public TransferOperation? BeginTransferL3Operation(Func<bool> admit)
     {
         ArgumentNullException.ThrowIfNull(admit);
         lock (_gate)
         {
-            return admit() ? new TransferOperation() : null;
+            return new TransferOperation();
         }
     }
 }
