@@ -329,6 +329,64 @@ public sealed class MainWindowActionTests
         "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
 
     [AvaloniaFact]
+    public async Task Two_files_sent_to_a_contact_in_one_send_are_offered_to_her_as_one_batch() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var bob = await SignInAsync(window, settings, server, "bob@example.com");
+        window.Shell.NavigateTo("send");
+
+        // Alice (another account's device with the launcher's E2E client) accepts Bob's contact
+        // invite and registers her device as a contact-batch receiver.
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        using var aliceKey = DeviceKeyPair.Generate();
+        var (alice, aliceToken, aliceStore, _) = await ContactAliceAsync(server, settings, bob, aliceKey);
+        var aliceE2e = new ManualTransferE2eClient(server.Url, alice.ToString("D"), "alice-1", LauncherProfile.TempDir("manual-alice-1"),
+            _ => Task.FromResult(aliceStore.LoadKeySet(relay, alice).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+            () => DeviceKeyPair.FromPrivateKeyBase64(aliceKey.ExportPrivateKeyBase64()), () => true,
+            firstUse: (_, keys, _, _) => Task.FromResult<ContactClipboardPublicKeySet?>(keys));
+        var aliceControl = ContactClipboardCoordinatorTests.Control(server, aliceToken, "alice-1");
+        await aliceE2e.CreateContactBatchClient().RegisterCapabilityAsync(aliceControl, CancellationToken.None);
+
+        // Bob's send view: two files, then Alice, then Batch send.
+        var send = window.Shell.GetRouteView<ManualSendView>("send")!;
+        var home = Environment.GetEnvironmentVariable("HOME")!;
+        await File.WriteAllTextAsync(Path.Combine(home, "one.txt"), "first");
+        await File.WriteAllTextAsync(Path.Combine(home, "two.txt"), "second");
+        await send.AcquireFilesAsync([(Path.Combine(home, "one.txt"), "one.txt"), (Path.Combine(home, "two.txt"), "two.txt")]);
+        await UntilAsync(() => Buttons(send, null).Any(b => b.DataContext is SendContactTargetViewModel c && c.ContactUserId == alice.ToString("N")),
+            () => "Alice among the destinations");
+        Buttons(send, null).First(b => b.DataContext is SendContactTargetViewModel c && c.ContactUserId == alice.ToString("N"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var sendButton = send.FindControl<Button>("SendButton")!;
+        await UntilAsync(() => sendButton.IsEnabled, () => "Batch send enabled");
+        sendButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // The relay offers Alice one batch of the two files, and the window is still up.
+        await UntilServerAsync(async () =>
+        {
+            using var offers = await aliceControl(() => new HttpRequestMessage(HttpMethod.Get, server.Url + "/manual-transfer-contact-batches/v1/offers?limit=20"), CancellationToken.None);
+            var batches = (await offers.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("batches");
+            return batches.GetArrayLength() == 1 && batches[0].GetProperty("originalItemCount").GetInt32() == 2;
+        }, "Alice's offered two-file batch");
+        Assert.True(window.IsVisible);
+    }, new Dictionary<string, string> { ["VELLATOR_TRANSFERS_TO_CONTACTS"] = "1", ["VELLATOR_CONTACT_CLIPBOARD"] = "1", ["VELLATOR_MANUAL_TRANSFER_CONTACT_BATCH_V1"] = "1" },
+        "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    [AvaloniaFact]
+    public async Task The_window_s_incoming_batch_poll_makes_it_a_batch_target_of_its_account() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // The window's batch poll registers this device as a batch receiver once its keys are
+        // ready; the account's other device then lists it as a target for several files.
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var laptopToken = await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop");
+        using var laptop = new HttpClient { BaseAddress = new Uri(server.Url) };
+        laptop.DefaultRequestHeaders.Authorization = new("Bearer", laptopToken);
+        await UntilServerAsync(async () => (await laptop.GetFromJsonAsync<JsonElement>("/manual-transfer-batches/targets")).GetProperty("targets")
+            .EnumerateArray().Any(t => t.GetProperty("id").GetString() == settings.Current.DeviceId
+                && t.GetProperty("batchModes").EnumerateArray().Any(m => m.GetString() == "manual-transfer-batch-v1")),
+            "the window's device as a batch target");
+    }, "--contact-clipboard", "1", "--public-url", "http://127.0.0.1:{port}");
+
+    [AvaloniaFact]
     public async Task A_second_own_device_s_window_gets_the_account_key_set_through_its_key_request() => await InWindowAsync(async (window, settings, server) =>
     {
         // The desk of erin's account holds the account's contact key set.
