@@ -210,6 +210,7 @@ public partial class MainWindow : Window
         var context = CaptureTransferContext();
         var startedOperation = false;
         string? plannedOperationId = null;
+        var progress = new BatchSendProgressScope { window = this, context = context, owner = owner, generation = generation };
         // "pending" marks a submit whose operation id is not known yet. The phase callback, the
         // post-await binding and the finally block all treat this sentinel as "this send still
         // owns the foreground", so it must be set before SubmitAsync starts.
@@ -231,16 +232,18 @@ public partial class MainWindow : Window
                 note,
                 batch =>
                 {
-                    // The fingerprinted operation has started: its release names the send, not a
-                    // preparation failure.
-                    startedOperation = true;
+                    // The progress scope binds the send view's submission to the operation at its
+                    // fingerprint (on the UI thread); from then on it has started, and its release
+                    // names the send, not a preparation failure.
+                    progress.ReportProgress(batch);
+                    startedOperation = progress.started;
                     // The callback can fire before SubmitAsync returns. Phases are forwarded only
                     // for the operation the panel is bound to, so a late callback from an earlier
                     // submit cannot overwrite a newer send's status.
                     if (_foregroundBatchOperationId == batch.OperationId
                         || (_foregroundBatchOperationId == "pending" && startedOperation))
                     {
-                        _manualSendView.ObserveBatchPhase(batch);
+                        Dispatcher.UIThread.Post(() => _manualSendView.ObserveBatchPhase(batch));
                     }
                 },
                 CancellationToken.None,
