@@ -64,7 +64,8 @@ namespace VellaTor.Launcher.Cross
             _manualSendView.SetManualCollectionCancelRelevant(true);
             try
             {
-                await ContinueSingleCollectionAsync(pending, cancellation).ConfigureAwait(false);
+                // Awaited on the UI thread: the run and its change callback paint the send view.
+                await ContinueSingleCollectionAsync(pending, cancellation);
             }
             catch (OperationCanceledException)
             {
@@ -111,13 +112,13 @@ namespace VellaTor.Launcher.Cross
         {
             var context = pending.Context;
             var transactionCancellation = cancellation;
-            var accountContent = await CaptureTransmittableAccountContentAsync(context, transactionCancellation).ConfigureAwait(false);
+            var accountContent = await CaptureTransmittableAccountContentAsync(context, transactionCancellation);
             if (accountContent.ContactsBytes is not null || accountContent.DisplayNamesBytes is not null)
             {
                 await BeginPreparedAccountContentTransactionAsync(
                     context,
                     accountContent,
-                    transactionCancellation).ConfigureAwait(false);
+                    transactionCancellation);
             }
 
             bool IsCurrent() =>
@@ -189,8 +190,7 @@ namespace VellaTor.Launcher.Cross
                     _manualSendView.SetSendInProgress(SingleCollectionText(changed, true), false);
                     _singleCollectionStatusRevision = _manualSendView.StatusRevision;
                 },
-                cancellation)
-                .ConfigureAwait(false);
+                cancellation);
             if (!IsCurrentCollectionContext(pending)
                 || !_singleCollectionController.IsActive
                 || !ReferenceEquals(_singleCollectionController.Current, result.Collection))

@@ -37,7 +37,8 @@ internal sealed class SingleCollectionController
             var request = collection.NextRequest();
             if (request is null) break;
             changed?.Invoke(collection);
-            var outcome = await sendFileAsync(request, cancellation).ConfigureAwait(false);
+            // The caller's context is kept: its change callback paints the send view.
+            var outcome = await sendFileAsync(request, cancellation);
             collection.Record(request, outcome);
             if (!outcome.Ok)
             {
