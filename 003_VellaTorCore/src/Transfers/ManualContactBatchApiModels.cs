@@ -25,7 +25,7 @@ public sealed record ManualContactBatchManifest(
     string Status,
     string CreatedAtUtc,
     string ExpiresAtUtc,
-    ManualContactBatchClaimResult Claim,
+    ManualContactBatchClaimResult? Claim,
     IReadOnlyList<ManualContactBatchSlot> Slots);
 
 /// <summary>
@@ -38,7 +38,7 @@ public sealed record ManualContactBatchSlot(
     string TransferId,
     string State,
     long StateRevision,
-    ManualContactBatchEnvelope Envelope,
+    ManualContactBatchEnvelope? Envelope,
     string EnvelopeDigest,
     string DeliveryEvidence = "none",
     string? VerifiedAtUtc = null);
