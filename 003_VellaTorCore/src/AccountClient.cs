@@ -7,7 +7,7 @@ namespace VellaTor.Core;
 
 /// <summary>
 /// Account-level calls to one relay (reset, the account's device list, device revokes). The
-/// bearer and the session rotation come from the host application through
+/// bearer and the reset account's new session come from the host application through
 /// <see cref="DefaultBearerProvider"/> and <see cref="DefaultSessionRotator"/>, which it registers
 /// before account work starts; without them every call reports that there is no session.
 /// </summary>
@@ -16,7 +16,7 @@ public sealed class AccountClient
     /// <summary>Resolves a fresh account bearer for a relay API base.</summary>
     public static Func<string, CancellationToken, Task<string?>>? DefaultBearerProvider { get; set; }
 
-    /// <summary>Rotates the stored account session at a relay and returns the session to continue with.</summary>
+    /// <summary>Obtains from a relay the session the reset account continues with (the stored one is gone by then).</summary>
     public static Func<string, CancellationToken, Task<AccountGenerationSession?>>? DefaultSessionRotator { get; set; }
 
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
@@ -51,8 +51,8 @@ public sealed class AccountClient
     }
 
     /// <summary>
-    /// The session the reset account continues with: the stored session rotated at the relay.
-    /// Throws when the relay issued none, because the reset cannot finish without one.
+    /// The session the reset account continues with, as <see cref="DefaultSessionRotator"/> obtains
+    /// it from the relay. Throws when the relay issued none, because the reset cannot finish without one.
     /// </summary>
     public async Task<AccountGenerationSession> ResetAccountGenerationAsync(
         string ownerUserId, string? email, AccountWork.EmailTag emailTag, CancellationToken cancellationToken = default)
@@ -62,7 +62,7 @@ public sealed class AccountClient
         var session = await rotate(_apiBase, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidOperationException("The relay issued no session for the reset account.");
         if (!string.Equals(session.UserId, ownerUserId, StringComparison.Ordinal))
-            throw new InvalidOperationException("The rotated session belongs to another account.");
+            throw new InvalidOperationException("The issued session belongs to another account.");
         return session;
     }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
@@ -814,8 +815,10 @@ public partial class MainWindow
 
     /// <summary>
     /// Registers foreground account work (a reset or delete) and hands out the account session it
-    /// runs under. The relay calls of that work authenticate with this window's account bearer and
-    /// rotate the stored account session.
+    /// runs under. The relay calls of that work authenticate with this window's account bearer; the
+    /// session the account continues with is the relay's registration of this machine's current
+    /// (fresh) device id under the last bearer the work used, since the local teardown has
+    /// cleared the stored session by the time it is asked for.
     /// </summary>
     private Guid BeginAccountWorkForeground(
         VellaTor.Core.AccountWork.Purpose purpose,
@@ -823,18 +826,32 @@ public partial class MainWindow
         string userId,
         out VellaTor.Core.AccountSession session)
     {
-        VellaTor.Core.AccountClient.DefaultBearerProvider = async (apiBase, _) => await ResolveAccountBearerAsync(apiBase);
+        string? workBearer = null;
+        VellaTor.Core.AccountClient.DefaultBearerProvider = async (apiBase, _) =>
+            await ResolveAccountBearerAsync(apiBase) is { Length: > 0 } bearer ? workBearer = bearer : null;
         VellaTor.Core.AccountClient.DefaultSessionRotator = async (apiBase, cancellationToken) =>
-            await _auth.TryRefreshAccountSessionAsync(apiBase, cancellationToken) is { } rotated
-                ? new VellaTor.Core.AccountGenerationSession(
-                    rotated.AccessToken,
-                    rotated.AccessTokenExpiresAtUtc,
-                    rotated.RefreshToken,
-                    rotated.RefreshTokenExpiresAtUtc,
-                    rotated.DeviceId,
-                    rotated.UserId,
-                    rotated.ServerUrl)
+        {
+            if (string.IsNullOrWhiteSpace(workBearer))
+                return null;
+            using var http = _auth.BuildBearerClient(workBearer, TimeSpan.FromSeconds(15));
+            using var response = await http.PostAsJsonAsync(apiBase + "/devices/register", new
+            {
+                deviceId = _deviceId,
+                deviceName = string.IsNullOrWhiteSpace(_deviceName) ? Environment.MachineName : _deviceName,
+                platform = Helpers.LauncherHelpers.GetPlatformToken(),
+                publicKey = BuildDevicePublicKey(_deviceId),
+            }, cancellationToken);
+            var issued = response.IsSuccessStatusCode
+                ? await response.Content.ReadFromJsonAsync<VellaTor.Core.Auth.DeviceRegistrationResponse>(cancellationToken)
                 : null;
+            return issued is not null
+                && DateTimeOffset.TryParse(issued.AccessTokenExpiresAtUtc, out var accessExpires)
+                && DateTimeOffset.TryParse(issued.RefreshTokenExpiresAtUtc, out var refreshExpires)
+                ? new VellaTor.Core.AccountGenerationSession(
+                    issued.AccessToken, accessExpires, issued.RefreshToken, refreshExpires,
+                    issued.DeviceId, issued.UserId, _auth.ServerUrl)
+                : null;
+        };
         session = new VellaTor.Core.AccountSession(
             string.IsNullOrWhiteSpace(ownerUserId) ? userId : ownerUserId.Trim(),
             userId,
