@@ -47,6 +47,35 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task Start_over_resets_the_account_and_goes_on_under_a_fresh_device() => await InWindowAsync(async (window, settings, server) =>
+    {
+        var dana = await SignInAsync(window, settings, server, "dana@example.com");
+        var auth = new AuthTokenService(settings);
+        var before = auth.ReadAccountSession()!;
+
+        // Settings' Start over, RESET typed, then its confirm button.
+        window.Shell.NavigateTo("settings");
+        var settingsView = window.Shell.GetRouteView<SettingsView>("settings")!;
+        await UntilAsync(() => Buttons(settingsView, Loc.T("Settings_StartOver")).Any(), () => "Settings' Start over");
+        Click(settingsView, Loc.T("Settings_StartOver"));
+        window.FindControl<TextBox>("StartOverConfirmTextBox")!.Text = "RESET";
+        window.FindControl<Button>("StartOverConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.FindControl<Border>("AccountActionDoneOverlay")!.IsVisible,
+            () => "the reset's outcome; status: " + window.FindControl<TextBlock>("StartOverStatus")!.Text
+                + " / " + window.FindControl<EmailSignInView>("OnboardingSignInView")!.FindControl<TextBlock>("StatusTextBlock")!.Text);
+        Assert.Equal("Reset complete", window.FindControl<TextBlock>("AccountActionDoneTitle")!.Text);
+
+        // The account goes on under the session the relay issued for a fresh device; the old device is revoked.
+        var after = auth.ReadAccountSession()!;
+        Assert.Equal(dana, after.OwnerUserId);
+        Assert.NotEqual(before.DeviceId, after.DeviceId);
+        async Task<bool> Accepted(string token) => (await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/me/devices")
+            { Headers = { { "Authorization", "Bearer " + token } } })).IsSuccessStatusCode;
+        Assert.True(await Accepted(after.AccessToken));
+        Assert.False(await Accepted(before.AccessToken));
+    });
+
+    [AvaloniaFact]
     public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
