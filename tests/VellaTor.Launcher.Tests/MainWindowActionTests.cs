@@ -633,6 +633,8 @@ public sealed class MainWindowActionTests
         using var listener = System.Diagnostics.Process.Start(listen)!;
         try
         {
+            // The relay routes a tunnel to the laptop once it holds the laptop's control channel.
+            await UntilAsync(() => server.Log.Contains("CONTROL up: device " + laptop), () => "the laptop's control channel");
             window.Shell.NavigateTo("devices");
             await UntilAsync(() => Buttons(window, null).Any(b => Equals(b.Tag, laptop) && b.IsVisible
                 && Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "DeviceConnectSshButton"), () => "the laptop's Connect SSH");
@@ -713,7 +715,10 @@ public sealed class MainWindowActionTests
         try
         {
             // The box's Connect SSH opens the tunnel; the guide's Copy validates it and copies its command.
-            (await BoxConnectButtonAsync(window)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var connect = await BoxConnectButtonAsync(window);
+            // The relay routes a tunnel to the box once it holds the box's control channel.
+            await UntilAsync(() => server.Log.Contains("CONTROL up: device box"), () => "the box's control channel");
+            connect.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // Until the tunnel is up a Copy finds nothing to copy; once it is, Copy reads Copied.
             var copy = window.FindControl<Button>("RemoteAccessCopyCommandButton")!;
             await UntilServerAsync(async () =>
