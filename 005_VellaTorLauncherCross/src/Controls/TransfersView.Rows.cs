@@ -230,7 +230,10 @@ public partial class TransfersView
         var withdraw = RowAction("Transfers_Action_Withdraw", WithdrawTransferClicked, nameof(TransferViewModel.CanWithdraw));
         withdraw.Bind(Control.TagProperty, new Binding(nameof(TransferViewModel.Id)));
         actions.Children.Add(withdraw);
-        // In compact mode Reveal, Revoke link and Delete move into the row's More menu.
+        var details = DetailsToggle();
+        details.Bind(Visual.IsVisibleProperty, new Binding(nameof(TransferViewModel.ShowDirectDetails)));
+        actions.Children.Add(details);
+        // In compact mode Reveal, Revoke link, Delete and Details move into the row's More menu.
         var more = RowAction("Dash_More", TransferMoreClicked, nameof(TransferViewModel.ShowMoreActions));
         var menu = new StackPanel { Spacing = 4 };
         menu.Bind(DataContextProperty, new Binding(nameof(DataContext)) { Source = more });
@@ -239,11 +242,38 @@ public partial class TransfersView
         menu.Children.Add(menuReveal);
         menu.Children.Add(RowAction("Transfers_Action_RevokeLink", RevokeLinkClicked, nameof(TransferViewModel.CanRevokeLink)));
         menu.Children.Add(RowAction("Transfers_Action_Delete", DeleteClipboardClicked, nameof(TransferViewModel.CanDeleteClipboard)));
+        var menuDetails = DetailsToggle();
+        menuDetails.Click += TransferDetailsMoreClicked;
+        menu.Children.Add(menuDetails);
         var flyout = new Flyout { Content = menu };
         flyout.Opened += TransferOverflowOpened;
         more.Flyout = flyout;
         actions.Children.Add(more);
+
+        // The details section the Details toggle opens: the row's facts, its details note, or
+        // the line saying there is nothing else.
+        var detailsSection = new StackPanel { Spacing = 4 };
+        detailsSection.Bind(Visual.IsVisibleProperty, new Binding(nameof(TransferViewModel.IsDetailsExpanded)));
+        detailsSection.Children.Add(Bound(new ItemsControl { ItemTemplate = DetailRowTemplate }, ItemsControl.ItemsSourceProperty, nameof(TransferViewModel.DetailFacts)));
+        var detailsNote = Bound(new TextBlock { FontSize = 11.5, TextWrapping = TextWrapping.Wrap }, TextBlock.TextProperty, nameof(TransferViewModel.DetailsNote));
+        detailsNote.Bind(Visual.IsVisibleProperty, new Binding(nameof(TransferViewModel.HasDetailsNote)));
+        detailsSection.Children.Add(detailsNote);
+        var nothingElse = Bound(new TextBlock { FontSize = 11.5 }, TextBlock.TextProperty, nameof(TransferViewModel.NoDetailsText));
+        nothingElse.Bind(Visual.IsVisibleProperty, new Binding(nameof(TransferViewModel.ShowNoDetailsNote)));
+        nothingElse.Bind(TextBlock.ForegroundProperty, Resource("Fg3Brush"));
+        detailsSection.Children.Add(nothingElse);
+        stack.Children.Add(detailsSection);
         return row;
+    }
+
+    /// <summary>The row's Details toggle: checked while its details section is open.</summary>
+    private static ToggleButton DetailsToggle()
+    {
+        var toggle = new ToggleButton();
+        toggle.Classes.Add("rowAction");
+        Localize(toggle, ContentControl.ContentProperty, "Transfers_Action_Details");
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(TransferViewModel.IsDetailsExpanded)) { Mode = BindingMode.TwoWay });
+        return toggle;
     }
 
     /// <summary>One contact offer card: sender, item, size and expiry, status, and its decisions.</summary>
