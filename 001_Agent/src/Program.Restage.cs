@@ -7,11 +7,14 @@ internal partial class Program
     /// The donor's restage run, once a cycle: lists the folder's files whose payload the relay no
     /// longer holds (GET /api/transfers/restage-needed, the folder in X-Folder-Id) and uploads again
     /// each one this device holds as that version (<see cref="UploadFile" /> with forceRestage), so
-    /// a device that comes after the others acknowledged still gets it. Answers how many listed
-    /// files are still missing when this device holds none of them (said once per count through
-    /// <paramref name="reportedNoDonor" />), else 0.
+    /// a device that comes after the others acknowledged still gets it. The session's
+    /// restagePollBudget decides when the listing is polled and how long a poll may take, its
+    /// restageDonorSnapshot keeps what this device could donate from the last listing (the "not a
+    /// donor" line is said once for each such listing), and its restageFailures hold back a version
+    /// whose upload again failed.
     /// </summary>
-    private static async Task<int> RunRestageAsync(
+    private static async Task RunRestageAsync(
+        SyncSession session,
         string folderId,
         string folderPath,
         string serverUrl,
@@ -24,23 +27,40 @@ internal partial class Program
         string objectsRoot,
         int retryCount,
         TimeSpan retryBaseDelay,
-        int reportedNoDonor,
         CancellationToken ct)
     {
+        var budget = session.restagePollBudget;
+        if (!budget.IsDue(DateTimeOffset.UtcNow))
+            return;
         RestageNeededResponse? listing;
-        using (var response = await SendWithRetryAsync(
-                   token => httpClient.GetAsync($"{serverUrl}/api/transfers/restage-needed", token),
-                   retryCount, retryBaseDelay, ct))
+        try
         {
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            deadline.CancelAfter(budget.Deadline);
+            using var response = await SendWithRetryAsync(
+                token => httpClient.GetAsync($"{serverUrl}/api/transfers/restage-needed", token),
+                retryCount, retryBaseDelay, deadline.Token);
+            budget.RecordAnswer();
             if (!response.IsSuccessStatusCode)
             {
                 Console.WriteLine($"[sync] Restage poll failed for folder {folderId}: HTTP {(int)response.StatusCode}.");
-                return reportedNoDonor;
+                return;
             }
-            listing = await ParseJsonPayloadAsync<RestageNeededResponse>(response.Content, "restage listing", ct);
+            listing = await ParseJsonPayloadAsync<RestageNeededResponse>(response.Content, "restage listing", deadline.Token);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            budget.RecordTimeout(DateTimeOffset.UtcNow);
+            var unreachable = $"Restage poll unreachable: {budget.ConsecutiveTimeouts} consecutive timeouts for folder {folderId} " +
+                              $"(deadline now {(int)budget.Deadline.TotalSeconds}s) — donor self-heal cannot run for this folder.";
+            Console.WriteLine("[sync][RESTAGE] " + unreachable);
+            return;
         }
         if (listing?.Items is not { Count: > 0 } items)
-            return 0;
+        {
+            session.restageDonorSnapshot = RestageDonorSnapshot.Empty;
+            return;
+        }
 
         var missing = 0;
         var held = 0;
@@ -68,7 +88,8 @@ internal partial class Program
                     continue;
                 }
                 held++;
-                donated.Add(item);
+                if (!session.restageFailures.IsBackedOff(item, DateTimeOffset.UtcNow))
+                    donated.Add(item);
             }
             // A forced restage uploads only a file that held still for the stability window (two
             // seconds): the first pass observes each file, the second one uploads what waited.
@@ -85,9 +106,12 @@ internal partial class Program
                     {
                         confirmed++;
                         donated.Remove(item);
+                        session.restageFailures.Forget(item);
                     }
                 }
             }
+            foreach (var item in donated)
+                session.restageFailures.RecordFailure(item, DateTimeOffset.UtcNow);
         }
         catch (IOException ex) when (ex.HResult is 28 or unchecked((int)0x80070070))
         {
@@ -102,15 +126,16 @@ internal partial class Program
             Console.WriteLine("[sync][RESTAGE] " + donor);
             Telemetry.CaptureNotice(donor, "agent-sync", "agent-restage-swept-blobs");
         }
-        if (held > 0 || missing == 0)
-            return 0;
+        var previous = session.restageDonorSnapshot;
+        var snapshot = session.restageDonorSnapshot = new RestageDonorSnapshot(
+            items.Select(item => item.OriginDeviceName).Distinct(StringComparer.Ordinal).ToList(),
+            items.Any(item => !item.OriginHasFolderAccess), missing, items.Count, missing > 0 && held == 0);
         // Said once for each listing this device cannot supply, not every cycle.
-        if (reportedNoDonor != missing)
+        if (snapshot.CheckedSourcesMissing && !(previous.CheckedSourcesMissing && previous.SourcesChecked == missing))
         {
             var noDonor = $"Restage poll: {missing} missing blob(s) for folder {folderId} but this device is not a donor (mismatch={mismatch}).";
             Console.WriteLine("[sync][RESTAGE] " + noDonor);
             Telemetry.CaptureNotice(noDonor, "agent-sync", "agent-restage-no-local-donor");
         }
-        return missing;
     }
 }

@@ -91,6 +91,8 @@ internal partial class Program
             localFilesystemGeneration = new LocalFilesystemSnapshotGeneration(),
             fingerprintVerificationLatch = new FingerprintVerificationLatch(), fullScanScheduler = new FullScanScheduler(),
             authSession = authSession, markerSelfWriteSuppression = new LocalMarkerSelfWriteSuppression(), apiToken = apiToken,
+            restagePollBudget = new RestagePollBudget(), restageDonorSnapshot = RestageDonorSnapshot.Empty,
+            restageFailures = new RestageFailureState(),
         };
         using var lateRenames = session.lateRenameConvergence = LateRenameAgentWiring.Create(folderPath,
             Path.Combine(serviceRoot, "state", "late-rename.db"), folderId, stateStore.Get, session.IsUsableLocalPath,
@@ -177,7 +179,6 @@ internal partial class Program
         var fullScan = true;
         long statusSequence = 1;
         string? lastSignature = null;
-        var restageNoDonor = 0;
         Console.WriteLine($"[sync] Syncing {LogValue.Escape(folderPath)} with {serverUrl} every {pollSeconds}s.");
         while (!ct.IsCancellationRequested)
         {
@@ -304,8 +305,8 @@ internal partial class Program
                     cause = SyncCause.LocalChangesNotShared;
                 }
                 // Files the relay lost that this device holds go up again for the devices that still need them.
-                restageNoDonor = await RunRestageAsync(folderId, folderPath, serverUrl, httpClient, stateStore, pathLocks, uploadQueue,
-                    knownHashes, gate, objectsRoot, retryCount, retryBaseDelay, restageNoDonor, ct);
+                await RunRestageAsync(session, folderId, folderPath, serverUrl, httpClient, stateStore, pathLocks, uploadQueue,
+                    knownHashes, gate, objectsRoot, retryCount, retryBaseDelay, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
