@@ -3,8 +3,8 @@ namespace VellaTor.Agent;
 /// <summary>
 /// The restage poll allowance of the sync loop (SyncSession.restagePollBudget): the deadline one poll
 /// of the relay's restage listing gets and when the next poll is due. A poll that runs past its
-/// deadline doubles it (up to the agent's HTTP timeout) and holds the next poll back for that long;
-/// an answer restores both. The consecutive timeouts are what the
+/// deadline doubles it (up to the agent's HTTP timeout), which later polls keep, and holds the next
+/// poll back for that long; an answer ends the run of timeouts. The consecutive timeouts are what the
 /// "Restage poll unreachable: N consecutive timeouts ..." line counts.
 /// </summary>
 internal sealed class RestagePollBudget
@@ -22,7 +22,6 @@ internal sealed class RestagePollBudget
     public void RecordAnswer()
     {
         ConsecutiveTimeouts = 0;
-        Deadline = InitialDeadline;
         _nextPollUtc = DateTimeOffset.MinValue;
     }
 
