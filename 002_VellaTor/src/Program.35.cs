@@ -285,56 +285,6 @@ app.MapGet("/api/diag/sync-snapshot", async (
     }
 });
 
-app.MapGet("/api/transfers/restage-needed", async (
-    HttpRequest request,
-    string? folderId,
-    CancellationToken requestAborted
-) =>
-{
-    IResult? rejected = await AuthorizeSyncRequestAsync(request, options.Token, metadataDbPath);
-    if (rejected != null)
-    {
-        return rejected;
-    }
-
-    string scopedFolderId = GetFolderId(request);
-    if (string.IsNullOrWhiteSpace(scopedFolderId))
-    {
-        return Results.BadRequest("folder scope is required");
-    }
-
-    int limit = 500;
-    if (int.TryParse(request.Query["limit"].ToString(), out int rawLimit))
-    {
-        limit = Math.Clamp(rawLimit, 1, 2000);
-    }
-
-    List<RestageNeededItem> rows = await RestageNeededCoalescer.GetAsync(
-        scopedFolderId,
-        limit,
-        ct => LoadRestageNeededItemsAsync(metadataDbPath, scopedFolderId, limit, ct),
-        requestAborted);
-
-    return Results.Ok(new
-    {
-        status = "ok",
-        generatedAtUtc = DateTimeOffset.UtcNow,
-        folderId = scopedFolderId,
-        count = rows.Count,
-        items = rows.Select(x => new
-        {
-            id = x.Id,
-            relativePath = x.RelativePath,
-            contentHash = x.ContentHash,
-            size = x.Size,
-            version = x.Version,
-            originDeviceId = x.OriginDeviceId,
-            originDeviceName = x.OriginDeviceName,
-            originHasFolderAccess = x.OriginHasFolderAccess
-        })
-    });
-});
-
 app.MapGet("/api/events/wait", async (
     HttpRequest request,
     CancellationToken requestAborted
