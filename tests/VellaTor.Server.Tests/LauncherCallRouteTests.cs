@@ -17,20 +17,11 @@ public sealed class LauncherCallRouteTests
     public async Task A_join_request_reads_back_by_id_pending_then_approved_with_the_envelope_the_issuer_set()
     {
         await using var server = await RunningServer.StartAsync();
-        var owner = await TestSessions.RegisterDeviceAsync(server, "owner", "owner-device");
-        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f1", userId = "owner", displayName = "f1" });
-        using var created = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/invites/create", owner,
-            new { folderId = "f1", createdByDeviceId = "owner-device", createdByDeviceName = "owner-device", scope = "account" }));
-        var joinUrl = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        var (owner, joinUrl) = await AccountInviteAsync(server);
         var inviteId = new Uri(joinUrl).AbsolutePath.Trim('/');
         using var envelope = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Put, $"/invites/{inviteId}/envelope", owner,
             new { ciphertext = "Y2lwaGVy", nonce = "bm9uY2U=" }));
-        using var consumed = await server.Client.PostAsJsonAsync("/invites/consume", new
-        {
-            inviteId, inviteSecret = joinUrl.Split("#secret=")[1].Split('&')[0],
-            joiningDeviceId = "edv_new", joiningDeviceName = "new", joiningPlatform = "linux", joiningPublicKey = "pk-new"
-        });
-        var request = await consumed.Content.ReadFromJsonAsync<JsonElement>();
+        var request = await ConsumeAsync(server, joinUrl);
         var path = "/device-join-requests/" + request.GetProperty("joinRequestId").GetString();
         var pollToken = request.GetProperty("pollSecret").GetString()!;
 
@@ -52,17 +43,8 @@ public sealed class LauncherCallRouteTests
     public async Task A_join_request_cancelled_by_its_device_is_gone_from_the_owners_list()
     {
         await using var server = await RunningServer.StartAsync();
-        var owner = await TestSessions.RegisterDeviceAsync(server, "owner", "owner-device");
-        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f1", userId = "owner", displayName = "f1" });
-        using var created = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/invites/create", owner,
-            new { folderId = "f1", createdByDeviceId = "owner-device", createdByDeviceName = "owner-device", scope = "account" }));
-        var joinUrl = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
-        using var consumed = await server.Client.PostAsJsonAsync("/invites/consume", new
-        {
-            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = joinUrl.Split("#secret=")[1].Split('&')[0],
-            joiningDeviceId = "edv_new", joiningDeviceName = "new", joiningPlatform = "linux", joiningPublicKey = "pk-new"
-        });
-        var request = await consumed.Content.ReadFromJsonAsync<JsonElement>();
+        var (owner, joinUrl) = await AccountInviteAsync(server);
+        var request = await ConsumeAsync(server, joinUrl);
         var id = request.GetProperty("joinRequestId").GetString()!;
         var listed = await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, "/device-join-requests?status=pending", owner));
 
@@ -144,6 +126,27 @@ public sealed class LauncherCallRouteTests
         var request = TestSessions.Authorized(HttpMethod.Post, "/diagnostics/outcomes", token);
         request.Content = JsonContent.Create(outcome, options: OperationOutcome.JsonOptions);
         return request;
+    }
+
+    /// <summary>The owner's device link (an account-scope invite to its folder f1) and the owner's token.</summary>
+    private static async Task<(string Owner, string JoinUrl)> AccountInviteAsync(RunningServer server)
+    {
+        var owner = await TestSessions.RegisterDeviceAsync(server, "owner", "owner-device");
+        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f1", userId = "owner", displayName = "f1" });
+        using var created = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/invites/create", owner,
+            new { folderId = "f1", createdByDeviceId = "owner-device", createdByDeviceName = "owner-device", scope = "account" }));
+        return (owner, (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!);
+    }
+
+    /// <summary>A new device "edv_new" consumes the link: its join request waits for the owner.</summary>
+    private static async Task<JsonElement> ConsumeAsync(RunningServer server, string joinUrl)
+    {
+        using var consumed = await server.Client.PostAsJsonAsync("/invites/consume", new
+        {
+            inviteId = new Uri(joinUrl).AbsolutePath.Trim('/'), inviteSecret = joinUrl.Split("#secret=")[1].Split('&')[0],
+            joiningDeviceId = "edv_new", joiningDeviceName = "new", joiningPlatform = "linux", joiningPublicKey = "pk-new"
+        });
+        return await consumed.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     private static async Task<string> ReadAsync(RunningServer server, HttpRequestMessage request)
