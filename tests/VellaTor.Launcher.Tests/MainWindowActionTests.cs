@@ -445,13 +445,9 @@ public sealed class MainWindowActionTests
 
         // Alice: another account's device with the launcher's coordinator, E2E client and send
         // coordinator; Bob accepts her contact invite.
-        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
         using var aliceKey = DeviceKeyPair.Generate();
         var (alice, aliceToken, aliceStore, _) = await ContactAliceAsync(server, settings, bob, aliceKey);
-        var aliceE2e = new ManualTransferE2eClient(server.Url, alice.ToString("D"), "alice-1", LauncherProfile.TempDir("manual-alice-1"),
-            _ => Task.FromResult(aliceStore.LoadKeySet(relay, alice).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
-            () => DeviceKeyPair.FromPrivateKeyBase64(aliceKey.ExportPrivateKeyBase64()), () => true,
-            firstUse: (_, keys, _, _) => Task.FromResult<ContactClipboardPublicKeySet?>(keys));
+        var aliceE2e = AliceE2e(server, alice, aliceStore, aliceKey);
         var sender = new FileSendCoordinator();
         sender.Configure((_, _) => new ManualTransferBearerProviders(() => Task.FromResult<string?>(aliceToken), _ => Task.FromResult<string?>(aliceToken),
             (token, timeout) => ContactClipboardCoordinatorTests.EncryptedClient(server, aliceE2e, token, "alice-1", timeout)), () => aliceE2e, () => CancellationToken.None);
@@ -491,13 +487,9 @@ public sealed class MainWindowActionTests
 
         // Alice (another account's device with the launcher's E2E client) accepts Bob's contact
         // invite and registers her device as a contact-batch receiver.
-        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
         using var aliceKey = DeviceKeyPair.Generate();
         var (alice, aliceToken, aliceStore, _) = await ContactAliceAsync(server, settings, bob, aliceKey);
-        var aliceE2e = new ManualTransferE2eClient(server.Url, alice.ToString("D"), "alice-1", LauncherProfile.TempDir("manual-alice-1"),
-            _ => Task.FromResult(aliceStore.LoadKeySet(relay, alice).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
-            () => DeviceKeyPair.FromPrivateKeyBase64(aliceKey.ExportPrivateKeyBase64()), () => true,
-            firstUse: (_, keys, _, _) => Task.FromResult<ContactClipboardPublicKeySet?>(keys));
+        var aliceE2e = AliceE2e(server, alice, aliceStore, aliceKey);
         var aliceControl = ContactClipboardCoordinatorTests.Control(server, aliceToken, "alice-1");
         await aliceE2e.CreateContactBatchClient().RegisterCapabilityAsync(aliceControl, CancellationToken.None);
 
@@ -924,6 +916,16 @@ public sealed class MainWindowActionTests
             });
         Assert.True(consumed.IsSuccessStatusCode, await consumed.Content.ReadAsStringAsync());
         return (alice, aliceToken, aliceStore, coordinator);
+    }
+
+    /// <summary>Alice's manual-transfer E2E client, as the launcher builds it, over her key set and device key.</summary>
+    private static ManualTransferE2eClient AliceE2e(RunningServer server, Guid alice, ContactSecurityStore aliceStore, DeviceKeyPair aliceKey)
+    {
+        var relay = ContactClipboardCanonical.NormalizeRelayOrigin(server.Url);
+        return new ManualTransferE2eClient(server.Url, alice.ToString("D"), "alice-1", LauncherProfile.TempDir("manual-alice-1"),
+            _ => Task.FromResult(aliceStore.LoadKeySet(relay, alice).KeySet!), (_, _) => Task.FromResult<ContactClipboardPublicKeySet?>(null),
+            () => DeviceKeyPair.FromPrivateKeyBase64(aliceKey.ExportPrivateKeyBase64()), () => true,
+            firstUse: (_, keys, _, _) => Task.FromResult<ContactClipboardPublicKeySet?>(keys));
     }
 
     /// <summary>Another device of <paramref name="email"/> signed in straight through the server's auth routes; its access token.</summary>
