@@ -36,4 +36,42 @@ public sealed class FolderMembershipRouteTests
         Assert.False(rosterAfter.IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }
+
+    [Fact]
+    public async Task A_link_addressed_to_an_accounts_email_joins_it_and_a_later_link_joins_it_again()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var ownerToken = await TestSessions.RegisterDeviceAsync(server, "owner", "device-owner");
+        var memberToken = await TestSessions.RegisterDeviceAsync(server, "member", "device-member");
+        await TestSessions.OperatorPostAsync(server, "/folders/create", new { folderId = "f-shared", userId = "owner", displayName = "Shared" });
+
+        // The member's contacts poll turns the e-mail-addressed invite into a pending membership
+        // before the link is consumed, as the member's window does.
+        async Task<HttpResponseMessage> JoinByEmailLinkAsync()
+        {
+            using var created = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/invites/create", ownerToken,
+                new { folderId = "f-shared", createdByDeviceId = "device-owner", createdByDeviceName = "device-owner", email = "member@local.vellator" }));
+            var invite = await created.Content.ReadFromJsonAsync<JsonElement>();
+            (await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, "/me/contacts", memberToken))).Dispose();
+            using var consumed = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/invites/consume", memberToken, new
+            {
+                inviteId = invite.GetProperty("inviteId").GetString(),
+                inviteSecret = Uri.UnescapeDataString(invite.GetProperty("joinUrl").GetString()!.Split("#secret=")[1]),
+                joiningUserId = "member", joiningDeviceId = "device-member", joiningDeviceName = "device-member", joiningPlatform = "linux", joiningPublicKey = "pk-device-member",
+            }));
+            var consumedText = await consumed.Content.ReadAsStringAsync();
+            Assert.True(consumed.IsSuccessStatusCode, consumedText);
+            // The consume replaces the device's session; the member goes on with the new one.
+            memberToken = JsonDocument.Parse(consumedText).RootElement.GetProperty("device").GetProperty("accessToken").GetString()!;
+            return await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Post, "/folders/f-shared/members/member/accept", memberToken, new { }));
+        }
+
+        using var first = await JoinByEmailLinkAsync();
+        using var left = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Delete, "/folders/f-shared/members/member", memberToken));
+        using var second = await JoinByEmailLinkAsync();
+
+        Assert.True(first.IsSuccessStatusCode, await first.Content.ReadAsStringAsync());
+        Assert.True(left.IsSuccessStatusCode, await left.Content.ReadAsStringAsync());
+        Assert.True(second.IsSuccessStatusCode, await second.Content.ReadAsStringAsync());
+    }
 }

@@ -34,6 +34,7 @@ internal static class FolderMemberUpsert
             status = CASE WHEN folder_members.removed_at_utc IS NULL AND folder_members.status = 'active' THEN folder_members.status ELSE excluded.status END,
             invitation_expires_at_utc = CASE WHEN folder_members.removed_at_utc IS NULL AND folder_members.status = 'active' THEN folder_members.invitation_expires_at_utc ELSE excluded.invitation_expires_at_utc END,
             issued_by_user_id = CASE WHEN folder_members.removed_at_utc IS NULL AND folder_members.status = 'active' THEN folder_members.issued_by_user_id ELSE excluded.issued_by_user_id END,
+            invitation_idempotency_key = CASE WHEN folder_members.removed_at_utc IS NULL AND folder_members.status = 'active' THEN folder_members.invitation_idempotency_key ELSE excluded.invitation_idempotency_key END,
             removed_at_utc = NULL;
         """;
 
