@@ -396,7 +396,7 @@ namespace VellaTor.Launcher.Cross
             var result = await ClipboardCopy.TrySetTextWithVerificationAsync(Clipboard, _joinUrl);
             // Anything short of a verified read-back counts as failure. LinkCopied and the event
             // are reserved for a confirmed copy.
-            if (result != ClipboardCopyVerificationResult.Verified)
+            if (result != ClipboardCopyVerificationResult.Copied)
             {
                 RecordCopyFailure(result);
                 return;

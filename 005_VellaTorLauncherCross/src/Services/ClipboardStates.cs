@@ -12,7 +12,6 @@ internal enum ClipboardCopyVerificationResult
     ReadbackUnavailable,
     NoReadableValue,
     TimedOut,
-    Verified,
 }
 
 internal enum ClipboardHintDelivery
