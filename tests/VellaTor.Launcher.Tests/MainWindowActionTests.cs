@@ -157,7 +157,7 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
-    public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link() => await InWindowAsync(async (window, settings, server) =>
+    public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link_and_Copy_link_copies_it() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
 
@@ -170,8 +170,15 @@ public sealed class MainWindowActionTests
         window.FindControl<Button>("InviteCreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         await UntilAsync(() => window.OwnedWindows.OfType<InviteDialog>().Any(), () => "the invite dialog");
-        var link = window.OwnedWindows.OfType<InviteDialog>().Single().FindControl<TextBox>("JoinUrlTextBox")!.Text;
+        var dialog = window.OwnedWindows.OfType<InviteDialog>().Single();
+        var link = dialog.FindControl<TextBox>("JoinUrlTextBox")!.Text;
         Assert.Contains("#secret=", link);
+
+        // Its Copy link puts the link on the clipboard and reads Copied.
+        var copy = dialog.FindControl<Button>("CopyLinkButton")!;
+        copy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => Equals(copy.Content, Loc.T("Invite_Copied")), () => "Copied; the button reads " + copy.Content);
+        Assert.Equal(link, await dialog.Clipboard!.GetTextAsync());
     });
 
     [AvaloniaFact]
