@@ -49,6 +49,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
     // made (the stored signatures describe plaintext, the relay holds only sealed bodies).
     var wireSnapshot = plaintextSnapshot;
     (string ContentHash, long SizeBytes)? sealedWire = null;
+    string? logicalContentHash = null;
     var uploadFolderId = ReadEnvString("VELLATOR_FOLDER_ID");
     var sealingRoot = rootFolder ?? RootFolderForObjectPath(entry.ObjectPath);
     if (sealingRoot is not null && !string.IsNullOrWhiteSpace(uploadFolderId) && uploadFolderId != "default-folder"
@@ -63,6 +64,8 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         }
         wireSnapshot = sealedSnapshot;
         sealedWire = (artifact.Identity.ContentHash, artifact.Identity.Length);
+        // The relay records the content's identity the agent declares, as a single upload's does.
+        logicalContentHash = KeyedContentIdentity.ToRelay(entry.ContentHash, folderKey, uploadFolderId);
         deltaEnabled = false;
         Console.WriteLine($"[sync][E2E] Sealed upload path={LogValue.Escape(entry.RelativePath)} ({FormatBytes(artifact.Identity.Length)} sealed)");
     }
@@ -170,7 +173,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
             // Finalizing is still skipped if the entry has been superseded in the meantime.
             return IsUploadSuperseded(uploadQueue, entry, sourcePath, BuildUploadIdempotencyPath(serverUrl, uploadQueue, entry, sourcePath, rootFolder))
                 ? null
-                : await FinalizeUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, stateStore, entry, sourcePath, session.SessionId, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization);
+                : await FinalizeUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, stateStore, entry, sourcePath, session.SessionId, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization, logicalContentHash);
         }
 
         // The upload is a delta only when the signature file survived and the server agreed to a
@@ -347,7 +350,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
         // replaced entry returns null instead of committing stale content.
         return IsUploadSuperseded(uploadQueue, entry, sourcePath, BuildUploadIdempotencyPath(serverUrl, uploadQueue, entry, sourcePath, rootFolder))
             ? null
-            : await FinalizeUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, stateStore, entry, sourcePath, session.SessionId, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization);
+            : await FinalizeUploadSessionAsync(serverUrl, httpClient, uploadQueue, sessionScope, stateStore, entry, sourcePath, session.SessionId, retryCount, retryBaseDelay, cancellationToken, expectedAuthorization, logicalContentHash);
     }
     catch (DeltaBaseUnavailableException ex) when (!forceFullUpload)
     {

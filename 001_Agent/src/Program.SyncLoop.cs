@@ -428,7 +428,9 @@ internal partial class Program
             return localHash is not null;
         }
 
-        var remoteHash = GetFileRecordContentHash(record);
+        // The plain identity of the relay's content (an encrypted record's declared identity decoded);
+        // the download names the body as the relay holds it.
+        var remoteHash = KeyedContentIdentity.FromRelay(GetFileRecordContentHash(record));
         if (locallyEdited && !string.Equals(localHash, remoteHash, StringComparison.OrdinalIgnoreCase))
         {
             // Both sides changed: the local edit moves to a conflict copy beside the file (the scan
@@ -450,7 +452,7 @@ internal partial class Program
             // marker this download lands alone.
             LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            landedHash = await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, remoteHash, record.Size, retryCount, retryBaseDelay, ct,
+            landedHash = await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, record.ContentHash, record.Size, retryCount, retryBaseDelay, ct,
                 deltaBaseHash: localHash, localBasePath: localHash is null ? null : target, encFolderRoot: folderPath,
                 encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,
                 expectedWireSizeBytes: record.WireSizeBytes, expectedWireContentHash: record.WireContentHash,

@@ -434,7 +434,8 @@ internal partial class Program
     /// and in one transaction the file record, its staged blob, its upload operation and the
     /// change-log event are written, the session is marked completed and its hold moves to
     /// committed. The chunks are removed afterwards. When the path's newest version already holds
-    /// these bytes, that version is the answer and no new one is written. A completed session
+    /// these bytes, that version is the answer and no new one is written. A new version keeps the
+    /// content identity a sealed upload declares (X-Logical-Content-Hash). A completed session
     /// answers its record again, so a retried completion is idempotent.
     /// </summary>
     internal static async Task<IResult> CompleteUploadSessionAsync(HttpRequest request, string sessionId)
@@ -566,7 +567,8 @@ internal partial class Program
                 }
                 record = new FileRecord(
                     recordId, session.RelativePath, session.OriginalFileName, finalBlobName, expectedBytes,
-                    session.ContentHash, 0, DateTimeOffset.UtcNow, false, null, session.FolderId);
+                    session.ContentHash, 0, DateTimeOffset.UtcNow, false, null, session.FolderId,
+                    LogicalContentHash: request.Headers["X-Logical-Content-Hash"].FirstOrDefault());
             }
 
             await using (var connection = ServerDb.Create(metadataDbPath))

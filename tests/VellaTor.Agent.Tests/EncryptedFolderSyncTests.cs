@@ -76,6 +76,28 @@ public class EncryptedFolderSyncTests
     }
 
     [Fact]
+    public async Task Identical_content_on_two_devices_makes_no_conflict_copy()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var ledgerRoot = AgentProcess.TempDir();
+        var first = AgentProcess.TempDir();
+        var second = AgentProcess.TempDir();
+        var key = FolderKey.Generate();
+        foreach (var folder in new[] { first, second })
+        {
+            FolderKeyHandoff.Write(folder, key);
+            File.WriteAllText(Path.Combine(folder, "twin.txt"), "same bytes");
+            Directory.CreateDirectory(Path.Combine(folder, "same"));
+        }
+
+        using var agentA = new RunningAgent(["sync", first, server.Url, "1", ""], Env(ledgerRoot));
+        await agentA.WaitUntilAsync(() => Task.FromResult(agentA.Output.Contains("[sync][IMPORTANT][UPLOAD] size=10 path=twin.txt")), "twin.txt uploaded");
+        using var agentB = new RunningAgent(["sync", second, server.Url, "1", ""], Env(ledgerRoot));
+        await agentB.WaitUntilAsync(() => Task.FromResult(agentB.Output.Contains("\"phase\":\"InSync\"")), "the second copy in step");
+        Assert.DoesNotContain("[sync][CONFLICT]", agentB.Output);
+    }
+
+    [Fact]
     public async Task A_body_sealed_under_another_key_is_refused_and_a_device_without_the_key_reports_it_missing()
     {
         await using var server = await RunningServer.StartAsync();
