@@ -54,6 +54,13 @@ internal partial class Program
         // generous batch (1000 keeps the inspection cheap on a busy server).
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync();
+        // No migration creates the snapshot tables (files, file_labels, checkpoints...) and
+        // nothing writes them, so there is no system-generated snapshot to shed.
+        if (!await TableExistsAsync(connection, "files"))
+        {
+            return new QuotaPressureReliefResult(0, 0, 0L);
+        }
+
         var candidates =
             new List<(
                 string SnapshotId,

@@ -46,6 +46,12 @@ internal partial class Program
             {
                 await next();
             }
+            catch (WriteLockBusyException) when (!context.Response.HasStarted)
+            {
+                // A write lock not acquired in its window is a retryable 503 (WriteLockGate).
+                context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                await context.Response.WriteAsJsonAsync(new { error = "server_busy" });
+            }
             finally
             {
                 var elapsedMs = Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds;

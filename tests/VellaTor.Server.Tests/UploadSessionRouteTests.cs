@@ -70,6 +70,20 @@ public sealed class UploadSessionRouteTests
         Assert.Equal("[]", await server.Client.GetStringAsync("/files"));
     }
 
+    [Fact]
+    public async Task An_upload_session_past_the_relay_cap_answers_507_relay_capacity_exceeded()
+    {
+        await using var server = await RunningServer.StartAsync("--max-total-staged-bytes", "100");
+        await SignInDeviceAsync(server.Client);
+
+        using var refused = await PostSessionAsync(server.Client, new byte[500], chunkSizeBytes: 1024);
+
+        Assert.Equal(HttpStatusCode.InsufficientStorage, refused.StatusCode);
+        var body = await refused.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("relay_capacity_exceeded", body.GetProperty("error").GetString());
+        Assert.Equal(100, body.GetProperty("capBytes").GetInt64());
+    }
+
     /// <summary>As the agent starts by hand: the operator token creates user u1 and folder f1, the device signs in, and its bearer and folder go on every request.</summary>
     private static async Task SignInDeviceAsync(HttpClient client)
     {
@@ -87,7 +101,13 @@ public sealed class UploadSessionRouteTests
 
     private static async Task<JsonElement> CreateSessionAsync(HttpClient client, byte[] content, long chunkSizeBytes)
     {
-        using var created = await client.PostAsJsonAsync("/upload-sessions", new
+        using var created = await PostSessionAsync(client, content, chunkSizeBytes);
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        return await created.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private static Task<HttpResponseMessage> PostSessionAsync(HttpClient client, byte[] content, long chunkSizeBytes) =>
+        client.PostAsJsonAsync("/upload-sessions", new
         {
             operationId = Guid.NewGuid().ToString("N"),
             relativePath = "docs/note.txt",
@@ -96,9 +116,6 @@ public sealed class UploadSessionRouteTests
             sizeBytes = (long)content.Length,
             chunkSizeBytes
         });
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-        return await created.Content.ReadFromJsonAsync<JsonElement>();
-    }
 
     private static Task<HttpResponseMessage> PutChunkAsync(HttpClient client, string sessionId, int index, byte[] bytes)
     {
