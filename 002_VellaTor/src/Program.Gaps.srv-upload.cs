@@ -235,11 +235,15 @@ internal partial class Program
             missingBytes = Math.Max(0L, AddSaturating(stagedBytes, requestedBytes) - relayQuotaBytes)
         }, statusCode: StatusCodes.Status507InsufficientStorage);
 
-    /// <summary>507 relay_capacity_exceeded: the relay as a whole has no room for the request.</summary>
+    /// <summary>
+    /// 507 relay_quota_exceeded of scope global (the name RejectGlobalStagedCap and the agent use):
+    /// the relay as a whole has no room for the request.
+    /// </summary>
     internal static IResult StorageQuotaGlobalResult(long requestedBytes) =>
         Results.Json(new
         {
-            error = "relay_capacity_exceeded",
+            error = "relay_quota_exceeded",
+            scope = "global",
             capBytes = options.MaxTotalStagedBytes,
             requestedBytes
         }, statusCode: StatusCodes.Status507InsufficientStorage);

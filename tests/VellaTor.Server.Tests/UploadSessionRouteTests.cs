@@ -71,7 +71,7 @@ public sealed class UploadSessionRouteTests
     }
 
     [Fact]
-    public async Task An_upload_session_past_the_relay_cap_answers_507_relay_capacity_exceeded()
+    public async Task An_upload_session_past_the_relay_cap_answers_507_relay_quota_exceeded_of_scope_global()
     {
         await using var server = await RunningServer.StartAsync("--max-total-staged-bytes", "100");
         await SignInDeviceAsync(server.Client);
@@ -80,7 +80,8 @@ public sealed class UploadSessionRouteTests
 
         Assert.Equal(HttpStatusCode.InsufficientStorage, refused.StatusCode);
         var body = await refused.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal("relay_capacity_exceeded", body.GetProperty("error").GetString());
+        Assert.Equal("relay_quota_exceeded", body.GetProperty("error").GetString());
+        Assert.Equal("global", body.GetProperty("scope").GetString());
         Assert.Equal(100, body.GetProperty("capBytes").GetInt64());
     }
 
