@@ -63,12 +63,15 @@ public partial class MainWindow
             return;
         }
 
-        // Reuse a fresh device-link mint instead of minting two conflicting device links.
-        if (DeviceLinkMintPolicy.CanReuse(_lastDeviceLinkMint, DateTimeOffset.UtcNow))
+        // Reuse a fresh device-link mint instead of minting two conflicting device links, while the
+        // relay still previews it (a device that signed in with it has consumed it).
+        if (_lastDeviceLinkMint is { } cachedMint
+            && DeviceLinkMintPolicy.CanReuse(cachedMint, DateTimeOffset.UtcNow)
+            && (await new EmailAuthClient(relayBase).PreviewLinkAsync(cachedMint.AuthId, cachedMint.Secret, TimeSpan.FromSeconds(10))).Outcome == EmailAuthOutcome.Ok)
         {
             // A still-valid cached mint is republished rather than minting again, which would
             // produce two conflicting links.
-            PublishAddDeviceMint(_lastDeviceLinkMint!, fromCache: true);
+            PublishAddDeviceMint(cachedMint, fromCache: true);
             ShowAddDeviceMoment();
             if (generation != _addDeviceOpenGeneration) return;
             AddDeviceOverlay.IsVisible = true;
