@@ -321,7 +321,15 @@ public partial class MainWindow : Window
         JoinPreviewRoleText.Text = string.Empty;
     }
 
-    /// <summary>Shows a join failure; a retryable one leaves Join enabled for another try.</summary>
+    /// <summary>A link edited after a refused one may join: Join is usable again (unless a join
+    /// is still running).</summary>
+    private void JoinLinkTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (!_joinInFlight) JoinConfirmButton.IsEnabled = true;
+    }
+
+    /// <summary>Shows a join failure; a retryable one leaves Join enabled for another try (a
+    /// refused one until the link is edited).</summary>
     private void SetJoinStatusError(string message, bool retryable)
     {
         JoinStatusTextBlock.Text = message;
