@@ -518,12 +518,16 @@ public partial class MainWindow
     /// <summary>
     /// Shows the joining device's grant security code: the one the approval checks and the
     /// joining device shows, worked out by the contact-clipboard coordinator under this device's
-    /// key. Nothing is shown once another request is being decided.
+    /// key. A join into the account (not bound to its bearer) is admitted without a grant: it
+    /// shows the joining key's pairing code, the one the joining device shows while it waits.
+    /// Nothing is shown once another request is being decided.
     /// </summary>
     private async Task ShowJoiningDeviceCodeAsync(PendingJoinRequest req)
     {
         string? code = null;
-        if (Guid.TryParse(req.JoinRequestId, out var joinRequestId)
+        if (req.BearerBound == false)
+            code = VellaTor.Core.Crypto.PairingFingerprint.TryFromPublicKeyBase64(req.JoiningE2ePublicKey);
+        else if (Guid.TryParse(req.JoinRequestId, out var joinRequestId)
             && VellaTor.Core.Crypto.PairingFingerprint.TryFromPublicKeyBase64(req.JoiningE2ePublicKey) is not null)
         {
             try
