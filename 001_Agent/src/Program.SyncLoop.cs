@@ -455,6 +455,7 @@ internal partial class Program
                 encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,
                 expectedWireSizeBytes: record.WireSizeBytes, expectedWireContentHash: record.WireContentHash,
                 inboundMoveSuppression: inboundMoves, progressRelativePath: relative) ?? remoteHash;
+            Console.WriteLine($"[sync][METRICS] done-add size={record.Size} type=DOWNLOAD path={LogValue.Escape(relative)}");
             Console.WriteLine($"[sync][IMPORTANT][DOWNLOAD] size={record.Size} path={LogValue.Escape(relative)} v{record.Version}");
             landed = true;
         }
