@@ -54,8 +54,9 @@ internal static class EmailAddressedInvitations
 
     /// <summary>
     /// Turns the open folder invites addressed to the user's e-mail into pending memberships,
-    /// in one transaction. An invite is skipped when the user already belongs to (or is pending
-    /// for) the folder, when the folder's issuer is the user, or when the invite is not open.
+    /// in one transaction (a removed member's row is re-added as pending). An invite is skipped when
+    /// the user already belongs to (or is pending for) the folder, when the folder's issuer is the
+    /// user, or when the invite is not open.
     /// Returns how many pending memberships were created.
     /// </summary>
     internal static async Task<int> MaterializeForUserAsync(
@@ -123,7 +124,14 @@ internal static class EmailAddressedInvitations
                   AND NOT EXISTS (SELECT 1 FROM folder_members m
                                   WHERE m.folder_id = @folder AND m.user_id = @user AND m.removed_at_utc IS NULL)
                   AND NOT EXISTS (SELECT 1 FROM folder_members m
-                                  WHERE m.folder_id = @folder AND m.invitation_idempotency_key = @key);
+                                  WHERE m.folder_id = @folder AND m.invitation_idempotency_key = @key)
+                ON CONFLICT(folder_id, user_id) DO UPDATE SET
+                    role = excluded.role, invited_by_user_id = excluded.invited_by_user_id,
+                    joined_at_utc = excluded.joined_at_utc, status = 'pending', source = excluded.source,
+                    invitation_id = excluded.invitation_id, invitation_idempotency_key = excluded.invitation_idempotency_key,
+                    invitation_expires_at_utc = excluded.invitation_expires_at_utc,
+                    issued_by_user_id = excluded.issued_by_user_id, removed_at_utc = NULL
+                WHERE folder_members.removed_at_utc IS NOT NULL;
                 """,
                 ("@id", Guid.NewGuid().ToString("N")), ("@folder", invite.FolderId), ("@user", userId),
                 ("@role", invite.Role), ("@issuer", invite.IssuerUserId), ("@now", now),
