@@ -321,6 +321,9 @@ internal partial class Program
                 cause = authFailed ? SyncCause.AuthExpired : SyncCause.ServerUnreachable;
                 blockedLine =
                     $"[sync][BLOCKED] reason={(authFailed ? "AUTH" : "SERVER_UNREACHABLE")} Sync cycle failed (HTTP {(int?)ex.StatusCode}): {LogValue.Escape(ex.Message)}";
+                // The launcher reads this line as its device's revocation (it stops the agents and signs out).
+                if (ex.Message.Contains("device_revoked", StringComparison.Ordinal))
+                    blockedLine += Environment.NewLine + "[sync][AUTH] Device was revoked; sync stays blocked until this device signs in again.";
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
                                            or System.Text.Json.JsonException or TaskCanceledException)
