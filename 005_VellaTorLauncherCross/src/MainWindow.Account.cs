@@ -113,6 +113,7 @@ public partial class MainWindow
             }
 
             var capturedDeviceId = _deviceId;
+            var capturedEmail = snapshot.Email ?? _accountEmail;
             var capturedFolderKeyDeviceId = capturedDeviceId;
             var firstShareSettings = _settingsService.Raw;
             RefreshVisibilityOwedSnapshotAt(firstShareSettings);
@@ -252,6 +253,9 @@ public partial class MainWindow
             }
             RetireSessionEndedByServerAction(snapshot.OwnerUserId, priorDeviceId, teardownDeviceIds);
             await PurgePriorDevicesIfAcceptedAsync(firstShareSettings, fencedOutgoingDeviceId: priorDeviceId, expectedNewSession: newSession);
+            // The window goes on under the new session through a sign-in's finish (identity, status, folders).
+            HandleSignedIn(new EmailVerifyOutcome(newSession.UserId, newSession.AccessToken, newSession.AccessTokenExpiresAtUtc,
+                newSession.RefreshToken, newSession.RefreshTokenExpiresAtUtc, _deviceId, capturedEmail, ServerUrl: newSession.ServerUrl), showWelcome: false);
             AppendLog("Account reset: cleared server state and local data.");
             ShowAccountActionDone("Reset complete", "Reset complete. It will take effect within 1 minute.");
         }
