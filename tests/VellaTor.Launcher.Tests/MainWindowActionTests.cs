@@ -839,6 +839,29 @@ public sealed class MainWindowActionTests
         }
     });
 
+    [AvaloniaFact]
+    public async Task A_window_whose_device_another_device_revoked_shows_it_signed_out_and_stops_its_agent() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var starter = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "VellaTor");
+        await UntilAsync(() => AgentRunsIn(starter), () => "the starter folder's agent");
+
+        // The account's laptop revokes the window's device, as its Devices page does.
+        var laptop = await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop");
+        using var revoked = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, $"/devices/{new AuthTokenService(settings).ReadAccountSession()!.DeviceId}/revoke")
+        {
+            Content = JsonContent.Create(new { reason = "revoked from launcher" }),
+            Headers = { { "Authorization", "Bearer " + laptop } },
+        });
+        Assert.True(revoked.IsSuccessStatusCode, await revoked.Content.ReadAsStringAsync());
+
+        // The agent hears the relay's device_revoked: the window shows the device revoked and signed out, its agent stopped.
+        await UntilAsync(() => !AgentRunsIn(starter) && window.FindControl<Border>("SessionExpiredBanner")!.IsVisible
+            && window.FindControl<TextBlock>("SessionExpiredBannerText")!.Text == Loc.T("Main_DeviceRevokedBanner")
+            && Named<TextBlock>(window, "SyncStatusTextBlock")!.Text == Loc.T("Dash_Attention_SignedOut"),
+            () => "the revoked state (agent: " + AgentRunsIn(starter) + ", home: " + Named<TextBlock>(window, "SyncStatusTextBlock")!.Text + ")");
+    });
+
     private static T? Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
 
