@@ -116,10 +116,11 @@ public partial class MainWindow : Window
                         {
                             // Resource revisions are durable key-management authority. Missing
                             // protected-store state is not authority to publish a synthetic
-                            // absence over the grant inbox.
+                            // absence over the grant inbox: without a verified lane the device key is
+                            // registered alone (no folder scopes), so key holders can wrap to it.
                             if (!_folderKeyStore.HasVerifiedRecipientLane)
                             {
-                                return false;
+                                return await EnsureRegisteredAccountDeviceAsync(http, pair, ct);
                             }
                             var folderIds = _folderKeyStore.ReadAuthoritativeFolderIds();
                             if (!IsPublicationBindingCurrent(publicationBinding))
