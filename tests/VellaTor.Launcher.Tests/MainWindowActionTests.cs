@@ -94,38 +94,65 @@ public sealed class MainWindowActionTests
     public async Task The_owner_window_s_Allow_approves_a_device_joining_by_its_account_link_and_Deny_refuses_the_next() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
+        using var desk1 = DeviceKeyPair.Generate();
+        using var desk2 = DeviceKeyPair.Generate();
+        await DecideJoinAsync(window, server, "ApproveJoinAllowButton", await RequestJoinAsync(server, settings, "desk-0001", desk1), "approved");
+        await DecideJoinAsync(window, server, "ApproveJoinDenyButton", await RequestJoinAsync(server, settings, "desk-0002", desk2), "denied");
+    });
+
+    [AvaloniaFact]
+    public async Task A_device_the_owner_window_allows_gets_the_folder_key_from_that_window() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        using var desk = DeviceKeyPair.Generate();
+        var request = await RequestJoinAsync(server, settings, "desk-0001", desk);
+        await DecideJoinAsync(window, server, "ApproveJoinAllowButton", request, "approved");
+
+        // The window's key maintenance seals the folder key for the approved device; it opens with the device's key.
+        var token = (await new InviteService(server.Url, null, null).PollJoinRequestAsync(request.Id, request.Poll)).Value!.Device!.AccessToken;
+        JsonElement envelope = default;
+        await UntilServerAsync(async () =>
+        {
+            using var response = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/me/folder-key-envelope?folderId=" + request.FolderId)
+                { Headers = { { "Authorization", "Bearer " + token } } });
+            return response.StatusCode == System.Net.HttpStatusCode.OK && (envelope = await response.Content.ReadFromJsonAsync<JsonElement>()).ValueKind == JsonValueKind.Object;
+        }, "the desk's folder-key envelope");
+        var key = FolderKeyEnvelope.Unwrap(new(envelope.GetProperty("ephemeralPublicKey").GetString()!, envelope.GetProperty("ciphertext").GetString()!,
+            envelope.GetProperty("nonce").GetString()!), desk, request.FolderId, envelope.GetProperty("keyVersion").GetInt32(), "desk-0001");
+        Assert.Equal(FolderKeyStore.Create().GetOrCreateFolderKey(request.FolderId).ToBase64(), key.ToBase64());
+    });
+
+    /// <summary>
+    /// A new device (<paramref name="deviceId"/>, its key <paramref name="key"/>) consumes a device link of the
+    /// window's account for its first folder: its join request waits for the window's decision.
+    /// </summary>
+    private static async Task<(string Id, string Poll, string FolderId)> RequestJoinAsync(RunningServer server, ISettingsService settings, string deviceId, DeviceKeyPair key)
+    {
         var owner = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
         using var folders = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders") { Headers = { { "Authorization", "Bearer " + owner } } });
         var folderId = (await folders.Content.ReadFromJsonAsync<JsonElement>())[0].GetProperty("folderId").GetString()!;
-
-        // A new device consumes the account's device link: its request waits for the window's decision.
-        async Task<(string Id, string Poll)> RequestAsync(string deviceId)
+        using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
         {
-            using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
-            {
-                Content = JsonContent.Create(new { folderId, createdByDeviceId = settings.Current.DeviceId, createdByDeviceName = "Dana PC", expiresInMinutes = 60, scope = "account" }),
-                Headers = { { "Authorization", "Bearer " + owner } },
-            });
-            var link = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
-            Assert.True(VellaTor.Core.Invites.InviteLinkBuilder.TryParseJoinUrl(link, out var inviteId, out var secret), link);
-            using var key = DeviceKeyPair.Generate();
-            var consumed = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
-                inviteId, secret, deviceId, deviceId, "linux", null, null, key.PublicKeyBase64, null);
-            Assert.True(consumed.IsSuccess, consumed.ErrorMessage);
-            return (consumed.Value!.JoinRequestId!, consumed.Value.PollToken!);
-        }
-        async Task DecideAsync(string button, (string Id, string Poll) request, string status)
-        {
-            var overlay = window.FindControl<Border>("ApproveJoinOverlay")!;
-            await UntilAsync(() => overlay.IsVisible && window.FindControl<Button>(button)!.IsEnabled, () => "the approval prompt", 60);
-            window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await UntilServerAsync(async () => (await new InviteService(server.Url, null, null).PollJoinRequestAsync(request.Id, request.Poll)).Value?.Status == status,
-                request.Id + " " + status + "; prompt: " + window.FindControl<TextBlock>("ApproveJoinStatusText")!.Text);
-        }
+            Content = JsonContent.Create(new { folderId, createdByDeviceId = settings.Current.DeviceId, createdByDeviceName = "Dana PC", expiresInMinutes = 60, scope = "account" }),
+            Headers = { { "Authorization", "Bearer " + owner } },
+        });
+        var link = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString()!;
+        Assert.True(VellaTor.Core.Invites.InviteLinkBuilder.TryParseJoinUrl(link, out var inviteId, out var secret), link);
+        var consumed = await new InviteService(server.Url, null, null).ConsumeInviteAsync(
+            inviteId, secret, deviceId, deviceId, "linux", null, null, key.PublicKeyBase64, null);
+        Assert.True(consumed.IsSuccess, consumed.ErrorMessage);
+        return (consumed.Value!.JoinRequestId!, consumed.Value.PollToken!, folderId);
+    }
 
-        await DecideAsync("ApproveJoinAllowButton", await RequestAsync("desk-0001"), "approved");
-        await DecideAsync("ApproveJoinDenyButton", await RequestAsync("desk-0002"), "denied");
-    });
+    /// <summary>Clicks <paramref name="button"/> on the window's approval prompt; the request then reads <paramref name="status"/>.</summary>
+    private static async Task DecideJoinAsync(MainWindow window, RunningServer server, string button, (string Id, string Poll, string FolderId) request, string status)
+    {
+        var overlay = window.FindControl<Border>("ApproveJoinOverlay")!;
+        await UntilAsync(() => overlay.IsVisible && window.FindControl<Button>(button)!.IsEnabled, () => "the approval prompt", 60);
+        window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UntilServerAsync(async () => (await new InviteService(server.Url, null, null).PollJoinRequestAsync(request.Id, request.Poll)).Value?.Status == status,
+            request.Id + " " + status + "; prompt: " + window.FindControl<TextBlock>("ApproveJoinStatusText")!.Text);
+    }
 
     [AvaloniaFact]
     public async Task Start_over_resets_the_account_and_goes_on_under_a_fresh_device() => await InWindowAsync(async (window, settings, server) =>
