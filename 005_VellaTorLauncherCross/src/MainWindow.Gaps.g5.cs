@@ -794,7 +794,7 @@ public partial class MainWindow
         var localPath = joinFolderInput?.Trim();
         if (!string.IsNullOrWhiteSpace(localPath) && !string.IsNullOrWhiteSpace(approvedFolderId)
             && await UpsertAndActivateFolderCoreAsync(
-                localPath, approvedFolderId, ResolveFolderUserFacingName(approvedFolderId), received: true, CancellationToken.None))
+                localPath, approvedFolderId, string.IsNullOrWhiteSpace(_folderDisplayName) ? Loc.T("Main_SharedFolderDefault") : _folderDisplayName, received: true, CancellationToken.None))
         {
             var keyImport = TryStoreJoinedFolderKeyCore(
                 approvedFolderId, poll.E2eFolderKeyCiphertext ?? string.Empty, poll.E2eFolderKeyNonce ?? string.Empty,
@@ -803,7 +803,7 @@ public partial class MainWindow
         }
         SaveSettings();
         HideWaitingForApprovalOverlay();
-        RefreshAccountStatus();
+        MarkAccountSessionRecovered();
         DiagLog.Ok("JOIN", $"approved join applied request={joinRequestId}");
         // The approved folder is live for the joined account: its fresh tree may take the session.
         await StartAgentsAfterJoinAsync(device.AccessToken, session, allowAccountLinkRehome: true,
