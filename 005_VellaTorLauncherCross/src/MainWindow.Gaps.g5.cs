@@ -803,7 +803,8 @@ public partial class MainWindow
         }
         SaveSettings();
         HideWaitingForApprovalOverlay();
-        RefreshAccountStatus();
+        // The joined account's work (the sync check's participation) resumes with its session.
+        MarkAccountSessionRecovered();
         DiagLog.Ok("JOIN", $"approved join applied request={joinRequestId}");
         // The approved folder is live for the joined account: its fresh tree may take the session.
         await StartAgentsAfterJoinAsync(device.AccessToken, session, allowAccountLinkRehome: true,
