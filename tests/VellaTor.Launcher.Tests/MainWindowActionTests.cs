@@ -122,6 +122,41 @@ public sealed class MainWindowActionTests
         Assert.Equal(FolderKeyStore.Create().GetOrCreateFolderKey(request.FolderId).ToBase64(), key.ToBase64());
     });
 
+    [AvaloniaFact]
+    public async Task A_window_joined_by_an_account_link_answers_the_owner_s_sync_check() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // Olga's PC makes a device link of her account; the window signs in with it and the PC allows it.
+        var olga = await server.RegisterDeviceAsync("olga", "olga-pc");
+        using var folder = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/folders/create")
+            { Content = JsonContent.Create(new { folderId = "olga-docs", userId = "", displayName = "Docs" }), Headers = { { "Authorization", "Bearer " + olga } } });
+        using var created = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/invites/create")
+        {
+            Content = JsonContent.Create(new { folderId = "olga-docs", createdByDeviceId = "olga-pc", createdByDeviceName = "Olga PC", expiresInMinutes = 60, scope = "account" }),
+            Headers = { { "Authorization", "Bearer " + olga } },
+        });
+        await UntilAsync(() => window.FindControl<Border>("OnboardingOverlay")!.IsVisible, () => "the sign-in overlay");
+        window.FindControl<Button>("OnboardingJoinDeviceLinkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var view = window.FindControl<EmailSignInView>("OnboardingSignInView")!;
+        view.FindControl<TextBox>("LinkTextBox")!.Text = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("joinUrl").GetString();
+        view.FindControl<Button>("LinkSignInButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var invites = new InviteService(server.Url, null, null);
+        string? requestId = null;
+        await UntilServerAsync(async () => (requestId = (await invites.ListPendingJoinRequestsAsync(olga)).Value?.Requests.FirstOrDefault()?.JoinRequestId) is not null, "the window's join request");
+        Assert.True((await invites.ApproveJoinRequestAsync(requestId!, olga)).IsSuccess);
+        await UntilAsync(() => settings.Current.UserId == "olga", () => "the window in olga's account", 60);
+
+        // A sync check the PC starts gets the window's report.
+        using var round = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/sync-check")
+            { Content = JsonContent.Create(new { folderIds = new[] { "olga-docs" } }), Headers = { { "Authorization", "Bearer " + olga } } });
+        var roundId = (await round.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        await UntilServerAsync(async () =>
+        {
+            using var status = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/sync-check/" + roundId) { Headers = { { "Authorization", "Bearer " + olga } } });
+            return (await status.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("devices").EnumerateArray()
+                .Any(d => d.GetProperty("deviceId").GetString() == settings.Current.DeviceId && d.GetProperty("reported").GetBoolean());
+        }, "the window's sync-check report");
+    });
+
     /// <summary>
     /// A new device (<paramref name="deviceId"/>, its key <paramref name="key"/>) consumes a device link of the
     /// window's account for its first folder: its join request waits for the window's decision.
