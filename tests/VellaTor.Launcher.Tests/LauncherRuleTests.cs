@@ -117,7 +117,7 @@ public sealed class LauncherRuleTests
             new Dictionary<string, IReadOnlySet<string>> { ["f1"] = all, ["f2"] = all });
 
         var f1 = outcome.Folders.Single(f => f.FolderId == "f1");
-        Assert.Equal(SyncCheckStatus.PassOffline, f1.Status);
+        Assert.Equal(SyncCheckStatus.Pass, f1.Status);
         Assert.Equal(SyncCheckCellState.Offline, f1.Cells.Single(c => c.DeviceId == "old-phone").State);
         var f2 = outcome.Folders.Single(f => f.FolderId == "f2");
         Assert.Equal(SyncCheckStatus.Divergence, f2.Status);

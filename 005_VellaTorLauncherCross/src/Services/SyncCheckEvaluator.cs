@@ -127,6 +127,7 @@ public static class SyncCheckEvaluator
         var overall = folders.Count == 0
             ? SyncCheckStatus.Incomplete
             : folders.Select(folder => folder.Status).OrderBy(Severity).First();
+        if (overall == SyncCheckStatus.Pass && offline.Count > 0) overall = SyncCheckStatus.PassOffline;
         var complete = folders.Count > 0 && folders.All(folder => IsFinal(folder.Status));
         return new SyncCheckOutcome(overall, complete, folders, silent.ToList(), offline.ToList());
     }
@@ -172,12 +173,9 @@ public static class SyncCheckEvaluator
         if (cells.Any(cell => cell.State == SyncCheckCellState.WaitingForDonor)) return SyncCheckStatus.WaitingForDonor;
         // An online device that has not answered yet may still answer: not settled.
         if (silentDevices > 0) return SyncCheckStatus.Incomplete;
-        var matched = cells.Count(cell => cell.State == SyncCheckCellState.Match);
-        var unanswered = cells.Count(cell => cell.State == SyncCheckCellState.Offline);
-        if (matched == 0) return SyncCheckStatus.Incomplete;
-        if (unanswered == 0) return SyncCheckStatus.Pass;
-        // Agreement among the devices that answered; the rest are offline.
-        return SyncCheckStatus.PassOffline;
+        // Agreement among the devices that answered is the folder's pass, also with others offline
+        // (its cells say so); the round's verdict names the offline devices.
+        return cells.Any(cell => cell.State == SyncCheckCellState.Match) ? SyncCheckStatus.Pass : SyncCheckStatus.Incomplete;
     }
 
     private static bool IsFinal(SyncCheckStatus status) =>
