@@ -179,6 +179,7 @@ internal partial class Program
         var fullScan = true;
         long statusSequence = 1;
         string? lastSignature = null;
+        var lastStatusUtc = DateTimeOffset.MinValue;
         Console.WriteLine($"[sync] Syncing {LogValue.Escape(folderPath)} with {serverUrl} every {pollSeconds}s.");
         while (!ct.IsCancellationRequested)
         {
@@ -341,9 +342,16 @@ internal partial class Program
             if (signature != lastSignature)
             {
                 lastSignature = signature;
+                lastStatusUtc = DateTimeOffset.UtcNow;
                 WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest);
                 if (blockedLine is not null)
                     Console.WriteLine(blockedLine);
+            }
+            // The launcher counts a report older than 75 s stale ("Last known: ..."): an unchanged state is repeated every 30 s.
+            else if (DateTimeOffset.UtcNow - lastStatusUtc >= TimeSpan.FromSeconds(30))
+            {
+                lastStatusUtc = DateTimeOffset.UtcNow;
+                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest);
             }
             // A file seen changing uploads once it held still (two seconds): its full pass may
             // come before the next poll.
