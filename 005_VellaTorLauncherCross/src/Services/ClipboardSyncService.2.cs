@@ -625,8 +625,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         return DesktopClipboardAdapter.Current.RunAsync(async () =>
         {
             await using var read = await ClipboardReadScope.OpenAsync(clipboard);
+            // No data goes to the capture too, which reads a clipboard listing no format as empty.
             var data = read.Data;
-            if (data is null) return null;
             var before = await ReadClipboardRevisionAsync().ConfigureAwait(false);
             var result = await TryReadLocalSnapshotCoreAsync(clipboard, data, plainOnly);
             var after = await ReadClipboardRevisionAsync().ConfigureAwait(false);
