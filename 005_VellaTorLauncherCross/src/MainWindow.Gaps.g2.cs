@@ -659,9 +659,11 @@ public partial class MainWindow
                 ReconcileAccountDevicesPage(devices);
                 ReconcileManualTransferTargets(devices);
                 // A device new to the account gets its card; this device's row adopts a rename made
-                // elsewhere or retries a self rename that failed. The folder-key maintenance wraps the
+                // elsewhere or retries a self rename that failed. The folder discovery adds the folders
+                // another device enabled for this one; the folder-key maintenance wraps the
                 // folder keys for devices waiting for them and fetches this device's own.
                 NotifyNewAccountDevices(devices);
+                _ = SynchronizeEnabledServerFoldersAsync(server, accessToken);
                 _ = MaintainFolderKeyEnvelopesAsync(server, accessToken);
                 if (devices.FirstOrDefault(d => string.Equals(d.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)) is { } self)
                     _ = ReconcileSelfNameAsync(self.DeviceName, current);

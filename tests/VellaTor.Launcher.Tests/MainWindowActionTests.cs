@@ -157,6 +157,43 @@ public sealed class MainWindowActionTests
         }, "the window's sync-check report");
     });
 
+    [AvaloniaFact]
+    public async Task A_folder_another_own_device_enables_for_the_window_is_discovered_running_and_after_a_restart() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var laptop = await ApiSignInAsync(server, "dana@example.com", "dev-laptop0001", "Dana Laptop");
+        // The laptop adds a folder with the window's device ticked in its scope.
+        async Task EnableForWindowAsync(string folderId, string displayName)
+        {
+            foreach (var (method, path, body) in new (HttpMethod, string, object)[]
+                { (HttpMethod.Post, "/folders/create", new { folderId, userId = "", displayName }),
+                  (HttpMethod.Put, $"/folders/{folderId}/subscriptions/{settings.Current.DeviceId}", new { enabled = true }) })
+            {
+                using var response = await server.Client.SendAsync(new HttpRequestMessage(method, path) { Content = JsonContent.Create(body), Headers = { { "Authorization", "Bearer " + laptop } } });
+                Assert.True(response.IsSuccessStatusCode, path + ": " + await response.Content.ReadAsStringAsync());
+            }
+        }
+        var shared = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "VellaTor Shared");
+
+        // The running window's device refresh finds Photos and starts its agent.
+        await EnableForWindowAsync("dana-photos", "Photos");
+        await UntilAsync(() => AgentRunsIn(Path.Combine(shared, "Photos")), () => "the Photos agent", 60);
+
+        // Docs, added while the window is closed, is found by the restarted window (its persisted session).
+        window.Close();
+        await EnableForWindowAsync("dana-docs", "Docs");
+        var restarted = new MainWindow(MainWindow.CheckServerHealthAsync, settings);
+        restarted.Show();
+        try
+        {
+            await UntilAsync(() => AgentRunsIn(Path.Combine(shared, "Docs")), () => "the Docs agent", 60);
+        }
+        finally
+        {
+            restarted.Close();
+        }
+    });
+
     /// <summary>
     /// A new device (<paramref name="deviceId"/>, its key <paramref name="key"/>) consumes a device link of the
     /// window's account for its first folder: its join request waits for the window's decision.
