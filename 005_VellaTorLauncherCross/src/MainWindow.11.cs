@@ -212,7 +212,12 @@ namespace VellaTor.Launcher.Cross
 
                     var localPath = GetAutoDiscoveredFolderPath(displayName, folderId);
                     if (TryAddAutoDiscoveredFolder(localPath, folderId, displayName))
+                    {
+                        // The relay just listed it: it stays known live through a list reset still
+                        // in flight (the launch resume's), so its session seeds instead of parking it.
+                        MarkCreatedFolderLive(folderId);
                         added++;
+                    }
                 }
 
                 // Settings are saved and view models refreshed once, after the loop, and only if
