@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                 new
                 {
                     e2ePublicKey = pair.ExportPublicKeyBase64(),
-                    e2eCapable = true,
+                    e2eSupported = true,
                     custodyProofCapable = true
                 },
                 token);

@@ -194,6 +194,20 @@ public sealed class MainWindowActionTests
         }
     });
 
+    [AvaloniaFact]
+    public async Task The_window_s_device_key_declares_it_e2e_capable_so_the_relay_seals_its_folder() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var owner = new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url);
+        using var folders = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/folders") { Headers = { { "Authorization", "Bearer " + owner } } });
+        var folderId = (await folders.Content.ReadFromJsonAsync<JsonElement>())[0].GetProperty("folderId").GetString()!;
+        await UntilServerAsync(async () =>
+        {
+            using var e2e = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, $"/folders/{folderId}/e2e") { Headers = { { "Authorization", "Bearer " + owner } } });
+            return (await e2e.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("e2e_enabled").GetBoolean();
+        }, "the folder's e2e_enabled on the relay");
+    });
+
     /// <summary>
     /// A new device (<paramref name="deviceId"/>, its key <paramref name="key"/>) consumes a device link of the
     /// window's account for its first folder: its join request waits for the window's decision.
