@@ -194,7 +194,7 @@ public partial class SettingsView
 
         // Language.
         var language = Section(root, "Settings_Language");
-        LanguageComboBox = new ComboBox { MinWidth = 200, DisplayMemberBinding = new Avalonia.Data.Binding("DisplayName") };
+        LanguageComboBox = new ComboBox { MinWidth = 200, DisplayMemberBinding = new Avalonia.Data.Binding("NativeName") };
         LanguageComboBox.SelectionChanged += LanguageSelectionChanged;
         language.Children.Add(LanguageComboBox);
 

@@ -240,7 +240,7 @@ namespace VellaTor.Launcher.Cross.Controls
             };
             Grid.SetColumn(statusLabel, 1);
             statusLabel.Classes.Add("statusLabel");
-            BindTo(statusLabel, TextBlock.TextProperty, "StatusLabel");
+            BindTo(statusLabel, TextBlock.TextProperty, "StatusText");
             // This attached behaviour keeps the label at least as wide as its longest word, so
             // wrapping to two lines never breaks a single word mid-way inside the 172 px limit.
             LongestWordMinWidth.SetIsEnabled(statusLabel, true);
@@ -253,7 +253,7 @@ namespace VellaTor.Launcher.Cross.Controls
                 IsIndeterminate = true,
             };
             Grid.SetColumn(busyBar, 2);
-            BindTo(busyBar, Visual.IsVisibleProperty, "IsBusy");
+            BindTo(busyBar, Visual.IsVisibleProperty, "IsOperationBusy");
             statusGrid.Children.Add(busyBar);
 
             var devicesButton = CreateFolderActionButton(new Thickness(0, 2, 8, 2), "FolderDevicesAction_{0}", ScopeFolderClicked);
@@ -261,11 +261,11 @@ namespace VellaTor.Launcher.Cross.Controls
             SetTr(devicesButton, ToolTip.TipProperty, "Dash_DevicesTip");
             devicesButton.VerticalAlignment = VerticalAlignment.Center;
             var devicesContent = new Panel();
-            // Both labels sit in one Panel, and their visibility bindings on HasDevices and
-            // HasNoDevices are expected to be exclusive. If both were true the labels would
+            // Both labels sit in one Panel, and their visibility bindings on ShowDeviceChips and
+            // ShowAddDevices are expected to be exclusive. If both were true the labels would
             // overlap; if both were false the button would be empty.
-            devicesContent.Children.Add(CreateDevicesLabel("Dash_Devices", "HasDevices"));
-            devicesContent.Children.Add(CreateDevicesLabel("Dash_AddDevices", "HasNoDevices"));
+            devicesContent.Children.Add(CreateDevicesLabel("Dash_Devices", "ShowDeviceChips"));
+            devicesContent.Children.Add(CreateDevicesLabel("Dash_AddDevices", "ShowAddDevices"));
             devicesButton.Content = devicesContent;
             actions.Children.Add(devicesButton);
 
