@@ -487,7 +487,7 @@ public partial class MainWindow : Window
     private void MomentSeePlans(object? sender, UpgradeMomentCtaEventArgs e) => OnUpgradeMomentCtaRequested(sender, e);
 
     private void RemoteTunnelClosed(object? sender, EventArgs e)
-        => Dispatcher.UIThread.Post(RefreshDevicesView);
+        => Dispatcher.UIThread.Post(() => { ApplyTunnelStateToRoster(); RefreshDevicesView(); });
 
     private void RemoteTunnelStateChanged(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(RefreshDevicesView);

@@ -755,6 +755,24 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task Connect_SSH_to_a_device_without_remote_access_ends_in_the_not_ready_dialog() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var laptop = "dev-off" + Guid.NewGuid().ToString("N")[..8];
+        await ApiSignInAsync(server, "dana@example.com", laptop, "Dana Laptop");
+        // The laptop runs no remote-listen: its Connect SSH ends in the dialog's not-ready state.
+        window.Shell.NavigateTo("devices");
+        Button? Connect() => Buttons(window, null).FirstOrDefault(b => Equals(b.Tag, laptop) && b.IsVisible
+            && Avalonia.Automation.AutomationProperties.GetAutomationId(b) == "DeviceConnectSshButton");
+        await UntilAsync(() => Connect() is not null, () => "the laptop's Connect SSH");
+        Connect()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var title = window.FindControl<TextBlock>("RemoteAccessGuideTitleText")!;
+        await UntilAsync(() => title.Text == Loc.T("Main_RemoteAccessTargetUnavailableTitle")
+            && window.FindControl<TextBlock>("RemoteAccessGuideIntroText")!.Text == Loc.TF("Main_DeviceNoResponse", "Dana Laptop"),
+            () => "the not-ready dialog; it reads: " + title.Text);
+    });
+
+    [AvaloniaFact]
     public async Task With_paid_plans_on_offer_Choose_Pro_hands_off_to_a_checkout_and_the_account_stays_free()
     {
         using var billing = BillingStandIn.Start();

@@ -175,7 +175,8 @@ public sealed class RemoteAccessService
         sink?.Invoke(new RemoteBrowseListenerStatus(RemoteBrowseListenerPhase.Off, approvedRoots));
     }
 
-    public long CaptureConnectGeneration() => Interlocked.Read(ref _connectGeneration);
+    /// <summary>Opens a new connect request; every older one becomes stale.</summary>
+    public long CaptureConnectGeneration() => Interlocked.Increment(ref _connectGeneration);
 
     public bool IsCurrentConnectGeneration(long generation) => Interlocked.Read(ref _connectGeneration) == generation;
 
@@ -351,11 +352,11 @@ public sealed class RemoteAccessService
     /// <summary>Closes one tunnel; false when none was open for the device.</summary>
     public bool StopTunnel(string deviceId)
     {
-        Interlocked.Increment(ref _connectGeneration);
         if (!_tunnels.TryRemove(deviceId, out var handle))
             return false;
         var wasRunning = handle.IsRunning;
         handle.Dispose();
+        TunnelClosed?.Invoke(this, new RemoteTunnelClosedEventArgs(deviceId, handle.LocalPort, handle.StoppedByRequest));
         return wasRunning;
     }
 
