@@ -113,10 +113,10 @@ namespace VellaTor.Launcher.Cross.Controls
                 LetterSpacing = 0.3,
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            BindTo(pathText, TextBlock.TextProperty, "PathDisplay");
-            // The visible line shows PathDisplay, but the tooltip shows the full Path, so the
+            BindTo(pathText, TextBlock.TextProperty, "LocalPathDisplay");
+            // The visible line shows LocalPathDisplay, but the tooltip shows the full LocalPath, so the
             // complete location can still be read when the line is trimmed.
-            BindTo(pathText, ToolTip.TipProperty, "Path");
+            BindTo(pathText, ToolTip.TipProperty, "LocalPath");
             BindResource(pathText, TextBlock.FontFamilyProperty, "FontMono");
             BindResource(pathText, TextBlock.ForegroundProperty, "Fg3Brush");
             titleStack.Children.Add(pathText);
@@ -127,8 +127,8 @@ namespace VellaTor.Launcher.Cross.Controls
                 LineHeight = 14,
                 TextWrapping = TextWrapping.Wrap,
             };
-            BindTo(secondaryText, TextBlock.TextProperty, "SecondaryText");
-            BindTo(secondaryText, Visual.IsVisibleProperty, "HasSecondaryText");
+            BindTo(secondaryText, TextBlock.TextProperty, "DeviceSummary");
+            BindTo(secondaryText, Visual.IsVisibleProperty, "HasDeviceSummary");
             BindResource(secondaryText, TextBlock.ForegroundProperty, "Fg3Brush");
             titleStack.Children.Add(secondaryText);
 
@@ -138,15 +138,15 @@ namespace VellaTor.Launcher.Cross.Controls
                 LineHeight = 14,
                 TextWrapping = TextWrapping.Wrap,
             };
-            BindTo(detailText, TextBlock.TextProperty, "StatusDetail");
-            BindTo(detailText, Visual.IsVisibleProperty, "HasStatusDetail");
+            BindTo(detailText, TextBlock.TextProperty, "ExcludedNote");
+            BindTo(detailText, Visual.IsVisibleProperty, "HasExcludedNote");
             BindResource(detailText, TextBlock.ForegroundProperty, "Fg3Brush");
-            BindTo(detailText, ToolTip.TipProperty, "StatusDetailTooltip");
+            BindTo(detailText, ToolTip.TipProperty, "ExcludedNoteTooltip");
             titleStack.Children.Add(detailText);
 
             var progressRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            // The whole progress row, bar and text, is shown only while IsSyncing is true.
-            BindTo(progressRow, Visual.IsVisibleProperty, "IsSyncing");
+            // The whole progress row, bar and text, is shown only while HasProgress is true.
+            BindTo(progressRow, Visual.IsVisibleProperty, "HasProgress");
             titleStack.Children.Add(progressRow);
 
             var progressBar = new ProgressBar
@@ -157,9 +157,9 @@ namespace VellaTor.Launcher.Cross.Controls
                 Maximum = 100,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            // The bar's range is fixed at 0 to 100, so SyncPercent is expected as a percentage
+            // The bar's range is fixed at 0 to 100, so ProgressPercent is expected as a percentage
             // rather than a 0 to 1 fraction. Values outside that range are clamped by the bar.
-            BindTo(progressBar, RangeBase.ValueProperty, "SyncPercent");
+            BindTo(progressBar, RangeBase.ValueProperty, "ProgressPercent");
             BindResource(progressBar, TemplatedControl.ForegroundProperty, "SignalBrush");
             BindResource(progressBar, TemplatedControl.BackgroundProperty, "Ink3Brush");
             progressRow.Children.Add(progressBar);
@@ -171,7 +171,7 @@ namespace VellaTor.Launcher.Cross.Controls
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            BindTo(progressText, TextBlock.TextProperty, "SyncProgressText");
+            BindTo(progressText, TextBlock.TextProperty, "ProgressText");
             BindResource(progressText, TextBlock.FontFamilyProperty, "FontMono");
             BindResource(progressText, TextBlock.ForegroundProperty, "Fg3Brush");
             progressRow.Children.Add(progressText);
@@ -206,7 +206,7 @@ namespace VellaTor.Launcher.Cross.Controls
             // The StringFormat turns FolderId into a per-row automation id, so "abc" becomes
             // "FolderStatus_abc". This keeps ids unique across rows for UI automation.
             BindTo(statusButton, AutomationProperties.AutomationIdProperty, "FolderId", "FolderStatus_{0}");
-            BindTo(statusButton, AutomationProperties.NameProperty, "StatusAutomationName");
+            BindTo(statusButton, AutomationProperties.NameProperty, "StatusAccessibilityText");
             statusButton.Click += ShowFolderDetailsClicked;
             // Click handlers identify the folder through Tag, which holds FolderId, instead of
             // through the sender's DataContext.
@@ -228,7 +228,7 @@ namespace VellaTor.Launcher.Cross.Controls
                 Height = 8,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            BindTo(statusDot, Shapes.Shape.FillProperty, "StatusBrush");
+            BindTo(statusDot, Shapes.Shape.FillProperty, "StatusColor");
             statusGrid.Children.Add(statusDot);
 
             var statusLabel = new TextBlock
@@ -271,14 +271,14 @@ namespace VellaTor.Launcher.Cross.Controls
 
             var shareButton = CreateFolderActionButton(new Thickness(0, 2, 8, 2), "ShareFolder_{0}", ShareFolderClicked);
             SetTr(shareButton, ContentControl.ContentProperty, "Dash_Share");
-            BindTo(shareButton, Visual.IsVisibleProperty, "CanShare");
+            BindTo(shareButton, Visual.IsVisibleProperty, "CanManageSharing");
             BindResource(shareButton, TemplatedControl.ForegroundProperty, "TetherBrush");
             shareButton.VerticalAlignment = VerticalAlignment.Center;
             actions.Children.Add(shareButton);
 
             var pauseButton = CreateFolderActionButton(new Thickness(0, 2, 8, 2), "DashboardFolderPause_{0}", PauseFolderClicked);
             pauseButton.Padding = new Thickness(8, 5, 8, 5);
-            BindTo(pauseButton, Visual.IsVisibleProperty, "CanPause");
+            BindTo(pauseButton, Visual.IsVisibleProperty, "ShowPauseAction");
             SetTr(pauseButton, ToolTip.TipProperty, "Dash_PauseTip");
             pauseButton.VerticalAlignment = VerticalAlignment.Center;
             var pauseGlyph = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
@@ -289,7 +289,7 @@ namespace VellaTor.Launcher.Cross.Controls
 
             var resumeButton = CreateFolderActionButton(new Thickness(0, 2, 8, 2), "DashboardFolderResume_{0}", ResumeFolderClicked);
             resumeButton.Padding = new Thickness(8, 5, 8, 5);
-            BindTo(resumeButton, Visual.IsVisibleProperty, "CanResume");
+            BindTo(resumeButton, Visual.IsVisibleProperty, "IsPaused");
             SetTr(resumeButton, ToolTip.TipProperty, "Dash_ResumeTip");
             resumeButton.VerticalAlignment = VerticalAlignment.Center;
             // The triangle sits inside a 16 by 16 box with Stretch.None, so it is drawn at its own
@@ -317,10 +317,10 @@ namespace VellaTor.Launcher.Cross.Controls
             // The toggle is registered in the template's name scope so code can find it by name
             // inside a given row. Setting Name alone does not register it with that scope.
             nameScope.Register("FolderActionsToggle", actionsToggle);
-            // When CanManage is false the toggle is disabled. A panel that is already open stays
+            // When CanInteract is false the toggle is disabled. A panel that is already open stays
             // open, but every button inside it is disabled too, because CreateFolderActionButton
-            // binds them to CanManage as well.
-            BindTo(actionsToggle, InputElement.IsEnabledProperty, "CanManage");
+            // binds them to CanInteract as well.
+            BindTo(actionsToggle, InputElement.IsEnabledProperty, "CanInteract");
             actionsToggle.Classes.Add("folderActionsToggle");
             AutomationProperties.SetAutomationId(actionsToggle, "FolderMoreActionsButton");
             SetTr(actionsToggle, AutomationProperties.NameProperty, "Dash_More");
@@ -359,19 +359,19 @@ namespace VellaTor.Launcher.Cross.Controls
             inlinePanel.Children.Add(renameButton);
 
             // Recover and remove have no visibility binding, so they appear whenever the panel is
-            // open. They are still disabled unless CanManage is true.
+            // open. They are still disabled unless CanInteract is true.
             var recoverButton = CreateFolderActionButton(new Thickness(0, 0, 6, 0), "DashboardFolderRecover_{0}", RecoverDeletedFilesMenuClicked);
             SetTr(recoverButton, ContentControl.ContentProperty, "Dash_RecoverDeletedFiles");
             inlinePanel.Children.Add(recoverButton);
 
             var enableHereButton = CreateFolderActionButton(new Thickness(0, 0, 6, 0), "DashboardFolderEnableHere_{0}", EnableHereMenuClicked);
             SetTr(enableHereButton, ContentControl.ContentProperty, "FolderDiagnosis_Action_EnableOnThisDevice");
-            BindTo(enableHereButton, Visual.IsVisibleProperty, "CanEnableHere");
+            BindTo(enableHereButton, Visual.IsVisibleProperty, "ShowEnableHereAction");
             inlinePanel.Children.Add(enableHereButton);
 
             var useExistingButton = CreateFolderActionButton(new Thickness(0, 0, 6, 0), "DashboardFolderUseExisting_{0}", UseExistingLocalCopyMenuClicked);
             SetTr(useExistingButton, ContentControl.ContentProperty, "Dash_UseExistingLocalCopy");
-            BindTo(useExistingButton, Visual.IsVisibleProperty, "CanUseExistingLocalCopy");
+            BindTo(useExistingButton, Visual.IsVisibleProperty, "ShowUseExistingLocalCopyAction");
             inlinePanel.Children.Add(useExistingButton);
 
             // The remove button is the last item in the panel, so it gets zero margin. The other
@@ -391,7 +391,7 @@ namespace VellaTor.Launcher.Cross.Controls
             badge.Classes.Add("dirBadge");
             badge.Classes.Add(directionClass);
             BindTo(badge, Visual.IsVisibleProperty, visibilityPath);
-            BindTo(badge, ToolTip.TipProperty, "DirectionTooltip");
+            BindTo(badge, ToolTip.TipProperty, "DirectionTip");
             BindTo(badge, AutomationProperties.AutomationIdProperty, "FolderId", automationIdFormat);
 
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
@@ -410,7 +410,7 @@ namespace VellaTor.Launcher.Cross.Controls
         }
 
         /// <summary>
-        /// Every action button is bound to CanManage for its enabled state and to FolderId for its
+        /// Every action button is bound to CanInteract for its enabled state and to FolderId for its
         /// Tag. automationIdFormat must contain {0}, which is replaced with FolderId.
         /// </summary>
         private static Button CreateFolderActionButton(Thickness margin, string automationIdFormat, EventHandler<RoutedEventArgs> clickHandler)
@@ -418,7 +418,7 @@ namespace VellaTor.Launcher.Cross.Controls
             var button = new Button { Margin = margin };
             button.Classes.Add("ghost");
             button.Classes.Add("sm");
-            BindTo(button, InputElement.IsEnabledProperty, "CanManage");
+            BindTo(button, InputElement.IsEnabledProperty, "CanInteract");
             BindTo(button, Control.TagProperty, "FolderId");
             BindTo(button, AutomationProperties.AutomationIdProperty, "FolderId", automationIdFormat);
             button.Click += clickHandler;
