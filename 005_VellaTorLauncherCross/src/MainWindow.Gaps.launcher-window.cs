@@ -548,6 +548,8 @@ public partial class MainWindow : Window
             StartExactFolderAgentIfSelected(folderId, entry.LocalPath, _accountGeneration.Capture());
         SaveSettings();
         RefreshFolderViewModels();
+        if (paused && _folderViewModels.FirstOrDefault(f => f.FolderId == folderId) is { } vm)
+            ApplyFolderState(vm, FolderSyncState.Paused);
     }
 
     /// <summary>The name this device shows for itself (its own name, else the machine name).</summary>
