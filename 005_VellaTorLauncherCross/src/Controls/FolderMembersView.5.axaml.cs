@@ -59,7 +59,7 @@ public partial class FolderMembersView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         BindResource(openButton, TemplatedControl.BackgroundProperty, "TetherSurfaceBrush");
-        openButton.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        openButton.Bind(ToolTip.TipProperty, new Binding("LocalPath"));
         openButton.Click += OpenFolderClicked;
         header.Children.Add(openButton);
 
@@ -84,9 +84,9 @@ public partial class FolderMembersView : UserControl
         nameText.Classes.Add("folderName");
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         nameText.Bind(ToolTip.TipProperty, new Binding("Name"));
-        // Automation ids are built from the folder's Id, so each row's controls stay unique and
-        // findable in UI tests. An Id of 42 gives "FolderName_42".
-        nameText.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderName_{0}" });
+        // Automation ids are built from the folder's FolderId, so each row's controls stay unique and
+        // findable in UI tests. A FolderId of 42 gives "FolderName_42".
+        nameText.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderName_{0}" });
         info.Children.Add(nameText);
 
         var starterNote = new TextBlock
@@ -96,7 +96,7 @@ public partial class FolderMembersView : UserControl
         };
         SetTr(starterNote, TextBlock.TextProperty, "Folders_StarterFolderNote");
         starterNote.Bind(Visual.IsVisibleProperty, new Binding("IsStarterFolder"));
-        starterNote.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderStarterNote_{0}" });
+        starterNote.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderStarterNote_{0}" });
         BindResource(starterNote, TextBlock.ForegroundProperty, "Fg3Brush");
         info.Children.Add(starterNote);
 
@@ -119,20 +119,20 @@ public partial class FolderMembersView : UserControl
         var ownerText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         ownerText.Classes.Add("ownerLabel");
         ownerText.Bind(TextBlock.TextProperty, new Binding("OwnerLabel"));
-        ownerText.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderOwner_{0}" });
+        ownerText.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderOwner_{0}" });
         ownerPanel.Children.Add(ownerText);
 
         var roleText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         roleText.Classes.Add("ownerLabel");
-        roleText.Bind(TextBlock.TextProperty, new Binding("MyRoleLabel"));
+        roleText.Bind(TextBlock.TextProperty, new Binding("MyRoleText"));
         roleText.Bind(Visual.IsVisibleProperty, new Binding("HasMyRole"));
-        roleText.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderMyRole_{0}" });
+        roleText.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderMyRole_{0}" });
         ownerPanel.Children.Add(roleText);
 
         var pathText = new TextBlock();
         pathText.Classes.Add("folderPath");
-        pathText.Bind(TextBlock.TextProperty, new Binding("DisplayPath"));
-        pathText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        pathText.Bind(TextBlock.TextProperty, new Binding("LocalPathDisplay"));
+        pathText.Bind(ToolTip.TipProperty, new Binding("LocalPath"));
         info.Children.Add(pathText);
 
         var excludedNote = new TextBlock
@@ -144,7 +144,7 @@ public partial class FolderMembersView : UserControl
         excludedNote.Bind(TextBlock.TextProperty, new Binding("ExcludedNote"));
         excludedNote.Bind(Visual.IsVisibleProperty, new Binding("HasExcludedNote"));
         excludedNote.Bind(ToolTip.TipProperty, new Binding("ExcludedNoteTooltip"));
-        excludedNote.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderExcludedNoteCompact_{0}" });
+        excludedNote.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderExcludedNoteCompact_{0}" });
         BindResource(excludedNote, TextBlock.ForegroundProperty, "Fg3Brush");
         info.Children.Add(excludedNote);
 
@@ -152,8 +152,8 @@ public partial class FolderMembersView : UserControl
         // it.
         var detailsButton = new Button { Margin = new Thickness(-4, 0, 0, 0) };
         detailsButton.Classes.Add("statusDetails");
-        detailsButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderDetails_{0}" });
-        detailsButton.Bind(AutomationProperties.NameProperty, new Binding("StatusAutomationName"));
+        detailsButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderDetails_{0}" });
+        detailsButton.Bind(AutomationProperties.NameProperty, new Binding("StatusAccessibilityText"));
         detailsButton.Click += FolderDetailsClicked;
         info.Children.Add(detailsButton);
 
@@ -170,7 +170,7 @@ public partial class FolderMembersView : UserControl
             Height = 8,
             VerticalAlignment = VerticalAlignment.Center
         };
-        statusDot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+        statusDot.Bind(Shape.FillProperty, new Binding("StatusColor"));
         statusGrid.Children.Add(statusDot);
 
         var statusText = new TextBlock();
@@ -180,14 +180,14 @@ public partial class FolderMembersView : UserControl
         statusGrid.Children.Add(statusText);
 
         // The indeterminate bar is added without a column, so it shares column 0 with the status
-        // dot and is drawn over it while IsStatusBusy is true.
+        // dot and is drawn over it while IsOperationBusy is true.
         var statusProgress = new ProgressBar
         {
             Width = 10,
             Height = 3,
             IsIndeterminate = true
         };
-        statusProgress.Bind(Visual.IsVisibleProperty, new Binding("IsStatusBusy"));
+        statusProgress.Bind(Visual.IsVisibleProperty, new Binding("IsOperationBusy"));
         statusGrid.Children.Add(statusProgress);
 
         // Row actions
@@ -202,12 +202,12 @@ public partial class FolderMembersView : UserControl
 
         var manageButton = new Button();
         manageButton.Classes.Add("rowAction");
-        manageButton.Bind(ContentControl.ContentProperty, new Binding("ManageMembersLabel"));
-        manageButton.Bind(Visual.IsVisibleProperty, new Binding("CanManageMembers"));
-        manageButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "ManageMembers_{0}" });
-        // Visibility and enabled state come from separate flags: CanManageMembers decides whether
-        // the button exists for this folder, and IsActionsEnabled greys it out.
-        manageButton.Bind(InputElement.IsEnabledProperty, new Binding("IsActionsEnabled"));
+        manageButton.Bind(ContentControl.ContentProperty, new Binding("PrimaryAccessActionText"));
+        manageButton.Bind(Visual.IsVisibleProperty, new Binding("CanManageAccess"));
+        manageButton.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "ManageMembers_{0}" });
+        // Visibility and enabled state come from separate flags: CanManageAccess decides whether
+        // the button exists for this folder, and CanInteract greys it out.
+        manageButton.Bind(InputElement.IsEnabledProperty, new Binding("CanInteract"));
         manageButton.Click += ManageMembersClicked;
         actions.Children.Add(manageButton);
 
@@ -215,9 +215,9 @@ public partial class FolderMembersView : UserControl
         // The toggle is also registered by name in the scope passed in, which allows a lookup of
         // "FolderActionsToggle" from that scope, for example to uncheck it.
         scope.Register("FolderActionsToggle", actionsToggle);
-        actionsToggle.Bind(InputElement.IsEnabledProperty, new Binding("IsActionsEnabled"));
+        actionsToggle.Bind(InputElement.IsEnabledProperty, new Binding("CanInteract"));
         actionsToggle.Classes.Add("kebab");
-        actionsToggle.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderMoreActions_{0}" });
+        actionsToggle.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderMoreActions_{0}" });
         SetTr(actionsToggle, AutomationProperties.NameProperty, "Members_More");
         actionsToggle.AddHandler(ToggleButton.CheckedEvent, InlineActionsOpened);
         actionsToggle.AddHandler(ToggleButton.UncheckedEvent, InlineActionsClosed);
@@ -241,21 +241,21 @@ public partial class FolderMembersView : UserControl
         // data context, so each row opens and closes on its own. An unchecked or null IsChecked
         // hides it.
         inlineActions.Bind(Visual.IsVisibleProperty, new Binding(nameof(ToggleButton.IsChecked)) { Source = actionsToggle });
-        inlineActions.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "FolderInlineActions_{0}" });
+        inlineActions.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = "FolderInlineActions_{0}" });
         body.Children.Add(inlineActions);
 
         var inlinePanel = new WrapPanel();
         inlineActions.Child = inlinePanel;
 
-        // Open has no enabled binding, so it stays usable when IsActionsEnabled is false, unlike
+        // Open has no enabled binding, so it stays usable when CanInteract is false, unlike
         // every other inline action.
         AddInlineAction(inlinePanel, "Folders_Menu_Open", "FolderMenuOpen_{0}", null, false, MenuOpenClicked);
-        AddInlineAction(inlinePanel, "FolderDiagnosis_Action_EnableOnThisDevice", "FolderMenuEnableHere_{0}", "CanEnableHere", true, EnableHereClicked);
-        AddInlineAction(inlinePanel, "FolderDiagnosis_Action_ReselectFolder", "FolderMenuReselect_{0}", "CanReselectFolder", true, ReselectFolderClicked);
+        AddInlineAction(inlinePanel, "FolderDiagnosis_Action_EnableOnThisDevice", "FolderMenuEnableHere_{0}", "ShowEnableHereAction", true, EnableHereClicked);
+        AddInlineAction(inlinePanel, "FolderDiagnosis_Action_ReselectFolder", "FolderMenuReselect_{0}", "ShowReselectFolderAction", true, ReselectFolderClicked);
         AddInlineAction(inlinePanel, "Folders_Menu_ConfigureDevices", "FolderMenuDevices_{0}", null, true, ScopeClicked);
-        AddInlineAction(inlinePanel, "Folders_Menu_ShareWithPeople", "FolderMenuShare_{0}", "CanShare", true, ShareFolderClicked);
+        AddInlineAction(inlinePanel, "Folders_Menu_ShareWithPeople", "FolderMenuShare_{0}", "CanManageSharing", true, ShareFolderClicked);
         // Manage access is the same action as the members button, kept inside the menu as well.
-        AddInlineAction(inlinePanel, "Folders_Menu_ManageAccess", "FolderMenuAccess_{0}", "CanManageMembers", true, ManageMembersClicked);
+        AddInlineAction(inlinePanel, "Folders_Menu_ManageAccess", "FolderMenuAccess_{0}", "CanManageAccess", true, ManageMembersClicked);
         AddInlineAction(inlinePanel, "Folders_Menu_Rename", "FolderMenuRename_{0}", "CanRename", true, RenameFolderClicked);
         // Stop sync is always visible, because no visibility path is given, and it carries the
         // danger style.
@@ -275,8 +275,8 @@ public partial class FolderMembersView : UserControl
         badge.Classes.Add("dirBadge");
         badge.Classes.Add(directionClass);
         badge.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
-        badge.Bind(ToolTip.TipProperty, new Binding("DirectionTooltip"));
-        badge.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = automationFormat });
+        badge.Bind(ToolTip.TipProperty, new Binding("DirectionTip"));
+        badge.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = automationFormat });
 
         var content = new StackPanel
         {
@@ -308,11 +308,11 @@ public partial class FolderMembersView : UserControl
         var button = new Button();
         button.Classes.Add("inlineAction");
         SetTr(button, ContentControl.ContentProperty, labelKey);
-        button.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = automationFormat });
+        button.Bind(AutomationProperties.AutomationIdProperty, new Binding("FolderId") { StringFormat = automationFormat });
         if (visibilityPath != null)
             button.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
         if (followsActionsEnabled)
-            button.Bind(InputElement.IsEnabledProperty, new Binding("IsActionsEnabled"));
+            button.Bind(InputElement.IsEnabledProperty, new Binding("CanInteract"));
         button.Click += onClick;
         panel.Children.Add(button);
         return button;
