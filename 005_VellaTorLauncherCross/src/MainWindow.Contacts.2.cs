@@ -529,6 +529,9 @@ public partial class MainWindow
                 folder.OwnerDisplayName);
             row.MyRole = folder.MyRole;
             row.EnabledOwnDeviceCount = folder.EnabledOwnDeviceCount;
+            // A folder the relay lists keeps its access management (Manage access, Share, Rename)
+            // until its access ends here.
+            row.CanManageAccess = !row.AccessEnded;
             ApplyProjectedFolderActionPolicy(row, folder.IsOwner);
             row.ActivePeopleCount = folder.People.Count(p => p.State == MembershipState.Active);
             var pendingInvitations = _outgoingInvitations.Read(folder.FolderId);
