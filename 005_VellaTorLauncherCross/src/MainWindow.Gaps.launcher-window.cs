@@ -548,7 +548,7 @@ public partial class MainWindow : Window
             StartExactFolderAgentIfSelected(folderId, entry.LocalPath, _accountGeneration.Capture());
         SaveSettings();
         RefreshFolderViewModels();
-        if (paused && _folderViewModels.FirstOrDefault(f => f.FolderId == folderId) is { } vm)
+        if (paused && FolderCard(folderId) is { } vm)
             ApplyFolderState(vm, FolderSyncState.Paused);
     }
 
