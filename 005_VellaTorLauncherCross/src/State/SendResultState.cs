@@ -49,7 +49,7 @@ namespace VellaTor.Launcher.Cross.State
             // Applied needs every folder idle, freshly reported, verified with a verification
             // time, no queued uploads, and all files done, so FilesDone 10 of FilesTotal 10 passes
             // and 9 of 10 does not.
-            if (structured.Count > 0 && structured.All(r => r.Phase == SyncPhase.Idle && r.ReportedAtUtc is not null && FolderPresentationReducer.IsStatusReportFresh(r.ReportedAtUtc, nowUtc) && r.Verified && r.LastVerifiedUtc is not null && r.QueuedUploads == 0 && r.FilesDone >= r.FilesTotal))
+            if (structured.Count > 0 && structured.All(r => r.Phase is SyncPhase.Idle or SyncPhase.Complete && r.ReportedAtUtc is not null && FolderPresentationReducer.IsStatusReportFresh(r.ReportedAtUtc, nowUtc) && r.Verified && r.LastVerifiedUtc is not null && r.QueuedUploads == 0 && r.FilesDone >= r.FilesTotal))
                 return new("applied", "idle");
             // Idle agents without a verified, complete report stay pending/idle.
             if (structured.Count > 0 && structured.All(r => r.Phase == SyncPhase.Idle)) return new("pending", "idle");
