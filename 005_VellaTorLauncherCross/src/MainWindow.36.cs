@@ -71,10 +71,10 @@ public partial class MainWindow : Window
     /// limit, usage or identity data still builds, with PaymentsMode "off" and SalesLive false.
     /// </summary>
     private sealed record MeQuotaDto(
-    long EffectiveQuotaBytes,
-    long UserStagedBytes,
-    long UserShareLinkBytes,
-    long UserUsedBytes,
+    [property: System.Text.Json.Serialization.JsonPropertyName("quotaBytes")] long EffectiveQuotaBytes,
+    [property: System.Text.Json.Serialization.JsonPropertyName("stagedBytes")] long UserStagedBytes,
+    [property: System.Text.Json.Serialization.JsonPropertyName("shareLinkBytes")] long UserShareLinkBytes,
+    [property: System.Text.Json.Serialization.JsonPropertyName("usedBytes")] long UserUsedBytes,
     long AvailableBytes,
     string? Plan = null,
     [property: System.Text.Json.Serialization.JsonPropertyName("paidCheckoutEnabled")] bool SalesLive = false,

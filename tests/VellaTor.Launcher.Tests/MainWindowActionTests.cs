@@ -1051,6 +1051,28 @@ public sealed class MainWindowActionTests
         Assert.Equal(AccountKey.SizeBytes, AccountKeyEnvelope.Unwrap(sealedKey, laptopKey, userId, 1, "dev-laptop0001").AsSpan().Length);
     });
 
+    [AvaloniaFact]
+    public async Task Home_s_usage_card_reads_the_account_s_used_and_total_bytes_from_the_relay_and_rises_after_a_file_syncs() => await InWindowAsync(async (window, settings, server) =>
+    {
+        await SignInAsync(window, settings, server, "dana@example.com");
+        var starter = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "VellaTor");
+        await UntilAsync(() => AgentRunsIn(starter), () => "the starter folder's agent");
+        var bytes = new byte[16 << 20];
+        Random.Shared.NextBytes(bytes);
+        await File.WriteAllBytesAsync(Path.Combine(starter, "big.bin"), bytes);
+
+        // Once the file is staged on the relay, the card reads /me/quota's used and total bytes and their percentage.
+        using var account = new HttpClient { BaseAddress = new Uri(server.Url) };
+        account.DefaultRequestHeaders.Authorization = new("Bearer", new AuthTokenService(settings).GetAccountAccessTokenForRelay(server.Url));
+        JsonElement quota = default;
+        await UntilServerAsync(async () => (quota = await account.GetFromJsonAsync<JsonElement>("/me/quota")).GetProperty("usedBytes").GetInt64() >= bytes.Length, "the file's bytes on the relay");
+        long used = quota.GetProperty("usedBytes").GetInt64(), total = quota.GetProperty("quotaBytes").GetInt64();
+        var expected = Loc.TF("Dash_Relay_UsageBreakdown", LauncherHelpers.FormatBytes(used), LauncherHelpers.FormatBytes(total),
+            LauncherHelpers.FormatBytes(quota.GetProperty("stagedBytes").GetInt64()), LauncherHelpers.FormatBytes(quota.GetProperty("shareLinkBytes").GetInt64()));
+        await UntilAsync(() => Named<TextBlock>(window, "RelayUsageText")!.Text == expected && Named<TextBlock>(window, "RelayUsagePercentText")!.Text == $"{used * 100.0 / total:0}%",
+            () => "the card reading " + expected + "; it reads " + Named<TextBlock>(window, "RelayUsageText")!.Text + " " + Named<TextBlock>(window, "RelayUsagePercentText")!.Text);
+    });
+
     /// <summary>
     /// Alice: another account's device (alice-1, <paramref name="aliceKey"/>) with the launcher's
     /// contact-clipboard coordinator, her key set on the relay; the window's account
