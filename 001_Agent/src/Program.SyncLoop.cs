@@ -49,7 +49,9 @@ internal partial class Program
         var rolePath = ReadEnvString("VELLATOR_FOLDER_ROLE_PATH");
         var roleText = ReadEnvString("VELLATOR_FOLDER_ROLE")
                        ?? (rolePath is null ? nameof(FolderMemberRole.Owner) : ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId));
-        static bool Publishes(string? text) => Enum.TryParse<FolderMemberRole>(text, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer;
+        // The relay names an editor "member" (its role words are member/viewer).
+        static bool Publishes(string? text) => string.Equals(text, "member", StringComparison.OrdinalIgnoreCase)
+            || Enum.TryParse<FolderMemberRole>(text, ignoreCase: true, out var role) && role != FolderMemberRole.Viewer;
         var authorized = Publishes(roleText);
         if (authorized)
             quarantine.RestoreAuthorization();

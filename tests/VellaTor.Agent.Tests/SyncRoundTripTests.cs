@@ -139,6 +139,21 @@ public class SyncRoundTripTests
     }
 
     [Fact]
+    public async Task A_member_role_from_the_relay_publishes_as_an_editor()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var folder = AgentProcess.TempDir();
+        var rolePath = Path.Combine(AgentProcess.TempDir(), "f1.role");
+        File.WriteAllText(rolePath, "{\"FolderId\":\"f1\",\"UserId\":\"u1\",\"Role\":\"member\"}");
+        File.WriteAllText(Path.Combine(folder, "from-editor.txt"), "an editor's file");
+        var env = Env(AgentProcess.TempDir());
+        env["VELLATOR_FOLDER_ROLE_PATH"] = rolePath;
+
+        using var agent = new RunningAgent(["sync", folder, server.Url, "1", ""], env);
+        await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "from-editor.txt"), "from-editor.txt on the server");
+    }
+
+    [Fact]
     public async Task An_edit_of_a_large_file_travels_as_a_delta_and_rebuilds_the_same_bytes()
     {
         await using var server = await RunningServer.StartAsync();
