@@ -516,7 +516,7 @@ public partial class MainWindow : Window
     private TextBlock ProgressTextBlock => ViewControl<TextBlock>("ProgressTextBlock");
     private TextBlock RelayUsagePercentText => ViewControl<TextBlock>("RelayUsagePercentText");
     private TextBlock RelayUsageText => ViewControl<TextBlock>("RelayUsageText");
-    private TextBlock SendStatusText => ViewControl<TextBlock>("SendStatusText");
+    private TextBlock SendStatusText => ViewControl<TextBlock>("SendProgressText");
     private TextBlock SpeedTextBlock => ViewControl<TextBlock>("SpeedTextBlock");
     private TextBlock StartButtonText => ViewControl<TextBlock>("StartButtonText");
     private TextBlock SyncStatusTextBlock => ViewControl<TextBlock>("SyncStatusTextBlock");
