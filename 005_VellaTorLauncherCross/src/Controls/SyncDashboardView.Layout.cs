@@ -75,7 +75,7 @@ public partial class SyncDashboardView
         start.Classes.Add("primary");
         actions.Children.Add(start);
         actions.Children.Add(Named(GhostButton("Dash_Stop"), "StopButton"));
-        actions.Children.Add(Named(new Button { Content = Named(new TextBlock(), "TestButtonText") }, "TestButton"));
+        actions.Children.Add(Named(new Button { Content = Named(new TextBlock { [!TextBlock.TextProperty] = TrExtension.Binding("Dash_Test") }, "TestButtonText") }, "TestButton"));
         actions.Children.Add(Named(GhostButton("Dash_Conflicts"), "ConflictsButton"));
         actions.Children.Add(Named(GhostButton("Dash_UnsyncedFiles"), "UnsyncedFilesButton"));
         actions.Children.Add(Named(GhostButton("Dash_FullScan"), "FullScanButton"));
