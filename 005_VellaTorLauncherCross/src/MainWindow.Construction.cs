@@ -310,6 +310,7 @@ public partial class MainWindow : Window
         InitializePublicIpDisplay();
         WireMomentBanners();
         WireEnterSubmit();
+        WireEscapeDismiss();
         WireQuitCommand();
         ApplyMonetizationFlags();
         LoadSettings();

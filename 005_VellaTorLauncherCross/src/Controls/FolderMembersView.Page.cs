@@ -186,9 +186,10 @@ public partial class FolderMembersView
 
     private void InlineActionsOpened(object? sender, RoutedEventArgs e)
     {
-        // The tray's visibility follows its toggle, so only the one-open-at-a-time rule is kept here.
+        // The row's tray is passed so a press inside it (Stop sync...) does not close it before the click lands.
         if (sender is ToggleButton toggle)
-            _inlineActions.Open(toggle, null);
+            _inlineActions.Open(toggle, toggle.GetVisualAncestors().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("folderRow"))
+                ?.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("inlineActions")));
     }
 
     private void InlineActionsClosed(object? sender, RoutedEventArgs e)
