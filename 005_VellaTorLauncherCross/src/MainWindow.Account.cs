@@ -108,7 +108,6 @@ public partial class MainWindow
                 SetWorking(null);
                 AppendLog("Reset account failed: " + play.Error);
                 SetStartOverStatus("Server rejected the request. Check the log.");
-                StartOverConfirmButton.IsEnabled = true;
                 return;
             }
 

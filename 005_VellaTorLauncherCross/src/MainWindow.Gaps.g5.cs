@@ -813,10 +813,10 @@ public partial class MainWindow
 
     // ----- Account reset (start over) -----
 
-    /// <summary>The status line of the reset overlay; null clears it. A busy state disables the confirm button.</summary>
+    /// <summary>Shows a working text in the reset overlay's status line; null leaves the line as it is. A busy state disables the confirm button.</summary>
     private void SetWorking(string? text, bool isBusy = false)
     {
-        SetStartOverStatus(text);
+        if (text is not null) SetStartOverStatus(text);
         if (isBusy)
             StartOverConfirmButton.IsEnabled = false;
     }

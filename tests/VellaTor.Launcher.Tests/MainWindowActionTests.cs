@@ -270,6 +270,30 @@ public sealed class MainWindowActionTests
     });
 
     [AvaloniaFact]
+    public async Task A_refused_Start_over_keeps_its_line_and_stays_disabled_until_RESET_is_typed_again() => await InWindowAsync(async (window, settings, server) =>
+    {
+        // Bob's starter folder is shared with ann, so the relay refuses the reset (409).
+        await SignInAsync(window, settings, server, "bob@example.com");
+        await server.RegisterDeviceAsync("ann", "ann-pc");
+        var bob = new AuthTokenService(settings).ReadAccountSession()!.AccessToken;
+        await UntilServerAsync(async () => settings.Raw.Folders.Count > 0 && (await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post,
+            "/folders/" + settings.Raw.Folders[0].FolderId + "/members") { Content = JsonContent.Create(new { userId = "ann" }), Headers = { { "Authorization", "Bearer " + bob } } })).IsSuccessStatusCode, "ann added to bob's folder");
+
+        window.Shell.NavigateTo("settings");
+        var settingsView = window.Shell.GetRouteView<SettingsView>("settings")!;
+        await UntilAsync(() => Buttons(settingsView, Loc.T("Settings_StartOver")).Any(), () => "Settings' Start over");
+        Click(settingsView, Loc.T("Settings_StartOver"));
+        window.FindControl<TextBox>("StartOverConfirmTextBox")!.Text = "RESET";
+        var confirm = window.FindControl<Button>("StartOverConfirmButton")!;
+        confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var status = window.FindControl<TextBlock>("StartOverStatus")!;
+        await UntilAsync(() => status.Text != "Resetting account...", () => "the reset's outcome");
+        Assert.Equal("Server rejected the request. Check the log.", status.Text);
+        Assert.True(status.IsVisible);
+        Assert.False(confirm.IsEnabled);
+    });
+
+    [AvaloniaFact]
     public async Task Sharing_a_folder_from_the_folders_page_shows_the_relay_s_invite_link_and_Copy_link_copies_it() => await InWindowAsync(async (window, settings, server) =>
     {
         await SignInAsync(window, settings, server, "dana@example.com");
