@@ -138,7 +138,7 @@ internal partial class Program
 
     /// <summary>
     /// Resets the account to a fresh start: its folders with their files and history, its
-    /// memberships, clipboard, transfers, share links and staged uploads go; the account, its
+    /// memberships, clipboard, contact key set, transfers, share links and staged uploads go; the account, its
     /// devices, sessions, contacts and billing stay (its account-key envelopes too, unless
     /// <paramref name="scrubUserRecovery"/>). Payloads that still need measuring count against
     /// <paramref name="leasedBudget"/> (more throws
@@ -224,6 +224,9 @@ internal partial class Program
         "DELETE FROM clipboard_skips WHERE event_id IN (SELECT id FROM clipboard_events WHERE user_id = @user);",
         "DELETE FROM clipboard_events WHERE user_id = @user;",
         "DELETE FROM clipboard_publish_idempotency WHERE user_id = @user;",
+        "DELETE FROM contact_clipboard_device_grants WHERE owner_user_id = @user;",
+        "DELETE FROM contact_clipboard_retired_keysets WHERE owner_user_id = @user;",
+        "DELETE FROM contact_clipboard_keysets WHERE owner_user_id = @user;",
         "DELETE FROM share_events WHERE share_link_id IN (SELECT id FROM share_links WHERE user_id = @user);",
         "DELETE FROM share_link_owner_copies WHERE link_id IN (SELECT id FROM share_links WHERE user_id = @user);",
         "DELETE FROM share_link_notes WHERE author_user_id = @user;",
@@ -263,9 +266,6 @@ internal partial class Program
         "DELETE FROM contact_relationships WHERE owner_user_id = @user OR contact_user_id = @user;",
         "DELETE FROM contact_invitations WHERE inviter_user_id = @user OR recipient_user_id = @user;",
         "DELETE FROM contact_clipboard_offers WHERE sender_user_id = @user OR recipient_user_id = @user;",
-        "DELETE FROM contact_clipboard_device_grants WHERE owner_user_id = @user;",
-        "DELETE FROM contact_clipboard_retired_keysets WHERE owner_user_id = @user;",
-        "DELETE FROM contact_clipboard_keysets WHERE owner_user_id = @user;",
         "DELETE FROM plan_daily_usage WHERE user_id = @user;",
         "DELETE FROM team_account_assignments WHERE user_id = @user;",
         "DELETE FROM team_workspace_members WHERE user_id = @user;",
