@@ -321,6 +321,9 @@ public partial class MainWindow : Window
         {
             SetUiTimersActive(true);
             _deviceRefreshTimer.Start();
+            // The folder rows' owner, role and access actions come from the account projection,
+            // read now rather than at the timer's first tick.
+            _ = PollContactProjectionAsync();
             _relayHealthTimer.Start();
             await LoadUiStateAsync();
             // The launch-time identity probe: a persisted session's device identity and account

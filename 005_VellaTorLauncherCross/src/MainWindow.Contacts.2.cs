@@ -437,6 +437,8 @@ public partial class MainWindow
         RefreshContactSendTargets(_contactStore.Current.Contacts);
         if (_contactBookView is null)
         {
+            // The folder rows read the snapshot too, before the People view was ever opened.
+            ApplyProjectionToFolderRows();
             return;
         }
         var store = _contactStore.Current;

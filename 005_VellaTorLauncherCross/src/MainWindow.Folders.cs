@@ -455,6 +455,8 @@ public partial class MainWindow
             if (!RefreshGenerationStillCurrent(generation)) return;
 
             _knownLiveServerFolderIds.Add(folderId);
+            // The new row's owner, role and access actions come from the account projection.
+            _ = PollContactProjectionAsync();
             // The key result is taken before the session is written, and is later passed to E2E
             // enablement for new folders.
             var encryptionKeyReady = EnsureFolderEncryptionKey(folderId, localPath);
