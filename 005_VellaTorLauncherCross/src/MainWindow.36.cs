@@ -83,7 +83,7 @@ public partial class MainWindow : Window
     int FounderLifetimeRemaining = 0,
     MeQuotaLimitsDto? Limits = null,
     MeQuotaUsageDto? Usage = null,
-    MeQuotaSubscriptionDto? Subscription = null,
+    [property: System.Text.Json.Serialization.JsonPropertyName("personalManagedSubscription")] MeQuotaSubscriptionDto? Subscription = null,
     string? UserId = null,
     string? AccountEmail = null,
     bool AccountIdentityIncluded = false);
