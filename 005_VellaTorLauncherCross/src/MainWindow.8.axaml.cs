@@ -529,6 +529,7 @@ public partial class MainWindow : Window
             // Folder operation states are only reapplied if the transfer context captured at the
             // start is still current; otherwise this rebind's outcome would overwrite the UI of a
             // later context.
+            lease.Dispose();
             if (IsCurrentTransferContext(operationContext))
                 ApplyFolderOperationStates();
         }
