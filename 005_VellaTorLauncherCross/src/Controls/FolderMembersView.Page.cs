@@ -65,7 +65,9 @@ public partial class FolderMembersView
     public void ReapplyFilter()
     {
         var shown = _folders.Where(Matches).ToList();
-        FoldersList.ItemsSource = shown;
+        // The same rows in the same order keep their realized rows, so an open tray stays open across refreshes.
+        if (FoldersList.ItemsSource is not IEnumerable<FolderViewModel> listed || !listed.SequenceEqual(shown))
+            FoldersList.ItemsSource = shown;
         var any = _folders.Count > 0;
         FoldersListCard.IsVisible = shown.Count > 0;
         FoldersEmptyState.IsVisible = !any;
