@@ -194,13 +194,19 @@ internal partial class Program
                     authSessionPath, authSession, allowReRegister: true, ct, force: authRefresh.TryConsume());
                 ajn(httpClient, authSession.AccessToken);
                 session.authSession = authSession;
-                // A role the launcher hands over later (its role file) lifts reader mode.
-                if (!authorized && rolePath is not null
-                    && Publishes(ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId)))
+                // A role the launcher hands over later (its role file) lifts reader mode; a lowered one turns it on again.
+                var handedRole = rolePath is null ? null : ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId);
+                if (!authorized && Publishes(handedRole))
                 {
                     authorized = true;
                     quarantine.RestoreAuthorization();
                     Console.WriteLine("[sync][READER] Folder role arrived: local changes are published.");
+                }
+                else if (authorized && handedRole is not null && !Publishes(handedRole))
+                {
+                    authorized = false;
+                    quarantine.EnterUnauthorized();
+                    Console.WriteLine($"[sync][READER] Folder role {handedRole}: local changes are held, not uploaded.");
                 }
                 await PollPeerStateAsync(httpClient, serverUrl, folderId, ct);
                 await ServePreservedLocalAsync(folderPath, stateStore, localTrash, quarantine, knownHashes, gate, preservedListing, ct);

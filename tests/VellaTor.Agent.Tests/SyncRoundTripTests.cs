@@ -139,6 +139,27 @@ public class SyncRoundTripTests
     }
 
     [Fact]
+    public async Task An_editor_lowered_to_viewer_holds_his_next_file_without_a_restart()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var folder = AgentProcess.TempDir();
+        var rolePath = Path.Combine(AgentProcess.TempDir(), "f1.role");
+        void HandOver(string role) => File.WriteAllText(rolePath, $"{{\"FolderId\":\"f1\",\"UserId\":\"u1\",\"Role\":\"{role}\"}}");
+        HandOver("editor");
+        File.WriteAllText(Path.Combine(folder, "before.txt"), "an editor's file");
+        var env = Env(AgentProcess.TempDir());
+        env["VELLATOR_FOLDER_ROLE_PATH"] = rolePath;
+
+        using var agent = new RunningAgent(["sync", folder, server.Url, "1", ""], env);
+        await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "before.txt"), "before.txt on the server");
+        HandOver("viewer");
+        await Task.Delay(3000);
+        File.WriteAllText(Path.Combine(folder, "after.txt"), "held as a reader");
+        await Task.Delay(4000);
+        Assert.Null(await ServerRecordAsync(server, "after.txt"));
+    }
+
+    [Fact]
     public async Task A_member_role_from_the_relay_publishes_as_an_editor()
     {
         await using var server = await RunningServer.StartAsync();
