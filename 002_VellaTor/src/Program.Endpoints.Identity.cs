@@ -456,7 +456,7 @@ ORDER BY last_seen_utc DESC;
                     }.Where(capability => capability is not null).ToArray(),
                     clipboardEnabledUpdatedMs = row.ClipboardEnabledUpdatedMs,
                     isCurrentDevice = string.Equals(row.Id, session.DeviceId, StringComparison.Ordinal),
-                    folderKeyFailFast = !row.Revoked && blockedDeviceIds.Contains(row.Id)
+                    keyStoreBlocked = !row.Revoked && blockedDeviceIds.Contains(row.Id)
                 });
             }
             return Results.Json(new { userId = session.UserId, devices });

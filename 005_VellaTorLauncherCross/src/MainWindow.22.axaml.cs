@@ -604,10 +604,10 @@ public partial class MainWindow : Window
         // view stayed stale for the rest of the session. Bounded so those lifecycle messages
         // always flow no matter what the relay does.
         using var client = _auth.BuildBearerClient(token, TimeSpan.FromSeconds(15));
-        // The body is {"encryptBlocked": true|false}, PUT to <relay>/me/key-store-status with any
+        // The body is {"blocked": true|false}, PUT to <relay>/me/key-store-status with any
         // trailing slash on the relay removed.
         using var response = await client.PutAsJsonAsync(
-            relay.TrimEnd('/') + "/me/key-store-status", new { encryptBlocked = blocked }, ct);
+            relay.TrimEnd('/') + "/me/key-store-status", new { blocked }, ct);
         return response.StatusCode;
     }
 
