@@ -315,10 +315,11 @@ public partial class MainWindow
             if (!_accountGeneration.IsCurrent(generation)) return;
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                // NotFound/Gone proves the folder is gone from the relay (IsStaleFolderAccessOutcome):
-                // it is parked (skipped by this refresh until its recheck, its agent stopped) and
-                // painted no longer shared.
-                if (errorCode is "404" or "410")
+                // NotFound/Gone proves the folder is gone from the relay (IsStaleFolderAccessOutcome),
+                // Denied that this account's access to it is gone (left on another of its devices, or
+                // removed by the owner): it is parked (skipped by this refresh until its recheck, its
+                // agent stopped) and painted no longer shared.
+                if (errorCode is "403" or "404" or "410")
                 {
                     ParkAccessRevokedFolder(vm.FolderId);
                     return;
