@@ -117,7 +117,7 @@ public class SyncRoundTripTests
     }
 
     [Fact]
-    public async Task A_viewer_publishes_nothing_until_the_launcher_hands_over_an_editor_role()
+    public async Task A_viewer_publishes_nothing_until_the_launcher_hands_over_an_editor_role_and_holds_again_when_lowered()
     {
         await using var server = await RunningServer.StartAsync();
         var folder = AgentProcess.TempDir();
@@ -136,25 +136,11 @@ public class SyncRoundTripTests
         HandOver("editor");
         await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "draft.txt"), "draft.txt on the server");
         Assert.Contains("[sync][READER] Folder role arrived: local changes are published.", agent.Output);
-    }
 
-    [Fact]
-    public async Task An_editor_lowered_to_viewer_holds_his_next_file_without_a_restart()
-    {
-        await using var server = await RunningServer.StartAsync();
-        var folder = AgentProcess.TempDir();
-        var rolePath = Path.Combine(AgentProcess.TempDir(), "f1.role");
-        void HandOver(string role) => File.WriteAllText(rolePath, $"{{\"FolderId\":\"f1\",\"UserId\":\"u1\",\"Role\":\"{role}\"}}");
-        HandOver("editor");
-        File.WriteAllText(Path.Combine(folder, "before.txt"), "an editor's file");
-        var env = Env(AgentProcess.TempDir());
-        env["VELLATOR_FOLDER_ROLE_PATH"] = rolePath;
-
-        using var agent = new RunningAgent(["sync", folder, server.Url, "1", ""], env);
-        await agent.WaitUntilAsync(() => ServerHoldsAsync(server, "before.txt"), "before.txt on the server");
+        // Lowered again while running, the next file is held without a restart.
         HandOver("viewer");
         await Task.Delay(3000);
-        File.WriteAllText(Path.Combine(folder, "after.txt"), "held as a reader");
+        File.WriteAllText(Path.Combine(folder, "after.txt"), "held as a reader again");
         await Task.Delay(4000);
         Assert.Null(await ServerRecordAsync(server, "after.txt"));
     }
