@@ -35,7 +35,7 @@ internal static class ManualSendDeliveryMessage
         bool keyStoreBlocked)
     {
         var state = keyStoreBlocked
-            ? Loc.T("Send_ClipboardKeyStoreUnavailable")
+            ? Loc.T("Send_DeviceKeysBlocked")
             : isOnline ? Loc.T("Send_BatchWaitingDevice") : Loc.T("Main_Offline");
         var message = Compose(state, fileName, deviceName);
         var detail = !string.IsNullOrWhiteSpace(statusLabel) ? statusLabel!.Trim()
