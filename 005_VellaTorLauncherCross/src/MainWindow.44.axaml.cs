@@ -154,9 +154,9 @@ public partial class MainWindow
             _syncStopping = false;
             foreach (var folderVm in _folderViewModels)
             {
-                // Paused folders and those in certain states keep their state instead of being
-                // shown as Checking.
-                if (ShouldMarkFolderCheckingOnStart(folderVm.SyncState, folderVm.IsPaused))
+                // Paused folders, those in certain states and those not startable here keep their
+                // state instead of being shown as Checking.
+                if (ShouldMarkFolderCheckingOnStart(folderVm.SyncState, folderVm.IsPaused) && !IsFolderNotStartableHere(folderVm))
                 {
                     ApplyFolderState(folderVm, FolderSyncState.Checking);
                 }
