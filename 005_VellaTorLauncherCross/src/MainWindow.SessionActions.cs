@@ -150,7 +150,7 @@ public partial class MainWindow : Window
             // parked even if it also appears in Ready; Ready is keyed by the (id, path) pair.
             if (preparation.Rejoin.Contains(folder.LocalPath))
             {
-                ParkConfirmedGoneFolder(folder.FolderId);
+                ParkAccessRevokedFolder(folder.FolderId);
             }
             else if (preparation.Ready.ContainsKey((folder.FolderId, folder.LocalPath)))
             {
