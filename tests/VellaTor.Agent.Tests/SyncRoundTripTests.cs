@@ -139,7 +139,7 @@ public class SyncRoundTripTests
 
         // Lowered again while running, the next file is held without a restart.
         HandOver("viewer");
-        await Task.Delay(3000);
+        await agent.WaitUntilAsync(() => Task.FromResult(agent.Output.Contains("[sync][READER] Folder role viewer: local changes are held")), "the viewer role taken up");
         File.WriteAllText(Path.Combine(folder, "after.txt"), "held as a reader again");
         await Task.Delay(4000);
         Assert.Null(await ServerRecordAsync(server, "after.txt"));
