@@ -210,10 +210,11 @@ public partial class MainWindow : Window
         FolderScopeStatusText.Text = text;
         // Whitespace-only text is always hidden, even when visible is true.
         FolderScopeStatusText.IsVisible = visible && !string.IsNullOrWhiteSpace(text);
-        FolderScopeStatusText.Foreground = isError
-            && this.TryFindResource("DangerTextBrush", out var brush)
-            ? brush as IBrush
-            : null;
+        // The brush stands in the theme dictionaries, so it is looked up under the window's theme.
+        if (isError && this.TryFindResource("DangerTextBrush", ActualThemeVariant, out var brush) && brush is IBrush danger)
+            FolderScopeStatusText.Foreground = danger;
+        else
+            FolderScopeStatusText.ClearValue(TextBlock.ForegroundProperty);
         // The "muted" class and the danger brush are mutually exclusive. If the brush resource is
         // missing, the error text falls back to the default foreground.
         FolderScopeStatusText.Classes.Set("muted", !isError);

@@ -579,7 +579,7 @@ public partial class MainWindow : Window
             if (!Current()) return;
             var joinUrl = AppendWrapSecretToJoinUrl(created.Value.JoinUrl, wrapSecret ?? string.Empty);
             InviteEmailOverlay.IsVisible = false;
-            AppendUserLog($"Created an invite link to folder '{folderId}'.");
+            AppendUserLog($"Created an invite link to folder '{ResolveFolderUserFacingName(folderId)}'.");
             var dialog = new InviteDialog();
             dialog.SetGrantedRole(role);
             dialog.SetInviteData(QrCodeGenerator.GenerateQrCode(joinUrl), joinUrl, created.Value.ExpiresAtUtc,
