@@ -513,7 +513,7 @@ public partial class MainWindow
             AppendUserLog(pendingRestartText);
     }
 
-    /// <summary>Starts agents for discovered folders: one folder, or all when the request names none.</summary>
+    /// <summary>Starts agents for discovered folders: one folder, or all but access-parked ones when the request names none.</summary>
     private async Task StartAgentsForDiscoveredFoldersAsync(DiscoveredStartRequest request)
     {
         var serverUrl = (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/');
@@ -523,7 +523,7 @@ public partial class MainWindow
         var pollSeconds = int.TryParse(_settingsView.CommittedPollSeconds.Trim(), out var parsed) && parsed > 0 ? parsed : 3;
         var excludes = _settingsView.CommittedExcludePatterns.Trim();
         IReadOnlyList<FolderEntry>? candidates = string.IsNullOrWhiteSpace(request.OnlyFolderId)
-            ? null
+            ? _folders.Where(folder => !_folderRunner.IsAccessParked(folder.FolderId)).ToArray()
             : _folders.Where(folder => string.Equals(folder.FolderId, request.OnlyFolderId, StringComparison.Ordinal)).ToArray();
         if (candidates is { Count: 0 })
             return;
