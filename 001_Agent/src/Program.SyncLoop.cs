@@ -187,6 +187,7 @@ internal partial class Program
         {
             var phase = SyncPhase.InSync;
             var cause = SyncCause.None;
+            var waitingForDonorFiles = 0;
             string? blockedLine = null;
             try
             {
@@ -281,6 +282,7 @@ internal partial class Program
                         catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
                         {
                             blobMissing = ex;
+                            waitingForDonorFiles++;
                         }
                     }
                     if (blobMissing is not null)
@@ -327,7 +329,8 @@ internal partial class Program
                 if (ex.StatusCode == HttpStatusCode.Unauthorized)
                     authRefresh.Request();
                 phase = SyncPhase.Blocked;
-                cause = authFailed ? SyncCause.AuthExpired : SyncCause.ServerUnreachable;
+                // Lost payloads the relay asked a donor to restage: the wait is for the device that holds them.
+                cause = authFailed ? SyncCause.AuthExpired : waitingForDonorFiles > 0 ? SyncCause.WaitingForDonorFiles : SyncCause.ServerUnreachable;
                 blockedLine =
                     $"[sync][BLOCKED] reason={(authFailed ? "AUTH" : "SERVER_UNREACHABLE")} Sync cycle failed (HTTP {(int?)ex.StatusCode}): {LogValue.Escape(ex.Message)}";
                 // The launcher reads this line as its device's revocation (it stops the agents and signs out).
@@ -351,7 +354,7 @@ internal partial class Program
             {
                 lastSignature = signature;
                 lastStatusUtc = DateTimeOffset.UtcNow;
-                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest);
+                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest, waitingForDonorFiles);
                 if (blockedLine is not null)
                     Console.WriteLine(blockedLine);
             }
@@ -359,7 +362,7 @@ internal partial class Program
             else if (DateTimeOffset.UtcNow - lastStatusUtc >= TimeSpan.FromSeconds(30))
             {
                 lastStatusUtc = DateTimeOffset.UtcNow;
-                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest);
+                WriteLoopStatus(folderId, deviceId, phase, cause, statusSequence++, uploadQueue.CountPending(), digest, waitingForDonorFiles);
             }
             // A file seen changing uploads once it held still (two seconds): its full pass may
             // come before the next poll.
@@ -512,7 +515,7 @@ internal partial class Program
 
     /// <summary>The structured status line the launcher's SyncStatusReport reads, once per change.</summary>
     private static void WriteLoopStatus(string folderId, string deviceId, SyncPhase phase, SyncCause cause, long sequence, int queuedUploads,
-        FolderDigestResult? digest)
+        FolderDigestResult? digest, int waitingForDonorFiles)
     {
         var now = DateTimeOffset.UtcNow;
         var report = new SyncStatusReport
@@ -529,6 +532,7 @@ internal partial class Program
             Digest = digest?.Digest,
             DigestFiles = digest?.FileCount ?? 0,
             DigestBytes = digest?.TotalBytes ?? 0,
+            WaitingForDonorFiles = waitingForDonorFiles,
         };
         report = report with
         {
