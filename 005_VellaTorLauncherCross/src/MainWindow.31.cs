@@ -262,7 +262,28 @@ public partial class MainWindow : Window
                         DateTimeOffset.UtcNow,
                         requireContactKeyCustody: true)
                     : Array.Empty<OwnDeviceKeySourceCandidate>(),
-            () => RequestOwnDeviceKeyApprovalObservedAsync(true)));
+            () => RequestOwnDeviceKeyApprovalObservedAsync(true),
+            sourceDeviceId => OwnDeviceKeyGrantCode(context, joinRequestId, sourceDeviceId)));
+    }
+
+    /// <summary>The security code of the grant transcript the chosen source device shows for this
+    /// request and checks its Allow against (the same code this device compares once the grant
+    /// arrives), from the source's id and E2E key in the roster; null when it cannot be worked out.</summary>
+    private string? OwnDeviceKeyGrantCode(OwnDeviceKeyContext context, string? joinRequestId, string sourceDeviceId)
+    {
+        var source = _accountRosterSnapshot.FirstOrDefault(d => string.Equals(d.DeviceId, sourceDeviceId, StringComparison.Ordinal));
+        if (!Guid.TryParse(joinRequestId, out var id) || string.IsNullOrWhiteSpace(source?.E2ePublicKey))
+            return null;
+        try
+        {
+            return VellaTor.Core.Crypto.ContactClipboardDeviceGrantTranscript.Create(
+                context.Server, id, context.Participant, context.Device, context.E2eKey,
+                source.DeviceId, source.E2ePublicKey).SecurityCode();
+        }
+        catch (Exception ex) when (ex is FormatException or System.Security.Cryptography.CryptographicException)
+        {
+            return null;
+        }
     }
 
     /// <summary>Parks this run's code-dialog consent until the launcher window

@@ -61,6 +61,8 @@ internal sealed partial class OwnDeviceKeyCodeWindow
        private readonly global::Avalonia.Controls.TextBlock _footnote;
        private Func<string>? _deviceName;
        private Func<IReadOnlyList<OwnDeviceKeySourceCandidate>>? _sourceCandidates;
+       private Func<string, string?>? _sourceCode;
+       private readonly string _code;
        private IReadOnlyList<OwnDeviceKeySourceCandidate> _currentCandidates = Array.Empty<OwnDeviceKeySourceCandidate>();
        private string? _selectedSourceDeviceId;
        private bool _suppressSelectionChange;
@@ -74,13 +76,15 @@ internal sealed partial class OwnDeviceKeyCodeWindow
        public OwnDeviceKeyCodeWindow(Window owner, string code, Func<string>? deviceName,
                                                            Action? recover = null,
                                                            Func<IReadOnlyList<OwnDeviceKeySourceCandidate>>? sourceCandidates = null,
-                                                           Func<Task>? checkStatus = null)
+                                                           Func<Task>? checkStatus = null,
+                                                           Func<string, string?>? sourceCode = null)
               : this(owner, Loc.T("OwnDeviceKey_RequestTitle"),
                         Loc.TF("OwnDeviceKey_Body", deviceName!()), code,
                      Loc.T("OwnDeviceKey_NoOtherDevice"), Loc.T("Main_Close"))
               {
                      _deviceName = deviceName;
                      _sourceCandidates = sourceCandidates;
+                     _sourceCode = sourceCode;
                      // The close button sits in the right-aligned actions row, so extra buttons go
                      // into that same row ahead of it.
                      var stack = (StackPanel)((Panel)_close.Parent);
@@ -139,10 +143,11 @@ internal sealed partial class OwnDeviceKeyCodeWindow
               }
 
        /// <summary>
-       /// Ordinal comparison, so codes must match exactly, including case.
+       /// Compares the code the window was opened for (the shown code follows the chosen source
+       /// device). Ordinal comparison, so codes must match exactly, including case.
        /// </summary>
        internal bool MatchesCode(string code)
-              => string.Equals(CodeText.Text, code, StringComparison.Ordinal);
+              => string.Equals(_code, code, StringComparison.Ordinal);
 
 
        internal string? SelectedSourceDeviceId => _selectedSourceDeviceId;
@@ -258,12 +263,15 @@ internal sealed partial class OwnDeviceKeyCodeWindow
                      selected.DeviceName,
                      OwnDeviceKeySourceCandidate.FormatPlatform(selected.Platform),
                      _deviceName());
+              // The code the chosen device will show for this request, where it can be worked out.
+              if (_sourceCode is not null) CodeText.Text = _sourceCode(selected.DeviceId) ?? _code;
        }
 
        public OwnDeviceKeyCodeWindow(Window owner, string title, string body,
                                                            string code, string footnote, string closeLabel)
        {
               _owner = owner;
+              _code = code;
               Window = new Window { Title = title, Width = WindowWidth,
                      SizeToContent = SizeToContent.Height, CanResize = false,
                      WindowStartupLocation = WindowStartupLocation.CenterOwner };
