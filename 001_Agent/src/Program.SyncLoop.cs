@@ -341,7 +341,8 @@ internal partial class Program
                                            or System.Text.Json.JsonException or TaskCanceledException)
             {
                 phase = SyncPhase.Degraded;
-                cause = SyncCause.Unknown;
+                // An encrypted download held until another device sends this folder's key: the wait is for that key.
+                cause = ex is FolderKeyUnavailableForDownloadException ? SyncCause.FolderKeyUnavailable : SyncCause.Unknown;
                 Console.WriteLine($"[sync] Sync cycle failed; retrying next cycle: {ex.GetType().Name}: {LogValue.Escape(ex.Message)}");
             }
 
