@@ -648,6 +648,9 @@ namespace VellaTor.Launcher.Cross
                 .GetSubscriptionsAsync(accessToken, folderId, TimeSpan.FromSeconds(8));
             if (outcome != SubscriptionOutcome.Ok || sub == null)
                 return false;
+            // The list just read is kept, so a folder added back here is not shown from an older
+            // list that had this device turned off.
+            StoreFolderSubscriptionSnapshot(folderId, sub);
 
             // The device must be listed and enabled; a failed or empty subscription lookup counts
             // as not enabled, so the folder is skipped.

@@ -334,6 +334,15 @@ public partial class MainWindow
                     _ => "not measured",
                 };
                 PublishMeasuredSubscriptionState(vm, subs, reason);
+                // Turned off for this device on another device: the folder stops here as "Stop
+                // syncing here" stops it (saved with this pass's removals); the folder discovery
+                // adds it back once a device turns it on again.
+                if (subs?.Devices.Any(device => !device.Enabled && string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)) == true
+                    && IsFolderConfigured(vm.FolderId))
+                {
+                    RemoveFolderAndQueuePersistence(vm.FolderId);
+                    return;
+                }
                 // Suppressed folders have any orphan banner removed instead of being re-evaluated.
                 if (_orphanedFolderBannerSuppressed.Contains(vm.FolderId))
                     ClearBannerFromCard(vm.FolderId);
