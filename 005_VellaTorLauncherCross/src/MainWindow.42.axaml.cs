@@ -176,7 +176,11 @@ public partial class MainWindow
                         var session = _auth.ReadAccountSession();
                         if (session != null)
                         {
-                            SeedFoldersWithSession(session);
+                            // Access-parked folders are left out, as in the full pass below: seeding
+                            // one would unpark it and start its agent against the relay's 403s.
+                            SeedFoldersWithSession(session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken, session.RefreshTokenExpiresAtUtc,
+                                session.DeviceId, allowAccountLinkRehome: false, accountLinkRehomeFolderIds: null, serverUrl: session.ServerUrl,
+                                scope: _folders.Where(folder => !_folderRunner.IsAccessParked(folder.FolderId)).ToArray());
                         }
                         StartAgentsForDiscoveredFolders(accessToken, null);
                     }
