@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -217,6 +218,13 @@ public partial class MainWindow : Window
                 && nowUtc >= unprovenSince + InitialSyncWatchdog.DefaultStallWindow)
             {
                 ApplyFolderState(folder, FolderSyncState.InitialSyncStalled);
+            }
+            else if (folder.AccessEnded
+                && _lastDiagnosisSnapshotByFolder.GetValueOrDefault(folderId)?.LocalCondition == FolderStatusLocalCondition.AccessRevoked)
+            {
+                // A revoked row is repainted whole, as on a language change: its row kind alone
+                // does not carry the revoked condition and would project Status unknown.
+                PaintAccessRevoked(folder);
             }
             else
             {
