@@ -92,11 +92,12 @@ internal partial class Program
                     donated.Add(item);
             }
             // A forced restage uploads only a file that held still for the stability window (two
-            // seconds): the first pass observes each file, the second one uploads what waited.
+            // seconds): the first pass observes each file, the second one, a little past the window
+            // (a timer may fire a moment early), uploads what waited.
             for (var pass = 0; pass < 2 && donated.Count > 0; pass++)
             {
                 if (pass > 0)
-                    await Task.Delay(TimeSpan.FromSeconds(2), ct);
+                    await Task.Delay(TimeSpan.FromSeconds(2.5), ct);
                 foreach (var item in donated.ToList())
                 {
                     await UploadFile(Path.Combine(folderPath, item.RelativePath), httpClient, serverUrl, folderPath, pathLocks, ct,
