@@ -2144,6 +2144,11 @@ internal sealed partial class ContactClipboardCoordinator
 
         using var keySet = loaded.KeySet;
         var localPublic = keySet.ExportPublic();
+        // A current relay key set other than this device's (which a device awaiting a grant keeps
+        // for the grant's import) stays locked: this device still needs another device's approval.
+        if (directory.Succeeded && string.Equals(directory.Value.State, "current", StringComparison.Ordinal)
+            && !PublicKeysMatch(directory, localPublic))
+            return (null, null, DeviceKeyApprovalRequired);
         // Legacy recovery is discharged only when the relay serves this exact key set as current.
         if (MatchesCurrent(directory, localPublic))
         {
