@@ -343,6 +343,10 @@ namespace VellaTor.Launcher.Cross
                     // A declined confirmation is a decision: the same code is not re-shown
                     // automatically. A user-initiated request escapes this.
                     _ownDeviceKeySession.ConfirmDeclinedId = record.JoinRequestId;
+                    // The refusal is reported to the relay as this device's code mismatch: the
+                    // grant is retired, the request denied, and the approver's watch reads it.
+                    await new InviteService(context.Server, string.Empty, AppendLog).DenyJoinRequestAsync(
+                        record.JoinRequestId, context.Token, CancellationToken.None, "code_mismatch");
                     Telemetry.CaptureNotice("The user did not confirm the code of the key set "
                         + "another device sealed for this device.", "contact-clipboard",
                         "own-device-key-grant-not-confirmed");
