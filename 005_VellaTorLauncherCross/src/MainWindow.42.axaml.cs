@@ -154,10 +154,10 @@ public partial class MainWindow
                         // The resting state follows this device's server-side flag: enabled means
                         // Synced, disabled means Paused.
                         PersistFolderRestingStateIfChanged(folderId, thisDevice.Enabled ? FolderSyncState.Synced : FolderSyncState.Paused);
-                        // Turned off here, the folder stops on this device as "Stop syncing here"
-                        // stops it; turned on again, it is added back below.
-                        if (!thisDevice.Enabled && IsFolderConfigured(folderId))
-                            await RemoveFolderByIdAsync(folderId);
+                        // Turned off here, the folder pauses on this device, its entry and path kept;
+                        // turned on again, it resumes in place.
+                        if (changes.Any(change => string.Equals(change.DeviceId, thisDevice.DeviceId, StringComparison.Ordinal)))
+                            SetFolderPaused(folderId, !thisDevice.Enabled);
                     }
 
                     if (subscriptions.Devices.Any(device => device.Enabled

@@ -191,7 +191,9 @@ public partial class MainWindow
         var foldersToPoll = _folderViewModels.ToList()
             .Where(f =>
             {
-                if (IsFolderExcludedFromThisDevice(f.FolderId)) return false;
+                // A folder kept here while this device is off is still read, so a tick on another
+                // device resumes it.
+                if (IsFolderExcludedFromThisDevice(f.FolderId) && !IsFolderConfigured(f.FolderId)) return false;
                 if (!f.IsOwner && !f.HasLocalBinding) return false; // discovered shares the user never joined: nothing to check
                 if (_folderScrubMutates.Contains(f.FolderId)) return false;
                 // A gone-parked folder is skipped until its deadline. Once the deadline has
@@ -333,16 +335,16 @@ public partial class MainWindow
                     SubscriptionOutcome.HttpFailed => $"no listing; HTTP {(string.IsNullOrWhiteSpace(errorCode) ? "failure" : errorCode)}",
                     _ => "not measured",
                 };
+                var wasOff = IsFolderExcludedFromThisDevice(vm.FolderId);
                 PublishMeasuredSubscriptionState(vm, subs, reason);
-                // Turned off for this device on another device: the folder stops here as "Stop
-                // syncing here" stops it (saved with this pass's removals); the folder discovery
-                // adds it back once a device turns it on again.
-                if (subs?.Devices.Any(device => !device.Enabled && string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)) == true
-                    && IsFolderConfigured(vm.FolderId))
-                {
-                    RemoveFolderAndQueuePersistence(vm.FolderId);
-                    return;
-                }
+                // This device turned off or on again on another device: the folder pauses here,
+                // its entry and path kept, or resumes in place.
+                var self = subs?.Devices.FirstOrDefault(device => string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase));
+                if (self is not null && self.Enabled == wasOff)
+                    SetFolderPaused(vm.FolderId, !self.Enabled);
+                // Kept paused while off, it reads as not synced here, also after a restart.
+                if (vm.SyncState != FolderSyncState.NotSyncedHere)
+                    TryPaintExcludedFolder(vm);
                 // Suppressed folders have any orphan banner removed instead of being re-evaluated.
                 if (_orphanedFolderBannerSuppressed.Contains(vm.FolderId))
                     ClearBannerFromCard(vm.FolderId);
