@@ -152,12 +152,15 @@ public partial class MainWindow
                     if (thisDevice != null)
                     {
                         // The resting state follows this device's server-side flag: enabled means
-                        // Synced, disabled means Paused.
-                        PersistFolderRestingStateIfChanged(folderId, thisDevice.Enabled ? FolderSyncState.Synced : FolderSyncState.Paused);
+                        // Synced, disabled means NotSyncedHere, kept over a restart.
+                        PersistFolderRestingStateIfChanged(folderId, thisDevice.Enabled ? FolderSyncState.Synced : FolderSyncState.NotSyncedHere);
                         // Turned off here, the folder pauses on this device, its entry and path kept;
                         // turned on again, it resumes in place.
                         if (changes.Any(change => string.Equals(change.DeviceId, thisDevice.DeviceId, StringComparison.Ordinal)))
+                        {
+                            _folderRunner.SetSubscriptionDisabled(folderId, !thisDevice.Enabled);
                             SetFolderPaused(folderId, !thisDevice.Enabled);
+                        }
                     }
 
                     if (subscriptions.Devices.Any(device => device.Enabled

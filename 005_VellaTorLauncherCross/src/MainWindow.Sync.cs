@@ -338,10 +338,15 @@ public partial class MainWindow
                 var wasOff = IsFolderExcludedFromThisDevice(vm.FolderId);
                 PublishMeasuredSubscriptionState(vm, subs, reason);
                 // This device turned off or on again on another device: the folder pauses here,
-                // its entry and path kept, or resumes in place.
+                // its entry and path kept, or resumes in place. The stored NotSyncedHere resting
+                // state tells "was off" on the first poll after a restart.
                 var self = subs?.Devices.FirstOrDefault(device => string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase));
                 if (self is not null && self.Enabled == wasOff)
+                {
+                    PersistFolderRestingStateIfChanged(vm.FolderId, self.Enabled ? FolderSyncState.Synced : FolderSyncState.NotSyncedHere);
+                    _folderRunner.SetSubscriptionDisabled(vm.FolderId, !self.Enabled);
                     SetFolderPaused(vm.FolderId, !self.Enabled);
+                }
                 // Kept paused while off, it reads as not synced here, also after a restart.
                 if (vm.SyncState != FolderSyncState.NotSyncedHere)
                     TryPaintExcludedFolder(vm);
