@@ -548,8 +548,9 @@ public partial class MainWindow : Window
             StartExactFolderAgentIfSelected(folderId, entry.LocalPath, _accountGeneration.Capture());
         SaveSettings();
         RefreshFolderViewModels();
-        if (paused && FolderCard(folderId) is { } vm)
-            ApplyFolderState(vm, FolderSyncState.Paused);
+        // Resumed, a row left reading Not synced here (which agent statuses do not repaint) checks again.
+        if (FolderCard(folderId) is { } vm && (paused || vm.SyncState == FolderSyncState.NotSyncedHere))
+            ApplyFolderState(vm, paused ? FolderSyncState.Paused : FolderSyncState.Checking);
     }
 
     /// <summary>The name this device shows for itself (its own name, else the machine name).</summary>
