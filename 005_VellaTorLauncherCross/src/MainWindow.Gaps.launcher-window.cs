@@ -533,12 +533,13 @@ public partial class MainWindow : Window
         RemoveFolderOwnerText.Text = ownedByOther ? VellaTor.Core.Localization.Loc.TF("Main_RemoveFolderOwnedBy", access!.OwnerDisplayName) : string.Empty;
     }
 
-    /// <summary>Pauses or resumes one folder: the saved entry, the runner and its agent.</summary>
+    /// <summary>Pauses or resumes one folder: the saved entry, the runner and its agent. A folder
+    /// this device is off for stays paused until it is turned on again here.</summary>
     private void SetFolderPaused(string? folderId, bool paused)
     {
         if (_isClosing || string.IsNullOrWhiteSpace(folderId)) return;
         var index = _folders.FindIndex(f => string.Equals(f.FolderId, folderId, StringComparison.Ordinal));
-        if (index < 0 || _folders[index].Paused == paused) return;
+        if (index < 0 || _folders[index].Paused == paused || !paused && IsFolderExcludedFromThisDevice(folderId)) return;
         var entry = _folders[index] with { Paused = paused };
         _folders[index] = entry;
         _folderRunner.SetPaused(folderId, paused);
