@@ -378,7 +378,6 @@ internal partial class Program
                         // way.
                         if (!IsCurrentGeneration())
                         {
-                            DiscardQueuedUpload(entry, removeConflictCandidate: false);
                             return null;
                         }
 
