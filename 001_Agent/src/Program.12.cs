@@ -952,10 +952,12 @@ internal partial class Program
                             excludePatterns,
                             shutdown.cts.Token,
                             verboseWatcherLogs);
+                        contentReadSucceeded =
+                            LocalSyncReadFailures.TryConsumeSuccess(e.FullPath);
                     }
                     catch (Exception exception) when (ShouldSuppressRenameReconcileFailure(e.FullPath, exception))
                     {
-                        // Unlike the create path, the success mark is consumed only when a handled
+                        // As in the create path, the success mark is also consumed when a handled
                         // exception occurs.
                         contentReadSucceeded =
                             LocalSyncReadFailures.TryConsumeSuccess(e.FullPath);
