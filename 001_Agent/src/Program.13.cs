@@ -578,7 +578,7 @@ internal partial class Program
                 observation.Observation,
                 drainScope.runScope.remoteDirectoryRetirementEffects,
                 GetRetirementCaptureGenerationAsync().GetAwaiter().GetResult()) &&
-                !Directory.Exists(Path.GetDirectoryName(physicalSource));
+                !Directory.Exists(physicalSource);
         }
     }
 
