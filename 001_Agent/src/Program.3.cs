@@ -114,7 +114,7 @@ partial class Program
             scanDrainOwnership,
             entry => RemoveSteadySignature(
                 entry.ObjectPath,
-                Path.Combine(rootFolder, ".vellator", "signatures"),
+                (rootFolder ?? RootFolderForObjectPath(entry.ObjectPath)) is { } root ? DeltaSignatureWriter.FolderSignaturesRoot(root) : string.Empty,
                 entry.RelativePath),
             onUploadSucceeded);
 
