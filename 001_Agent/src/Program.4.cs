@@ -102,7 +102,7 @@ internal static async Task<ServerFileRecord?> UploadFileAsync(string serverUrl, 
                     temporaryDeltaSignaturePath,
                     deltaResult.Value.ContentHash,
                     deltaSize,
-                    isDelta: false,
+                    isDelta: true,
                     cancellationToken);
                 if (deltaSnapshot is null)
                 {
@@ -623,7 +623,7 @@ internal static bool HandleUploadQuotaRefusal(
 /// Handles an upload HTTP 413. When the relay's size verdict is present, the
 /// limit is learned and the entry is rejected against it. Any other 413 came
 /// from a hop in front of the relay: it is logged, recorded as an unattributed
-/// refusal and the entry is dead-lettered. `route` names the request shape in
+/// refusal and the entry stays queued. `route` names the request shape in
 /// the log line and the notice.
 /// </summary>
 internal static bool HandleUploadLimitRefusal(
@@ -667,7 +667,6 @@ internal static bool HandleUploadLimitRefusal(
             tags: new[] { "sync-upload-413-unattributed" });
     }
 
-    DeadLetterUploadEntry(entry, true);
     return true;
 }
 
