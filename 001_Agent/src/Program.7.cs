@@ -267,7 +267,7 @@ internal partial class Program
                 {
                     pendingLocalRenameEchoes.Commit(oldRelative, newRelative, committedVersion);
                     // Bookkeeping is carried to the new path only when the source had a last
-                    // synced hash. Otherwise only the old path's version is recorded.
+                    // synced hash. Otherwise both paths get the committed version without a hash.
                     if (!string.IsNullOrWhiteSpace(sourceStateBeforeRename?.LastSyncedHash))
                     {
                         var coordination = CommittedScanRenameBookkeeper.Apply(
@@ -288,6 +288,7 @@ internal partial class Program
                     else
                     {
                         stateStore.Upsert(oldRelative, committedVersion);
+                        stateStore.Upsert(newRelative, committedVersion);
                     }
                 }
                 else
