@@ -210,7 +210,7 @@ public static class LifecycleDiagnostic
             // prints on its own.
             TimeSpan? writtenAge = nowUtc is not null && hasWrittenAt ? nowUtc.Value - status.WrittenAtUtc : null;
             builder.AppendLine($"  status written at   : {(hasWrittenAt ? $"{status.WrittenAtUtc:O}" + (writtenAge is null ? string.Empty : $" ({FormatAge(writtenAge.Value)})") : "(unrecorded — status file is truncated or predates this field)")}");
-            if (status.Bindings.Count == 0)
+            if (status.Bindings is null || status.Bindings.Count == 0)
             {
                 builder.AppendLine("  bindings            : (none)");
             }
