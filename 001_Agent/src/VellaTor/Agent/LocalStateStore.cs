@@ -1159,7 +1159,7 @@ DELETE FROM file_state WHERE $hash IS NOT NULL AND relative_path = $path COLLATE
                 command.Parameters.Add("$prefix", SqliteType.Text).Value = prefix;
                 command.Parameters.Add("$upper", SqliteType.Text).Value = prefix[..^1] + '0';
             }
-            command.Parameters.Add("$after", SqliteType.Text).Value = after;
+            command.Parameters.Add("$after", SqliteType.Text).Value = after ?? string.Empty;
             // Page size is clamped to the range 1 to 128. Keyset paging resumes strictly after the
             // last path returned.
             command.Parameters.Add("$limit", SqliteType.Integer).Value = Math.Clamp(limit, 1, 128);
@@ -1187,7 +1187,7 @@ DELETE FROM file_state WHERE $hash IS NOT NULL AND relative_path = $path COLLATE
             var escaped = prefix.Replace("~", "~~", StringComparison.Ordinal)
                 .Replace("%", "~%", StringComparison.Ordinal).Replace("_", "~_", StringComparison.Ordinal);
             command.Parameters.Add("$prefix", SqliteType.Text).Value = escaped + "%";
-            command.Parameters.Add("$after", SqliteType.Text).Value = after;
+            command.Parameters.Add("$after", SqliteType.Text).Value = after ?? string.Empty;
             command.Parameters.Add("$limit", SqliteType.Integer).Value = Math.Clamp(limit, 1, 128);
             using var reader = command.ExecuteReader();
             var entries = new List<LocalStateEntry>();
