@@ -105,7 +105,7 @@ internal static class PeerSyncProgressParser
         value = 0;
         if (!root.TryGetProperty(property, out var candidate)) return !required;
         // Fractions, negatives and values above Int32.MaxValue are all rejected, not clamped.
-        return candidate.TryGetInt32(out value) && value >= 0;
+        return candidate.ValueKind == JsonValueKind.Number && candidate.TryGetInt32(out value) && value >= 0;
     }
 
     private static bool TryReadNonNegativeInt64(JsonElement root, string property, out long value)
@@ -113,6 +113,6 @@ internal static class PeerSyncProgressParser
         value = 0;
         // The int64 reader has no required flag; a missing field always passes as zero.
         return !root.TryGetProperty(property, out var candidate) ||
-               candidate.TryGetInt64(out value) && value >= 0;
+               candidate.ValueKind == JsonValueKind.Number && candidate.TryGetInt64(out value) && value >= 0;
     }
 }
