@@ -272,7 +272,8 @@ internal sealed class RenameObservationPump<T> : IRenameObservationBarrier, IDis
             // This is a snapshot, so losses recorded during the rescan stay above it and trigger
             // another rescan later.
             sequence = _lost;
-            if (sequence <= _reconciled)
+            // Retained observations are committed first; the rescan waits for an empty queue.
+            if (sequence <= _reconciled || _queued != 0)
                 return;
             // Requests made with announce false rescan without the overflow notice.
             announce = _announcedLost > _reconciled;
