@@ -43,11 +43,11 @@ internal static class UnixRootedMutation
     private const int ErrorInputOutput = 5;
     private const int ErrorOutOfMemory = 12;
     /// <summary>
-    /// On Linux the O_NOFOLLOW and O_DIRECTORY bits differ by architecture; x86 and x64 use one
-    /// layout and other architectures use the generic one, so this choice must match the running
-    /// process.
+    /// On Linux the O_NOFOLLOW and O_DIRECTORY bits differ by architecture; ARM and PowerPC use
+    /// their own layout and other architectures, x86 and x64 included, share the common one, so
+    /// this choice must match the running process.
     /// </summary>
-    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is Architecture.X86 or Architecture.X64;
+    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
 
     [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags, int mode);
     [DllImport("libc", SetLastError = true)] private static extern int openat(int directoryFd, string path, int flags, int mode);
