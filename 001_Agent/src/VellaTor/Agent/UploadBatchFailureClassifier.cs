@@ -8,8 +8,8 @@ internal static class UploadBatchFailureClassifier
 {
     /// <summary>
     /// True when the folder pass should stop and retry on the next interval: the failure is a
-    /// task cancellation.
+    /// cancellation or an HTTP request failure of the whole batch.
     /// </summary>
     public static bool ShouldDeferFolderPass(Exception ex)
-        => ex is TaskCanceledException;
+        => ex is OperationCanceledException or System.Net.Http.HttpRequestException;
 }
