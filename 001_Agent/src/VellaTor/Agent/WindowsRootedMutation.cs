@@ -277,7 +277,7 @@ internal static class WindowsRootedMutation
                 {
                     // Quarantining the candidate under the failed name is tried first, and
                     // deletion is the fallback. Either one removes it from the target name.
-                    if(TryRenameHandle(temp,recovery,failedName,primary,"provisional candidate quarantine") == 1 || TryDeleteHandle(temp,primary,"provisional candidate delete"))candidateAtTarget=false;
+                    if(temp!=null && (TryRenameHandle(temp,recovery,failedName,primary,"provisional candidate quarantine") == 1 || TryDeleteHandle(temp,primary,"provisional candidate delete")))candidateAtTarget=false;
                     // After 8 failed cleanup attempts, and only when an original was moved aside,
                     // the preserved file is renamed over the target with replace enabled. This
                     // restores the original in one step in place of the visible candidate. The
@@ -557,14 +557,15 @@ internal static class WindowsRootedMutation
         // name at 20. For the name "a.txt" the length is 10 and the buffer is 30 bytes. The rename
         // target is resolved relative to targetDirectory, so the target name is never looked up as
         // a full path.
-        var buffer=Marshal.AllocHGlobal(20+name.Length);
+        var length=Math.Max(24,20+name.Length);
+        var buffer=Marshal.AllocHGlobal(length);
         try
         {
             Marshal.WriteInt32(buffer,0,replaceIfExists?1:0);
             Marshal.WriteIntPtr(buffer,8,targetDirectory.Handle.DangerousGetHandle());
             Marshal.WriteInt32(buffer,16,name.Length);
             Marshal.Copy(name,0,IntPtr.Add(buffer,20),name.Length);
-            var status=NtSetInformationFile(source,out _,buffer,(uint)(20+name.Length),FileRenameInformation);
+            var status=NtSetInformationFile(source,out _,buffer,(uint)length,FileRenameInformation);
             if(status<0)
             {
                 var win32=(int)RtlNtStatusToDosError(status);
