@@ -358,9 +358,7 @@ WHERE status = 'staged';
                     reason);
             }
 
-            if (disposition is not (
-                DurableNamedPayloadBlobCleanupDisposition.Missing or
-                DurableNamedPayloadBlobCleanupDisposition.CleanupPending))
+            if (disposition is not DurableNamedPayloadBlobCleanupDisposition.CleanupPending)
             {
                 // Another writer still uses the blob, so deleting it would break that upload;
                 // cleanup is left to a later pass.
