@@ -100,7 +100,7 @@ internal partial class Program
                 INNER JOIN file_labels l ON l.file_record_id = f.id
                 WHERE l.label = 'weekly'
                   AND f.latest_version IS NOT NULL
-                  AND f.latest_version < f.version
+                  AND f.version < f.latest_version
                   AND COALESCE(NULLIF(TRIM(f.device_uuid), ''), '') <> ''
                   AND f.update_state = 'committed'
                   AND EXISTS (SELECT 1 FROM checkpoints c WHERE c.file_record_id = f.id AND c.version = f.version AND c.upload_state = 'committed')
