@@ -467,7 +467,7 @@ WHERE session_id = @session_id
         {
             if (await reader.ReadAsync())
             {
-                reservationUserId = string.IsNullOrWhiteSpace(reader.GetString(2))
+                reservationUserId = reader.IsDBNull(2) || string.IsNullOrWhiteSpace(reader.GetString(2))
                     ? "anonymous-relay"
                     : reader.GetString(2);
                 // Negative stored sizes are clamped to zero so the known footprint passed on is
