@@ -551,7 +551,7 @@ internal partial class Program
             sessionId = session.SessionId, operationId = session.OperationId, relativePath = session.RelativePath,
             originalFileName = session.OriginalFileName, contentHash = session.ContentHash, sizeBytes = session.SizeBytes,
             chunkSizeBytes = session.ChunkSizeBytes, totalChunks = session.TotalChunks, receivedChunks = chunks.Count,
-            missingChunks = chunks.Select(x => x.ChunkIndex).Order().ToArray(), state = session.State.ToString().ToLowerInvariant(),
+            missingChunks = Enumerable.Range(0, session.TotalChunks).Except(chunks.Select(x => x.ChunkIndex)).ToArray(), state = session.State.ToString().ToLowerInvariant(),
             fileRecordId = session.FileRecordId, createdAt = session.CreatedAtUtc, updatedAt = session.UpdatedAtUtc,
             transferType = session.TransferType, baseBlobHash = session.BaseBlobHash, fullSizeBytes = session.FullSizeBytes
         };
