@@ -144,7 +144,7 @@ try
                         });
                     }
 
-                    return RateLimitPartition.GetFixedWindowLimiter("strict-client", _ => new FixedWindowRateLimiterOptions
+                    return RateLimitPartition.GetFixedWindowLimiter($"strict-client:{context.Request.Headers["X-TB-Cert-Fp"]}", _ => new FixedWindowRateLimiterOptions
                     {
                         PermitLimit = 240,
                         Window = TimeSpan.FromMinutes(1),
@@ -173,7 +173,7 @@ try
                     // With QueueLimit 0, a stream request beyond the concurrency cap is rejected
                     // at once with 429 instead of waiting. QueueProcessingOrder then has no
                     // effect.
-                    return RateLimitPartition.GetConcurrencyLimiter("download-stream", _ => new ConcurrencyLimiterOptions
+                    return RateLimitPartition.GetConcurrencyLimiter($"download-stream:{context.Request.Headers["X-TB-Cert-Fp"]}", _ => new ConcurrencyLimiterOptions
                     {
                         PermitLimit = SyncPolicy.DownloadStreamMaxConcurrentPerClient,
                         QueueLimit = 0,
