@@ -174,12 +174,12 @@ WHERE id = @device_id;";
         {
             var read = connection.CreateCommand();
             read.Transaction = transaction;
-            read.CommandText = @"SELECT pd.user_id, pb.blob_hash,
+            read.CommandText = @"SELECT pb.user_id, pb.blob_hash,
        CASE WHEN s.blob_hash IS NULL THEN 1 ELSE 0 END AS is_missing,
-       CASE WHEN s.blob_hash IS NOT NULL THEN 1 ELSE 0 END AS is_phantom
+       CASE WHEN s.blob_hash IS NOT NULL AND pb.blob_hash IS NULL THEN 1 ELSE 0 END AS is_phantom
 FROM publish_backup_plan pb
-LEFT JOIN blob_store s ON s.user_id = pd.user_id AND s.blob_hash = pb.blob_hash
-WHERE pd.verification_state != 'verified' AND pd.required_action IS NOT NULL;";
+LEFT JOIN blob_store s ON s.user_id = pb.user_id AND s.blob_hash = pb.blob_hash
+WHERE pb.verification_state != 'verified' AND pb.required_action IS NOT NULL;";
             await using var reader = await read.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
