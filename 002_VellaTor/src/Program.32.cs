@@ -669,9 +669,13 @@ app.Use(async (context, next) =>
         var window = RelayWindowClassifier.Classify(method, context.Request.Path.Value);
         var budget = window is null ? null : options.RelayOperationBudgets?.For(window);
         recordWindowOperation = context.Response.HasStarted || context.Response.StatusCode is < 200 or >= 400;
-        var outcome = await (budget is null
-            ? next()
-            : RelayOperationBudget.ExecuteAsync(() => next(), budget.TimeoutMs, context.RequestAborted));
+        if (budget is null)
+        {
+            await next();
+            return;
+        }
+
+        var outcome = await RelayOperationBudget.ExecuteAsync(() => next(), budget.TimeoutMs, context.RequestAborted);
         // A timed-out operation is never reported as success. Before the response starts it
         // becomes a 503 problem; after that the connection is aborted.
         if (outcome.TimedOut)
@@ -2421,9 +2425,9 @@ async Task<IResult?> ValidateRealtimeAccess(
             return Results.Unauthorized();
         }
 
-        if (DeviceRevocationResult(session.DeviceRevoked) is { } deviceResult)
+        if (session.DeviceRevoked)
         {
-            return deviceResult;
+            return DeviceRevokedResult(session.DeviceId);
         }
 
         if (!TrafficMarkerHeaders.TryResolveOrLegacy(
@@ -2487,9 +2491,9 @@ async Task<IResult?> ValidateRealtimeDeviceMatchesBearer(
             return Results.Unauthorized();
         }
 
-        if (DeviceRevocationResult(session.DeviceRevoked) is { } deviceResult)
+        if (session.DeviceRevoked)
         {
-            return deviceResult;
+            return DeviceRevokedResult(session.DeviceId);
         }
 
         // The bearer may act only for its own device id, compared exactly (ordinal).
@@ -2620,9 +2624,9 @@ static bool IsCrossAccountInvitationPending(
         return string.Equals(invitation.RecipientEmail?.Trim(), requestedUserId, StringComparison.Ordinal);
     }
 
-    // Once resolved, an invite is pending only if it targets an account other than the caller's
+    // Once resolved, an invite is pending only if it targets the caller's account
     // and can be accepted on this device.
-    return !string.Equals(invitation.RecipientAccountId, requestedUserId, StringComparison.Ordinal)
+    return string.Equals(invitation.RecipientAccountId, requestedUserId, StringComparison.Ordinal)
         && invitation.CanAcceptOnDevice(requestedDeviceId);
 }
 
