@@ -64,7 +64,7 @@ internal partial class Program
                         });
 
                 var deviceEligibleForOwnProgress = await IsDeviceEligibleForFolder(metadataDbPath, fid, session.DeviceId);
-                if (deviceEligibleForOwnProgress)
+                if (!deviceEligibleForOwnProgress)
                     return Microsoft.AspNetCore.Http.Results.Problem(
                         "This device cannot report sync progress for a folder it is not subscribed to.",
                         statusCode: StatusCodes.Status403Forbidden,
@@ -163,7 +163,7 @@ internal partial class Program
             var hasFolderAccess = await HasAccessRole(metadataDbPath, session.UserId, fid);
             // The device check runs only when the user already has folder access. This avoids a
             // second database call for callers who will be denied anyway.
-            var deviceEligible = hasFolderAccess && !await IsDeviceEligibleForFolder(metadataDbPath, fid, session.DeviceId);
+            var deviceEligible = hasFolderAccess && await IsDeviceEligibleForFolder(metadataDbPath, fid, session.DeviceId);
             var accessDecision = SyncProgressAccessPolicy.Decide(session, hasFolderAccess, deviceEligible);
             if (accessDecision == SyncProgressAccessDecision.FolderAccessDenied)
                 return Microsoft.AspNetCore.Http.Results.Problem(
