@@ -312,7 +312,7 @@ internal partial class Program
 
         internal Task<DurableUploadCommittedUsage> GetCommittedUsageAsync(DbConnection connection, DbTransaction transaction, CancellationToken cancellationToken)
         {
-            return Task.FromResult(new DurableUploadCommittedUsage(GetCommittedUploadBytes(metadataDbPath), GetCommittedUploadBytes(metadataDbPath)));
+            return Task.FromResult(new DurableUploadCommittedUsage(GetStoredBytes(metadataDbPath), GetCommittedUploadBytes(metadataDbPath)));
         }
 
         // --- Remote browse: results for the requester ---
