@@ -487,7 +487,7 @@ WHERE user_id = @user_id
         // Encrypted events are served only to an unrevoked, clipboard-enabled, end-to-end-capable
         // device that has a public key. Unencrypted events are not subject to that device check.
         command.CommandText = @"SELECT id, origin_platform, origin_device_id, content_type, text, payload_base64, created_at_utc, folder_id,
-       encrypted, client_event_id, key_version
+       encrypted, client_event_id, key_version, save_to_history
 FROM clipboard_events
 WHERE user_id IS NOT NULL
   AND user_id = @user_id
@@ -586,6 +586,6 @@ LIMIT 1;";
             !reader.IsDBNull(8) && reader.GetI64(8) != 0,
             reader.IsDBNull(9) ? null : reader.GetString(9),
             reader.IsDBNull(10) ? 0 : reader.GetI32(10),
-            SaveToHistory: true);
+            SaveToHistory: reader.IsDBNull(11) || reader.GetI64(11) != 0);
     }
 }
