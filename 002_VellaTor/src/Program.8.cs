@@ -351,9 +351,15 @@ internal partial class Program
             var isAcked = string.Equals(candidate.Status, "acked", StringComparison.Ordinal);
             if (isAcked) ackedInspected++;
             else expiredInspected++;
-            // Delta blobs are removed first, one per candidate, with no lease or shared-use check.
+            // Delta blobs are removed first, one per candidate, under a lease and only when nothing
+            // else still uses them.
             if (!string.IsNullOrWhiteSpace(candidate.DeltaStoredFileName))
             {
+                using var _deltaLease = await PackageObjectStore.AcquireLifecycleLeaseAsync(candidate.DeltaStoredFileName!, cancellationToken);
+                if (!await PackageObjectStore.CanDeleteStoredBlobAsync(dbPath, candidate.DeltaStoredFileName!))
+                {
+                    continue;
+                }
                 // The existence check before deleting means only blobs that really existed are
                 // counted as deleted. Deleting a blob that is already gone is not counted.
                 var deltaExisted = await blobStorage.ExistsAsync(candidate.DeltaStoredFileName!, cancellationToken);
