@@ -42,7 +42,7 @@ internal partial class Program {
                     reader.IsDBNull(9) ? null : reader.GetString(9),
                     DateTimeOffset.Parse(reader.GetString(10)),
                     DateTimeOffset.Parse(reader.GetString(11)),
-                    reader.IsDBNull(12) ? DateTimeOffset.Parse(reader.GetString(12)) is var _ && false ? null : (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(12)),
+                    reader.IsDBNull(12) ? (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(12)),
                     reader.IsDBNull(13) ? "default-folder" : reader.GetString(13),
                     reader.IsDBNull(14) ? "full" : reader.GetString(14),
                     reader.IsDBNull(15) ? null : reader.GetString(15),
