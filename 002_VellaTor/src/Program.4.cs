@@ -49,7 +49,7 @@ internal partial class Program
         await DeferredDeviceLinkClaim.EndWhereLinkGoneAsync(connection, null!, accountUserId, null, DateTimeOffset.UtcNow, CancellationToken.None);
         var command = connection.CreateCommand();
         command.CommandText =
-            $@"SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound FROM device_join_requests
+            $@"SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound, invite_claim_deferred FROM device_join_requests
 WHERE account_user_id = @uid AND status = 'pending'
   AND NOT {RevokedDeviceJoinRequests.StalePredicate("device_join_requests")}
 ORDER BY created_at_utc ASC;";

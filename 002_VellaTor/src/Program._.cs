@@ -491,8 +491,7 @@ internal partial class Program
 
     /// <summary>
     /// Column order must match the SELECT lists in both GetJoinRequestAsync overloads (0 through
-    /// 15). InviteClaimDeferred is always read as false because those queries do not select
-    /// invite_claim_deferred.
+    /// 16).
     /// </summary>
     internal static DeviceJoinRequestRecord ReadJoinRequestRecord(DbDataReader reader)
     {
@@ -513,7 +512,7 @@ internal partial class Program
             reader.IsDBNull(13) ? null : reader.GetString(13),
             reader.IsDBNull(14) ? null : reader.GetString(14),
             !reader.IsDBNull(15) && Convert.ToInt64(reader.GetValue(15)) != 0,
-            false);
+            !reader.IsDBNull(16) && Convert.ToInt64(reader.GetValue(16)) != 0);
     }
 
     /// <summary>
@@ -571,7 +570,7 @@ internal partial class Program
         read.Transaction = transaction;
         read.CommandText =
             """
-            SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound FROM device_join_requests WHERE id = @id LIMIT 1;
+            SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound, invite_claim_deferred FROM device_join_requests WHERE id = @id LIMIT 1;
             """;
         read.AddParam("@id", id);
         await using var reader = await read.ExecuteReaderAsync();
@@ -593,7 +592,7 @@ internal partial class Program
         var read = connection.CreateCommand();
         read.CommandText =
             """
-            SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound FROM device_join_requests
+            SELECT id, invite_id, account_user_id, joining_device_id, joining_device_name, joining_platform, joining_public_key, poll_token_hash, status, created_at_utc, decided_at_utc, decided_by_device_id, joining_e2e_public_key, poll_delivery_ciphertext, poll_delivery_nonce, bearer_bound, invite_claim_deferred FROM device_join_requests
             WHERE invite_id = @invite_id AND joining_device_id = @joining_device_id
               AND COALESCE(joining_e2e_public_key, '') = @e2e
             ORDER BY created_at_utc DESC LIMIT 1;
