@@ -387,10 +387,10 @@ internal static class ServerHtml
         else if (ua.Contains("mac os x") || ua.Contains("macintosh"))
         {
             // Apple Silicon reports via Sec-CH-UA-Arch. Without an
-            // architecture hint the "arm" / "apple" tokens in the UA decide.
+            // architecture hint the "arm" token in the UA decides.
             var isMacArm = IsArm64ClientHint(context, out var macHintPresent) ||
                            (!macHintPresent &&
-                            (ua.Contains("arm") || ua.Contains("apple")));
+                            ua.Contains("arm"));
             platform = isMacArm ? "macOS (Apple Silicon)" : "macOS (Intel)";
             primaryPlatformId = isMacArm ? PlatformIdMacOSArm64 : PlatformIdMacOSX64;
         }
