@@ -58,6 +58,9 @@ public sealed class WriteLockManager
     private readonly object _recentFolderMetricsGate = new();
     private readonly Dictionary<string, WriteLockKeyMetric> _recentFolderMetrics =
         new(StringComparer.Ordinal);
+    /// <summary>Soft-throttle windows of released folder keys, bounded like the metric history.</summary>
+    private readonly Dictionary<string, (long Start, long Count, long Throttled)> _recentThrottleWindows =
+        new(StringComparer.Ordinal);
 
     /// <summary>Aggregate counters across all keys.</summary>
     private long _aggAcquisitions;
@@ -313,7 +316,7 @@ public sealed class WriteLockManager
         // sees either a fresh entry or the same live one.
         while (true)
         {
-            var entry = _folderLocks.GetOrAdd(key, _ => new FolderLockEntry());
+            var entry = _folderLocks.GetOrAdd(key, _ => NewFolderLockEntry(key));
             lock (entry.Gate)
             {
                 // A releasing holder may have removed this exact object after GetOrAdd returned it.
@@ -343,11 +346,31 @@ public sealed class WriteLockManager
         }
     }
 
+    private FolderLockEntry NewFolderLockEntry(string key)
+    {
+        var entry = new FolderLockEntry();
+        lock (_recentFolderMetricsGate)
+        {
+            if (_recentThrottleWindows.TryGetValue(key, out var w))
+            {
+                entry.Stat.WindowStartMicros = w.Start;
+                entry.Stat.WindowCount = w.Count;
+                entry.Stat.ThrottledThisWindow = w.Throttled;
+            }
+        }
+        return entry;
+    }
+
     private void RememberFolderMetric(string key, KeyStat stat)
     {
         var metric = BuildKeyMetric(key, stat);
         lock (_recentFolderMetricsGate)
         {
+            _recentThrottleWindows.Remove(key);
+            _recentThrottleWindows[key] = (Interlocked.Read(ref stat.WindowStartMicros),
+                Interlocked.Read(ref stat.WindowCount), Interlocked.Read(ref stat.ThrottledThisWindow));
+            while (_recentThrottleWindows.Count > RecentFolderMetricCapacity)
+                _recentThrottleWindows.Remove(_recentThrottleWindows.Keys.First());
             // The bound keeps nodes that write many folders from retaining an unbounded key set.
             _recentFolderMetrics.Remove(key);
             _recentFolderMetrics[key] = metric;
