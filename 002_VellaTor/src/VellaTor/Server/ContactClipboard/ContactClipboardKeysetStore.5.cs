@@ -83,9 +83,9 @@ internal static partial class ContactClipboardKeysetStore
         // device for exactly that set, so claiming it here would be a false promise.
         var liveHolderCanApprove = await HasLiveCustodyHolderAsync(
             db, null, current, allowRetiredPreviousEpoch: false, nowUtc, cancellationToken);
-        // Availability does not depend on liveHolderCanApprove, which is returned beside it so the
-        // caller can offer approval as well.
-        return new OrphanRekeyHint(Available: true, liveHolderCanApprove);
+        // A live holder blocks the orphan path, so availability is withheld while one exists;
+        // liveHolderCanApprove is returned beside it so the caller can offer approval instead.
+        return new OrphanRekeyHint(Available: !liveHolderCanApprove, liveHolderCanApprove);
     }
 
     private static async Task<bool> HasCustodyOrOrphanedSetAuthorityAsync(
