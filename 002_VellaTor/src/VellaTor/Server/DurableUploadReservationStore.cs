@@ -261,10 +261,10 @@ public sealed partial class DurableUploadReservationStore
                         committed = new DurableUploadCommittedUsage(
                             SaturatingAdd(
                                 committed.UserBytes,
-                                _getInMemoryUserReservedBytes(request.UserId)),
+                                Math.Max(0, _getInMemoryUserReservedBytes(request.UserId) - inMemoryUserBytes)),
                             SaturatingAdd(
                                 committed.GlobalBytes,
-                                _getInMemoryGlobalReservedBytes()));
+                                Math.Max(0, _getInMemoryGlobalReservedBytes() - inMemoryGlobalBytes)));
                         var durableRequest = new DurableUploadReservationRequest(
                             scope,
                             operationId,
