@@ -26,7 +26,7 @@ internal sealed record EmailDeviceBindingDecision(bool Allowed, string OwnerUser
     /// and reinstate a token-bound key without inventing one from a possibly
     /// poisoned address.
     /// </summary>
-    public bool RequiresFreshSession => LiveRowUnproven || (ProvenByKey && CustodySuspended);
+    public bool RequiresFreshSession => LiveRowUnproven || (ProvenByBearer && !ProvenByKey && CustodySuspended);
 }
 
 /// <summary>The refusal message carries no caller identifier.</summary>
