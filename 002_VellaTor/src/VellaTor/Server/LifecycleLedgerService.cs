@@ -624,12 +624,12 @@ LIMIT {limit + 1} OFFSET {offset};";
             var accountsFirstSynced = reader.GetI64(5);
             var activeSyncAccounts = reader.GetI64(6);
             var coverageStatus = reader.IsDBNull(11) ? "partial" : reader.GetString(11);
-            DateTimeOffset? coverageStart = reader.IsDBNull(9)
-                ? null
-                : ParseUtc(reader.GetString(9));
-            DateTimeOffset? lastLedgerEvent = reader.IsDBNull(10)
+            DateTimeOffset? coverageStart = reader.IsDBNull(10)
                 ? null
                 : ParseUtc(reader.GetString(10));
+            DateTimeOffset? lastLedgerEvent = reader.IsDBNull(9)
+                ? null
+                : ParseUtc(reader.GetString(9));
             // Activation figures are reported as null rather than zero when there are no
             // first-synced accounts and no coverage start. In that case nothing has been measured
             // yet.
@@ -640,7 +640,7 @@ LIMIT {limit + 1} OFFSET {offset};";
                 true,
                 null,
                 generatedAtUtc,
-                lastLedgerEvent,
+                coverageStart,
                 coverageStatus,
                 "fresh",
                 checked((int)reader.GetI64(0)),
@@ -652,7 +652,7 @@ LIMIT {limit + 1} OFFSET {offset};";
                 activationMeasured ? checked((int)activeSyncAccounts) : null,
                 checked((int)reader.GetI64(7)),
                 reader.GetI64(8),
-                coverageStart);
+                lastLedgerEvent);
         }
         catch (Exception exception)
         {
@@ -726,7 +726,7 @@ LIMIT {limit + 1} OFFSET {offset};";
             TrafficType = trafficType,
             Outcome = outcome,
             Cause = cause,
-            IdempotencyKey = idempotencyKey?.Trim(),
+            IdempotencyKey = string.IsNullOrWhiteSpace(idempotencyKey) ? null : idempotencyKey.Trim(),
             OccurredAtUtc = input.OccurredAtUtc.ToUniversalTime()
         };
     }
