@@ -95,11 +95,11 @@ internal static class FolderMemberUpsert
     {
         await using var cmd = connection.CreateCommand();
         cmd.Transaction = transaction;
-        cmd.CommandText = "SELECT role FROM folder_members WHERE folder_id = @folder_id AND user_id = @user_id LIMIT 1;";
+        cmd.CommandText = "SELECT role FROM folder_members WHERE folder_id = @folder_id AND user_id = @user_id AND removed_at_utc IS NULL LIMIT 1;";
         cmd.AddParam("@folder_id", folderId);
         cmd.AddParam("@user_id", userId);
-        // Null both when no row exists and when role is null; a removed row still returns its old
-        // role, since removed_at_utc is not filtered.
+        // Null when no row exists, when the row was removed (removed_at_utc is set), and when role
+        // is null.
         return await cmd.ExecuteScalarAsync() as string;
     }
 }
