@@ -162,7 +162,7 @@ internal static class RateLimitClientAddress
     /// <summary>
     /// Authenticity posture for the edge-asserted headers
     /// (<c>CF-Connecting-IP</c>, and <c>X-Forwarded-Proto</c>). With no
-    /// trusted set configured they are always accepted.
+    /// trusted set configured they are accepted only from a loopback peer.
     /// </summary>
     internal static bool AreEdgeHeadersTrusted(HttpContext context) =>
         AreEdgeHeadersTrusted(context, ConfiguredTrustedProxies.Value);
@@ -174,11 +174,12 @@ internal static class RateLimitClientAddress
     internal static bool AreEdgeHeadersTrusted(
         HttpContext context, IReadOnlyList<IPNetwork> trustedProxies)
     {
-        // An empty set accepts edge headers from any peer. ResolveAddress, by contrast, never
+        // An empty set accepts edge headers from a loopback peer only. ResolveAddress, by contrast, never
         // honors CF-Connecting-IP with an empty set.
         if (trustedProxies.Count == 0)
         {
-            return true;
+            return context.Connection.RemoteIpAddress is { } local
+                && IPAddress.IsLoopback(Canonicalize(local));
         }
 
         var peer = context.Connection.RemoteIpAddress;
