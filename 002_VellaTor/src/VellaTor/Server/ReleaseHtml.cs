@@ -208,5 +208,5 @@ public static class ReleaseHtml
     /// Backslashes are doubled before quotes are escaped, so the backslashes added for quotes are
     /// not doubled again. CR is dropped and LF becomes a space, so "a\r\nb" becomes "a b".
     /// </summary>
-    static string Js(string value) => value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("\r", "", StringComparison.Ordinal).Replace("\n", " ", StringComparison.Ordinal);
+    static string Js(string value) => value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("\r", "", StringComparison.Ordinal).Replace("\n", " ", StringComparison.Ordinal).Replace("<", "\\u003c", StringComparison.Ordinal);
 }
