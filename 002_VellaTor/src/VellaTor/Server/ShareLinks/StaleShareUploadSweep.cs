@@ -104,8 +104,7 @@ internal static class StaleShareUploadSweep {
                 var cleanupDisposition = await reservationStore.TryBeginCleanupWithKnownFootprintAsync(
                     ReservationScope, uploadId, ownerForAttribution, reservedEstimate, physical, CancellationToken.None);
                 if (cleanupDisposition is not DurableUploadCleanupDisposition.Begun
-                    and not DurableUploadCleanupDisposition.VanishedOrReleased
-                    and not DurableUploadCleanupDisposition.NotCleanable) {
+                    and not DurableUploadCleanupDisposition.VanishedOrReleased) {
                     // Do not delete and do not release while the upload may still be referenced.
                     continue;
                 }
