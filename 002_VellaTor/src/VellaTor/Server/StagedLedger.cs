@@ -312,11 +312,22 @@ public sealed class StagedCapReservation : IDisposable
         long cap,
         Func<long> readCommittedStagedBytes)
     {
-        // _sync is held across the whole resize, including the admission gate and the
-        // committed-bytes read.
+        // The admission gate is taken and the committed bytes are read outside _sync, in the
+        // same order as TryResizeAsync; the resize itself then runs under _sync.
+        StagedCapReservationLedger ledger;
         lock (_sync)
-            return _ledger is not null && !_durableTransferPending &&
-                _ledger.TryResize(this, requestedBytes, cap, readCommittedStagedBytes);
+        {
+            ledger = _ledger;
+            if (ledger is null || _durableTransferPending) return false;
+        }
+
+        using (PayloadAdmissionCoordinator.EnterGlobal())
+        {
+            long committedStaged = readCommittedStagedBytes();
+            lock (_sync)
+                return ReferenceEquals(_ledger, ledger) && !_durableTransferPending &&
+                    ledger.TryResizeUnderGate(this, requestedBytes, cap, committedStaged);
+        }
     }
 
     /// <summary>
