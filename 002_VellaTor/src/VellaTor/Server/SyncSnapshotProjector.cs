@@ -22,7 +22,9 @@ internal static class SyncSnapshotProjector
                 string.IsNullOrWhiteSpace(folderId)
                 || record.FolderId.Equals(folderId, StringComparison.Ordinal)
             )
-            .GroupBy(record => record.RelativePath, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(record => record.FolderId, StringComparer.Ordinal)
+            .SelectMany(folder =>
+                folder.GroupBy(record => record.RelativePath, StringComparer.OrdinalIgnoreCase))
             .Select(group =>
                 new
                 {
