@@ -383,6 +383,7 @@ internal static class ManualTransferBatchEndpoints
         // A null list or a count that differs from the declared ItemCount rejects the whole
         // manifest.
         if (payload.Items == null || payload.Items.Count != payload.ItemCount) return false;
+        if (payload.ItemCount < MinItems || payload.ItemCount > MaxItems) return false;
         var expected = payload.ItemCount;
         var parsed = new List<ManualTransferBatchManifestItem>(expected);
         try
