@@ -278,6 +278,11 @@ public sealed class TspuChunkedRequestAssembler
                     // rather than as a live buffer. The reservation is released
                     // exactly once in the finally below.
                     commitOwnsReservation = TakeForCommit(key, staged);
+                    if (!commitOwnsReservation)
+                    {
+                        await Results.Conflict(new { error = "tspu_upload_session_missing" }).ExecuteAsync(context);
+                        return true;
+                    }
                     completedBuffer = staged.Buffer;
                 }
             }
