@@ -311,7 +311,7 @@ internal sealed class TunnelBroker(TunnelBroker.ValidateTokenDelegate validateTo
             // already closing is left alone.
             if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
             {
-                await socket.CloseAsync(
+                await socket.CloseOutputAsync(
                     WebSocketCloseStatus.EndpointUnavailable,
                     "superseded by a newer control channel",
                     CancellationToken.None);
