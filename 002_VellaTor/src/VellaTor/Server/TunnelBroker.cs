@@ -224,9 +224,10 @@ internal sealed class TunnelBroker
         }
         if (superseded is not null)
         {
-            // The close is awaited after the lock is released. The superseded handler's read loop
+            // The close is started after the lock is released and not awaited, so an old peer that
+            // never answers cannot hold up this channel's read loop. The superseded handler's read loop
             // then sees the close, and its own finally leaves this new channel in place.
-            await CloseSupersededChannelAsync(superseded.Socket);
+            _ = CloseSupersededChannelAsync(superseded.Socket);
             _log("CONTROL superseded: device " + deviceId + " had an older remote-access channel");
         }
         _log($"CONTROL up: device {deviceId} online for remote access (online devices: {_controlChannels.Count})");
