@@ -50,7 +50,7 @@ internal static class ClientBlockedNoticeClassifier
             return false;
         }
 
-        if (category == "release-gate" || IsBlockNotice(category, fingerprint))
+        if (IsBlockNotice(category, fingerprint))
         {
             // The notice is already the genuine block, so there is nothing to compensate for.
             return false;
