@@ -66,21 +66,21 @@ public static class RemoteDesktopSessionNegotiation
                 context, sessionKey, initiatorKeyPair, targetPublicKeyBase64);
 
             var offer = new RemoteDesktopOffer(
-                protocolVersion: context.ProtocolVersion,
-                sessionId: context.SessionId,
-                accountId: context.AccountId,
-                initiatorDeviceId: context.InitiatorDeviceId,
-                initiatorFingerprint: context.InitiatorFingerprint,
-                targetDeviceId: context.TargetDeviceId,
-                targetFingerprint: context.TargetFingerprint,
-                nonceBase64: context.NonceBase64,
-                issuedAtUtc: context.IssuedAtUtc,
-                expiresAtUtc: context.ExpiresAtUtc,
-                serviceScope: context.ServiceScope,
-                backendProfileId: context.BackendProfileId,
-                sealedKeyBase64: sealed_.CiphertextBase64,
-                sealedNonceBase64: sealed_.NonceBase64,
-                initiatorPublicKeyBase64: initiatorPublicKey);
+                ProtocolVersion: context.ProtocolVersion,
+                SessionId: context.SessionId,
+                AccountId: context.AccountId,
+                InitiatorDeviceId: context.InitiatorDeviceId,
+                InitiatorFingerprint: context.InitiatorFingerprint,
+                TargetDeviceId: context.TargetDeviceId,
+                TargetFingerprint: context.TargetFingerprint,
+                NonceBase64: context.NonceBase64,
+                IssuedAtUtc: context.IssuedAtUtc,
+                ExpiresAtUtc: context.ExpiresAtUtc,
+                ServiceScope: context.ServiceScope,
+                BackendProfileId: context.BackendProfileId,
+                SealedKeyBase64: sealed_.CiphertextBase64,
+                SealedNonceBase64: sealed_.NonceBase64,
+                InitiatorPublicKeyBase64: initiatorPublicKey);
 
             // The target adopts the same key and session id with isInitiator: false.
             var keys = RemoteDesktopSessionKeys.Adopt(
