@@ -119,16 +119,17 @@ public sealed class RetryExecutor
     }
 
     /// <summary>
-    /// Default predicate: retries on transient transport failures and timeouts. Deliberately excludes
-    /// caller-driven cancellation and <see cref="System.OperationCanceledException"/>
-    /// generally, which would otherwise burn the full retry budget on every cancelled operation.
+    /// Default predicate: retries on transient transport failures and timeouts, including internal
+    /// timeouts surfaced as <see cref="TaskCanceledException"/>. Caller-driven cancellation is handled
+    /// by the executor before this runs, and <see cref="System.OperationCanceledException"/>
+    /// generally is excluded, which would otherwise burn the full retry budget on every cancelled operation.
     /// </summary>
     private static bool DefaultShouldRetry(Exception ex) => ex switch
     {
         IOException => true,
         HttpRequestException => true,
         TimeoutException => true,
-        TaskCanceledException tce when !tce.CancellationToken.IsCancellationRequested => true,
+        TaskCanceledException => true,
         _ => false,
     };
 
