@@ -94,9 +94,9 @@ public static class ManualContactBatchCipher
             using var cipher = new AesGcm(key, 16);
             long remaining = plainLength;
             uint index = 0;
-            // A plainLength of zero writes no frame at all, yet DecryptAsync always reads at least
-            // one frame prefix, so empty input yields a wire it cannot open.
-            while (remaining > 0)
+            // A plainLength of zero still writes one empty last frame, since DecryptAsync always
+            // reads at least one frame prefix.
+            while (true)
             {
                 ct.ThrowIfCancellationRequested();
                 var n = (int)Math.Min(remaining, clear.Length);
