@@ -145,11 +145,11 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
         }
         _operationVerification?.Invalidate();
         OperationInvalidated?.Invoke();
-        // Submit resolves keys only after the gate; drop the boolean so the
-        // monotonic authorization key is revalidated on the next request.
+        // Submit resolves keys only after the gate; expire the cached
+        // registration so the monotonic authorization key is revalidated on
+        // the next request, while the last state stays readable.
         // "Operation changed" is a separate read-refused code and therefore
         // does not consume this one verify-and-retry deadline.
-        _registration.State = null;
         _registration.RegisteredAt = 0;
         // Operation-changed roster polling must read the operation keys
         // again; the next verification rebuilds this one candidate client.
@@ -651,6 +651,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
                     wire.Flush(true);
                 }
                 // The staged source is no longer needed once encrypted.
+                source.Dispose();
                 File.Delete(retainedSource);
                 var logical = new ManualTransferEncryptedManifest(snapshot.Length, snapshot.Hash, note);
                 var value = new ManualTransferPreparedPayload(Path.Combine(directory, "ciphertext"), envelope, logical, binding, now);
