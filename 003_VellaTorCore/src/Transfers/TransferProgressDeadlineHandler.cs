@@ -325,7 +325,16 @@ public sealed class TransferProgressDeadlineHandler : DelegatingHandler
                     // after the idle bound even while piece acknowledgements keep re-arming the
                     // request deadline.
                     writeDeadline.CancelAfter(_idle);
-                    await _inner.WriteAsync(slice, writeDeadline.Token).ConfigureAwait(false);
+                    try
+                    {
+                        await _inner.WriteAsync(slice, writeDeadline.Token).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested && writeDeadline.IsCancellationRequested)
+                    {
+                        var message = $"Transfer request body write made no progress for {_idle.TotalSeconds:0.#} s (upload).";
+                        ReportIdle(message, "upload");
+                        throw new TaskCanceledException(message, new TimeoutException(message, ex));
+                    }
                 }
                 // Progress counts only once a slice has completed.
                 _rearm();
