@@ -749,7 +749,7 @@ public partial class ContactBookView : UserControl
             ?? card.InvitePhone
             ?? card.InviteEmail
             ?? "";
-        if (!ContactChannelValidator.CanCopy(text) && text.Length == 0)
+        if (!ContactChannelValidator.CanCopy(text) || text.Length == 0)
             return;
         // Blank or whitespace-only text is never copied, so the clipboard and both notifications
         // are skipped.
