@@ -112,6 +112,7 @@ public partial class DeviceFolderProfileDialog : Window
             // for a retry.
             if (outcome.Close)
             {
+                _applying = false;
                 Close(outcome.Applied);
                 return;
             }
