@@ -512,7 +512,7 @@ public partial class SendView
         // The note panel stays visible when text exists but notes are unsupported, so the user can
         // see the error and remove it.
         CommentPanel.IsVisible = draft.SupportsNote && _contentMode == SendContentMode.File && (_fileNotesAvailable || hasText);
-        CommentTextBox.IsEnabled = _fileNotesAvailable && !_sendInFlight;
+        CommentTextBox.IsEnabled = (_fileNotesAvailable || hasText) && !_sendInFlight;
         // The limit of 4096 is formatted with the current culture to match the count beside it.
         CommentCountText.Text = Loc.TF("Send_CommentCount",
             result.Length.ToString(System.Globalization.CultureInfo.CurrentCulture),
