@@ -12,7 +12,7 @@ namespace VellaTor.Launcher.Cross.Controls;
 internal sealed class TransferCommentView : TextBlock
 {
     public static readonly StyledProperty<string> TextProperty =
-        AvaloniaProperty.Register<TransferCommentView, string>(nameof(Text), string.Empty);
+        TextBlock.TextProperty!;
 }
 
 public partial class TransfersView : UserControl
