@@ -186,16 +186,18 @@ namespace VellaTor.Launcher.Cross.Diagnostics
 
             // Bounded by the initial count so requeued non-matching items are not revisited.
             var count = Queue.Count;
+            var found = false;
             for (var i = 0; i < count; i++)
             {
                 if (!Queue.TryDequeue(out var item))
                     break;
 
-                if (item.Kind == kind)
+                if (!found && item.Kind == kind)
                 {
                     path = item.Path;
                     QaLogMirror.Write($"QA picker inject [{kind}] -> {path}");
-                    return true;
+                    found = true;
+                    continue;
                 }
 
                 // Sends non-matching items to the back. With the loop bounded by the starting
@@ -203,7 +205,7 @@ namespace VellaTor.Launcher.Cross.Diagnostics
                 Queue.Enqueue(item);
             }
 
-            return false;
+            return found;
         }
     }
 }
