@@ -79,7 +79,7 @@ internal static partial class FolderPresentationReducer
                     ? FolderRowKind.RestingUnchanged
                     : FolderRowKind.WaitingPeer,
             SyncCause.PeerConnectionLost =>
-                FolderRowKind.WaitingPeer,
+                restingWins ? FolderRowKind.RestingUnchanged : FolderRowKind.WaitingPeer,
             SyncCause.PeerWithdrawn =>
                 restingWins ? FolderRowKind.RestingUnchanged
                             : FolderRowKind.WaitingPeer,
