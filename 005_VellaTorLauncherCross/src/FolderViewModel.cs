@@ -306,6 +306,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
             if (_pendingInvitationCount == value) return;
             _pendingInvitationCount = value; Raise(nameof(PendingInvitationCount));
             Raise(nameof(HasPendingPeople)); Raise(nameof(PendingPeopleText));
+            Raise(nameof(PeopleSummaryText)); Raise(nameof(HasPeopleSummary));
             Raise(nameof(PrimaryAccessActionText));
         }
     }
