@@ -242,6 +242,7 @@ public partial class MainWindow : Window
 
         var events = await FolderFileEventsClient.GetAsync(
             serverUrlFromInput, apiToken, folderId, AppendLog);
+        if (_fileEventsFolderId != folderId) return;
 
         FileEventsLoadingText.IsVisible = false;
         var viewModels = events
