@@ -431,8 +431,8 @@ public partial class MainWindow
     {
         if (string.IsNullOrWhiteSpace(joinUrl) || string.IsNullOrWhiteSpace(wrapSecret)) return joinUrl;
         // The secret goes after '#' when possible so it stays in the fragment; a link already
-        // carrying '#' or '?' gets it appended with '&'.
-        var separator = joinUrl.Contains('#') || joinUrl.Contains('?') ? "&" : "#";
+        // carrying '#' gets it appended with '&'.
+        var separator = joinUrl.Contains('#') ? "&" : "#";
         return joinUrl + separator + "k=" + Uri.EscapeDataString(wrapSecret);
     }
 
