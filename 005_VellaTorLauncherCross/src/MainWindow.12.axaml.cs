@@ -314,6 +314,7 @@ public partial class MainWindow : Window
             _custodyParkRetry = (userId, sessionOwnerBefore, generation);
             return;
         }
+        _custodyParkInFlight = true;
         var agentsWereRunning = false;
         var survivorBlocked = false;
         var pausedForPark = false;
@@ -329,7 +330,11 @@ public partial class MainWindow : Window
             try
             {
                 outcome = await AccountLocalStoreCustody.AdoptAuthoritativeOwnerAsync(root, userId, sessionOwnerBefore,
-                    () => PauseAgentsForCustodyParkAsync(() => holdTaken = true), stillCurrent,
+                    () =>
+                    {
+                        agentsWereRunning = _folderRunner.IsRunning || _folderRunner.HasPendingStart;
+                        return PauseAgentsForCustodyParkAsync(() => { holdTaken = true; pausedForPark = agentsWereRunning; });
+                    }, stillCurrent,
                     onCommitted: ScheduleOwedLinkedMerges);
                 // An incomplete park or a pending switch means account-local reads/writes must wait until
                 // recovery can be retried.
