@@ -175,9 +175,8 @@ public partial class MainWindow : Window
             binding.PreserveForRecovery();
             return;
         }
-        // The binding is preserved before the commit, so only the explicit Dispose calls on the
-        // failure paths below trigger its rollback.
-        binding.PreserveForRecovery();
+        // The binding is preserved only once the commit is kept, so the explicit Dispose calls on
+        // the failure paths below trigger its rollback.
 
         // The agent session now points at selectedPath. If it cannot be written, nothing else has
         // been committed, so the binding is rolled back.
@@ -209,6 +208,7 @@ public partial class MainWindow : Window
         }
         if (commit.Status == FolderRebindCommitStatus.Retained)
         {
+            binding.PreserveForRecovery();
             RefreshFolderViewModels();
             ShowToast(Loc.T("Main_ToastTitle_Folders"), Loc.T("Main_RebindRecoveryRetained"));
             return;
@@ -224,6 +224,7 @@ public partial class MainWindow : Window
             return;
         }
 
+        binding.PreserveForRecovery();
         // The rebind guard is released before the agents start. A failure to start is reported
         // below but does not reverse a committed rebind.
         releaseRebind();
