@@ -655,6 +655,7 @@ public partial class MainWindow : Window
         var currentReportObservedAfterCheck = rowKind == FolderRowKind.Checking &&
             report is not null &&
             reportReceivedUtc != default &&
+            reportReceivedUtc > checkingSinceUtc &&
             FolderPresentationReducer.ClassifyStatusRow(report, false, false) == FolderRowKind.Checking;
         // When the current report is itself a fresh Checking observation, its receive time
         // replaces the local check stamp as the start of the Checking window; otherwise the local
