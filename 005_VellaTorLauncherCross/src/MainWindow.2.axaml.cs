@@ -130,9 +130,8 @@ public partial class MainWindow : Window
         // Items count as seen only while the window is in the foreground and the Transfers route
         // is shown.
         if (ledger == null || !IsWindowInForeground() || Shell.CurrentRoute != TransfersRoute) return;
-        // A visible, hit-testable child at ZIndex 20 or above covers the list, so rows behind it
-        // are not marked seen.
-        if (Content is Panel shell && shell.Children.Any(c => c.ZIndex >= 20 && c.IsVisible && c.IsHitTestVisible)) return;
+        // A visible modal overlay covers the list, so rows behind it are not marked seen.
+        if (HasVisibleModalOverlay()) return;
         // VirtualizingStackPanel intentionally keeps extra realized rows outside the timeline
         // viewport; those rows are not evidence that the user saw them.
         ledger.MarkSeen(_transfersView.ActuallyVisibleItemIds());
