@@ -331,9 +331,12 @@ public partial class MainWindow : AvaloniaControls.Window
             }
             // A clipboard refresh overtaken by a newer one writes nothing and falls through to
             // neither review report, because those only serve review origins.
-            if (origin == ContactSecurityReviewOrigin.Clipboard && progress.StillCurrent())
+            if (origin == ContactSecurityReviewOrigin.Clipboard)
             {
-                SetContactClipboardSecurity(contactUserId, Loc.T("ContactSecurity_Unavailable"), false);
+                if (progress.StillCurrent())
+                {
+                    SetContactClipboardSecurity(contactUserId, Loc.T("ContactSecurity_Unavailable"), false);
+                }
             }
             else if (cause == "transport")
             {
