@@ -593,9 +593,10 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(folderId))
         {
             var parked = PendingFolderStagingStore.All();
-            if (parked.Count > 0 && !parked.Any(record => record is not null && FolderIds.IsValidFolderId(record.FolderId)))
+            var firstValidParked = parked.FirstOrDefault(record => record is not null && FolderIds.IsValidFolderId(record.FolderId));
+            if (parked.Count > 0 && firstValidParked is not null)
             {
-                activeFolderId = parked[0].FolderId;
+                activeFolderId = firstValidParked.FolderId;
             }
         }
 
