@@ -90,8 +90,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Async void click handler: OpenAsync runs with no cancellation and no try/catch, so the
-    /// button is disabled here and never re-enabled in this method.
+    /// Async void click handler: OpenAsync runs with no cancellation; the button is disabled while
+    /// it runs and afterwards enabled only for a terminal session, as the status handler does.
     /// </summary>
     private async void OnManagedRemoteDesktopOpenClick(object? sender, RoutedEventArgs e)
     {
@@ -99,8 +99,20 @@ public partial class MainWindow : Window
         var targetDeviceId = _managedRemoteDesktopTargetDeviceId;
         if (session == null || string.IsNullOrWhiteSpace(targetDeviceId)) return;
         ManagedRemoteDesktopOpenButton.IsEnabled = false;
-        var viewer = RemoteDesktopBridgeCommand.GetDefaultViewer(OperatingSystem.IsMacOS());
-        await session.OpenAsync(targetDeviceId, viewer, CancellationToken.None);
+        try
+        {
+            var viewer = RemoteDesktopBridgeCommand.GetDefaultViewer(OperatingSystem.IsMacOS());
+            await session.OpenAsync(targetDeviceId, viewer, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Fail("REMOTEDESKTOP", "open", "exception", ex);
+        }
+        finally
+        {
+            ManagedRemoteDesktopOpenButton.IsEnabled = session.Status.IsTerminal
+                && RemoteDesktopSessionService.CanOpen(_managedRemoteDesktopTargetCapability);
+        }
     }
 
     private async void OnManagedRemoteDesktopSetupClick(object? sender, RoutedEventArgs e)
