@@ -311,9 +311,11 @@ public partial class MainWindow : Window
         ApproveJoinRecoveryComparedCheckBox.IsVisible = false;
         ApproveJoinKeyRecoveryButton.IsEnabled = false;
         ApproveJoinAllowButton.IsEnabled = false;
+        var recoveryReturned = false;
         try
         {
             await RecoverOwnAccountKeysAsync(false);
+            recoveryReturned = true;
         }
         catch (Exception ex)
         {
@@ -328,10 +330,10 @@ public partial class MainWindow : Window
             {
                 // Allow stays disabled even after success; the user must tick the compared
                 // checkbox, which is reset to unchecked.
-                _joinGrantRecoveryReturned = true;
+                _joinGrantRecoveryReturned = recoveryReturned;
                 ApproveJoinKeyRecoveryButton.IsEnabled = true;
                 ApproveJoinRecoveryComparedCheckBox.IsChecked = false;
-                ApproveJoinRecoveryComparedCheckBox.IsVisible = true;
+                ApproveJoinRecoveryComparedCheckBox.IsVisible = recoveryReturned;
                 ApproveJoinAllowButton.IsEnabled = false;
             }
         }
