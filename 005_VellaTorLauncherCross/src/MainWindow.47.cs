@@ -380,7 +380,9 @@ public partial class MainWindow : Window
                 // further down.
                 PendingFolderStagingStore.Save(new PendingFolderStagingRecord(joined.FolderId, localPath, folderName, false));
             } else if (!await UpsertAndActivateFolderAsync(localPath, joined.FolderId, folderName, true)) {
-                return;
+                DiagLog.Fail("JOIN", "activate", $"folder={joined.FolderId} local activation failed", null);
+                AppendUserLog("Joined '" + folderName + "', but the local folder could not be activated.");
+                localPath = string.Empty;
             }
         } else {
             Telemetry.CaptureNotice("Invite consumed but no local folder was registered (folder=" + joined.FolderId + "). The single-use link is spent and no agent will start for this folder until a destination is set.", "launcher-join", new[] { "launcher-join-consumed-without-local-folder" });
