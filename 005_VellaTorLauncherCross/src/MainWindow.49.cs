@@ -43,13 +43,16 @@ namespace VellaTor.Launcher.Cross
             string? bearer = null;
             try
             {
-                // A failure here does not stop the reset. The bearer stays null and only local
-                // state is cleared.
+                // A failure here stops the reset before anything is changed, so the server
+                // account and local state stay as they were.
                 bearer = await ResolveAccountBearerAsync(baseUrl);
             }
             catch (Exception ex)
             {
                 DiagLog.Warn("ACCOUNT", "could not resolve account session before reset: " + ex.Message);
+                SetStartOverStatus(Loc.T("Main_CannotReachServer"));
+                StartOverConfirmButton.IsEnabled = true;
+                return;
             }
             SetStartOverStatus(Loc.T("Main_ResettingAccount"));
             try
