@@ -160,8 +160,9 @@ public partial class MainWindow : Window
 					"manual-save-journal-write-failed");
 				return;
 			}
-			// From here on the staging file must survive exceptions; the catch blocks only delete
-			// it while this is still false.
+			File.Move(stagingPath, localPath, overwrite: true);
+			// From here on the saved file must survive exceptions; the catch blocks only delete
+			// the staging file while this is still false.
 			committed = true;
 
             await GetManualTransferE2eClient().RecordNativeCommitAsync(transferId, localPath, providedLifecycle);
