@@ -77,6 +77,7 @@ public partial class MainWindow
         var newEmailTag = VellaTor.Core.AccountWork.EmailTag.Create();
         Guid startOverWorkId = default;
         bool startOverWorkRegistered = false;
+        bool serverResetMayHaveStarted = false;
         try
         {
             // A missing session or an unconfigured auth returns before the account work is
@@ -102,6 +103,7 @@ public partial class MainWindow
 
             var client = new VellaTor.Core.AccountClient(_auth.ApiBase, utcNowProvider: VellaTor.Core.EpochGuard.Clock.NowUtc);
             var snapshot = existing;
+            serverResetMayHaveStarted = true;
             var play = await client.StartOverAsync(snapshot.UserId, snapshot.Email, newEmailTag);
             if (!play.Ok)
             {
@@ -261,7 +263,12 @@ public partial class MainWindow
         catch (Exception ex)
         {
             AppendLog("Reset account failed: " + ex.Message);
-            // Any exception here may come after the server reset has already happened, so the
+            if (!serverResetMayHaveStarted)
+            {
+                SetStartOverStatus("Reset failed. Check the log.");
+                return;
+            }
+            // An exception from this point may come after the server reset has already happened, so the
             // screen recovers through the cleanup-failure path instead of showing a plain error.
             ShowLocalCleanupFailureAfterServerAction("reset", ex);
         }
