@@ -461,12 +461,9 @@ public partial class MainWindow
         // The bridge session is checked again after the await because an invalidation during
         // validation sets it to null.
         if (snapshot is null || _remoteDesktopBridgeSession is null) return;
-        // int.Parse with default number styles is not the same rule as TryGetRemoteDesktopPort. It
-        // relies on the Open button being enabled only after that check passed, and an edit made
-        // during the await can still make it throw.
-        var port = int.Parse(
-            RemoteDesktopPortTextBox.Text!,
-            System.Globalization.CultureInfo.InvariantCulture);
+        // The port is read with the same rule as TryGetRemoteDesktopPort, so an edit made during
+        // the await that leaves an invalid port simply ends the action.
+        if (!TryGetRemoteDesktopPort(out var port)) return;
         var viewer = GetSelectedRemoteDesktopViewer();
         var request = new Services.ManagedRemoteDesktopRequest(
             _remoteDesktopBridgeSession.DeviceId,
