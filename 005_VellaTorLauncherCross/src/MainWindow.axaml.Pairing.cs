@@ -431,7 +431,7 @@ public partial class MainWindow
 
         // An open connect-server dialog is closed before prompting, so the approval overlay is not
         // hidden behind it.
-        if (_connectServerDialog is not null)
+        if (_connectServerDialog is not null && !ApproveJoinOverlay.IsVisible && !_autoShownJoinRequestIds.Contains(_pendingJoinRequests[0].JoinRequestId))
         {
             _connectServerDialog.Close();
             _connectServerDialog = null;
