@@ -28,7 +28,7 @@ public sealed record FolderPersonAccess(
     public bool IsGranted => State is MembershipState.Active or MembershipState.Committed;
 
     /// <summary>Rollenwechsel ist nur bei aktivem Zugang sinnvoll — vorher existiert noch nichts zum Ändern.</summary>
-    public bool CanEditRole => State == MembershipState.Active && Role is FolderRole.Writer or FolderRole.Administrator;
+    public bool CanEditRole => State == MembershipState.Active && Role is FolderRole.Editor or FolderRole.Owner;
 
     /// <summary>Ein noch nicht angenommener Zugang hat keine Empfänger-Mitgliedschaft — der Folder-Owner kann ihn nur zurückziehen (Gewährung widerrufen), nicht direkt entziehen.</summary>
     public bool RevokeIsInvitation => State == MembershipState.Pending;
