@@ -1407,7 +1407,7 @@ internal static class Program
                 // clips them -- the "opens but cut off at the window frame"
                 // behavior. Applied here so it covers every window, including
                 // ones that do not set the attached property individually.
-                OverlayPopups = true,
+                OverlayPopups = false,
             })
             .LogToTrace();
     }
