@@ -142,9 +142,9 @@ internal static class AccountFolderBindingStore
         }
         var path = folder.LocalPath;
         var identity = new RenameFileIdentityProvider();
-        // After the directory checks pass, the row stays unavailable while either the identity or
-        // the binding marker cannot be read.
-        return identity.Read(path, true) is null || StarterFolderPlacement.ReadBinding(path) is null;
+        // After the directory checks pass, the row is retained only while both the identity and
+        // the binding marker can be read.
+        return identity.Read(path, true) is not null && StarterFolderPlacement.ReadBinding(path) is not null;
     }
 
     private static int _unavailableBindingReported;
