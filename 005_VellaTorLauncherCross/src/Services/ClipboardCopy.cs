@@ -191,10 +191,11 @@ internal static class ClipboardCopy {
         {
             try
             {
-                // A null result still counts as a readable observation. Only a thrown read leaves
-                // the flag unset.
+                // A null result is silence, not a readable observation. Only a non-null read sets
+                // the flag.
                 var landed = await readBack();
-                readableValueObserved = true;
+                if (landed is not null)
+                    readableValueObserved = true;
                 // Ordinal comparison, so any difference in case or normalization counts as a
                 // mismatch.
                 if (string.Equals(landed, value, StringComparison.Ordinal))
