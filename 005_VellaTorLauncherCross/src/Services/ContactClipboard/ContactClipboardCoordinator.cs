@@ -135,8 +135,8 @@ internal sealed partial class ContactClipboardCoordinator
     {
         CheckGrantCurrent(cancellationToken);
         // An already prepared grant is resent instead of building a new one. Only one prepared
-        // grant exists per account, and when one exists this call sends it whatever join request
-        // it belongs to.
+        // grant exists per account, and one that belongs to a different join request blocks this
+        // approval until it is acknowledged.
         var prepared = _securityStore.LoadDeviceGrantApproval(_relayDomain, _localParticipantId);
         if (prepared.Status == ContactSecurityLoadStatus.Missing)
         {
@@ -179,6 +179,9 @@ internal sealed partial class ContactClipboardCoordinator
         // Any other load status means there is no grant to send.
         if (prepared.Status != ContactSecurityLoadStatus.Ready)
             return new ContactClipboardDeviceGrantOutcome(ContactClipboardDeviceGrantStatus.NoGrantNeeded);
+
+        if (prepared.Record.Envelope.Transcript.JoinRequestId != joinRequestId)
+            return new ContactClipboardDeviceGrantOutcome(ContactClipboardDeviceGrantStatus.Blocked, PendingGrantConfirmation);
 
         // The record carries the directory revision it was built against. PutOwnDeviceGrantAsync
         // sends it as the expected revision.
