@@ -346,7 +346,7 @@ public sealed class ContactFolderProjectionClient
             // returns false.
             return TryApplyIfCurrent(generation, cancellationToken, () => applied = _store.Apply(snapshot)) && applied;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             return false;
         }
