@@ -516,7 +516,13 @@ internal static class FreshAccountKeyCustodyGrant
                     ["fresh-account-identity-alias-evicted"]);
             // Prepending a different slot for an existing triple deliberately leaves two slots in
             // the file, which reads back as a conflict.
-            var lines = survivors.Prepend(trip + " " + slotDigest).Take(Capacity).ToList();
+            // A differing slot moves the earlier lines for this triple to the front, so eviction
+            // cannot drop them.
+            var ordered = existed
+                ? survivors.OrderByDescending(line => string.Join(' ',
+                    line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(3)) == trip)
+                : (IEnumerable<string>)survivors;
+            var lines = ordered.Prepend(trip + " " + slotDigest).Take(Capacity).ToList();
             if (!WriteAtomically(file, lines))
                 return AliasRecord.Failed;
             var resolved = ReadAliases(path).TryGetValue(trip, out var final)
