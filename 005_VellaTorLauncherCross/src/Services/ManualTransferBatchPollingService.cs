@@ -163,13 +163,12 @@ internal sealed class ManualTransferBatchPollingService : IDisposable
             _captureAccountLifecycleToken());
         var operationToken = operation.Token;
         // The server URL is compared case-insensitively, but the user and device ids are compared
-        // exactly. The device id here is compared untrimmed against the trimmed value captured
-        // above, so any stored whitespace around it makes this false.
+        // exactly. The device id is trimmed before it is compared, like the value captured above.
         bool StillCurrent() =>
             _settings.Raw is { } current
             && !current.SignedOutDeliberately
             && string.Equals(current.UserId?.Trim(), owner, StringComparison.Ordinal)
-            && string.Equals(current.DeviceId, deviceId, StringComparison.Ordinal)
+            && string.Equals(current.DeviceId?.Trim(), deviceId, StringComparison.Ordinal)
             && string.Equals(_auth.ServerUrl.TrimEnd('/'), serverUrl, StringComparison.OrdinalIgnoreCase);
         bool OwnerStillCurrent()
         {
