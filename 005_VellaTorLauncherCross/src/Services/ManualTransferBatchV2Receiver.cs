@@ -85,8 +85,13 @@ internal static class ManualTransferBatchV2Receiver
             Mutate(() => { acquired = items.TryAcquireBatchLease(manifest.BatchId); return true; });
             using var lease = acquired;
             if (lease is null) return ManualTransferBatchReceiveV2Result.Unavailable;
-            Mutate(() => { _journal = Plan(); });
             var previous = batches.Find(manifest.BatchId, context);
+            Mutate(() =>
+            {
+                if (previous is not null && !DetectCaseRules(previous.ReceivedRoot))
+                    throw new IOException("The received folder's case rules could not be verified.");
+                _journal = previous is not null ? previous with { Manifest = manifest } : Plan();
+            });
             // Computed before this run mutates anything: the batch counts as already received only
             // if every delivered slot already has materialized proof from an earlier run.
             bool alreadyReceived = previous is not null && manifest.Slots.All(s => s.State != "delivered"
@@ -125,7 +130,7 @@ internal static class ManualTransferBatchV2Receiver
             catch (InvalidDataException ex) { return ManualTransferBatchReceiveV2Result.Failed(ex.Message, OperationResultKind.InvalidData, new Exception(ex.Message, ex)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException or InvalidOperationException or CryptographicException)
             { return ManualTransferBatchReceiveV2Result.RetryLater with { Batch = _journal, PublicationError = ex.GetType().Name }; }
-            finally { CleanupEmptyWork(); }
+            finally { if (mutationGuard(() => true)) CleanupEmptyWork(); }
         }
 
         /// <summary>
