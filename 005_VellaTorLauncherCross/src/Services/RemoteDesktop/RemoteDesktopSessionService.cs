@@ -157,6 +157,7 @@ internal sealed class RemoteDesktopSessionService : IDisposable
             // compare against it, so work left over from an earlier run becomes a no-op.
             generation = ++_sessionGeneration;
             _sessionFailure = null;
+            Status = new RemoteDesktopSessionStatus(RemoteDesktopSessionState.CheckingCapability, "ok", targetDeviceId);
             _lastTargetDeviceId = targetDeviceId;
         }
 
