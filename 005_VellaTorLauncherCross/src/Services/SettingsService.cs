@@ -647,9 +647,10 @@ public sealed class SettingsService : ISettingsService, ISettingsWriteBarrier
             EnableClipboardSync = snapshot.ClipboardSyncEnabled,
             RemoteAccessEnabled = snapshot.RemoteAccessEnabled,
             ErrorReportingEnabled = snapshot.ErrorReportingEnabled,
-            // Snapshot path rebuilds folders from paths.
+            // Snapshot path rebuilds folders from paths, keeping the existing entry for a known path.
             Folders = snapshot.FolderPaths.Count > 0
-                ? [.. snapshot.FolderPaths.Select(p => new FolderEntry(
+                ? [.. snapshot.FolderPaths.Select(p => raw.Folders?.FirstOrDefault(
+                    f => string.Equals(f.LocalPath, p, StringComparison.Ordinal)) ?? new FolderEntry(
                     p,
                     Guid.NewGuid().ToString("N"),
                     Path.GetFileName(p),
