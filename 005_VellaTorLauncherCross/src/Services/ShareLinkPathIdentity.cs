@@ -100,8 +100,8 @@ internal static class ShareLinkPathIdentity
     }
 
     /// <summary>
-    /// Walks the full path one segment at a time, replacing each existing link with its final
-    /// target, so a link anywhere in the chain resolves to the real location. Fails rather than
+    /// Walks the full path one segment at a time, replacing each existing link with its target and
+    /// walking that target in turn, so a link anywhere in the chain resolves to the real location. Fails rather than
     /// throws; failureReason carries a short code or the exception type and message.
     /// </summary>
     internal static bool TryCanonicalize(string? filePath, out string canonicalPath, out string failureReason)
@@ -128,18 +128,48 @@ internal static class ShareLinkPathIdentity
             // Segments past the first missing one are appended as written, so a path to a file not
             // yet created still canonicalizes.
             var relativePath = fullPath[root.Length..];
-            foreach (var segment in relativePath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
+            var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            var pending = new List<string>(relativePath.Split(separators, StringSplitOptions.RemoveEmptyEntries));
+            var linkHops = 0;
+            while (pending.Count > 0)
             {
+                var segment = pending[0];
+                pending.RemoveAt(0);
+                if (segment == ".")
+                {
+                    continue;
+                }
+
+                if (segment == "..")
+                {
+                    current = Path.GetDirectoryName(current) ?? current;
+                    continue;
+                }
+
                 var candidate = Path.Combine(current, segment);
                 if (Directory.Exists(candidate) || File.Exists(candidate))
                 {
                     FileSystemInfo info = Directory.Exists(candidate)
                         ? new DirectoryInfo(candidate)
                         : new FileInfo(candidate);
-                    var target = info.ResolveLinkTarget(returnFinalTarget: true);
+                    var target = info.LinkTarget;
                     if (target != null)
                     {
-                        candidate = Path.GetFullPath(target.FullName);
+                        // A link cycle would loop forever, so a chain of more than 40 links fails.
+                        if (++linkHops > 40)
+                        {
+                            failureReason = "too-many-links";
+                            return false;
+                        }
+
+                        if (Path.IsPathRooted(target))
+                        {
+                            current = Path.GetPathRoot(target) ?? current;
+                            target = target[Math.Min(current.Length, target.Length)..];
+                        }
+
+                        pending.InsertRange(0, target.Split(separators, StringSplitOptions.RemoveEmptyEntries));
+                        continue;
                     }
                 }
 
