@@ -109,7 +109,7 @@ internal sealed class TransferActionCancellationGate : IDisposable
             if (ReferenceEquals(_current, lease))
                 _current = null;
         }
-        lease.Cancellation.Dispose();
+        lease.Dispose();
     }
 
     public void Dispose()
