@@ -94,7 +94,7 @@ public sealed class SendDraftState
     {
         ArgumentNullException.ThrowIfNull(clipboard);
         if (Mode != SendContentMode.Clipboard)
-        { Mode = SendContentMode.Clipboard; FileDraft = null; File = null; Destination = null; NoteText = string.Empty; }
+        { Mode = SendContentMode.Clipboard; Files.Clear(); FileDraft = null; File = null; Destination = null; NoteText = string.Empty; }
         Clipboard = clipboard;
     }
 
