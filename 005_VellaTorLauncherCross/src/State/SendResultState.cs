@@ -20,9 +20,9 @@ namespace VellaTor.Launcher.Cross.State
         internal static StructuredSyncStatusToken FromObservations(IReadOnlyCollection<StructuredFolderStatusObservation> observations, DateTimeOffset nowUtc)
         {
             if (observations.Count == 0) return new("pending", "idle");
-            // Folders stopped on purpose or not startable on this machine are left out of every
-            // later check.
-            var relevant = observations.Where(observation => !observation.DeliberatelyNotRunning && !observation.NotStartableHere).ToList();
+            // Folders stopped on purpose, not startable or excluded from scope on this machine are
+            // left out of every later check.
+            var relevant = observations.Where(observation => !observation.DeliberatelyNotRunning && !observation.NotStartableHere && !observation.ScopeExcludedHere).ToList();
             var structured = relevant
                 .Where(observation => observation.AgentRunning && observation.Report is not null && FolderPresentationReducer.IsStatusReportFresh(observation.ReceivedAtUtc, nowUtc)
                     && (observation.Report.ReportedAtUtc is null || FolderPresentationReducer.IsStatusReportFresh(observation.Report.ReportedAtUtc, nowUtc)))
@@ -44,7 +44,7 @@ namespace VellaTor.Launcher.Cross.State
             if (structured.Count < relevant.Count) return new("pending", "starting");
             // Reached only when every observation was filtered out, since an empty input already
             // returned. If any folder is deliberately not running, the overall state is stopped;
-            // otherwise only not-startable folders remain, and they read as pending/idle.
+            // otherwise only not-startable or scope-excluded folders remain, and they read as pending/idle.
             if (relevant.Count == 0) return observations.Any(observation => observation.DeliberatelyNotRunning) ? new("stopped", "stopped") : new("pending", "idle");
             // Applied needs every folder idle, freshly reported, verified with a verification
             // time, no queued uploads, and all files done, so FilesDone 10 of FilesTotal 10 passes
