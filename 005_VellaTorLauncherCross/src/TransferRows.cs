@@ -33,7 +33,10 @@ public static class TransferRows
                 // An identical row keeps the existing instance, so its bindings and expanded state
                 // stay; a changed row takes over only the expansion flags.
                 if (SameSourceValues(old, row))
+                {
                     row = old;
+                    existing.Remove(row.Id);
+                }
                 else
                     PreserveExpansion(old, row);
             }
