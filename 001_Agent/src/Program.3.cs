@@ -96,7 +96,7 @@ partial class Program
             version,
             contentHash,
             scanDrainOwnership,
-            () => RemoveSteadySignature(entry.ObjectPath, DeltaSignatureWriter.FolderSignaturesRoot(rootFolder), entry.RelativePath),
+            () => RemoveSteadySignature(entry.ObjectPath, (rootFolder ?? RootFolderForObjectPath(entry.ObjectPath)) is { } root ? DeltaSignatureWriter.FolderSignaturesRoot(root) : string.Empty, entry.RelativePath),
             onUploadSucceeded);
     }
 
