@@ -444,7 +444,7 @@ internal partial class Program
         try
         {
             using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.TryGetProperty("retryAfterSeconds", out var retryAfterElement) && retryAfterElement.TryGetInt32(out var parsed))
+            if (doc.RootElement.TryGetProperty("retryAfterSeconds", out var retryAfterElement) && retryAfterElement.ValueKind == JsonValueKind.Number && retryAfterElement.TryGetInt32(out var parsed))
             {
                 // The value is clamped to 5..300 seconds. A relay value of 0 becomes 5 and 900
                 // becomes 300.
