@@ -381,7 +381,7 @@ internal static class ServerHtml
             // A recognized hint decides on its own, including a 32-bit ARM or x86 hint that forces
             // the Intel card. User-agent words are consulted only when no hint was recognized.
             bool arm = IsArm64ClientHint(context, out bool macHint)
-                || (!macHint && (ua.Contains("arm") || ua.Contains("apple")));
+                || (!macHint && ua.Contains("arm"));
             platformLabel = arm ? "macOS (Apple Silicon)" : "macOS (Intel)";
             platformId = arm ? "osx-arm64" : "osx-x64";
         }
