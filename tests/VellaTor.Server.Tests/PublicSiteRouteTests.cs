@@ -34,6 +34,20 @@ public sealed class PublicSiteRouteTests
     }
 
     [Fact]
+    public async Task The_download_page_offers_an_Intel_Mac_the_Intel_build()
+    {
+        await using var server = await RunningServer.StartAsync();
+        Publish(server.StorageRoot);
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/download");
+        request.Headers.TryAddWithoutValidation("User-Agent",
+            "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/17.0 Safari/605.1.15");
+
+        var page = await (await server.Client.SendAsync(request)).Content.ReadAsStringAsync();
+
+        Assert.Contains($"\"btn-primary btn-disabled\">macOS (Intel) v{Version}", page);
+    }
+
+    [Fact]
     public async Task The_update_check_offers_the_published_release_for_the_platform()
     {
         await using var server = await RunningServer.StartAsync();
