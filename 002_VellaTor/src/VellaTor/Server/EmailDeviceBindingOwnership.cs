@@ -24,9 +24,9 @@ internal sealed record EmailDeviceBindingDecision(
     string? StoredKey = null,
     bool ProvenBySelfLift = false)
 {
-    /// <summary>True when the live row is unproven, or when a key-proven
-    /// binding targets a device whose custody is suspended.</summary>
-    public bool RequiresFreshSession => LiveRowUnproven || (ProvenByKey && CustodySuspended);
+    /// <summary>True when the live row is unproven, or when a binding proven only by
+    /// bearer targets a device whose custody is suspended.</summary>
+    public bool RequiresFreshSession => LiveRowUnproven || (ProvenByBearer && !ProvenByKey && CustodySuspended);
 }
 
 /// <summary>No distinct client message: one refusal prevents device enumeration.</summary>
