@@ -65,12 +65,22 @@ public sealed class QuotaReservation : IDisposable
     /// </summary>
     public bool TryResize(long requestedBytes, Func<long> readShareLinkBytes, long quotaBytes, Func<long> readCommittedBytes)
     {
-        // _sync is held across the ledger call, so Dispose and the start of a transfer cannot
-        // interleave with the resize.
+        // The admission gate is taken and the reads run outside _sync, in the same order as
+        // TryResizeAsync; the resize itself then runs under _sync.
+        QuotaReservationLedger? ledger;
         lock (_sync)
         {
-            return _ledger is not null && !_durableTransferPending &&
-                _ledger.TryResize(this, requestedBytes, readShareLinkBytes, quotaBytes, readCommittedBytes);
+            ledger = _ledger;
+            if (ledger is null || _durableTransferPending) return false;
+        }
+
+        using var admissionGate = PayloadAdmissionCoordinator.EnterUser(_userId);
+        var committed = readCommittedBytes();
+        var shareLinkBytes = readShareLinkBytes();
+        lock (_sync)
+        {
+            return ReferenceEquals(_ledger, ledger) && !_durableTransferPending &&
+                ledger.TryResizeUnderGate(this, requestedBytes, committed, shareLinkBytes, quotaBytes);
         }
     }
 
