@@ -1097,6 +1097,20 @@ public sealed class MainWindowActionTests
             () => "the card reading " + expected + "; it reads " + Named<TextBlock>(window, "RelayUsageText")!.Text + " " + Named<TextBlock>(window, "RelayUsagePercentText")!.Text);
     });
 
+    [AvaloniaFact]
+    public async Task Restore_folders_closes_its_picker_once_the_chosen_device_s_folders_are_applied()
+    {
+        var dialog = new DeviceFolderProfileDialog(
+            [new DeviceFolderProfileItem("laptop-1", "Dana Laptop", "linux", 2, DateTimeOffset.UtcNow)],
+            _ => Task.FromResult(new FolderProfileApplyDialogOutcome(true, true, null)));
+        var closed = false;
+        dialog.Closed += (_, _) => closed = true;
+        dialog.Show();
+        dialog.ProfilesList.SelectedIndex = 0;
+        await dialog.ApplySelectedAsync();
+        Assert.True(closed);
+    }
+
     /// <summary>
     /// Alice: another account's device (alice-1, <paramref name="aliceKey"/>) with the launcher's
     /// contact-clipboard coordinator, her key set on the relay; the window's account
