@@ -287,10 +287,12 @@ public partial class MainWindow : Window
         ApproveJoinRecoveryComparedCheckBox.IsVisible = false;
         ApproveJoinKeyRecoveryButton.IsEnabled = false;
         ApproveJoinAllowButton.IsEnabled = false;
+        var recoveryReturned = false;
         try
         {
             // The argument false is passed through unchanged to recovery.
             await RecoverOwnAccountKeysAsync(false);
+            recoveryReturned = true;
         }
         catch (Exception ex)
         {
@@ -302,10 +304,10 @@ public partial class MainWindow : Window
             // cannot unlock Allow.
             if (clipboardCurrent())
             {
-                _joinGrantRecoveryReturned = true;
+                _joinGrantRecoveryReturned = recoveryReturned;
                 ApproveJoinKeyRecoveryButton.IsEnabled = true;
                 ApproveJoinRecoveryComparedCheckBox.IsChecked = false;
-                ApproveJoinRecoveryComparedCheckBox.IsVisible = true;
+                ApproveJoinRecoveryComparedCheckBox.IsVisible = recoveryReturned;
                 ApproveJoinAllowButton.IsEnabled = false;
             }
         }
