@@ -149,4 +149,24 @@ public sealed class LauncherRuleTests
         // With no instance running, nothing takes the link: the new start runs itself.
         Assert.False(SingleInstanceGuard.TryForwardUrl("vellator://join/abc", name));
     }
+
+    [Fact]
+    public void A_full_list_of_sent_files_drops_the_oldest_send_and_keeps_the_newest()
+    {
+        using var profile = new LauncherProfile();
+        SentFileLocalStore.PathOverride = Path.Combine(profile.Root, "sent-files-local.json");
+        SentFileLocalStore.InvalidateCache();
+        try
+        {
+            // The store holds 400 sends: the 401st and 402nd each push out the oldest one.
+            for (var i = 0; i <= 401; i++) SentFileLocalStore.Record("t" + i, "/src/" + i);
+            Assert.Null(SentFileLocalStore.TryGet("t1"));
+            Assert.Equal("/src/401", SentFileLocalStore.TryGet("t401"));
+        }
+        finally
+        {
+            SentFileLocalStore.PathOverride = null;
+            SentFileLocalStore.InvalidateCache();
+        }
+    }
 }
