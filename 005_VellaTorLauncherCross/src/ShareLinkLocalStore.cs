@@ -86,9 +86,11 @@ namespace VellaTor.Launcher.Cross;
                     plainSizeBytes, accountScope, serverUrl, operationId, noteText);
                 if (map.Count > MaxEntries)
                 {
-                    // Dictionary keeps insertion order, so this drops the oldest first.
+                    // A dictionary with no removals enumerates in insertion order, so this drops
+                    // the oldest first; rebuilding afterwards keeps later inserts out of freed slots.
                     foreach (var stale in map.Keys.Take(map.Count - MaxEntries).ToList())
                         map.Remove(stale);
+                    map = new Dictionary<string, Entry>(map, StringComparer.Ordinal);
                 }
                 return Save(path, map);
             }
