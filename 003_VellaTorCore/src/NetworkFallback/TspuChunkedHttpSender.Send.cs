@@ -156,7 +156,7 @@ public static partial class TspuChunkedHttpSender
             using var document = JsonDocument.Parse(body);
             return document.RootElement.ValueKind == JsonValueKind.Object &&
                    document.RootElement.TryGetProperty("written", out var written) &&
-                   written.TryGetInt32(out var value)
+                   written.ValueKind == JsonValueKind.Number && written.TryGetInt32(out var value)
                 ? value
                 : null;
         }
