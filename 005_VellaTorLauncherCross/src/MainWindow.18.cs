@@ -368,7 +368,7 @@ public partial class MainWindow : Window
             // generic handling, as any other reason does.
             if (reasonText != "max_upload_size_exceeded"
                 || !root.TryGetProperty("requestedBytes", out var requested)
-                || !requested.TryGetInt64(out var requestedBytes))
+                || requested.ValueKind != JsonValueKind.Number || !requested.TryGetInt64(out var requestedBytes))
                 return null;
             return Loc.TF("Send_Reject_TooLarge",
                 fileName,
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
         // maxUploadBytes is checked before maxBytes. Only positive integers count.
         foreach (var name in new[] { "maxUploadBytes", "maxBytes" })
         {
-            if (root.TryGetProperty(name, out var value) && value.TryGetInt64(out var bytes) && bytes > 0)
+            if (root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var bytes) && bytes > 0)
                 return bytes;
         }
         return null;
