@@ -35,13 +35,13 @@ public static partial class FolderSessionPathSafety
     private static readonly ConcurrentDictionary<string, byte> SecretFileAclNoticed = new();
     private static int _secretFileAclNoticeCount;
 
-    // O_NOFOLLOW is 0x20000 on Linux x86/x64 but 0x8000 on Linux ARM/AArch64 and the other
-    // architectures.
+    // O_NOFOLLOW is 0x8000 on Linux ARM/AArch64 and PowerPC but 0x20000 on the other
+    // architectures, x86/x64 included.
     private const int LinuxNoFollowX86 = 0x20000;
     private const int LinuxNoFollowGeneric = 0x8000;
     private const int MacNoFollow = 0x100;
 
-    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is Architecture.X86 or Architecture.X64;
+    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
 
     [DllImport("libc", SetLastError = true)]
     private static extern nint fdopendir(int fd);
