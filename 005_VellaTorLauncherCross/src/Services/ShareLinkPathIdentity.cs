@@ -15,10 +15,10 @@ internal static class ShareLinkPathIdentity
     private const int LinuxOpenDirectoryGeneric = 0x00004000;
     private const int LinuxOpenCloseOnExec = 0x00080000;
     /// <summary>
-    /// The O_DIRECTORY bit differs by CPU: x86 and x64 use one value, other architectures take the
-    /// generic one, so the open flags are chosen at startup.
+    /// The O_DIRECTORY bit differs by CPU: ARM and PowerPC use their own value, other architectures,
+    /// x86 and x64 included, take the common one, so the open flags are chosen at startup.
     /// </summary>
-    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is Architecture.X86 or Architecture.X64;
+    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
     private const uint LinuxGetFlagsIoctl = 0x80086601;
     private const uint LinuxCasefoldDirectory = 0x40000000;
     private const long LinuxExt4FileSystem = 0xEF53;
