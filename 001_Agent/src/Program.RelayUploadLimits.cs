@@ -1,6 +1,6 @@
 using VellaTor.Core.Diagnostics;
 
-/// <summary>Relay upload-limit helpers (moved from Program.5.cs), which the upload engine in Program.4.cs calls.</summary>
+/// <summary>Relay upload-limit helpers (moved from Program.ReaderModeHolds.cs), which the upload engine in Program.ChunkUpload.cs calls.</summary>
 internal partial class Program
 {
     internal static void HandleRelayUploadSizeOpen(

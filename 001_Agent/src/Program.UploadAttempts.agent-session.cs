@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 
-// Program helpers the upload-attempt closures of Program.14.cs call (single, batch and session
+// Program helpers the upload-attempt closures of Program.UploadClosures.cs call (single, batch and session
 // uploads, and the remote-access session renewal).
 internal partial class Program
 {

@@ -13,8 +13,8 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 
-// Closures of an older watcher path: SyncSession.OnWatcherCreated/Changed/Renamed (Program.12.cs)
-// supersede fa/fm/fz. Moved here out of Program.13.cs; held out of the build (README).
+// Closures of an older watcher path: SyncSession.OnWatcherCreated/Changed/Renamed (Program.SyncSession.cs)
+// supersede fa/fm/fz. Moved here out of Program.Closures.cs; held out of the build (README).
 internal partial class Program
 {
     private sealed partial class fa
