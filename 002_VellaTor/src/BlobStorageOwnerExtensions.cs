@@ -3,7 +3,7 @@ using VellaTor.Core.Storage;
 /// <summary>
 /// Lookups of blobs kept per owner by content hash. Such a blob is named
 /// <c>&lt;ownerUserId&gt;/&lt;blobHash&gt;</c> in the store (the only form the staged repair draft
-/// in Program.20 names them by; no other code writes that layout yet).
+/// in Program.SessionRefresh names them by; no other code writes that layout yet).
 /// </summary>
 internal static class BlobStorageOwnerExtensions
 {

@@ -2,8 +2,8 @@ using VellaTor.Core.Auth;
 using System.Data.Common;
 
 /// <summary>
-/// Device registration and session helpers that Program.4 and Program.25 ask for under older names;
-/// they forward to the readable versions in Program.4, Program.20 and Program._.
+/// Device registration and session helpers that Program.DeviceSessions and Program.25 ask for under older names;
+/// they forward to the readable versions in Program.DeviceSessions, Program.SessionRefresh and Program._.
 /// </summary>
 internal partial class Program
 {

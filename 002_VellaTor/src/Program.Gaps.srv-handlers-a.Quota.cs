@@ -1,5 +1,5 @@
 /// <summary>
-/// Relay usage helpers the quota and metrics code in Program.9 calls.
+/// Relay usage helpers the quota and metrics code in Program.StorageAccounting calls.
 /// </summary>
 internal partial class Program
 {

@@ -12,7 +12,7 @@ partial class Program
     /// joining device's poll of its join request (Program.40's GetDeviceLinkStatusAsync, the poll
     /// token as its bearer) and its cancel by that device (HandleJoinCancel, its device id and poll
     /// token in the body), a targeted clipboard
-    /// event's delivery to one device and the deletion of a clipboard event (Program.7's store
+    /// event's delivery to one device and the deletion of a clipboard event (Program.ClipboardApplies's store
     /// helpers); the owner's folder deletion for everyone, its reset and the deletion-impact
     /// preview (Program-Membership-Destructive.cs); a device's folder subscription and the folder's
     /// rename and default scope (Program-Membership-Transitions.cs); and the calls written here:
