@@ -5,7 +5,7 @@ partial class Program
 {
     /// <summary>
     /// Maps the sync agent's routes whose handlers build now and that no other Map call maps:
-    /// POST /ack-batch and POST /ack/{id} (Program.38), the download acknowledgements the agent
+    /// POST /ack-batch and POST /ack/{id} (Program.ListingAndAcks), the download acknowledgements the agent
     /// posts after it applied a file (Program.runtime.Download.cs in 001). The test-only cleanup
     /// barrier stays null outside tests.
     /// </summary>

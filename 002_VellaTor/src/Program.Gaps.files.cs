@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Http;
 
 /// <summary>
-/// The helpers GET /files (Program.32) calls: who may read, whose files, and the file records of
+/// The helpers GET /files (Program.Startup) calls: who may read, whose files, and the file records of
 /// the folders that user can open.
 /// </summary>
 internal partial class Program

@@ -6,7 +6,7 @@ using VellaTor.Server.ContactClipboard;
 using VellaTor.Server.Services;
 
 /// <summary>
-/// Members that Program.29's EndpointHandlers (checkout, device join, remote desktop) read and
+/// Members that Program.EndpointHandlers's EndpointHandlers (checkout, device join, remote desktop) read and
 /// that nothing declared.
 /// </summary>
 internal partial class Program

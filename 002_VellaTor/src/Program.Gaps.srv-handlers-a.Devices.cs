@@ -2,7 +2,7 @@ using VellaTor.Core.Auth;
 using System.Data.Common;
 
 /// <summary>
-/// Device registration and session helpers that Program.DeviceSessions and Program.25 ask for under older names;
+/// Device registration and session helpers that Program.DeviceSessions and Program.DeviceUpsert ask for under older names;
 /// they forward to the readable versions in Program.DeviceSessions, Program.SessionRefresh and Program._.
 /// </summary>
 internal partial class Program

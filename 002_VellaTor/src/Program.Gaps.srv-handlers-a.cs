@@ -407,7 +407,7 @@ internal partial class Program
         await PackageObjectStore.FinalizeDeletedStoredBlobAsync(connection, storedFileName, DateTimeOffset.UtcNow);
     }
 
-    // Device registration (Program.25) asks for these under older names.
+    // Device registration (Program.DeviceUpsert) asks for these under older names.
 
     /// <summary>Whether the device was ever bound to the account (see <see cref="IsDeviceBoundToUserAsync"/>).</summary>
     internal static Task<bool> IsDeviceKnownToAccountAsync(DbConnection connection, DbTransaction transaction, string deviceId, string userId) =>

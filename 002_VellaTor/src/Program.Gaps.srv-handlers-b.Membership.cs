@@ -105,7 +105,7 @@ WHERE fm.folder_id = @folder_id
         await using var transaction = await connection.BeginTransactionAsync();
 
         // An operator (control-token) add names no actor and skips the owner check, as its caller
-        // (Program.34's AddMember) documents.
+        // (Program.SyncProgressAndMembers's AddMember) documents.
         if (requireActorOwner && actorUserId is not null)
         {
             await using var owner = connection.CreateCommand();

@@ -279,7 +279,7 @@ internal partial class Program
         return true;
     }
 
-    // ---- The legacy sync handlers of Program.37 (trash, additive rename, rename hints, changes
+    // ---- The legacy sync handlers of Program.LegacyDeleteAndRename (trash, additive rename, rename hints, changes
     // batch, manual sweep and repair), under the machine names they call.
 
     /// <summary>The folder a legacy sync request acts in (see <see cref="GetRequestFolderId"/>).</summary>

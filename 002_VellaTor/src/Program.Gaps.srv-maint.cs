@@ -7,7 +7,7 @@ using VellaTor.Server.Migrations;
 using VellaTor.Server.ShareLinks;
 using VellaTor.Server.Storage;
 
-// Members of the global Program that the start's maintenance (Program.27, Program.28, Program.45)
+// Members of the global Program that the start's maintenance (Program.ApiEndpoints, Program.MaintenanceSweep, Program.45)
 // reads (branch srv-maint).
 internal partial class Program
 {
@@ -83,7 +83,7 @@ internal partial class Program
         }
     }
 
-    /// <summary>The physical sidecar inventory pass under the name the tunnel broker start (Program.27) uses.</summary>
+    /// <summary>The physical sidecar inventory pass under the name the tunnel broker start (Program.ApiEndpoints) uses.</summary>
     static Task<int> SweepPhysicalSidecarInventoryAsync(
         string dbPath,
         IBlobStorage blobStorage,
@@ -93,17 +93,17 @@ internal partial class Program
         => SweepPhysicalSidecarInventoryBatchAsync(dbPath, blobStorage, reservationStore, sweepGate, cancellationToken);
 
     /// <summary>
-    /// Orphan blob deletion under the name the maintenance sweep and startup audit (Program.28)
+    /// Orphan blob deletion under the name the maintenance sweep and startup audit (Program.MaintenanceSweep)
     /// use: stored blobs that nothing in the database protects (see <see cref="CleanupLooseBlobsAsync"/>).
     /// </summary>
     static Task<int> DeleteOrphanBlobFilesAsync(string dbPath, IBlobStorage blobStorage)
         => CleanupLooseBlobsAsync(dbPath, blobStorage);
 
-    /// <summary>The orphan blob deletion under the name the tunnel broker start (Program.27) uses.</summary>
+    /// <summary>The orphan blob deletion under the name the tunnel broker start (Program.ApiEndpoints) uses.</summary>
     static Task<int> SweepOrphanedBlobsAsync(string dbPath, IBlobStorage blobStorage)
         => CleanupLooseBlobsAsync(dbPath, blobStorage);
 
-    // Program.28's names for helpers that stand elsewhere under other names.
+    // Program.MaintenanceSweep's names for helpers that stand elsewhere under other names.
     static StagedBlobStats ReadStagedBlobStats(string dbPath) => GetStagedBlobStats(dbPath);
 
     /// <summary>Committed staged bytes (live staged rows and sidecars), as the global staged cap reads them.</summary>
@@ -141,7 +141,7 @@ internal partial class Program
         CancellationToken cancellationToken)
         => ReleaseUploadSessionWithoutMetadataAsync(dbPath, blobStorage, sessionId, operationId, cancellationToken);
 
-    // State of the start's maintenance sweep (Program.28) and the tunnel broker start (Program.27).
+    // State of the start's maintenance sweep (Program.MaintenanceSweep) and the tunnel broker start (Program.ApiEndpoints).
 
     /// <summary>One physical sidecar inventory pass at a time (maintenance sweep, startup audit, upload admission).</summary>
     internal static readonly SemaphoreSlim physicalSidecarInventorySweepGate = new(1, 1);
@@ -212,7 +212,7 @@ internal partial class Program
     /// <summary>A user may use the server only while their account row exists.</summary>
     static bool IsUserAllowed(UserRecord? user) => user is not null && !string.IsNullOrWhiteSpace(user.UserId);
 
-    /// <summary>Quota-pressure relief under the name the proactive relay eviction (Program.28) uses.</summary>
+    /// <summary>Quota-pressure relief under the name the proactive relay eviction (Program.MaintenanceSweep) uses.</summary>
     static Task<QuotaPressureReliefResult> RelieveQuotaPressureAsync(
         string dbPath, IBlobStorage blobStorage, long bytesToFree, string? preferredUserId)
         => WriterReliefQuotaAsync(dbPath, blobStorage, bytesToFree, preferredUserId);

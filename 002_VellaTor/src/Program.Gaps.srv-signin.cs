@@ -289,7 +289,7 @@ internal partial class Program
 
     /// <summary>
     /// Writes (or refreshes) a device row for <paramref name="userId"/> inside the caller's
-    /// transaction (see Program.25's UpsertDeviceAsync); <paramref name="setSignedIn"/> lifts a
+    /// transaction (see Program.DeviceUpsert's UpsertDeviceAsync); <paramref name="setSignedIn"/> lifts a
     /// revocation of the same account's row.
     /// </summary>
     internal static async Task<DeviceRegistrationRecord> UpsertDeviceRegistrationAsync(

@@ -10,7 +10,7 @@ using VellaTor.Core.Data;
 using VellaTor.Server;
 
 /// <summary>
-/// The helpers the upload-session routes (Program.36) call: who may write, which folder a request
+/// The helpers the upload-session routes (Program.UploadSessionRoutes) call: who may write, which folder a request
 /// acts in, the session's durable reservation and quota answers, and the two routes that take a
 /// session's chunks and complete it into a file record.
 /// </summary>
@@ -345,7 +345,7 @@ internal partial class Program
     }
 
     /// <summary>
-    /// Maps the two upload-session routes the agent calls after creating a session (Program.36 maps
+    /// Maps the two upload-session routes the agent calls after creating a session (Program.UploadSessionRoutes maps
     /// create, read and cancel): PUT /upload-sessions/{sessionId}/chunks/{chunkIndex} and
     /// POST /upload-sessions/{sessionId}/complete.
     /// </summary>

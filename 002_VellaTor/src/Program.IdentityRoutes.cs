@@ -10,13 +10,13 @@ partial class Program
     /// account's device list and names (Program.Endpoints.Identity; the launcher's
     /// ClipboardSyncService and MacOwnKeyOwnership read GET /me/devices, AccountNameClient sends
     /// PUT /me/name and PUT /devices/{id}/name), and the folder roster and member removal
-    /// (Program.34 and Program-Membership-Transitions; the launcher reads GET /folders/{id}/members
+    /// (Program.SyncProgressAndMembers and Program-Membership-Transitions; the launcher reads GET /folders/{id}/members
     /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}; its
     /// FolderSubscriptionClient reads GET /folders/{id}/subscriptions), and the
     /// device keys and clipboard reads of Program.42 (the launcher's ClipboardSyncService reads
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
-    /// /me/device-key-proof), and the agent's legacy sync changes of Program.37 (POST /rename,
+    /// /me/device-key-proof), and the agent's legacy sync changes of Program.LegacyDeleteAndRename (POST /rename,
     /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names), the contact
     /// nickname (AccountNameClient: PUT /me/contacts/{id}/nickname) and the key custody reads and
     /// writes of Program.43's MetadataEndpoints (ClipboardSyncService and the folder key flows:
@@ -34,7 +34,7 @@ partial class Program
         app.MapPost("/delete", handlers.HandleLegacyDeleteAsync);
         app.MapPost("/changes/batch", handlers.ApplyChangesBatchAsync);
         app.MapGet("/me/devices", handlers.nby);
-        // The account's plan, quota and billing state (Program.33); the launcher, the agent and
+        // The account's plan, quota and billing state (Program.DeviceAndUserEndpoints); the launcher, the agent and
         // 003's TransferSendAdmission read it.
         app.MapGet("/me/quota", (HttpRequest request) => GetCurrentUserQuota(request, options, metadataDbPath, paddleCatalog!));
         app.MapPut("/me/name", handlers.nbw);
@@ -106,7 +106,7 @@ partial class Program
     }
 
     /// <summary>
-    /// The remote-access tunnel broker's websocket routes (Program.29's EndpointHandlers over
+    /// The remote-access tunnel broker's websocket routes (Program.EndpointHandlers's EndpointHandlers over
     /// TunnelBroker): a target device holds /v1/tunnel/control open, an initiator asks for a tunnel
     /// with /v1/tunnel/open?target={deviceId}&amp;port=22, and the target dials back on
     /// /v1/tunnel/data/{tunnelId}, the one path TunnelBroker names; the other two follow it (its
@@ -124,8 +124,8 @@ partial class Program
 
     /// <summary>
     /// The billing routes (under /billing, as the checkout's e-mail verify path in
-    /// PublicRequestBodyLimits names it): checkout and its correlation reads (Program.29), the
-    /// customer portal and the Paddle webhook (Program.30, its sender allow-list in force) and the
+    /// PublicRequestBodyLimits names it): checkout and its correlation reads (Program.EndpointHandlers), the
+    /// customer portal and the Paddle webhook (Program.BillingStatusAndReleases, its sender allow-list in force) and the
     /// subscription change (Program.49). Without VELLATOR_PADDLE_ENVIRONMENT and
     /// VELLATOR_PADDLE_API_KEY they answer "not configured"; with them, the Paddle loops
     /// (Program.46) run, calling Paddle or the host ServerOptions.PaddleApiBaseUrl names.

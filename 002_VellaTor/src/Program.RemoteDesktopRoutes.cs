@@ -1,7 +1,7 @@
 internal partial class Program
 {
     /// <summary>
-    /// The managed Remote Desktop relay's routes (Program.29's EndpointHandlers over
+    /// The managed Remote Desktop relay's routes (Program.EndpointHandlers's EndpointHandlers over
     /// RemoteDesktopSessionBroker), under /remote-desktop like the frames path
     /// RemoteDesktopChunkedHttpTransport names and laid out like the tunnel's: a target device holds
     /// /remote-desktop/control open, a viewer reads /remote-desktop/target?target={deviceId} before

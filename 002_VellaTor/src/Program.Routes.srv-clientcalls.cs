@@ -8,8 +8,8 @@ partial class Program
 {
     /// <summary>
     /// Maps the launcher's calls whose handlers were built but mapped by nothing: the invite's
-    /// sealed folder-key envelope (Program.39), the outcome diagnostics (Program.45), the
-    /// joining device's poll of its join request (Program.40's GetDeviceLinkStatusAsync, the poll
+    /// sealed folder-key envelope (Program.InvitesAndJoinRequests), the outcome diagnostics (Program.45), the
+    /// joining device's poll of its join request (Program.InviteStatusAndForms's GetDeviceLinkStatusAsync, the poll
     /// token as its bearer) and its cancel by that device (HandleJoinCancel, its device id and poll
     /// token in the body), a targeted clipboard
     /// event's delivery to one device and the deletion of a clipboard event (Program.ClipboardApplies's store

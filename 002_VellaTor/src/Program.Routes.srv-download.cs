@@ -8,7 +8,7 @@ internal partial class Program
 /// <summary>
 /// Maps the agent's download and change-feed routes that the kept start lacked: GET /blobs/{id}
 /// (<see cref="DownloadBlobAsync"/>), and GET /api/changes and the folder's restage listing
-/// GET /api/transfers/restage-needed, moved from the older start Program.35.cs, which stays out of
+/// GET /api/transfers/restage-needed, moved from the older start Program.ContactsApiStartup.cs, which stays out of
 /// the build.
 /// </summary>
 internal static void MapDownloadRoutes(WebApplication app)
@@ -100,7 +100,7 @@ app.MapGet("/api/transfers/restage-needed", async (
     CancellationToken requestAborted
 ) =>
 {
-    // The operator's call that names no folder gets the listing over every folder (Program.38).
+    // The operator's call that names no folder gets the listing over every folder (Program.ListingAndAcks).
     if (GetFolderId(request).Length == 0 && IsAuthorized(request, options.Token))
     {
         return await RestageNeeded(request, options, metadataDbPath, stagedBlobStorage, app);

@@ -6,10 +6,10 @@ partial class Program
 {
     /// <summary>
     /// Maps the handlers the launcher's InviteService calls and nothing mapped yet: the invite
-    /// status, resolve and revoke (Program.39, Program.40), the device revoke and clipboard flag
-    /// (Program.Endpoints.Identity, Program.33), the member role, accept and the folder's pending
-    /// invites (Program.34, Program-Membership-Transitions), and the device join requests
-    /// (Program.39); the launcher sends one decide call that picks the approve or deny handler.
+    /// status, resolve and revoke (Program.InvitesAndJoinRequests, Program.InviteStatusAndForms), the device revoke and clipboard flag
+    /// (Program.Endpoints.Identity, Program.DeviceAndUserEndpoints), the member role, accept and the folder's pending
+    /// invites (Program.SyncProgressAndMembers, Program-Membership-Transitions), and the device join requests
+    /// (Program.InvitesAndJoinRequests); the launcher sends one decide call that picks the approve or deny handler.
     /// </summary>
     static void MapLauncherRoutes(WebApplication app)
     {

@@ -1,5 +1,5 @@
 /// <summary>
-/// A response body of the legacy sync handlers (Program.37), a machine-named anonymous shape:
+/// A response body of the legacy sync handlers (Program.LegacyDeleteAndRename), a machine-named anonymous shape:
 /// its members (JSON status, completedAtUtc, inspected, repaired) are named from the values it carries, as the agent reads them
 /// (status, version, renamedToRelativePath, results).
 /// </summary>

@@ -480,7 +480,7 @@ app.UseWebSockets(new WebSocketOptions
 // separately-bumped integer.
 app.UseRateLimiter();
 // The correlation id first, so the access log, the upload and auth lines and the write lock's
-// holder read it; then Program.27's per-route body limits, access log, client floor gate and
+// holder read it; then Program.ApiEndpoints's per-route body limits, access log, client floor gate and
 // connection count.
 app.UseCorrelationId();
 RegisterApiEndpoints(app, options, releaseCatalog, activeConnections);
@@ -1841,20 +1841,20 @@ contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardE
 // batch and E2E routes, /me/key-store-status, contacts, /invites/create and the contact-clipboard
 // routes (Program.Gaps.srv-share).
 MapShareAndTransferRoutes(app);
-// The remote-access tunnel broker (Program.27); its routes' paths are named nowhere yet but
+// The remote-access tunnel broker (Program.ApiEndpoints); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
 tunnelBroker = CreateTunnelBroker(options, app, metadataDbPath);
 WireTunnelBrokerShutdown(tunnelBroker, app.Lifetime, app.Logger);
-// The managed Remote Desktop relay (Program.27) and its routes (/remote-desktop/...).
+// The managed Remote Desktop relay (Program.ApiEndpoints) and its routes (/remote-desktop/...).
 remoteDesktopBroker = CreateRemoteDesktopBroker(app, metadataDbPath);
 WireRemoteDesktopBrokerShutdown(remoteDesktopBroker, app.Lifetime, app.Logger);
 MapRemoteDesktopRoutes(app);
-// Readiness probes and counters (Program.30); the launcher tries /health/ready, /ready,
+// Readiness probes and counters (Program.BillingStatusAndReleases); the launcher tries /health/ready, /ready,
 // /health/live and /health in that order.
 app.MapGet("/health/ready", Ready);
 app.MapGet("/ready", Ready);
 app.MapGet("/stats", Stats);
-// Health (Program.29's EndpointHandlers) and the version (Program.28).
+// Health (Program.EndpointHandlers's EndpointHandlers) and the version (Program.MaintenanceSweep).
 var endpointHandlers = new EndpointHandlers();
 app.MapGet("/health", endpointHandlers.GetReadyHealth);
 app.MapGet("/health/live", endpointHandlers.GetLiveHealth);
@@ -1869,12 +1869,12 @@ app.MapPut("/folders/{folderId}/e2e", routeHandlers.HandleSetFolderE2E);
 app.MapGet("/folders/{folderId}/file-status", routeHandlers.HandleGetFolderFileStatus);
 app.MapPost("/folders/{folderId}/file-events", routeHandlers.HandleReportFileEvent);
 app.MapGet("/folders/{folderId}/file-events", routeHandlers.HandleListFileEvents);
-// /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.36).
+// /changelog/ack, HEAD /blobs/{id}, /upload-sessions (Program.UploadSessionRoutes).
 MapUploadSessionRoutes(app);
 // PUT /upload-sessions/{id}/chunks/{index} and POST /upload-sessions/{id}/complete.
 MapUploadSessionChunkRoutes(app);
 // Maintenance: the startup storage audit, the payload-receipt admission that waits for its
-// reconcile (Program.27), then the periodic sweep and proactive relay eviction (Program.45).
+// reconcile (Program.ApiEndpoints), then the periodic sweep and proactive relay eviction (Program.45).
 StartStartupStorageAudit();
 RegisterPayloadReceiptAdmission(app, metadataDbPath, new System.Runtime.CompilerServices.StrongBox<bool>(), new SemaphoreSlim(1, 1),
     shareLinkFinalizationCoordinator.ReconcileAbandonedDirectPreparationsAsync, stagedBlobStorage,
@@ -1884,7 +1884,7 @@ if (options.MaintenanceSweepEnabled)
     _ = Task.Run(new ServerRuntime().RunMaintenanceSweepLoopAsync);
 }
 
-// Program.27's loops: the operation-outcome monitor, and the lifecycle outbox's PostHog delivery
+// Program.ApiEndpoints's loops: the operation-outcome monitor, and the lifecycle outbox's PostHog delivery
 // (armed only when VELLATOR_POSTHOG_TOKEN is set).
 StartOperationOutcomeMonitor(app, operationOutcomeMonitor);
 StartLifecyclePostHogOutboxPump(app, new LifecyclePostHogOutboxPump(lifecycleLedger, metadataDbPath,
@@ -1904,7 +1904,7 @@ MapAccountLifecycleRoutes(app);
 // /update/check, and the contact, waitlist and funnel posts (Program.PublicRoutes).
 MapPublicRoutes(app);
 // Invite consume (Server.Http.Invites.cs); the agent's user bootstrap and the launcher's device
-// folder profiles (Program.33).
+// folder profiles (Program.DeviceAndUserEndpoints).
 RegisterInviteEndpoints(app);
 app.MapPost("/users/upsert", (HttpRequest request, UpsertUserRequest payload) => UpsertUser(request, payload, options, metadataDbPath, lifecycleLedger));
 app.MapGet("/me/device-folder-profiles", (HttpRequest request, CancellationToken cancellationToken) => ListDeviceFolderProfiles(request, metadataDbPath, cancellationToken));
