@@ -106,7 +106,7 @@ internal partial class Program
                 "true",
                 StringComparison.OrdinalIgnoreCase);
 
-            // The caller confirms the impact it read (If-Match; Program.49.FolderDeletion.cs).
+            // The caller confirms the impact it read (If-Match; Program.FolderDeletion.cs).
             var (impactRefusal, _) = await CheckFolderDeletionImpactAsync(folder, fid, cancelTransfers, request);
             if (impactRefusal is not null)
             {

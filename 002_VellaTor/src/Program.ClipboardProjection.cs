@@ -1,7 +1,7 @@
 using VellaTor.Server;
 
-// The clipboard history projection, moved unchanged out of the held Program.51.cs: the history
-// handlers of Program.42 build it.
+// The clipboard history projection, moved unchanged out of the held Program.RecordAndInviteScopes.cs: the history
+// handlers of Program.ClipboardHistoryAndAccountKeys build it.
 internal partial class Program
 {
     private sealed record ClipboardEventView(

@@ -11,7 +11,7 @@ using VellaTor.Server.Transfers;
 
 /// <summary>
 /// What the folder delete, reset and deletion-impact handlers (Program-Membership-Destructive.cs,
-/// Program.49.FolderDeletion.cs) call and no piece declared: the impact preview and its revision,
+/// Program.FolderDeletion.cs) call and no piece declared: the impact preview and its revision,
 /// the active-transfer count, the upload-session fences around the lease, the row deletion and
 /// the payload cleanup after it.
 /// </summary>

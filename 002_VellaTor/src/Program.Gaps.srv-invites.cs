@@ -4,7 +4,7 @@ using VellaTor.Server;
 
 /// <summary>
 /// Helpers that /invites/consume (Server.Http.Invites.cs) asks for under names that nothing declared;
-/// most forward to the readable versions in Program._, Program.UserAndOtpQueries, Program.DeviceSessions and Program.56.
+/// most forward to the readable versions in Program._, Program.UserAndOtpQueries, Program.DeviceSessions and Program.AccessTokens.
 /// </summary>
 internal partial class Program
 {

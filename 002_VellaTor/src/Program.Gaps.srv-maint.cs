@@ -7,7 +7,7 @@ using VellaTor.Server.Migrations;
 using VellaTor.Server.ShareLinks;
 using VellaTor.Server.Storage;
 
-// Members of the global Program that the start's maintenance (Program.ApiEndpoints, Program.MaintenanceSweep, Program.45)
+// Members of the global Program that the start's maintenance (Program.ApiEndpoints, Program.MaintenanceSweep, Program.RuntimeLoops)
 // reads (branch srv-maint).
 internal partial class Program
 {

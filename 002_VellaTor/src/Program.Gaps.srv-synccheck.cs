@@ -4,10 +4,10 @@ partial class Program
 {
     /// <summary>
     /// Maps the sync-check rounds (the launcher's SyncCheckService): POST /sync-check opens a round
-    /// and GET /sync-check/pending lists the rounds this device has not answered (Program.45),
+    /// and GET /sync-check/pending lists the rounds this device has not answered (Program.RuntimeLoops),
     /// GET /sync-check/{roundId} reads a round's status and POST /sync-check/{roundId}/report
-    /// stores this device's report (Program.48); POST /diagnostics/consent sets this device's consent
-    /// to automatic rounds and outcome diagnostics (Program.45).
+    /// stores this device's report (Program.SyncCheckRoutes); POST /diagnostics/consent sets this device's consent
+    /// to automatic rounds and outcome diagnostics (Program.RuntimeLoops).
     /// </summary>
     static void MapSyncCheckRoutes(WebApplication app)
     {

@@ -5,7 +5,7 @@ partial class Program
 {
     /// <summary>
     /// Maps the routes of the closure class <c>wt</c> that clients call: the device clipboard
-    /// (Program.41; the launcher's ClipboardSyncService publishes to /clipboard, long-polls
+    /// (Program.ClipboardEndpoints; the launcher's ClipboardSyncService publishes to /clipboard, long-polls
     /// /clipboard/latest and acknowledges with /clipboard/applied and /clipboard/skipped), the
     /// account's device list and names (Program.Endpoints.Identity; the launcher's
     /// ClipboardSyncService and MacOwnKeyOwnership read GET /me/devices, AccountNameClient sends
@@ -13,13 +13,13 @@ partial class Program
     /// (Program.SyncProgressAndMembers and Program-Membership-Transitions; the launcher reads GET /folders/{id}/members
     /// and its MembershipMutationClient sends DELETE /folders/{id}/members/{userId}; its
     /// FolderSubscriptionClient reads GET /folders/{id}/subscriptions), and the
-    /// device keys and clipboard reads of Program.42 (the launcher's ClipboardSyncService reads
+    /// device keys and clipboard reads of Program.ClipboardHistoryAndAccountKeys (the launcher's ClipboardSyncService reads
     /// GET /clipboard/{eventId}, PUT /me/account-key-envelopes, GET /me/account-key-envelope and
     /// POST /me/account-key-envelope/ack; MainWindow posts /me/device-e2e-key, DeviceKeyProofClient
     /// /me/device-key-proof), and the agent's legacy sync changes of Program.LegacyDeleteAndRename (POST /rename,
     /// POST /delete and POST /changes/batch, in the folder its X-Folder-Id names), the contact
     /// nickname (AccountNameClient: PUT /me/contacts/{id}/nickname) and the key custody reads and
-    /// writes of Program.43's MetadataEndpoints (ClipboardSyncService and the folder key flows:
+    /// writes of Program.KeyEnvelopes's MetadataEndpoints (ClipboardSyncService and the folder key flows:
     /// the account-key grants under both paths clients use, the folder-key envelopes, their ack and
     /// rearm, the pending folder-key grants, the clipboard E2E policy and toggle).
     /// </summary>
@@ -75,7 +75,7 @@ partial class Program
     }
 
     /// <summary>
-    /// Agent commands (Program.44's RelayEndpoints and Program.45's ServerRuntime): the launcher
+    /// Agent commands (Program.BrowseAndAgentCommands's RelayEndpoints and Program.RuntimeLoops's ServerRuntime): the launcher
     /// queues a command for another device of its account (ServerFolderService) and reads it back;
     /// the target device's agent polls its queue and acks each command.
     /// </summary>
@@ -90,7 +90,7 @@ partial class Program
     }
 
     /// <summary>
-    /// Remote browse between two devices (Program.44's RelayEndpoints): the requester asks for a
+    /// Remote browse between two devices (Program.BrowseAndAgentCommands's RelayEndpoints): the requester asks for a
     /// listing or a file on a target device, the target's agent polls its queue and posts the
     /// answer, the requester reads it. No client or handler names these paths; they are chosen
     /// here from the handlers' parameters (the target device, the request id).
@@ -126,9 +126,9 @@ partial class Program
     /// The billing routes (under /billing, as the checkout's e-mail verify path in
     /// PublicRequestBodyLimits names it): checkout and its correlation reads (Program.EndpointHandlers), the
     /// customer portal and the Paddle webhook (Program.BillingStatusAndReleases, its sender allow-list in force) and the
-    /// subscription change (Program.49). Without VELLATOR_PADDLE_ENVIRONMENT and
+    /// subscription change (Program.SubscriptionChange). Without VELLATOR_PADDLE_ENVIRONMENT and
     /// VELLATOR_PADDLE_API_KEY they answer "not configured"; with them, the Paddle loops
-    /// (Program.46) run, calling Paddle or the host ServerOptions.PaddleApiBaseUrl names.
+    /// (Program.PlanLoopsAndRegistration) run, calling Paddle or the host ServerOptions.PaddleApiBaseUrl names.
     /// </summary>
     static void MapBillingRoutes(WebApplication app)
     {

@@ -5,7 +5,7 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Email;
 using VellaTor.Server;
 
-// The public routes' handler scopes, moved out of the held Program.51.cs (which keeps the
+// The public routes' handler scopes, moved out of the held Program.RecordAndInviteScopes.cs (which keeps the
 // batch-package and invite-consume scopes): the download and Android install pages, the contact
 // e-mail and the funnel, over Program.PublicRoutes.cs's RouteScope.
 internal partial class Program

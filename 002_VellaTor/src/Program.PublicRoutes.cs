@@ -9,7 +9,7 @@ using VellaTor.Server;
 internal partial class Program
 {
     /// <summary>
-    /// The start's state the public route handlers (Program.51's scopes) read.
+    /// The start's state the public route handlers (Program.RecordAndInviteScopes's scopes) read.
     /// </summary>
     private sealed class RouteScope
     {

@@ -8,7 +8,7 @@ partial class Program
 {
     /// <summary>
     /// Maps the launcher's calls whose handlers were built but mapped by nothing: the invite's
-    /// sealed folder-key envelope (Program.InvitesAndJoinRequests), the outcome diagnostics (Program.45), the
+    /// sealed folder-key envelope (Program.InvitesAndJoinRequests), the outcome diagnostics (Program.RuntimeLoops), the
     /// joining device's poll of its join request (Program.InviteStatusAndForms's GetDeviceLinkStatusAsync, the poll
     /// token as its bearer) and its cancel by that device (HandleJoinCancel, its device id and poll
     /// token in the body), a targeted clipboard

@@ -1874,7 +1874,7 @@ MapUploadSessionRoutes(app);
 // PUT /upload-sessions/{id}/chunks/{index} and POST /upload-sessions/{id}/complete.
 MapUploadSessionChunkRoutes(app);
 // Maintenance: the startup storage audit, the payload-receipt admission that waits for its
-// reconcile (Program.ApiEndpoints), then the periodic sweep and proactive relay eviction (Program.45).
+// reconcile (Program.ApiEndpoints), then the periodic sweep and proactive relay eviction (Program.RuntimeLoops).
 StartStartupStorageAudit();
 RegisterPayloadReceiptAdmission(app, metadataDbPath, new System.Runtime.CompilerServices.StrongBox<bool>(), new SemaphoreSlim(1, 1),
     shareLinkFinalizationCoordinator.ReconcileAbandonedDirectPreparationsAsync, stagedBlobStorage,

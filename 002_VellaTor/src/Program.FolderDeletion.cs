@@ -4,7 +4,7 @@ using VellaTor.Core.Data;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Server;
 
-// The folder-deletion helpers that stood in Program.49.cs beside the subscription change, moved
+// The folder-deletion helpers that stood in Program.SubscriptionChange.cs beside the subscription change, moved
 // unchanged; they serve Program-Membership-Destructive.cs and wait with it.
 internal partial class Program
 {
