@@ -110,7 +110,7 @@ partial class Program
     /// TunnelBroker): a target device holds /v1/tunnel/control open, an initiator asks for a tunnel
     /// with /v1/tunnel/open?target={deviceId}&amp;port=22, and the target dials back on
     /// /v1/tunnel/data/{tunnelId}, the one path TunnelBroker names; the other two follow it (its
-    /// older twin TunnelBroker.2 named the three .../control, .../open and .../data).
+    /// older twin TunnelBroker.HeldCopy named the three .../control, .../open and .../data).
     /// </summary>
     static void MapTunnelRoutes(WebApplication app)
     {
