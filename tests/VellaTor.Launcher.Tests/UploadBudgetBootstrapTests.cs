@@ -6,7 +6,7 @@ namespace VellaTor.Launcher.Tests;
 /// <summary>
 /// The launcher's start-up upload-budget bootstrap: the agent process AgentProcessFactory builds for
 /// `init-upload-budget --launcher-startup` (the bundled agent, stamped with this launcher's identity)
-/// initialises the profile's upload ledger and answers the token the launcher reads. Program.2's
+/// initialises the profile's upload ledger and answers the token the launcher reads. Program.Startup.cs's
 /// TryInitializeUploadBudget wraps these steps; it is not built yet, so the test takes them as it does.
 /// </summary>
 public sealed class UploadBudgetBootstrapTests
