@@ -15,7 +15,7 @@ public partial class ContactBookView
     private ContactSnapshotHealth _sentInvitationHealth;
 
     // Named parts of the page's invitation sections and empty state, moved from the held-out
-    // layout twin (ContactBookView.2), which builds and places them; until a layout places them
+    // layout twin (ContactBookView.Body), which builds and places them; until a layout places them
     // they stand alone, in that layout's initial state (panels and notices hidden).
     internal TextBlock InvitationsTitle = new() { TextWrapping = TextWrapping.Wrap };
     internal ItemsControl InvitationRows = new();

@@ -11,7 +11,7 @@ namespace VellaTor.Launcher.Cross.Controls;
 
 /// <summary>
 /// The page's plainest layout over the parts the built pieces keep (its full layout stands in the
-/// held-out twin ContactBookView.2): the add-contact button, the contact cards by name with their
+/// held-out twin ContactBookView.Body): the add-contact button, the contact cards by name with their
 /// nickname, blocked state, security review, block or unblock and remove actions, the empty state, the pending folder
 /// invitations with their accept and decline rows, and the sent invitations panel; the sent
 /// invitation rows (with their Access action) and the cards' folder chips are the first commit's
