@@ -624,7 +624,7 @@ public partial class MainWindow : Window
         RefreshDevicesView();
     }
 
-    // ----- Own-key store reads (MainWindow.3.xaml.cs holds the closure's read and notice steps). -----
+    // ----- Own-key store reads (MainWindow.RecoveryAndTransferScopes.cs holds the closure's read and notice steps). -----
 
     /// <summary>The reads of this device's own key slots, so an unreadable slot is reported once an episode.</summary>
     private SecureStoreReadMonitor? _ownKeyOperationReads;
