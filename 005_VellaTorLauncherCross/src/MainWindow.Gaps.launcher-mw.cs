@@ -10,7 +10,7 @@ namespace VellaTor.Launcher.Cross;
 // from no longer declares it.
 public partial class MainWindow
 {
-    // From MainWindow.15.axaml.cs.
+    // From MainWindow.HomeSyncStatus.cs.
     internal static bool IsAutomaticAttentionEligible(
         SyncStatusReport report,
         SyncCause candidateCause)
