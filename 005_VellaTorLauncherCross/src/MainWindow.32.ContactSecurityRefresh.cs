@@ -1,4 +1,4 @@
-// Held out of the build: an older contact security refresh; nothing calls it (RefreshContactClipboardSecurityAsync in MainWindow.24.cs does this job), it goes through _contactClipboard, a field nothing assigns, and needs ContactClipboardCoordinator.EvaluateSend(Proceed)AccountScopedAsync, the _sessionStore and _settingsStore fields, InviteService.RunAccountScopedAsync/ResolveRecipientIdentityVersionsAsync and DocumentKeyPlan, which exist nowhere.
+// Held out of the build: an older contact security refresh; nothing calls it (RefreshContactClipboardSecurityAsync in MainWindow.ContactClipboardSecurity.cs does this job), it goes through _contactClipboard, a field nothing assigns, and needs ContactClipboardCoordinator.EvaluateSend(Proceed)AccountScopedAsync, the _sessionStore and _settingsStore fields, InviteService.RunAccountScopedAsync/ResolveRecipientIdentityVersionsAsync and DocumentKeyPlan, which exist nowhere.
 using System;
 using System.Linq;
 using System.Threading;

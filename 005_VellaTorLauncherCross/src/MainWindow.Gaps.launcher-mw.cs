@@ -127,7 +127,7 @@ public partial class MainWindow
         _ => "Dash_State_Syncing",
     };
 
-    // From MainWindow.17.cs.
+    // From MainWindow.FolderStatusReport.cs.
     /// <summary>Human attention reason — no raw report text.</summary>
     internal static string DescribeTerminalWait(
         FolderRowKind kind,
