@@ -64,7 +64,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
-    // Shell route keys (AppShell's navigation keys); SendRoute stands in MainWindow.26.axaml.cs.
+    // Shell route keys (AppShell's navigation keys); SendRoute stands in MainWindow.StateFields.cs.
     private const string HomeRoute = "home";
     private const string TransfersRoute = "transfers";
     private const string ContactsRoute = "people";

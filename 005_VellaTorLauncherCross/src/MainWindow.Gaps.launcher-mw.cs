@@ -148,7 +148,7 @@ public partial class MainWindow
     /// and re-checked by CheckOwnDeviceKeyContext: the account generation, the relay's API address,
     /// the account owner, this device, its participant id and prepared participant bearer, its
     /// E2E public key and that key's pairing code, and the contact-security directory the request
-    /// record is kept in. (MainWindow.30.axaml.cs declares the other part of this record.)
+    /// record is kept in. (MainWindow.ShareUploadTypes.cs declares the other part of this record.)
     /// </summary>
     private sealed partial record OwnDeviceKeyContext(
         long Generation,

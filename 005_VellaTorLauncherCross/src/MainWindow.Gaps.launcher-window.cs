@@ -592,7 +592,7 @@ public partial class MainWindow : Window
     /// <summary>Home's "Save" on an incoming file: the transfer save flow (button Tag = transfer id).</summary>
     private void SaveIncomingFileClicked(object? sender, RoutedEventArgs e) => OnSaveTransferClick(sender, e);
 
-    // The backing fields of AddFolderPick's LocalPath and Name (MainWindow.29.axaml.cs declares the
+    // The backing fields of AddFolderPick's LocalPath and Name (MainWindow.FolderDtosAndScopes.cs declares the
     // properties over them, MainWindow.37.cs the positional constructor that fills them).
     internal sealed partial record AddFolderPick
     {
