@@ -4,7 +4,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
-    // The named controls of MainWindow.axaml; InitializeComponent (MainWindow.34.cs) finds and assigns them.
+    // The named controls of MainWindow.axaml; InitializeComponent (MainWindow.InitializeComponent.cs) finds and assigns them.
     internal global::Avalonia.Controls.Grid BannerSlot = null!;
     internal global::Avalonia.Controls.Panel BannerSlotHost = null!;
     internal global::Avalonia.Controls.Border MacCustodyRecoveryBanner = null!;

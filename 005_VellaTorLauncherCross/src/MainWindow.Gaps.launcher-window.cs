@@ -593,7 +593,7 @@ public partial class MainWindow : Window
     private void SaveIncomingFileClicked(object? sender, RoutedEventArgs e) => OnSaveTransferClick(sender, e);
 
     // The backing fields of AddFolderPick's LocalPath and Name (MainWindow.FolderDtosAndScopes.cs declares the
-    // properties over them, MainWindow.37.cs the positional constructor that fills them).
+    // properties over them, MainWindow.AgentStartRecords.cs the positional constructor that fills them).
     internal sealed partial record AddFolderPick
     {
         private string fnr = LocalPath;
