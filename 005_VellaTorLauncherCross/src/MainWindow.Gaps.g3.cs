@@ -12,7 +12,7 @@ using VellaTor.Launcher.Cross.Services;
 namespace VellaTor.Launcher.Cross;
 
 /// <summary>
-/// MainWindow members the group-3 pieces (MainWindow.24 to .32, .3) call and nothing declared.
+/// MainWindow members the group-3 pieces call and nothing declared.
 /// </summary>
 public partial class MainWindow
 {

@@ -80,7 +80,7 @@ public sealed class LauncherCallRouteTests
         }));
         var delivered = JsonDocument.Parse(await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, $"/clipboard/{eventId}/delivery/laptop", desk))).RootElement;
         using var notTargeted = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, $"/clipboard/{eventId}/delivery/desk", desk));
-        // The transfers screen's clipboard history, as MainWindow.45 asks it through ManualFilesApiUrls.
+        // The transfers screen's clipboard history, as MainWindow.RemoveContactAndLoadTransfers asks it through ManualFilesApiUrls.
         var history = JsonDocument.Parse(await ReadAsync(server, TestSessions.Authorized(HttpMethod.Get, "/manual-files/records/received/desk", desk))).RootElement;
         using var deleted = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Delete, $"/clipboard/{eventId}", desk));
         using var afterDelete = await server.Client.SendAsync(TestSessions.Authorized(HttpMethod.Get, $"/clipboard/{eventId}", laptop));

@@ -1,9 +1,0 @@
-using Avalonia;
-using Avalonia.Controls;
-
-namespace VellaTor.Launcher.Cross
-{
-  public partial class MainWindow : Window
-  {
-  }
-}
