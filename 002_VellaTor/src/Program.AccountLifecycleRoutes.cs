@@ -5,7 +5,7 @@ partial class Program
 {
     /// <summary>
     /// The account deletion and reset (Program.Endpoints.Identity.Held.cs, over the cascade of
-    /// Program.Gaps.srv-account.cs) where the launcher calls them: its AccountDeleteClient posts
+    /// Program.AccountCascade.cs) where the launcher calls them: its AccountDeleteClient posts
     /// {email} to /account/delete/request-otp (any success counts) and {email, code} to
     /// /account/delete/confirm (204 means deleted), its AccountResetClient posts to /account/reset
     /// with the bearer token. Also starts the payload measurer the reset reads and the retention

@@ -3,7 +3,7 @@ using VellaTor.Core.Data;
 
 // Handlers of the closure class wt moved unchanged out of Program.Endpoints.Identity.cs: the
 // account deletion and reset (nbp, nbq, nbr) over the account cascade of
-// Program.Gaps.srv-account.cs. The sealed push token (nbu) waits in
+// Program.AccountCascade.cs. The sealed push token (nbu) waits in
 // Program.Endpoints.Identity.PushToken.Held.cs.
 internal partial class Program
 {

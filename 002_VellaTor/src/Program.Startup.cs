@@ -1839,7 +1839,7 @@ contactClipboardRelayDomain = VellaTor.Server.ContactClipboard.ContactClipboardE
     options.ContactClipboardEnabled);
 // Share links (/share-links, /dl/{token}, /s/{token}), public downloads, the manual transfer
 // batch and E2E routes, /me/key-store-status, contacts, /invites/create and the contact-clipboard
-// routes (Program.Gaps.srv-share).
+// routes (Program.ShareAndTransferRoutes).
 MapShareAndTransferRoutes(app);
 // The remote-access tunnel broker (Program.ApiEndpoints); its routes' paths are named nowhere yet but
 // /v1/tunnel/data/{tunnelId}.
@@ -1897,7 +1897,7 @@ MapIdentityRoutes(app);
 MapSyncCheckRoutes(app);
 MapLauncherRoutes(app);
 // The launcher's calls whose handlers stood unmapped, and the folder delete, reset and
-// deletion impact (Program.Routes.srv-clientcalls.cs).
+// deletion impact (Program.Routes.ClientCalls.cs).
 MapClientCallRoutes(app);
 MapAccountLifecycleRoutes(app);
 // The public site: download, install and release pages, the e-mailed and invite link pages,
