@@ -3,7 +3,7 @@ using VellaTor.Server;
 
 /// <summary>
 /// The names the start's /devices/register route calls, pointed at the helpers that already do
-/// the work (branch srv-devreg).
+/// the work.
 /// </summary>
 internal partial class Program
 {

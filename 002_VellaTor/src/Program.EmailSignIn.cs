@@ -9,7 +9,7 @@ using VellaTor.Server.Concurrency;
 
 /// <summary>
 /// Sign-in by e-mail code, device registration and session issuance that the start's
-/// /auth/email/verify, /devices/register and /auth/anonymous routes call (branch srv-signin).
+/// /auth/email/verify, /devices/register and /auth/anonymous routes call.
 /// </summary>
 internal partial class Program
 {

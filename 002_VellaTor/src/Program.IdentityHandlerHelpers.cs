@@ -5,7 +5,7 @@ using VellaTor.Core.Storage;
 using VellaTor.Core.Data;
 using VellaTor.Server;
 
-/// <summary>Program members the identity, account and billing handlers read (branch srv-identity).</summary>
+/// <summary>Program members the identity, account and billing handlers read.</summary>
 internal partial class Program
 {
     /// <summary>The sign-in link pages' name for <see cref="GetEmailOtpByAuthIdAsync"/>.</summary>

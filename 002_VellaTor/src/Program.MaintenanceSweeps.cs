@@ -8,7 +8,7 @@ using VellaTor.Server.ShareLinks;
 using VellaTor.Server.Storage;
 
 // Members of the global Program that the start's maintenance (Program.ApiEndpoints, Program.MaintenanceSweep, Program.RuntimeLoops)
-// reads (branch srv-maint).
+// reads.
 internal partial class Program
 {
     /// <summary>Live sidecar rows examined by one inventory batch.</summary>

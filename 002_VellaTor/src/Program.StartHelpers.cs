@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 
 /// <summary>
-/// Helpers the start reads that nothing declared (branch srv-start).
+/// Helpers the start reads that nothing declared.
 /// </summary>
 internal partial class Program
 {

@@ -50,7 +50,7 @@ ServerDb.Configure(options.PostgresConnectionString);
 #if START_PENDING // held: its types exist nowhere in this repository yet (see the README, "server start")
 PrepareSingleFileRuntime();
 // Destructive race-era repair runs before the schema/privacy migrations or another
-// instance can observe the bad state (build #25).
+// instance can observe the bad state.
 if (options.RunAccountHealRepair)
 {
     ServerPostgresDb.EnsurePostgresDatabase(options.PostgresConnectionString);
@@ -356,7 +356,7 @@ app = builder.Build();
 // The write lock's long-hold watchdog names a holder kept past the lease wait (30 s), every 10 s.
 _ = locker.RunLongHoldWatchdogAsync(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), app.Lifetime.ApplicationStopping);
 operationOutcomeMonitor = new VellaTor.Server.Diagnostics.OperationOutcomeMonitor(operationOutcomeStore, app.Logger);
-// Resolved ONCE at startup: the operator can enable this only for a deliberate #178-class
+// Resolved ONCE at startup: the operator can enable this only for a deliberate
 // qualification; it pins on startup warnings no client should ever rely on (TB-2026-08-02).
 // Do NOT re-read the env var per request — that would let a restart-free env change silently
 // flip the policy mid-run.
@@ -369,7 +369,7 @@ emailSender = options.SmtpConfigured
 var emailSender = new SmtpEmailSender(
     new SmtpCredentials(options.SmtpHost, options.SmtpPort, options.SmtpUser, options.SmtpPassword, options.SmtpFrom),
     baseUrl: options.JoinBaseUrl);
-// Leak a redacted, reason-coded signal when SMTP is dead so we never ship blind again (#320).
+// Leak a redacted, reason-coded signal when SMTP is dead so we never ship blind again.
 EmailTelemetry.Install(emailSender, (reason, exception) => Telemetry.CaptureNotice(
     $"SMTP delivery failed: {reason}" + (exception?.Message is { } m ? $" ({m})" : string.Empty),
     "server-smtp",
@@ -426,7 +426,7 @@ app.Use(async (ctx, next) =>
         headers["Strict-Transport-Security"] = "max-age=31536000; includeSubDomains";
     }
 
-    // #312 hardening: block legacy XSS reflection and stop the browser sniffing a
+    // Hardening: block legacy XSS reflection and stop the browser sniffing a
     // response's MIME type (defence-in-depth for the web shell surface).
     headers["X-Content-Type-Options"] = "nosniff";
     headers["X-XSS-Protection"] = "1; mode=block";
@@ -907,7 +907,7 @@ void BeginAdminSession(HttpContext context, AuthenticatedAdministrator admin, st
 {
     // Every sign-in is a new session: the secure flag and the Path scope must follow
     // AdminSessions.SessionCookieSecure rather than lingering from an earlier transport
-    // (iron floor: no plaintext admin session — task #23 finding 2026-12-16).
+    // (iron floor: no plaintext admin session).
     var secureCookie = AdminSessions.SessionCookieSecure(context.Request);
     // The path is reset before the cookie is written, so the secure flag and path follow this
     // request's transport rather than an earlier sign-in.
@@ -934,7 +934,7 @@ void ClearSessionCookieCore(HttpContext context)
 {
     // Expire BOTH paths unconditionally, not only the one this request arrived on: a cookie
     // carried by an older release (path "/") must not survive a re-login on the hardened
-    // path (task #23, 2026-12-16).
+    // path.
     foreach (var path in new[] { "/", AdminSessions.SessionCookiePath })
     {
         context.Response.Cookies.Append(

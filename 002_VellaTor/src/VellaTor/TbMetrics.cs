@@ -32,7 +32,7 @@ internal static class TbMetrics
     /// </summary>
     public static long AuthFailuresExpired = 0;
 
-    /// <summary>GCd v1.16 Phase 1: count of `/files/batch/ack-staged-close` calls
+    /// <summary>GCd v1.16: count of `/files/batch/ack-staged-close` calls
     /// that closed at least one staged blob (incremented per-folder, not per-blob).
     /// Operator-visible signal that ack-staged-close GC is firing — if this stays
     /// at 0 in steady state, the close lane isn't being exercised. Series name
@@ -128,7 +128,7 @@ internal sealed record BatchUploadManifestFileEntry(
     // Both null for legacy clients and for D2S_RAW batch uploads.
     string? LogicalContentHash = null,
     long? LogicalSizeBytes = null,
-    // v1.14.22 (GCD staged-touch / Task #203): forward-compat for the GCd
+    // v1.14.22 (GCD staged-touch): forward-compat for the GCd
     // v1.16 generation-fenced commit migration. When the batch-upload route
     // ships BaseVersion via the manifest instead of (or in addition to) the
     // `?baseVersion=` query param, FilesRoutes will feed it into the per-file

@@ -6,7 +6,7 @@ using VellaTor.Core.Sync;
 namespace VellaTor.Agent;
 
 /// <summary>
-/// Issue #511 — answers "what happened to my VellaTor agent?" from one command instead of
+/// Answers "what happened to my VellaTor agent?" from one command instead of
 /// momentum, screenshots, or source archaeology.
 ///
 /// Two sources feed the report:
@@ -15,7 +15,7 @@ namespace VellaTor.Agent;
 ///      A stale side-car whose pid is no longer running is the classic invisible failure mode
 ///      this diagnostic exists for.
 ///
-/// Design constraints (issue #511):
+/// Design constraints:
 ///   - Read-only: it reports facts; it never kills, evicts, or mutates anything. Operator
 ///     actions stay explicit elsewhere.
 ///   - Pids are context for a read-only report and are never used as kill authority.
@@ -25,7 +25,7 @@ public static class LifecycleDiagnostic
     public const string StatusFileName = "lifecycle-status.json";
 
     /// <summary>
-    /// ONE warning, process-wide, per noticed condition (issue #539). A sustained write
+    /// ONE warning, process-wide, per noticed condition. A sustained write
     /// failure reports once, not once per event.
     /// </summary>
     private static int _statusWriteFailureReported;
@@ -58,7 +58,7 @@ public static class LifecycleDiagnostic
             // Clearing the path marks the scratch file as consumed, so the finally block deletes
             // it only when the write or the move threw.
             tempPath = null;
-            // A successful write re-arms the one-time failure notice (issue #539).
+            // A successful write re-arms the one-time failure notice.
             Interlocked.Exchange(ref _statusWriteFailureReported, 0);
         }
         catch
@@ -80,7 +80,7 @@ public static class LifecycleDiagnostic
         }
     }
 
-    // ONE warning, process-wide, per noticed condition (issue #539): a sustained write
+    // ONE warning, process-wide, per noticed condition: a sustained write
     // failure must report once, not once per event.
     private static void ReportStatusWriteFailure()
     {
@@ -204,7 +204,7 @@ public static class LifecycleDiagnostic
             // "(unknown)".
             builder.AppendLine($"  owner launcher pid  : {(status.OwnerLauncherPid is null ? "(standalone — no launcher owner)" : Pid(status.OwnerLauncherPid))}");
             builder.AppendLine($"  terminal auth       : {(status.TerminalAuthTripped ? "TRIPPED — " + (status.TerminalAuthReason ?? "(no reason recorded)") : "not tripped")}");
-            // Issue #540: a default timestamp marks a value missing from a legacy or truncated file.
+            // A default timestamp marks a value missing from a legacy or truncated file.
             var hasWrittenAt = status.WrittenAtUtc != default;
             // The age is shown only when a current time is supplied. Otherwise the timestamp
             // prints on its own.
@@ -219,7 +219,7 @@ public static class LifecycleDiagnostic
                 builder.AppendLine($"  bindings            : {status.Bindings.Count}");
                 foreach (var binding in status.Bindings)
                 {
-                    // Issue #540: ResolvedPath carries a raw, user-typed working-tree path, so it
+                    // ResolvedPath carries a raw, user-typed working-tree path, so it
                     // is escaped here; a newline or tab would otherwise split the report line.
                     builder.AppendLine($"    - path={LogValue.Escape(binding.ResolvedPath)} pid={(binding.ChildPid is null ? "(exited)" : Pid(binding.ChildPid))} " +
                                        $"mode={binding.Mode} build={binding.BuildPath ?? "(unknown)"}");
@@ -242,7 +242,7 @@ public static class LifecycleDiagnostic
     {
         if (age < TimeSpan.Zero)
         {
-            // Issue #540: a snapshot dated in the future points at clock skew — say so instead
+            // A snapshot dated in the future points at clock skew — say so instead
             // of inventing a plausible "5s ago".
             return "in the future — check clock skew";
         }

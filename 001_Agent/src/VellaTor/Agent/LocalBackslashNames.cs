@@ -4,7 +4,7 @@ using VellaTor.Core.Sync;
 namespace VellaTor.Agent;
 
 /// <summary>
-/// Issue #514 — a local FILE NAME that contains <c>\</c> cannot be represented on other
+/// A local FILE NAME that contains <c>\</c> cannot be represented on other
 /// platforms: those systems read <c>\</c> as a folder separator, so the name would
 /// materialize on every peer as a folder path the named file does not match.
 ///
@@ -14,7 +14,7 @@ namespace VellaTor.Agent;
 /// </summary>
 internal static class LocalBackslashNames
 {
-    // Issue #514: OBSERVED names only. A concurrent map so the first-sighting
+    // OBSERVED names only. A concurrent map so the first-sighting
     // check-and-record is one atomic operation.
     //
     // The value is the RAW relative path as the OS enumerated it, not a cleaned form:

@@ -224,7 +224,7 @@ sealed partial class RenameIntentCoordinator:IDisposable
                 &&CaseAliasRespelling.HasAppliedDestinationSpelling(FullPath(intent.OldPath),FullPath(intent.NewPath))
                 &&_environment.IdentityProvider.Read(FullPath(intent.NewPath),false)==intent.FileIdentity;
         }
-        // #733: a directory case-alias witness is more than the two leaf names. A losing sibling's child crash
+        // A directory case-alias witness is more than the two leaf names. A losing sibling's child crash
         // after the parent clobber is hydratable, while its childless crash is pruned.  Recompute the
         // exact device:inode resolution on every startup repair instead of trusting either the journal's
         // intent or ordinary sync authorization. Any disk disagreement leaves both actual spellings untouched.
@@ -294,7 +294,7 @@ sealed partial class RenameIntentCoordinator:IDisposable
         // An expired hold or a present source that is not a proven case alias is never held.
         if(intent.HoldUntilTicks<=_now().UtcTicks
             || (PathExists(path)&&!NativeCaseAliasSource(intent,path)))return false;
-        // Exact path-pair learning, not expansion presence, is the authority (#728).
+        // Exact path-pair learning, not expansion presence, is the authority.
         // Source spelling never contributes to either receipt key.
         var once=_environment.HoldSourceOnce;
         if(once!=null){
@@ -355,7 +355,7 @@ sealed partial class RenameIntentCoordinator:IDisposable
         if(_disposed||!_ready)return false;
         return WithStore(s=>!s.IsBlocked(path),true);
     }
-    // #728 direction 2: an EMPTY path set starts immediately and cannot contend with a
+    // An EMPTY path set starts immediately and cannot contend with a
     // rename pair — so a publication disposition call may safely pass nothing.
     public Task<T?> StartPublication<T>(IReadOnlyList<string> paths,Func<Task<T?>> start,CancellationToken cancellationToken=default)
     {
@@ -363,7 +363,7 @@ sealed partial class RenameIntentCoordinator:IDisposable
         // Waiting for observations happens outside _gate; AfterObservationsAsync re-checks every
         // path after draining.
         if(ObservationBarrier?.HasPending==true)return AfterObservationsAsync(paths,start,cancellationToken);
-        // LOCK-ORDER TRAP (#728 review): never drain while holding `_gate` — a
+        // LOCK-ORDER TRAP: never drain while holding `_gate` — a
         // drainer blocked inside DrainOnceAsync→ExpandPending(8)→_gate would
         // deadlock against an uploader doing WithStore→drain. Only the cheap
         // "should we wait" probe runs under the gate; awaiting happens after all

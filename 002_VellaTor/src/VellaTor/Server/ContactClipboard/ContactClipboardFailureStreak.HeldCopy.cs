@@ -34,7 +34,7 @@ internal static class ContactClipboardFailureStreak
 
     /// <summary>
     /// The route with every identifier segment collapsed to {id}. A path-rebasing
-    /// retry (#15.1) re-issues the same operation under a different offer id, and
+    /// retry re-issues the same operation under a different offer id, and
     /// the per-row mitigations add another element each time a retry still fails —
     /// neither may split the streak, or retries past the second one read FATAL.
     /// Two different identifiers always normalize alike here, so a stale id and its

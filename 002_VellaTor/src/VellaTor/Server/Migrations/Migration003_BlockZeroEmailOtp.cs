@@ -12,8 +12,7 @@ namespace VellaTor.Server.Migrations;
 ///
 /// On PostgreSQL the table gets an explicit identity <c>id</c> column; on SQLite
 /// the implicit rowid is used. No RLS / GRANT statements in this migration —
-/// Block Zero has no direct-Postgres sessions yet (pre-Phase 0 blocker #3 in
-/// DATA-MODEL-QUESTIONS-v0.5).
+/// Block Zero has no direct-Postgres sessions yet.
 /// </summary>
 public sealed class Migration003_BlockZeroEmailOtp : IMigration
 {

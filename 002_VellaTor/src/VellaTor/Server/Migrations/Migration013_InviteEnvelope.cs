@@ -5,7 +5,7 @@ using VellaTor.Server.Data;
 namespace VellaTor.Server.Migrations;
 
 /// <summary>
-/// Migration 013 — invite-time E2E folder-key envelope (Phase 0, Slice B).
+/// Migration 013 — invite-time E2E folder-key envelope.
 ///
 /// Adds two nullable columns to <c>invites</c>:
 ///   - <c>e2e_folder_key_ciphertext</c>  TEXT — base64 AES-256-GCM blob

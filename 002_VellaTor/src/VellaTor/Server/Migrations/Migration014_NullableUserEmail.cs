@@ -5,13 +5,13 @@ using VellaTor.Server.Data;
 namespace VellaTor.Server.Migrations;
 
 /// <summary>
-/// Migration 014 — users.email: NOT NULL → NULL (anonymous-first onboarding, Phase 0).
+/// Migration 014 — users.email: NOT NULL → NULL (anonymous-first onboarding).
 ///
 /// In the new flow, a user may sign up with a device public key alone, without an email address.
 /// The <c>email</c> column must therefore accept <c>NULL</c>. This is cosmetic metadata used for
 /// human-readable account identification and future email-OTP alerts — it is NOT the identity anchor.
 ///
-/// IMPORTANT: the user_id is the identity anchor, not email. The per-user AEAD key (Phase 1, not
+/// IMPORTANT: the user_id is the identity anchor, not email. The per-user AEAD key (not
 /// yet merged) is derived from the account_key wrapped in account_key_envelopes (Migration016) —
 /// not from email.
 ///

@@ -4,7 +4,7 @@ using VellaTor.Server.Data;
 namespace VellaTor.Server.Migrations;
 
 /// <summary>
-/// Migration 015 — E2E capability columns (Phase 1, Slice G).
+/// Migration 015 — E2E capability columns.
 ///
 /// Adds two zero-defaulting columns that track whether a device and its
 /// associated folder support E2E encryption:

@@ -7,7 +7,7 @@ namespace VellaTor.Server.Migrations;
 /// account (user_id) that an account-scope invite belongs to. NULL for
 /// folder-scope invites (existing behaviour).
 ///
-/// Background: anonymous-first onboarding (Phase 0 / Фаза 0). A device
+/// Background: anonymous-first onboarding. A device
 /// generated an X25519 keypair and called POST /api/v1/anonymous/register,
 /// which minted a users row + an anonymous account_json without an email.
 /// For a second device to attach, we now allow the existing device (via

@@ -4,7 +4,7 @@ using VellaTor.Server.Data;
 namespace VellaTor.Server.Migrations;
 
 /// <summary>
-/// Phase 2 (anonymous-first onboarding, Stage 4/4):
+/// Anonymous-first onboarding:
 /// approval-on-existing device model.
 ///
 /// Background. With <c>POST /api/v1/account/issue-invite-link</c> and
