@@ -5,7 +5,7 @@ namespace VellaTor.Core.Sync;
 
 /// <summary>
 /// Deterministically projects a client-private sync status observation into the
-/// bounded, structured states a signed report may carry (issue #1090 step 3, a).
+/// bounded, structured states a signed report may carry.
 ///
 /// The projection is pure: no device, path, name, or plaintext is read, stored, or
 /// emitted, and the count of issues per report is hard-capped. Episode ids are
@@ -27,7 +27,7 @@ public static class SyncStatusIssueProjection
 
     /// <summary>
     /// The server-capacity issue emitted when the client can observe opaque relay
-    /// capacity separately from offline quota (#1090 step 8 or step 9).
+    /// capacity separately from offline quota.
     /// </summary>
     public const string RelayCapacityCode = "relay_capacity";
 

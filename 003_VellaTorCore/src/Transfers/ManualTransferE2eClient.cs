@@ -89,7 +89,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     public void CheckCurrent(CancellationToken ct) { ct.ThrowIfCancellationRequested(); ManualTransferE2eProtocol.Require(_isCurrent(), "manual_e2e_session_changed"); }
     /// <summary>
     /// Creates the operation-scoped verified candidate client for a later
-    /// send, review, receive or download (ADR-28971-4 #72 S05/P03-P04).
+    /// send, review, receive or download.
     ///
     /// Why: one candidate store verifies the actual operation keys and fixes
     /// the independent receive-boundary encoding, while the shared inner
@@ -163,8 +163,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
         try { return await read(); }
         // The one-operation verifier already opened candidate roots. Reentry
         // into the resident key wrapper would enter this operation's own
-        // lazy lock. Survive only the named key state, ADR-28971-4 #72
-        // C-3A.
+        // lazy lock. Survive only the named key state.
         catch (ManualTransferE2eException error) when (_operationVerification is not null && KeyVerificationRefusal(error.Code)) {
             InvalidateOperationVerification();
             return await read();
@@ -764,7 +763,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
 
     /// <summary>
     /// Test-only hooks placed after the local inbox read and before the
-    /// accept flag is published (ADR-28971-4 #104).
+    /// accept flag is published.
     /// </summary>
     internal Func<string, Task>? AfterInboxReadForTest { get; set; }
     internal Func<string, Task>? BeforeAcceptMarkForTest { get; set; }
@@ -782,7 +781,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     /// <summary>
     /// Serializes the inbox observation, rebind and state write so that a
     /// residual awaiter from an abandoned timed-out call can never
-    /// interleave between the read and the write (ADR-28971-4 #104).
+    /// interleave between the read and the write.
     /// </summary>
     private async Task<T> WithInboxLockAsync<T>(Func<Task<T>> body, CancellationToken ct) {
         var gate = Gates.GetOrAdd(_root + "/inbox", _ => new SemaphoreSlim(1, 1));
@@ -913,7 +912,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     private static IOException SourceChanged() => new("The file changed while preparing the send. Finish saving it, then try again.");
     /// <summary>Records which local operation and admission digest a relay transfer id belongs to; a conflicting reuse is refused.</summary>
     public void ObserveSent(string id, string operationId, string digest, string status, CancellationToken ct) {
-        // Only the matching operation + authenticated row may be recorded, ADR-28971-4 #72 P-4.
+        // Only the matching operation + authenticated row may be recorded.
         CheckCurrent(ct);
         var path = Path.Combine(_root, "sent", Name(ManualTransferE2eProtocol.Id(id)) + ".json");
         var record = new SentIndex(ManualTransferE2eProtocol.Id(operationId), digest);
@@ -991,7 +990,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
     private async Task<T> RequestAsync<T>(ManualTransferControl control, HttpMethod method, string path, object? body, CancellationToken ct){
         CheckCurrent(ct); var bytes=body is null?null:JsonSerializer.SerializeToUtf8Bytes(body,ManualTransferE2eProtocol.Json);
         // Operation preparation uses this same metadata control. Send the
-        // ADR-28971-4 #111 lifetime scope now; older relays simply ignore
+        // lifetime scope now; older relays simply ignore
         // the request header and return only their prior negotiated state.
         using var response=await control(()=>{var request=new HttpRequestMessage(method,BaseUrl+path);request.Headers.Add("X-VellaTor-Manual-E2E","1");request.Headers.Add("X-VellaTor-Manual-Lifetime","manual-v1-lifetime-30d7d-v1");if(bytes is not null){request.Content=new ByteArrayContent(bytes);request.Content.Headers.ContentType=new MediaTypeHeaderValue("application/json");} return request;},ct);
         if(!response.IsSuccessStatusCode){
@@ -1025,7 +1024,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
         var validationDirectory = directory + ".source-check-" + Guid.NewGuid().ToString("N");
         PrivateDirectory(validationDirectory); try {
             var changed = await StageSourceAsync(sourcePath, Path.Combine(validationDirectory, "source"), maxBytes, ct);
-            // Convergent prepare, ADR-28971-4 #91: only a byte-identical source reuses the existing operation, with no second signing/encrypt.
+            // Convergent prepare: only a byte-identical source reuses the existing operation, with no second signing/encrypt.
             ManualTransferE2eProtocol.Require(changed.Length == logical.Length && string.Equals(changed.Hash, logical.Hash, StringComparison.Ordinal), "manual_e2e_prepared_operation_changed_or_expired");
         } finally { if (Directory.Exists(validationDirectory)) Directory.Delete(validationDirectory,true); }
     }
@@ -1050,7 +1049,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
             // Preparing directories belong to SweepInterruptedPreparesAsync, not this sweep.
             if(Path.GetFileName(directory).Contains(".preparing-",StringComparison.Ordinal))continue;
             // Busy safe: never block the sweeper on a send's exclusive
-            // directory; a later pass retires it (ADR-28971-4 #72 Step 2).
+            // directory; a later pass retires it.
             var gate=Gates.GetOrAdd(directory,static _=>new SemaphoreSlim(1,1));
             // Wait(0) and TryLock skip busy operations instead of waiting on them.
             if(!gate.Wait(0))continue;
@@ -1082,7 +1081,7 @@ public sealed partial class ManualTransferE2eClient : IManualTransferE2eClient {
             var directory = Path.Combine(root, operationToken);
             var gate = Gates.GetOrAdd(directory, _ => new SemaphoreSlim(1, 1));
             // Blocking here would starve verifier sessions queued behind this
-            // sweeper descriptor (ADR-28971-4 #72 Step 2); retried passes sweep.
+            // sweeper descriptor; retried passes sweep.
             if (!gate.Wait(0)) continue;
             try {
                 using var lease = ManualTransferBatchStorage.TryLock(directory + ".lock");

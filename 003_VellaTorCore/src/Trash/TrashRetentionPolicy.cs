@@ -1,8 +1,8 @@
 namespace VellaTor.Core.Trash;
 
 /// <summary>
-/// Local retention policy for the trash root (Phase 0 decisions #7/#8/#9/#14;
-/// SPEC-003 Phase 7). The effective window and byte cap come from a
+/// Local retention policy for the trash root.
+/// The effective window and byte cap come from a
 /// plan-bound local policy state, optionally replaced by explicit overrides.
 /// An unrecognized tier uses the conservative <see cref="UnknownTierRetentionFloor"/>,
 /// and an occupancy notice becomes eligible once protected bytes cross the
@@ -223,7 +223,7 @@ public static class TrashRetentionPolicy
     /// (the stored trash id), the catalog row's <c>deleted_at_utc</c>, and the
     /// size of its entry.
     /// </summary>
-    /// <param name="IsIntermediateOverwrite">Phase 0 decision #10: an
+    /// <param name="IsIntermediateOverwrite">An
     /// intermediate overwrite has priority over ordinary history when the
     /// byte cap forces an eviction. False for everything else.</param>
     public readonly record struct Candidate(
@@ -275,7 +275,7 @@ public static class TrashRetentionPolicy
     }
 
     /// <summary>
-    /// SPEC-003 Phase 7 decision #10 pure selection: given the candidates,
+    /// Pure selection: given the candidates,
     /// the injected UTC now, the retention window, the byte cap and the
     /// minimum age under the cap (<paramref name="capMinAge"/>), return the
     /// eviction plan in one deterministic pass.
