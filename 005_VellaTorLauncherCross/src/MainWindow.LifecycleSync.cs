@@ -56,7 +56,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Build the per-folder "what does NOT sync and why" breadcrumb from the agent's excluded-item
-    /// breakdown, unreadable-file sample and peer exclusions (issue #5328). Startup/installation-local
+    /// breakdown, unreadable-file sample and peer exclusions. Startup/installation-local
     /// advisories are left out, and a truncated summary is marked with the missing count.
     /// Null when there is nothing to explain.
     /// </summary>
@@ -213,7 +213,7 @@ public partial class MainWindow
                 vm.AttentionIsSticky = true;
                 break;
             case FolderStatusSignal.Failure:
-                // Not sticky: a later fresh status may replace this error (issue #5309).
+                // Not sticky: a later fresh status may replace this error.
                 ApplyFolderState(vm, FolderSyncState.Error);
                 vm.AttentionReason = Loc.T("Dash_Attention_SyncError");
                 vm.AttentionIsSticky = false;
@@ -384,7 +384,7 @@ public partial class MainWindow
         _conflictFileCount = conflictDialog.RemainingCount;
         RenderSyncCounters();
 
-        // Preserved (non-conflict) counterpart files are a separate group (#3346). Show them only when
+        // Preserved (non-conflict) counterpart files are a separate group. Show them only when
         // there are some, so the common, conflict-free case opens the familiar diff browser untouched.
         var preservedPresentation = BuildPreservedLocalPresentation(roots);
         if (preservedPresentation.HasAnythingToReport)
@@ -395,7 +395,7 @@ public partial class MainWindow
             // it closes.
             RecountAllConflicts();
             // If the user navigated away while the modal was open, don't resurface the diff browser
-            // for a screen they already left (#5007).
+            // for a screen they already left.
             if (!IsVisible) return;
         }
 

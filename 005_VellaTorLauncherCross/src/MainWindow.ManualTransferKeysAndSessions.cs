@@ -19,7 +19,7 @@ using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
 
-// Members of MainWindow that its pieces call and no piece declares (group 2).
+// Members of MainWindow that its pieces call and no piece declares.
 public partial class MainWindow
 {
     /// <summary>

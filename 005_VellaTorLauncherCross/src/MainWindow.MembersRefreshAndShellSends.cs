@@ -15,7 +15,7 @@ using VellaTor.DesktopUpdate;
 namespace VellaTor.Launcher.Cross;
 
 /// <summary>
-/// Members of MainWindow that its pieces call and no piece declares (group 7): the self-name and
+/// Members of MainWindow that its pieces call and no piece declares: the self-name and
 /// folder-card steps of the members refresh, the single-collection send's endings, the shell
 /// menu's send cores, the join and approval entry points, the Mac custody checks and the QA and
 /// native tester hooks.

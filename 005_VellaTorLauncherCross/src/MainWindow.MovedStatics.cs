@@ -89,7 +89,7 @@ public partial class MainWindow
     internal static string DescribeDonorWait(SyncStatusReport r, DonorWaitPeers peers = default)
     {
         // "Waiting: N new file(s) from <name>" — plain "donor" when the teammate isn't known,
-        // because nobody knows what a donor is (issue #5906). Known donor names must win over a
+        // because nobody knows what a donor is. Known donor names must win over a
         // single offline stale device.
         var files = Loc.TP("Dash_Waiting_DonorFiles", r.WaitingForDonorFiles);
         var names = SanitizeDeviceNames(r.DonorDeviceNames);
@@ -101,13 +101,13 @@ public partial class MainWindow
         }
 
         // Donor not in the core's known-device list. When a peer is OFFLINE, say so instead of
-        // pretending another device will supply what the donor owes (#5906, item 2).
+        // pretending another device will supply what the donor owes.
         if (peers.Offline.Count > 0)
         {
             return Loc.TF("Dash_Waiting_DonorOfflineDevices", files, JoinDeviceNames(peers.Offline));
         }
 
-        // Peers exist and are online but none is the donor itself (issue #5906, item 3).
+        // Peers exist and are online but none is the donor itself.
         if (peers.PeerCount is > 0)
         {
             return Loc.TF("Dash_Waiting_DonorPeersAllOnline", files);

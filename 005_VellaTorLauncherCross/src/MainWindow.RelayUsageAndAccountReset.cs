@@ -16,7 +16,7 @@ using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross;
 
-// Members of MainWindow that its pieces call and no piece declared (group g5 of the mw integration).
+// Members of MainWindow that its pieces call and no piece declared.
 public partial class MainWindow
 {
     /// <summary>The user id that stands in for an account whose id was never stored.</summary>

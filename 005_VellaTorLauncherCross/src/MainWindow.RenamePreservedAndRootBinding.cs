@@ -196,7 +196,7 @@ public partial class MainWindow
 
     internal enum RetiredFolderRebindAction { Rebind, DropStaleRow }
 
-    /// <summary>The desktop half of POSTMERGE.md Phase 3/4. For each mapping the merge retired, keep the account
+    /// <summary>For each mapping the merge retired, keep the account
     /// folder's durable identity intact: park the guest reservation before the server, repair credentials, retain the
     /// path, then delete only the local guest identity. Duplicate account rows simply drop the stale guest row.</summary>
     internal static IReadOnlyList<(FolderEntry Folder, RetiredFolderMapping Mapping, RetiredFolderRebindAction Action)>

@@ -218,7 +218,7 @@ public sealed partial class TransferViewModel : ObservableObject
     public bool IsLink => ContentKind == TransferContentKind.Link;
     public string ClipboardFormatLabel => ClipboardContentLabel.For(ClipboardContentType);
 
-    // --- Batch summary [#960 Phase 16] ------------------------------------
+    // --- Batch summary -------------------------------------------------------
 
     /// <summary>Durable V2 current row. Batch contents are read from V2
     /// facts only when its explicit row fields expand.</summary>

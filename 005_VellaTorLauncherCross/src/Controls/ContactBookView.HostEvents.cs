@@ -9,7 +9,7 @@ using VellaTor.Launcher.Cross.ViewModels;
 namespace VellaTor.Launcher.Cross.Controls;
 
 /// <summary>
-/// The contact book as its host drives it (group 6): the account snapshot it renders, the card and
+/// The contact book as its host drives it: the account snapshot it renders, the card and
 /// chip requests it raises, the folder operation states and the invitation action error.
 /// </summary>
 public partial class ContactBookView

@@ -13,7 +13,7 @@ internal static class ContactNameDirectory
     /// <summary>
     /// Account display name per contact row id: the CONTACT's own `DisplayLabel` (own nickname ‚Äî the
     /// one the recipient named themselves ‚Äî else the peer's authenticated display name as cached on
-    /// the row; 10.8.66/10.8.67 / two-account #255 row 54, operator-chosen semantics 2026-07-08:
+    /// the row; operator-chosen semantics:
     /// peer display name / local nickname wins).
     /// </summary>
     public static Dictionary<string, string> Build(IEnumerable<ContactListItem>? contacts)

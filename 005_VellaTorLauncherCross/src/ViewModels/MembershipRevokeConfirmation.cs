@@ -46,7 +46,7 @@ public sealed record MembershipRevokeConfirmation(
     }
 
     /// <summary>
-    /// Checkpoint B ADR-4: the same dialog drives the people block's sign-before-apply — a pending
+    /// The same dialog drives the people block's sign-before-apply — a pending
     /// revoke changes nothing but the screen until the access change is signed, so the owner must
     /// see who it will affect first. Unlike <see cref="For(IReadOnlyList{MembershipChangeOperation}?,IReadOnlyList{MembershipPickerRowViewModel}?)"/>
     /// (which reviews the signed folder-state Membership List) this reviews the staged rows.

@@ -4,8 +4,8 @@ using VellaTor.Launcher.Cross.Models;
 namespace VellaTor.Launcher.Cross.ViewModels;
 
 /// <summary>
-/// Checkpoint F, ADR-7: the role choice bypasses the Membership List, so the browser reports it as
-/// a value the shell turns into an inline notice on that person's row (ADR-16) — beside the
+/// The role choice bypasses the Membership List, so the browser reports it as
+/// a value the shell turns into an inline notice on that person's row — beside the
 /// folder's own role model line, where the owner reads it. Dismissible, non-modal, never a toast.
 /// TargetIsFolder tells which side the picker's rows stand for: folders of one contact (true) or
 /// contacts of one folder (false).
@@ -35,7 +35,7 @@ public sealed record RoleNotAppliedNotice(
         Loc.T(ContactFolderVocabulary.RoleResourceKey(ChosenRole)));
 
     /// <summary>
-    /// ADR-7's conservative surface: a still-Active, still-held grant row whose role differs from
+    /// The conservative surface: a still-Active, still-held grant row whose role differs from
     /// the role just chosen. Pending/Invited/Removed rows and already-clean grant rows change
     /// nothing, so the screen keeps its status quo and no notice appears. Managers are excluded —
     /// writer access is already the strongest role this screen grants, so no raw role change is
@@ -49,8 +49,8 @@ public sealed record RoleNotAppliedNotice(
         // An explicit effective role overrides the row's wire role; callers that pass none compare
         // against row.CurrentRole.
         var currentRole = effectiveRole ?? row.CurrentRole;
-        // Contacts chips (ADR-16) keep the screen = the wire at all times: no local-for-this-save
-        // role it could diverge from, so the ADR-7 notice never applies. The person picker (and
+        // Contacts chips keep the screen = the wire at all times: no local-for-this-save
+        // role it could diverge from, so the role-not-applied notice never applies. The person picker (and
         // every caller) passes no effective role and keeps the wire value.
         return row.IsEditable
             && row.IsGrantIntended
