@@ -18,10 +18,10 @@ partial class Program
             metadataDbPath, stagedBlobStorage, app.Lifetime.ApplicationStopping);
         accountDeletionEvidenceRetentionDays = options.AccountLifecycleRetentionDays;
 
-        var handlers = new wt();
-        app.MapPost("/account/delete/request-otp", handlers.nbp);
-        app.MapPost("/account/delete/confirm", handlers.nbq);
-        app.MapPost("/account/reset", handlers.nbr);
+        var handlers = new ClientCallHandlers();
+        app.MapPost("/account/delete/request-otp", handlers.HandleAccountDeleteRequestOtpAsync);
+        app.MapPost("/account/delete/confirm", handlers.HandleAccountDeleteConfirmAsync);
+        app.MapPost("/account/reset", handlers.HandleAccountResetAsync);
 
         _ = Task.Run(new ServerRuntime().RunAccountDeletionRetentionLoopAsync);
     }

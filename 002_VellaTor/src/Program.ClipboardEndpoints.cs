@@ -8,7 +8,7 @@ using VellaTor.Server;
 
 internal partial class Program
 {
-    private sealed partial class wt
+    private sealed partial class ClientCallHandlers
     {
         internal async Task<IResult> PublishClipboardAsync(HttpRequest request, ClipboardPublishRequest payload)
         {

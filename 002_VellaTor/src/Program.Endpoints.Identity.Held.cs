@@ -1,15 +1,15 @@
 using System.Text.Json;
 using VellaTor.Core.Data;
 
-// Handlers of the closure class wt moved unchanged out of Program.Endpoints.Identity.cs: the
-// account deletion and reset (nbp, nbq, nbr) over the account cascade of
-// Program.AccountCascade.cs. The sealed push token (nbu) waits in
+// Handlers of the closure class ClientCallHandlers moved unchanged out of Program.Endpoints.Identity.cs: the
+// account deletion and reset (HandleAccountDeleteRequestOtpAsync, HandleAccountDeleteConfirmAsync, HandleAccountResetAsync) over the account cascade of
+// Program.AccountCascade.cs. The sealed push token (HandleSealedPushTokenAsync) waits in
 // Program.Endpoints.Identity.PushToken.Held.cs.
 internal partial class Program
 {
-    private sealed partial class wt
+    private sealed partial class ClientCallHandlers
     {
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbp(AccountDeleteRequestOtpRequest payload)
+        internal async Task<Microsoft.AspNetCore.Http.IResult> HandleAccountDeleteRequestOtpAsync(AccountDeleteRequestOtpRequest payload)
         {
             var email = VellaTor.Core.Auth.EmailAuthValidation.NormalizeEmail(payload?.Email);
             if (email is null || !VellaTor.Core.Auth.EmailAuthValidation.IsValidEmail(email))
@@ -78,7 +78,7 @@ internal partial class Program
             return Results.Accepted((string?)null, new { status = "sent", retryInSeconds = 30 });
         }
 
-        internal async Task<IResult> nbq(AccountDeleteConfirmRequest payload, HttpContext httpContext, CancellationToken cancellationToken)
+        internal async Task<IResult> HandleAccountDeleteConfirmAsync(AccountDeleteConfirmRequest payload, HttpContext httpContext, CancellationToken cancellationToken)
         {
             // The "delete" purpose scopes the lookup so a code issued for another purpose cannot
             // confirm a deletion.
@@ -125,7 +125,7 @@ internal partial class Program
             return Results.NoContent();
         }
 
-        internal async Task<IResult> nbr(Microsoft.AspNetCore.Http.HttpRequest request)
+        internal async Task<IResult> HandleAccountResetAsync(Microsoft.AspNetCore.Http.HttpRequest request)
         {
             var accessToken = BearerTokenFromRequest(request);
             if (String.IsNullOrWhiteSpace(accessToken))

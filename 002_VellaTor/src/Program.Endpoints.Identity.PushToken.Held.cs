@@ -1,14 +1,14 @@
 using System.Text.Json;
 using VellaTor.Core.Data;
 
-// The sealed push token handler of the closure class wt, moved unchanged out of
+// The sealed push token handler of the closure class ClientCallHandlers, moved unchanged out of
 // Program.Endpoints.Identity.Held.cs: it waits for a store of opaque tokens (device_push_tokens
 // holds a platform and a plain token).
 internal partial class Program
 {
-    private sealed partial class wt
+    private sealed partial class ClientCallHandlers
     {
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbu(
+        internal async Task<Microsoft.AspNetCore.Http.IResult> HandleSealedPushTokenAsync(
             Microsoft.AspNetCore.Http.HttpRequest request,
             string deviceId,
             VellaTor.Core.Auth.PushTokenRequest payload)

@@ -4,9 +4,9 @@ using VellaTor.Server.ContactClipboard;
 
 internal partial class Program
 {
-    private sealed partial class wt
+    private sealed partial class ClientCallHandlers
     {
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbs(AuthRefreshTokenRequest payload)
+        internal async Task<Microsoft.AspNetCore.Http.IResult> HandleAuthRefreshAsync(AuthRefreshTokenRequest payload)
         {
             // Null is treated as empty so a missing field falls into the "required" response
             // instead of throwing.
@@ -27,7 +27,7 @@ internal partial class Program
                 metadataDbPath, deviceId, refreshToken);
         }
 
-        internal async Task<IResult> nbt(
+        internal async Task<IResult> HandleDeviceRevokeAsync(
             Microsoft.AspNetCore.Http.HttpRequest request,
             string deviceId,
             VellaTor.Core.Auth.DeviceRevokeRequest payload)
@@ -149,7 +149,7 @@ internal partial class Program
             });
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbv(Microsoft.AspNetCore.Http.HttpRequest request, string deviceId, VellaTor.Core.Auth.DeviceRenameRequest payload)
+        internal async Task<Microsoft.AspNetCore.Http.IResult> HandleDeviceRenameAsync(Microsoft.AspNetCore.Http.HttpRequest request, string deviceId, VellaTor.Core.Auth.DeviceRenameRequest payload)
         {
             var id = (deviceId ?? String.Empty).Trim();
             if (String.IsNullOrWhiteSpace(id))
@@ -221,7 +221,7 @@ WHERE id = @id;
             return Results.Json(new { ok = true });
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbw(Microsoft.AspNetCore.Http.HttpRequest request, SetMyNameRequest payload)
+        internal async Task<Microsoft.AspNetCore.Http.IResult> HandleSetAccountNameAsync(Microsoft.AspNetCore.Http.HttpRequest request, SetMyNameRequest payload)
         {
             var accessToken = BearerTokenFromRequest(request);
             if (String.IsNullOrWhiteSpace(accessToken))
@@ -265,7 +265,7 @@ WHERE id = @id;
             return Results.Json(new { ok = true, name });
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> nbx(
+        internal async Task<Microsoft.AspNetCore.Http.IResult> HandleSetContactNicknameAsync(
             Microsoft.AspNetCore.Http.HttpRequest request,
             string contactUserId,
             SetContactNicknameRequest payload)
@@ -343,7 +343,7 @@ WHERE id = @id;
             });
         }
 
-        internal async Task<IResult> nby(Microsoft.AspNetCore.Http.HttpRequest request, bool? includeRevoked)
+        internal async Task<IResult> HandleListMyDevicesAsync(Microsoft.AspNetCore.Http.HttpRequest request, bool? includeRevoked)
         {
             var (session, authError) = await AuthorizeAccessTokenRequestAsync(request, metadataDbPath);
             if (authError is not null)

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Http;
 partial class Program
 {
     /// <summary>
-    /// Maps the routes of the closure class <c>wt</c> that clients call: the device clipboard
+    /// Maps the routes of the closure class <c>ClientCallHandlers</c> that clients call: the device clipboard
     /// (Program.ClipboardEndpoints; the launcher's ClipboardSyncService publishes to /clipboard, long-polls
     /// /clipboard/latest and acknowledges with /clipboard/applied and /clipboard/skipped), the
     /// account's device list and names (Program.Endpoints.Identity; the launcher's
@@ -25,7 +25,7 @@ partial class Program
     /// </summary>
     static void MapIdentityRoutes(WebApplication app)
     {
-        var handlers = new wt();
+        var handlers = new ClientCallHandlers();
         app.MapPost("/clipboard", handlers.PublishClipboardAsync);
         app.MapGet("/clipboard/latest", handlers.GetLatestClipboardAsync);
         app.MapPost("/clipboard/applied", handlers.MarkClipboardAppliedAsync);
@@ -33,13 +33,13 @@ partial class Program
         app.MapPost("/rename", handlers.HandleLegacyRenameAsync);
         app.MapPost("/delete", handlers.HandleLegacyDeleteAsync);
         app.MapPost("/changes/batch", handlers.ApplyChangesBatchAsync);
-        app.MapGet("/me/devices", handlers.nby);
+        app.MapGet("/me/devices", handlers.HandleListMyDevicesAsync);
         // The account's plan, quota and billing state (Program.DeviceAndUserEndpoints); the launcher, the agent and
         // 003's TransferSendAdmission read it.
         app.MapGet("/me/quota", (HttpRequest request) => GetCurrentUserQuota(request, options, metadataDbPath, paddleCatalog!));
-        app.MapPut("/me/name", handlers.nbw);
-        app.MapPut("/devices/{deviceId}/name", handlers.nbv);
-        app.MapPut("/me/contacts/{contactUserId}/nickname", handlers.nbx);
+        app.MapPut("/me/name", handlers.HandleSetAccountNameAsync);
+        app.MapPut("/devices/{deviceId}/name", handlers.HandleDeviceRenameAsync);
+        app.MapPut("/me/contacts/{contactUserId}/nickname", handlers.HandleSetContactNicknameAsync);
 
         var keys = new MetadataEndpoints();
         app.MapGet("/me/account-key-grants/pending", keys.ListClipboardKeyTargetsAsync);

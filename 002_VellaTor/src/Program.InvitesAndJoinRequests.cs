@@ -17,7 +17,7 @@ using Serilog.Sinks.Grafana.Loki;
 
 partial class Program
 {
-    sealed partial class wt
+    sealed partial class ClientCallHandlers
     {
         internal async Task<IResult> SetInviteEnvelopeAsync(HttpRequest request, string inviteId, SetInviteEnvelopeRequest payload)
         {

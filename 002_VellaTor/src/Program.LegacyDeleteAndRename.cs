@@ -17,7 +17,7 @@ using VellaTor.Server;
 
 partial class Program
 {
-    private sealed partial class wt
+    private sealed partial class ClientCallHandlers
     {
         /// <summary>
         /// Handles a legacy delete, single path or prefix, without deleting. A blank path is

@@ -21,7 +21,7 @@ partial class Program
     /// </summary>
     static void MapClientCallRoutes(WebApplication app)
     {
-        var invites = new wt();
+        var invites = new ClientCallHandlers();
         var runtime = new ServerRuntime();
         app.MapPut("/invites/{inviteId}/envelope", invites.SetInviteEnvelopeAsync);
         app.MapPost("/diagnostics/outcomes", runtime.ReportOperationOutcomeAsync);

@@ -13,7 +13,7 @@ partial class Program
     /// </summary>
     static void MapLauncherRoutes(WebApplication app)
     {
-        var handlers = new wt();
+        var handlers = new ClientCallHandlers();
         var members = new ServerEndpoints();
         var membership = new RouteHandlers();
         app.MapGet("/invites/{inviteId}/status", (string inviteId) =>
@@ -21,7 +21,7 @@ partial class Program
         app.MapPost("/invites/resolve", handlers.ResolveInviteAsync);
         app.MapPost("/invites/{inviteId}/revoke", (HttpRequest request, string inviteId, RevokeInviteRequest payload) =>
             HandleInviteRevokeAsync(request, inviteId, payload, options, app, releaseCatalog, metadataDbPath, locker, storageRoot));
-        app.MapPost("/devices/{deviceId}/revoke", handlers.nbt);
+        app.MapPost("/devices/{deviceId}/revoke", handlers.HandleDeviceRevokeAsync);
         app.MapPut("/devices/{deviceId}/clipboard", (HttpRequest request, string deviceId, VellaTor.Core.Auth.DeviceClipboardRequest payload) =>
             UpdateDeviceClipboardState(request, deviceId, payload, options, metadataDbPath));
         app.MapPut("/folders/{folderId}/members/{userId}/role", members.UpdateMemberRole);
