@@ -316,7 +316,7 @@ public partial class MainWindow
             Dispatcher.UIThread.CheckAccess() ? read() : Dispatcher.UIThread.Invoke(read);
     }
 
-    private sealed partial class zv
+    private sealed partial class ManualTransferKeyScope
     {
         /// <summary>
         /// The slow path behind <see cref="GetKeySetAsync"/>: this device's key is published (the
@@ -325,7 +325,7 @@ public partial class MainWindow
         /// never reset), reloaded, and remembered as verified for this device's public key. Null
         /// when no verified key set could be had for this session.
         /// </summary>
-        private async Task<ContactClipboardKeySet?> jbo(CancellationToken ct)
+        private async Task<ContactClipboardKeySet?> RecoverVerifiedKeySetAsync(CancellationToken ct)
         {
             service.CheckCurrent(ct);
             // The coordinator is refused while the relay's contact-clipboard answer is unknown, as

@@ -111,22 +111,22 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed class ManualTransferRelayScope
     {
-        public MainWindow jbg = null!;
+        public MainWindow host = null!;
         public string server = string.Empty;
         public Guid participant;
         public long generation;
 
-        internal HttpClient jbj(string? token, TimeSpan timeout) => CreateRelayClient(token, timeout);
+        internal HttpClient OpenClient(string? token, TimeSpan timeout) => CreateRelayClient(token, timeout);
     }
 
-    private sealed partial class zv
+    private sealed partial class ManualTransferKeyScope
     {
-        private ManualTransferRelayScope? _jbl;
+        private ManualTransferRelayScope? _relayScope;
 
         /// <summary>The relay scope of this closure, made once from its access scope.</summary>
-        internal ManualTransferRelayScope jbl => _jbl ??= new ManualTransferRelayScope
+        internal ManualTransferRelayScope RelayScope => _relayScope ??= new ManualTransferRelayScope
         {
-            jbg = access.host,
+            host = access.host,
             server = access.server,
             participant = access.participant,
             generation = access.generation,

@@ -633,9 +633,9 @@ public partial class MainWindow : Window
     private long _ownKeyNoticeRevision;
 
     /// <summary>The captured state of one own-key operation: the window, the slot and the operation.</summary>
-    private sealed partial class za<T> where T : class
+    private sealed partial class OwnKeyOperationCall<T> where T : class
     {
-        public MainWindow iyr = null!;
+        public MainWindow window = null!;
         public Func<T> operation = null!;
         public string slot = string.Empty;
     }
@@ -649,7 +649,7 @@ public partial class MainWindow : Window
     /// </summary>
     private T RunOwnKeyOperation<T>(string slot, Func<T> operation) where T : class
     {
-        var call = new za<T> { iyr = this, operation = operation, slot = slot };
+        var call = new OwnKeyOperationCall<T> { window = this, operation = operation, slot = slot };
         _ownKeyOperationReads ??= new SecureStoreReadMonitor("own-key");
         var read = _ownKeyOperationReads.Read(slot, call.ReadSlot);
         if (read.State == SecureStoreState.Found && read.Value is { } value)

@@ -401,16 +401,16 @@ public partial class MainWindow
         return added();
     }
 
-    // The key closure (zv) the cached manual-transfer client's key callbacks run through; remade
+    // The key closure (ManualTransferKeyScope) the cached manual-transfer client's key callbacks run through; remade
     // whenever the cached client is replaced.
-    private zv? _manualE2eKeys;
+    private ManualTransferKeyScope? _manualE2eKeys;
 
     /// <summary>
     /// The key closure of the cached manual-transfer client: its relay, the account participant,
     /// its own verification cache and device-key publication gate. Throws session_changed when no
     /// client is cached or the account no longer matches it.
     /// </summary>
-    private zv CurrentManualTransferKeys()
+    private ManualTransferKeyScope CurrentManualTransferKeys()
     {
         lock (_manualE2eGate)
         {
@@ -420,7 +420,7 @@ public partial class MainWindow
             var owner = _settingsService.Raw?.UserId?.Trim();
             if (string.IsNullOrWhiteSpace(owner) || !Guid.TryParseExact(service.Participant, "D", out var participant))
                 throw new ManualTransferE2eException("manual_e2e_session_changed");
-            keys = new zv
+            keys = new ManualTransferKeyScope
             {
                 service = service,
                 relay = service.Relay,
@@ -506,7 +506,7 @@ public partial class MainWindow
     /// </summary>
     private void ScheduleEncryptionRecoveryProbe(ManualTransferE2eClient service)
     {
-        zv? keys;
+        ManualTransferKeyScope? keys;
         lock (_manualE2eGate)
             keys = _manualE2eKeys;
         if (keys is not null && ReferenceEquals(keys.service, service))

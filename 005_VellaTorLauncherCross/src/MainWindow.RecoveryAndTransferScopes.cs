@@ -37,7 +37,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class za<T> where T : class
+    private sealed partial class OwnKeyOperationCall<T> where T : class
     {
         internal VellaTor.Launcher.Cross.Services.SecureStoreRead<T> ReadSlot()
         {
@@ -54,9 +54,9 @@ public partial class MainWindow : Window
                 var folderKeyBinding =
                     VellaTor.Launcher.Cross.Services.MacOwnKeyBinding
                         .FromSettings(
-                            iyr._settingsService.Raw,
-                            iyr._verifiedUserId ?? "",
-                            iyr._deviceId ?? "");
+                            window._settingsService.Raw,
+                            window._verifiedUserId ?? "",
+                            window._deviceId ?? "");
                 // A missing folder-key slot whose folder recipient is still pending on this
                 // account, server and device reads as NotFound rather than Unavailable. This keeps
                 // recovery navigation from showing for a key that has not been delivered yet. The
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                         == VellaTor.Launcher.Cross.Services.SecureStoreState.Missing
                     && folderKeyBinding is not null
                     && slot.StartsWith("folder-key.", StringComparison.Ordinal)
-                    && iyr._folderKeyStore?.IsFolderRecipientPending(
+                    && window._folderKeyStore?.IsFolderRecipientPending(
                         folderKeyBinding.AccountId,
                         folderKeyBinding.ServerUrl,
                         folderKeyBinding.DeviceId,
@@ -96,9 +96,9 @@ public partial class MainWindow : Window
         {
             // The recovery navigation is hidden only when no unreadable slot is known. A null
             // reads tracker also counts as nothing unreadable.
-            if (iyr._ownKeyOperationReads?.HasUnreadableSlots != true)
+            if (window._ownKeyOperationReads?.HasUnreadableSlots != true)
             {
-                iyr.ShowMacCustodyRecoveryNavigation(false);
+                window.ShowMacCustodyRecoveryNavigation(false);
             }
         }
     }
@@ -107,21 +107,21 @@ public partial class MainWindow : Window
     {
         public long revision;
 
-        public za<T> read;
+        public OwnKeyOperationCall<T> read;
 
         internal void ShowUnreadableNotice()
         {
             // The revision is captured when the notice is scheduled. If the notice revision has
             // moved on since then, this notice is stale and is dropped, so an older operation
             // cannot show a toast for a newer state.
-            if (revision != Volatile.Read(in read.iyr._ownKeyNoticeRevision))
+            if (revision != Volatile.Read(in read.window._ownKeyNoticeRevision))
             {
                 return;
             }
-            if (read.iyr._ownKeyOperationReads?.HasUnreadableSlots == true)
+            if (read.window._ownKeyOperationReads?.HasUnreadableSlots == true)
             {
-                read.iyr.ShowMacCustodyRecoveryNavigation(true);
-                read.iyr.ShowToast(
+                read.window.ShowMacCustodyRecoveryNavigation(true);
+                read.window.ShowToast(
                     Loc.T("Security_KeyStoreUnavailable_Title"),
                     Loc.T(VellaTor.Launcher.Cross.Services
                             .MacKeyAccessRecoveryProcess.IsSupported
@@ -718,7 +718,7 @@ public partial class MainWindow : Window
             host.ResolveAccountBearerAsync(server);
     }
 
-    private sealed partial class zv
+    private sealed partial class ManualTransferKeyScope
     {
         public LocalKeyVerificationCache keyVerification;
 
@@ -756,7 +756,7 @@ public partial class MainWindow : Window
                 InvalidateKeyState();
             }
 
-            return local ?? await jbo(ct);
+            return local ?? await RecoverVerifiedKeySetAsync(ct);
         }
 
         internal ContactClipboardKeySet TryLoadVerifiedKeySet(CancellationToken ct)

@@ -23,7 +23,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow
 {
-	private sealed partial class zv
+	private sealed partial class ManualTransferKeyScope
 	{
 		internal async Task<string> PublishDeviceKeyAsync(string token, CancellationToken ct)
 		{
@@ -41,8 +41,8 @@ public partial class MainWindow
 				// Clearing the confirmed key before the request means a failure or cancellation
 				// part way through never leaves an old publication marked as confirmed.
 				Interlocked.Exchange(ref publishedDeviceKey, null);
-				using var http = jbl.jbj(token, TimeSpan.FromSeconds(25));
-				using var response = await http.PostAsJsonAsync(jbl.server + "/me/device-e2e-key",
+				using var http = RelayScope.OpenClient(token, TimeSpan.FromSeconds(25));
+				using var response = await http.PostAsJsonAsync(RelayScope.server + "/me/device-e2e-key",
 					new { e2ePublicKey = publication.PublicKey, replace = true }, ct);
 				// The session is checked again after the await, because the account or session may
 				// have changed while the request was in flight.
@@ -80,9 +80,9 @@ public partial class MainWindow
 			// The session is checked before the trust store is touched and again after, so a trust
 			// answer is never returned for a session that ended during the lookup.
 			service.CheckCurrent(ct);
-			var security = jbl.jbg.GetOrCreateContactClipboardSecurityStore(ct);
+			var security = RelayScope.host.GetOrCreateContactClipboardSecurityStore(ct);
 			var trust = security.LoadTrust(VellaTor.Core.Crypto.ContactTrustScope.Create(
-				relay, jbl.participant, remote));
+				relay, RelayScope.participant, remote));
 			service.CheckCurrent(ct);
 			// Only a pinned key is returned; when no key has been pinned for this contact, the
 			// result may be null and the caller has nothing to trust.
@@ -94,12 +94,12 @@ public partial class MainWindow
 			bool pin, CancellationToken ct)
 		{
 			service.CheckCurrent(ct);
-			var security = jbl.jbg.GetOrCreateContactClipboardSecurityStore(ct);
+			var security = RelayScope.host.GetOrCreateContactClipboardSecurityStore(ct);
 			// The trust scope ties the pin to this relay, this participant and this contact, so a
 			// key pinned under one account or relay does not carry over to another.
 			var remaining = ManualTransferContactTrust.FirstUse(security,
 				VellaTor.Core.Crypto.ContactTrustScope.Create(
-					relay, jbl.participant, remote),
+					relay, RelayScope.participant, remote),
 				candidate, pin);
 			service.CheckCurrent(ct);
 			// The log line is written only when pinning was requested and a key set came back.
@@ -115,25 +115,25 @@ public partial class MainWindow
 	private sealed class ManualTransferBearerRefresh
 	{
 		public CancellationToken ct;
-		public zv owner;
+		public ManualTransferKeyScope owner;
 
 		internal Task<string> RefreshAsync()
 		{
-			return owner.jbl.jbg.RefreshManualTransferBearerAsync(owner.service, owner.jbl.server, ct);
+			return owner.RelayScope.host.RefreshManualTransferBearerAsync(owner.service, owner.RelayScope.server, ct);
 		}
 	}
 
 	private sealed class ManualTransferGenerationGuard
 	{
 		public CancellationToken ct;
-		public zv owner;
+		public ManualTransferKeyScope owner;
 
 		internal bool TryExecuteIfCurrent(Func<bool> action)
 		{
 			// The account generation is checked and the action is run together through
 			// TryExecuteIfCurrent, so a sign-out or account switch makes the call return false
 			// instead of running the action for a stale account.
-			return owner.jbl.jbg._accountGeneration.TryExecuteIfCurrent(owner.jbl.generation, () =>
+			return owner.RelayScope.host._accountGeneration.TryExecuteIfCurrent(owner.RelayScope.generation, () =>
 			{
 				owner.service.CheckCurrent(ct);
 				return action();
