@@ -31,7 +31,7 @@ internal partial class Program
     /// The relay payload deletion drain the account reset runs once its rows are cleared, so the
     /// queued blobs go at once rather than at the next maintenance sweep.
     /// </summary>
-    internal static Task<int> mzd(string dbPath, IBlobStorage storage) =>
+    internal static Task<int> DrainRelayPayloadDeletionsAsync(string dbPath, IBlobStorage storage) =>
         RelayPayloadDeletionStore.DrainAsync(dbPath, storage, CancellationToken.None);
 
     /// <summary>The newest stored code of this address and purpose.</summary>

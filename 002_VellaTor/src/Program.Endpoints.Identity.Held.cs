@@ -212,7 +212,7 @@ internal partial class Program
                         stagedBlobStorage,
                         locker,
                         scrubUserRecovery: false,
-                        mzd,
+                        DrainRelayPayloadDeletionsAsync,
                         accountPreMeasuredSizes,
                         VellaTor.Server.FolderPayloadDeletionSizing
                             .LeasedMeasurementBudget);

@@ -312,7 +312,7 @@ internal partial class Program
     /// its account's live role in the request's folder (403 folder_access_denied without one; a
     /// named X-Device-Id must be the session's device).
     /// </summary>
-    internal static async Task<(SyncMutationActor? Actor, IResult? Failure)> ekn(HttpRequest request, string? apiToken, string dbPath)
+    internal static async Task<(SyncMutationActor? Actor, IResult? Failure)> ResolveSyncMutationActorAsync(HttpRequest request, string? apiToken, string dbPath)
     {
         var folderId = GetRequestFolderId(request);
         var claimedDevice = request.Headers["X-Device-Id"].FirstOrDefault()?.Trim();
@@ -386,7 +386,7 @@ internal partial class Program
     /// <paramref name="skipDeletions"/> (a restore from trash) the newest record that still holds
     /// content, past the deletion; without, the path's newest record, null when that is a deletion.
     /// </summary>
-    internal static async Task<FileRecord?> eql(string dbPath, string folderId, string relativePath, bool skipDeletions)
+    internal static async Task<FileRecord?> FindCopySourceRecordAsync(string dbPath, string folderId, string relativePath, bool skipDeletions)
     {
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync();
@@ -427,7 +427,7 @@ internal partial class Program
     /// file is missing its row is expired (as the staged repair does), so the uploader is asked to
     /// restage it.
     /// </summary>
-    internal static async Task ndr(FileRecord source)
+    internal static async Task ExpireMissingStagedSourceAsync(FileRecord source)
     {
         if (string.IsNullOrWhiteSpace(source.StoredFileName)
             || await stagedBlobStorage.ExistsAsync(source.StoredFileName, CancellationToken.None))
@@ -509,7 +509,7 @@ internal partial class Program
         reader.GetString(8));
 
     /// <summary>The folder's trash: entries not restored and not expired at <paramref name="nowUtc"/>, newest deletion first.</summary>
-    internal static async Task<List<TrashItemRecord>> eqc(string dbPath, string folderId, DateTimeOffset nowUtc)
+    internal static async Task<List<TrashItemRecord>> ListFolderTrashAsync(string dbPath, string folderId, DateTimeOffset nowUtc)
     {
         var items = new List<TrashItemRecord>();
         await using var connection = ServerDb.Create(dbPath);

@@ -35,7 +35,7 @@ partial class Program
             string auditId = Guid.NewGuid().ToString("N");
             // The auditId is created before authorization so that a denial before or after the
             // lease, and the final ignored entry, all share one id.
-            var (initialActor, initialFailure) = await ekn(request, options.Token, metadataDbPath);
+            var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
             {
                 return initialFailure ?? Results.Unauthorized();
@@ -55,7 +55,7 @@ partial class Program
             {
                 // This second lookup is the one the decision rests on; the outcome before the
                 // lease is used only for the early denial.
-                var (actor, failure) = await ekn(request, options.Token, metadataDbPath);
+                var (actor, failure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
                 if (failure != null || actor is null)
                 {
                     return failure ?? Results.Unauthorized();
@@ -87,7 +87,7 @@ partial class Program
                 return authFailure;
             }
 
-            List<TrashItemRecord> items = await eqc(metadataDbPath, ejx(request), DateTimeOffset.UtcNow);
+            List<TrashItemRecord> items = await ListFolderTrashAsync(metadataDbPath, ejx(request), DateTimeOffset.UtcNow);
             return Results.Ok(items);
         }
 
@@ -137,7 +137,7 @@ partial class Program
 
                 // The last argument is true here and false in the rename lookups, so the source
                 // lookup differs between the two paths.
-                FileRecord? source = await eql(metadataDbPath, folderId, relativePath, true);
+                FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, relativePath, true);
                 if (source is null)
                 {
                     return Results.NotFound(new fw<string, string>("source_not_found", relativePath));
@@ -150,7 +150,7 @@ partial class Program
                 bool committed = await eqt(metadataDbPath, source.Id, restored, options.HistoryPerPath, null, restoreSession.DeviceId, request.HttpContext.RequestAborted);
                 if (!committed)
                 {
-                    await ndr(source);
+                    await ExpireMissingStagedSourceAsync(source);
                     return Results.Conflict(new fw<string, string>("source_restage_required", relativePath));
                 }
 
@@ -183,7 +183,7 @@ partial class Program
 
             string folderId = ekb(request);
             string auditId = Guid.NewGuid().ToString("N");
-            var (initialActor, initialFailure) = await ekn(request, options.Token, metadataDbPath);
+            var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
             {
                 return initialFailure ?? Results.Unauthorized();
@@ -198,7 +198,7 @@ partial class Program
             WriteLease lease = await locker.WaitAsync(folderId);
             try
             {
-                var (actor, failure) = await ekn(request, options.Token, metadataDbPath);
+                var (actor, failure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
                 if (failure != null || actor is null)
                 {
                     return failure ?? Results.Unauthorized();
@@ -212,7 +212,7 @@ partial class Program
 
                 int oldVersion = await eqh(metadataDbPath, folderId, oldPath);
                 int newVersion = await eqh(metadataDbPath, folderId, newPath);
-                FileRecord? source = await eql(metadataDbPath, folderId, oldPath, false);
+                FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, oldPath, false);
                 if (source is null)
                 {
                     // A missing source is not an error. It is audited as ignored and returned as
@@ -229,11 +229,11 @@ partial class Program
                 // separately, so the "applied_additively" record is written only through that
                 // call.
                 bool committed = await eqt(metadataDbPath, source.Id, renamedRecord, options.HistoryPerPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "legacy_rename", "applied_additively", "source_preserved", actor, null, null, null), actor.DeviceId, request.HttpContext.RequestAborted);
-                // When the commit is refused, the source blob is passed to ndr and the client gets
+                // When the commit is refused, the source blob is passed to ExpireMissingStagedSourceAsync and the client gets
                 // a conflict asking it to restage. The change feed is not touched.
                 if (!committed)
                 {
-                    await ndr(source);
+                    await ExpireMissingStagedSourceAsync(source);
                     return Results.Conflict(new gh<string, string>("source_restage_required", oldPath));
                 }
 
@@ -285,7 +285,7 @@ partial class Program
 
             string folderId = ekb(request);
             string auditId = Guid.NewGuid().ToString("N");
-            var (initialActor, initialFailure) = await ekn(request, options.Token, metadataDbPath);
+            var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
             {
                 return initialFailure ?? Results.Unauthorized();
@@ -300,7 +300,7 @@ partial class Program
             WriteLease lease = await locker.WaitAsync(folderId);
             try
             {
-                var (actor, failure) = await ekn(request, options.Token, metadataDbPath);
+                var (actor, failure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
                 if (failure != null || actor is null)
                 {
                     return failure ?? Results.Unauthorized();
@@ -312,7 +312,7 @@ partial class Program
                     return ekm(folderId, actor.Role);
                 }
 
-                FileRecord? source = await eql(metadataDbPath, folderId, oldPath, false);
+                FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, oldPath, false);
                 if (source is null)
                 {
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "ignored", "rename_hint_source_missing", actor, null, null, null));
@@ -363,7 +363,7 @@ partial class Program
 
             string folderId = ekb(request);
             List<ChangesBatchOpResult> results = new List<ChangesBatchOpResult>(ops.Count);
-            var (initialActor, initialFailure) = await ekn(request, options.Token, metadataDbPath);
+            var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
             {
                 return initialFailure ?? Results.Unauthorized();
@@ -387,7 +387,7 @@ partial class Program
             WriteLease lease = await locker.WaitAsync(folderId);
             try
             {
-                var (actor, failure) = await ekn(request, options.Token, metadataDbPath);
+                var (actor, failure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
                 if (failure != null || actor is null)
                 {
                     return failure ?? Results.Unauthorized();
@@ -434,7 +434,7 @@ partial class Program
                         }
                         else
                         {
-                            FileRecord? source = await eql(metadataDbPath, folderId, oldPath, false);
+                            FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, oldPath, false);
                             if (source is null)
                             {
                                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(Guid.NewGuid().ToString("N"), folderId, oldPath, newPath, "legacy_batch_rename", "ignored", "legacy_rename_source_missing", actor, null, null, null));
@@ -449,7 +449,7 @@ partial class Program
                                 bool ok = await eqt(metadataDbPath, source.Id, renamedRecord, options.HistoryPerPath, new SyncMutationAuditWrite(Guid.NewGuid().ToString("N"), folderId, oldPath, newPath, "legacy_batch_rename", "applied_additively", "source_preserved", actor, null, null, null), actor.DeviceId, request.HttpContext.RequestAborted);
                                 if (!ok)
                                 {
-                                    await ndr(source);
+                                    await ExpireMissingStagedSourceAsync(source);
                                     results.Add(new ChangesBatchOpResult("rename", false, "source_restage_required", null, oldPath, newPath, 0L));
                                 }
                                 else
