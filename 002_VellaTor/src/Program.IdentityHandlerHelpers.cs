@@ -280,28 +280,7 @@ internal partial class Program
     }
 
     // ---- The legacy sync handlers of Program.LegacyDeleteAndRename (trash, additive rename, rename hints, changes
-    // batch, manual sweep and repair), under the machine names they call.
-
-    /// <summary>The folder a legacy sync request acts in (see <see cref="GetRequestFolderId"/>).</summary>
-    internal static string ekb(HttpRequest request) => GetRequestFolderId(request);
-
-    /// <summary>The folder whose trash is listed (see <see cref="GetRequestFolderId"/>).</summary>
-    internal static string ejx(HttpRequest request) => GetRequestFolderId(request);
-
-    /// <summary>The read check of a legacy sync request (see <see cref="RequireTokenAsync"/>).</summary>
-    internal static Task<IResult?> ekk(HttpRequest request, string? apiToken, string dbPath) =>
-        RequireTokenAsync(request, apiToken, dbPath);
-
-    /// <summary>The write check of a legacy sync request (see <see cref="RequireWriteTokenAsync"/>).</summary>
-    internal static Task<IResult?> ekl(HttpRequest request, string? apiToken, string dbPath) =>
-        RequireWriteTokenAsync(request, apiToken, dbPath);
-
-    /// <summary>Whether the request carries the operator's API token (see <see cref="IsAuthorized"/>).</summary>
-    internal static bool ekf(HttpRequest request, string? apiToken) => IsAuthorized(request, apiToken);
-
-    /// <summary>The request's usable bearer session, or null (see <see cref="ValidateSessionAsync(HttpRequest, string)"/>).</summary>
-    internal static Task<AuthAccessValidation?> eky(HttpRequest request, string dbPath) =>
-        ValidateSessionAsync(request, dbPath);
+    // batch, manual sweep and repair).
 
     /// <summary>The actor id the audit records for an operator-token change that names no account or device.</summary>
     private const string OperatorActorId = "operator";
@@ -351,12 +330,12 @@ internal partial class Program
     }
 
     /// <summary>Whether a folder role may change content: the owner and members (editors); a viewer may not.</summary>
-    internal static bool enf(string? role) =>
+    internal static bool CanChangeFolderContent(string? role) =>
         (role ?? string.Empty).Trim().ToLowerInvariant() is FolderRoleVocabulary.Owner
         || FolderRoleVocabulary.NormalizeGrantableStorageRole(role) == FolderRoleVocabulary.Member;
 
     /// <summary>403 content_mutation_role_denied: the caller's role in the folder may not change its content.</summary>
-    internal static IResult ekm(string folderId, string? role) =>
+    internal static IResult ContentMutationRoleDenied(string folderId, string? role) =>
         Results.Problem(
             detail: "This folder role can read but not change the folder's content.",
             statusCode: StatusCodes.Status403Forbidden,
@@ -370,7 +349,7 @@ internal partial class Program
             });
 
     /// <summary>The highest version any record of the path holds in the folder; 0 when it has none.</summary>
-    internal static async Task<int> eqh(string dbPath, string folderId, string relativePath)
+    internal static async Task<int> GetLatestPathVersionAsync(string dbPath, string folderId, string relativePath)
     {
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync();
@@ -411,17 +390,6 @@ internal partial class Program
         return record.IsDeleted ? null : record;
     }
 
-    /// <summary>A record copied from a source's staged content (see <see cref="CommitDerivedFileRecordAsync"/>).</summary>
-    internal static Task<bool> eqt(
-        string dbPath,
-        string sourceRecordId,
-        FileRecord derivedRecord,
-        int historyPerPath,
-        SyncMutationAuditWrite? mutationAudit,
-        string? derivedOriginDeviceId,
-        CancellationToken cancellationToken) =>
-        CommitDerivedFileRecordAsync(dbPath, sourceRecordId, derivedRecord, historyPerPath, mutationAudit!, derivedOriginDeviceId!, cancellationToken);
-
     /// <summary>
     /// After a copy was refused because the source's content is gone: when the source's staged blob
     /// file is missing its row is expired (as the staged repair does), so the uploader is asked to
@@ -454,7 +422,7 @@ internal partial class Program
     }
 
     /// <summary>Starts a maintenance sweep in the background (the write-count trigger); its failures are recorded by the sweep.</summary>
-    internal static void myy()
+    internal static void StartWriteCountMaintenanceSweep()
     {
         _ = Task.Run(async () =>
         {
@@ -469,14 +437,8 @@ internal partial class Program
         });
     }
 
-    /// <summary>A maintenance sweep now (see <see cref="RunMaintenanceSweepAsync"/>).</summary>
-    internal static Task<MaintenanceSweepResult> mzg(string trigger) => RunMaintenanceSweepAsync(trigger);
-
-    /// <summary>After a staged repair: blob files no row refers to any more are removed (see <see cref="CleanupLooseBlobsAsync"/>).</summary>
-    internal static Task<int> erl(string dbPath, IBlobStorage blobStorage) => CleanupLooseBlobsAsync(dbPath, blobStorage);
-
     /// <summary>Whether the same rename hint (source path and version to the same target) is already in the folder's change feed.</summary>
-    internal static async Task<bool> eqm(string dbPath, string folderId, string oldPath, int sourceVersion, string newPath)
+    internal static async Task<bool> IsRenameHintAnnouncedAsync(string dbPath, string folderId, string oldPath, int sourceVersion, string newPath)
     {
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync();
@@ -532,7 +494,7 @@ internal partial class Program
     }
 
     /// <summary>The path's newest trash entry still restorable at <paramref name="nowUtc"/>; null when there is none.</summary>
-    internal static async Task<TrashItemRecord?> eqd(string dbPath, string folderId, string relativePath, DateTimeOffset nowUtc)
+    internal static async Task<TrashItemRecord?> FindTrashItemAsync(string dbPath, string folderId, string relativePath, DateTimeOffset nowUtc)
     {
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync();
@@ -552,7 +514,7 @@ internal partial class Program
     }
 
     /// <summary>Links a trash entry to the record that restored it; an entry restored already keeps its first restore.</summary>
-    internal static async Task eqe(string dbPath, string trashItemId, string restoreRecordId, DateTimeOffset nowUtc)
+    internal static async Task LinkTrashItemToRestoreAsync(string dbPath, string trashItemId, string restoreRecordId, DateTimeOffset nowUtc)
     {
         await using var connection = ServerDb.Create(dbPath);
         await connection.OpenAsync();

@@ -31,7 +31,7 @@ partial class Program
                 return Results.BadRequest("Invalid relativePath");
             }
 
-            string folderId = ekb(request);
+            string folderId = GetRequestFolderId(request);
             string auditId = Guid.NewGuid().ToString("N");
             // The auditId is created before authorization so that a denial before or after the
             // lease, and the final ignored entry, all share one id.
@@ -41,10 +41,10 @@ partial class Program
                 return initialFailure ?? Results.Unauthorized();
             }
 
-            if (!enf(initialActor.Role))
+            if (!CanChangeFolderContent(initialActor.Role))
             {
                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, relativePath, null, payload.IsPrefix ? "legacy_delete_prefix" : "legacy_delete", "denied", "content_mutation_role_denied", initialActor, null, null, null));
-                return ekm(folderId, initialActor.Role);
+                return ContentMutationRoleDenied(folderId, initialActor.Role);
             }
 
             // The role is checked again after the lease is acquired, because the actor's role may
@@ -61,17 +61,17 @@ partial class Program
                     return failure ?? Results.Unauthorized();
                 }
 
-                if (!enf(actor.Role))
+                if (!CanChangeFolderContent(actor.Role))
                 {
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, relativePath, null, payload.IsPrefix ? "legacy_delete_prefix" : "legacy_delete", "denied", "content_mutation_role_denied", actor, null, null, null));
-                    return ekm(folderId, actor.Role);
+                    return ContentMutationRoleDenied(folderId, actor.Role);
                 }
 
                 // Legacy deletes never remove anything. The request is recorded as ignored and
                 // reported as successful, so older clients do not retry it.
                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, relativePath, null, payload.IsPrefix ? "legacy_delete_prefix" : "legacy_delete", "ignored", "automatic_shared_removal_disabled", actor, null, null, null));
                 app.Logger.LogWarning("Ignored legacy delete request path={RelativePath} prefix={IsPrefix} actorDevice={DeviceId}", relativePath, payload.IsPrefix, actor.DeviceId);
-                return Results.Ok(new gf<string, string, string, bool, string>("legacy_delete_ignored", "source_preserved", relativePath, payload.IsPrefix, auditId));
+                return Results.Ok(new { Status = "legacy_delete_ignored", Source = "source_preserved", RelativePath = relativePath, IsPrefix = payload.IsPrefix, AuditId = auditId });
             }
             finally
             {
@@ -81,13 +81,13 @@ partial class Program
 
         internal async Task<IResult> ListTrashAsync(HttpRequest request)
         {
-            IResult? authFailure = await ekk(request, options.Token, metadataDbPath);
+            IResult? authFailure = await RequireTokenAsync(request, options.Token, metadataDbPath);
             if (authFailure != null)
             {
                 return authFailure;
             }
 
-            List<TrashItemRecord> items = await ListFolderTrashAsync(metadataDbPath, ejx(request), DateTimeOffset.UtcNow);
+            List<TrashItemRecord> items = await ListFolderTrashAsync(metadataDbPath, GetRequestFolderId(request), DateTimeOffset.UtcNow);
             return Results.Ok(items);
         }
 
@@ -99,7 +99,7 @@ partial class Program
         {
             // Authorization runs here and again under the lease; the first call stops unauthorized
             // callers before they wait on the folder lock.
-            IResult? authFailure = await ekl(request, options.Token, metadataDbPath);
+            IResult? authFailure = await RequireWriteTokenAsync(request, options.Token, metadataDbPath);
             if (authFailure != null)
             {
                 return authFailure;
@@ -111,10 +111,10 @@ partial class Program
                 return Results.BadRequest("Invalid relativePath");
             }
 
-            string folderId = ekb(request);
+            string folderId = GetRequestFolderId(request);
             // A session is required because its DeviceId is recorded as the author of the restore
             // commit.
-            AuthAccessValidation? restoreSession = await eky(request, metadataDbPath);
+            AuthAccessValidation? restoreSession = await ValidateSessionAsync(request, metadataDbPath);
             if (restoreSession is null)
             {
                 return Results.Unauthorized();
@@ -123,16 +123,16 @@ partial class Program
             WriteLease lease = await locker.WaitAsync(folderId);
             try
             {
-                IResult? failure = await ekl(request, options.Token, metadataDbPath);
+                IResult? failure = await RequireWriteTokenAsync(request, options.Token, metadataDbPath);
                 if (failure != null)
                 {
                     return failure;
                 }
 
-                TrashItemRecord? trashItem = await eqd(metadataDbPath, folderId, relativePath, DateTimeOffset.UtcNow);
+                TrashItemRecord? trashItem = await FindTrashItemAsync(metadataDbPath, folderId, relativePath, DateTimeOffset.UtcNow);
                 if (trashItem is null)
                 {
-                    return Results.NotFound(new fw<string, string>("not_found_in_trash", relativePath));
+                    return Results.NotFound(new { Status = "not_found_in_trash", RelativePath = relativePath });
                 }
 
                 // The last argument is true here and false in the rename lookups, so the source
@@ -140,24 +140,24 @@ partial class Program
                 FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, relativePath, true);
                 if (source is null)
                 {
-                    return Results.NotFound(new fw<string, string>("source_not_found", relativePath));
+                    return Results.NotFound(new { Status = "source_not_found", RelativePath = relativePath });
                 }
 
-                int latestVersion = await eqh(metadataDbPath, folderId, relativePath);
+                int latestVersion = await GetLatestPathVersionAsync(metadataDbPath, folderId, relativePath);
                 // The restored record gets a fresh id and the next version, and is marked not
                 // deleted, while the stored blob and hashes are copied from the source.
                 FileRecord restored = new FileRecord(Guid.NewGuid().ToString("N"), relativePath, source.OriginalFileName, source.StoredFileName, source.Size, source.ContentHash, latestVersion + 1, DateTimeOffset.UtcNow, false, null, folderId, "full", null, null, source.LogicalSizeBytes, source.LogicalContentHash, source.WireSizeBytes, source.WireContentHash);
-                bool committed = await eqt(metadataDbPath, source.Id, restored, options.HistoryPerPath, null, restoreSession.DeviceId, request.HttpContext.RequestAborted);
+                bool committed = await CommitDerivedFileRecordAsync(metadataDbPath, source.Id, restored, options.HistoryPerPath, null, restoreSession.DeviceId, request.HttpContext.RequestAborted);
                 if (!committed)
                 {
                     await ExpireMissingStagedSourceAsync(source);
-                    return Results.Conflict(new fw<string, string>("source_restage_required", relativePath));
+                    return Results.Conflict(new { Status = "source_restage_required", RelativePath = relativePath });
                 }
 
                 await AppendChangeEventAsync(metadataDbPath, restored, ChangeOperationType.Restore, null, true);
                 // The trash entry is linked to the restored record only after the commit and the
                 // change-feed entry have succeeded.
-                await eqe(metadataDbPath, trashItem.Id, restored.Id, DateTimeOffset.UtcNow);
+                await LinkTrashItemToRestoreAsync(metadataDbPath, trashItem.Id, restored.Id, DateTimeOffset.UtcNow);
                 Interlocked.Increment(ref writesCounter);
                 app.Logger.LogInformation("Restored file path={RelativePath} version={Version}", relativePath, restored.Version);
                 return Results.Ok(restored);
@@ -181,7 +181,7 @@ partial class Program
                 return Results.BadRequest("Invalid path");
             }
 
-            string folderId = ekb(request);
+            string folderId = GetRequestFolderId(request);
             string auditId = Guid.NewGuid().ToString("N");
             var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
@@ -189,10 +189,10 @@ partial class Program
                 return initialFailure ?? Results.Unauthorized();
             }
 
-            if (!enf(initialActor.Role))
+            if (!CanChangeFolderContent(initialActor.Role))
             {
                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "legacy_rename", "denied", "content_mutation_role_denied", initialActor, null, null, null));
-                return ekm(folderId, initialActor.Role);
+                return ContentMutationRoleDenied(folderId, initialActor.Role);
             }
 
             WriteLease lease = await locker.WaitAsync(folderId);
@@ -204,21 +204,21 @@ partial class Program
                     return failure ?? Results.Unauthorized();
                 }
 
-                if (!enf(actor.Role))
+                if (!CanChangeFolderContent(actor.Role))
                 {
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "legacy_rename", "denied", "content_mutation_role_denied", actor, null, null, null));
-                    return ekm(folderId, actor.Role);
+                    return ContentMutationRoleDenied(folderId, actor.Role);
                 }
 
-                int oldVersion = await eqh(metadataDbPath, folderId, oldPath);
-                int newVersion = await eqh(metadataDbPath, folderId, newPath);
+                int oldVersion = await GetLatestPathVersionAsync(metadataDbPath, folderId, oldPath);
+                int newVersion = await GetLatestPathVersionAsync(metadataDbPath, folderId, newPath);
                 FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, oldPath, false);
                 if (source is null)
                 {
                     // A missing source is not an error. It is audited as ignored and returned as
                     // 200 with version 0.
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "legacy_rename", "ignored", "legacy_rename_source_missing", actor, null, null, null));
-                    return Results.Ok(new gg<string, string, string, string, int, string>("legacy_rename_source_missing", "source_preserved", oldPath, newPath, 0, auditId));
+                    return Results.Ok(new { Status = "legacy_rename_source_missing", Source = "source_preserved", OldRelativePath = oldPath, RenamedToRelativePath = newPath, Version = 0, AuditId = auditId });
                 }
 
                 // The new version is one above the higher of the two paths' latest versions, so it
@@ -228,13 +228,13 @@ partial class Program
                 // The audit entry is handed to the commit call instead of being appended
                 // separately, so the "applied_additively" record is written only through that
                 // call.
-                bool committed = await eqt(metadataDbPath, source.Id, renamedRecord, options.HistoryPerPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "legacy_rename", "applied_additively", "source_preserved", actor, null, null, null), actor.DeviceId, request.HttpContext.RequestAborted);
+                bool committed = await CommitDerivedFileRecordAsync(metadataDbPath, source.Id, renamedRecord, options.HistoryPerPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "legacy_rename", "applied_additively", "source_preserved", actor, null, null, null), actor.DeviceId, request.HttpContext.RequestAborted);
                 // When the commit is refused, the source blob is passed to ExpireMissingStagedSourceAsync and the client gets
                 // a conflict asking it to restage. The change feed is not touched.
                 if (!committed)
                 {
                     await ExpireMissingStagedSourceAsync(source);
-                    return Results.Conflict(new gh<string, string>("source_restage_required", oldPath));
+                    return Results.Conflict(new { Status = "source_restage_required", RelativePath = oldPath });
                 }
 
                 await AppendChangeEventAsync(metadataDbPath, renamedRecord, ChangeOperationType.Upsert, null, true);
@@ -257,11 +257,11 @@ partial class Program
                 // modulo by zero.
                 if (options.SweepEveryWrites > 0 && writes % options.SweepEveryWrites == 0L)
                 {
-                    myy();
+                    StartWriteCountMaintenanceSweep();
                 }
 
                 app.Logger.LogInformation("Applied legacy rename additively oldPath={OldPath} newPath={NewPath} version={Version}", oldPath, newPath, renamedRecord.Version);
-                return Results.Ok(new gg<string, string, string, string, int, string>("legacy_rename_additive", "source_preserved", oldPath, newPath, renamedRecord.Version, auditId));
+                return Results.Ok(new { Status = "legacy_rename_additive", Source = "source_preserved", OldRelativePath = oldPath, RenamedToRelativePath = newPath, Version = renamedRecord.Version, AuditId = auditId });
             }
             finally
             {
@@ -283,7 +283,7 @@ partial class Program
                 return Results.BadRequest("Invalid path");
             }
 
-            string folderId = ekb(request);
+            string folderId = GetRequestFolderId(request);
             string auditId = Guid.NewGuid().ToString("N");
             var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
@@ -291,10 +291,10 @@ partial class Program
                 return initialFailure ?? Results.Unauthorized();
             }
 
-            if (!enf(initialActor.Role))
+            if (!CanChangeFolderContent(initialActor.Role))
             {
                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "denied", "content_mutation_role_denied", initialActor, null, null, null));
-                return ekm(folderId, initialActor.Role);
+                return ContentMutationRoleDenied(folderId, initialActor.Role);
             }
 
             WriteLease lease = await locker.WaitAsync(folderId);
@@ -306,26 +306,26 @@ partial class Program
                     return failure ?? Results.Unauthorized();
                 }
 
-                if (!enf(actor.Role))
+                if (!CanChangeFolderContent(actor.Role))
                 {
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "denied", "content_mutation_role_denied", actor, null, null, null));
-                    return ekm(folderId, actor.Role);
+                    return ContentMutationRoleDenied(folderId, actor.Role);
                 }
 
                 FileRecord? source = await FindCopySourceRecordAsync(metadataDbPath, folderId, oldPath, false);
                 if (source is null)
                 {
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "ignored", "rename_hint_source_missing", actor, null, null, null));
-                    return Results.Ok(new gg<string, string, string, string, int, string>("rename_hint_source_missing", "source_preserved", oldPath, newPath, 0, auditId));
+                    return Results.Ok(new { Status = "rename_hint_source_missing", Source = "source_preserved", OldRelativePath = oldPath, RenamedToRelativePath = newPath, Version = 0, AuditId = auditId });
                 }
 
                 // Replaying the same hint for the same source version and target is audited as
                 // already announced and writes nothing further.
-                bool alreadyAnnounced = await eqm(metadataDbPath, folderId, oldPath, source.Version, newPath);
+                bool alreadyAnnounced = await IsRenameHintAnnouncedAsync(metadataDbPath, folderId, oldPath, source.Version, newPath);
                 if (alreadyAnnounced)
                 {
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "already_announced", "idempotent_replay", actor, null, null, null));
-                    return Results.Ok(new gg<string, string, string, string, int, string>("rename_hint_already_announced", "source_preserved", oldPath, newPath, source.Version, auditId));
+                    return Results.Ok(new { Status = "rename_hint_already_announced", Source = "source_preserved", OldRelativePath = oldPath, RenamedToRelativePath = newPath, Version = source.Version, AuditId = auditId });
                 }
 
                 // Only the Announce disposition is recorded as a RenameHint; any other valid
@@ -336,7 +336,7 @@ partial class Program
                 await AppendChangeEventAsync(metadataDbPath, SyncSnapshotProjector.AnnounceRenameSource(source, oldPath, newPath), operation, null, true);
                 await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(auditId, folderId, oldPath, newPath, "rename_hint", "announced", "source_preserved", actor, null, null, null));
                 app.Logger.LogInformation("Announced rename hint oldPath={OldPath} newPath={NewPath} version={Version}", oldPath, newPath, source.Version);
-                return Results.Ok(new gg<string, string, string, string, int, string>("rename_hint_announced", "source_preserved", oldPath, newPath, source.Version, auditId));
+                return Results.Ok(new { Status = "rename_hint_announced", Source = "source_preserved", OldRelativePath = oldPath, RenamedToRelativePath = newPath, Version = source.Version, AuditId = auditId });
             }
             finally
             {
@@ -361,7 +361,7 @@ partial class Program
                 return Results.BadRequest("Too many ops (max 100)");
             }
 
-            string folderId = ekb(request);
+            string folderId = GetRequestFolderId(request);
             List<ChangesBatchOpResult> results = new List<ChangesBatchOpResult>(ops.Count);
             var (initialActor, initialFailure) = await ResolveSyncMutationActorAsync(request, options.Token, metadataDbPath);
             if (initialFailure != null || initialActor is null)
@@ -369,7 +369,7 @@ partial class Program
                 return initialFailure ?? Results.Unauthorized();
             }
 
-            if (!enf(initialActor.Role))
+            if (!CanChangeFolderContent(initialActor.Role))
             {
                 // On a denial, every op in the batch gets its own audit entry with a fresh id. A
                 // missing op name is recorded as "unknown".
@@ -378,7 +378,7 @@ partial class Program
                     await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(Guid.NewGuid().ToString("N"), folderId, ServerHelpers.NormalizeRelativePath(deniedOp.RelativePath ?? deniedOp.OldRelativePath ?? string.Empty), ServerHelpers.NormalizeRelativePath(deniedOp.NewRelativePath ?? string.Empty), "legacy_batch_" + (deniedOp.Op ?? "unknown").Trim().ToLowerInvariant(), "denied", "content_mutation_role_denied", initialActor, null, null, null));
                 }
 
-                return ekm(folderId, initialActor.Role);
+                return ContentMutationRoleDenied(folderId, initialActor.Role);
             }
 
             // Captured before taking the lease so the sweep check after the loop can tell whether
@@ -393,14 +393,14 @@ partial class Program
                     return failure ?? Results.Unauthorized();
                 }
 
-                if (!enf(actor.Role))
+                if (!CanChangeFolderContent(actor.Role))
                 {
                     foreach (ChangesBatchOp deniedOp in ops)
                     {
                         await SyncMutationAuditStore.AppendAsync(metadataDbPath, new SyncMutationAuditWrite(Guid.NewGuid().ToString("N"), folderId, ServerHelpers.NormalizeRelativePath(deniedOp.RelativePath ?? deniedOp.OldRelativePath ?? string.Empty), ServerHelpers.NormalizeRelativePath(deniedOp.NewRelativePath ?? string.Empty), "legacy_batch_" + (deniedOp.Op ?? "unknown").Trim().ToLowerInvariant(), "denied", "content_mutation_role_denied", actor, null, null, null));
                     }
 
-                    return ekm(folderId, actor.Role);
+                    return ContentMutationRoleDenied(folderId, actor.Role);
                 }
 
                 foreach (ChangesBatchOp op in ops)
@@ -442,11 +442,11 @@ partial class Program
                             }
                             else
                             {
-                                int oldVersion = await eqh(metadataDbPath, folderId, oldPath);
-                                int newVersion = await eqh(metadataDbPath, folderId, newPath);
+                                int oldVersion = await GetLatestPathVersionAsync(metadataDbPath, folderId, oldPath);
+                                int newVersion = await GetLatestPathVersionAsync(metadataDbPath, folderId, newPath);
                                 int renamedVersion = Math.Max(oldVersion, newVersion) + 1;
                                 FileRecord renamedRecord = new FileRecord(Guid.NewGuid().ToString("N"), newPath, Path.GetFileName(newPath), source.StoredFileName, source.Size, source.ContentHash, renamedVersion, DateTimeOffset.UtcNow, false, null, folderId, "full", null, null, source.LogicalSizeBytes, source.LogicalContentHash, source.WireSizeBytes, source.WireContentHash);
-                                bool ok = await eqt(metadataDbPath, source.Id, renamedRecord, options.HistoryPerPath, new SyncMutationAuditWrite(Guid.NewGuid().ToString("N"), folderId, oldPath, newPath, "legacy_batch_rename", "applied_additively", "source_preserved", actor, null, null, null), actor.DeviceId, request.HttpContext.RequestAborted);
+                                bool ok = await CommitDerivedFileRecordAsync(metadataDbPath, source.Id, renamedRecord, options.HistoryPerPath, new SyncMutationAuditWrite(Guid.NewGuid().ToString("N"), folderId, oldPath, newPath, "legacy_batch_rename", "applied_additively", "source_preserved", actor, null, null, null), actor.DeviceId, request.HttpContext.RequestAborted);
                                 if (!ok)
                                 {
                                     await ExpireMissingStagedSourceAsync(source);
@@ -498,33 +498,33 @@ partial class Program
             // too.
             if (options.SweepEveryWrites > 0 && writesAfter / options.SweepEveryWrites != writesBefore / options.SweepEveryWrites)
             {
-                myy();
+                StartWriteCountMaintenanceSweep();
             }
 
             app.Logger.LogInformation("Applied changes-batch ops={Count} folder={FolderId}", ops.Count, folderId);
-            return Results.Ok(new ge<List<ChangesBatchOpResult>>(results));
+            return Results.Ok(new { Results = results });
         }
 
         internal async Task<IResult> RunManualSweepAsync(HttpRequest request)
         {
-            if (!ekf(request, options.Token))
+            if (!IsAuthorized(request, options.Token))
             {
                 return Results.Unauthorized();
             }
 
-            MaintenanceSweepResult sweep = await mzg("manual");
-            return Results.Ok(new gi<string, DateTimeOffset, int, int, int, int>("ok", DateTimeOffset.UtcNow, sweep.UploadSessionsAborted, sweep.UploadSessionChunksDeleted, sweep.AckedCleanupInspected, sweep.AckedCleanupDeleted));
+            MaintenanceSweepResult sweep = await RunMaintenanceSweepAsync("manual");
+            return Results.Ok(new { Status = "ok", CompletedAtUtc = DateTimeOffset.UtcNow, UploadSessionsAborted = sweep.UploadSessionsAborted, UploadSessionChunksDeleted = sweep.UploadSessionChunksDeleted, AckedCleanupInspected = sweep.AckedCleanupInspected, AckedCleanupDeleted = sweep.AckedCleanupDeleted });
         }
 
         /// <summary>
-        /// A request that passes the token check skips the session check. Otherwise ekk must
+        /// A request that passes the token check skips the session check. Otherwise RequireTokenAsync must
         /// succeed.
         /// </summary>
         internal async Task<IResult> RepairStagedBlobsAsync(HttpRequest request)
         {
-            if (!ekf(request, options.Token))
+            if (!IsAuthorized(request, options.Token))
             {
-                IResult? authFailure = await ekk(request, options.Token, metadataDbPath);
+                IResult? authFailure = await RequireTokenAsync(request, options.Token, metadataDbPath);
                 if (authFailure != null)
                 {
                     return authFailure;
@@ -549,9 +549,9 @@ partial class Program
                 app.Logger.LogWarning("Staged blob repair completed inspected={Inspected} repaired={Repaired} reason=missing_file", repaired.Inspected, repaired.Repaired);
             }
 
-            // erl runs after every repair call, including when nothing was repaired.
-            await erl(metadataDbPath, stagedBlobStorage);
-            return Results.Ok(new gj<string, DateTimeOffset, int, int>("ok", DateTimeOffset.UtcNow, repaired.Inspected, repaired.Repaired));
+            // CleanupLooseBlobsAsync runs after every repair call, including when nothing was repaired.
+            await CleanupLooseBlobsAsync(metadataDbPath, stagedBlobStorage);
+            return Results.Ok(new { Status = "ok", CompletedAtUtc = DateTimeOffset.UtcNow, Inspected = repaired.Inspected, Repaired = repaired.Repaired });
         }
     }
 }
