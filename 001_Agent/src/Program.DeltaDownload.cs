@@ -32,7 +32,7 @@ internal partial class Program
         CancellationToken cancellationToken,
         DownloadTargetSnapshot? expectedTarget = null)
     {
-        var target = expectedTarget ?? await ajp(targetPath, encFolderRoot, cancellationToken);
+        var target = expectedTarget ?? await CaptureDownloadTargetAsync(targetPath, encFolderRoot, cancellationToken);
         using var response = await SendWithRetryAsync(
             token => RequestDeltaDownloadAsync(httpClient, serverUrl, id, deltaBaseHash, token),
             retryCount, retryBaseDelay, cancellationToken);
@@ -48,7 +48,7 @@ internal partial class Program
         string? deltaWireHash = response.Headers.TryGetValues("X-Delta-Wire-Content-Hash", out var wireHashes) ? wireHashes.FirstOrDefault() : null;
         // A missing, non-numeric or negative wire size, or an invalid wire hash, makes the
         // response unusable as a delta, so the method returns false rather than throwing.
-        if (!long.TryParse(wireSizeHeader, out var deltaWireSize) || deltaWireSize < 0 || !aju(deltaWireHash!))
+        if (!long.TryParse(wireSizeHeader, out var deltaWireSize) || deltaWireSize < 0 || !IsSha256Hex(deltaWireHash!))
             return false;
         // A declared Content-Length must match the wire-size header; a missing or negative length
         // skips this check and the bounded copy enforces the size instead.
@@ -94,7 +94,7 @@ internal partial class Program
                 output.SetLength(0);
                 output.Position = 0;
                 var logicalSize = expectedLogicalSizeBytes ?? expectedSizeBytes;
-                var progress = ajr(progressRelativePath, expectedContentHash, logicalSize, logicalSize, out _);
+                var progress = CreateDownloadProgressReporter(progressRelativePath, expectedContentHash, logicalSize, logicalSize, out _);
                 Stream destination = progress != null ? new ProgressWriteStream(output, progress.AddWireBytes) : output;
                 // Apply runs synchronously and does not observe the cancellation token;
                 // cancellation only takes effect at the flushes around it.
@@ -122,7 +122,7 @@ internal partial class Program
                 expectedLogicalSizeBytes, expectedWireContentHash, DownloadPayloadRepresentation.AutoDetect, expectedWireSizeBytes),
             cancellationToken);
         // Progress is completed only after finalization succeeds.
-        ajq(progressRelativePath, expectedContentHash);
+        ForgetDownloadProgress(progressRelativePath, expectedContentHash);
         Console.WriteLine($"[sync][DELTA][DOWNLOAD] Applied delta for {LogValue.Escape(Path.GetFileName(targetPath))}: {FormatBytes(deltaBytes)} instead of {FormatBytes(expectedLogicalSizeBytes ?? expectedSizeBytes)}");
         return true;
     }

@@ -13,7 +13,7 @@ internal partial class Program
     /// <see cref="DownloadCandidateFinalizer.FinalizeAsync" />. Returns the SHA-256 of the bytes
     /// installed (an encrypted folder's sealed body lands opened).
     /// </summary>
-    internal static async Task<string?> ajs(
+    internal static async Task<string?> DownloadAndInstallObjectAsync(
         HttpClient httpClient,
         string serverUrl,
         string id,
@@ -37,7 +37,7 @@ internal partial class Program
         string? expectedWireContentHash,
         string? progressRelativePath)
     {
-        var target = expectedTarget ?? await ajp(targetPath, encFolderRoot, cancellationToken);
+        var target = expectedTarget ?? await CaptureDownloadTargetAsync(targetPath, encFolderRoot, cancellationToken);
         if (!string.IsNullOrWhiteSpace(deltaBaseHash)
             && !string.IsNullOrWhiteSpace(localBasePath)
             && encFolderRoot is not null
@@ -65,10 +65,10 @@ internal partial class Program
         }
 
         var downloadUrl = serverUrl + "/blobs/" + Uri.EscapeDataString(id);
-        var partPath = ajz(downloadsRoot, id, targetPath);
+        var partPath = GetPartFilePath(downloadsRoot, id, targetPath);
         var logicalSize = expectedLogicalSizeBytes ?? expectedSizeBytes;
         var wireSize = expectedWireSizeBytes ?? expectedSizeBytes;
-        var progress = ajr(progressRelativePath, expectedContentHash, logicalSize, wireSize, out _);
+        var progress = CreateDownloadProgressReporter(progressRelativePath, expectedContentHash, logicalSize, wireSize, out _);
         var fetched = false;
         if (parallelStreams > 1 && wireSize >= parallelMinSizeBytes)
         {
@@ -88,7 +88,7 @@ internal partial class Program
         if (!fetched)
             await FetchObjectStreamAsync(httpClient, downloadUrl, id, downloadsRoot, partPath, logicalSize, wireSize, retryCount, retryBaseDelay, progress, cancellationToken);
 
-        if (aju(expectedWireContentHash!))
+        if (IsSha256Hex(expectedWireContentHash!))
             await RequireStagedHashAsync(id, downloadsRoot, partPath, expectedWireContentHash!, cancellationToken);
 
         var installedHash = await DownloadCandidateFinalizer.FinalizeAsync(
@@ -96,7 +96,7 @@ internal partial class Program
                 expectedContentHash, encFolderRoot, encFolderId, inboundMoveSuppression, expectedContentHash,
                 logicalSize, expectedWireContentHash, DownloadPayloadRepresentation.AutoDetect, expectedWireSizeBytes),
             cancellationToken);
-        ajq(progressRelativePath, expectedContentHash);
+        ForgetDownloadProgress(progressRelativePath, expectedContentHash);
         return installedHash;
     }
 
@@ -167,7 +167,7 @@ internal partial class Program
 
     /// <summary>
     /// Fetches the object as <paramref name="streams" /> byte ranges into <c>.N</c> part files
-    /// (each resumable through <see cref="ajx" />, bound to the probe's ETag) and joins them into
+    /// (each resumable through <see cref="DownloadRangeChunkAsync" />, bound to the probe's ETag) and joins them into
     /// <paramref name="partPath" />. A relay that does not answer the 0-9 probe with a 206 is a
     /// <see cref="ParallelDownloadFallbackException" />.
     /// </summary>
@@ -219,7 +219,7 @@ internal partial class Program
         {
             var start = i * chunk;
             var end = Math.Min(total, start + chunk) - 1;
-            return ajx(httpClient, downloadUrl, start, end, total, maximumWire, downloadsRoot, partPaths[i],
+            return DownloadRangeChunkAsync(httpClient, downloadUrl, start, end, total, maximumWire, downloadsRoot, partPaths[i],
                 retryCount, retryBaseDelay, cancellationToken, progress is null ? null : progress.AddWireBytes, objectTag);
         }));
 
@@ -236,7 +236,7 @@ internal partial class Program
             DownloadTransportContract.RequireWireLength(id, total, joined.Length);
         }
 
-        ajy(downloadsRoot, partPaths);
+        DeletePartFiles(downloadsRoot, partPaths);
     }
 
     /// <summary>The staged body must hash to the relay's wire hash; a mismatch is poison and the part is dropped.</summary>
@@ -252,7 +252,7 @@ internal partial class Program
             actual = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(staged, cancellationToken));
         if (string.Equals(actual, expectedWireContentHash, StringComparison.OrdinalIgnoreCase))
             return;
-        ajy(downloadsRoot, [partPath]);
+        DeletePartFiles(downloadsRoot, [partPath]);
         var message = $"[sync][DOWNLOAD][POISON] id={id} reason=wire-hash-mismatch expected={expectedWireContentHash} actual={actual}";
         DownloadCandidateFinalizer.CapturePoisonNoticeOnce(id, "wire-hash-mismatch", message);
         throw new DownloadPoisonException("wire-hash-mismatch", message);

@@ -73,7 +73,7 @@ internal partial class Program
         var retryBaseDelay = TimeSpan.FromMilliseconds(500);
         var ct = cts.Token;
 
-        ajn(httpClient, authSession.AccessToken);
+        ApplyBearerToken(httpClient, authSession.AccessToken);
         UploadOperationConflictRecovery.BeginScope(serverUrl, folderId, authSession.OwnerUserId ?? userId, deviceId);
 
         // The watcher's events go to the session's handlers (each reconciles its path on the one
@@ -193,7 +193,7 @@ internal partial class Program
             {
                 authSession = await RefreshIfNeededAsync(httpClient, serverUrl, apiToken, deviceId, userId, folderId,
                     authSessionPath, authSession, allowReRegister: true, ct, force: authRefresh.TryConsume());
-                ajn(httpClient, authSession.AccessToken);
+                ApplyBearerToken(httpClient, authSession.AccessToken);
                 session.authSession = authSession;
                 // A role the launcher hands over later (its role file) lifts reader mode; a lowered one turns it on again.
                 var handedRole = rolePath is null ? null : ReadHandedOverRole(rolePath, folderId, authSession.OwnerUserId ?? userId);
@@ -299,14 +299,14 @@ internal partial class Program
 
                 // Acknowledge what landed (the batch route, else one by one), then the cursor.
                 var acks = stateStore.ListPendingDownloadAcks(100);
-                if (!await aka(httpClient, serverUrl, stateStore, acks, retryCount, retryBaseDelay, ct))
+                if (!await SendAckBatchAsync(httpClient, serverUrl, stateStore, acks, retryCount, retryBaseDelay, ct))
                 {
                     foreach (var ack in acks)
-                        if (await akb(httpClient, serverUrl, ack.ItemId, retryCount, retryBaseDelay, ct))
+                        if (await SendAckAsync(httpClient, serverUrl, ack.ItemId, retryCount, retryBaseDelay, ct))
                             stateStore.MarkDownloadAckTerminal(ack.ItemId, ack.Version);
                 }
                 if (cursor > 0)
-                    await akc(serverUrl, httpClient, deviceId, cursor, retryCount, retryBaseDelay, ct);
+                    await AcknowledgeChangeCursorAsync(serverUrl, httpClient, deviceId, cursor, retryCount, retryBaseDelay, ct);
 
                 // The drain runs exclusively, and reads the paths woken since the last one first.
                 await uploadDrain.DrainPendingUploadsAsync();
@@ -475,7 +475,7 @@ internal partial class Program
             // marker this download lands alone.
             LockAndSuppress(target, suppressUntilUtc, gate, DateTimeOffset.UtcNow.AddSeconds(5));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            landedHash = await ajv(httpClient, serverUrl, record.Id, target, downloadsRoot, record.ContentHash, record.Size, retryCount, retryBaseDelay, ct,
+            landedHash = await DownloadObjectAsync(httpClient, serverUrl, record.Id, target, downloadsRoot, record.ContentHash, record.Size, retryCount, retryBaseDelay, ct,
                 deltaBaseHash: localHash, localBasePath: localHash is null ? null : target, encFolderRoot: folderPath,
                 encFolderId: record.FolderId, expectedLogicalSizeBytes: record.LogicalSizeBytes,
                 expectedWireSizeBytes: record.WireSizeBytes, expectedWireContentHash: record.WireContentHash,

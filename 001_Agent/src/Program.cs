@@ -85,14 +85,14 @@ internal partial class Program
         // Checked before the save below so a session bound to a different relay is never written
         // back or used for traffic.
         EnsureSessionCanUseRelay(current, serverUrl);
-        await ajm(authSessionPath, current, cancellationToken);
+        await RetryPendingSessionWritesAsync(authSessionPath, current, cancellationToken);
 
         // Tokens with more than five minutes left are reused as is, unless the relay already refused
         // this one (force); anything inside that window is refreshed now so requests do not start
         // with a token about to lapse.
         if (!force && current.AccessTokenExpiresAtUtc > DateTimeOffset.UtcNow.AddMinutes(5))
         {
-            ajn(httpClient, current.AccessToken);
+            ApplyBearerToken(httpClient, current.AccessToken);
             return current;
         }
 
@@ -108,7 +108,7 @@ internal partial class Program
             true)).Session;
         if (refreshed is not null)
         {
-            ajn(httpClient, refreshed.AccessToken);
+            ApplyBearerToken(httpClient, refreshed.AccessToken);
             Console.WriteLine("[sync][AUTH] Refreshed or adopted the current device session.");
             return refreshed;
         }
@@ -139,13 +139,13 @@ internal partial class Program
                     true)).Session;
                 if (refreshedFromDisk is not null)
                 {
-                    ajn(httpClient, refreshedFromDisk.AccessToken);
+                    ApplyBearerToken(httpClient, refreshedFromDisk.AccessToken);
                     Console.WriteLine("[sync][AUTH] Refreshed or adopted the current device session.");
                     return refreshedFromDisk;
                 }
             }
 
-            ajn(httpClient, onDisk.AccessToken);
+            ApplyBearerToken(httpClient, onDisk.AccessToken);
             return onDisk;
         }
 
@@ -169,8 +169,8 @@ internal partial class Program
             cancellationToken);
         // Passing the current session as the expected source makes the save fail with a conflict
         // if the file changed in the meantime.
-        var persistedSession = await ajh(authSessionPath, registered, current, cancellationToken, null);
-        ajn(httpClient, persistedSession.AccessToken);
+        var persistedSession = await CommitAuthSessionAsync(authSessionPath, registered, current, cancellationToken, null);
+        ApplyBearerToken(httpClient, persistedSession.AccessToken);
         Console.WriteLine("[sync][AUTH] Re-registered device session.");
         return persistedSession;
     }
@@ -297,7 +297,7 @@ internal partial class Program
                 deviceId,
                 userId,
                 deviceName = Environment.MachineName,
-                platform = ajo(),
+                platform = VellaTor.Core.Devices.DevicePlatform.Current(),
                 publicKey = ComputeDeviceFingerprint(deviceId),
                 isStandalone = true
             });
@@ -584,7 +584,7 @@ internal partial class Program
         {
             if (fanOutToActiveRoots)
             {
-                aji(authSessionPath, refreshed, sourceSession);
+                PersistAuthSessionAndFanOut(authSessionPath, refreshed, sourceSession);
             }
             else
             {
@@ -741,7 +741,7 @@ internal partial class Program
         WriteAuthSession(authSessionPath, session);
         if (expectedSource is not null)
         {
-            ajk(session, expectedSource);
+            ReplaceManagedBindingSessions(session, expectedSource);
         }
         return session;
     }

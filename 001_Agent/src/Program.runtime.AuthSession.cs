@@ -5,18 +5,18 @@ using VellaTor.Agent;
 
 // Auth-session persistence of Program.runtime.cs (moved out whole; the download half stays there).
 internal partial class Program {
-    internal static async Task<AgentAuthSession> ajh(
+    internal static async Task<AgentAuthSession> CommitAuthSessionAsync(
         string authSessionPath, AgentAuthSession session, AgentAuthSession expectedSource,
         CancellationToken cancellationToken,
         string? lockPathOverride = null)
     {
-        // All session reads and writes here run under the lock from aiq, so the compare-and-write
+        // All session reads and writes here run under the lock from AcquireAuthRefreshCommitLockAsync, so the compare-and-write
         // below cannot interleave with another writer.
         using var _ = await AcquireAuthRefreshCommitLockAsync(cancellationToken, lockPathOverride);
         cancellationToken.ThrowIfCancellationRequested();
         var current = TryLoadAuthSession(authSessionPath);
         // With no expected source this is a first registration: an existing readable session is
-        // returned only if ajc accepts it against the new session, otherwise the call refuses with
+        // returned only if DiskContainsAlreadyAdoptedSuccessor accepts it against the new session, otherwise the call refuses with
         // Conflict.
         if (expectedSource is null) {
             if (current is not null) {
@@ -36,7 +36,7 @@ internal partial class Program {
         }
         // Reached only when the stored session still matches expectedSource, or when no file
         // exists on a first registration.
-        aji(authSessionPath, session, expectedSource);
+        PersistAuthSessionAndFanOut(authSessionPath, session, expectedSource);
         return session;
     }
 
@@ -44,9 +44,9 @@ internal partial class Program {
     /// Writes the session, then copies it into the other active sync roots and, when a source is
     /// given, into the managed binding targets.
     /// </summary>
-    internal static void aji(string authSessionPath, AgentAuthSession session, AgentAuthSession? expectedSource) {
+    internal static void PersistAuthSessionAndFanOut(string authSessionPath, AgentAuthSession session, AgentAuthSession? expectedSource) {
         AgentSessionPersistence.Shared.Persist(authSessionPath, session, TryWriteCleanupSafeAuthSession);
-        if (expectedSource is not null) ajk(session, expectedSource);
+        if (expectedSource is not null) ReplaceManagedBindingSessions(session, expectedSource);
         var activeRoots = Environment.GetEnvironmentVariable("VELLATOR_ACTIVE_SYNC_ROOTS");
         if (string.IsNullOrWhiteSpace(activeRoots)) return;
         // VELLATOR_ACTIVE_SYNC_ROOTS lists one root per line; blank lines are dropped and each
@@ -60,7 +60,7 @@ internal partial class Program {
                 var other = TryLoadAuthSession(otherPath);
                 // Another folder is overwritten only when it belongs to the same server, owner and
                 // device; an existing file that cannot be read is left alone.
-                if (other is not null && !ajl(other, session)) continue;
+                if (other is not null && !IsSameServerOwnerAndDevice(other, session)) continue;
                 // When replacing a known source, a folder that holds neither that source nor the
                 // new session has moved on independently and is kept.
                 if (other is not null && expectedSource is not null && !SessionMatchesLoadedSource(other, expectedSource) && !SessionMatchesLoadedSource(other, session)) continue;
@@ -76,7 +76,7 @@ internal partial class Program {
     /// Returns null outside managed mode. The managed control session path falls back to
     /// VELLATOR_SESSION_FILE and then to auth-session.json under the managed home.
     /// </summary>
-    internal static string? ajj() {
+    internal static string? GetManagedControlSessionPath() {
         var home = Environment.GetEnvironmentVariable("VELLATOR_MANAGED_HOME");
         if (string.IsNullOrWhiteSpace(home)) return null;
         var configured = Environment.GetEnvironmentVariable("VELLATOR_MANAGED_CONTROL_SESSION_FILE");
@@ -85,12 +85,12 @@ internal partial class Program {
         return Path.Combine(home, "auth-session.json");
     }
 
-    internal static void ajk(AgentAuthSession replacement, AgentAuthSession source) {
+    internal static void ReplaceManagedBindingSessions(AgentAuthSession replacement, AgentAuthSession source) {
         var managedHome = Environment.GetEnvironmentVariable("VELLATOR_MANAGED_HOME");
-        var explicitControlPath = ajj();
-        // Managed fan-out runs only in managed mode, only when aiv accepts the replacement for its
+        var explicitControlPath = GetManagedControlSessionPath();
+        // Managed fan-out runs only in managed mode, only when SessionMatchesRelay accepts the replacement for its
         // server, and only when the replacement keeps the source's server, owner and device.
-        if (string.IsNullOrWhiteSpace(managedHome) || explicitControlPath is null || !SessionMatchesRelay(replacement, replacement.ServerUrl ?? string.Empty) || !ajl(source, replacement)) return;
+        if (string.IsNullOrWhiteSpace(managedHome) || explicitControlPath is null || !SessionMatchesRelay(replacement, replacement.ServerUrl ?? string.Empty) || !IsSameServerOwnerAndDevice(source, replacement)) return;
         // The control session path is always a candidate, even when bindings.json is missing or
         // cannot be parsed.
         var seen = new HashSet<string>(StringComparer.Ordinal) { explicitControlPath };
@@ -119,9 +119,9 @@ internal partial class Program {
     /// Both server URLs must be present. Owner and device ids are compared ordinally, so a
     /// difference in case counts as a different session.
     /// </summary>
-    internal static bool ajl(AgentAuthSession left, AgentAuthSession right) => !string.IsNullOrWhiteSpace(left.ServerUrl) && !string.IsNullOrWhiteSpace(right.ServerUrl) && ServerUrlMatches(left.ServerUrl, right.ServerUrl) && string.Equals(left.OwnerUserId, right.OwnerUserId, StringComparison.Ordinal) && string.Equals(left.DeviceId, right.DeviceId, StringComparison.Ordinal);
+    internal static bool IsSameServerOwnerAndDevice(AgentAuthSession left, AgentAuthSession right) => !string.IsNullOrWhiteSpace(left.ServerUrl) && !string.IsNullOrWhiteSpace(right.ServerUrl) && ServerUrlMatches(left.ServerUrl, right.ServerUrl) && string.Equals(left.OwnerUserId, right.OwnerUserId, StringComparison.Ordinal) && string.Equals(left.DeviceId, right.DeviceId, StringComparison.Ordinal);
 
-    internal static async Task ajm(string authSessionPath, AgentAuthSession current, CancellationToken cancellationToken) {
+    internal static async Task RetryPendingSessionWritesAsync(string authSessionPath, AgentAuthSession current, CancellationToken cancellationToken) {
         using var _ = await AcquireAuthRefreshCommitLockAsync(cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
         var currentFile = TryLoadAuthSession(authSessionPath);
@@ -136,13 +136,10 @@ internal partial class Program {
         });
     }
 
-    internal static void ajn(HttpClient httpClient, string accessToken) {
+    internal static void ApplyBearerToken(HttpClient httpClient, string accessToken) {
         httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
             "Bearer",
             accessToken
         );
     }
-
-    internal static string ajo()
-        => VellaTor.Core.Devices.DevicePlatform.Current();
 }

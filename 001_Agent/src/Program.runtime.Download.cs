@@ -20,7 +20,7 @@ using System.Threading.Channels;
 using VellaTor.Agent;
 
 internal partial class Program {
-    internal static Task<DownloadTargetSnapshot> ajp(string targetPath, string? folderRoot, CancellationToken cancellationToken) {
+    internal static Task<DownloadTargetSnapshot> CaptureDownloadTargetAsync(string targetPath, string? folderRoot, CancellationToken cancellationToken) {
         // Without a folder root, the target's own directory is used as the root.
         var root = string.IsNullOrWhiteSpace(folderRoot) ? Path.GetDirectoryName(Path.GetFullPath(targetPath))! : Path.GetFullPath(folderRoot);
         if (string.IsNullOrWhiteSpace(root)) throw new UnsafeInboundMutationPathException(targetPath);
@@ -29,13 +29,13 @@ internal partial class Program {
         return RootedInboundMutation.CaptureAsync(root, relative, cancellationToken);
     }
 
-    internal static void ajq(string? progressRelativePath, string? expectedContentHash) {
+    internal static void ForgetDownloadProgress(string? progressRelativePath, string? expectedContentHash) {
         if (!string.IsNullOrEmpty(progressRelativePath)) {
             VellaTor.Core.Sync.UploadProgressReporter.Forget("download\n" + VellaTor.Core.Sync.UploadProgressReporter.KeyFor(progressRelativePath, expectedContentHash));
         }
     }
 
-    internal static VellaTor.Core.Sync.UploadProgressReporter? ajr(string? progressRelativePath, string? expectedContentHash, long logicalSize, long? wireSize, out string? key) {
+    internal static VellaTor.Core.Sync.UploadProgressReporter? CreateDownloadProgressReporter(string? progressRelativePath, string? expectedContentHash, long logicalSize, long? wireSize, out string? key) {
         key = null;
         // No reporter is created without a path or with a size that is not positive; key stays
         // null in that case.
@@ -47,9 +47,9 @@ internal partial class Program {
     /// <summary>
     /// Accepts exactly 64 hex digits in either case, the length of a SHA-256 hex string.
     /// </summary>
-    internal static bool aju(string value) => value is not null && value.Length == 64 && value.All(Uri.IsHexDigit);
+    internal static bool IsSha256Hex(string value) => value is not null && value.Length == 64 && value.All(Uri.IsHexDigit);
 
-    internal static async Task ajx(
+    internal static async Task DownloadRangeChunkAsync(
         HttpClient httpClient,
         string downloadUrl,
         long rangeStart,
@@ -93,7 +93,7 @@ internal partial class Program {
             // asks for 1400-1999.
             var currentStart = rangeStart + existingBytes;
 
-            // The range start is read from currentStart on each attempt, so every retry by apr
+            // The range start is read from currentStart on each attempt, so every retry by SendWithRetryAsync
             // sends the same resume position.
             async Task<HttpResponseMessage> sendRangeAsync(CancellationToken currentToken)
             {
@@ -169,7 +169,7 @@ internal partial class Program {
         }
     }
 
-    internal static void ajy(string downloadsRoot, string[] partPaths) {
+    internal static void DeletePartFiles(string downloadsRoot, string[] partPaths) {
         foreach (var p in partPaths) {
             try {
                 RootedInboundMutation.DeleteStagedFile(downloadsRoot, Path.GetRelativePath(downloadsRoot, p));
@@ -178,7 +178,7 @@ internal partial class Program {
         }
     }
 
-    internal static string ajz(string downloadsRoot, string id, string targetPath)
+    internal static string GetPartFilePath(string downloadsRoot, string id, string targetPath)
     {
         // Bind the staged body to one resolved local destination.
         var fullName = Path.GetFullPath(targetPath);
@@ -188,7 +188,7 @@ internal partial class Program {
         return Path.Combine(downloadsRoot, $"{id}-{hash}.part");
     }
 
-    internal static async Task<bool> aka(
+    internal static async Task<bool> SendAckBatchAsync(
         HttpClient httpClient,
         string serverUrl,
         LocalStateStore stateStore,
@@ -237,7 +237,7 @@ internal partial class Program {
         return true;
     }
 
-    internal static async Task<bool> akb(
+    internal static async Task<bool> SendAckAsync(
         HttpClient httpClient,
         string serverUrl,
         string id,
@@ -263,7 +263,7 @@ internal partial class Program {
         return false;
     }
 
-    internal static async Task<bool> akc(
+    internal static async Task<bool> AcknowledgeChangeCursorAsync(
         string serverUrl,
         HttpClient httpClient,
         string deviceId,

@@ -20,7 +20,7 @@ using System.Threading.Channels;
 using VellaTor.Agent;
 
 internal partial class Program {
-    internal static async Task<string?> ajv(
+    internal static async Task<string?> DownloadObjectAsync(
         HttpClient httpClient,
         string serverUrl,
         string id,
@@ -45,7 +45,7 @@ internal partial class Program {
         string? progressRelativePath = null)
     {
         try {
-            return await ajs(
+            return await DownloadAndInstallObjectAsync(
                 httpClient,
                 serverUrl,
                 id,
