@@ -15,7 +15,7 @@ using VellaTor.Core.Sync;
 
 internal partial class Program
 {
-    private sealed class fb
+    private sealed class ScanRenameReconcileClosure
     {
         public LocalFolderScanSnapshot folderScanSnapshot;
         public LocalStateStore stateStore;
@@ -56,7 +56,7 @@ internal partial class Program
         }
     }
 
-    private sealed class fc
+    private sealed class ScanRenameMatchClosure
     {
         public ScanRenameMatch match;
 
@@ -66,10 +66,10 @@ internal partial class Program
         }
     }
 
-    private sealed class fe
+    private sealed class ScanRenameSendClosure
     {
         public ScanRenameMatch match;
-        public fb renameBatch;
+        public ScanRenameReconcileClosure renameBatch;
 
         internal bool IsOldEntry(LocalStateEntry v)
         {
@@ -100,17 +100,17 @@ internal partial class Program
         }
     }
 
-    private sealed class fh
+    private sealed class ServerEndpointClosure
     {
         public HttpClient httpClient;
         public string serverUrl;
     }
 
-    private sealed class fi
+    private sealed class RenamePostClosure
     {
         public string oldRelative;
         public string newRelative;
-        public fh client;
+        public ServerEndpointClosure client;
 
         /// <summary>
         /// Sends a single rename with no freshness guard or retry of its own; any retry policy
@@ -130,7 +130,7 @@ internal partial class Program
         }
     }
 
-    private sealed class fj
+    private sealed class FolderPathClosure
     {
         public string folderPath;
         public IReadOnlySet<string> excludePatterns;
@@ -167,7 +167,7 @@ internal partial class Program
         }
     }
 
-    private sealed class ft
+    private sealed class FullScanRequestClosure
     {
         public string fullScanRequestPath;
         public string folderPath;
@@ -243,7 +243,7 @@ internal partial class Program
         }
     }
 
-    private sealed class fu
+    private sealed class RelayPathStateClosure
     {
         public string folderPath;
         public string serverUrl;
@@ -301,7 +301,7 @@ internal partial class Program
         }
     }
 
-    private sealed class fw
+    private sealed class ManagedRunClosure
     {
         public CancellationTokenSource cts;
         public string sessionFile;
@@ -343,7 +343,7 @@ internal partial class Program
         }
     }
 
-    private sealed class ga
+    private sealed class LauncherWatchClosure
     {
         public long? launcherStartTicks;
         public SyncSession runScope;
@@ -356,7 +356,7 @@ internal partial class Program
         }
     }
 
-    private sealed class gc
+    private sealed class UploadDrainCycleClosure
     {
         public ScanDrainOwnership scanDrainOwnership;
         public StreamingScanDrainTelemetry scanDrainTelemetry;
@@ -380,7 +380,7 @@ internal partial class Program
         }
     }
 
-    private sealed class gd
+    private sealed class ChangeApplyCycleClosure
     {
         public FullManifestReconcileRequest.Cycle manifestReconcileCycle;
         public bool repullThisCycle;
@@ -392,7 +392,7 @@ internal partial class Program
         public HashSet<string> activeBlockedRetries;
         public bool retirementPreparationAttempted;
         public long? retirementGeneration;
-        public gc drainScope;
+        public UploadDrainCycleClosure drainScope;
 
         internal Task<SyncBatch> FetchBatchAsync()
         {
@@ -582,10 +582,10 @@ internal partial class Program
         }
     }
 
-    private sealed partial class ge
+    private sealed partial class PublishedPathCollisionClosure
     {
         public HashSet<string> publishedRemotePaths;
         public HashSet<string> collidingLocalPaths;
-        public gd reconcileScope;
+        public ChangeApplyCycleClosure reconcileScope;
     }
 }

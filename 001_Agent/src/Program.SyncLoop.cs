@@ -174,8 +174,8 @@ internal partial class Program
             }
         }
 
-        var fullScanRequest = new ft { fullScanRequestPath = Path.Combine(serviceRoot, "fullscan.request") };
-        var uploadDrain = new gc { runScope = session, scanDrainTelemetry = new StreamingScanDrainTelemetry() };
+        var fullScanRequest = new FullScanRequestClosure { fullScanRequestPath = Path.Combine(serviceRoot, "fullscan.request") };
+        var uploadDrain = new UploadDrainCycleClosure { runScope = session, scanDrainTelemetry = new StreamingScanDrainTelemetry() };
         var cursor = stateStore.GetSyncCursor();
         var fullManifest = true;
         var fullScan = true;

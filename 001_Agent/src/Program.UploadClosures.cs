@@ -15,7 +15,7 @@ internal partial class Program
     {
         public string relativePath;
         public string renameSourceRelativePath;
-        public fh endpoint;
+        public ServerEndpointClosure endpoint;
 
         internal Task<HttpResponseMessage> SendRenameAsync(CancellationToken ct)
         {

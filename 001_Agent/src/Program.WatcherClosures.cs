@@ -14,10 +14,10 @@ using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 
 // Closures of an older watcher path: SyncSession.OnWatcherCreated/Changed/Renamed (Program.SyncSession.cs)
-// supersede fa/fm/fz. Moved here out of Program.Closures.cs; held out of the build (README).
+// supersede the Watcher*Closure classes below. Moved here out of Program.Closures.cs; held out of the build (README).
 internal partial class Program
 {
-    private sealed partial class fa
+    private sealed partial class WatcherCreatedClosure
     {
         internal async Task HandleCreatedAsync()
         {
@@ -26,7 +26,7 @@ internal partial class Program
                 // Checked before the self-write marker: a create the agent produced while applying
                 // an inbound move is dropped and its authorization hold cleared, not released, so
                 // it is never uploaded back as a local change.
-                if (await dvq.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(e.FullPath, dvq.shutdown.cts.Token))
+                if (await watcherScope.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(e.FullPath, watcherScope.shutdown.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(ownHold);
                     return;
@@ -34,7 +34,7 @@ internal partial class Program
 
                 // A create the agent caused by writing a marker file is consumed here, once per
                 // event, so the watcher does not treat the agent's own write as a user edit.
-                if (await dvq.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Created, e.FullPath, dvq.shutdown.cts.Token))
+                if (await watcherScope.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Created, e.FullPath, watcherScope.shutdown.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(ownHold);
                     return;
@@ -45,7 +45,7 @@ internal partial class Program
                 // release must tolerate a second call.
                 AgentReaderMode.ReleaseOwnWatcherHold(ownHold);
 
-                if (dvq.verboseWatcherLogs)
+                if (watcherScope.verboseWatcherLogs)
                 {
                     Console.WriteLine("[sync] Watcher created: " + LogValue.Escape(e.FullPath));
                 }
@@ -57,23 +57,23 @@ internal partial class Program
                 {
                     await ProcessLocalDirectorySnapshot(
                         e.FullPath,
-                        dvq.folderPath,
-                        dvq.serverUrl,
-                        dvq.httpClient,
-                        dvq.stateStore,
-                        dvq.knownHashes,
-                        dvq.suppressUntilUtc,
-                        dvq.inMemoryStateGate,
-                        dvq.pathLocks,
-                        dvq.excludePatterns,
-                        dvq.uploadQueue,
-                        dvq.objectsRoot,
-                        dvq.maxUploadBytes,
-                        dvq.retryCount,
-                        dvq.retryBaseDelay,
-                        dvq.markerSelfWriteSuppression,
+                        watcherScope.folderPath,
+                        watcherScope.serverUrl,
+                        watcherScope.httpClient,
+                        watcherScope.stateStore,
+                        watcherScope.knownHashes,
+                        watcherScope.suppressUntilUtc,
+                        watcherScope.inMemoryStateGate,
+                        watcherScope.pathLocks,
+                        watcherScope.excludePatterns,
+                        watcherScope.uploadQueue,
+                        watcherScope.objectsRoot,
+                        watcherScope.maxUploadBytes,
+                        watcherScope.retryCount,
+                        watcherScope.retryBaseDelay,
+                        watcherScope.markerSelfWriteSuppression,
                         authorizationObservation,
-                        dvq.shutdown.cts.Token);
+                        watcherScope.shutdown.cts.Token);
 
                     // The full path is passed as the starting point for the adoption plan despite
                     // the variable name. Candidates are filtered through IsPathInFolder, so
@@ -84,7 +84,7 @@ internal partial class Program
                     // full scan.
                     var adoption = NewDirectoryAdoption.Plan(
                         relativePath,
-                        candidatePath => IsPathInFolder(candidatePath, dvq.folderPath, dvq.excludePatterns),
+                        candidatePath => IsPathInFolder(candidatePath, watcherScope.folderPath, watcherScope.excludePatterns),
                         2000);
                     // Directories are processed before files, so parent entries exist on the
                     // server before the files inside them are uploaded.
@@ -92,44 +92,44 @@ internal partial class Program
                     {
                         await ProcessLocalDirectorySnapshot(
                             path,
-                            dvq.folderPath,
-                            dvq.serverUrl,
-                            dvq.httpClient,
-                            dvq.stateStore,
-                            dvq.knownHashes,
-                            dvq.suppressUntilUtc,
-                            dvq.inMemoryStateGate,
-                            dvq.pathLocks,
-                            dvq.excludePatterns,
-                            dvq.uploadQueue,
-                            dvq.objectsRoot,
-                            dvq.maxUploadBytes,
-                            dvq.retryCount,
-                            dvq.retryBaseDelay,
-                            dvq.markerSelfWriteSuppression,
+                            watcherScope.folderPath,
+                            watcherScope.serverUrl,
+                            watcherScope.httpClient,
+                            watcherScope.stateStore,
+                            watcherScope.knownHashes,
+                            watcherScope.suppressUntilUtc,
+                            watcherScope.inMemoryStateGate,
+                            watcherScope.pathLocks,
+                            watcherScope.excludePatterns,
+                            watcherScope.uploadQueue,
+                            watcherScope.objectsRoot,
+                            watcherScope.maxUploadBytes,
+                            watcherScope.retryCount,
+                            watcherScope.retryBaseDelay,
+                            watcherScope.markerSelfWriteSuppression,
                             authorizationObservation,
-                            dvq.shutdown.cts.Token);
+                            watcherScope.shutdown.cts.Token);
                     }
                     foreach (var path in adoption.Files)
                     {
                         await ProcessLocalFileSnapshot(
                             path,
-                            dvq.folderPath,
-                            dvq.serverUrl,
-                            dvq.httpClient,
-                            dvq.stateStore,
-                            dvq.knownHashes,
-                            dvq.suppressUntilUtc,
-                            dvq.inMemoryStateGate,
-                            dvq.pathLocks,
-                            dvq.excludePatterns,
-                            dvq.uploadQueue,
-                            dvq.objectsRoot,
-                            dvq.maxUploadBytes,
-                            dvq.retryCount,
-                            dvq.retryBaseDelay,
+                            watcherScope.folderPath,
+                            watcherScope.serverUrl,
+                            watcherScope.httpClient,
+                            watcherScope.stateStore,
+                            watcherScope.knownHashes,
+                            watcherScope.suppressUntilUtc,
+                            watcherScope.inMemoryStateGate,
+                            watcherScope.pathLocks,
+                            watcherScope.excludePatterns,
+                            watcherScope.uploadQueue,
+                            watcherScope.objectsRoot,
+                            watcherScope.maxUploadBytes,
+                            watcherScope.retryCount,
+                            watcherScope.retryBaseDelay,
                             authorizationObservation,
-                            dvq.shutdown.cts.Token);
+                            watcherScope.shutdown.cts.Token);
                     }
 
                     // When truncated, a manual full scan is requested so the remaining entries
@@ -144,9 +144,9 @@ internal partial class Program
                             $"({adoption.EntryCount} entries); requested a full scan so the remainder is not left to the periodic audit.",
                             "sync.watcher",
                             ["new-directory-adoption-truncated"]);
-                        dvq.fullScanScheduler.RequestManual();
+                        watcherScope.fullScanScheduler.RequestManual();
                     }
-                    else if (adoption.EntryCount > 0 && dvq.verboseWatcherLogs)
+                    else if (adoption.EntryCount > 0 && watcherScope.verboseWatcherLogs)
                     {
                         Console.WriteLine($"[sync] Watcher adopted {adoption.EntryCount} pre-existing entries from {LogValue.Escape(e.FullPath)}");
                     }
@@ -157,33 +157,33 @@ internal partial class Program
 
                 await ProcessLocalFileSnapshot(
                     e.FullPath,
-                    dvq.folderPath,
-                    dvq.serverUrl,
-                    dvq.httpClient,
-                    dvq.stateStore,
-                    dvq.knownHashes,
-                    dvq.suppressUntilUtc,
-                    dvq.inMemoryStateGate,
-                    dvq.pathLocks,
-                    dvq.excludePatterns,
-                    dvq.uploadQueue,
-                    dvq.objectsRoot,
-                    dvq.maxUploadBytes,
-                    dvq.retryCount,
-                    dvq.retryBaseDelay,
+                    watcherScope.folderPath,
+                    watcherScope.serverUrl,
+                    watcherScope.httpClient,
+                    watcherScope.stateStore,
+                    watcherScope.knownHashes,
+                    watcherScope.suppressUntilUtc,
+                    watcherScope.inMemoryStateGate,
+                    watcherScope.pathLocks,
+                    watcherScope.excludePatterns,
+                    watcherScope.uploadQueue,
+                    watcherScope.objectsRoot,
+                    watcherScope.maxUploadBytes,
+                    watcherScope.retryCount,
+                    watcherScope.retryBaseDelay,
                     authorizationObservation,
-                    dvq.shutdown.cts.Token);
+                    watcherScope.shutdown.cts.Token);
             }
             finally
             {
                 AgentReaderMode.ReleaseOwnWatcherHold(ownHold);
                 authorizationLease.Dispose();
-                dvq.dsu();
+                watcherScope.FinishWatcherEvent();
             }
         }
     }
 
-    private sealed class fm
+    private sealed class WatcherChangedClosure
     {
         public FileSystemEventArgs e;
         public bool heldHere;
@@ -259,12 +259,12 @@ internal partial class Program
             {
                 AgentReaderMode.ReleaseOwnWatcherHold(ownHold);
                 authorizationLease.Dispose();
-                watcherScope.dsu();
+                watcherScope.FinishWatcherEvent();
             }
         }
     }
 
-    private sealed class fz
+    private sealed class WatcherRenamedClosure
     {
         public RenamedEventArgs e;
         public MutationAuthorizationLease authorizationLease;
@@ -301,7 +301,7 @@ internal partial class Program
             finally
             {
                 authorizationLease.Dispose();
-                watcherScope.dsu();
+                watcherScope.FinishWatcherEvent();
             }
         }
     }
