@@ -59,15 +59,15 @@ public partial class MainWindow : Window
             // Cancellation and context currency are checked both before and after awaiting the
             // bearer. A bearer fetched for a context that was replaced meanwhile is returned as
             // null.
-            hzo.receiveLifecycleToken.ThrowIfCancellationRequested();
-            if (!hzo.hzc.IsCurrentTransferContext(hzo.receiveContext))
+            lifecycle.receiveLifecycleToken.ThrowIfCancellationRequested();
+            if (!lifecycle.owner.IsCurrentTransferContext(lifecycle.receiveContext))
             {
                 return null;
             }
 
             var text = await bearers.Item1.Invoke();
-            hzo.receiveLifecycleToken.ThrowIfCancellationRequested();
-            return hzo.hzc.IsCurrentTransferContext(hzo.receiveContext) ? text : null;
+            lifecycle.receiveLifecycleToken.ThrowIfCancellationRequested();
+            return lifecycle.owner.IsCurrentTransferContext(lifecycle.receiveContext) ? text : null;
         }
     }
 

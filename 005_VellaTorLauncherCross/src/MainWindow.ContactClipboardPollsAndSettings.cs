@@ -91,14 +91,14 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed class ReceiveLifecycleScope
     {
-        public MainWindow hzc = null!;
+        public MainWindow owner = null!;
         public TransferOperationContext receiveContext;
         public CancellationToken receiveLifecycleToken;
     }
 
     private sealed partial class ReceiveBearerScope
     {
-        public ReceiveLifecycleScope hzo = null!;
+        public ReceiveLifecycleScope lifecycle = null!;
 
         public (Func<Task<string?>> Default,
             Func<CancellationToken, Task<string?>> Operation,

@@ -596,8 +596,8 @@ public partial class MainWindow : Window
     // properties over them, MainWindow.AgentStartRecords.cs the positional constructor that fills them).
     internal sealed partial record AddFolderPick
     {
-        private string fnr = LocalPath;
-        private string fns = Name;
+        private string _localPath = LocalPath;
+        private string _name = Name;
     }
 
     /// <summary>A pending join's follow-up work still applies: the window is open, its metadata

@@ -17,14 +17,14 @@ public partial class MainWindow : Window
     {
         public string LocalPath
         {
-            get => fnr;
-            init => fnr = value;
+            get => _localPath;
+            init => _localPath = value;
         }
 
         public string Name
         {
-            get => fns;
-            init => fns = value;
+            get => _name;
+            init => _name = value;
         }
 
         /// <summary>

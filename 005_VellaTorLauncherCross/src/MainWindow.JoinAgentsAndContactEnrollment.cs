@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         DiagLog.Step(
             "AGENT",
             $"restart {_folders.Count} folder(s) after join server={c}");
-        AgentStartDispatchOutcome ahh = default;
+        AgentStartDispatchOutcome startOutcome = default;
         // When the test hook is set it replaces the real start, leaving the outcome at its
         // default; the failure branch below then runs unless that default counts as accepted.
         Func<string, AgentAuthSessionFile?, Task>? afterJoinForTesting = AgentStartAfterJoinForTesting;
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             await afterJoinForTesting(token, joinedSession);
         else
         {
-            ahh = await SeedFoldersThenStartAgents(
+            startOutcome = await SeedFoldersThenStartAgents(
                 c,
                 token,
                 d,
@@ -191,12 +191,12 @@ public partial class MainWindow : Window
         }
         // An accepted start can have zero spawned processes when every folder is still waiting on
         // a lock probe; it still counts as running.
-        if (ahh.Accepted)
+        if (startOutcome.Accepted)
         {
-            if (ahh.Started > 0)
-                DiagLog.Ok("AGENT", $"spawned {ahh.Started} agent process(es) after join — handshake continues in agent log");
-            if (ahh.Deferred > 0)
-                DiagLog.Step("AGENT", $"start-after-join accepted; {ahh.Deferred} folder lock probe(s) pending");
+            if (startOutcome.Started > 0)
+                DiagLog.Ok("AGENT", $"spawned {startOutcome.Started} agent process(es) after join — handshake continues in agent log");
+            if (startOutcome.Deferred > 0)
+                DiagLog.Step("AGENT", $"start-after-join accepted; {startOutcome.Deferred} folder lock probe(s) pending");
             StopButton.IsEnabled = true;
             SetRunningVisual(true);
             UpdateSyncStatus("pending", "starting");

@@ -213,7 +213,7 @@ public partial class MainWindow
     /// </summary>
     private async Task SendClipboardFromShellCoreAsync(Services.ShellActions.ShellActionRequest request, string filePath)
     {
-        var closure = new aco
+        var closure = new ShellClipboardSendRequest
         {
             window = this,
             request = request,

@@ -460,7 +460,7 @@ public partial class MainWindow
 		}
 	}
 
-	private sealed partial class aco
+	private sealed partial class ShellClipboardSendRequest
 	{
 		public MainWindow window;
 		public ShellActionRequest request;

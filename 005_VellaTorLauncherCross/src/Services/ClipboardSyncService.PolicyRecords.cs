@@ -9,8 +9,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     {
         public IReadOnlyDictionary<string, string> EligiblePlatforms
         {
-            get => sqw;
-            init => sqw = value;
+            get => _eligiblePlatforms;
+            init => _eligiblePlatforms = value;
         }
 
         /// <summary>
@@ -19,14 +19,14 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         /// </summary>
         public IReadOnlySet<string> IncompatibleDeviceIds
         {
-            get => sqx;
-            init => sqx = value;
+            get => _incompatibleDeviceIds;
+            init => _incompatibleDeviceIds = value;
         }
 
         public IReadOnlySet<string> PendingDeviceIds
         {
-            get => sqy;
-            init => sqy = value;
+            get => _pendingDeviceIds;
+            init => _pendingDeviceIds = value;
         }
     }
 

@@ -38,9 +38,9 @@ public sealed partial class ClipboardSyncService
     // Backing fields of ClipboardTargetRoster's init-only sets.
     private sealed partial record ClipboardTargetRoster
     {
-        private IReadOnlyDictionary<string, string> sqw = new Dictionary<string, string>(StringComparer.Ordinal);
-        private IReadOnlySet<string> sqx = new HashSet<string>(StringComparer.Ordinal);
-        private IReadOnlySet<string> sqy = new HashSet<string>(StringComparer.Ordinal);
+        private IReadOnlyDictionary<string, string> _eligiblePlatforms = new Dictionary<string, string>(StringComparer.Ordinal);
+        private IReadOnlySet<string> _incompatibleDeviceIds = new HashSet<string>(StringComparer.Ordinal);
+        private IReadOnlySet<string> _pendingDeviceIds = new HashSet<string>(StringComparer.Ordinal);
     }
 
     /// <summary>The answer of a policy change at POST /me/clipboard-e2e.</summary>
