@@ -94,14 +94,14 @@ internal partial class Program {
         // given.
         if (trafficType == "real")
         {
-            await using var tcmd = connection.CreateCommand();
-            tcmd.Transaction = transaction;
-            tcmd.CommandText = "SELECT traffic_type FROM users WHERE id = @user_id LIMIT 1;";
-            tcmd.AddParam("@user_id", userId);
+            await using var trafficCmd = connection.CreateCommand();
+            trafficCmd.Transaction = transaction;
+            trafficCmd.CommandText = "SELECT traffic_type FROM users WHERE id = @user_id LIMIT 1;";
+            trafficCmd.AddParam("@user_id", userId);
             // Only "qa" and "internal" account types replace the device's type. Any other account
             // value leaves "real" in place.
-            if (await tcmd.ExecuteScalarAsync() is string utt && utt is "qa" or "internal")
-                traffic = utt;
+            if (await trafficCmd.ExecuteScalarAsync() is string userTrafficType && userTrafficType is "qa" or "internal")
+                traffic = userTrafficType;
         }
         await using var planCmd = connection.CreateCommand();
         planCmd.Transaction = transaction;

@@ -21,9 +21,9 @@ internal partial class Program
             var globalDeleteLeaseHeld = false;
             // With a sharded locker the global lease is taken before the per-folder lease. Every
             // exit path, including error returns and exceptions, releases it in the finally block.
-            if (njf.locker.IsSharded)
+            if (routeHandlers.locker.IsSharded)
             {
-                await njf.locker.WaitAsync();
+                await routeHandlers.locker.WaitAsync();
                 globalDeleteLeaseHeld = true;
             }
 
@@ -34,12 +34,12 @@ internal partial class Program
                 // Metadata and role are read only after the folder lease is held, so a folder
                 // deleted or re-owned by another request in the meantime yields 404 or 403 here
                 // instead of a partial delete.
-                folderDeleteLease = await njf.locker.WaitAsync(fid);
-                var leasedFolder = await GetFolderAsync(njf.metadataDbPath, fid);
+                folderDeleteLease = await routeHandlers.locker.WaitAsync(fid);
+                var leasedFolder = await GetFolderAsync(routeHandlers.metadataDbPath, fid);
                 if (leasedFolder is null)
                     return ErrorResult(404, "not_found", "Folder not found.");
 
-                var role = await GetFolderRoleAsync(njf.metadataDbPath, session.UserId, fid);
+                var role = await GetFolderRoleAsync(routeHandlers.metadataDbPath, session.UserId, fid);
                 if (!string.Equals(role, "owner", StringComparison.Ordinal))
                     return ErrorResult(403, "not_owner", "Only the folder owner can delete it for everyone.");
 
@@ -49,17 +49,17 @@ internal partial class Program
 
                 var (fenced, uploadSessionRecoveryIdentities, fencedSessionIds, refusalReason) =
                     await PrepareFolderUploadSessionRecoveryAsync(
-                        njf.durableUploadReservationStore,
-                        njf.metadataDbPath,
-                        njf.stagedBlobStorage,
+                        routeHandlers.durableUploadReservationStore,
+                        routeHandlers.metadataDbPath,
+                        routeHandlers.stagedBlobStorage,
                         fid,
-                        DateTimeOffset.UtcNow.AddHours(njf.options.UploadSessionTtlHours),
+                        DateTimeOffset.UtcNow.AddHours(routeHandlers.options.UploadSessionTtlHours),
                         preMeasuredFootprints);
                 // When fencing fails, every fence already placed is released before returning, so
                 // a refused delete leaves no upload session blocked.
                 if (!fenced)
                 {
-                    await ReleaseUploadSessionFencesAsync(njf.metadataDbPath, fencedSessionIds);
+                    await ReleaseUploadSessionFencesAsync(routeHandlers.metadataDbPath, fencedSessionIds);
                     var refusal = ErrorResult(
                         409,
                         "upload_session_cleanup_in_progress",
@@ -80,9 +80,9 @@ internal partial class Program
                 try
                 {
                     var payloadBlobs = await CollectFolderPayloadBlobsAsync(
-                        njf.metadataDbPath,
+                        routeHandlers.metadataDbPath,
                         fid,
-                        njf.stagedBlobStorage,
+                        routeHandlers.stagedBlobStorage,
                         preMeasuredSizes,
                         FolderPayloadDeletionSizing.LeasedMeasurementBudget,
                         null);
@@ -90,7 +90,7 @@ internal partial class Program
                 }
                 catch (FolderPayloadDeletionSizing.LeasedMeasurementBudgetExceededException budgetExceeded)
                 {
-                    await ReleaseUploadSessionFencesAsync(njf.metadataDbPath, fencedSessionIds);
+                    await ReleaseUploadSessionFencesAsync(routeHandlers.metadataDbPath, fencedSessionIds);
                     Log.Warning(
                         "Folder delete leased measurement over budget: folder={FolderId} unmeasured={Unmeasured}",
                         fid,
@@ -99,13 +99,13 @@ internal partial class Program
                 }
                 catch
                 {
-                    await ReleaseUploadSessionFencesAsync(njf.metadataDbPath, fencedSessionIds);
+                    await ReleaseUploadSessionFencesAsync(routeHandlers.metadataDbPath, fencedSessionIds);
                     throw;
                 }
 
                 // Staged blobs queued on the server for this folder are added after payload
                 // collection and while the lease is still held.
-                blobsToDelete.AddRange(njf.TakeFolderStagedBlobs(fid));
+                blobsToDelete.AddRange(routeHandlers.TakeFolderStagedBlobs(fid));
                 // The slow-lease warning and telemetry notice are recorded only when collection
                 // and fencing kept the lease over ten seconds.
                 if (leaseTimer.Elapsed > TimeSpan.FromSeconds(10))
@@ -129,23 +129,23 @@ internal partial class Program
                 folderDeleteLease = null;
                 if (globalDeleteLeaseHeld)
                 {
-                    njf.locker.Release();
+                    routeHandlers.locker.Release();
                     globalDeleteLeaseHeld = false;
                 }
 
-                await DeleteStagedBlobsAsync(njf.metadataDbPath, njf.stagedBlobStorage, blobsToDelete, "folder-delete");
+                await DeleteStagedBlobsAsync(routeHandlers.metadataDbPath, routeHandlers.stagedBlobStorage, blobsToDelete, "folder-delete");
                 // Reservations are recovered only after the blobs are gone, and staged usage is
                 // refreshed last, so the refreshed totals reflect both steps.
                 await RecoverUploadSessionReservationsAsync(
-                    njf.durableUploadReservationStore,
-                    njf.metadataDbPath,
-                    njf.stagedBlobStorage,
+                    routeHandlers.durableUploadReservationStore,
+                    routeHandlers.metadataDbPath,
+                    routeHandlers.stagedBlobStorage,
                     uploadSessionRecoveryIdentities);
                 await RefreshStagedUsageAsync(
-                    njf.browseRequests,
-                    njf.stagedBlobStorage,
-                    njf.durableUploadReservationStore,
-                    njf.app.Logger);
+                    routeHandlers.browseRequests,
+                    routeHandlers.stagedBlobStorage,
+                    routeHandlers.durableUploadReservationStore,
+                    routeHandlers.app.Logger);
                 Log.Information(
                     "Lifecycle: {Event} {FolderId} {UserId} {ImpactRevision}",
                     "folder_deleted",
@@ -158,7 +158,7 @@ internal partial class Program
             {
                 folderDeleteLease?.Release();
                 if (globalDeleteLeaseHeld)
-                    njf.locker.Release();
+                    routeHandlers.locker.Release();
             }
         }
     }

@@ -187,8 +187,8 @@ builder.Services.AddRateLimiter(rateLimiter =>
         context => GetRateLimitClientIp(context));
     // Non-numeric, zero or negative environment values fall back to the default, here 3000 per
     // client address per minute.
-    var publicLookupPermit = int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_PUBLIC_LOOKUP_PERMIT"), out var plp) && plp > 0
-        ? plp
+    var publicLookupPermit = int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_PUBLIC_LOOKUP_PERMIT"), out var configuredLookupPermit) && configuredLookupPermit > 0
+        ? configuredLookupPermit
         : 3000;
     // Every named policy below uses its own fixed window with QueueLimit 0, so a request over the
     // limit is rejected at once and never waits.
@@ -203,8 +203,8 @@ builder.Services.AddRateLimiter(rateLimiter =>
             QueueProcessingOrder = QueueProcessingOrder.OldestFirst
         });
     });
-    var deviceChallengePermit = int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_DEVICE_CHALLENGE_PERMIT"), out var dcp) && dcp > 0
-        ? dcp
+    var deviceChallengePermit = int.TryParse(Environment.GetEnvironmentVariable("VELLATOR_DEVICE_CHALLENGE_PERMIT"), out var configuredChallengePermit) && configuredChallengePermit > 0
+        ? configuredChallengePermit
         : 30;
     rateLimiter.AddPolicy("device-challenge", context =>
     {
