@@ -17,11 +17,11 @@ internal static class UnixRootedMutation
     private const int MacCreate = 0x200;
     private const int LinuxExclusive = 0x80;
     private const int MacExclusive = 0x800;
-    private const int LinuxNoFollowX86 = 0x20000;
-    private const int LinuxNoFollowGeneric = 0x8000;
+    private const int LinuxNoFollowCommon = 0x20000;
+    private const int LinuxNoFollowArmPowerPc = 0x8000;
     private const int MacNoFollow = 0x100;
-    private const int LinuxDirectoryX86 = 0x10000;
-    private const int LinuxDirectoryGeneric = 0x4000;
+    private const int LinuxDirectoryCommon = 0x10000;
+    private const int LinuxDirectoryArmPowerPc = 0x4000;
     private const int MacDirectory = 0x100000;
     private const int OwnerReadWrite = 0x180;
     private const int OwnerDirectory = 0x1C0;
@@ -47,7 +47,7 @@ internal static class UnixRootedMutation
     /// their own layout and other architectures, x86 and x64 included, share the common one, so
     /// this choice must match the running process.
     /// </summary>
-    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
+    private static readonly bool LinuxCommonFlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
 
     [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags, int mode);
     [DllImport("libc", SetLastError = true)] private static extern int openat(int directoryFd, string path, int flags, int mode);
@@ -737,8 +737,8 @@ internal static class UnixRootedMutation
 
     private static int Create => !OperatingSystem.IsLinux() ? MacCreate : LinuxCreate;
     private static int Exclusive => !OperatingSystem.IsLinux() ? MacExclusive : LinuxExclusive;
-    private static int NoFollow => !OperatingSystem.IsLinux() ? MacNoFollow : LinuxX86FlagLayout ? LinuxNoFollowX86 : LinuxNoFollowGeneric;
-    private static int Directory => !OperatingSystem.IsLinux() ? MacDirectory : LinuxX86FlagLayout ? LinuxDirectoryX86 : LinuxDirectoryGeneric;
+    private static int NoFollow => !OperatingSystem.IsLinux() ? MacNoFollow : LinuxCommonFlagLayout ? LinuxNoFollowCommon : LinuxNoFollowArmPowerPc;
+    private static int Directory => !OperatingSystem.IsLinux() ? MacDirectory : LinuxCommonFlagLayout ? LinuxDirectoryCommon : LinuxDirectoryArmPowerPc;
     private static int ErrorAlreadyExists => !OperatingSystem.IsLinux() ? ErrorAlreadyExistsMac : ErrorAlreadyExistsLinux;
 
     private static UnixFileIdentity GetIdentity(int fd)
