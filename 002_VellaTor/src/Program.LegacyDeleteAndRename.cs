@@ -87,8 +87,7 @@ partial class Program
                 return authFailure;
             }
 
-            List<TrashItemRecord> items = await ListFolderTrashAsync(metadataDbPath, GetRequestFolderId(request), DateTimeOffset.UtcNow);
-            return Results.Ok(items);
+            return Results.Ok(await ListFolderTrashAsync(metadataDbPath, GetRequestFolderId(request), DateTimeOffset.UtcNow));
         }
 
         /// <summary>
