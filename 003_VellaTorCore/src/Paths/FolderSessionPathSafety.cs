@@ -37,11 +37,11 @@ public static partial class FolderSessionPathSafety
 
     // O_NOFOLLOW is 0x8000 on Linux ARM/AArch64 and PowerPC but 0x20000 on the other
     // architectures, x86/x64 included.
-    private const int LinuxNoFollowX86 = 0x20000;
-    private const int LinuxNoFollowGeneric = 0x8000;
+    private const int LinuxNoFollowCommon = 0x20000;
+    private const int LinuxNoFollowArmPowerPc = 0x8000;
     private const int MacNoFollow = 0x100;
 
-    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
+    private static readonly bool LinuxCommonFlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
 
     [DllImport("libc", SetLastError = true)]
     private static extern nint fdopendir(int fd);
@@ -613,7 +613,7 @@ public static partial class FolderSessionPathSafety
         get
         {
             if (OperatingSystem.IsLinux())
-                return LinuxX86FlagLayout ? LinuxNoFollowX86 : LinuxNoFollowGeneric;
+                return LinuxCommonFlagLayout ? LinuxNoFollowCommon : LinuxNoFollowArmPowerPc;
             return MacNoFollow;
         }
     }

@@ -11,14 +11,14 @@ internal static class ShareLinkPathIdentity
     private const uint FileReadAttributes = 0x80;
     private const uint FileFlagBackupSemantics = 0x02000000;
     private const int LinuxOpenReadOnly = 0;
-    private const int LinuxOpenDirectoryX86 = 0x00010000;
-    private const int LinuxOpenDirectoryGeneric = 0x00004000;
+    private const int LinuxOpenDirectoryCommon = 0x00010000;
+    private const int LinuxOpenDirectoryArmPowerPc = 0x00004000;
     private const int LinuxOpenCloseOnExec = 0x00080000;
     /// <summary>
     /// The O_DIRECTORY bit differs by CPU: ARM and PowerPC use their own value, other architectures,
     /// x86 and x64 included, take the common one, so the open flags are chosen at startup.
     /// </summary>
-    private static readonly bool LinuxX86FlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
+    private static readonly bool LinuxCommonFlagLayout = RuntimeInformation.ProcessArchitecture is not (Architecture.Arm or Architecture.Arm64 or Architecture.Armv6 or Architecture.Ppc64le);
     private const uint LinuxGetFlagsIoctl = 0x80086601;
     private const uint LinuxCasefoldDirectory = 0x40000000;
     private const long LinuxExt4FileSystem = 0xEF53;
@@ -408,7 +408,7 @@ internal static class ShareLinkPathIdentity
     }
 
     internal static int LinuxOpenDirectoryFlag =>
-        LinuxX86FlagLayout ? LinuxOpenDirectoryX86 : LinuxOpenDirectoryGeneric;
+        LinuxCommonFlagLayout ? LinuxOpenDirectoryCommon : LinuxOpenDirectoryArmPowerPc;
 
     private static int LinuxDirectoryOpenFlags => LinuxOpenReadOnly | LinuxOpenDirectoryFlag | LinuxOpenCloseOnExec;
 
