@@ -4,7 +4,7 @@ using VellaTor.Core.Storage;
 using VellaTor.Server;
 
 // Members of the global Program that the upload-session helpers of
-// VellaTor/Server/Program.UploadSessionRows.cs and Program.VerifiedBlobDeletion.cs read.
+// Program.UploadSessionRows.cs and Program.VerifiedBlobDeletion.cs read.
 internal partial class Program
 {
     /// <summary>Adds two non-negative byte counts, capping at long.MaxValue instead of wrapping.</summary>
