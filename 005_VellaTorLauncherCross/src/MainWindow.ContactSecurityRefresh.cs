@@ -38,9 +38,9 @@ public partial class MainWindow : Window
         // The whole refresh, including waiting for confirmations, is capped at 15 seconds. The
         // later 10-second wait and every cancellation check share this one token.
         progress.TimeoutSource.CancelAfter(TimeSpan.FromSeconds(15));
-        // Each call takes a new sequence number and publishes it as the latest. Any older refresh
-        // that sees a different latest value stops touching the UI, so only the most recent
-        // request paints its result.
+        // Each call takes a new sequence number and publishes it as the latest. An older silent
+        // contact-menu refresh that sees a different latest value stops touching the UI, so only
+        // the most recent such request paints its result.
         var sequence = Interlocked.Increment(ref _contactSecurityRefreshSequence);
         progress.Id = sequence;
         Interlocked.Exchange(ref _contactSecurityRefreshLatest, sequence);
@@ -158,8 +158,7 @@ public partial class MainWindow : Window
             // Confirmations of at least 2.
             progress.RequestedOrMissingCount = identityVersions.Count;
 
-            if (identityVersions.Count == 0 || _isClosing ||
-                Interlocked.Read(in _contactSecurityRefreshLatest) != progress.Id)
+            if (identityVersions.Count == 0 || _isClosing || !IsCurrentRefresh())
                 return;
 
             var completionTask = progress.Completion.Task;
@@ -168,8 +167,7 @@ public partial class MainWindow : Window
             var completed = await Task.WhenAny(
                 Task.Delay(TimeSpan.FromSeconds(10), progress.TimeoutSource.Token),
                 completionTask);
-            if (_isClosing ||
-                Interlocked.Read(in _contactSecurityRefreshLatest) != progress.Id)
+            if (_isClosing || !IsCurrentRefresh())
                 return;
 
             var confirmed = progress.Confirmations >= identityVersions.Count;
@@ -203,8 +201,7 @@ public partial class MainWindow : Window
                     OperationCancellation.Current);
             }
 
-            if (!_isClosing &&
-                Interlocked.Read(in _contactSecurityRefreshLatest) == progress.Id)
+            if (!_isClosing && IsCurrentRefresh())
             {
                 // When the dialog is open from the contact menu, the proceed-level evaluation is
                 // used. All other paths use the plain send evaluation.

@@ -75,7 +75,7 @@ namespace VellaTor.Launcher.Cross
 
             if (ClipboardFileSendPolicy.RequiresImageFormat(
                     ManualSendChannelMode,
-                    items.Any(item => ClipboardCopyService.LooksLikeImageFile(item.FileName))))
+                    items.All(item => ClipboardCopyService.LooksLikeImageFile(item.FileName))))
             {
                 // Every item's payload is cleared when the image check rejects the set, not only
                 // the items that failed.

@@ -71,6 +71,24 @@ public class JoinVerbTests
     }
 
     [Fact]
+    public async Task Join_reads_an_invite_secret_of_dash_from_the_environment()
+    {
+        var (app, url, _) = await StartConsumeEndpointAsync();
+        await using var _app = app;
+        var folder = Path.Combine(AgentProcess.TempDir(), "joined");
+
+        var result = await Task.Run(() => AgentProcess.Run(["join", "invite-1", "-", url, folder],
+            new Dictionary<string, string>
+            {
+                ["VELLATOR_APPDATA_DIR"] = AgentProcess.TempDir(),
+                ["VELLATOR_INVITE_SECRET"] = "secret-1",
+            }));
+
+        Assert.Equal(0, result.ExitCode);
+        Assert.True(File.Exists(Path.Combine(folder, ".vellator", "state", "auth-session.json")));
+    }
+
+    [Fact]
     public async Task Join_with_a_refused_invite_fails_and_stores_no_session()
     {
         var (app, url, _) = await StartConsumeEndpointAsync();

@@ -28,6 +28,20 @@ public class SyncStatusReportTests
         Assert.Equal(["a/b.txt"], parsed.IncompatibleInboundPaths!);
     }
 
+    [Fact]
+    public void A_folder_waiting_on_donor_files_reads_as_syncing_not_blocked()
+    {
+        var report = SyncStatusInvariant.Normalize(new SyncStatusReport
+        {
+            FolderId = "folder-1",
+            Phase = SyncPhase.Syncing,
+            WaitingForDonorFiles = 2,
+        });
+
+        Assert.Equal(SyncCause.DonorWait, report.Cause);
+        Assert.Equal(SyncPhase.Syncing, report.Phase);
+    }
+
     [Theory]
     [InlineData("[sync] Uploaded 3 files")]
     [InlineData("[sync][STATUS] {not json")]

@@ -46,6 +46,7 @@ public static class SyncCausePriority
         not SyncCause.ServerUnreachable and
         not SyncCause.PeerOffline and
         not SyncCause.PeerSyncing and
+        not SyncCause.DonorWait and
         not SyncCause.RateLimited and
         not SyncCause.FileInUse and
         not SyncCause.PeerStatusUnknown and

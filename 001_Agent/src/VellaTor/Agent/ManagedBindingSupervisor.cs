@@ -194,6 +194,7 @@ sealed class ManagedBindingSupervisor
                 if (!string.IsNullOrWhiteSpace(accountUserId)) env["VELLATOR_JOINING_USER_ID"] = accountUserId!;
                 if (!string.IsNullOrWhiteSpace(accountAccessToken)) env["VELLATOR_JOINING_ACCESS_TOKEN"] = accountAccessToken;
                 if (!string.IsNullOrWhiteSpace(wrapSecret)) env["VELLATOR_FOLDER_WRAP_SECRET"] = wrapSecret!;
+                env["VELLATOR_INVITE_SECRET"] = inviteSecret;
 
                 var binding = new ManagedBinding(
                     resolvedPath, _serverUrl, NullIfBlank(folderId), inviteId, NullIfBlank(accountUserId));
@@ -202,10 +203,10 @@ sealed class ManagedBindingSupervisor
                 // if the parent dies right after launch. If the spawn then fails, the manifest
                 // entry stays without a worker.
                 PersistBindingLocked(binding);
-                // The invite secret is passed only as a child argument. It is left out of the
-                // persisted binding and the environment.
+                // The invite secret is passed only in the child's environment ("-" stands in its
+                // argument), so the process list never shows it. It is left out of the persisted binding.
                 var (proc, build, shutdownId, disposal) = SpawnChild(
-                    new[] { "join", inviteId, inviteSecret, _serverUrl, resolvedPath },
+                    new[] { "join", inviteId, "-", _serverUrl, resolvedPath },
                     env,
                     SafeLogName(resolvedPath));
                 _workers[resolvedPath] = new WorkerEntry(proc, "join", build, binding, shutdownId, disposal);
