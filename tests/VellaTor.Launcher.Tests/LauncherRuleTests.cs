@@ -169,4 +169,20 @@ public sealed class LauncherRuleTests
             SentFileLocalStore.InvalidateCache();
         }
     }
+
+    [Fact]
+    public void A_transfers_source_that_reloads_after_a_read_keeps_the_screen_settled_and_answers_without_local_history()
+    {
+        var settled = new TransferSourceSettledMemory();
+        var context = new TransferSourceSettledMemory.TransferOperationContextKey("http://relay", "u1", "d1", 1);
+        var read = new TransferRefreshSources(TransferSourceRefreshState.Succeeded,
+            TransferSourceRefreshState.NotSupported, TransferSourceRefreshState.NotSupported);
+        Assert.Equal(TransfersState.Populated, TransferScreenComposition.Compose(settled, context, read, 1));
+        // The next refresh starts with the source loading again: the screen keeps the list it read.
+        Assert.Equal(TransfersState.Populated, TransferScreenComposition.Compose(settled, context,
+            read with { Manual = TransferSourceRefreshState.Loading }, 1));
+        // A succeeded read is the live answer: locally saved sent rows are not added to it.
+        Assert.Empty(ManualSentRowsForProjection(TransferSourceRefreshState.Succeeded, [],
+            () => [new TransferViewModel { Id = "kept-locally" }]));
+    }
 }

@@ -23,10 +23,12 @@ public enum TransferSourceRefreshState
     Fresh,
     Idle,
     NoSession,
-    Ready,
     Unauthorized,
     Unavailable,
 
     /// <summary>The transfers screen's name for a source read that succeeded.</summary>
     Loaded = Succeeded,
+
+    /// <summary>The settled-memory and sent-history name for a source read that succeeded.</summary>
+    Ready = Succeeded,
 }
