@@ -56,12 +56,12 @@ public sealed class MainWindowScreenTests
     [AvaloniaFact]
     public async Task Opening_the_window_resumes_the_agent_of_the_bound_folder() =>
         await OnScreenAsync("home", texts => texts.Contains("Photos"),
-            photos => Directory.Exists(Path.Combine(photos, ".vellator")));
+            photos => File.Exists(FolderRunnerService.GetAgentLockPath(photos)));
 
     [AvaloniaFact]
     public async Task Home_stop_stops_the_agent_and_the_log_panel_lists_it() =>
         await OnScreenAsync("home", texts => texts.Contains("Photos"),
-            photos => Directory.Exists(Path.Combine(photos, ".vellator")),
+            photos => File.Exists(FolderRunnerService.GetAgentLockPath(photos)),
             act: async (window, _, _) =>
             {
                 var home = window.Shell.GetRouteView<SyncDashboardView>("home")!;
